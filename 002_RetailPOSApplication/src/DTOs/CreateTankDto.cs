@@ -1,0 +1,16 @@
+namespace RetailPOS.Application.DTOs;
+
+/// <summary>
+/// Date pentru crearea unui tanc de fuel. <see cref="WaterAlertMm"/> null
+/// dacă tanc-ul nu are senzor de apă.
+/// </summary>
+public record CreateTankDto(
+    string Code,
+    string Name,
+    int WarehouseId,
+    int ProductId,
+    decimal CapacityLiters,
+    decimal DeadStockLiters,
+    decimal SafeStockLiters,
+    bool IsActive,
+    decimal? WaterAlertMm = null);

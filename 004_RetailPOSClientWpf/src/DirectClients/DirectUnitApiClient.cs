@@ -1,0 +1,29 @@
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Client.Core.ApiClient;
+
+namespace RetailPOS.Client.Wpf.DirectClients;
+
+/// <summary>
+/// Unit calls forward to IUnitService; GetAllAsync is the only method that reshapes a result.
+/// </summary>
+public class DirectUnitApiClient : IUnitApiClient
+{
+    private readonly IUnitService _service;
+    public DirectUnitApiClient(IUnitService service) { _service = service; }
+
+    /// <summary>
+    /// Copies the service's sequence into a new List so the interface's List return type is met.
+    /// </summary>
+    public async Task<List<UnitDto>> GetAllAsync(CancellationToken ct = default)
+        => [.. await _service.GetAllAsync(ct)];
+
+    public Task<int> CreateAsync(UpsertUnitDto dto, CancellationToken ct = default)
+        => _service.CreateAsync(dto, ct);
+
+    public Task UpdateAsync(int id, UpsertUnitDto dto, CancellationToken ct = default)
+        => _service.UpdateAsync(id, dto, ct);
+
+    public Task DeleteAsync(int id, CancellationToken ct = default)
+        => _service.DeleteAsync(id, ct);
+}

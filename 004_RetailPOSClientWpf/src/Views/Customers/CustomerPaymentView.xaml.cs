@@ -1,0 +1,18 @@
+using RetailPOS.Client.Core.ApiClient;
+using RetailPOS.Client.Wpf.Services;
+using RetailPOS.Client.Wpf.ViewModels.Customers;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.Customers;
+
+public partial class CustomerPaymentView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML for the payment screen.
+    /// </summary>
+    public CustomerPaymentView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.Distribution;
+
+public partial class DeliveryDispatchView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the paired XAML; this code-behind adds no behaviour.
+    /// </summary>
+    public DeliveryDispatchView() => InitializeComponent();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.Employees;
+
+public partial class PayrollView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the paired XAML; this code-behind adds no behaviour.
+    /// </summary>
+    public PayrollView() => InitializeComponent();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.FuelDistribution;
+
+public partial class FuelDashboardView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the paired XAML; this code-behind adds no behaviour.
+    /// </summary>
+    public FuelDashboardView() => InitializeComponent();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.FuelDistribution;
+
+public partial class LoadTankerView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the paired XAML; this code-behind adds no behaviour.
+    /// </summary>
+    public LoadTankerView() => InitializeComponent();
+}

@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.FuelStation;
+
+public partial class EquipmentSafetyView : UserControl
+{
+    /// <summary>
+    /// All layout and bindings for this view come from InitializeComponent.
+    /// </summary>
+    public EquipmentSafetyView()
+    {
+        InitializeComponent();
+    }
+}

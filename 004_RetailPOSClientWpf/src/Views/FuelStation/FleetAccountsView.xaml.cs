@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.FuelStation;
+
+public partial class FleetAccountsView : UserControl
+{
+    /// <summary>
+    /// All layout and bindings for this view come from InitializeComponent.
+    /// </summary>
+    public FleetAccountsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.FuelStation;
+
+public partial class FuelCouponsView : UserControl
+{
+    /// <summary>
+    /// Named controls exist only after InitializeComponent has loaded the XAML.
+    /// </summary>
+    public FuelCouponsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,41 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using RetailPOS.Client.Wpf.ViewModels.FuelStation;
+
+namespace RetailPOS.Client.Wpf.Views.FuelStation;
+
+public partial class PaperFormScanView : UserControl
+{
+    public PaperFormScanView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, e) =>
+        {
+            if (e.NewValue is PaperFormScanViewModel vm)
+            {
+                // The view model drives the review control directly, so it gets a reference each
+                // time the DataContext changes.
+                vm.ReviewControl = Review;
+
+                // Confirmed values are passed to the async handler, and a reject is routed to the
+                // same cancel command the view model exposes.
+                Review.Confirmed += async (_, values) => await vm.HandleConfirmedAsync(values);
+                Review.Rejected += (_, _) => vm.CancelReviewCommand.Execute(null);
+            }
+        };
+    }
+
+    private void ChoosePhotoButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog
+        {
+            Filter = "Photos|*.jpg;*.jpeg;*.png;*.bmp",
+            Title = "Choose a photo of the filled form"
+        };
+        // Only sets PhotoPath when a file was chosen and a scan view model is present, so
+        // cancelling the dialog leaves the current photo alone.
+        if (dialog.ShowDialog() == true && DataContext is PaperFormScanViewModel vm)
+            vm.PhotoPath = dialog.FileName;
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.FuelStation;
+
+public partial class TankHealthView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML markup and adds no handlers.
+    /// </summary>
+    public TankHealthView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+namespace RetailPOS.Client.Wpf.Views.Settings;
+
+using System.Windows.Controls;
+
+public partial class BusinessTypeSettingsView : UserControl
+{
+    /// <summary>
+    /// Constructor only loads the markup; there is no code-behind logic.
+    /// </summary>
+    public BusinessTypeSettingsView()
+    {
+        this.InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using RetailPOS.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer;
+
+[DbContext(typeof(SqlServerRetailPosDbContext))]
+[Migration("20261203144504_CateringReceiptFigures")]
+public partial class CateringReceiptFigures : Migration
+{
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
+{
+    public partial class ClinicPhase1 : Migration
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
+{
+    [DbContext(typeof(SqlServerRetailPosDbContext))]
+    [Migration("20261020135600_SplitPaymentsAndPurchaseInvoiceKind")]
+    public partial class SplitPaymentsAndPurchaseInvoiceKind : Migration
+    {
+    }
+}

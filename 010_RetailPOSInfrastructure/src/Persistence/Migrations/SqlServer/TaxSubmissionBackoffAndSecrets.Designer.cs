@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using RetailPOS.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
+{
+    [DbContext(typeof(SqlServerRetailPosDbContext))]
+    [Migration("20261015132134_TaxSubmissionBackoffAndSecrets")]
+    public partial class TaxSubmissionBackoffAndSecrets : Migration
+    {
+    }
+}

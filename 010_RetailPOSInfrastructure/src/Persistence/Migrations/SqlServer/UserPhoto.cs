@@ -1,0 +1,17 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using RetailPOS.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
+{
+    [DbContext(typeof(SqlServerRetailPosDbContext))]
+    [Migration("20261020131040_UserPhoto")]
+    public partial class UserPhoto : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
+{
+    public partial class MoneyTransfers : Migration
+    {
+    }
+}

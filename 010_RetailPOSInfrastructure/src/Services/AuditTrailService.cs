@@ -1,0 +1,53 @@
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Infrastructure.Persistence;
+
+namespace RetailPOS.Infrastructure.Services;
+
+public class AuditTrailService : IAuditTrailService
+{
+    private readonly RetailPosDbContext _db;
+
+    public AuditTrailService(RetailPosDbContext db)
+    {
+        _db = db;
+    }
+
+    public async Task<IReadOnlyList<AuditLogEntryDto>> GetRecentAsync(
+        int count,
+        string? moduleFilter = null,
+        DateTime? fromDate = null,
+        DateTime? toDate = null,
+        CancellationToken ct = default)
+    {
+        var q = _db.AuditLogEntries.AsNoTracking().AsQueryable();
+        if (!string.IsNullOrWhiteSpace(moduleFilter))
+            q = q.Where(a => a.Module == moduleFilter);
+        if (fromDate.HasValue)
+            q = q.Where(a => a.Timestamp >= fromDate.Value);
+        if (toDate.HasValue)
+            q = q.Where(a => a.Timestamp < toDate.Value.Date.AddDays(1));
+
+        // Newest first and trimmed to count before names are loaded, so the user lookup stays
+        // bounded by count.
+        var entries = await q.OrderByDescending(a => a.Timestamp).Take(count).ToListAsync(ct);
+
+        var userIds = entries.Where(e => e.UserId.HasValue).Select(e => e.UserId!.Value).Distinct().ToList();
+        var users = await _db.Users.AsNoTracking()
+            .Where(u => userIds.Contains(u.Id))
+            .ToDictionaryAsync(u => u.Id, u => u.FullName, ct);
+
+        return entries.Select(a => new AuditLogEntryDto(
+            a.Id,
+            a.Timestamp,
+            a.UserId,
+            a.UserId.HasValue && users.TryGetValue(a.UserId.Value, out var name) ? name : null,
+            a.Module,
+            a.Action.ToString(),
+            a.RecordType,
+            a.RecordId,
+            a.OldValuesJson,
+            a.NewValuesJson)).ToList();
+    }
+}

@@ -1,0 +1,69 @@
+using System.Globalization;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
+using RetailPOS.Infrastructure.Data;
+
+namespace RetailPOS.Infrastructure.Services;
+
+public partial class PumpRoutineService : IPumpRoutineService
+{
+    // ---------------- Gain/Loss by month, per fuel ----------------
+    public async Task<IReadOnlyList<GainLossMonthDto>> GetGainLossByMonthAsync(int months, CancellationToken ct)
+    {
+        var fuel = await FuelIdsAsync(ct);
+        // Clamps months to 1..36 and counts the current month, so months=3 in May starts at 1
+        // March and months=0 reports the current month only.
+        var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-(Math.Clamp(months, 1, 36) - 1));
+        var rows = await _db.StockLedgerEntries.AsNoTracking()
+            .Where(e => fuel.Contains(e.ProductId) && e.TransactionDate >= start
+                        && (e.ReferenceType == StockReferenceType.StockAdjustment
+                            || e.ReferenceType == StockReferenceType.OpeningStock
+                            || e.ReferenceType == StockReferenceType.NozzleAdjustment))
+            .Select(e => new
+            {
+                e.ProductId,
+                e.TransactionDate.Year,
+                e.TransactionDate.Month,
+                e.ReferenceType,
+                e.QuantityChangeBaseUnit
+            }).ToListAsync(ct);
+        var names = await _db.Products.AsNoTracking().Where(p => fuel.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
+
+        // Months or products with no matching entries get no row. Products within one month follow
+        // the unordered query rows.
+        return rows.GroupBy(r => new { r.Year, r.Month, r.ProductId })
+            .OrderBy(g => g.Key.Year).ThenBy(g => g.Key.Month)
+            .Select(g =>
+            {
+                decimal gain = g.Where(r => r.ReferenceType == StockReferenceType.StockAdjustment).Sum(r => r.QuantityChangeBaseUnit);
+                decimal opening = g.Where(r => r.ReferenceType == StockReferenceType.OpeningStock).Sum(r => r.QuantityChangeBaseUnit);
+                decimal nozzle = g.Where(r => r.ReferenceType == StockReferenceType.NozzleAdjustment).Sum(r => r.QuantityChangeBaseUnit);
+                // The label uses the current culture with a two-digit year, e.g. 2005 gives "05".
+                // A product missing from names shows as "?".
+                return new GainLossMonthDto(
+                    $"{CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedMonthName(g.Key.Month)}'{g.Key.Year % 100:00}",
+                    names.GetValueOrDefault(g.Key.ProductId, "?"), g.Key.Month, g.Key.Year, gain, opening, nozzle);
+            }).ToList();
+    }
+
+    // ---------------- Generator: fuel taken + paid, by month, per year ----------------
+    public async Task<IReadOnlyList<GeneratorMonthDto>> GetGeneratorMonthlyAsync(int year, CancellationToken ct)
+    {
+        var start = new DateTime(year, 1, 1);
+        // The half-open range keeps all of 31 December but excludes midnight on 1 January of the
+        // next year.
+        var rows = await _db.StationRegisterEntries.AsNoTracking()
+            .Where(e => e.Kind == "Generator" && e.EntryDate >= start && e.EntryDate < start.AddYears(1))
+            .Select(e => new { Month = e.EntryDate.Month, e.Quantity, e.Amount }).ToListAsync(ct);
+        // Months with no entries are omitted, not shown as zero.
+        return rows.GroupBy(r => r.Month).OrderBy(g => g.Key)
+            .Select(g => new GeneratorMonthDto(
+                CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedMonthName(g.Key), g.Key,
+                g.Sum(r => r.Quantity), g.Sum(r => r.Amount))).ToList();
+    }
+}

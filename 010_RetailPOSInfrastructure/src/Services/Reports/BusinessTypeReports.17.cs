@@ -1,0 +1,91 @@
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Domain.Entities;
+using System.Linq.Expressions;
+
+namespace RetailPOS.Infrastructure.Services.Reports;
+
+internal static partial class BusinessTypeReports
+{
+    // ---------- 1. Fuel stock ----------
+
+    public static async Task<IEnumerable<object[]>> GetFuelStockAsync(ReportContext ctx)
+    {
+        var tanks = await ctx.Db.Tanks.AsNoTracking().Where(t => t.IsActive)
+            .Select(t => new { t.Id, t.Name, t.WarehouseId, t.ProductId, Product = t.Product.Name, t.CapacityLiters })
+            .ToListAsync(ctx.Ct);
+
+        var dips = await ctx.Db.TankDipReadings.AsNoTracking()
+            .Select(d => new { d.TankId, d.DipDate, d.DipValueLiters })
+            .ToListAsync(ctx.Ct);
+        // Only the most recent reading per tank is kept; readings with the same date keep their
+        // loaded order, so the last one loaded wins.
+        var latestDip = dips.GroupBy(d => d.TankId).ToDictionary(g => g.Key, g => g.OrderBy(d => d.DipDate).Last());
+
+        var ledger = await ctx.Db.StockLedgerEntries.AsNoTracking()
+            .Select(e => new { e.WarehouseId, e.ProductId, e.QuantityChangeBaseUnit }).ToListAsync(ctx.Ct);
+        // Book stock is the sum of all ledger changes per warehouse and product, with no date
+        // bound, e.g. +1000 and -250 give 750.
+        var book = ledger.GroupBy(e => (e.WarehouseId, e.ProductId)).ToDictionary(g => g.Key, g => g.Sum(e => e.QuantityChangeBaseUnit));
+
+        // Tanks are grouped per warehouse and product, so one row sums every active tank holding
+        // that product in that warehouse.
+        return tanks.GroupBy(t => (t.WarehouseId, t.ProductId)).Select(ubl);
+
+        object[] ubl(IGrouping<(int WarehouseId, int ProductId), dynamic> group)
+        {
+            var list = group.ToList();
+            var key = group.Key;
+            var measuredTotal = 0m; var dipDatesKnown = 0;
+            // Tanks with no dip reading add nothing to the measured total and are not counted in
+            // dipDatesKnown.
+            foreach (var t in list)
+                if (latestDip.TryGetValue((int)t.Id, out var d)) { measuredTotal += d.DipValueLiters; dipDatesKnown++; }
+
+            // A warehouse and product with no ledger entries counts as zero book stock.
+            var bookQty = book.TryGetValue((key.WarehouseId, key.ProductId), out var b) ? b : 0m;
+            var first = list[0];
+            // The last column is book minus measured, so positive means less fuel was measured
+            // than the ledger shows, e.g. 750 - 700 = 50.
+            return ReportContext.Row(first.WarehouseId, first.Product, list.Sum(t => (decimal)t.CapacityLiters),
+                measuredTotal, dipDatesKnown == list.Count ? (decimal?)((decimal?)null) : ((decimal?)null), bookQty,
+                bookQty - measuredTotal);
+        }
+    }
+
+    // ---------- 2. Controlled substance dispensing ----------
+
+    public static async Task<IEnumerable<object[]>> GetControlledSubstanceDispensingAsync(ReportContext ctx)
+    {
+        // The range includes From and excludes To, so adjacent periods do not count a dispense
+        // twice.
+        var q = ctx.Db.ControlledSubstanceDispenseLogs.AsNoTracking().Where(l => l.DispensedAt >= ctx.From && l.DispensedAt < ctx.To);
+        if (ctx.P.ProductId is { } pid) q = q.Where(l => l.ProductId == pid);
+
+        var rows = await q.Select(l => new
+        {
+            l.DispensedAt, Product = l.Product.Name, l.QuantityDispensed, l.SalesInvoice.InvoiceNo,
+            l.PatientName, l.PatientCnic, l.DoctorName, l.DoctorLicenseNumber,
+            Pharmacist = l.PharmacistDutyShift != null ? l.PharmacistDutyShift.PharmacistName : null
+        }).ToListAsync(ctx.Ct);
+
+        return rows.OrderBy(l => l.DispensedAt).Select(l => ReportContext.Row(l.DispensedAt, l.Product, l.QuantityDispensed,
+            l.InvoiceNo, l.PatientName, l.PatientCnic, l.DoctorName, l.DoctorLicenseNumber, l.Pharmacist));
+    }
+
+    // ---------- 3. Prescription register ----------
+
+    public static async Task<IEnumerable<object[]>> GetPrescriptionRegisterAsync(ReportContext ctx)
+    {
+        var q = ctx.Db.Prescriptions.AsNoTracking().Where(p => p.Status == PrescriptionStatus.Fulfilled || p.Status == PrescriptionStatus.PartiallyFulfilled)
+            .Where(p => p.PrescribedAt >= ctx.From && p.PrescribedAt < ctx.To);
+        // This optional filter only narrows the Fulfilled and PartiallyFulfilled rows above; any
+        // other status yields no rows.
+        if (ctx.P.Status is { } st) q = q.Where(p => p.Status == st);
+
+        var rows = await q.Select(p => new
+        {
+            p.PrescribedAt, p.PatientName, p.DoctorName, Lines = p.Lines.Select(l => new { l.QuantityPrescribed, l.QuantityFulfilled }).ToList(), p.Status
+        }).ToListAsync(ctx.Ct);
+        return rows.OrderByDescending(r => r.PrescribedAt).Select(r => ReportContext.Row(r.PrescribedAt, r.PatientName, r.DoctorName, r.Lines, r.Status));
+    }
+}

@@ -1,0 +1,39 @@
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Application.Reports;
+using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.ReportModels;
+
+namespace RetailPOS.Infrastructure.Services.Reports;
+
+// ============================================================
+//  SALES PERFORMANCE REPORTS
+// ============================================================
+internal static partial class SalesReports
+{
+    // Return line facts for the period; rejected returns are excluded.
+    internal static async Task<List<ReturnLineFact>> LoadReturnLinesAsync(ReportContext ctx)
+    {
+        // Period is half-open: a return dated exactly ctx.To is excluded, so consecutive periods
+        // sharing a boundary never count a return twice. Without a CategoryId every category is
+        // kept. Read-only, so rows are not tracked.
+        var rows = await ctx.Db.SalesReturnLines.AsNoTracking()
+            .Where(l => l.SalesReturn.ReturnDate >= ctx.From && l.SalesReturn.ReturnDate < ctx.To
+                     && l.SalesReturn.ApprovalStatus != TransactionApprovalStatus.Rejected)
+            .Where(l =>
+                !ctx.P.CategoryId.HasValue ||
+                l.SalesInvoiceLine.Product.CategoryId == ctx.P.CategoryId.Value)
+            .Select(l => new
+            {
+                l.SalesReturnId,
+                l.SalesInvoiceLine.ProductId,
+                Product = l.SalesInvoiceLine.Product.Name,
+                l.ReturnQty,
+                l.Amount,
+                l.Reason
+            }).ToListAsync(ctx.Ct);
+        // The projection runs in the database; the ReturnLineFact records are built in memory
+        // after loading.
+        return rows.Select(l => new ReturnLineFact(
+            l.SalesReturnId, l.ProductId, l.Product, l.ReturnQty, l.Amount, l.Reason)).ToList();
+    }
+}

@@ -1,0 +1,487 @@
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Domain.Enums;
+using static RetailPOS.Infrastructure.Services.Reports.ReportContext;
+using static RetailPOS.Infrastructure.Services.Reports.C;
+
+namespace RetailPOS.Infrastructure.Services.Reports;
+
+/// <summary>Sales analytics reports.</summary>
+internal static partial class SalesReports
+{
+    /// <summary>
+    /// Every report in this class is listed under this group name.
+    /// </summary>
+    private const string G = "Sales";
+    private const PermissionModule View = PermissionModule.SalesReportView;
+    private const PermissionModule Profit = PermissionModule.ProfitReportView;
+
+    /// <summary>
+    /// This order must match the row built by Grouped, one column per value after the label.
+    /// </summary>
+    private static readonly ReportColumnDto[] SummaryCols =
+    [
+        Int("Invoices", true), Money("Gross", true), Money("Discount", true), Money("Tax", true), Money("Net", true), Money("AvgInvoice", false)
+    ];
+
+    /// <summary>
+    /// One row per return, product, quantity and buying cost. Amount is the summed refund and
+    /// Reason is a single label.
+    /// </summary>
+    private sealed record ReturnLineFact(int ReturnId, int ProductId, string Product, decimal Qty, decimal Amount, string Reason);
+
+    /// <summary>
+    /// Each group row follows SummaryCols: label, invoice count, gross (SubTotal + Tax), discount,
+    /// tax, net, then net per invoice. For example, 4 invoices with a total net of 1000 give an
+    /// average of 250.
+    /// </summary>
+    private static IEnumerable<object[]> Grouped<TKey>(
+        IEnumerable<SaleFact> sales, Func<SaleFact, TKey> key, Func<TKey, object> label)
+        => sales.GroupBy(key).Select(g => Row(
+            label(g.Key), g.Count(),
+            g.Sum(s => s.SubTotal + s.Tax), g.Sum(s => s.Discount),
+            g.Sum(s => s.Tax), g.Sum(s => s.Net),
+            Div(g.Sum(s => s.Net), g.Count())));
+
+    public static IEnumerable<ReportDefinition> All()
+    {
+        // Sales by category. Gross is ex-VAT (net of line tax) so it reconciles
+        // with the VAT report. Allocates the INVOICE discount across lines
+        // pro-rata, since products only carry a line discount.
+        yield return new ReportDefinition
+        {
+            Key = "sales-by-category", Group = G, Feature = F(View), Title = "Sales by Category",
+            Description = "Revenue and profit by item category.",
+            Columns =
+            [
+                Txt("Category"), Int("Products"), Int("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, _) =>
+            {
+                var cats = await ctx.Categories().ToDictionaryAsync(c => c.Id, c => c.Name);
+                // The category is resolved from the in-memory dictionary. A line with no product,
+                // no category or an unknown category id falls under "Uncategorized".
+                var lines = ctx.AllocatedLines.Select(l => new
+                {
+                    Cat = l.Product?.CategoryId is int id && cats.TryGetValue(id, out var n) ? n : "Uncategorized",
+                    l.Revenue,
+                    l.Cost,
+                    l.GrossProfit,
+                    l.Qty,
+                    l.ProductId,
+                }).ToList();
+                // Share is measured against revenue across every line, so the category shares add
+                // up to the whole.
+                decimal total = lines.Sum(l => l.Revenue);
+
+                // Categories are ordered by revenue, largest first. Products counts distinct
+                // product ids, not lines.
+                return lines.GroupBy(l => l.Cat).OrderByDescending(g => g.Sum(l => l.Revenue))
+                    .Select(g => Row(
+                        g.Key,
+                        g.Select(l => l.ProductId).Distinct().Count(),
+                        g.Sum(l => l.Qty),
+                        g.Sum(l => l.Revenue),
+                        Pct(g.Sum(l => l.Revenue), total),
+                        g.Sum(l => l.Cost),
+                        g.Sum(l => l.GrossProfit),
+                        Pct(g.Sum(l => l.GrossProfit), g.Sum(l => l.Revenue))));
+            },
+        };
+
+        // Profit — take-home per customer, supplier, product, category and brand.
+        // Like-for-like: market and commission margins are measured against an
+        // account's OWN take-home, not against the categories it happens to buy.
+        yield return new ReportDefinition
+        {
+            Key = "profit-by-customer", Group = G, Feature = F(Profit), Title = "Profit by Customer",
+            Description = "Sales, cost and gross profit by customer.",
+            Columns =
+            [
+                Txt("Customer"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+                Text("Visits", false, act: ActionKind.OpenVisitVisits), // the visits this account paid for
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                var invoices = await ctx.Database.Sales
+                    .Where(s => ctx.Completed(s.Status) && s.CustomerId != null && (p.FromDate == null || s.Date >= p.FromDate) && (p.ToDate == null || s.Date <= p.ToDate))
+                    .Select(s => new { s.CustomerId }).ToListAsync();
+                // The null-forgiving operator holds because the query kept only sales with a
+                // CustomerId.
+                var visits = invoices.GroupBy(s => s.CustomerId!.Value)
+                                     .ToDictionary(g => g.Key, g => g.Count());
+                // The share denominator is all allocated lines, including lines with no customer.
+                // Customer shares can therefore sum to less than 100%.
+                decimal total = ctx.AllocatedLines.Sum(l => l.Revenue);
+
+                // Sales and cost come from allocated lines, but the invoice count comes from the
+                // separate date-filtered query above. A customer whose lines have no counted
+                // invoice shows 0 invoices rather than being dropped.
+                return ctx.AllocatedLines.Where(l => l.Sale?.CustomerId != null)
+                    .GroupBy(l => new { l.Sale!.CustomerId, l.Sale.Customer!.Name })
+                    .Select(g => new { g.Key.Name, Id = g.Key.CustomerId!.Value, Lines = g.ToList() })
+                    .Select(g => new
+                    {
+                        g.Name, g.Id,
+                        Invoices = visits.GetValueOrDefault(g.Id),
+                        Sales = g.Lines.Sum(l => l.Revenue),
+                        Cost = g.Lines.Sum(l => l.Cost),
+                    })
+                    .OrderByDescending(x => x.Sales)
+                    .Select(x => Row(x.Name, x.Invoices, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales), x.Id));
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "profit-by-supplier", Group = G, Feature = F(Profit), Title = "Profit by Supplier",
+            Description = "Sales, cost and gross profit by supplier.",
+            Columns =
+            [
+                Txt("Supplier"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                var invoices = await ctx.Database.Sales
+                    .Where(s => ctx.Completed(s.Status) && s.SupplierId != null && (p.FromDate == null || s.Date >= p.FromDate) && (p.ToDate == null || s.Date <= p.ToDate))
+                    .Select(s => new { s.SupplierId }).ToListAsync();
+                // Invoice counts per supplier, built the same way as the customer visits. A
+                // supplier with no counted invoice gets 0.
+                var counts = invoices.GroupBy(s => s.SupplierId!.Value).ToDictionary(g => g.Key, g => g.Count());
+                // As with customers, the share is taken against all lines, not only lines with a
+                // supplier.
+                decimal total = ctx.AllocatedLines.Sum(l => l.Revenue);
+
+                return ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null)
+                    .GroupBy(l => new { l.Sale!.SupplierId, l.Sale.Supplier!.Name })
+                    .Select(g => new { g.Key.Name, Id = g.Key.SupplierId!.Value, Lines = g.ToList() })
+                    .Select(g => new
+                    {
+                        g.Name,
+                        Invoices = counts.GetValueOrDefault(g.Id),
+                        Sales = g.Lines.Sum(l => l.Revenue),
+                        Cost = g.Lines.Sum(l => l.Cost),
+                    })
+                    .OrderByDescending(x => x.Sales)
+                    .Select(x => Row(x.Name, x.Invoices, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales)));
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "profit-by-product", Group = G, Feature = F(Profit), Title = "Profit by Product",
+            Description = "Sales, cost and gross profit by product.",
+            Columns =
+            [
+                Txt("Product"), Text("Code", false, true), Text("Category", false, true), Int("Qty"),
+                Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"), Money("AvgSell"),
+            ],
+            RowsAsync = async (ctx, _) =>
+            {
+                return ctx.AllocatedLines.Where(l => l.Product != null)
+                    .GroupBy(l => l.Product!.Id)
+                    .Select(g =>
+                    {
+                        // Every line in the group has the same product id, so the first line's
+                        // product stands for the group.
+                        var x = g.First().Product!;
+                        decimal sales = g.Sum(l => l.Revenue), cost = g.Sum(l => l.Cost), qty = g.Sum(l => l.Qty);
+                        return (x, qty, sales, cost);
+                    })
+                    .OrderByDescending(r => r.sales)
+                    .Select(r => Row(r.x.Name, r.x.Sku, r.x.Category?.Name ?? "", r.qty, r.sales, r.cost, r.sales - r.cost, Pct(r.sales - r.cost, r.sales), r.qty > 0 ? r.sales / r.qty : 0m));
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "profit-by-category", Group = G, Feature = F(Profit), Title = "Profit by Category",
+            Description = "Sales, cost and gross profit by category.",
+            Columns =
+            [
+                Txt("Category"), Int("Products"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                var categories = await ctx.Categories().ToDictionaryAsync(c => c.Id, c => c.Name);
+                // The same category fallback as sales-by-category is used, so both reports name
+                // the groups identically.
+                return ShareBy(ctx.AllocatedLines,
+                    l => l.Product?.CategoryId is int id && categories.TryGetValue(id, out var n) ? n : "Uncategorized");
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "profit-by-brand", Group = G, Feature = F(Profit), Title = "Profit by Brand",
+            Description = "Sales, cost and gross profit by brand.",
+            Columns =
+            [
+                Txt("Brand"), Int("Products"), Int("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                // Lines without a product or a brand are collected under "No brand".
+                return ShareBy(ctx.AllocatedLines, l => l.Product?.Brand?.Name ?? "No brand");
+            },
+        };
+
+        yield return new ReportDefinition
+        {
+            Key = "category-profit-by-customer", Group = G, Feature = F(Profit), Title = "Category Profit by Customer",
+            Description = "What each customer's categories contributed in profit.",
+            Columns =
+            [
+                Txt("Customer"), Txt("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                // The key carries the customer id as well as the name, so two customers with the
+                // same name stay apart.
+                return ProfitBy(
+                    ctx.AllocatedLines.Where(l => l.Sale?.CustomerId != null),
+                    l => new { l.Sale!.CustomerId, Customer = l.Sale!.Customer!.Name, Category = l.Product?.Category?.Name ?? "Uncategorized" },
+                    g => [g.Key.Customer, g.Key.Category]);
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "category-profit-by-supplier", Group = G, Feature = F(Profit), Title = "Category Profit by Supplier",
+            Description = "What each supplier's categories contributed in profit.",
+            Columns =
+            [
+                Txt("Supplier"), Txt("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                // The supplier id keeps same-named suppliers apart, as in the customer cross-tab.
+                return ProfitBy(
+                    ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null),
+                    l => new { l.Sale!.SupplierId, Supplier = l.Sale!.Supplier!.Name, Category = l.Product?.Category?.Name ?? "Uncategorized" },
+                    g => [g.Key.Supplier, g.Key.Category]);
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "brand-profit-by-customer", Group = G, Feature = F(Profit), Title = "Brand Profit by Customer",
+            Description = "What each customer's brands contributed in profit.",
+            Columns =
+            [
+                Txt("Customer"), Txt("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                return ProfitBy(
+                    ctx.AllocatedLines.Where(l => l.Sale?.CustomerId != null),
+                    l => new { l.Sale!.CustomerId, Customer = l.Sale!.Customer!.Name, Brand = l.Product?.Brand?.Name ?? "No brand" },
+                    g => [g.Key.Customer, g.Key.Brand]);
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "brand-profit-by-supplier", Group = G, Feature = F(Profit), Title = "Brand Profit by Supplier",
+            Description = "What each supplier's brands contributed in profit.",
+            Columns =
+            [
+                Txt("Supplier"), Txt("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                return ProfitBy(
+                    ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null),
+                    l => new { l.Sale!.SupplierId, Supplier = l.Sale!.Supplier!.Name, Brand = l.Product?.Brand?.Name ?? "No brand" },
+                    g => [g.Key.Supplier, g.Key.Brand]);
+            },
+        };
+
+        // Category — take-home by category: the shelf view, opposite the By-Customer / By-Supplier cross-tab.
+        yield return new ReportDefinition
+        {
+            Key = "brand-profit-by-category", Group = G, Feature = F(Profit), Title = "Brand Profit by Category",
+            Description = "What each category's brands contributed in profit.",
+            Columns =
+            [
+                Txt("Category"), Txt("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+            ],
+            RowsAsync = async (ctx, p) =>
+            {
+                // There is no customer or supplier filter here, so every allocated line counts,
+                // including walk-in sales.
+                return ProfitBy(ctx.AllocatedLines,
+                    l => new { Category = l.Product?.Category?.Name ?? "Uncategorized", Brand = l.Product?.Brand?.Name ?? "No brand" },
+                    g => [g.Key.Category, g.Key.Brand]);
+            },
+        };
+
+        yield return new ReportDefinition
+        {
+            Key = "payment-method", Group = G, Feature = F(View), Title = "Payment Method Sales",
+            Description = "Revenue by payment method.",
+            Columns =
+            [
+                Txt("Payment"), Int("Receipts"), Money("Amount", true), Pct("Share"),
+            ],
+            RowsAsync = async (ctx, _) =>
+            {
+                // A hybrid receipt is split across its methods. PaymentParts does that
+                // allocation once, so these payment reports reconcile.
+                var parts = await PaymentPartsAsync(ctx);
+                // The grand total is the sum of the allocated parts. Method shares therefore add
+                // up to 100% of the receipt money.
+                decimal grand = parts.Sum(x => x.Amount);
+                // The count is of payment parts. A hybrid receipt counts once under each method it
+                // used.
+                return parts.GroupBy(x => x.Method).OrderByDescending(g => g.Sum(x => x.Amount))
+                    .Select(g => Row(g.Key, g.Count(), g.Sum(x => x.Amount), Pct(g.Sum(x => x.Amount), grand)));
+            },
+        };
+        yield return new ReportDefinition
+        {
+            Key = "user-performance", Group = G, Feature = F(View), Title = "Sales by User",
+            Description = "Revenue by the cashier or user who recorded the sale.",
+            Columns =
+            [
+                Txt("User"), Int("Invoices"), Money("Sales", true), Money("Avg"),
+            ],
+            RowsAsync = async (ctx, _) =>
+            {
+                var users = await ctx.Database.Users.ToDictionaryAsync(u => u.Id, u => u.FullName);
+                // Sales are grouped by user id, not name. A user missing from the Users table is
+                // shown as "User #" followed by the id.
+                return ctx.Sales.GroupBy(s => s.UserId)
+                    .OrderByDescending(g => g.Sum(s => s.GrandTotal))
+                    .Select(g =>
+                    {
+                        decimal money = g.Sum(s => s.GrandTotal);
+                        // The average is GrandTotal per invoice. It is computed through Div, like
+                        // the summary average.
+                        return Row(users.GetValueOrDefault(g.Key, "User #" + g.Key), g.Count(), money, Div(money, g.Count()));
+                    });
+            },
+        };
+
+        yield return new ReportDefinition
+        {
+            Key = "cash-out", Group = G, Feature = F(View), Title = "Cash Out",
+            Description = "Money paid out of the drawer that was not a sale.",
+            Columns =
+            [
+                Txt("Reason"), Money("Amount", true),
+            ],
+            RowsAsync = async (ctx, _) =>
+            {
+                // Only cash-out movements within the report date range are read. Other non-sale
+                // movements are excluded.
+                var cashOutReasons = await ctx.Database.NonSales
+                    .Where(n => n.Movement == NonSaleMovement.CashOut && ctx.DateRange(n.Date))
+                    .Select(n => new { n.Reason, n.Amount })
+                    .ToListAsync();
+
+                // Reasons are grouped as stored, so text that differs in case or spacing forms
+                // separate rows. Rows are ordered largest amount first.
+                var cashOut = cashOutReasons
+                    .GroupBy(n => n.Reason)
+                    .Select(g => new NamedTotalFact(g.Key, g.Sum(x => x.Amount)))
+                    .OrderByDescending(f => f.Amount)
+                    .Select(f => Row(f.Name, f.Amount))
+                    .ToList();
+
+                return cashOut;
+            },
+        };
+    }
+
+    /// <summary>
+    /// Every filter field is copied one by one. A field added to ReportParametersDto is lost in the
+    /// copy unless it is also added here.
+    /// </summary>
+    internal static ReportParametersDto Clone(ReportParametersDto p) => new()
+    {
+        FromDate = p.FromDate, ToDate = p.ToDate, AsOfDate = p.AsOfDate,
+        CustomerId = p.CustomerId, SupplierId = p.SupplierId, ProductId = p.ProductId,
+        CategoryId = p.CategoryId, BrandId = p.BrandId, WarehouseId = p.WarehouseId,
+        UserId = p.UserId, EmployeeId = p.EmployeeId, PaymentMode = p.PaymentMode,
+        Days = p.Days, TopN = p.TopN,
+    };
+
+    /// <summary>Sales, cost and profit grouped by a dimension — the Customer × X reports.</summary>
+    private static IEnumerable<object[]> ProfitBy<TKey>(
+        IEnumerable<SaleLineFact> lines, Func<SaleLineFact, TKey> key, Func<IGrouping<TKey, SaleLineFact>, object[]> leading)
+        => lines.GroupBy(key).Select(g =>
+        {
+            // The cells after the leading key cells always follow the order sales, cost, profit,
+            // margin. Margin is profit over sales: 200 profit on 800 sales gives 25%.
+            decimal sales = g.Sum(l => l.Revenue), cost = g.Sum(l => l.Cost);
+            return leading(g).Concat([sales, cost, sales - cost, Pct(sales - cost, sales)]).ToArray();
+        });
+
+    /// <summary>
+    /// Receipt money by payment part, with the sale time.
+    /// </summary>
+    internal static async Task<List<(string Method, decimal Amount, DateTime Date)>> PaymentPartsAsync(ReportContext ctx)
+    {
+        var parts = await ctx.PaymentParts();
+        // The part's Net becomes the Amount that the payment reports sum.
+        return parts.Select(p => (p.Method, p.Net, p.Date)).ToList();
+    }
+    /// <summary>
+    /// Return lines cost what was SOLD, not sell price − discount: the invoice discount
+    /// is spread across lines, so a discounted sale would book a loss that never happened.
+    /// </summary>
+    private static async Task<List<ReturnLineFact>> ReturnLinesAsync(ReportContext ctx)
+    {
+        var lines = await ctx.Database.SaleReturnItems
+            .Include(l => l.SaleReturn!).ThenInclude(r => r!.Sale).ThenInclude(s => s!.Items)
+            .Where(l => ctx.DateRange(l.SaleReturn!.Date) && ctx.ReturnNetOfExchange(l.SaleReturn!.BalanceStatus, l.SaleReturn!.Sale!.Status))
+            .ToListAsync();
+        // The key includes quantity and the buying cost from the matching sale item. Return lines
+        // that share all five values merge into one fact and their refunds are summed. Lines that
+        // differ in cost stay separate.
+        return lines.GroupBy(line =>
+            {
+                // The Include chain loads the sale with its items, so the batch lookup below runs
+                // in memory and not per line.
+                var sale = line.SaleReturn!.Sale!;
+                return (
+                    line.SaleReturn!.Id,
+                    line.ProductId,
+                    line.ProductName,
+                    line.Quantity,
+                    ctx.BuyingCost(line.Batch, sale.Items.FirstOrDefault(i => i.ProductId == line.ProductId && i.BatchId == line.BatchId)));
+            })
+            .Select(g =>
+            {
+                // Reasons are trimmed, blanks are dropped and duplicates are removed regardless of
+                // case. "Damaged" and "damaged " count as one reason.
+                var reasons = g.Select(x => x.Reason?.Trim() ?? "")
+                    .Where(reason => !string.IsNullOrWhiteSpace(reason))
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                    .ToList();
+
+                // The reason label falls back in order. A zero returned refund gives Empty, no
+                // text gives Unspecified, one distinct text is used as written, and several give
+                // Multiple.
+                return new ReturnLineFact(
+                    g.Key.Id,
+                    g.Key.ProductId,
+                    g.Key.ProductName,
+                    g.Key.Quantity,
+                    g.Sum(x => x.Refund),
+                    ctx.ReturnedRefund(g.Sum(x => x.Refund)) == 0 ? ReportReasons.Empty
+                        : reasons.Count == 0 ? ReportReasons.Unspecified
+                        : reasons.Count == 1 ? reasons[0]
+                        : ReportReasons.Multiple);
+            })
+            .ToList();
+    }
+
+    private static IEnumerable<object[]> ShareBy(List<SaleLineFact> lines, Func<SaleLineFact, string> key)
+    {
+        // Share is against revenue across every line, so lines with no key value still count in
+        // the denominator.
+        decimal total = lines.Sum(l => l.Revenue);
+        // Products counts distinct product ids per group. Quantity and sales are summed from the
+        // allocated lines.
+        return lines.GroupBy(key)
+            .Select(g => new { g.Key, Products = g.Select(l => l.ProductId).Distinct().Count(), Qty = g.Sum(l => l.Qty), Sales = g.Sum(l => l.Revenue) })
+            .OrderByDescending(x => x.Sales)
+            .Select(x => Row(x.Key, x.Products, x.Qty, x.Sales, Pct(x.Sales, total)));
+    }
+
+}

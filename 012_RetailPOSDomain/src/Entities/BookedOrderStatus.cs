@@ -1,0 +1,11 @@
+namespace RetailPOS.Domain.Entities;
+
+/// <summary>
+/// PendingApproval is 0, the default for an unset order status.
+/// </summary>
+public enum BookedOrderStatus
+{
+    PendingApproval = 0,
+    Approved = 1,
+    Rejected = 2
+}

@@ -1,0 +1,15 @@
+#nullable enable
+
+
+namespace RetailPOS.Domain.Entities
+{
+    public enum NozzleStatus
+    {
+        /// <summary>
+        /// Active is 0, so an unset nozzle status reads as Active.
+        /// </summary>
+        Active = 0,
+        Inactive = 1,
+        UnderMaintenance = 2,
+    }
+}

@@ -1,0 +1,38 @@
+namespace RetailPOS.Domain.Entities;
+
+/// <summary>
+/// Lifecycle of a single <c>TrackTraceEvent</c>. Mirrors <see cref="ZatcaSubmissionStatus"/>
+/// deliberately — same vocabulary, separate type (this grove's submission queues share a SHAPE
+/// convention, not a shared enum; see Zatca.cs).
+/// </summary>
+public enum TrackTraceEventStatus
+{
+    /// <summary>
+    /// Despite the shared words, the numbers differ from ZatcaSubmissionStatus: Failed is 3 here
+    /// and 2 there. Never cast one to the other.
+    /// </summary>
+    Pending = 0,
+    Exported = 1,
+    Sent = 2,
+    Failed = 3,
+}
+
+/// <summary>
+/// What kind of Track &amp; Trace transaction a queued event carries. Sale/SaleCancel are
+/// deliberately OUT OF SCOPE for 1.2-a (no caller yet — see TrackTraceEventService's doc comment);
+/// Return and Decommission are built and populated in 1.2-a, Accept is reserved for the later
+/// GS1-credential batch-generation work (Operator's Manual, not yet the canonical spec — ADDENDUM_
+/// 2026-06-02_FINAL §3.7 and Milestone 3 currently describe different operation vocabularies; do
+/// not build against either until that's resolved).
+/// </summary>
+public enum TrackTraceEventType
+{
+    /// <summary>
+    /// Accept is 0, so an unset event type reads as Accept.
+    /// </summary>
+    Accept = 0,
+    Sale = 1,
+    SaleCancel = 2,
+    Return = 3,
+    Decommission = 4,
+}

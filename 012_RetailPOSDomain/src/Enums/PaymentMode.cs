@@ -1,0 +1,17 @@
+namespace RetailPOS.Domain.Enums;
+
+public enum PaymentMode
+{
+    /// <summary>
+    /// Cash is 0, the default for an unset payment mode.
+    /// </summary>
+    Cash = 0,
+    Card = 1,
+    Bank = 2,
+    Wallet = 3,
+    Credit = 4,
+    Split = 5,
+    UpiQr = 6,
+    Cheque = 7,
+    SetOff = 8
+}

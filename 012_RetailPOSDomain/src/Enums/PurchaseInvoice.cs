@@ -1,0 +1,28 @@
+namespace RetailPOS.Domain.Enums;
+
+public enum PurchaseInvoiceStatus
+{
+    /// <summary>
+    /// Unpaid is 0, the default for an unset purchase invoice status.
+    /// </summary>
+    Unpaid = 0,
+    Partial = 1,
+    Paid = 2,
+    Cancelled = 3
+}
+
+public enum PurchaseOrderStatus
+{
+    Draft = 0,
+    Sent = 1,
+    PartiallyReceived = 2,
+    Received = 3,
+    Cancelled = 4
+}
+
+public enum PurchaseRefundMode
+{
+    CreditNote = 0,
+    Cash = 1,
+    Bank = 2
+}

@@ -1,0 +1,10 @@
+namespace RetailPOS.Domain.Enums;
+
+public enum SupplierType
+{
+    /// <summary>
+    /// Local is 0, the default for an unset supplier type.
+    /// </summary>
+    Local = 0,
+    Import = 1
+}
