@@ -314,7 +314,7 @@ public sealed class ConnectionDiagnostics
                 // matters.
                 await using var c = new SqlConnection(connectionString);
                 await c.OpenAsync(ct);
-                return new SqlOpenResult(true);
+                return new SqlOpenResult(true, null, "");
             }
             catch (SqlException ex)
             {

@@ -2,7 +2,10 @@ using Microsoft.Data.SqlClient;
 
 namespace RetailPOS.Network.Diagnostics;
 
+// Repeats DiagStatus in ConnectionDiagnostics.cs, whose names the diagnostics report.
+#if LEGACY_DUPLICATE
 public enum DiagStatus { Pass, Warn, Fail, Skipped }
+#endif
 
 /// <summary>
 /// One check's outcome; Fix is optional and left null when no remedy is given.

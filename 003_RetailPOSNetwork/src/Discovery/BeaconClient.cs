@@ -13,7 +13,7 @@ public sealed class BeaconClient : IBeaconQuery
 {
     private readonly int _port;
 
-    public BeaconClient(int port = DiscoveryProtocol.Port) => _port = port;
+    public BeaconClient(int port = DiscoveryProtocol.UdpPort) => _port = port;
 
     /// <summary>
     /// Ask one specific address. This is the fast path — try it before paying for a sweep.

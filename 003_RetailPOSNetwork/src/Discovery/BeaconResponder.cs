@@ -20,7 +20,7 @@ public sealed class BeaconResponder : IDisposable
     private CancellationTokenSource? _cts;
     private Task? _loop;
 
-    public BeaconResponder(Func<DiscoveryProtocol.Beacon> info, int port = DiscoveryProtocol.Port)
+    public BeaconResponder(Func<DiscoveryProtocol.Beacon> info, int port = DiscoveryProtocol.UdpPort)
     {
         _info = info;
         _port = port;

@@ -29,5 +29,5 @@ public static class VpnAddresses
 
     /// <summary>Every LAN NIC that owns a non-VPN IPv4 address (the scanner's sweep list).</summary>
     public static IReadOnlyList<(IPAddress Ip, IPAddress Mask)> LanInterfaces() =>
-        LocalAddresses.Interfaces().Where(i => !IsVpn(i.Ip)).ToList();
+        LocalAddresses.Interfaces().Where(i => !IsVpn(i.Address)).ToList();
 }
