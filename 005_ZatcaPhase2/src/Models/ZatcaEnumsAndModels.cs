@@ -2,6 +2,8 @@ namespace ZatcaPhase2.Models;
 
 public enum ZatcaEnvironment { Sandbox, Simulation, Production }
 
+// Repeats ZatcaEnvironmentExtensions.Name in Models/Core.cs, which holds the fuller class.
+#if LEGACY_DUPLICATE
 public static class ZatcaEnvironmentExtensions
 {
     /// <summary>
@@ -16,3 +18,4 @@ public static class ZatcaEnvironmentExtensions
         _ => throw new ArgumentOutOfRangeException(nameof(env))
     };
 }
+#endif

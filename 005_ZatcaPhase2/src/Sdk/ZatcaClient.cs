@@ -43,7 +43,7 @@ public sealed class ZatcaClient
         _paths = new ZatcaPaths(configuration.StorageDirectory, env, _vat);
         _store = new FileStore(_paths);
 
-        var api = new ZatcaApiClient(env, configuration.HttpClient);
+        var api = new ZatcaApiClient(env, configuration.HttpClient, configuration.GatewayBaseUri);
         var processor = new InvoiceProcessor(_company, _store, api);
         // With no custom store, chain state is kept as files under the same storage directory that
         // holds the keys and certificates.
@@ -173,7 +173,7 @@ public sealed class ZatcaClient
             // Chain state is kept per VAT and environment, so both are passed on with every
             // submission.
             var result = await _service!.SubmitInvoiceAsync(input, _vat, _environment);
-            return ZatcaInvoiceResponse.FromSubmission(request.InvoiceNumber, result);
+            return ZatcaInvoiceResponse.From(request.InvoiceNumber, result);
         }
         catch (Exception ex)
         {

@@ -23,6 +23,9 @@ public sealed class ZatcaConfiguration
     /// <summary>Optional custom HTTP client (proxy / DI), passed to the API client used for submission.</summary>
     public System.Net.Http.HttpClient? HttpClient { get; set; }
 
+    /// <summary>Optional gateway root that replaces the environment's own (e.g. a local gateway); unset uses the environment's.</summary>
+    public string? GatewayBaseUri { get; set; }
+
     /// <summary>The environment that will actually be used (<see cref="Environment"/> ?? <see cref="CompanySettings.Environment"/>).</summary>
     public string EffectiveEnvironment => !string.IsNullOrWhiteSpace(Environment) ? Environment! : Company.Environment;
 

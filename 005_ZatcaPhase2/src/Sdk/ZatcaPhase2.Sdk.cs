@@ -2,11 +2,8 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using ZatcaPhase2.Compliance;
 using ZatcaPhase2.Models;
-using ZatcaPhase2.Qr;
 using ZatcaPhase2.Security;
-using ZatcaPhase2.Xml;
 
 namespace ZatcaPhase2.Sdk;
 

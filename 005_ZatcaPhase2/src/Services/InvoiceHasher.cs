@@ -7,8 +7,6 @@ using System.Xml.Schema;
 
 using Org.BouncyCastle.Crypto;
 
-using Org.BouncyCastle.Crypto.Parsers;
-
 using Org.BouncyCastle.OpenSsl;
 
 using ZatcaPhase2.Config;

@@ -12,10 +12,16 @@ public sealed class ZatcaApiClient
     private const string ApiVersion = "V2";
     private readonly HttpClient http;
     private readonly ZatcaEnvironment env;
+    private readonly string? baseUri;
 
-    public ZatcaApiClient(ZatcaEnvironment env, HttpClient http = null)
+    /// <summary>
+    /// A non-blank <paramref name="baseUri"/> replaces the environment's gateway root, e.g. to
+    /// reach a local gateway.
+    /// </summary>
+    public ZatcaApiClient(ZatcaEnvironment env, HttpClient http = null, string? baseUri = null)
     {
         this.env = env;
+        this.baseUri = string.IsNullOrWhiteSpace(baseUri) ? null : baseUri.TrimEnd('/');
         this.http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
     }
 
@@ -130,7 +136,7 @@ public sealed class ZatcaApiClient
     private async Task<ApiExchange> SendAsync(HttpMethod method, string path, object payload,
         Dictionary<string, string> headers)
     {
-        var url = env.BaseUri() + path;
+        var url = (baseUri ?? env.BaseUri()) + path;
         // The serialized request text is kept in ApiExchange, so the logged body matches exactly
         // what was sent.
         var json = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true });

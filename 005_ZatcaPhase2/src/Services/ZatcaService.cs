@@ -122,7 +122,7 @@ public sealed class ZatcaService
         }
 
         return new SendOutcome(ok, returnedStatus, ex,
-            serverRejected: ex.StatusCode == 400,
+            Rejected: ex.StatusCode == 400,
             clearedXml, clearedQr);
     }
 
