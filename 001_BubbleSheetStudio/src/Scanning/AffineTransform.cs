@@ -35,6 +35,6 @@ public class AffineTransform : ICoordinateTransform
         return new AffineTransform(abc[0], abc[1], def[0], def[1], abc[2], def[2]);
     }
 
-    public ( double x, double y) Transform(double x, double y) =>
+    public (double X, double Y) Transform(double x, double y) =>
         (_a * x + _b * y + _tx, _c * x + _d * y + _ty);
 }

@@ -6,7 +6,10 @@ public record DetectedFiducials(
     (double X, double Y) TopLeft,
     (double X, double Y)? TopRight,
     (double X, double Y)? BottomLeft,
-    (double X, double Y)? BottomRight);
+    (double X, double Y)? BottomRight)
+{
+    public bool HasAllFour => TopRight.HasValue && BottomLeft.HasValue && BottomRight.HasValue;
+}
 
 /// <summary>
 /// Locates the corner fiducial markers in a photo by scanning for compact dark

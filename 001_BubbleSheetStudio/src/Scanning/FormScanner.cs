@@ -62,9 +62,9 @@ public static class FormScanner
         var results = new List<FieldReadResult>();
         foreach (var block in page.Blocks)
         {
-            // MultipleChoice blocks produce no result at all, so the output can hold fewer entries
+            // Label blocks produce no result at all, so the output can hold fewer entries
             // than the page has blocks.
-            if (block.Type == BlockType.MultipleChoice) continue;   // not answerable by mark/no mark
+            if (block.Type == BlockType.Label) continue;   // not answerable by mark/no mark
             results.Add(ReadBlock(photo, block, transform, pixelsPerMm));
         }
         return results;

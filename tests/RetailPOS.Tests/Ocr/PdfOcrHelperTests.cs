@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace RetailPOS.Tests.Ocr;
@@ -28,12 +27,10 @@ public class PdfOcrHelperTests
         return (p.ExitCode, stdout.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
     }
 
-    private static string ScanPath([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "scan.pdf");
-
     [Fact]
     public void ScannedPage_PrintsLanguagesAndItsWordsWithBoxes()
     {
-        var (exitCode, lines) = RunHelper(ScanPath());
+        var (exitCode, lines) = RunHelper(Path.Combine(AppContext.BaseDirectory, "Ocr", "scan.pdf"));
 
         Assert.Equal(0, exitCode);
         Assert.Equal("L\ten,ar", lines[0]);
