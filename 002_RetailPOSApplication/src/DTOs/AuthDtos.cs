@@ -6,16 +6,17 @@ namespace RetailPOS.Application.DTOs;
 public record LoginRequestDto(string Username, string? Password, int TerminalId);
 
 /// <summary>
-/// Optional flags default to false, so callers that omit them get false.
+/// Optional flags default to false, so callers that omit them get false; a failed sign-in
+/// passes only Success and ErrorMessage, leaving the user fields null.
 /// </summary>
 public record LoginResponseDto(
     bool Success,
     string? ErrorMessage,
-    int? UserId,
-    string? FullName,
-    string? RoleName,
-    string? Token,
-    int? OpenShiftSessionId,
+    int? UserId = null,
+    string? FullName = null,
+    string? RoleName = null,
+    string? Token = null,
+    int? OpenShiftSessionId = null,
     bool UsingDefaultCredentials = false,
     bool IsVendorSuperAdmin = false,
     bool IsTechnician = false,

@@ -4,7 +4,10 @@ namespace RetailPOS.Application.DTOs;
 /// </summary>
 public record CustomerListItemDto(int Id, string Code, string Name,
                                    string? Phone, string CustomerType,
-                                   decimal CreditLimit, decimal CurrentBalance, bool IsActive);
+                                   decimal CreditLimit, decimal CurrentBalance, bool IsActive,
+                                   string? City = null, string? Head = null,
+                                   decimal? LastAmount = null, DateTime? LastDate = null,
+                                   string? Group = null);
 
 /// <summary>
 /// Trailing address and registration fields default to null, so positional callers written before

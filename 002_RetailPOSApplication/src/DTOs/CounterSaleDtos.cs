@@ -1,5 +1,6 @@
 namespace RetailPOS.Application.DTOs;
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>Create an over-the-counter sale. One of Liters or Amount must be supplied.</summary>
 /// <param name="ShiftSessionId">An Open shift that belongs to the same station.</param>
 /// <param name="ProductId">A fuel product (has a current station price).</param>
@@ -19,7 +20,9 @@ public record CreateCounterSaleDto(
     int? MoneyAccountId = null,
     string? LoyaltyPhone = null,
     int RedeemPoints = 0);
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>Result of a counter sale (carries the printable receipt fields).</summary>
 public record CounterSaleResultDto(
     int Id,
@@ -35,7 +38,9 @@ public record CounterSaleResultDto(
     int PointsEarned = 0,
     int PointsRedeemed = 0,
     int PointsBalance = 0);
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Loyalty balance for a customer found by phone. Points is the whole-point count and PointsValue
 /// its money worth, kept as decimal like the sale amounts. The record only carries these two fields
@@ -43,6 +48,7 @@ public record CounterSaleResultDto(
 /// CustomerId and Phone let a later sale be tied to the same customer.
 /// </summary>
 public record LoyaltyLookupDto(int CustomerId, string Name, string Phone, int Points, decimal PointsValue);
+#endif
 
 /// <summary>The station (Pump House) a POS terminal draws fuel from. StationWarehouseId is null for a Supermarket terminal.</summary>
 public record TerminalStationDto(int TerminalId, string TerminalName, int? StationWarehouseId, string? StationName);

@@ -36,7 +36,8 @@ public record CustomerPaymentDto(
     string? Reference,
     DateTime PaymentDate,
     string? SlipNo = null,
-    string? Notes  = null);
+    string? Notes  = null,
+    int? MoneyAccountId = null);
 
 /// <summary>
 /// One invoice row per entry; values are stored as given, with no totals computed here.

@@ -6,6 +6,6 @@ namespace RetailPOS.Application.DTOs;
 /// <param name="Stage">Short description of what is being done right now.</param>
 /// <param name="TablesDone">Tables completed so far.</param>
 /// <param name="TablesTotal">Total tables to process.</param>
-/// <param name="CurrentTable">Table being processed; empty between tables.</param>
+/// <param name="CurrentTable">Table being processed; null between tables.</param>
 public record DatabaseUpgradeProgressDto(
-    string Stage, int TablesDone, int TablesTotal, string CurrentTable);
+    string Stage, int TablesDone, int TablesTotal, string? CurrentTable = null);

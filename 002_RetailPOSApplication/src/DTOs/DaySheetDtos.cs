@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RetailPOS.Domain.Pos;
 
 namespace RetailPOS.Application.DTOs;
 

@@ -24,7 +24,9 @@ public record ShiftSummaryDto(
     decimal CashPurchasesOut,
     decimal CashExpensesOut,
     decimal ExpectedClosingCash,
-    decimal CashDropsOut = 0m);
+    decimal CashDropsOut = 0m,
+    int? OpenedByUserId = null,
+    string? OpenedByName = null);
 
 public record ShiftHistoryItemDto(
     int Id,

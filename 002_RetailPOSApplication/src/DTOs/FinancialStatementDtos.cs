@@ -11,10 +11,14 @@ public record AccountingKpiDto(decimal CashBook, decimal BankBalance, decimal Re
 public record TrialBalanceRowDto(int Id, string Code, string Name, string Type, string NormalBalance,
     decimal TotalDebit, decimal TotalCredit, decimal Balance);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record TrialBalanceDto(DateTime FromDate, DateTime ToDate, decimal TotalDebit, decimal TotalCredit);
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record AccountStatementLineDto(System.DateTime EntryDate, string VoucherNo, string? InvoiceNo,
     string Description, decimal Debit, decimal Credit, decimal RunningBalance);
+#endif
 
 /// <summary>
 /// Value equality on this record compares Lines by reference, not element by element, so two
@@ -27,7 +31,9 @@ public record AccountStatementDto(int PartyId, string PartyName, string? PartyCo
 
 public record BalanceSheetRowDto(string Side, int? AccountId, string Label, decimal Amount, bool IsSubtotal);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record BalanceSheetDto(DateTime AsOfDate, decimal TotalAssets, decimal TotalLiabilitiesEquity);
+#endif
 
 public record ProfitLossRowDto(int AccountId, string Label, decimal Amount);
 

@@ -45,6 +45,7 @@ public record FleetReminderResultDto(
     int Skipped,
     IReadOnlyList<string> Problems);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// One line of an attendant's own cash record, with its running balance.
 /// </summary>
@@ -57,3 +58,4 @@ public record AttendantCashEntryDto(
     decimal RunningBalance,
     string? VoucherNo,
     string? Notes);
+#endif

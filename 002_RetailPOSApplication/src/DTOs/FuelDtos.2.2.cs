@@ -17,7 +17,9 @@ public record TankVariancePostingDto(
 
 // Tank forecast / reorder suggestion
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record TankForecastDto(
     string ProductName, string TankNames, decimal CapacityLiters, decimal CurrentLiters,
     decimal SafeStockLiters, decimal DeadStockLiters, decimal AverageDailySales,
     decimal? DaysToSafeStock, decimal? DaysToDeadStock, decimal SuggestedOrderLiters);
+#endif

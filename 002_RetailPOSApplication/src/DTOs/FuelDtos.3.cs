@@ -28,6 +28,7 @@ namespace RetailPOS.Application.DTOs
     /// </summary>
     public record SaveClosingReadingDto(decimal ClosingReading, int? CreditVehicleId);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
     /// <summary>
     /// Optional flags default to false and SlipNo to null, so callers omitting them create a
     /// normal, unapproved slip.
@@ -43,4 +44,5 @@ namespace RetailPOS.Application.DTOs
         string? SlipNo = null,
         bool IsEmergencyTransfer = false,
         bool PriceApprovedByManager = false);
+#endif
 }

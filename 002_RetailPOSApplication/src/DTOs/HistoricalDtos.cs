@@ -33,13 +33,14 @@ public record HistoricalBatchDto(
     DateTime ImportedAt);
 
 /// <summary>One table/concept the "reset data" scan reports on: what it holds
-/// and how many rows a reset would delete.</summary>
+/// and how many rows a reset would delete, under the area of the program it belongs to.</summary>
 public record DataResetGroupDto(
     string Key,
     string Title,
     string Description,
     int RowCount,
-    bool IsMasterData);
+    bool IsMasterData,
+    string Area);
 
 /// <summary>Outcome of a data reset: which backup file was written and which
 /// groups were cleared.</summary>

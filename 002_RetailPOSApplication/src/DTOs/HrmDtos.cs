@@ -1,8 +1,10 @@
 namespace RetailPOS.Application.DTOs;
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record EmployeeDto(int Id, string Code, string FullName, string? Phone, string? CnicNo, string? Address,
     string? Designation, string? Department, DateTime DateOfJoining, DateTime? DateOfLeaving,
     int? WarehouseId, string? WarehouseName, decimal BasicSalary, int? UserId, bool IsActive);
+#endif
 
        /// <summary>
        /// BasicSalary comes before WarehouseId here, while EmployeeDto puts WarehouseId and

@@ -13,6 +13,7 @@ public record SettleRestaurantOrderDto
     int? CustomerId
 );
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record SalesInvoiceLineInputDto
 (
     int ProductId,
@@ -24,7 +25,9 @@ public record SalesInvoiceLineInputDto
     decimal TaxPct,
     bool SkipMinPriceCheck = false
 );
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Optional flags default to normal behaviour; IsB2B stays null unless the caller sets it.
 /// </summary>
@@ -48,3 +51,4 @@ public record CreateSalesInvoiceDto
     IReadOnlyList<PaymentPartDto>? PaymentParts = null,
     int? MoneyAccountId = null
 );
+#endif

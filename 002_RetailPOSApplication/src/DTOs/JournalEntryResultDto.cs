@@ -13,8 +13,11 @@ public record CreateManualJournalEntryDto(
     IReadOnlyList<JournalEntryLineInputDto> Lines
 );
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record JournalEntryLineResultDto(int AccountId, string AccountCode, string AccountName, decimal DebitAmount, decimal CreditAmount);
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// TotalDebit and TotalCredit are carried alongside Lines so callers can check balance without
 /// summing.
@@ -30,7 +33,9 @@ public record JournalEntryResultDto(
     decimal TotalDebit,
     decimal TotalCredit
 );
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public record AccountingPeriodDto(
     int Year,
     int Month,
@@ -39,3 +44,4 @@ public record AccountingPeriodDto(
     string? ClosedByUserName,
     string? Notes
 );
+#endif

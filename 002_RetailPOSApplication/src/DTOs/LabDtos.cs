@@ -24,3 +24,11 @@ public record LabPanelDto(int Id, string Code, string Name, string? NameArabic,
 /// </summary>
 public record UpsertLabPanelDto(int Id, string Code, string Name, string? NameArabic,
     decimal Price, bool IsActive, IReadOnlyList<int> TestIds, int? TaxRateId = null);
+
+/// <summary>Tests of one department in the period, counted by the status of their order.</summary>
+public record LabWorkloadRowDto(
+    string? Department,
+    int Ordered,
+    int SampleCollected,
+    int ResultsEntered,
+    int Verified);

@@ -1,5 +1,6 @@
 namespace RetailPOS.Application.DTOs;
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Status decides which of the preview counts this row adds to.
 /// </summary>
@@ -10,6 +11,7 @@ public record MigrationPreviewRowDto(
     string? Key,
     string? Description,
     string Message);
+#endif
 
 public record MigrationPreviewDto(
     string Module,
@@ -18,11 +20,10 @@ public record MigrationPreviewDto(
     IReadOnlyList<MigrationPreviewRowDto> Rows)
 {
     /// <summary>
-    /// Ready counts New and Update rows together; Skip, Error and Warning rows are never ready, so
-    /// ReadyCount plus the other three counts equals Rows.Count only if those five statuses are the
-    /// only ones.
+    /// Ready counts the rows marked Ready; Skip, Error and Warning rows are never ready, so
+    /// ReadyCount plus the other three counts equals Rows.Count.
     /// </summary>
-    public int ReadyCount => Rows.Count(x => x.Status is MigrationRowStatus.New or MigrationRowStatus.Update);
+    public int ReadyCount => Rows.Count(x => x.Status == MigrationRowStatus.Ready);
     public int SkipCount => Rows.Count(x => x.Status == MigrationRowStatus.Skip);
     public int ErrorCount => Rows.Count(x => x.Status == MigrationRowStatus.Error);
     public int WarningCount => Rows.Count(x => x.Status == MigrationRowStatus.Warning);

@@ -8,6 +8,7 @@ public record UpsertDrugInteractionDto(
     string? Source,
     bool IsActive = true);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Both expiry fields are nullable, so readers must handle a batch lacking them.
 /// </summary>
@@ -20,6 +21,7 @@ public record BatchStockLineDto(
     int? DaysToExpiry,
     decimal QuantityOnHand,
     string UnitAbbreviation);
+#endif
 
 public record PrescriptionLineInputDto(
     int ProductId,

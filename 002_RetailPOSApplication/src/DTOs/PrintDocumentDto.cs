@@ -1,5 +1,6 @@
 namespace RetailPOS.Application.DTOs;
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Supported PDF paper sizes.
 /// </summary>
@@ -14,14 +15,18 @@ public enum BillPaperSize
     PosVoucher9x5_5,
     A4
 }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>Page orientation for the bill PDF.</summary>
 public enum BillOrientation
 {
     Portrait,
     Landscape
 }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>Language layout to render on the bill.</summary>
 public enum BillLanguage
 {
@@ -29,6 +34,7 @@ public enum BillLanguage
     Arabic,
     Bilingual
 }
+#endif
 
 /// <summary>
 /// A single column in the bill's item grid. Each column carries a

@@ -7,6 +7,7 @@ namespace RetailPOS.Application.DTOs;
 // Result DTOs
 // ============================================================
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// A single line item on a purchase invoice, including the unit-aware fields:
 /// which packaging unit was used, the batch number, expiry date, GTIN and
@@ -29,6 +30,7 @@ public record PurchaseInvoiceLineResultDto(
     DateTime? ExpiryDate  = null,
     string?  Gtin         = null,
     string?  SerialNumber = null);
+#endif
 
 /// <summary>
 /// Detail shape for a single purchase invoice.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace RetailPOS.Application.DTOs;
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Read model of an order. TableId is nullable, so an order may have no table.
 /// </summary>
@@ -22,6 +23,7 @@ public record RestaurantOrderDto(
     decimal SubTotal,
     decimal TaxAmount,
     decimal NetTotal);
+#endif
 
 /// <summary>
 /// OrderType defaults to "DineIn" only when the argument is omitted; an explicit null stays null.

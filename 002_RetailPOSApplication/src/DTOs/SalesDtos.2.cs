@@ -24,7 +24,8 @@ public record SalesInvoiceResultDto(
     string? VoidReason = null,
     string? VoidedByUserName = null,
     DateTime? VoidedAt = null,
-    IReadOnlyList<PaymentPartDto>? PaymentParts = null);
+    IReadOnlyList<PaymentPartDto>? PaymentParts = null,
+    string? CustomerNameOnBill = null);
 
 /// <summary>
 /// Short row for lists of past sales; it carries no lines or payment breakdown.

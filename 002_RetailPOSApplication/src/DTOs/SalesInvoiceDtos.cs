@@ -46,5 +46,7 @@ public record CreateSalesInvoiceDto(
     IReadOnlyList<PaymentPartDto>? PaymentParts = null, // split tender
     int? MoneyAccountId = null, // the non-cash bank/card account for a single-method (non-split) sale
     PharmacySaleInfoDto? Pharmacy = null, // the Pharmacy Details popup's payload
-    DateTime? NumberAsOf = null  // the originating date of a replayed queued sale; null = now
+    DateTime? NumberAsOf = null, // the originating date of a replayed queued sale; null = now
+    string? CustomerNameOnBill = null, // the customer name to print on the bill
+    bool ForceStockCheck = false // compare stock quantities even when the retail stock check is off
 );

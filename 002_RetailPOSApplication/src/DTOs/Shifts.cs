@@ -30,6 +30,7 @@ public record AttendantBalanceDto(
     decimal TotalShort, decimal TotalExcess, decimal Recovered, decimal WrittenOff,
     decimal Balance, int ShiftsShort);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// Meter swap for a nozzle whose pump counter is faulty: the old meter's final reading
 /// and the replacement meter's starting reading.
 public record ReplaceMeterDto(
@@ -37,3 +38,4 @@ public record ReplaceMeterDto(
     decimal OldMeterFinal,   // reading on the pump when the old meter is removed / stops
     decimal NewMeterStart,   // reading on the replacement meter — its zeroing point
     string? Notes = null);
+#endif

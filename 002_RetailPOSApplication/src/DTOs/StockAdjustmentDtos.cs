@@ -11,7 +11,8 @@ namespace RetailPOS.Application.DTOs
         int ProductId,
         decimal QuantityBaseUnit,
         decimal UnitCost,
-        string Reason);
+        string Reason,
+        int? ProductBatchId = null);
 
     /// <summary>
     /// Each line carries its own Reason next to this adjustment-level Reason; Notes may be null.

@@ -1,5 +1,3 @@
-using RetailPOS.Application.Studio.Catalog;
-
 namespace RetailPOS.Application.DTOs;
 
 // ══════════════════════════════════════════════════════════════════════════════

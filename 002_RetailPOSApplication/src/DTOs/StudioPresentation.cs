@@ -18,9 +18,9 @@ public class StudioColumn
     public StudioAggregate? Aggregate { get; set; }
 
     /// <summary>
-    /// Auto by default, leaving the display format to the field's kind.
+    /// Value by default, leaving the display format to the field's kind.
     /// </summary>
-    public StudioShowAs ShowAs { get; set; } = StudioShowAs.Auto;
+    public StudioShowAs ShowAs { get; set; } = StudioShowAs.Value;
 
     /// <summary>
     /// Null leaves the decimal places unset for this column.

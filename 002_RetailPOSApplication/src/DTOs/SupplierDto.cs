@@ -18,6 +18,10 @@ public record SupplierListItemDto(
     string Type,
     decimal CreditLimit,
     decimal CurrentBalance,
-    bool IsActive);
+    bool IsActive,
+    string? City = null,
+    string? Group = null,
+    decimal? LastAmount = null,
+    DateTime? LastDate = null);
 
 public record WarehouseDto(int Id, string Name, bool IsMainWarehouse);

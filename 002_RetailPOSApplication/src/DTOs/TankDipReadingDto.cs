@@ -1,5 +1,6 @@
 namespace RetailPOS.Application.DTOs;
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 public partial record TankReceiptDto(
     int Id, string TankName, string SupplierName, DateTime ReceiptDate,
     decimal DipBeforeLiters, decimal DipAfterLiters,
@@ -7,6 +8,7 @@ public partial record TankReceiptDto(
     string PurchaseInvoiceNo, decimal TotalCost,
     TankDecantingCheckDto? Decanting = null,
     int? ShortClaimPurchaseReturnId = null);
+#endif
 
 // Manual dip entry.
 public record CreateTankDipReadingDto(

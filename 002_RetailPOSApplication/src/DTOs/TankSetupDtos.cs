@@ -1,4 +1,3 @@
-using RetailPOS.Domain.Entities.Inventory;
 namespace RetailPOS.Application.DTOs;
 public record TankCountResultDto(
     int DipsRecorded,

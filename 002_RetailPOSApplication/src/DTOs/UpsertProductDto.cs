@@ -45,5 +45,7 @@ public record UpsertProductDto(
     bool    IsService = false,
     // ── Localization Fields ───────────────────────────────────────────
     string? NameArabic = null,
-    string? NameUrdu   = null
+    string? NameUrdu   = null,
+    // ── Create only: also post the opening stock's value to the books ──
+    bool    PostOpeningStockToBooks = false
 );

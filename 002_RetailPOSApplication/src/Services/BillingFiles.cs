@@ -119,7 +119,7 @@ public static class BillingFiles
                     : i < row.Text.Count ? row.Text[i] ?? string.Empty : string.Empty).ToArray();
                 // Rows other than items show their label in the first column, but only when that
                 // cell is empty.
-                if (row.Type != BillRowType.Item && row.Label is not null && cells.Length > 0 && cells[0].Length == 0)
+                if (row.Type != BillRowType.Detail && row.Label is not null && cells.Length > 0 && cells[0].Length == 0)
                     cells[0] = row.Label;
                 output.AppendLine(string.Join(",", cells.Select(Cell)));
             }

@@ -44,6 +44,16 @@ public interface IAccountingService
     /// <summary>Posts a journal entry typed by the accountant.</summary>
     Task<int> PostManualJournalEntryAsync(CreateManualJournalEntryDto dto, CancellationToken ct = default);
 
+    /// <summary>Replaces the lines of a journal entry typed by the accountant.</summary>
+    Task UpdateManualJournalEntryAsync(int id, CreateManualJournalEntryDto dto, CancellationToken ct = default);
+
+    Task DeleteManualJournalEntryAsync(int id, CancellationToken ct = default);
+
+    /// <summary>An account's opening balance; null when none has been set.</summary>
+    Task<decimal?> GetOpeningBalanceAsync(int accountId, CancellationToken ct = default);
+
+    Task SetOpeningBalanceAsync(int accountId, decimal balance, DateTime openingDate, CancellationToken ct = default);
+
     /// <summary>
     /// Both dates are required here, unlike the ledger query, where either may be null.
     /// </summary>

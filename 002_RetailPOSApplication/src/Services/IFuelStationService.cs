@@ -194,4 +194,39 @@ public interface IFuelStationService
     /// True when there is fuel activity that has not been settled yet.
     /// </summary>
     Task<bool> HasUnsettledFuelActivityAsync(CancellationToken ct = default);
+
+    // ── Corrections and shift housekeeping used by the station screens ──
+
+    /// <summary>Corrects a price already set; returns how many unsettled readings were repriced.</summary>
+    Task<int> UpdateFuelPriceAsync(UpdateFuelPriceDto dto, CancellationToken ct = default);
+    /// <summary>Deletes a price; returns how many unsettled readings were repriced.</summary>
+    Task<int> DeleteFuelPriceAsync(int id, CancellationToken ct = default);
+
+    Task UpdateTankDipAsync(int id, CreateTankDipReadingDto dto, CancellationToken ct = default);
+    Task DeleteTankDipAsync(int id, CancellationToken ct = default);
+    Task<TankReceiptDto> UpdateTankReceiptAsync(int id, CreateTankReceiptDto dto, int userId, CancellationToken ct = default);
+    /// <summary>Reads a tank dip-chart file into entries for review before saving.</summary>
+    Task<DipChartImportDto> ParseDipChartAsync(string fileName, byte[] content, CancellationToken ct = default);
+
+    /// <summary>Deletes a nozzle test; returns a warning to show instead of the plain success, or null.</summary>
+    Task<string?> DeleteNozzleTestAsync(int id, CancellationToken ct = default);
+    Task CorrectOpeningReadingAsync(int nozzleShiftReadingId, decimal newOpeningReading, int userId, string reason, CancellationToken ct = default);
+    /// <summary>Corrects a closed reading; returns the warnings the correction raised.</summary>
+    Task<IReadOnlyList<string>> CorrectNozzleReadingAsync(CorrectNozzleReadingDto dto, CancellationToken ct = default);
+    Task MarkReadingNotUsedAsync(int nozzleShiftReadingId, CancellationToken ct = default);
+    Task<int> RemoveReopenedReadingsAsync(int shiftSessionId, CancellationToken ct = default);
+
+    Task<NozzleCreditSaleDto> UpdateNozzleCreditSaleAsync(UpdateNozzleCreditSaleDto dto, CancellationToken ct = default);
+    Task DeleteNozzleCreditSaleAsync(int id, CancellationToken ct = default);
+    Task<IReadOnlyList<NozzleCreditSaleDto>> SearchNozzleCreditSalesAsync(CreditSlipSearchDto filter, CancellationToken ct = default);
+    Task<CreditVehicleDto> QuickAddCreditVehicleAsync(QuickCreditVehicleDto dto, CancellationToken ct = default);
+
+    /// <summary>Reopens a settled shift; returns how many of its postings were voided.</summary>
+    Task<int> ReopenShiftSettlementAsync(int shiftSessionId, int userId, string reason, CancellationToken ct = default);
+    Task<FuelShiftSettleResultDto> SettleShiftAgainAsync(int shiftSessionId, int salesPersonUserId, CancellationToken ct = default);
+
+    Task<OperationalSlotDto> GetNextOperationalSlotAsync(CancellationToken ct = default);
+    Task<ShiftOperationalDto?> GetShiftOperationalAsync(int shiftSessionId, CancellationToken ct = default);
+    Task<ShiftOperationalDto> SetShiftOperationalDateAsync(int shiftSessionId, DateTime operationalDate, int shiftNo, int shiftsPerDay, CancellationToken ct = default);
+    Task<IReadOnlyList<PumpShiftDto>> GetPumpShiftsAsync(DateTime from, DateTime to, CancellationToken ct = default);
 }

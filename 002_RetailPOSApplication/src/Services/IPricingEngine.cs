@@ -23,11 +23,11 @@ public interface IPricingEngine
     /// <summary>Plan §6.3 — per-invoice preview for a "Preview" button: the
     /// qualifying lines of each invoice
     /// this rule targets, under current (not yet applied) rule config.
-    /// Returns (LineId, OldRate, NewRate). Honors <see cref="PriceRule.MinQty"/>
+    /// Returns (ProductId, FromPrice, ToPrice). Honors <see cref="PriceRule.MinQty"/>
     /// as the line qty floor (filter). No filter means the customer's own LOCAL
     /// sales (head-toggle parity) — a SUPPLIER-side rule previews its supplier
     /// lines the same way.</summary>
-    Task<IReadOnlyList<(int LineId, decimal OldRate, decimal NewRate)>> PreviewRuleAsync(int priceRuleId, CancellationToken ct = default);
+    Task<IReadOnlyList<(int ProductId, decimal FromPrice, decimal ToPrice)>> PreviewRuleAsync(int priceRuleId, CancellationToken ct = default);
 
     /// <summary>Plan §6.3 — live impact per qualifying invoice line (plan
     /// section 19, never a saved snapshot): writes the rule's recomputed rate

@@ -36,7 +36,7 @@ public interface IStockService
     /// Tuples of (product id, current stock, reorder level); a null warehouseId covers all
     /// warehouses.
     /// </summary>
-    Task<IReadOnlyList<(int prodId, decimal currentStock, decimal reorderLvl)>> GetLowStockProductsAsync(
+    Task<IReadOnlyList<(int ProductId, decimal CurrentStock, decimal ReorderLevel)>> GetLowStockProductsAsync(
         int? warehouseId = null, CancellationToken ct = default);
 
     /// <summary>
@@ -44,6 +44,12 @@ public interface IStockService
     /// base unit gives 12.
     /// </summary>
     Task<decimal> GetUnitConversionRateAsync(int unitId, int productBaseUnitId, CancellationToken ct = default);
+
+    /// <summary>
+    /// Multiplier from unitId to this product's base unit, taking the product's own pack levels
+    /// before the unit's general rate.
+    /// </summary>
+    Task<decimal> GetProductUnitRateAsync(int productId, int unitId, CancellationToken ct = default);
 
     /// <summary>
     /// Call this before recording an incoming movement, so the average is worked out from the stock

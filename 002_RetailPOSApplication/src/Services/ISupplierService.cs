@@ -60,6 +60,12 @@ public interface ISupplierService
         DateTime paymentDate, string? slipNo = null, string? notes = null, int? terminalId = null,
         int? moneyAccountId = null, CancellationToken ct = default);
 
+    /// <summary>Edits a recorded supplier payment.</summary>
+    Task UpdatePaymentAsync(int paymentId, UpdatePartyPaymentDto dto, CancellationToken ct = default);
+
+    /// <summary>Removes a recorded supplier payment, raising what is owed to the supplier by its amount.</summary>
+    Task DeletePaymentAsync(int paymentId, CancellationToken ct = default);
+
     /// <summary>Most-recent payments for one supplier, newest-first, capped at
     /// <see cref="Infrastructure.Utils.VendorPaymentHelpers.MaxPaymentHistoryLimit"/>
     /// — feeds the side-by-side pay dialog's "Current Payment (new) / Previous Payment

@@ -16,7 +16,7 @@ public class NotImplementedPricingEngine : IPricingEngine
     /// Each tuple pairs a product with its price before and after the rule, letting a caller show
     /// the change before committing it.
     /// </summary>
-    public Task<IReadOnlyList<(int ProductId, decimal OldPrice, decimal NewPrice)>> PreviewRuleAsync(int priceRuleId, CancellationToken ct = default)
+    public Task<IReadOnlyList<(int ProductId, decimal FromPrice, decimal ToPrice)>> PreviewRuleAsync(int priceRuleId, CancellationToken ct = default)
         => throw new NotImplementedException();
 
     public Task ApplyRuleAsync(int priceRuleId, int appliedByUserId, CancellationToken ct = default)

@@ -28,10 +28,13 @@ public class NotImplementedStockService : IStockService
     /// A null warehouseId leaves the warehouse unspecified in the signature. Each tuple carries
     /// current and minimum quantity side by side.
     /// </summary>
-    public Task<IReadOnlyList<(int ProductId, decimal CurrentQty, decimal MinQty)>> GetLowStockProductsAsync(int? warehouseId = null, CancellationToken ct = default)
+    public Task<IReadOnlyList<(int ProductId, decimal CurrentStock, decimal ReorderLevel)>> GetLowStockProductsAsync(int? warehouseId = null, CancellationToken ct = default)
         => throw new NotImplementedException();
 
     public Task<decimal> GetUnitConversionRateAsync(int unitId, int productBaseUnitId, CancellationToken ct = default)
+        => throw new NotImplementedException();
+
+    public Task<decimal> GetProductUnitRateAsync(int productId, int unitId, CancellationToken ct = default)
         => throw new NotImplementedException();
 
     /// <summary>

@@ -93,7 +93,7 @@ public static class ReportStudioFiles
             var cells = row.Cells.Select((v, i) => FormatCell(v, result.Columns[i], valueLabel)).ToArray();
             // A subtotal or other non-data row puts its label into an empty first cell; data rows
             // never do.
-            if (row.Kind != StudioRowKind.Data && row.Label != null
+            if (row.Kind != StudioRowKind.Detail && row.Label != null
                 && cells.Length > 0 && string.IsNullOrEmpty(cells[0]))
                 cells[0] = row.Label;
             sb.AppendLine(string.Join(",", cells.Select(Cell)));
@@ -151,7 +151,7 @@ public static class ReportStudioFiles
 
     public static bool IsNumeric(StudioFieldKind kind) =>
         kind is StudioFieldKind.Integer or StudioFieldKind.Money
-            or StudioFieldKind.Percent or StudioFieldKind.Decimal;
+            or StudioFieldKind.Percent or StudioFieldKind.Quantity;
 
     /// <summary>
     /// ExportedAt is informational only; FromFile reads just Format and Report.

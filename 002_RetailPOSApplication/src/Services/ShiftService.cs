@@ -21,6 +21,7 @@ public record SmsSettingsDto(
     string? Password,
     string? SenderLabel);
 
+#if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
 /// <summary>
 /// Placeholder IStockService registered until RetailPOS.Infrastructure ships the real
 /// StockService. Every method throws — no intermediate scaffold behavior.
@@ -44,3 +45,4 @@ public class NotImplementedStockService : IStockService
         CancellationToken ct = default) => throw new NotImplementedException(
         "Implement in RetailPOS.Infrastructure.Services.StockService — see TODO in Phase 1 module checklist.");
 }
+#endif

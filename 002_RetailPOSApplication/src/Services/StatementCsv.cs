@@ -18,9 +18,9 @@ public static class StatementCsv
     {
         var tree = data.Tree;
         var complete = data.Pattern == StatementPrintPattern.CompleteDetails;
-        // Summary shows only section lines; Detailed adds account nodes; CompleteDetails also adds
+        // SummaryOnly shows only section lines; WithAccounts adds account nodes; CompleteDetails also adds
         // voucher entries.
-        var detailed = data.Pattern != StatementPrintPattern.Summary;
+        var detailed = data.Pattern != StatementPrintPattern.SummaryOnly;
         // Profit and loss and cash flow cover a period; other statements are a point-in-time
         // balance shown as of ToDate.
         var periodStatement = tree.Kind == StatementKind.ProfitAndLoss

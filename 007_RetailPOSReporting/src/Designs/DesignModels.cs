@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 namespace RetailPOS.Reporting.Designs;
 
+#if LEGACY_DUPLICATE // InvoiceDesign.cs holds these option classes in full.
 public sealed class PageOptions
 {
     /// <summary>
@@ -170,6 +171,7 @@ public sealed class ItemColumn
     public bool ArabicFont { get; set; }
     public bool CanGrow { get; set; }
 }
+#endif
 
 public sealed class TotalsOptions
 {
@@ -191,6 +193,14 @@ public sealed class TotalsOptions
     public string QrCaptionEn { get; set; } = "Scan the QR code to verify this invoice";
     public string QrCaptionAr { get; set; } = "امسح الرمز للتحقق من الفاتورة";
     public bool ShowComplianceStatus { get; set; } = true;
+    /// <summary>
+    /// A second currency for the grand total ("USD"); blank or a rate of 0 prints no such row.
+    /// </summary>
+    public string? SecondCurrencyCode { get; set; }
+    /// <summary>Units of the second currency per unit of the invoice currency.</summary>
+    public double SecondCurrencyRate { get; set; }
+    /// <summary>Prints the customer's old balance, this invoice and the balance now under the totals.</summary>
+    public bool ShowCustomerBalance { get; set; }
 }
 
 /// <summary>

@@ -63,6 +63,8 @@ public enum QrPlacement
     Header,
 }
 
+#if LEGACY_DUPLICATE // ThermalDesign.cs declares the thermal enums with the SingleLine and AsEntered values its callers use.
 public enum ThermalItemsStyle { Columns, TwoLine }
 
 public enum ThermalItemsOrder { AsSold, ByName, ByCategory }
+#endif

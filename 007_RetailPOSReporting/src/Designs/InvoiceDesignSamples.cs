@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 namespace RetailPOS.Reporting.Designs;
 
+#if LEGACY_DUPLICATE // InvoiceDesignSample.cs declares the sample record (Key, Name, Description, Create) the studio uses.
 /// <summary>The ready-made invoice designs the print-design studio can start from.</summary>
 public sealed class InvoiceDesignSample(string id, string name, string description, System.Func<InvoiceDesign> build)
 {
@@ -20,6 +21,7 @@ public sealed class InvoiceDesignSample(string id, string name, string descripti
     /// <summary>Makes a fresh copy of the design this sample describes.</summary>
     public InvoiceDesign Build() => build();
 }
+#endif
 
 /// <summary>
 /// The library's own starter designs. Every one is a complete <see cref="InvoiceDesign"/>, so

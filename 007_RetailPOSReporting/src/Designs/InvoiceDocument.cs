@@ -153,6 +153,8 @@ public sealed class InvoiceDocument
             };
         }).ToList();
 
+        // The sample takes the requested document's title, fields, lines and totals.
+        DesignSampleData.Apply(documentType, header, lines, currency);
         // Only tax documents get a sample QR payload; other types preview without a QR code.
         var qr = InvoiceDocumentTypes.IsTaxDocument(documentType)
             ? "AQ9Zb3VyIFNob3AgTmFtZQIPMzAwMDAwMDAwMDAwMDAz"

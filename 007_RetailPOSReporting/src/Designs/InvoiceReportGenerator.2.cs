@@ -2,7 +2,6 @@ using System.Data;
 using System.Drawing;
 using System.Text.RegularExpressions;
 using FastReport;
-using RetailPOS.Application.Documents;
 using FastReport.Data;
 using FastReport.Utils;
 

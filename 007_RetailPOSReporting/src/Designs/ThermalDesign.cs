@@ -21,7 +21,9 @@ public enum ThermalItemsOrder
     /// <summary>In the order the items were added to the bill</summary>
     AsEntered,
     /// <summary>By item name</summary>
-    ByName
+    ByName,
+    /// <summary>Grouped by category, each group under its category name</summary>
+    ByCategory
 }
 
 /// <summary>

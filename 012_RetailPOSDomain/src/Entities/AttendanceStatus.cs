@@ -13,6 +13,7 @@ namespace RetailPOS.Domain.Entities
         Leave = 2,
         HalfDay = 3,
         Holiday = 4,
+        Late = 5,
     }
 
 }

@@ -9,4 +9,7 @@ public enum AttendantCashEntryKind
     Excess = 1,
     Recovery = 2,
     WriteOff = 3,
+    Overage = Excess,
+    /// <summary>A shortage recovered from the attendant's salary.</summary>
+    ShortageRecovered = Recovery,
 }

@@ -7,5 +7,9 @@ public enum BookedOrderStatus
 {
     PendingApproval = 0,
     Approved = 1,
-    Rejected = 2
+    Rejected = 2,
+    // Names the services use: Pending is an order awaiting approval; Booked is an approved
+    // order, billed and ready for delivery.
+    Pending = PendingApproval,
+    Booked = Approved,
 }

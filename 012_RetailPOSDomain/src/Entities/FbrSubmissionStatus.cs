@@ -11,5 +11,7 @@ namespace RetailPOS.Domain.Entities
         Pending = 0,
         Submitted = 1,
         Failed = 2,
+        /// <summary>Another name for Submitted: FBR accepted the invoice.</summary>
+        Accepted = Submitted,
     }
 }

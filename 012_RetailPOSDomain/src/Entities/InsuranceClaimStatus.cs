@@ -12,4 +12,7 @@ public enum InsuranceClaimStatus
     Submitted = 2,
     Paid = 3,
     Rejected = 4,
+    /// <summary>Closed without payment.</summary>
+    WrittenOff = 5,
+    Denied = Rejected,
 }

@@ -11,5 +11,9 @@ namespace RetailPOS.Domain.Entities
         /// </summary>
         Active = 0,
         Completed = 1,
+        // Other names the services use for the same two states.
+        Outstanding = Active,
+        Repaid = Completed,
+        FullyRepaid = Completed,
     }
 }

@@ -11,5 +11,8 @@ namespace RetailPOS.Domain.Entities
         Active = 0,
         Inactive = 1,
         UnderMaintenance = 2,
+        // Other names the code uses for an active nozzle.
+        Available = Active,
+        Open = Active,
     }
 }

@@ -11,6 +11,9 @@ public enum NumberingResetPeriod
     /// <summary>One continuous running number per schemeKey, for the life of the database.</summary>
     Never = 0,
 
+    /// <summary>Another name for Never.</summary>
+    None = Never,
+
     /// <summary>
     /// A fresh running number the first time each calendar month is drawn. A ResetGroupKey lets
     /// several schemeKeys share that one counter — Pharmacy's Sales and SalesReturn currently each

@@ -14,4 +14,7 @@ public enum PackSerialStatus
     Sold = 1,
     ReturnedToSupplier = 2,
     Decommissioned = 3,
+    /// <summary>Received and on the shelf, not yet sold.</summary>
+    OnShelf = 4,
+    WrittenOff = 5,
 }

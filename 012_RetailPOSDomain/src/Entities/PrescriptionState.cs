@@ -7,4 +7,5 @@ public enum PrescriptionState
 {
     Active = 0,
     Cancelled = 1,
+    Ordered = Active,
 }

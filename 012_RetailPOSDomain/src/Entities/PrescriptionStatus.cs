@@ -12,5 +12,8 @@ namespace RetailPOS.Domain.Entities
         Pending = 0,
         PartiallyFulfilled = 1,
         Fulfilled = 2,
+        Filled = Fulfilled,
+        /// <summary>A filled prescription whose refills are still running.</summary>
+        Active = Fulfilled,
     }
 }

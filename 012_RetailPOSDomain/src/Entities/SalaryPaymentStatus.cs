@@ -7,4 +7,7 @@ public enum SalaryPaymentStatus
 {
     Draft = 0,
     Paid = 1,
+    // Other names the services use for an unpaid slip.
+    Pending = Draft,
+    Generated = Draft,
 }

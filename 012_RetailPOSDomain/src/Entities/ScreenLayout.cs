@@ -31,3 +31,14 @@ public static class ScreenLayoutScreens
     public const string Purchase = "Purchase";
     public const string Quotation = "Quotation";
 }
+
+/// <summary>
+/// One saved POS screen layout, for the whole shop or for one terminal.
+/// </summary>
+public class ScreenLayout : RetailPOS.Domain.Common.BaseEntity
+{
+    public string Screen { get; set; } = string.Empty;
+    public string Scope { get; set; } = string.Empty;
+    public int? TerminalId { get; set; }
+    public string LayoutJson { get; set; } = string.Empty;
+}

@@ -13,6 +13,8 @@ namespace RetailPOS.Domain.Entities
         /// </summary>
         SafeDrop = 0,
         BankDeposit = 1,
+        /// <summary>Another name for BankDeposit.</summary>
+        Deposited = BankDeposit,
     }
 
 }

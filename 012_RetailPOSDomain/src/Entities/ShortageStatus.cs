@@ -8,5 +8,7 @@ public enum ShortageStatus
     Open = 0,
     Ordered = 1,
     Received = 2,
-    Cancelled = 3
+    Cancelled = 3,
+    OnOrder = Ordered,
+    Supplied = Received,
 }

@@ -1,3 +1,5 @@
+using RetailPOS.Domain.Common;
+
 namespace RetailPOS.Domain.Entities;
 
 /// <summary>
@@ -15,6 +17,7 @@ public enum TrackTraceEventStatus
     Exported = 1,
     Sent = 2,
     Failed = 3,
+    Error = Failed,
 }
 
 /// <summary>
@@ -35,4 +38,31 @@ public enum TrackTraceEventType
     SaleCancel = 2,
     Return = 3,
     Decommission = 4,
+    Commissioned = Accept,
+    Sold = Sale,
+    Returned = Return,
+    Decommissioned = Decommission,
+}
+
+/// <summary>
+/// One queued Track &amp; Trace report for a serialised pack, exported to the authority and then
+/// marked sent or failed.
+/// </summary>
+public class TrackTraceEvent : BaseEntity
+{
+    public string Authority { get; set; } = string.Empty;
+    public TrackTraceEventType EventType { get; set; }
+    public DateTime OccurredAt { get; set; }
+    public int ProductId { get; set; }
+    public string Gtin { get; set; } = string.Empty;
+    public string SerialNo { get; set; } = string.Empty;
+    public string? BatchNo { get; set; }
+    public DateTime? ExpiryDate { get; set; }
+    public string? DocumentNo { get; set; }
+    public string? CounterpartyGln { get; set; }
+    public TrackTraceEventStatus Status { get; set; }
+    public int Attempts { get; set; }
+    public string? LastError { get; set; }
+    public string? AuthorityReference { get; set; }
+    public DateTime? SentAt { get; set; }
 }

@@ -11,6 +11,7 @@ public class ZatcaCreditNoteSubmission : BaseEntity, IZatcaSubmissionRow
     /// One row per sales return, keyed by its id.
     /// </summary>
     public int SalesReturnId { get; set; }
+    public SalesReturn? SalesReturn { get; set; }
     public ZatcaSubmissionStatus Status { get; set; }
     public string? ZatcaInvoiceUuid { get; set; }
     public string? ZatcaInvoiceHash { get; set; }

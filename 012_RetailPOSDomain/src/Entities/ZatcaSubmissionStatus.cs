@@ -18,4 +18,14 @@ public enum ZatcaSubmissionStatus
     Pending = 0,
     Submitted = 1,
     Failed = 2,
+
+    // Other names the services use for the same two outcomes: an accepted document (reported,
+    // cleared) is Submitted, a refused one is Failed.
+    Reported = Submitted,
+    Accepted = Submitted,
+    Cleared = Submitted,
+    Approved = Submitted,
+    Success = Submitted,
+    Rejected = Failed,
+    NotPossible = Failed,
 }

@@ -9,5 +9,6 @@ public enum AccountType
     Liability = 1,
     Equity = 2,
     Income = 3,
-    Expense = 4
+    Expense = 4,
+    Revenue = Income,
 }

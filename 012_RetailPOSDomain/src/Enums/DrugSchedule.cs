@@ -8,5 +8,6 @@ public enum DrugSchedule
     /// </summary>
     OTC = 0,
     Prescription = 1,
-    Controlled = 2
+    Controlled = 2,
+    None = OTC,
 }

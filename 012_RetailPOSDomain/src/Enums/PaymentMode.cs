@@ -13,5 +13,12 @@ public enum PaymentMode
     Split = 5,
     UpiQr = 6,
     Cheque = 7,
-    SetOff = 8
+    SetOff = 8,
+    // Other names the services use for the modes above.
+    CreditCard = Card,
+    Visa = Card,
+    BankTransfer = Bank,
+    MobileWallet = Wallet,
+    Deferred = Credit,
+    Transfer = SetOff,
 }

@@ -8,7 +8,9 @@ public enum PurchaseInvoiceStatus
     Unpaid = 0,
     Partial = 1,
     Paid = 2,
-    Cancelled = 3
+    Cancelled = 3,
+    // The name the purchase services use when an invoice is voided.
+    Voided = Cancelled,
 }
 
 public enum PurchaseOrderStatus
@@ -17,7 +19,12 @@ public enum PurchaseOrderStatus
     Sent = 1,
     PartiallyReceived = 2,
     Received = 3,
-    Cancelled = 4
+    Cancelled = 4,
+    /// <summary>Closed by hand; receipts and voids no longer change it.</summary>
+    Closed = 5,
+    // Other names the purchase services use.
+    Open = Sent,
+    FullyReceived = Received,
 }
 
 public enum PurchaseRefundMode

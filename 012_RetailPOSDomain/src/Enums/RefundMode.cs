@@ -8,5 +8,14 @@ public enum RefundMode
     Cash = 0,
     Wallet = 1,
     CustomerAccountCredit = 2,
-    ExchangeWithOtherItems = 3
+    ExchangeWithOtherItems = 3,
+    /// <summary>Paid back into the customer's bank account.</summary>
+    Bank = 4,
+    // Other names the services use for a refund credited to the customer's account.
+    CreditNote = CustomerAccountCredit,
+    Credit = CustomerAccountCredit,
+    CreditToAccount = CustomerAccountCredit,
+    CreditBalance = CustomerAccountCredit,
+    CustomerCredit = CustomerAccountCredit,
+    OnAccount = CustomerAccountCredit,
 }

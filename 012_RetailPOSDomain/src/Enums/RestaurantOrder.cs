@@ -14,6 +14,8 @@ public enum RestaurantOrderStatus
     /// </summary>
     Open = 0,
     KotSent = 1,
+    Sent = KotSent,
+    KitchenSent = KotSent,
     Settled = 2,
     Cancelled = 3
 }

@@ -8,5 +8,8 @@ public enum SalesInvoiceStatus
     Draft = 0,
     Held = 1,
     Completed = 2,
-    Cancelled = 3
+    Cancelled = 3,
+    // Other names the services use: a completed sale is posted, and voiding cancels it.
+    Posted = Completed,
+    Voided = Cancelled,
 }

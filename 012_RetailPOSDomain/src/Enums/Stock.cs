@@ -68,6 +68,15 @@ public enum StockReferenceType
     /// off the ORIGINAL opening-stock inflow instead of double-counting (see extension_design_v6.md
     /// Section 3, Scenario 1).</summary>
     PackBreak = 17,
+    ProductionOrder = ProductionConsumption,
+    ProductionOrderOutput = ProductionOutput,
+    // Other names the sales, purchase, stock and product services use for the kinds above.
+    SalesInvoice = SaleInvoice,
+    SalesInvoiceVoid = SaleVoid,
+    PurchaseInvoiceVoid = PurchaseVoid,
+    StockCount = StockCountVariance,
+    Adjustment = StockAdjustment,
+    OpeningBalance = OpeningStock,
 }
 
 /// <summary>

@@ -6,5 +6,7 @@ public enum SupplierType
     /// Local is 0, the default for an unset supplier type.
     /// </summary>
     Local = 0,
-    Import = 1
+    Import = 1,
+    /// <summary>Supplies both locally and by import.</summary>
+    Both = 2,
 }

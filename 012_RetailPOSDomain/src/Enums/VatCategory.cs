@@ -7,6 +7,7 @@ namespace RetailPOS.Domain.Enums
         /// </summary>
         Standard = 0,
         ZeroRated = 1,
-        Exempt = 2
+        Exempt = 2,
+        Zero = ZeroRated,
     }
 }
