@@ -8,6 +8,10 @@ public class Category : BaseEntity
 {
     public string Code { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
+    public int? ParentCategoryId { get; set; }
+    /// <summary>The tax rate new products in this category start with.</summary>
+    public int? DefaultTaxRateId { get; set; }
+    public string? IconPath { get; set; }
     public string? Description { get; set; }
     public int DisplayOrder { get; set; }
     public bool IsActive { get; set; } = true;
@@ -40,10 +44,10 @@ public class Unit : BaseEntity
     public UnitType UnitType { get; set; }
     public int? BaseUnitId { get; set; }
     public Unit? BaseUnit { get; set; }
-    public decimal ConversionRate { get; set; } = 1m;
+    public decimal ConversionRate { get; set; }
     public int DecimalPlaces { get; set; }
-    public bool UseInSales { get; set; } = true;
-    public bool UseInPurchase { get; set; } = true;
+    public bool UseInSales { get; set; }
+    public bool UseInPurchase { get; set; }
     public string? IconPath { get; set; }
     public string? Notes { get; set; }
     public bool IsActive { get; set; } = true;
@@ -64,7 +68,7 @@ public class Currency : BaseEntity
     public string Code { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string Symbol { get; set; } = string.Empty;
-    public int DecimalPlaces { get; set; } = 2;
+    public int DecimalPlaces { get; set; }
     public bool IsActive { get; set; } = true;
 }
 
@@ -171,11 +175,10 @@ public class ProductBatch : BaseEntity
 public class ProductUnit : BaseEntity
 {
     public int ProductId { get; set; }
-    public Product? Product { get; set; }
     public int UnitId { get; set; }
     public Unit? Unit { get; set; }
     public int Level { get; set; }
-    public decimal FactorToBase { get; set; } = 1m;
+    public decimal FactorToBase { get; set; }
     public string? Barcode { get; set; }
     public bool IsDefaultSalesUnit { get; set; }
     public bool IsDefaultPurchaseUnit { get; set; }
@@ -188,9 +191,7 @@ public class ProductUnit : BaseEntity
 public class ProductUnitPrice : BaseEntity
 {
     public int ProductId { get; set; }
-    public Product? Product { get; set; }
     public int UnitId { get; set; }
-    public Unit? Unit { get; set; }
     public decimal SalePrice { get; set; }
     public decimal? WholesalePrice { get; set; }
     public decimal? SpecialPrice { get; set; }

@@ -12,7 +12,7 @@ public class Customer : BaseEntity
 {
     public string Code { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    public CustomerAccountType Type { get; set; } = CustomerAccountType.Regular;
+    public CustomerAccountType Type { get; set; }
     public int? ParentCustomerId { get; set; }
     public Customer? ParentCustomer { get; set; }
     public int? CustomerGroupId { get; set; }
@@ -93,7 +93,6 @@ public class CustomerPayment : BaseEntity
 public class LoyaltyTransaction : BaseEntity
 {
     public int CustomerId { get; set; }
-    public Customer? Customer { get; set; }
     public int? SalesInvoiceId { get; set; }
     public int Points { get; set; }
     public DateTime TransactionDate { get; set; }

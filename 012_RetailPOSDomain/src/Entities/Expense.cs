@@ -15,4 +15,10 @@ public class Expense : BaseEntity
     public PaymentMode PaymentMode { get; set; }
     public int? MoneyAccountId { get; set; }
     public int? TerminalId { get; set; }
+
+    // Repeat settings: the rule is "Weekly", "Monthly" or "Yearly"; the next due date is null
+    // when the expense does not repeat.
+    public bool IsRecurring { get; set; }
+    public string? RecurrenceRule { get; set; }
+    public DateTime? NextDueDate { get; set; }
 }

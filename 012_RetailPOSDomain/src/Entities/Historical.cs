@@ -28,7 +28,6 @@ public class HistoricalSalesInvoice : BaseEntity
 public class HistoricalSalesInvoiceLine : BaseEntity
 {
     public int HistoricalSalesInvoiceId { get; set; }
-    public HistoricalSalesInvoice? HistoricalSalesInvoice { get; set; }
     public int? ProductId { get; set; }
     public string ProductCode { get; set; } = string.Empty;
     public string ProductName { get; set; } = string.Empty;
@@ -64,7 +63,6 @@ public class HistoricalPurchaseInvoice : BaseEntity
 public class HistoricalPurchaseInvoiceLine : BaseEntity
 {
     public int HistoricalPurchaseInvoiceId { get; set; }
-    public HistoricalPurchaseInvoice? HistoricalPurchaseInvoice { get; set; }
     public int? ProductId { get; set; }
     public string ProductCode { get; set; } = string.Empty;
     public string ProductName { get; set; } = string.Empty;

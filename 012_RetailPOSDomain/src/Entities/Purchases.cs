@@ -23,7 +23,6 @@ public class PurchaseOrder : BaseEntity, IApprovable
 public class PurchaseOrderLine : BaseEntity
 {
     public int PurchaseOrderId { get; set; }
-    public PurchaseOrder? PurchaseOrder { get; set; }
     public int ProductId { get; set; }
     public Product? Product { get; set; }
     public decimal QtyOrdered { get; set; }
@@ -94,7 +93,6 @@ public class PurchaseInvoiceLine : BaseEntity
 public class PurchaseInvoicePayment : BaseEntity
 {
     public int PurchaseInvoiceId { get; set; }
-    public PurchaseInvoice? PurchaseInvoice { get; set; }
     public PaymentMode Mode { get; set; }
     public decimal Amount { get; set; }
     public string? Reference { get; set; }
@@ -132,7 +130,6 @@ public class PurchaseReturnLine : BaseEntity
     public int ProductId { get; set; }
     public Product? Product { get; set; }
     public int? ProductBatchId { get; set; }
-    public ProductBatch? ProductBatch { get; set; }
     public decimal ReturnQty { get; set; }
     public decimal Rate { get; set; }
 }

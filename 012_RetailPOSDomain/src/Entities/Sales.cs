@@ -143,7 +143,6 @@ public class Quotation : BaseEntity
 public class QuotationLine : BaseEntity
 {
     public int QuotationId { get; set; }
-    public Quotation? Quotation { get; set; }
     public int ProductId { get; set; }
     public Product? Product { get; set; }
     public decimal Qty { get; set; }

@@ -42,9 +42,7 @@ public class StockAdjustment : BaseEntity, IApprovable
 public class StockAdjustmentLine : BaseEntity
 {
     public int StockAdjustmentId { get; set; }
-    public StockAdjustment? StockAdjustment { get; set; }
     public int ProductId { get; set; }
-    public Product? Product { get; set; }
     public int? ProductBatchId { get; set; }
     public ProductBatch? ProductBatch { get; set; }
     public decimal QuantityBaseUnit { get; set; }
@@ -70,9 +68,7 @@ public class StockCount : BaseEntity, IApprovable
 public class StockCountLine : BaseEntity
 {
     public int StockCountId { get; set; }
-    public StockCount? StockCount { get; set; }
     public int ProductId { get; set; }
-    public Product? Product { get; set; }
     public decimal SystemQty { get; set; }
     public decimal CountedQty { get; set; }
 }
@@ -96,7 +92,6 @@ public class StockTransfer : BaseEntity
 public class StockTransferLine : BaseEntity
 {
     public int StockTransferId { get; set; }
-    public StockTransfer? StockTransfer { get; set; }
     public int ProductId { get; set; }
     public Product? Product { get; set; }
     public decimal QuantityBaseUnit { get; set; }

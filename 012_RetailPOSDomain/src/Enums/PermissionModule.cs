@@ -18,7 +18,7 @@ public enum PermissionModule
     // ── Group 2 — Daily ──
     Sales = 1,
     /// <summary>
-    /// Values run 0 to 385 with no gaps and in declaration order. Every group heading continues the
+    /// Values run 0 to 386 with no gaps and in declaration order. Every group heading continues the
     /// count rather than restarting it.
     /// </summary>
     SalesReturn = 2,
@@ -470,6 +470,7 @@ public enum PermissionModule
     Immunization = 383,
     SurgeryPackage = 384,
     UltraSound = 385,
+    Reports_InventoryView = 386,
     // WIRE FORMAT: never edit an existing value's integer -- legacy ASP.NET Identity role-claim
     // rows in AspNetRoleClaims (state D0b) reference these by VALUE, not by name,
     // and role grid column ORDER is now a function of this enum's member declaration ORDER
