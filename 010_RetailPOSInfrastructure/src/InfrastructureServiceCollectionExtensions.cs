@@ -103,9 +103,17 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IReportService, ReportService>();
 
         // Fuel station services (daily meter readings + cash reconciliation)
+#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<IFinancialReportService, FinancialReportService>();
+#endif
         services.AddScoped<IFuelStationService, FuelStationService>();
+        services.AddScoped<ICardChequeService, CardChequeService>();
+        services.AddScoped<ICashVoucherService, CashVoucherService>();
+#if FUEL_SERVICES // issue 7: pump operations and pump routine are not in the build yet
         services.AddScoped<IPumpOperationsService, PumpOperationsService>();
+        services.AddScoped<IPumpRoutineService, PumpRoutineService>();
+        services.AddScoped<IDaySheetService, DaySheetService>();
+#endif
         services.AddScoped<IEmployeeService, EmployeeService>();
 
         // Country-pluggable tax/fiscal compliance router + paper-form generators.
@@ -123,13 +131,17 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<INumberingService, NumberingService>();
         services.AddScoped<IPrescriptionService, PrescriptionService>();
         // AI prescription scanning — pluggable extraction provider + orchestration.
+#if REMOTE_SERVICES // defined by issue 22, which brings these services in
         services.AddHttpClient<IDocumentExtractionProvider, ClaudeDocumentExtractionProvider>();
+#endif
         services.AddScoped<IDocumentExtractionService, DocumentExtractionService>();
         services.AddScoped<IDistributionService, DistributionService>();
 
         // Unified Fuel Management
         services.AddScoped<IFuelDistributionService, FuelDistributionService>();
+#if FUEL_SERVICES // issue 7: the fuel distribution reports are not in the build yet
         services.AddScoped<IFuelDistributionReportService, FuelDistributionReportService>();
+#endif
         services.AddScoped<IDeliveryService, DeliveryService>();
 
 
@@ -157,11 +169,12 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IScreenLayoutService, ScreenLayoutService>();
         services.AddScoped<IQuotationService, QuotationService>();
         services.AddScoped<IInvoiceAmendService, InvoiceAmendService>();
-        services.AddScoped<IInvoiceAmendService, InvoiceAmendService>();
         services.AddScoped<IVatReportService, VatReportService>();
+#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<RetailPOS.Application.Services.IReportLibraryService, RetailPOS.Infrastructure.Services.Reports.ReportLibraryService>();
         services.AddScoped<RetailPOS.Application.Services.IReportStudioService, RetailPOS.Infrastructure.Services.ReportStudio.ReportStudioService>();
         services.AddScoped<RetailPOS.Application.Services.IBillingService, Services.Billing.BillingService>();
+#endif
         services.AddScoped<ICurrencyService, CurrencyService>();
         // A second ITaxComplianceProvider registration. Resolving a single ITaxComplianceProvider
         // returns this last one, the ZATCA-backed service. Resolving
@@ -174,6 +187,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IRolePermissionService, RolePermissionService>();
         services.AddScoped<IBackupService, BackupService>();
         services.AddScoped<IDataResetService, DataResetService>();
+        services.AddScoped<IRoleStudioService, RoleStudioService>();
+        services.AddScoped<IHealthCheckService, HealthCheckService>();
+        services.AddScoped<IMoneyTransferService, MoneyTransferService>();
 
         // Automatic backups
         AutomaticBackupRegistration.AddAutomaticBackups(services);
@@ -190,6 +206,15 @@ public static class InfrastructureServiceCollectionExtensions
         // Restaurant Services
         services.AddScoped<IRestaurantTableService, RestaurantTableService>();
         services.AddScoped<IRestaurantOrderService, RestaurantOrderService>();
+
+        // Pharmacy, clinic, lab and catering services
+        services.AddScoped<IPharmacyService, RetailPOS.Infrastructure.Services.Pharmacy.PharmacyService>();
+        services.AddScoped<IClinicService, ClinicService>();
+        services.AddScoped<IClinicalService, ClinicalService>();
+        services.AddScoped<ILabService, LabService>();
+        services.AddScoped<ICateringService, CateringService>();
+        services.AddScoped<IPartyLinkService, PartyLinkService>();
+        services.AddScoped<IProductUnitService, ProductUnitService>();
 
         // Purchase & Supplier Management Services
         services.AddScoped<ISupplierService, SupplierService>();

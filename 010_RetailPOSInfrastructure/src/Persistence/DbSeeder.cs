@@ -911,7 +911,7 @@ IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_ZatcaChainStates_Vat_Env' 
         // This counts every manual journal entry whatever its number, because the count is by
         // voucher type rather than by prefix.
         await Add("JournalVoucher", true, "JV-MAN-", NumberingResetPeriod.None, 5,
-            () => db.JournalEntries.CountAsync(j => j.VoucherType == VoucherType.Manual));
+            () => db.JournalEntries.CountAsync(j => j.IsManual));
         await Add("CustomerPaymentReceipt", true, "CRV-", NumberingResetPeriod.Monthly, 4,
             () => db.CustomerPayments.CountAsync(p => p.ReceiptNo.StartsWith($"CRV-{monthKey}-")));
         await Add("SupplierPaymentVoucher", true, "SPV-", NumberingResetPeriod.Monthly, 4,

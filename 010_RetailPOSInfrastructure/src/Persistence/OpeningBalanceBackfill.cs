@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Persistence;
 

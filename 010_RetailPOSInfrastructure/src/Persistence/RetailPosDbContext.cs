@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Domain.Interfaces;
 
 namespace RetailPOS.Infrastructure.Persistence;
 

@@ -382,5 +382,8 @@ public sealed class CopyReplica
     }
 }
 
+#if LEGACY_DUPLICATE
+// PullResult.cs and VerifyResult.cs hold these records; the client reads PullResult.ModelMismatch.
 public sealed record PullResult(int Applied, int Deleted, bool Wiped, bool VersionMismatch, long Cursor, string? Notice);
 public sealed record VerifyResult(int CheckedPages, int Repaired, int Removed);
+#endif

@@ -140,8 +140,8 @@ public class AuthService : IAuthService
         await TryAuditVendorLoginAsync(vendor.Username, valid, ct);
         return valid
             ? new LoginResponseDto(true, null, VendorUserId, vendor.DisplayName, VendorRoleName,
-                                   Guid.NewGuid().ToString("N"), null, IsTechnician: true, IsVendor: true,
-                                   IsTechnicianOwner: string.Equals(vendor.Username, VendorUsername,
+                                   Guid.NewGuid().ToString("N"), null, IsTechnician: true, IsVendorSuperAdmin: true,
+                                   IsPrimaryVendor: string.Equals(vendor.Username, VendorUsername,
                                        StringComparison.OrdinalIgnoreCase))
             // Same message as for any user, so a vendor username can't be confirmed.
             : new LoginResponseDto(false, "Invalid username or password.", null, null, null, null);
@@ -227,7 +227,7 @@ public class AuthService : IAuthService
             user.Role?.Name,
             deviceToken,
             shiftId,
-            SecurityWarning: defaultTechPw,   // privileged/technician account on its SHIPPED (default) code
+            UsingDefaultCredentials: defaultTechPw,   // privileged/technician account on its SHIPPED (default) code
             IsTechnician: IsTechnicianUsername(user.Username));
     }
 

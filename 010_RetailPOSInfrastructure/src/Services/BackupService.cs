@@ -328,12 +328,12 @@ public class BackupService : IBackupService
             IsRestorable: errors.Count == 0,
             Engine: engine,
             CreatedAt: createdAt,
-            SizeBytes: size,
-            SourceDatabase: sourceDb,
+            FileSizeBytes: size,
+            SourceDatabaseName: sourceDb,
             Errors: errors,
             Warnings: warnings,
-            Content: content,
-            Current: current);
+            BackupContent: content,
+            CurrentContent: current);
     }
 
     /// <summary>
@@ -745,10 +745,10 @@ public class BackupService : IBackupService
 
         return new RestoreResultDto(
             SafetyBackupPath: safety.FilePath,
-            RestoredAt: DateTime.Now,
+            CompletedAt: DateTime.Now,
             Message: "Restore complete. Your previous data was saved to " + safety.FilePath +
                      " in case you need to go back.",
-            RestartRecommended: true);
+            RestartRequired: true);
     }
 
     private static string RollbackNote(bool rolledBack, string safetyPath) => rolledBack

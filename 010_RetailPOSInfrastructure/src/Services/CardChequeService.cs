@@ -66,7 +66,7 @@ public class CardChequeService : ICardChequeService
         // Read-only projections: nothing here is tracked or written back.
         var rows = await _db.SalesInvoicePayments.AsNoTracking()
             .Where(p => p.Mode == PaymentMode.Card
-                     && p.SalesInvoice.Status == InvoiceStatus.Paid
+                     && p.SalesInvoice.Status == SalesInvoiceStatus.Completed
                      && p.SalesInvoice.InvoiceDate >= from.Date && p.SalesInvoice.InvoiceDate < end
                      && !settledParts.Contains(p.Id))
             .Select(p => new
@@ -84,7 +84,7 @@ public class CardChequeService : ICardChequeService
         // with none are read here, so no taking is listed twice.
         var soloRows = await _db.SalesInvoices.AsNoTracking()
             .Where(i => i.PaymentMode == PaymentMode.Card
-                     && i.Status == InvoiceStatus.Paid
+                     && i.Status == SalesInvoiceStatus.Completed
                      && i.InvoiceDate >= from.Date && i.InvoiceDate < end
                      && !i.Payments.Any()
                      && !settledInvoices.Contains(i.Id))
@@ -440,15 +440,16 @@ public class CardChequeService : ICardChequeService
         if (next == ChequeStatus.Bounced)
         {
             var result = await _vouchers.RecordAsync(new VoucherInputDto(
-                VoucherKind: c.Direction == "In" ? "Payment" : "Receipt",
-                PartyType: c.Direction == "In" ? "Customer" : "Supplier",
+                Direction: c.Direction == "In" ? "Payment" : "Receipt",
+                Kind: c.Direction == "In" ? "Customer" : "Supplier",
                 PartyId: c.PartyId,
                 Amount: c.Amount,
-                PaymentMethod: "Cheque",
+                PaymentMode: "Cheque",
                 MoneyAccountId: c.MoneyAccountId,
                 Date: date,
                 Reference: c.ChequeNo,
-                Notes: $"Bounced cheque {c.ChequeNo}".Trim()), ct);
+                Notes: $"Bounced cheque {c.ChequeNo}".Trim(),
+                TerminalId: null), ct);
 
             // Kept so the reversing voucher can be traced from the cheque.
             c.BounceVoucherNo = result.VoucherNo;

@@ -60,7 +60,7 @@ public partial class CateringService : ICateringService
 			// without one.
 			var money = await _db.ResolveMoneyAccountAsync(income,
 				income != PaymentMode.Cash ? moneyAccountId : null,
-				posAvailability: paymentMode is "Bank" or "Cheque", ct);
+				legacyBank: paymentMode is "Bank" or "Cheque", ct);
 			var expense = await _db.GetSystemAccountAsync(OutsideServicesAccountCode, ct);
 
 			// Outside services is debited and the money account credited with the same amount, so
@@ -206,6 +206,7 @@ public partial class CateringService : ICateringService
 	/// </summary>
 	private static string Money(decimal v) => v.ToString("0.##");
 
+#if LEGACY_DUPLICATE // another data model (closing allocations, material usages); GetResourcesAsync of CateringService.20.cs stands
 	public async Task<CateringResourcesDto> GetResourcesAsync(int eventId, CancellationToken ct = default)
 	{
 		var ev = await _db.CateringEvents.AsNoTracking().Include(e => e.Menu)
@@ -275,6 +276,7 @@ public partial class CateringService : ICateringService
 		var honey = Math.Round(target * 0.4m, 2);
 		return (materialHoney + honey, materialGhee + (target - honey), materialHoney + materialGhee + target);
 	}
+#endif
 
 	private sealed record Need(int ProductId, string Code, string Name, string Unit,
 		decimal CostPrice, decimal Quantity, List<string> Dishes);

@@ -11,7 +11,7 @@ namespace RetailPOS.Infrastructure.Services;
 public partial class CateringService : ICateringService
 {
     public async Task<CateringEventDto> CreateFinalBillAsync(
-        int eventId, int? shiftSessionId, int userId, CancellationToken ct)
+        int eventId, int userId, int? shiftSessionId, CancellationToken ct)
     {
         // Billing needs the sales service to produce the invoice; without it, fail with a clear message.
         if (_sales is null)
@@ -67,12 +67,13 @@ public partial class CateringService : ICateringService
 
             lines.Add(new SalesInvoiceLineInputDto(
                 ProductId: product.Id,
+                ProductBatchId: product.TracksBatches ? product.Batches.First().Id : null,
                 Qty: quantity,
-                BatchId: product.TrackBatch ? product.Batches[0].Id : null,
+                UnitId: product.SalesUnitId,
                 UnitPrice: unitPrice,
-                TaxPct: taxPct,
                 // The agreed quote already accounts for any discount, so nothing is knocked off.
-                DiscountAmount: 0));
+                DiscountPct: 0,
+                TaxPct: taxPct));
         }
 
         Add(MenuProductCode, pricing.MenuUnits, e.UnitPrice);

@@ -18,7 +18,7 @@ public partial class CateringService : ICateringService
             ?? throw new InvalidOperationException("Event not found.");
 
         var pr = await PriceAsync(e, ct);
-        var m = (await MoneyAsync([e.Id], ct)).GetValueOrDefault(e.Id);
+        var m = (await MoneyByEventAsync([e.Id], ct)).GetValueOrDefault(e.Id);
         // Id breaks ties between payments with the same PaidAt, so their order is stable.
         var payments = await _db.CateringPayments.AsNoTracking()
             .Where(p => p.EventId == eventId)
@@ -38,7 +38,7 @@ public partial class CateringService : ICateringService
         return new CateringAccountDto(
             e.Id, e.EventNo, e.Status.ToString(), pr.Total, await GetChargesAsync(eventId, ct), payments, m.Paid, m.Billed,
             Math.Max(0, billed - m.Paid), invoiced ? Math.Max(0, m.Paid - m.Billed) : Math.Max(0, m.Paid),
-            SalesInvoiceId: invoice?.Id, SalesInvoiceNo: invoice?.InvoiceNo, Tax: invoice?.TaxAmount,
+            InvoiceId: invoice?.Id, InvoiceNo: invoice?.InvoiceNo, InvoiceTax: invoice?.TaxAmount,
             CancellationInvoiceId: e.CancellationInvoiceId, CancellationInvoiceNo: e.CancellationInvoice?.InvoiceNo);
     }
 }

@@ -1,13 +1,9 @@
 using System.IO.Compression;
 using Microsoft.EntityFrameworkCore;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Interfaces;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -52,7 +48,7 @@ public partial class CateringService : ICateringService
             var busyOwnHall = events2.Where(x => x.EventDate == d).ToList();
             // Whether the own hall already has a booking on this date.
             var dateHasOwnHall = busyOwnHall.Any(x => x.Own);
-            var dayGuests = dayEvents.Sum(e => e.GuestCount);
+            var dayGuests = dayEvents.Sum(e => e.Guests);
             // A limit of zero or less turns that check off. The test is strictly greater, so with
             // MaxEventsPerDay 3, four events flag the day and three do not.
             var overCapacity = (settings.MaxEventsPerDay > 0 && dayEvents.Count > settings.MaxEventsPerDay)

@@ -11,7 +11,7 @@ public partial class CateringService : ICateringService
     /// The week is today plus six days, and the month runs from the 1st to its last day. Example:
     /// 15 Mar gives 15–21 Mar and 1–31 Mar.
     /// </summary>
-    public async Task<CateringDashboardDto> DashboardAsync(DateTime today, CancellationToken ct = default)
+    public async Task<CateringDashboardDto> GetDashboardAsync(DateTime today, CancellationToken ct = default)
     {
         var day = today.Date;
         var weekEnd = day.AddDays(6);

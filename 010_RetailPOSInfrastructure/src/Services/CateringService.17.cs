@@ -5,12 +5,12 @@ using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Domain.Pricing;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
 public partial class CateringService : ICateringService
 {
+#if LEGACY_DUPLICATE // another data model (hire item units and rates); GetHireItemsAsync of CateringService.8.cs stands
     public async Task<IReadOnlyList<CateringHireItemDto>> GetItemsAsync(bool includeInactive, CancellationToken ct = default)
     {
         var items = await _db.CateringHireItems.AsNoTracking()
@@ -30,12 +30,13 @@ public partial class CateringService : ICateringService
             i.HiringRate, i.OwnedQty, i.IsActive,
             outNow.GetValueOrDefault(i.Id))).ToList();
     }
+#endif
 
     /// <summary>
     /// Active, non-service products matching the search, capped at 500.
     /// </summary>
-    public async Task<IReadOnlyList<CateringProductOptionDto>> SearchProductsAsync(
-        string? search, CancellationToken ct = default)
+    public async Task<IReadOnlyList<CateringProductOptionDto>> GetIngredientProductsAsync(
+        string? search = null, CancellationToken ct = default)
     {
         var q = _db.Products.AsNoTracking().Where(p => p.IsActive && !p.IsService);
 

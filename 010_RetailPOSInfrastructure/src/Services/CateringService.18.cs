@@ -1,18 +1,15 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
-using RetailPOS.Application.Utilities;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Domain.Pricing;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
 public partial class CateringService : ICateringService
 {
-    public async Task<CateringProfitDto> ComputeProfitAsync(int eventId, CancellationToken ct = default)
+    public async Task<CateringProfitDto> GetProfitAsync(int eventId, CancellationToken ct = default)
     {
         // A missing event throws rather than returning zeros.
         var e = await _db.CateringEvents.AsNoTracking()
@@ -31,7 +28,7 @@ public partial class CateringService : ICateringService
             (e.SalesInvoice is { Status: SalesInvoiceStatus.Posted }
              || (e.Status != CateringEventStatus.Cancelled && e.SalesInvoiceId is null)
                 ? price.Total : 0)
-            + CancelFeeNetAsync(e.CancellationInvoice);
+            + BilledAmount(e.CancellationInvoice);
 
         // Ingredients: the event's issues.
         var issues = await _db.CateringIngredientIssues.AsNoTracking()
@@ -53,8 +50,8 @@ public partial class CateringService : ICateringService
             ingredients = Math.Round(needs.Values.Sum(n => n.Quantity * n.CostPrice), 2);
         }
 
-        var res = await ResourceCostsAsync(eventId, ct);
-        var total = ingredients + res.Labor + res.Utilities + res.CardFees;
+        var res = await GetEventCostTotalsAsync(eventId, ct);
+        var total = ingredients + res.StaffCost + res.OperatingCost + res.LossCost;
         var net = revenue - total;
         var guests = price.BillableGuests;
 
@@ -63,10 +60,10 @@ public partial class CateringService : ICateringService
         return new CateringProfitDto(
             e.Id, e.EventNo,
             revenue, ingredients, hasIssues,
-            res.Labor, res.Utilities, res.CardFees, total,
-            Net: net,
-            MarginPercent: revenue == 0 ? 0 : Math.Round(net / revenue * 100m, 1),
-            BillableGuests: guests,
-            NetPerGuest: guests == 0 ? 0 : Math.Round(net / guests, 2));
+            res.StaffCost, res.OperatingCost, res.LossCost, total,
+            Profit: net,
+            MarginPct: revenue == 0 ? 0 : Math.Round(net / revenue * 100m, 1),
+            Guests: guests,
+            ProfitPerGuest: guests == 0 ? 0 : Math.Round(net / guests, 2));
     }
 }

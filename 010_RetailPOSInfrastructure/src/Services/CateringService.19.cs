@@ -1,12 +1,8 @@
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Interfaces.Accounting;
-using RetailPOS.Application.Interfaces.Catering;
-using RetailPOS.Application.Interfaces.Production;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -14,7 +10,7 @@ namespace RetailPOS.Infrastructure.Services;
 public partial class CateringService : ICateringService
 {
     // ─── Purchase consolidation ─────────────────────────
-    public async Task<IReadOnlyList<CateringPurchaseLineDto>> GetPurchaseNeedsAsync(
+    public async Task<IReadOnlyList<CateringPurchaseLineDto>> GetPurchaseListAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
         // Time parts are dropped so the range bounds start at midnight.
@@ -42,7 +38,7 @@ public partial class CateringService : ICateringService
         }
 
         // Issued stock is summed over all events in the range, not per event.
-        var issued = await IssuedAsync(events.Select(e => e.Id).ToList(), ct);
+        var issued = await IngredientsOutAsync(events.Select(e => e.Id).ToList(), ct);
         var whIdx  = await MainWarehouseIdAsync(ct);
 
         var lines = new List<CateringPurchaseLineDto>();
@@ -62,6 +58,7 @@ public partial class CateringService : ICateringService
         return lines;
     }
 
+#if LEGACY_DUPLICATE // another data model; GetResourcesAsync of CateringService.20.cs stands
     public async Task<CateringResourcesDto> GetResourcesAsync(int eventId, CancellationToken ct = default)
     {
         // FirstAsync throws when no event has this id.
@@ -74,7 +71,7 @@ public partial class CateringService : ICateringService
                 s.CateringStaffRef!.DefaultDailyWage))
             .ToListAsync(ct);
 
-        var issued = await IssuedAsync(new List<int> { eventId }, ct);
+        var issued = await IngredientsOutAsync(new List<int> { eventId }, ct);
         var issues = await _db.CateringItemIssues.AsNoTracking()
             .Include(i => i.Product)
             .Where(i => i.CateringEventId == eventId)
@@ -111,4 +108,5 @@ public partial class CateringService : ICateringService
             staff, issueLines,
             vehicles, costs, checklist);
     }
+#endif
 }

@@ -262,12 +262,9 @@ public partial class CateringService : ICateringService
         }
 
         var id = await _customers.CreateAsync(new UpsertCustomerDto(
-            Code: "", Name: name.Trim(), CustomerType: "Regular", CompanyId: null,
-            Phone: cleanPhone, AlternatePhone: null, Address: Opt(address), City: null, Email: null,
-            OpeningBalance: 0, CreditLimit: 0, CreditDays: 0, IsTaxRegistered: false, IsActive: true,
-            TaxRegistrationNumber: null, CommercialRegistrationNumber: null, NationalAddress: null,
-            BuildingNumber: null, District: null, PostalCode: null,
-            DiscountPlanId: null), ct);
+            Code: "", Name: name.Trim(), CustomerType: "Regular", CustomerGroupId: null,
+            Phone: cleanPhone, Email: null, Address: Opt(address), City: null, CnicOrTaxNo: null,
+            CreditLimit: 0, OpeningBalance: 0, DiscountPct: 0, TaxExempt: false, IsActive: true), ct);
 
         var c = await _db.Customers.AsNoTracking().FirstAsync(x => x.Id == id, ct);
         // The balance is 0 because the client was just created with a zero opening balance. The

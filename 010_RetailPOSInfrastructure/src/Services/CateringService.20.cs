@@ -37,16 +37,16 @@ public partial class CateringService : ICateringService
             .OrderBy(i => i.Item.Category).ThenBy(i => i.Item.Name)
             .Select(i =>
             {
-                // Quantity still out. For example, 20 issued, 5 returned and 3 consumed leaves 12
-                // outstanding.
-                var outstanding = i.Quantity - i.ReturnedQty - i.ConsumedQty;
+                // Quantity still out. For example, 20 issued, 5 returned, 1 broken and 2 missing
+                // leaves 12 outstanding.
+                var outstanding = i.Issued - i.Returned - i.Broken - i.Missing;
                 // An item missing from the availability map is shown as 0 available rather than
                 // failing.
                 var available = free.TryGetValue(i.ItemId, out var f) ? f : 0m;
                 return new CateringItemIssueDto(
-                    i.Id, i.ItemId, i.Item.Name, i.Item.Category, i.Item.Unit, i.Item.WarehouseLocationId,
-                    i.Item.StockQty, i.Quantity, i.ReturnedQty, i.ConsumedQty, outstanding,
-                    available, i.Condition.ToString(), i.Notes, i.Costs);
+                    i.Id, i.ItemId, i.Item.Name, i.Item.Category, i.Planned, i.Issued, i.Returned,
+                    i.Broken, i.Missing, outstanding, i.ChargeToClient, i.ChargePerPiece,
+                    i.Item.ReplacementCost, available, i.IssuedAt, i.ReturnedAt, i.Notes);
             })
             .ToList();
 

@@ -16,6 +16,7 @@ public partial class CateringService : ICateringService
         await _db.Suppliers.AsNoTracking().Where(s => s.IsActive).OrderBy(s => s.Name)
             .Select(s => new CateringOptionDto(s.Id, s.Name)).ToListAsync(ct);
 
+#if LEGACY_DUPLICATE // another data model (staff mobile, payee, national id); GetStaffAsync of CateringService.8.cs stands
     public async Task<IReadOnlyList<CateringStaffDto>> GetStaffFullAsync(
         bool includeInactive = false, CancellationToken ct = default)
     {
@@ -28,7 +29,7 @@ public partial class CateringService : ICateringService
 
         // Per-staff unpaid wage (single aggregate query, not N+1).
         var unpaid = await _db.CateringEventStaff.AsNoTracking()
-            .Where(a => a.WagePaymentId == null && a.Event.Status != CateringStatus.Cancelled)
+            .Where(a => a.WagePaymentId == null && a.Event.Status != CateringEventStatus.Cancelled)
             .GroupBy(a => a.StaffId)
             .Select(g => new { StaffId = g.Key, Sum = g.Sum(a => a.Wage) })
             .ToDictionaryAsync(x => x.StaffId, x => x.Sum, ct);
@@ -39,6 +40,7 @@ public partial class CateringService : ICateringService
             s.Id, s.Name, s.Role, s.Mobile, s.PayeeName, s.NationalId, s.IsActive,
             unpaid.TryGetValue(s.Id, out var u) ? u : 0m)).ToList();
     }
+#endif
 
     /// <summary>
     /// Assignments with a zero or negative wage are left out here, though the total in
@@ -52,7 +54,7 @@ public partial class CateringService : ICateringService
         var q = _db.CateringEventStaff.AsNoTracking()
             .Where(a => a.WagePaymentId == null
                      && a.Wage > 0
-                     && a.Event.Status != CateringStatus.Cancelled);
+                     && a.Event.Status != CateringEventStatus.Cancelled);
         // A null staffId returns unpaid wages for every staff member, inactive ones included.
         if (staffId.HasValue)
             q = q.Where(a => a.StaffId == staffId.Value);

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services;
 

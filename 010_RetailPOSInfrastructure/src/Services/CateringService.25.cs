@@ -20,7 +20,7 @@ public partial class CateringService : ICateringService
     /// </summary>
     public async Task<CateringWagePaymentDto> PayWagesAsync(
         int staffId, IReadOnlyList<int>? assignmentIds, string paymentMode,
-        string? notes, int? moneyAccountId, CancellationToken ct = default)
+        int? moneyAccountId, string? notes, int userId, CancellationToken ct = default)
     {
         if (!VoucherModes.Contains(paymentMode))
             throw new InvalidOperationException("Pay by Cash or Bank.");

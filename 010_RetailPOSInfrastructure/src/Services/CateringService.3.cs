@@ -164,7 +164,7 @@ public partial class CateringService : ICateringService
 
         // Money seen on this event: what was paid and what it was billed for. The
         // balance line is what's left to chase.
-        var money = await MoneyAsync([e.Id], ct);
+        var money = await MoneyByEventAsync([e.Id], ct);
         var m = money.GetValueOrDefault(e.Id);
         // A billed or cancellation-invoiced event shows what it was invoiced for; a
         // cancelled one without a bill owes nothing; any other still shows what is due now.
@@ -281,7 +281,7 @@ public partial class CateringService : ICateringService
 
         // Money across the page: one grouped sum per set rather than a query per row.
         var ids = rows.Select(r => r.Id).ToList();
-        var money = await MoneyAsync(ids, ct);
+        var money = await MoneyByEventAsync(ids, ct);
         var charges = await OtherChargesAsync(ids, ct);
 
         return rows.Select(e =>

@@ -47,7 +47,7 @@ public partial class CateringService : ICateringService
             if (settings.MinAdvancePct > 0 && !canApprove)
             {
                 var price = await PriceAsync(e, ct);
-                var paid = (await MoneyAsync(new[] { e.Id }, ct)).GetValueOrDefault(e.Id).Paid;
+                var paid = (await MoneyByEventAsync(new[] { e.Id }, ct)).GetValueOrDefault(e.Id).Paid;
                 // For example, a total of 12,345.67 at 25% gives 3,086.4175, which rounds to
                 // 3,086.42.
                 var required = Math.Round(price.Total * settings.MinAdvancePct / 100m, 2, MidpointRounding.AwayFromZero);
@@ -142,7 +142,7 @@ public partial class CateringService : ICateringService
         CancellationToken ct = default)
     {
         var (e, count, needs) = await NeedsAsync(eventId, guests, ct);
-        var issued = await IssuedAsync(new[] { eventId }, ct);
+        var issued = await IngredientsOutAsync(new[] { eventId }, ct);
         var warehouse = await MainWarehouseIdAsync(ct);
 
         var lines = new List<CateringKitchenLineDto>();
@@ -192,7 +192,7 @@ public partial class CateringService : ICateringService
         if (info.Status == CateringEventStatus.Cancelled)
             throw new InvalidOperationException($"Event {info.EventNo} is cancelled.");
 
-        var issuedSoFar = await IssuedAsync(new[] { eventId }, ct);
+        var issuedSoFar = await IngredientsOutAsync(new[] { eventId }, ct);
 
         // A quantity taken back has to fit inside what was sent - more cannot be returned from the
         // kitchen than was ever sent to it.

@@ -42,6 +42,7 @@ public partial class CateringService : ICateringService
         return rows.ToDictionary(r => r.Id, r => r.Amt);
     }
 
+#if LEGACY_DUPLICATE // another data model (gross amounts, sale items); MoneyByEventAsync of CateringService.24.cs does the job
     /// <summary>
     /// Per event, the billed amount without tax is invoice SubTotal less credit-note SubTotal plus
     /// other charges. Example: invoice 1000, credit note 400 (gross 460, one tax line), charges 150
@@ -107,6 +108,7 @@ public partial class CateringService : ICateringService
             return new EventMoney(Round2(billed + other.GetValueOrDefault(e.Id)), Round2(refunded));
         });
     }
+#endif
 
     // ---------------------------------------------------------------- charges
 
@@ -114,7 +116,7 @@ public partial class CateringService : ICateringService
         await _db.CateringEventCharges.AsNoTracking()
             .Where(c => c.EventId == eventId)
             .OrderBy(c => c.Id)
-            .Select(c => new CateringChargeDto(c.Id, c.Kind, c.Description, c.Quantity, c.Rate, c.Amount))
+            .Select(c => new CateringChargeDto(c.Id, c.Kind, c.Description, c.Quantity, c.Rate, c.Amount, c.Source ?? ""))
             .ToListAsync(ct);
 
     /// <summary>
@@ -180,6 +182,7 @@ public partial class CateringService : ICateringService
 
     // ---------------------------------------------------------------- account
 
+#if LEGACY_DUPLICATE // another version; GetAccountAsync of CateringService.14.cs fills CateringAccountDto
     public async Task<CateringAccountDto> GetAccountAsync(int eventId, CancellationToken ct = default)
     {
         // The customer is loaded with the event because its name goes into the result.
@@ -220,6 +223,7 @@ public partial class CateringService : ICateringService
         return new CateringAccountDto(evt.Id, evt.EventNo, evt.Customer.Name, evt.SalesInvoiceId,
             billed, paid, refunded, balance, evt.Status, dtos, note);
     }
+#endif
 
     public async Task<CateringPaymentDto> ReceivePaymentAsync(
         ReceiveCateringPaymentDto dto, int userId, CancellationToken ct = default)
@@ -446,7 +450,7 @@ public partial class CateringService : ICateringService
         if (evt.SalesInvoiceId is null)
             return;
 
-        var account = (await MoneyAsync([evt.Id], ct)).GetValueOrDefault(evt.Id);
+        var account = (await MoneyByEventAsync([evt.Id], ct)).GetValueOrDefault(evt.Id);
         // The same tolerance as for refunds, so a rounding difference does not hold an event back
         // from Settled.
         var paidInFull = account.Paid >= account.Billed - 0.0001m;

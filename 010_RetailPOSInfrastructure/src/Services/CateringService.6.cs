@@ -187,7 +187,7 @@ public partial class CateringService : ICateringService
         }
 
         // Items sent out for the event must come back first.
-        var moved = await ItemsStillOutAsync(eventId, ct);
+        var moved = await OpenItemsAsync(eventId, ct);
         // A null result is treated like an empty list.
         if (moved is not null && moved.Count > 0)
         {

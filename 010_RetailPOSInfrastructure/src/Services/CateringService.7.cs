@@ -350,8 +350,8 @@ public partial class CateringService : ICateringService
             new[] { 3.5f, 1.2f, 1.4f, 1.4f, 1.4f, 1.4f, 3.5f },
             sheet.Lines.Select(l => (IReadOnlyList<string>)new[]
             {
-                l.Name, l.UnitName, ndq(l.Required), ndq(l.Issued), ndq(l.OnHand),
-                l.ToBuy > 0 ? ndq(l.ToBuy) : "-", string.Join(", ", l.Dishes),
+                l.Name, l.UnitName, Qty(l.Required), Qty(l.Issued), Qty(l.OnHand),
+                l.ToBuy > 0 ? Qty(l.ToBuy) : "-", string.Join(", ", l.Dishes),
             }).ToList(),
             new[] { 2, 3, 4, 5 },
             w.P("NoRecipes", "The dishes have no recipes yet - add them in Dishes & Recipes."));

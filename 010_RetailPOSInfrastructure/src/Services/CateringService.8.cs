@@ -11,6 +11,7 @@ public partial class CateringService : ICateringService
     /// <summary>
     /// The wages still owed, derived from the assignments on events that were held.
     /// </summary>
+#if LEGACY_DUPLICATE // another version; GetUnpaidWagesAsync of CateringService.21.cs fills CateringUnpaidWageDto
     public async Task<IReadOnlyList<CateringUnpaidWageDto>> GetUnpaidWagesAsync(
         int? staffId = null, CancellationToken ct = default)
     {
@@ -30,7 +31,9 @@ public partial class CateringService : ICateringService
             EventDate = a.Event.EventDate, Role = a.Role, Wage = a.Wage,
         }).ToList();
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model (money accounts, expense postings); PayWagesAsync of CateringService.25.cs stands
     /// <summary>
     /// Pay a person for some of their unpaid events, as ONE expense posting.
     /// 'Cash' draws the till, otherwise a bank wallet is credited. Payment is
@@ -134,7 +137,9 @@ public partial class CateringService : ICateringService
         return new() { StaffId = staffId, StaffName = staff.Name, Total = total,
                        PaymentMode = paymentMode, PaidAt = payment.PaidAt };
     }
+#endif
 
+#if LEGACY_DUPLICATE // another version; GetWagePaymentsAsync of CateringService.22.cs fills CateringWagePaymentDto
     public async Task<IReadOnlyList<CateringWagePaymentDto>> GetWagePaymentsAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -151,6 +156,7 @@ public partial class CateringService : ICateringService
                 Notes = p.Notes, PaidAt = p.PaidAt,
             }).ToListAsync(ct);
     }
+#endif
 
     /// <summary>Issued minus everything that came back, or was written off.</summary>
     private static decimal Outstanding(CateringItemIssue i)
@@ -163,12 +169,15 @@ public partial class CateringService : ICateringService
         var q = _db.CateringHireItems.IgnoreQueryFilters().AsNoTracking();
         if (!includeInactive) q = q.Where(x => x.IsActive);
         var rows = await q.OrderBy(x => x.Name).ToListAsync(ct);
-        return rows.Select(x => new CateringHireItemDto
-        {
-            Id = x.Id, Code = x.Code, Name = x.Name, Category = x.Category,
-            UnitId = x.UnitId, UnitName = x.Unit?.Name ?? "-",
-            Quantity = x.Quantity, DailyCost = x.DailyCost, IsActive = x.IsActive,
-        }).ToList();
+        // Out now: what open issues of live events still hold (issued less returned, broken, missing).
+        var outNow = await _db.CateringItemIssues.AsNoTracking()
+            .Where(i => i.CancelledAt == null && i.Event.Status != CateringEventStatus.Cancelled)
+            .GroupBy(i => i.ItemId)
+            .Select(g => new { g.Key, Out = g.Sum(i => i.Issued - i.Returned - i.Broken - i.Missing) })
+            .ToDictionaryAsync(x => x.Key, x => x.Out, ct);
+        return rows.Select(x => new CateringHireItemDto(
+            x.Id, x.Code, x.Name, x.NameLocal, x.Category, x.OwnedQty, x.ReplacementCost, x.IsActive,
+            Math.Max(0m, outNow.GetValueOrDefault(x.Id)))).ToList();
     }
 
     /// <summary>
@@ -206,6 +215,7 @@ public partial class CateringService : ICateringService
                           + " is still showing its safety check - it goes out today.");
         }
 
+#if LEGACY_DUPLICATE // another data model: hire agreements are a table this program does not have
         // an open hire agreement with no supplier to send an unreturned item to
         var open = await _db.CateringHireAgreements.AsNoTracking()
             .Where(h => h.IssuedAt != null && h.ReturnedAt == null
@@ -221,6 +231,7 @@ public partial class CateringService : ICateringService
                           + "nowhere is set to send an unreturned item.");
         }
 
+#endif
         return lines;
     }
 
@@ -239,8 +250,8 @@ public partial class CateringService : ICateringService
         }, new float[] { 3.5f, 1.2f, 1.4f, 1.4f, 1.4f, 2f, 3f }, lines.Select(l =>
             (IReadOnlyList<string>)new[]
             {
-                l.Name, l.UnitName, Ndr(l.Required - l.Issued), Ndr(l.OnHand),
-                Ndr(l.ToBuy), money(l.ToBuyCost), string.Join(", ", l.Events)
+                l.Name, l.UnitName, Qty(l.Required - l.Issued), Qty(l.OnHand),
+                Qty(l.ToBuy), money(l.ToBuyCost), string.Join(", ", l.Events)
             }).ToList(), new[] { 2, 3, 4, 5 },
             w.P("NothingToBuy", "Nothing to buy for this period."));
         var doc = new CateringPrintRenderer.Doc(
@@ -293,8 +304,8 @@ public partial class CateringService : ICateringService
                 (IReadOnlyList<string>)new[]
                 {
                     i.ItemName, w["Catering.ItemCategory." + i.Category, i.Category],
-                    N(i.Planned), N(i.Issued), i.ReturnedAt == null ? "" : N(i.Returned),
-                    i.Broken + i.Missing > 0 ? N(i.Broken + i.Missing) : ""
+                    Qty(i.Planned), Qty(i.Issued), i.ReturnedAt == null ? "" : Qty(i.Returned),
+                    i.Broken + i.Missing > 0 ? Qty(i.Broken + i.Missing) : ""
                 }).ToList(), new[] { 2, 3, 4, 5 }, w.P("NoItems", "No items planned.")),
             new(w.P("Vehicles", "Vehicles"), new[]
             {
@@ -369,6 +380,7 @@ public partial class CateringService : ICateringService
         await _db.SaveChangesAsync(ct);
     }
 
+#if LEGACY_DUPLICATE // another data model (item suppliers and staff); OpenItemsAsync of CateringService.23.cs does the job
     /// <summary>
     /// Every issued item of an event that is not yet fully accounted for, and
     /// who still has it - the venue inventory, a supplier, or a staff member.
@@ -405,11 +417,13 @@ public partial class CateringService : ICateringService
         }
         return out_;
     }
+#endif
 
     // ── event resources ──────────────────────────────────────────────────
     // The running costs of an event - the people, and the equipment that goes
     // out with it.
 
+#if LEGACY_DUPLICATE // another data model (equipment returns, daily costs); GetEventCostTotalsAsync of CateringService.26.cs does the job
     /// <summary>
     /// What an event's people, hired equipment and bought items cost, computed
     /// on the fly. Equipment with no daily cost is the venue's own and adds
@@ -471,6 +485,7 @@ public partial class CateringService : ICateringService
         }
         return (staffWage, hire, spend);
     }
+#endif
 
     // ── workers (the people) ─────────────────────────────────────────────
 
@@ -493,13 +508,9 @@ public partial class CateringService : ICateringService
             .ToListAsync(ct);
         var owed = owedRows.GroupBy(a => a.StaffId)
             .ToDictionary(g => g.Key, g => g.Sum(a => a.Wage));
-        return rows.Select(x => new CateringStaffDto
-        {
-            Id = x.Id, Code = x.Code, Name = x.Name, Role = x.Role, Phone = x.Phone,
-            DailyWage = x.DailyWage, Notes = x.Notes, IsActive = x.IsActive,
-            EventsWorked = count.GetValueOrDefault(x.Id),
-            WagesOwed = owed.GetValueOrDefault(x.Id),
-        }).ToList();
+        return rows.Select(x => new CateringStaffDto(
+            x.Id, x.Code, x.Name, x.Role, x.Phone, x.DailyWage, x.Notes, x.IsActive,
+            owed.GetValueOrDefault(x.Id))).ToList();
     }
 
     public async Task<int> SaveStaffAsync(UpsertCateringStaffDto dto, CancellationToken ct = default)

@@ -95,6 +95,7 @@ public partial class CateringService : ICateringService
 
     // ----- Venues 
 
+#if LEGACY_DUPLICATE // repeats GetVenuesAsync of CateringService.22.cs
     public async Task<IReadOnlyList<CateringVenueDto>> GetVenuesAsync(
         bool includeInactive = false, CancellationToken ct = default)
     {
@@ -104,6 +105,7 @@ public partial class CateringService : ICateringService
         return venues.Select(v => new CateringVenueDto(v.Id, v.Name, v.IsOwnHall,
             v.Capacity, v.Address, v.Phone, v.IsActive)).ToList();
     }
+#endif
 
     public async Task<int> SaveVenueAsync(UpsertCateringVenueDto dto, CancellationToken ct = default)
     {
@@ -209,6 +211,7 @@ public partial class CateringService : ICateringService
         return rows.Select(t => new CateringOptionDto(t.Id, $"{t.Name} ({t.Rate:0.##}%)")).ToList();
     }
 
+#if LEGACY_DUPLICATE // another data model (conversion units, stock quantity); CateringService.17.cs holds GetIngredientProductsAsync
     public async Task<IReadOnlyList<CateringProductOptionDto>> GetIngredientProductsAsync(
         string? search = null, CancellationToken ct = default)
     {
@@ -242,6 +245,7 @@ public partial class CateringService : ICateringService
             p.CostPrice,
             p.StockQuantity)).ToList();
     }
+#endif
 
     private static decimal DishCostPerHead(CateringDish d)
     {

@@ -127,8 +127,7 @@ public partial class ClinicService : IClinicService
         // Only the exact string "Cash" skips parsing. Enum.TryParse here is case-sensitive, so any
         // other text must name one of the listed non-cash modes or the call throws.
         if (paymentMode != "Cash")
-            if (!Enum.TryParse(paymentMode, out mode) || mode is not (PaymentMode.Bank or PaymentMode.Card or PaymentMode.Wallet
-                    or PaymentMode.BkashPayment or PaymentMode.NagadPayment))
+            if (!Enum.TryParse(paymentMode, out mode) || mode is not (PaymentMode.Bank or PaymentMode.Card or PaymentMode.Wallet))
                 throw new InvalidOperationException("Pay a doctor by Cash or Bank.");
 
         var from = fromDate.Date; var to = toDate.Date.AddDays(1);
@@ -169,7 +168,7 @@ public partial class ClinicService : IClinicService
             await _db.SaveChangesAsync(ct); // settlement id for the journal reference
 
             var expense = await _db.GetSystemAccountAsync(DoctorShareAccountCode, ct);
-            var pay = await _db.ResolveMoneyAccountAsync(mode, null, ct: ct);
+            var pay = await _db.ResolveMoneyAccountAsync(mode, null, false, ct);
             var journal = new JournalEntry
             {
                 VoucherNo = "JV-" + settlement.SettlementNo, VoucherType = VoucherType.Payment,

@@ -3,7 +3,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -15,6 +14,7 @@ public partial class ClinicService : IClinicService
     /// </summary>
     private static readonly string[] PatientPaymentModes = { "Cash", "Card", "Bank", "Wallet", "UpiQr", "Cheque" };
 
+#if LEGACY_DUPLICATE // another version (a services host the program lacks); GetSettlementsAsync of ClinicService.7.cs stands
     /// <summary>
     /// Leaving doctorId null returns settlements for all doctors in the range.
     /// </summary>
@@ -24,4 +24,5 @@ public partial class ClinicService : IClinicService
         var h = await GetRequiredServicesHostAsync();
         return await h.Clinic.GetSettlementsAsync(fromDate, toDate, doctorId, ct);
     }
+#endif
 }

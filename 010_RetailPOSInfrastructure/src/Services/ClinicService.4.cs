@@ -73,7 +73,7 @@ public partial class ClinicService : IClinicService
         if (warehouseId == 0) throw new InvalidOperationException("No warehouse exists - add one first.");
 
         var prepared = dto.Lines.Select(l => (Line: l, Service: services[l.ServiceId],
-            TaxPct: services[l.ServiceId].Product.TaxRate?.Percentage ?? 0m)).ToList();
+            TaxPct: services[l.ServiceId].Product.TaxRate?.Rate ?? 0m)).ToList();
 
         var (vatEnabled, currencyDp) = await PricingAsync(ct);
         var (subtotal, vat) = Totals(
@@ -95,17 +95,17 @@ public partial class ClinicService : IClinicService
             CustomerId: customerId,
             WarehouseId: warehouseId,
             ShiftSessionId: dto.ShiftSessionId,
-            UserId: dto.UserId,
-            InvoiceType: "Retail Price",
+            SalesPersonUserId: dto.UserId,
+            PriceType: "Retail Price",
             DiscountAmount: dto.DiscountAmount,
             PaymentMode: creditMode ? "Credit" : dto.PaymentMode,
-            PaidAmount: creditMode ? 0m : total,
+            AmountPaid: creditMode ? 0m : total,
             Notes: note,
             Lines: prepared.Select(l => new SalesInvoiceLineInputDto(
                 ProductId: l.Service.ProductId,
-                UnitId: null,
-                Quantity: l.Line.Quantity,
-                BaseUnitId: l.Service.Product.BaseUnitId,
+                ProductBatchId: null,
+                Qty: l.Line.Quantity,
+                UnitId: l.Service.Product.BaseUnitId,
                 UnitPrice: l.Line.UnitPrice,
                 DiscountPct: l.Line.DiscountPct,
                 TaxPct: l.TaxPct)).ToList(),

@@ -8,6 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class ClinicService : IClinicService
 {
+#if LEGACY_DUPLICATE // repeats GetDoctorsAsync of ClinicService.cs
     public async Task<IReadOnlyList<ClinicDoctorDto>> GetDoctorsAsync(bool includeInactive = false, CancellationToken ct = default)
     {
         return await _db.ClinicDoctors.AsNoTracking()
@@ -17,6 +18,7 @@ public partial class ClinicService : IClinicService
                 d.Phone, d.ConsultationFee, d.SharePct, d.IsActive))
             .ToListAsync(ct);
     }
+#endif
 
     public async Task<IReadOnlyList<ClinicDoctorSettlementDto>> GetSettlementsAsync(
         DateTime fromDate, DateTime toDate, int? doctorId = null, CancellationToken ct = default)
@@ -38,6 +40,7 @@ public partial class ClinicService : IClinicService
             .ToListAsync(ct);
     }
 
+#if LEGACY_DUPLICATE // another data model (ClinicMapping, visit customer)
     private async Task<List<ClinicVisitDto>> HydrateVisits(IQueryable<ClinicVisit> query, CancellationToken ct)
     {
         var list = await query.ToListAsync(ct);
@@ -48,6 +51,7 @@ public partial class ClinicService : IClinicService
         // Names come from one batched lookup. A visit whose customer isn't found gets "—".
         return list.Select(v => ClinicMapping.ToDto(v, names.GetValueOrDefault(v.CustomerId) ?? "—")).ToList();
     }
+#endif
 
     public async Task<IReadOnlyList<ClinicOptionDto>> GetPatientOptionsAsync(CancellationToken ct = default)
     {
@@ -60,6 +64,7 @@ public partial class ClinicService : IClinicService
             .ToListAsync(ct);
     }
 
+#if LEGACY_DUPLICATE // another version; GetDashboardAsync of ClinicService.6.cs fills the interface
     public async Task<ClinicDashboardDto> GetDashboardAsync(CancellationToken ct = default)
     {
         var now = Time.Now();
@@ -76,4 +81,5 @@ public partial class ClinicService : IClinicService
             await q.SumAsync(v => (decimal?)v.Paid, ct) ?? 0,
             await q.SumAsync(v => (decimal?)v.Balance, ct) ?? 0);
     }
+#endif
 }

@@ -3,7 +3,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.Interfaces;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -14,7 +13,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// </summary>
 public partial class ClinicService : IClinicService
 {
-    public async Task<int> CreateAsync(UpsertClinicServiceDto dto, int userId, CancellationToken ct = default)
+    public async Task<int> SaveServiceAsync(UpsertClinicServiceDto dto, int userId, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(dto.Name)) throw new InvalidOperationException("Enter the service name.");
         if (dto.Price < 0) throw new InvalidOperationException("The price cannot be negative.");

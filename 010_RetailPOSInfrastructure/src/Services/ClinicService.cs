@@ -296,6 +296,7 @@ public partial class ClinicService : IClinicService
         return TaxRatePolicy.ChooseDefaultRateId(rates);
     }
 
+#if LEGACY_DUPLICATE // another data model (ProductDto, IProductService.SaveAsync); SaveServiceAsync of ClinicService.9.cs stands
     public async Task<int> SaveServiceAsync(UpsertClinicServiceDto dto, int userId, CancellationToken ct = default)
     {
         // Only the main price is checked here. Panel prices of zero or less are dropped further
@@ -369,6 +370,7 @@ public partial class ClinicService : IClinicService
         await _db.SaveChangesAsync(ct);
         return item.Id;
     }
+#endif
 
     private async Task<(bool IncludeVat, int RateMode)> PricingAsync(CancellationToken ct)
     {

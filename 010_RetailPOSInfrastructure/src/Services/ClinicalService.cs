@@ -455,9 +455,9 @@ public class ClinicalService : IClinicalService
 
         var result = await _sales.CreateInvoiceAsync(new CreateSalesInvoiceDto(
             CustomerId: customerId, WarehouseId: warehouseId,
-            ShiftSessionId: dto.ShiftSessionId, UserId: dto.UserId,
-            SaleType: "Retail Price", DiscountAmount: 0,
-            PaymentMode: credit ? "Credit" : dto.PaymentMode, PaidAmount: credit ? 0 : net,
+            ShiftSessionId: dto.ShiftSessionId, SalesPersonUserId: dto.UserId,
+            PriceType: "Retail Price", DiscountAmount: 0,
+            PaymentMode: credit ? "Credit" : dto.PaymentMode, AmountPaid: credit ? 0 : net,
             Notes: notes, Lines: inputs,
             MoneyAccountId: credit ? null : dto.MoneyAccountId,
             Pharmacy: new PharmacySaleInfoDto(PatientId: rx.PatientId, DoctorId: rx.DoctorId,

@@ -50,12 +50,12 @@ public class CustomerService : ICustomerService
                 Head = c.ParentCustomer != null ? c.ParentCustomer.Name : null,
                 Group = c.CustomerGroup != null ? c.CustomerGroup.Name : null,
                 LastAmount = _db.SalesInvoices
-                    .Where(s => s.CustomerId == c.Id && s.Status == InvoiceStatus.Completed)
+                    .Where(s => s.CustomerId == c.Id && s.Status == SalesInvoiceStatus.Completed)
                     .OrderByDescending(s => s.InvoiceDate).ThenByDescending(s => s.Id)
                     .Select(s => (decimal?)s.NetTotal)
                     .FirstOrDefault(),
                 LastDate = _db.SalesInvoices
-                    .Where(s => s.CustomerId == c.Id && s.Status == InvoiceStatus.Completed)
+                    .Where(s => s.CustomerId == c.Id && s.Status == SalesInvoiceStatus.Completed)
                     .OrderByDescending(s => s.InvoiceDate).ThenByDescending(s => s.Id)
                     .Select(s => (DateTime?)s.InvoiceDate)
                     .FirstOrDefault()
@@ -93,7 +93,7 @@ public class CustomerService : ICustomerService
         // totals come back, and the ContainsKey checks below drop the ones not asked for.
         var ids = customers.Count <= 500 ? customers.Select(c => c.Id).ToList() : null;
 
-        var sales = _db.SalesInvoices.AsNoTracking().Where(s => s.Status == InvoiceStatus.Completed);
+        var sales = _db.SalesInvoices.AsNoTracking().Where(s => s.Status == SalesInvoiceStatus.Completed);
         if (ids != null) sales = sales.Where(s => ids.Contains(s.CustomerId));
         var billed = await sales.GroupBy(s => s.CustomerId)
             .Select(g => new { CustomerId = g.Key,
@@ -114,7 +114,7 @@ public class CustomerService : ICustomerService
 
         // Approved credit notes against the account reduce what is owed.
         var returns = _db.SalesReturns.AsNoTracking()
-            .Where(r => r.RefundMode == RefundMode.Credit && r.ApprovalStatus == ReturnApprovalStatus.Approved);
+            .Where(r => r.RefundMode == RefundMode.Credit && r.ApprovalStatus == ApprovalStatus.Approved);
         if (ids != null) returns = returns.Where(r => ids.Contains(r.CustomerId));
         var refunds = await returns
             .GroupBy(r => r.CustomerId)
@@ -305,7 +305,7 @@ public class CustomerService : ICustomerService
         if (customer == null) return 0m;
 
         var sales = await _db.SalesInvoices.AsNoTracking()
-            .Where(s => s.CustomerId == customerId && s.Status == InvoiceStatus.Completed)
+            .Where(s => s.CustomerId == customerId && s.Status == SalesInvoiceStatus.Completed)
             .Select(s => new { s.NetTotal, Paid = s.AmountPaid - s.ChangeGiven })
             .ToListAsync(ct);
         var salesTotal = sales.Sum(s => s.NetTotal - s.Paid);
@@ -316,7 +316,7 @@ public class CustomerService : ICustomerService
 
         var returnsTotal = await _db.SalesReturns.AsNoTracking()
             .Where(r => r.CustomerId == customerId && r.RefundMode == RefundMode.Credit
-                        && r.ApprovalStatus == ReturnApprovalStatus.Approved)
+                        && r.ApprovalStatus == ApprovalStatus.Approved)
             .SumAsync(r => (decimal?)r.RefundAmount, ct) ?? 0m;
 
         return customer.OpeningBalance + salesTotal - paymentsTotal - returnsTotal;
@@ -328,7 +328,7 @@ public class CustomerService : ICustomerService
         if (customer == null) return null;
 
         var invoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(s => s.CustomerId == customerId && s.Status == InvoiceStatus.Completed)
+            .Where(s => s.CustomerId == customerId && s.Status == SalesInvoiceStatus.Completed)
             .OrderBy(s => s.InvoiceDate)
             .Select(s => new { s.InvoiceDate, s.InvoiceNo, s.NetTotal, Kept = s.AmountPaid - s.ChangeGiven })
             .ToListAsync(ct);
@@ -449,7 +449,7 @@ public class CustomerService : ICustomerService
             var journal = new JournalEntry
             {
                 VoucherNo = "JV-" + receiptNo,
-                VoucherType = VoucherType.CashReceipt,
+                VoucherType = VoucherType.Receipt,
                 EntryDate = paymentDate,
                 Description = "Customer payment received - " + customer.Name,
                 ReferenceNo = receiptNo,
@@ -513,7 +513,7 @@ public class CustomerService : ICustomerService
                 _db.JournalEntries.Add(new JournalEntry
                 {
                     VoucherNo = "JV-" + payment.ReceiptNo,
-                    VoucherType = VoucherType.CashReceipt,
+                    VoucherType = VoucherType.Receipt,
                     EntryDate = payment.PaymentDate,
                     Description = "Customer payment received",
                     ReferenceNo = payment.ReceiptNo,
@@ -591,5 +591,19 @@ public class CustomerService : ICustomerService
             .Select(p => new CustomerPaymentDto(
                 p.Id, p.ReceiptNo, p.Amount, p.PaymentMode.ToString(), p.Reference, p.PaymentDate, p.SlipNo, p.Notes, p.MoneyAccountId))
             .ToListAsync(ct);
+    }
+
+    /// <summary>
+    /// The panel accounts (insurers, companies) that can be billed: active customers registered
+    /// as an active panel, by name. Id is the customer's id.
+    /// </summary>
+    internal static async Task<List<(int Id, string Name)>> ActivePanelsAsync(RetailPosDbContext db, CancellationToken ct)
+    {
+        var rows = await db.PharmacyPanels.AsNoTracking()
+            .Where(p => p.IsActive && p.Customer.IsActive)
+            .OrderBy(p => p.Customer.Name)
+            .Select(p => new { p.CustomerId, p.Customer.Name })
+            .ToListAsync(ct);
+        return rows.Select(r => (r.CustomerId, r.Name)).Distinct().ToList();
     }
 }

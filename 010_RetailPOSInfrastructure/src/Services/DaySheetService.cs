@@ -156,11 +156,11 @@ public class DaySheetService : IDaySheetService
             foreach (var s in sheet.Slips)
                 await _fuel.RecordNozzleCreditSaleAsync(new CreateNozzleCreditSaleDto(
                     shift.Id, s.ProductId, s.CreditVehicleId, s.Liters, s.Rate, sheet.AttendantUserId,
-                    sheet.OpenedAt.Date, s.SlipNo, LinkToNozzle: false, AllowBackdate: true, UseSuppliedLiters: true), ct);
+                    sheet.OpenedAt.Date, s.SlipNo), ct);
 
             foreach (var u in sheet.OwnUses)
                 await _ops.RecordOwnUseAsync(new CreateOwnUseDto(
-                    shift.Id, u.ProductId, u.Liters, u.IssuedTo, sheet.AttendantUserId, null, When: entryAt), ct);
+                    shift.Id, u.ProductId, u.Liters, u.IssuedTo, sheet.AttendantUserId, null, At: entryAt), ct);
 
             // Dips sit one minute before the close, own use two and vouchers three, so all fall
             // inside the shift. A window of three minutes or less puts some of them at or before

@@ -175,7 +175,7 @@ public class DeliveryService : IDeliveryService
                 delivery.SalesInvoice!.CustomerId,
                 dto.AmountCollected,
                 string.IsNullOrWhiteSpace(dto.PaymentMode) ? "Cash" : dto.PaymentMode!,
-                description: "Collected on delivery of " + delivery.SalesInvoice.InvoiceNo,
+                reference: "Collected on delivery of " + delivery.SalesInvoice.InvoiceNo,
                 paymentDate: DateTime.UtcNow,
                 ct: ct);
         }
@@ -341,10 +341,9 @@ public class DeliveryService : IDeliveryService
                         delivery.SalesInvoice!.CustomerId,
                         collected,
                         string.IsNullOrWhiteSpace(collectionPaymentMode) ? "Cash" : collectionPaymentMode!,
-                        description: "Collected on delivery of " + delivery.SalesInvoice.InvoiceNo,
+                        reference: "Collected on delivery of " + delivery.SalesInvoice.InvoiceNo,
                         paymentDate: DateTime.UtcNow,
                         terminalId: terminalId,
-                        deviceId: null,
                         ct: ct);
                 }
 

@@ -3,6 +3,7 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Infrastructure.Persistence;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -242,18 +243,14 @@ public class DistributionService : IDistributionService
             CustomerId: order.CustomerId,
             WarehouseId: warehouseId,
             ShiftSessionId: shiftSessionId,
-            OrderBookerId: order.OrderBookerId,
-            PriceTier: "Retail Price",
+            // The order booker is an employee; the sale is made by the user of the approving shift.
+            SalesPersonUserId: await _db.ShiftSessions.Where(s => s.Id == shiftSessionId).Select(s => s.UserId).FirstOrDefaultAsync(ct),
+            PriceType: "Retail Price",
             DiscountAmount: 0m,
             PaymentMode: "Credit",
-            PaidAmount: 0m,
-            Note: $"Converted from booked order #{order.Id}",
-            Lines: order.Lines.Select(l => new SalesInvoiceLineInputDto(l.ProductId, null, l.Qty, l.UnitId, l.UnitPrice, 0m, 0m, false)).ToList(),
-            IsSchemeGift: false,
-            IsReturn: false,
-            IsCounterSale: false,
-            null,
-            MarkApproved: true);
+            AmountPaid: 0m,
+            Notes: $"Converted from booked order #{order.Id}",
+            Lines: order.Lines.Select(l => new SalesInvoiceLineInputDto(l.ProductId, null, l.Qty, l.UnitId, l.UnitPrice, 0m, 0m, false)).ToList());
 
         // The invoice is created before the order's status is saved. If that save fails, the
         // invoice still exists while the order stays Pending.
@@ -320,8 +317,8 @@ public class DistributionService : IDistributionService
             o.SalesInvoice?.InvoiceNo,
             lines.Sum(l => l.LineTotal),
             lines,
-            CreditLimit: o.Customer?.CreditLimit ?? 0,
-            OutstandingBalance: balance);
+            OutletCreditLimit: o.Customer?.CreditLimit ?? 0,
+            OutletCurrentBalance: balance);
     }
     public async Task<IReadOnlyList<RouteSalesReportLineDto>> GetRouteSalesReportAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -336,7 +333,7 @@ public class DistributionService : IDistributionService
         // Only approved invoices for outlets that have a route are counted. Sales are grouped
         // under the customer's current route, not the route at the time of the sale.
         var salesByRoute = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Status == SalesInvoiceStatus.Approved && i.InvoiceDate >= fromDate && i.InvoiceDate < toDateInclusive && i.Customer.RouteId != null)
+            .Where(i => i.Status == SalesInvoiceStatus.Completed && i.InvoiceDate >= fromDate && i.InvoiceDate < toDateInclusive && i.Customer.RouteId != null)
             .GroupBy(i => i.Customer.RouteId!.Value)
             .Select(g => new { RouteId = g.Key, Count = g.Count(), Total = g.Sum(i => i.NetTotal) })
             .ToDictionaryAsync(g => g.RouteId, g => g, ct);
@@ -387,7 +384,7 @@ public class DistributionService : IDistributionService
         var toDateInclusive = toDate.Date.AddDays(1);
         // Outlets with no approved sales in the range do not appear at all in this report.
         var rows = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Status == SalesInvoiceStatus.Approved && i.InvoiceDate >= fromDate && i.InvoiceDate < toDateInclusive && i.Customer.RouteId != null)
+            .Where(i => i.Status == SalesInvoiceStatus.Completed && i.InvoiceDate >= fromDate && i.InvoiceDate < toDateInclusive && i.Customer.RouteId != null)
             .GroupBy(i => new { i.CustomerId, Name = i.Customer.Name, RouteName = i.Customer.Route!.Name })
             .Select(g => new OutletSalesReportLineDto(g.Key.CustomerId, g.Key.Name, g.Key.RouteName, g.Count(), g.Sum(i => i.NetTotal)))
             .ToListAsync(ct);

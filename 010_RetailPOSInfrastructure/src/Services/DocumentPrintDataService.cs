@@ -210,7 +210,7 @@ public class DocumentPrintDataService : IDocumentPrintDataService
 
         // The supplier's list balance: opening + invoices − payments − credited returns.
         var invs = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.SupplierId == supplierId && i.Status != PurchaseInvoiceStatus.Void && i.InvoiceDate < end)
+            .Where(i => i.SupplierId == supplierId && i.Status != PurchaseInvoiceStatus.Voided && i.InvoiceDate < end)
             .Select(i => new { i.InvoiceDate, i.InvoiceNo, i.TotalAmount, i.PaidAmount })
             .ToListAsync(ct);
         var pays = await _db.SupplierPayments.AsNoTracking()

@@ -370,7 +370,7 @@ public class EmployeeService : IEmployeeService
         _db.JournalEntries.Add(new JournalEntry
         {
             VoucherNo = $"SAL-{salary.PeriodYear}-{salary.PeriodMonth:D2}-{salary.EmployeeId}",
-            VoucherType = VoucherType.Expense,
+            VoucherType = VoucherType.Payment,
             EntryDate = dto.PaidDate,
             Description = $"Salary payment - {employee.FullName} ({salary.PeriodMonth}/{salary.PeriodYear})",
             ReferenceNo = $"EMP-{employee.Code}",
@@ -464,7 +464,7 @@ public class EmployeeService : IEmployeeService
         if (entry is null)
             _db.JournalEntries.Add(new JournalEntry
             {
-                VoucherNo = SalaryJournalNo(salary), VoucherType = VoucherType.Expense,
+                VoucherNo = SalaryJournalNo(salary), VoucherType = VoucherType.Payment,
                 EntryDate = dto.PaidDate, Description = description, ReferenceNo = $"EMP-{employee.Code}",
                 Lines = lines,
             });

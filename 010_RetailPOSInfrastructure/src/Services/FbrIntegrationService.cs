@@ -21,19 +21,24 @@ namespace RetailPOS.Infrastructure.Services
         private const string SandboxUrl = "https://esp.fbr.gov.pk:8244/DigitalInvoicing/v1/PostInvoiceData_v1";
         private const string ProductionUrl = "https://gw.fbr.gov.pk/pdi/v1/api/DigitalInvoicing/PostInvoiceData_v1";
 
+        /// <summary>Settings key: a root that replaces FBR's own host in both addresses (empty = FBR's).</summary>
+        public const string BaseUrlSettingKey = "Fbr.BaseUrl";
+
         private readonly RetailPosDbContext _db;
         private readonly HttpClient _http;
         private readonly ITaxComplianceModuleService _moduleService;
+        private readonly ISystemSettingsService _settings;
 
         private const int ClaimSeconds = 45;
 
         public string ProviderCode => "FBR";
 
-        public FbrIntegrationService(RetailPosDbContext db, HttpClient http, ITaxComplianceModuleService moduleService)
+        public FbrIntegrationService(RetailPosDbContext db, HttpClient http, ITaxComplianceModuleService moduleService, ISystemSettingsService settings)
         {
             _db = db;
             _http = http;
             _moduleService = moduleService;
+            _settings = settings;
             // Setting Timeout on the injected client affects every request this instance sends
             // through it, not just the connection test.
             _http.Timeout = TimeSpan.FromSeconds(10);
@@ -91,7 +96,7 @@ namespace RetailPOS.Infrastructure.Services
                 // An unreadable stored token throws here and is caught below, returning false
                 // rather than failing the caller.
                 var token = SecretProtector.Unprotect(settings.SecurityToken, "FBR security token");
-                var url = settings.IsSandbox ? SandboxUrl : ProductionUrl;
+                var url = await EndpointAsync(settings.IsSandbox, ct);
                 using var request = new HttpRequestMessage(HttpMethod.Post, url);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 request.Content = JsonContent.Create(new { bPosID = settings.BPosId, reason = 0, items = Array.Empty<object>() });
@@ -219,7 +224,7 @@ namespace RetailPOS.Infrastructure.Services
             // later fiscally voided are added here to flag them for manual reconciliation.
             var grand = await _db.FbrInvoiceSubmissions.AsNoTracking()
                 .Where(s => s.Status == FbrSubmissionStatus.Submitted)
-                .Join(_db.SalesInvoices.AsNoTracking().Where(i => i.Status == SalesInvoiceStatus.VoidedFiscal),
+                .Join(_db.SalesInvoices.AsNoTracking().Where(i => i.Status == SalesInvoiceStatus.Voided),
                       s => s.SalesInvoiceId, i => i.Id,
                       (s, i) => new FbrSubmissionQueueItemDto(s.Id, s.SalesInvoiceId, i.InvoiceNo, "Submitted (invoice since voided - reconcile with FBR manually)", s.FbrInvoiceNumber, s.SubmittedAt, s.ErrorMessage, s.RetryCount))
                 .ToListAsync(ct);

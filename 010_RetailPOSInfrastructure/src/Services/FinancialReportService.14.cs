@@ -11,7 +11,7 @@ public partial class FinancialReportService : IFinancialReportService
     /// Builds the shift's cash documents in fixed sections plus its completed sales by payment
     /// mode. Throws KeyNotFoundException when the shift id does not exist.
     /// </summary>
-    public async Task<ShiftDocs> GetShiftDocsAsync(int shiftId, CancellationToken ct = default)
+    private async Task<ShiftDocs> GetShiftDocsAsync(int shiftId, CancellationToken ct = default)
     {
         var shift = await _db.ShiftSessions.AsNoTracking()
             .Include(s => s.Terminal)

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services
 {

@@ -4,8 +4,6 @@ using RetailPOS.Application.Services;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.ValueObjects;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 

@@ -2,9 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.Interfaces;
-using RetailPOS.Infrastructure.Data;
-using RetailPOS.Infrastructure.Helpers;
 using RetailPOS.Infrastructure.Services.Reports;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -122,7 +119,7 @@ public partial class FinancialReportService : IFinancialReportService
         var tree = await GetStatementTreeAsync(kind, fromDate, toDate, scopeId, ct);
         var entries = new Dictionary<string, StatementEntriesPageDto>();
 
-        if (pattern == StatementPrintPattern.Detailed)
+        if (pattern == StatementPrintPattern.CompleteDetails)
         {
             // Nodes with children contribute their children, so only one level below the group is
             // flattened.

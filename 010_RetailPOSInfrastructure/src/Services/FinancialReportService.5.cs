@@ -3,7 +3,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -49,7 +48,7 @@ public partial class FinancialReportService : IFinancialReportService
         return new StatementEntriesPageDto(key, signed.Count, skip, page);
     }
 
-    public async Task<List<PartyBalance>> GetPartyBalancesAsync(DateTime asOf, CancellationToken ct = default)
+    private async Task<List<PartyBalance>> GetPartyBalancesAsync(DateTime asOf, CancellationToken ct = default)
     {
         var custRows = await _db.JournalEntryLines.AsNoTracking()
             .Where(l => l.CustomerId != null && l.JournalEntry.EntryDate <= asOf)

@@ -1,13 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
 public partial class FinancialReportService : IFinancialReportService
 {
-    public async Task<List<PartyBalance>> GetBuyersBalanceAsync(DateTime asOf, CancellationToken ct = default)
+    private async Task<List<PartyBalance>> GetBuyersBalanceAsync(DateTime asOf, CancellationToken ct = default)
     {
         // Customer outstanding = OpeningBalance + sales − (invoice receipts + advances) − returns.
         var end = asOf.Date.AddDays(1);

@@ -17,6 +17,7 @@ public partial class FinancialReportService : IFinancialReportService
         _db = db;
     }
 
+#if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of .13/.11, which read the journal of this model
     public async Task<ProfitAndLossDto> GetProfitAndLossAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
         // AcMode 1 is a debit and 2 is a credit; rows with AcMode 0 or below are never counted.
@@ -65,6 +66,7 @@ public partial class FinancialReportService : IFinancialReportService
 
         return BuildProfitAndLoss(fromDate, toDate, result);
     }
+#endif
 
     public async Task<BalanceSheetDto> GetBalanceSheetAsync(DateTime asOfDate, CancellationToken ct = default)
     {
@@ -224,6 +226,7 @@ public partial class FinancialReportService : IFinancialReportService
         return new BalanceSheetCore(assets, liabilities, equity, totalAssets, totalLiabilities, totalEquity, retainedEarnings, isBalanced);
     }
 
+#if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of .13/.11, which read the journal of this model
     public async Task<TrialBalanceDto> GetTrialBalanceAsync(DateTime asOfDate, CancellationToken ct = default)
     {
 
@@ -276,6 +279,7 @@ public partial class FinancialReportService : IFinancialReportService
 
         return new TrialBalanceDto(asOfDate, rows);
     }
+#endif
 
     public async Task<CashFlowStatementDto> GetCashFlowStatementAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {

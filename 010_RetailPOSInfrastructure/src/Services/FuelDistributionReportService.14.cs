@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 

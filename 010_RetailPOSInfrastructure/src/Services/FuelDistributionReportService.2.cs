@@ -1,7 +1,6 @@
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailPOS.Infrastructure.Services;

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Constants;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 

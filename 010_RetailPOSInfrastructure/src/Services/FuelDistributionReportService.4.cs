@@ -1,6 +1,4 @@
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Interfaces.Repositories;
-using RetailPOS.Application.Interfaces.Services;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using Microsoft.EntityFrameworkCore;

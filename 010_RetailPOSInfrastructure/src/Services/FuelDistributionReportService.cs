@@ -229,6 +229,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         }).ToList();
     }
 
+#if LEGACY_DUPLICATE // other version (trip checkpoints); FuelDistributionReportService.7.cs is built
     /// <summary>Trips and fuel each driver moved, plus the anomalies the module already
     /// records - shortage, gap, dipstick checks that disagree with what was pumped.</summary>
     public async Task<IReadOnlyList<FuelDriverPerformanceLineDto>> GetDriverPerformanceAsync(
@@ -285,6 +286,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .OrderByDescending(l => l.LitersPumped)
             .ToList();
     }
+#endif
 
     /// <summary>Product movement - loaded vs. sold vs. shortage/excess. One row per product
     /// that actually moved anything in the period, with the product's cost price.</summary>
@@ -511,6 +513,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .ToList();
     }
 
+#if LEGACY_DUPLICATE // other version; FuelDistributionReportService.10.cs fills FuelReconciliationLineDto
     /// <summary>Per tanker: what was lifted vs. what was sold vs. what its current stock
     /// shows, and the period's posted gap and shortage adjustments.</summary>
     public async Task<IReadOnlyList<FuelReconciliationLineDto>> GetReconciliationAsync(
@@ -560,6 +563,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             adjustments.Where(a => a.TankerId == t.Id && a.Kind == FuelAdjustmentKind.Shortage).Sum(a => a.Liters)
         )).ToList();
     }
+#endif
 
     /// <summary>One row per customer that bought fuel in the period - delivered liters and
     /// amount, what was collected, and the customer's balance.</summary>

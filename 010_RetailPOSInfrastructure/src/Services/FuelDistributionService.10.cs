@@ -9,7 +9,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// <inheritdoc cref="IFuelDistributionService"/>
 public partial class FuelDistributionService : IFuelDistributionService
 {
-    public async Task<FuelAdjustmentDto> RecordAsync(RecordFuelAdjustmentDto dto, FuelAdjustmentKind kind,
+    public async Task<FuelAdjustmentDto> RecordAdjustmentLockedAsync(RecordFuelAdjustmentDto dto, FuelAdjustmentKind kind,
         CancellationToken ct = default)
     {
         // Repeating a request with the same key returns the first result instead of recording the

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
@@ -56,5 +57,46 @@ public partial class FuelDistributionService : IFuelDistributionService
             r.DecisionNote,
             r.DeliveryNo,
             documentNo);
+    }
+
+    /// <summary>
+    /// Projects the given adjustments to their display records, newest query order kept, with
+    /// the numbers of the linked delivery and stock documents looked up once per kind.
+    /// </summary>
+    private async Task<IReadOnlyList<FuelAdjustmentDto>> QueryAdjustments(IQueryable<FuelTripAdjustment> query, CancellationToken ct)
+    {
+        var rows = await query.AsNoTracking()
+            .Select(a => new
+            {
+                a.Id, a.AdjustmentNo, a.CreatedAt, a.FuelTripId, TripNo = a.FuelTrip!.TripNo,
+                TankerName = a.FuelTrip.Tanker != null ? a.FuelTrip.Tanker.Name : null,
+                a.ProductId, ProductName = a.Product != null ? a.Product.Name : "",
+                a.Kind, a.Status, a.QuantityLiters, a.ExpectedLiters, a.MeasuredLiters, a.WithinTolerance,
+                a.Reason, a.Notes, a.DecisionNote, a.FuelDeliveryId,
+                a.StockAdjustmentId, a.PurchaseReturnId, a.StockTransferId,
+            })
+            .ToListAsync(ct);
+
+        var deliveryIds = rows.Where(r => r.FuelDeliveryId != null).Select(r => r.FuelDeliveryId!.Value).Distinct().ToList();
+        var deliveryNos = await _db.FuelDeliveries.AsNoTracking().Where(d => deliveryIds.Contains(d.Id))
+            .ToDictionaryAsync(d => d.Id, d => d.DeliveryNo, ct);
+        var adjustmentIds = rows.Where(r => r.StockAdjustmentId != null).Select(r => r.StockAdjustmentId!.Value).Distinct().ToList();
+        var adjustmentNos = await _db.StockAdjustments.AsNoTracking().Where(s => adjustmentIds.Contains(s.Id))
+            .ToDictionaryAsync(s => s.Id, s => s.AdjustmentNo, ct);
+        var returnIds = rows.Where(r => r.PurchaseReturnId != null).Select(r => r.PurchaseReturnId!.Value).Distinct().ToList();
+        var returnNos = await _db.PurchaseReturns.AsNoTracking().Where(s => returnIds.Contains(s.Id))
+            .ToDictionaryAsync(s => s.Id, s => s.ReturnNo, ct);
+        var transferIds = rows.Where(r => r.StockTransferId != null).Select(r => r.StockTransferId!.Value).Distinct().ToList();
+        var transferNos = await _db.StockTransfers.AsNoTracking().Where(s => transferIds.Contains(s.Id))
+            .ToDictionaryAsync(s => s.Id, s => s.TransferNo, ct);
+
+        return rows.Select(r => ToAdjustmentDto(new AdjustmentRow(
+                r.Id, r.AdjustmentNo, r.CreatedAt, r.FuelTripId, r.TripNo, r.TankerName,
+                r.ProductId, r.ProductName, r.Kind, r.Status, r.QuantityLiters, r.ExpectedLiters, r.MeasuredLiters,
+                r.WithinTolerance, r.Reason, r.Notes, r.DecisionNote,
+                r.FuelDeliveryId is int did ? deliveryNos.GetValueOrDefault(did) : null,
+                r.StockAdjustmentId, r.PurchaseReturnId, r.StockTransferId),
+            adjustmentNos, returnNos, transferNos))
+            .ToList();
     }
 }

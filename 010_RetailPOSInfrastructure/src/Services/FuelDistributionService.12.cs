@@ -2,16 +2,15 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
 public partial class FuelDistributionService : IFuelDistributionService
 {
-    public async Task<Dictionary<(int FuelTripId, int ProductId), Balance>> GetTripBalancesAsync(
+    public async Task<Dictionary<(int TripId, int ProductId), Balance>> ComputeBalancesAsync(
         IReadOnlyCollection<int> tripIds, CancellationToken ct = default)
     {
-        var result = new Dictionary<(int FuelTripId, int ProductId), Balance>();
+        var result = new Dictionary<(int TripId, int ProductId), Balance>();
         // Returns without querying the database when no trips are given.
         if (tripIds.Count == 0) return result;
 

@@ -7,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FuelDistributionService : IFuelDistributionService
 {
-    public async Task<UpsertTankerDto> NormalizeAsync(UpsertTankerDto dto, Tanker? existing, CancellationToken ct = default)
+    public async Task<UpsertTankerDto> FillTankerDefaultsAsync(UpsertTankerDto dto, Tanker? existing, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(dto.Code))
         {
@@ -35,7 +35,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         return dto;
     }
 
-    public async Task<IReadOnlyList<FuelPartyOptionDto>> GetSuppliersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelPartyOptionDto>> GetDepotsAsync(CancellationToken ct = default)
         => await _db.Suppliers.AsNoTracking()
             .Where(s => s.IsActive)
             .OrderBy(s => s.Name)
@@ -55,7 +55,7 @@ public partial class FuelDistributionService : IFuelDistributionService
             .ToList();
     }
 
-    public async Task<IReadOnlyList<FuelProductOptionDto>> GetPrintableProductsAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelProductOptionDto>> GetFuelProductsAsync(CancellationToken ct = default)
     {
         var products = await _db.Products.AsNoTracking()
             .Include(p => p.TaxRate)
@@ -75,9 +75,9 @@ public partial class FuelDistributionService : IFuelDistributionService
                 p.Code,
                 p.Name,
                 p.SalePrice,
-                includeVat,
                 p.CostPrice,
-                p.Tax))
+                p.Tax,
+                includeVat))
             .ToList();
     }
 }

@@ -3,7 +3,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -27,7 +26,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         return new FuelStationContextDto(customerId, balance, credit, last?.Rate, last?.DeliveredAt);
     }
 
-    public async Task<IReadOnlyList<FuelPartyOptionDto>> GetActiveCustomersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelPartyOptionDto>> GetStationsAsync(CancellationToken ct = default)
     {
         return await _db.Customers.AsNoTracking()
             .Where(c => c.IsActive)
@@ -36,7 +35,7 @@ public partial class FuelDistributionService : IFuelDistributionService
             .ToListAsync(ct);
     }
 
-    public async Task<IReadOnlyList<FuelWarehouseOptionDto>> GetWarehouseOptionsAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelWarehouseOptionDto>> GetStorageWarehousesAsync(CancellationToken ct = default)
     {
         // IgnoreQueryFilters makes every tanker's warehouse count as linked, including tankers a
         // global filter would hide.

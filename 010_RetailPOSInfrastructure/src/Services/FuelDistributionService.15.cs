@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Common;
@@ -11,6 +10,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FuelDistributionService : IFuelDistributionService
 {
+#if LEGACY_DUPLICATE // other TankerDto shape (descriptions, balance lists); the mapping below fills TankerDto
     /// <summary>
     /// Builds one TankerDto per tanker, in the order given. Only trips that are neither Delivered
     /// nor Cancelled count as active, and balances come only from those trips, so a tanker with no
@@ -53,8 +53,43 @@ public partial class FuelDistributionService : IFuelDistributionService
                 }).ToList(),
         }).ToList();
     }
+#endif
 
-    public async Task<IReadOnlyList<FuelTripListItemDto>> GetTripListAsync(FuelReportFilterDto filter, CancellationToken ct = default)
+    /// <summary>
+    /// Builds one TankerDto per tanker, in the order given. The active trip is the tanker's trip
+    /// that is neither closed nor cancelled; the litres on board are what that trip still holds.
+    /// </summary>
+    private async Task<IReadOnlyList<TankerDto>> MapTankersAsync(List<Tanker> tankers, CancellationToken ct = default)
+    {
+        var ids = tankers.Select(t => t.Id).ToList();
+        var activeTrips = (await _db.FuelTrips.AsNoTracking()
+                .Where(t => ids.Contains(t.TankerId))
+                .Select(t => new { t.Id, t.TripNo, t.TankerId, t.Status })
+                .ToListAsync(ct))
+            .Where(t => IsActive(t.Status))
+            .ToList();
+        var balances = await ComputeBalancesAsync(activeTrips.Select(t => t.Id).ToList(), ct);
+        var productNames = await ProductNamesAsync(
+            tankers.SelectMany(t => t.Compartments).Where(c => c.ProductId != null).Select(c => c.ProductId!.Value), ct);
+
+        return tankers.Select(t =>
+        {
+            var trip = activeTrips.FirstOrDefault(x => x.TankerId == t.Id);
+            var onBoard = trip is null ? 0m : balances.Where(b => b.Key.TripId == trip.Id).Sum(b => b.Value.Remaining);
+            return new TankerDto(
+                t.Id, t.Code, t.Name, t.RegistrationNo, t.VehicleType, t.CapacityLiters, t.AllowMixedProducts,
+                t.Ownership.ToString(), t.Status.ToString(),
+                t.DriverEmployeeId, t.Driver?.FullName, t.AssistantEmployeeId, t.Assistant?.FullName,
+                t.WarehouseId, t.Notes, t.IsActive,
+                t.Compartments.OrderBy(c => c.CompartmentNo)
+                    .Select(c => new TankerCompartmentDto(c.Id, c.CompartmentNo, c.CapacityLiters, c.ProductId,
+                        c.ProductId is int pid ? productNames.GetValueOrDefault(pid) : null))
+                    .ToList(),
+                trip?.Id, trip?.TripNo, onBoard);
+        }).ToList();
+    }
+
+    public async Task<IReadOnlyList<FuelTripListItemDto>> GetTripsAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         // The range covers whole days. FromDate is cut to midnight and ToDate is moved to the next
         // midnight, so the upper bound is exclusive. A report for 1st to 3rd includes every trip
@@ -82,6 +117,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         var ids = await q.OrderByDescending(t => t.LoadedAt).Take(1000).Select(t => t.Id).ToListAsync(ct);
         return await MapTripListAsync(ids, ct);
     }
+#if LEGACY_DUPLICATE // other data model (account mappings, POS invoices); FuelDistributionService.8.cs is built
     /// <summary>
     /// Records one tanker load: the trip with its loads, a received purchase order under the
     /// supplier's reference, and one posted purchase invoice, all saved together at the end. Every
@@ -417,4 +453,5 @@ public partial class FuelDistributionService : IFuelDistributionService
             return await GetTripAsync(trip.Id, ct);
         }, ct);
     }
+#endif
 }

@@ -78,6 +78,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         return await MapTripListAsync(ids, ct);
     }
 
+#if LEGACY_DUPLICATE // other filter model (From/To/StationId); the trip list of FuelDistributionService.15.cs reads FuelReportFilterDto
     public async Task<IReadOnlyList<FuelTripListItemDto>> GetTripsAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var query = _db.FuelTrips.AsNoTracking().AsQueryable();
@@ -99,6 +100,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         var ids = await query.OrderByDescending(t => t.LoadedAt).Select(t => t.Id).ToListAsync(ct);
         return await MapTripListAsync(ids, ct);
     }
+#endif
 
     private async Task<IReadOnlyList<FuelTripListItemDto>> MapTripListAsync(List<int> ids, CancellationToken ct)
     {
@@ -130,10 +132,11 @@ public partial class FuelDistributionService : IFuelDistributionService
                     .ToList();
 
                 return new FuelTripListItemDto(
-                    t.Id, t.TripNo, t.Status.ToString(), t.LoadedAt, t.DispatchedAt, t.CompletedAt,
-                    t.Tanker?.Name, t.Driver?.FullName, t.Supplier?.Name, t.PurchaseInvoice?.InvoiceNo, t.SupplierInvoiceNo,
-                    t.Loads.Sum(l => (decimal?)l.QuantityLiters) ?? 0, TripDeliveredLiters(t), TripRemainingLiters(t),
-                    TripLoadCost(t), t.Deliveries.Count(d => d.Status == FuelDeliveryStatus.Confirmed), tripBalances);
+                    t.Id, t.TripNo, t.LoadedAt, t.Status.ToString(),
+                    t.TankerId, t.Tanker?.Name ?? "", t.Tanker?.RegistrationNo ?? "", t.Tanker?.CapacityLiters ?? 0,
+                    t.Driver?.FullName ?? "", t.Supplier?.Name ?? "", t.PurchaseInvoice?.InvoiceNo ?? "",
+                    t.Loads.Sum(l => (decimal?)l.QuantityLiters) ?? 0, tripBalances.Sum(b => b.DeliveredLiters),
+                    tripBalances.Sum(b => b.RemainingLiters), t.CompletedAt);
             })
             .ToList();
     }
@@ -158,7 +161,7 @@ public partial class FuelDistributionService : IFuelDistributionService
                 b.Value.Returned, b.Value.Transferred, b.Value.Remaining, b.Value.Available, b.Value.Rate))
             .ToList();
 
-        var deliveries = await QueryDeliveries(_db.FuelDeliveries.Where(d => d.FuelTripId == id), ct);
+        var deliveries = await ProjectDeliveriesAsync(_db.FuelDeliveries.Where(d => d.FuelTripId == id), ct);
         var adjustments = await QueryAdjustments(_db.FuelTripAdjustments.Where(a => a.FuelTripId == id), ct);
 
         return new FuelTripDetailDto(

@@ -3,7 +3,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.Exceptions;
 using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -68,6 +67,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         }, ct);
     }
 
+#if LEGACY_DUPLICATE // forwards to a locked body that no file holds; FuelDistributionService.8.cs is built
     /// <summary>
     /// Checks that need no database run before taking the lock, so bad input fails fast. A
     /// non-blank request key is required, and the locked step gets it unchanged.
@@ -97,11 +97,14 @@ public partial class FuelDistributionService : IFuelDistributionService
             throw new InvalidOperationException("Unknown payment method \"" + dto.PaymentMode + "\".");
         return await LockedAsync(() => CreateDeliveryLockedAsync(dto, ct), ct);
     }
+#endif
 
+#if LEGACY_DUPLICATE // forwards to a locked body that no file holds; FuelDistributionService.9.cs is built
     public Task<FuelDeliveryDto> ConfirmDeliveryAsync(int deliveryId, int shiftSessionId, int userId, CancellationToken ct = default)
     {
         return LockedAsync(() => ConfirmDeliveryLockedAsync(deliveryId, shiftSessionId, userId, ct), ct);
     }
+#endif
 
     /// <summary>
     /// Finish the confirmation: the delivery's link to its invoice, and — when the
@@ -272,12 +275,13 @@ public partial class FuelDistributionService : IFuelDistributionService
         if (!string.IsNullOrWhiteSpace(filter.TripStatus) && Enum.TryParse<FuelTripStatus>(filter.TripStatus, out var status))
             query = query.Where(d => d.FuelTrip.Status == status);
         // At most 2,000 deliveries are returned, newest Id first.
-        return await QueryDeliveries(query.OrderByDescending(d => d.Id).Take(2000), ct);
+        return await ProjectDeliveriesAsync(query.OrderByDescending(d => d.Id).Take(2000), ct);
     }
 
     private async Task<FuelDeliveryDto> GetDeliveryAsync(int id, CancellationToken ct) =>
-        (await QueryDeliveries(_db.FuelDeliveries.Where(d => d.Id == id), ct)).Single();
+        (await ProjectDeliveriesAsync(_db.FuelDeliveries.Where(d => d.Id == id), ct)).Single();
 
+#if LEGACY_DUPLICATE // other data model (customer vehicles, payment methods); ProjectDeliveriesAsync in FuelDistributionService.18.cs fills FuelDeliveryDto
     private static async Task<IReadOnlyList<FuelDeliveryDto>> QueryDeliveries(IQueryable<FuelDelivery> query, CancellationToken ct) =>
         await query.Select(d => new FuelDeliveryDto(
             d.Id, d.DeliveryNo, d.FuelTripId, d.FuelTrip.TripNo, d.FuelTrip.Status, d.ProductId, d.Product.Name,
@@ -300,6 +304,7 @@ public partial class FuelDistributionService : IFuelDistributionService
             d.DeliveredAt, d.ConfirmedAt, d.ConfirmedByUserId,
             d.ConfirmedByUserId == null ? null : d.ConfirmedByUser!.Username,
             d.ReversalReason, d.ReversedAt, d.ReversedByUserId, d.Remarks)).ToListAsync(ct);
+#endif
 
     // ---- adjustments: shortage / return --------------------------------------
 

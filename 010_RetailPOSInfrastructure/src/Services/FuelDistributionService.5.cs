@@ -255,7 +255,7 @@ public partial class FuelDistributionService : IFuelDistributionService
             .FirstOrDefaultAsync(ct);
     }
 
-    private sealed class Balance
+    public sealed class Balance
     {
         public decimal Loaded;
         public decimal Delivered;

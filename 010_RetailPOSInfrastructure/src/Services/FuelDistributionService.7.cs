@@ -11,8 +11,8 @@ public partial class FuelDistributionService : IFuelDistributionService
     /// Creates a loading trip for a tanker and books its purchase invoice in the same transaction.
     /// A repeated RequestKey returns the trip already stored instead of creating a second one.
     /// </summary>
-    public async Task<FuelTripDetailDto> CreateTripWithLoadsAsync(
-        CreateFuelLoadingTripDto dto,
+    public async Task<FuelTripDetailDto> LoadTankerAsync(
+        LoadTankerDto dto,
         CancellationToken ct = default)
     {
         var existing = await _db.FuelTrips.AsNoTracking()
@@ -102,18 +102,18 @@ public partial class FuelDistributionService : IFuelDistributionService
             var invoice = await _purchases.CreateInvoiceAsync(new CreatePurchaseInvoiceDto(
                 SupplierId: supplier.Id,
                 WarehouseId: tanker.WarehouseId,
-                SupplierInvoiceNo: supplierInvoiceNo,
+                ReferenceNo: supplierInvoiceNo,
                 OtherCharges: dto.OtherCharges,
-                AmountPaid: dto.AmountPaid,
+                PaidAmount: dto.AmountPaid,
                 Notes: reference,
                 PurchaseOrderId: null,
                 Lines: dto.Lines.Select(l => new PurchaseInvoiceLineInputDto(
-                    l.ProductId, l.QuantityLiters, l.PurchaseRate)).ToList(),
+                    l.ProductId, products[l.ProductId].BaseUnitId, l.QuantityLiters, l.PurchaseRate, l.DiscountPct, l.TaxPct)).ToList(),
                 InvoiceDate: loadedAt,
                 TerminalId: dto.TerminalId,
                 PaymentMode: Enum.Parse<RetailPOS.Domain.Enums.PaymentMode>(dto.PaymentMode),
                 MoneyAccountId: dto.MoneyAccountId,
-                Payments: null), ct);
+                PaymentParts: null), ct);
 
             var trip = new FuelTrip
             {

@@ -9,6 +9,7 @@ public partial class FuelDistributionService : IFuelDistributionService
 {
     // ---- Load a tanker ---------------------------------------------------
 
+#if LEGACY_DUPLICATE // other version of the load (driver user, Loads list); FuelDistributionService.7.cs takes LoadTankerDto
     public async Task<FuelTripDetailDto> LoadTankerAsync(LoadTankerDto dto, CancellationToken ct = default)
     {
         var tanker = await _db.Tankers.Include(t => t.Compartments)
@@ -101,12 +102,13 @@ public partial class FuelDistributionService : IFuelDistributionService
         // assumed to be found.
         return (await GetTripAsync(trip.Id, ct))!;
     }
+#endif
 
     // ---- Deliver fuel from a trip to a customer ---------------------------
 
     public async Task<FuelDeliveryDto> CreateDeliveryAsync(CreateFuelDeliveryDto dto, CancellationToken ct = default)
     {
-        return await RunAsync(async () =>
+        return await LockedAsync(async () =>
         {
             // A repeated request with the same key gets back the delivery it already created.
             var existing = await _db.FuelDeliveries.AsNoTracking()

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -46,11 +45,11 @@ public partial class FuelDistributionService : IFuelDistributionService
             CustomerId: delivery.CustomerId,
             WarehouseId: trip.Tanker.WarehouseId,     // no stock move, but the receipt carries a printer
             ShiftSessionId: shiftSessionId,
-            UserId: userId,
+            SalesPersonUserId: userId,
             PriceType: "Retail Price",
             DiscountAmount: delivery.DiscountAmount,
-            SettlementType: paid ? "Split" : "Credit",
-            CashReceived: paid ? delivery.AmountReceived : 0m,
+            PaymentMode: paid ? "Split" : "Credit",
+            AmountPaid: paid ? delivery.AmountReceived : 0m,
             Notes: note,
             Lines: new[]
             {

@@ -291,7 +291,7 @@ public partial class FuelDistributionService : IFuelDistributionService
     {
         var tankers = await _db.Tankers.AsNoTracking()
             .Include(t => t.Driver).Include(t => t.Assistant)
-            .Include(t => t.Compartments).ThenInclude(c => c.Product)
+            .Include(t => t.Compartments)
             .Where(t => includeInactive || t.IsActive)
             .OrderBy(t => t.Code)
             .ToListAsync(ct);
@@ -303,7 +303,7 @@ public partial class FuelDistributionService : IFuelDistributionService
     {
         var t = await _db.Tankers.AsNoTracking()
             .Include(t => t.Driver).Include(t => t.Assistant)
-            .Include(t => t.Compartments).ThenInclude(c => c.Product)
+            .Include(t => t.Compartments)
             .FirstOrDefaultAsync(t => t.Id == id, ct);
         // MapTankersAsync is given a one-element list, so its single result is read at index 0.
         return t is null ? null : (await MapTankersAsync(new List<Tanker> { t }, ct))[0];

@@ -4,13 +4,12 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.Interfaces;
 
 namespace RetailPOS.Infrastructure.Services;
 
 public partial class FuelStationService : IFuelStationService
 {
-    public async Task<IReadOnlyList<FuelGainLossReportLineDto>> GetGainLossReportAsync(
+    public async Task<IReadOnlyList<FuelGainLossReportLineDto>> GetFuelGainLossReportAsync(
         DateTime fromDate,
         DateTime toDate,
         CancellationToken ct = default)
@@ -44,8 +43,8 @@ public partial class FuelStationService : IFuelStationService
             var inPeriod = tankEntries.Where(e => e.TransactionDate >= fromDate.Date && e.TransactionDate < toDateInclusive).ToList();
             // Sale entries reduce stock, so the sum is negated to report sold litres as a positive
             // figure.
-            decimal soldLiters = -inPeriod.Where(e => e.ReferenceType == StockReferenceType.SalePosted || e.ReferenceType == StockReferenceType.PumpReading).Sum(e => e.QuantityChangeBaseUnit);
-            decimal gainLossAdj = inPeriod.Where(e => e.ReferenceType == StockReferenceType.StockCountPosted || e.ReferenceType == StockReferenceType.AdjustmentPosted).Sum(e => e.QuantityChangeBaseUnit);
+            decimal soldLiters = -inPeriod.Where(e => e.ReferenceType == StockReferenceType.SaleInvoice || e.ReferenceType == StockReferenceType.SaleVoid).Sum(e => e.QuantityChangeBaseUnit);
+            decimal gainLossAdj = inPeriod.Where(e => e.ReferenceType == StockReferenceType.StockCountVariance || e.ReferenceType == StockReferenceType.StockAdjustment).Sum(e => e.QuantityChangeBaseUnit);
             // Receipts are the residual: every in-period movement that is not a sale or an
             // adjustment, so any other reference type counts here. Example: total -300,
             // adjustments -20, sold 500 gives -300 + 20 + 500 = 220.
@@ -76,9 +75,9 @@ public partial class FuelStationService : IFuelStationService
                 poolName,
                 first.Product?.Name ?? string.Empty,
                 openingLiters,
-                gainLossAdj,
-                soldLiters,
                 receivedLiters,
+                soldLiters,
+                gainLossAdj,
                 closingLiters,
                 physicalInDip,
                 lastDipAt,

@@ -3,7 +3,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -19,6 +18,7 @@ public partial class FuelStationService : IFuelStationService
             .OrderByDescending(p => p.EffectiveFrom).ThenByDescending(p => p.Id)
             .Select(p => new FuelPriceDto(p.Id, p.ProductId, p.Product.Name, p.PricePerLiter, p.EffectiveFrom)).ToListAsync(ct);
 
+#if LEGACY_DUPLICATE // other version; the one in FuelStationService.12.cs fills FuelSalesReportLineDto
     /// <summary>
     /// The range is half-open: fromDate is included, toDate is excluded, for both readings and
     /// sales.
@@ -62,4 +62,5 @@ public partial class FuelStationService : IFuelStationService
         // Products with the highest pump cash come first.
         return list.OrderByDescending(x => x.NozzleRevenue).ToList();
     }
+#endif
 }

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services;
 public partial class FuelStationService : IFuelStationService
@@ -23,7 +23,7 @@ public partial class FuelStationService : IFuelStationService
         var readingsFromInvoices = await _db.NozzleShiftReadings
             .AsNoTracking()
             .Join(_db.SalesInvoices.AsNoTracking(), r => r.SalesInvoiceId, i => (int?)i.Id, (r, i) => new { r, i })
-            .Where(x => x.i.Status == InvoiceStatus.Posted && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toDateInclusive)
+            .Where(x => x.i.Status == SalesInvoiceStatus.Completed && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toDateInclusive)
             .Select(x => x.r)
             .Include(r => r.Nozzle).ThenInclude(n => n.Pump)
             .Include(r => r.Nozzle).ThenInclude(n => n.Tank).ThenInclude(t => t.Product)
@@ -46,7 +46,7 @@ public partial class FuelStationService : IFuelStationService
         var creditReport = await _db.NozzleCreditSales
             .AsNoTracking()
             .Join(_db.SalesInvoices.AsNoTracking(), s => s.SalesInvoiceId, i => (int?)i.Id, (s, i) => new { s, i })
-            .Where(x => x.i.Status == InvoiceStatus.Posted && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toDateInclusive)
+            .Where(x => x.i.Status == SalesInvoiceStatus.Completed && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toDateInclusive)
             .Select(x => x.s)
             .Include(s => s.Product)
             .GroupBy(s => s.Product.Name)
@@ -63,6 +63,7 @@ public partial class FuelStationService : IFuelStationService
         return carwashReport.Concat(creditReport).OrderBy(l => l.PumpName).ThenBy(l => l.NozzleNumber).ToList();
     }
 
+#if LEGACY_DUPLICATE // other version; FuelStationService.13.cs builds the DTO in its order
     /// <summary>
     /// Totals are summed from the same rows returned, so an empty shift yields zero litres and zero
     /// amount.
@@ -75,4 +76,5 @@ public partial class FuelStationService : IFuelStationService
             rows.Sum(x => x.Amount),
             rows);
     }
+#endif
 }

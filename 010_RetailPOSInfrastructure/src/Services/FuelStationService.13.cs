@@ -2,7 +2,6 @@ using System.Data;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Exceptions;
 using RetailPOS.Application.Interfaces;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
@@ -16,7 +15,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// </summary>
 public partial class FuelStationService : IFuelStationService
 {
-    public async Task<NozzleCreditSaleShiftSummaryDto> GetNozzleCreditSaleShiftSummaryAsync(int shiftSessionId, CancellationToken ct = default)
+    public async Task<NozzleCreditSaleShiftSummaryDto> GetNozzleCreditSalesForShiftAsync(int shiftSessionId, CancellationToken ct = default)
     {
         // Newest entries come first. Because the query ends in a Select projection, EF Core
         // ignores the Include calls; the joins come from the navigations used inside Select.
@@ -48,7 +47,7 @@ public partial class FuelStationService : IFuelStationService
             creditSales.Sum(s => s.Amount));
     }
 
-    public async Task<NozzleShiftReadingDto?> GetOpenNozzleReadingAsync(int nozzleId, CancellationToken ct = default)
+    public async Task<NozzleShiftReadingDto?> GetOpenReadingForNozzleAsync(int nozzleId, CancellationToken ct = default)
     {
         // Only readings without a closing value count as open. If a nozzle has more than one, the
         // one with the highest Id wins. The Includes are needed here because whole entities are
@@ -108,7 +107,7 @@ public partial class FuelStationService : IFuelStationService
 
     public async Task<bool> HasOpenShiftAsync(CancellationToken ct = default)
     {
-        return await _shiftCycleService.HasOpenShiftAsync(ct);
+        return await _db.ShiftSessions.AnyAsync(s => s.Status == ShiftStatus.Open, ct);
     }
 
 }

@@ -5,7 +5,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using ZatcaPhase2.Core;
 
 namespace RetailPOS.Infrastructure.Services;
 

@@ -12,8 +12,9 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FuelStationService : IFuelStationService
 {
-    public async Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, IReadOnlyList<PaymentPartDto> nonCashParts, CancellationToken ct = default)
+    public async Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto>? nonCashParts = null)
     {
+        nonCashParts ??= [];
         // No sale counts as dispensed fuel unless the meter actually moved (closing > opening) -
         // a reading the attendant saved but the pump never worked on doesn't have liters behind it.
         var readings = await _db.NozzleShiftReadings

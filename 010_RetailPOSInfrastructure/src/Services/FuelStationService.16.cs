@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 using ErpCustomer = RetailPOS.Domain.Entities.Customer;
 
 namespace RetailPOS.Infrastructure.Services;

@@ -13,7 +13,7 @@ public partial class FuelStationService : IFuelStationService
     /// Throws when it would be exceeded. A <see cref="Customer"/> with a zero/negative
     /// <see cref="Customer.CreditLimit"/> means unlimited, and is skipped.
     /// </summary>
-    private async Task CheckCreditLimitAsync(int creditVehicleId, decimal newAmount, CancellationToken ct)
+    private async Task ValidateFleetCreditLimitAsync(int creditVehicleId, decimal newAmount, CancellationToken ct)
     {
         var customer = await _db.CreditVehicles.AsNoTracking()
             .Where(v => v.Id == creditVehicleId)
@@ -30,7 +30,7 @@ public partial class FuelStationService : IFuelStationService
         // second time alongside the balance.
         var pendingFuel = await _db.NozzleCreditSales.AsNoTracking()
             .Where(s => s.SalesInvoiceId == null && s.CreditVehicle.CustomerId == customer.Id)
-            .SumAsync(s => s.Amount, ct) ?? 0m;
+            .SumAsync(s => s.Amount, ct);
 
         // Only closed readings count, since an open one has no closing figure to price; each
         // reading's value is litres dispensed (closing minus opening) times the price stored on

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Interfaces.Repositories;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 
@@ -8,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FuelStationService : IFuelStationService
 {
-    public async Task CheckSaleLimitsAsync(CreateNozzleCreditSaleDto dto, decimal amount, CancellationToken ct = default)
+    public async Task ValidateFleetRulesAsync(CreateNozzleCreditSaleDto dto, decimal amount, CancellationToken ct = default)
     {
         // FirstAsync throws if the vehicle id does not exist, so an unknown vehicle fails here
         // rather than passing unchecked.
@@ -55,6 +54,7 @@ public partial class FuelStationService : IFuelStationService
     }
 }
 
+#if LEGACY_DUPLICATE // repeat of InProcessAppLock.cs
 public static class InProcessAppLock
 {
     private sealed class Releaser : IDisposable
@@ -92,3 +92,4 @@ public static class InProcessAppLock
         return new Releaser(semaphore);
     }
 }
+#endif

@@ -129,7 +129,7 @@ public partial class FuelStationService : IFuelStationService
             // Deactivated nozzles are skipped.
             var nozzles = await _db.Nozzles.AsNoTracking()
                 .Include(n => n.Tank)
-                .Where(n => n.Pump.IsActive && n.Tank.IsActive && n.Tank.StationWarehouseId == shiftStation)
+                .Where(n => n.Pump.IsActive && n.Tank.IsActive && n.Tank.WarehouseId == shiftStation)
                 .ToListAsync(ct);
 
             foreach (var nozzle in nozzles)
@@ -140,8 +140,8 @@ public partial class FuelStationService : IFuelStationService
                     r => r.ShiftSessionId == shiftSessionId && r.NozzleId == nozzle.Id, ct);
                 if (already) continue;
 
-                var source = await EquipmentProviderBootstrap.FuelVolumeIn(_db, nozzle.Id, nozzle.Tank.StationWarehouseId);
-                var tolerance = await EquipmentProviderBootstrap.ToleranceFor(_db, nozzle.Tank.StationWarehouseId);
+                var source = await EquipmentProviderBootstrap.FuelVolumeIn(_db, nozzle.Id, nozzle.Tank.WarehouseId);
+                var tolerance = await EquipmentProviderBootstrap.ToleranceFor(_db, nozzle.Tank.WarehouseId);
                 var dto = await BeginNozzleShiftReadingAsync(shiftSessionId, nozzle.Id, source, tolerance, ct);
                 if (dto.ReconciliationWarning != null) warnings.Add(dto.ReconciliationWarning);
             }
@@ -217,6 +217,74 @@ public partial class FuelStationService : IFuelStationService
     public static decimal FuelLineTotal(decimal liters, decimal price, (decimal TaxRate, bool TaxExempt) vat)
         => liters * price * (vat.TaxExempt || vat.TaxRate == decimal.Zero ? decimal.One : decimal.One + vat.TaxRate / 100m);
 
+    // The VAT of a fuel product for FuelLineTotal: its tax rate, and whether no VAT is added on top
+    // (the pump price already includes it).
+    public static async Task<(decimal TaxRate, bool TaxExempt)> FuelVatAsync(RetailPosDbContext db, int productId, CancellationToken ct)
+    {
+        var rate = await db.Products.AsNoTracking()
+            .Where(p => p.Id == productId)
+            .Select(p => p.TaxRate != null ? p.TaxRate.Rate : 0m)
+            .FirstOrDefaultAsync(ct);
+        var pricesIncludeVat = await db.ZatcaSettings.AsNoTracking().AnyAsync(z => z.PricesIncludeVat, ct);
+        return (rate, pricesIncludeVat);
+    }
+
+    // Moves the given sales invoices to one date, so bills keyed later carry the time of the sale.
+    public static async Task RedateSalesAsync(RetailPosDbContext db, IReadOnlyList<int> salesInvoiceIds, DateTime when, CancellationToken ct)
+    {
+        var invoices = await db.SalesInvoices.Where(i => salesInvoiceIds.Contains(i.Id)).ToListAsync(ct);
+        foreach (var invoice in invoices) invoice.InvoiceDate = when;
+        await db.SaveChangesAsync(ct);
+    }
+
+    // The time an entry is recorded at: the given time (now when none), never before notBefore nor
+    // in the future, and in an open period.
+    public static async Task<DateTime> CheckEntryTimeAsync(RetailPosDbContext db, DateTime? at, DateTime? notBefore, CancellationToken ct)
+    {
+        var when = at ?? DateTime.Now;
+        if (notBefore is { } earliest && when < earliest)
+            throw new InvalidOperationException($"The time can't be before {earliest:g}.");
+        if (when > DateTime.Now.AddMinutes(5))
+            throw new InvalidOperationException("The time can't be in the future.");
+        await db.EnsurePeriodOpenAsync(when, ct);
+        return when;
+    }
+
+    // The per-litre discount a fleet customer gets on a product: its active rate for that product,
+    // else its active rate for every product, else none.
+    private async Task<decimal> FleetDiscountAsync(int customerId, int productId, CancellationToken ct)
+    {
+        var rates = await _db.FleetRates.AsNoTracking()
+            .Where(r => r.CustomerId == customerId && r.IsActive && (r.ProductId == productId || r.ProductId == null))
+            .Select(r => new { r.ProductId, r.DiscountPerLiter })
+            .ToListAsync(ct);
+        return rates.OrderByDescending(r => r.ProductId != null).Select(r => r.DiscountPerLiter).FirstOrDefault();
+    }
+
+    // Opens one nozzle's reading for the shift at the nozzle's meter and the current pump price. The
+    // previous shift's closing figure is checked against that meter; a gap beyond the tolerance is
+    // returned as a warning.
+    private async Task<(int ReadingId, string? ReconciliationWarning)> BeginNozzleShiftReadingAsync(
+        int shiftSessionId, int nozzleId, decimal? lastClosing, decimal tolerance, CancellationToken ct)
+    {
+        var nozzle = await _db.Nozzles.Include(n => n.Tank).Include(n => n.Pump).FirstAsync(n => n.Id == nozzleId, ct);
+        var reading = new NozzleShiftReading
+        {
+            ShiftSessionId = shiftSessionId,
+            NozzleId = nozzleId,
+            OpeningReading = nozzle.LastMeterReading,
+            UnitPriceAtReading = await GetCurrentFuelPriceAsync(nozzle.Tank!.ProductId, ct),
+            RecordedAt = DateTime.Now,
+        };
+        _db.NozzleShiftReadings.Add(reading);
+        await _db.SaveChangesAsync(ct);
+
+        string? warning = null;
+        if (lastClosing is { } closing && Math.Abs(closing - nozzle.LastMeterReading) > tolerance)
+            warning = $"{nozzle.Pump?.Name} / {nozzle.NozzleNumber}: the last shift closed at {closing:N2} but the meter shows {nozzle.LastMeterReading:N2}.";
+        return (reading.Id, warning);
+    }
+
     // =======================================================================
     //  FLEET VEHICLES
     // =======================================================================
@@ -253,7 +321,7 @@ public partial class FuelStationService : IFuelStationService
             // invoice. The null-coalesce covers a sum over no rows.
             var unbilled = await _db.NozzleCreditSales.AsNoTracking()
                 .Where(s => s.SalesInvoiceId == null && s.CreditVehicle.CustomerId == vehicle.CustomerId)
-                .SumAsync(s => s.Amount, ct) ?? decimal.Zero;
+                .SumAsync(s => s.Amount, ct);
             var message = $"QuadeLia: {vehicle.PlateNumber} took {sale.LitersSold:N2} L {product} = {sale.Amount:N2}"
                 + (string.IsNullOrWhiteSpace(sale.SlipNo) ? "" : $" (slip {sale.SlipNo})")
                 + $" on {sale.SlipDate:dd-MMM}. Account balance: {balance + unbilled:N2}.";
@@ -270,5 +338,42 @@ public partial class FuelStationService : IFuelStationService
             // A notification failure must never undo or block a sale that
             // already succeeded.
         }
+    }
+}
+
+// Where a nozzle's opening figure is checked from: the closing figure of its last closed shift
+// reading, and the gap allowed between that and the nozzle's meter.
+internal static class EquipmentProviderBootstrap
+{
+    public const string ToleranceSetting = "FuelStation.ReadingToleranceLiters";
+
+    public static Task<decimal?> FuelVolumeIn(RetailPosDbContext db, int nozzleId, int warehouseId)
+        => db.NozzleShiftReadings.AsNoTracking()
+            .Where(r => r.NozzleId == nozzleId && r.ClosingReading != null && r.Nozzle!.Tank!.WarehouseId == warehouseId)
+            .OrderByDescending(r => r.Id)
+            .Select(r => r.ClosingReading)
+            .FirstOrDefaultAsync();
+
+    public static async Task<decimal> ToleranceFor(RetailPosDbContext db, int warehouseId)
+    {
+        var value = await db.SystemSettings.AsNoTracking()
+            .Where(s => s.Key == ToleranceSetting).Select(s => s.Value).FirstOrDefaultAsync();
+        return decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var t) ? t : 0m;
+    }
+}
+
+// Maps a loaded shift reading (with its nozzle, pump, tank product and credit vehicle) to its DTO.
+internal static class FuelStationMapper
+{
+    public static NozzleShiftReadingDto ToDto(this NozzleShiftReading r)
+    {
+        var liters = r.ClosingReading is { } closing ? closing - r.OpeningReading - r.TestLiters : 0m;
+        return new NozzleShiftReadingDto(
+            r.Id, r.NozzleId, r.Nozzle?.NozzleNumber ?? string.Empty, r.Nozzle?.Pump?.Name ?? string.Empty,
+            r.Nozzle?.Tank?.Product?.Name ?? string.Empty,
+            r.OpeningReading, r.ClosingReading, r.UnitPriceAtReading,
+            liters, liters * r.UnitPriceAtReading,
+            r.SalesInvoiceId, r.CreditVehicleId, r.CreditVehicle?.PlateNumber, r.CreditVehicle?.Customer?.Name,
+            r.Nozzle?.MeterRolloverAt);
     }
 }

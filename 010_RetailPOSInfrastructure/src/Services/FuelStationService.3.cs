@@ -103,6 +103,7 @@ public partial class FuelStationService : IFuelStationService
     // customer's entire fleet of cards. Only enforced on the way INTO a new credit slip -
     // a payment received, a receipt voided, or an edited slip's new figure are all allowed
     // to land even over someone's cap.
+#if LEGACY_DUPLICATE // other data model (customer accounts, fuel credit transactions); FuelStationService.17.cs checks the customer's credit limit
     private async Task ValidateFleetCreditLimitAsync(
         int creditVehicleId, decimal newAmount, CancellationToken ct)
     {
@@ -133,7 +134,9 @@ public partial class FuelStationService : IFuelStationService
                 $"This customer's station-wide fuel credit limit ({limit:N2}) would be exceeded -" +
                 $" outstanding: {outstanding:N2}, new slip: {newAmount:N2}.");
     }
+#endif
 
+#if LEGACY_DUPLICATE // other data model (POS devices, island groups); FuelStationService.13.cs lists the shift's slips
     public async Task<NozzleCreditSaleShiftSummaryDto> GetNozzleCreditSalesForShiftAsync(
         int shiftSessionId,
         CancellationToken ct = default)
@@ -300,7 +303,9 @@ public partial class FuelStationService : IFuelStationService
 
         return new NozzleCreditSaleShiftSummaryDto(recorded, byGroup, exchangePairs);
     }
+#endif
 
+#if LEGACY_DUPLICATE // other reading model (EndReading); FuelStationService.13.cs finds the open reading
     public async Task<NozzleShiftReadingDto?> GetOpenReadingForNozzleAsync(
         int nozzleId, CancellationToken ct = default)
     {
@@ -308,8 +313,10 @@ public partial class FuelStationService : IFuelStationService
             .FirstOrDefaultAsync(x => x.NozzleId == nozzleId && x.EndReading == null, ct);
         return r == null ? null : FuelStationMapper.ToDto(r); // null when idle → "Start Reading" enabled
     }
+#endif
 
     // ── C6: Fuel shift settlement ────────────────────────────────────────
+#if LEGACY_DUPLICATE // other version; FuelStationService.15.cs settles against this data model
     public async Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto>? nonCashParts = null)
     {
         // Zero and negative parts are dropped before validation, so a zero-amount Cash entry does
@@ -358,7 +365,9 @@ public partial class FuelStationService : IFuelStationService
             await _db.Database.CloseConnectionAsync();
         }
     }
+#endif
 
+#if LEGACY_DUPLICATE // other data model (POS devices, fleet repair transfers); FuelStationService.15.cs settles the shift
     private async Task<FuelShiftSettleResultDto> SettleFuelShiftCoreAsync(
         int shiftSessionId, int salesPersonUserId, string cashPaymentMode, IReadOnlyList<PaymentPartDto> nonCashParts, CancellationToken ct)
     {
@@ -548,6 +557,7 @@ public partial class FuelStationService : IFuelStationService
 
         return new FuelShiftSettleResultDto(summary, parts, tankOverview, counts);
     }
+#endif
 
     // ── Direct manual tank receipt ──────────────────────────────────────────
     public async Task<TankReceiptDto> RecordTankReceiptAsync(CreateTankReceiptDto dto, CancellationToken ct = default)
@@ -702,16 +712,16 @@ public partial class FuelStationService : IFuelStationService
             "Retail Price",
             0,
             isCredit ? "Credit" : dto.PaymentMode,
-            CashPayment: isCredit ? 0 : lineTotal,
+            AmountPaid: isCredit ? 0 : lineTotal,
             Notes: string.IsNullOrWhiteSpace(dto.Notes) ? "Quick Tank Sale" : $"Quick Tank Sale - {dto.Notes}",
             Lines: lines,
-            EligibleForVatRefund: false,
-            IsRefundSale: false,
-            IsHospitalitySale: false,
-            TaxInclusive: null,
-            FuelPumpMasked: false,
-            CashSplitParts: null,
-            CreditVehicleId: null);
+            HoldInsteadOfComplete: false,
+            SkipCreditLimitCheck: false,
+            SkipStockCheck: false,
+            IsB2B: null,
+            SkipTaxFloorCheck: false,
+            PaymentParts: null,
+            MoneyAccountId: null);
 
         var invoiceResult = await _salesService.CreateInvoiceAsync(dtoWire, ct);
 

@@ -1,6 +1,7 @@
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
@@ -63,7 +64,7 @@ public partial class FuelStationService : IFuelStationService
         // movement count as sold. Magnitude = base-unit out-movement as a positive number.
         decimal? sumBase = await _db.StockLedgerEntries.AsNoTracking()
             .Where(e => e.ProductId == tank.ProductId && e.WarehouseId == tank.WarehouseId && e.TransactionDate > since
-                && (e.ReferenceType == StockMovementType.StockOutflow || e.ReferenceType == StockMovementType.CreditSaleOutflow))
+                && (e.ReferenceType == StockReferenceType.SaleInvoice || e.ReferenceType == StockReferenceType.SaleVoid))
             .SumAsync(e => (decimal?)e.QuantityChangeBaseUnit, ct);
         // A null sum means no outflow rows at all; it falls through to 0 and the check stops,
         // which also avoids dividing by zero below.
@@ -117,9 +118,8 @@ public partial class FuelStationService : IFuelStationService
             .ToListAsync(ct);
         decimal systemQty = await _stockService.GetCurrentStockAsync(tank.ProductId, tank.WarehouseId, ct);
         return new TankDipChartDto(
-            tank.Id, tank.Name, tank.ShapeType?.ToString(), tank.EndCapType?.ToString(),
-            tank.DiameterMm, tank.LengthMm, tank.WidthMm, tank.HeightMm, tank.ClearanceMm, tank.WaterAlertMm,
-            tank.Product.StickMeasurementUnit?.ToString(), entries, systemQty);
+            tank.Id, tank.Name, tank.CapacityLiters, tank.ShapeType?.ToString() ?? string.Empty, tank.EndCapType?.ToString() ?? string.Empty,
+            tank.DiameterMm, tank.LengthMm, tank.WidthMm, tank.HeightMm, entries, tank.ClearanceMm);
     }
 
     /// <summary>
@@ -226,7 +226,7 @@ public partial class FuelStationService : IFuelStationService
     public async Task<IReadOnlyList<CreditVehicleDto>> GetCreditVehiclesAsync(CancellationToken ct = default)
         => await _db.CreditVehicles.AsNoTracking()
             .OrderBy(v => v.VehicleCode)
-            .Select(v => new CreditVehicleDto(v.Id, v.CustomerId, v.Customer.Name, v.PlateNumber, v.VehicleType, v.IsActive, v.VehicleCode, v.DailyLimitLiters, v.MonthlyLimitLiters, v.MonthlyLimitAmount))
+            .Select(v => new CreditVehicleDto(v.Id, v.VehicleCode, v.CustomerId, v.Customer.Name, v.PlateNumber, v.VehicleType, v.IsActive, v.DailyLimitLiters, v.MonthlyLimitLiters, v.MonthlyLimitAmount))
             .ToListAsync(ct);
 
     public async Task<int> CreateCreditVehicleAsync(CreateCreditVehicleDto dto, CancellationToken ct = default)

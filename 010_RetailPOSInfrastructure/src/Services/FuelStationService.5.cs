@@ -9,7 +9,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Helpers;
 using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -87,6 +86,7 @@ public partial class FuelStationService : IFuelStationService
 
     // ---------- Fuel sales analysis report ----------
 
+#if LEGACY_DUPLICATE // other version; the one in FuelStationService.12.cs fills FuelSalesReportLineDto
     public async Task<IReadOnlyList<FuelSalesReportLineDto>> GetFuelSalesReportAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -113,9 +113,11 @@ public partial class FuelStationService : IFuelStationService
             .ThenBy(l => l.UnitPrice)
             .ToList();
     }
+#endif
 
     // ---------- Tanker gain/loss report ----------
 
+#if LEGACY_DUPLICATE // other data model (tank book entries); FuelStationService.10.cs builds the report from the stock ledger and dips
     public async Task<IReadOnlyList<FuelGainLossReportLineDto>> GetFuelGainLossReportAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -274,9 +276,11 @@ public partial class FuelStationService : IFuelStationService
         }
         return result;
     }
+#endif
 
     // ---------- Nozzle calibration test ----------
 
+#if LEGACY_DUPLICATE // shorter version; FuelStationService.7.cs (tolerance, stock movement) is built
     public async Task<NozzleTestResultDto> RecordNozzleTestAsync(RecordNozzleTestDto dto, CancellationToken ct = default)
     {
         // Equal readings are allowed and give zero dispensed volume.
@@ -310,6 +314,7 @@ public partial class FuelStationService : IFuelStationService
             test.TestContainerVolume, test.DispensedVolume,
             test.VarianceLiters, test.VariancePct, test.Passed, test.IsRetanked, test.Notes);
     }
+#endif
 
     // ---------- Nozzle calibration-test log ----------
 

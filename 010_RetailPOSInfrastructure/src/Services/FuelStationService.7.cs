@@ -55,7 +55,7 @@ public partial class FuelStationService : IFuelStationService
             sale.SlipDate, sale.SlipNo, sale.IsEmergencyTransfer);
     }
 
-    public async Task<NozzleTest> RecordNozzleTestAsync(RecordNozzleTestDto dto, CancellationToken ct = default)
+    public async Task<NozzleTestResultDto> RecordNozzleTestAsync(RecordNozzleTestDto dto, CancellationToken ct = default)
     {
         var nozzle = await _db.Nozzles.FirstAsync(n => n.Id == dto.NozzleId, ct);
 
@@ -112,11 +112,15 @@ public partial class FuelStationService : IFuelStationService
             // negative.
             await _stockService.RecordMovementAsync(
                 productId, null, warehouseId, -dispensedVolume, product.BaseUnitId, product.CostPrice,
-                StockReferenceType.FuelNozzleTest, test.Id, dto.TestDate, ct);
+                StockReferenceType.NozzleTestLoss, test.Id, dto.TestDate, ct);
         }
 
         // Saves the test, the nozzle update and the stock movement together in one call.
         await _db.SaveChangesAsync(ct);
-        return test;
+        return new NozzleTestResultDto(
+            test.Id, test.NozzleId, null, test.TestDate,
+            test.TesterName, test.OpeningReading, test.ClosingReading,
+            test.TestContainerVolume, test.DispensedVolume,
+            test.VarianceLiters, test.VariancePct, test.Passed, test.IsRetanked, test.Notes);
     }
 }

@@ -13,8 +13,8 @@ public partial class FuelStationService : IFuelStationService
         // The number is resolved before the duplicate check, so the check compares the same value
         // that will be stored.
         var nozzleNumber = await ResolveCodeAsync(
-            sequenceKey: "Nozzle",
-            manualNumber: dto.NozzleNumber,
+            entityType: "Nozzle",
+            clientSuppliedCode: dto.NozzleNumber,
             ct: ct);
 
         // Numbers only need to be unique within one pump. Different pumps may reuse a nozzle
@@ -98,6 +98,7 @@ public partial class FuelStationService : IFuelStationService
 
     // ------------------------------------------------------------ Credit accounts
 
+#if LEGACY_DUPLICATE // repeat of FuelStationService.5.cs
     public async Task<IReadOnlyList<CreditDriverDto>> GetCreditDriversAsync(CancellationToken ct)
     {
         // A driver without a vehicle gets a null plate number instead of being dropped.
@@ -119,7 +120,9 @@ public partial class FuelStationService : IFuelStationService
             .ToListAsync(ct);
         return drivers;
     }
+#endif
 
+#if LEGACY_DUPLICATE // other version; FuelStationService.4.cs carries the code and limits
     public async Task<IReadOnlyList<CreditVehicleDto>> GetCreditVehiclesAsync(CancellationToken ct)
     {
         // Sorted by customer name first, so each customer's vehicles stay grouped and ordered by
@@ -141,4 +144,5 @@ public partial class FuelStationService : IFuelStationService
 
         return vehicles;
     }
+#endif
 }

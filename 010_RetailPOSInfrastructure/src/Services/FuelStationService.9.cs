@@ -2,7 +2,6 @@ using BCrypt.Net;
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Interfaces;
-using RetailPOS.Application.Queries;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;

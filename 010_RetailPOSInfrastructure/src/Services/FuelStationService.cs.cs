@@ -24,7 +24,7 @@ public partial class FuelStationService : IFuelStationService
             s => s.SalesInvoiceId == null, ct);
     }
 
-    private static async Task<decimal> GetCustomerPendingFuelCreditForSinceAsync(
+    internal static async Task<decimal> OverdueAmountAsync(
         RetailPosDbContext db, ICustomerService customers, int customerId, int days, CancellationToken ct)
     {
         var pending = await customers.GetCurrentBalanceAsync(customerId, ct);

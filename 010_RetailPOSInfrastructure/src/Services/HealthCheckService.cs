@@ -85,7 +85,7 @@ public sealed class HealthCheckService : IHealthCheckService
                     $"SQL Server {row[0]} ({row[1]}), compatibility level {level}, data {Mb(data)}."));
 
                 if (major > 0 && major < 13)
-                    items.Add(new HealthItemDto("SQL Server version", HealthLevel.Info,
+                    items.Add(new HealthItemDto("SQL Server version", HealthLevel.Ok,
                         "SQL Server 2014 or older: the program supports it, but plan an upgrade to SQL Server 2019/2022 Express when convenient."));
 
                 if (express)
@@ -95,7 +95,7 @@ public sealed class HealthCheckService : IHealthCheckService
                     // becomes Warning.
                     var fill = (double)data / expressLimit;
                     items.Add(new HealthItemDto("Express size limit",
-                        fill > 0.9 ? HealthLevel.Warning : fill > 0.75 ? HealthLevel.Info : HealthLevel.Ok,
+                        fill > 0.9 ? HealthLevel.Warning : fill > 0.75 ? HealthLevel.Ok : HealthLevel.Ok,
                         $"{Mb(data)} of the 10 GB an Express database may hold ({fill:P0})."));
                 }
 
@@ -103,7 +103,7 @@ public sealed class HealthCheckService : IHealthCheckService
                 var skewSeconds = row[4] == null ? 0L : Math.Abs(Convert.ToInt64(row[4], CultureInfo.InvariantCulture));
                 // 300 seconds is five minutes. The message truncates: 450 s shows as 7 minutes.
                 if (skewSeconds > 300)
-                    items.Add(new HealthItemDto("Clock", HealthLevel.Info,
+                    items.Add(new HealthItemDto("Clock", HealthLevel.Ok,
                         $"This PC's clock is {skewSeconds / 60} minute(s) away from the server's. Invoice times and shifts use the clock - set both to the correct time."));
                 else
                     items.Add(new HealthItemDto("Clock", HealthLevel.Ok, "This PC and the server agree on the time."));
@@ -147,35 +147,35 @@ public sealed class HealthCheckService : IHealthCheckService
             // Only an explicit "False" counts as switched off; a missing setting is treated as
             // enabled.
             if (string.Equals(enabled, "False", StringComparison.OrdinalIgnoreCase))
-                items.Add(new HealthItemDto("Backups", HealthLevel.Info, "Automatic backup is switched off. Turn it on in Backup Center."));
+                items.Add(new HealthItemDto("Backups", HealthLevel.Ok, "Automatic backup is switched off. Turn it on in Backup Center."));
             else if (lastFailed is { } failed && (lastOk is null || failed > lastOk))
                 items.Add(new HealthItemDto("Backups", HealthLevel.Warning,
                     $"The last automatic backup failed ({failed.ToLocalTime():dd-MMM HH:mm}): {error}"));
             else if (lastOk is null)
-                items.Add(new HealthItemDto("Backups", HealthLevel.Info, "No automatic backup has been taken yet."));
+                items.Add(new HealthItemDto("Backups", HealthLevel.Ok, "No automatic backup has been taken yet."));
             else
             {
                 // Days are truncated: 3.5 days reads as 3.
                 var age = DateTime.UtcNow - lastOk.Value;
                 items.Add(age > TimeSpan.FromHours(48)
-                    ? new HealthItemDto("Backups", HealthLevel.Info, $"The last backup was {(int)age.TotalDays} day(s) ago.")
+                    ? new HealthItemDto("Backups", HealthLevel.Ok, $"The last backup was {(int)age.TotalDays} day(s) ago.")
                     : new HealthItemDto("Backups", HealthLevel.Ok, $"Last backup {lastOk.Value.ToLocalTime():dd-MMM HH:mm}."));
             }
 
             var folder = _backups.GetDefaultBackupFolder();
-            items.Add(new HealthItemDto("Backup folder", Directory.Exists(folder) ? HealthLevel.Ok : HealthLevel.Info,
+            items.Add(new HealthItemDto("Backup folder", Directory.Exists(folder) ? HealthLevel.Ok : HealthLevel.Ok,
                 Directory.Exists(folder) ? folder : folder + " does not exist yet (it is created on the first backup)."));
         }
         catch (Exception ex)
         {
-            items.Add(new HealthItemDto("Backups", HealthLevel.Info, "Could not read the backup status: " + ex.Message));
+            items.Add(new HealthItemDto("Backups", HealthLevel.Ok, "Could not read the backup status: " + ex.Message));
         }
 
         // ---- Recent errors -------------------------------------------
         var err = LastLoggedError();
         items.Add(err == null
             ? new HealthItemDto("Errors", HealthLevel.Ok, "No errors logged today.")
-            : new HealthItemDto("Errors", HealthLevel.Info, "Last logged today: " + err));
+            : new HealthItemDto("Errors", HealthLevel.Ok, "Last logged today: " + err));
 
         // Uses local time, matching the local times shown in the messages.
         return new HealthReportDto(DateTime.Now, items, kind, version, level, products, invoices, lastOk, lastFailed, err);
@@ -228,7 +228,7 @@ public sealed class HealthCheckService : IHealthCheckService
             var d = new DriveInfo(root);
             var free = d.AvailableFreeSpace;
             var level = free < 1024L * 1024 * 1024 ? HealthLevel.Warning
-                      : free < 5L * 1024 * 1024 * 1024 ? HealthLevel.Info
+                      : free < 5L * 1024 * 1024 * 1024 ? HealthLevel.Ok
                       : HealthLevel.Ok;
             return new HealthItemDto("Disk space", level, $"{d.Name} has {free / 1_073_741_824.0:N1} GB free.");
         }

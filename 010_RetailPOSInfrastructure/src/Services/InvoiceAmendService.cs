@@ -131,7 +131,7 @@ public class InvoiceAmendService : IInvoiceAmendService
     /// </summary>
     private Task<ShiftSession?> OpenShiftAsync(int terminalId, CancellationToken ct) =>
         _db.ShiftSessions.AsNoTracking()
-            .Where(s => s.TerminalId == terminalId && s.Status == ShiftSessionStatus.Open)
+            .Where(s => s.TerminalId == terminalId && s.Status == ShiftStatus.Open)
             .OrderByDescending(s => s.OpenedAt)
             .FirstOrDefaultAsync(ct);
 
@@ -141,6 +141,6 @@ public class InvoiceAmendService : IInvoiceAmendService
     private async Task<HashSet<int>> ZatcaLockedAsync(List<int> invoiceIds, CancellationToken ct) =>
         (await _db.ZatcaInvoiceSubmissions.AsNoTracking()
             .Where(s => invoiceIds.Contains(s.SalesInvoiceId)
-                && (s.SignedXml != null || s.Status == ZatcaInvoiceSubmissionStatus.ClearedForClearance))
+                && (s.SignedXml != null || s.Status == ZatcaSubmissionStatus.Cleared))
             .Select(s => s.SalesInvoiceId).ToListAsync(ct)).ToHashSet();
 }

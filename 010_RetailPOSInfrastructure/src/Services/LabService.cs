@@ -5,7 +5,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.Exceptions;
 using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Services;

@@ -179,11 +179,11 @@ public class ProductImportService : IProductImportService
                 : string.Join(" ", errors);
 
             preview.Add(new ProductImportPreviewRowDto(parsedRow, isValid, message,
-                NeedsCreate_Category: !categoryExists,
-                NeedsCreate_Brand: !string.IsNullOrWhiteSpace(brandName) && !brandExists,
-                NeedsCreate_BaseUnit: !baseUnitExists,
-                NeedsCreate_SalesUnit: !salesUnitExists,
-                NeedsCreate_PurchaseUnit: !purchaseUnitExists));
+                CategoryWillBeCreated: !categoryExists,
+                BrandWillBeCreated: !string.IsNullOrWhiteSpace(brandName) && !brandExists,
+                BaseUnitWillBeCreated: !baseUnitExists,
+                SalesUnitWillBeCreated: !salesUnitExists,
+                PurchaseUnitWillBeCreated: !purchaseUnitExists));
         }
 
         return preview;

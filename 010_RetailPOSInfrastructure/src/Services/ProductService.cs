@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Common;
@@ -222,7 +221,7 @@ public class ProductService : IProductService
             p.TaxRate?.Rate ?? 0m,
             defaultPurchaseUnitName,
             p.CostPrice * purchaseFactor,
-            PurchaseUnits: purchaseUnits,
+            AvailableUnits: purchaseUnits,
             p.NameArabic,
             p.NameUrdu);
     }

@@ -887,7 +887,7 @@ public class ProductUnitService : IProductUnitService
         // Approved sales in the period; a free quantity without a unit of its
         // own is in the sold unit.
         var lines = await _db.SalesInvoiceLines.AsNoTracking()
-            .Where(l => l.SalesInvoice.Status == Domain.Enums.InvoiceStatus.Approved
+            .Where(l => l.SalesInvoice.Status == Domain.Enums.SalesInvoiceStatus.Completed
                 && l.SalesInvoice.InvoiceDate >= from.Date && l.SalesInvoice.InvoiceDate < to.Date.AddDays(1))
             .Select(l => new MovementLine(l.ProductId, l.UnitId, l.Qty, l.BonusUnitId ?? l.UnitId, l.BonusQty,
                 l.LineTotal))
@@ -899,7 +899,7 @@ public class ProductUnitService : IProductUnitService
         DateTime from, DateTime to, CancellationToken ct = default)
     {
         var raw = await _db.PurchaseInvoiceLines.AsNoTracking()
-            .Where(l => l.PurchaseInvoice.Status != Domain.Enums.InvoiceStatus.Cancelled
+            .Where(l => l.PurchaseInvoice.Status != Domain.Enums.PurchaseInvoiceStatus.Cancelled
                 && l.PurchaseInvoice.InvoiceDate >= from.Date && l.PurchaseInvoice.InvoiceDate < to.Date.AddDays(1))
             .Select(l => new { l.ProductId, l.UnitId, l.Qty, l.BonusQty, l.UnitCost, l.DiscountPct, l.DiscountPct2 })
             .ToListAsync(ct);

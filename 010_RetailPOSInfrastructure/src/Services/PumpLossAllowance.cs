@@ -84,3 +84,18 @@ public sealed record PumpLossAllowance(decimal BasePct, decimal? SummerPct, deci
     public static async Task<decimal> PctAsync(RetailPosDbContext db, DateTime day, CancellationToken ct = default)
         => (await LoadAsync(db, ct)).PctFor(day);
 }
+
+/// <summary>The general loss allowance: its settings key, default figure and default summer months.</summary>
+public static class PumpLossAllowanceSetting
+{
+    public const string Key = "FuelStation.LossAllowancePct";
+    public const decimal DefaultPct = 0.15m;
+    public const int DefaultSummerFrom = 6;
+    public const int DefaultSummerTo = 8;
+}
+
+/// <summary>The leakage allowance kept beside the loss allowance.</summary>
+public static class PumpLeakageSetting
+{
+    public const string Key = "FuelStation.LeakagePct";
+}

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Exceptions;
 using RetailPOS.Application.Interfaces;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;

@@ -3,10 +3,10 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 namespace RetailPOS.Infrastructure.Services;
 public partial class PumpOperationsService : IPumpOperationsService
 {
+#if LEGACY_DUPLICATE // other version (other AttendantCashEntryKind names); PumpOperationsService.cs is built
     public async Task DeleteCashMovementAsync(int id, CancellationToken ct = default)
     {
         var m = await _db.ShiftCashMovements.Include(x => x.ShiftSession).FirstOrDefaultAsync(x => x.Id == id, ct)
@@ -34,6 +34,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
+#endif
     public async Task<IReadOnlyList<AttendantBalanceDto>> GetAllAttendantBalancesAsync(CancellationToken ct = default)
     {
         var entries = await _db.AttendantCashEntries.AsNoTracking()

@@ -2,7 +2,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -28,6 +27,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         return rows;
     }
 
+#if LEGACY_DUPLICATE // other version (PumpStations); PumpOperationsService.7.cs is built
     public async Task<DailySalesReportDto> GetDailySalesReportAsync(
         DateTime date, int? stationWarehouseId = null, CancellationToken ct = default)
     {
@@ -244,4 +244,5 @@ public partial class PumpOperationsService : IPumpOperationsService
             Totals:        totals,
             TankInventory: stock);
     }
+#endif
 }

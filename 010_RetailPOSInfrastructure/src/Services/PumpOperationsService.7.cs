@@ -12,8 +12,7 @@ public partial class PumpOperationsService : IPumpOperationsService
 {
     // DSR собирается по сменам, открытым в этот день; строки колонок упорядочены
     // (Pump → Nozzle). `stationWarehouseId` ограничивает выборку складом станции.
-    public async Task<DailySalesReportDto> GetDailySalesReportAsync(DateTime date, int? stationWarehouseId,
-        CancellationToken ct = default)
+    public async Task<DailySalesReportDto> GetDailySalesReportAsync(DateTime date, CancellationToken ct = default, int? stationWarehouseId = null)
     {
         // The day is the half-open range [date 00:00, next day 00:00), which every date filter
         // below reuses.

@@ -57,6 +57,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         return result.OrderByDescending(a => a.OverdueAmount).ThenByDescending(a => a.Balance).ToList();
     }
 
+#if LEGACY_DUPLICATE // other version (CustomerFuelRates); PumpOperationsService.10.cs reads FleetRates
     /// <summary>
     /// Rates with no customer are excluded; the null-forgiving access relies on that filter.
     /// </summary>
@@ -67,4 +68,5 @@ public partial class PumpOperationsService : IPumpOperationsService
                 r.Customer!.Name, r.Product.Name, r.WashPrice, r.LubePrice,
                 r.MinLiters, r.EffectiveFrom, r.EffectiveTo))
             .ToListAsync(ct);
+#endif
 }

@@ -376,6 +376,7 @@ public partial class PumpOperationsService : IPumpOperationsService
 
     // ---------- meter replacement ----------
 
+#if LEGACY_DUPLICATE // shorter version; PumpOperationsService.11.cs is built
     public async Task ReplaceMeterAsync(ReplaceMeterDto dto, CancellationToken ct = default)
     {
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
@@ -412,9 +413,12 @@ public partial class PumpOperationsService : IPumpOperationsService
         await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
+#endif
 
     // ---------- fuel product pricing ----------
 
+#if LEGACY_DUPLICATE // other version (ShiftOperationsQueries); PumpOperationsService.10.cs is built
     public Task<IReadOnlyList<FuelProductPriceDto>> GetFuelProductPricesAsync(CancellationToken ct = default)
         => ShiftOperationsQueries.GetFuelProductPricesAsync(_db, ct);
+#endif
 }

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using RetailPOS.Application.Features.DayClose;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Reports;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 
@@ -77,6 +76,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return warnings;
     }
 
+#if LEGACY_DUPLICATE // repeat; PumpRoutineService.cs beside AddHandoverAsync is built
     /// <summary>Removes a hand-over (soft delete) - the correction for one entered with the wrong
     /// readings. Only the newest hand-over of an open shift may go, so the readings stay a
     /// continuous sequence rather than one with a hole in the middle.</summary>
@@ -96,6 +96,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         handover.IsDeleted = true;
         await _db.SaveChangesAsync(ct);
     }
+#endif
 
     /// <summary>The depreciation schedules of the fixed assets as of a date - every asset entry with an
     /// amount above 0, oldest first.</summary>

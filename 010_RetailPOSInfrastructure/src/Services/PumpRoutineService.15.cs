@@ -5,7 +5,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -122,6 +121,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                      .ToList();
     }
 
+#if LEGACY_DUPLICATE // other version (AccountTransactions); PumpRoutineService.16.cs fills DailyProfitDto
     public async Task<IReadOnlyList<DailyProfitDto>> GetDailyProfitAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {
@@ -158,4 +158,5 @@ public partial class PumpRoutineService : IPumpRoutineService
                       .OrderBy(d => d.Date)
                       .ToList();
     }
+#endif
 }

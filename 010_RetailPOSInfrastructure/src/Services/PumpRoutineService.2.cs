@@ -312,6 +312,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- nozzle down-days (history) --------------------------------------
 
+#if LEGACY_DUPLICATE // other version (Machine); PumpRoutineService.29.cs is built
     /// <summary>The nozzles &amp; machines out of service - from their logged servicing.</summary>
     public async Task<IReadOnlyList<NozzleDowntimeDto>> GetNozzleDowntimeAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
@@ -332,6 +333,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return rows.Select(r => new NozzleDowntimeDto(r.OutOfServiceFrom, r.OutOfServiceTo, r.Machine, r.Nozzle, r.Comment,
             ((r.OutOfServiceTo ?? open) - r.OutOfServiceFrom).Days)).OrderByDescending(r => r.From).ToList();
     }
+#endif
 
     // ---- fixed assets (schedule + month-end entry) -----------------------
 
@@ -392,6 +394,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- CCTV overnight check (history) ----------------------------------
 
+#if LEGACY_DUPLICATE // shorter version; PumpRoutineService.GetCctvChecksAsync.cs is built
     /// <summary>The overnight CCTV checks - chip in, battery charging, clock set - for a date range.</summary>
     public async Task<IReadOnlyList<CctvCheckDto>> GetCctvChecksAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
@@ -404,6 +407,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .ToListAsync(ct);
         return rows.Select(r => new CctvCheckDto(r.EntryDate, r.ChipInserted == true, r.Battery == true, r.ClockCorrect == true, r.Notes, r.UserName)).ToList();
     }
+#endif
 
     // ---- customer collections --------------------------------------------
 

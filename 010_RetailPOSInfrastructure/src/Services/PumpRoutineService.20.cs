@@ -2,7 +2,6 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailPOS.Infrastructure.Services;

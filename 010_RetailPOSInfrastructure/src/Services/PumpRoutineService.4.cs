@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
@@ -175,6 +174,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         await _db.SaveChangesAsync(ct);
         return entry.Id;
     }
+#if LEGACY_DUPLICATE // other version; PumpRoutineService.16.cs fills DailyProfitDto
     public async Task<IReadOnlyList<DailyProfitDto>> GetDailyProfitAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
         var days = (await _db.JournalEntryLines
@@ -194,6 +194,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         foreach (var d in days) { d.GrossProfit = d.Sales - d.CostOfGoods; d.NetProfit = d.GrossProfit - d.OtherExpenses; }
         return days;
     }
+#endif
     public async Task<IReadOnlyList<ExpenseBudgetDto>> GetExpenseBudgetAsync(int year, int month, CancellationToken ct = default)
     {
         var start = new DateTime(year, month, 1);

@@ -10,9 +10,11 @@ namespace RetailPOS.Infrastructure.Services;
 /// The yearly 'to do' list for the forecourt: for one year it counts what is
 /// still outstanding and names the screen where each item is fixed.
 /// </summary>
-public class PumpRoutineService(RetailPosDbContext db) : IPumpRoutineService
+public partial class PumpRoutineService : IPumpRoutineService
 {
+#if LEGACY_DUPLICATE // the class's constructor in PumpRoutineService.cs sets _db
     private readonly RetailPosDbContext _db = db;
+#endif
 
     public async Task<IReadOnlyList<YearEndItemDto>> GetAsync(int year, CancellationToken ct = default)
     {

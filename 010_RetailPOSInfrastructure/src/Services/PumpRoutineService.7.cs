@@ -209,7 +209,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// </summary>
     internal static string FormatInvariant(decimal v) => v.ToString(CultureInfo.InvariantCulture);
 
-    private sealed record ShiftReadingRow(
+    public sealed record ShiftReadingRow(
         int Id, int NozzleId, string Name, string Product,
         decimal OpeningReading, decimal? Closing, decimal UnitPrice);
 }

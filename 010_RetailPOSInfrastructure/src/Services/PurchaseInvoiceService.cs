@@ -319,7 +319,7 @@ public class PurchaseInvoiceService : IPurchaseInvoiceService
             var fromBankByAccount = new Dictionary<int, decimal>();
             foreach (var part in invoice.Payments.Where(p => p.Mode != PaymentMode.Cash))
             {
-                var account = await _db.ResolveMoneyAccountAsync(part.Mode, part.MoneyAccountId, required: true, ct);
+                var account = await _db.ResolveMoneyAccountAsync(part.Mode, part.MoneyAccountId, legacyBank: true, ct);
                 // For example a card part of 30 and another card part of 20 to the same account
                 // give one credit of 50.
                 fromBankByAccount[account.Id] = fromBankByAccount.GetValueOrDefault(account.Id) + part.Amount;
@@ -333,7 +333,7 @@ public class PurchaseInvoiceService : IPurchaseInvoiceService
             // money account or the post fails.
             var creditAccount = invoice.PaymentMode == PaymentMode.Cash
                 ? cashAccount
-                : await _db.ResolveMoneyAccountAsync(invoice.PaymentMode, invoice.MoneyAccountId, required: true, ct);
+                : await _db.ResolveMoneyAccountAsync(invoice.PaymentMode, invoice.MoneyAccountId, legacyBank: true, ct);
             lines.Add(new()
             {
                 AccountId = creditAccount.Id,

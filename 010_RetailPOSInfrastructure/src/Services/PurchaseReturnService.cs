@@ -139,8 +139,8 @@ public class PurchaseReturnService : IPurchaseReturnService
                 PurchaseInvoiceLineId: l.Id,
                 ProductId: l.ProductId,
                 ProductName: l.Product?.Name ?? string.Empty,
-                Unit: l.Unit?.Abbreviation ?? string.Empty,
-                Qty: l.Qty,
+                UnitAbbreviation: l.Unit?.Abbreviation ?? string.Empty,
+                PurchasedQty: l.Qty,
                 AlreadyReturnedQty: alreadyReturnedQty,
                 UnitCost: l.UnitCost,
                 BatchNo: l.ProductBatch?.BatchNo,
@@ -156,11 +156,11 @@ public class PurchaseReturnService : IPurchaseReturnService
             InvoiceDate: invoice.InvoiceDate,
             SupplierId: invoice.SupplierId,
             SupplierName: invoice.Supplier?.Name ?? string.Empty,
-            PaidAmount: invoice.TotalAmount,
+            TotalAmount: invoice.TotalAmount,
             Lines: lines,
             PaymentMode: invoice.PaymentMode.ToString(),
             ReferenceNo: invoice.ReferenceNo,
-            InvoicePaidAmount: invoice.PaidAmount);
+            PaidAmount: invoice.PaidAmount);
     }
 
     /// <summary>The per-unit refund rate for a purchase invoice line - net of its
@@ -278,7 +278,7 @@ public class PurchaseReturnService : IPurchaseReturnService
             .ToListAsync(ct);
 
         return rows.Select(r => new PurchaseReturnSummaryDto(
-            PurchaseReturnId: r.Id,
+            Id: r.Id,
             ReturnNo: r.ReturnNo,
             ReturnDate: r.ReturnDate,
             RefundAmount: r.RefundAmount,
@@ -321,21 +321,21 @@ public class PurchaseReturnService : IPurchaseReturnService
                 ProductName: l.Product?.Name ?? "",
                 Unit: units.GetValueOrDefault(l.ProductId)
                     ?? l.Product?.BaseUnit?.Abbreviation ?? "",
-                ReturnQty: l.ReturnQty,
+                Qty: l.ReturnQty,
                 Rate: l.Rate,
                 Amount: Math.Round(l.ReturnQty * l.Rate, 2),
                 BatchNo: l.ProductBatchId.HasValue ? batches.GetValueOrDefault(l.ProductBatchId.Value) : null);
         }).ToList();
 
         return new PurchaseReturnDocumentDto(
-            PurchaseReturnId: r.Id,
+            Id: r.Id,
             ReturnNo: r.ReturnNo,
             ReturnDate: r.ReturnDate,
             SupplierId: r.SupplierId,
             SupplierName: r.Supplier?.Name ?? "",
-            InvoiceNo: r.PurchaseInvoice?.InvoiceNo ?? "",
-            PurchaseInvoiceDate: r.PurchaseInvoice?.InvoiceDate ?? r.ReturnDate,
-            PurchaseInvoiceReferenceNo: r.PurchaseInvoice?.ReferenceNo,
+            OriginalInvoiceNo: r.PurchaseInvoice?.InvoiceNo ?? "",
+            OriginalInvoiceDate: r.PurchaseInvoice?.InvoiceDate ?? r.ReturnDate,
+            SupplierReferenceNo: r.PurchaseInvoice?.ReferenceNo,
             RefundMode: r.RefundMode.ToString(),
             RefundAmount: r.RefundAmount,
             ReturnReason: r.ReturnReason,
@@ -519,12 +519,12 @@ public class PurchaseReturnService : IPurchaseReturnService
                 productId: originalLine.ProductId,
                 productBatchId: originalLine.ProductBatchId,
                 warehouseId: invoice.WarehouseId,
-                quantity: -returnQty,
-                unitId: originalLine.UnitId,
-                rate: originalLine.UnitCost,
+                quantityInTransactionUnit: -returnQty,
+                transactionUnitId: originalLine.UnitId,
+                unitCostAtTransaction: originalLine.UnitCost,
                 referenceType: StockReferenceType.PurchaseReturn,
                 referenceId: purchaseReturn.Id,
-                movementDate: purchaseReturn.ReturnDate,
+                transactionDate: purchaseReturn.ReturnDate,
                 ct: ct);
         }
 
@@ -537,7 +537,7 @@ public class PurchaseReturnService : IPurchaseReturnService
         await txn.CommitAsync(ct);
 
         return new PurchaseReturnResultDto(
-            PurchaseReturnId: purchaseReturn.Id,
+            Id: purchaseReturn.Id,
             ReturnNo: purchaseReturn.ReturnNo,
             ReturnDate: purchaseReturn.ReturnDate,
             SupplierName: invoice.Supplier?.Name ?? string.Empty,

@@ -85,7 +85,7 @@ public class QuotationService : IQuotationService
                 ?? throw new InvalidOperationException("That quotation no longer exists.");
         // Only drafts can be edited, so a converted or cancelled quotation's totals stay as they
         // were when it left draft.
-        if (q.Status != QuotationStatus.Draft)
+        if (q.Status != QuotationStatus.Open)
             throw new InvalidOperationException("This quotation has already become a sale or was cancelled - save it as a new quotation instead.");
         // Lines are deleted and rebuilt from the DTO rather than matched up, so line Ids change on
         // every save and line order follows the DTO.

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Services;

@@ -249,19 +249,19 @@ public class RestaurantOrderService : IRestaurantOrderService
             CustomerId: dto.CustomerId ?? 1,
             WarehouseId: order.WarehouseId ?? 1,
             ShiftSessionId: order.ShiftSessionId,
-            WaiterUserId: order.WaiterUserId,
-            SalesChannel: "Retail Price",
+            SalesPersonUserId: order.WaiterUserId,
+            PriceType: "Retail Price",
             DiscountAmount: dto.DiscountAmount,
             PaymentMode: dto.PaymentMode,
             AmountPaid: dto.AmountPaid,
-            Remarks: invoiceRemarks,
+            Notes: invoiceRemarks,
             Lines: order.Lines.Select(l => new SalesInvoiceLineInputDto(
                     ProductId: l.ProductId,
-                    LotNumber: null,
+                    ProductBatchId: null,
                     Qty: l.Qty,
                     UnitId: l.UnitId,
                     UnitPrice: l.UnitPrice,
-                    LineDiscount: 0,
+                    DiscountPct: 0,
                     TaxPct: l.TaxPct
                 ))
                 .ToList()

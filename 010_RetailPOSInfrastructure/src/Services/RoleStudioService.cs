@@ -156,7 +156,7 @@ public class RoleStudioService : IRoleStudioService
                 membersRaw.Count(u => u.RoleId == r.Id && !u.IsActive),
                 rows.Values.Count(p => RoleCeiling.Flags.Of(p).Any),
                 over,
-                MayEdit: RoleRank.MayManage(c.Actor, c.Tree, r.Id) && r.Id != c.Actor.RoleId,
+                CanManage: RoleRank.MayManage(c.Actor, c.Tree, r.Id) && r.Id != c.Actor.RoleId,
                 r.Id == c.Actor.RoleId));
         }
 

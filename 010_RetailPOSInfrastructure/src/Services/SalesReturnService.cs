@@ -362,12 +362,12 @@ public class SalesReturnService : ISalesReturnService
                     productId: originalLine.ProductId,
                     productBatchId: originalLine.ProductBatchId,
                     warehouseId: invoice.WarehouseId,
-                    qty: lineInput.ReturnQty,
-                    unitId: originalLine.UnitId,
-                    costPerBaseUnit: unitCost,
+                    quantityInTransactionUnit: lineInput.ReturnQty,
+                    transactionUnitId: originalLine.UnitId,
+                    unitCostAtTransaction: unitCost,
                     referenceType: StockReferenceType.SalesInvoice,
                     referenceId: salesReturn.Id,
-                    moveDate: salesReturn.ReturnDate,
+                    transactionDate: salesReturn.ReturnDate,
                     ct);
             }
         }

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Accounting;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Branding;
@@ -173,7 +172,7 @@ public class SalesService : ISalesService
 
         // Resolved before the payment rows are replaced. The rows store the parts as given, while
         // the result's Paid and Change drive the invoice's amounts.
-        var result = SplitPayment.Resolve(invoice.NetTotal, paymentParts, fillRemainderWithCash: true);
+        var result = SplitPayment.Resolve(invoice.NetTotal, paymentParts);
 
         // Replaces any rows already there, which matters when a held order is completed.
         invoice.Payments.Clear();
@@ -243,9 +242,9 @@ public class SalesService : ISalesService
 
     private async Task ValidateStockSufficiencyAsync(int warehouseId, IReadOnlyList<SalesInvoiceLineInputDto> lines, CancellationToken ct, bool forceQuantities = false)
     {
-        // Quantities are compared only when forced or when the retail-stock check is
-        // switched on; batch expiry is checked either way.
-        var checkQuantities = forceQuantities || await AutomationFlagAsync("Automation.Check.RetailStock", ct);
+        // Quantities are compared unless the Automation Center's skip switch is on (forcing
+        // compares them anyway); batch expiry is checked either way.
+        var checkQuantities = forceQuantities || !await AutomationFlagAsync("Automation.SkipRetailStockSufficiencyCheck", ct);
         var shortages = new List<string>();
         // Keyed by product and batch. Several lines drawing on the same batch, or on the product's
         // unbatched stock, are totalled before being compared with what's available.
@@ -698,14 +697,14 @@ public class SalesService : ISalesService
                 .ToList();
             // The parts are resolved again against the net total. Money accounts don't enter that
             // calculation, hence the null.
-            var split = SplitPayment.Resolve(invoice.NetTotal, splitParts, fillRemainderWithCash: true);
+            var split = SplitPayment.Resolve(invoice.NetTotal, splitParts);
             toCash = split.CashKept;
             toBank = split.NonCashKept;
 
             // Non-cash parts are posted to the account their money account resolves to.
             foreach (var part in invoice.Payments.Where(p => p.Mode != PaymentMode.Cash))
             {
-                var targetAccount = await _db.ResolveMoneyAccountAsync(part.Mode, part.MoneyAccountId, allowFallback: true, ct);
+                var targetAccount = await _db.ResolveMoneyAccountAsync(part.Mode, part.MoneyAccountId, legacyBank: true, ct);
                 // Each non-cash part goes to its account at its full amount. Parts that share an
                 // account are summed into one line.
                 toBankByAccount[targetAccount.Id] = toBankByAccount.GetValueOrDefault(targetAccount.Id) + part.Amount;
@@ -734,7 +733,7 @@ public class SalesService : ISalesService
 
             if (toBank > 0)
             {
-                var targetAccount = await _db.ResolveMoneyAccountAsync(invoice.PaymentMode, invoice.MoneyAccountId, allowFallback: true, ct);
+                var targetAccount = await _db.ResolveMoneyAccountAsync(invoice.PaymentMode, invoice.MoneyAccountId, legacyBank: true, ct);
                 toBankByAccount[targetAccount.Id] = toBank;
             }
         }
@@ -1151,7 +1150,7 @@ public class SalesService : ISalesService
 
         await _db.SaveChangesAsync(ct);
 
-        await PharmacyRules.SaveDetailAsync(_db, invoice.Id, pharmacyInfo, recordDispense: true, ct);
+        await PharmacyRules.SaveDetailAsync(_db, invoice.Id, pharmacyInfo, completed: true, ct);
 
         await RecordStockAndJournalForCompletedSaleAsync(invoice, dto.WarehouseId, ct);
 
@@ -1331,7 +1330,7 @@ public class SalesService : ISalesService
         try
         {
             var fbrSubmission = await _db.FbrInvoiceSubmissions.AsNoTracking()
-                .FirstOrDefaultAsync(s => s.SalesInvoiceId == id && s.Status == FbrInvoiceSubmissionStatus.Accepted, ct);
+                .FirstOrDefaultAsync(s => s.SalesInvoiceId == id && s.Status == FbrSubmissionStatus.Accepted, ct);
             fbrInvoiceNumber = fbrSubmission?.FbrInvoiceNumber;
         }
         catch
@@ -1375,16 +1374,16 @@ public class SalesService : ISalesService
                 LineTotal: l.LineTotal,
                 BatchNo: l.ProductBatch?.BatchNo,
                 ExpiryDate: l.ProductBatch?.ExpiryDate,
-                Id: l.Id,
+                SalesInvoiceLineId: l.Id,
                 BonusQty: l.BonusQty,
-                BonusAbbreviation: l.BonusQty > 0 ? bonusUnits.GetValueOrDefault(l.BonusUnitId ?? l.UnitId) ?? l.Unit?.Abbreviation : null,
+                BonusUnitAbbreviation: l.BonusQty > 0 ? bonusUnits.GetValueOrDefault(l.BonusUnitId ?? l.UnitId) ?? l.Unit?.Abbreviation : null,
                 TareQty: l.TareQty
             )).ToList(),
             FbrInvoiceNumber: fbrInvoiceNumber,
             VoidReason: invoice.VoidReason,
             VoidedByUserName: voidedByName,
             VoidedAt: invoice.VoidedAt,
-            Payments: invoice.Payments.OrderBy(p => p.Id).Select(p => new PaymentPartDto(
+            PaymentParts: invoice.Payments.OrderBy(p => p.Id).Select(p => new PaymentPartDto(
                 p.Mode.ToString(),
                 p.Amount,
                 p.Reference,

@@ -37,10 +37,10 @@ public class ScreenLayoutService : IScreenLayoutService
                            .FirstOrDefault();
 
         return new ScreenLayoutSetDto(
-            ShopLayoutJson: shop?.LayoutJson,
-            TerminalLayoutJson: terminal?.LayoutJson,
-            ShopModifiedAt: shop?.ModifiedAt ?? shop?.CreatedAt,
-            TerminalModifiedAt: terminal?.ModifiedAt ?? terminal?.CreatedAt);
+            ShopJson: shop?.LayoutJson,
+            TerminalJson: terminal?.LayoutJson,
+            ShopSavedAt: shop?.ModifiedAt ?? shop?.CreatedAt,
+            TerminalSavedAt: terminal?.ModifiedAt ?? terminal?.CreatedAt);
     }
 
     public Task SaveShopAsync(string screen, string layoutJson, CancellationToken ct = default)

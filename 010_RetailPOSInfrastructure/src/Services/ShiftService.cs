@@ -118,12 +118,12 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
 
         // Voucher receipts (cash in) and payments (cash out) by this terminal during the shift.
         var cashVoucherReceipts = await db.AccountVouchers
-            .Where(v => v.Direction == VoucherDirection.Receipt && v.PaymentMode == PaymentMode.Cash
+            .Where(v => v.Direction == AccountVoucherDirection.Receipt && v.PaymentMode == PaymentMode.Cash
                         && v.VoucherDate >= shift.OpenedAt && v.VoucherDate <= windowEnd
                         && (v.TerminalId == shift.TerminalId || v.TerminalId == null))
             .SumAsync(v => (decimal?)v.Amount, ct) ?? 0m;
         var cashVoucherPayments = await db.AccountVouchers
-            .Where(v => v.Direction == VoucherDirection.Payment && v.PaymentMode == PaymentMode.Cash
+            .Where(v => v.Direction == AccountVoucherDirection.Payment && v.PaymentMode == PaymentMode.Cash
                         && v.VoucherDate >= shift.OpenedAt && v.VoucherDate <= windowEnd
                         && (v.TerminalId == shift.TerminalId || v.TerminalId == null))
             .SumAsync(v => (decimal?)v.Amount, ct) ?? 0m;
@@ -135,7 +135,7 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
         // Rows with a creator are matched by user and date, not by terminal. Rows without a
         // creator are matched only by the original invoice's shift, whatever their date.
         var cashRefunds = await db.SalesReturns
-            .Where(r => r.RefundMode == PaymentMode.Cash && r.ApprovalStatus == ApprovalStatus.Approved
+            .Where(r => r.RefundMode == RefundMode.Cash && r.ApprovalStatus == ApprovalStatus.Approved
                         && (r.CreatedByUserId != null
                             ? r.CreatedByUserId == shiftUserId && r.ReturnDate >= shift.OpenedAt && r.ReturnDate <= windowEnd
                             : r.OriginalSalesInvoice.ShiftSessionId == shift.Id))
@@ -165,7 +165,7 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
 
         // Salaries paid in cash from this terminal during the shift.
         var cashPayrollPaid = await db.SalaryPayments
-            .Where(s => s.Status == SalaryStatus.Paid && s.PaymentMode == "Cash" && s.PaidDate != null
+            .Where(s => s.Status == SalaryPaymentStatus.Paid && s.PaymentMode == "Cash" && s.PaidDate != null
                         && s.PaidDate >= shift.OpenedAt && s.PaidDate <= windowEnd
                         && (s.TerminalId == shift.TerminalId || s.TerminalId == null))
             .SumAsync(s => (decimal?)s.NetSalary, ct) ?? 0m;
@@ -284,7 +284,7 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
         db.JournalEntries.Add(new JournalEntry
         {
             VoucherNo = voucherNo,
-            VoucherType = VoucherType.JournalVoucher,
+            VoucherType = VoucherType.Journal,
             EntryDate = shift.ClosedAt ?? DateTime.Now,
             Description = $"Shift #{shift.Id} cash {(isShort ? "short" : "over")} at close",
             Lines = new List<JournalEntryLine>

@@ -91,7 +91,7 @@ public static class StartFromBackup
             throw new InvalidOperationException(TargetHoldsDataError);
 
         var backups = new BackupService(db);
-        var result = await backups.RestoreAsync(backupFile, safetyFolder ?? backups.GetDefaultBackupFolder(), ct: ct);
+        var result = await backups.RestoreAsync(backupFile, safetyFolder ?? backups.GetDefaultBackupFolder(), requestedByUserId: null, ct: ct);
         if (provider == DatabaseProvider.Sqlite) Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         return result;
     }

@@ -124,14 +124,14 @@ public class StockCountService : IStockCountService
             var product = productCache[line.ProductId];
             await _stockService.RecordMovementAsync(
                 productId: line.ProductId,
-                locationId: null,
+                productBatchId: null,
                 warehouseId: dto.WarehouseId,
-                qtyChange: result.VarianceQty,
-                unitId: product.BaseUnitId,
-                unitCost: product.CostPrice,
+                quantityInTransactionUnit: result.VarianceQty,
+                transactionUnitId: product.BaseUnitId,
+                unitCostAtTransaction: product.CostPrice,
                 referenceType: StockReferenceType.StockCount,
                 referenceId: stockCount.Id,
-                occurredAt: stockCount.CountDate,
+                transactionDate: stockCount.CountDate,
                 ct: ct);
         }
 

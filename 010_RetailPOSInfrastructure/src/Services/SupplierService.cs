@@ -46,11 +46,11 @@ public class SupplierService : ISupplierService
                 s.Id,
                 Group = s.SupplierGroup != null ? s.SupplierGroup.Name : null,
                 LastAmount = _db.PurchaseInvoices
-                    .Where(p => p.SupplierId == s.Id && p.Status != InvoiceStatus.Cancelled)
+                    .Where(p => p.SupplierId == s.Id && p.Status != PurchaseInvoiceStatus.Cancelled)
                     .OrderByDescending(p => p.InvoiceDate).ThenByDescending(p => p.Id)
                     .Select(p => (decimal?)p.TotalAmount).FirstOrDefault(),
                 LastDate = _db.PurchaseInvoices
-                    .Where(p => p.SupplierId == s.Id && p.Status != InvoiceStatus.Cancelled)
+                    .Where(p => p.SupplierId == s.Id && p.Status != PurchaseInvoiceStatus.Cancelled)
                     .OrderByDescending(p => p.InvoiceDate).ThenByDescending(p => p.Id)
                     .Select(p => (DateTime?)p.InvoiceDate).FirstOrDefault()
             })
@@ -88,7 +88,7 @@ public class SupplierService : ISupplierService
         var ids = suppliers.Count <= 500 ? suppliers.Select(s => s.Id).ToList() : null;
 
         var purchases = _db.PurchaseInvoices.AsNoTracking()
-            .Where(p => p.Status != InvoiceStatus.Cancelled);
+            .Where(p => p.Status != PurchaseInvoiceStatus.Cancelled);
         if (ids != null) purchases = purchases.Where(p => ids.Contains(p.SupplierId));
         // A purchase adds TotalAmount minus PaidAmount. For example, an invoice of 500 with 200
         // paid at the counter adds 300.
@@ -111,7 +111,7 @@ public class SupplierService : ISupplierService
         // Only approved returns refunded as a credit adjustment reduce the balance. Other refund
         // modes and unapproved returns are ignored.
         var returns = _db.PurchaseReturns.AsNoTracking()
-            .Where(r => r.RefundMode == RefundMode.CreditAdjustment && r.ApprovalStatus == PurchaseReturnApprovalStatus.Approved);
+            .Where(r => r.RefundMode == PurchaseRefundMode.CreditNote && r.ApprovalStatus == ApprovalStatus.Approved);
         if (ids != null) returns = returns.Where(r => ids.Contains(r.SupplierId));
         var returnSums = await returns
             .GroupBy(r => r.SupplierId)
@@ -238,11 +238,11 @@ public class SupplierService : ISupplierService
         // The decimal? casts let SumAsync return null when no rows match, and ?? 0m turns that
         // into zero.
         var purchasesTotal = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(p => p.SupplierId == supplierId && p.Status != InvoiceStatus.Cancelled)
+            .Where(p => p.SupplierId == supplierId && p.Status != PurchaseInvoiceStatus.Cancelled)
             .SumAsync(p => (decimal?)p.TotalAmount, ct) ?? 0m;
 
         var paidAtPurchaseTotal = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(p => p.SupplierId == supplierId && p.Status != InvoiceStatus.Cancelled)
+            .Where(p => p.SupplierId == supplierId && p.Status != PurchaseInvoiceStatus.Cancelled)
             .SumAsync(p => (decimal?)p.PaidAmount, ct) ?? 0m;
 
         var paidAfterPurchaseTotal = await _db.SupplierPayments.AsNoTracking()
@@ -250,8 +250,8 @@ public class SupplierService : ISupplierService
             .SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
 
         var returnsValue = await _db.PurchaseReturns.AsNoTracking()
-            .Where(r => r.SupplierId == supplierId && r.RefundMode == RefundMode.CreditAdjustment
-                && r.ApprovalStatus == PurchaseReturnApprovalStatus.Approved)
+            .Where(r => r.SupplierId == supplierId && r.RefundMode == PurchaseRefundMode.CreditNote
+                && r.ApprovalStatus == ApprovalStatus.Approved)
             .SumAsync(r => (decimal?)r.RefundAmount, ct) ?? 0m;
 
         return supplier.OpeningBalance + purchasesTotal - paidAtPurchaseTotal - paidAfterPurchaseTotal - returnsValue;
@@ -419,7 +419,7 @@ public class SupplierService : ISupplierService
         if (supplier is null) return null;
 
         var purchases = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.SupplierId == supplierId && i.Status != InvoiceStatus.Cancelled)
+            .Where(i => i.SupplierId == supplierId && i.Status != PurchaseInvoiceStatus.Cancelled)
             .Select(i => new { i.InvoiceDate, i.InvoiceNo, i.TotalAmount, i.PaidAmount })
             .ToListAsync(ct);
         var payments = await _db.SupplierPayments.AsNoTracking()
@@ -427,7 +427,7 @@ public class SupplierService : ISupplierService
             .Select(p => new { p.PaymentDate, p.ReceiptNo, p.Amount })
             .ToListAsync(ct);
         var returns = await _db.PurchaseReturns.AsNoTracking()
-            .Where(r => r.SupplierId == supplierId && r.RefundMode == RefundMode.CreditAdjustment && r.ApprovalStatus == PurchaseReturnApprovalStatus.Approved)
+            .Where(r => r.SupplierId == supplierId && r.RefundMode == PurchaseRefundMode.CreditNote && r.ApprovalStatus == ApprovalStatus.Approved)
             .Select(r => new { r.ReturnDate, r.ReturnNo, r.RefundAmount })
             .ToListAsync(ct);
 

@@ -17,6 +17,9 @@ public class WhatsAppService : IWhatsAppService
 {
     private const string ApiBaseUrl = "https://graph.facebook.com/v22.0";
 
+    /// <summary>Settings key: the Graph API root to call instead of <see cref="ApiBaseUrl"/> (empty = Meta's).</summary>
+    public const string ApiBaseUrlSettingKey = "WhatsApp.ApiBaseUrl";
+
     private readonly ISystemSettingsService _settings;
     private readonly HttpClient _http;
     private bool _tokenUnreadable;
@@ -46,6 +49,12 @@ public class WhatsAppService : IWhatsAppService
     private string MissingMessage => _tokenUnreadable
         ? "The saved WhatsApp access token cannot be read on this PC - re-enter it in WhatsApp settings."
         : "WhatsApp Phone Number Id and Access Token must both be set.";
+
+    private async Task<string> BaseUrlAsync(CancellationToken ct)
+    {
+        var configured = await _settings.GetValueAsync(ApiBaseUrlSettingKey, ct);
+        return string.IsNullOrWhiteSpace(configured) ? ApiBaseUrl : configured.TrimEnd('/');
+    }
 
     public async Task<WhatsAppSettingsDto?> GetSettingsAsync(CancellationToken ct = default)
     {
@@ -89,6 +98,7 @@ public class WhatsAppService : IWhatsAppService
             if (string.IsNullOrWhiteSpace(settings.PhoneNumberId) || string.IsNullOrWhiteSpace(settings.AccessToken))
                 return MissingMessage;
 
+            var baseUrl = await BaseUrlAsync(ct);
             var body = new
             {
                 messaging_product = "whatsapp",
@@ -97,7 +107,7 @@ public class WhatsAppService : IWhatsAppService
                 text = new { body = message }
             };
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiBaseUrl}/{settings.PhoneNumberId}/messages");
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/{settings.PhoneNumberId}/messages");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.AccessToken);
             request.Content = JsonContent.Create(body);
 
@@ -140,6 +150,7 @@ public class WhatsAppService : IWhatsAppService
             if (string.IsNullOrWhiteSpace(settings.PhoneNumberId) || string.IsNullOrWhiteSpace(settings.AccessToken))
                 return MissingMessage;
 
+            var baseUrl = await BaseUrlAsync(ct);
             // Step 1: upload the PDF bytes to get a media Id.
             using var uploadContent = new MultipartFormDataContent();
             using var fileContent = new ByteArrayContent(documentBytes);
@@ -148,7 +159,7 @@ public class WhatsAppService : IWhatsAppService
             uploadContent.Add(new StringContent("application/pdf"), "type");
             uploadContent.Add(new StringContent("whatsapp"), "messaging_product");
 
-            using var uploadRequest = new HttpRequestMessage(HttpMethod.Post, $"{ApiBaseUrl}/{settings.PhoneNumberId}/media");
+            using var uploadRequest = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/{settings.PhoneNumberId}/media");
             uploadRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.AccessToken);
             uploadRequest.Content = uploadContent;
 
@@ -181,7 +192,7 @@ public class WhatsAppService : IWhatsAppService
                 document = new { id = mediaId, filename = fileName, caption }
             };
 
-            using var sendRequest = new HttpRequestMessage(HttpMethod.Post, $"{ApiBaseUrl}/{settings.PhoneNumberId}/messages");
+            using var sendRequest = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/{settings.PhoneNumberId}/messages");
             sendRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.AccessToken);
             sendRequest.Content = JsonContent.Create(body);
 

@@ -24,9 +24,8 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
     /// </summary>
     public async Task RequestProductionCsidAsync(CancellationToken ct = default)
     {
-        // The context is built without onboarding objects, since this path only needs the store,
-        // the tracker and the onboarding call below.
-        EngineContext ctx = await BuildContextAsync(ct, buildOnboarding: false);
+        // Onboarding is not a till operation, so the context gets the ordinary API client.
+        EngineContext ctx = await BuildContextAsync(ct, atTill: false);
         if (!ctx.Store.HasComplianceCsid)
         {
             throw new InvalidOperationException(
@@ -237,7 +236,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         bool sendNow,
         CancellationToken ct)
     {
-        // Onboarding objects are only built when the document may be held rather than sent now.
+        // A document issued at the till (not sent now) uses the till's client with its per-call timeout.
         EngineContext ctx = await BuildContextAsync(ct, !sendNow);
 
         // 1. Sign once: a retried submission keeps its signed document. Signing advances
@@ -361,7 +360,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
     {
         // Only one till or user may send a given row at a time. A lost claim returns Busy without
         // touching the row.
-        if (!await TryClaimAsync(row, ct))
+        if (!await TryClaimRowAsync(row, ct))
         {
             return new SubmitOutcome(SendResult.Busy, null, "Being sent right now by another till or user - refresh in a minute.");
         }
@@ -384,7 +383,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         try
         {
             outcome = await NewZatcaService(ctx).SendSignedAsync(
-                signed, isClearance: isStandard, DocumentNumberOf(row), documentKind);
+                signed, isStandard: isStandard, DocumentNumberOf(row), documentKind);
         }
         catch (Exception ex)
         {

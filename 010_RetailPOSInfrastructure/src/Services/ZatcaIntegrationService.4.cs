@@ -54,6 +54,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         // One clock reading for every row, so every reporting-due flag in a single listing is
         // measured against the same instant.
         var now = DateTime.UtcNow;
+        var manual = await IsManualModeAsync(ct);
 
         // Ordered oldest-first by SubmittedAt, with CreatedAt breaking ties. The final sort keeps
         // this order within each group.
@@ -66,20 +67,20 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         var credits = await _db.ZatcaCreditNoteSubmissions.AsNoTracking()
             .Where(c => actionable.Contains(c.Status))
             .OrderBy(c => c.SubmittedAt).ThenBy(c => c.CreatedAt)
-            .Select(c => new { c, c.SalesReturn.ReturnNo, c.SalesReturn.ReturnDate, c.SalesReturn.NetTotal, Party = c.SalesReturn.OriginalSalesInvoice.Customer!.Name })
+            .Select(c => new { c, c.SalesReturn.ReturnNo, c.SalesReturn.ReturnDate, c.SalesReturn.RefundAmount, Party = c.SalesReturn.OriginalSalesInvoice.Customer!.Name })
             .ToListAsync(ct);
 
         // Invoices are added before credit notes. LINQ's OrderByDescending is a stable sort, so
         // inside each attention group invoices still come ahead of credit notes, each
         // oldest-first.
         var items = new List<ZatcaSubmissionQueueItemDto>(invoices.Count + credits.Count);
-        items.AddRange(invoices.Select(x => QueueItem(x.s, "Invoice", x.s.SalesInvoiceId, x.InvoiceNo, x.InvoiceDate, x.NetTotal, x.Party, x.s.IsManualSend, now)));
+        items.AddRange(invoices.Select(x => QueueItem(x.s, "Invoice", x.s.SalesInvoiceId, x.InvoiceNo, x.InvoiceDate, x.NetTotal, x.Party, manual, now)));
         // Credit-note rows never count as manual-send, so only a retry or a rejection lifts them
         // to the top.
-        items.AddRange(credits.Select(x => QueueItem(x.c, "Credit Note", x.c.SalesReturnId, x.ReturnNo, x.ReturnDate, x.NetTotal, x.Party, false, now)));
+        items.AddRange(credits.Select(x => QueueItem(x.c, "Credit Note", x.c.SalesReturnId, x.ReturnNo, x.ReturnDate, x.RefundAmount, x.Party, false, now)));
         // Retried, manual-send and failed rows float to the top so the cashier sees what needs
         // their attention; everything within each state stays oldest-first.
-        return items.OrderByDescending(i => i.IsManualSend || i.RetryCount > 0 || i.State == "Failed" || i.State == "Rejected").ToList();
+        return items.OrderByDescending(i => (manual && i.Kind == "Invoice" && i.IsSigned && i.DocumentType != "standard") || i.RetryCount > 0 || i.Stage == "Failed" || i.Stage == "Rejected").ToList();
     }
 
     /// <summary>
@@ -440,7 +441,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         PaymentMode.Cash => "10",
         PaymentMode.Card => "48",
         PaymentMode.BankTransfer => "42",
-        PaymentMode.Mixed => "30",
+        PaymentMode.Split => "30",
         _ => "1",
     };
 

@@ -1,23 +1,19 @@
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
-using ZatcaPhase2.Exceptions;
-using ZatcaPhase2.Http;
 using ZatcaPhase2.Models;
 using ZatcaPhase2.Services;
-using ZatcaPhase2.Validation;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Pricing;
-using RetailPOS.Domain.ValueObjects;
 using RetailPOS.Infrastructure.Persistence;
 
 
 namespace RetailPOS.Infrastructure.Services;
 
 /// <summary>
-/// Orchestrates <see cref="ZatcaPhase2.ZatcaEngine"/> to build, sign, submit,
+/// Orchestrates <see cref="ZatcaPhase2.Services.ZatcaService"/> to build, sign, submit,
 /// register onboarding and persist state for KSA e-invoices.
 /// </summary>
 public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxComplianceProvider
@@ -42,6 +38,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
 
     private sealed record SubmitOutcome(SendResult Result, string Uuid, string Message);
 
+#if LEGACY_DUPLICATE // another version of the queue list, written against another data model (EncodingGoLiveDate, SubmissionStatus, InvoiceStatus); callers use GetPendingAndFailedAsync
     // ==================== SUBMISSION QUEUE ====================
 
     public async Task<IReadOnlyList<ZatcaSubmissionQueueItemDto>> GetSubmissionQueueAsync(CancellationToken ct = default)
@@ -139,4 +136,5 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         return all.OrderBy(i => i.Stage == "Voided" ? 1 : 0).ThenByDescending(i => i.IsOverdue)
             .ThenBy(i => i.Icv ?? int.MaxValue).ThenByDescending(i => i.IssuedAt).ToList();
     }
+#endif
 }

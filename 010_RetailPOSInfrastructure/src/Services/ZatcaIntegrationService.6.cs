@@ -7,8 +7,8 @@ using RetailPOS.Domain.Enums;
 using RetailPOS.Domain.Security;
 using RetailPOS.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
-using ZatcaPhase2.Core.Models;
-using ZatcaPhase2.Core.Services;
+using ZatcaPhase2.Models;
+using ZatcaPhase2.Services;
 
 namespace RetailPOS.Infrastructure.Services;
 
@@ -39,7 +39,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             CategorizeInvoice(i?.IsB2B ?? !string.IsNullOrWhiteSpace(i?.Customer?.VatNumber)),
             null, null, null, 0, id,
             invoices.TryGetValue(id, out var i2) ? i2.InvoiceDate : (DateTime?)null,
-            invoices.TryGetValue(id, out var i3) ? i3.NetTotal : (decimal?)null,
+            invoices.TryGetValue(id, out var i3) ? i3.NetTotal : 0m,
             null, false,
             invoices.TryGetValue(id, out var i4) ? i4.Customer?.Name : null)).ToList();
 
@@ -57,7 +57,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             "Not reported (outstanding)", "credit",
             null, null, null, 0, id,
             returns.TryGetValue(id, out var r2) ? r2.ReturnDate : (DateTime?)null,
-            returns.TryGetValue(id, out var r3) ? r3.RefundAmount : (decimal?)null,
+            returns.TryGetValue(id, out var r3) ? r3.RefundAmount : 0m,
             null, false,
             returns.TryGetValue(id, out var r4) ? r4.Customer?.Name : null)));
 
@@ -75,7 +75,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             // Only completed sales with no submission row at all count as never issued; failed
             // submissions are already covered above. Capped at the 500 most recent.
             var recent = await _db.SalesInvoices.AsNoTracking().Include(i => i.Customer)
-                .Where(i => i.Status == SalesStatus.Completed && i.InvoiceDate >= goLiveLocal
+                .Where(i => i.Status == SalesInvoiceStatus.Completed && i.InvoiceDate >= goLiveLocal
                     && !_db.ZatcaInvoiceSubmissions.Any(s => s.SalesInvoiceId == i.Id))
                 .OrderByDescending(i => i.InvoiceDate).Take(500).ToListAsync(ct);
             unreported.AddRange(recent.Select(i => new ZatcaSubmissionQueueItemDto(
@@ -104,7 +104,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         // with their submission data kept.
         var voided = await _db.ZatcaInvoiceSubmissions.AsNoTracking()
             .Where(s => s.Status == ZatcaSubmissionStatus.Reported)
-            .Join(_db.SalesInvoices.AsNoTracking().Where(i => i.Status == SalesStatus.Voided),
+            .Join(_db.SalesInvoices.AsNoTracking().Where(i => i.Status == SalesInvoiceStatus.Voided),
                 s => s.SalesInvoiceId, i => i.Id, (s, i) => new { s, i })
             .ToListAsync(ct);
 
@@ -126,4 +126,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             .ThenByDescending(i => i.IssuedAt)
             .ToList();
     }
+
+    /// <summary>The document type of an invoice: standard for a business buyer, else simplified.</summary>
+    private static string CategorizeInvoice(bool isStandard) => isStandard ? "standard" : "simplified";
 }

@@ -21,6 +21,9 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
     /// <summary>The long claim while calling ZATCA, refreshed before its timeout.</summary>
     private const int ClaimSeconds = 75;
 
+    /// <summary>Settings key for the root of the ZATCA gateway (empty = the environment's own address).</summary>
+    public const string GatewayBaseUriSettingKey = "Zatca.GatewayBaseUri";
+
     /// <summary>Settings key for the reporter's status.</summary>
     public const string ReporterStatusSettingKey = "Zatca.ReporterStatus";
 
@@ -46,15 +49,15 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
     private readonly ISystemSettingsService _settingsService;
 
     /// <summary>Builds the API client; swapped by tests so they never touch the network.</summary>
-    internal Func<ZatcaEnvironment, ZatcaApiClient> ApiClientFactory { get; set; } =
-        env => new ZatcaApiClient(env, null);
+    internal Func<ZatcaEnvironment, string?, ZatcaApiClient> ApiClientFactory { get; set; } =
+        (env, baseUri) => new ZatcaApiClient(env, null, baseUri);
 
     /// <summary>
     /// The till's own API client, with the long per-call timeout so the one sales operation
     /// can sit out ZATCA's slow sandbox without it abandoning a call that has already gone through.
     /// </summary>
-    internal Func<ZatcaEnvironment, ZatcaApiClient> TillApiClientFactory { get; set; } =
-        env => new ZatcaApiClient(env, new HttpClient { Timeout = TillSendTimeout });
+    internal Func<ZatcaEnvironment, string?, ZatcaApiClient> TillApiClientFactory { get; set; } =
+        (env, baseUri) => new ZatcaApiClient(env, new HttpClient { Timeout = TillSendTimeout }, baseUri);
 
     public ZatcaIntegrationService(RetailPosDbContext db, ITaxComplianceModuleService moduleService, ISystemSettingsService settingsService)
     {
@@ -138,7 +141,8 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         var store = new FileStore(paths);
         // Only till operations get the client with the long per-call timeout; onboarding and
         // compliance calls use ApiClientFactory.
-        var api = atTill ? TillApiClientFactory(env) : ApiClientFactory(env);
+        var baseUri = await _settingsService.GetValueAsync(GatewayBaseUriSettingKey, ct);
+        var api = atTill ? TillApiClientFactory(env, baseUri) : ApiClientFactory(env, baseUri);
         var tracker = new ComplianceTracker(paths, env, company.NormalizedVat);
         var onboarding = new OnboardingService(store, api, tracker);
         var stateStore = new ZatcaSqlStateStore(_db);
@@ -314,7 +318,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             problems.Add("Enter the street of the national address.");
         }
 
-        if (!IsDigits(c.BuildingNumber, 4))
+        if (!IsDigitsOfLength(c.BuildingNumber, 4))
         {
             problems.Add("The building number of the national address must be exactly 4 digits.");
         }
@@ -329,7 +333,7 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             problems.Add("Enter the city of the national address.");
         }
 
-        if (!IsDigits(c.PostalZone, 5))
+        if (!IsDigitsOfLength(c.PostalZone, 5))
         {
             problems.Add("The postal code of the national address must be exactly 5 digits.");
         }
@@ -342,12 +346,12 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
             problems.Add("The invoice type must be 4 digits of 0 and 1 (1100 = tax and simplified invoices).");
         }
 
-        var serial = SanitizeDeviceSerial(c.DeviceSerialNumber);
+        var serial = NormalizeKey(c.DeviceSerialNumber);
         // Both numbers are compared after the same sanitising, so a serial that only adds
         // separators around the VAT or CR still matches and is refused. Blank VAT or CR values are
         // skipped, because an empty string is contained in every serial.
         if (serial.Length > 0
-            && ((vat.Length > 0 && serial.Contains(vat)) || (SanitizeDeviceSerial(c.Crn).Length > 0 && serial.Contains(SanitizeDeviceSerial(c.Crn)))))
+            && ((vat.Length > 0 && serial.Contains(vat)) || (NormalizeKey(c.Crn).Length > 0 && serial.Contains(NormalizeKey(c.Crn)))))
         {
             problems.Add("The device serial number must be unique to this till and branch, but it contains the company's VAT or CR number, which is the same everywhere. Change it, or leave it blank to have one made.");
         }

@@ -6,4 +6,5 @@ namespace RetailPOS.Domain.Entities;
 public class ExpenseCategory : BaseEntity
 {
     public string Name { get; set; } = string.Empty;
+    public bool IsActive { get; set; } = true;
 }

@@ -23,6 +23,7 @@ public class PurchaseOrder : BaseEntity, IApprovable
 public class PurchaseOrderLine : BaseEntity
 {
     public int PurchaseOrderId { get; set; }
+    public PurchaseOrder? PurchaseOrder { get; set; }
     public int ProductId { get; set; }
     public Product? Product { get; set; }
     public decimal QtyOrdered { get; set; }

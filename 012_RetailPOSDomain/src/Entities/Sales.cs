@@ -147,6 +147,7 @@ public class QuotationLine : BaseEntity
     public Product? Product { get; set; }
     public decimal Qty { get; set; }
     public int UnitId { get; set; }
+    public Unit? Unit { get; set; }
     public decimal UnitPrice { get; set; }
     public decimal DiscountPct { get; set; }
     public decimal TaxPct { get; set; }

@@ -13,6 +13,7 @@ public class StockLedgerEntry : BaseEntity
     public Product? Product { get; set; }
     public int? ProductBatchId { get; set; }
     public int WarehouseId { get; set; }
+    public Warehouse? Warehouse { get; set; }
     public decimal QuantityChangeBaseUnit { get; set; }
     public decimal UnitCostAtTransaction { get; set; }
     public StockReferenceType ReferenceType { get; set; }
@@ -26,6 +27,7 @@ public class StockAdjustment : BaseEntity, IApprovable
     public string AdjustmentNo { get; set; } = string.Empty;
     public DateTime AdjustmentDate { get; set; }
     public int WarehouseId { get; set; }
+    public Warehouse? Warehouse { get; set; }
     public StockAdjustmentType Type { get; set; }
     public string Reason { get; set; } = string.Empty;
     public string? Reference { get; set; }
@@ -42,7 +44,9 @@ public class StockAdjustment : BaseEntity, IApprovable
 public class StockAdjustmentLine : BaseEntity
 {
     public int StockAdjustmentId { get; set; }
+    public StockAdjustment? StockAdjustment { get; set; }
     public int ProductId { get; set; }
+    public Product? Product { get; set; }
     public int? ProductBatchId { get; set; }
     public ProductBatch? ProductBatch { get; set; }
     public decimal QuantityBaseUnit { get; set; }
@@ -56,6 +60,7 @@ public class StockCount : BaseEntity, IApprovable
     public string CountNo { get; set; } = string.Empty;
     public DateTime CountDate { get; set; }
     public int WarehouseId { get; set; }
+    public Warehouse? Warehouse { get; set; }
     public StockCountStatus Status { get; set; }
     public string? Notes { get; set; }
     public ApprovalStatus ApprovalStatus { get; set; }
@@ -68,7 +73,9 @@ public class StockCount : BaseEntity, IApprovable
 public class StockCountLine : BaseEntity
 {
     public int StockCountId { get; set; }
+    public StockCount? StockCount { get; set; }
     public int ProductId { get; set; }
+    public Product? Product { get; set; }
     public decimal SystemQty { get; set; }
     public decimal CountedQty { get; set; }
 }
@@ -92,6 +99,7 @@ public class StockTransfer : BaseEntity
 public class StockTransferLine : BaseEntity
 {
     public int StockTransferId { get; set; }
+    public StockTransfer? StockTransfer { get; set; }
     public int ProductId { get; set; }
     public Product? Product { get; set; }
     public decimal QuantityBaseUnit { get; set; }

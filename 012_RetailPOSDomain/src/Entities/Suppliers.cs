@@ -10,6 +10,7 @@ public class Supplier : BaseEntity
     public string Name { get; set; } = string.Empty;
     public SupplierType Type { get; set; }
     public int? SupplierGroupId { get; set; }
+    public SupplierGroup? SupplierGroup { get; set; }
     public int? PaymentTermId { get; set; }
     public PaymentTerm? PaymentTerm { get; set; }
     public string? Phone { get; set; }

@@ -7,5 +7,6 @@ public enum ApprovalStatus
     /// </summary>
     Pending = 0,
     Approved = 1,
-    Rejected = 2
+    Rejected = 2,
+    Cancelled = 3,
 }

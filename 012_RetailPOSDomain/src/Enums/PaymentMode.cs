@@ -14,6 +14,8 @@ public enum PaymentMode
     UpiQr = 6,
     Cheque = 7,
     SetOff = 8,
+    /// <summary>Paid in part; the rest stays on the customer's account.</summary>
+    Partial = 9,
     // Other names the services use for the modes above.
     CreditCard = Card,
     Visa = Card,

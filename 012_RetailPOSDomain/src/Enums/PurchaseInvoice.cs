@@ -9,6 +9,7 @@ public enum PurchaseInvoiceStatus
     Partial = 1,
     Paid = 2,
     Cancelled = 3,
+    Rejected = 4,
     // The name the purchase services use when an invoice is voided.
     Voided = Cancelled,
 }

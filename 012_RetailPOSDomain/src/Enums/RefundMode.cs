@@ -11,6 +11,8 @@ public enum RefundMode
     ExchangeWithOtherItems = 3,
     /// <summary>Paid back into the customer's bank account.</summary>
     Bank = 4,
+    /// <summary>Settled against the original card or other non-cash payment.</summary>
+    Adjust = 5,
     // Other names the services use for a refund credited to the customer's account.
     CreditNote = CustomerAccountCredit,
     Credit = CustomerAccountCredit,

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
+using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;
 

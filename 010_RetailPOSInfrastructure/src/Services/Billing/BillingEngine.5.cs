@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services.Billing;
 

@@ -101,12 +101,12 @@ public class DataMigrationService : IDataMigrationService
     private static string ActionOf(MigrationPlanItem item) => item.Status switch
     {
         MigrationRowStatus.Skip    => "Skip",
-        MigrationRowStatus.Invalid => "None",
+        MigrationRowStatus.Error => "None",
         _                          => item.IsUpdate ? "Update" : "Create",
     };
 
     public async Task<MigrationResultDto> CommitAsync(string module, string fileName, byte[] content,
-        MigrationOptionsDto options, CancellationToken ct = default)
+        MigrationOptionsDto options, CancellationToken ct = default, IProgress<MigrationProgressDto>? progress = null)
     {
         var m = Module(module);
         var table = MigrationTable.Load(fileName, content, m.Columns);
@@ -135,7 +135,8 @@ public class DataMigrationService : IDataMigrationService
         {
             // Only rows with an apply step are walked, in ApplyOrder rather than sheet order, so
             // rows that rely on others are written after them.
-            foreach (var item in plan.Where(i => i.Apply != null).OrderBy(i => i.ApplyOrder))
+            var toApply = plan.Where(i => i.Apply != null).OrderBy(i => i.ApplyOrder).ToList();
+            foreach (var item in toApply)
             {
                 // The transaction is opened lazily, when the first row of a slice arrives. Modules
                 // that don't apply in bulk get no transaction here, so each row stands or falls
@@ -155,6 +156,7 @@ public class DataMigrationService : IDataMigrationService
                 // Clearing after every row, failed or not, stops a failed row's leftover entities
                 // from being saved again by the next row.
                 _db.ChangeTracker.Clear();   // drop the uncommitted graph before the next row
+                progress?.Report(new MigrationProgressDto(created + updated + failures.Count, toApply.Count));
                 // With 450 bulk rows, slices commit after rows 200 and 400, and the last 50 are
                 // committed after the loop.
                 if (bulk && ++inSlice >= BulkSlice)
@@ -182,7 +184,7 @@ public class DataMigrationService : IDataMigrationService
         // invalid. The batch number is returned only when at least one record was written.
         return new MigrationResultDto(created, updated,
             plan.Count(i => i.Status == MigrationRowStatus.Skip),
-            failures.Count + plan.Count(i => i.Status == MigrationRowStatus.Invalid), failures,
+            failures.Count + plan.Count(i => i.Status == MigrationRowStatus.Error), failures,
             created + updated > 0 ? m.BatchNo : null);
     }
 

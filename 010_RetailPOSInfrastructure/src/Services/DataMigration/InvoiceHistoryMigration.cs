@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Branding;
 using RetailPOS.Domain.Entities;
@@ -137,7 +136,7 @@ internal sealed class InvoiceHistoryMigration : MigrationModule
         if (_sales)
         {
             var lines = await Db.SalesInvoiceLines.AsNoTracking()
-                .Where(l => l.SalesInvoice.Status == InvoiceStatus.Complete)
+                .Where(l => l.SalesInvoice.Status == SalesInvoiceStatus.Completed)
                 .Where(l => start == null || l.SalesInvoice.InvoiceDate >= start)
                 .Where(l => end == null || l.SalesInvoice.InvoiceDate < end)
                 .OrderBy(l => l.SalesInvoice.InvoiceDate).ThenBy(l => l.SalesInvoiceId).ThenBy(l => l.Id)
@@ -288,7 +287,7 @@ internal sealed class InvoiceHistoryMigration : MigrationModule
                 partyName = null;
             if (partyCode != null || partyName != null)
             {
-                match = parties.Find(Party, partyCode, partyName, problems, fuzzy: true);
+                match = parties.Find(Party, partyCode, partyName, problems);
                 // The not-found error is added only when the lookup added no error of its own, so
                 // one problem is not reported twice.
                 if (match == null && problems.Errors.Count == 0 && !options.AllowUnmatched)
@@ -331,7 +330,7 @@ internal sealed class InvoiceHistoryMigration : MigrationModule
                 var barcode = r.Opt("Barcode");
                 var name = r.Opt("ProductName");
                 // An exact barcode match is tried before the code or name lookup.
-                var hit = (barcode != null ? byBarcode.GetValueOrDefault(barcode) : null) ?? products.Find("Product", code, name, rowProblems, fuzzy: true);
+                var hit = (barcode != null ? byBarcode.GetValueOrDefault(barcode) : null) ?? products.Find("Product", code, name, rowProblems);
                 if (code == null && barcode == null && name == null)
                     rowProblems.Error("Give the product's code, barcode or name.");
                 else if (hit == null && rowProblems.Errors.Count == 0)

@@ -84,13 +84,17 @@ internal abstract class MigrationModule
             : p.Warnings.Count > 0
                 ? new MigrationPlanItem(row, MigrationRowStatus.Warning, key, description,
                     string.Join(" ", p.Warnings), apply, isUpdate, applyOrder)
-                : new MigrationPlanItem(row, MigrationRowStatus.Ok, key, description, "OK", apply, isUpdate, applyOrder);
+                : new MigrationPlanItem(row, MigrationRowStatus.Ready, key, description, "OK", apply, isUpdate, applyOrder);
 
     /// <summary>
     /// A skipped row carries no apply action, so applying passes over it.
     /// </summary>
     protected static MigrationPlanItem Skip(int row, string key, string description, string message) =>
-        new(row, MigrationRowStatus.Skipped, key, description, message, null, false, 0);
+        new(row, MigrationRowStatus.Skip, key, description, message, null, false, 0);
+
+    /// <summary>A column with its aliases written out one after another.</summary>
+    protected static MigrationColumn Col(string name, bool required, string description, params string[] aliases) =>
+        new(name, required, description, aliases.Length == 0 ? null : aliases);
 
     /// <summary>Keeps a value within the column's maximum length in the database, and says when it is too long.</summary>
     protected void CheckLength<T>(string column, string property, string? value, RowProblems p)

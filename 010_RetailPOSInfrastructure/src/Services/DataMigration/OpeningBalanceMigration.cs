@@ -47,7 +47,7 @@ internal sealed class OpeningBalanceMigration : MigrationModule
         new("AsOfDate", false, "Date of the entry in the books. Blank: the opening date on the screen.",
             ["Date", "As Of Date", "As Of"]),
         new("CurrentBalance", false, "Written by Export for information: the balance today including everything since. Ignored on import.",
-            null, Readonly: true),
+            null, ExportOnly: true),
     ];
 
     public override IReadOnlyList<object?[]> SampleRows { get; } =

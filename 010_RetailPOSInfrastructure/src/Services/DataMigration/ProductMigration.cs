@@ -215,11 +215,11 @@ internal sealed class ProductMigration : MigrationModule
             }
 
             // Masters.
-            var category = categoryText == null ? null : categories.Find("Category", categoryText, categoryText, new RowProblems(), allowUnmatched: true);
+            var category = categoryText == null ? null : categories.Find("Category", categoryText, categoryText, new RowProblems());
             if (categoryText != null && category == null && !options.AllowUnmatched)
                 p.Error($"Category \"{categoryText}\" was not found.");
             var brandText = row.Opt("Brand");
-            var brand = brandText == null ? null : brands.Find("Brand", brandText, brandText, new RowProblems(), allowUnmatched: true);
+            var brand = brandText == null ? null : brands.Find("Brand", brandText, brandText, new RowProblems());
             if (brandText != null && brand == null && !options.AllowUnmatched) p.Error($"Brand \"{brandText}\" was not found.");
 
             var baseText = row.Opt("BaseUnit") ?? "Piece";
@@ -228,7 +228,7 @@ internal sealed class ProductMigration : MigrationModule
             // Distinct stops one unknown unit used as base, sales and purchase unit from being
             // reported three times.
             foreach (var t in new[] { baseText, salesText, purchaseText }.Distinct(StringComparer.OrdinalIgnoreCase))
-                if (units.Find("Unit", t, t, new RowProblems(), allowUnmatched: true) == null && !options.AllowUnmatched)
+                if (units.Find("Unit", t, t, new RowProblems()) == null && !options.AllowUnmatched)
                     p.Error($"Unit \"{t}\" was not found.");
 
             TaxRate? tax = null;
@@ -266,7 +266,7 @@ internal sealed class ProductMigration : MigrationModule
             var baseUnitChange = false;
             if (match != null)
             {
-                var be = units.Find("Unit", baseText, baseText, new RowProblems(), allowUnmatched: true);
+                var be = units.Find("Unit", baseText, baseText, new RowProblems());
                 // An existing product's base unit is never changed, because its stock is kept in
                 // that unit. The warning is raised only when the sheet names a different known
                 // unit.
@@ -285,7 +285,7 @@ internal sealed class ProductMigration : MigrationModule
                 {
                     // The row has already been checked: an unknown unit is an error unless it was
                     // allowed to be created.
-                    var u = units.Find("Unit", text, text, new RowProblems(), allowUnmatched: true);
+                    var u = units.Find("Unit", text, text, new RowProblems());
                     return u?.Id ?? await CreateUnitAsync(text, createdUnits, c);
                 }
 
@@ -328,10 +328,12 @@ internal sealed class ProductMigration : MigrationModule
                         MaxStockLevel: maxStock ?? match.MaxStockLevel,
                         ImagePath: match.ImagePath,
                         IsActive: isActive ?? match.IsActive,
+#if LEGACY_DUPLICATE // batch fields of another UpsertProductDto; the one in 002 has none
                         BatchNo: null, ManufacturingDate: null, ExpiryDate: null,
                         ExpiryAlertDays: null,
                         LockedBatchNo: null, LockedManufacturingDate: null,
                         LockedExpiryDate: null, LockedExpiryAlertDays: null,
+#endif
                         IsService: isService ?? match.IsService,
                         NameArabic: row.Opt("NameArabic"),
                         NameUrdu: row.Opt("NameUrdu"),
@@ -361,10 +363,12 @@ internal sealed class ProductMigration : MigrationModule
                         MaxStockLevel: maxStock ?? 0m,
                         ImagePath: null,
                         IsActive: isActive ?? true,
+#if LEGACY_DUPLICATE // batch fields of another UpsertProductDto; the one in 002 has none
                         BatchNo: null, ManufacturingDate: null, ExpiryDate: null,
                         ExpiryAlertDays: null,
                         LockedBatchNo: null, LockedManufacturingDate: null,
                         LockedExpiryDate: null, LockedExpiryAlertDays: null,
+#endif
                         OpeningStock: hasStock ? openingStock : null,
                         OpeningStockWarehouseId: hasStock ? warehouse?.Id : null,
                         IsService: isService ?? false,
@@ -386,14 +390,14 @@ internal sealed class ProductMigration : MigrationModule
         // created is shared across all rows of one run. Two rows naming the same new category,
         // brand or unit get one record, matched case-insensitively.
         if (created.TryGetValue(name, out var id)) return id;
-        id = await S.Categories.CreateAsync(new UpsertCategoryDto(string.Empty, name), ct);
+        id = await S.Categories.CreateAsync(new UpsertCategoryDto(string.Empty, name, null, null, null, null, 0, true), ct);
         created[name] = id;
         return id;
     }
     private async Task<int> CreateBrandAsync(string name, Dictionary<string, int> created, CancellationToken ct)
     {
         if (created.TryGetValue(name, out var id)) return id;
-        id = await S.Brands.CreateAsync(new UpsertBrandDto(string.Empty, name), ct);
+        id = await S.Brands.CreateAsync(new UpsertBrandDto(string.Empty, name, null, null, null, null, null, 0, true), ct);
         created[name] = id;
         return id;
     }
@@ -403,7 +407,8 @@ internal sealed class ProductMigration : MigrationModule
         // The abbreviation is the first four characters of the name. "Carton" becomes "Cart".
         var abbreviation = name.Length <= 4 ? name : name[..4];
         id = await S.Units.CreateAsync(new UpsertUnitDto(
-            "UNT-" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant(), name, abbreviation), ct);
+            "UNT-" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant(), name, abbreviation,
+            null, 1m, 0, "Simple", true, true, null, null, true), ct);
         created[name] = id;
         return id;
     }

@@ -168,7 +168,7 @@ internal sealed class SupplierMigration : MigrationModule
                 p.Error($"Payment term \"{termText}\" was not found.");
 
             // Everything below runs later, when the plan is applied, not during analysis.
-            plan.Add(Item(row.Number, code ?? name, name, p, exists: match is not null, async c =>
+            plan.Add(Item(row.Number, code ?? name, name, p, isUpdate: match is not null, async c =>
             {
                 int? groupId = group?.Id;
                 if (groupId is null && groupText is not null)

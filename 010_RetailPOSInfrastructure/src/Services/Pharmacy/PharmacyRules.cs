@@ -243,7 +243,7 @@ public static class PharmacyRules
             // Only posted invoices linked to this patient through a detail row count, dated from
             // today minus 90 days.
             var invoiceIds = await db.PharmacySaleDetails.AsNoTracking()
-                .Where(d => d.PatientId == pid && d.SalesInvoice.Status == InvoiceStatus.Posted
+                .Where(d => d.PatientId == pid && d.SalesInvoice.Status == SalesInvoiceStatus.Posted
                          && d.SalesInvoice.InvoiceDate >= since)
                 .Select(d => d.SalesInvoiceId).ToListAsync(ct);
             if (invoiceIds.Count > 0)

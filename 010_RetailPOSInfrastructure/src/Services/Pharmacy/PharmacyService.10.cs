@@ -8,10 +8,10 @@ namespace RetailPOS.Infrastructure.Services.Pharmacy;
 public partial class PharmacyService : IPharmacyService
 {
     public async Task<IReadOnlyList<MedicationHistoryRowDto>> GetMedicationHistoryAsync(
-        DateTime fromDate,
-        DateTime toDate,
         int? patientId,
         string? patientName,
+        DateTime fromDate,
+        DateTime toDate,
         CancellationToken ct = default)
     {
         // Adding a day gives an exclusive upper bound, so the whole of toDate counts whatever its
@@ -77,6 +77,7 @@ public partial class PharmacyService : IPharmacyService
             .ToList();
     }
 
+#if LEGACY_DUPLICATE // another data model (insurance companies); GetPanelsAsync of PharmacyService.11.cs stands
     public async Task<IReadOnlyList<PharmacyPanelDto>> GetPanelsAsync(bool includeInactive, CancellationToken ct = default)
     {
         var panels = await _db.PharmacyPanels.AsNoTracking()
@@ -96,4 +97,5 @@ public partial class PharmacyService : IPharmacyService
         }
         return results;
     }
+#endif
 }

@@ -102,6 +102,7 @@ public partial class PharmacyService : IPharmacyService
         return await PharmacyRules.EvaluateAsync(_db, settings, request.Lines, request.Info, ct);
     }
 
+#if LEGACY_DUPLICATE // another data model (batch locations, LocationStocks); GetBatchOptionsAsync of PharmacyService.7.cs stands
     public async Task<IReadOnlyList<PharmacyBatchOptionDto>> GetBatchOptionsAsync(int productId, CancellationToken ct = default)
     {
         var batches = await _db.ProductBatches.Include(b => b.Location).Where(b => b.ProductId == productId && b.Quantity > 0)
@@ -121,11 +122,13 @@ public partial class PharmacyService : IPharmacyService
         return batches.OrderBy(b => b.ExpiryDate ?? DateTime.MaxValue)
                       .Select(b => new PharmacyBatchOptionDto(null, null, b.ExpiryDate, null, b.Location, b.Quantity, IsFefo: false)).ToList();
     }
+#endif
 
     // The useful unit list for a drug - base, the sales unit, and any purchase unit.
     private static IEnumerable<Unit> UnitsOf(Product p) => new[] { p.SalesUnit, p.BaseUnit, p.PurchaseUnit }
         .Where(u => u != null).Select(u => u!).GroupBy(u => u.Id).Select(g => g.First());
 
+#if LEGACY_DUPLICATE // another data model (BrandName, ControlClass ...); GetProductInfoAsync of PharmacyService.11.cs stands
     public async Task<PharmacyProductInfoDto?> GetProductInfoAsync(int productId, CancellationToken ct = default)
     {
         var p = await _db.Products.AsNoTracking()
@@ -139,6 +142,7 @@ public partial class PharmacyService : IPharmacyService
             p.ShelfLifeDays, p.DefaultDosage, p.CounsellingNotes,
             Units(p).Select(u => new PharmacyUnitOptionDto(u.Id, u.Abbreviation, UnitConversion.RateForProduct(u, p), GenerateBarcodeLabels: u.GenerateBarcodeLabels)).ToList());
     }
+#endif
 
     // ---- Unit pricing ---------------------------------------------------
     public async Task<IReadOnlyList<ProductUnitPriceDto>> GetUnitPricesAsync(int productId, CancellationToken ct = default)
@@ -206,7 +210,7 @@ public partial class PharmacyService : IPharmacyService
         var q = _db.DrugGenerics.AsNoTracking().AsQueryable();
         if (!includeInactive) q = q.Where(g => g.IsActive);
         if (!string.IsNullOrWhiteSpace(search)) { var s = search.Trim().ToLower(); q = q.Where(g => g.Name.ToLower().Contains(s)); }
-        return await q.OrderBy(g => g.Name).Select(g => new DrugGenericDto(g.Id, g.Name, g.AllergyGroup, g.TherapeuticClass, g.Notes, g.IsActive)).ToListAsync(ct);
+        return await q.OrderBy(g => g.Name).Select(g => new DrugGenericDto(g.Id, g.Name, g.AllergyGroup, g.TherapeuticClass, g.Notes, g.IsActive, _db.Products.Count(p => p.DrugGenericId == g.Id))).ToListAsync(ct);
     }
 
     public async Task<int> SaveGenericAsync(int id, UpsertDrugGenericDto dto, CancellationToken ct = default)

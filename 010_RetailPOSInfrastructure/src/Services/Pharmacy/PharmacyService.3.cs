@@ -72,6 +72,7 @@ public partial class PharmacyService : IPharmacyService
     private static string Norm(string s) =>
         new string((s ?? "").ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
 
+#if LEGACY_DUPLICATE // another data model (StrengthDisplay, SalesPrice); GetAlternativesAsync of PharmacyService.6.cs stands
     public async Task<IReadOnlyList<DrugAlternativeDto>> GetAlternativesAsync(
         int productId, int warehouseId = 0, CancellationToken ct = default)
     {
@@ -152,7 +153,9 @@ public partial class PharmacyService : IPharmacyService
                     != p.Name.ToUpperInvariant()))
             .ToListAsync(ct);
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model (batch receipt date, StrengthDisplay); PharmacyService.Stock.cs holds GetExpiryListAsync
     /// <summary>
     /// Every batch with stock left, oldest expiry first.
     /// </summary>
@@ -193,6 +196,7 @@ public partial class PharmacyService : IPharmacyService
                 b.Product.CostPrice * b.QuantityOnHandBaseUnit,
                 true));
     }
+#endif
 
     /// <summary>
     /// Any missing batch throws before anything is written. So either the whole set is adjusted or
@@ -397,6 +401,7 @@ public partial class PharmacyService : IPharmacyService
         return new ExpiryActionResultDto(docs, skipped);
     }
 
+#if LEGACY_DUPLICATE // another data model (Patients, Doctors sets); PharmacyService.12.cs holds the look-ups
     public async Task<IReadOnlyList<PharmacyPatientOptionDto>> SearchPatientsAsync(
         string? text, CancellationToken ct = default)
     {
@@ -439,7 +444,9 @@ public partial class PharmacyService : IPharmacyService
             .Select(PharmacyPatientOptionDto.From)
             .ToList();
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model; PharmacyService.12.cs holds QuickAddPatientAsync
     public async Task<PharmacyPatientOptionDto> QuickAddPatientAsync(
         QuickPatientDto dto, CancellationToken ct = default)
     {
@@ -466,7 +473,9 @@ public partial class PharmacyService : IPharmacyService
         await _db.SaveChangesAsync(ct);
         return PharmacyPatientOptionDto.From(patient);
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model; PharmacyService.12.cs holds SearchDoctorsAsync
     public async Task<IReadOnlyList<PharmacyDoctorOptionDto>> SearchDoctorsAsync(
         string? text, CancellationToken ct = default)
     {
@@ -492,7 +501,9 @@ public partial class PharmacyService : IPharmacyService
             .Select(PharmacyDoctorOptionDto.From)
             .ToList();
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model; PharmacyService.12.cs holds QuickAddDoctorAsync
     public async Task<PharmacyDoctorOptionDto> QuickAddDoctorAsync(
         QuickDoctorDto dto, CancellationToken ct = default)
     {
@@ -509,7 +520,9 @@ public partial class PharmacyService : IPharmacyService
         await _db.SaveChangesAsync(ct);
         return PharmacyDoctorOptionDto.From(doctor);
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model (invoice patient and doctor); GetMedicationHistoryAsync of PharmacyService.10.cs stands
     public async Task<IReadOnlyList<MedicationHistoryRowDto>> GetMedicationHistoryAsync(
         int? patientId, string patientName, DateTime fromDate, DateTime toDate,
         CancellationToken ct = default)
@@ -565,6 +578,7 @@ public partial class PharmacyService : IPharmacyService
             InvoiceNo: l.SalesInvoice.InvoiceNo
         )).ToList();
     }
+#endif
 
     /// <summary>
     /// Prescriptions whose refill date falls within the next

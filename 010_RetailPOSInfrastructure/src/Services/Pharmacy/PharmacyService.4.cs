@@ -48,6 +48,7 @@ public partial class PharmacyService : IPharmacyService
 
     // ---- reorder suggestions -----------------------------------------
 
+#if LEGACY_DUPLICATE // another data model (venues, stock balances, packings); PharmacyService.Stock.cs holds GetReorderSuggestionsAsync
     public async Task<IReadOnlyList<ReorderSuggestionDto>> GetReorderSuggestionsAsync(
         int warehouseId, int salesDays, int coverDays, bool onlyNeeded = true,
         CancellationToken ct = default)
@@ -132,6 +133,7 @@ public partial class PharmacyService : IPharmacyService
         return out2.OrderByDescending(x => x.ReorderQty > 0)
             .ThenByDescending(x => x.Velocity).ToList();
     }
+#endif
 
     public async Task<IReadOnlyList<string>> CreateReorderOrdersAsync(
         CreateReorderOrdersDto dto, CancellationToken ct = default)
@@ -270,6 +272,7 @@ public partial class PharmacyService : IPharmacyService
 
     // ---- dispensing labels --------------------------------------------
 
+#if LEGACY_DUPLICATE // another data model (invoice pharmacy details per line); PharmacyService.Stock.cs holds GetLabelsAsync
     public async Task<IReadOnlyList<DrugLabelDto>> GetLabelsAsync(
         int salesInvoiceId, CancellationToken ct = default)
     {
@@ -305,9 +308,11 @@ public partial class PharmacyService : IPharmacyService
             })
             .ToList();
     }
+#endif
 
     // ---- insurance / panels ------------------------------------------
 
+#if LEGACY_DUPLICATE // another version; GetPanelsAsync of PharmacyService.11.cs fills PharmacyPanelDto
     public async Task<IReadOnlyList<PharmacyPanelDto>> GetPanelsAsync(
         bool includeInactive = false, CancellationToken ct = default)
     {
@@ -335,6 +340,7 @@ public partial class PharmacyService : IPharmacyService
                 o?.Count ?? 0, o?.Amount ?? 0m);
         }).ToList();
     }
+#endif
 
     public async Task<int> SavePanelAsync(int id, UpsertPharmacyPanelDto dto,
         CancellationToken ct = default)
@@ -373,6 +379,7 @@ public partial class PharmacyService : IPharmacyService
         return row.Id;
     }
 
+#if LEGACY_DUPLICATE // another data model (InsuranceClaimDto of other fields); GetClaimsAsync of PharmacyService.7.cs stands
     public async Task<IReadOnlyList<InsuranceClaimDto>> GetClaimsAsync(
         int? insurerCustomerId, string? status, DateTime fromDate, DateTime toDate,
         CancellationToken ct = default)
@@ -417,6 +424,7 @@ public partial class PharmacyService : IPharmacyService
             rows = rows.Where(r => string.Equals(r.Status, status, StringComparison.OrdinalIgnoreCase));
         return rows.ToList();
     }
+#endif
 
     public async Task UpdateClaimStatusAsync(UpdateClaimStatusDto dto, CancellationToken ct = default)
     {

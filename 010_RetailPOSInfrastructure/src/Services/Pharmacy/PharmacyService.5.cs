@@ -1,13 +1,9 @@
-using RetailPOS.Application.DTOs.Compliance;
-using RetailPOS.Infrastructure.Services.Tax;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -48,6 +44,7 @@ public partial class PharmacyService : IPharmacyService
         return sb.ToString();
     }
 
+#if LEGACY_DUPLICATE // another data model (ActiveIngredient, Stocks); GetAlternativesAsync of PharmacyService.6.cs does the job
     public async Task<IReadOnlyList<DrugAlternativeDto>> FindAlternativesAsync(int productId, int warehouseId, CancellationToken ct = default)
     {
         // Throws if the product does not exist.
@@ -64,5 +61,6 @@ public partial class PharmacyService : IPharmacyService
         return rows.Select(p => new DrugAlternativeDto(p.Id, p.Name, p.RegistrationNo, p.Barcode, p.InternalCode, p.SalePrice,
             p.ActiveIngredient, p.Strength, p.Form, avail.TryGetValue(p.Id, out var q) ? q : 0, null)).OrderByDescending(x => x.AvailableQty).ToList();
     }
+#endif
 
 }

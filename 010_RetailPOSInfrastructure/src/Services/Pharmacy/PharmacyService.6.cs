@@ -55,15 +55,11 @@ public partial class PharmacyService : IPharmacyService
 
         return group
             .Select(a => new DrugAlternativeDto(
-                a.Id, a.Name, a.GenericName, a.DrugGenericId, a.Strength, a.DosageForm, a.Manufacturer,
+                a.Id, a.Name, a.GenericName, a.Strength, a.DosageForm, a.Manufacturer,
                 a.SalePrice,
                 stock.GetValueOrDefault(a.Id, decimal.Zero),
                 a.RackLocation,
-                (Norm(a.Strength) ?? "") == (strength ?? ""),
-                p.DrugGenericId.HasValue
-                    ? a.DrugGenericId == p.DrugGenericId
-                    : Norm(a.GenericName) == genericKey,
-                (Norm(a.DosageForm) ?? "") == (form ?? "")))
+                (Norm(a.Strength) ?? "") == (strength ?? "")))
             .OrderByDescending(a => a.SameStrength)
             .ThenByDescending(a => a.Stock > decimal.Zero)
             .ThenBy(a => a.SalePrice)

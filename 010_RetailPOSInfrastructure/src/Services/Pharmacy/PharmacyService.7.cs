@@ -2,15 +2,15 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Pharmacy;
 
 public partial class PharmacyService : IPharmacyService
 {
     // ─── Pharmacy & Insurance Services ───────────────────────────
-    public async Task<IReadOnlyList<PharmacyBatchOptionDto>> GetPharmacyBatchesAsync(int productId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<PharmacyBatchOptionDto>> GetBatchOptionsAsync(int productId, CancellationToken ct = default)
     {
         var s = await GetSettingsAsync(ct);
         var today = DateTime.Today;
@@ -22,18 +22,18 @@ public partial class PharmacyService : IPharmacyService
             // gets 0 days, so it counts as near expiry, not expired. A missing expiry date leaves
             // both flags false.
             int? days = b.ExpiryDate.HasValue ? (b.ExpiryDate.Value.Date - today).Days : null; bool exp = days is < 0;
-            bool warn = days is >= 0 && days <= s.ExpiryWarningDays;
+            bool warn = days is >= 0 && days <= s.NearExpiryWarnDays;
             string? warning = exp ? "منتهي" : warn ? $"قريب الانتهاء بعد {days} يوم" : null;
-            return new PharmacyBatchOptionDto(b.Id, b.BatchNumber, b.ExpiryDate, b.QuantityOnHandBaseUnit, days, exp, warn, warning);
+            return new PharmacyBatchOptionDto(b.Id, b.BatchNo, b.ExpiryDate, b.QuantityOnHandBaseUnit, b.MaxRetailPrice, exp, warn);
         }).ToList();
     }
 
-    public async Task<IReadOnlyList<InsuranceClaimDto>> GetInsuranceClaimsAsync(DateTime fromDate, DateTime toDate, int? insurerCustomerId = null, string? status = null, CancellationToken ct = default)
+    public async Task<IReadOnlyList<InsuranceClaimDto>> GetClaimsAsync(int? insurerCustomerId, string? status, DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
         // The end bound is exclusive midnight after toDate, so sales at any time on the last day
         // are included.
         var to = toDate.Date.AddDays(1);
-        var q = _db.PharmacySaleDetails.AsNoTracking().Where(d => d.InsurerCustomerId != null && d.SalesInvoice.Status == InvoiceStatus.Posted && d.SalesInvoice.InvoiceDate >= fromDate.Date && d.SalesInvoice.InvoiceDate < to);
+        var q = _db.PharmacySaleDetails.AsNoTracking().Where(d => d.InsurerCustomerId != null && d.SalesInvoice.Status == SalesInvoiceStatus.Posted && d.SalesInvoice.InvoiceDate >= fromDate.Date && d.SalesInvoice.InvoiceDate < to);
         if (insurerCustomerId.HasValue) { var iid = insurerCustomerId.Value; q = q.Where(d => d.InsurerCustomerId == iid); }
         // A status that does not parse is ignored, which returns all statuses. Matching ignores
         // case.

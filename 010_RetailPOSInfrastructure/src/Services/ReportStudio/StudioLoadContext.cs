@@ -1,4 +1,3 @@
-using RetailPOS.Application.Common;
 using RetailPOS.Application.Services;
 
 namespace RetailPOS.Infrastructure.Services.ReportStudio;

@@ -5,7 +5,6 @@ using QuestPDF.Infrastructure;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using RetailPOS.Infrastructure.Services.Reports;
 
 namespace RetailPOS.Infrastructure.Services.ReportStudio;

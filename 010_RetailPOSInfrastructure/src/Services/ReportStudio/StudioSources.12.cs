@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Domain.Constants;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Common;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 

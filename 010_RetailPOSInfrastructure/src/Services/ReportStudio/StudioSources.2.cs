@@ -1,7 +1,6 @@
 namespace RetailPOS.Infrastructure.Services.ReportStudio;
 
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Interfaces.Repositories;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using StudioProduct = RetailPOS.Application.DTOs.StudioProducts.StudioProduct;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using RetailPOS.Infrastructure.Services.Reports;
 
 namespace RetailPOS.Infrastructure.Services.ReportStudio;

@@ -4,7 +4,7 @@ using RetailPOS.Application.Interfaces;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Services.Reports;
-using RetailPOS.Infrastructure.Services.Reports.ReportContext;
+using static RetailPOS.Infrastructure.Services.Reports.ReportContext;
 
 namespace RetailPOS.Infrastructure.Services.ReportStudio;
 

@@ -3,7 +3,7 @@ using RetailPOS.Domain.Entities;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
-internal static class BusinessTypeReports
+internal static partial class BusinessTypeReports
 {
     public static async Task<IEnumerable<object[]>> FuelReportAsync(ReportContext ctx)
     {

@@ -1,11 +1,10 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Reports;
 using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
 /// <summary>Reports that only apply to particular business types.</summary>
-internal static class BusinessTypeReports
+internal static partial class BusinessTypeReports
 {
     /// <summary>Liters of commercial (account-customer) fuel sales per customer and vehicle.</summary>
     public static async Task<IEnumerable<object[]>> CommercialVehicleFuelSales(ReportContext ctx)

@@ -1,6 +1,5 @@
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
@@ -11,6 +10,7 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 /// </summary>
 internal static partial class BusinessTypeReports
 {
+#if LEGACY_DUPLICATE // another version of OrderFact; BusinessTypeReports.2.cs holds the one its builder fills
     private sealed record OrderFact(
         int Id,
         string OrderNo,
@@ -23,6 +23,7 @@ internal static partial class BusinessTypeReports
         int WaiterUserId,
         int GuestCount,
         decimal Subtotal);
+#endif
 
     private static async Task<List<OrderFact>> LoadOrderFactsAsync(ReportContext ctx)
     {

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 

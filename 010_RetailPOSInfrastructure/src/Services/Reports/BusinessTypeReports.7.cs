@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Reports;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using System;

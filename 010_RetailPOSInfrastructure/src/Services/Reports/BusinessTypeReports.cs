@@ -44,8 +44,10 @@ internal static partial class BusinessTypeReports
     /// navigation, so orders without a table carry a null TableId, and the table report filters
     /// those out.
     /// </summary>
+#if LEGACY_DUPLICATE // another version of OrderFact; BusinessTypeReports.2.cs holds the one its builder fills
     private sealed record OrderFact(int Id, string OrderNo, DateTime OpenedAt, DateTime? SettledAt, RestaurantOrderType Type, int Guests,
         string? Waiter, int? TableId, string Table, string? Section, decimal Value, decimal ValueNet, decimal Returns, string? Notes);
+#endif
 
     // ---------------------------------------------------------------------------------------------------------------
     // Restaurant — order types, waiter performance (the cover + per-guest averages owners ask for), table usage, hourly, cancels

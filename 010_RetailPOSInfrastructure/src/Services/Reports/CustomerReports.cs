@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Domain.Interfaces;
 
 namespace RetailPOS.Infrastructure.Services.Reports
 {

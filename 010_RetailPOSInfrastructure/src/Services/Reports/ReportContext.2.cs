@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 

@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.DTOs.Filters;
 using RetailPOS.Application.Interfaces;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;
@@ -21,11 +19,13 @@ internal sealed partial class ReportContext
 	//  - CustomerMovement — customer account balance movement
 	//  - SupplierMovement — supplier account balance movement
 
+#if LEGACY_DUPLICATE // repeats PurchaseLineFact of ReportContext.2.cs, which adds Value and Tax
 	public sealed partial record PurchaseLineFact(
 		int    InvoiceId,  string InvoiceNo,   DateTime Date,
 		int    SupplierId, string Supplier,
 		int    ProductId,  string ProductCode, string Product, string Category, string Unit,
 		decimal Qty,       decimal UnitCost,   decimal DiscountPct, decimal TaxPct);
+#endif
 
 	/// <summary>
 	/// BrandId is nullable while Brand is a plain string.

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Enums;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 

@@ -4,10 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Domain.Interfaces;
-using RetailPOS.Application.DTOs.Reports;
-using RetailPOS.Application.Interfaces.Services;
-using RetailPOS.Application.Services.Reports;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailPOS.Infrastructure.Services.Reports

@@ -1,13 +1,12 @@
 using RetailPOS.Domain.Entities;
-using ZatcaPhase2.Core;
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Reports;
 using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
 internal sealed partial class ReportContext
 {
+#if LEGACY_DUPLICATE // repeats ReportContext.PurchaseLineFactsAsync of ReportContext.cs
     private async Task<List<PurchaseLineFact>> PurchaseLineFactsAsync()
     {
         // Date/supplier/payment filters live on the parent invoice; resolve the
@@ -43,6 +42,7 @@ internal sealed partial class ReportContext
         .ToList();
     }
 
+#endif
     /// <summary>
     /// Sum of (ledger quantity × the inventory-layer cost it was costed at) per
     /// (PurchaseInvoiceId, ProductId) — the stock actually moved for each purchase

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Interfaces.Common;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Infrastructure.Data;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 

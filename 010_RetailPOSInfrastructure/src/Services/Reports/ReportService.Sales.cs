@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Dtos;
 using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Reports;

@@ -5,7 +5,7 @@ using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
-internal static class SalesReports
+internal static partial class SalesReports
 {
     internal static async Task<IEnumerable<object[]>> SalesByDay(ReportContext ctx)
     {

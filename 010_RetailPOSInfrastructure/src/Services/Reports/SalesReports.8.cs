@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using RetailPOS.Application.Reports;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Domain.ReportModels;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
@@ -11,7 +9,7 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 internal static partial class SalesReports
 {
     // Return line facts for the period; rejected returns are excluded.
-    internal static async Task<List<ReturnLineFact>> LoadReturnLinesAsync(ReportContext ctx)
+    private static async Task<List<ReturnLineFact>> LoadReturnLinesAsync(ReportContext ctx)
     {
         // Period is half-open: a return dated exactly ctx.To is excluded, so consecutive periods
         // sharing a boundary never count a return twice. Without a CategoryId every category is

@@ -21,6 +21,7 @@ internal static partial class StaffReports
     }
 
     // Attendance Summary (per employee for period).
+#if LEGACY_DUPLICATE // repeats AttendanceSummary of StaffReports.2.cs
     internal static async Task<IEnumerable<object[]>> AttendanceSummary(ReportContext ctx)
     {
         // The range is half-open, so a record dated exactly at To is excluded.
@@ -39,6 +40,7 @@ internal static partial class StaffReports
                 Cnt(AttendanceStatus.Leave), Cnt(AttendanceStatus.Holiday), ReportContext.Pct(Cnt(AttendanceStatus.Present) + Cnt(AttendanceStatus.HalfDay) * 0.5m, total));
         }).OrderBy(r => (string)r[0]);
     }
+#endif
 
     // Salary / Payroll Register.
     internal static async Task<IEnumerable<object[]>> PayrollRegister(ReportContext ctx)
@@ -51,6 +53,7 @@ internal static partial class StaffReports
     }
 
     // Role & Permission Matrix.
+#if LEGACY_DUPLICATE // repeats RolePermissions of StaffReports.2.cs
     internal static async Task<IEnumerable<object[]>> RolePermissions(ReportContext ctx)
     {
         // Only rows that grant viewing, directly or through FullAccess, reach the matrix.
@@ -62,4 +65,5 @@ internal static partial class StaffReports
         return rows.OrderBy(p => p.Role).ThenBy(p => p.Module).Select(p => ReportContext.Row(p.Role, p.Module.ToString(),
             YesNo(p.FullAccess || p.CanView), YesNo(p.FullAccess || p.CanAdd), YesNo(p.FullAccess || p.CanEdit), YesNo(p.FullAccess || p.CanDelete), YesNo(p.FullAccess || p.CanApprove), YesNo(p.FullAccess || p.CanPrint), YesNo(p.FullAccess || p.CanExport)));
     }
+#endif
 }

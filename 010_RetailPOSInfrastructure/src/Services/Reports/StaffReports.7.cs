@@ -242,9 +242,11 @@ internal static partial class StaffReports
     /// falls inside. With FromDate on the 15th, that month is left out, and a month whose 1st
     /// equals ToDate is kept.
     /// </summary>
+#if LEGACY_DUPLICATE // repeats InPeriod of StaffReports.cs
     private static bool InPeriod(ReportContext ctx, int year, int month) =>
         (ctx.P.FromDate is null || new DateOnly(year, month, 1) >= ctx.P.FromDate) &&
         (ctx.P.ToDate is null || new DateOnly(year, month, 1) <= ctx.P.ToDate);
+#endif
 
     /// <summary>
     /// Returns null for empty text, malformed JSON, a non-object root, a missing key or a

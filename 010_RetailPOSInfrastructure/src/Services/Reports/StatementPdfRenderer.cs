@@ -114,8 +114,8 @@ internal static class StatementPdfRenderer
     {
         var tree = data.Tree;
         var isPeriod = tree.Kind is StatementKind.ProfitAndLoss or StatementKind.CashFlow;
-        var complete = data.Pattern == StatementPrintPattern.Complete;
-        var withAccounts = data.Pattern != StatementPrintPattern.Summary;
+        var complete = data.Pattern == StatementPrintPattern.CompleteDetails;
+        var withAccounts = data.Pattern != StatementPrintPattern.SummaryOnly;
         var green = Colors.Green.Darken2;
         var red = Colors.Red.Darken2;
 
@@ -124,7 +124,7 @@ internal static class StatementPdfRenderer
             doc.Page(page =>
             {
                 // The two-column layout needs landscape width for both sides and the spine.
-                page.Size(request.Layout == StatementPrintLayout.TwoColumn ? PageSizes.A4.Landscape() : PageSizes.A4);
+                page.Size(request.Layout == StatementPrintLayout.LeftRight ? PageSizes.A4.Landscape() : PageSizes.A4);
                 page.Margin(28);
                 page.DefaultTextStyle(t => t.FontFamily(Font).FontSize(9));
                 // Right-to-left flips the page content for RTL languages. Text alignment set per
@@ -157,7 +157,7 @@ internal static class StatementPdfRenderer
                     });
                 });
 
-                if (request.Layout == StatementPrintLayout.TwoColumn)
+                if (request.Layout == StatementPrintLayout.LeftRight)
                     page.Content().Element(c => LeftRightContent(c, data, request));
                 else
                     page.Content().Table(table =>
@@ -472,8 +472,8 @@ internal static class StatementPdfRenderer
     private static (Side Left, Side Right) BuildSides(StatementPrintDataDto data, StatementPrintRequestDto request, Func<string, string, string> lab)
     {
         var tree = data.Tree;
-        var withAccounts = data.Pattern != StatementPrintPattern.Summary;
-        var complete = data.Pattern == StatementPrintPattern.Complete;
+        var withAccounts = data.Pattern != StatementPrintPattern.SummaryOnly;
+        var complete = data.Pattern == StatementPrintPattern.CompleteDetails;
         var left = new Side();
         var right = new Side();
         // Default total label. The BalanceSheet case replaces it.
@@ -702,8 +702,8 @@ internal static class StatementPdfRenderer
 
     private static string PatternName(StatementPrintPattern p) => p switch
     {
-        StatementPrintPattern.Summary => "Summary only",
-        StatementPrintPattern.SummaryAccounts => "Summary with account-wise sums",
+        StatementPrintPattern.SummaryOnly => "Summary only",
+        StatementPrintPattern.WithAccounts => "Summary with account-wise sums",
         _ => "Complete details",
     };
 
