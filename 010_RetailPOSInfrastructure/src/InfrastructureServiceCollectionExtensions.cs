@@ -139,9 +139,7 @@ public static class InfrastructureServiceCollectionExtensions
 
         // Unified Fuel Management
         services.AddScoped<IFuelDistributionService, FuelDistributionService>();
-#if FUEL_SERVICES // issue 7: the fuel distribution reports are not in the build yet
         services.AddScoped<IFuelDistributionReportService, FuelDistributionReportService>();
-#endif
         services.AddScoped<IDeliveryService, DeliveryService>();
 
 

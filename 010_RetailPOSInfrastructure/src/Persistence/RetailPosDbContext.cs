@@ -266,6 +266,33 @@ public class RetailPosDbContext : DbContext
             .HasIndex(i => i.InvoiceNo)
             .IsUnique();
 
+        // SQL Server refuses a table that two cascading delete paths reach. These references keep
+        // their rows (Restrict) instead of cascading, which leaves every table one delete path.
+        foreach (var (entity, fkProperty) in new (Type, string)[]
+        {
+            (typeof(MoneyTransfer), nameof(MoneyTransfer.FromAccountId)), (typeof(MoneyTransfer), nameof(MoneyTransfer.ToAccountId)),
+            (typeof(DrugInteraction), nameof(DrugInteraction.GenericAId)), (typeof(DrugInteraction), nameof(DrugInteraction.GenericBId)),
+            (typeof(Product), nameof(Product.BaseUnitId)), (typeof(Product), nameof(Product.PurchaseUnitId)), (typeof(Product), nameof(Product.SalesUnitId)),
+            (typeof(SalesScheme), nameof(SalesScheme.BuyUnitId)), (typeof(SalesScheme), nameof(SalesScheme.FreeUnitId)),
+            (typeof(StockPackBreak), nameof(StockPackBreak.FromUnitId)), (typeof(StockPackBreak), nameof(StockPackBreak.ToUnitId)),
+            (typeof(StockTransfer), nameof(StockTransfer.FromWarehouseId)), (typeof(StockTransfer), nameof(StockTransfer.ToWarehouseId)),
+            (typeof(BillOfMaterialLine), nameof(BillOfMaterialLine.ComponentProductId)), (typeof(BillOfMaterialLine), nameof(BillOfMaterialLine.UnitId)),
+            (typeof(ProductionOrderLine), nameof(ProductionOrderLine.ComponentProductId)), (typeof(ProductionOrderLine), nameof(ProductionOrderLine.UnitId)),
+            (typeof(LabPanelTest), nameof(LabPanelTest.LabTestId)),
+            (typeof(Nozzle), nameof(Nozzle.TankId)),
+            (typeof(SalesInvoice), nameof(SalesInvoice.ShiftSessionId)),
+            (typeof(SalesReturn), nameof(SalesReturn.OriginalSalesInvoiceId)),
+            (typeof(SalesReturnLine), nameof(SalesReturnLine.SalesInvoiceLineId)),
+            (typeof(PurchaseInvoice), nameof(PurchaseInvoice.SupplierId)),
+            (typeof(TankReceipt), nameof(TankReceipt.PurchaseInvoiceId)),
+            (typeof(FuelTripPurchase), nameof(FuelTripPurchase.FuelTripId)),
+        })
+        {
+            modelBuilder.Entity(entity).Metadata.GetForeignKeys()
+                .Single(fk => fk.Properties.Count == 1 && fk.Properties[0].Name == fkProperty)
+                .DeleteBehavior = DeleteBehavior.Restrict;
+        }
+
         // Global soft-delete query filter for all BaseEntity subclasses
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {

@@ -3,6 +3,8 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
 
+using Status = RetailPOS.Domain.Entities.FuelTripStatus;
+
 namespace RetailPOS.Infrastructure.Services;
 
 /// <summary>
@@ -56,8 +58,8 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                     trip.TripNo, trip.TankerName, b.ProductName,
                     b.LoadedLiters, b.DeliveredLiters, b.ShortageLiters, b.ExcessLiters,
                     b.ReturnedLiters, b.TransferredLiters, b.RemainingLiters,
-                    RemainingInTanker: remaining,
-                    Variance: remaining - b.RemainingLiters,
+                    TankerStockLiters: remaining,
+                    UnreconciledLiters: remaining - b.RemainingLiters,
                     TripStatus: trip.Status));
             }
         }
@@ -88,7 +90,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                 rows.Add(new FuelReconciliationLineDto(
                     "-", tanker.Name, names.GetValueOrDefault(pid, "?"),
                     0, 0, 0, 0, 0, 0, 0,
-                    RemainingInTanker: qty, Variance: qty, TripStatus: "No active trip"));
+                    TankerStockLiters: qty, UnreconciledLiters: qty, TripStatus: "No active trip"));
             }
         }
 

@@ -11,12 +11,12 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     /// Lists every customer with any confirmed delivery, ever, even when none fall in the filter
     /// period; such rows show zero count, litres and value.
     /// </summary>
-    public async Task<IReadOnlyList<FuelStationBalanceLineDto>> GetStationWiseBalanceAsync(
+    public async Task<IReadOnlyList<FuelStationBalanceLineDto>> GetStationBalancesAsync(
         FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var deliveries = await _db.FuelDeliveries
             .AsNoTracking()
-            .Where(d => d.Status == DeliveryStatus.Confirmed
+            .Where(d => d.Status == FuelDeliveryStatus.Confirmed
                 && (filter.CustomerId == null || d.CustomerId == filter.CustomerId))
             .Select(d => new { d.CustomerId, d.DeliveredAt })
             .ToListAsync(ct);

@@ -20,7 +20,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         // Only entries referencing the given invoice ids are fetched. An empty id collection
         // yields an empty dictionary.
         var rows = await _db.StockLedgerEntries.AsNoTracking()
-            .Where(s => s.ReferenceType == StockReferenceType.SalesInvoice
+            .Where(s => s.ReferenceType == RetailPOS.Domain.Enums.StockReferenceType.SaleInvoice
                      && invoiceIds.Contains(s.ReferenceId))
             .Select(s => new { s.ReferenceId, s.QuantityChangeBaseUnit, s.UnitCostAtTransaction })
             .ToListAsync(ct);
@@ -34,7 +34,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     }
 
     /// <summary>Liters (#26) delivered and invoiced net total per party × product.</summary>
-    public async Task<IReadOnlyList<FuelPartySummaryLineDto>> GetPartySummaryAsync(FuelReportFilterDto filter, CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelPartySummaryLineDto>> GetCustomerSummaryAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var rows = await ConfirmedDeliveriesIn(filter)
             .Select(d => new
@@ -50,6 +50,24 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         return rows.GroupBy(r => new { r.CustomerId, r.CustomerName, r.ProductName })
             .Select(g => new FuelPartySummaryLineDto(g.Key.CustomerId, g.Key.CustomerName, g.Key.ProductName,
                 g.Sum(r => r.QuantityLiters), g.Sum(r => r.Net), g.Count()))
+            .OrderBy(r => r.Name).ThenBy(r => r.ProductName).ToList();
+    }
+
+    /// <summary>Litres loaded and their purchase value per depot × product, one document per trip.</summary>
+    public async Task<IReadOnlyList<FuelPartySummaryLineDto>> GetSupplierSummaryAsync(FuelReportFilterDto filter, CancellationToken ct = default)
+    {
+        var rows = await _db.FuelTripLoads.AsNoTracking()
+            .Where(l => TripsIn(filter).Select(t => t.Id).Contains(l.FuelTripId)
+                        && (filter.ProductId == null || l.ProductId == filter.ProductId))
+            .Select(l => new
+            {
+                l.FuelTrip!.SupplierId, SupplierName = l.FuelTrip.Supplier!.Name, ProductName = l.Product!.Name,
+                l.FuelTripId, l.QuantityLiters, Amount = l.QuantityLiters * l.PurchaseRate
+            })
+            .ToListAsync(ct);
+        return rows.GroupBy(r => new { r.SupplierId, r.SupplierName, r.ProductName })
+            .Select(g => new FuelPartySummaryLineDto(g.Key.SupplierId, g.Key.SupplierName, g.Key.ProductName,
+                g.Sum(r => r.QuantityLiters), g.Sum(r => r.Amount), g.Select(r => r.FuelTripId).Distinct().Count()))
             .OrderBy(r => r.Name).ThenBy(r => r.ProductName).ToList();
     }
 }

@@ -31,7 +31,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         // calendar day as loads and deliveries.
         var (fromUtc, toUtc) = (fromUtc0.ToUniversalTime(), toUtc0.ToUniversalTime());
         var adjustments = await _db.FuelTripAdjustments.AsNoTracking()
-            .Where(a => a.Status == FuelAdjustmentStatus.Confirmed
+            .Where(a => a.Status == FuelAdjustmentStatus.Approved
                         && a.CreatedAt >= fromUtc && a.CreatedAt < toUtc
                         && (filter.ProductId == null || a.ProductId == filter.ProductId)
                         && (filter.TankerId == null || a.FuelTrip!.TankerId == filter.TankerId))
@@ -46,9 +46,11 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .Select(day => new FuelDailyMovementLineDto(day,
                 loads.Where(l => l.LoadedAt.Date == day).Sum(l => l.QuantityLiters),
                 deliveries.Where(d => d.DeliveredAt.Date == day).Sum(d => d.QuantityLiters),
-                deliveries.Where(d => d.DeliveredAt.Date == day).Sum(d => d.Net),
-                adjustments.Where(a => Local(a.CreatedAt).Date == day && a.Kind == FuelAdjustmentKind.Add).Sum(a => a.QuantityLiters),
-                adjustments.Where(a => Local(a.CreatedAt).Date == day && a.Kind == FuelAdjustmentKind.Remove).Sum(a => a.QuantityLiters)))
+                adjustments.Where(a => Local(a.CreatedAt).Date == day && a.Kind == FuelAdjustmentKind.Shortage).Sum(a => a.QuantityLiters),
+                adjustments.Where(a => Local(a.CreatedAt).Date == day && a.Kind == FuelAdjustmentKind.Excess).Sum(a => a.QuantityLiters),
+                adjustments.Where(a => Local(a.CreatedAt).Date == day && a.Kind == FuelAdjustmentKind.ReturnToDepot).Sum(a => a.QuantityLiters),
+                adjustments.Where(a => Local(a.CreatedAt).Date == day && a.Kind == FuelAdjustmentKind.TransferToStorage).Sum(a => a.QuantityLiters),
+                deliveries.Where(d => d.DeliveredAt.Date == day).Sum(d => d.Net)))
             .ToList();
     }
 }

@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// <summary>Builds the fuel-station dashboard summary.</summary>
 public partial class FuelDistributionReportService : IFuelDistributionReportService
 {
-    public async Task<FuelDashboardDto> GetFuelDashboardAsync(FuelReportFilterDto filter, CancellationToken ct = default)
+    public async Task<FuelDashboardDto> GetDashboardAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var (from, to) = Range(filter);
 
@@ -44,7 +44,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         var invoiceIds = deliveries.Where(d => d.SalesInvoiceId.HasValue)
             .Select(d => d.SalesInvoiceId!.Value).ToList();
         var cost = await _db.StockLedgerEntries.AsNoTracking()
-            .Where(s => s.ReferenceType == StockReferenceType.SalesInvoice && invoiceIds.Contains(s.ReferenceId))
+            .Where(s => s.ReferenceType == RetailPOS.Domain.Enums.StockReferenceType.SaleInvoice && invoiceIds.Contains(s.ReferenceId))
             .Select(s => new { s.QuantityChangeBaseUnit, s.UnitCostAtTransaction })
             .ToListAsync(ct);
         // Stock ledger rows for a sale carry a negative quantity change, so negating it turns
@@ -86,7 +86,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                           && t.CompletedAt >= from && t.CompletedAt < to, ct);
         // Pending counts ignore every filter and the date range.
         var pendingDeliveries = await _db.FuelDeliveries.AsNoTracking()
-            .CountAsync(d => d.Status == FuelDeliveryStatus.Recorded || d.Status == FuelDeliveryStatus.Invoiced, ct);
+            .CountAsync(d => d.Status == FuelDeliveryStatus.Draft || d.Status == FuelDeliveryStatus.Confirming, ct);
         var pendingAdjustments = await _db.FuelTripAdjustments.AsNoTracking()
             .CountAsync(a => a.Status == FuelAdjustmentStatus.Draft, ct);
 
@@ -118,10 +118,10 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
 
         // Each adjustment kind is summed separately, so these four totals are never netted against
         // each other in this method.
-        var issued = adjustments.Where(a => a.Kind == FuelAdjustmentKind.Issue).Sum(a => a.QuantityLiters);
-        var returned = adjustments.Where(a => a.Kind == FuelAdjustmentKind.Return).Sum(a => a.QuantityLiters);
+        var issued = adjustments.Where(a => a.Kind == FuelAdjustmentKind.TransferToStorage).Sum(a => a.QuantityLiters);
+        var returned = adjustments.Where(a => a.Kind == FuelAdjustmentKind.ReturnToDepot).Sum(a => a.QuantityLiters);
         var loss = adjustments.Where(a => a.Kind == FuelAdjustmentKind.Loss).Sum(a => a.QuantityLiters);
-        var found = adjustments.Where(a => a.Kind == FuelAdjustmentKind.Found).Sum(a => a.QuantityLiters);
+        var found = adjustments.Where(a => a.Kind == FuelAdjustmentKind.Excess).Sum(a => a.QuantityLiters);
 
         var tripCost = trips.Sum();
         var sales = deliveries.Sum(d => d.Net);
@@ -134,13 +134,13 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             tankerStatuses.Count,
             tankerStatuses.Count(s => s == TankerStatus.Available),
             tankerStatuses.Count(s => s == TankerStatus.Loaded),
-            tankerStatuses.Count(s => s == TankerStatus.Delivering),
-            tankerStatuses.Count(s => s is TankerStatus.Unloading or TankerStatus.Unloaded),
+            tankerStatuses.Count(s => s == TankerStatus.InTransit),
+            tankerStatuses.Count(s => s is TankerStatus.PartiallyDelivered or TankerStatus.FullyDelivered),
             tankerStatuses.Count(s => s == TankerStatus.Maintenance),
             activeTrips.Count, completedTrips, pendingDeliveries, pendingAdjustments,
             tripLoads.Sum(l => l.QuantityLiters), deliveries.Sum(d => d.QuantityLiters),
             inTankerByOrigin.Sum(r => r.Liters),
-            issued, returned, loss, found,
+            loss, found, returned, issued,
             tripCost, sales, invoicePaid, cogs, salesExVat - cogs,
             customerOutstanding, supplierOutstanding,
             collected.Sum(), paid.Sum(),

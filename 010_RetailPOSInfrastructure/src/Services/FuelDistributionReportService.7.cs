@@ -33,7 +33,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         // Only posted deliveries count. A delivery without an invoice still adds its litres but
         // adds 0 to net sales.
         var deliveries = await _db.FuelDeliveries.AsNoTracking()
-            .Where(d => ids.Contains(d.FuelTripId) && d.Status == FuelDeliveryStatus.Posted)
+            .Where(d => ids.Contains(d.FuelTripId) && d.Status == FuelDeliveryStatus.Confirmed)
             .Select(d => new
             {
                 d.FuelTripId,
@@ -54,14 +54,12 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                 // driver's trips.
                 var tripIds = g.Select(t => t.Id).ToHashSet();
                 var driverDeliveries = deliveries.Where(d => tripIds.Contains(d.FuelTripId)).ToList();
-                return new FuelDriverPerformanceLineDto
-                {
-                    DriverEmployeeId = g.Key.DriverEmployeeId,
-                    DriverName = g.Key.DriverName,
-                    LitersDelivered = driverDeliveries.Sum(d => d.QuantityLiters),
-                    NetSales = driverDeliveries.Sum(d => d.Net),
-                    Trips = g.Count()
-                };
+                var loaded = loads.Where(l => tripIds.Contains(l.FuelTripId)).Sum(l => l.QuantityLiters);
+                var shortage = adjustments.Where(a => tripIds.Contains(a.TripId) && a.Kind == FuelAdjustmentKind.Shortage).Sum(a => a.Liters);
+                return new FuelDriverPerformanceLineDto(
+                    g.Key.DriverEmployeeId, g.Key.DriverName, g.Count(), driverDeliveries.Count,
+                    loaded, driverDeliveries.Sum(d => d.QuantityLiters), shortage,
+                    loaded > 0 ? Math.Round(shortage / loaded * 100, 3) : 0m, driverDeliveries.Sum(d => d.Net));
             })
             .OrderByDescending(x => x.LitersDelivered)
             .ToList();

@@ -10,7 +10,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     /// <summary>
     /// One report line is produced per product loaded on a trip, not one per trip.
     /// </summary>
-    public async Task<IReadOnlyList<FuelLoadingReportLineDto>> LoadingAsync(FuelReportFilterDto filter, CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelLoadingReportLineDto>> GetLoadingReportAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         // Only loads whose trip passes TripsIn(filter) are kept, and a null ProductId keeps every
         // product. A trip with no driver gives an empty driver name.

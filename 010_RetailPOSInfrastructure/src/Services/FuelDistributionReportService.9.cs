@@ -11,7 +11,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     /// Builds one summary line per product that appears in trip loads or confirmed deliveries in
     /// the filter's period; the result is ordered by product name.
     /// </summary>
-    public async Task<IReadOnlyList<FuelProductSummaryLineDto>> GetByProductAsync(FuelReportFilterDto filter, CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelProductSummaryLineDto>> GetProductSummaryAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var (from, to) = Range(filter);
         var loads = await _db.FuelTripLoads.AsNoTracking()
@@ -49,26 +49,18 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         {
             var lineLoads = loads.Where(l => l.ProductId == pid).ToList();
             var lineDeliveries = deliveries.Where(d => d.ProductId == pid).ToList();
-            var txn = adjustments.Where(a => a.ProductId == pid && a.Kind == FuelAdjustmentKind.TransactionLoss).Sum(a => a.DeltaLiters);
-            var book = lineLoads.Sum(l => l.QuantityLiters) + lineDeliveries.Sum(d => d.QuantityLiters) + txn;
-            // Tank balances are current, not as of the period end, and are queried once per
-            // product, so the variance compares today's stock with the period's book total.
-            var actual = _db.FuelTanks.Where(t => t.ProductId == pid && t.IsActive).Sum(t => t.CurrentBalanceLiters);
+            var shortage = adjustments.Where(a => a.ProductId == pid && a.Kind == FuelAdjustmentKind.Shortage).Sum(a => a.Liters);
+            var loaded = lineLoads.Sum(l => l.QuantityLiters);
+            var delivered = lineDeliveries.Sum(d => d.QuantityLiters);
             var cost = lineLoads.Sum(l => l.QuantityLiters * l.PurchaseRate);
-            var gain = lineDeliveries.Sum(d => d.Net);
-            var tax = lineDeliveries.Sum(d => d.Tax);
-            return new FuelProductSummaryLineDto
-            {
-                ProductId = pid,
-                ProductName = names.TryGetValue(pid, out var n) ? n : pid.ToString(),
-                Cost = cost,
-                Gain = gain,
-                Tax = tax,
-                Net = gain - cost,
-                BookLiters = book,
-                ActualLiters = actual,
-                VarianceLiters = actual - book
-            };
+            // Sales are taken net of tax.
+            var revenue = lineDeliveries.Sum(d => d.Net - d.Tax);
+            var buy = loaded > 0 ? Math.Round(cost / loaded, 4) : 0m;
+            var sell = delivered > 0 ? Math.Round(revenue / delivered, 4) : 0m;
+            return new FuelProductSummaryLineDto(
+                pid, names.TryGetValue(pid, out var n) ? n : pid.ToString(),
+                loaded, Math.Round(cost, 2), buy, delivered, revenue, sell,
+                loaded > 0 && delivered > 0 ? sell - buy : 0m, shortage);
         }).OrderBy(x => x.ProductName).ToList();
     }
 }

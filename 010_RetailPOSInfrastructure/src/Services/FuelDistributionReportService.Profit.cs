@@ -10,7 +10,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     // ══════════════════════════════════════════════════════════════════════════
     //  TRIP PROFIT
     // ══════════════════════════════════════════════════════════════════════════
-    public async Task<IReadOnlyList<FuelTripProfitLineDto>> GetTripProfitLinesAsync(
+    public async Task<IReadOnlyList<FuelTripProfitLineDto>> GetTripProfitabilityAsync(
         FuelReportFilterDto filter, CancellationToken ct)
     {
         var trips = await TripsIn(filter)
@@ -49,7 +49,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .ToListAsync(ct);
 
         // Cost of the fuel sold, per linked invoice.
-        var cogs = await CostOfSalesByInvoiceAsync(
+        var cogs = await SoldCostByLineAsync(
             deliveries.Where(d => d.SalesInvoiceId.HasValue)
                       .Select(d => d.SalesInvoiceId!.Value).ToList(), ct);
 
@@ -85,20 +85,20 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                 // and leaves lostLiters unchanged, so lostAmount can go negative. For example,
                 // theft of 50 L at 2 gives +100, and another kind of 20 L at 2 gives −40, for a
                 // net of 60.
-                foreach (var (_, fuelTripId, _, kind, liters, rate) in adjustments)
+                foreach (var (fuelTripId, _, _, kind, liters, cost) in adjustments)
                 {
                     if (fuelTripId != t.Id) continue;
-                    bool isLoss = kind == FuelAdjustmentKind.Theft;
-                    lostAmount += isLoss ? liters * rate : -(liters * rate);
+                    bool isLoss = kind == FuelAdjustmentKind.Shortage;
+                    lostAmount += isLoss ? cost : -cost;
                     if (isLoss) lostLiters += liters;
                 }
 
                 // LoadedAt is cut to its date, dropping the time of day.
+                var margin = revenue - salesTax - costOfSold - lostAmount;
                 return new FuelTripProfitLineDto(
-                    t.TripNo, t.LoadedAt.Date, t.TankerName,
-                    fuelLoaded, fuelVal, fuelSold, lostLiters, revenue, salesTax,
-                    costOfSold, lostAmount,
-                    t.DriverName);
+                    t.Id, t.TripNo, t.LoadedAt.Date, t.TankerName, t.DriverName, t.Status.ToString(),
+                    fuelLoaded, fuelSold, lostLiters, fuelVal, revenue - salesTax,
+                    costOfSold, lostAmount, margin, fuelSold > 0 ? Math.Round(margin / fuelSold, 4) : 0m);
             })
             .ToList();
     }

@@ -73,6 +73,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         return q;
     }
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>
     /// Trips loaded, confirmed deliveries with their liters and revenue, profitable
     /// deliveries, and the idle trips with the fuel still on board.
@@ -102,7 +103,9 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             idle.Count,
             idle.Sum(t => t.RemainingLiters));
     }
+#endif
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>
     /// One cost per liter per key, taken from the first load (id order) of the product's cost price.
     /// </summary>
@@ -118,6 +121,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         // with a positive LineTotal counts as profitable.
         return loads.GroupBy(l => l.PurchaseInvoiceId).ToDictionary(g => g.Key, g => g.First().CostPrice);
     }
+#endif
 
     /// <summary>
     /// Approved adjustment rows. They carry no date of their own - the trip's load date is used.
@@ -130,8 +134,9 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .Where(a => a.Status == FuelAdjustmentStatus.Approved)
             .Select(a => new
             {
-                a.FuelTripId, a.FuelTrip.ProductId, Occurred = a.FuelTrip.LoadedAt,
-                a.Kind, a.Liters, a.Cost
+                a.FuelTripId, a.ProductId, Occurred = a.FuelTrip!.LoadedAt,
+                a.Kind, Liters = a.QuantityLiters,
+                Cost = a.QuantityLiters * a.FuelTrip.Loads.Where(l => l.ProductId == a.ProductId).Select(l => (decimal?)l.PurchaseRate).FirstOrDefault()
             })
             .ToListAsync(ct);
         // A NULL cost becomes 0 here, so sums over Cost never see a null.
@@ -143,6 +148,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     /// </summary>
     private static DateTime Local(DateTime utc) => DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime();
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>
     /// Per trip: cost, sales and profit. What was bought is the trip's loads at product cost,
     /// what was sold is its confirmed deliveries, adjusted by approved shortage and excess.
@@ -228,6 +234,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                 purchased, soldQty, stillOnHand, shortage, excess, cost, revenue, profit, isIdle, days, idleCost);
         }).ToList();
     }
+#endif
 
 #if LEGACY_DUPLICATE // other version (trip checkpoints); FuelDistributionReportService.7.cs is built
     /// <summary>Trips and fuel each driver moved, plus the anomalies the module already
@@ -288,6 +295,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     }
 #endif
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>Product movement - loaded vs. sold vs. shortage/excess. One row per product
     /// that actually moved anything in the period, with the product's cost price.</summary>
     public async Task<IReadOnlyList<FuelProductSummaryLineDto>> GetProductSummaryAsync(
@@ -334,6 +342,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .OrderBy(l => l.ProductName)
             .ToList();
     }
+#endif
 
     /// <summary>Loaded, sold, shortage, excess and on-hand liters per tanker - one row per tanker.</summary>
     public async Task<IReadOnlyList<FuelTankerReportLineDto>> GetTankerReportAsync(
@@ -360,6 +369,8 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
 
         var adjustments = await PostedQuantityAdjustmentsAsync(
             _db.FuelTripAdjustments.Where(a => tripIds.Contains(a.FuelTripId)), ct);
+        var tankerIds = trips.Select(t => t.TankerId).Distinct().ToList();
+        var tankers = await _db.Tankers.AsNoTracking().Where(t => tankerIds.Contains(t.Id)).ToDictionaryAsync(t => t.Id, ct);
 
         return trips.GroupBy(t => new { t.TankerId, t.Name })
             .Select(g =>
@@ -371,31 +382,19 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                 var shortage = shortageRows.Sum(a => a.Liters);
                 var excess = adjustments.Where(a => a.Kind == FuelAdjustmentKind.Excess && tripIdSet.Contains(a.TripId)).Sum(a => a.Liters);
                 var onHand = loaded - sold - shortage + excess;
-                // This is a liter-weighted average cost across the tanker's trips. Each trip's
-                // loaded liters are priced at the cost price of its first purchase, or 0 when the
-                // trip has no purchase. The per-trip lookup runs as its own synchronous database
-                // query inside this loop.
-                var avgCost = loaded == 0 ? 0m : g.Sum(t => loadedByTrip.GetValueOrDefault(t.Id) * _db.FuelPurchases.AsNoTracking().Where(p => p.FuelTripId == t.Id).Select(p => p.Product.CostPrice).FirstOrDefault()) / loaded;
-                // While drafted the fuel hasn't actually left the tanker.
-                var inTransit = g.Sum(t => _db.FuelDeliveries.AsNoTracking()
-                    .Where(d => d.FuelTripId == t.Id && d.Status == FuelDeliveryStatus.Draft)
-                    .Sum(d => (decimal?)d.QuantityLiters) ?? 0m);
-                // The tanker's actual stock is cross-checked against what the trips say should
-                // still be there (OnHand + InTransit); any gap is surfaced here.
-                var actualOnHand = _stock.GetTankerStockAsync(g.Key.TankerId, CancellationToken.None).Result.Sum(s => s.QuantityLiters);
-                // The result is actual stock less expected stock, where expected is on hand plus
-                // drafts in transit. For example, 2,000 in stock against 1,900 on hand and 50
-                // drafted gives +50, meaning the tanker holds more than its trips explain.
-                var reconciled = actualOnHand - (onHand + inTransit);
-                // Complaints are always reported as 0, and the cost-of-sales slot is null.
-                return new FuelTankerReportLineDto(g.Key.TankerId, g.Key.Name, loaded, sold, complaints: 0m,
-                    shortage, excess, onHand, avgCost, null,
-                    inTransit, reconciled);
+                var tanker = tankers[g.Key.TankerId];
+                var trips = g.Count();
+                // The average load is the share of the tanker's capacity a trip carried.
+                var averageLoadPct = tanker.CapacityLiters > 0 && trips > 0
+                    ? Math.Round(loaded / trips / tanker.CapacityLiters * 100, 2) : 0m;
+                return new FuelTankerReportLineDto(g.Key.TankerId, tanker.Code, g.Key.Name, tanker.RegistrationNo,
+                    tanker.Status.ToString(), tanker.CapacityLiters, trips, loaded, sold, averageLoadPct, onHand);
             })
-            .OrderBy(l => l.TankerName)
+            .OrderBy(l => l.Name)
             .ToList();
     }
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>Loaded, pumped, still on board and each liter's disposition per trip - the
     /// operational-control view. Cost and profit are not here.</summary>
     public async Task<IReadOnlyList<FuelLoadingReportLineDto>> GetLoadingReportAsync(
@@ -488,7 +487,9 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             };
         }).ToList();
     }
+#endif
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>Sold, returned and net owed per party, largest first.</summary>
     public async Task<IReadOnlyList<FuelPartySummaryLineDto>> GetCustomerSummaryAsync(
         FuelReportFilterDto filter, CancellationToken ct = default)
@@ -500,7 +501,9 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .Select(r => new FuelPartySummaryLineDto(r.CustomerId, r.CustomerName, r.SoldAmount, r.ReturnAmount, r.NetOwed))
             .ToList();
     }
+#endif
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     public async Task<IReadOnlyList<FuelPartySummaryLineDto>> GetSupplierSummaryAsync(
         FuelReportFilterDto filter, CancellationToken ct = default)
     {
@@ -512,6 +515,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .Select(r => new FuelPartySummaryLineDto(r.SupplierId, r.SupplierName, r.PurchasedAmount, r.ReturnAmount, r.NetOwed))
             .ToList();
     }
+#endif
 
 #if LEGACY_DUPLICATE // other version; FuelDistributionReportService.10.cs fills FuelReconciliationLineDto
     /// <summary>Per tanker: what was lifted vs. what was sold vs. what its current stock
@@ -565,6 +569,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     }
 #endif
 
+#if LEGACY_DUPLICATE // other data model (trip product, checkpoints, fuel purchases); the report in the other FuelDistributionReportService pieces reads this model
     /// <summary>One row per customer that bought fuel in the period - delivered liters and
     /// amount, what was collected, and the customer's balance.</summary>
     public async Task<IReadOnlyList<FuelStationBalanceLineDto>> GetStationBalancesAsync(
@@ -604,6 +609,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
                 balances.GetValueOrDefault(d.CustomerId));
         }).OrderByDescending(l => l.Balance).ToList();
     }
+#endif
 
     /// <summary>Operational warnings only - every one of these is a thing somebody should
     /// actually go act on, not a metric to display.</summary>

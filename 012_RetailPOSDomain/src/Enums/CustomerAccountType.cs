@@ -15,5 +15,6 @@ public enum CustomerAccountType
     Fleet = 5,
     // Other names the services use: the walk-in account is the cash customer.
     Cash = WalkIn,
+    CashCustomer = WalkIn,
     Retail = Regular,
 }

@@ -71,12 +71,13 @@ public enum StockReferenceType
     ProductionOrder = ProductionConsumption,
     ProductionOrderOutput = ProductionOutput,
     // Other names the sales, purchase, stock and product services use for the kinds above.
-    SalesInvoice = SaleInvoice,
-    SalesInvoiceVoid = SaleVoid,
     PurchaseInvoiceVoid = PurchaseVoid,
+    SalesInvoiceVoid = SaleVoid,
+    OpeningBalance = OpeningStock,
     StockCount = StockCountVariance,
     Adjustment = StockAdjustment,
-    OpeningBalance = OpeningStock,
+    SalesInvoice = SaleInvoice,
+    TankDipVariance = DipVariance,
 }
 
 /// <summary>

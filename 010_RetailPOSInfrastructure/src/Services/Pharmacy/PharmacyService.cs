@@ -6,9 +6,7 @@ using RetailPOS.Application.Services;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Infrastructure.Persistence;
-#if DATA_MIGRATION // the xlsx reader and number parsing join with data migration (MigrationRow is still missing)
 using RetailPOS.Infrastructure.Services.DataMigration;
-#endif
 
 namespace RetailPOS.Infrastructure.Services.Pharmacy;
 
@@ -164,14 +162,10 @@ public partial class PharmacyService : IPharmacyService
         var lines = new List<int>();
         if (fileName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
         {
-#if !DATA_MIGRATION // the xlsx reader joins with data migration
-            throw new NotSupportedException("Excel import needs the data-migration reader, which is not in this build yet; save the sheet as CSV.");
-#else
             var sheet = XlsxTableReader.Read(content).FirstOrDefault(s => s.Rows.Count > 0)
                         ?? throw new InvalidOperationException("The workbook has no rows.");
             grid = sheet.Rows.Select(r => r.Cells).ToList();
-            lines = sheet.Rows.Select(r => r.Line).ToList();
-#endif
+            lines = sheet.Rows.Select(r => r.Number).ToList();
         }
         else
         {
@@ -257,9 +251,9 @@ public partial class PharmacyService : IPharmacyService
 
     /// <summary>Exact numeric text, or <c>null</c> when the cell is blank/unusable.</summary>
     private static decimal? Number(string? text)
-#if DATA_MIGRATION
+#if MIGRATION_ROW_NUMBERS // MigrationRow.TryParseNumber is still missing from data migration (issue 5)
         => string.IsNullOrWhiteSpace(text) || !MigrationRow.TryParseNumber(text, out var v) ? null : v;
-#else // MigrationRow joins with data migration; meanwhile plain invariant numbers are read
+#else // meanwhile plain invariant numbers are read
         => string.IsNullOrWhiteSpace(text) || !decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? null : v;
 #endif
 

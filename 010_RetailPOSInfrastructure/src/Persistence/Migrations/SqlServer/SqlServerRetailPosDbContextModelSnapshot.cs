@@ -1,7 +1,0 @@
-namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer;
-
-using Microsoft.EntityFrameworkCore.Infrastructure;
-
-internal partial class SqlServerRetailPosDbContextModelSnapshot : ModelSnapshot
-{
-}
