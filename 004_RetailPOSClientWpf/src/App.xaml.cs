@@ -11,8 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using RetailPOS.Application.Services;
 using RetailPOS.Client.Core.ApiClient;
-using RetailPOS.Client.Core.DeliveryMan;
-using RetailPOS.Client.Core.Mobile;
 using RetailPOS.Client.Wpf.DirectClients;
 using RetailPOS.Client.Wpf.Services;
 using RetailPOS.Client.Wpf.Services.MultiPc;
@@ -174,14 +172,14 @@ public partial class App : System.Windows.Application
         var licenseGate = Services.GetRequiredService<LicenseGateService>();
         var existingLicense = licenseGate.CheckCurrentLicense();
 
-        // Set when a licence exists but is expired or revoked.
-        LicenseStatus? expiredStatus = (existingLicense.Status is LicenseStatus.Expired or LicenseStatus.RevokedLocally)
+        // Set when a licence exists but is expired or bound to other hardware.
+        LicenseStatus? expiredStatus = (existingLicense.Status is LicenseStatus.Expired or LicenseStatus.WrongDevice)
                                        && existingLicense.Payload is not null
             ? existingLicense.Status
             : null;
 
         // Step 2c — Trial / demo, the in-app alternative to a paid licence. Skipped for an
-        // expired or revoked licence and for an explicit --activate.
+        // expired or wrong-device licence and for an explicit --activate.
         var trialService = Services.GetRequiredService<TrialService>();
         bool inTrial = false;
         bool trialDemoActive = false;
@@ -197,10 +195,10 @@ public partial class App : System.Windows.Application
         {
             var trial = trialService.EvaluateAndBegin();
             inTrial = trial.IsRunning;
-            trialDemoActive = trial.Phase == TrialPhase.Demo;
+            trialDemoActive = trial.Phase == TrialPhase.Expired;
         }
 
-        // The activation window appears only with no valid licence, no expired or revoked payload
+        // The activation window appears only with no valid licence, no expired or wrong-device payload
         // and no running trial. Cancelling it ends the app.
         if (!existingLicense.IsValid && expiredStatus is null && !inTrial)
         {
@@ -231,7 +229,7 @@ public partial class App : System.Windows.Application
         var enforcementService = Services.GetRequiredService<LicenseEnforcementService>();
         // A running trial skips the stored-state check and is treated as active.
         var decision = inTrial
-            ? new EnforcementDecision(EnforcementState.Active, null)
+            ? new EnforcementDecision(EnforcementState.Active, null, 0)
             : enforcementService.EvaluateFromStoredState(
                 existingLicense.Payload?.LicenseId,
                 existingLicense.Payload?.IssuedAtUtc,
@@ -240,7 +238,7 @@ public partial class App : System.Windows.Application
         if (inTrial) trialService.StartMonitoring();
 
         // The blocked window returning true lets startup continue; any other result shuts down.
-        if (decision.State == EnforcementState.Blocked)
+        if (decision.State == EnforcementState.Locked)
         {
             await CloseSplashAsync();
             var blockedWindow = Services.GetRequiredService<LicenseBlockedWindow>();
@@ -516,13 +514,13 @@ public partial class App : System.Windows.Application
             // Fire-and-forget best effort download
             _ = updateService.TryStageUpdateAsync(response);
         };
-        // Background licence checks run only outside a trial. Only a Blocked result shows a
+        // Background licence checks run only outside a trial. Only a Locked result shows a
         // window, owned by the shell and modal.
         if (!inTrial)
         {
             enforcementService.StartBackgroundChecks(decision =>
             {
-                if (decision.State != EnforcementState.Blocked) return;
+                if (decision.State != EnforcementState.Locked) return;
                 var blocked = Services.GetRequiredService<LicenseBlockedWindow>();
                 blocked.Owner = shellWindow;
                 blocked.ShowReason(decision.Message);
@@ -538,7 +536,7 @@ public partial class App : System.Windows.Application
         telemetry.DecisionReceived += decision => Current?.Dispatcher.Invoke(() =>
         {
             var applied = enforcementService.ApplyExternalDecision(decision);
-            if (applied.State != EnforcementState.Blocked) return;
+            if (applied.State != EnforcementState.Locked) return;
             var blocked = Services.GetRequiredService<LicenseBlockedWindow>();
             blocked.Owner = shellWindow;
             blocked.ShowReason(applied.Message);
@@ -615,7 +613,7 @@ public partial class App : System.Windows.Application
         {
             // Automatic SQLite setup runs only when no licence is held. It succeeds only if it
             // produced a connection string; otherwise the user sees the dialog.
-            var automatic = new DatabaseSetupViewModel { SelectedProvider = DatabaseProvider.SqLite };
+            var automatic = new DatabaseSetupViewModel { SelectedProvider = DatabaseProvider.Sqlite };
             await automatic.ConnectAndSetupCommand.ExecuteAsync(null);
             if (automatic.ResultConnectionString is not null)
                 return (automatic.ResultConnectionString, automatic.ResultProvider);
@@ -637,7 +635,7 @@ public partial class App : System.Windows.Application
         // the caller can move on to the next option.
         try
         {
-            if (provider == DatabaseProvider.SqLite)
+            if (provider == DatabaseProvider.Sqlite)
             {
                 var sqliteOptions = new DbContextOptionsBuilder<SqliteRetailPosDbContext>()
                     .UseSqlite(connectionString)

@@ -22,4 +22,8 @@ public interface ITerminalService
     /// Changes a terminal's display name; its MachineGuid and id stay the same.
     /// </summary>
     Task RenameTerminalAsync(int id, string name, CancellationToken ct = default);
+
+    Task RecordHeartbeatAsync(int terminalId, string appVersion, string? ip, int? latencyMs, CancellationToken ct = default);
+
+    Task<IReadOnlyList<TerminalHealthDto>> GetTerminalHealthAsync(CancellationToken ct = default);
 }

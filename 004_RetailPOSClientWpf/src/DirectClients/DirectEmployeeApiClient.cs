@@ -108,4 +108,13 @@ public class DirectEmployeeApiClient : IEmployeeApiClient
         var result = await _service.GetLoanRepaymentsAsync(loanId, ct);
         return result.ToList();
     }
+
+    public Task UpdateSalaryPaymentAsync(int salaryPaymentId, PaySalaryDto dto, CancellationToken ct = default)
+        => _service.UpdateSalaryPaymentAsync(salaryPaymentId, dto, ct);
+
+    public Task UndoSalaryPaymentAsync(int salaryPaymentId, CancellationToken ct = default)
+        => _service.UndoSalaryPaymentAsync(salaryPaymentId, ct);
+
+    public Task DeleteSalaryAsync(int salaryPaymentId, CancellationToken ct = default)
+        => _service.DeleteSalaryAsync(salaryPaymentId, ct);
 }

@@ -51,4 +51,13 @@ public class DirectExpenseApiClient : IExpenseApiClient
         var cats = await _service.GetCategoriesAsync(ct);
         return cats.ToList();
     }
+
+    public Task<UpsertExpenseDto> GetForEditAsync(int id, CancellationToken ct = default)
+        => _service.GetForEditAsync(id, ct);
+
+    public Task UpdateAsync(int id, UpsertExpenseDto dto, CancellationToken ct = default)
+        => _service.UpdateAsync(id, dto, ct);
+
+    public Task<ExpenseCategoryDto> AddCategoryAsync(string name, CancellationToken ct = default)
+        => _service.AddCategoryAsync(name, ct);
 }

@@ -137,11 +137,11 @@ public class DirectFuelStationApiClient : IFuelStationApiClient
         => _service.SetShiftOperationalDateAsync(shiftSessionId, operationalDate, shiftNo, shiftsPerDay, ct);
 
     /// <summary>
-    /// The token comes before the two optional parameters here. All six are forwarded in that same
-    /// order, so omitting nonCashParts or settleAt passes null for each.
+    /// The token comes before the optional nonCashParts here, and both are forwarded in that same
+    /// order.
     /// </summary>
-    public Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto>? nonCashParts = null, DateTime? settleAt = null)
-        => _service.SettleFuelShiftAsync(shiftSessionId, salesPersonUserId, cashPaymentMode, ct, nonCashParts, settleAt);
+    public Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto>? nonCashParts = null)
+        => _service.SettleFuelShiftAsync(shiftSessionId, salesPersonUserId, cashPaymentMode, ct, nonCashParts);
 
     public Task<TankReceiptDto> RecordTankReceiptAsync(CreateTankReceiptDto dto, CancellationToken ct = default)
         => _service.RecordTankReceiptAsync(dto, ct);

@@ -25,7 +25,7 @@ public class DirectMessagingApiClient : IMessagingApiClient
         CancellationToken ct = default)
     {
         var result = await _service.SendInvoiceReceiptAsync(
-            channel, phoneNumber, invoiceNo, netTotal, invoiceDate, businessName, ct);
+            (RetailPOS.Application.Services.MessageChannel)channel, phoneNumber, invoiceNo, netTotal, invoiceDate, businessName, ct);
 
         // Only Success, ProviderMessageId and ErrorMessage are copied into the client DTO; any
         // other data on the service result never reaches the caller.
@@ -43,7 +43,7 @@ public class DirectMessagingApiClient : IMessagingApiClient
         // Same mapping as the receipt send; if the service throws, the exception surfaces from
         // this await unchanged.
         var result = await _service.SendBalanceReminderAsync(
-            channel, phoneNumber, customerName, outstandingBalance, businessName, ct);
+            (RetailPOS.Application.Services.MessageChannel)channel, phoneNumber, customerName, outstandingBalance, businessName, ct);
 
         return new SendMessageResultDto(result.Success, result.ProviderMessageId, result.ErrorMessage);
     }

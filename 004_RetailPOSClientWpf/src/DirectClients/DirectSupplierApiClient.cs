@@ -71,4 +71,10 @@ public class DirectSupplierApiClient : ISupplierApiClient
 
     public Task<SupplierLedgerDto> GetLedgerAsync(int supplierId, CancellationToken ct = default)
         => _service.GetLedgerAsync(supplierId, ct);
+
+    public Task UpdatePaymentAsync(int paymentId, UpdatePartyPaymentDto dto, CancellationToken ct = default)
+        => _service.UpdatePaymentAsync(paymentId, dto, ct);
+
+    public Task DeletePaymentAsync(int paymentId, CancellationToken ct = default)
+        => _service.DeletePaymentAsync(paymentId, ct);
 }

@@ -30,4 +30,10 @@ public class DirectTerminalApiClient : ITerminalApiClient
 
     public Task RenameTerminalAsync(int id, string name, CancellationToken ct = default)
         => _service.RenameTerminalAsync(id, name, ct);
+
+    public Task RecordHeartbeatAsync(int terminalId, string appVersion, string? ip, int? latencyMs, CancellationToken ct = default)
+        => _service.RecordHeartbeatAsync(terminalId, appVersion, ip, latencyMs, ct);
+
+    public async Task<List<TerminalHealthDto>> GetTerminalHealthAsync(CancellationToken ct = default)
+        => (await _service.GetTerminalHealthAsync(ct)).ToList();
 }

@@ -10,5 +10,7 @@ public enum BusinessType
     PetrolPump,
     Pharmacy,
     Distribution,
-    FuelDistribution
+    FuelDistribution,
+    MedicalClinic,
+    Catering
 }

@@ -1,4 +1,3 @@
-using RetailPOS.Tax;
 
 namespace RetailPOS.Client.Wpf.Services;
 

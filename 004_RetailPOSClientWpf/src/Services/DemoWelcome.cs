@@ -17,7 +17,7 @@ public static class DemoWelcome
         {
             if (!DemoMode.IsActive) return;
             var trial = services.GetService<TrialService>();
-            if (trial is null || trial.Current.Phase != TrialPhase.Trial) return;
+            if (trial is null || trial.Current.Phase != TrialPhase.Running) return;
 
             using (var scope = services.CreateScope())
             {
@@ -27,7 +27,7 @@ public static class DemoWelcome
                 await settings.SetValueAsync(ShownSetting, "true");
             }
 
-            new DemoWelcomeWindow(trial.Current.DaysLeft) { Owner = Application.Current?.MainWindow }.ShowDialog();
+            new DemoWelcomeWindow(trial.Current.DaysLeft) { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog();
         }
         catch { /* a welcome banner must never break startup */ }
     }

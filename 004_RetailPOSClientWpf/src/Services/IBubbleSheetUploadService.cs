@@ -1,4 +1,3 @@
-using BubbleSheetStudio.Geometry;
 using BubbleSheetStudio.Models;
 using BubbleSheetStudio.Scanning;
 using RetailPOS.Application.DTOs;

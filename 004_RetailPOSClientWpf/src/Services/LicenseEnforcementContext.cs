@@ -7,10 +7,10 @@ public partial class LicenseEnforcementContext : ObservableObject
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(State), nameof(IsRestricted), nameof(AllowsNewTransactions), nameof(Message), nameof(IsWarning), nameof(IsReadOnly), nameof(ShowBanner))]
-    private EnforcementDecision current = new(EnforcementState.Ok, null, 0);
+    private EnforcementDecision current = new(EnforcementState.Active, null, 0);
 
     public EnforcementState State => Current.State;
-    public bool IsRestricted => State != EnforcementState.Ok;
+    public bool IsRestricted => State != EnforcementState.Active;
     public bool IsWarning => State == EnforcementState.Warning;
     /// <summary>
     /// The banner is shown for restricted states other than Warning.

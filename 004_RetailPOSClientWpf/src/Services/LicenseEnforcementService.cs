@@ -22,8 +22,8 @@ public class LicenseEnforcementService
     // separately and merged in Republish, each into its own field. Keeping them apart is
     // what lets a later check-in from the control plane overwrite the Cloudflare side
     // without also wiping the revocation — which arrives via a different channel entirely.
-    private EnforcementDecision _cloudflareDecision = new(EnforcementState.Normal);
-    private EnforcementDecision _externalDecision = new(EnforcementState.Normal);
+    private EnforcementDecision _cloudflareDecision = new(EnforcementState.Active, null, 0);
+    private EnforcementDecision _externalDecision = new(EnforcementState.Active, null, 0);
 
     public LicenseEnforcementService(
         LicenseGateService licenseGate,
@@ -74,13 +74,13 @@ public class LicenseEnforcementService
             _licenseProblem = null;
 
         // Without a control plane only the local license problem can restrict the till; the
-        // check-in side is taken as Normal.
+        // check-in side is taken as Active.
         if (!_controlPlane.IsConfigured)
         {
             state = ApplyProblem(state, now);
             _state = state;
             _store.TouchWatermark(state, now);
-            var siteMerged = Combine(new EnforcementDecision(EnforcementState.Normal), state, now);
+            var siteMerged = Combine(new EnforcementDecision(EnforcementState.Active, null, 0), state, now);
             _cloudflareDecision = siteMerged;
             Republish();
             return siteMerged;
@@ -107,7 +107,7 @@ public class LicenseEnforcementService
     }
 
     private static bool IsPaidUpAndRecent(LicenseEnforcementState s, DateTime now) =>
-        s.LastKnownState == EnforcementState.Normal
+        s.LastKnownState == EnforcementState.Active
         && s.PaidUntilUtc is { } paid && paid > now
         && s.LastSuccessfulCheckInUtc is { } last
         && (now - last).TotalDays < 30;
@@ -171,7 +171,7 @@ public class LicenseEnforcementService
             var (state0, _, _) = _store.Load(now0, _licenseIssuedUtc);
             _state = ApplyProblem(state0, now0);
             var siteOnly = Combine(
-                new EnforcementDecision(EnforcementState.Normal), _state, now0);
+                new EnforcementDecision(EnforcementState.Active, null, 0), _state, now0);
             _cloudflareDecision = siteOnly;
             return Republish();
         }

@@ -27,7 +27,7 @@ public record LicenseEnforcementState(
 {
     /// <summary>Fresh state for an installation that has never checked in.</summary>
     public static LicenseEnforcementState Fresh(DateTime nowUtc) =>
-        new(null, EnforcementState.Normal, null, nowUtc, null, null);
+        new(null, EnforcementState.Active, null, nowUtc, null, null);
 }
 
 /// <summary>
@@ -60,7 +60,7 @@ public class LicenseEnforcementStore
 
     /// <summary>
     /// Loads the most protective state across all stores. When nothing is
-    /// stored at all, it plants a recovered LicenseProblemCached state anchored
+    /// stored at all, it plants a recovered Warning state anchored
     /// to the recovered last check-in time, and reports it as recovered.
     /// </summary>
     public (LicenseEnforcementState State, bool ClockTampered, bool Recovered) Load(
@@ -75,14 +75,14 @@ public class LicenseEnforcementStore
         // counts as absent here.
         if (copies.Count == 0)
         {
-            // No record. Conservative: recover to LicenseProblemCached, not Normal.
+            // No record. Conservative: recover to Warning, not Active.
             //
             // Anchor to the clock the licence is proven to have reached, NOT to
             // now. "Now" is a clock someone controls.
             var anchor = RetailPOS.Licensing.EnforcementPolicy.RecoveredLastCheckInUtc(licenseIssuedUtc, nowUtc);
             var recovered = new LicenseEnforcementState(
                 anchor,
-                EnforcementState.LicenseProblemCached,
+                EnforcementState.Warning,
                 "This computer's licence verification record was missing. " +
                 "Connect to the internet to re-verify the licence, otherwise new sales will be disabled.",
                 nowUtc, null, anchor);

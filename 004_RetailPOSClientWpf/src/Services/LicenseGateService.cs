@@ -46,7 +46,7 @@ public class LicenseGateService
 
     /// <summary>
     /// True when this machine holds (or once held) a licence — a valid one, or one
-    /// whose payload could still be read (for example expired or revoked). A machine
+    /// whose payload could still be read (for example expired or bound to other hardware). A machine
     /// with no licence file at all (or an unreadable one) returns false.
     /// </summary>
     public static bool HoldsLicence()
@@ -57,7 +57,7 @@ public class LicenseGateService
             var gate = new LicenseGateService(new LicenseEnforcementStore(), new TrialStore());
             var result = gate.CheckCurrentLicense();
             // A non-null payload counts licences that fail validation but still parsed, such as
-            // expired or revoked ones.
+            // expired or wrong-device ones.
             return result.IsValid || result.Payload != null;
         }
         catch
@@ -125,17 +125,16 @@ public class LicenseGateService
         var key = ReadStoredLicenseKey();
         if (key == null)
         {
-            // A missing or unreadable file reports MalformedPayload with no payload, the same as a
+            // A missing or unreadable file reports Malformed with no payload, the same as a
             // key that fails to parse.
-            return new LicenseCheckResult(LicenseStatus.MalformedPayload, null);
+            return new LicenseCheckResult(LicenseStatus.Malformed, null);
         }
 
         var result = Validate(key, useWatermark: true);
         _lastPayload = result.Payload;
-        // Only Valid and ExpiringSoon count as a device match; any other status makes
+        // Only Valid counts as a device match; any other status makes
         // GetCheckInFingerprint re-derive the live code.
-        _lastDeviceMatched = result.Status == LicenseStatus.Valid ||
-                             result.Status == LicenseStatus.ExpiringSoon;
+        _lastDeviceMatched = result.Status == LicenseStatus.Valid;
         return result;
     }
 
@@ -184,8 +183,8 @@ public class LicenseGateService
             key,
             PublicKeyBase64,
             expectedProduct: ProductName,
-            expectedDeviceFingerprint: null,
-            currentUtc: evalNowUtc);
+            currentDeviceFingerprint: null,
+            nowUtc: evalNowUtc);
     }
 
     private void SaveLicenseKey(string licenseKey)

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Licensing;
-using RetailPOS.Reporting.Services;
 using RetailPOS.Infrastructure.Persistence;
 using RetailPOS.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -60,13 +59,13 @@ public class TelemetryClient
 
     /// <summary>
     /// Only "suspended" and "revoked" carry a message; any other status, including null, maps to
-    /// NotLicensed with no message.
+    /// Active with no message.
     /// </summary>
     public static EnforcementDecision DecisionFor(string? licenseStatus) => licenseStatus switch
     {
-        "suspended" => new EnforcementDecision(EnforcementState.Suspended, "This station has been suspended by QuadeLia. " + "New sales are disabled; reports and exports still work. " + "Contact QuadeLia (555-0100) to resolve.", 0),
-        "revoked" => new EnforcementDecision(EnforcementState.Revoked, "This station's licence has been revoked by QuadeLia. " + "Contact QuadeLia (555-0100) to resolve.", 0),
-        _ => new EnforcementDecision(EnforcementState.NotLicensed, null, 0)
+        "suspended" => new EnforcementDecision(EnforcementState.ReadOnly, "This station has been suspended by QuadeLia. " + "New sales are disabled; reports and exports still work. " + "Contact QuadeLia (555-0100) to resolve.", 0),
+        "revoked" => new EnforcementDecision(EnforcementState.Locked, "This station's licence has been revoked by QuadeLia. " + "Contact QuadeLia (555-0100) to resolve.", 0),
+        _ => new EnforcementDecision(EnforcementState.Active, null, 0)
     };
 
     public async Task CheckInAsync(CancellationToken ct = default)
@@ -125,7 +124,7 @@ public class TelemetryClient
             // returns.
             using var scope = _scopeFactory.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<RetailPosDbContext>();
-            var salesQuery = db.SalesInvoices.Where(i => i.Status == InvoiceStatus.Posted);
+            var salesQuery = db.SalesInvoices.Where(i => i.Status == SalesInvoiceStatus.Posted);
             var purchaseQuery = db.PurchaseInvoices.Where(i => i.Status != PurchaseInvoiceStatus.Cancelled);
 
             // The nullable cast with the null fallback makes an empty set report zero.

@@ -131,7 +131,7 @@ public sealed class TrialService : ObservableObject, IDemoLimiter, IDisposable
         {
             _gate.MarkEverActivated();
             _state = TrialPolicy.MarkActivated(_state);
-            Current = new TrialDecision(TrialPhase.Activated, 0, null);
+            Current = new TrialDecision(TrialPhase.NotEligible, 0, null);
             DemoMode.Set(false);
             StopTimer();
         }
@@ -148,7 +148,7 @@ public sealed class TrialService : ObservableObject, IDemoLimiter, IDisposable
     private TrialDecision Publish(TrialDecision decision)
     {
         Current = decision;
-        // Activated and NotStarted both clear demo mode and leave the enforcement context
+        // NotEligible (activated) and NotStarted both clear demo mode and leave the enforcement context
         // untouched.
         DemoMode.Set(decision.Phase is TrialPhase.Running or TrialPhase.Expired);
         OnPropertyChanged(nameof(IsDemo));
@@ -162,7 +162,7 @@ public sealed class TrialService : ObservableObject, IDemoLimiter, IDisposable
                 _context.Update(new EnforcementDecision(EnforcementState.Warning, RunningMessage(decision.DaysLeft), 0));
                 break;
             case TrialPhase.Expired:
-                _context.Update(new EnforcementDecision(EnforcementState.Blocked, ExpiredMessage(), 0));
+                _context.Update(new EnforcementDecision(EnforcementState.Locked, ExpiredMessage(), 0));
                 break;
         }
         return decision;

@@ -27,7 +27,7 @@ public static class ServerRelocator
         // Only a SQL Server connection tied to a known server device id can be followed. Any other
         // connection is returned as null and left untouched.
         if (string.IsNullOrEmpty(saved.ServerDeviceId)
-            || saved.Provider != DatabaseProvider.SqlServerLocal)
+            || saved.Provider != DatabaseProvider.SqlServer)
             return null;
 
         try
@@ -49,10 +49,10 @@ public static class ServerRelocator
 
             saved.ServerLastIp = found.Ip;
 
-            // The stored host name is kept only for a unicast answer and only when one is stored.
+            // The stored host name is kept only for a host-name answer and only when one is stored.
             // Otherwise the new IP is written.
             var host = !string.IsNullOrEmpty(saved.ServerHostName)
-                       && found.Method == LocateMethod.Unicast
+                       && found.Method == LocateMethod.HostName
                 ? saved.ServerHostName!            // names come back useful: keep it
                 : found.Ip;
 

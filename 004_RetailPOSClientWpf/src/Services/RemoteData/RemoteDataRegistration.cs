@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
-using RetailPOS.Client.Wpf.Services.Localization;
+using RetailPOS.Client.Wpf.Services;
 using RetailPOS.Client.Wpf.ViewModels.Settings;
 using RetailPOS.Infrastructure.RemoteData;
 

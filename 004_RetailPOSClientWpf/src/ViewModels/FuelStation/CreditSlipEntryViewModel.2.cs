@@ -507,12 +507,12 @@ public partial class CreditSlipEntryViewModel : ObservableObject
 
             // The HostFieldKey uses the global row index, not the slot on its page. This keeps the
             // keys unique across all pages, and the upload loop looks rows up by the same names.
-            design.Pages[page].Blocks.Add(new FormBlock { Type = BlockType.Digits, Label = $"Entry {i + 1}: Vehicle Code", X = 15, Y = y, DigitCount = 3, HostFieldKey = $"Row{i}_VehicleCode" });
+            design.Pages[page].Blocks.Add(new FormBlock { Type = BlockType.NumericDigitGrid, Label = $"Entry {i + 1}: Vehicle Code", X = 15, Y = y, DigitCount = 3, HostFieldKey = $"Row{i}_VehicleCode" });
             // The choice list is the fuel product names in picker order. Scanned values are
             // matched back by exact name, so renaming a product invalidates sheets printed
             // earlier.
-            design.Pages[page].Blocks.Add(new FormBlock { Type = BlockType.Choice, Label = "Fuel Type", X = 53, Y = y, Choices = productChoices, HostFieldKey = $"Row{i}_Product" });
-            design.Pages[page].Blocks.Add(new FormBlock { Type = BlockType.Digits, Label = "Liters", X = 116, Y = y, DigitCount = 5, DecimalPlaces = 1, HostFieldKey = $"Row{i}_Liters" });
+            design.Pages[page].Blocks.Add(new FormBlock { Type = BlockType.ChoiceGrid, Label = "Fuel Type", X = 53, Y = y, Choices = productChoices, HostFieldKey = $"Row{i}_Product" });
+            design.Pages[page].Blocks.Add(new FormBlock { Type = BlockType.NumericDigitGrid, Label = "Liters", X = 116, Y = y, DigitCount = 5, DecimalPlaces = 1, HostFieldKey = $"Row{i}_Liters" });
         }
 
         return design;

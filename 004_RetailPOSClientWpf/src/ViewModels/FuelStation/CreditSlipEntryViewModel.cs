@@ -750,14 +750,14 @@ public partial class CreditSlipEntryViewModel : ObservableObject
             var y = 30.0 + rowOnPage * 70.0;
             design.Pages[pageIndex].Blocks.Add(new BubbleSheetStudio.Models.FormBlock
             {
-                Type = BubbleSheetStudio.Models.BlockType.FillIn,
+                Type = BubbleSheetStudio.Models.BlockType.NumericDigitGrid,
                 Label = $"Entry {i + 1}: Vehicle Code",
                 X = 15, Y = y, DigitCount = 3,
                 HostFieldKey = $"Row{i}_VehicleCode"
             });
             design.Pages[pageIndex].Blocks.Add(new BubbleSheetStudio.Models.FormBlock
             {
-                Type = BubbleSheetStudio.Models.BlockType.BubbleChoice,
+                Type = BubbleSheetStudio.Models.BlockType.ChoiceGrid,
                 Label = "Fuel Type",
                 X = 53, Y = y,
                 Choices = fuelChoices,
@@ -765,7 +765,7 @@ public partial class CreditSlipEntryViewModel : ObservableObject
             });
             design.Pages[pageIndex].Blocks.Add(new BubbleSheetStudio.Models.FormBlock
             {
-                Type = BubbleSheetStudio.Models.BlockType.FillIn,
+                Type = BubbleSheetStudio.Models.BlockType.NumericDigitGrid,
                 Label = "Liters",
                 X = 116, Y = y,
                 DigitCount = 5, DecimalPlaces = 1,

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.Interfaces.Services;
 
 namespace RetailPOS.Client.Wpf.ViewModels.FuelStation
 {

@@ -11,6 +11,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.FuelStation;
 /// <summary>Fleet customers: credit totals, collection reminders and per-liter discount rates.</summary>
 public partial class FleetAccountsViewModel : ObservableObject
 {
+#if LEGACY_DUPLICATE
     public const string OverdueDaysSetting = "FuelStation.FleetOverdueDays";
     public const string NotifySetting = "FuelStation.NotifyFleetOnFill";
 
@@ -259,6 +260,7 @@ public partial class FleetAccountsViewModel : ObservableObject
             StatusMessage = ex.Message;
         }
     }
+#endif
 }
 
 /// <summary>Fuel selector entry; ProductId null means all fuels.</summary>

@@ -215,7 +215,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             var r = Readings[i];
             form.Pages[pageIndex].Blocks.Add(new FormBlock
             {
-                Type = BlockType.Number,
+                Type = BlockType.NumericDigitGrid,
                 Label = $"Nozzle {r.NozzleNumber} ({r.PumpName})",
                 X = 15 + col * 95,
                 Y = 28 + row * 70,

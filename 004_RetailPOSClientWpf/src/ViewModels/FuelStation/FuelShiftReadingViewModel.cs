@@ -683,7 +683,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             var r = Readings[i];
             design.Pages[pageIndex].Blocks.Add(new FormBlock
             {
-                Type = BlockType.Numeric,
+                Type = BlockType.NumericDigitGrid,
                 Label = $"Nozzle {r.NozzleNumber} ({r.PumpName})",
                 X = 15 + col * 95, Y = 28 + row * 70,
                 DigitCount = 6, DecimalPlaces = 2,

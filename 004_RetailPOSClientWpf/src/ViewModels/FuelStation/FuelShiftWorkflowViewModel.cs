@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Client.Core.ApiClient;
 using RetailPOS.Client.Core.Services;
-using RetailPOS.Client.Wpf.Export;
 using RetailPOS.Client.Wpf.Services;
 using RetailPOS.Client.Wpf.Converters;
 using RetailPOS.Client.Wpf.ViewModels.Expenses;

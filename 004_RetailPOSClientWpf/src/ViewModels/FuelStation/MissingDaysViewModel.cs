@@ -103,6 +103,7 @@ public class MissingDayRow
     public bool HasProblem { get; }
 }
 
+#if LEGACY_DUPLICATE // SyncInboxRowViewModel stands in SyncInboxRowViewModel.cs
 public partial class SyncInboxRowViewModel : ObservableObject
 {
     public int Id { get; init; }
@@ -118,3 +119,4 @@ public partial class SyncInboxRowViewModel : ObservableObject
     [ObservableProperty]
     private bool isDone;
 }
+#endif

@@ -46,6 +46,7 @@ public partial class TankShiftDipRowViewModel : ObservableObject
         || ClosingMm is not null || ClosingLiters is not null || WaterMm is not null;
 }
 
+#if LEGACY_DUPLICATE // another version of TankShiftDipViewModel, which stands in TankShiftDipViewModel.cs
 /// <summary>
 /// Opening and closing dip readings of every active tank for one shift, found
 /// again in each tank's dip history by their <c>[Shift #n - Opening]</c>/<c>[Shift #n - Closing]</c> tags.
@@ -265,3 +266,4 @@ public partial class TankShiftDipViewModel : ObservableObject
         return null;
     }
 }
+#endif

@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Client.Core.Session;
 using RetailPOS.Client.Wpf.Services;
 using RetailPOS.Domain.Enums;
 
@@ -18,7 +17,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         try { await _a4Print.ShowPurchaseInvoiceAsync(invoiceId); } catch (Exception ex) { StatusMessage = $"A4 invoice could not be printed: {ex.Message}"; }
     }
 
-    public async Task SaveAsync()
+    public async Task SaveCoreAsync()
     {
         if (BlockedWhileViewing()) return;
         if (!_permissions.CanAdd(PermissionModule.Purchases)) { StatusMessage = "You don't have permission to record purchases."; ShakeSignal++; return; }

@@ -39,7 +39,9 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Defaults to 15 days from the date the view model is created.
     /// </summary>
+#if LEGACY_DUPLICATE
     [ObservableProperty] private DateTime? quotationValidUntil = DateTime.Today.AddDays(15);
+#endif
 
     [ObservableProperty] private string? nextInvoiceNo;
 
@@ -48,33 +50,44 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Initial and maximum count of 1, so at most one operation holds the gate at any time.
     /// </summary>
+#if LEGACY_DUPLICATE
     private readonly SemaphoreSlim _dbGate = new(1, 1);
 
     public BankAccountChoice BankChoice { get; } = new BankAccountChoice();
 
     public ObservableCollection<CartLineViewModel> CartLines { get; } = new();
     public ObservableCollection<CustomerListItemDto> CustomerOptions { get; } = new();
+#endif
     [ObservableProperty] private CustomerListItemDto? customerPick;
+#if LEGACY_DUPLICATE
     [ObservableProperty] private string customerSearchText = string.Empty;
     public ObservableCollection<CustomerListItemDto> CustomerMatches { get; } = new();
+#endif
     [ObservableProperty] private bool isCustomerDropDownOpen;
     private bool _syncingCustomerPick;
+#if LEGACY_DUPLICATE
     public ObservableCollection<ProductListItemDto> SearchResults { get; } = new();
+#endif
 
     [ObservableProperty] private bool isVisualGridMode;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowPrescriptionSearch))] private bool isFormEntryMode;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsB2C))] private bool isB2B;
+#if LEGACY_DUPLICATE
     public ObservableCollection<WarehouseDto> WarehouseOptions { get; } = new();
     public ObservableCollection<CategoryDto> GridCategories { get; } = new();
     public ObservableCollection<ProductListItemDto> GridProducts { get; } = new();
 
     [ObservableProperty] private bool isTodaySummaryExpanded = true;
+#endif
     [ObservableProperty] private bool printOnPayA4;
+#if LEGACY_DUPLICATE
     [ObservableProperty] private bool printOnPayThermal = true;
+#endif
     private bool _printChoiceLoaded;
 
     private bool _customerHasVat;
 
+#if LEGACY_DUPLICATE
     private readonly List<CartLineViewModel> _sampleLines = new();
 
     [ObservableProperty] private string scanInput = string.Empty;
@@ -86,9 +99,11 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string formQtyText = "1";
     [ObservableProperty] private string formPriceText = string.Empty;
     [ObservableProperty] private string formDiscountText = "0";
+#endif
     [ObservableProperty] private FormEntryProductOption? selectedFormProduct;
     [ObservableProperty] private bool isFormDropDownOpen;
 
+#if LEGACY_DUPLICATE
     [ObservableProperty] private string paymentMode = "Cash";
 
     [ObservableProperty] private string terminalDisplay = string.Empty;
@@ -99,12 +114,15 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string prescriptionSearchText = string.Empty;
 
     private readonly List<(int pid, decimal qty)> _linkedPrescriptionLines = new();
+#endif
     [ObservableProperty] private System.Nullable<int> loadedPrescriptionId;
     [ObservableProperty] private string? loadedPrescriptionPatientName;
     /// <summary>
     /// Pre-filled opening cash amount offered when a shift must be opened.
     /// </summary>
+#if LEGACY_DUPLICATE
     [ObservableProperty] private decimal openingCashInput = 5000m;
+#endif
     private int? _resumingHeldInvoiceId;
 
     [ObservableProperty] private bool isBusy;
@@ -123,6 +141,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 
     protected bool _chargesExactHalalas;
 
+#if LEGACY_DUPLICATE
     public SalesInvoiceViewModel(
         IProductApiClient productApi,
         ICustomerApiClient customerApi,
@@ -256,6 +275,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     public string DiscountModeButtonText => IsDiscountModePercent
         ? _loc["SalesInvoice.PercentDiscount"]
         : _loc["SalesInvoice.AmountDiscount"];
+#endif
 
     private readonly IInvoiceAmendApiClient? _amendApi;
 
@@ -302,6 +322,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// Until the first preview arrives, or when every refresh has failed, a localized pending
     /// caption is shown instead of a number.
     /// </summary>
+#if LEGACY_DUPLICATE
     public string NextInvoiceNoDisplay => NextInvoiceNo ?? _loc["SalesInvoice.InvoiceNoPending"];
 
     // Live next-number preview for the invoice screen.
@@ -359,4 +380,5 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
             // optional accounts endpoint; a failed load just leaves the dropdown as-is
         }
     }
+#endif
 }

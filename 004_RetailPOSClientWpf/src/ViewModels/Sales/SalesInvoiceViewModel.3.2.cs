@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Client.Core.ApiClient;
-using RetailPOS.Client.Core.Session;
 using RetailPOS.Client.Wpf.Services;
 using RetailPOS.Domain.Pricing;
 
@@ -80,6 +79,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         StatusMessage = null;
     }
 
+#if LEGACY_DUPLICATE
     [RelayCommand]
     private void RemoveLine(CartLineViewModel line)
     {
@@ -647,6 +647,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 
     [RelayCommand]
     private Task LoadPrescriptionAsync(PrescriptionResultDto prescription) => RunExclusiveAsync(() => LoadPrescriptionCoreAsync(prescription));
+#endif
 
     private async Task LoadPrescriptionCoreAsync(PrescriptionResultDto prescription)
     {
@@ -695,8 +696,10 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         }
     }
 
+#if LEGACY_DUPLICATE
     [RelayCommand]
     private Task CompleteSaleAsync() => RunExclusiveAsync(CompleteSaleCoreAsync);
+#endif
 
     [RelayCommand]
     private Task HoldSaleAsync() => RunExclusiveAsync(HoldSaleCoreAsync);

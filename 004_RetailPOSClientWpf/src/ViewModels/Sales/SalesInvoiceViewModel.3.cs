@@ -4,14 +4,11 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Client.Core.ApiClient;
 using RetailPOS.Client.Core.Services;
 using RetailPOS.Client.Wpf.Services;
-using RetailPOS.Domain.Accounting;
 using RetailPOS.Domain.Pricing;
-using RetailPOS.Domain.Tax;
 using System.Printing;
 using System.Windows;
-using BubbleSheetStudio;
+using BubbleSheetStudio.Models;
 using QRCoder;
-using RetailPOS.Domain.Medicine;
 
 
 namespace RetailPOS.Client.Wpf.ViewModels.Sales;

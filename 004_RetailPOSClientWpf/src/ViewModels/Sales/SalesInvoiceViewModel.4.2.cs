@@ -3,11 +3,9 @@ using CommunityToolkit.Mvvm.Input;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Client.Core.Services;
 using RetailPOS.Client.Wpf.Services;
-using ArabianPOS.Guards;
 using RetailPOS.Client.Wpf.ViewModels;
 using RetailPOS.Client.Wpf.Views;
 using RetailPOS.Client.Wpf.Views.Sales;
-using RetailPOS.Client.Wpf.Services.Security;
 
 namespace RetailPOS.Client.Wpf.ViewModels.Sales;
 

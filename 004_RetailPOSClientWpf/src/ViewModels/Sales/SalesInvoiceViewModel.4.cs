@@ -9,6 +9,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Sales;
 public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 {
     // ===== نمط شاشة الأزرار =====
+#if LEGACY_DUPLICATE
     [ObservableProperty] private bool _isVisualGridMode = false;
 
     // حقول التقسيم الديناميكي
@@ -20,6 +21,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     [NotifyCanExecuteChangedFor(nameof(GridFirstPageCommand))]
     [NotifyCanExecuteChangedFor(nameof(GridLastPageCommand))]
     [ObservableProperty] private int _gridPage = 1;
+#endif
     /// <summary>
     /// Page count, pager visibility and all four paging commands depend on the total, so each is
     /// re-raised here. The current page alone does not change the page count.
@@ -34,7 +36,9 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     [NotifyCanExecuteChangedFor(nameof(GridFirstPageCommand))]
     [NotifyCanExecuteChangedFor(nameof(GridLastPageCommand))]
     [ObservableProperty] private int _gridTotalCount = 0;
+#if LEGACY_DUPLICATE
     [ObservableProperty] private string _gridSearchText = string.Empty;
+#endif
 
     // ===== نمط الشاشة الافتراضي B2C =====
     // true = شكل بسيط (الشبكة + السلة + الدفع) | false = شكل كامل (كل أقسام الفاتورة)
@@ -52,6 +56,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Switching form entry re-raises whether the prescription search is shown.
     /// </summary>
+#if LEGACY_DUPLICATE
     [NotifyPropertyChangedFor(nameof(ShowPrescriptionSearch))]
     [ObservableProperty] private bool _isFormEntryMode = false;
 
@@ -112,4 +117,5 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private string _scanInput = string.Empty;
     [ObservableProperty] private bool _showSearchResults;
+#endif
 }

@@ -5,6 +5,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Sales;
 
 public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 {
+#if LEGACY_DUPLICATE
     [ObservableProperty]
     private bool isDiscountModePercent;
 
@@ -202,4 +203,5 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     {
         OnPropertyChanged(nameof(FormAmount));
     }
+#endif
 }

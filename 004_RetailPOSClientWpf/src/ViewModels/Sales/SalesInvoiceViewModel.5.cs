@@ -4,10 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Client.Core.AI;
-using RetailPOS.Client.Core.Connection;
-using RetailPOS.Client.Wpf.Navigation;
-using RetailPOS.Client.Wpf.Views.Dialogs;
 using RetailPOS.Infrastructure;
 using RetailPOS.Reporting;
 using RetailPOS.Reporting.Templates;
@@ -21,6 +17,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Sales;
 public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 {
     // ── Discount mode/value ──────────────────────────────────────────────────
+#if LEGACY_DUPLICATE
     [ObservableProperty] private bool _isDiscountModePercent;
     [ObservableProperty] private decimal _discountPercentInput;
 
@@ -63,6 +60,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(PrintA4Command), nameof(PrintDeliveryNoteCommand))]
     private int? _lastCompletedInvoiceId;
+#endif
 
     /// <summary>
     /// NextInvoiceNoDisplay is derived from NextInvoiceNo and has to be raised by hand.
@@ -71,16 +69,20 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     {
         OnPropertyChanged(nameof(NextInvoiceNoDisplay));
     }
+#if LEGACY_DUPLICATE
     [ObservableProperty] private string? _priceLevel;       // null = not yet loaded
     [ObservableProperty] private string _splitSummary = string.Empty;
+#endif
     [ObservableProperty] private CartLineViewModel? _selectedCartLine;
 
     // ── Customer auto-complete ────────────────────────────────────────────────
+#if LEGACY_DUPLICATE
     [ObservableProperty]
     private string _customerSearchText = string.Empty;
 
     [ObservableProperty]
     private RetailPOS.Application.DTOs.CustomerListItemDto? _customerPick;
+#endif
 
     partial void OnCustomerSearchTextChanged(string value)
     {
@@ -102,8 +104,10 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     }
 
     // ── Visual / Grid POS mode ────────────────────────────────────────────────
+#if LEGACY_DUPLICATE
     [ObservableProperty]
     private bool _isVisualGridMode;
+#endif
 
     /// <summary>
     /// These computed properties depend on the grid mode and are not raised automatically.
@@ -117,7 +121,9 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(EntryModeButtonText));
     }
 
+#if LEGACY_DUPLICATE
     [ObservableProperty] private string _gridSearchText = string.Empty;
+#endif
 
     partial void OnGridSearchTextChanged(string value)
     {
@@ -142,7 +148,9 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     }
 
     // ── Form Entry Mode ──────────────────────────────────────────────────────
+#if LEGACY_DUPLICATE
     [ObservableProperty] private bool _isFormEntryMode = false;
+#endif
 
     partial void OnIsFormEntryModeChanged(bool value)
     {
@@ -151,8 +159,10 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     }
 
     // ── Print Options ──────────────────────────────────────────────────────
+#if LEGACY_DUPLICATE
     [ObservableProperty] private bool _printOnPayThermal = true;
     [ObservableProperty] private bool _printOnPayA4;
+#endif
 
     /// <summary>
     /// Each toggle saves the print choice immediately, so there is no separate save step.

@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.DTOs.Pos;
 using RetailPOS.Application.Services;
-using RetailPOS.Client.Core.Imaging;
-using RetailPOS.Client.Core.Pos;
 using RetailPOS.Client.Wpf.Services;
-using RetailPOS.Reporting.Services;
 using System.Windows;
 
 namespace RetailPOS.Client.Wpf.ViewModels.Sales;
@@ -21,6 +16,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// longer exists are left out. The sale is linked to the quotation only while
     /// the quotation is still open.
     /// </summary>
+#if LEGACY_DUPLICATE
     public async Task LoadQuotationAsync(SalesQuotationDetailDto quotation)
     {
         // Clears the cart first so that no lines from an earlier sale mix in with the quotation.
@@ -74,4 +70,5 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
             ? $"Quotation {quotation.QuotationNo} loaded - check the items and take the payment."
             : $"Quotation {quotation.QuotationNo} loaded - {skipped} item(s) no longer exist and were left out.";
     }
+#endif
 }

@@ -1,16 +1,13 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RetailPOS.Application.Common;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Client.Core.ApiClient;
 using RetailPOS.Client.Core.Services;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Client.Wpf.Converters;
-using RetailPOS.Client.Wpf.Helpers;
 using RetailPOS.Client.Wpf.Services;
 using RetailPOS.Client.Wpf.ViewModels;
-using RetailPOS.Client.Wpf.Views.Dialogs;
 
 namespace RetailPOS.Client.Wpf.ViewModels.Sales;
 

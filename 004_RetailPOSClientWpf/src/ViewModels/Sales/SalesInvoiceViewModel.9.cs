@@ -9,14 +9,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Interfaces;
-using RetailPOS.Client.Core.Hardware;
-using RetailPOS.Client.Wpf.Infrastructure;
-using RetailPOS.Client.Wpf.Navigation;
-using RetailPOS.Client.Wpf.ViewModels.Common;
 using RetailPOS.Client.Wpf.Views.Auth;
 using RetailPOS.Client.Wpf.Views.Sales;
-using RetailPOS.Reporting.Printing;
-using RetailPOS.Client.Wpf.Views.Tasks;
 using System.Windows;
 using RetailPOS.Domain.Enums;
 

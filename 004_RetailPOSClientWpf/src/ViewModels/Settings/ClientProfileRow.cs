@@ -15,11 +15,11 @@ public class ClientProfileRow : ObservableObject
     /// <summary>
     /// For a SQLite profile, the server column shows a fixed label instead of a server name.
     /// </summary>
-    public string ServerName => Profile.Connection.Provider == DatabaseProvider.SQLite ? "(SQLite - local file)" : Profile.Connection.ServerName;
+    public string ServerName => Profile.Connection.Provider == DatabaseProvider.Sqlite ? "(SQLite - local file)" : Profile.Connection.ServerName;
     /// <summary>
     /// A SQLite profile with no path shows an empty string.
     /// </summary>
-    public string DatabaseName => Profile.Connection.Provider == DatabaseProvider.SQLite ? (Profile.Connection.SqlitePath ?? string.Empty) : Profile.Connection.DatabaseName;
+    public string DatabaseName => Profile.Connection.Provider == DatabaseProvider.Sqlite ? (Profile.Connection.SqlitePath ?? string.Empty) : Profile.Connection.DatabaseName;
     public DateTime? LastUsedAt => Profile.LastUsedAt;
 
     public bool IsActive { get; }

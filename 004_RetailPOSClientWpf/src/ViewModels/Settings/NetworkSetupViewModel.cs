@@ -277,13 +277,13 @@ public partial class NetworkSetupViewModel : ObservableObject
         // Failed, and any status not listed, falls through to the red cross.
         var (icon, brush) = r.Status switch
         {
-            RetailPOS.Network.ServerSetup.StepStatus.Done => ("✔", System.Windows.Media.Brushes.SeaGreen),
-            RetailPOS.Network.ServerSetup.StepStatus.Already => ("✔", System.Windows.Media.Brushes.SteelBlue),
-            RetailPOS.Network.ServerSetup.StepStatus.NeedsHelp => ("➜", System.Windows.Media.Brushes.DarkOrange),
+            RetailPOS.Network.ServerSetup.StepStatus.Changed => ("✔", System.Windows.Media.Brushes.SeaGreen),
+            RetailPOS.Network.ServerSetup.StepStatus.Ok => ("✔", System.Windows.Media.Brushes.SteelBlue),
+            RetailPOS.Network.ServerSetup.StepStatus.WouldChange => ("➜", System.Windows.Media.Brushes.DarkOrange),
             RetailPOS.Network.ServerSetup.StepStatus.Skipped => ("–", System.Windows.Media.Brushes.Gray),
             _ => ("✖", System.Windows.Media.Brushes.Firebrick),
         };
-        // The key comes from the enum name, e.g. NeedsHelp gives "Net.Status.NeedsHelp".
+        // The key comes from the enum name, e.g. WouldChange gives "Net.Status.WouldChange".
         var word = L("Net.Status." + r.Status);
         return new CheckRow(title, $"{word} - {r.Detail}", fix, icon, brush);
     }
@@ -526,7 +526,7 @@ public partial class NetworkSetupViewModel : ObservableObject
         try
         {
             var client = new RetailPOS.Network.Discovery.BeaconClient();
-            var beacons = await client.BroadcastAsync();
+            var beacons = await client.BroadcastAsync("", 1600);
             foreach (var b in beacons) AddServer(b);
             // Finding no server is shown as an error.
             Say(beacons.Count == 0 ? L("Net.NoServerFound") : L("Net.ServersFound", beacons.Count), error: beacons.Count == 0);
@@ -598,8 +598,8 @@ public partial class NetworkSetupViewModel : ObservableObject
             foreach (var s in stages) TestResults.Add(ToRow(s));
 
             // Block pairing unless every stage passed.
-            var unreachable = stages.Any(s => s.Status != RetailPOS.Network.Diagnostics.DiagStatus.Pass);
-            // Any stage that is not Pass counts here, including Skip, so nothing is saved unless
+            var unreachable = stages.Any(s => s.Status != RetailPOS.Network.Diagnostics.DiagStatus.Ok);
+            // Any stage that is not Ok counts here, including Skipped, so nothing is saved unless
             // the whole path passed.
             if (unreachable)
             {
@@ -663,8 +663,8 @@ public partial class NetworkSetupViewModel : ObservableObject
             var stages = await diag.RunAsync(new RetailPOS.Network.Diagnostics.DiagTarget(
                 TestHost.Trim(), TestPort, null, TestDatabase.Trim(), false, TestUser.Trim(), TestPassword));
             foreach (var s in stages) TestResults.Add(ToRow(s));
-            // Skip counts as not OK here, the same rule pairing uses.
-            var ok = stages.All(s => s.Status == RetailPOS.Network.Diagnostics.DiagStatus.Pass);
+            // Skipped counts as not OK here, the same rule pairing uses.
+            var ok = stages.All(s => s.Status == RetailPOS.Network.Diagnostics.DiagStatus.Ok);
             Say(ok ? L("Net.TestOk") : L("Net.TestFailed"), error: !ok);
         }
         finally { IsBusy = false; }
@@ -678,11 +678,11 @@ public partial class NetworkSetupViewModel : ObservableObject
         // "login" would give "Net.Diag.Login".
         var t = _loc[key];
         var title = t != key ? t : s.Title;
-        // Only Pass and Skip have their own look; every other status shows as a failure.
+        // Only Ok and Skipped have their own look; every other status shows as a failure.
         var (icon, brush) = s.Status switch
         {
-            RetailPOS.Network.Diagnostics.DiagStatus.Pass => ("✔", System.Windows.Media.Brushes.SeaGreen),
-            RetailPOS.Network.Diagnostics.DiagStatus.Skip => ("–", System.Windows.Media.Brushes.Gray),
+            RetailPOS.Network.Diagnostics.DiagStatus.Ok => ("✔", System.Windows.Media.Brushes.SeaGreen),
+            RetailPOS.Network.Diagnostics.DiagStatus.Skipped => ("–", System.Windows.Media.Brushes.Gray),
             _ => ("✖", System.Windows.Media.Brushes.Firebrick),
         };
         return new CheckRow(title, s.Detail, s.Fix, icon, brush);

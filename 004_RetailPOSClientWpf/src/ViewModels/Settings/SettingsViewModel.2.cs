@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Reporting.Designs;
-using RetailPOS.Reporting.Services;
 
 namespace RetailPOS.Client.Wpf.ViewModels.Settings;
 

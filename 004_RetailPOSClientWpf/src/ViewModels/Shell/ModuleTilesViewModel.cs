@@ -17,7 +17,7 @@ public partial class ModuleTilesViewModel : ObservableObject
 
     public string Title { get; }
     public IReadOnlyList<NavTileGroup> Groups { get; }
-    public bool IsSearchResults { get; init; }
+    public bool IsSearchResults { get; set; }
     /// <summary>
     /// Also true when there are no groups at all, since All over an empty list is true.
     /// </summary>

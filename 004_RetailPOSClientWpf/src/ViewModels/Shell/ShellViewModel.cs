@@ -107,7 +107,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     /// The list order sets the fallback: the first entry left after brand filtering is the one used
     /// when Urdu is not offered.
     /// </summary>
-    public List<LanguageOption> AvailableLanguages { get; } = new()
+    public List<LanguageOption> AvailableLanguages { get; } = new List<LanguageOption>
     {
         new LanguageOption(AppLanguage.English, "English"),
         new LanguageOption(AppLanguage.Urdu, "اردو"),
@@ -180,7 +180,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         _shiftCheckTimer.Start();
 
         // Instant refresh when any form (re)opens a shift or closes one
-        ShiftSignal.Changed += (_, _) => _ = Application.Current?.Dispatcher.BeginInvoke(() => RefreshShiftStatusAsync());
+        ShiftSignal.Changed += (_, _) => _ = System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => RefreshShiftStatusAsync());
 
         // Re-check license every 30 minutes
         _licenseCheckTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
@@ -230,14 +230,14 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         var window = _serviceProvider.GetRequiredService<ActivationWindow>();
         // With no trial service registered, the window is told 0 days remain.
         window.ShowAsDemoRunning(Demo?.Current.DaysLeft ?? 0);
-        window.Owner = Application.Current?.MainWindow;
+        window.Owner = System.Windows.Application.Current?.MainWindow;
         // Cancel or closing the window (false or null) leaves the app running.
         if (window.ShowDialog() != true) return;
         RetailPOS.Client.Wpf.Services.AppDialog.Show(
             "Activated - thank you! The software will now close. Open it again to carry on with your licence; everything you entered is kept.",
             "Activated", MessageBoxButton.OK, MessageBoxImage.Information);
         // The app quits after activation; the activated licence takes effect on the next start.
-        Application.Current?.Shutdown();
+        System.Windows.Application.Current?.Shutdown();
     }
 
     [RelayCommand]
@@ -264,7 +264,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             return;
         }
 
-        Application.Current.Shutdown();
+        System.Windows.Application.Current.Shutdown();
     }
 
     private void CheckLicenseExpiryWarning()
@@ -286,7 +286,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     {
         // The count event may come from a background thread. Invoke applies the value on the UI
         // thread and blocks the sender until then.
-        Application.Current?.Dispatcher.Invoke(() =>
+        System.Windows.Application.Current?.Dispatcher.Invoke(() =>
         {
             PendingSyncCount = count;
             // HasPendingSync is computed, so its change is raised by hand alongside

@@ -149,9 +149,9 @@ public partial class ActivationWindow : Window
     /// </summary>
     private static string DescribeFailure(LicenseStatus status) => status switch
     {
-        LicenseStatus.NoLicenseFile => "That doesn't look like a valid license key. Check it was copied in full and try again.",
+        LicenseStatus.Malformed => "That doesn't look like a valid license key. Check it was copied in full and try again.",
         LicenseStatus.InvalidSignature => "This license key isn't valid - it wasn't issued for this software, or it's been altered.",
-        LicenseStatus.FingerprintMismatch => "This license key was issued for a different computer. Send this device's code (above) to your provider for a matching one.",
+        LicenseStatus.WrongDevice => "This license key was issued for a different computer. Send this device's code (above) to your provider for a matching one.",
         LicenseStatus.WrongProduct => "This license key was issued for a different product.",
         LicenseStatus.Expired => "This license key has already expired. Contact your provider for a renewal.",
         _ => "Could not activate with this key."

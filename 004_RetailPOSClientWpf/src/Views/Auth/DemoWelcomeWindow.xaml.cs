@@ -27,10 +27,10 @@ public partial class DemoWelcomeWindow : Window
         // Fuel and prescription limits are dropped unless petrol pump or pharmacy is among the
         // offered business types; every other module is always listed.
         var limited = DemoModules.All.Where(m =>
-            (m.Key != "FuelReadings" || offered.Contains(BusinessType.PetrolPump)) &&
-            (m.Key != "Prescriptions" || offered.Contains(BusinessType.Pharmacy)));
+            (m.Module != "FuelReadings" || offered.Contains(BusinessType.PetrolPump)) &&
+            (m.Module != "Prescriptions" || offered.Contains(BusinessType.Pharmacy)));
 
-        LimitsText.Text = string.Join("   ·   ", limited.Select(m => $"{loc?[m.LabelKey] ?? m.Fallback} {m.Limit}"));
+        LimitsText.Text = string.Join("   ·   ", limited.Select(m => $"{loc?[m.WordKey] ?? m.Noun} {m.Cap}"));
     }
 
     private void OnStartClicked(object sender, RoutedEventArgs e) => Close();

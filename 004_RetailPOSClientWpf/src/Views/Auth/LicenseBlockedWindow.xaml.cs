@@ -36,8 +36,8 @@ public partial class LicenseBlockedWindow : Window
         try
         {
             var decision = await _enforcement.CheckInAsync();
-            // Any state other than Blocked lets the user through, not just a fully active licence.
-            if (decision.State != EnforcementState.Blocked)
+            // Any state other than Locked lets the user through, not just a fully active licence.
+            if (decision.State != EnforcementState.Locked)
             {
                 Unblocked = true;
                 DialogResult = true;

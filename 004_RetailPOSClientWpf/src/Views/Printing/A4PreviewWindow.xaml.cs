@@ -91,7 +91,7 @@ public partial class A4PreviewWindow : Window
 
             if (IsMicrosoftPdfPrinter(queue))
             {
-                SaveThroughPdfPrinter(pages, queue.FullName, string.IsNullOrWhiteSpace(fileName) ? jobName : fileName, Application.Current?.MainWindow);
+                SaveThroughPdfPrinter(pages, queue.FullName, string.IsNullOrWhiteSpace(fileName) ? jobName : fileName, System.Windows.Application.Current?.MainWindow);
                 return;
             }
 

@@ -32,7 +32,7 @@ public partial class TextPromptWindow : Window
     /// </summary>
     public static string? Ask(Window? owner, string title, string prompt, string initial = "")
     {
-        var window = new TextPromptWindow(title, prompt, initial) { Owner = owner ?? Application.Current.MainWindow };
+        var window = new TextPromptWindow(title, prompt, initial) { Owner = owner ?? System.Windows.Application.Current.MainWindow };
         return window.ShowDialog() == true ? window.Result : null;
     }
 
