@@ -32,8 +32,12 @@ public interface IAccountingApiClient
     Task<List<AccountingPeriodDto>> GetPeriodsAsync(int year, CancellationToken ct = default);
 
     /// <summary>Close a fiscal month.</summary>
-    Task ClosePeriodAsync(int year, int month, int closedByUserId, string? notes, CancellationToken ct = default);
+    Task ClosePeriodAsync(int year, int month, int closedByUserId, string? notes = null, CancellationToken ct = default);
 
     /// <summary>Reopen a previously closed month.</summary>
     Task ReopenPeriodAsync(int year, int month, CancellationToken ct = default);
+    Task DeleteManualJournalEntryAsync(int id, CancellationToken ct = default);
+    Task SetOpeningBalanceAsync(int accountId, decimal balance, DateTime openingDate, CancellationToken ct = default);
+    Task UpdateManualJournalEntryAsync(int id, CreateManualJournalEntryDto dto, CancellationToken ct = default);
+    Task<decimal?> GetOpeningBalanceAsync(int accountId, CancellationToken ct = default);
 }

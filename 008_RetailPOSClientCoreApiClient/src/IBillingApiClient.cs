@@ -30,8 +30,8 @@ public interface IBillingApiClient
     /// <summary>Composes a bill without issuing it.</summary>
     Task<BillDocumentDto> BuildAsync(BillRequestDto request, CancellationToken ct = default);
 
-    /// <summary>Issues a bill.</summary>
-    Task<BillIssueResultDto> IssueAsync(BillRequestDto request, bool allowOverlap, CancellationToken ct = default);
+    /// <summary>Issues a bill; with overlaps false a period that clashes with an issued bill is refused.</summary>
+    Task<BillIssueResultDto> IssueAsync(BillRequestDto request, bool overlaps = false, CancellationToken ct = default);
 
     /// <summary>Bills that already cover part of the proposed period, so the UI can warn.</summary>
     Task<IReadOnlyList<CustomerBillSummaryDto>> FindOverlapsAsync(BillRequestDto request, CancellationToken ct = default);

@@ -8,7 +8,7 @@ public interface ICustomerApiClient
     /// <summary>
     /// A null or empty search string may list every customer.
     /// </summary>
-    Task<List<CustomerListItemDto>> SearchAsync(string? search, CancellationToken ct = default);
+    Task<List<CustomerListItemDto>> SearchAsync(string? search = null, CancellationToken ct = default);
     /// <summary>
     /// Null when no customer has this id.
     /// </summary>
@@ -26,4 +26,6 @@ public interface ICustomerApiClient
     Task<int> RecordPaymentAsync(int customerId, decimal amount, string paymentMode, string? reference, DateTime paymentDate,
         string? slipNo = null, string? notes = null, int? terminalId = null, int? moneyAccountId = null, CancellationToken ct = default);
     Task<List<CustomerPaymentDto>> GetPaymentHistoryAsync(int customerId, CancellationToken ct = default);
+    Task DeletePaymentAsync(int paymentId, CancellationToken ct = default);
+    Task UpdatePaymentAsync(int paymentId, UpdatePartyPaymentDto dto, CancellationToken ct = default);
 }

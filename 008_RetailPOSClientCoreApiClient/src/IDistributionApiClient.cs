@@ -19,7 +19,7 @@ public interface IDistributionApiClient
 
     // ── Outlets (= customers with OutletType + RouteId) ──
     /// <summary>Pass null RouteId to get all outlets not yet assigned to any route.</summary>
-    Task<List<OutletDto>> GetOutletsAsync(int? routeId, CancellationToken ct = default);
+    Task<List<OutletDto>> GetOutletsAsync(int? routeId = null, CancellationToken ct = default);
     /// <summary>
     /// A null routeId detaches the outlet from its route, which puts it back in the unassigned list
     /// that GetOutletsAsync returns for a null route.

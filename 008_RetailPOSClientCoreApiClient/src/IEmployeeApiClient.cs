@@ -46,4 +46,7 @@ public interface IEmployeeApiClient
     /// </summary>
     Task RecordLoanRepaymentAsync(int loanId, RecordLoanRepaymentDto dto, CancellationToken ct = default);
     Task<List<EmployeeLoanRepaymentDto>> GetLoanRepaymentsAsync(int loanId, CancellationToken ct = default);
+    Task UpdateSalaryPaymentAsync(int salaryPaymentId, PaySalaryDto dto, CancellationToken ct = default);
+    Task UndoSalaryPaymentAsync(int salaryPaymentId, CancellationToken ct = default);
+    Task DeleteSalaryAsync(int salaryPaymentId, CancellationToken ct = default);
 }

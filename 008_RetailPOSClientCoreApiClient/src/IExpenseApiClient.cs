@@ -12,4 +12,7 @@ public interface IExpenseApiClient
     Task DeleteAsync(int id, CancellationToken ct = default);
     /// <summary>Active expense categories for the picker.</summary>
     Task<List<ExpenseCategoryDto>> GetCategoriesAsync(CancellationToken ct = default);
+    Task<UpsertExpenseDto> GetForEditAsync(int id, CancellationToken ct = default);
+    Task UpdateAsync(int id, UpsertExpenseDto dto, CancellationToken ct = default);
+    Task<ExpenseCategoryDto> AddCategoryAsync(string name, CancellationToken ct = default);
 }

@@ -126,4 +126,24 @@ public interface IFuelStationApiClient
     /// </summary>
     Task<List<NozzleTestResultDto>> GetNozzleTestHistoryAsync(int? nozzleId, DateTime fromDate, DateTime toDate,
         CancellationToken ct = default);
+    Task CorrectOpeningReadingAsync(int nozzleShiftReadingId, decimal newOpeningReading, int userId, string reason, CancellationToken ct = default);
+    Task DeleteNozzleCreditSaleAsync(int id, CancellationToken ct = default);
+    Task DeleteTankDipAsync(int id, CancellationToken ct = default);
+    Task MarkReadingNotUsedAsync(int nozzleShiftReadingId, CancellationToken ct = default);
+    Task UpdateTankDipAsync(int id, CreateTankDipReadingDto dto, CancellationToken ct = default);
+    Task<CreditVehicleDto> QuickAddCreditVehicleAsync(QuickCreditVehicleDto dto, CancellationToken ct = default);
+    Task<DipChartImportDto> ParseDipChartAsync(string fileName, byte[] content, CancellationToken ct = default);
+    Task<FuelShiftSettleResultDto> SettleShiftAgainAsync(int shiftSessionId, int salesPersonUserId, CancellationToken ct = default);
+    Task<IReadOnlyList<RetailPOS.Application.DTOs.PumpShiftDto>> GetPumpShiftsAsync(DateTime from, DateTime to, CancellationToken ct = default);
+    Task<IReadOnlyList<string>> CorrectNozzleReadingAsync(CorrectNozzleReadingDto dto, CancellationToken ct = default);
+    Task<List<NozzleCreditSaleDto>> SearchNozzleCreditSalesAsync(CreditSlipSearchDto filter, CancellationToken ct = default);
+    Task<NozzleCreditSaleDto> UpdateNozzleCreditSaleAsync(UpdateNozzleCreditSaleDto dto, CancellationToken ct = default);
+    Task<OperationalSlotDto> GetNextOperationalSlotAsync(CancellationToken ct = default);
+    Task<ShiftOperationalDto> SetShiftOperationalDateAsync(int shiftSessionId, DateTime operationalDate, int shiftNo, int shiftsPerDay, CancellationToken ct = default);
+    Task<ShiftOperationalDto?> GetShiftOperationalAsync(int shiftSessionId, CancellationToken ct = default);
+    Task<TankReceiptDto> UpdateTankReceiptAsync(int id, CreateTankReceiptDto dto, int userId, CancellationToken ct = default);
+    Task<int> DeleteFuelPriceAsync(int id, CancellationToken ct = default);
+    Task<int> ReopenShiftSettlementAsync(int shiftSessionId, int userId, string reason, CancellationToken ct = default);
+    Task<int> UpdateFuelPriceAsync(UpdateFuelPriceDto dto, CancellationToken ct = default);
+    Task<string?> DeleteNozzleTestAsync(int id, CancellationToken ct = default);
 }

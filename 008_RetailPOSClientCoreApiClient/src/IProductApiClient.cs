@@ -10,7 +10,7 @@ public interface IProductApiClient
     /// <summary>
     /// The optional result cap sits after the token, so callers pass it by name.
     /// </summary>
-    Task<List<ProductListItemDto>> SearchAsync(string? search, int? categoryId, int? brandId, CancellationToken ct = default, int? maxResults = null);
+    Task<List<ProductListItemDto>> SearchAsync(string? search = null, int? categoryId = null, int? brandId = null, CancellationToken ct = default, int? maxResults = null);
     Task<ProductDetailDto?> GetByIdAsync(int id, CancellationToken ct = default);
     /// <summary>
     /// Null when no product carries the barcode.
@@ -23,4 +23,5 @@ public interface IProductApiClient
     /// Batches with stock left, for picking which batch a line draws from.
     /// </summary>
     Task<List<ProductBatchAvailabilityDto>> GetAvailableBatchesAsync(int productId, CancellationToken ct = default);
+    Task<ProductPageDto> SearchPageAsync(string? search, int? categoryId, bool activeOnly, int page, int pageSize, int? brandId = null, CancellationToken ct = default);
 }

@@ -133,4 +133,22 @@ public interface IPumpOperationsApiClient
 
     // ── Phase 4 — loyalty lookup at the counter ──
     Task<LoyaltyLookupDto> FindLoyaltyCustomerAsync(string? phone, CancellationToken ct = default);
+    Task AssignPumpSalesmanAsync(int shiftSessionId, int pumpId, int? userId, CancellationToken ct = default);
+    Task AssignSlipSalesmanAsync(int creditSaleId, int? userId, CancellationToken ct = default);
+    Task DeleteAttendantEntryAsync(int id, CancellationToken ct = default);
+    Task DeleteCounterSaleAsync(int id, int userId, string reason, CancellationToken ct = default);
+    Task DeleteOwnUseAsync(int id, CancellationToken ct = default);
+    Task DeleteTankVariancePostingAsync(int id, CancellationToken ct = default);
+    Task PostSalesmanVarianceAsync(int shiftSessionId, int userId, CancellationToken ct = default);
+    Task SaveSalesmanCashAsync(SaveSalesmanCashDto dto, CancellationToken ct = default);
+    Task UnpostSalesmanVarianceAsync(int shiftSessionId, int userId, CancellationToken ct = default);
+    Task<CounterSaleResultDto> UpdateCounterSaleAsync(UpdateCounterSaleDto dto, CancellationToken ct = default);
+    Task<IReadOnlyList<OwnUseDto>> GetOwnUsesAsync(int shiftSessionId, CancellationToken ct = default);
+    Task<IReadOnlyList<PumpDayCheckDto>> GetDayChecksAsync(DateTime from, DateTime to, CancellationToken ct = default);
+    Task<OwnUseDto> RecordOwnUseAsync(CreateOwnUseDto dto, CancellationToken ct = default);
+    Task<SalesmanShiftDto> GetSalesmanShiftAsync(int shiftSessionId, CancellationToken ct = default);
+    Task<TankCountResultDto> SaveTankCountAsync(SaveTankCountDto dto, int userId, CancellationToken ct = default);
+    Task<TankCountSheetDto> GetTankCountSheetAsync(DateTime countTime, CancellationToken ct = default);
+    Task<TankVariancePostingDto> PostManualTankAdjustmentAsync(ManualTankAdjustmentDto dto, int userId, CancellationToken ct = default);
+    Task<int> UpdateCashMovementAsync(int id, CreateShiftCashMovementDto dto, CancellationToken ct = default);
 }

@@ -10,7 +10,7 @@ public interface ISupplierApiClient
     /// <summary>
     /// A null search returns suppliers without a text filter.
     /// </summary>
-    Task<List<SupplierListItemDto>> SearchAsync(string? search, CancellationToken ct = default);
+    Task<List<SupplierListItemDto>> SearchAsync(string? search = null, CancellationToken ct = default);
     /// <summary>
     /// Returns null when no supplier has that id.
     /// </summary>
@@ -33,4 +33,6 @@ public interface ISupplierApiClient
     /// Returns null when no ledger exists for the supplier.
     /// </summary>
     Task<SupplierLedgerDto?> GetLedgerAsync(int supplierId, CancellationToken ct = default);
+    Task UpdatePaymentAsync(int paymentId, UpdatePartyPaymentDto dto, CancellationToken ct = default);
+    Task DeletePaymentAsync(int paymentId, CancellationToken ct = default);
 }

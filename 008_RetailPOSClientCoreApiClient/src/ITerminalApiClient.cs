@@ -14,4 +14,6 @@ public interface ITerminalApiClient
     Task<int> ResolveOrRegisterTerminalAsync(string machineGuid, string machineName, CancellationToken ct = default);
     Task<List<TerminalDto>> GetTerminalsAsync(CancellationToken ct = default);
     Task RenameTerminalAsync(int id, string name, CancellationToken ct = default);
+    Task RecordHeartbeatAsync(int terminalId, string appVersion, string? ip, int? latencyMs, CancellationToken ct = default);
+    Task<List<TerminalHealthDto>> GetTerminalHealthAsync(CancellationToken ct = default);
 }

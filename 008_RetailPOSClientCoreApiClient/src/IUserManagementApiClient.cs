@@ -1,4 +1,5 @@
 using RetailPOS.Application.DTOs;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Client.Core.ApiClient;
 
@@ -24,4 +25,6 @@ public interface IUserManagementApiClient
     /// Users are deactivated here, not deleted.
     /// </summary>
     Task DeactivateUserAsync(int id, CancellationToken ct = default);
+    /// <summary>Checks another user's login for an action that needs approval; returns the approver's name, or null when refused.</summary>
+    Task<string?> VerifyApproverAsync(string username, string password, PermissionModule module, string action, int? requestedByUserId, CancellationToken ct = default);
 }

@@ -96,10 +96,11 @@ public class SalesApiClient : ISalesApiClient
     {
         var parts = new List<string>();
 
+        // Escaped, so the '+' of a local time's offset is not read back as a space.
         if (fromDate.HasValue)
-            parts.Add($"fromDate={fromDate.Value:o}");
+            parts.Add($"fromDate={Uri.EscapeDataString(fromDate.Value.ToString("o"))}");
         if (toDate.HasValue)
-            parts.Add($"toDate={toDate.Value:o}");
+            parts.Add($"toDate={Uri.EscapeDataString(toDate.Value.ToString("o"))}");
         if (!string.IsNullOrWhiteSpace(searchText))
             parts.Add($"searchText={Uri.EscapeDataString(searchText)}");
 
@@ -139,8 +140,8 @@ public class SalesApiClient : ISalesApiClient
     {
         // Build query string manually — fromDate/toDate are optional
         var parts = new List<string>();
-        if (fromDate.HasValue) parts.Add($"fromDate={fromDate.Value:o}");
-        if (toDate.HasValue) parts.Add($"toDate={toDate.Value:o}");
+        if (fromDate.HasValue) parts.Add($"fromDate={Uri.EscapeDataString(fromDate.Value.ToString("o"))}");
+        if (toDate.HasValue) parts.Add($"toDate={Uri.EscapeDataString(toDate.Value.ToString("o"))}");
 
         var query = parts.Count > 0
             ? "?" + string.Join("&", parts)

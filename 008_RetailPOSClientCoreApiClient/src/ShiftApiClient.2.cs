@@ -86,9 +86,10 @@ namespace RetailPOS.Client.Core.ApiClient
             DateTime fromDate, DateTime toDate,
             CancellationToken ct = default)
         {
-            // The "o" format keeps the full round-trip date and time, including the kind offset.
+            // The "o" format keeps the full round-trip date and time, including the kind offset;
+            // escaping keeps the offset's '+' from being read back as a space.
             var result = await _http.GetFromJsonAsync<List<AttendantAccountabilityRowDto>>(
-                $"/api/shifts/attendant-accountability?fromDate={fromDate:o}&toDate={toDate:o}",
+                $"/api/shifts/attendant-accountability?fromDate={Uri.EscapeDataString(fromDate.ToString("o"))}&toDate={Uri.EscapeDataString(toDate.ToString("o"))}",
                 ct);
             return result ?? new();
         }

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using RetailPOS.Application.Remote.Dtos;
 
 namespace RetailPOS.Client.Core.ApiClient;
 

@@ -103,9 +103,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IReportService, ReportService>();
 
         // Fuel station services (daily meter readings + cash reconciliation)
-#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<IFinancialReportService, FinancialReportService>();
-#endif
         services.AddScoped<IFuelStationService, FuelStationService>();
         services.AddScoped<ICardChequeService, CardChequeService>();
         services.AddScoped<ICashVoucherService, CashVoucherService>();
@@ -131,9 +129,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<INumberingService, NumberingService>();
         services.AddScoped<IPrescriptionService, PrescriptionService>();
         // AI prescription scanning — pluggable extraction provider + orchestration.
-#if REMOTE_SERVICES // defined by issue 22, which brings these services in
         services.AddHttpClient<IDocumentExtractionProvider, ClaudeDocumentExtractionProvider>();
-#endif
         services.AddScoped<IDocumentExtractionService, DocumentExtractionService>();
         services.AddScoped<IDistributionService, DistributionService>();
 

@@ -110,7 +110,7 @@ public class DocumentExtractionService : IDocumentExtractionService
         // Create the expense
         var expenseId = await _expenseService.CreateAsync(new UpsertExpenseDto(
             dto.ExpenseDate, dto.ExpenseType, dto.CategoryId, dto.PaidTo,
-            null, dto.Amount, dto.PaymentMode, null, null), ct);
+            string.Empty, dto.Amount, dto.PaymentMode, null, null), ct);
 
         // Status is set only after the expense is created, so a failed create leaves the log
         // pending.

@@ -87,6 +87,7 @@ public partial class FinancialReportService : IFinancialReportService
             netMarginPct);
     }
 
+#if LEGACY_DUPLICATE // another data model (Invoices with BalanceDue, credit customer type, a four-field aging line); GetReceivablesAgingAsync gives the aging
     public async Task<AgingReportDto> GetAccountsReceivableAgingAsync(
         DateTime asOfDate,
         CancellationToken ct = default)
@@ -133,4 +134,5 @@ public partial class FinancialReportService : IFinancialReportService
             asOfDate.Date,
             lines.OrderByDescending(l => l.TotalBalance).ToList().AsReadOnly());
     }
+#endif
 }

@@ -74,6 +74,15 @@ public partial class FinancialReportService : IFinancialReportService
             g => g.Key,
             g => (Debit: g.Sum(l => l.DebitAmount), Credit: g.Sum(l => l.CreditAmount), Count: g.Count()));
 
+        // Accounts with posted lines in one section, signed so that the section's normal side is positive.
+        List<BalanceSheetAccountRow> BalanceSheetRows(AccountType type, bool debitNormal) => accounts
+            .Where(a => a.AccountType == type && perAccount.ContainsKey(a.Id))
+            .OrderBy(a => a.Code)
+            .Select(a => (Account: a, Totals: perAccount[a.Id]))
+            .Select(x => new BalanceSheetAccountRow(x.Account,
+                debitNormal ? x.Totals.Debit - x.Totals.Credit : x.Totals.Credit - x.Totals.Debit, x.Totals.Count))
+            .ToList();
+
         var assetRows = BalanceSheetRows(AccountType.Asset, debitNormal: true);
         var liabilityRows = BalanceSheetRows(AccountType.Liability, debitNormal: false);
         var equityRows = BalanceSheetRows(AccountType.Equity, debitNormal: false);

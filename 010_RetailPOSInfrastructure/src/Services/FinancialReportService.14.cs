@@ -35,7 +35,7 @@ public partial class FinancialReportService : IFinancialReportService
                         && s.Status == SalesInvoiceStatus.Completed
                         && (s.PaymentMode == PaymentMode.Cash
                             || s.PaymentMode == PaymentMode.Credit
-                            || (s.PaymentMode == PaymentMode.Mixed && !s.Payments.Any())))
+                            || (s.PaymentMode == PaymentMode.Split && !s.Payments.Any())))
             .Select(s => new
             {
                 s.InvoiceDate,
@@ -49,7 +49,7 @@ public partial class FinancialReportService : IFinancialReportService
         var cashSalesMixed = await _db.SalesInvoices.AsNoTracking()
             .Where(s => s.ShiftSessionId == shift.Id
                         && s.Status == SalesInvoiceStatus.Completed
-                        && s.PaymentMode == PaymentMode.Mixed
+                        && s.PaymentMode == PaymentMode.Split
                         && s.Payments.Any())
             .Select(s => new
             {
@@ -91,7 +91,7 @@ public partial class FinancialReportService : IFinancialReportService
         // Sales returns refunded in cash: by this cashier during the window,
         // or against this shift's invoices when no creator is recorded
         var cashRefunds = await _db.SalesReturns.AsNoTracking()
-            .Where(r => r.RefundMode == PaymentMode.Cash
+            .Where(r => r.RefundMode == RefundMode.Cash
                         && r.ApprovalStatus == ApprovalStatus.Approved
                         && (r.CreatedByUserId != null
                             ? r.CreatedByUserId == shiftUserId
@@ -126,7 +126,7 @@ public partial class FinancialReportService : IFinancialReportService
 
         // Cash portion of mixed-payment purchase invoices during the window
         var purchaseInvoicesMixed = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(p => p.PaymentMode == PaymentMode.Mixed
+            .Where(p => p.PaymentMode == PaymentMode.Split
                         && p.InvoiceDate >= shift.OpenedAt && p.InvoiceDate <= windowEnd
                         && (p.TerminalId == terminalId || p.TerminalId == null))
             .Select(p => new

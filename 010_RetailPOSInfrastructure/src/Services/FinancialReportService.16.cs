@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FinancialReportService : IFinancialReportService
 {
-    public async Task<StatementTreeDto?> GetProfitAndLossAsync(DateTime fromDate, DateTime toDate, CancellationToken ct)
+    private async Task<StatementTreeDto> ProfitAndLossTreeAsync(DateTime fromDate, DateTime toDate, CancellationToken ct)
     {
         // Start of the day after toDate, used as an exclusive bound so every expense on toDate is
         // counted whatever its time. For example, toDate 10 Mar 15:00 gives 11 Mar 00:00. fromDate
@@ -20,6 +20,20 @@ public partial class FinancialReportService : IFinancialReportService
         // FirstAsync throws if either account code is absent, so the statement cannot be built
         // without both parents.
         var cogs    = await _db.Accounts.AsNoTracking().FirstAsync(a => a.Code == "5000", ct);
+
+        // The accounts under a parent (itself included) with their debit and credit totals over the period.
+        async Task<List<(int AccountId, decimal Debit, decimal Credit)>> SumLeaves(int parentId)
+        {
+            var ids = await _db.Accounts.AsNoTracking()
+                .Where(a => a.Id == parentId || a.ParentAccountId == parentId).Select(a => a.Id).ToListAsync(ct);
+            var rows = await _db.JournalEntryLines.AsNoTracking()
+                .Where(l => ids.Contains(l.AccountId)
+                    && l.JournalEntry!.EntryDate >= fromDate && l.JournalEntry.EntryDate < toInclusive)
+                .Select(l => new { l.AccountId, l.DebitAmount, l.CreditAmount })
+                .ToListAsync(ct);
+            return rows.GroupBy(l => l.AccountId)
+                .Select(g => (g.Key, g.Sum(l => l.DebitAmount), g.Sum(l => l.CreditAmount))).ToList();
+        }
 
         var revenueLeaves = await SumLeaves(revenue.Id);
         var cogsLeaves    = await SumLeaves(cogs.Id);
@@ -37,7 +51,7 @@ public partial class FinancialReportService : IFinancialReportService
         // Grouping on the id and the name together keeps categories that share a name apart.
         var opexGroups = expenses
             .GroupBy(e => (e.CategoryId, Key: e.Category != null ? e.Category.Name : "Uncategorized"))
-            .Select(g => new StatementNodeDto($"x:{g.Key.CategoryId}", string.Empty, g.Key.Key, g.Sum(e => e.Amount), LeafCount: g.Count()))
+            .Select(g => new StatementNodeDto($"x:{g.Key.CategoryId}", string.Empty, g.Key.Key, g.Sum(e => e.Amount), null, null, EntryCount: g.Count()))
             .OrderByDescending(n => n.Amount)
             .ToList();
 
@@ -47,15 +61,15 @@ public partial class FinancialReportService : IFinancialReportService
 
         var groups = new List<StatementGroupDto>
         {
-            new("Revenue", totalRevenue, IsBold: false, Nodes: [
-                new StatementNodeDto($"a:{revenue.Id}", revenue.Code, revenue.Name, totalRevenue, LeafCount: revenueLeaves.Count)
+            new("Revenue", totalRevenue, null, null, IsLine: false, Nodes: [
+                new StatementNodeDto($"a:{revenue.Id}", revenue.Code, revenue.Name, totalRevenue, null, null, EntryCount: revenueLeaves.Count)
             ]),
-            new("Cogs", totalCogs, IsBold: false, Nodes: [
-                new StatementNodeDto($"a:{cogs.Id}", cogs.Code, cogs.Name, totalCogs, LeafCount: cogsLeaves.Count)
+            new("Cogs", totalCogs, null, null, IsLine: false, Nodes: [
+                new StatementNodeDto($"a:{cogs.Id}", cogs.Code, cogs.Name, totalCogs, null, null, EntryCount: cogsLeaves.Count)
             ]),
-            new("GrossProfit", grossProfit, IsBold: true, Nodes: []),
-            new("OpEx", totalOpex, IsBold: false, Nodes: opexGroups),
-            new("NetProfit", netProfit, IsBold: true, Nodes: []),
+            new("GrossProfit", grossProfit, null, null, IsLine: true, Nodes: []),
+            new("OpEx", totalOpex, null, null, IsLine: false, Nodes: opexGroups),
+            new("NetProfit", netProfit, null, null, IsLine: true, Nodes: []),
         };
 
         return new StatementTreeDto(StatementKind.ProfitAndLoss, fromDate, toDate, groups, true);

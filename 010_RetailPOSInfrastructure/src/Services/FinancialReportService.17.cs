@@ -23,7 +23,7 @@ public partial class FinancialReportService : IFinancialReportService
         var end = asOf.Date.AddDays(1);
         var suppliers = await _db.Suppliers.AsNoTracking().Select(s => new { s.Id, s.Code, s.Name, s.OpeningBalance }).ToListAsync(ct);
         var balances = suppliers.ToDictionary(s => s.Id, s => s.OpeningBalance);
-        var purchased = await _db.PurchaseInvoices.AsNoTracking().Where(p => (int)p.Status != (int)InvoiceStatus.Voided && p.InvoiceDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.TotalAmount), Paid = g.Sum(x => x.PaidAmount) }).ToListAsync(ct);
+        var purchased = await _db.PurchaseInvoices.AsNoTracking().Where(p => (int)p.Status != (int)PurchaseInvoiceStatus.Voided && p.InvoiceDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.TotalAmount), Paid = g.Sum(x => x.PaidAmount) }).ToListAsync(ct);
         // Rows for supplier ids not loaded into the dictionary are skipped rather than added.
         foreach (var d in purchased) if (balances.ContainsKey(d.Id)) balances[d.Id] += d.Total - d.Paid;
         var payments = await _db.SupplierPayments.AsNoTracking().Where(p => p.PaymentDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.Amount) }).ToListAsync(ct);

@@ -48,7 +48,7 @@ public partial class FinancialReportService : IFinancialReportService
         foreach (var type in types)
         {
             var nodes = new List<StatementNodeDto>();
-            foreach (var a in accounts.Where(a => a.Type == type))
+            foreach (var a in accounts.Where(a => a.AccountType == type))
             {
                 // Accounts with no lines before the cutoff, or whose lines cancel out exactly, are
                 // skipped, so only non-zero accounts reach a group.
@@ -74,8 +74,8 @@ public partial class FinancialReportService : IFinancialReportService
                 "tb" + type,
                 gDebit - gCredit,
                 gDebit, gCredit,
-                IsTotalRow: false,
-                Children: nodes));
+                IsLine: false,
+                Nodes: nodes));
         }
 
         // Grand total as its own explicitly-flagged ("Total") row, appended
@@ -86,8 +86,8 @@ public partial class FinancialReportService : IFinancialReportService
             "TrialTotal",
             tDebit - tCredit,
             tDebit, tCredit,
-            IsTotalRow: true,
-            Children: Array.Empty<StatementNodeDto>());
+            IsLine: true,
+            Nodes: Array.Empty<StatementNodeDto>());
         groups.Add(total);
 
         // The balanced flag allows a difference of under one cent, so rounding noise from summing

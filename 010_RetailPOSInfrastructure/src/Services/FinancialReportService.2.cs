@@ -11,7 +11,7 @@ public partial class FinancialReportService : IFinancialReportService
     private async Task<StatementTreeDto> BalanceSheetTreeAsync(
         DateTime asOfDate, CancellationToken ct)
     {
-        var core = await LoadBalanceSheetCoreAsync(asOfDate, ct);
+        var core = await GetBalanceSheetCoreAsync(asOfDate, ct);
 
         // The list is built before Retained Earnings is appended, so that node always comes last
         // in Equity.
@@ -95,15 +95,15 @@ public partial class FinancialReportService : IFinancialReportService
         // drilldowns run from the start of the ledger up to toDate.
         return nodeKey[0] switch
         {
-            'a' => await AccountEntriesAsync(nodeKey, id,
-                kind == StatementKind.ProfitAndLoss ? (DateTime?)fromDate : null, toDate, skip, take, ct),
-            'x' => await ExpenseEntriesAsync(nodeKey, id, fromDate, toDate, skip, take, ct),
-            'k' or 'm' => kind == StatementKind.Shift
+            'a' => await GetStatementEntriesPageAsync(id,
+                kind == StatementKind.ProfitAndLoss ? (DateTime?)fromDate : null, toDate, skip, take, nodeKey, ct),
+            'x' => await GetCategoryStatementEntriesPageAsync(id, fromDate, toDate, skip, take, nodeKey, ct),
+            'k' or 'm' => kind == StatementKind.ShiftClosing
                 ? await ShiftEntriesAsync(nodeKey, scopeId, skip, take, ct)
                 : empty,
-            'c' => await CashFlowEntriesAsync(nodeKey, nodeKey.Substring(2), fromDate, toDate, skip, take, ct),
-            's' or 'u' => await PartyEntriesAsync(nodeKey, id, nodeKey[0] == 'u', toDate, skip, take, ct),
-            'p' or 'r' => await DayBookEntriesAsync(nodeKey, id, nodeKey[0] == 'r', toDate, skip, take, ct),
+            'c' => await GetCashStatementEntriesAsync(nodeKey.Substring(2), fromDate, toDate, skip, take, nodeKey, ct),
+            's' or 'u' => await GetStatementEntriesPageAsync(nodeKey, id, nodeKey[0] == 'u', toDate, skip, take, ct) ?? empty,
+            'p' or 'r' => await LoadStatementEntriesPageCoreAsync(id, nodeKey[0] == 'r', toDate, skip, take, nodeKey, ct),
             _ => empty,
         };
     }

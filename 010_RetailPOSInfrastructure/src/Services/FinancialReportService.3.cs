@@ -21,7 +21,7 @@ public partial class FinancialReportService : IFinancialReportService
     Dictionary<string, List<ShiftDoc>> Cash,
     Dictionary<string, List<ShiftDoc>> ByMode);
 
-  private sealed record CashMove(int EntryId, string Category, decimal Movement);
+  private sealed record CashMove(int EntryId, string Category, decimal Movement, DateTime Date, bool IsLine, bool IsInitial);
 
   /// <summary>
   /// Reconciles is stored rather than computed here, so this record never checks it against

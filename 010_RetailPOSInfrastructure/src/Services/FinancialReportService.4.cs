@@ -75,6 +75,7 @@ public partial class FinancialReportService : IFinancialReportService
         return new StatementEntriesPageDto(key, total, skip, entries);
     }
 
+#if LEGACY_DUPLICATE // another version of GetCashStatementEntriesAsync (.5): pages an Operating/Investing/Financing cash flow that this model's CashFlowCore lacks
     // ── صفحة قيود الليدجر (Lazy Loading — RSC-P5) ──────────
     public async Task<StatementEntriesPageDto> GetCashFlowEntriesPageAsync(
         string category, DateTime fromDate, DateTime toDate,
@@ -96,4 +97,5 @@ public partial class FinancialReportService : IFinancialReportService
             .ToList();
         return new StatementEntriesPageDto(key, moves.Count, skip, page);
     }
+#endif
 }

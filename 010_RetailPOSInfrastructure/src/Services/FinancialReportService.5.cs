@@ -48,6 +48,7 @@ public partial class FinancialReportService : IFinancialReportService
         return new StatementEntriesPageDto(key, signed.Count, skip, page);
     }
 
+#if LEGACY_DUPLICATE // another data model (journal lines carrying CustomerId/SupplierId); GetBuyersBalanceAsync (.6) and GetPartyBalanceAsync (.17) give the party balances
     private async Task<List<PartyBalance>> GetPartyBalancesAsync(DateTime asOf, CancellationToken ct = default)
     {
         var custRows = await _db.JournalEntryLines.AsNoTracking()
@@ -70,4 +71,5 @@ public partial class FinancialReportService : IFinancialReportService
             .Concat(suppRows.Select(r => new PartyBalance(r.SupplierId!.Value, r.Name, "Supplier", r.Phone, r.Balance)))
             .OrderBy(p => p.Name).ToList();
     }
+#endif
 }

@@ -18,7 +18,7 @@ public partial class FinancialReportService : IFinancialReportService
         var balances = customers.ToDictionary(c => c.Id, c => c.OpeningBalance);
 
         var sales = await _db.SalesInvoices.AsNoTracking()
-            .Where(s => s.Status == InvoiceStatus.Posted && s.InvoiceDate < end)
+            .Where(s => s.Status == SalesInvoiceStatus.Posted && s.InvoiceDate < end)
             .GroupBy(s => s.CustomerId)
             .Select(g => new { Id = g.Key, Net = g.Sum(x => x.NetTotal), Paid = g.Sum(x => x.AmountPaid), Change = g.Sum(x => x.ChangeGiven) })
             .ToListAsync(ct);

@@ -70,20 +70,21 @@ public partial class FinancialReportService : IFinancialReportService
 
     public async Task<BalanceSheetDto> GetBalanceSheetAsync(DateTime asOfDate, CancellationToken ct = default)
     {
-        var core = await LoadBalanceSheetCoreAsync(asOfDate, ct);
+        var core = await GetBalanceSheetCoreAsync(asOfDate, ct);
 
         return new BalanceSheetDto(
             asOfDate,
-            core.Assets.Select(ToAccountBalanceLine).ToList(),
+            core.Assets.Select(ToAccountLine).ToList(),
             core.TotalAssets,
-            core.Liabilities.Select(ToAccountBalanceLine).ToList(),
+            core.Liabilities.Select(ToAccountLine).ToList(),
             core.TotalLiabilities,
-            core.Equity.Select(ToAccountBalanceLine).ToList(),
+            core.Equity.Select(ToAccountLine).ToList(),
             core.RetainedEarnings,
             core.TotalEquity,
             core.IsBalanced);
     }
 
+#if LEGACY_DUPLICATE // another version of GetBalanceSheetCoreAsync (.13): reads the Ac_Data/Setup_Ledgers ledger, which this model lacks
     private async Task<BalanceSheetCore> LoadBalanceSheetCoreAsync(DateTime asOfDate, CancellationToken ct)
     {
         // The period starts at the beginning of the data, so every posted row up to and including
@@ -225,6 +226,7 @@ public partial class FinancialReportService : IFinancialReportService
         var isBalanced = Math.Round(totalAssets - totalLiabilities - totalEquity, 2) == 0;
         return new BalanceSheetCore(assets, liabilities, equity, totalAssets, totalLiabilities, totalEquity, retainedEarnings, isBalanced);
     }
+#endif
 
 #if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of .13/.11, which read the journal of this model
     public async Task<TrialBalanceDto> GetTrialBalanceAsync(DateTime asOfDate, CancellationToken ct = default)
@@ -281,6 +283,7 @@ public partial class FinancialReportService : IFinancialReportService
     }
 #endif
 
+#if LEGACY_DUPLICATE // another version of GetCashFlowStatementAsync (FinancialReportService.Ledger.cs): reads the Ac_Data ledger, which this model lacks
     public async Task<CashFlowStatementDto> GetCashFlowStatementAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
 
@@ -317,6 +320,7 @@ public partial class FinancialReportService : IFinancialReportService
             toDate,
             result.Select(r => new CashFlowLineDto(r.MovementName ?? "(unspecified)", r.NetFlow ?? 0)).ToList());
     }
+#endif
 
     /// <summary>
     /// Only sales still owing money are aged, with Remaining always positive.
@@ -324,21 +328,21 @@ public partial class FinancialReportService : IFinancialReportService
     public Task<AgingReportDto> GetReceivablesAgingAsync(DateTime asOfDate, CancellationToken ct = default)
         => LoadAgingAsync(
             isReceivable: true,
-            baseRows: db => from s in db.Sales.AsNoTracking()
-                            where s.Total > s.AmountPaid
-                            select new { PartyId = s.CustomerId, Remaining = s.Total - s.AmountPaid },
+            baseRows: db => from s in db.SalesInvoices.AsNoTracking()
+                            where s.Status == SalesInvoiceStatus.Completed
+                            select new AgingRow(s.CustomerId, s.InvoiceDate, s.NetTotal - (s.AmountPaid - s.ChangeGiven)),
             asOfDate,
             ct);
 
     /// <summary>
-    /// Return adjustments reduce what is owed before AmountPaid is subtracted.
+    /// What is still unpaid on each purchase invoice that is not voided.
     /// </summary>
     public Task<AgingReportDto> GetPayablesAgingAsync(DateTime asOfDate, CancellationToken ct = default)
         => LoadAgingAsync(
             isReceivable: false,
-            baseRows: db => from b in db.PurchaseBills.AsNoTracking()
-                            where b.Total - b.ReturnAdjustment > b.AmountPaid
-                            select new { PartyId = b.SupplierId, Remaining = b.Total - b.ReturnAdjustment - b.AmountPaid },
+            baseRows: db => from b in db.PurchaseInvoices.AsNoTracking()
+                            where b.Status != PurchaseInvoiceStatus.Voided
+                            select new AgingRow(b.SupplierId, b.InvoiceDate, b.TotalAmount - b.PaidAmount),
             asOfDate,
             ct);
 
@@ -360,19 +364,23 @@ public partial class FinancialReportService : IFinancialReportService
         bool receivable = accountCode == ReceivableCode;
         if (!receivable && accountCode != PayableCode) return null;
 
-        var parties = receivable ? await CustomerBalancesAsync(asOf, ct) : await SupplierBalancesAsync(asOf, ct);
+        var parties = receivable ? await GetBuyersBalanceAsync(asOf, ct) : await GetPartyBalanceAsync(asOf, ct);
         if (parties.Count == 0) return null;
 
-        // Entries carries the drill-down key for the party's entry rows, such as "q:c:5". Debit
+        // The key is the drill-down key for the party's entry rows, such as "u:5" for a customer. Debit
         // and Credit are filled only for the trial balance, and a negative balance is shown on the
         // credit side.
+        // Party balances are counted on the account's normal side (what a supplier is owed is a
+        // credit), so payables are negated to the debit-minus-credit sign of the account amount.
+        if (!receivable) parties = parties.Select(p => p with { Balance = -p.Balance }).ToList();
         var children = parties.Select(p => new StatementNodeDto(
-            Key: (receivable ? "c:" : "s:") + p.Id,
-            Entries: "q:" + (receivable ? "c:" : "s:") + p.Id,
+            Key: (receivable ? "u:" : "s:") + p.Id,
+            Code: p.Code,
             Name: p.Name,
             Amount: p.Balance,
             Debit: trialBalance ? (p.Balance > 0 ? p.Balance : 0m) : null,
-            Credit: trialBalance ? (p.Balance < 0 ? -p.Balance : 0m) : null)).ToList();
+            Credit: trialBalance ? (p.Balance < 0 ? -p.Balance : 0m) : null,
+            EntryCount: 0)).ToList();
 
         // The residual absorbs whatever the party balances do not explain. For example, an account
         // of 1000.00 with children summing to 990.00 adds a 10.00 unallocated row. Gaps under half
@@ -381,11 +389,12 @@ public partial class FinancialReportService : IFinancialReportService
         if (Math.Abs(residual) >= 0.005m)
             children.Add(trialBalance
                 ? new StatementNodeDto(UnallocatedKey, string.Empty, "Other / unallocated", residual,
-                    residual > 0 ? residual : 0m, residual < 0 ? -residual : 0m)
-                : new StatementNodeDto(UnallocatedKey, string.Empty, "Other / unallocated", residual));
+                    residual > 0 ? residual : 0m, residual < 0 ? -residual : 0m, 0)
+                : new StatementNodeDto(UnallocatedKey, string.Empty, "Other / unallocated", residual, null, null, 0));
         return children;
     }
 
+#if LEGACY_DUPLICATE // another version of GetBuyersBalanceAsync (.6) and GetPartyBalanceAsync (.17): reads the Ac_Data ledger
     // A customer's net balance: committed, non-void documents minus the money
     // actually received.
     private Task<List<PartyBalance>> CustomerBalancesAsync(DateTime asOf, CancellationToken ct)
@@ -425,7 +434,9 @@ public partial class FinancialReportService : IFinancialReportService
                                               WHERE p.AcBook = 'PAYMENT' AND p.AcInvID = d.SupplierId
                                                 AND p.AcLadger = 13 AND p.AcYMD <= {asOf})) >= 0.0005
             """).ToListAsync(ct);
+#endif
 
+#if LEGACY_DUPLICATE // another version of GetStatementEntriesPageAsync (.15): reads the Ac_Data ledger
     // Entry rows behind one party: its source documents and the money posted
     // against it, or the control-ledger rows no document accounts for.
     private async Task<StatementEntriesPageDto> PartyEntriesAsync(
@@ -584,9 +595,11 @@ public partial class FinancialReportService : IFinancialReportService
 
         return new StatementEntriesPageDto(key, count, skip, children);
     }
+#endif
 
     // ---- Shift Closing (period = the shift session's open → close) ------------
 
+#if LEGACY_DUPLICATE // another version of GetShiftDocsAsync (.14): reads the Ac_Data ledger
     // Every Ac_Data row stamped with the shift, each classified by the document
     // type it originates from plus its signed effect.
     private async Task<ShiftDocs> LoadShiftDocsAsync(int shiftId, CancellationToken ct)
@@ -643,10 +656,11 @@ public partial class FinancialReportService : IFinancialReportService
 
         return new ShiftDocs(shift, end, cashRows, amountRows);
     }
+#endif
 
     private async Task<StatementTreeDto> ShiftClosingTreeAsync(int shiftId, CancellationToken ct)
     {
-        var docs = await LoadShiftDocsAsync(shiftId, ct);
+        var docs = await GetShiftDocsAsync(shiftId, ct);
         var shift = docs.Shift;
 
         // Expected cash is opening plus inflows minus outflows. For example, 100 + 250 - 40 = 310.
@@ -687,7 +701,7 @@ public partial class FinancialReportService : IFinancialReportService
 
     private async Task<StatementEntriesPageDto> ShiftEntriesAsync(string key, int shiftId, int skip, int take, CancellationToken ct)
     {
-        var docs = await LoadShiftDocsAsync(shiftId, ct);
+        var docs = await GetShiftDocsAsync(shiftId, ct);
         // Keys carry a one-character prefix and a separator, so "m:Cash" gives the name "Cash". A
         // key shorter than two characters throws.
         var name = key[2..];
@@ -723,7 +737,7 @@ public partial class FinancialReportService : IFinancialReportService
         => kind switch
         {
             StatementKind.BalanceSheet => await BalanceSheetTreeAsync(toDate, ct),
-            StatementKind.TrialBalance => await TrialBalanceTreeAsync(toDate, ct),
+            StatementKind.TrialBalance => await GetTrialBalanceTreeAsync(toDate, ct),
             StatementKind.ProfitAndLoss => await ProfitAndLossTreeAsync(fromDate, toDate, ct),
             StatementKind.CashFlow => await CashFlowTreeAsync(fromDate, toDate, ct),
             StatementKind.DayBook => await DayBookTreeAsync(toDate, ct),

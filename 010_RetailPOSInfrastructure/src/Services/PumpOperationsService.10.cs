@@ -13,7 +13,7 @@ public partial class PumpOperationsService : IPumpOperationsService
     public async Task<IReadOnlyList<FleetRateDto>> GetFleetRatesAsync(CancellationToken ct = default) =>
         await _db.FleetRates.AsNoTracking().OrderBy(r => r.Customer.Name)
             .Select(r => new FleetRateDto(r.Id, r.CustomerId, r.Customer.Name,
-                r.ProductId, r.Product != null ? r.Product.Name : null, r.DiscountPerLiter, r.IsActive))
+                r.ProductId, _db.Products.Where(p => p.Id == r.ProductId).Select(p => p.Name).FirstOrDefault(), r.DiscountPerLiter, r.IsActive))
             .ToListAsync(ct);
 
     // Selectable fuel products (those that have active tanks) with their current fuel price.
@@ -31,7 +31,7 @@ public partial class PumpOperationsService : IPumpOperationsService
     }
 
     // Closed shifts with a cash variance that has not been posted as an attendant cash entry yet.
-    public async Task<IReadOnlyList<ShiftVarianceToPostDto>> GetShiftVariancesToPostAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<ShiftVarianceToPostDto>> GetUnpostedShiftVariancesAsync(CancellationToken ct = default)
     {
         // Collects every shift that already has an attendant cash entry, so each variance is
         // offered for posting only once; entries with no shift are skipped.

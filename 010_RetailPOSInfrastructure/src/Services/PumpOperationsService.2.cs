@@ -18,7 +18,7 @@ public partial class PumpOperationsService : IPumpOperationsService
 
         // A shift must be open to sell.
         var shift = await _db.ShiftSessions.AsNoTracking()
-            .AnyAsync(s => s.Id == dto.ShiftSessionId && s.Status == ShiftSessionStatus.Open, ct);
+            .AnyAsync(s => s.Id == dto.ShiftSessionId && s.Status == ShiftStatus.Open, ct);
         if (!shift) throw new InvalidOperationException("No open shift - open a shift before selling.");
 
         var product = await _db.Products.AsNoTracking().FirstOrDefaultAsync(p => p.Id == dto.ProductId, ct)
@@ -29,7 +29,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         var warehouseId = await _db.Tanks.AsNoTracking()
             .Where(t => t.ProductId == product.Id && t.IsActive)
             .OrderBy(t => t.Id)
-            .Select(t => t.WarehouseId)
+            .Select(t => (int?)t.WarehouseId)
             .FirstOrDefaultAsync(ct)
             ?? throw new InvalidOperationException($"{product.Name} has no active tank.");
 
@@ -169,6 +169,10 @@ public partial class PumpOperationsService : IPumpOperationsService
             invoice.NetTotal, dto.PaymentMode, sale.SoldAt, loyalty?.Name, earned, redeem,
             loyalty?.LoyaltyPoints ?? 0);
     }
+
+    // A saved figure read invariantly; a missing or unreadable one counts as zero.
+    private static decimal ParseDecimal(string? value)
+        => decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
 
     // The saved pair: how many points a litre earns, and how much one point is worth,
     // used both to earn on a bill and to value the points a customer holds.

@@ -62,7 +62,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         // even while a shift is open.
         if (terminal.StationWarehouseId != stationWarehouseId
             && await _db.ShiftSessions.AnyAsync(s => s.TerminalId == terminalId
-                                                    && s.Status == ShiftSessionStatus.Open, ct))
+                                                    && s.Status == ShiftStatus.Open, ct))
         {
             throw new InvalidOperationException(
                 "Close this terminal's open shift before moving it to another station.");
@@ -238,7 +238,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         // value adds to it.
         await _stock.RecordMovementAsync(
             productId, null, warehouseId, variance, product.BaseUnitId, pool.UnitCost,
-            StockReferenceType.TankDipVariance, posting.Id, asOf, ct);
+            StockReferenceType.DipVariance, posting.Id, asOf, ct);
 
         // When a tiny variance or a zero cost rounds the amount to 0.00, stock still moves but no
         // journal is written.
@@ -252,7 +252,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             _db.JournalEntries.Add(new JournalEntry
             {
                 VoucherNo = posting.VoucherNo,
-                VoucherType = VoucherType.DipVariance,
+                VoucherType = VoucherType.Journal,
                 EntryDate = asOf,
                 Description = $"{product.Name} tank dip {(isLoss ? "loss" : "gain")} {Math.Abs(variance):N2} L ({pool.TankNames})",
                 Lines = new List<JournalEntryLine>

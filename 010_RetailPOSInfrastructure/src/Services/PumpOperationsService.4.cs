@@ -28,8 +28,8 @@ public partial class PumpOperationsService : IPumpOperationsService
             var perDay = Math.Round(Math.Max(0m, -(await _db.StockLedgerEntries.AsNoTracking()
                 .Where(e => e.ProductId == pool.Key.ProductId && e.WarehouseId == pool.Key.WarehouseId
                     && e.TransactionDate >= since
-                    && (e.ReferenceType == StockMovementReferenceType.PumpSale
-                        || e.ReferenceType == StockMovementReferenceType.POSInvoice))
+                    && (e.ReferenceType == RetailPOS.Domain.Enums.StockReferenceType.SaleInvoice
+                        || e.ReferenceType == RetailPOS.Domain.Enums.StockReferenceType.SaleVoid))
                 .SumAsync(e => (decimal?)e.QuantityChangeBaseUnit, ct) ?? 0m)) / 7m, 2);
             var capacity = list.Sum(t => t.CapacityLiters);
             var safe = list.Sum(t => t.SafeStockLiters);

@@ -35,7 +35,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         await tx.CommitAsync(ct);
     }
 #endif
-    public async Task<IReadOnlyList<AttendantBalanceDto>> GetAllAttendantBalancesAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<AttendantBalanceDto>> GetAttendantBalancesAsync(CancellationToken ct = default)
     {
         var entries = await _db.AttendantCashEntries.AsNoTracking()
             .Select(e => new { e.UserId, e.Kind, e.Amount, Name = e.User != null ? e.User.FullName : string.Empty }).ToListAsync(ct);
@@ -44,9 +44,9 @@ public partial class PumpOperationsService : IPumpOperationsService
         return entries.GroupBy(e => new { e.UserId, e.Name }).Select(g =>
         {
             decimal Sum(AttendantCashEntryKind kind) => g.Where(e => e.Kind == kind).Sum(e => e.Amount);
-            decimal float_ = Sum(AttendantCashEntryKind.FloatIssue), paidOut = Sum(AttendantCashEntryKind.PayOut), taken = Sum(AttendantCashEntryKind.TakeBack);
+            decimal float_ = Sum(AttendantCashEntryKind.Shortage), paidOut = Sum(AttendantCashEntryKind.Recovery), taken = Sum(AttendantCashEntryKind.WriteOff);
             // The last value is the number of float issues, not their total.
-            return new AttendantBalanceDto(g.Key.UserId, g.Key.Name, float_, Sum(AttendantCashEntryKind.CollectFromAttendant), paidOut, taken, float_ - paidOut - taken, g.Count(e => e.Kind == AttendantCashEntryKind.FloatIssue));
+            return new AttendantBalanceDto(g.Key.UserId, g.Key.Name, float_, Sum(AttendantCashEntryKind.Excess), paidOut, taken, float_ - paidOut - taken, g.Count(e => e.Kind == AttendantCashEntryKind.Shortage));
         }).OrderByDescending(b => b.Balance).ToList();
     }
 }

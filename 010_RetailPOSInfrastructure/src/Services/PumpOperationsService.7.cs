@@ -52,17 +52,17 @@ public partial class PumpOperationsService : IPumpOperationsService
                 var first = g.First();
                 var last = g.Last();
                 return new object[] {
-                    first.Nozzle!.Pump!.Name, first.Nozzle.Name, first.Nozzle.Tank!.Product!.Name,
+                    first.Nozzle!.Pump!.Name, first.Nozzle.NozzleNumber, first.Nozzle.Tank!.Product!.Name,
                     first.OpeningReading, last.ClosingReading!.Value,
-                    tests.GetValueOrDefault(g.Key), g.Sum(r => r.NozzleSoldQuantity!.Value), last.SaleRate!.Value,
-                    g.Sum(r => r.TotalAmount!.Value)
+                    tests.GetValueOrDefault(g.Key), g.Sum(r => (r.ClosingReading ?? r.OpeningReading) - r.OpeningReading - r.TestLiters), last.UnitPriceAtReading,
+                    g.Sum(r => ((r.ClosingReading ?? r.OpeningReading) - r.OpeningReading - r.TestLiters) * r.UnitPriceAtReading)
                 };
             }).OrderBy(r => r[0] as string).ThenBy(r => r[1] as string).ToList();
         sections.Add(new DsrSectionDto("Nozzles", Table("dsr.nozzles", new[] {
-            Col("Pump", ReportColumnKind.String), Col("Nozzle", ReportColumnKind.String),
-            Col("Product", ReportColumnKind.String), Col("Opening", ReportColumnKind.Number),
-            Col("Closing", ReportColumnKind.Number), Col("TestLiters", ReportColumnKind.Number, total: true),
-            Col("SoldLiters", ReportColumnKind.Number, total: true), Col("Rate", ReportColumnKind.Money),
+            Col("Pump", ReportColumnKind.Text), Col("Nozzle", ReportColumnKind.Text),
+            Col("Product", ReportColumnKind.Text), Col("Opening", ReportColumnKind.Quantity),
+            Col("Closing", ReportColumnKind.Quantity), Col("TestLiters", ReportColumnKind.Quantity, total: true),
+            Col("SoldLiters", ReportColumnKind.Quantity, total: true), Col("Rate", ReportColumnKind.Money),
             Col("Amount", ReportColumnKind.Money, total: true) },
             nozzleRows)));
 
@@ -72,7 +72,7 @@ public partial class PumpOperationsService : IPumpOperationsService
                 g.Key, g.Sum(r => (decimal)r[6]), g.Sum(r => (decimal)r[8])
             }).OrderBy(r => r[0] as string).ToList();
         sections.Add(new DsrSectionDto("Products", Table("dsr.products", new[] {
-            Col("Product", ReportColumnKind.String), Col("SoldLiters", ReportColumnKind.Number, total: true),
+            Col("Product", ReportColumnKind.Text), Col("SoldLiters", ReportColumnKind.Quantity, total: true),
             Col("Amount", ReportColumnKind.Money, total: true) }, byProduct)));
 
         // 2) Бакалея — все не-фьюэл строки проведённых счетов за смены дня.
@@ -94,7 +94,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             .Select(g => new object[] { g.Key, g.Sum(l => l.Qty), Math.Round(g.Sum(l => l.LineTotal), 2) })
             .OrderByDescending(r => (decimal)r[2]).ToList();
         sections.Add(new DsrSectionDto("OtherSales", Table("dsr.other", new[] {
-            Col("Item", ReportColumnKind.String), Col("Qty", ReportColumnKind.Number, total: true),
+            Col("Item", ReportColumnKind.Text), Col("Qty", ReportColumnKind.Quantity, total: true),
             Col("Amount", ReportColumnKind.Money, total: true) }, otherRows)));
 
         // 3) Оплаты по счетам — Multi разворачивается по отдельным платежам.
@@ -106,7 +106,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         foreach (var inv in invoices)
         {
             decimal collected;
-            if (inv.PaymentMode == PaymentMode.Multi && inv.Payments.Count > 0)
+            if (inv.PaymentMode == PaymentMode.Split && inv.Payments.Count > 0)
             {
                 foreach (var p in inv.Payments) Add(p.Mode.ToString(), p.Amount);
                 collected = inv.Payments.Sum(p => p.Amount);
@@ -114,7 +114,7 @@ public partial class PumpOperationsService : IPumpOperationsService
                 // split payment was cash; the Cash row can therefore go negative.
                 Add("Cash", -inv.ChangeGiven); // сдача выдаётся наличными
             }
-            else if (inv.PaymentMode is PaymentMode.Credit or PaymentMode.Multi)
+            else if (inv.PaymentMode is PaymentMode.Credit or PaymentMode.Split)
             {
                 // Credit invoices, and Multi invoices with no payment rows, count only the net
                 // cash taken at the till; the rest becomes the amount due below.
@@ -143,13 +143,13 @@ public partial class PumpOperationsService : IPumpOperationsService
         }
         var order = new[] { "Cash", "Card", "Bank", "Wallet", "UpiQr", "Cheque", "Credit" };
         sections.Add(new DsrSectionDto("Collections", Table("dsr.collections", new[] {
-            Col("PaidBy", ReportColumnKind.PaymentMode), Col("Amount", ReportColumnKind.Money, total: true) },
+            Col("PaidBy", ReportColumnKind.Text), Col("Amount", ReportColumnKind.Money, total: true) },
             byMode.OrderBy(kv => Array.IndexOf(order, kv.Key) is var i && i >= 0 ? i : 99)
                 .Select(kv => new object[] { kv.Key, Math.Round(kv.Value, 2) }).ToList())));
         var creditRows = credit.OrderByDescending(kv => kv.Value.sum)
             .Select(kv => new object[] { kv.Key, (decimal)kv.Value.n, Math.Round(kv.Value.sum, 2) }).ToList();
         sections.Add(new DsrSectionDto("Credit", Table("dsr.credit", new[] {
-            Col("Customer", ReportColumnKind.String), Col("Invoices", ReportColumnKind.Integer),
+            Col("Customer", ReportColumnKind.Text), Col("Invoices", ReportColumnKind.Integer),
             Col("Amount", ReportColumnKind.Money, total: true) }, creditRows)));
 
         // 4) Наличная касса — поток за день и сверка пересчёта.
@@ -174,7 +174,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             new object[] { "CashDifference", closed.Sum(s => s.CashVariance!.Value) }
         };
         sections.Add(new DsrSectionDto("Cash", new ReportResultDto("dsr.cash",
-            new ReportColumnDto[] { Col("Item", ReportColumnKind.PaymentMode), Col("Amount", ReportColumnKind.Money) },
+            new ReportColumnDto[] { Col("Item", ReportColumnKind.Text), Col("Amount", ReportColumnKind.Money) },
             cashRows, new object[2], false)));
 
         // 5) Танки — закрытие по объёму.
@@ -215,10 +215,10 @@ public partial class PumpOperationsService : IPumpOperationsService
             });
         }
         sections.Add(new DsrSectionDto("Tanks", Table("dsr.tanks", new[] {
-            Col("Tank", ReportColumnKind.String), Col("Product", ReportColumnKind.String),
-            Col("OpeningDip", ReportColumnKind.Number), Col("Received", ReportColumnKind.Number, total: true),
-            Col("ClosingDip", ReportColumnKind.Number), Col("BookStock", ReportColumnKind.Number),
-            Col("WaterMm", ReportColumnKind.Number) }, tankRows)));
+            Col("Tank", ReportColumnKind.Text), Col("Product", ReportColumnKind.Text),
+            Col("OpeningDip", ReportColumnKind.Quantity), Col("Received", ReportColumnKind.Quantity, total: true),
+            Col("ClosingDip", ReportColumnKind.Quantity), Col("BookStock", ReportColumnKind.Quantity),
+            Col("WaterMm", ReportColumnKind.Quantity) }, tankRows)));
 
         // 6) Смены дня.
         var shiftRows = shifts.Select(s => new object[] {
@@ -226,7 +226,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             s.ClosingCashExpected, s.ClosingCashCounted, s.CashVariance
         }).ToList();
         sections.Add(new DsrSectionDto("Shifts", Table("dsr.shifts", new[] {
-            Col("Shift", ReportColumnKind.Integer), Col("Attendant", ReportColumnKind.String),
+            Col("Shift", ReportColumnKind.Integer), Col("Attendant", ReportColumnKind.Text),
             Col("Opened", ReportColumnKind.DateTime), Col("Closed", ReportColumnKind.DateTime),
             Col("OpeningFloat", ReportColumnKind.Money), Col("ExpectedCash", ReportColumnKind.Money),
             Col("CountedCash", ReportColumnKind.Money), Col("CashDifference", ReportColumnKind.Money, total: true) },

@@ -19,7 +19,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         var summary = await GetDailySalesReportAsync(today, ct, stationWarehouseId);
 
         IReadOnlyList<object[]> Sql(string section) =>
-            summary.Section(section).Rows;
+            summary.Sections.First(s => s.Key == section).Result.Rows;
         var fuels = Sql("Products").Select(r => new DashboardFuelDto((string)r[0] ?? string.Empty, (decimal)r[1], (decimal)r[2])).ToList();
 
         // The day, by how it was paid.

@@ -98,14 +98,14 @@ public partial class PumpOperationsService : IPumpOperationsService
         if (kind == ShiftCashMovementKind.Deposited)
         {
             // Move the cash from the Cash account to the chosen bank account.
-            var bank = await _db.ResolveMoneyAccountAsync(PaymentMode.Bank, dto.MoneyAccountId, linkedRequired: true, ct);
+            var bank = await _db.ResolveMoneyAccountAsync(PaymentMode.Bank, dto.MoneyAccountId, legacyBank: true, ct);
             // The deposit debits the chosen bank account and credits system account 1000 for the
             // same amount, so the journal balances.
             var cash = await _db.GetSystemAccountAsync("1000", ct);
             _db.JournalEntries.Add(new JournalEntry
             {
                 VoucherNo = DepositVoucher(movement.Id),
-                VoucherType = VoucherType.Transfer,
+                VoucherType = VoucherType.Contra,
                 EntryDate = now,
                 Description = $"Cash deposited to bank from shift #{dto.ShiftSessionId}"
                               + (movement.SlipNo == null ? "" : $" (slip {movement.SlipNo})"),
@@ -166,7 +166,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             // The payment mode passed to the journal removal is chosen by whether the movement has
             // a money account id.
             var bankMode = movement.MoneyAccountId.HasValue ? PaymentMode.Bank : PaymentMode.Cash;
-            await _db.RemoveAccountJournalAsync(voucher, bankMode, movement.MoneyAccountId, ct);
+            _db.RemoveJournal(await _db.FindJournalAsync(voucher, ct));
         }
         // The journal is removed before the movement inside one transaction, so neither disappears
         // on its own.
@@ -180,6 +180,7 @@ public partial class PumpOperationsService : IPumpOperationsService
     /// <summary>Voucher journal of a closed shift's variance.</summary>
     private static string ShiftVarianceVoucher(int shiftSessionId) => $"JV-V-{shiftSessionId:D6}";
 
+#if LEGACY_DUPLICATE // other shift model (ClosingCash, TotalCashSales); PumpOperationsService.10.cs lists the variances
     public async Task<IReadOnlyList<ShiftVarianceToPostDto>> GetUnpostedShiftVariancesAsync(CancellationToken ct = default)
     {
         // Only closed shifts with a closing count and an assigned user can carry a variance;
@@ -238,6 +239,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         }
         return list;
     }
+#endif
 
     public Task PostShiftVarianceAsync(int shiftSessionId, CancellationToken ct = default)
         => AttendantCashPosting.PostShiftVarianceAsync(_db, shiftSessionId, ct);
@@ -286,7 +288,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             debit = await _db.ResolveMoneyAccountAsync(
                 DbContextMoneyAccountExtensions.ParsePaymentMode(dto.PaymentMode),
                 dto.PaymentMode == "Cash" ? null : dto.MoneyAccountId,
-                linkedRequired: dto.PaymentMode is "Bank" or "Cheque", ct);
+                legacyBank: dto.PaymentMode is "Bank" or "Cheque", ct);
         else
             debit = await _db.GetSystemAccountAsync("5100", ct); // write-off: a shop loss
 
@@ -309,6 +311,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         await tx.CommitAsync(ct);
     }
 
+#if LEGACY_DUPLICATE // other shift model (ClosingCash, carried-over shortage) and DTO; PumpOperationsService.5.cs sums the attendant entries
     public async Task<IReadOnlyList<AttendantBalanceDto>> GetAttendantBalancesAsync(CancellationToken ct = default)
     {
         var shifts = await _db.ShiftSessions.AsNoTracking()
@@ -349,6 +352,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         // The largest balances come first, whether they are shortages or surpluses.
         return rows.OrderByDescending(r => Math.Abs(r.Balance)).ToList();
     }
+#endif
 
     public async Task<IReadOnlyList<AttendantCashEntryDto>> GetAttendantStatementAsync(int userId, CancellationToken ct = default)
     {

@@ -49,6 +49,23 @@ public class UserSessionService
     public void ClearOpenShift() => OpenShiftSessionId = null;
 
     /// <summary>
+    /// Work done inside the returned scope is stamped as this user: UserId and FullName are theirs
+    /// until the scope is disposed, and then the previous values come back.
+    /// </summary>
+    public IDisposable ActAs(int userId, string fullName)
+    {
+        var (previousId, previousName) = (UserId, FullName);
+        UserId = userId;
+        FullName = fullName;
+        return new ActingScope(() => (UserId, FullName) = (previousId, previousName));
+    }
+
+    private sealed class ActingScope(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
+    }
+
+    /// <summary>
     /// Clears every user field and right, but leaves TerminalId as it is.
     /// </summary>
     public void ClearSession()

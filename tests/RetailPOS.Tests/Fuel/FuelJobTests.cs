@@ -1,0 +1,110 @@
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
+
+namespace RetailPOS.Tests.Fuel;
+
+/// <summary>One test a job of the fuel station and fuel distribution screens, with the rules they rest on.</summary>
+public class FuelJobTests
+{
+    [Fact]
+    public async Task Shift_nozzle_readings_give_litres_and_amount_sold()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        var (_, nozzleId) = await h.AddForecourtAsync(petrol, 1000m);
+        var fuel = h.Get<IFuelStationService>();
+        await fuel.SetFuelPriceAsync(new SetFuelPriceDto(petrol.Id, 100m, DateTime.Now.AddDays(-1)));
+        await using (var tx = await h.Db.Database.BeginTransactionAsync())
+        {
+            await h.Get<IStockService>().RecordMovementAsync(petrol.Id, null, h.WarehouseId, 5000m, h.UnitId,
+                80m, StockReferenceType.OpeningStock, 0, DateTime.Now.AddDays(-1));
+            await h.Db.SaveChangesAsync();
+            await tx.CommitAsync();
+        }
+        // The terminal sells at the station that holds the tank.
+        var terminal = await h.Db.Terminals.FirstAsync(t => t.Id == h.TerminalId);
+        terminal.StationWarehouseId = h.WarehouseId;
+        await h.Db.SaveChangesAsync();
+
+        var shift = await h.OpenShiftAsync();
+        await fuel.StartFuelShiftAsync(shift);
+        var reading = Assert.Single(await fuel.GetFuelShiftReadingsAsync(shift));
+        Assert.Equal(nozzleId, reading.NozzleId);
+        Assert.Equal(1000m, reading.OpeningReading);
+        // A meter only counts up.
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            fuel.SaveClosingReadingAsync(reading.Id, new SaveClosingReadingDto(990m, null)));
+        await fuel.SaveClosingReadingAsync(reading.Id, new SaveClosingReadingDto(1050m, null));
+
+        var result = await fuel.SettleFuelShiftAsync(shift, h.UserId, "Cash");
+
+        Assert.Equal(50m, result.TotalLitersSold);
+        Assert.Equal(5000m, result.TotalSaleAmount);
+        Assert.NotNull(Assert.Single(await fuel.GetFuelShiftReadingsAsync(shift)).SalesInvoiceId);
+    }
+
+    [Fact]
+    public async Task Tank_receipt_and_dip_give_the_variance()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var diesel = await h.AddFuelAsync("Diesel", 95m, 85m);
+        var (tankId, _) = await h.AddForecourtAsync(diesel, 0m);
+        var supplierId = await h.AddSupplierAsync("Depot Oil");
+        var fuel = h.Get<IFuelStationService>();
+
+        // The supplier states 5,000 L; the tank rose from 1,000 L to 5,950 L: 50 L short.
+        var receipt = await fuel.RecordTankReceiptAsync(new CreateTankReceiptDto(
+            tankId, supplierId, DateTime.Now, 1000m, 5950m, 5000m, 85m));
+        Assert.Equal(-50m, receipt.VarianceLiters);
+        // The level can't drop during a delivery.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => fuel.RecordTankReceiptAsync(
+            new CreateTankReceiptDto(tankId, supplierId, DateTime.Now, 1000m, 900m, 5000m, 85m)));
+
+        await fuel.RecordTankDipAsync(new CreateTankDipReadingDto(tankId, DateTime.Now, 4950m, null, h.UserId, null));
+        var line = Assert.Single(await fuel.GetFuelGainLossReportAsync(DateTime.Today, DateTime.Today));
+
+        Assert.Equal(5000m, line.ReceiptsLiters);
+        Assert.Equal(5000m, line.TheoreticalClosingLiters);
+        Assert.Equal(4950m, line.LatestDipLiters);
+        Assert.Equal(-50m, line.VarianceLiters);
+    }
+
+    [Fact]
+    public async Task Tanker_trip_loaded_and_delivered_closes_with_its_shortage()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
+        var depotId = await h.AddSupplierAsync("Depot Oil");
+        var driver = new Employee { Code = "E-1", FullName = "Driver One", DateOfJoining = DateTime.Today, IsActive = true };
+        var station = new Customer { Code = "ST-1", Name = "Highway Station" };
+        h.Db.AddRange(driver, station);
+        await h.Db.SaveChangesAsync();
+        var distribution = h.Get<IFuelDistributionService>();
+        var tankerId = await distribution.CreateTankerAsync(new UpsertTankerDto("TK-1", "Tanker 1", "ABC-123", "Tanker",
+            20000m, false, "Owned", driver.Id, null, null, true, []));
+
+        var trip = await distribution.LoadTankerAsync(new LoadTankerDto("load-1", tankerId, driver.Id, null, depotId,
+            "INV-1", null, DateTime.Now, null, null, [new FuelLoadLineInputDto(diesel.Id, null, 10000m, 90m)]));
+        await distribution.DispatchTripAsync(trip.Id);
+        // Fuel still on board keeps the trip open.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => distribution.CompleteTripAsync(trip.Id));
+
+        // The tanker meter shows 10,000 L left it; the station received 9,950 L.
+        var delivery = await distribution.CreateDeliveryAsync(new CreateFuelDeliveryDto("del-1", trip.Id, diesel.Id,
+            station.Id, 9950m, 100m, MeterQuantityLiters: 10000m, AmountReceived: 995000m));
+        await distribution.ConfirmDeliveryAsync(delivery.Id, await h.OpenShiftAsync(), h.UserId);
+        var closed = await distribution.CompleteTripAsync(trip.Id);
+
+        Assert.Equal("Completed", closed.Status);
+        var balance = Assert.Single(closed.Balances);
+        Assert.Equal(9950m, balance.DeliveredLiters);
+        Assert.Equal(50m, balance.ShortageLiters);
+        Assert.Equal(0m, balance.RemainingLiters);
+        var profit = Assert.Single(await h.Get<IFuelDistributionReportService>().GetTripProfitabilityAsync(
+            new FuelReportFilterDto(DateTime.Today, DateTime.Today)));
+        Assert.Equal(50m, profit.ShortageLiters);
+    }
+}
