@@ -25,7 +25,7 @@ public interface IDataMigrationApiClient
     Task<MigrationPreviewDto> PreviewAsync(string module, string fileName, byte[] content,
         MigrationOptionsDto options, CancellationToken ct = default);
     Task<MigrationResultDto> CommitAsync(string module, string fileName, byte[] content,
-        MigrationOptionsDto options, CancellationToken ct = default);
+        MigrationOptionsDto options, CancellationToken ct = default, IProgress<MigrationProgressDto>? progress = null);
     /// <summary>
     /// Turns a preview into a downloadable file, with no call to the server.
     /// </summary>

@@ -21,13 +21,13 @@ public enum CateringEventStatus
     New = Inquiry,
     Draft = Inquiry,
     Quote = Quoted,
-    Booked = Confirmed,
     Prep = InPreparation,
     Loaded = InPreparation,
     Dispatched = InPreparation,
     InProgress = InPreparation,
     Done = Completed,
     Invoiced = Settled,
+    Booked = Confirmed,
 }
 
 public enum CateringSlot

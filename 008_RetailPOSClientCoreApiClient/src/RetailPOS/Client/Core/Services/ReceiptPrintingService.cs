@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace RetailPOS.Client.Core.Services;
 
-public record ReceiptLine(string ItemName, decimal Qty, decimal UnitPrice, decimal LineTotal, string? BatchNo = null, System.DateTime? ExpiryDate = null);
+public record ReceiptLine(string ItemName, decimal Qty, decimal UnitPrice, decimal LineTotal, string? BatchNo = null, System.DateTime? ExpiryDate = null, int? SalesInvoiceLineId = null);
 
 public record ReceiptData(
     string InvoiceNo, System.DateTime InvoiceDate, string CustomerName,
@@ -13,7 +13,8 @@ public record ReceiptData(
     decimal SubTotal, decimal Discount, decimal Tax, decimal NetTotal,
     decimal AmountPaid, decimal Change, string PaymentMode,
     int? SalesInvoiceId = null,
-    IReadOnlyList<ReceiptPaymentPart>? PaymentParts = null);
+    IReadOnlyList<ReceiptPaymentPart>? PaymentParts = null,
+    string? TitleEn = null, string? TitleAr = null);
 
 public record ReceiptPaymentPart(string Mode, decimal Amount);
 
