@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+#if SALES_SCREENS // issue 17 brings the layouts in
 using RetailPOS.Client.Wpf.Layout;
+#endif
 using RetailPOS.Client.Wpf.ViewModels.Sales;
 
 namespace RetailPOS.Client.Wpf;
@@ -11,6 +13,7 @@ public static class SalesModuleRegistration
 {
     public static void Register(IServiceCollection services)
     {
+#if SALES_SCREENS // issue 17 brings these in
         services.AddTransient<SalesInvoiceViewModel>();
         // Built by a factory with exactly these three services; any change to the
         // SalesLayoutViewModel constructor must be mirrored here or resolution fails. It receives
@@ -22,8 +25,11 @@ public static class SalesModuleRegistration
         services.AddTransient<QuotationViewModel>();
         services.AddTransient<QuotationLayoutViewModel>();
         services.AddTransient<SalesReturnViewModel>();
-        services.AddTransient<HoldOrdersViewModel>();
         services.AddTransient<CloseShiftViewModel>();
+#endif
+#if SALES_SCREENS // issue 17 brings HoldOrdersViewModel in
+        services.AddTransient<HoldOrdersViewModel>();
+#endif
         services.AddTransient<ShiftHistoryViewModel>();
     }
 }

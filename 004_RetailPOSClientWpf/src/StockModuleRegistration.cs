@@ -11,8 +11,12 @@ public static class StockModuleRegistration
 {
     public static void Register(IServiceCollection services)
     {
+#if SALES_SCREENS // issue 17 brings StockAdjustmentViewModel in
         services.AddTransient<StockAdjustmentViewModel>();
+#endif
+#if SALES_SCREENS // issue 17 brings StockCountViewModel in
         services.AddTransient<StockCountViewModel>();
+#endif
         services.AddTransient<LowStockViewModel>();
         services.AddTransient<StockTransferViewModel>();
         services.AddTransient<StockReportsViewModel>();

@@ -164,9 +164,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IQuotationService, QuotationService>();
         services.AddScoped<IInvoiceAmendService, InvoiceAmendService>();
         services.AddScoped<IVatReportService, VatReportService>();
-#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<RetailPOS.Application.Services.IReportLibraryService, RetailPOS.Infrastructure.Services.Reports.ReportLibraryService>();
+#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<RetailPOS.Application.Services.IReportStudioService, RetailPOS.Infrastructure.Services.ReportStudio.ReportStudioService>();
+#endif
+#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<RetailPOS.Application.Services.IBillingService, Services.Billing.BillingService>();
 #endif
         services.AddScoped<ICurrencyService, CurrencyService>();

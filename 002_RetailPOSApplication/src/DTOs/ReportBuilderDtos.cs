@@ -18,7 +18,9 @@ public enum ReportColumnKind
     /// <summary>A day and time.</summary>
     DateTime,
     /// <summary>A reference number or code.</summary>
-    Code
+    Code,
+    /// <summary>A finding's wording, which the print may replace by its value label.</summary>
+    Finding
 }
 
 /// <summary>What kind of value a filter takes.</summary>

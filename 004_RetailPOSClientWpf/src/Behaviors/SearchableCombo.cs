@@ -20,7 +20,7 @@ public static class SearchableCombo
     /// settings as they are.
     /// </summary>
     public static readonly DependencyProperty EnabledProperty =
-        DependencyProperty.RegisterAttached(nameof(Enabled), typeof(bool), typeof(SearchableCombo),
+        DependencyProperty.RegisterAttached("Enabled", typeof(bool), typeof(SearchableCombo),
             new PropertyMetadata(false, OnEnabledChanged));
 
     // Matched as well as the label, so a row can be found by its code or phone.

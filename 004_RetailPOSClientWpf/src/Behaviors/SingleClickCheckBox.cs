@@ -12,7 +12,7 @@ namespace RetailPOS.Client.Wpf.Behaviors;
 public static class SingleClickCheckBox
 {
     public static readonly DependencyProperty EnabledProperty =
-        DependencyProperty.RegisterAttached(nameof(Enabled), typeof(bool), typeof(SingleClickCheckBox),
+        DependencyProperty.RegisterAttached("Enabled", typeof(bool), typeof(SingleClickCheckBox),
             new PropertyMetadata(false, OnEnabledChanged));
 
     public static bool GetEnabled(DependencyObject o) => (bool)o.GetValue(EnabledProperty);

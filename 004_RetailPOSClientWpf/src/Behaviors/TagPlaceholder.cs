@@ -12,7 +12,7 @@ namespace RetailPOS.Client.Wpf.Behaviors;
 public static class TagPlaceholder
 {
     public static readonly DependencyProperty EnabledProperty =
-        DependencyProperty.RegisterAttached(nameof(Enabled), typeof(bool), typeof(TagPlaceholder),
+        DependencyProperty.RegisterAttached("Enabled", typeof(bool), typeof(TagPlaceholder),
             new PropertyMetadata(false, OnEnabledChanged));
 
     public static bool GetEnabled(DependencyObject o) => (bool)o.GetValue(EnabledProperty);

@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpOperationsService : IPumpOperationsService
 {
-    public async Task<IReadOnlyList<CounterSaleResultDto>> GetCounterSalesForShiftAsync(int shiftSessionId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<CounterSaleResultDto>> GetCounterSalesAsync(int shiftSessionId, CancellationToken ct = default)
     {
         // This is an inner join, so a counter sale whose invoice row is missing is left out.
         // Results are ordered newest sale first.

@@ -11,7 +11,7 @@ public partial class PumpOperationsService : IPumpOperationsService
     /// <summary>
     /// Newest postings come first.
     /// </summary>
-    public async Task<IReadOnlyList<TankVariancePostingDto>> GetTankVariancePostingsAsync(
+    public async Task<IReadOnlyList<TankVariancePostingDto>> GetDipVariancePostingsAsync(
         CancellationToken ct = default)
         => await _db.TankVariancePostings.AsNoTracking()
             .OrderByDescending(p => p.AsOf)

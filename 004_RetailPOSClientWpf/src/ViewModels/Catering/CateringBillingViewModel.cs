@@ -90,6 +90,7 @@ public partial class CateringBillingViewModel : ObservableObject
     private int? _openEventId;
 
     public bool HasEvent => Current is not null;
+    public bool IsBilled => Current?.SalesInvoiceId.HasValue == true;
     /// <summary>The payment modes for receiving and refunding.</summary>
     public static readonly string[] Modes = { "Cash", "Card", "Bank", "Wallet", "Cheque" };
     /// <summary>

@@ -109,6 +109,7 @@ public partial class CateringResourcesViewModel : ObservableObject
     }
 
     public bool HasEvent => Current != null;
+    public bool IsDispatched => Current?.DispatchedAt.HasValue == true;
     /// <summary>
     /// Either add or edit permission allows changes.
     /// </summary>

@@ -154,6 +154,7 @@ public partial class ExpenseListViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsEditing), nameof(IsNotEditing))]
     private int? _editingId;
     public bool IsNotEditing => EditingId is null;
+    public bool IsEditing => EditingId is not null;
 
     private async Task InitializeAsync()
     {

@@ -151,6 +151,7 @@ public partial class FuelPriceViewModel : ObservableObject
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(IsEditing))]
 	private int? editingPriceId;
+	public bool IsEditing => EditingPriceId is not null;
 
 	/// <summary>The time of day the new price starts, as HH:mm.</summary>
 	[ObservableProperty]

@@ -34,6 +34,7 @@ public partial class TankDipViewModel : ObservableObject
 
     // The dip being corrected from the History grid's Edit button; null while recording a new one.
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsEditing))] private int? editingDipId;
+    public bool IsEditing => EditingDipId is not null;
 
     /// <summary>Whether bubble-sheet scanning is enabled in the current fuel workflow mode.</summary>
     public bool BubbleSheetsEnabled => _mode.BubbleSheetsEnabled;

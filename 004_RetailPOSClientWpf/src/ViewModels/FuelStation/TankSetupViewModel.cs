@@ -102,6 +102,8 @@ public partial class TankSetupViewModel : ObservableObject
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsNewTank))] private string openingStockText = string.Empty;
     [ObservableProperty] private string openingCostText = string.Empty;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(ShowOpeningStockDate))] private DateTime? openingStockDate;
+    /// <summary>The measured date shows when adding a tank, or when the tank being edited has one.</summary>
+    public bool ShowOpeningStockDate => IsNewTank || OpeningStockDate.HasValue;
     [ObservableProperty] private bool isActive = true;
     [ObservableProperty] private string? statusMessage;
     [ObservableProperty] private int? justCreatedTankId;

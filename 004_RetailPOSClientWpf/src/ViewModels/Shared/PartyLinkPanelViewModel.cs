@@ -66,6 +66,7 @@ public partial class PartyLinkPanelViewModel : ObservableObject
     public bool IsSupplierSide => !IsCustomerSide;
 
     public bool IsNewParty => !PartyId.HasValue;
+    public bool HasParty => PartyId.HasValue;
     public bool IsLinked => Link is not null;
     public bool IsNotLinked => Link is null;
 

@@ -117,7 +117,7 @@ internal static class AccountReports
                 var lines = await ctx.JournalLinesAsync(ctx.From, ctx.To);
                 // Only voucher types keyed in by hand are listed; lines posted by other voucher
                 // types are left out.
-                return lines.Where(l => l.Type is VoucherType.JournalEntry or VoucherType.OpeningBalance or VoucherType.AccountAdjustment)
+                return lines.Where(l => l.Type is VoucherType.Journal or VoucherType.OpeningBalance)
                     .Select(l => ReportContext.Row(l.VoucherNo, l.Date, l.Type.ToString(), l.Description,
                         $"{l.AccountCode} {l.AccountName}", l.Debit, l.Credit));
             }),

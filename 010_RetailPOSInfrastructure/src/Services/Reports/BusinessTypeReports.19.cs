@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Common;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 

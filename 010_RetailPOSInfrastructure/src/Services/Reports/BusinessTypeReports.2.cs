@@ -85,14 +85,14 @@ internal static partial class BusinessTypeReports
                 // invoices sold to customers.
                 var facts = await ctx.Db.SaleInvoices.AsNoTracking()
                     .Where(i => i.CreatedAt >= ctx.Query.From && i.CreatedAt <= ctx.Query.To && i.Status != SaleInvoiceStatus.Cancelled && i.CustomerId != null)
-                    .Select(i => new { i.NetTotal, Channel = i.Customer!.Channel })
+                    .Select(i => new { i.NetTotal, Channel = i.Customer!.OutletChannel })
                     .ToListAsync(ctx.Ct);
                 // Channel codes are shown by their lookup label, and the raw code is used when no
                 // label exists.
                 var ch = await ctx.LookupAsync("channel");
                 // Outlets counts every non-deleted customer in the channel, not only those who
                 // bought in the period. A channel that has outlets but no invoices gets no row.
-                var outlets = await ctx.Db.Customers.AsNoTracking().Where(c => !c.IsDeleted && c.Channel != null).GroupBy(c => c.Channel!).Select(g => new { g.Key, N = g.Count() }).ToListAsync(ctx.Ct);
+                var outlets = await ctx.Db.Customers.AsNoTracking().Where(c => !c.IsDeleted && c.OutletChannel != null).GroupBy(c => c.OutletChannel!).Select(g => new { g.Key, N = g.Count() }).ToListAsync(ctx.Ct);
                 // Share is the channel's net total over the net total of all included invoices.
                 var total = facts.Sum(f => f.NetTotal);
                 return facts.GroupBy(f => f.Channel!).Select(g => new { g.Key, Inv = g.Count(), Net = g.Sum(f => f.NetTotal) })
@@ -115,7 +115,7 @@ internal static partial class BusinessTypeReports
                 // Activity is matched by customer name only. A name with a recent booking on any
                 // route counts as active.
                 var active = last.Where(a => a.Last >= cutoff).Select(a => a.CustomerName).ToHashSet();
-                var outlets = await ctx.Db.Customers.AsNoTracking().Where(c => !c.IsDeleted).Select(c => new { c.Name, c.Mobile }).ToListAsync(ctx.Ct);
+                var outlets = await ctx.Db.Customers.AsNoTracking().Where(c => !c.IsDeleted).Select(c => new { c.Name, Mobile = c.Phone }).ToListAsync(ctx.Ct);
                 var stale = outlets.Where(o => !active.Contains(o.Name)).ToList();
                 // The route and last date come from the latest booking under the outlet's name.
                 // When the outlet has never booked, those fields are empty and DaysSince is null.

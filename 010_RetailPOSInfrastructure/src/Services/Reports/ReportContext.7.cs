@@ -59,7 +59,7 @@ internal sealed partial class ReportContext
     {
         // Only posted invoices count toward a product's last-sale date.
         var rows = await Db.SalesInvoiceLines.AsNoTracking()
-            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Posted)
+            .Where(l => l.SalesInvoice.Status == SalesInvoiceStatus.Posted)
             .Select(l => new { l.ProductId, l.SalesInvoice.InvoiceDate })
             .ToListAsync(Ct);
         // Products never sold on a posted invoice get no key.

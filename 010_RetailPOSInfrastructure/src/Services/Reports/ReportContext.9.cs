@@ -116,7 +116,7 @@ internal sealed partial class ReportContext
         // Query filters are ignored so that a cashier who no longer passes the default filter
         // still resolves to a name on older invoices.
         var cashiersById = await Db.Users.IgnoreQueryFilters().AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.FullName, Ct);
-        var salespeopleById = await Db.Employees.AsNoTracking().ToDictionaryAsync(e => e.Id, e => e.Name, Ct);
+        var salespeopleById = await Db.Employees.AsNoTracking().ToDictionaryAsync(e => e.Id, e => e.FullName, Ct);
 
         return lines.Select(l =>
         {

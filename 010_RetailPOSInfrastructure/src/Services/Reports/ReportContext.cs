@@ -54,7 +54,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
     public IQueryable<SalesInvoice> Sales()
     {
         var q = Db.SalesInvoices.AsNoTracking()
-                  .Where(s => s.Status == InvoiceStatus.Issued && s.InvoiceDate >= From && s.InvoiceDate < To);
+                  .Where(s => s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate >= From && s.InvoiceDate < To);
         // Each filter applies only when its parameter is set. With none set, every issued sale in
         // the window is returned.
         if (P.WarehouseId is int w) q = q.Where(s => s.WarehouseId == w);
@@ -75,11 +75,11 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
     {
         var raw = await Sales().Select(s => new
         {
-            s.Id, s.DocumentNo, s.InvoiceDate, s.CustomerId, Cust = (string?)s.Customer!.Name,
+            s.Id, DocumentNo = s.InvoiceNo, s.InvoiceDate, s.CustomerId, Cust = (string?)s.Customer!.Name,
             s.SalesPersonUserId, User = (string?)s.SalesPerson!.FullName,
             s.WarehouseId, Warehouse = (string?)s.Warehouse!.Name, s.ShiftSessionId, s.PaymentMode,
-            s.SubTotalAmount, s.DiscountAmount, s.TaxAmount, s.RoundingAdjustment, s.NetAmount,
-            s.PaidAmount, s.ChangeAmount, s.IsB2B,
+            SubTotalAmount = s.SubTotal, s.DiscountAmount, s.TaxAmount, RoundingAdjustment = s.RoundingAmount,
+            NetAmount = s.NetTotal, PaidAmount = s.AmountPaid, ChangeAmount = s.ChangeGiven, s.IsB2B,
         }).ToListAsync(Ct);
 
         return raw.Select(r =>
@@ -90,13 +90,14 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
             var paid = Math.Min(Math.Max(r.PaidAmount, 0m), net);          // can't have "paid" more than was billed
             // Change is capped by the already-clamped paid amount, not by the raw one.
             var change = Math.Min(Math.Max(r.ChangeAmount, 0m), paid);     // or returned more than was paid
-            return new SaleFact(r.Id, r.DocumentNo, r.InvoiceDate, r.CustomerId ?? 0, r.Cust ?? "(Walk-in)",
+            return new SaleFact(r.Id, r.DocumentNo, r.InvoiceDate, r.CustomerId, r.Cust ?? "(Walk-in)",
                 r.SalesPersonUserId, r.User ?? "-", r.WarehouseId, r.Warehouse ?? "-", r.ShiftSessionId,
                 r.PaymentMode, r.SubTotalAmount, r.DiscountAmount, r.TaxAmount, r.RoundingAdjustment,
                 net, paid, change, r.IsB2B);
         }).ToList();
     }
 
+#if LEGACY_DUPLICATE // another data model (SaleLines, StockMovements, a SaleLineFact of eleven fields); no current-model loader yet
     /// <summary>
     /// One row per <i>sale line</i> for the period, with the cost the line actually consumed.
     /// </summary>
@@ -143,17 +144,20 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
                    .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity * x.UnitCost));
     }
 
+#endif
+
     /// <summary>The date/supplier/warehouse/payment-mode-filtered, non-cancelled purchases for the period.</summary>
     public IQueryable<PurchaseInvoice> Purchases()
     {
         var q = Db.PurchaseInvoices.AsNoTracking()
-                  .Where(p => p.Status != InvoiceStatus.Cancelled && p.InvoiceDate >= From && p.InvoiceDate < To);
+                  .Where(p => p.Status != PurchaseInvoiceStatus.Cancelled && p.InvoiceDate >= From && p.InvoiceDate < To);
         if (P.SupplierId is int s) q = q.Where(p => p.SupplierId == s);
         if (P.WarehouseId is int w) q = q.Where(p => p.WarehouseId == w);
         if (PaymentModeFilter is PaymentMode m) q = q.Where(p => p.PaymentMode == m);
         return q;
     }
 
+#if LEGACY_DUPLICATE // another data model (PurchaseLines, LandedCost, a PurchaseLineFact of other fields); no current-model loader yet
     /// <summary>Purchase lines of the period, flattened to what the procurement reports need.</summary>
     public async Task<List<PurchaseLineFact>> PurchaseLineFactsAsync()
     {
@@ -174,20 +178,20 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
             l.Quantity, l.TaxAmount, l.FreightAmount, l.LineTotal, l.LandedCost, l.InvoiceDate)).ToList();
     }
 
+#endif
+
     /// <summary>All products (optionally including services) – the SKU spine most product reports start from.</summary>
     public async Task<List<ProductInfo>> ProductsAsync(bool includeServices = false) =>
-        await Db.Products.AsNoTracking()
-          .Where(p => p.IsActive && (includeServices || p.Type == ProductType.Product))
-          .Select(p => new ProductInfo(p.Id, p.SkuCode, p.Barcode, p.Name,
-              p.CategoryId, p.Category!.Name, p.SupplierId, p.Supplier!.Name))
-          .ToListAsync(Ct);
+        await GetProductsDataAsync(includeServices);
 
     /// <summary>
     /// Stock on hand per product as of <paramref name="before"/>, optionally per warehouse – built from
     /// the full movement ledger, so it stays correct even for old opening balances the Products grid
     /// no longer shows.
     /// </summary>
-    public async Task<Dictionary<int, decimal>> StockOnHandAsync(DateTime? before = null, int? warehouseId = null)
+    public Task<Dictionary<int, decimal>> StockOnHandAsync(DateTime? before = null, int? warehouseId = null) =>
+        LoadStockBalancesAsync(warehouseId, before);
+#if LEGACY_DUPLICATE // another data model (StockMovements); ReportContext.11 reads the stock ledger
     {
         var q = Db.StockMovements.AsNoTracking();
         // `before` is exclusive. Pass AsOfEnd to include the whole as-of day. With no bound, the
@@ -199,9 +203,11 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         var rows = await q.Select(m => new { m.ProductId, m.QuantityChange }).ToListAsync(Ct);
         return rows.GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => g.Sum(x => x.QuantityChange));
     }
+#endif
 
     /// <summary>The most recent <i>sale</i> date (in business time) for every product – drives slow/fast movement.</summary>
-    public async Task<Dictionary<int, DateTime>> LastSaleDateAsync()
+    public Task<Dictionary<int, DateTime>> LastSaleDateAsync() => BuildLastSaleDateMap();
+#if LEGACY_DUPLICATE // another data model (StockMovements); ReportContext.7 reads the sale lines
     {
         var moves = await Db.StockMovements.AsNoTracking()
             .Where(m => m.ReferenceType == StockReferenceType.Sale && m.QuantityChange < 0)
@@ -211,7 +217,9 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         return moves.GroupBy(m => m.ProductId)
                     .ToDictionary(g => g.Key, g => g.Max(m => m.MovedAt.ToLocalTime()));
     }
+#endif
 
+#if LEGACY_DUPLICATE // another data model (CustomerReceipts, InvoiceStatus, a three-field CustomerMovement/SupplierMovement); no current-model loader of the five-field records yet
     /// <summary>Customers' money position over a period – sold, collected, and the balance carried – keyed by customer id.</summary>
     // `Task` rather than `ValueTask`: the result may be awaited more than once, and a ValueTask
     // must not be consumed more than once.
@@ -314,13 +322,16 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         return map;
     }
 
+#endif
+
     /// <summary>
     /// Journal lines posted in the period, optionally narrowed to one GL code (plus its sub-accounts
     /// when <paramref name="includeSubAccounts"/>) – the General Ledger grid's source.
     /// </summary>
     // `Task`, not `ValueTask`, for the same reason as `CustomerMovementsAsync`.
-    public async Task<List<JournalLineFact>> JournalLinesAsync(DateTime? from, DateTime to, string? accountCode = null,
-        bool includeSubAccounts = false)
+    public Task<List<JournalLineFact>> JournalLinesAsync(DateTime? from, DateTime to, string? accountCode = null,
+        bool includeSubAccounts = false) => BuildJournalFacts(from, to, accountCode, includeSubAccounts);
+#if LEGACY_DUPLICATE // another data model (DocumentNo, ModuleType, Narration, ChequeNo); ReportContext.7 builds the facts from the journal
     {
         var q = Db.JournalEntryLines.AsNoTracking()
             .Where(l => l.JournalEntry!.EntryDate < to)
@@ -347,6 +358,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         return rows.Select(r => new JournalLineFact(r.EntryDate, r.DocumentNo, r.Description, r.ModuleType,
             r.AccountId, r.Code, r.Name, r.DebitAmount, r.CreditAmount, r.Narration, r.ChequeNo)).ToList();
     }
+#endif
 
     // ---------------------------------------------------------------- helpers -----
 

@@ -9,25 +9,25 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 internal static class C
 {
     /// <summary>Plain text — never a total.</summary>
-    public static ReportColumnDto Text(string key) => new(key, ReportColumnKind.Text);
-    public static ReportColumnDto Code(string key) => new(key, ReportColumnKind.Code);
+    public static ReportColumnDto Text(string key) => new(key, ReportColumnKind.Text, false);
+    public static ReportColumnDto Code(string key) => new(key, ReportColumnKind.Code, false);
     /// <summary>Calendar date — never a total.</summary>
-    public static ReportColumnDto Date(string key) => new(key, ReportColumnKind.Date);
+    public static ReportColumnDto Date(string key) => new(key, ReportColumnKind.Date, false);
     /// <summary>Time of day — never a total.</summary>
-    public static ReportColumnDto Time(string key) => new(key, ReportColumnKind.Time);
+    public static ReportColumnDto Time(string key) => new(key, ReportColumnKind.DateTime, false);
     /// <summary>
     /// Counts and quantities sum by default, so pass false for values such as stock levels where a
     /// total means nothing.
     /// </summary>
-    public static ReportColumnDto Int(string key, bool total = true) => new(key, ReportColumnKind.Int, total);
-    public static ReportColumnDto Qty(string key, bool total = true) => new(key, ReportColumnKind.Qty, total);
+    public static ReportColumnDto Int(string key, bool total = true) => new(key, ReportColumnKind.Integer, total);
+    public static ReportColumnDto Qty(string key, bool total = true) => new(key, ReportColumnKind.Quantity, total);
     /// <summary>Money. `total` sums the column.</summary>
     public static ReportColumnDto Money(string key, bool total = true) => new(key, ReportColumnKind.Money, total);
     /// <summary>
     /// Percent columns take no total flag, because adding percentages across rows would give a
     /// misleading figure.
     /// </summary>
-    public static ReportColumnDto Pct(string key) => new(key, ReportColumnKind.Percent);
+    public static ReportColumnDto Pct(string key) => new(key, ReportColumnKind.Percent, false);
 }
 
 /// <summary>

@@ -33,16 +33,21 @@ public class ReportLibraryService : IReportLibraryService
     public ReportLibraryService(RetailPosDbContext db) => _db = db;
 
     private static IReadOnlyList<ReportDefinition> BuildAll() =>
-        SalesReports.All()
+        Enumerable.Empty<ReportDefinition>()
+#if REPORT_CATALOGUES // issue 9: these catalogues are not in the build yet (the csproj says why)
+            .Concat(SalesReports.All())
             .Concat(PurchaseReports.All())
             .Concat(InventoryReports.All())
             .Concat(CustomerReports.All())
             .Concat(SupplierReports.All())
             .Concat(CashReports.All())
+#endif
             .Concat(AccountReports.All())
+#if REPORT_CATALOGUES
             .Concat(TaxReports.All())
             .Concat(StaffReports.All())
             .Concat(BusinessTypeReports.All())
+#endif
             .ToList();
 
     public IReadOnlyList<ReportDefinitionDto> GetDefinitions() =>
@@ -102,7 +107,7 @@ public class ReportLibraryService : IReportLibraryService
         {
             if (!columns[i].Total)
                 continue;
-            if (columns[i].Kind == ReportColumnKind.Number)
+            if (columns[i].Kind == ReportColumnKind.Integer)
                 sums[i] = rows.Sum(r => r[i] is int n ? n : 0);
             else
                 sums[i] = rows.Sum(r => r[i] switch

@@ -46,8 +46,8 @@ internal static partial class StaffReports
     internal static async Task<IEnumerable<object[]>> PayrollRegister(ReportContext ctx)
     {
         // Year and Month are read with .Value, so both must be set before this runs.
-        var rows = await ctx.Db.SalaryPayments.AsNoTracking().Where(p => p.Year == ctx.P.Year.Value && p.Month == ctx.P.Month.Value)
-            .Select(p => new { p.Year, p.Month, EmployeeName = p.Employee.FullName, p.BasicAmount, p.AllowanceAmount, p.DeductionAmount, p.NetPayable, p.Status, p.PaidOn })
+        var rows = await ctx.Db.SalaryPayments.AsNoTracking().Where(p => p.PeriodYear == ctx.P.Year.Value && p.PeriodMonth == ctx.P.Month.Value)
+            .Select(p => new { Year = p.PeriodYear, Month = p.PeriodMonth, EmployeeName = p.Employee.FullName, p.BasicAmount, p.AllowanceAmount, p.DeductionAmount, p.NetPayable, p.Status, p.PaidOn })
             .ToListAsync(ctx.Ct);
         return rows.OrderBy(p => p.EmployeeName).Select(p => ReportContext.Row($"{p.Year}-{p.Month:00}", p.EmployeeName, p.BasicAmount, p.AllowanceAmount, p.DeductionAmount, p.NetPayable, p.Status.ToString(), p.PaidOn));
     }

@@ -20,7 +20,7 @@ internal static partial class StaffReports
             bool keep(string t) => string.IsNullOrEmpty(ctx.P.Search) || t.Contains(ctx.P.Search, StringComparison.OrdinalIgnoreCase);
             // The list is sorted in memory after loading. User names are resolved afterwards from
             // a single lookup instead of a join.
-            var entries = (await AuditQuery(ctx).Select(a => new { a.Timestamp, a.UserId, Module = a.Module.ToString(), a.Action, RecordType = a.EntityType ?? "", RecordId = a.EntityId ?? 0 }).ToListAsync().ConfigureAwait(false)).OrderByDescending(a => a.Timestamp).ToList();
+            var entries = (await AuditQuery(ctx).Select(a => new { a.Timestamp, a.UserId, Module = a.Module.ToString(), a.Action, a.RecordType, a.RecordId }).ToListAsync().ConfigureAwait(false)).OrderByDescending(a => a.Timestamp).ToList();
             var users = await UserNames(ctx).ConfigureAwait(false);
             // Entries with no user id, or a user id that is not found, show "—" and can still be
             // matched by the search.
@@ -38,13 +38,13 @@ internal static partial class StaffReports
         {
             bool keep(string t) => string.IsNullOrEmpty(ctx.P.Search) || t.Contains(ctx.P.Search, StringComparison.OrdinalIgnoreCase);
             // Debit and credit note creation are listed here together with deletions.
-            var entries = (await AuditQuery(ctx).Where(a => a.Action == AuditAction.Delete || a.Action == AuditAction.DebitNoteCreated || a.Action == AuditAction.CreditNoteCreated).Select(a => new { a.Timestamp, a.UserId, Module = a.Module.ToString(), RecordType = a.EntityType ?? "", RecordId = a.EntityId ?? 0 }).ToListAsync().ConfigureAwait(false)).OrderByDescending(a => a.Timestamp).ToList();
+            var entries = (await AuditQuery(ctx).Where(a => a.Action == AuditAction.Delete || a.Action == AuditAction.DebitNoteCreated || a.Action == AuditAction.CreditNoteCreated).Select(a => new { a.Timestamp, a.UserId, Module = a.Module.ToString(), a.RecordType, a.RecordId }).ToListAsync().ConfigureAwait(false)).OrderByDescending(a => a.Timestamp).ToList();
             var users = await UserNames(ctx).ConfigureAwait(false);
             return entries.Select(a => new { a.Timestamp, User = a.UserId.HasValue && users.TryGetValue(a.UserId.Value, out var u) ? u : "—", a.Module, a.RecordType, a.RecordId }).Where(a => keep(a.User) || keep(a.Module) || keep(a.RecordType)).Select(a => ReportContext.Row(a.Timestamp, a.User, a.Module, a.RecordType, a.RecordId));
         });
         yield return R.Def("aud.priceChanges", G, PermissionModule.Audit).F(ReportFilterKind.FromTo, ReportFilterKind.Search).Cols(C.Time("DateTime"), C.Text("User"), C.Text("Product"), C.Money("OldPrice", false), C.Money("NewPrice", false), C.Money("OldCost", false), C.Money("NewCost", false)).Rows(async ctx =>
         {
-            var entries = await AuditQuery(ctx).Where(a => a.Module == AuditModule.Catalog && a.EntityType == nameof(Product) && a.Action == AuditAction.Update).Select(a => new { a.Timestamp, a.UserId, EntityId = a.EntityId ?? 0, a.OldValuesJson, a.NewValuesJson }).ToListAsync().ConfigureAwait(false);
+            var entries = await AuditQuery(ctx).Where(a => a.Module == AuditModule.Catalog && a.RecordType == nameof(Product) && a.Action == AuditAction.Update).Select(a => new { a.Timestamp, a.UserId, EntityId = a.RecordId, a.OldValuesJson, a.NewValuesJson }).ToListAsync().ConfigureAwait(false);
             var users = await UserNames(ctx).ConfigureAwait(false);
             var products = await Query<Product>(ctx.Db).Select(p => new { p.Id, p.Name }).ToListAsync().ConfigureAwait(false);
             var pName = products.ToDictionary(p => p.Id, p => p.Name);

@@ -1,0 +1,80 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Domain.Entities;
+using RetailPOS.Infrastructure;
+using RetailPOS.Infrastructure.Persistence;
+using UglyToad.PdfPig;
+
+namespace RetailPOS.Tests.Reports;
+
+/// <summary>
+/// A customer bill run through the IBillingService that AddRetailPosInfrastructure registers, on a
+/// SQLite file seeded by DbSeeder as the client does.
+/// </summary>
+public sealed class BillingTests : IAsyncLifetime
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "pos-billing-" + Guid.NewGuid().ToString("N"));
+    private ServiceProvider _services = null!;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(_folder);
+        _services = new ServiceCollection()
+            .AddLogging()
+            .AddRetailPosInfrastructure($"Data Source={Path.Combine(_folder, "pos.db")}", DatabaseProvider.Sqlite)
+            .BuildServiceProvider();
+        using var scope = _services.CreateScope();
+        await DbSeeder.SeedAsync(scope.ServiceProvider.GetRequiredService<RetailPosDbContext>());
+    }
+
+    public Task DisposeAsync()
+    {
+        _services.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+        return Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task BillRunForACreditCustomerPrintsTheCustomerAndTheTotal()
+    {
+        using var scope = _services.CreateScope();
+        var s = scope.ServiceProvider;
+        var db = s.GetRequiredService<RetailPosDbContext>();
+        var userId = (await db.Users.FirstAsync()).Id;
+        var warehouseId = (await db.Warehouses.FirstAsync()).Id;
+        var terminalId = (await db.Terminals.FirstAsync()).Id;
+        var unitId = (await db.Units.FirstAsync()).Id;
+        var tax = await db.TaxRates.OrderByDescending(t => t.Rate).FirstAsync();
+
+        var customerId = await s.GetRequiredService<ICustomerService>().CreateAsync(new UpsertCustomerDto(
+            "", "Al Noor Trading", "Credit", null, "0500000000", null, null, null, null, 10000m, 0m, 0m, false, true));
+        var categoryId = await s.GetRequiredService<ICategoryService>()
+            .CreateAsync(new UpsertCategoryDto("", "Grocery", null, null, null, null, 1, true));
+        var productId = await s.GetRequiredService<IProductService>().CreateAsync(
+            new UpsertProductDto("", null, "Rice 1kg", categoryId, null, unitId, unitId, unitId, 2.5m, 4m, 0m,
+                tax.Id, false, 0, 0, null, true, 10m, warehouseId), userId);
+        var shift = await s.GetRequiredService<IShiftService>().OpenShiftAsync(new OpenShiftRequest(terminalId, userId, 0m));
+        // Three on account at 4.00 plus tax, nothing paid at the sale.
+        var total = 3 * 4m * (1 + (int)tax.Rate / 100m);
+        await s.GetRequiredService<ISalesService>().CreateInvoiceAsync(new CreateSalesInvoiceDto(
+            customerId, warehouseId, shift, userId, "Retail", 0m, "Credit", 0m, null,
+            [new SalesInvoiceLineInputDto(productId, null, 3, unitId, 4m, 0, (int)tax.Rate)]));
+
+        var billing = s.GetRequiredService<IBillingService>();
+        var candidate = Assert.Single(await billing.GetRunCandidatesAsync(DateTime.Today.AddDays(-1), DateTime.Today, false, null),
+            c => c.CustomerId == customerId);
+        var bill = await billing.BuildAsync(new BillRequestDto(
+            new BillPartyDto(BillScope.Customer, candidate.CustomerId, null), DateTime.Today.AddDays(-1), DateTime.Today,
+            new BillingDefinition(), new BillShopDto("Corner Shop", null, null, null, null, null, null, null, "", "SAR", null),
+            "Retail"));
+
+        Assert.Equal(total, bill.Summary.AmountDue);
+        using var pdf = PdfDocument.Open(billing.RenderPdf(bill));
+        var text = string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+        Assert.Contains("Al Noor Trading", text);
+        Assert.Contains(total.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+    }
+}
