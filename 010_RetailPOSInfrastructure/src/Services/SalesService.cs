@@ -24,8 +24,9 @@ public class SalesService : ISalesService
     private readonly INumberingService _numberingService;
     private readonly ICustomerService _customerService;
     private readonly ISystemSettingsService _settingsService;
+    private readonly IControlledSubstanceService _controlledSubstanceService;
 
-    public SalesService(RetailPosDbContext db, IStockService stockService, IPricingEngine pricingEngine, IEnumerable<ITaxComplianceProvider> taxComplianceProviders, ITaxComplianceModuleService taxComplianceModuleService, INumberingService numberingService, ICustomerService customerService, ISystemSettingsService settingsService)
+    public SalesService(RetailPosDbContext db, IStockService stockService, IPricingEngine pricingEngine, IEnumerable<ITaxComplianceProvider> taxComplianceProviders, ITaxComplianceModuleService taxComplianceModuleService, INumberingService numberingService, ICustomerService customerService, ISystemSettingsService settingsService, IControlledSubstanceService controlledSubstanceService)
     {
         _db = db;
         _stockService = stockService;
@@ -35,6 +36,7 @@ public class SalesService : ISalesService
         _numberingService = numberingService;
         _customerService = customerService;
         _settingsService = settingsService;
+        _controlledSubstanceService = controlledSubstanceService;
     }
 
     /// <summary>
@@ -653,6 +655,10 @@ public class SalesService : ISalesService
             // A failed submission must never undo a sale that has already been
             // committed.
         }
+
+        // A scheduled drug on the sale goes into the controlled-substance register.
+        try { await _controlledSubstanceService.LogDispenseIfControlledAsync(invoice.Id, ct); }
+        catch { /* a dispense-log failure must never block or roll back a sale that already committed */ }
     }
 
     private async Task PostSalesJournalEntryAsync(SalesInvoice invoice, CancellationToken ct)
