@@ -14,12 +14,8 @@ public static class CatalogModuleRegistration
     /// </summary>
     public static void Register(IServiceCollection services)
     {
-#if SALES_SCREENS // issue 17 brings CategoryListViewModel in
         services.AddTransient<CategoryListViewModel>();
-#endif
-#if SALES_SCREENS // issue 17 brings BrandListViewModel in
         services.AddTransient<BrandListViewModel>();
-#endif
         services.AddTransient<UnitListViewModel>();
         services.AddTransient<SalesSchemesViewModel>();
         services.AddTransient<TaxRateListViewModel>();

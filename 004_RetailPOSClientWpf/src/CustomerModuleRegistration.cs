@@ -18,8 +18,6 @@ public static class CustomerModuleRegistration
         services.AddTransient<CustomerListViewModel>();
         services.AddTransient<CustomerLedgerViewModel>();
         services.AddTransient<ReceivablesViewModel>();
-#if SALES_SCREENS // issue 17 brings CustomerPaymentViewModel in
         services.AddTransient<CustomerPaymentViewModel>();
-#endif
     }
 }

@@ -20,9 +20,7 @@ public static class PurchaseModuleRegistration
         services.AddTransient<RetailPOS.Client.Wpf.Layout.PurchaseLayoutViewModel>();
 #endif
         services.AddTransient<PurchaseReturnViewModel>();
-#if SALES_SCREENS // issue 17 brings PurchaseOrderViewModel in
         services.AddTransient<PurchaseOrderViewModel>();
-#endif
         services.AddTransient<SupplierLedgerViewModel>();
     }
 }

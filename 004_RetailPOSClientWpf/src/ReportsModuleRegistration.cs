@@ -18,9 +18,7 @@ public static class ReportsModuleRegistration
         services.AddTransient<PeriodClosingViewModel>();
         services.AddTransient<ReceivablesAgingViewModel>();
         services.AddTransient<PayablesAgingViewModel>();
-#if SALES_SCREENS // issue 17 brings SalesHistoryViewModel in
         services.AddTransient<SalesHistoryViewModel>();
-#endif
         services.AddTransient<VoidedSalesReportViewModel>();
         services.AddTransient<VatSummaryReportViewModel>();
 #if ACCOUNTING_SCREENS // issue 18 brings ReportsHubViewModel in

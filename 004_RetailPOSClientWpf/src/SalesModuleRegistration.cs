@@ -24,9 +24,9 @@ public static class SalesModuleRegistration
                 sp.GetRequiredService<RetailPOS.Client.Wpf.Services.PermissionContext>()));
         services.AddTransient<QuotationViewModel>();
         services.AddTransient<QuotationLayoutViewModel>();
-        services.AddTransient<SalesReturnViewModel>();
         services.AddTransient<CloseShiftViewModel>();
 #endif
+        services.AddTransient<SalesReturnViewModel>();
 #if SALES_SCREENS // issue 17 brings HoldOrdersViewModel in
         services.AddTransient<HoldOrdersViewModel>();
 #endif

@@ -11,14 +11,11 @@ public static class StockModuleRegistration
 {
     public static void Register(IServiceCollection services)
     {
-#if SALES_SCREENS // issue 17 brings StockAdjustmentViewModel in
         services.AddTransient<StockAdjustmentViewModel>();
-#endif
-#if SALES_SCREENS // issue 17 brings StockCountViewModel in
         services.AddTransient<StockCountViewModel>();
-#endif
         services.AddTransient<LowStockViewModel>();
         services.AddTransient<StockTransferViewModel>();
         services.AddTransient<StockReportsViewModel>();
+        services.AddTransient<BreakPackViewModel>();
     }
 }

@@ -107,11 +107,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IFuelStationService, FuelStationService>();
         services.AddScoped<ICardChequeService, CardChequeService>();
         services.AddScoped<ICashVoucherService, CashVoucherService>();
-#if FUEL_SERVICES // issue 7: pump operations and pump routine are not in the build yet
         services.AddScoped<IPumpOperationsService, PumpOperationsService>();
+#if FUEL_SERVICES // issue 7: pump routine is not in the build yet
         services.AddScoped<IPumpRoutineService, PumpRoutineService>();
-        services.AddScoped<IDaySheetService, DaySheetService>();
 #endif
+        services.AddScoped<IDaySheetService, DaySheetService>();
         services.AddScoped<IEmployeeService, EmployeeService>();
 
         // Country-pluggable tax/fiscal compliance router + paper-form generators.

@@ -49,6 +49,7 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IBillingApiClient, DirectBillingApiClient>();
         services.AddScoped<ICurrencyApiClient, DirectCurrencyApiClient>();
         services.AddScoped<IProductApiClient, DirectProductApiClient>();
+        services.AddScoped<IProductUnitApiClient, DirectProductUnitApiClient>();
         services.AddScoped<IProductImportApiClient, DirectProductImportApiClient>();
         services.AddScoped<IDataMigrationApiClient, DirectDataMigrationApiClient>();
         services.AddScoped<ICustomerApiClient, DirectCustomerApiClient>();

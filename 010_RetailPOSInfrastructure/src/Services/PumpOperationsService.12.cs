@@ -48,6 +48,12 @@ public partial class PumpOperationsService : IPumpOperationsService
         if (dto.Liters <= 0) throw new InvalidOperationException("Enter the liters.");
         var sale = await _db.FuelCounterSales.AsNoTracking().FirstOrDefaultAsync(s => s.Id == dto.Id, ct)
                    ?? throw new KeyNotFoundException($"Counter sale {dto.Id} not found.");
+        // The sale is billed again below, which needs an open shift and a valid mode; checked
+        // first so a refused correction leaves the old sale standing.
+        if (dto.PaymentMode is not ("Cash" or "Card" or "Bank" or "Wallet"))
+            throw new InvalidOperationException("Choose Cash, Card, Bank or Wallet.");
+        if (!await _db.ShiftSessions.AnyAsync(s => s.Id == sale.ShiftSessionId && s.Status == ShiftStatus.Open, ct))
+            throw new InvalidOperationException("This shift is already closed - its counter sales can no longer be corrected.");
         // The old invoice is voided and the sale is billed again at its own price, so stock moves
         // by the difference.
         await DeleteCounterSaleAsync(sale.Id, dto.UserId, $"Counter sale corrected to {dto.Liters:N3} L", ct);

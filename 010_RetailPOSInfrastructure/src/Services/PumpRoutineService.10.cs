@@ -12,7 +12,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// Returns a complete HTML page for the customer's fuel slips and payments, where both range
     /// ends count as whole days and their time parts are ignored.
     /// </summary>
-    public async Task<string> BuildCustomerStatementHtmlAsync(int customerId, DateTime from, DateTime to, CancellationToken ct = default)
+    public async Task<string> BuildStatementHtmlAsync(int customerId, DateTime from, DateTime to, CancellationToken ct = default)
     {
         var customer = await _db.Customers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == customerId, ct)
                        ?? throw new KeyNotFoundException($"Customer {customerId} not found.");

@@ -17,7 +17,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// <summary>A tank's dip chart checked for what may be mis-typed: dip points whose volume doesn't rise,
     /// sections far steeper than the rest, and a top that misses the capacity. Every warning is a hint;
     /// nothing here blocks a save.</summary>
-    public async Task<IReadOnlyList<string>> DipChartCheckAsync(int tankId, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> CheckDipChartAsync(int tankId, CancellationToken ct = default)
     {
         var tank = await _db.Tanks.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tankId, ct)
                    ?? throw new KeyNotFoundException("Tank not found.");

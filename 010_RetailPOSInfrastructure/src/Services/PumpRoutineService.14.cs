@@ -7,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<IReadOnlyList<CashBookDayDto>> GetCashBookDailyAsync(
+    public async Task<IReadOnlyList<CashBookDayDto>> GetCashBookDaysAsync(
         DateTime from, DateTime to, CancellationToken ct)
     {
         var cash = await _db.GetSystemAccountAsync("1000", ct);

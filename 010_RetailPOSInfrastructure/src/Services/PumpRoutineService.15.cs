@@ -81,7 +81,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return rules.OrderByDescending(r => r.MinLiters).ToList();
     }
 
-    public async Task<IReadOnlyList<DriverCreditDto>> GetCreditBillsByDriverAsync(
+    public async Task<IReadOnlyList<DriverCreditDto>> GetCreditByDriverAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {
         // A 'to' of 14:30 on a day gives midnight after that day, so the whole of that day is

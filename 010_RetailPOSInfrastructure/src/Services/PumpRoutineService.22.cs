@@ -18,7 +18,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// </summary>
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<IReadOnlyList<FuelReorderDto>> GetReorderSuggestionsAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelReorderDto>> GetFuelReorderAsync(CancellationToken ct = default)
     {
         var lead = await SettingNumberAsync(LeadDaysSetting, 2m, ct);
         var cover = await SettingNumberAsync(CoverDaysSetting, 5m, ct);

@@ -11,7 +11,7 @@ namespace RetailPOS.Infrastructure.Services;
 public partial class PumpRoutineService : IPumpRoutineService
 {
     // ---------------- Gain/Loss by month, per fuel ----------------
-    public async Task<IReadOnlyList<GainLossMonthDto>> GetGainLossByMonthAsync(int months, CancellationToken ct)
+    public async Task<IReadOnlyList<GainLossMonthDto>> GetGainLossTrendAsync(int months, CancellationToken ct = default)
     {
         var fuel = await FuelIdsAsync(ct);
         // Clamps months to 1..36 and counts the current month, so months=3 in May starts at 1

@@ -10,7 +10,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 {
     // ── #41 multi-tank leak check ───────────────────────────────────────────
 
-    public async Task<IReadOnlyList<LeakCheckDto>> GetLeakCheckAsync(
+    public async Task<IReadOnlyList<LeakCheckDto>> GetLeakChecksAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {
         // Exclusive upper bound at midnight after the last day, so readings taken at any time on

@@ -12,7 +12,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     // ---------------------------------------------------------------
     // GetCumulativeLitersWithDiffAsync
     // ---------------------------------------------------------------
-    public async Task<IReadOnlyList<LitersByMonthDto>> GetCumulativeLitersWithDiffAsync(
+    public async Task<IReadOnlyList<LitersByMonthDto>> GetLitersByMonthAsync(
         int year, CancellationToken ct = default)
     {
         var fuel = await FuelIdsAsync(ct);

@@ -7,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<IReadOnlyList<SalaryLineDto>> GetPayrollAsync(int year, int month, CancellationToken ct = default)
+    public async Task<IReadOnlyList<SalaryLineDto>> GetSalarySheetAsync(int year, int month, CancellationToken ct = default)
     {
         // This throws if month is outside 1–12.
         var start = new DateTime(year, month, 1);

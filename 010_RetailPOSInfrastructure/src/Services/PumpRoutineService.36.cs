@@ -13,7 +13,7 @@ namespace RetailPOS.Infrastructure.Services;
 public partial class PumpRoutineService : IPumpRoutineService
 {
     /// <summary>The month's share of the income statement's business segments.</summary>
-    public async Task<IReadOnlyList<PnlLineDto>> GetPnlSegmentsAsync(int year, int month, CancellationToken ct = default)
+    public async Task<IReadOnlyList<PnlLineDto>> GetStationPnlAsync(int year, int month, CancellationToken ct = default)
     {
         var start = new DateTime(year, month, 1);
         // Exclusive bound: the queries use < end, so the next month's first day is not counted.

@@ -99,6 +99,8 @@ public class NozzleCreditSale : BaseEntity
     public string? PhotoPath { get; set; }
     public string? SignaturePath { get; set; }
     public string? CouponCode { get; set; }
+    /// <summary>The salesman the slip is accounted to; null means the shift's own user.</summary>
+    public int? SalesmanUserId { get; set; }
 }
 
 /// <summary>A calibration test of a nozzle against a measure of known volume.</summary>

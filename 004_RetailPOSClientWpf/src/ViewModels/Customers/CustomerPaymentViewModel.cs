@@ -295,12 +295,12 @@ public partial class CustomerPaymentViewModel : ObservableObject
         try
         {
             await _receiptPrinter.PrintReceiptAsync(new RetailPOS.Client.Core.Services.ReceiptData(
-                ReceiptNo: PaymentHistory.FirstOrDefault(h => h.Id == _lastPaymentId)?.ReceiptNo ?? "Receipt " + _lastPaymentId,
-                SaleDate: _lastPaymentDate,
-                StoreDetails: meta,
-                Lines: new[] { new RetailPOS.Client.Core.Services.ReceiptLine(line, Quantity: 1m, UnitPrice: _lastPaymentAmount, LineTotal: _lastPaymentAmount) },
-                Subtotal: _lastPaymentAmount, Discount: 0m, Deductions: 0m, Total: _lastPaymentAmount,
-                AmountPaid: _lastPaymentAmount, Balance: 0m, PaymentMode: _lastPaymentMode,
+                InvoiceNo: PaymentHistory.FirstOrDefault(h => h.Id == _lastPaymentId)?.ReceiptNo ?? "Receipt " + _lastPaymentId,
+                InvoiceDate: _lastPaymentDate,
+                CustomerName: meta,
+                Lines: new[] { new RetailPOS.Client.Core.Services.ReceiptLine(line, Qty: 1m, UnitPrice: _lastPaymentAmount, LineTotal: _lastPaymentAmount) },
+                SubTotal: _lastPaymentAmount, Discount: 0m, Tax: 0m, NetTotal: _lastPaymentAmount,
+                AmountPaid: _lastPaymentAmount, Change: 0m, PaymentMode: _lastPaymentMode,
                 null, null, "PAYMENT RECEIPT", "سند قبض"),
                 default);
             StatusMessage = $"Receipt printed for {_lastPaymentCustomer.Name}.";

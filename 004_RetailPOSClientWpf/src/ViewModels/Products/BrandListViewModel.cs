@@ -103,8 +103,8 @@ public partial class BrandListViewModel : ObservableObject
             Country: Country,
             Website: Website,
             Description: Description,
-            Id: null,
-            UpdatedAt:null,
+            DefaultTaxRateId: SelectedBrand?.DefaultTaxRateId,
+            LogoPath: SelectedBrand?.LogoPath,
             DisplayOrder: DisplayOrder,
             IsActive: IsActive
             );

@@ -157,7 +157,7 @@ public partial class CategoryListViewModel : ObservableObject
             return;
         }
         var dto = new UpsertCategoryDto(
-            Code, Name, ParentCategoryId: null, ImagePath: null, IconPath, Description, DisplayOrder, IsActive);
+            Code, Name, ParentCategoryId: null, DefaultTaxRateId: SelectedCategory?.DefaultTaxRateId, IconPath, Description, DisplayOrder, IsActive);
         try
         {
             // A set EditId means the form holds an existing row, so it is updated; otherwise a new

@@ -124,7 +124,7 @@ public partial class PurchaseOrderViewModel : ObservableObject
     {
         try
         {
-            var recent = await _orderApi.GetRecentAsync();
+            var recent = await _orderApi.GetRecentAsync(10);
             RecentOrders.Clear();
             foreach (var r in recent) RecentOrders.Add(r);
         }
@@ -158,7 +158,7 @@ public partial class PurchaseOrderViewModel : ObservableObject
                 return;
             }
 
-            var matches = await _productApi.SearchAsync(term, take: 200);
+            var matches = await _productApi.SearchAsync(term, maxResults: 200);
             SearchResults.Clear();
             foreach (var m in matches) SearchResults.Add(m);
             ShowSearchResults = SearchResults.Count > 0;

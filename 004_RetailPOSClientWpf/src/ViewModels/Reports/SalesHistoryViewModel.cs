@@ -180,13 +180,13 @@ namespace RetailPOS.Client.Wpf.ViewModels.Reports
                 CustomerName: invoice.CustomerName,
                 Lines: invoice.Lines.Select(l => new ReceiptLine(l.ProductName, l.Qty, l.UnitPrice, l.LineTotal, l.BatchNo, l.ExpiryDate)).ToList(),
                 SubTotal: invoice.SubTotal,
-                DiscountAmount: invoice.DiscountAmount,
-                TaxAmount: invoice.TaxAmount,
+                Discount: invoice.DiscountAmount,
+                Tax: invoice.TaxAmount,
                 NetTotal: invoice.NetTotal,
                 AmountPaid: invoice.AmountPaid,
-                ChangeGiven: invoice.ChangeGiven,
+                Change: invoice.ChangeGiven,
                 PaymentMode: invoice.PaymentMode,
-                InvoiceId: invoice.Id,
+                SalesInvoiceId: invoice.Id,
                 PaymentParts: invoice.PaymentParts?.Select(p => new ReceiptPaymentPart(p.Mode, p.Amount)).ToList());
 
             try

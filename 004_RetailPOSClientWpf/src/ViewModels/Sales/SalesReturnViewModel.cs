@@ -416,7 +416,7 @@ public partial class SalesReturnViewModel : ObservableObject
                 Notes,
                 Lines: lines.Select(l => new SalesReturnLineInputDto(
                     l.SalesInvoiceLineId, l.ReturnQty, l.Reason)).ToList(),
-                BankAccountId: BankChoice.IdFor(RefundMode));
+                MoneyAccountId: BankChoice.IdFor(RefundMode));
 
             var result = await _returnApi.CreateReturnAsync(request);
 

@@ -377,10 +377,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
 #endif
         if (_permissions.CanView(PermissionModule.PurchaseReturn))
             items.Add(Nav("PurchaseReturn", () => CreateInNewScope<ViewModels.Purchase.PurchaseReturnViewModel>()));
-#if SALES_SCREENS // issue 17 brings PurchaseOrderViewModel in
         if (_permissions.CanView(PermissionModule.PurchaseOrders))
             items.Add(Nav("PurchaseOrders", () => CreateInNewScope<ViewModels.Purchase.PurchaseOrderViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.SupplierPayments))
             items.Add(Nav("RecordSupplierPayment", () => CreateInNewScope<ViewModels.Suppliers.SupplierPaymentViewModel>()));
         return items;
@@ -389,19 +387,13 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     private List<NavItem> BuildStockChildren()
     {
         var items = new List<NavItem>();
-#if SALES_SCREENS // issue 17 brings StockAdjustmentViewModel in
         if (_permissions.CanView(PermissionModule.StockAdjustment)) items.Add(Nav("StockAdjustment", () => CreateInNewScope<ViewModels.Stock.StockAdjustmentViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.StockTransfer)) items.Add(Nav("StockTransfer", () => CreateInNewScope<ViewModels.Stock.StockTransferViewModel>()));
         // Needs both the optional unit context with Break Pack turned on and stock adjustment
         // rights.
-#if SALES_SCREENS // issue 17 brings BreakPackViewModel in
         if (_unitContext is { BreakPack: true } && _permissions.CanView(PermissionModule.StockAdjustment)) items.Add(Nav("BreakPack", () => CreateInNewScope<ViewModels.Stock.BreakPackViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.StockReports)) items.Add(Nav("StockReports", () => CreateInNewScope<ViewModels.Stock.StockReportsViewModel>()));
-#if SALES_SCREENS // issue 17 brings StockCountViewModel in
         if (_permissions.CanView(PermissionModule.StockCount)) items.Add(Nav("StockCount", () => CreateInNewScope<ViewModels.Stock.StockCountViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.StockReorder)) items.Add(Nav("StockReorder", () => CreateInNewScope<ViewModels.Stock.LowStockViewModel>()));
         return items;
     }
@@ -410,12 +402,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     {
         var items = new List<NavItem>();
         if (_permissions.CanView(PermissionModule.Products)) items.Add(Nav("ProductList", () => CreateInNewScope<ViewModels.Products.ProductListViewModel>()));
-#if SALES_SCREENS // issue 17 brings CategoryListViewModel in
         if (_permissions.CanView(PermissionModule.Categories)) items.Add(Nav("Categories", () => CreateInNewScope<ViewModels.Products.CategoryListViewModel>()));
-#endif
-#if SALES_SCREENS // issue 17 brings BrandListViewModel in
         if (_permissions.CanView(PermissionModule.Brands)) items.Add(Nav("Brands", () => CreateInNewScope<ViewModels.Products.BrandListViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.Units)) items.Add(Nav("Units", () => CreateInNewScope<ViewModels.Products.UnitListViewModel>()));
         if (_permissions.CanView(PermissionModule.TaxRates)) items.Add(Nav("TaxRates", () => CreateInNewScope<ViewModels.Products.TaxRateListViewModel>()));
 #if SALES_SCREENS // issue 17 brings these in (view models not written yet)
@@ -433,9 +421,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         if (_permissions.CanView(PermissionModule.Customers)) items.Add(Nav("CustomerList", () => CreateInNewScope<ViewModels.Customers.CustomerListViewModel>()));
         if (_permissions.CanView(PermissionModule.CustomerLedger)) items.Add(Nav("CustomerLedger", () => CreateInNewScope<ViewModels.Customers.CustomerLedgerViewModel>()));
         if (_permissions.CanView(PermissionModule.Receivables)) items.Add(Nav("Receivables", () => CreateInNewScope<ViewModels.Customers.ReceivablesViewModel>()));
-#if SALES_SCREENS // issue 17 brings CustomerPaymentViewModel in
         if (_permissions.CanView(PermissionModule.CustomerPayments)) items.Add(Nav("RecordCustomerPayment", () => CreateInNewScope<ViewModels.Customers.CustomerPaymentViewModel>()));
-#endif
         return items;
     }
 
@@ -494,9 +480,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         if (_permissions.CanView(PermissionModule.CustomerBilling)) items.Add(Nav("CustomerBilling", () => CreateInNewScope<ViewModels.Reports.BillingViewModel>()));
 #endif
         if (_permissions.CanView(PermissionModule.MonthlyReportPackage)) items.Add(Nav("MonthlyReportPackage", () => CreateInNewScope<ViewModels.Reports.MonthlyReportPackageViewModel>()));
-#if SALES_SCREENS // issue 17 brings SalesHistoryViewModel in
         if (_permissions.CanView(PermissionModule.SalesHistory)) items.Add(Nav("SalesHistory", () => CreateInNewScope<ViewModels.Reports.SalesHistoryViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.VoidedSales)) items.Add(Nav("VoidedSales", () => CreateInNewScope<ViewModels.Reports.VoidedSalesReportViewModel>()));
         // The VAT summary needs both Saudi Arabia as the country and the summary permission.
         if (_country.CurrentCountry == TaxCountry.SaudiArabia && _permissions.CanView(PermissionModule.ZatcaSummaryReport)) items.Add(Nav("VatSummary", () => CreateInNewScope<ViewModels.Reports.VatSummaryReportViewModel>()));
@@ -1171,10 +1155,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
 #endif
             if (_permissions.CanView(PermissionModule.TankerManagement))
                 fuelDistChildren.Add(new NavItem("Tankers & Drivers", "", () => CreateInNewScope<ViewModels.FuelDistribution.TankerManagementViewModel>()));
-#if SALES_SCREENS // issue 17 brings CustomerPaymentViewModel in
             if (_permissions.CanView(PermissionModule.CustomerPayments))
                 fuelDistChildren.Add(new NavItem("Station Receipts", "", () => CreateInNewScope<ViewModels.Customers.CustomerPaymentViewModel>()));
-#endif
             if (_permissions.CanView(PermissionModule.SupplierPayments))
                 fuelDistChildren.Add(new NavItem("Depot Payments", "", () => CreateInNewScope<ViewModels.Suppliers.SupplierPaymentViewModel>()));
             if (_permissions.CanView(PermissionModule.CustomerLedger))
@@ -1209,9 +1191,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
 #endif
                 medicalChildren.Add(new NavItem(_loc["Nav.Clinic.LabPanels"], "", () => CreateInNewScope<ViewModels.Clinic.LabPanelsViewModel>(), key: "ClinicLabPanels"));
             }
-#if SALES_SCREENS // issue 17 brings CustomerPaymentViewModel in
             if (_permissions.CanView(PermissionModule.CustomerPayments)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.PanelReceipts"], "", () => CreateInNewScope<ViewModels.Customers.CustomerPaymentViewModel>(), key: "ClinicPanelReceipts"));
-#endif
             if (_permissions.CanView(PermissionModule.CustomerLedger)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.PanelLedger"], "", () => CreateInNewScope<ViewModels.Customers.CustomerLedgerViewModel>(), key: "ClinicPanelLedger"));
             items.Add(new NavItem(_loc["Nav.MedicalClinic"], "", null, medicalChildren, key: "Medical Clinic"));
         }
@@ -1263,9 +1243,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
 #if SALES_SCREENS // issue 17 brings these in
         if (_permissions.CanView(PermissionModule.Quotations)) salesChildren.Add(Nav("Quotation", () => CreateInNewScope<ViewModels.Sales.QuotationViewModel>()));
 #endif
-#if SALES_SCREENS // issue 17 brings these in
         if (_permissions.CanView(PermissionModule.SalesReturn)) salesChildren.Add(Nav("SalesReturn", () => CreateInNewScope<ViewModels.Sales.SalesReturnViewModel>()));
-#endif
 #if SALES_SCREENS // issue 17 brings HoldOrdersViewModel in
         if (_permissions.CanView(PermissionModule.HoldOrders)) salesChildren.Add(Nav("HoldOrders", () => CreateInNewScope<ViewModels.Sales.HoldOrdersViewModel>()));
 #endif

@@ -231,7 +231,7 @@ public partial class BreakPackViewModel : ObservableObject
                 quantity,
                 ToUnit.UnitId,
                 string.IsNullOrWhiteSpace(Notes) ? null : Notes,
-                IntoProductId: IntoOtherProduct ? ToPicker.Selected?.Id : null),
+                ToProductId: IntoOtherProduct ? ToPicker.Selected?.Id : null),
                 _session.UserId ?? 1).ConfigureAwait(true);
 
             StatusMessage = $"Saved {result.DocNo}: {result.FromQty:0.##} {result.FromUnit} became {result.ToQty:0.######} {result.ToUnit}.";

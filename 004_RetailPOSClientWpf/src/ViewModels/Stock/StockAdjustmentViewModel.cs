@@ -148,7 +148,7 @@ public partial class StockAdjustmentViewModel : ObservableObject
 
         // The search runs only when no barcode matched, so text that is a valid barcode never
         // produces a result list.
-        var matches = await _productApi.SearchAsync(input, pageSize: 200);
+        var matches = await _productApi.SearchAsync(input, maxResults: 200);
         SearchResults.Clear();
         foreach (var p in matches) SearchResults.Add(p);
         ShowSearchResults = SearchResults.Count > 0;

@@ -140,7 +140,7 @@ public partial class StockCountViewModel : ObservableObject
         // barcode matches.
         if (byBarcode is not null) { await AddLineAsync(byBarcode.Id, byBarcode.Name); ScanInput = string.Empty; ShowSearchResults = false; return; }
 
-        var found = await _productApi.SearchAsync(text, pageSize: 200);
+        var found = await _productApi.SearchAsync(text, maxResults: 200);
         SearchResults.Clear();
         foreach (var product in found) SearchResults.Add(product);
         ShowSearchResults = SearchResults.Count > 0;

@@ -5995,6 +5995,9 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
                     b.Property<int?>("SalesInvoiceId")
                         .HasColumnType("int");
 
+                    b.Property<int?>("SalesmanUserId")
+                        .HasColumnType("int");
+
                     b.Property<int>("ShiftSessionId")
                         .HasColumnType("int");
 

@@ -4686,6 +4686,7 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
                     PhotoPath = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     SignaturePath = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     CouponCode = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    SalesmanUserId = table.Column<int>(type: "int", nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "datetime2", nullable: false),
                     CreatedByUserId = table.Column<int>(type: "int", nullable: true),
                     ModifiedAt = table.Column<DateTime>(type: "datetime2", nullable: true),

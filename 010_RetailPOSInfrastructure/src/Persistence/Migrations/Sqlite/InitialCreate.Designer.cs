@@ -5776,6 +5776,9 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
                     b.Property<int?>("SalesInvoiceId")
                         .HasColumnType("INTEGER");
 
+                    b.Property<int?>("SalesmanUserId")
+                        .HasColumnType("INTEGER");
+
                     b.Property<int>("ShiftSessionId")
                         .HasColumnType("INTEGER");
 

@@ -4686,6 +4686,7 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
                     PhotoPath = table.Column<string>(type: "TEXT", nullable: true),
                     SignaturePath = table.Column<string>(type: "TEXT", nullable: true),
                     CouponCode = table.Column<string>(type: "TEXT", nullable: true),
+                    SalesmanUserId = table.Column<int>(type: "INTEGER", nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
                     CreatedByUserId = table.Column<int>(type: "INTEGER", nullable: true),
                     ModifiedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
