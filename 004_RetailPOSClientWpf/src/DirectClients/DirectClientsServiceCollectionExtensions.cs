@@ -46,7 +46,9 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IVatReportApiClient, DirectVatReportApiClient>();
         services.AddScoped<IReportLibraryApiClient, DirectReportLibraryApiClient>();
         services.AddScoped<IReportStudioApiClient, DirectReportStudioApiClient>();
+#if REPORT_SERVICES // the billing service behind it comes in with issue 9; until then screens get no billing client
         services.AddScoped<IBillingApiClient, DirectBillingApiClient>();
+#endif
         services.AddScoped<ICurrencyApiClient, DirectCurrencyApiClient>();
         services.AddScoped<IProductApiClient, DirectProductApiClient>();
         services.AddScoped<IProductUnitApiClient, DirectProductUnitApiClient>();
