@@ -17,6 +17,7 @@ public static class SettingsModuleRegistration
         services.AddTransient<SyncApiKeysViewModel>();
 #endif
         services.AddTransient<ClientProfilesViewModel>();
+        services.AddTransient<NetworkSetupViewModel>();
         services.AddTransient<DatabaseUpgradeViewModel>();
         services.AddTransient<TechnicianToolsViewModel>();
 #if SETTINGS_SCREENS // issue 21 brings PrinterSettingsViewModel in

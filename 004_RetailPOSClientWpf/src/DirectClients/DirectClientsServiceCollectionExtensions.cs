@@ -73,6 +73,7 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IStockTransferApiClient, DirectStockTransferApiClient>();
         services.AddScoped<IStockReportApiClient, DirectStockReportApiClient>();
         services.AddScoped<IExpenseApiClient, DirectExpenseApiClient>();
+        services.AddScoped<ICashVoucherApiClient, DirectCashVoucherApiClient>();
         services.AddScoped<IAccountingApiClient, DirectAccountingApiClient>();
         services.AddScoped<IReportApiClient, DirectReportApiClient>();
         services.AddScoped<IFinancialReportApiClient, DirectFinancialReportApiClient>();
@@ -97,6 +98,10 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IDistributionApiClient, DirectDistributionApiClient>();
         services.AddScoped<IFuelDistributionApiClient, DirectFuelDistributionApiClient>();
         services.AddScoped<IControlledSubstanceApiClient, DirectControlledSubstanceApiClient>();
+        services.AddScoped<IPharmacyApiClient, DirectPharmacyApiClient>();
+        services.AddScoped<IClinicApiClient, DirectClinicApiClient>();
+        services.AddScoped<IClinicalApiClient, DirectClinicalApiClient>();
+        services.AddScoped<ILabApiClient, DirectLabApiClient>();
         services.AddScoped<IFuelStationApiClient, DirectFuelStationApiClient>();
         services.AddScoped<IPumpOperationsApiClient, DirectPumpOperationsApiClient>();
         services.AddScoped<IEmployeeApiClient, DirectEmployeeApiClient>();
