@@ -108,9 +108,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ICardChequeService, CardChequeService>();
         services.AddScoped<ICashVoucherService, CashVoucherService>();
         services.AddScoped<IPumpOperationsService, PumpOperationsService>();
-#if FUEL_SERVICES // issue 7: pump routine is not in the build yet
         services.AddScoped<IPumpRoutineService, PumpRoutineService>();
-#endif
         services.AddScoped<IDaySheetService, DaySheetService>();
         services.AddScoped<IEmployeeService, EmployeeService>();
 
@@ -165,12 +163,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<IInvoiceAmendService, InvoiceAmendService>();
         services.AddScoped<IVatReportService, VatReportService>();
         services.AddScoped<RetailPOS.Application.Services.IReportLibraryService, RetailPOS.Infrastructure.Services.Reports.ReportLibraryService>();
-#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<RetailPOS.Application.Services.IReportStudioService, RetailPOS.Infrastructure.Services.ReportStudio.ReportStudioService>();
-#endif
-#if REPORT_SERVICES // defined by issue 9, which brings these services in
         services.AddScoped<RetailPOS.Application.Services.IBillingService, Services.Billing.BillingService>();
-#endif
         services.AddScoped<ICurrencyService, CurrencyService>();
         // A second ITaxComplianceProvider registration. Resolving a single ITaxComplianceProvider
         // returns this last one, the ZATCA-backed service. Resolving

@@ -34,6 +34,17 @@ public class BillRowDto
     public BillRowType Type { get; set; }
     public string? Label { get; set; }
     public bool PageBreakBefore { get; set; }
+
+    /// <summary>A group row's caption: the row's <see cref="Label"/> under the name the billing engine gives it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? GroupText { get => Label; set => Label = value; }
+    /// <summary>The caption in the bill's second language; null when there is none.</summary>
+    public string? GroupText2 { get; set; }
+    /// <summary>The group keys from the outermost grouping down to this row's.</summary>
+    public object[]? GroupValues { get; set; }
+    /// <summary>A group row's column sums, already formatted: the row's <see cref="Text"/> under another name.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public List<string> Sums { get => Text; set => Text = value; }
 }
 
 /// <summary>

@@ -7,7 +7,7 @@ public enum BillAmountDue { ClosingBalance, PeriodCharges }
 /// Detail rows come from the data; Group, Subtotal and Total rows are built around them.
 /// </summary>
 public enum BillRowType { Detail, Group, Subtotal, Total }
-public enum BillColumnKind { Text, Date, Integer, Quantity, Price, Money, Percent }
+public enum BillColumnKind { Text, Date, Integer, Quantity, Price, Money, Percent, DateTime }
 public enum BillPaperSize { A4, A5, Letter, Legal }
 public enum BillOrientation { Auto, Portrait, Landscape }
 /// <summary>

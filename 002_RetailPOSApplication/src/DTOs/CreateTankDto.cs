@@ -13,4 +13,8 @@ public record CreateTankDto(
     decimal DeadStockLiters,
     decimal SafeStockLiters,
     bool IsActive,
-    decimal? WaterAlertMm = null);
+    decimal? WaterAlertMm = null,
+    // Tank setup's opening stock: liters in the tank on the date, at the cost per liter.
+    decimal? OpeningStockLiters = null,
+    DateTime? OpeningStockDate = null,
+    decimal? OpeningCostPerLiter = null);

@@ -7,4 +7,5 @@ namespace RetailPOS.Application.DTOs;
 public record CreditVehicleDto(
     int Id, int VehicleCode, int CustomerId, string CustomerName,
     string PlateNumber, string VehicleType, bool IsActive,
-    decimal? DailyLimitLiters = null, decimal? MonthlyLimitLiters = null, decimal? MonthlyLimitAmount = null);
+    decimal? DailyLimitLiters = null, decimal? MonthlyLimitLiters = null, decimal? MonthlyLimitAmount = null,
+    decimal? WeeklyLimitLiters = null, string? TagCode = null);

@@ -13,7 +13,9 @@ public record FleetRateDto(
     int? ProductId,
     string? ProductName,
     decimal DiscountPerLiter,
-    bool IsActive);
+    bool IsActive,
+    int? CreditVehicleId = null,
+    decimal? FixedPricePerLiter = null);
 
 /// <summary>Save a fleet discount row.</summary>
 public record SaveFleetRateDto(

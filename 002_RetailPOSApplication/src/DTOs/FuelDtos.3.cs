@@ -21,12 +21,14 @@ namespace RetailPOS.Application.DTOs
         int? CreditVehicleId,
         string? CreditVehiclePlateNumber,
         string? CreditCustomerName,
-        decimal? MeterRolloverAt = null);
+        decimal? MeterRolloverAt = null,
+        // Liters pumped for the meter test and put back in the tank; not sold.
+        decimal TestLiters = 0);
 
     /// <summary>
     /// CreditVehicleId is optional; null records the closing without a credit vehicle.
     /// </summary>
-    public record SaveClosingReadingDto(decimal ClosingReading, int? CreditVehicleId);
+    public record SaveClosingReadingDto(decimal ClosingReading, int? CreditVehicleId, decimal TestLiters = 0);
 
 #if LEGACY_DUPLICATE // repeats a type that stands elsewhere in this project
     /// <summary>

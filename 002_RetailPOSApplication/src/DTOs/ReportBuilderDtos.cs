@@ -20,7 +20,16 @@ public enum ReportColumnKind
     /// <summary>A reference number or code.</summary>
     Code,
     /// <summary>A finding's wording, which the print may replace by its value label.</summary>
-    Finding
+    Finding,
+    // The names the report studio maps from.
+    Number = Integer,
+    Duration = Finding + 1,
+    Boolean,
+    // The names the report runner uses for a column whose values are labels to translate.
+    Status = Finding,
+    Label = Finding,
+    // The daily sales report's name for a column of keys, shown translated.
+    Entity = Finding
 }
 
 /// <summary>What kind of value a filter takes.</summary>
@@ -47,7 +56,23 @@ public enum ReportFilterKind
     /// How many of the top rows to keep.
     /// </summary>
     TopN,
-    Brand
+    Brand,
+    // Names the report catalogues use: the date forms read the range, the day counts read Days.
+    Date = DateRange,
+    Period = DateRange,
+    FromTo = DateRange,
+    SingleSupplier = Supplier,
+    SingleProduct = Product,
+    DueWithin = Days,
+    DaysThreshold = Days,
+    RecencyDays = Days,
+    Branch = Brand + 1,
+    Search,
+    Driver,
+    Tanker,
+    Status,
+    ControlledSubstance,
+    ColdChain
 }
 
 /// <summary>Which statement a definition is built on — the accounting printouts rather than a query.</summary>

@@ -3,7 +3,7 @@ namespace RetailPOS.Application.DTOs;
 /// <summary>
 /// Ratio divides one summed field by another rather than folding a single column.
 /// </summary>
-public enum StudioAggregate { None, Sum, Avg, Min, Max, Count, CountDistinct, First, Last, Ratio }
+public enum StudioAggregate { None, Sum, Avg, Min, Max, Count, CountDistinct, First, Last, Ratio, Average = Avg }
 
 /// <summary>
 /// Row calculations run on each detail row; Summary ones run on totals after grouping.
@@ -13,11 +13,26 @@ public enum StudioCalcStage { Row, Summary }
 /// <summary>
 /// Hour, Weekday and MonthOfYear fold values from different days together, unlike Day to Year.
 /// </summary>
-public enum StudioDateBucket { None, Day, Week, Month, Quarter, Year, Hour, Weekday, MonthOfYear }
+public enum StudioDateBucket { None, Day, Week, Month, Quarter, Year, Hour, Weekday, MonthOfYear, DayOfWeek = Weekday, MonthNumber = MonthOfYear }
 
-public enum StudioFieldKind { Text, Code, Integer, Quantity, Money, Percent, Date, DateTime, Boolean }
+public enum StudioFieldKind
+{
+    Text, Code, Integer, Quantity, Money, Percent, Date, DateTime, Boolean,
+    // The names the studio engine and its sources use.
+    Number = Integer, Currency = Money, Pct = Percent, Time = DateTime, Bool = Boolean, Duration = Boolean + 1, Ratio, Category,
+    // The names the client's studio screens use for a field whose values are labels to translate.
+    Dimension = Category, Catalogue = Category, Grouping = Category
+}
 
-public enum StudioHighlightStyle { Red, Green, Amber, Blue, Bold, Grey }
+public enum StudioHighlightStyle
+{
+    Red, Green, Amber, Blue, Bold, Grey,
+    // The names the studio renderer and templates use.
+    NegativeRed = Red, PositiveGreen = Green, WarningYellow = Amber, Orange = Amber, Info = Blue, GroupHeader = Bold, Muted = Grey,
+    RedBold = Grey + 1,
+    // The names the client's studio grids use.
+    BandGray = Grey, Flag = Amber
+}
 
 public enum StudioLogic { And, Or }
 
@@ -44,7 +59,11 @@ public enum StudioOperator
     IsEmpty,
     IsNotEmpty,
     IsTrue,
-    IsFalse
+    IsFalse,
+    // The names the studio engine and templates use.
+    Equal = Equals, NotEqual = NotEquals, DoesNotContain = NotContains, IsBlank = IsEmpty, IsNotBlank = IsNotEmpty,
+    // The names the client's studio screens use.
+    In = InList, NotIn = NotInList, IsNull = IsEmpty, IsNotNull = IsNotEmpty, Outside = NotBetween
 }
 
 public enum StudioOrientation { Auto, Portrait, Landscape }
@@ -70,12 +89,26 @@ public enum StudioPeriodPreset
     LastNDays,
     AllTime,
     MonthToDate,
-    YearToDate
+    YearToDate,
+    // The names the studio templates use.
+    CustomDays = LastNDays,
+    NextMonths = YearToDate + 1
 }
 
-public enum StudioRowKind { Detail, GroupHeader, Subtotal, GrandTotal }
+public enum StudioRowKind { Detail, GroupHeader, Subtotal, GrandTotal, Total = GrandTotal, Divider,
+    // The names the client's studio grids use.
+    Band = GroupHeader, SubtotalRow = Subtotal, SubtotalColumn = Divider + 1 }
 
 /// <summary>
 /// Rank, RunningTotal and the Change options depend on row order, so they follow sorting.
 /// </summary>
-public enum StudioShowAs { Value, PercentOfTotal, PercentOfGroup, RunningTotal, Rank, ChangeFromPrevious, ChangePctFromPrevious }
+public enum StudioShowAs
+{
+    Value, PercentOfTotal, PercentOfGroup, RunningTotal, Rank, ChangeFromPrevious, ChangePctFromPrevious,
+    // The names the studio engine and its templates use.
+    Normal = Value, Amount = Value, PercentOfColumn = PercentOfTotal, PercentOfParent = PercentOfGroup, RankDescending = Rank,
+    DifferenceFromPrevious = ChangeFromPrevious, DifferenceFromPreviousPercent = ChangePctFromPrevious,
+    CumulativePercent = ChangePctFromPrevious + 1,
+    // The name the report pack uses for the plain value.
+    Total = Value
+}

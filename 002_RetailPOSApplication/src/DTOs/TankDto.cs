@@ -20,7 +20,9 @@ public record TankDto(
     decimal CurrentStockLiters,
     bool IsActive,
     // Water-level alert; null = not configured.
-    decimal? WaterAlertMm = null
+    decimal? WaterAlertMm = null,
+    // When the tank's opening stock was taken; null = none recorded.
+    DateTime? OpeningStockDate = null
 )
 {
     /// <summary>

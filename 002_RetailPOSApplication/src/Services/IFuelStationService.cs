@@ -229,4 +229,7 @@ public interface IFuelStationService
     Task<ShiftOperationalDto?> GetShiftOperationalAsync(int shiftSessionId, CancellationToken ct = default);
     Task<ShiftOperationalDto> SetShiftOperationalDateAsync(int shiftSessionId, DateTime operationalDate, int shiftNo, int shiftsPerDay, CancellationToken ct = default);
     Task<IReadOnlyList<PumpShiftDto>> GetPumpShiftsAsync(DateTime from, DateTime to, CancellationToken ct = default);
+    /// <summary>What a nozzle usually sells in a shift: the median litres of its last closed readings
+    /// before <paramref name="before"/>, other than on the given shift; 0 when it has no history.</summary>
+    Task<decimal> GetUsualLitersAsync(int nozzleId, int? exceptShiftSessionId, DateTime before, int shifts = 10, CancellationToken ct = default);
 }

@@ -36,7 +36,16 @@ public partial class FuelStationService : IFuelStationService
                 s.EntryTime,
                 s.SlipDate,
                 s.SlipNo,
-                s.IsEmergencyTransfer))
+                s.IsEmergencyTransfer,
+                s.SalesInvoiceId != null,
+                s.CreditVehicle.Customer!.Name,
+                s.ShiftSessionId,
+                null,
+                null,
+                s.ShiftSession!.Status == ShiftStatus.Open,
+                s.CreditVehicle.VehicleCode,
+                s.SalesmanUserId,
+                null))
             .ToListAsync(ct);
 
         // Totals are summed in memory over the same list, so they always match the rows returned;

@@ -808,7 +808,9 @@ public partial class FuelStationService : IFuelStationService
             .Take(filter.Max > 0 ? filter.Max : 500)
             .Select(s => new NozzleCreditSaleDto(s.Id, s.ProductId, s.Product!.Name, s.CreditVehicleId,
                 s.CreditVehicle!.PlateNumber, s.LitersSold, s.UnitPrice, s.Amount, s.EntryTime,
-                s.SlipDate, s.SlipNo, s.IsEmergencyTransfer))
+                s.SlipDate, s.SlipNo, s.IsEmergencyTransfer, s.SalesInvoiceId != null, s.CreditVehicle.Customer!.Name,
+                s.ShiftSessionId, null, null, s.ShiftSession!.Status == ShiftStatus.Open, s.CreditVehicle.VehicleCode,
+                s.SalesmanUserId, null))
             .ToListAsync(ct);
     }
 

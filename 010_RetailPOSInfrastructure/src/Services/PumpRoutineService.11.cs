@@ -100,11 +100,27 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     /// <summary>The depreciation schedules of the fixed assets as of a date - every asset entry with an
     /// amount above 0, oldest first.</summary>
-    public async Task<IReadOnlyList<AssetDepreciationDto>> AssetSchedulesAsync(DateTime asOf, CancellationToken ct)
+    public async Task<IReadOnlyList<AssetDepreciationDto>> GetAssetDepreciationAsync(DateTime asOf, CancellationToken ct)
     {
         var assets = await _db.StationRegisterEntries.AsNoTracking()
             .Where(e => e.Kind == "Asset" && e.Amount > 0)
             .OrderBy(e => e.EntryDate).ToListAsync(ct);
         return assets.Select(asset => AssetSchedule.Depreciation(asset, asOf)).ToList();
+    }
+
+    /// <summary>Straight-line depreciation of an asset register entry: Amount is the cost, Quantity
+    /// the life in years (5 when unset), RefNo the tag; whole months from purchase to asOf count.</summary>
+    private static class AssetSchedule
+    {
+        public static AssetDepreciationDto Depreciation(StationRegisterEntry a, DateTime asOf)
+        {
+            var life = a.Quantity > 0 ? a.Quantity : 5;
+            var monthly = Math.Round(a.Amount / (life * 12), 2);
+            var months = Math.Max(0, (asOf.Year - a.EntryDate.Year) * 12 + asOf.Month - a.EntryDate.Month);
+            // Capped at cost, so the rounded monthly charge never takes the book value below zero.
+            var charged = Math.Min(a.Amount, monthly * months);
+            return new AssetDepreciationDto(a.Id, a.Title, a.RefNo ?? "", a.EntryDate, a.Amount, life, monthly,
+                charged, a.Amount - charged);
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace RetailPOS.Infrastructure.Services;
 public partial class PumpRoutineService : IPumpRoutineService
 {
     /// <summary>Cash MC32 §22.11 — running balance at <paramref name="asOf"/>.</summary>
-    public async Task<decimal> GetAccountBalanceAsync(
+    public async Task<decimal> GetBookBalanceAsync(
         int accountId, DateTime asOf, bool clearedOnly = false, CancellationToken ct = default)
     {
         // Exclusive bound at the next midnight, so an asOf of 15:00 still counts entries later
@@ -26,7 +26,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     }
 
     /// <summary>Cash MC32 §22.11 — bank statement lines for the period, each with its cleared date.</summary>
-    public async Task<IReadOnlyList<BankLineDto>> GetBankReconciliationAsync(
+    public async Task<IReadOnlyList<BankLineDto>> GetBankLinesAsync(
         int accountId, DateTime from, DateTime to, CancellationToken ct = default)
     {
         // Both dates are whole days, and to becomes exclusive at the following midnight.
@@ -54,7 +54,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         // Lines with no clearing row get a null cleared date.
         return candidates.Select(l => new BankLineDto(
-            l.Id, l.EntryDate, l.VoucherNo, l.Description ?? "", l.DebitAmount, l.CreditAmount,
+            l.Id, l.EntryDate, l.VoucherNo, l.Description ?? "", l.DebitAmount, l.CreditAmount, cleared.ContainsKey(l.Id),
             cleared.TryGetValue(l.Id, out var on) ? on : null)).ToList();
     }
 }

@@ -14,6 +14,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// </summary>
 public partial class PumpRoutineService : IPumpRoutineService
 {
+#if LEGACY_DUPLICATE // other version (CctvSetting, no date range); PumpRoutineService.GetCctvChecksAsync.cs is built
     public async Task<IReadOnlyList<CctvCheckDto>> GetCctvChecksAsync(CancellationToken ct = default)
     {
         var raw = await _settings.GetValueAsync(CctvSetting, ct) ?? "";
@@ -44,6 +45,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // OrderBy is stable, so lines sharing an order keep their order in the setting.
         return checks.OrderBy(c => c.Order).ToList();
     }
+#endif
 
     public async Task<IReadOnlyList<ComboRuleDto>> GetComboRulesAsync(CancellationToken ct = default)
     {
@@ -114,6 +116,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                             ?? g.First().Customer ?? "Unknown Driver",
                         g.First().Plate,
                         g.First().Customer,
+                        g.Count(),
                         g.Sum(x => x.LitersSold),
                         g.Sum(x => x.Amount)))
                      .OrderBy(d => d.DriverName)

@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<IReadOnlyList<PumpDaySummaryDto>> SummaryAsync(DateTime from, DateTime to, CancellationToken ct = default)
+    public async Task<IReadOnlyList<PumpDaySummaryDto>> GetDaySummariesAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
         // A reversed range is swapped rather than rejected.
         if (to.Date < from.Date) (from, to) = (to, from);
@@ -50,7 +50,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         for (var day = from.Date; day <= to.Date; day = day.AddDays(1))
         {
             var daySessions = sessions
-                .Where(s => PumpBusinessDay.Day(s.OpenedAt, hour) == day).ToList();
+                .Where(s => PumpBusinessDay.Of(s.OpenedAt, hour) == day).ToList();
             var dayIds = daySessions.Select(s => s.Id).ToHashSet();
             var dayReadings = readings.Where(r => dayIds.Contains(r.ShiftSessionId)).ToList();
             var approval = approvals.FirstOrDefault(a => a.BusinessDay == day);

@@ -8,6 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
+#if LEGACY_DUPLICATE // other version (UnitOfSales, per-product rows); PumpRoutineService.17.cs builds the day summaries
     public async Task<IReadOnlyList<PumpDaySummaryDto>> GetDailySummaryAsync(DateTime from, DateTime to, CancellationToken ct)
     {
         // Grouping by date and product happens after loading.
@@ -34,6 +35,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                 g.Count()))
             .ToList();
     }
+#endif
 
     public async Task<IReadOnlyList<DeliveryQualityDto>> GetDeliveryQualityAsync(DateTime from, DateTime to, string? search, CancellationToken ct)
     {
@@ -89,7 +91,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }).ToList();
     }
 
-    public async Task<IReadOnlyList<DueItemDto>> GetEquipmentDueAsync(int withinDays, CancellationToken ct)
+    public async Task<IReadOnlyList<DueItemDto>> GetDueItemsAsync(int withinDays, CancellationToken ct)
     {
         var horizon = DateTime.Today.AddDays(withinDays);
         var due = new List<DueItemDto>();
@@ -127,6 +129,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return due.OrderBy(i => i.DueDate).ToList();
     }
 
+#if LEGACY_DUPLICATE // other version (ExpenseBudgets table); PumpRoutineService.19.cs builds the budget sheet
     public async Task<IReadOnlyList<ExpenseBudgetDto>> GetBudgetsAsync(int year, int month, CancellationToken ct)
     {
         var cats = await _db.ExpenseCategories.AsNoTracking().Where(c => c.IsActive).OrderBy(c => c.SortOrder).ToListAsync(ct);
@@ -144,4 +147,5 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         return list;
     }
+#endif
 }

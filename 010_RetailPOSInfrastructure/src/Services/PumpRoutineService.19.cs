@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<IReadOnlyList<ExpenseBudgetDto>> GetExpenseBudgetSummaryAsync(int year, int month, CancellationToken ct = default)
+    public async Task<IReadOnlyList<ExpenseBudgetDto>> GetExpenseBudgetAsync(int year, int month, CancellationToken ct = default)
     {
         var start = new DateTime(year, month, 1);
         // Half-open month range; AddMonths rolls December into January of the next year.
@@ -54,6 +54,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // First observed pump price / employee deduction / settlement company per
     // (pump, shift) for the date range, read in bulk.
+#if LEGACY_DUPLICATE // other version (FuelPriceHistories, ShiftPumpReadings, settlements); PumpRoutineService.20.cs builds the margins
     public async Task<IReadOnlyList<FuelMarginDto>> GetFuelMarginAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
         var history = await _db.FuelPriceHistories.AsNoTracking()
@@ -162,4 +163,5 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         return result;
     }
+#endif
 }

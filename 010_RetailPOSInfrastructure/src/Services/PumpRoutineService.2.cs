@@ -57,6 +57,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     public async Task<PumpDaySummaryDto> GetDaySummaryAsync(DateTime day, CancellationToken ct = default)
         => (await GetDaySummariesAsync(day, day, ct)).Single();
 
+#if LEGACY_DUPLICATE // other version (Shifts, FuelCreditSales, FuelSlips); PumpRoutineService.17.cs builds the day summaries
     /// <summary>Day summaries for a range of days, oldest first - one batch of queries, for the month compliance pack.</summary>
     public async Task<IReadOnlyList<PumpDaySummaryDto>> GetDaySummariesAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
@@ -137,6 +138,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                 cashBreakdown, creditBreakdown);
         }).ToList();
     }
+#endif
 
     /// <summary>Signs a fully settled day off - one sign-off per day.</summary>
     public async Task ApproveDayAsync(DateTime day, int userId, string? notes, CancellationToken ct = default)
@@ -175,6 +177,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- due items -------------------------------------------------------
 
+#if LEGACY_DUPLICATE // other version (register Item/Machine/Vendor fields); PumpRoutineService.18.cs is built
     /// <summary>Licences, inspections and service that are due - or already overdue - on the dashboard.</summary>
     public async Task<IReadOnlyList<DueItemDto>> GetDueItemsAsync(int withinDays, CancellationToken ct = default)
     {
@@ -213,6 +216,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // Overdue items have a negative DaysAway and come first.
         return list.OrderBy(d => d.DaysAway).ThenBy(d => d.Title).ToList();
     }
+#endif
 
     // ---- daily safety checklist ------------------------------------------
 
@@ -276,6 +280,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- generator fuel (diesel drawn out, not fuel bought) --------------
 
+#if LEGACY_DUPLICATE // other version (InventoryTransactions, FuelMachines); PumpRoutineService.23.cs is built
     /// <summary>The diesel used by the generator each month of a year - issued from the tank.</summary>
     public async Task<IReadOnlyList<GeneratorMonthDto>> GetGeneratorSummaryAsync(int year, CancellationToken ct = default)
     {
@@ -309,6 +314,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // with a zero amount are dropped.
         return issues.Concat(servicing.Where(s => s.Amount > 0).Select(s => new GeneratorMonthDto(s.Month, 0, s.Amount, 0, "Servicing"))).ToList();
     }
+#endif
 
     // ---- nozzle down-days (history) --------------------------------------
 
@@ -337,6 +343,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- fixed assets (schedule + month-end entry) -----------------------
 
+#if LEGACY_DUPLICATE // other version (Assets table); PumpRoutineService.11.cs reads the asset register entries
     /// <summary>The fixed-asset register - cost, life and the depreciation divided over it.</summary>
     public async Task<IReadOnlyList<AssetDepreciationDto>> GetAssetDepreciationAsync(DateTime asOf, CancellationToken ct = default)
     {
@@ -359,6 +366,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             return new AssetDepreciationDto(a.Id, a.Name, a.Sku, a.Cost, a.PurchaseDate, a.DepartmentId, a.CostKind, a.UsefulLifeMonths, monthly, book, a.Declassified, marker > 0);
         }).ToList();
     }
+#endif
 
     /// <summary>Posts the month's equipment depreciation - Dr Depreciation expense (5400), Cr Accumulated (1590).</summary>
     /// <returns>1 when the entry is posted, or 0 when there is nothing to depreciate.</returns>
@@ -386,7 +394,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         var expense = await _db.GetSystemAccountAsync("5400", ct);
         var accDep = await _db.GetSystemAccountAsync("1590", ct);
         // One entry holds a single debit and a single credit for the whole total.
-        _db.JournalEntries.Add(new JournalEntry { VoucherNo = voucher, VoucherType = VoucherType.Depreciation, EntryDate = monthEnd, ReferenceNo = voucher, Description = $"Depreciation {monthEnd:MMM yyyy}",
+        _db.JournalEntries.Add(new JournalEntry { VoucherNo = voucher, VoucherType = VoucherType.Journal, EntryDate = monthEnd, ReferenceNo = voucher, Description = $"Depreciation {monthEnd:MMM yyyy}",
             Lines = [ new JournalEntryLine { AccountId = expense.Id, DebitAmount = total }, new JournalEntryLine { AccountId = accDep.Id, CreditAmount = total } ] });
         await _db.SaveChangesAsync(ct);
         return 1;
@@ -454,14 +462,13 @@ public partial class PumpRoutineService : IPumpRoutineService
         decimal today = balance;
         // Starts at the first of the current month.
         DateTime cursor = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-        // Charges (NozzleCreditSale joins on Amount) and settlements (SalesReceipt, CreditAmount),
-        // netted per month - both derived, never posted as ledger rows.
+        // Charges (credit slips) and settlements (customer receipts), netted per month.
         var charges = await _db.NozzleCreditSales.AsNoTracking()
             .Where(s => s.CreditVehicle!.CustomerId == customerId)
-            .Select(s => new { s.SoldAt, s.Amount }).ToListAsync(ct);
-        var payments = await _db.JournalEntryLines.AsNoTracking()
-            .Where(l => l.AccountId == -customerId && l.VoucherType == VoucherType.SalesReceipt && l.SourceId != null)
-            .Select(l => new { l.Entry.EntryDate, l.CreditAmount }).ToListAsync(ct);
+            .Select(s => new { SoldAt = s.SlipDate, s.Amount }).ToListAsync(ct);
+        var payments = await _db.CustomerPayments.AsNoTracking()
+            .Where(p => p.CustomerId == customerId)
+            .Select(p => new { EntryDate = p.PaymentDate, CreditAmount = p.Amount }).ToListAsync(ct);
         // Sales and receipts are netted into one row per calendar month.
         var monthly = charges.GroupBy(s => new DateTime(s.SoldAt.Year, s.SoldAt.Month, 1)).Select(g => new
         {

@@ -14,7 +14,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// cost from the inventory cost ledger (sales and sales returns), gross margin,
     /// and margin per unit sold.
     /// </summary>
-    public async Task<IReadOnlyList<FuelMarginDto>> GetMonthlyFuelMarginAsync(
+    public async Task<IReadOnlyList<FuelMarginDto>> GetFuelMarginAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {
         // The range is widened to whole months, with an exclusive end. For example, 15 Mar to 3
@@ -31,7 +31,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         var lines = await _db.SalesInvoiceLines.AsNoTracking()
             .Where(l => fuelIds.Contains(l.ProductId)
-                && l.SalesInvoice.Status == TransactionStatus.Posted
+                && l.SalesInvoice.Status == SalesInvoiceStatus.Posted
                 && l.SalesInvoice.InvoiceDate >= start
                 && l.SalesInvoice.InvoiceDate < end)
             .Select(l => new
@@ -47,7 +47,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         var cogsLines = await _db.StockLedgerEntries.AsNoTracking()
             .Where(e => fuelIds.Contains(e.ProductId)
                 && e.TransactionDate >= start && e.TransactionDate < end
-                && (e.ReferenceType == StockRefType.SalesInvoice || e.ReferenceType == StockRefType.SalesReturn))
+                && (e.ReferenceType == StockReferenceType.SalesInvoice || e.ReferenceType == StockReferenceType.SaleReturn))
             .Select(e => new
             {
                 e.ProductId,
@@ -83,11 +83,11 @@ public partial class PumpRoutineService : IPumpRoutineService
                     Year: m.Year,
                     Month: m.Month,
                     ProductName: names.GetValueOrDefault(id, "?"),
-                    Qty: qty,
-                    Revenue: revenue,
-                    Cogs: cogs,
-                    GrossMargin: margin,
-                    MarginPct: qty > 0 ? Math.Round(margin / qty, 2) : 0));
+                    Liters: qty,
+                    Sales: revenue,
+                    Cost: cogs,
+                    Margin: margin,
+                    MarginPerLiter: qty > 0 ? Math.Round(margin / qty, 2) : 0));
             }
         }
 

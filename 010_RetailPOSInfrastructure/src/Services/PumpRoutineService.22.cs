@@ -41,7 +41,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             // Sales and production entries reduce stock, so their sum is negated to give liters
             // consumed over the 14 days; other movement types are ignored.
             var consumed14 = -(await _db.StockLedgerEntries.AsNoTracking().Where(e => e.ProductId == p.ProductId && e.WarehouseId == p.WarehouseId
-                    && e.TransactionDate >= since && (e.ReferenceType == ReferenceType.SaleInvoice || e.ReferenceType == ReferenceType.RecipeProduction))
+                    && e.TransactionDate >= since && (e.ReferenceType == StockReferenceType.SaleInvoice || e.ReferenceType == StockReferenceType.ProductionConsumption))
                 .SumAsync(e => (decimal?)e.QuantityChangeBaseUnit, ct) ?? 0m);
             var dailyUse = Math.Round(Math.Max(consumed14, 0m) / 14m, 2);
             // Only stock above the safety level counts: 10,000 L with 2,000 safe at 800 L/day

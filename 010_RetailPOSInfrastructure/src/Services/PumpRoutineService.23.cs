@@ -19,9 +19,9 @@ public partial class PumpRoutineService : IPumpRoutineService
         var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-(Math.Clamp(months, 1, 36) - 1));
         var rows = await _db.StockLedgerEntries.AsNoTracking()
             .Where(e => fuel.Contains(e.ProductId) && e.TransactionDate >= start
-                        && (e.ReferenceType == StockReferenceType.StockAdjustment
-                            || e.ReferenceType == StockReferenceType.OpeningStock
-                            || e.ReferenceType == StockReferenceType.NozzleAdjustment))
+                        && (e.ReferenceType == StockReferenceType.DipVariance
+                            || e.ReferenceType == StockReferenceType.SaleInvoice
+                            || e.ReferenceType == StockReferenceType.NozzleTestLoss))
             .Select(e => new
             {
                 e.ProductId,
@@ -39,19 +39,17 @@ public partial class PumpRoutineService : IPumpRoutineService
             .OrderBy(g => g.Key.Year).ThenBy(g => g.Key.Month)
             .Select(g =>
             {
-                decimal gain = g.Where(r => r.ReferenceType == StockReferenceType.StockAdjustment).Sum(r => r.QuantityChangeBaseUnit);
-                decimal opening = g.Where(r => r.ReferenceType == StockReferenceType.OpeningStock).Sum(r => r.QuantityChangeBaseUnit);
-                decimal nozzle = g.Where(r => r.ReferenceType == StockReferenceType.NozzleAdjustment).Sum(r => r.QuantityChangeBaseUnit);
-                // The label uses the current culture with a two-digit year, e.g. 2005 gives "05".
-                // A product missing from names shows as "?".
-                return new GainLossMonthDto(
-                    $"{CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedMonthName(g.Key.Month)}'{g.Key.Year % 100:00}",
-                    names.GetValueOrDefault(g.Key.ProductId, "?"), g.Key.Month, g.Key.Year, gain, opening, nozzle);
+                decimal gain = g.Where(r => r.ReferenceType == StockReferenceType.DipVariance).Sum(r => r.QuantityChangeBaseUnit);
+                decimal sold = -g.Where(r => r.ReferenceType == StockReferenceType.SaleInvoice).Sum(r => r.QuantityChangeBaseUnit);
+                decimal nozzle = g.Where(r => r.ReferenceType == StockReferenceType.NozzleTestLoss).Sum(r => r.QuantityChangeBaseUnit);
+                // A product missing from names shows as "?". The percent is of the litres sold.
+                return new GainLossMonthDto(g.Key.Year, g.Key.Month, names.GetValueOrDefault(g.Key.ProductId, "?"),
+                    sold, gain + nozzle, sold > 0 ? Math.Round((gain + nozzle) / sold * 100, 2) : 0);
             }).ToList();
     }
 
     // ---------------- Generator: fuel taken + paid, by month, per year ----------------
-    public async Task<IReadOnlyList<GeneratorMonthDto>> GetGeneratorMonthlyAsync(int year, CancellationToken ct)
+    public async Task<IReadOnlyList<GeneratorMonthDto>> GetGeneratorSummaryAsync(int year, CancellationToken ct)
     {
         var start = new DateTime(year, 1, 1);
         // The half-open range keeps all of 31 December but excludes midnight on 1 January of the
@@ -59,10 +57,14 @@ public partial class PumpRoutineService : IPumpRoutineService
         var rows = await _db.StationRegisterEntries.AsNoTracking()
             .Where(e => e.Kind == "Generator" && e.EntryDate >= start && e.EntryDate < start.AddYears(1))
             .Select(e => new { Month = e.EntryDate.Month, e.Quantity, e.Amount }).ToListAsync(ct);
+        // The register's quantity is the hours run; the diesel is the own-use fuel issued to the generator.
+        var diesel = await _db.FuelOwnUses.AsNoTracking()
+            .Where(u => u.IssuedTo.Contains("Generator") && u.IssuedAt >= start && u.IssuedAt < start.AddYears(1))
+            .Select(u => new { u.IssuedAt.Month, u.Liters }).ToListAsync(ct);
         // Months with no entries are omitted, not shown as zero.
         return rows.GroupBy(r => r.Month).OrderBy(g => g.Key)
-            .Select(g => new GeneratorMonthDto(
-                CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedMonthName(g.Key), g.Key,
-                g.Sum(r => r.Quantity), g.Sum(r => r.Amount))).ToList();
+            .Select(g => (g, hours: g.Sum(r => r.Quantity), liters: diesel.Where(d => d.Month == g.Key).Sum(d => d.Liters)))
+            .Select(x => new GeneratorMonthDto(year, x.g.Key, x.hours, x.liters,
+                x.hours > 0 ? Math.Round(x.liters / x.hours, 2) : 0, x.g.Count())).ToList();
     }
 }

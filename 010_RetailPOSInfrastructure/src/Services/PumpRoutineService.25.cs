@@ -36,11 +36,11 @@ public partial class PumpRoutineService : IPumpRoutineService
                 // Each hour sums across every day in the range.
                 var amt = times.Where(t => t.SoldAt.Hour == h).Sum(t => t.Amount);
                 // A zero total gives 0; 250 of 1000 gives 25.
-                return new HourlySalesDto { Hour = h, Amount = amt, PercentOfTotal = total > 0 ? amt / total * 100 : 0 };
+                return new HourlySalesDto(h, times.Count(t => t.SoldAt.Hour == h), amt, total > 0 ? amt / total * 100 : 0);
             }).ToList();
     }
 
-    public async Task<decimal?> GetLatestPurchaseCostAsync(int productId, CancellationToken ct)
+    public async Task<decimal?> GetLastFuelCostAsync(int productId, CancellationToken ct)
     {
         // Newest invoice date wins, then highest line Id; null when no invoice has a
         // confirmed-cost receipt.

@@ -44,7 +44,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                              && e.WarehouseId == t.WarehouseId
                              && e.TransactionDate > a.DipDate
                              && e.TransactionDate <= b.DipDate
-                             && e.ReferenceType != StockReferenceType.TankLeak)
+                             && e.ReferenceType != StockReferenceType.DipVariance)
                     .AnyAsync(ct);
 
                 // Shift activity on nozzles of this tank in the window

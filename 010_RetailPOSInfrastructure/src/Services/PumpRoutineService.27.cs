@@ -64,10 +64,10 @@ public partial class PumpRoutineService : IPumpRoutineService
                     : 0m;
                 result.Add(new LitersByMonthDto(
                     Month:                 m,
-                    FuelProductName:       names.GetValueOrDefault(id, "?"),
-                    CumulativeLiters:      sales,
-                    PrevYearCumulative:    prevYear,
-                    PercentChangeVsPrevYear: pct));
+                    ProductName:           names.GetValueOrDefault(id, "?"),
+                    ThisYear:              sales,
+                    LastYear:              prevYear,
+                    ChangePct:             pct));
             }
         }
         return result;

@@ -8,6 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
+#if LEGACY_DUPLICATE // other version (StockMovements, DepotTanks, MonthlyReturnDto of other fields); the stock-ledger version below is built
     public async Task<IReadOnlyList<MonthlyReturnDto>> GetMonthlyReturnAsync(
         int year, int month, CancellationToken ct = default)
     {
@@ -91,6 +92,49 @@ public partial class PumpRoutineService : IPumpRoutineService
                 ? 0m
                 : Math.Round((meter - tank) / movements.Sum(m => m.Quantity) * 100m, 2)) };
     }
+#endif
+
+    /// <summary>
+    /// The month's stock return per fuel product, from the stock ledger: opening, received, sold,
+    /// own use, gain/loss (dip variances and test losses), other movements and closing litres, with
+    /// the month's fuel sales value and the tax inside it (line totals include tax).
+    /// </summary>
+    public async Task<IReadOnlyList<MonthlyReturnDto>> GetMonthlyReturnAsync(int year, int month, CancellationToken ct = default)
+    {
+        var start = new DateTime(year, month, 1);
+        var end = start.AddMonths(1);
+        var fuel = await FuelIdsAsync(ct);
+        var moves = await _db.StockLedgerEntries.AsNoTracking()
+            .Where(e => fuel.Contains(e.ProductId) && e.TransactionDate < end)
+            .Select(e => new { e.ProductId, e.TransactionDate, e.ReferenceType, e.QuantityChangeBaseUnit })
+            .ToListAsync(ct);
+        var lines = await _db.SalesInvoiceLines.AsNoTracking()
+            .Where(l => fuel.Contains(l.ProductId) && l.SalesInvoice!.Status == SalesInvoiceStatus.Completed
+                && l.SalesInvoice.InvoiceDate >= start && l.SalesInvoice.InvoiceDate < end)
+            .Select(l => new { l.ProductId, l.LineTotal, l.TaxPct })
+            .ToListAsync(ct);
+        var names = await _db.Products.AsNoTracking().Where(p => fuel.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
+
+        return fuel.Select(id =>
+        {
+            var m = moves.Where(e => e.ProductId == id && e.TransactionDate >= start).ToList();
+            decimal Sum(params StockReferenceType[] kinds) =>
+                m.Where(e => kinds.Contains(e.ReferenceType)).Sum(e => e.QuantityChangeBaseUnit);
+            var opening = moves.Where(e => e.ProductId == id && e.TransactionDate < start).Sum(e => e.QuantityChangeBaseUnit);
+            var received = Sum(StockReferenceType.PurchaseInvoice, StockReferenceType.TankReceipt, StockReferenceType.PurchaseReturn, StockReferenceType.PurchaseVoid);
+            var sold = -Sum(StockReferenceType.SaleInvoice, StockReferenceType.SaleReturn, StockReferenceType.SaleVoid);
+            var ownUse = -Sum(StockReferenceType.FuelOwnUse);
+            var gainLoss = Sum(StockReferenceType.DipVariance, StockReferenceType.NozzleTestLoss);
+            var closing = opening + m.Sum(e => e.QuantityChangeBaseUnit);
+            var other = closing - opening - received + sold + ownUse - gainLoss;
+            var pl = lines.Where(l => l.ProductId == id).ToList();
+            var value = pl.Sum(l => l.LineTotal);
+            var tax = Math.Round(pl.Sum(l => l.TaxPct > 0 ? l.LineTotal - l.LineTotal / (1m + l.TaxPct / 100m) : 0m), 2);
+            return new MonthlyReturnDto(names.GetValueOrDefault(id, "?"), opening, received, sold, ownUse, gainLoss,
+                other, closing, value, tax);
+        }).OrderBy(r => r.ProductName).ToList();
+    }
 
     /// <summary>
     /// Both ends are whole days, and every entry on the "to" date is included.
@@ -154,48 +198,46 @@ public partial class PumpRoutineService : IPumpRoutineService
             result.Add(new NozzleDowntimeDto(
                 PumpId: g.Key,
                 PumpName: pumpName,
-                DownEvents: g.Count(),
-                TotalDownHours: totalDownHrs,
-                AvgRatePerHourLiters: ratePerHour,
-                LostSalesEstimate: Math.Round(ratePerHour * totalDownHrs, 1),
-                LostSalesCashEstimate: Math.Round(ratePerHour * totalDownHrs * avgPrice, 2)));
+                Times: g.Count(),
+                Hours: totalDownHrs,
+                LitersPerHourUsual: ratePerHour,
+                LostLitersEstimate: Math.Round(ratePerHour * totalDownHrs, 1),
+                LostSalesEstimate: Math.Round(ratePerHour * totalDownHrs * avgPrice, 2)));
         }
 
         // The pumps with the most lost liters come first.
-        return result.OrderByDescending(r => r.LostSalesEstimate).ToList();
+        return result.OrderByDescending(r => r.LostLitersEstimate).ToList();
     }
 
     public async Task<IReadOnlyList<NozzleShareDto>> GetNozzleShareAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {
-        var allows = _db.PumpNozzles.AsNoTracking()
-            .Where(p => p.DateCreated >= from && p.DateCreated <= to);
-
-        var list = await allows
-            .Where(p => p.Nozzle != null)
-            .Select(p => new
+        // Closed readings of shifts opened in the range: each nozzle's litres after test litres.
+        var end = to.Date.AddDays(1);
+        var list = (await _db.NozzleShiftReadings.AsNoTracking()
+            .Where(r => r.ClosingReading != null && r.ShiftSession!.OpenedAt >= from.Date && r.ShiftSession.OpenedAt < end)
+            .Select(r => new
             {
-                PumpName = p.Nozzle!.Pump!.Name,
-                ProductName = p.Nozzle!.Product!.Name,
-                p.Quantity,
-                Price = p.Nozzle!.Product!.SellingPrice
+                PumpName = r.Nozzle!.Pump!.Name + " / " + r.Nozzle.NozzleNumber,
+                ProductName = r.Nozzle.Tank!.Product!.Name,
+                Quantity = r.ClosingReading!.Value - r.OpeningReading - r.TestLiters
             })
-            .ToListAsync(ct);
+            .ToListAsync(ct));
 
         var total = list.Sum(t => t.Quantity);
-        // Rows are grouped per pump and product pair. SharePct is that pair's part of all liters,
+        // Rows are grouped per nozzle and product pair. Percent is that pair's part of all liters,
         // and it is 0 when no liters were sold.
         return list.GroupBy(t => t.PumpName + "|" + t.ProductName)
             .Select(grp => new NozzleShareDto(
-                PumpName: grp.Key.Split('|')[0],
+                NozzleName: grp.Key.Split('|')[0],
                 ProductName: grp.Key.Split('|')[1],
                 Liters: grp.Sum(t => t.Quantity),
-                RevenueCash: grp.Sum(t => t.Quantity * t.Price),
-                SharePct: total == 0 ? 0 : Math.Round(grp.Sum(t => t.Quantity) / total * 100m, 2)))
+                Percent: total == 0 ? 0 : Math.Round(grp.Sum(t => t.Quantity) / total * 100m, 2)))
             .OrderByDescending(r => r.Liters)
             .ToList();
     }
 
+#if LEGACY_DUPLICATE // other version (MonthEndCheckDto of other fields); PumpRoutineService.28.cs is built
     public async Task<IReadOnlyList<MonthEndCheckDto>> GetMonthEndChecksAsync(
         int year, int month, CancellationToken ct = default)
     {
@@ -223,4 +265,5 @@ public partial class PumpRoutineService : IPumpRoutineService
                 "Run /api/stationregister/summary?from=..&to=.."),
         };
     }
+#endif
 }

@@ -235,7 +235,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             // money account and credited to the coupon liability.
             decimal total = dto.Value * dto.Count;
             var money = await _db.ResolveMoneyAccountAsync(
-                dto.PaymentMode.ParsePaymentMode(), dto.MoneyAccountId,
+                DbContextMoneyAccountExtensions.ParsePaymentMode(dto.PaymentMode), dto.MoneyAccountId,
                 dto.PaymentMode is "Bank" or "Cheque", ct);
             var liability = await _db.GetSystemAccountAsync(CouponAccountCode, ct);
             _db.JournalEntries.Add(new JournalEntry

@@ -76,7 +76,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// <summary>
     /// Lists recurring expenses sorted by next due date (read-only); a missing rule shows as "Monthly".
     /// </summary>
-    public async Task<IReadOnlyList<RecurringExpenseDto>> GetRecurringRulesAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<RecurringExpenseDto>> GetRecurringExpensesAsync(CancellationToken ct = default)
     {
         return await _db.Expenses.AsNoTracking().Where(e => e.IsRecurring).OrderBy(e => e.NextDueDate)
             .Select(e => new RecurringExpenseDto(e.Id, e.Category.Name, e.PaidTo, e.Amount, e.RecurrenceRule ?? "Monthly", e.NextDueDate))

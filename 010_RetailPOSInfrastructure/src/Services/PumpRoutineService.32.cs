@@ -20,13 +20,13 @@ public partial class PumpRoutineService : IPumpRoutineService
             .Where(e => e.UserId != null)
             .ToListAsync(ct);
 
-        // Lifetime advance balance per user (advances paid out minus pay-backs).
+        // Lifetime shortage balance per user (shortages minus recoveries and write-offs).
         var advDue = await _db.AttendantCashEntries.AsNoTracking()
             .GroupBy(e => e.UserId)
             .Select(g => new {
                 UserId = g.Key,
-                Due = g.Where(e => e.Kind == AttendantCashKind.BonusAdvance).Sum(e => e.Amount)
-                    - g.Where(e => e.Kind == AttendantCashKind.BonusRecovery || e.Kind == AttendantCashKind.BonusPayment).Sum(e => e.Amount)
+                Due = g.Where(e => e.Kind == AttendantCashEntryKind.Shortage).Sum(e => e.Amount)
+                    - g.Where(e => e.Kind == AttendantCashEntryKind.Recovery || e.Kind == AttendantCashEntryKind.WriteOff).Sum(e => e.Amount)
             }).ToDictionaryAsync(x => x.UserId, x => x.Due, ct);
 
         // Closed shifts overlapping the month, for liters sold.
@@ -51,9 +51,8 @@ public partial class PumpRoutineService : IPumpRoutineService
 
             int present = monthSessions.Count(e => e.Status == "Present" || e.Status == "Late");
             int absent  = monthSessions.Count(e => e.Status == "Absent");
-            // Leave is filtered on TransactionDate rather than EntryDate, and Quantity is summed.
-            // The int cast truncates, so 2.5 leave days counts as 2.
-            int leaves  = (int)sessions.Where(e => e.TransactionDate >= start && e.TransactionDate < end
+            // Leave days are the summed Quantity. The int cast truncates, so 2.5 leave days counts as 2.
+            int leaves  = (int)sessions.Where(e => e.EntryDate >= start && e.EntryDate < end
                                                 && e.Kind == "Leave")
                                     .Sum(e => e.Quantity);
 

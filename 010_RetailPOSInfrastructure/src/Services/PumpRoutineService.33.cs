@@ -21,7 +21,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         // Fetch the payment breakdown of every invoice that contains a fuel line.
         var fuelInvoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Status != InvoiceStatus.Voided
+            .Where(i => i.Status != SalesInvoiceStatus.Voided
                      && i.InvoiceDate >= from.Date && i.InvoiceDate < end
                      && i.Lines.Any(l => fuel.Contains(l.ProductId)))
             .Select(i => new
@@ -40,7 +40,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         foreach (var inv in fuelInvoices)
         {
             // A mixed sale with no payment parts is handled by the single-mode branch below.
-            if (inv.PaymentMode == PaymentMode.Mixed && inv.Parts.Count > 0)
+            if (inv.PaymentMode == PaymentMode.Split && inv.Parts.Count > 0)
             {
                 // Split of a multi-mode sale: cash parts hit the drawer (net of
                 // change), other parts are taken as paid, and the unpaid
@@ -82,6 +82,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     }
 
     // ── RPT-06: Shop-Product Analysis ────────────────────────────────────
+#if LEGACY_DUPLICATE // other version (StockBalances, 8-field ShopProductDto); PumpRoutineService.34.cs is built
     public async Task<IReadOnlyList<ShopProductDto>> GetShopProductsAsync(
         DateTime from, DateTime to, CancellationToken ct)
     {
@@ -91,7 +92,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         var lines = await _db.SalesInvoiceLines.AsNoTracking()
             .Where(l =>
                 l.Invoice != null
-                && l.Invoice.Status != InvoiceStatus.Voided
+                && l.Invoice.Status != SalesInvoiceStatus.Voided
                 && l.Invoice.InvoiceDate >= from.Date && l.Invoice.InvoiceDate < end
                 && !fuel.Contains(l.ProductId))
             .Select(l => new { l.ProductId, l.ProductName, l.UomShortSnapshot, l.Quantity, l.LineTotal, l.AverageCost })
@@ -125,10 +126,12 @@ public partial class PumpRoutineService : IPumpRoutineService
             .OrderByDescending(d => d.NetProfit)
             .ToList();
     }
+#endif
 
     // ── RPT-07: Salary Report ───────────────────────────────────────────
     // Commission is earned from the fuel sold through pumps (Product.PumpId)
     // within the payroll period. Shop / inventory sales are NOT counted.
+#if LEGACY_DUPLICATE // other version (date range, User.CommissionRate); PumpRoutineService.32.cs builds the salary sheet
     public async Task<IReadOnlyList<SalaryLineDto>> GetSalaryReportAsync(
         DateTime from, DateTime to, CancellationToken ct)
     {
@@ -144,7 +147,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .ToListAsync(ct);
 
         var invoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Status != InvoiceStatus.Voided
+            .Where(i => i.Status != SalesInvoiceStatus.Voided
                      && i.InvoiceDate >= startUtc && i.InvoiceDate < endUtc
                      && i.Lines.Any(l => l.Product != null && l.Product.PumpId != null))
             .Select(i => new
@@ -173,6 +176,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         return result.OrderByDescending(r => r.Commission).ToList();
     }
+#endif
 
     private static void Add(Dictionary<string, decimal> d, string key, decimal amt)
     {

@@ -7,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<IReadOnlyList<StaffPerformanceDto>> GetPerformanceAsync(
+    public async Task<IReadOnlyList<StaffPerformanceDto>> GetStaffPerformanceAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {
         // Exclusive upper bound at midnight after the day of `to`, so that whole day counts. For
@@ -71,13 +71,11 @@ public partial class PumpRoutineService : IPumpRoutineService
             return new StaffPerformanceDto(
                 UserId:      u.Id,
                 FullName:    u.FullName,
-                Username:    u.Username,
-                Role:        u.Role.ToString(),
                 Shifts:      us.Count,
                 Liters:      Math.Round(ur.Sum(x => x.Liters), 2),
-                SalesValue:  Math.Round(ur.Sum(x => x.Value), 2),
-                CashReceived: Math.Round(uc.Where(e => e.Kind == AttendantCashEntryKind.Received).Sum(e => e.Amount), 2),
-                Short:       Math.Round(uc.Where(e => e.Kind == AttendantCashEntryKind.Short).Sum(e => e.Amount), 2),
+                Sales:       Math.Round(ur.Sum(x => x.Value), 2),
+                Short:       Math.Round(uc.Where(e => e.Kind == AttendantCashEntryKind.Shortage).Sum(e => e.Amount), 2),
+                Over:        Math.Round(uc.Where(e => e.Kind == AttendantCashEntryKind.Excess).Sum(e => e.Amount), 2),
                 DaysPresent: ua.Count(e => e.Status == "Present"),
                 DaysAbsent:  ua.Count(e => e.Status == "Absent"));
         })

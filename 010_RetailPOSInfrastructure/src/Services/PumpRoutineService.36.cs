@@ -26,7 +26,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // Shop and lube lines: net sales less cost on the non-fuel lines of posted invoices.
         var fuel = await FuelIdsAsync(ct);
         var sales = await _db.SalesInvoiceLines.AsNoTracking()
-            .Where(l => !fuel.Contains(l.ProductId) && l.SalesInvoice.Status == InvoiceStatus.Posted
+            .Where(l => !fuel.Contains(l.ProductId) && l.SalesInvoice.Status == SalesInvoiceStatus.Posted
                         && l.SalesInvoice.InvoiceDate >= start && l.SalesInvoice.InvoiceDate < end)
             .Select(l => new { l.LineTotal, l.TaxPct, l.Qty, Cost = l.Product.CostPrice }).ToListAsync(ct);
         // No shop line is added for a month without such sales. Tax comes off the line total

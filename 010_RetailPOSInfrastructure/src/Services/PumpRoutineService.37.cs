@@ -16,7 +16,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// <summary>
     /// Only whether a PIN hash exists is returned, never the hash itself.
     /// </summary>
-    public async Task<IReadOnlyList<UserPinStatusDto>> ListUsersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<UserPinStatusDto>> GetUserPinsAsync(CancellationToken ct = default)
         => await _db.Users.AsNoTracking()
             .Where(u => u.IsActive)
             .OrderBy(u => u.FullName)
@@ -31,7 +31,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// Fuel prices whose <c>EffectiveFrom</c> is in the future, earliest
     /// first, shaped into DTOs.
     /// </summary>
-    public async Task<IReadOnlyList<FuelPriceDto>> GetFuelPricesAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FuelPriceDto>> GetUpcomingPricesAsync(CancellationToken ct = default)
     {
         var now = DateTime.Now;
         var rows = await _db.FuelPrices.AsNoTracking()
@@ -65,7 +65,8 @@ public partial class PumpRoutineService : IPumpRoutineService
                 g.Count(),
                 g.Sum(r => r.Due),
                 g.Min(r => r.InvoiceDate),
-                g.Min(r => r.InvoiceDate.AddDays(terms))))
+                g.Min(r => r.InvoiceDate.AddDays(terms)),
+                g.Min(r => r.InvoiceDate.AddDays(terms)) < DateTime.Today))
             .OrderBy(r => r.DueBy).ToList();
     }
 

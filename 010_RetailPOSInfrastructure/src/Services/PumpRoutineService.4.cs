@@ -10,6 +10,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
+#if LEGACY_DUPLICATE // other version (AttendanceUsers/AttendancePunches tables); PumpRoutineService.41.cs imports the device file
     public async Task<PumpImportResultDto> ImportAttendanceDeviceAsync(string text, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(text))
@@ -83,6 +84,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // The user count is all attendance users loaded, not only the matched ones.
         return new PumpImportResultDto(punches.Count, users.Count, skipped, duplicates, shifts);
     }
+#endif
     internal static DateTime? ParsePunch(IReadOnlyList<string> fields)
     {
         for (int i = 0; i < fields.Count; i++)
@@ -94,6 +96,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         return null;
     }
+#if LEGACY_DUPLICATE // other version (JournalEntryLine.EntryDate, object-initialiser BankLineDto); PumpRoutineService.13.cs is built
     public async Task<IReadOnlyList<BankLineDto>> GetBankLinesAsync(int accountId, DateTime from, DateTime to, CancellationToken ct = default)
     {
         var cleared = _db.BankClearings.Select(c => c.JournalEntryLineId).Distinct();
@@ -102,6 +105,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .Select(l => new BankLineDto { Id = l.Id, VoucherNo = l.Journal.VoucherNo, EntryDate = l.EntryDate, Narration = l.Journal.Description, Debit = l.DebitAmount, Credit = l.CreditAmount, Cleared = cleared.Contains(l.Id) })
             .ToListAsync(ct);
     }
+#endif
     public async Task SetClearedAsync(IReadOnlyList<int> lineIds, DateTime? clearedOn, string? statementRef, CancellationToken ct = default)
     {
         var existing = await _db.BankClearings.Where(c => lineIds.Contains(c.JournalEntryLineId)).ToListAsync(ct);
@@ -119,6 +123,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         await _db.SaveChangesAsync(ct);
     }
+#if LEGACY_DUPLICATE // other version; PumpRoutineService.13.cs is built
     /// <summary>
     /// The end date is inclusive here, unlike the half-open range of GetBankLinesAsync. Balance is
     /// debits minus credits.
@@ -134,10 +139,11 @@ public partial class PumpRoutineService : IPumpRoutineService
         return await _db.JournalEntryLines.Where(l => l.AccountId == accountId && l.EntryDate <= asOf)
             .SumAsync(l => l.DebitAmount - l.CreditAmount, ct);
     }
+#endif
     public async Task<SafeSummaryDto> GetSafeSummaryAsync(CancellationToken ct = default)
     {
         // The nullable cast makes an empty set sum to null, which becomes 0 instead of failing.
-        decimal drops = await _db.ShiftCashMovements.AsNoTracking().Where(m => m.Kind == ShiftCashKind.Withdrawal).SumAsync(m => (decimal?)m.Amount, ct) ?? 0;
+        decimal drops = await _db.ShiftCashMovements.AsNoTracking().Where(m => m.Kind == ShiftCashMovementKind.SafeDrop).SumAsync(m => (decimal?)m.Amount, ct) ?? 0;
         decimal pickups = await _db.StationRegisterEntries.AsNoTracking().Where(e => e.Kind == "CashPickup").SumAsync(e => (decimal?)e.Amount, ct) ?? 0;
         decimal deposits = await _db.StationRegisterEntries.AsNoTracking().Where(e => e.Kind == "SafeDeposit").SumAsync(e => (decimal?)e.Amount, ct) ?? 0;
         var entries = await _db.StationRegisterEntries.AsNoTracking().Where(e => e.Kind == "CashPickup" || e.Kind == "SafeDeposit")
@@ -157,13 +163,13 @@ public partial class PumpRoutineService : IPumpRoutineService
         // Id 42 gives REG-000042.
         await _db.SaveChangesAsync(ct);
 
-        var bankAcc = await _db.ResolveMoneyAccountAsync(PaymentMode.BankTransfer, bankAccountId, createIfMissing: true, ct: ct);
+        var bankAcc = await _db.ResolveMoneyAccountAsync(PaymentMode.BankTransfer, bankAccountId, legacyBank: true, ct: ct);
         var cash = await _db.GetSystemAccountAsync("1000", ct);
         var vno = "REG-" + entry.Id.ToString("D6");
         // Debit bank and credit account "1000" by the same amount, so the voucher balances.
         _db.JournalEntries.Add(new JournalEntry
         {
-            VoucherNo = vno, VoucherType = VoucherType.BankPayment, EntryDate = entry.EntryDate, ReferenceNo = vno,
+            VoucherNo = vno, VoucherType = VoucherType.Contra, EntryDate = entry.EntryDate, ReferenceNo = vno,
             Description = "Safe cash deposited to bank" + (slipNo == null ? "" : " (slip " + slipNo + ")"),
             Lines = new List<JournalEntryLine> {
                 new() { AccountId = bankAcc.Id, DebitAmount = amount },
@@ -195,6 +201,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return days;
     }
 #endif
+#if LEGACY_DUPLICATE // other version (ExpenseBudgetDto of other fields); PumpRoutineService.19.cs is built
     public async Task<IReadOnlyList<ExpenseBudgetDto>> GetExpenseBudgetAsync(int year, int month, CancellationToken ct = default)
     {
         var start = new DateTime(year, month, 1);
@@ -214,6 +221,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         return result.OrderByDescending(x => x.Spent).ToList();
     }
+#endif
     public async Task SetExpenseBudgetAsync(int categoryId, decimal? monthlyBudget, CancellationToken ct = default)
     {
         if (monthlyBudget < 0) throw new InvalidOperationException("The budget can't be negative.");
@@ -221,6 +229,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // passes the negative check.
         await _settings.SetValueAsync(BudgetPrefix + categoryId, monthlyBudget is > 0 ? monthlyBudget.Value.ToString(CultureInfo.InvariantCulture) : "", ct);
     }
+#if LEGACY_DUPLICATE // other version (Expense.Title/UserId); PumpRoutineService.31.cs matches RecurringExpenseDto
     public async Task<IReadOnlyList<RecurringExpenseDto>> GetRecurringExpensesAsync(CancellationToken ct = default)
     {
         var rows = await _db.Expenses.Where(e => e.IsRecurring).AsNoTracking().OrderBy(e => e.NextDueDate).ToListAsync(ct);
@@ -230,6 +239,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         var users = uids.Count == 0 ? new Dictionary<int, string>() : await _db.Users.AsNoTracking().Where(u => uids.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.FullName ?? u.Username, ct);
         return rows.Select(r => new RecurringExpenseDto { ExpenseId = r.Id, Title = r.Title ?? "", Amount = r.Amount, PaymentMode = r.PaymentMode.ToString(), Rule = r.RecurrenceRule ?? "", NextDue = r.NextDueDate, LastPosted = r.ExpenseDate, User = r.UserId != null && users.TryGetValue(r.UserId.Value, out var u) ? u : "" }).ToList();
     }
+#endif
     public async Task SetExpenseRecurringAsync(int expenseId, string? rule, DateTime? nextDueDate, CancellationToken ct = default)
     {
         var x = await _db.Expenses.FirstOrDefaultAsync(e => e.Id == expenseId, ct) ?? throw new KeyNotFoundException($"Expense {expenseId} not found.");
@@ -246,6 +256,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// end of a shorter month, and later steps keep that earlier day.
     /// </summary>
     private static DateTime Next(DateTime d, string rule) => rule switch { "Weekly" => d.AddDays(7), "Yearly" => d.AddYears(1), _ => d.AddMonths(1) };
+#if LEGACY_DUPLICATE // other version (Expense.Title/UserId); PumpRoutineService.42.cs posts through IExpenseService
     /// <summary>
     /// Each due template posts one copy per call and advances one period, so a template several
     /// periods behind needs repeated calls to catch up. Copies are dated at the due date, not
@@ -263,14 +274,19 @@ public partial class PumpRoutineService : IPumpRoutineService
         if (due.Count > 0) await _db.SaveChangesAsync(ct);
         return due.Count;
     }
+#endif
+#if LEGACY_DUPLICATE // other version (FuelPrice.Rate); PumpRoutineService.37.cs is built
     public async Task<IReadOnlyList<FuelPriceDto>> GetUpcomingPricesAsync(CancellationToken ct = default)
     {
         var rows = await _db.FuelPrices.Where(p => p.EffectiveFrom != null && p.EffectiveFrom > DateTime.Now && !p.IsDeleted)
             .OrderBy(p => p.EffectiveFrom).Select(p => new FuelPriceDto { Id = p.Id, Product = p.Product!.Name!, Rate = p.Rate, EffectiveFrom = p.EffectiveFrom! }).ToListAsync(ct);
         return rows;
     }
+#endif
+#if LEGACY_DUPLICATE // other version (DaySaleLiters); PumpRoutineService.25.cs is built
     public async Task<decimal?> GetLastFuelCostAsync(int productId, CancellationToken ct = default)
         => await _db.DaySaleLiters.Where(d => d.ProductId == productId && d.AvgCost > 0).OrderByDescending(d=>d.Id).Select(d=>(decimal?)d.AvgCost).FirstOrDefaultAsync(ct);
+#endif
     private Task<List<int>> FuelIdsAsync(CancellationToken ct)
         => _db.Tanks.AsNoTracking().Select(t => t.ProductId).Distinct().ToListAsync(ct);
     private async Task<int> MainWarehouseIdAsync(CancellationToken ct)

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -16,7 +17,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     private readonly RetailPosDbContext _db = db;
 #endif
 
-    public async Task<IReadOnlyList<YearEndItemDto>> GetAsync(int year, CancellationToken ct = default)
+    public async Task<IReadOnlyList<YearEndItemDto>> GetYearEndChecklistAsync(int year, CancellationToken ct = default)
     {
         var list = new List<YearEndItemDto>();
         var start = new DateTime(year, 1, 1);

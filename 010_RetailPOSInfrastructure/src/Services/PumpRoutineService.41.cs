@@ -12,7 +12,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// </summary>
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<PumpImportResultDto> ImportAttendanceAsync(string text, CancellationToken ct = default)
+    public async Task<PumpImportResultDto> ImportAttendanceDeviceAsync(string text, CancellationToken ct = default)
     {
         var warnings = new List<string>();
 

@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore;
 /// </summary>
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    public async Task<PumpImportResultDto> ImportClosingReadingsAsync(int shiftSessionId, string csv, CancellationToken ct = default)
+    public async Task<PumpImportResultDto> ImportControllerReadingsAsync(int shiftSessionId, string csv, CancellationToken ct = default)
     {
         // Loaded once and never refreshed, so a repeated nozzle row is saved again.
         var readings = await _db.NozzleShiftReadings.AsNoTracking()
@@ -42,14 +42,14 @@ public partial class PumpRoutineService : IPumpRoutineService
                 ? readings.FirstOrDefault(r => (r.Pump.Equals(row[0], StringComparison.OrdinalIgnoreCase) || r.PumpCode.Equals(row[0], StringComparison.OrdinalIgnoreCase)) && r.NozzleNumber.Equals(row[1], StringComparison.OrdinalIgnoreCase))
                 : readings.FirstOrDefault(r => r.NozzleId.ToString(System.Globalization.CultureInfo.InvariantCulture) == row[0] || r.NozzleNumber.Equals(row[0], StringComparison.OrdinalIgnoreCase));
             if (r == null) { fails.Add($"No open reading for {string.Join(" / ", row[..^1])}"); continue; }
-            try { await _fuel.SaveClosingReadingAsync(r.Id, new SaveClosingReadingDto(meter), ct); saved++; }
+            try { await _fuel.SaveClosingReadingAsync(r.Id, new SaveClosingReadingDto(meter, null), ct); saved++; }
             catch (Exception e) { fails.Add($"{r.Pump} / {r.NozzleNumber}: {e.Message}"); }
         }
         return new(saved, fails);
     }
 
     /// <summary>Dips read from an ATG export are tagged "[ATG]" so they can be told apart later.</summary>
-    public async Task<PumpImportResultDto> ImportTankDipsAsync(string csv, int userId, CancellationToken ct = default)
+    public async Task<PumpImportResultDto> ImportTankGaugeAsync(string csv, int userId, CancellationToken ct = default)
     {
         var tanks = await _db.Tanks.AsNoTracking().Where(t => t.IsActive).Select(t => new { t.Id, t.Code, t.Name }).ToListAsync(ct);
         var saved = 0; var fails = new List<string>();
@@ -77,7 +77,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// Posts every recurring expense that has fallen due, once for each period missed, and moves its next due date on.
     /// Returns how many expenses were posted.
     /// </summary>
-    public async Task<int> PostRecurringExpensesAsync(CancellationToken ct = default)
+    public async Task<int> PostDueRecurringExpensesAsync(CancellationToken ct = default)
     {
         if (_expenses == null) return 0;
         var n = 0;

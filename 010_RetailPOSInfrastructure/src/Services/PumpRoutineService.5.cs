@@ -36,8 +36,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             await _db.GetWalkInCustomerIdAsync(ct), await MainWarehouseIdAsync(ct),
             shift.Id, dto.UserId, "Retail Price", 0, dto.PaymentMode, Math.Round(total, 2),
             "Pump shop sale" + (string.IsNullOrWhiteSpace(dto.Notes) ? "" : " - " + dto.Notes.Trim()),
-            lines, FromFuelSale: false, FromPump: false, FromPrescription: false,
-            PaidFromMoneyAccountId: dto.PaymentMode == "Cash" ? null : dto.MoneyAccountId),
+            lines, MoneyAccountId: dto.PaymentMode == "Cash" ? null : dto.MoneyAccountId),
             ct)).InvoiceNo;
     }
 
@@ -166,7 +165,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         await _db.SaveChangesAsync(ct);
         // The negative quantity takes the stock out, valued at cost price.
         await _stock.RecordMovementAsync(product.Id, null, await MainWarehouseIdAsync(ct), -qty, product.BaseUnitId,
-            product.CostPrice, StockReferenceType.ServiceBill, entry.Id, entry.EntryDate, ct);
+            product.CostPrice, StockReferenceType.StockAdjustment, entry.Id, entry.EntryDate, ct);
         // For example, 3 × 45.50 gives 136.50. At zero cost no journal is written and VoucherNo
         // stays unset.
         decimal cost = Math.Round(qty * product.CostPrice, 2);
@@ -209,10 +208,10 @@ public partial class PumpRoutineService : IPumpRoutineService
             throw new InvalidOperationException("Pay terms can't be negative (and a day has at most 24 hours).");
         // Values are written in invariant form so that StaffNumberAsync can parse them back the
         // same way.
-        await _settings.SetValueAsync(StaffKey(dto.UserId, "Basic"), Invariant(dto.BasicSalary), ct);
-        await _settings.SetValueAsync(StaffKey(dto.UserId, "OvertimeRate"), Invariant(dto.OvertimeRatePerHour), ct);
-        await _settings.SetValueAsync(StaffKey(dto.UserId, "CommissionPerLiter"), Invariant(dto.CommissionPerLiter), ct);
-        await _settings.SetValueAsync(StaffKey(dto.UserId, "StandardHours"), Invariant(dto.StandardHours), ct);
+        await _settings.SetValueAsync(StaffKey(dto.UserId, "Basic"), FormatInvariant(dto.BasicSalary), ct);
+        await _settings.SetValueAsync(StaffKey(dto.UserId, "OvertimeRate"), FormatInvariant(dto.OvertimeRatePerHour), ct);
+        await _settings.SetValueAsync(StaffKey(dto.UserId, "CommissionPerLiter"), FormatInvariant(dto.CommissionPerLiter), ct);
+        await _settings.SetValueAsync(StaffKey(dto.UserId, "StandardHours"), FormatInvariant(dto.StandardHours), ct);
         await _settings.SetValueAsync(StaffKey(dto.UserId, "Phone"), dto.Phone?.Trim() ?? "", ct);
         await _settings.SetValueAsync(StaffKey(dto.UserId, DeviceNoField), dto.DeviceNo?.Trim() ?? "", ct);
     }

@@ -264,9 +264,9 @@ public partial class PumpRoutineService : IPumpRoutineService
             if (_stock is null)
                 throw new InvalidOperationException("Stock is not available.");
             await _stock.RecordMovementAsync(from.ProductId, null, from.WarehouseId, -dto.Liters, from.Product.BaseUnitId, from.Product.CostPrice,
-                StockReferenceType.TankTransferOut, entry.Id, at, ct);
+                StockReferenceType.StockTransferOut, entry.Id, at, ct);
             await _stock.RecordMovementAsync(from.ProductId, null, to.WarehouseId, dto.Liters, from.Product.BaseUnitId, from.Product.CostPrice,
-                StockReferenceType.TankTransferIn, entry.Id, at, ct);
+                StockReferenceType.StockTransferIn, entry.Id, at, ct);
         }
         await tx.CommitAsync(ct);
         return entry.Id;

@@ -116,20 +116,20 @@ public partial class PumpRoutineService : IPumpRoutineService
         if (post && target is { } t && entry.Amount != 0m)
         {
             await _db.EnsurePeriodOpenAsync(entry.EntryDate, ct);
-            var accountName = await _db.GetSystemAccountAsync(t.Act, ct);
+            var accountName = await _db.GetSystemAccountAsync(t.Account, ct);
             var moneyId = await _db.ResolveMoneyAccountAsync(
-                _db.ParsePaymentMode(paymentMode), moneyAccountId,
+                DbContextMoneyAccountExtensions.ParsePaymentMode(paymentMode ?? "Cash"), moneyAccountId,
                 paymentMode == "Bank" || paymentMode == "Cheque", ct);
             // Both lines carry the same absolute amount, so the voucher always balances. The sign
             // only picks the direction.
             var amt = Math.Abs(entry.Amount);
             // the account's flag decides which sign debits the posting account; the other sign debits money
-            var debitAccount = t.DebitIsPositive ? entry.Amount < 0m : entry.Amount > 0m;
+            var debitAccount = t.WhenPaid ? entry.Amount < 0m : entry.Amount > 0m;
 
             _db.JournalEntries.Add(new JournalEntry
             {
                 VoucherNo = voucher,
-                VoucherType = debitAccount ? VoucherType.Credit : VoucherType.Debit,
+                VoucherType = debitAccount ? VoucherType.Payment : VoucherType.Receipt,
                 EntryDate = entry.EntryDate,
                 ReferenceNo = voucher,
                 Description = $"{entry.Kind}: {entry.Title}",
@@ -158,15 +158,15 @@ public partial class PumpRoutineService : IPumpRoutineService
         // a surplus or deficit's stock move voids with it
         if (entry.Kind == "TankTransfer"
             && await _db.StockLedgerEntries.AnyAsync(e => e.ReferenceId == id
-                && (e.ReferenceType == StockReferenceType.StationTransfer
-                    || e.ReferenceType == StockReferenceType.StationTransferCost), ct))
+                && (e.ReferenceType == StockReferenceType.StockTransferOut
+                    || e.ReferenceType == StockReferenceType.StockTransferIn), ct))
         {
             // This delete runs straight against the database rather than waiting for SaveChanges
             // below.
             await _db.StockLedgerEntries
                 .Where(e => e.ReferenceId == id
-                    && (e.ReferenceType == StockReferenceType.StationTransfer
-                        || e.ReferenceType == StockReferenceType.StationTransferCost))
+                    && (e.ReferenceType == StockReferenceType.StockTransferOut
+                        || e.ReferenceType == StockReferenceType.StockTransferIn))
                 .ExecuteDeleteAsync(ct);
         }
         if (entry.VoucherNo is { } v)

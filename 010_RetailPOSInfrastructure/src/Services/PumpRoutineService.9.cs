@@ -16,7 +16,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         // Newest first, so the balance lands on recent invoices; older dues past it are ignored.
         var invoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.CustomerId == customerId && i.Status == SaleStatus.Completed
+            .Where(i => i.CustomerId == customerId && i.Status == SalesInvoiceStatus.Posted
                      && (i.NetTotal - (i.AmountPaid - i.ChangeGiven)) > 0)
             .OrderByDescending(i => i.InvoiceDate)
             .Select(i => new { i.InvoiceDate,

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
+using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services;
@@ -32,11 +33,11 @@ public partial class PumpRoutineService
                 $"{v.InvoiceNo} {v.NetTotal:N2} {v.VoidReason}", UserName(v.VoidedByUserId)));
 
         var cash = await _db.AttendantCashEntries.AsNoTracking()
-            .Where(e => e.Kind == AttendantCashKind.CashShort && e.EntryDate >= from.Date && e.EntryDate < end)
+            .Where(e => e.Kind == AttendantCashEntryKind.Shortage && e.EntryDate >= from.Date && e.EntryDate < end)
             .Select(e => new
             {
                 e.EntryDate, e.Amount, e.UserId,
-                Closed = e.ShiftSession != null ? e.ShiftSession.ClosedAt : (DateTime?)null
+                Closed = _db.ShiftSessions.Where(s => s.Id == e.ShiftSessionId).Select(s => s.ClosedAt).FirstOrDefault()
             })
             .ToListAsync(ct);
         // A shortage tied to a shift is placed at the shift's close time, otherwise at its entry

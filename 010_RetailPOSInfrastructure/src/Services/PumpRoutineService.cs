@@ -82,6 +82,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out v)
         || decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out v);
 
+#if LEGACY_DUPLICATE // other version (nozzle names, RecordReadingsAsync); PumpRoutineService.42.cs reads the controller file on this model
     public async Task<PumpImportResultDto> ImportControllerReadingsAsync(int shiftSessionId, string csv,
         CancellationToken ct = default)
     {
@@ -117,7 +118,9 @@ public partial class PumpRoutineService : IPumpRoutineService
             $"{r.Count} nozzle(s) filled in{(unknown.Count > 0 ? $"; {unknown.Count} row(s) matched no nozzle ({string.Join(", ", unknown.Take(4))})" : "")}.",
             r.Count, unknown.Count);
     }
+#endif
 
+#if LEGACY_DUPLICATE // other version (tank CurrentLitres, stock AdjustAsync); PumpRoutineService.42.cs records the gauge levels as dips
     public async Task<PumpImportResultDto> ImportTankGaugeAsync(string csv, int userId,
         CancellationToken ct = default)
     {
@@ -161,6 +164,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             $"Tank levels recorded{(skipped > 0 ? $"; {skipped} line(s) were not recognised and were left as they were" : "")}.",
             0, skipped);
     }
+#endif
 
     public async Task<bool> SendOwnerCodeAsync(string action, CancellationToken ct = default)
     {
@@ -187,8 +191,8 @@ public partial class PumpRoutineService : IPumpRoutineService
     {
         // A missing or unreadable setting counts as switched off.
         var on = bool.TryParse(await _settings.GetValueAsync("Backup.Auto.Enabled", ct), out var enabled) && enabled;
-        var ok = ner(await _settings.GetValueAsync("Backup.Auto.LastSuccessUtc", ct));
-        var bad = ner(await _settings.GetValueAsync("Backup.Auto.LastFailureUtc", ct));
+        var ok = ParseLocalTime(await _settings.GetValueAsync("Backup.Auto.LastSuccessUtc", ct));
+        var bad = ParseLocalTime(await _settings.GetValueAsync("Backup.Auto.LastFailureUtc", ct));
         // Attention is flagged when backups are off, have never succeeded, last succeeded more
         // than a day ago, or failed after the last success. For example, a success at 08:00
         // yesterday is stale by 10:00 today.
@@ -198,6 +202,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             !on || ok == null || ok < DateTime.Now.AddDays(-1) || (bad != null && bad > ok));
     }
 
+#if LEGACY_DUPLICATE // other version (keyed items, no counts); PumpRoutineService.40.cs counts what is outstanding
     /// <summary>
     /// Every item starts as not done, and the year appears only in the wage-file label.
     /// </summary>
@@ -221,6 +226,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                 false, "No backup saved this year")
         };
     }
+#endif
 
     public async Task SaveCloseExtrasAsync(int shiftSessionId, string? cashCountDetail,
         decimal? cashLeftInDrawer, CancellationToken ct = default)
@@ -367,7 +373,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .ToDictionary(g => g.Key, g => g.OrderBy(x => x.Id).ToList());
         var nozzleCount = byNozzle.Count;
         var handovers = await _db.ShiftHandovers.AsNoTracking().Where(h => h.ShiftSessionId == shiftSessionId)
-            .OrderBy(h => h.HandedAt).Select(h => new { h.Id, h.HandedAt, h.FromUserId, h.ToUserId, h.MetersText }).ToListAsync(ct);
+            .OrderBy(h => h.HandedAt).Select(h => new { h.Id, h.HandedAt, h.FromUserId, h.ToUserId, h.MetersText, h.CashHandedOver, h.Notes }).ToListAsync(ct);
 
         // The cut-off instants in between: the hand-over times, then the shift's end when it has
         // closed (or now, while it is still going, for the live picture).
@@ -398,7 +404,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         var meters = byNozzle.ToDictionary(p => p.Key, p => p.Value[0].OpeningReading);
         // The opener is added so the single-stretch case still has a name.
         var userIds = new HashSet<int>(handovers.Select(h => h.FromUserId).Concat(handovers.Select(h => h.ToUserId)));
-        userIds.Add(shift.OpenedByUserId);
+        userIds.Add(shift.UserId);
         var names = await _db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.FullName, ct);
 
         var segments = new List<HandoverSegmentDto>();
@@ -409,8 +415,8 @@ public partial class PumpRoutineService : IPumpRoutineService
             var handed = ParseMeters(h.MetersText);
             var (liters, amount) = Fuel(meters, handed);
             // Each stretch is credited to the attendant handing over at its end.
-            segments.Add(new HandoverSegmentDto(h.Id, prev, bounds[i], names.TryGetValue(h.FromUserId, out var f) ? f : null,
-                nozzleCount, liters, amount));
+            segments.Add(new HandoverSegmentDto(h.Id, names.TryGetValue(h.FromUserId, out var f) ? f : "", prev, bounds[i],
+                liters, amount, h.CashHandedOver, h.Notes));
             doneLiters += liters;
             doneAmount += amount;
             meters = handed;
@@ -419,15 +425,15 @@ public partial class PumpRoutineService : IPumpRoutineService
         // The last stretch is what the closed shift sold beyond the earlier stretches.
         var last = shift.ClosedAt == null
             ? (Liters: 0m, Amount: 0m)
-            : (Liters: readings.Sum(r => r.LitersSold) - doneLiters,
-                Amount: readings.Sum(r => r.LitersSold * r.UnitPrice) - doneAmount);
+            : (Liters: readings.Sum(r => (r.Closing ?? r.OpeningReading) - r.OpeningReading) - doneLiters,
+                Amount: readings.Sum(r => ((r.Closing ?? r.OpeningReading) - r.OpeningReading) * r.UnitPrice) - doneAmount);
         // The last stretch belongs to whoever took the last hand-over, or to the opener when there
         // was none.
-        segments.Add(new HandoverSegmentDto(null, prev, bounds.Last(),
+        segments.Add(new HandoverSegmentDto(null,
             handovers.Count == 0
-                ? (names.TryGetValue(shift.OpenedByUserId, out var o) ? o : null)
-                : (names.TryGetValue(handovers.Last().ToUserId, out var t) ? t : null),
-            nozzleCount, last.Liters, last.Amount));
+                ? (names.TryGetValue(shift.UserId, out var o) ? o : "")
+                : (names.TryGetValue(handovers.Last().ToUserId, out var t) ? t : ""),
+            prev, bounds.Last(), last.Liters, last.Amount, null, null));
         return segments;
     }
 
@@ -436,11 +442,10 @@ public partial class PumpRoutineService : IPumpRoutineService
             from r in _db.NozzleShiftReadings.AsNoTracking()
             where r.ShiftSessionId == shiftSessionId
             join n in _db.Nozzles.AsNoTracking() on r.NozzleId equals n.Id
-            join t in _db.FuelTanks.AsNoTracking() on n.FuelTankId equals t.Id
+            join t in _db.Tanks.AsNoTracking() on n.TankId equals t.Id
             join p in _db.Products.AsNoTracking() on t.ProductId equals p.Id
-            select new ShiftReadingRow(r.Id, r.NozzleId, r.RecordedAt, n.Name, p.Name, n.Code,
-                r.OpeningReading, r.ClosingReading, r.LitersSold, p.CostPrice, p.SalePrice,
-                r.PhotoPath, n.MeterRolloverAt))
+            select new ShiftReadingRow(r.Id, r.NozzleId, n.NozzleNumber, p.Name,
+                r.OpeningReading, r.ClosingReading, r.UnitPriceAtReading))
             .ToListAsync(ct);
 
     /// <summary>Last recorded hand-over of the shift: each nozzle's meter at that moment
@@ -496,6 +501,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         _db.NozzleShiftReadings.AsNoTracking().Where(r => r.Id == readingId)
             .Select(r => r.PhotoPath).FirstOrDefaultAsync(ct);
 
+#if LEGACY_DUPLICATE // other version (SalesPinHash/PinHash, UserRole); PumpRoutineService.37.cs reads QuickPinHash
     public async Task<IReadOnlyList<UserPinStatusDto>> GetUserPinsAsync(CancellationToken ct = default)
     {
         // Inactive users and admins are left out of the list.
@@ -504,4 +510,5 @@ public partial class PumpRoutineService : IPumpRoutineService
         return users.Select(u => new UserPinStatusDto(u.Id, u.FullName, u.Username,
             u.SalesPinHash != null, u.SalesPinHash == null ? u.PinHash : null)).ToList();
     }
+#endif
 }

@@ -41,7 +41,43 @@ public sealed class BillingTests : IAsyncLifetime
     public async Task BillRunForACreditCustomerPrintsTheCustomerAndTheTotal()
     {
         using var scope = _services.CreateScope();
-        var s = scope.ServiceProvider;
+        var (customerId, total) = await SellOnAccountAsync(scope.ServiceProvider);
+
+        var billing = scope.ServiceProvider.GetRequiredService<IBillingService>();
+        var candidate = Assert.Single(await billing.GetRunCandidatesAsync(DateTime.Today.AddDays(-1), DateTime.Today, false, null),
+            c => c.CustomerId == customerId);
+        var bill = await billing.BuildAsync(Request(candidate.CustomerId, DateTime.Today.AddDays(-1), DateTime.Today));
+
+        Assert.Equal(total, bill.Summary.AmountDue);
+        using var pdf = PdfDocument.Open(billing.RenderPdf(bill));
+        var text = string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+        Assert.Contains("Al Noor Trading", text);
+        Assert.Contains(total.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+    }
+
+    [Fact]
+    public async Task AnIssuedPeriodIsNotBilledTwiceAndTheNextBillOpensWithWhatIsOwed()
+    {
+        using var scope = _services.CreateScope();
+        var (customerId, total) = await SellOnAccountAsync(scope.ServiceProvider);
+        var billing = scope.ServiceProvider.GetRequiredService<IBillingService>();
+        var request = Request(customerId, DateTime.Today.AddDays(-1), DateTime.Today);
+
+        await billing.IssueAsync(request, false);
+
+        await Assert.ThrowsAsync<BillOverlapException>(() => billing.IssueAsync(request, false));
+        var next = await billing.BuildAsync(Request(customerId, DateTime.Today.AddDays(1), DateTime.Today.AddDays(30)));
+        Assert.Equal(total, next.Summary.OpeningBalance);
+    }
+
+    private static BillRequestDto Request(int customerId, DateTime from, DateTime to) => new(
+        new BillPartyDto(BillScope.Customer, customerId, null), from, to,
+        new BillingDefinition(), new BillShopDto("Corner Shop", null, null, null, null, null, null, null, "", "SAR", null),
+        "Retail");
+
+    /// <summary>A new credit customer who bought three on account at 4.00 plus tax, nothing paid at the sale.</summary>
+    private static async Task<(int CustomerId, decimal Total)> SellOnAccountAsync(IServiceProvider s)
+    {
         var db = s.GetRequiredService<RetailPosDbContext>();
         var userId = (await db.Users.FirstAsync()).Id;
         var warehouseId = (await db.Warehouses.FirstAsync()).Id;
@@ -57,24 +93,9 @@ public sealed class BillingTests : IAsyncLifetime
             new UpsertProductDto("", null, "Rice 1kg", categoryId, null, unitId, unitId, unitId, 2.5m, 4m, 0m,
                 tax.Id, false, 0, 0, null, true, 10m, warehouseId), userId);
         var shift = await s.GetRequiredService<IShiftService>().OpenShiftAsync(new OpenShiftRequest(terminalId, userId, 0m));
-        // Three on account at 4.00 plus tax, nothing paid at the sale.
-        var total = 3 * 4m * (1 + (int)tax.Rate / 100m);
         await s.GetRequiredService<ISalesService>().CreateInvoiceAsync(new CreateSalesInvoiceDto(
             customerId, warehouseId, shift, userId, "Retail", 0m, "Credit", 0m, null,
             [new SalesInvoiceLineInputDto(productId, null, 3, unitId, 4m, 0, (int)tax.Rate)]));
-
-        var billing = s.GetRequiredService<IBillingService>();
-        var candidate = Assert.Single(await billing.GetRunCandidatesAsync(DateTime.Today.AddDays(-1), DateTime.Today, false, null),
-            c => c.CustomerId == customerId);
-        var bill = await billing.BuildAsync(new BillRequestDto(
-            new BillPartyDto(BillScope.Customer, candidate.CustomerId, null), DateTime.Today.AddDays(-1), DateTime.Today,
-            new BillingDefinition(), new BillShopDto("Corner Shop", null, null, null, null, null, null, null, "", "SAR", null),
-            "Retail"));
-
-        Assert.Equal(total, bill.Summary.AmountDue);
-        using var pdf = PdfDocument.Open(billing.RenderPdf(bill));
-        var text = string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
-        Assert.Contains("Al Noor Trading", text);
-        Assert.Contains(total.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+        return (customerId, 3 * 4m * (1 + (int)tax.Rate / 100m));
     }
 }

@@ -212,7 +212,7 @@ internal static class BillPdfRenderer
                 if (legal.Count > 0) col.Item().Text(string.Join("   |   ", legal)).FontSize(font - 0.5f).SemiBold();
             });
             // The right-hand block shows only on a bilingual bill.
-            if (page.Language == BillLanguage.Both && !string.IsNullOrWhiteSpace(s.NameAr))
+            if (page.Language == BillLanguage.EnglishArabic && !string.IsNullOrWhiteSpace(s.NameAr))
                 r.RelativeItem().AlignRight().Column(col =>
                 {
                     col.Item().AlignRight().Text(s.NameAr).Bold().FontSize(font + 5).FontColor(accent);
@@ -346,7 +346,7 @@ internal static class BillPdfRenderer
 
     /// <summary>Number columns read right-aligned, text columns left.</summary>
     static bool Numeric(BillColumnKind k) => k is BillColumnKind.Quantity or BillColumnKind.Price
-        or BillColumnKind.Discount or BillColumnKind.Total or BillColumnKind.Tax;
+        or BillColumnKind.Money or BillColumnKind.Integer or BillColumnKind.Percent;
 
     static void Section(IContainer c, BillSectionDto section, BillPage page, float font, string accent)
     {
@@ -402,7 +402,7 @@ internal static class BillPdfRenderer
 
             var zebra = false;
             foreach (var row in rows)
-                if (row.Type == BillRowType.CategoryHeader)
+                if (row.Type == BillRowType.Group)
                 {
                     // Category headers stand alone on their own line.
                     table.Cell().ColumnSpan((uint)section.Columns.Count)
@@ -414,10 +414,10 @@ internal static class BillPdfRenderer
                 }
                 else
                 {
-                    var isTotals = row.Type is BillRowType.TotalsRow or BillRowType.TaxRow;
+                    var isTotals = row.Type is BillRowType.Total or BillRowType.Subtotal;
                     // Totals read as a shaded band with a hairline above; plain rows keep zebra/grid.
-                    var bg = row.Type == BillRowType.TotalsRow ? Colors.Grey.Lighten2
-                        : row.Type == BillRowType.TaxRow ? Colors.Grey.Lighten4
+                    var bg = row.Type == BillRowType.Total ? Colors.Grey.Lighten2
+                        : row.Type == BillRowType.Subtotal ? Colors.Grey.Lighten4
                         : page.Zebra && zebra ? "#F7F9FC" : Colors.White;
                     // Totals and tax rows leave the stripe where it was, so the plain rows around
                     // them keep alternating.
@@ -445,7 +445,7 @@ internal static class BillPdfRenderer
                             : table.Cell().Background(bg);
                         if (isTotals)
                             // A hairline above every totals row, heavier over the grand total.
-                            cell = cell.BorderTop(row.Type == BillRowType.TotalsRow ? 1 : 0.5f)
+                            cell = cell.BorderTop(row.Type == BillRowType.Total ? 1 : 0.5f)
                                 .BorderColor(Colors.Grey.Darken1);
                         else if (page.GridLines)
                             cell = cell.BorderBottom(0.4f).BorderColor(Colors.Grey.Lighten2);

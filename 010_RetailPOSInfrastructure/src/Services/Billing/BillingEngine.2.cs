@@ -35,7 +35,7 @@ internal sealed partial class BillingEngine
         var rows = new List<Item>();
         switch (level)
         {
-            case BillRowLevel.Item:
+            case BillRowLevel.Lines:
                 foreach (var d in docs) foreach (var l in d.Lines)
                     {
                         var it = new Item();
@@ -64,7 +64,7 @@ internal sealed partial class BillingEngine
                         rows.Add(it);
                     }
                 break;
-            case BillRowLevel.Document:
+            case BillRowLevel.Documents:
                 foreach (var d in docs)
                 {
                     var it = new Item();
@@ -84,7 +84,7 @@ internal sealed partial class BillingEngine
                     rows.Add(it);
                 }
                 break;
-            case BillRowLevel.Day:
+            case BillRowLevel.Days:
                 foreach (var g in docs.GroupBy(d => d.Date.Date))
                 {
                     var it = new Item { Date = g.Key };
@@ -96,7 +96,7 @@ internal sealed partial class BillingEngine
                     rows.Add(it);
                 }
                 break;
-            case BillRowLevel.Product:
+            case BillRowLevel.Products:
                 // Lines are grouped by product and unit together, so one product sold in two units
                 // gives two rows.
                 foreach (var g in docs.SelectMany(d => d.Lines).GroupBy(l => (l.ProductId, l.Unit)))
@@ -120,7 +120,7 @@ internal sealed partial class BillingEngine
                     rows.Add(it);
                 }
                 break;
-            case BillRowLevel.Account:
+            case BillRowLevel.SubAccounts:
                 // Name, code and other account values come from the first document's party for the
                 // whole customer group.
                 foreach (var g in docs.GroupBy(d => d.CustomerId))
@@ -143,11 +143,11 @@ internal sealed partial class BillingEngine
     private static bool GroupFits(BillGroupBy g, BillRowLevel level) => g switch
     {
         BillGroupBy.None => false,
-        BillGroupBy.Product or BillGroupBy.Category => level is BillRowLevel.Item or BillRowLevel.Product,
-        BillGroupBy.Vat => level is BillRowLevel.Item,
-        BillGroupBy.Day => level is BillRowLevel.Item or BillRowLevel.Document,
-        BillGroupBy.Week or BillGroupBy.Month => level is BillRowLevel.Item or BillRowLevel.Document or BillRowLevel.Day,
-        _ => level is BillRowLevel.Item or BillRowLevel.Document,
+        BillGroupBy.Product or BillGroupBy.Category => level is BillRowLevel.Lines or BillRowLevel.Products,
+        BillGroupBy.VatRate => level is BillRowLevel.Lines,
+        BillGroupBy.Day => level is BillRowLevel.Lines or BillRowLevel.Documents,
+        BillGroupBy.Week or BillGroupBy.Month => level is BillRowLevel.Lines or BillRowLevel.Documents or BillRowLevel.Days,
+        _ => level is BillRowLevel.Lines or BillRowLevel.Documents,
     };
 
     /// <summary>
@@ -164,7 +164,7 @@ internal sealed partial class BillingEngine
         }
         return g switch
         {
-            BillGroupBy.Account => ((IComparable)(it.Account + "\x01" + it.CustomerId), $"{it["SubAccountCode"]} - {it.Account}"),
+            BillGroupBy.SubAccount => ((IComparable)(it.Account + "\x01" + it.CustomerId), $"{it["SubAccountCode"]} - {it.Account}"),
             BillGroupBy.Product => (it.Product, it.Product),
             BillGroupBy.Day => ((IComparable)it.Date.Date, fmt.Date(it.Date)),
             BillGroupBy.Week => Week(it.Date.Date.AddDays(-(((int)it.Date.DayOfWeek + 6) % 7))),
@@ -173,7 +173,7 @@ internal sealed partial class BillingEngine
             BillGroupBy.Tanker => (Text("Tanker"), Text("Tanker")),
             BillGroupBy.Trip => (Text("TripNo"), Text("TripNo")),
             BillGroupBy.Warehouse => (Text("Warehouse"), Text("Warehouse")),
-            BillGroupBy.Vat => ((decimal)(it["VatPct"] is decimal d ? d : 0m), fmt.Percent((decimal)(it["VatPct"] as decimal? ?? 0m))),
+            BillGroupBy.VatRate => ((decimal)(it["VatPct"] is decimal d ? d : 0m), fmt.Percent((decimal)(it["VatPct"] as decimal? ?? 0m))),
             BillGroupBy.Category => (Text("Category"), Text("Category")),
             _ => ((IComparable)"", ""),
         };
@@ -185,9 +185,9 @@ internal sealed partial class BillingEngine
         {
             BillSortBy.DocumentNo => def.SortDescending ? items.OrderByDescending(i => i.DocNo, StringComparer.OrdinalIgnoreCase) : items.OrderBy(i => i.DocNo, StringComparer.OrdinalIgnoreCase),
             BillSortBy.Product => def.SortDescending ? items.OrderByDescending(i => i.Product, StringComparer.CurrentCultureIgnoreCase) : items.OrderBy(i => i.Product, StringComparer.CurrentCultureIgnoreCase),
-            BillSortBy.Qty => def.SortDescending ? items.OrderByDescending(i => i.Qty) : items.OrderBy(i => i.Qty),
+            BillSortBy.Quantity => def.SortDescending ? items.OrderByDescending(i => i.Qty) : items.OrderBy(i => i.Qty),
             BillSortBy.Amount => def.SortDescending ? items.OrderByDescending(i => i.Amount) : items.OrderBy(i => i.Amount),
-            BillSortBy.Account => def.SortDescending ? items.OrderByDescending(i => i.Account, StringComparer.CurrentCultureIgnoreCase) : items.OrderBy(i => i.Account, StringComparer.CurrentCultureIgnoreCase),
+            BillSortBy.SubAccount => def.SortDescending ? items.OrderByDescending(i => i.Account, StringComparer.CurrentCultureIgnoreCase) : items.OrderBy(i => i.Account, StringComparer.CurrentCultureIgnoreCase),
             _ => def.SortDescending ? items.OrderByDescending(i => i.Date) : items.OrderBy(i => i.Date),
         };
         // Date and then document number break ties, so rows with equal primary keys keep a stable,
@@ -206,7 +206,7 @@ internal sealed partial class BillingEngine
     {
         // Duplicate keys are collapsed case-insensitively, keeping the first occurrence, so
         // "Product" and "product" yield one column.
-        var chosen = def.Columns.Where(c => Applies(c, ledger, businessType)).GroupBy(c => c.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
+        var chosen = ApplicableColumns(def.Columns, def, ledger, businessType).GroupBy(c => c.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
         // When no chosen column applies, the standard set for the row level (or the ledger set) is
         // used instead, so the bill never has zero data columns.
         if (chosen.Count == 0)
@@ -215,8 +215,8 @@ internal sealed partial class BillingEngine
         if (def.RowNumbers && !ledger)
         {
             var (en, ar) = w.Pick(null, null, BillingCatalog.Words["No"]);
-            list.Add((new BillColumnDefDto("#", BillColumnKind.Number, "", [], [], false, BillingCatalog.Words["No"], false),
-                new BillColumnOutDto("#", en, ar, BillColumnKind.Number, 0.35, false)));
+            list.Add((new BillColumnDefDto("#", BillColumnKind.Integer, "", [], [], false, BillingCatalog.Words["No"], false),
+                new BillColumnOutDto("#", en, ar, BillColumnKind.Integer, 0.35, false)));
         }
         foreach (var sel in chosen)
         {
@@ -236,7 +236,7 @@ internal sealed partial class BillingEngine
     /// <summary>Default width per column.</summary>
     private static double DefaultWidth(BillColumnDefDto c) => c.Kind switch
     {
-        BillColumnKind.Number => 0.7,
+        BillColumnKind.Integer => 0.7,
         BillColumnKind.Quantity => 0.7,
         BillColumnKind.Money => 1.0,
         BillColumnKind.Percent => 1.0,
@@ -259,18 +259,18 @@ internal sealed partial class BillingEngine
         var levels = new List<BillGroupBy>();
         // The account level is added first, only for multi-account bills not limited to a single
         // scope, so it wraps the chosen grouping.
-        if (multi && scope != BillScope.Single && def.GroupHeadAccountBySubAccount
-            && GroupFits(BillGroupBy.Account, def.Rows)) levels.Add(BillGroupBy.Account);
+        if (multi && scope != BillScope.Customer && def.GroupHeadAccountBySubAccount
+            && GroupFits(BillGroupBy.SubAccount, def.Rows)) levels.Add(BillGroupBy.SubAccount);
         // The chosen grouping is skipped when it does not fit the row level or already appears as
         // the account level.
         if (GroupFits(def.GroupBy, def.Rows) && !levels.Contains(def.GroupBy)) levels.Add(def.GroupBy);
-        var chg = Items(def.Rows, docs);
+        var chg = Sort(Items(def.Rows, docs), def).ToList();
         var rowNo = 0;
         // Rows are numbered across the whole section in output order, not restarted per group.
         GroupAt(chg, 0, null);
         // The grand total is added only when there is at least one row.
         if (chg.Count > 0)
-            section.Rows.Add(TotalRow(cols, chg, BillRowType.ChargesTotal, w.Primary(BillingCatalog.Words["Total"]), fmt));
+            section.Rows.Add(TotalRow(cols, chg, BillRowType.Total, w.Primary(BillingCatalog.Words["Total"]), fmt));
         return section;
 
         void GroupAt(List<Item> rows, int depth, object[]? values)
@@ -289,21 +289,25 @@ internal sealed partial class BillingEngine
                 // carries every enclosing key in order.
                 var key = (object[]?)[.. values ?? [], g.Key.Key];
                 var (ca, cb) = w.Pick(caption, null, BillingCatalog.Words["Total"]);
-                var head = new BillRowDto { Type = BillRowType.GroupHead, GroupText = caption, GroupText2 = cb, GroupValues = key };
+                var head = new BillRowDto { Type = BillRowType.Group, GroupText = caption, GroupText2 = cb, GroupValues = key };
                 // A header carries sums only when more levels follow beneath it; the innermost
                 // header would repeat its own group total.
-                if (def.ShowRowSums && depth + 1 < levels.Count) head.Sums = Sums(g, fmt);
+                if (def.Subtotals && depth + 1 < levels.Count) head.Sums = Sums(g, fmt);
                 section.Rows.Add(head);
                 GroupAt(g.ToList(), depth + 1, key);
-                section.Rows.Add(new BillRowDto { Type = BillRowType.GroupTotal, GroupText = $"{ca} ({cb})", GroupText2 = null, GroupValues = key,
-                    Sums = def.ShowRowSums ? Sums(g, fmt) : EmptySums(fmt) });
+                section.Rows.Add(new BillRowDto { Type = BillRowType.Subtotal, GroupText = $"{ca} ({cb})", GroupText2 = null, GroupValues = key,
+                    Sums = def.Subtotals ? Sums(g, fmt) : EmptySums(fmt) });
             }
             // Only nested levels close with a subtotal; the top level is followed by the section
             // total instead.
-            if (depth > 0 && def.ShowRowSums)
-                section.Rows.Add(new BillRowDto { Type = BillRowType.SubTotal, GroupValues = values, Sums = Sums(rows, fmt) });
+            if (depth > 0 && def.Subtotals)
+                section.Rows.Add(new BillRowDto { Type = BillRowType.Subtotal, GroupValues = values, Sums = Sums(rows, fmt) });
             return;
         }
+
+        // A group's column sums, lined up with the section's columns; none where sums are off.
+        List<string> Sums(IEnumerable<Item> set, Formats f) => TotalRow(cols, set.ToList(), BillRowType.Subtotal, "", f).Text;
+        List<string> EmptySums(Formats f) => cols.Select(_ => (string)null!).ToList();
     }
 
     private static BillRowDto Detail(List<(BillColumnDefDto Def, BillColumnOutDto Out)> cols, Item it, int no, Formats fmt)

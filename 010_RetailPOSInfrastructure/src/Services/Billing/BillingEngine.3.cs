@@ -37,10 +37,7 @@ internal sealed partial class BillingEngine
             DateTime end = asOf.AddDays(1);
             // Newest invoices come first, so the balance is credited to recent debt and only the
             // remainder ages into the older buckets.
-            foreach (var e in (await ChunkedAsync(ids, c => _db.LedgerEntries.AsNoTracking()
-                    .Where(x => x.PartyId != null && c.Contains(x.PartyId.Value) && x.Type == LedgerEntryType.Invoice
-                        && x.EntryDate < end)
-                    .Select(x => new { x.InvoiceDate, Due = x.Amount - x.Allocated }).ToListAsync(_ct))).OrderByDescending(x => x.InvoiceDate))
+            foreach (var e in (await ChunkedAsync(ids, c => LoadDueChunkAsync(c, end))).OrderByDescending(x => x.InvoiceDate))
             {
                 if (left <= 0) break;
                 // An invoice counts for at most the balance still left; for example, with 100 left
@@ -143,11 +140,11 @@ internal sealed partial class BillingEngine
 
     private static readonly Dictionary<BillRowLevel, string[]> DefaultColumns = new()
     {
-        [BillRowLevel.Invoice] = ["Date", "DocumentNo", "Product", "Qty", "Rate", "Total"],
-        [BillRowLevel.Customer] = ["Date", "DocumentNo", "Items", "Total", "PaidAtSale", "OnAccount"],
-        [BillRowLevel.Daily] = ["Date", "Documents", "Qty", "Total", "OnAccount"],
-        [BillRowLevel.Product] = ["Product", "Unit", "Qty", "Rate", "Total"],
-        [BillRowLevel.Policy] = ["SubAccountCode", "SubAccount", "Documents", "Total", "OnAccount"],
+        [BillRowLevel.Lines] = ["Date", "DocumentNo", "Product", "Qty", "Rate", "Total"],
+        [BillRowLevel.Documents] = ["Date", "DocumentNo", "Items", "Total", "PaidAtSale", "OnAccount"],
+        [BillRowLevel.Days] = ["Date", "Documents", "Qty", "Total", "OnAccount"],
+        [BillRowLevel.Products] = ["Product", "Unit", "Qty", "Rate", "Total"],
+        [BillRowLevel.SubAccounts] = ["SubAccountCode", "SubAccount", "Documents", "Total", "OnAccount"],
     };
 
     private static readonly string[] DefaultLedgerColumns = ["Date", "DocumentNo", "Description", "Debit", "Credit", "Balance"];

@@ -51,19 +51,23 @@ internal sealed partial class BillingEngine
         return rows.Select(r => (r.Id, r.Date, r.Plate, r.ProductId, r.Litres, r.UnitPriceAtReading)).ToList();
     }
 
-    private static string Word(string key, ref BillScope ctx) => ctx.lang.Primary(BillingCatalog.Words[key]);
+    /// <summary>What one ledger section's rows are written with.</summary>
+    private record struct LedgerCtx(BillSectionDto section, BillingDefinition def,
+        List<(BillColumnDefDto Def, BillColumnOutDto Out)> cols, Words lang, Formats fmt);
+
+    private static string Word(string key, ref LedgerCtx ctx) => ctx.lang.Primary(BillingCatalog.Words[key]);
 
     /// <summary>
     /// Writes one account's rows: an optional sub-heading, an optional opening
     /// balance, the movements, and a subtotal or total carrying the closing figure.
     /// </summary>
-    private static void WriteAccount(IEnumerable<Item> set, decimal opening, string? heading, ref BillScope ctx)
+    private static void WriteAccount(IEnumerable<Item> set, decimal opening, string? heading, ref LedgerCtx ctx)
     {
         if (heading != null)
         {
             ctx.section.Rows.Add(new BillRowDto
             {
-                Type = BillRowType.Label,
+                Type = BillRowType.Group,
                 Label = heading,
                 PageBreakBefore = ctx.def.NewPagePerGroup && ctx.section.Rows.Count > 0,
             });

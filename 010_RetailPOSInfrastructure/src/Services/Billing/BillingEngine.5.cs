@@ -106,9 +106,9 @@ internal sealed partial class BillingEngine
             decimal d => kind switch
             {
                 BillColumnKind.Quantity => Qty(d),
-                BillColumnKind.Rate => d.ToString("#,##0.00##", CultureInfo.InvariantCulture),
+                BillColumnKind.Price => d.ToString("#,##0.00##", CultureInfo.InvariantCulture),
                 BillColumnKind.Percent => Percent(d),
-                BillColumnKind.Amount => d.ToString("N0", CultureInfo.InvariantCulture),
+                BillColumnKind.Integer => d.ToString("N0", CultureInfo.InvariantCulture),
                 _ => d.ToString("N2", CultureInfo.InvariantCulture),
             },
             int i => i.ToString("N0", CultureInfo.InvariantCulture),
@@ -123,7 +123,7 @@ internal sealed partial class BillingEngine
         public BillLanguage Language { get; }
 
         /// <summary>Both languages had somewhere to go, so a custom word is set down together with its counterpart.</summary>
-        public bool Bilingual => Language == BillLanguage.Bilingual;
+        public bool Bilingual => Language == BillLanguage.EnglishArabic;
 
         public Words(BillLanguage language) => Language = language;
 

@@ -22,6 +22,7 @@ internal sealed partial class BillingEngine
             .ToList();
     }
 
+#if LEGACY_DUPLICATE // another version of LoadDocumentsAsync (BillingEngine.cs), with lines kept apart under other names
     // Completed sales invoices of the given customers in [from, toExcl), fetched in chunks, with their lines.
     private async Task<(List<DocFact> Docs, Dictionary<int, List<LineFact>> Lines)> LoadDocumentsAsync(
         IReadOnlyList<int> customerIds, DateTime from, DateTime toExcl, Dictionary<int, PartyX> parties)
@@ -78,6 +79,7 @@ internal sealed partial class BillingEngine
 
         return (docs, lines);
     }
+#endif
 
     /// <summary>
     /// Yields lists of at most size items; with 4500 ids and size 2000 it yields 2000, 2000, 500.

@@ -45,7 +45,7 @@ internal sealed partial class BillingEngine
         {
             section.Rows.Add(new BillRowDto
             {
-                Type = BillRowType.GroupHeader,
+                Type = BillRowType.Group,
                 Label = g.Key.Item2,
                 PageBreakBefore = depth == 0 && def.NewPagePerGroup && !first && section.Rows.Count > 0,
             });
@@ -82,7 +82,7 @@ internal sealed partial class BillingEngine
     private Task<List<DueX>> LoadDueChunkAsync(List<int> chunk, DateTime end) =>
         _db.SalesInvoices.AsNoTracking()
             .Where(x => chunk.Contains(x.CustomerId)
-                        && x.Status == InvoiceStatus.Posted
+                        && x.Status == SalesInvoiceStatus.Completed
                         && x.InvoiceDate < end
                         && x.NetTotal - (x.AmountPaid - x.ChangeGiven) > 0m)
             .Select(x => new DueX(x.InvoiceDate, x.NetTotal - (x.AmountPaid - x.ChangeGiven)))

@@ -21,7 +21,7 @@ internal sealed partial class BillingEngine
         if ((to - from).TotalDays > 1100) throw new InvalidOperationException("A bill can cover at most three years.");
         var toExcl = to.AddDays(1);                         // exclusive upper bound, time-independent
 
-        var (parties, exactly, billedTo, group) = await ResolveScopeAsync(req.Party);
+        var (parties, exactly, billedTo, group) = await ResolvePartiesAsync(req.Party);
         var customerIds = parties.Select(p => p.Id).ToList();
         // ToDictionary throws if the same party Id appears twice in the scope.
         var byId = parties.ToDictionary(p => p.Id);
@@ -36,6 +36,9 @@ internal sealed partial class BillingEngine
 
         // Only receipts whose SaleAmount is zero are loaded here; the rest never enter the
         // receipts total.
+        var receipts = (await ChunkedAsync(customerIds, ids => LoadReceiptsChunkAsync(ids, from, toExcl))).OrderBy(r => r.Date).ThenBy(r => r.No).ToList();
+        var returns = (await ChunkedAsync(customerIds, ids => LoadReturnsChunkAsync(ids, from, toExcl))).OrderBy(r => r.Date).ThenBy(r => r.No).ToList();
+#if LEGACY_DUPLICATE // another data model (receipt and return tables of another schema)
         var receipts = (await ChunkedAsync(customerIds, ids => Data.Set<CustomerReceipt>()
             .AsNoTracking()
             .Where(r => r.SaleAmount == 0 && ids.Contains(r.CustomerId) && r.TransactionDate >= from && r.TransactionDate < toExcl)
@@ -47,6 +50,7 @@ internal sealed partial class BillingEngine
             .Where(r => ids.Contains(r.CustomerId) && r.ReturnDate >= from && r.ReturnDate < toExcl)
             .Select(r => new ReturnX(r.ReturnNo, r.ReturnDate, r.CustomerId, r.RefundMethod.ToString(), r.TotalAmount))
             .ToListAsync())).OrderBy(r => r.Date).ThenBy(r => r.No).ToList();
+#endif
 
         // ---------------------------------------------------------------- Summary
 
@@ -102,7 +106,7 @@ internal sealed partial class BillingEngine
 
         var w = new Words(def.Page.Language);
         // A bilingual bill is laid out right to left, the same as an Arabic one.
-        bill.RightToLeft = def.Page.Language is BillLanguage.Arabic or BillLanguage.Bilingual;
+        bill.RightToLeft = def.Page.Language is BillLanguage.Arabic or BillLanguage.EnglishArabic;
         // In bilingual mode each word also gets an Arabic twin under its key plus "2".
         foreach (var (key, text) in BillingCatalog.Words) { bill.Words[key] = w.Primary(text); if (w.Bilingual) bill.Words[key + "2"] = text.Ar; }
 
@@ -120,13 +124,13 @@ internal sealed partial class BillingEngine
 
         // For a group with no exact party, this is null and party values come from the group and
         // its parties.
-        var party = exactly ?? (req.Party.Scope == BillScope.Individual ? parties.FirstOrDefault() : null);
+        var party = exactly ?? (req.Party.Scope == BillScope.Customer ? parties.FirstOrDefault() : null);
         foreach (var key in def.PartyFields)
         {
             var field = BillingCatalog.PartyFields.FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase));
             // Keys not in the catalog are skipped without notice, and so are empty values below.
             if (field is null) continue;
-            var value = await PartyValueAsync(field.Key, party, group, parties, billedTo, fmt, w);
+            var value = await PartyValueAsync(field.Key, billedTo, parties, w, group, party, fmt);
             if (string.IsNullOrWhiteSpace(value)) continue;
             var (en, ar) = w.Pick(null, null, field.Text);
             bill.PartyFacts.Add(new BillFactDto(en, ar, value));
@@ -157,11 +161,11 @@ internal sealed partial class BillingEngine
 
         var lines = docs.SelectMany(d => d.Lines).ToList();
         // When rows are already per product, a product recap would repeat them.
-        if (def.ShowProductSummary && def.Rows != BillRowLevel.Product && lines.Count > 0)
+        if (def.ShowProductSummary && def.Rows != BillRowLevel.Products && lines.Count > 0)
             bill.Sections.Add(ProductSection(lines, w, fmt));
         // A sub-account recap appears only when more than one party is billed and rows are not
         // already per sub-account.
-        if (def.ShowSubAccountSummary && consolidated && def.Rows != BillRowLevel.SubAccount)
+        if (def.ShowSubAccountSummary && consolidated && def.Rows != BillRowLevel.SubAccounts)
             bill.Sections.Add(SubAccountSection(parties, docs, receipts, returns, openingPer, w, fmt));
         if (def.ShowVatSummary && lines.Count > 0) bill.Sections.Add(VatSection(lines, w, fmt));
         // Aging is measured against the closing balance at the end of the period, not at the bill
@@ -203,5 +207,10 @@ internal sealed partial class BillingEngine
         // a slot.
         bill.Signatures = def.Signatures.Where(s => !string.IsNullOrWhiteSpace(s)).Take(4).Select(Pair).ToList();
         return bill;
+
+        // One balance line of the summary; reduce marks an amount taken off.
+        void Bal(string key, decimal value, bool reduce = false) => AddSummaryLine(bill, w, fmt, key, value, reduce);
+        // A signature line with its placeholders filled.
+        string Pair(string text) => Fill(text, facts) ?? text;
     }
 }

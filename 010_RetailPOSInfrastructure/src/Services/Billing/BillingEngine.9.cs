@@ -85,7 +85,7 @@ internal sealed partial class BillingEngine
     /// sub-account below it, or a customer group - less the excluded ones,
     /// together with the head account, the billed-to name and the group.
     /// </summary>
-    private async Task<(List<PartyX> Parties, PartyX? Head, string BilledTo, BillGroupDto? Group)>
+    internal async Task<(List<PartyX> Parties, PartyX? Head, string BilledTo, BillGroupDto? Group)>
         ResolvePartiesAsync(BillPartyDto party)
     {
         var excluded = (party.ExcludedCustomerIds ?? Array.Empty<int>()).ToHashSet();

@@ -28,7 +28,7 @@ internal sealed partial class BillingEngine
             // Whole-number columns print the sum truncated toward zero by the int cast, while
             // Numbers keeps the full decimal sum. An int cast throws OverflowException outside the
             // int range.
-            row.Text.Add(fmt.Cell(cd.Kind == BillColumnKind.NumberWhole ? (decimal)(int)sum : sum, cd.Kind));
+            row.Text.Add(fmt.Cell(cd.Kind == BillColumnKind.Integer ? (decimal)(int)sum : sum, cd.Kind));
             row.Numbers.Add(sum);
         }
         return row;
@@ -111,7 +111,7 @@ internal sealed partial class BillingEngine
                 var close = openings.Values.Sum() + items.Sum(e => (Number(e["Debit"]) ?? 0) - (Number(e["Credit"]) ?? 0));
                 // This overwrites the plain column sum in the Balance slot. The printed balance
                 // becomes opening plus debits minus credits across all sub-accounts.
-                total.Text[balIdx] = fmt.Cell(close, BillColumnKind.DecimalTax);
+                total.Text[balIdx] = fmt.Cell(close, BillColumnKind.Money);
                 total.Numbers[balIdx] = close;
             }
             s.Rows.Add(total);
@@ -121,7 +121,13 @@ internal sealed partial class BillingEngine
 
         // A local function, so every block writes into the same section s with the same columns
         // and formats.
-        void AccountBlock(List<Item> list, decimal openingAmt, string? acct) => AppendLedgerRows(s, cols, list, openingAmt, acct, fmt);
+        void AccountBlock(List<Item> list, decimal openingAmt, string? acct)
+        {
+            var ctx = new LedgerCtx(s, def, cols, w, fmt);
+            WriteAccount(list, openingAmt, acct, ref ctx);
+        }
+        // A ledger word in the bill's language.
+        string Lvl(string key) => w.Primary(Word(key));
     }
     static RetailPOS.Application.DTOs.BillSectionDto Fixed(string kind, string titleKey, Words w, params (string Key, BillText Header, BillColumnKind Kind, double Width, bool Total)[] cols)
     {
@@ -159,7 +165,7 @@ internal sealed partial class BillingEngine
             if (!s.Columns[i].Total) { row.Text.Add(null); row.Numbers.Add(null); continue; }
             // Only Normal rows are summed, so subtotal or header rows already in the section are
             // not counted twice.
-            var sum = s.Rows.Where(r => r.Type == BillRowType.Normal).Sum(r => r.Numbers[i] ?? 0);
+            var sum = s.Rows.Where(r => r.Type == BillRowType.Detail).Sum(r => r.Numbers[i] ?? 0);
             row.Text.Add(fmt.Cell(sum, s.Columns[i].Kind));
             row.Numbers.Add(sum);
         }
@@ -180,7 +186,7 @@ internal sealed partial class BillingEngine
         if (multi) specs.Add(("SubAccount", Col("SubAccount"), BillColumnKind.Text, 2, false));
         specs.Add(("Mode", Word("Mode"), BillColumnKind.Text, 1, false));
         specs.Add(("Reference", Word("Reference"), BillColumnKind.Text, 1.5, false));
-        specs.Add(("Amount", Col("Total"), BillColumnKind.DecimalTax, 1.1, true));
+        specs.Add(("Amount", Col("Total"), BillColumnKind.Money, 1.1, true));
         var s = Fixed("receipts", "Receipts", w, specs.ToArray());
 
         foreach (var r in receipts)
@@ -209,7 +215,7 @@ internal sealed partial class BillingEngine
         // This must match the conditional name added in the row loop, or the amounts shift into
         // the wrong column.
         if (multi) specs.Add(("SubAccount", Col("SubAccount"), BillColumnKind.Text, 2, false));
-        specs.Add(("Amount", Col("Total"), BillColumnKind.DecimalTax, 1.1, true));
+        specs.Add(("Amount", Col("Total"), BillColumnKind.Money, 1.1, true));
         var s = Fixed("returns", "Returns", w, specs.ToArray());
         foreach (var r in returns)
         {
@@ -228,9 +234,9 @@ internal sealed partial class BillingEngine
         var s = Fixed("products", "Products", w,
             ("Product", Col("Product"), BillColumnKind.Text, 2.6, false),
             ("Unit", Col("Unit"), BillColumnKind.Text, 0.8, false),
-            ("Qty", Col("Qty"), BillColumnKind.Number, 1, true),
-            ("Rate", Col("Rate"), BillColumnKind.DecimalQuantity, 1, false),
-            ("Total", Col("Total"), BillColumnKind.DecimalTax, 1.2, true));
+            ("Qty", Col("Qty"), BillColumnKind.Quantity, 1, true),
+            ("Rate", Col("Rate"), BillColumnKind.Price, 1, false),
+            ("Total", Col("Total"), BillColumnKind.Money, 1.2, true));
         // The grouping key is product id plus unit, so one product sold in two units yields two
         // rows. The sort uses the first line's product name, ignoring case under the current
         // culture.
@@ -252,9 +258,9 @@ internal sealed partial class BillingEngine
     {
         var s = Fixed("subaccounts", "SubAccounts", w,
             ("Code", Col("SubAccountCode"), BillColumnKind.Text, 1, false), ("Account", Col("SubAccount"), BillColumnKind.Text, 2.2, false),
-            ("Opening", Word("Opening"), BillColumnKind.DecimalTax, 1.1, true), ("Charges", Word("Charges"), BillColumnKind.DecimalTax, 1.1, true),
-            ("Paid", Col("PaidAtSale"), BillColumnKind.DecimalTax, 1, true), ("Receipts", Word("Receipts"), BillColumnKind.DecimalTax, 1, true),
-            ("Returns", Word("Returns"), BillColumnKind.DecimalTax, 1, true), ("Closing", Word("Closing"), BillColumnKind.DecimalTax, 1.1, true));
+            ("Opening", Word("Opening"), BillColumnKind.Money, 1.1, true), ("Charges", Word("Charges"), BillColumnKind.Money, 1.1, true),
+            ("Paid", Col("PaidAtSale"), BillColumnKind.Money, 1, true), ("Receipts", Word("Receipts"), BillColumnKind.Money, 1, true),
+            ("Returns", Word("Returns"), BillColumnKind.Money, 1, true), ("Closing", Word("Closing"), BillColumnKind.Money, 1.1, true));
 
         foreach (var p in parties)
         {
@@ -279,8 +285,8 @@ internal sealed partial class BillingEngine
     static RetailPOS.Application.DTOs.BillSectionDto VatSection(List<LineFact> lines, Words w, Formats fmt)
     {
         var s = Fixed("vat", "VatSummary", w,
-            ("VatPct", Col("VatPct"), BillColumnKind.Percent, 1, false), ("Taxable", Col("Taxable"), BillColumnKind.DecimalTax, 1.2, true),
-            ("Vat", Col("Vat"), BillColumnKind.DecimalTax, 1.2, true), ("Total", Col("Total"), BillColumnKind.DecimalTax, 1.2, true));
+            ("VatPct", Col("VatPct"), BillColumnKind.Percent, 1, false), ("Taxable", Col("Taxable"), BillColumnKind.Money, 1.2, true),
+            ("Vat", Col("Vat"), BillColumnKind.Money, 1.2, true), ("Total", Col("Total"), BillColumnKind.Money, 1.2, true));
         // There is one row per distinct VAT percentage, in ascending order. Taxable, VAT and total
         // are the sums of the per-line values.
         foreach (var g in lines.GroupBy(l => l.VatPct).OrderBy(g => g.Key))

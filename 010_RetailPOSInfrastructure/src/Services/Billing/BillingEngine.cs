@@ -25,12 +25,36 @@ internal sealed partial class BillingEngine
 
     /// <summary>
     /// What every party walked into the period owing: its opening balance, plus what is
-    /// still due on its posted opening entries, less its posted receipts and sales returns
-    /// up to the given date.
+    /// still unpaid on its completed invoices, less its receipts and the approved returns
+    /// credited to its account, all dated before the given date.
     /// </summary>
     private async Task<Dictionary<int, decimal>> BalancesBeforeAsync(
         IReadOnlyCollection<PartyX> parties, DateTime before)
     {
+        // The customer ledger as StatementService keeps it.
+        var balances = parties.ToDictionary(p => p.Id, p => p.OpeningBalance);
+        var ids = parties.Select(p => p.Id).ToList();
+        foreach (var s in await ChunkedAsync(ids, ch => _db.SalesInvoices.AsNoTracking()
+            .Where(s => ch.Contains(s.CustomerId) && s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate < before)
+            .GroupBy(s => s.CustomerId)
+            .Select(g => new { g.Key, Due = g.Sum(s => s.NetTotal - (s.AmountPaid - s.ChangeGiven)) })
+            .ToListAsync(_ct)))
+            balances[s.Key] += s.Due;
+        foreach (var p in await ChunkedAsync(ids, ch => _db.CustomerPayments.AsNoTracking()
+            .Where(p => ch.Contains(p.CustomerId) && p.PaymentDate < before)
+            .GroupBy(p => p.CustomerId)
+            .Select(g => new { g.Key, Total = g.Sum(p => p.Amount) })
+            .ToListAsync(_ct)))
+            balances[p.Key] -= p.Total;
+        foreach (var r in await ChunkedAsync(ids, ch => _db.SalesReturns.AsNoTracking()
+            .Where(r => ch.Contains(r.CustomerId) && r.RefundMode == RefundMode.CustomerCredit
+                     && r.ApprovalStatus == ApprovalStatus.Approved && r.ReturnDate < before)
+            .GroupBy(r => r.CustomerId)
+            .Select(g => new { g.Key, Total = g.Sum(r => r.RefundAmount) })
+            .ToListAsync(_ct)))
+            balances[r.Key] -= r.Total;
+        return balances;
+#if LEGACY_DUPLICATE // another data model (opening entries, vouchers, posted returns)
         // Every party starts from its stored opening balance, so parties with no posted activity
         // still get an entry.
         var balances = parties.ToDictionary(p => p.Id, p => p.OpeningBalance);
@@ -61,7 +85,10 @@ internal sealed partial class BillingEngine
             balances[s.Key] -= s.Total;
 
         return balances;
+#endif
     }
+
+#if LEGACY_DUPLICATE // another data model (vouchers, opening entries by account); nothing calls it
 
     /// <summary>
     /// What the posted ledger moved from the given date on: receipts and sales returns as
@@ -89,6 +116,7 @@ internal sealed partial class BillingEngine
             charges += c;
         return (credits, charges);
     }
+#endif
 
     // ====================================================================
     //  Documents
@@ -100,13 +128,15 @@ internal sealed partial class BillingEngine
     private async Task<List<DocFact>> LoadDocumentsAsync(
         List<int> ids, Dictionary<int, PartyX> parties, DateTime from, DateTime toExcl)
     {
-        var docs = (await ChunkedAsync(ids, ch => _db.SalesInvoices
-            .Where(s => s.IsPosted && ch.Contains(s.CustomerId)
-                     && s.Date >= from && s.Date < toExcl)
+        var docs = (await ChunkedAsync(ids, ch => _db.SalesInvoices.AsNoTracking()
+            .Where(s => s.Status == SalesInvoiceStatus.Completed && ch.Contains(s.CustomerId)
+                     && s.InvoiceDate >= from && s.InvoiceDate < toExcl)
             .Select(s => new
             {
-                s.Id, s.InvoiceNo, s.Date, s.CustomerId, s.WarehouseId, Mode = s.PaymentMode,
-                s.Discount, s.Total, s.Tax, s.PaidAmount, s.Notes
+                s.Id, s.InvoiceNo, Date = s.InvoiceDate, s.CustomerId, s.WarehouseId, Mode = s.PaymentMode,
+                Discount = s.DiscountAmount, Total = s.NetTotal, Tax = s.TaxAmount, PaidAmount = s.AmountPaid - s.ChangeGiven, s.Notes,
+                Warehouse = s.Warehouse != null ? s.Warehouse.Name : "",
+                SalesPerson = s.SalesPerson != null ? s.SalesPerson.FullName : ""
             })
             .ToListAsync(_ct)))
             .Select(s =>
@@ -116,12 +146,12 @@ internal sealed partial class BillingEngine
                 var p = parties.GetValueOrDefault(s.CustomerId) ?? _Missing;
                 return new DocFact
                 {
-                    Id = s.Id, No = s.InvoiceNo, Date = s.Date, Discount = s.Discount, Total = s.Total, Tax = s.Tax,
-                    Paid = s.PaidAmount, Notes = s.Notes ?? "", PartyId = s.CustomerId, WarehouseId = s.WarehouseId,
+                    Id = s.Id, No = s.InvoiceNo, Date = s.Date, Discount = s.Discount, Net = s.Total, Tax = s.Tax,
+                    Paid = s.PaidAmount, Notes = s.Notes ?? "", CustomerId = s.CustomerId, WarehouseId = s.WarehouseId,
                     Mode = s.Mode.ToString(),
-                    Warehouse = ResolveWarehouse.Get(s.WarehouseId),
-                    SalesPerson = "",
-                    Account = FirstAccount(p), Party = p
+                    Warehouse = s.Warehouse,
+                    SalesPerson = s.SalesPerson,
+                    Party = p
                 };
             })
             .OrderBy(d => d.Date).ThenBy(d => d.No)
@@ -130,15 +160,17 @@ internal sealed partial class BillingEngine
         if (docs.Count == 0) return docs;
         var byId = docs.ToDictionary(d => d.Id);
         var docIds = docs.Select(d => d.Id).ToList();
-        foreach (var l in (await ChunkedAsync(docIds, ch => _db.SaleInvoiceLines
+        foreach (var l in (await ChunkedAsync(docIds, ch => _db.SalesInvoiceLines.AsNoTracking()
             .Where(l => ch.Contains(l.SalesInvoiceId))
             .Select(l => new
             {
-                l.Id, l.SalesInvoiceId, l.ProductId, ProductCode = l.Product.Code, Product = l.Product.Name,
+                l.Id, l.SalesInvoiceId, l.ProductId, ProductCode = l.Product!.Code, Product = l.Product.Name,
                 NameArabic = l.Product.NameArabic, NameUrdu = l.Product.NameUrdu,
-                CategoryId = l.Product.CategoryId, Category = l.Product.Category.Name, Unit = l.Product.Unit.Name,
-                Qty = l.Quantity, l.UnitPrice, l.DiscountPct, l.TaxPct, LineTotal = l.Total,
-                Batch = l.Batch.BatchNo, Expiry = l.Batch.Expiry
+                CategoryId = l.Product.CategoryId, Category = l.Product.Category != null ? l.Product.Category.Name : "",
+                Unit = l.Unit != null ? l.Unit.Abbreviation : "",
+                l.Qty, l.UnitPrice, l.DiscountPct, l.TaxPct, l.LineTotal,
+                Batch = l.ProductBatch != null ? l.ProductBatch.BatchNo : null,
+                Expiry = l.ProductBatch != null ? l.ProductBatch.ExpiryDate : null
             })
             .ToListAsync(_ct))).OrderBy(l => l.Id))
         {
@@ -244,10 +276,11 @@ internal sealed partial class BillingEngine
 
     /// <summary>
     /// Delivery, tanker, vehicle, driver, restaurant order and fuel slip details ride
-    /// on the columns filled where the sale is entered. Nothing is written here.
+    /// on the rows that name the sale. Nothing is written here.
     /// </summary>
     private async Task AddBusinessFactsAsync(List<int> docIds, Dictionary<int, DocFact> byId)
     {
+#if LEGACY_DUPLICATE // another data model (delivery columns on the sale)
         foreach (var d in await ChunkedAsync(docIds, ch => _db.SalesInvoices
             .Where(s => ch.Contains(s.Id) && (s.DeliveryNo != null || s.TripNo != null
                      || s.Tanker != null || s.VehicleReg != null || s.Driver != null
@@ -256,6 +289,16 @@ internal sealed partial class BillingEngine
                 Driver = s.Driver, s.CustomerPoNo, s.MeterQuantityLiters, QuantityLiters = s.Quantity,
                 ReceivedByName = s.ReceivedByName, s.PetroleumProductId })
             .ToListAsync(_ct)))
+#else
+        // A fuel delivery invoiced through this sale: its trip, tanker, driver and meter.
+        foreach (var d in await ChunkedAsync(docIds, ch => _db.FuelDeliveries.AsNoTracking()
+            .Where(f => f.SalesInvoiceId != null && ch.Contains(f.SalesInvoiceId.Value))
+            .Select(f => new { Id = f.SalesInvoiceId!.Value, f.DeliveryNo, Trip = f.FuelTrip!.TripNo,
+                Tanker = f.FuelTrip.Tanker!.Name, Reg = f.FuelTrip.Tanker.RegistrationNo,
+                Driver = f.FuelTrip.Driver != null ? f.FuelTrip.Driver.FullName : null, f.CustomerPoNo, f.MeterQuantityLiters,
+                f.QuantityLiters, f.ReceivedByName, PetroleumProductId = f.ProductId })
+            .ToListAsync(_ct)))
+#endif
         {
             var doc = byId[d.Id];
             doc.DeliveryNo = d.DeliveryNo; doc.TripNo = d.Trip; doc.Tanker = d.Tanker;
@@ -269,6 +312,7 @@ internal sealed partial class BillingEngine
             if (line is not null) line.MeterQty = d.MeterQuantityLiters;
         }
 
+#if LEGACY_DUPLICATE // another data model (salesman orders, vouchers, cafe tables, paper slips and meter readings)
         foreach (var b in await ChunkedAsync(docIds, ch => _db.SalesmanOrders
             .Where(s => s.SalesInvoiceId != null && ch.Contains(s.SalesInvoiceId!.Value))
             .Select(s => new { Id = s.SalesInvoiceId!.Value, Booker = s.BookerName })
@@ -297,6 +341,26 @@ internal sealed partial class BillingEngine
             .Where(f => f.SalesInvoiceId != null && ch.Contains(f.SalesInvoiceId!.Value))
             .Select(f => new { Id = f.SalesInvoiceId!.Value, f.Date, f.Plate, ProductId = f.PetroleumProductId,
                 Litres = f.LitersSold, f.UnitPriceAtReading }).ToListAsync(_ct));
+#else
+        foreach (var b in await ChunkedAsync(docIds, ch => _db.BookedOrders.AsNoTracking()
+            .Where(o => o.SalesInvoiceId != null && ch.Contains(o.SalesInvoiceId.Value))
+            .Select(o => new { Id = o.SalesInvoiceId!.Value, Booker = o.OrderBooker!.FullName })
+            .ToListAsync(_ct)))
+            byId[b.Id].OrderBooker = b.Booker;
+
+        foreach (var v in await ChunkedAsync(docIds, ch => _db.Deliveries.AsNoTracking()
+            .Where(x => ch.Contains(x.SalesInvoiceId))
+            .Select(x => new { Id = x.SalesInvoiceId, Driver = x.DeliveryDriver!.FullName }).ToListAsync(_ct)))
+            byId[v.Id].DeliveredBy = v.Driver;
+
+        foreach (var r in await ChunkedAsync(docIds, LoadRestaurantOrdersAsync))
+        {
+            var doc = byId[r.Id]; doc.OrderNo = r.OrderNo; doc.Table = r.Table;
+            doc.OrderType = r.OrderType.ToString(); doc.Guests = r.GuestCount;
+        }
+        var slips = await ChunkedAsync(docIds, LoadCreditSlipsAsync);
+        var meters = await ChunkedAsync(docIds, LoadCreditReadingsAsync);
+#endif
         // Paper slips and meter readings are merged into one row shape. A meter reading has no
         // slip number, and its amount is derived as litres times the price at reading.
         foreach (var f in slips.Select(s => (s.Id, Date: s.SlipDate, s.SlipNo, s.Plate, s.ProductId,

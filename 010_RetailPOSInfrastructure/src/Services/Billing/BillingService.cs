@@ -168,7 +168,7 @@ public class BillingService : IBillingService
     public async Task<IReadOnlyList<CustomerBillSummaryDto>> FindOverlapsAsync(BillRequestDto request, CancellationToken ct = default)
     {
         // Only the resolved customers are used. The second value is discarded.
-        var (parties, _) = await new BillingEngine(_db, ct).ResolveScopeAsync(request.Party);
+        var (parties, _, _, _) = await new BillingEngine(_db, ct).ResolvePartiesAsync(request.Party);
         var ids = parties.Select(p => p.Id).ToHashSet();
 
         // Only the dates are compared; any time part of the request is dropped.
@@ -379,7 +379,7 @@ public class BillingService : IBillingService
                 // settles the balance the same as a receipt does.
                 var batchRefunds = await _db.SalesReturns.AsNoTracking()
                     .Where(r => batch.Contains(r.CustomerId)
-                        && r.RefundMode == RefundMode.RefundToCustomer
+                        && r.RefundMode == RefundMode.CustomerCredit
                         && r.ApprovalStatus == ApprovalStatus.Approved
                         && r.ReturnDate >= since)
                     .Select(r => new { r.CustomerId, r.ReturnDate, r.RefundAmount })
@@ -415,7 +415,7 @@ public class BillingService : IBillingService
             // A remainder of up to 0.005 is treated as settled, so rounding leftovers below half a
             // cent do not keep a bill open. Overdue is checked before Partial, so a part-paid bill
             // past its due date shows as Overdue.
-            if (!(left <= 0.005m)) { state = b.DueDate.Date < today ? BillPaymentState.Overdue : applied > 0 ? BillPaymentState.Partial : BillPaymentState.Unpaid; }
+            if (!(left <= 0.005m)) { state = b.DueDate.Date < today ? BillPaymentState.Overdue : applied > 0 ? BillPaymentState.PartPaid : BillPaymentState.Unpaid; }
             else { state = BillPaymentState.Paid; }
             return new CustomerBillSummaryDto(
                 b.Id, b.BillNo, b.BillDate, b.DueDate, b.PeriodFrom, b.PeriodTo, b.Scope, b.BilledTo,
@@ -481,14 +481,14 @@ public class BillingService : IBillingService
 
         // Aggregates are grouped in the database and keyed by customer id.
         var inPeriod = await _db.SalesInvoices.AsNoTracking()
-            .Where(s => s.Status == SaleStatus.Completed && s.InvoiceDate >= from0 && s.InvoiceDate < end)
+            .Where(s => s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate >= from0 && s.InvoiceDate < end)
             .GroupBy(s => s.CustomerId)
             .Select(g => new { g.Key, Count = g.Count(), Net = g.Sum(s => s.NetTotal) })
             .ToDictionaryAsync(g => g.Key, ct);
 
         var balance = prototypes.ToDictionary(c => c.Id, c => c.OpeningBalance);
         var charges = await _db.SalesInvoices.AsNoTracking()
-            .Where(s => s.Status == SaleStatus.Completed && s.InvoiceDate < end)
+            .Where(s => s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate < end)
             .GroupBy(s => s.CustomerId)
             .Select(g => new { g.Key, Due = g.Sum(s => s.NetTotal - (s.AmountPaid - s.ChangeGiven)) })
             .ToListAsync(ct);
@@ -503,7 +503,7 @@ public class BillingService : IBillingService
             .ToListAsync(ct);
         foreach (var r in received) if (balance.ContainsKey(r.Key)) balance[r.Key] -= r.Sum;
         var returned = await _db.SalesReturns.AsNoTracking()
-            .Where(r => r.RefundMode == RefundMode.RefundToCustomer
+            .Where(r => r.RefundMode == RefundMode.CustomerCredit
                      && r.ApprovalStatus == ApprovalStatus.Approved
                      && r.ReturnDate < end)
             .GroupBy(r => r.CustomerId)

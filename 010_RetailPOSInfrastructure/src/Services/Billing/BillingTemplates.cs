@@ -70,21 +70,21 @@ internal static class BillingTemplates
                 "Every item sold in the period, then receipts and the balance.",
                 "كل صنف مباع في الفترة ثم المقبوضات والرصيد.",
                 "مدت میں فروخت ہونے والا ہر آئٹم، پھر وصولیاں اور بیلنس۔", Array.Empty<string>(),
-                Def("standard", BillRowLevel.Item,
+                Def("standard", BillRowLevel.Lines,
                     new[] { "Date", "DocumentNo", "Product", "Qty", "Rate", "Total" })),
 
             T("invoices", "Invoice summary bill", "كشف ملخص الفواتير", "انوائس خلاصہ بل",
                 "One row per invoice with VAT, what was paid and what is on account.",
                 "سطر لكل فاتورة مع الضريبة والمدفوع والمتبقي.",
                 "ہر انوائس کی ایک لائن، ٹیکس، ادا شدہ اور ادھار کے ساتھ۔", Array.Empty<string>(),
-                Def("invoices", BillRowLevel.Invoice,
+                Def("invoices", BillRowLevel.Documents,
                     new[] { "Date", "DocumentNo", "Items", "Taxable", "Vat", "Total", "PaidAtSale", "OnAccount" })),
 
             T("statement", "Statement of account", "كشف حساب", "حساب کا گوشوارہ",
                 "Invoices, receipts and returns in date order with a running balance.",
                 "الفواتير والمقبوضات والمرتجعات بالتاريخ مع الرصيد الجاري.",
                 "انوائسز، وصولیاں اور واپسی تاریخ وار، چلتے بیلنس کے ساتھ۔", Array.Empty<string>(),
-                Def("statement", BillRowLevel.Invoice,
+                Def("statement", BillRowLevel.Documents,
                     new[] { "Date", "DocumentNo", "Description", "Debit", "Credit", "Balance" },
                     d =>
                     {
@@ -101,7 +101,7 @@ internal static class BillingTemplates
                 "One row per item: total quantity, average rate and amount.",
                 "سطر لكل صنف: إجمالي الكمية ومتوسط السعر والمبلغ.",
                 "ہر آئٹم کی ایک لائن: کل مقدار، اوسط ریٹ اور رقم۔", Array.Empty<string>(),
-                Def("products", BillRowLevel.Product,
+                Def("products", BillRowLevel.Products,
                     new[] { "ProductCode", "Product", "Unit", "Qty", "Rate", "Total" })),
 
             T("headoffice", "Head office consolidated bill", "كشف موحد للمركز الرئيسي",
@@ -109,7 +109,7 @@ internal static class BillingTemplates
                 "For a head account: one row per branch / station, then the detail of each.",
                 "للحساب الرئيسي: سطر لكل فرع أو محطة.", "ہیڈ اکاؤنٹ کے لیے: ہر برانچ / اسٹیشن کی ایک لائن۔",
                 Array.Empty<string>(),
-                Def("headoffice", BillRowLevel.SubAccount,
+                Def("headoffice", BillRowLevel.SubAccounts,
                     new[] { "SubAccountCode", "SubAccount", "Documents", "Qty", "Total", "PaidAtSale", "OnAccount" },
                     d =>
                     {
@@ -123,7 +123,7 @@ internal static class BillingTemplates
                 "Taxable amount and VAT for every line, with a VAT summary - English and Arabic.",
                 "المبلغ الخاضع والضريبة لكل سطر مع ملخص الضريبة بالعربية والإنجليزية.",
                 "ہر لائن کی قابل ٹیکس رقم اور ٹیکس، خلاصے کے ساتھ۔", Array.Empty<string>(),
-                Def("vat", BillRowLevel.Item,
+                Def("vat", BillRowLevel.Lines,
                     new[] { "Date", "DocumentNo", "Product", "Qty", "Taxable", "VatPct", "Vat", "Total" },
                     d =>
                     {
@@ -131,14 +131,14 @@ internal static class BillingTemplates
                         // that switches the page to English and Arabic, and its party block asks
                         // for the Vat, Cr and NationalAddress fields.
                         d.ShowVatSummary = true;
-                        d.Page.Language = BillLanguage.English_Arabic;
+                        d.Page.Language = BillLanguage.EnglishArabic;
                         d.PartyFields = new List<string> { "Name", "Code", "Vat", "Cr", "NationalAddress" };
                     })),
 
             T("weekly", "Weekly totals bill", "كشف المجاميع الأسبوعية", "ہفتہ وار مجموعی بل",
                 "One row per day, grouped by week with weekly subtotals.",
                 "سطر لكل يوم مجمعة أسبوعياً.", "ہر دن کی ایک لائن، ہفتہ وار ذیلی کل کے ساتھ۔", Array.Empty<string>(),
-                Def("weekly", BillRowLevel.Day,
+                Def("weekly", BillRowLevel.Days,
                     new[] { "Date", "Documents", "Qty", "Total", "PaidAtSale", "OnAccount" },
                     d => d.GroupBy = BillGroupBy.Week)),
 
@@ -148,7 +148,7 @@ internal static class BillingTemplates
                 "Every delivery: delivery and PO numbers, tanker, litres, rate and amount, with an item summary.",
                 "كل تسليم: رقم التسليم وأمر الشراء والصهريج واللترات والسعر.",
                 "ہر ڈیلیوری: ڈیلیوری اور پی او نمبر، ٹینکر، لیٹر، ریٹ اور رقم۔", new[] { "FuelDistribution" },
-                Def("fuelstation", BillRowLevel.Item,
+                Def("fuelstation", BillRowLevel.Lines,
                     new[] { "Date", "DeliveryNo", "CustomerPo", "VehicleReg", "Product", "Qty", "Rate", "Total" },
                     d =>
                     {
@@ -168,7 +168,7 @@ internal static class BillingTemplates
                 "Delivered litres against the station's meter, variance, driver and who received it.",
                 "اللترات المسلمة مقابل عداد المحطة والفرق والسائق والمستلم.",
                 "ڈیلیور شدہ لیٹر بمقابلہ میٹر، فرق، ڈرائیور اور وصول کنندہ۔", new[] { "FuelDistribution" },
-                Def("fuelmeter", BillRowLevel.Item,
+                Def("fuelmeter", BillRowLevel.Lines,
                     new[] { "Date", "DeliveryNo", "Tanker", "Driver", "Product", "Qty", "MeterQty",
                             "Variance", "Rate", "Total", "ReceivedBy" },
                     d =>
@@ -183,7 +183,7 @@ internal static class BillingTemplates
                 "Credit-slip fill-ups grouped by vehicle with subtotals.",
                 "تعبئات القسائم مجمعة حسب المركبة.", "کریڈٹ سلپ فِل اپس گاڑی وار، ذیلی کل کے ساتھ۔",
                 new[] { "PetrolPump" },
-                Def("fleet", BillRowLevel.Item,
+                Def("fleet", BillRowLevel.Lines,
                     new[] { "Date", "SlipNo", "VehicleReg", "Product", "Qty", "Rate", "Total" },
                     d =>
                     {
@@ -204,7 +204,7 @@ internal static class BillingTemplates
                 "Every delivered invoice with order booker and delivery man, paid and on account.",
                 "كل فاتورة مسلمة مع المندوب والموصل والمدفوع والمتبقي.",
                 "ہر ڈیلیور شدہ انوائس، آرڈر بکر اور ڈیلیوری مین کے ساتھ۔", new[] { "Distribution" },
-                Def("distributor", BillRowLevel.Invoice,
+                Def("distributor", BillRowLevel.Documents,
                     new[] { "Date", "DocumentNo", "OrderBooker", "DeliveredBy", "Items", "Total", "PaidAtSale", "OnAccount" })),
 
             T("corporate", "Corporate dining bill", "فاتورة حساب الشركات للمطعم",
@@ -212,7 +212,7 @@ internal static class BillingTemplates
                 "Every order a company's staff ate on account: order, table, guests and amount.",
                 "كل طلب على حساب الشركة: الطلب والطاولة والضيوف والمبلغ.",
                 "کمپنی کے کھاتے پر ہر آرڈر: آرڈر، میز، مہمان اور رقم۔", new[] { "Restaurant" },
-                Def("corporate", BillRowLevel.Invoice,
+                Def("corporate", BillRowLevel.Documents,
                     new[] { "Date", "OrderNo", "OrderType", "Table", "Guests", "Total", "OnAccount" })),
 
             T("pharmacy", "Institution pharmacy bill", "فاتورة صيدلية للمؤسسات",
@@ -220,7 +220,7 @@ internal static class BillingTemplates
                 "Medicines supplied to a clinic / hospital with batch and expiry.",
                 "الأدوية الموردة لعيادة أو مستشفى مع التشغيلة والانتهاء.",
                 "کلینک / ہسپتال کو دی گئی ادویات، بیچ اور میعاد کے ساتھ۔", new[] { "Pharmacy" },
-                Def("pharmacy", BillRowLevel.Item,
+                Def("pharmacy", BillRowLevel.Lines,
                     new[] { "Date", "DocumentNo", "Product", "BatchNo", "Expiry", "Qty", "Rate", "Total" }))
         };
     }

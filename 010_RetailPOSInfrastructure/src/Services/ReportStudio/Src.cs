@@ -54,17 +54,17 @@ internal sealed class Src<T> where T : class
         return this;
     }
 
-    public Src<T> Text(string key, string cat, Func<T, string?> get) => Add(key, cat, StudioFieldKind.Text, StudioAggregate.Count, get);
-    public Src<T> Code(string key, string cat, Func<T, string?> get) => Add(key, cat, StudioFieldKind.Code, StudioAggregate.Count, get);
+    public Src<T> Text(string key, string cat, Func<T, string?> get) => Add(key, cat, StudioFieldKind.Text, StudioAggregate.None, get);
+    public Src<T> Code(string key, string cat, Func<T, string?> get) => Add(key, cat, StudioFieldKind.Code, StudioAggregate.None, get);
     /// <summary>
     /// Drops the time part so rows from the same day share one value.
     /// </summary>
-    public Src<T> Date(string key, string cat, Func<T, DateTime?> get) => Add(key, cat, StudioFieldKind.Date, StudioAggregate.Count, r => get(r)?.Date);
+    public Src<T> Date(string key, string cat, Func<T, DateTime?> get) => Add(key, cat, StudioFieldKind.Date, StudioAggregate.None, r => get(r)?.Date);
     /// <summary>
     /// Keeps the full timestamp, unlike Date.
     /// </summary>
-    public Src<T> Time(string key, string cat, Func<T, DateTime?> get) => Add(key, cat, StudioFieldKind.Time, StudioAggregate.Count, r => get(r));
-    public Src<T> Bool(string key, string cat, Func<T, bool> get) => Add(key, cat, StudioFieldKind.Bool, StudioAggregate.Count, r => get(r));
+    public Src<T> Time(string key, string cat, Func<T, DateTime?> get) => Add(key, cat, StudioFieldKind.Time, StudioAggregate.None, r => get(r));
+    public Src<T> Bool(string key, string cat, Func<T, bool> get) => Add(key, cat, StudioFieldKind.Bool, StudioAggregate.None, r => get(r));
     /// <summary>
     /// Widens to decimal so every numeric field yields decimal values.
     /// </summary>

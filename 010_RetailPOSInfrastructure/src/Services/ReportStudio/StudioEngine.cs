@@ -319,8 +319,8 @@ internal sealed class StudioEngine
 
         var columns = _out.Where(c => !c.Hidden).Select(c => new StudioColumnOutDto(
                     Key: c.Key,
-                    Title: c.IsRowNumber ? "RptCol.RowNo" : CaptionKey(c.Plan),
-                    CustomTitle: c.IsRowNumber ? null : CaptionText(c.Plan),
+                    CaptionKey: c.IsRowNumber ? "RptCol.RowNo" : CaptionKey(c.Plan),
+                    CaptionText: c.IsRowNumber ? null! : CaptionText(c.Plan),
                     Prefix: c.Prefix,
                     Kind: c.Kind,
                     Decimals: c.Decimals,

@@ -179,7 +179,7 @@ internal static class StudioPdfRenderer
                 bool odd = false;
                 foreach (var row in seg[sg])
                 {
-                    if (row.Kind == StudioRowKind.Divider)
+                    if (row.Kind == StudioRowKind.GroupHeader)
                     {
                         table.Cell().ColumnSpan((uint)columns.Count).Background(Colors.Grey.Lighten3)
                             .PaddingVertical(3).PaddingLeft(3 + row.Level * 8)
@@ -189,7 +189,7 @@ internal static class StudioPdfRenderer
                         odd = false;
                         continue;
                     }
-                    if (row.Kind is StudioRowKind.Total or StudioRowKind.GrandTotal)
+                    if (row.Kind is StudioRowKind.Subtotal or StudioRowKind.GrandTotal)
                     {
                         for (int i = 0; i < columns.Count; i++)
                         {

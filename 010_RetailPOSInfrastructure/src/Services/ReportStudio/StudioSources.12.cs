@@ -15,6 +15,7 @@ internal static partial class StudioSources
     /// <summary>Per-customer: current balance + opening/credit/debit/closing for the period +
     /// sales count/amount + the last purchase date and days since it.
     /// Movements reuse the quick-report/ledger logic.</summary>
+#if LEGACY_DUPLICATE // another data model (InvoiceStatus, SupplierX, Vouchers, a CustomerRow/SupplierRow of other fields); StudioSources.20 loads the customer and supplier rows
     internal static async Task<List<CustomerRow>> CustomerRowsAsync(StudioLoadContext ctx)
     {
         var customers = await CustomersAsync(ctx);
@@ -50,9 +51,10 @@ internal static partial class StudioSources
         // then ordered by name.
         return customers.Values.Select(ToRow).OrderBy(r => r.C.Name).ToList();
     }
+#endif
 
     /// <summary>Customer money received in the date range, oldest first.</summary>
-    internal static async Task<List<PaymentRow>> PaymentsAsync(StudioLoadContext ctx)
+    internal static async Task<List<PaymentRow>> CustomerPaymentsAsync(StudioLoadContext ctx)
     {
         // The range is half-open: a payment stamped exactly at To belongs to the next period.
         var rows = await ctx.Db.CustomerPayments.AsNoTracking()
@@ -66,6 +68,7 @@ internal static partial class StudioSources
 
     /// <summary>Per-supplier: amount outstanding + opening/purchase/debit/closing for the period +
     /// purchase count/amount. Movements reuse the quick-report logic.</summary>
+#if LEGACY_DUPLICATE // another data model (InvoiceStatus, SupplierX, Vouchers, a CustomerRow/SupplierRow of other fields); StudioSources.20 loads the customer and supplier rows
     internal static async Task<List<SupplierRow>> SuppliersAsync(StudioLoadContext ctx)
     {
         // Only active suppliers get rows; movements for inactive ones are loaded but never read.
@@ -102,4 +105,5 @@ internal static partial class StudioSources
         return suppliers.Values.Select(ToRow)
             .OrderBy(r => r.S.Name).ToList();
     }
+#endif
 }

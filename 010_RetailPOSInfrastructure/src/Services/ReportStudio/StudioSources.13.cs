@@ -11,6 +11,7 @@ internal static partial class StudioSources
     // ---------------- 1.1 الموردون ----------------
 
     /// <summary>بيانات الموردين مع حركتهم ورصيدهم (من الحقائق مباشرة).</summary>
+#if LEGACY_DUPLICATE // another data model (a SupplierRow of other fields, movement Balance/FirstBuyAt); StudioSources.20 loads the supplier rows
     internal static async Task<List<SupplierRow>> SuppliersAsync(StudioLoadContext ctx)
     {
         // Movement totals come keyed by supplier id; suppliers with no entry fall back to a
@@ -62,9 +63,10 @@ internal static partial class StudioSources
                 s.IsActive);
         }).OrderBy(s => s.Name).ToList();
     }
+#endif
 
     /// <summary>إيصالات تسديد الموردين ضمن الفترة.</summary>
-    internal static async Task<List<PaymentRow>> PaymentsAsync(StudioLoadContext ctx)
+    internal static async Task<List<PaymentRow>> SupplierPaymentsAsync(StudioLoadContext ctx)
     {
         // Rows are built inside the query, so only these columns are fetched; the half-open range
         // [From, To) keeps a boundary instant from being counted in two adjacent periods.
@@ -107,6 +109,7 @@ internal static partial class StudioSources
     // ---------------- 1.3 الجلسات والصندوق ----------------
 
     /// <summary>جلسات العمل (الصندوق) ضمن الفترة.</summary>
+#if LEGACY_DUPLICATE // another data model (CashierShifts, CashMovements); StudioSources.14 ShiftsAsync reads the shift sessions
     internal static async Task<List<ShiftRow>> ShiftsAsync(StudioLoadContext ctx)
     {
         // From and To are copied to locals so the filter captures plain values rather than the
@@ -136,4 +139,5 @@ internal static partial class StudioSources
             .ToListAsync(ctx.Ct);
         return rows;
     }
+#endif
 }

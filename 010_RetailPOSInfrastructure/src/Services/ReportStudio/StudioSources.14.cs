@@ -43,6 +43,7 @@ internal static partial class StudioSources
 
     // -- Compliance ----------------------------------------------------------
 
+#if LEGACY_DUPLICATE // another data model (AuditLogs, Occurred, FraudFlag); StudioSources.3 reads AuditLogEntries
     public static readonly Func<StudioLoadContext, Task<List<AuditRow>>> AuditAsync = async ctx =>
     {
         // Usernames are loaded up front into a map keyed by user id, so the audit query needs no
@@ -60,4 +61,5 @@ internal static partial class StudioSources
                 a.Action, a.Description, a.FraudFlag ? 1 : 0))
             .OrderByDescending(a => a.Occurred).ToList();
     };
+#endif
 }

@@ -3,14 +3,17 @@ namespace RetailPOS.Infrastructure.Services.ReportStudio;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
+#if LEGACY_DUPLICATE // another data model (paged studio product/customer queries); StudioSources.23 and .21 load the lookups
 using StudioProduct = RetailPOS.Application.DTOs.StudioProducts.StudioProduct;
 using StudioCustomer = RetailPOS.Application.DTOs.StudioCustomers.StudioCustomer;
+#endif
 
 /// <summary>
 /// The data sources and their registries. The product and customer lookups (<see cref="ProductsAsync"/> and
 /// <see cref="CustomersAsync"/>) are loaded once per engine and then shared by every section that needs them.
 /// </summary>
 internal static partial class StudioSources {
+#if LEGACY_DUPLICATE // another data model (paged studio queries, repositories); StudioSources.23 LoadProductsAsync and .21 CustomerMapAsync load the lookups
     /// <summary>The aggregate the product lookup asks for.</summary>
     private const StudioAggregate StudioAggregateMax = StudioAggregate.Avg;
 
@@ -88,6 +91,7 @@ internal static partial class StudioSources {
         // Reads the field back so a racing load's stored map is returned in place of this one.
         return ctx.Customers;
     }
+#endif
 
     /// <summary>The product columns every line source shares.</summary>
     private static Src<T> ProductFields<T>(Src<T> s, Func<T, ProductX?> p, Func<T, string> local) where T : class => s
@@ -102,7 +106,7 @@ internal static partial class StudioSources {
         .Text("Unit", "Item", row => p(row)?.Unit ?? "")
         .Text("Generic", "Item", row => p(row)?.Generic ?? "")
         .Text("Manufacturer", "Item", row => p(row)?.Manufacturer ?? "")
-        .Code("Schedule", "Item", row => p(row)?.Schedule ?? "");
+        .Code("Schedule", "Item", row => p(row)?.Schedule.ToString() ?? "");
 
     /// <summary>The row's product's localized name, or "".</summary>
     private static string LocalName(StudioLoadContext ctx, ProductX? p) => p is null ? "" : ctx.Local(p.Name, p.NameArabic, p.NameUrdu);

@@ -16,17 +16,15 @@ internal static partial class StudioSources
 
     public static async Task<List<SaleRow>> SalesAsync(StudioLoadContext ctx)
     {
-        var facts = await new ReportContext(ctx.Db).SaleLinesAsync(ctx.From, ctx.To, ctx.Warehouse, ctx.Terminal, ctx.Ct, ctx.IncludeTemporary);
-        var products = ctx.Lookup.Products;
-        var customers = ctx.Lookup.Customers;
+        var facts = await ctx.Facts.SaleLineFactsAsync();
+        var products = await LoadProductsAsync(ctx);
+        var customers = await CustomerMapAsync(ctx);
 
         // Only the invoices in the period are loaded, and they are used just to supply the
         // warehouse, terminal and payment mode for each line. If a line's invoice is not found,
         // those three fields become empty strings instead of null.
-        var heads = await ctx.Db.SalesInvoices.AsNoTracking()
-            .Where(i => !ctx.IncludeTemporary || !ctx.UniqueInvoiceOnly || !i.IsTemporary || i.Included)
-            .Where(i => i.InvoiceDate >= ctx.From && i.InvoiceDate < ctx.To)
-            .Select(i => new { i.Id, Warehouse = i.Warehouse!.Name, Terminal = i.Terminal!.Name, i.PaymentMode })
+        var heads = await ctx.Facts.Sales()
+            .Select(i => new { i.Id, Warehouse = i.Warehouse!.Name, Terminal = i.ShiftSession!.Terminal!.Name, i.PaymentMode })
             .ToDictionaryAsync(x => x.Id, x => x, ctx.Ct);
 
         return facts.Select(l =>
@@ -47,20 +45,17 @@ internal static partial class StudioSources
     public static async Task<List<InvoiceRow>> InvoicesAsync(StudioLoadContext ctx)
     {
         var heads = await ctx.Db.SalesInvoices.AsNoTracking()
-            .Where(i => !ctx.IncludeTemporary || !ctx.UniqueInvoiceOnly || !i.IsTemporary || i.Included)
-            .Where(i => i.InvoiceDate >= ctx.From && i.InvoiceDate < ctx.To
-                     && (ctx.Warehouse == null || i.WarehouseId == ctx.Warehouse)
-                     && (ctx.Terminal == null || i.TerminalId == ctx.Terminal))
+            .Where(i => i.InvoiceDate >= ctx.From && i.InvoiceDate < ctx.To)
             .Select(i => new
             {
-                i.Id, i.InvoiceNo, i.InvoiceDate, i.Status, i.CustomerId, User = i.User!.FullName,
-                Warehouse = i.Warehouse!.Name, Terminal = i.Terminal!.Name, i.PaymentMode, i.IsB2B,
+                i.Id, i.InvoiceNo, i.InvoiceDate, i.Status, i.CustomerId, User = i.SalesPerson!.FullName,
+                Warehouse = i.Warehouse!.Name, Terminal = i.ShiftSession!.Terminal!.Name, i.PaymentMode, i.IsB2B,
                 Items = i.Lines.Count, i.SubTotal, i.DiscountAmount, i.TaxAmount, i.RoundingAmount,
-                NetTotal = i.TotalAmount, i.AmountPaid, i.ChangeGiven, i.VoidReason, i.VoidedAt,
+                i.NetTotal, i.AmountPaid, i.ChangeGiven, i.VoidReason, i.VoidedAt,
             })
             .OrderBy(i => i.InvoiceDate).ToListAsync(ctx.Ct);
 
-        var customers = ctx.Lookup.Customers;
+        var customers = await CustomerMapAsync(ctx);
         // Every invoice is given a quantity of zero here, so the quantity column of InvoiceRow is
         // always 0m from this source.
         var qty = heads.ToDictionary(h => h.Id, _ => 0m);
@@ -74,9 +69,14 @@ internal static partial class StudioSources
     /// <summary>«مرتجع المبيعات».</summary>
     public static async Task<List<ReturnRow>> ReturnsAsync(StudioLoadContext ctx)
     {
-        var lines = await new ReportContext(ctx.Db).ReturnLinesAsync(ctx.From, ctx.To, ctx.Warehouse, ctx.Ct);
-        var products = ctx.Lookup.Products;
-        var customers = ctx.Lookup.Customers;
+        var lines = await ctx.Db.SalesReturnLines.AsNoTracking()
+            .Where(l => l.SalesReturn!.ReturnDate >= ctx.From && l.SalesReturn.ReturnDate < ctx.To)
+            .Select(l => new { l.SalesReturn!.ReturnNo, l.SalesReturn.ReturnDate, InvoiceNo = l.SalesReturn.OriginalSalesInvoice!.InvoiceNo,
+                l.SalesReturn.CustomerId, l.SalesInvoiceLine!.ProductId, l.ReturnQty, l.Amount, l.Reason,
+                l.SalesReturn.RefundMode, l.SalesReturn.ApprovalStatus })
+            .ToListAsync(ctx.Ct);
+        var products = await LoadProductsAsync(ctx);
+        var customers = await CustomerMapAsync(ctx);
         return lines.Select(l =>
         {
             var p = products.GetValueOrDefault(l.ProductId);
@@ -92,8 +92,8 @@ internal static partial class StudioSources
     public static async Task<List<PurchaseRow>> PurchasesAsync(StudioLoadContext ctx)
     {
         // الفاتورة المؤقّتة التي لم تُضَفْ تبقى بنودها في هذا التقرير — هي شراء حقيقي، ولا ترجع فاتورة جديدة.
-        var list = await new ReportContext(ctx.Db).PurchaseLinesAsync(ctx.From, ctx.To, ctx.Warehouse, ctx.Ct, temporaryInvoices: true);
-        var products = ctx.Lookup.Products;
+        var list = await ctx.Facts.PurchaseLineFactsAsync();
+        var products = await LoadProductsAsync(ctx);
         // This map gives each purchase invoice in the period its warehouse name. A line whose
         // invoice is missing from the map gets an empty string.
         var wh = await ctx.Db.PurchaseInvoices.AsNoTracking()
@@ -125,8 +125,12 @@ internal static partial class StudioSources
     /// <summary>«حركة المخزون» — خط شراء + خط بيع = سطران في النتائج.</summary>
     public static async Task<List<MoveRow>> MovementsAsync(StudioLoadContext ctx)
     {
-        var entries = await new ReportContext(ctx.Db).StockMovementsAsync(ctx.From, ctx.To, ctx.Warehouse, ctx.Ct);
-        var products = ctx.Lookup.Products;
+        var entries = await ctx.Db.StockLedgerEntries.AsNoTracking()
+            .Where(e => e.TransactionDate >= ctx.From && e.TransactionDate < ctx.To)
+            .Select(e => new { e.TransactionDate, e.ProductId, Warehouse = e.Warehouse!.Name, e.ReferenceType, e.ReferenceId,
+                e.QuantityChangeBaseUnit, e.UnitCostAtTransaction })
+            .OrderBy(e => e.TransactionDate).ToListAsync(ctx.Ct);
+        var products = await LoadProductsAsync(ctx);
         return entries.Select(e =>
         {
             var p = products.GetValueOrDefault(e.ProductId);
@@ -138,7 +142,7 @@ internal static partial class StudioSources
     /// <summary>«دفعات الأصناف» — صف لكل دفعة برصيدها وتكلفة استلامها.</summary>
     public static async Task<List<BatchRow>> BatchesAsync(StudioLoadContext ctx)
     {
-        var products = ctx.Lookup.Products;
+        var products = await LoadProductsAsync(ctx);
         // Batches are not filtered by period or warehouse, so every batch, including empty ones,
         // produces a row.
         var batches = await ctx.Db.ProductBatches.AsNoTracking()
@@ -151,12 +155,13 @@ internal static partial class StudioSources
         }).ToList();
     }
 
+#if LEGACY_DUPLICATE // another version (on-hand/reserved balances of another model); StudioSources.22 LoadStockRowsAsync builds the stock rows
     /// <summary>«أرصدة الأصناف» — صف لكل (صنف × مخزن) فيه رصيد.</summary>
     public static async Task<List<StockRow>> StockAsync(StudioLoadContext ctx)
     {
         var balances = (await new ReportContext(ctx.Db).StockBalancesAsync(ctx.Warehouse, ctx.Store, ctx.Ct))
             .Where(b => b.InStock > 0 || b.Reserved > 0).ToList();
-        var products = ctx.Lookup.Products;
+        var products = await LoadProductsAsync(ctx);
         var warehouses = await ctx.Lookup.WarehouseNamesAsync(ctx.Ct);
 
         // Rows are keyed by (product, warehouse), so several balance entries for the same product
@@ -185,18 +190,19 @@ internal static partial class StudioSources
         // when its summed on-hand is zero. Sorting by name gives templates a stable order.
         return rows.Values.Where(r => r.OnHand != 0).OrderBy(r => r.Name).ToList();
     }
+#endif
 
     /// <summary>«الموردون».</summary>
     public static async Task<List<SupplierRow>> SuppliersAsync(StudioLoadContext ctx)
     {
-        var ledger = new ReportContext(ctx.Db).Ledger;
-        var moves = await ledger.SupplierMovementsAsync(ctx.From, ctx.To, ctx.Ct);
-        var buys = (await ledger.PurchaseInvoicesAsync(ctx.From, ctx.To, ctx.Ct)
+        var moves = await ctx.Facts.SupplierMovementsAsync(ctx.From, ctx.To);
+        var buys = (await ctx.Db.PurchaseInvoices.AsNoTracking()
+            .Where(i => i.Status != PurchaseInvoiceStatus.Cancelled && i.InvoiceDate < ctx.To)
             .Select(i => new { i.SupplierId, i.InvoiceDate }).ToListAsync(ctx.Ct))
             .ToLookup(x => x.SupplierId);
 
         var suppliers = await ctx.Db.Suppliers.AsNoTracking()
-            .Select(s => new { s.Id, s.Code, s.Name, s.Phone, s.City, Term = s.PaymentTerms, s.CreditLimit, s.IsActive })
+            .Select(s => new { s.Id, s.Code, s.Name, s.Phone, s.City, Term = s.PaymentTerm != null ? s.PaymentTerm.Name : null, s.CreditLimit, s.IsActive })
             .OrderBy(s => s.Name)
             .ToListAsync(ctx.Ct);
         // The indexer on an ILookup returns an empty sequence for an unknown key and never throws.
@@ -211,12 +217,12 @@ internal static partial class StudioSources
     /// <summary>«العملاء».</summary>
     public static async Task<List<CustomerRow>> CustomersAsync(StudioLoadContext ctx)
     {
-        var customers = ctx.Lookup.Customers;
+        var customers = await CustomerMapAsync(ctx);
 
-        var ledger = new ReportContext(ctx.Db).Ledger;
-        var moves = await ledger.CustomerMovementsAsync(ctx.From, ctx.To, ctx.Ct);
-        var sales = (await ledger.SalesInvoicesAsync(ctx.From, ctx.To, ctx.Ct)
-            .Select(i => new { i.CustomerId, i.InvoiceDate, i.TotalAmount }).ToListAsync(ctx.Ct))
+        var moves = await ctx.Facts.CustomerMovementsAsync(ctx.From, ctx.To);
+        var sales = (await ctx.Db.SalesInvoices.AsNoTracking()
+            .Where(i => i.Status == SalesInvoiceStatus.Completed && i.InvoiceDate < ctx.To)
+            .Select(i => new { i.CustomerId, i.InvoiceDate, TotalAmount = i.NetTotal }).ToListAsync(ctx.Ct))
             .ToLookup(x => x.CustomerId);
 
         // Every customer in the lookup produces a row, including customers with no sales. Their
@@ -239,13 +245,13 @@ internal static partial class StudioSources
     /// <summary>«الطلبات» — رأس طلب مطعم. بنوده في النتائج.</summary>
     public static async Task<List<OrderRow>> OrdersAsync(StudioLoadContext ctx)
     {
-        var users = await ctx.Lookup.UserNamesAsync(ctx.Ct);
+        var users = await ctx.Db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.FullName, ctx.Ct);
         var orders = await ctx.Db.RestaurantOrders.AsNoTracking()
-            .Where(o => o.OpenedAt >= ctx.From && o.OpenedAt < ctx.To && (ctx.Warehouse == null || o.WarehouseId == ctx.Warehouse))
+            .Where(o => o.OpenedAt >= ctx.From && o.OpenedAt < ctx.To)
             .OrderByDescending(o => o.OpenedAt).ThenByDescending(o => o.OrderNo)
             .Select(o => new
             {
-                o.OrderNo, o.OpenedAt, o.SettledAt, o.OrderType, o.Status, Table = o.TableNumber, o.Section,
+                o.OrderNo, o.OpenedAt, o.SettledAt, o.OrderType, o.Status, Table = o.Table != null ? o.Table.Name : "", Section = o.Table != null ? o.Table.SectionName : "",
                 o.WaiterUserId, o.GuestCount, Lines = o.Lines.Select(l => new { l.Qty, l.UnitPrice }).ToList()
             })
             .ToListAsync(ctx.Ct);
@@ -263,11 +269,11 @@ internal static partial class StudioSources
         // times are turned back to local time for display further down.
         var f = ctx.From.ToUniversalTime();
         var t = ctx.To.ToUniversalTime();
-        var rows = await ctx.Db.AuditLogs.AsNoTracking().Where(a => a.Timestamp >= f && a.Timestamp < t)
+        var rows = await ctx.Db.AuditLogEntries.AsNoTracking().Where(a => a.Timestamp >= f && a.Timestamp < t)
             .OrderByDescending(a => a.Timestamp).Take(2000)
             .Select(a => new { a.Timestamp, a.UserId, a.Module, a.Action, a.RecordType, a.RecordId })
             .ToListAsync(ctx.Ct);
-        var users = await ctx.Lookup.UserNamesAsync(ctx.Ct);
+        var users = await ctx.Db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.FullName, ctx.Ct);
         return rows.Select(r => new AuditRow(r.Timestamp.ToLocalTime(),
             r.UserId is int id ? users.GetValueOrDefault(id) : null,
             r.Module, r.Action.ToString(), r.RecordType, r.RecordId)).ToList();

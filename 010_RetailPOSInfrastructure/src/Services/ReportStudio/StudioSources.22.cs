@@ -8,7 +8,7 @@ internal static partial class StudioSources
 {
     public static async Task<IReadOnlyList<StockRow>> LoadStockRowsAsync(StudioLoadContext ctx)
     {
-        var products = (await ProductsAsync(ctx)).Values.Where(p => !p.IsService)
+        var products = (await LoadProductsAsync(ctx)).Values.Where(p => !p.IsService)
             .ToDictionary(p => p.Id);
         var warehouses = await ctx.Db.Warehouses.AsNoTracking()
             .Select(w => new { w.Id, w.Name }).ToDictionaryAsync(w => w.Id, w => w.Name, ctx.Ct);
@@ -24,6 +24,7 @@ internal static partial class StudioSources
                 {
                     P = products[productId],
                     Warehouse = warehouses.TryGetValue(warehouseId, out var name) ? name : "",
+                    Local = LocalName(ctx, products[productId]),
                 };
                 rows[(productId, warehouseId)] = row;
             }
@@ -59,27 +60,26 @@ internal static partial class StudioSources
             switch (m.ReferenceType)
             {
                 case StockReferenceType.PurchaseInvoice:
-                case StockReferenceType.POSAccumulated:
                     row.Purchased += q; break;
                 case StockReferenceType.PurchaseReturn:
-                case StockReferenceType.PurchaseInvoiceDeleted:
+                case StockReferenceType.PurchaseVoid:
                     row.PurchaseReturned += q; break;
                 case StockReferenceType.SalesInvoice:
-                case StockReferenceType.POSInvoice:
+                case StockReferenceType.SaleVoid:
                     row.Sold += q; break;
-                case StockReferenceType.SalesReturn:
+                case StockReferenceType.SaleReturn:
                     row.SalesReturned += q; break;
-                case StockReferenceType.InventorySetup:
-                case StockReferenceType.InventoryCount:
-                case StockReferenceType.InventoryAdjustment:
+                case StockReferenceType.OpeningStock:
+                case StockReferenceType.StockCountVariance:
+                case StockReferenceType.StockAdjustment:
                     row.Adjusted += q; break;
-                case StockReferenceType.TransferIn:
+                case StockReferenceType.StockTransferIn:
                     row.TransferIn += q; break;
-                case StockReferenceType.TransferOut:
+                case StockReferenceType.StockTransferOut:
                     row.TransferOut += q; break;
                 // feedback_bom_vs_product_taxonomy: ط§ظ„طھطµظ†ظٹط¹ ظ…ظ† ط§ظ„ظˆطµظپط© ظ…ط§ظ„ظٹطھط§ظ‹ ظ„ط§ طھظ‚ظ†ظٹطھط§ظ‹
-                case StockReferenceType.BomPlanProduction:
-                case StockReferenceType.BomExecution:
+                case StockReferenceType.ProductionConsumption:
+                case StockReferenceType.ProductionOutput:
                     row.Production += q; break;
                 default:
                     row.Other += q; break;
@@ -119,7 +119,7 @@ internal static partial class StudioSources
         // Drafts are skipped, and only invoices dated before To count. The last purchase can
         // therefore come from before the period start.
         var lastBuyRows = await ctx.Db.PurchaseInvoiceLines.AsNoTracking()
-            .Where(l => l.PurchaseInvoice.Status != InvoiceStatus.Draft &&
+            .Where(l => l.PurchaseInvoice!.Status != PurchaseInvoiceStatus.Cancelled &&
                         l.PurchaseInvoice.InvoiceDate < ctx.To)
             .Select(l => new
             {
@@ -141,7 +141,7 @@ internal static partial class StudioSources
         // Only posted sales dated before To count here. As with purchases, the date can come
         // before From, and the result is keyed by product only.
         var lastSaleRows = await ctx.Db.SalesInvoiceLines.AsNoTracking()
-            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Posted &&
+            .Where(l => l.SalesInvoice!.Status == SalesInvoiceStatus.Completed &&
                         l.SalesInvoice.InvoiceDate < ctx.To)
             .Select(l => new
             {

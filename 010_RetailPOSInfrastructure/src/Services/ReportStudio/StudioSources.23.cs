@@ -8,6 +8,7 @@ internal static partial class StudioSources
     /// Internal product projection carrying both the column data and the
     /// EF‑translatable extras the computed columns need.
     /// </summary>
+#if LEGACY_DUPLICATE // another version of ProductX (CostPrice/SalePrice names); StudioSources.4's record is what the sources read (P.Cost, P.Price)
     internal sealed record ProductX(
         int Id, string? Code, string? Barcode,
         string? Name, string? NameArabic, string? NameUrdu,
@@ -17,6 +18,7 @@ internal static partial class StudioSources
         decimal CostPrice, decimal SalePrice, decimal MinPrice,
         decimal ReorderLevel, decimal MaxLevel, decimal TaxRate,
         bool Active, bool Service, bool Batches, bool Cold);
+#endif
 
     /// <summary>
     /// Loads every product in one untracked query into a dictionary keyed by Id, which is unique,

@@ -26,8 +26,12 @@ internal static partial class StudioSources
         // One row per sale line.
         var line = Src<SaleRow>.Def("sales.lines", "Sales", PermissionModule.Reports)
             .Defaults("Date", "InvoiceNo", "Customer", "Product", "Qty", "Sales", "Tax", "LineTotal")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.SalesLinesAsync(ctx.From, ctx.To))
                 .Select(l => new SaleRow(l)).ToList())
+#else
+            .Load(SalesAsync)
+#endif
             .Date("Date", "Document", r => r.L.Date)
             .Time("DateTime", "Document", r => r.L.Date)
             .Text("InvoiceNo", "Document", r => r.L.InvoiceNo)
@@ -60,10 +64,10 @@ internal static partial class StudioSources
             .Money("LineTotal", "Amounts", r => r.L.LineTotal)
             .Money("Tax", "Amounts", r => r.L.LineTax)
             .Money("Sales", "Amounts", r => r.L.Revenue)
-            .Money("Cost", "Profit", r => r.L.Cost, isPrivate: true)
-            .Money("Profit", "Profit", r => r.L.Profit, isPrivate: true)
+            .Money("Cost", "Profit", r => r.L.Cost, sensitive: true)
+            .Money("Profit", "Profit", r => r.L.Profit, sensitive: true)
             .Ratio("Margin", "Profit", StudioFieldKind.Pct, "Profit", "Sales", 100m, r =>
-                r.L.Revenue == 0 ? null : r.L.Profit * 100m / r.L.Revenue, isPrivate: true)
+                r.L.Revenue == 0 ? null : r.L.Profit * 100m / r.L.Revenue, sensitive: true)
             .Ratio("AvgPrice", "Prices", StudioFieldKind.Money, "Sales", "Qty", 1m, r =>
                 r.L.Qty == 0 ? null : r.L.Revenue / r.L.Qty);
         yield return line.Build();
@@ -71,7 +75,11 @@ internal static partial class StudioSources
         // One row per invoice.
         var invoice = Src<InvoiceRow>.Def("sales.invoices", "Sales", PermissionModule.Reports)
             .Defaults("Date", "InvoiceNo", "Customer", "Cashier", "PaymentMode", "Net", "Collected", "OnAccount")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.SalesInvoicesAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(InvoicesAsync)
+#endif
             .Date("Date", "Document", r => r.Date)
             .Time("DateTime", "Document", r => r.Date)
             .Text("InvoiceNo", "Document", r => r.InvoiceNo)
@@ -110,7 +118,11 @@ internal static partial class StudioSources
         // One row per return line.
         var ret = Src<ReturnRow>.Def("sales.returnLines", "Sales", PermissionModule.Reports)
             .Defaults("Date", "ReturnNo", "Customer", "Product", "Qty", "Amount", "Reason")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.SalesReturnsAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(ReturnsAsync)
+#endif
             .Date("Date", "Document", r => r.Date)
             .Text("ReturnNo", "Document", r => r.ReturnNo)
             .Text("InvoiceNo", "Document", r => r.InvoiceNo)
@@ -131,7 +143,11 @@ internal static partial class StudioSources
 
         var pline = Src<PurchaseRow>.Def("purchase.lines", "Purchases", PermissionModule.Reports)
             .Defaults("Date", "InvoiceNo", "Supplier", "Product", "Qty", "UnitCost", "Value")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.PurchaseLinesAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(PurchasesAsync)
+#endif
             .Date("Date", "Document", r => r.L.Date)
             .Text("InvoiceNo", "Document", r => r.L.InvoiceNo)
             .Text("Supplier", "Document", r => r.L.Supplier)
@@ -154,7 +170,11 @@ internal static partial class StudioSources
         // One row per purchase invoice.
         var pinv = Src<PurchaseInvoiceRow>.Def("purchase.invoices", "Purchases", PermissionModule.Reports)
             .Defaults("Date", "InvoiceNo", "Supplier", "Total", "Paid", "Due", "Status")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.PurchaseInvoicesAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(PurchaseInvoicesAsync)
+#endif
             .Date("Date", "Document", r => r.Date)
             .Text("InvoiceNo", "Document", r => r.InvoiceNo)
             .Text("Supplier", "Document", r => r.Supplier)
@@ -185,7 +205,11 @@ internal static partial class StudioSources
         // One row per product per warehouse.
         var stock = Src<StockRow>.Def("stock.items", "Inventory", PermissionModule.Stock)
             .Defaults("Code", "Product", "Opening", "Purchased", "Sold", "Closing", "UnitCost", "ClosingValue")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(LoadStockAsync)
+#else
+            .Load(async ctx => (await LoadStockRowsAsync(ctx)).ToList())
+#endif
             .Text("Warehouse", "Item", r => r.Warehouse);
         // Stock movements here are signed, so Sold, TransferOut and PurchaseReturned are negated
         // for display as positive quantities. For example, Sold of -4 with SalesValue 100 gives an
@@ -196,12 +220,12 @@ internal static partial class StudioSources
             .Bool("TracksBatches", "Item", r => r.P.TracksBatches)
             .Bool("ColdChain", "Item", r => r.P.ColdChain)
             .Pct("TaxRate", "Prices", r => r.P.TaxRate, StudioAggregate.Max)
-            .Price("UnitCost", "Prices", r => r.P.Cost, StudioAggregate.Max, isPrivate: true)
+            .Price("UnitCost", "Prices", r => r.P.Cost, StudioAggregate.Max, sensitive: true)
             .Price("SalePrice", "Prices", r => r.P.Price, StudioAggregate.Max)
             .Price("MinPrice", "Prices", r => r.P.MinPrice, StudioAggregate.Max)
             .Ratio("AvgPurchaseCost", "Prices", StudioFieldKind.Money, "PurchaseValue", "Purchased", 1m,
-                r => r.Purchased == 0 ? null : r.PurchaseValue / r.Purchased, isPrivate: true)
-            .Price("LastPurchaseCost", "Prices", r => r.LastPurchaseCost, StudioAggregate.Max, isPrivate: true)
+                r => r.Purchased == 0 ? null : r.PurchaseValue / r.Purchased, sensitive: true)
+            .Price("LastPurchaseCost", "Prices", r => r.LastPurchaseCost, StudioAggregate.Max, sensitive: true)
             .Date("LastPurchase", "Prices", r => r.LastPurchaseDate)
             .Text("LastSupplier", "Prices", r => r.LastSupplier)
             .Price("LastSalePrice", "Prices", r => r.LastSalePrice, StudioAggregate.Max)
@@ -231,23 +255,27 @@ internal static partial class StudioSources
                             ? Math.Max(0, (r.P.MaxLevel > r.P.ReorderLevel ? r.P.MaxLevel : r.P.ReorderLevel * 2) - r.Closing) : 0)
             .Bool("BelowReorder", "Quantities", r => r.P.ReorderLevel > 0 && r.Closing <= r.P.ReorderLevel)
             // ── Values ──
-            .Money("OpeningValue", "Values", r => r.Opening * r.P.Cost, isPrivate: true)
-            .Money("PurchaseValue", "Values", r => r.PurchaseValue, isPrivate: true)
-            .Money("ClosingValue", "Values", r => r.Closing * r.P.Cost, isPrivate: true)
+            .Money("OpeningValue", "Values", r => r.Opening * r.P.Cost, sensitive: true)
+            .Money("PurchaseValue", "Values", r => r.PurchaseValue, sensitive: true)
+            .Money("ClosingValue", "Values", r => r.Closing * r.P.Cost, sensitive: true)
             .Money("SaleValue", "Values", r => r.Closing * r.P.Price)
             .Money("SalesValue", "Values", r => r.SalesValue)
-            .Money("CostOfSales", "Values", r => r.CostOfSales, isPrivate: true)
-            .Money("Profit", "Values", r => r.SalesValue - r.CostOfSales, isPrivate: true)
+            .Money("CostOfSales", "Values", r => r.CostOfSales, sensitive: true)
+            .Money("Profit", "Values", r => r.SalesValue - r.CostOfSales, sensitive: true)
             .Ratio("Margin", "Values", StudioFieldKind.Pct, "Profit", "SalesValue", 100m, r =>
-                r.SalesValue == 0 ? null : (r.SalesValue - r.CostOfSales) * 100m / r.SalesValue, isPrivate: true)
+                r.SalesValue == 0 ? null : (r.SalesValue - r.CostOfSales) * 100m / r.SalesValue, sensitive: true)
             .Ratio("Turnover", "Values", StudioFieldKind.Number, "CostOfSales", "ClosingValue", 1m, r =>
-                r.Closing * r.P.Cost == 0 ? null : r.CostOfSales / (r.Closing * r.P.Cost), isPrivate: true);
+                r.Closing * r.P.Cost == 0 ? null : r.CostOfSales / (r.Closing * r.P.Cost), sensitive: true);
         yield return stock.Build();
 
         // One row per stock movement.
         var move = Src<MoveRow>.Def("stock.movements", "Inventory", PermissionModule.Stock)
             .Defaults("DateTime", "Product", "Warehouse", "Movement", "In", "Out")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.StockMovementsAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(MovementsAsync)
+#endif
             .Date("Date", "Document", r => r.Date)
             .Time("DateTime", "Document", r => r.Date)
             .Text("Warehouse", "Document", r => r.Warehouse)
@@ -260,15 +288,19 @@ internal static partial class StudioSources
             .Qty("Out", "Quantities", r => r.Qty < 0 ? -r.Qty : 0)
             .Qty("NetQty", "Quantities", r => r.Qty)
             .Int("Entries", "Quantities", _ => 1)
-            .Price("UnitCost", "Values", r => r.UnitCost, StudioAggregate.Avg, isPrivate: true)
-            .Money("Value", "Values", r => r.Qty * r.UnitCost, isPrivate: true);
+            .Price("UnitCost", "Values", r => r.UnitCost, StudioAggregate.Avg, sensitive: true)
+            .Money("Value", "Values", r => r.Qty * r.UnitCost, sensitive: true);
         yield return move.Build();
 
         // One row per batch on hand.
         var batch = Src<BatchRow>.Def("stock.batches", "Inventory", PermissionModule.Stock)
             .NoPeriod()                               // on hand now, regardless of the period
             .Defaults("Product", "BatchNo", "Expiry", "DaysLeft", "Qty", "CostValue")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Query.OnHandBatchesAsync()).ToList())
+#else
+            .Load(BatchesAsync)
+#endif
             .Text("BatchNo", "Batch", r => r.BatchNo)
             .Date("Expiry", "Batch", r => r.Expiry)
             .Int("DaysLeft", "Batch", r => r.Expiry == null ? null : (r.Expiry.Value.Date - DateTime.Today).Days, StudioAggregate.Min)
@@ -278,8 +310,8 @@ internal static partial class StudioSources
         // DaysLeft 0.
         ProductFields(batch, r => r.P, r => r.Local)
             .Qty("Qty", "Quantities", r => r.Qty)
-            .Price("UnitCost", "Values", r => r.Cost, StudioAggregate.Avg, isPrivate: true)
-            .Money("CostValue", "Values", r => r.Qty * r.Cost, isPrivate: true);
+            .Price("UnitCost", "Values", r => r.Cost, StudioAggregate.Avg, sensitive: true)
+            .Money("CostValue", "Values", r => r.Qty * r.Cost, sensitive: true);
         yield return batch.Build();
 
         // ── Customers ────────────────────────────────────────────────────────────
@@ -287,6 +319,7 @@ internal static partial class StudioSources
         // One row per customer: who they are, what they have bought, what they owe.
         var cust = Src<CustomerRow>.Def("customers", "Customers", PermissionModule.Customers)
             .Defaults("Customer", "Phone", "Opening", "Sales", "Payments", "Closing")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx =>
             {
                 // Movements run from no start date up to To, so Opening and Closing reflect the
@@ -323,6 +356,9 @@ internal static partial class StudioSources
                         l.Sum(x => x.Orders));
                 }).ToList();
             })
+#else
+            .Load(CustomersAsync)
+#endif
             // ── Customer ──
             .Text("Code", "Customer", r => r.C.Code)
             .Text("Customer", "Customer", r => r.C.Name)
@@ -361,7 +397,11 @@ internal static partial class StudioSources
         // One row per on-account receipt.
         var cpay = Src<PaymentRow>.Def("customer.payments", "Customers", PermissionModule.CustomerPayments)
             .Defaults("Date", "ReceiptNo", "Customer", "PaymentMode", "Amount")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.CustomerPaymentsAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(CustomerPaymentsAsync)
+#endif
             .Date("Date", "Document", r => r.Date)
             .Text("ReceiptNo", "Document", r => r.ReceiptNo)
             .Text("Customer", "Document", r => r.Party)
@@ -377,6 +417,7 @@ internal static partial class StudioSources
 
         var sup = Src<SupplierRow>.Def("suppliers", "Suppliers", PermissionModule.Suppliers)
             .Defaults("Supplier", "Opening", "Purchases", "Payments", "Closing")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx =>
             {
                 // As with customers, the movements run to To from no start so the supplier
@@ -400,6 +441,9 @@ internal static partial class StudioSources
                         l.Where(x => x.Last != null).Select(x => x.Last).DefaultIfEmpty().Max(), l.Sum(x => x.Count));
                 }).ToList();
             })
+#else
+            .Load(SuppliersAsync)
+#endif
             .Text("Code", "Supplier", r => r.Code)
             .Text("Supplier", "Supplier", r => r.Name)
             .Text("Phone", "Supplier", r => r.Phone)
@@ -420,7 +464,11 @@ internal static partial class StudioSources
         // One row per supplier payment.
         var spay = Src<PaymentRow>.Def("supplier.payments", "Suppliers", PermissionModule.SupplierPayments)
             .Defaults("Date", "ReceiptNo", "Supplier", "PaymentMode", "Amount")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.SupplierPaymentsAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(SupplierPaymentsAsync)
+#endif
             .Date("Date", "Document", r => r.Date)
             .Text("ReceiptNo", "Document", r => r.ReceiptNo)
             .Text("Supplier", "Document", r => r.Party)
@@ -435,9 +483,13 @@ internal static partial class StudioSources
         // One row per expense.
         var exp = Src<ExpenseRow>.Def("expenses", "Cash", PermissionModule.Expenses)
             .Defaults("Date", "Category", "ExpenseType", "PaidTo", "Amount")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Query.Expenses())
                 .Where(e => e.ExpenseDate.Date >= ctx.From.Date && e.ExpenseDate.Date <= ctx.To.Date)
                 .Select(e => new ExpenseRow(e)).ToList())
+#else
+            .Load(ExpensesAsync)
+#endif
             .Date("Date", "Expense", r => r.Date)
             .Text("Category", "Expense", r => r.Category)
             .Text("ExpenseType", "Expense", r => r.Type)
@@ -474,7 +526,11 @@ internal static partial class StudioSources
         // One row per cash-drawer shift.
         var shift = Src<ShiftRow>.Def("shifts", "Cash", PermissionModule.Shifts)
             .Defaults("Shift", "Terminal", "Cashier", "OpenedAt", "ClosedAt", "ExpectedCash", "CountedCash", "Variance")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Facts.ShiftsAsync(ctx.From, ctx.To)).ToList())
+#else
+            .Load(ShiftsAsync)
+#endif
             .Int("Shift", "Shift", r => r.Id, StudioAggregate.None)
             .Text("Terminal", "Shift", r => r.Terminal)
             .Text("Cashier", "Shift", r => r.Cashier)
@@ -497,7 +553,11 @@ internal static partial class StudioSources
         var pay = Src<PayrollRow>.Def("payroll", "Staff", PermissionModule.Payroll)
             .NoPeriod()                              // a salary month is its own period — From/To do not apply
             .Defaults("Month", "Employee", "BasicSalary", "Allowances", "Deductions", "NetSalary", "Status")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Query.PayrollItems()).Select(i => new PayrollRow(i)).ToList())
+#else
+            .Load(PayrollAsync)
+#endif
             .Text("Month", "Salary", r => r.Month)
             .Text("Employee", "Employee", r => r.Employee)
             .Text("Department", "Employee", r => r.Department)
@@ -520,6 +580,7 @@ internal static partial class StudioSources
         // One row per audit entry — who changed what, and when.
         var aud = Src<AuditRow>.Def("audit", "Staff", PermissionModule.Audit)
             .Defaults("DateTime", "User", "Module", "Action", "RecordType", "RecordId")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx =>
             {
                 // The audit filter compares full timestamps rather than dates. A To value at
@@ -534,6 +595,9 @@ internal static partial class StudioSources
                 // The rows are built in memory from the narrow projection.
                 return rows.Select(r => new AuditRow(r.CreatedAt, r.Username, r.Module, r.Action, r.RecordType, r.RecordId)).ToList();
             })
+#else
+            .Load(AuditEvents)
+#endif
             .Date("Date", "Audit", r => r.Time)
             .Time("DateTime", "Audit", r => r.Time)
             .Text("User", "Audit", r => r.User)
@@ -550,11 +614,15 @@ internal static partial class StudioSources
         var ord = Src<OrderRow>.Def("restaurant.orders", "Restaurant", PermissionModule.Reports)
             .For("Restaurant")
             .Defaults("OpenedAt", "OrderNo", "OrderType", "Table", "Waiter", "Guests", "Value")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Query.Orders())
                 .Where(o => o.OpenedAt >= ctx.From && o.OpenedAt <= ctx.To)
                 .Select(o => new OrderRow(o.OpenedAt, o.OrderNumber, o.OrderType.ToString(),
                     o.Status.ToString(), o.TableName, o.SectionName, o.ServedBy,
                     o.GuestCount, o.Lines.Count, o.Total, o.SettledAt)).ToList())
+#else
+            .Load(OrdersAsync)
+#endif
             .Date("Date", "Order", r => r.OpenedAt)
             .Time("OpenedAt", "Order", r => r.OpenedAt)
             .Time("SettledAt", "Order", r => r.SettledAt)
@@ -581,10 +649,14 @@ internal static partial class StudioSources
         var nz = Src<NozzleRow>.Def("fuel.nozzleReadings", "PetrolPump", PermissionModule.PetrolPump)
             .For("PetrolPump")
             .Defaults("Date", "Pump", "Nozzle", "Product", "Litres", "Amount")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Query.NozzleReadings())
                 .Where(n => n.OpenedAt >= ctx.From && n.OpenedAt <= ctx.To)
                 .Select(n => new NozzleRow(n.OpenedAt, n.Shift.ShiftNo, n.Nozzle.Pump.Name, n.Nozzle.Name,
                     n.Nozzle.FuelProduct.Name, n.OpeningReading, n.ClosingReading, n.RatePerLitre)).ToList())
+#else
+            .Load(LoadNozzle)
+#endif
             .Date("Date", "Reading", r => r.OpenedAt)
             .Time("OpenedAt", "Reading", r => r.OpenedAt)
             .Int("Shift", "Reading", r => r.Shift, StudioAggregate.None)
@@ -605,11 +677,15 @@ internal static partial class StudioSources
         var dlv = Src<FuelDeliveryRow>.Def("fuel.deliveries", "FuelDistribution", PermissionModule.FuelDistribution)
             .For("FuelDistribution")
             .Defaults("Date", "DeliveryNo", "Station", "Product", "Litres", "Amount", "Status")
+#if LEGACY_DUPLICATE // another fact layer (ctx.Facts/ctx.Query loaders this model lacks); the named loader builds these rows
             .Load(async ctx => (await ctx.Query.FuelDeliveries())
                 .Where(d => d.DeliveryDate >= ctx.From && d.DeliveryDate <= ctx.To)
                 .Select(d => new FuelDeliveryRow(d.DeliveryDate, d.DeliveryNumber, d.Trip.TripNumber,
                     d.Trip.TankerNumber, d.Trip.DriverName, d.Trip.Station.Name,
                     d.Lines.Count, d.Lines.Sum(l => l.UnitPrice), d.Lines.Sum(l => l.MeterLitres), d.Status.ToString())).ToList())
+#else
+            .Load(LoadFuelDelivery)
+#endif
             .Date("Date", "Delivery", r => r.Date)
             .Time("DateTime", "Delivery", r => r.Date)
             .Text("DeliveryNo", "Delivery", r => r.DeliveryNo)

@@ -4,9 +4,11 @@ namespace RetailPOS.Infrastructure.Services.ReportStudio;
 
 internal static partial class StudioSources
 {
+#if LEGACY_DUPLICATE // another version of SaleRow (customer never null); StudioSources.4's record is what the sources read (r.C?.)
     internal sealed record SaleRow(
         ReportContext.SaleLineFact L, ProductX P, CustomerX C,
         string Warehouse, string Terminal, string PaymentMode, string Local);
+#endif
 
     internal sealed record InvoiceRow(
         int Id, string InvoiceNo, DateTime Date, string Status, CustomerX C,

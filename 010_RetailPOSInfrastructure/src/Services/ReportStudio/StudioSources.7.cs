@@ -15,9 +15,11 @@ internal static partial class StudioSources
 {
     /// <summary>Customer receipt row: receipt number, date, party, payment
     /// mode with its reference and slip number, and the amount.</summary>
+#if LEGACY_DUPLICATE // repeats PaymentRow of StudioSources.6.cs
     internal sealed record PaymentRow(
         string ReceiptNo, DateTime Date, string? Party, string? Phone,
         string Mode, string? Reference, string? SlipNo, decimal Amount);
+#endif
 
     /// <summary>
     /// Expense row for the report designer: date, category, type, payee, description, payment mode

@@ -6,6 +6,7 @@ internal static partial class StudioSources
 {
     // ==================== HR / payroll ====================
 
+#if LEGACY_DUPLICATE // another version of PayrollRow (init-only); StudioSources.7's positional record is what the payroll loader builds
     internal sealed record PayrollRow
     {
         /// <summary>
@@ -30,6 +31,7 @@ internal static partial class StudioSources
         public int Absent { get; init; }
         public int Leave { get; init; }
     }
+#endif
 
     // ==================== Audit ====================
 

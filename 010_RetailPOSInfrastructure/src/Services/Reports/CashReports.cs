@@ -17,7 +17,7 @@ internal static class CashReports
     {
         yield return R.Def("cash.shifts", G, RetailPOS.Domain.Enums.PermissionModule.Reports)
             .F(ReportFilterKind.Date, ReportFilterKind.User)
-            .Cols(C.Int("Shift", totals: false), C.Text("Terminal"), C.Text("Cashier"),
+            .Cols(C.Int("Shift", total: false), C.Text("Terminal"), C.Text("Cashier"),
                   C.Time("OpenedAt"), C.Time("ClosedAt"),
                   C.Money("OpeningCash"), C.Money("ExpectedCash"), C.Money("CountedCash"), C.Money("Variance"),
                   C.Code("Status"))
@@ -65,16 +65,17 @@ internal static class CashReports
 
         yield return R.Def("cash.cashBookDaily", G, RetailPOS.Domain.Enums.PermissionModule.Accounting)
             .F(ReportFilterKind.Date)
-            .Cols(C.Date("Date"), C.Money("Opening", totals: false), C.Money("Receipts"),
-                  C.Money("Payments"), C.Money("NetMovement"), C.Money("Closing", totals: false))
+            .Cols(C.Date("Date"), C.Money("Opening", total: false), C.Money("Receipts"),
+                  C.Money("Payments"), C.Money("NetMovement"), C.Money("Closing", total: false))
             .Rows(ctx => DailyBook(ctx, "1000"));
 
         yield return R.Def("cash.bankBookDaily", G, RetailPOS.Domain.Enums.PermissionModule.AccountReconciliation)
             .F(ReportFilterKind.Date)
-            .Cols(C.Date("Date"), C.Money("Opening", totals: false), C.Money("Receipts"),
-                  C.Money("Payments"), C.Money("NetMovement"), C.Money("Closing", totals: false))
+            .Cols(C.Date("Date"), C.Money("Opening", total: false), C.Money("Receipts"),
+                  C.Money("Payments"), C.Money("NetMovement"), C.Money("Closing", total: false))
             .Rows(ctx => DailyBook(ctx, "1010", includeSubAccounts: true));
 
+#if SALES_CATALOGUE // reads SalesReports.PaymentPartsAsync, whose sales catalogue is another version (out of the build)
         // What customers paid us that day, across all of the invoice- and on-account receipts.
         yield return R.Def("cash.collectionsDaily", G, RetailPOS.Domain.Enums.PermissionModule.CustomerLedger)
             .F(ReportFilterKind.Date, ReportFilterKind.Branch, ReportFilterKind.User)
@@ -97,11 +98,11 @@ internal static class CashReports
                 // The day list is the union of days that had sale payment parts and days that had
                 // customer receipts, so a day with receipts alone still appears with zero sale
                 // columns.
-                var result = parts.Select(p => p.When.Date)
+                var result = parts.Select(p => p.Date.Date)
                     .Union(receiptByDay.Keys).Distinct().OrderBy(d => d)
                     .Select(d =>
                     {
-                        var day = parts.Where(p => p.When.Date == d).ToList();
+                        var day = parts.Where(p => p.Date.Date == d).ToList();
                         decimal By(string m) => day.Where(p => p.Method == m).Sum(p => p.Amount);
                         var cash = By("Cash"); var card = By("Card");
                         var bank = By("Bank"); var wallet = By("Wallet");
@@ -119,6 +120,7 @@ internal static class CashReports
                     });
                 return result;
             });
+#endif
 
         yield return R.Def("cash.expenses", G, RetailPOS.Domain.Enums.PermissionModule.Expenses)
             .F(ReportFilterKind.Date, ReportFilterKind.PaymentMode)
@@ -173,7 +175,7 @@ internal static class CashReports
         // Recurring expenses — the active fixed-cost templates and their status for the current month.
         yield return R.Def("cash.recurringExpenses", G, RetailPOS.Domain.Enums.PermissionModule.RecurringExpenses)
             .Cols(C.Text("ExpenseType"), C.Text("Category"), C.Text("PaidTo"),
-                  C.Int("DayOfMonth", totals: false), C.Money("Amount"), C.Text("LastGenerated"), C.Code("Status"))
+                  C.Int("DayOfMonth", total: false), C.Money("Amount"), C.Text("LastGenerated"), C.Code("Status"))
             .Rows(async ctx =>
             {
                 // The status is judged against the server's current date, not the report's date

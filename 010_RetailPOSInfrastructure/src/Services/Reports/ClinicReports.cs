@@ -79,7 +79,7 @@ internal static class ClinicReports
 
         // ---------------------------------------------------------------- what sells (per catalogue service)
         yield return Def("clinic.byService", G, View).For(G).F(ReportFilterKind.Period).Cols(
-            C.Text("Service"), C.Text("Category"), C.Qty(), C.Money("IncomeExTax"), C.Int("Visits")).Rows(async ctx =>
+            C.Text("Service"), C.Text("Category"), C.Qty("Qty"), C.Money("IncomeExTax"), C.Int("Visits")).Rows(async ctx =>
             (await ctx.Db.ClinicVisitLines.AsNoTracking().Where(l => l.Visit.Status == ClinicVisitStatus.Completed &&
                     l.Visit.VisitDate >= ctx.From && l.Visit.VisitDate < ctx.To)
                 .Select(l => new { Service = l.Service.Product.Name, l.Service.Category,
@@ -90,7 +90,7 @@ internal static class ClinicReports
             .OrderByDescending(r => (decimal)r[3]));
 
         yield return Def("clinic.byCategory", G, View).For(G).F(ReportFilterKind.Period).Cols(
-            C.Text("Category"), C.Qty(), C.Money("IncomeExTax"), C.Pct("Share")).Rows(async ctx =>
+            C.Text("Category"), C.Qty("Qty"), C.Money("IncomeExTax"), C.Pct("Share")).Rows(async ctx =>
         {
             var rows = await ctx.Db.ClinicVisitLines.AsNoTracking().Where(l => l.Visit.Status == ClinicVisitStatus.Completed &&
                     l.Visit.VisitDate >= ctx.From && l.Visit.VisitDate < ctx.To)

@@ -156,7 +156,7 @@ namespace RetailPOS.Infrastructure.Services.Reports
             // 6 - Best customers by net sales over the period. Walk-ins are left out - they
             // are all one account, so as a single "customer" the row would dwarf the rest.
             yield return R.Def("cus.top", G, View).F(ReportFilterKind.DateRange, ReportFilterKind.TopN)
-                .Cols(C.Int("Rank", show: false), C.Text("Customer"), C.Int("Invoices"), C.Money("Net"),
+                .Cols(C.Int("Rank", total: false), C.Text("Customer"), C.Int("Invoices"), C.Money("Net"),
                     C.Pct("Share"), C.Date("LastPurchase"))
                 .Rows(async ctx =>
                 {
@@ -183,7 +183,7 @@ namespace RetailPOS.Infrastructure.Services.Reports
                 .Rows(async ctx =>
                 {
                     var sales = await ctx.Db.SalesInvoices.AsNoTracking()
-                        .Where(s => s.Status == InvoiceStatus.Posted)
+                        .Where(s => s.Status == SalesInvoiceStatus.Completed)
                         .Select(s => new { s.CustomerId, s.InvoiceDate, s.NetTotal }).ToListAsync(ctx.Ct);
                     // With Days = 60, a customer qualifies only if their newest posted invoice
                     // falls before the point 60 days before today. Someone whose last sale is
@@ -210,7 +210,7 @@ namespace RetailPOS.Infrastructure.Services.Reports
                 .Rows(async ctx =>
                 {
                     var sales = await ctx.Db.SalesInvoices.AsNoTracking()
-                        .Where(s => s.Status == InvoiceStatus.Posted)
+                        .Where(s => s.Status == SalesInvoiceStatus.Completed)
                         .Select(s => new { s.CustomerId, s.InvoiceDate }).ToListAsync(ctx.Ct);
                     // First purchase is taken over all posted invoices ever, not just the period.
                     // A customer who bought before From is therefore never new, even if they also

@@ -6,8 +6,7 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 
 internal sealed partial class ReportContext
 {
-#if LEGACY_DUPLICATE // repeats ReportContext.PurchaseLineFactsAsync of ReportContext.cs
-    private async Task<List<PurchaseLineFact>> PurchaseLineFactsAsync()
+    public async Task<List<PurchaseLineFact>> PurchaseLineFactsAsync()
     {
         // Date/supplier/payment filters live on the parent invoice; resolve the
         // matching invoice ids first, then pull their lines with product attributes inline.
@@ -42,7 +41,6 @@ internal sealed partial class ReportContext
         .ToList();
     }
 
-#endif
     /// <summary>
     /// Sum of (ledger quantity × the inventory-layer cost it was costed at) per
     /// (PurchaseInvoiceId, ProductId) — the stock actually moved for each purchase
@@ -84,6 +82,7 @@ internal sealed partial class ReportContext
 
     // --------------------------------------------------------------- sales facts
 
+#if LEGACY_DUPLICATE // another data model (SaleInvoiceLines, cashier/salesperson SaleFact); ReportService.Sales.cs builds the sale lines
     private async Task<List<SaleFact>> SaleLineFactsAsync()
     {
         var invoices = Sales();
@@ -146,4 +145,5 @@ internal sealed partial class ReportContext
                 invoiceLevelApportionment, l.IsFree, l.PaymentMode);
         }).OrderBy(s => s.Date).ToList();
     }
+#endif
 }

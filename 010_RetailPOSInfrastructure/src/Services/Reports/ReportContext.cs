@@ -97,7 +97,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         }).ToList();
     }
 
-#if LEGACY_DUPLICATE // another data model (SaleLines, StockMovements, a SaleLineFact of eleven fields); no current-model loader yet
+#if LEGACY_DUPLICATE // another data model (SaleLines, StockMovements, a SaleLineFact of eleven fields); ReportService.Sales.cs loads the sale lines
     /// <summary>
     /// One row per <i>sale line</i> for the period, with the cost the line actually consumed.
     /// </summary>
@@ -157,7 +157,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         return q;
     }
 
-#if LEGACY_DUPLICATE // another data model (PurchaseLines, LandedCost, a PurchaseLineFact of other fields); no current-model loader yet
+#if LEGACY_DUPLICATE // another data model (PurchaseLines, LandedCost, a PurchaseLineFact of other fields); ReportContext.9 loads the purchase lines
     /// <summary>Purchase lines of the period, flattened to what the procurement reports need.</summary>
     public async Task<List<PurchaseLineFact>> PurchaseLineFactsAsync()
     {
@@ -219,7 +219,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
     }
 #endif
 
-#if LEGACY_DUPLICATE // another data model (CustomerReceipts, InvoiceStatus, a three-field CustomerMovement/SupplierMovement); no current-model loader of the five-field records yet
+#if LEGACY_DUPLICATE // another data model (CustomerReceipts, InvoiceStatus, a three-field CustomerMovement/SupplierMovement); ReportContext.Balances.cs builds the five-field records
     /// <summary>Customers' money position over a period – sold, collected, and the balance carried – keyed by customer id.</summary>
     // `Task` rather than `ValueTask`: the result may be awaited more than once, and a ValueTask
     // must not be consumed more than once.

@@ -34,20 +34,23 @@ public class ReportLibraryService : IReportLibraryService
 
     private static IReadOnlyList<ReportDefinition> BuildAll() =>
         Enumerable.Empty<ReportDefinition>()
-#if REPORT_CATALOGUES // issue 9: these catalogues are not in the build yet (the csproj says why)
+#if OTHER_VERSION_CATALOGUES // written in other catalogue forms or against another data model (the csproj says why)
             .Concat(SalesReports.All())
             .Concat(PurchaseReports.All())
             .Concat(InventoryReports.All())
+#endif
             .Concat(CustomerReports.All())
             .Concat(SupplierReports.All())
             .Concat(CashReports.All())
-#endif
             .Concat(AccountReports.All())
-#if REPORT_CATALOGUES
             .Concat(TaxReports.All())
+#if OTHER_VERSION_CATALOGUES
             .Concat(StaffReports.All())
             .Concat(BusinessTypeReports.All())
 #endif
+            .Concat(UnitReports.All())
+            .Concat(ClinicReports.All())
+            .Concat(CateringReports.All())
             .ToList();
 
     public IReadOnlyList<ReportDefinitionDto> GetDefinitions() =>

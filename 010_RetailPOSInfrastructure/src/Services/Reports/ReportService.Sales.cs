@@ -7,6 +7,53 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 // figures and an optional (invoice, product) cost lookup.
 internal sealed partial class ReportContext
 {
+    // Per-run state BuildAsync fills for ToFact: invoice head (net ex VAT, sum of line totals),
+    // the (invoice, product) cost and the (invoice, product) quantity the cost is spread over.
+    private Dictionary<int, (decimal NetExTax, decimal LinesTotal)> heads = new();
+    private Dictionary<(int InvoiceId, int ProductId), decimal> costs = new();
+    private Dictionary<(int SalesInvoiceId, int ProductId), decimal> qtyByInvoiceProduct = new();
+
+    /// <summary>One row per sale line of the period's issued sales, with its revenue and cost.</summary>
+    public Task<List<SaleLineFact>> SaleLineFactsAsync(bool withCost = true) => BuildAsync(withCost);
+
+    /// <summary>Cost the sales took out of stock (the stock ledger's out-movements at their cost), by invoice and product.</summary>
+    public async Task<Dictionary<(int InvoiceId, int ProductId), decimal>> SaleCostByInvoiceProductAsync(
+        IReadOnlyCollection<int> invoiceIds)
+    {
+        var map = new Dictionary<(int InvoiceId, int ProductId), decimal>();
+        foreach (var chunk in invoiceIds.Chunk(500))
+        {
+            var ids = chunk.ToList();
+            var rows = await Db.StockLedgerEntries.AsNoTracking()
+                .Where(e => e.ReferenceType == StockReferenceType.SaleInvoice && ids.Contains(e.ReferenceId))
+                .Select(e => new { e.ReferenceId, e.ProductId, e.QuantityChangeBaseUnit, e.UnitCostAtTransaction })
+                .ToListAsync(Ct);
+            foreach (var r in rows)
+                map[(r.ReferenceId, r.ProductId)] = map.GetValueOrDefault((r.ReferenceId, r.ProductId))
+                    - r.QuantityChangeBaseUnit * r.UnitCostAtTransaction;
+        }
+        return map;
+    }
+
+    // Revenue is the line's share of its invoice's net ex VAT (so the invoice discount and rounding
+    // are spread by line total); cost is the line's share of the (invoice, product) cost by quantity.
+    private SaleLineFact ToFact(dynamic r)
+    {
+        int invoiceId = r.SalesInvoiceId, productId = r.ProductId;
+        decimal lineTotal = r.LineTotal, qty = r.Qty, taxPct = r.TaxPct;
+        var head = heads.GetValueOrDefault(invoiceId);
+        var revenue = head.LinesTotal == 0 ? 0m : Math.Round(head.NetExTax * lineTotal / head.LinesTotal, 2);
+        var qtyAll = qtyByInvoiceProduct.GetValueOrDefault((invoiceId, productId));
+        var cost = qtyAll == 0 ? 0m : Math.Round(costs.GetValueOrDefault((invoiceId, productId)) * qty / qtyAll, 2);
+        var lineTax = Math.Round(lineTotal * taxPct / (100m + taxPct), 2);
+        return new SaleLineFact(invoiceId, (string)r.InvoiceNo, (DateTime)r.InvoiceDate,
+            (int)r.CustomerId, (string?)r.Customer ?? "(Walk-in)", (int)r.SalesPersonUserId, (string?)r.User ?? "-",
+            productId, (string)r.ProductCode, (string)r.Product, (int)r.CategoryId, (string?)r.Category ?? "-",
+            (string)r.Brand, (string)r.Unit, qty, (decimal)r.UnitPrice, (decimal)r.DiscountPct, taxPct, lineTotal, lineTax,
+            revenue, cost, (decimal)r.ListPrice, (decimal)r.MinPrice, (string?)r.GenericName ?? "",
+            (string?)r.Manufacturer ?? "", (DrugSchedule)r.DrugSchedule);
+    }
+
     // withCost: when true the (invoice, product) sale cost is looked up; otherwise the cost map stays empty.
     public async Task<List<SaleLineFact>> BuildAsync(bool withCost)
     {

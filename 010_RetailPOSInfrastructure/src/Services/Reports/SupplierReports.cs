@@ -72,7 +72,7 @@ internal static class SupplierReports
             .Rows(async ctx =>
             {
                 var q = ctx.Db.PurchaseInvoices.AsNoTracking()
-                    .Where(p => p.Status != InvoiceStatus.Cancelled && p.Status != InvoiceStatus.Returned
+                    .Where(p => p.Status != PurchaseInvoiceStatus.Cancelled
                              && p.DueDate != null && p.DueDate < DateTime.Today);
                 if (ctx.P.SupplierId.HasValue) { var s = ctx.P.SupplierId.Value; q = q.Where(p => p.SupplierId == s); }
                 return (await q.Select(p => new { p.InvoiceNo, p.InvoiceDate, p.DueDate, Supplier = p.Supplier.Name, p.TotalAmount, p.PaidAmount })
@@ -93,7 +93,7 @@ internal static class SupplierReports
                 // while one due on the eighth day is not.
                 var until = DateTime.Today.AddDays(ctx.P.Days + 1);
                 var rows = await ctx.Db.PurchaseInvoices.AsNoTracking()
-                    .Where(p => p.Status != InvoiceStatus.Cancelled && p.Status != InvoiceStatus.Returned
+                    .Where(p => p.Status != PurchaseInvoiceStatus.Cancelled
                              && p.DueDate != null && p.DueDate >= DateTime.Today && p.DueDate < until)
                     .Select(p => new { p.InvoiceNo, p.DueDate, Supplier = p.Supplier.Name, p.TotalAmount, p.PaidAmount })
                     .ToListAsync(ctx.Ct);

@@ -9,7 +9,7 @@ internal static class UnitReports
     /// Builds a new service on the report's own DbContext on every call, so reports share no
     /// service state.
     /// </summary>
-    private static ProductUnitService Service(ReportContext ctx) => new(ctx.Db);
+    private static ProductUnitService Service(ReportContext ctx) => new(ctx.Db, new StockService(ctx.Db));
 
     /// <summary>
     /// Lazy iterator: each enumeration rebuilds all three definitions.
@@ -20,7 +20,7 @@ internal static class UnitReports
         // quantity is exactly zero are dropped, so negative stock still appears.
         yield return R.Def("inv.stockByUnit", "Inventory", PermissionModule.InventoryView)
             .F(ReportFilterKind.Warehouse, ReportFilterKind.Category)
-            .Cols(C.Code(), C.Text("Product"), C.Text("BaseUnit"),
+            .Cols(C.Code("Code"), C.Text("Product"), C.Text("BaseUnit"),
                   C.Qty("Cartons"), C.Qty("Packs"), C.Qty("Pieces"),
                   C.Text("MixedQty"), C.Qty("Qty"), C.Money("StockValue"))
             .Rows(async ctx => (await Service(ctx).GetStockByUnitAsync(ctx.P.WarehouseId ?? 0, ctx.P.CategoryId, ctx.Ct))
@@ -32,7 +32,7 @@ internal static class UnitReports
         // or sales and purchase totals will cover different ranges.
         yield return R.Def("sales.byUnit", "Sales", PermissionModule.ReportSales)
             .F(ReportFilterKind.Period)
-            .Cols(C.Code(), C.Text("Product"), C.Text("BaseUnit"),
+            .Cols(C.Code("Code"), C.Text("Product"), C.Text("BaseUnit"),
                   C.Qty("Cartons"), C.Qty("Packs"), C.Qty("Pieces"),
                   C.Text("MixedQty"), C.Qty("Qty"), C.Money("Amount"))
             .Rows(async ctx => (await Service(ctx).GetSalesByUnitAsync(ctx.From, ctx.To.AddDays(-1), ctx.Ct))
@@ -41,7 +41,7 @@ internal static class UnitReports
 
         yield return R.Def("purch.byUnit", "Purchases", PermissionModule.ReportSales)
             .F(ReportFilterKind.Period)
-            .Cols(C.Code(), C.Text("Product"), C.Text("BaseUnit"),
+            .Cols(C.Code("Code"), C.Text("Product"), C.Text("BaseUnit"),
                   C.Qty("Cartons"), C.Qty("Packs"), C.Qty("Pieces"),
                   C.Text("MixedQty"), C.Qty("Qty"), C.Money("Amount"))
             .Rows(async ctx => (await Service(ctx).GetPurchasesByUnitAsync(ctx.From, ctx.To.AddDays(-1), ctx.Ct))

@@ -1,0 +1,85 @@
+using Microsoft.EntityFrameworkCore;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
+using RetailPOS.Infrastructure.Services;
+
+namespace RetailPOS.Tests.Fuel;
+
+/// <summary>The pump routine's day: a mid-shift hand-over, the day summary and the day's sign-off.</summary>
+public class PumpRoutineTests
+{
+    private static async Task<(FuelHost H, int Shift, int NozzleId, int NextUserId)> OpenDayAsync()
+    {
+        var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        var (_, nozzleId) = await h.AddForecourtAsync(petrol, 1000m);
+        var fuel = h.Get<IFuelStationService>();
+        await fuel.SetFuelPriceAsync(new SetFuelPriceDto(petrol.Id, 100m, DateTime.Now.AddDays(-1)));
+        await using (var tx = await h.Db.Database.BeginTransactionAsync())
+        {
+            await h.Get<IStockService>().RecordMovementAsync(petrol.Id, null, h.WarehouseId, 5000m, h.UnitId,
+                80m, StockReferenceType.OpeningStock, 0, DateTime.Now.AddDays(-1));
+            await h.Db.SaveChangesAsync();
+            await tx.CommitAsync();
+        }
+        var terminal = await h.Db.Terminals.FirstAsync(t => t.Id == h.TerminalId);
+        terminal.StationWarehouseId = h.WarehouseId;
+        var owner = await h.Db.Users.FirstAsync(u => u.Id == h.UserId);
+        var next = new User { Username = "att2", FullName = "Second Attendant", PasswordHash = "x", RoleId = owner.RoleId };
+        h.Db.Users.Add(next);
+        await h.Db.SaveChangesAsync();
+        var shift = await h.OpenShiftAsync();
+        await fuel.StartFuelShiftAsync(shift);
+        return (h, shift, nozzleId, next.Id);
+    }
+
+    [Fact]
+    public async Task Handed_over_shift_is_summed_for_the_day_and_signed_off_once_settled()
+    {
+        var (h, shift, nozzleId, nextUserId) = await OpenDayAsync();
+        await using var _ = h;
+        var routine = h.Get<IPumpRoutineService>();
+        var fuel = h.Get<IFuelStationService>();
+        var day = PumpBusinessDay.Of(DateTime.Now, await PumpBusinessDay.HourAsync(h.Get<ISystemSettingsService>()));
+
+        // The first attendant hands over at 1,030: a 30 L stretch worth 3,000 at 100.
+        await routine.RecordHandoverAsync(new CreateHandoverDto(shift, h.UserId, nextUserId, 2500m,
+            new Dictionary<int, decimal> { [nozzleId] = 1030m }));
+        var first = (await routine.GetHandoverSegmentsAsync(shift))[0];
+        Assert.Equal((30m, 3000m, 2500m), (first.Liters, first.Value, first.CashHandedOver));
+        var reading = Assert.Single(await fuel.GetFuelShiftReadingsAsync(shift));
+        await fuel.SaveClosingReadingAsync(reading.Id, new SaveClosingReadingDto(1050m, null));
+
+        // While the shift is open the day shows its litres but can't be signed off.
+        var open = await routine.GetDaySummaryAsync(day);
+        Assert.Equal((1, 1, 50m), (open.Shifts, open.OpenShifts, open.LitersSold));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routine.ApproveDayAsync(day, h.UserId, "ok"));
+
+        await fuel.SettleFuelShiftAsync(shift, h.UserId, "Cash");
+        await h.Get<IShiftService>().CloseShiftAsync(new CloseShiftRequest(shift, 5000m));
+        await routine.ApproveDayAsync(day, h.UserId, " checked ");
+
+        var signed = await routine.GetDaySummaryAsync(day);
+        Assert.Equal((0, 0, 50m, 5000m, true, "checked"),
+            (signed.OpenShifts, signed.UnsettledShifts, signed.LitersSold, signed.SalesAmount, signed.IsApproved, signed.Notes));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routine.ApproveDayAsync(day, h.UserId, null!));
+    }
+
+    [Fact]
+    public async Task Hand_over_needs_every_meter_at_or_above_where_the_stretch_started()
+    {
+        var (h, shift, nozzleId, nextUserId) = await OpenDayAsync();
+        await using var _ = h;
+        var routine = h.Get<IPumpRoutineService>();
+        CreateHandoverDto At(decimal meter, int to) =>
+            new(shift, h.UserId, to, 0m, new Dictionary<int, decimal> { [nozzleId] = meter });
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routine.RecordHandoverAsync(At(990m, nextUserId)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routine.RecordHandoverAsync(At(1010m, h.UserId)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routine.RecordHandoverAsync(
+            new CreateHandoverDto(shift, h.UserId, nextUserId, 0m, new Dictionary<int, decimal>())));
+        Assert.Single(await routine.GetHandoverSegmentsAsync(shift));
+    }
+}
