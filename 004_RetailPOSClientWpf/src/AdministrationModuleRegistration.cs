@@ -16,9 +16,7 @@ public static class AdministrationModuleRegistration
         services.AddTransient<AuditTrailViewModel>();
         services.AddTransient<TerminalManagementViewModel>();
         services.AddTransient<BackupCenterViewModel>();
-#if SETTINGS_SCREENS // issue 21 brings DataMigrationViewModel in
         services.AddTransient<DataMigrationViewModel>();
-#endif
         services.AddTransient<AutomationSettingsViewModel>();
         services.AddTransient<RecurringExpensesViewModel>();
         services.AddTransient<OptionalModulesViewModel>();

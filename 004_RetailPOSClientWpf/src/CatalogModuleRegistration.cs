@@ -20,9 +20,7 @@ public static class CatalogModuleRegistration
         services.AddTransient<SalesSchemesViewModel>();
         services.AddTransient<TaxRateListViewModel>();
         services.AddTransient<ProductListViewModel>();
-#if SALES_SCREENS // issue 17 brings these in (view models not written yet)
-        services.AddTransient<BarcodeStickerViewModel>();
         services.AddTransient<ProductImportViewModel>();
-#endif
+        services.AddTransient<BarcodeStickerViewModel>();
     }
 }

@@ -21,18 +21,12 @@ public static class ClinicModuleRegistration
         services.AddTransient<ClinicServicesViewModel>();
         services.AddTransient<ClinicVisitViewModel>();
         services.AddTransient<ClinicDoctorShareViewModel>();
-#if PHARMACY_SCREENS // issue 20 brings LabTestsViewModel in
         services.AddTransient<LabTestsViewModel>();
-#endif
         services.AddTransient<LabPanelsViewModel>();
         services.AddTransient<LabOrdersViewModel>();
         services.AddTransient<ClinicQueueViewModel>();
-#if PHARMACY_SCREENS // issue 20 brings ClinicPrescriptionsViewModel in
         services.AddTransient<ClinicPrescriptionsViewModel>();
-#endif
-#if PHARMACY_SCREENS // issue 20 brings ClinicPatientHistoryViewModel in
         services.AddTransient<ClinicPatientHistoryViewModel>();
-#endif
         services.AddTransient<ClinicDashboardViewModel>();
     }
 }

@@ -11,8 +11,6 @@ public static class DashboardModuleRegistration
     public static void Register(IServiceCollection services)
     {
         services.AddTransient<DashboardViewModel>();
-#if ACCOUNTING_SCREENS // issue 18 brings ModernDashboardViewModel in
         services.AddTransient<ModernDashboardViewModel>();
-#endif
     }
 }

@@ -19,14 +19,8 @@ public static class FuelDistributionModuleRegistration
         services.AddTransient<LoadTankerViewModel>();
         services.AddTransient<FuelTripsViewModel>();
         services.AddTransient<FuelDeliveryViewModel>();
-#if FUEL_SCREENS // issue 19 brings FuelReconciliationViewModel in
         services.AddTransient<FuelReconciliationViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings FuelDashboardViewModel in
         services.AddTransient<FuelDashboardViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings FuelPeriodStatementViewModel in
         services.AddTransient<FuelPeriodStatementViewModel>();
-#endif
     }
 }

@@ -21,30 +21,16 @@ public static class FuelStationModuleRegistration
         // of these view-models finds nothing.
         services.AddTransient<ReceiptEntryViewModel>();
         services.AddTransient<PaymentEntryViewModel>();
-#if FUEL_SCREENS // issue 19 brings TankSetupViewModel in
         services.AddTransient<TankSetupViewModel>();
-#endif
         services.AddTransient<PumpSetupViewModel>();
-#if FUEL_SCREENS // issue 19 brings NozzleSetupViewModel in
         services.AddTransient<NozzleSetupViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings FuelPriceViewModel in
         services.AddTransient<FuelPriceViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings FuelShiftReadingViewModel in
         services.AddTransient<FuelShiftReadingViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings TankReceivingViewModel in
         services.AddTransient<TankReceivingViewModel>();
-#endif
         services.AddTransient<TankDipViewModel>();
-#if FUEL_SCREENS // issue 19 brings TankShiftDipViewModel in
         services.AddTransient<TankShiftDipViewModel>();
-#endif
         services.AddTransient<TankDipChartViewModel>();
-#if FUEL_SCREENS // issue 19 brings CreditVehicleViewModel in
         services.AddTransient<CreditVehicleViewModel>();
-#endif
         services.AddTransient<CustomerStatementViewModel>();
         services.AddTransient<StatementSummaryViewModel>();
         services.AddTransient<NozzleTestViewModel>();
@@ -54,51 +40,25 @@ public static class FuelStationModuleRegistration
         services.AddTransient<FuelGainLossViewModel>();
         services.AddTransient<MobileSyncInboxViewModel>();
         services.AddTransient<PaperFormDesignerViewModel>();
-#if FUEL_SCREENS // issue 19 brings PaperFormScanViewModel in
         services.AddTransient<PaperFormScanViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings CreditSlipEntryViewModel in
         services.AddTransient<CreditSlipEntryViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings this in
         services.AddTransient<FuelShiftWorkflowViewModel>();
-#endif
         services.AddTransient<QuickTankSaleViewModel>();
-#if FUEL_SCREENS // issue 19 brings CashDropsViewModel in
         services.AddTransient<CashDropsViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings AttendantShortagesViewModel in
         services.AddTransient<AttendantShortagesViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings FastFuelSaleViewModel in
         services.AddTransient<FastFuelSaleViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings DailySalesReportViewModel in
         services.AddTransient<DailySalesReportViewModel>();
-#endif
         services.AddTransient<TankStockControlViewModel>();
         services.AddTransient<TankDryOutCountViewModel>();
-#if FUEL_SCREENS // issue 19 brings PumpShiftCorrectionViewModel in
         services.AddTransient<PumpShiftCorrectionViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings DaySheetViewModel in
         services.AddTransient<DaySheetViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings SalesmanCashViewModel in
         services.AddTransient<SalesmanCashViewModel>();
-#endif
         services.AddTransient<MissingDaysViewModel>();
         services.AddTransient<PumpAutomationViewModel>();
-#if FUEL_SCREENS // issue 19 brings PumpAnalyticsViewModel in
         services.AddTransient<PumpAnalyticsViewModel>();
-#endif
-#if FUEL_SCREENS // issue 19 brings ShopServicesViewModel in
         services.AddTransient<ShopServicesViewModel>();
-#endif
         services.AddTransient<EquipmentSafetyViewModel>();
-#if FUEL_SCREENS // issue 19 brings PumpStaffViewModel in
         services.AddTransient<PumpStaffViewModel>();
-#endif
         services.AddTransient<BankReconciliationViewModel>();
         services.AddTransient<StationMoneyViewModel>();
         services.AddTransient<FleetUsageViewModel>();
@@ -111,9 +71,7 @@ public static class FuelStationModuleRegistration
         services.AddTransient<DeliveryQualityViewModel>();
         services.AddTransient<ShiftHandoverViewModel>();
         services.AddTransient<DaySignOffViewModel>();
-#if FUEL_SCREENS // issue 19 brings CardsChequesViewModel in
         services.AddTransient<CardsChequesViewModel>();
-#endif
         // Day-sheet email approval — maps to a public interface so the ViewModel depends
         // on the contract, not this concrete class.
         services.AddScoped<RetailPOS.Client.Wpf.Services.IOwnerReportPublisher, RetailPOS.Client.Wpf.Services.OwnerReportPublisher>();

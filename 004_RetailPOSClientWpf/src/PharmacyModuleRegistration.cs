@@ -14,16 +14,12 @@ public static class PharmacyModuleRegistration
     /// </summary>
     public static void Register(IServiceCollection services)
     {
-#if PHARMACY_SCREENS // issue 20 brings PrescriptionViewModel in
         services.AddTransient<PrescriptionViewModel>();
-#endif
         services.AddTransient<ControlledSubstanceRegisterViewModel>();
         services.AddTransient<PharmacyStockReportViewModel>();
         services.AddTransient<PharmacySettingsViewModel>();
         services.AddTransient<ExpiryManagerViewModel>();
-#if PHARMACY_SCREENS // issue 20 brings PharmacyReorderViewModel in
         services.AddTransient<PharmacyReorderViewModel>();
-#endif
         services.AddTransient<DrugGenericsViewModel>();
         services.AddTransient<RefillsDueViewModel>();
         services.AddTransient<MedicationHistoryViewModel>();

@@ -15,10 +15,8 @@ public static class PurchaseModuleRegistration
         // the fully qualified names.
         services.AddTransient<RetailPOS.Client.Wpf.ViewModels.Suppliers.SupplierPaymentViewModel>();
         services.AddTransient<RetailPOS.Client.Wpf.ViewModels.Suppliers.PayablesViewModel>();
-#if SALES_SCREENS // issue 17 brings these in
         services.AddTransient<PurchaseInvoiceViewModel>();
         services.AddTransient<RetailPOS.Client.Wpf.Layout.PurchaseLayoutViewModel>();
-#endif
         services.AddTransient<PurchaseReturnViewModel>();
         services.AddTransient<PurchaseOrderViewModel>();
         services.AddTransient<SupplierLedgerViewModel>();

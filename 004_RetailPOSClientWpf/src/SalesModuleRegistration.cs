@@ -1,7 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
-#if SALES_SCREENS // issue 17 brings the layouts in
 using RetailPOS.Client.Wpf.Layout;
-#endif
 using RetailPOS.Client.Wpf.ViewModels.Sales;
 
 namespace RetailPOS.Client.Wpf;
@@ -13,7 +11,6 @@ public static class SalesModuleRegistration
 {
     public static void Register(IServiceCollection services)
     {
-#if SALES_SCREENS // issue 17 brings these in
         services.AddTransient<SalesInvoiceViewModel>();
         // Built by a factory with exactly these three services; any change to the
         // SalesLayoutViewModel constructor must be mirrored here or resolution fails. It receives
@@ -25,11 +22,8 @@ public static class SalesModuleRegistration
         services.AddTransient<QuotationViewModel>();
         services.AddTransient<QuotationLayoutViewModel>();
         services.AddTransient<CloseShiftViewModel>();
-#endif
         services.AddTransient<SalesReturnViewModel>();
-#if SALES_SCREENS // issue 17 brings HoldOrdersViewModel in
         services.AddTransient<HoldOrdersViewModel>();
-#endif
         services.AddTransient<ShiftHistoryViewModel>();
     }
 }

@@ -151,4 +151,6 @@ public interface IPumpOperationsApiClient
     Task<TankCountSheetDto> GetTankCountSheetAsync(DateTime countTime, CancellationToken ct = default);
     Task<TankVariancePostingDto> PostManualTankAdjustmentAsync(ManualTankAdjustmentDto dto, int userId, CancellationToken ct = default);
     Task<int> UpdateCashMovementAsync(int id, CreateShiftCashMovementDto dto, CancellationToken ct = default);
+    /// <summary>Setup readiness per pump, nozzle and tank, and the station cash drawers.</summary>
+    Task<List<PumpSetupCheckDto>> GetSetupChecklistAsync(CancellationToken ct = default);
 }

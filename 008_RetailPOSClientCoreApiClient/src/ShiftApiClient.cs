@@ -10,4 +10,5 @@ public record OpenShiftRequestDto(
 
 public record CloseShiftRequestDto(
     int ShiftSessionId,
-    decimal ClosingCashCounted);
+    decimal ClosingCashCounted,
+    DateTime? ClosedAt = null);

@@ -19,9 +19,9 @@ public enum StudioFieldKind
 {
     Text, Code, Integer, Quantity, Money, Percent, Date, DateTime, Boolean,
     // The names the studio engine and its sources use.
-    Number = Integer, Currency = Money, Pct = Percent, Time = DateTime, Bool = Boolean, Duration = Boolean + 1, Ratio, Category,
+    Currency = Money, Bool = Boolean, Duration = Boolean + 1, Ratio, Category,
     // The names the client's studio screens use for a field whose values are labels to translate.
-    Dimension = Category, Catalogue = Category, Grouping = Category
+    Dimension = Category, Grouping = Category
 }
 
 public enum StudioHighlightStyle
@@ -61,9 +61,9 @@ public enum StudioOperator
     IsTrue,
     IsFalse,
     // The names the studio engine and templates use.
-    Equal = Equals, NotEqual = NotEquals, DoesNotContain = NotContains, IsBlank = IsEmpty, IsNotBlank = IsNotEmpty,
+    Equal = Equals, NotEqual = NotEquals, DoesNotContain = NotContains, IsNotBlank = IsNotEmpty,
     // The names the client's studio screens use.
-    In = InList, NotIn = NotInList, IsNull = IsEmpty, IsNotNull = IsNotEmpty, Outside = NotBetween
+    IsNotNull = IsNotEmpty
 }
 
 public enum StudioOrientation { Auto, Portrait, Landscape }

@@ -31,6 +31,9 @@ public static class DirectClientsServiceCollectionExtensions
         // Transient: each print job gets a fresh service and keeps no state between invoices.
         services.AddTransient<IA4InvoicePrintService, A4InvoicePrintService>();
         services.AddSingleton<IKitchenPrinter, WindowsKitchenPrinter>();
+        // Label printers read the settings client, which is scoped, so they are made per use.
+        services.AddTransient<IDrugLabelPrinter, DrugLabelPrinter>();
+        services.AddTransient<ILabLabelPrinter, LabLabelPrinter>();
         // Direct clients are scoped so each one shares its scope's services, and anything they
         // hold per scope, such as a database context, is not shared across scopes.
         services.AddScoped<IAuthApiClient, DirectAuthApiClient>();
@@ -46,9 +49,7 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IVatReportApiClient, DirectVatReportApiClient>();
         services.AddScoped<IReportLibraryApiClient, DirectReportLibraryApiClient>();
         services.AddScoped<IReportStudioApiClient, DirectReportStudioApiClient>();
-#if REPORT_SERVICES // the billing service behind it comes in with issue 9; until then screens get no billing client
         services.AddScoped<IBillingApiClient, DirectBillingApiClient>();
-#endif
         services.AddScoped<ICurrencyApiClient, DirectCurrencyApiClient>();
         services.AddScoped<IProductApiClient, DirectProductApiClient>();
         services.AddScoped<IProductUnitApiClient, DirectProductUnitApiClient>();
@@ -74,6 +75,7 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IStockReportApiClient, DirectStockReportApiClient>();
         services.AddScoped<IExpenseApiClient, DirectExpenseApiClient>();
         services.AddScoped<ICashVoucherApiClient, DirectCashVoucherApiClient>();
+        services.AddScoped<IMoneyTransferApiClient, DirectMoneyTransferApiClient>();
         services.AddScoped<IAccountingApiClient, DirectAccountingApiClient>();
         services.AddScoped<IReportApiClient, DirectReportApiClient>();
         services.AddScoped<IFinancialReportApiClient, DirectFinancialReportApiClient>();
@@ -102,12 +104,17 @@ public static class DirectClientsServiceCollectionExtensions
         services.AddScoped<IClinicApiClient, DirectClinicApiClient>();
         services.AddScoped<IClinicalApiClient, DirectClinicalApiClient>();
         services.AddScoped<ILabApiClient, DirectLabApiClient>();
+        services.AddScoped<ICateringApiClient, DirectCateringApiClient>();
         services.AddScoped<IFuelStationApiClient, DirectFuelStationApiClient>();
         services.AddScoped<IPumpOperationsApiClient, DirectPumpOperationsApiClient>();
+        services.AddScoped<IPumpRoutineApiClient, DirectPumpRoutineApiClient>();
+        services.AddScoped<IDaySheetApiClient, DirectDaySheetApiClient>();
+        services.AddScoped<ICardChequeApiClient, DirectCardChequeApiClient>();
         services.AddScoped<IEmployeeApiClient, DirectEmployeeApiClient>();
         services.AddScoped<IAuditTrailApiClient, DirectAuditTrailApiClient>();
         services.AddScoped<IUserManagementApiClient, DirectUserManagementApiClient>();
         services.AddScoped<IRolePermissionApiClient, DirectRolePermissionApiClient>();
+        services.AddScoped<IRoleStudioApiClient, DirectRoleStudioApiClient>();
         services.AddScoped<IBackupApiClient, DirectBackupApiClient>();
         services.AddScoped<IDatabaseUpgradeApiClient, DirectDatabaseUpgradeApiClient>();
 

@@ -31,7 +31,7 @@ public class DirectShiftApiClient : IShiftApiClient
     /// from the service.
     /// </summary>
     public Task CloseShiftAsync(CloseShiftRequestDto request, CancellationToken ct = default)
-        => _service.CloseShiftAsync(new CloseShiftRequest(request.ShiftSessionId, request.ClosingCashCounted), ct);
+        => _service.CloseShiftAsync(new CloseShiftRequest(request.ShiftSessionId, request.ClosingCashCounted, request.ClosedAt), ct);
 
     /// <summary>
     /// This returns null when the terminal has no open shift. Callers use that to decide whether a

@@ -44,6 +44,13 @@ public static class LayoutPanel
     public static readonly DependencyProperty ColumnProperty =
         DependencyProperty.RegisterAttached("Column", typeof(string), typeof(LayoutPanel));
 
+    /// <summary>Marks the element whose area the dock places are measured in.</summary>
+    public static readonly DependencyProperty DockRootProperty =
+        DependencyProperty.RegisterAttached("DockRoot", typeof(bool), typeof(LayoutPanel), new PropertyMetadata(false));
+
+    public static bool GetDockRoot(DependencyObject d) => (bool)d.GetValue(DockRootProperty);
+    public static void SetDockRoot(DependencyObject d, bool value) => d.SetValue(DockRootProperty, value);
+
     private static readonly DependencyProperty StateProperty =
         DependencyProperty.RegisterAttached("State", typeof(PanelState), typeof(LayoutPanel));
 

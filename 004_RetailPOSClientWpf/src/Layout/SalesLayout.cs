@@ -37,6 +37,12 @@ public sealed class SalesLayout
     /// <summary>Keyed by row. Only rows that differ from Standard are written.</summary>
     public Dictionary<string, ItemStyle> Items { get; set; } = new(StringComparer.Ordinal);
 
+    /// <summary>Where the advanced screen's sections sit (side panel, header, cart above cards).</summary>
+    public ArrangementOptions Arrangement { get; set; } = new();
+
+    /// <summary>The simple screen's options (tiles, cart side, toolbar and search places).</summary>
+    public SimpleScreenOptions Simple { get; set; } = new();
+
     public SalesLayout()
     {
     }
@@ -114,6 +120,8 @@ public sealed class SalesLayout
             CartRowHeight = CartRowHeight,
             Items = new Dictionary<string, ItemStyle>(
                 Items.Where(i => !i.Value.IsStandard).OrderBy(i => i.Key, StringComparer.Ordinal), StringComparer.Ordinal),
+            Arrangement = Arrangement.IsStandard ? null! : Arrangement,
+            Simple = Simple.IsStandard ? null! : Simple,
         }, Json);
     }
 
@@ -146,6 +154,10 @@ public sealed class SalesLayout
         layout.Cards.NameLines = Math.Clamp(layout.Cards.NameLines, 1, 4);
         layout.CategoryTabs ??= new CategoryTabOptions();
         layout.CartColumns ??= [];
+        layout.Arrangement ??= new ArrangementOptions();
+        layout.Arrangement.Normalize();
+        layout.Simple ??= new SimpleScreenOptions();
+        layout.Simple.Normalize();
         // A column that may not be hidden is always shown again, whatever the file says.
         foreach (var column in layout.CartColumns.Where(c =>
                      SalesCartColumns.Find(c.Key) is { CanHide: false }))

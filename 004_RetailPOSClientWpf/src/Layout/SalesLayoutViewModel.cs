@@ -243,6 +243,9 @@ public partial class SalesLayoutViewModel : ObservableObject
         };
     }
 
+    /// <summary>A cart column the layout hides or sizes itself.</summary>
+    private static bool IsCustomizedColumn(CartColumnOption column) => !column.Visible || column.Width.HasValue;
+
     /// <summary>
     /// A colour the panel or its parent sets for itself, if it is one that can be read.
     /// </summary>

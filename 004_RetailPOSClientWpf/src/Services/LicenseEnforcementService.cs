@@ -53,6 +53,17 @@ public class LicenseEnforcementService
     public static string CurrentVersion =>
         Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "0.0.0.0";
 
+    /// <summary>The source revision the build stamped after "+" in its informational version, or "local".</summary>
+    public static string BuildCommit
+    {
+        get
+        {
+            var info = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var plus = info?.IndexOf('+') ?? -1;
+            return plus >= 0 && plus < info!.Length - 1 ? info[(plus + 1)..] : "local";
+        }
+    }
+
     public EnforcementDecision EvaluateFromStoredState(
         string licenseId,
         DateTime? licenseIssuedUtc = null,

@@ -374,6 +374,6 @@ internal static class FuelStationMapper
             r.OpeningReading, r.ClosingReading, r.UnitPriceAtReading,
             liters, liters * r.UnitPriceAtReading,
             r.SalesInvoiceId, r.CreditVehicleId, r.CreditVehicle?.PlateNumber, r.CreditVehicle?.Customer?.Name,
-            r.Nozzle?.MeterRolloverAt);
+            r.Nozzle?.MeterRolloverAt, r.TestLiters);
     }
 }

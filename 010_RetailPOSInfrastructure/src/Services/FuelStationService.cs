@@ -517,6 +517,7 @@ public partial class FuelStationService : IFuelStationService
             throw new InvalidOperationException("The closing reading cannot be less than the opening reading - nozzle meters only count up.");
         reading.ClosingReading = dto.ClosingReading;
         reading.CreditVehicleId = dto.CreditVehicleId;
+        reading.TestLiters = dto.TestLiters;
         reading.RecordedAt = DateTime.Now;
         reading.Nozzle!.LastMeterReading = dto.ClosingReading;
         await _db.SaveChangesAsync(ct);

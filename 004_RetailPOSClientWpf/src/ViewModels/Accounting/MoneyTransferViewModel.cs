@@ -32,6 +32,26 @@ public partial class MoneyTransferViewModel : ObservableObject
 
     public IReadOnlyList<MoneyTransferKindOption> Kinds { get; }
 
+    public MoneyTransferViewModel(IMoneyTransferApiClient api, PermissionContext permissions, LocalizationService loc)
+    {
+        _api = api;
+        _permissions = permissions;
+        _loc = loc;
+        Kinds =
+        [
+            KindOption(nameof(RetailPOS.Domain.Entities.MoneyTransferKind.CashDeposit)),
+            KindOption(nameof(RetailPOS.Domain.Entities.MoneyTransferKind.CashWithdrawal)),
+            KindOption(nameof(RetailPOS.Domain.Entities.MoneyTransferKind.ChequeWithdrawal)),
+            KindOption(nameof(RetailPOS.Domain.Entities.MoneyTransferKind.BankTransfer)),
+        ];
+        _selectedKind = Kinds[0];
+        _date = DateTime.Today;
+        // The list opens on the current month.
+        _listFrom = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        _listTo = DateTime.Today;
+        _ = RefreshAsync();
+    }
+
     /// <summary>
     /// For example, "CashDeposit" becomes the key "UI.MtCashDeposit".
     /// </summary>

@@ -19,14 +19,14 @@ public class MigrationPreviewRow
 
     public int RowNumber => Dto.RowNumber;
     /// <summary>
-    /// Any status other than Valid, Warning or Skipped shows as "Error", so a new enum member would
+    /// Any status other than Ready, Warning or Skip shows as "Error", so a new enum member would
     /// display as an error until it gets its own arm.
     /// </summary>
     public string StatusText => Dto.Status switch
     {
-        MigrationRowStatus.Valid     => "OK",
+        MigrationRowStatus.Ready     => "OK",
         MigrationRowStatus.Warning   => "Warning",
-        MigrationRowStatus.Skipped   => "Skipped",
+        MigrationRowStatus.Skip      => "Skipped",
         _                             => "Error",
     };
     public string Action      => Dto.Action;
@@ -38,5 +38,5 @@ public class MigrationPreviewRow
     /// <summary>
     /// True for Warning, Skipped and Error alike, so every error row also needs a look.
     /// </summary>
-    public bool NeedsLook   => Dto.Status != MigrationRowStatus.Valid;
+    public bool NeedsLook   => Dto.Status != MigrationRowStatus.Ready;
 }

@@ -361,12 +361,12 @@ public partial class CateringBookingWizardViewModel : ObservableObject
                     Id: 0,
                     Code: null,
                     Name: name,
-                    NameUr: null,
+                    NameLocal: string.Empty,
                     Category: QuickDishCategory?.Value ?? "Main",
-                    SortOrder: 100,
+                    RecipeForGuests: 100,
                     ExtraPricePerHead: QuickDishPricePerHead,
-                    IsVeg: false,
-                    Description: null,
+                    IsLiveStation: false,
+                    Notes: null,
                     IsActive: true,
                     Ingredients: []));
 
@@ -449,10 +449,10 @@ public partial class CateringBookingWizardViewModel : ObservableObject
     private bool _loading;
 
     private SaveCateringEventDto Dto() => new(
-        EditingId: EditingId, RequestKey: _requestKey,
-        ClientId: Client?.Id ?? 0,
-        Title: Title, EventType: EventType, Date: EventDate, Slot: Slot,
-        Start: Times().From, End: Times().To,
+        Id: EditingId, RequestKey: _requestKey,
+        CustomerId: Client?.Id ?? 0,
+        Title: Title, EventType: EventType, EventDate: EventDate, Slot: Slot,
+        StartTime: Times().From, EndTime: Times().To,
         VenueId: Venue?.Id, VenueAddress: VenueAddress, ContactPerson: ContactPerson, ContactPhone: ContactPhone,
         ExpectedGuests: ExpectedGuests, ConfirmedGuests: ConfirmedGuests, ActualGuests: ActualGuests,
         PackageId: Package?.Id,

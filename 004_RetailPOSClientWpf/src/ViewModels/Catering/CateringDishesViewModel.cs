@@ -171,7 +171,7 @@ public partial class CateringDishesViewModel : ObservableObject
         // Adding a product already in the recipe adds to that line's quantity instead of creating
         // a duplicate line.
         if (existing != null) existing.Quantity += QuantityToAdd;
-        else AddRow(new CateringIngredientRow(ProductToAdd, QuantityToAdd));
+        else AddRow(new CateringIngredientRow(ProductToAdd, QuantityToAdd, null));
         ProductToAdd = null;
         QuantityToAdd = 0;
         StatusMessage = null;

@@ -343,7 +343,7 @@ public partial class CateringResourcesViewModel : ObservableObject
     {
         // Every row that has gone out is sent, changed or not. Rows never issued are skipped.
         foreach (var row in Items.Where(r => r.Issued > 0))
-            await _api.ReturnItemAsync(new ReturnCateringItemDto(row.Dto.Id, row.Returned, row.Broken, row.Missing, row.ChargeToClient));
+            await _api.ReturnItemAsync(new ReturnCateringItemDto(row.Dto.Id, row.Returned, row.Broken, row.Missing, row.ChargeToClient, null));
     }, "Returned items counted.");
 
     [RelayCommand]
@@ -374,7 +374,7 @@ public partial class CateringResourcesViewModel : ObservableObject
         var vehicleId = VehicleToAdd.Id;
         return RunAsync(async () =>
         {
-            await _api.SaveEventVehicleAsync(new SaveCateringEventVehicleDto(0, Current!.EventId, vehicleId, VehiclePurpose, depart, VehicleTripCost));
+            await _api.SaveEventVehicleAsync(new SaveCateringEventVehicleDto(0, Current!.EventId, vehicleId, VehiclePurpose, depart, VehicleTripCost, null));
             VehicleToAdd = null;
             VehicleTripCost = 0;
             VehicleDepart = "";

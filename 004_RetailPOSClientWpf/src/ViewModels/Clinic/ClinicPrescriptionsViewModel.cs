@@ -296,9 +296,8 @@ public partial class ClinicPrescriptionsViewModel : ObservableObject
             var result = await _api.DispenseAsync(new DispenseRxDto(
                 Rx.Id, LineIds: null, OpenShiftId.Value, _session.UserId.GetValueOrDefault(),
                 PaymentMode,
-                Reference: null,
-                PaymentMode == "Credit" ? null : BankChoice.IdFor(PaymentMode),
-                Discount: null));
+                PaymentReference: null,
+                PaymentMode == "Credit" ? null : BankChoice.IdFor(PaymentMode)));
 
             StatusMessage = $"Dispensed {result.LinesDispensed} medicine(s) - invoice {result.InvoiceNo}, total {result.NetTotal:N2}.";
 

@@ -28,7 +28,7 @@ public partial class LabRangeRowViewModel : ObservableObject
     /// </summary>
     public LabRangeDto ToDto() => new(Gender, Num(AgeFrom, "age from") ?? 0, Num(AgeTo, "age to"),
         Num(Low, "low"), Num(High, "high"), Num(CriticalLow, "critical low"), Num(CriticalHigh, "critical high"),
-        string.IsNullOrWhiteSpace(NormalText) ? null : NormalText.Trim());
+        string.IsNullOrWhiteSpace(NormalText) ? null! : NormalText.Trim(), null!);
 
     public static LabRangeRowViewModel From(LabRangeDto r)
     {

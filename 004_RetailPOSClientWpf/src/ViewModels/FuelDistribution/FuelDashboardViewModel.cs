@@ -97,7 +97,7 @@ public partial class FuelDashboardViewModel : ObservableObject
         try
         {
             Fill(Products, await _api.GetFuelProductsAsync());
-            Fill(Tankers, await _api.GetTankersAsync(activeOnly: true));
+            Fill(Tankers, await _api.GetTankersAsync(includeInactive: false));
             Fill(Drivers, await _api.GetDriversAsync());
             Fill(Depots, await _api.GetDepotsAsync());
             Fill(Stations, await _api.GetStationsAsync());
@@ -156,7 +156,7 @@ public partial class FuelDashboardViewModel : ObservableObject
             CustomerReport = await _api.GetCustomerSummaryAsync(filter);
             SupplierReport = await _api.GetSupplierSummaryAsync(filter);
             ReconciliationReport = await _api.GetReconciliationAsync(filter);
-            AdjustmentReport = await _api.GetAdjustmentsAsync(filter, onlyFinancial: false);
+            AdjustmentReport = await _api.GetAdjustmentsAsync(filter, pendingOnly: false);
             TripProfitReport = await _api.GetTripProfitabilityAsync(filter);
             DriverReport = await _api.GetDriverPerformanceAsync(filter);
             ProductReport = await _api.GetProductSummaryAsync(filter);

@@ -114,7 +114,7 @@ public partial class FuelPeriodStatementViewModel : ObservableObject
 
             foreach (var product in await _api.GetFuelProductsAsync())
                 Products.Add(product);
-            foreach (var tanker in await _api.GetTankersAsync(activeOnly: true))
+            foreach (var tanker in await _api.GetTankersAsync(includeInactive: false))
                 Tankers.Add(tanker);
             foreach (var party in await _api.GetDepotsAsync())
                 Depots.Add(party);
@@ -205,10 +205,8 @@ public partial class FuelPeriodStatementViewModel : ObservableObject
                 FromDate.Date, ToDate.Date,
                 ProductId: Product?.Id,
                 TankerId: Tanker?.Id,
-                CustomerId: null,
-                SupplierPartyId: Depot?.Id,
-                CustomerPartyId: Station?.Id,
-                Search: null);
+                SupplierId: Depot?.Id,
+                CustomerId: Station?.Id);
 
             var loadings = await _api.GetLoadingReportAsync(filter);
             var deliveries = await _api.GetDeliveriesAsync(filter);
@@ -274,7 +272,7 @@ public partial class FuelPeriodStatementViewModel : ObservableObject
             Col("PurchaseInvoice", ReportColumnKind.Text), Col("DepotInvoice", ReportColumnKind.Text),
             Col("DepotOrder", ReportColumnKind.Text), Col("Depot", ReportColumnKind.Label),
             Col("Tanker", ReportColumnKind.Label), Col("Driver", ReportColumnKind.Label),
-            Col("Product", ReportColumnKind.Label), Col("Liters", ReportColumnKind.Liters, total: true),
+            Col("Product", ReportColumnKind.Label), Col("Liters", ReportColumnKind.Quantity, total: true),
             Col("Rate", ReportColumnKind.Money), Col("Amount", ReportColumnKind.Money, total: true),
             Col("Status", ReportColumnKind.Label)
         };
@@ -318,8 +316,8 @@ public partial class FuelPeriodStatementViewModel : ObservableObject
             Col("Invoice", ReportColumnKind.Text), Col("Station", ReportColumnKind.Label),
             Col("Po", ReportColumnKind.Text), Col("Trip", ReportColumnKind.Text),
             Col("Tanker", ReportColumnKind.Label), Col("Driver", ReportColumnKind.Label),
-            Col("Product", ReportColumnKind.Label), Col("Liters", ReportColumnKind.Liters, total: true),
-            Col("Meter", ReportColumnKind.Liters, total: true),
+            Col("Product", ReportColumnKind.Label), Col("Liters", ReportColumnKind.Quantity, total: true),
+            Col("Meter", ReportColumnKind.Quantity, total: true),
             Col("Rate", ReportColumnKind.Money), Col("Discount", ReportColumnKind.Money, total: true),
             Col("Amount", ReportColumnKind.Money, total: true), Col("Payment", ReportColumnKind.Label),
             Col("Received", ReportColumnKind.Money, total: true), Col("Balance", ReportColumnKind.Money, total: true)
@@ -364,11 +362,11 @@ public partial class FuelPeriodStatementViewModel : ObservableObject
         {
             Col("Trip", ReportColumnKind.Text), Col("LoadedAt", ReportColumnKind.DateTime), Col("Tanker", ReportColumnKind.Label),
             Col("Product", ReportColumnKind.Label),
-            Col("Loaded", ReportColumnKind.Liters, total: true), Col("Delivered", ReportColumnKind.Liters, total: true),
-            Col("Shortage", ReportColumnKind.Liters, total: true), Col("Excess", ReportColumnKind.Liters, total: true),
-            Col("Returned", ReportColumnKind.Liters, total: true), Col("Transferred", ReportColumnKind.Liters, total: true),
-            Col("Remaining", ReportColumnKind.Liters, total: true), Col("InTanker", ReportColumnKind.Liters, total: true),
-            Col("Unreconciled", ReportColumnKind.Liters, total: true),
+            Col("Loaded", ReportColumnKind.Quantity, total: true), Col("Delivered", ReportColumnKind.Quantity, total: true),
+            Col("Shortage", ReportColumnKind.Quantity, total: true), Col("Excess", ReportColumnKind.Quantity, total: true),
+            Col("Returned", ReportColumnKind.Quantity, total: true), Col("Transferred", ReportColumnKind.Quantity, total: true),
+            Col("Remaining", ReportColumnKind.Quantity, total: true), Col("InTanker", ReportColumnKind.Quantity, total: true),
+            Col("Unreconciled", ReportColumnKind.Quantity, total: true),
             Col("PurchaseCost", ReportColumnKind.Money, total: true), Col("Sales", ReportColumnKind.Money, total: true),
             Col("ShortageCost", ReportColumnKind.Money, total: true), Col("Margin", ReportColumnKind.Money, total: true),
             Col("Status", ReportColumnKind.Label)
@@ -441,7 +439,7 @@ public partial class FuelPeriodStatementViewModel : ObservableObject
         // ---- 4. Summary ----
         var summaryColumns = new[]
         {
-            Col("Item", ReportColumnKind.Label), Col("Liters", ReportColumnKind.Liters),
+            Col("Item", ReportColumnKind.Label), Col("Liters", ReportColumnKind.Quantity),
             Col("Amount", ReportColumnKind.Money)
         };
 

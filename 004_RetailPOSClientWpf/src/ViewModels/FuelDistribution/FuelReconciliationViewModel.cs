@@ -202,9 +202,9 @@ public partial class FuelReconciliationViewModel : ObservableObject
             var recorded = await _api.RecordAdjustmentAsync(new RecordFuelAdjustmentDto(
                 _requestKey, Trip.Id, Product.ProductId, Kind, QuantityLiters, Reason,
                 ExpectedLiters, MeasuredLiters, Notes,
-                StorageLocationId: IsTransfer ? Storage?.Id : null,
+                ToWarehouseId: IsTransfer ? Storage?.Id : null,
                 RefundMode: RefundMode,
-                UserId: _session.UserId));
+                RequestedByUserId: _session.UserId));
 
             // A fresh key is drawn only after a successful save, so a retry after a failure reuses
             // the same key and the server can treat it as the same request instead of recording

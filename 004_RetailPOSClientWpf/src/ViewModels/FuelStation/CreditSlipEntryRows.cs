@@ -26,6 +26,8 @@ public partial class CreditSlipEntryRow : ObservableObject
     [ObservableProperty] private DateTime _slipDate;
     [ObservableProperty] private string? _slipNo;
     [ObservableProperty] private bool _isEmergencyTransfer;
+    [ObservableProperty] private decimal? _odometerKm;
+    [ObservableProperty] private string? _couponCode;
 
     /// <summary>
     /// Computed on read and not raised on change, so bindings do not refresh when litres or price

@@ -254,7 +254,7 @@ public partial class CreditSlipEntryViewModel : ObservableObject
         _routine = routine;
         _customerApi = customerApi;
         _askVehicle = askVehicle
-                      ?? (loc is null ? null : c => QuickVehiclePrompt.Ask(c, loc));
+                      ?? (loc is null ? null : new Func<IReadOnlyList<CustomerListItemDto>, QuickCreditVehicleDto?>(c => QuickVehiclePrompt.Ask(c, loc)));
         _approval = approval;
         _confirm = confirm ?? RetailPOS.Client.Wpf.Services.ConfirmPrompt.Ask;
         _fuelApi = fuelApi;

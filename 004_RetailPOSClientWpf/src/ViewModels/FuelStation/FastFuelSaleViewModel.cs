@@ -96,7 +96,7 @@ public partial class FastFuelSaleViewModel : ObservableObject
         _confirm = confirm ?? ConfirmPrompt.Ask;
         // The lambda reads _loc and SelectedPaymentMode only when invoked, so assigning _loc
         // further down is fine.
-        _askLiters = askLiters ?? (sale =>
+        _askLiters = askLiters ?? ((CounterSaleResultDto sale) =>
         {
             var r = ValuePrompt.Ask(_loc["PumpEdit.Title"],
                 string.Format(_loc["FastSale.EditQuestion"], sale.InvoiceNo, sale.ProductName, SelectedPaymentMode),

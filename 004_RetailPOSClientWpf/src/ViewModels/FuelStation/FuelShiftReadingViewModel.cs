@@ -579,7 +579,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         {
             new(
                 $"{row.ProductName} (Nozzle {row.NozzleNumber})",
-                Quantity: row.LitersSold,
+                Qty: row.LitersSold,
                 UnitPrice: row.UnitPriceAtReading,
                 LineTotal: row.SaleAmount)
         };
@@ -588,9 +588,9 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         // vehicle's account.
         var data = new ReceiptData(
             $"SLIP-{row.NozzleNumber}-{DateTime.Now:HHmmss}", DateTime.Now, customerName, lines,
-            Subtotal: row.SaleAmount, TotalDiscount: 0, TaxAmount: 0, GrandTotal: row.SaleAmount,
-            AmountTendered: row.SelectedCreditVehicle is null ? row.SaleAmount : 0,
-            ChangeDue: 0,
+            SubTotal: row.SaleAmount, Discount: 0, Tax: 0, NetTotal: row.SaleAmount,
+            AmountPaid: row.SelectedCreditVehicle is null ? row.SaleAmount : 0,
+            Change: 0,
             PaymentMode: row.SelectedCreditVehicle is not null ? "Credit" : "Cash");
         try
         {

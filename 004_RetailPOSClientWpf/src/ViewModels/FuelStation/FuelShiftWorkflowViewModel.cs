@@ -311,7 +311,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
             // the list is not reloaded.
             foreach (var r in _unclosed)
                 await _fuelApi.SaveClosingReadingAsync(r.Id, new SaveClosingReadingDto(
-                    ClosingReading: r.OpeningReading, LastClosingReading: null, ClosingMinusLast: null));
+                    ClosingReading: r.OpeningReading, CreditVehicleId: null));
             StatusMessage = string.Format(_loc["FuelShift.MarkedUnused"], _unclosed.Count);
             await LoadUnclosedNozzlesAsync();
         }
@@ -344,7 +344,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
             }
             // A zero amount is accepted but contributes no payment part.
             if (amount > 0m)
-                parts.Add(new PaymentPartDto(mode, amount, ChartOfAccountId: account.IdFor(mode)));
+                parts.Add(new PaymentPartDto(mode, amount, MoneyAccountId: account.IdFor(mode)));
         }
         return parts;
     }
@@ -761,8 +761,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
         try
         {
             var result = await _fuelApi.SettleFuelShiftAsync(
-                ShiftSessionId.Value, _session.UserId ?? 1, SelectedCashPaymentMode, nonCashTakings: takingsParts,
-                shiftEndedAt: endedAt);
+                ShiftSessionId.Value, _session.UserId ?? 1, SelectedCashPaymentMode, nonCashParts: takingsParts);
             SettleResult = result;
             // Takings are cleared only after a successful settle. On failure, the typed amounts
             // stay so the user can retry.

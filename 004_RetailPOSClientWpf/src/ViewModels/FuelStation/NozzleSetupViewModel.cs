@@ -101,8 +101,8 @@ public partial class NozzleSetupViewModel : ObservableObject
             // A past replacement date is sent as noon of that day. A date of today, a future date
             // or no date sends null.
             await _pumpOps.ReplaceMeterAsync(new ReplaceMeterDto(
-                id, oldFinal, newStart, OldMeterSerial: null,
-                ReplacedOn: MeterReplacedOn is { } d && d.Date < DateTime.Today ? d.Date.AddHours(12) : null));
+                id, oldFinal, newStart, Notes: null,
+                ReplacedAt: MeterReplacedOn is { } d && d.Date < DateTime.Today ? d.Date.AddHours(12) : null));
             // The date resets to today after each replacement, because ClearForm does not touch
             // MeterReplacedOn.
             MeterReplacedOn = DateTime.Today;
@@ -228,10 +228,10 @@ public partial class NozzleSetupViewModel : ObservableObject
             return;
         }
 
-        // On edit, MeterReadingUpdatedAt carries the reading as loaded, not the edited one. It is
+        // On edit, MeterReadingWhenLoaded carries the reading as loaded, not the edited one. It is
         // null for a new nozzle.
         var dto = new CreateNozzleDto(SelectedPump.Id, SelectedTank.Id, NozzleNumber, LastMeterReading, SelectedStatus,
-            MeterReadingUpdatedAt: EditId is null ? null : _meterWhenLoaded,
+            MeterReadingWhenLoaded: EditId is null ? null : _meterWhenLoaded,
             MeterRolloverAt: meter.Value.Rollover, CalibrationIntervalDays: meter.Value.CalibrationInterval,
             StampingCertificateNo: StampingCertificateNo, StampingValidUntil: StampingValidUntil);
         try

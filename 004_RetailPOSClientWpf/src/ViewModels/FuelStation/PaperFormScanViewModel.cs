@@ -236,10 +236,10 @@ public partial class PaperFormScanViewModel : ObservableObject, IDisposable
             // DipValue fallback was used.
             var dto = new CreateTankDipReadingDto(
                 TankId: SelectedTank.Id,
-                ReadingDate: DateTime.Now,
-                DipValue: dipValue,
-                WaterLevel: waterLevel,
-                ReadByUserId: _session.UserId.Value,
+                DipDate: DateTime.Now,
+                DipValueLiters: dipValue,
+                WaterLevelMm: waterLevel,
+                RecordedByUserId: _session.UserId.Value,
                 Notes: "Recorded via paper form scan.",
                 DipReadingMm: dipReadingMm);
 

@@ -195,7 +195,7 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
 
             // At most 2000 slips are fetched for one shift.
             var sales = await _api.SearchNozzleCreditSalesAsync(new CreditSlipSearchDto(
-                CreditShiftId: shift.Dto.Id, Take: 2000));
+                ShiftSessionId: shift.Dto.Id, Max: 2000));
             foreach (var sale in sales.OrderBy(s => s.EntryTime))
                 Slips.Add(new CorrectionSlipRow(sale,
                     Vehicles.FirstOrDefault(v => v.Id == sale.CreditVehicleId),
@@ -356,7 +356,7 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
             }
             var warnings = await _api.CorrectNozzleReadingAsync(new CorrectNozzleReadingDto(
                 row.Id, opening, closing, _session.UserId ?? 0, "Shift Corrections",
-                TestingLiters: test));
+                TestLiters: test));
             await RefreshAsync();
             StatusMessage = string.Format(_loc["ShiftFix.ReadingSaved"], row.PumpName, row.NozzleNumber)
                 + (warnings.Count > 0 ? " " + string.Join(" ", warnings) : string.Empty);
@@ -496,7 +496,7 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
                 shift.Dto.Id, fuel.ProductId, vehicle.Id, liters, price,
                 _session.UserId ?? 0, NewSlipDate,
                 string.IsNullOrWhiteSpace(NewSlipNo) ? null : NewSlipNo!.Trim(),
-                PriceApproved: priceOk, LimitApproved: limitOk))))
+                PriceApprovedByManager: priceOk, LimitApprovedByManager: limitOk))))
             return;
         // Only liters and slip number are cleared. Vehicle, fuel, price and date stay for the next
         // slip at the same rate.

@@ -111,7 +111,7 @@ public partial class TankReceivingViewModel : ObservableObject
             FuelOrders.Clear();
             // Outstanding orders only — a partial arrival
             // needs another receipt to add the rest.
-            var orders = await _routine!.GetFuelOrdersAsync(onlyOutstanding: true);
+            var orders = await _routine!.GetFuelOrdersAsync(openOnly: true);
             foreach (var order in orders) FuelOrders.Add(order);
             OnPropertyChanged(nameof(HasFuelOrders));
         }

@@ -236,6 +236,55 @@ public partial class TankShiftDipViewModel : ObservableObject
     });
 
     /// <summary>
+    /// Saves the row's typed opening and/or closing dip as this shift's tagged readings (a reading
+    /// already saved under the tag is updated, not added again); the water level goes with the
+    /// closing dip when there is one. The opening is dated at the shift's opening, the closing at
+    /// the closing dip time when one is typed, else now. False when the row fails a check or the
+    /// save fails; the row shows why.
+    /// </summary>
+    private async Task<bool> SaveRowCoreAsync(TankShiftDipRowViewModel row)
+    {
+        var wantOpening = row.OpeningMm is not null || row.OpeningLiters is not null;
+        var wantClosing = row.ClosingMm is not null || row.ClosingLiters is not null;
+        var problem = Validate(row, "Opening", row.OpeningMm, row.OpeningLiters, wantOpening)
+            ?? Validate(row, "Closing", row.ClosingMm, row.ClosingLiters, wantClosing)
+            ?? (wantOpening || wantClosing ? null : "Enter an opening or closing dip first.");
+        if (problem is not null)
+        {
+            SetRowMessage(row, problem, error: true);
+            return false;
+        }
+        var closingAt = TankDryOutCountViewModel.TryParseTime(ClosingDipTimeText, out var typed) ? typed : DateTime.Now;
+        try
+        {
+            var history = await _fuelApi.GetTankDipHistoryAsync(row.TankId);
+            async Task SaveAsync(string tag, DateTime at, decimal liters, decimal? mm, decimal? water)
+            {
+                var dto = new Application.DTOs.CreateTankDipReadingDto(row.TankId, at, liters, water, _session.UserId ?? 1, tag, mm);
+                if (history.FirstOrDefault(h => h.Notes?.Contains(tag) == true) is { } saved)
+                    await _fuelApi.UpdateTankDipAsync(saved.Id, dto);
+                else
+                    await _fuelApi.RecordTankDipAsync(dto);
+            }
+            if (wantOpening)
+                await SaveAsync(OpeningTag, _shiftOpenedAt, row.OpeningLiters!.Value, row.OpeningMm, wantClosing ? null : row.WaterMm);
+            if (wantClosing)
+                await SaveAsync(ClosingTag, closingAt, row.ClosingLiters!.Value, row.ClosingMm, row.WaterMm);
+            history = await _fuelApi.GetTankDipHistoryAsync(row.TankId);
+            row.SavedText = BuildSavedText(
+                history.FirstOrDefault(h => h.Notes?.Contains(OpeningTag) == true),
+                history.FirstOrDefault(h => h.Notes?.Contains(ClosingTag) == true)) ?? string.Empty;
+            SetRowMessage(row, "Saved.", error: false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            SetRowMessage(row, UserMessage.From(ex), error: true);
+            return false;
+        }
+    }
+
+    /// <summary>
     /// A reading that is not wanted is never checked. Capacity is inclusive: with 20,000 L
     /// capacity, 20,000 L passes and 20,000.5 L is rejected.
     /// </summary>

@@ -162,6 +162,15 @@ public partial class ExpiryManagerViewModel : ObservableObject
 
 public partial class ReorderRowViewModel : ObservableObject
 {
+    /// <summary>Starts at the suggested quantity in the purchase unit and the last cost, ticked when something is suggested.</summary>
+    public ReorderRowViewModel(ReorderSuggestionDto dto)
+    {
+        Dto = dto;
+        orderQty = dto.SuggestedPurchaseQty;
+        unitCost = dto.LastCost;
+        isSelected = dto.SuggestedPurchaseQty > 0;
+    }
+
     [ObservableProperty] private bool isSelected;
     [ObservableProperty] private decimal orderQty;
     [ObservableProperty] private decimal unitCost;

@@ -148,7 +148,7 @@ public partial class PrescriptionViewModel : ObservableObject
         }
 
         // Up to 200 products are requested, but only the first 20 are listed.
-        var results = await _productApi.SearchAsync(search, pageSize: 200);
+        var results = await _productApi.SearchAsync(search, maxResults: 200);
         ProductSearchResults.Clear();
         foreach (var p in results.Take(20)) ProductSearchResults.Add(p);
     }

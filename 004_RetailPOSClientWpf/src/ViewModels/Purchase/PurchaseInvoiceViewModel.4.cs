@@ -38,7 +38,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string? referenceNo = "";
     [ObservableProperty] private decimal otherCharges;
     [ObservableProperty] private decimal paidAmount;
-    [ObservableProperty] private string selectedPaymentMode = "نقدي";
+    [ObservableProperty] private string selectedPaymentMode = "Cash";
     [ObservableProperty] private string? notes = "";
     [ObservableProperty] private bool showNoteEntry;
 

@@ -3,9 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using RetailPOS.Application.DTOs;
-using RetailPOS.Application.DTOs.Purchase;
 using RetailPOS.Application.Services;
-using RetailPOS.Client.Wpf.State;
 using Task = System.Threading.Tasks.Task;
 
 namespace RetailPOS.Client.Wpf.ViewModels.Purchase;
@@ -25,6 +23,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
     private bool _isB2B;
 
     /// <summary>Inverse of IsB2B, kept as its own bound property for the switch.</summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     public bool IsB2C
     {
         // The setter writes through IsB2B, so IsB2C needs no backing field; the
@@ -32,6 +31,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         get => !IsB2B;
         set => IsB2B = !value;
     }
+#endif
 
     /// <summary>
     /// NextInvoiceNoDisplay is derived from NextInvoiceNo and has no change notification of its
@@ -177,6 +177,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void ToggleTodaySummary() => IsTodaySummaryVisible = !IsTodaySummaryVisible;
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ToggleEntryModeAsync()
     {
@@ -187,7 +188,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         if (IsVisualGridMode && GridCategories.Count == 0)
             await LoadGridCategoriesAsync();
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ToggleFormEntryModeAsync()
     {
@@ -195,23 +198,31 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         if (IsFormEntryMode)
             await LoadFormEntryProductsAsync();
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void SelectGridCategory(CategoryDto? category)
     {
         SelectedGridCategory = category;
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void SelectAllGridCategory() => SelectedGridCategory = null;
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task SelectGridProductAsync(ProductListItemDto? product)
     {
         if (product is null) return;
         await AddLineByProductAsync(product);
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task AddFormEntry()
     {
@@ -281,7 +292,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         ApplyFormFilter(string.Empty);
         FormQuantityFocusRequested?.Invoke();
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task AddSupplierAsync()
     {
@@ -322,7 +335,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
             IsBusy = false;
         }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ReloadScreenAsync()
     {
@@ -448,7 +463,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
             IsLoading = false;
         }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void SetPaymentMode(string? mode)
     {
@@ -456,9 +473,11 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         // values.
         if (mode is "Cash" or "Credit" or "Split") SelectedPaymentMode = mode;
     }
+#endif
 
     /// <summary>Toggle the Remarks/Notes field open/closed (relocated from the
     /// top shortcut row to the Misc. charges row). Collapsing clears the text.</summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void ToggleNoteEntry()
     {
@@ -477,7 +496,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
             Remarks = null;
         }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ScanOrSearchAsync()
     {
@@ -498,14 +519,18 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         catch (Exception ex) { ErrorMessage = ErrorHandler.GetMessage(ex); }
         finally { IsBusy = false; }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task SelectSearchResultAsync(ProductListItemDto? product)
     {
         if (product is null) return;
         await AddLineByProductAsync(product);
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ScanBatchBarcodeAsync()
     {
@@ -543,7 +568,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         }
         finally { IsBusy = false; }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void RemoveLine(PurchaseLineViewModel? line)
     {
@@ -554,13 +581,17 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
             CancelLineEdit();
         RecalculateTotals();
     }
+#endif
 
     /// <summary>True once the cart has something worth confirming a wipe for
     /// — a New Purchase Entry or a stale Esc press should NOT ask.</summary>
+#if LEGACY_DUPLICATE // written against another version's Lines collection; only its ClearCart, which stays out, asks it
     private bool HasUnsavedPurchase =>
         Lines.Count > 0 || PaidAmount > 0 || OtherCharges > 0
         || BillDiscountInput > 0 || SelectedSupplier is not null;
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void ClearCart()
     {
@@ -608,9 +639,11 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         // Focus returns to the product search box, ready for the next scan.
         System.Windows.Input.Keyboard.Focus(_productSearchBox);
     }
+#endif
 
     // ── View / Modify a previous purchase ──
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ShowHistoryAsync()
     {
@@ -644,6 +677,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
             IsBusy = false;
         }
     }
+#endif
 
     /// <summary>
     /// Fill the cart/header with an existing invoice — either to view it
@@ -651,6 +685,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
     /// it (Save becomes "Save changes"; on save the old accounting is
     /// reversed and the edited invoice re-posted).
     /// </summary>
+#if LEGACY_DUPLICATE // written against PurchaseInvoiceDto, which 002 does not hold; the other pieces open a bill through PurchaseInvoiceResultDto
     private async Task PopulateFromInvoiceAsync(PurchaseInvoiceDto invoice)
     {
         LoadLines(invoice.Lines.Select(l => new PurchaseLineViewModel
@@ -734,9 +769,13 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         IsModifying = true;
         DueAmount = CreditDueBase(invoice.TotalAmount);
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand] private void CloseViewedInvoice() => StartNew();
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task PrintViewedA4Async()
     {
@@ -758,10 +797,12 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         catch (Exception ex) { ErrorMessage = ErrorHandler.GetMessage(ex); }
         finally { IsPrinting = false; }
     }
+#endif
 
     /// <summary>Re-open the viewed purchase in edit mode — same cart, new
     /// numbers typed; Save reverses the old accounting exactly and posts the
     /// edited invoice in its place.</summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ModifyViewedAsync()
     {
@@ -805,17 +846,23 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         // Editing is enabled whether the price check succeeded, failed or was declined.
         ReadOnlyMode = false;
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void CancelModify() => ResetToNewEntry("Modification cancelled.");
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand] private void OpenVoidPrompt() => IsVoidPromptOpen = true;
     [RelayCommand] private void CancelVoidPrompt() => IsVoidPromptOpen = false;
+#endif
 
     // ── Hold / Recall ────────────────────────────────────────────────────────
 
     /// <summary>Park the current in-progress entry as a pending purchase so it can be
     /// recalled later and altered/edited before saving. Nothing is posted to accounts.</summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task HoldPurchaseAsync()
     {
@@ -881,8 +928,10 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         }
         finally { IsBusy = false; }
     }
+#endif
 
     /// <summary>Load an open (pending) purchase back into the cart to continue editing. No ledger impact.</summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task RecallPurchaseAsync()
     {
@@ -916,7 +965,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         catch (Exception ex) { ErrorMessage = ErrorHandler.GetMessage(ex); }
         finally { IsBusy = false; }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task SaveAsync()
     {
@@ -1095,6 +1146,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
             IsBusy = false;
         }
     }
+#endif
 
     /// <summary>
     /// A previous purchase is editable only when it's FULLY paid. Any
@@ -1102,10 +1154,13 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
     /// button — the user has to settle the supplier first so the reversal
     /// doesn't have to also unwind a payment.
     /// </summary>
+#if LEGACY_DUPLICATE // written against PurchaseInvoiceDto, which 002 does not hold
     private static bool HasOutstandingCredit(PurchaseInvoiceDto invoice) =>
         invoice.CreditLimit > 0.01m;
+#endif
 
     /// <summary>Drop back to a blank "New Purchase" state.</summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void StartNew()
     {
@@ -1139,6 +1194,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         RecalculateTotals();
         System.Windows.Input.Keyboard.Focus(_productSearchBox);
     }
+#endif
 
     /// <summary>Reset back to a fresh New Purchase state after a successful equal-cancel.</summary>
     private void ResetToNewEntry(string message)
@@ -1148,6 +1204,7 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         SuccessMessage = message;
     }
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private async Task ConfirmVoidAsync()
     {
@@ -1208,12 +1265,16 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         }
         finally { IsBusy = false; }
     }
+#endif
 
     /// <summary>
     /// CanExecute also depends on IsPrinting, so a second print cannot start while one is running.
     /// </summary>
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     private bool CanPrintA4(PurchaseInvoiceListItemDto? dto) => dto is not null && !IsPrinting;
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand(CanExecute = nameof(CanPrintA4))]
     private async Task PrintA4(PurchaseInvoiceListItemDto? dto)
     {
@@ -1244,7 +1305,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         }
         finally { IsPrinting = false; }
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand]
     private void SetInvoiceKind(string? kind)
     {
@@ -1252,7 +1315,10 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         if (kind == PurchaseInvoiceType.Regular || kind == PurchaseInvoiceType.AdHoc)
             SelectedInvoiceKind = kind;
     }
+#endif
 
+#if LEGACY_DUPLICATE // repeats a member that stands in another piece
     [RelayCommand] private void SetDiscountModePercent() => BillDiscountIsPercent = true;
     [RelayCommand] private void SetDiscountModeAmount() => BillDiscountIsPercent = false;
+#endif
 }

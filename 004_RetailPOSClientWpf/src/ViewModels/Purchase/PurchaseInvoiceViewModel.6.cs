@@ -65,11 +65,11 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
                 CartLines.Select(l => new global::RetailPOS.Application.DTOs.PurchaseInvoiceLineInputDto(l.ProductId, l.UnitId, l.Qty, l.UnitCost, EffectiveDiscountPct(l), l.TaxPct,
                     string.IsNullOrWhiteSpace(l.BatchNo) ? null : l.BatchNo, l.ExpiryDate,
                     l.Gtin, l.SerialNumber)).ToList(),
-                PaymentDate: modifying?.PaymentDate,
+                InvoiceDate: modifying?.PaymentDate,
                 PaymentMode: Enum.Parse<PaymentMode>(SelectedPaymentMode),
-                Parts: PartsForSave,
+                PaymentParts: PartsForSave,
                 IsB2B: ShowB2BSwitch ? IsB2B : null,
-                PaymentBankDetailId: BankChoice.IdFor(SelectedPaymentMode));
+                MoneyAccountId: BankChoice.IdFor(SelectedPaymentMode));
 
             PurchaseInvoiceResultDto result;
             if (modifying is { } target)

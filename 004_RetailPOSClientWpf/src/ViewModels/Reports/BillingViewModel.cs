@@ -162,17 +162,17 @@ public partial class BillingViewModel : ObservableObject
         {
             case BillScope.Customer when SelectedCustomer is { } customer:
                 return new BillPartyDto(BillScope.Customer, customer.Id, null, null);
-            case BillScope.CustomerHead when SelectedHead is { } head:
-                return new BillPartyDto(BillScope.CustomerHead, head.Id, null, excluded);
-            case BillScope.CustomerGroup when SelectedGroup is { } group:
-                return new BillPartyDto(BillScope.CustomerGroup, null, group.Id, excluded);
+            case BillScope.HeadAccount when SelectedHead is { } head:
+                return new BillPartyDto(BillScope.HeadAccount, head.Id, null, excluded);
+            case BillScope.Group when SelectedGroup is { } group:
+                return new BillPartyDto(BillScope.Group, null, group.Id, excluded);
         }
         // Reaching this point means the chosen scope has nothing selected. Only an index outside
         // 0-2 falls through to the customer message.
         problem = (BillScope)ScopeIndex switch
         {
-            BillScope.CustomerHead => "Choose the head account to bill.",
-            BillScope.CustomerGroup => "Choose the customer group to bill.",
+            BillScope.HeadAccount => "Choose the head account to bill.",
+            BillScope.Group => "Choose the customer group to bill.",
             _ => "Choose the customer to bill."
         };
         return null;
@@ -871,7 +871,7 @@ public partial class BillingViewModel : ObservableObject
             // When billing by head account, only customers that actually have sub-accounts are
             // billed as heads. Everyone else is billed alone.
             var party = RunByHeadAccount && c.SubAccounts > 0
-                ? new BillPartyDto(BillScope.CustomerHead, c.CustomerId, null, null)
+                ? new BillPartyDto(BillScope.HeadAccount, c.CustomerId, null, null)
                 : new BillPartyDto(BillScope.Customer, c.CustomerId, null, null);
             var request = new BillRequestDto(party, FromDate.Date, ToDate.Date, definition, Shop, BusinessType, BillDate.Date, _designId, BillNotes);
             try
@@ -1042,8 +1042,8 @@ public partial class BillingViewModel : ObservableObject
         foreach (var t in api.GetTemplates().Where(t => t.AppliesTo(BusinessType)))
             Templates.Add(new BillTemplateItem(t, Text(t.Name), Text(t.Description)));
         // Payment modes come from the enum, not the server. The id is 0 and the enum name is the
-        // key that designs store.
-        foreach (var m in Enum.GetNames<PaymentMode>())
+        // key that designs store; each value once, under its first name (the enum also holds aliases).
+        foreach (var m in Enum.GetValues<PaymentMode>().Distinct().Select(v => v.ToString()))
             PaymentModes.Add(new BillPickItem(0, _loc["BillMode." + m], m));
         // This matches the field's starting value of 1 (last month) and fills FromDate and ToDate
         // before anything reads them.

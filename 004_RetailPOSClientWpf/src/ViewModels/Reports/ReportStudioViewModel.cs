@@ -96,7 +96,7 @@ public partial class ReportStudioViewModel : ObservableObject
         if (withAuto) list.Add(new StudioOption(-1, _loc[$"{prefix}.Auto"]));
         // Each label key is the prefix plus the enum member name. For example,
         // `Options<StudioAggregate>("RsAgg")` looks up keys such as "RsAgg.Sum".
-        list.AddRange(Enum.GetValues<T>().Select(v => new StudioOption(Convert.ToInt32(v), _loc[$"{prefix}.{v}"])));
+        list.AddRange(Enum.GetValues<T>().Distinct().Select(v => new StudioOption(Convert.ToInt32(v), _loc[$"{prefix}.{v}"])));
         return list;
     }
 
@@ -432,6 +432,78 @@ public partial class ReportStudioViewModel : ObservableObject
     };
 
     private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
+
+    /// <summary>
+    /// The inverse of <see cref="ToDefinition"/>: fills every panel from a definition. A definition whose
+    /// source is not offered here (unknown, or hidden by mode, country or permission) is refused, and the
+    /// editor keeps what it held.
+    /// </summary>
+    private bool Load(StudioReportDefinition d, int? designId = null, string? folder = null)
+    {
+        var source = _allSources.FirstOrDefault(s => string.Equals(s.Dto.Id, d.SourceId, StringComparison.OrdinalIgnoreCase));
+        if (source is null) { StatusMessage = "This report's data source is not available to you here."; return false; }
+
+        CurrentDesignId = designId;
+        ReportName = d.Name;
+        Folder = folder ?? string.Empty;
+        Description = d.Description ?? string.Empty;
+        PresetCode = (int)d.Period.Preset;
+        FromDate = d.Period.From ?? new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        ToDate = d.Period.To ?? DateTime.Today;
+        PeriodDays = d.Period.Days;
+
+        // Calculations come first: the field lists and labels below include them.
+        Calculations.Clear();
+        foreach (var c in d.Calculations) Calculations.Add(StudioCalcItem.From(c));
+        SetSource(source);
+
+        Columns.Clear();
+        foreach (var c in d.Columns) Columns.Add(StudioColumnItem.From(c, FieldLabel(c.Field)));
+        Filter.Load(d.Filter);
+        Having.Load(d.Having);
+        Groups.Clear();
+        foreach (var g in d.Groups) Groups.Add(StudioGroupItem.From(g));
+        Sorts.Clear();
+        foreach (var s in d.Sort) Sorts.Add(new StudioSortItem { Field = s.Field, Descending = s.Descending });
+        Highlights.Clear();
+        foreach (var h in d.Highlights) Highlights.Add(StudioHighlightItem.From(h));
+
+        SummaryOnly = d.SummaryOnly;
+        TopNText = d.TopN?.ToString() ?? string.Empty;
+        TopNPerGroup = d.TopNPerGroup;
+        PivotEnabled = d.Pivot is not null;
+        PivotField = d.Pivot?.Field ?? string.Empty;
+        PivotBucketCode = (int)(d.Pivot?.Bucket ?? StudioDateBucket.None);
+        PivotRowTotal = d.Pivot?.RowTotal ?? true;
+        PivotMaxColumns = d.Pivot?.MaxColumns ?? 36;
+        HideZeroRows = d.Options.HideZeroRows;
+        ShowGrandTotal = d.Options.ShowGrandTotal;
+        ShowRowNumbers = d.Options.ShowRowNumbers;
+        DistinctRows = d.Options.Distinct;
+        CompactGroups = d.Options.CompactGroups;
+
+        PaperCode = (int)d.Page.Size;
+        OrientationCode = (int)d.Page.Orientation;
+        MarginMm = d.Page.MarginMm;
+        FontSize = d.Page.FontSize;
+        PageTitle = d.Page.Title ?? string.Empty;
+        PageSubtitle = d.Page.Subtitle ?? string.Empty;
+        HeaderText = d.Page.HeaderText ?? string.Empty;
+        FooterText = d.Page.FooterText ?? string.Empty;
+        ShowShopName = d.Page.ShowShopName;
+        ShowFilters = d.Page.ShowFilters;
+        ShowPrintedAt = d.Page.ShowPrintedAt;
+        ShowPageNumbers = d.Page.ShowPageNumbers;
+        Gridlines = d.Page.Gridlines;
+        Zebra = d.Page.Zebra;
+        AccentColor = d.Page.AccentColor;
+        LibraryDays = d.LibraryDays?.ToString() ?? string.Empty;
+        LibraryTopN = d.LibraryTopN?.ToString() ?? string.Empty;
+
+        History.Clear();
+        StatusMessage = null;
+        return true;
+    }
 
     // ------------------------------ Loading ------------------------------
 
@@ -957,7 +1029,7 @@ public partial class ReportStudioViewModel : ObservableObject
         ValuePickerTarget.ValuesText = string.Join("; ", values);
         // Picking values implies a list. If the current operator does not take a list, it is
         // switched to In so the picked values are used.
-        if (!ValuePickerTarget.NeedsList) ValuePickerTarget.OperatorCode = (int)StudioOperator.In;
+        if (!ValuePickerTarget.NeedsList) ValuePickerTarget.OperatorCode = (int)StudioOperator.InList;
     }
 
     [ObservableProperty] private StudioConditionItem? valuePickerTarget;

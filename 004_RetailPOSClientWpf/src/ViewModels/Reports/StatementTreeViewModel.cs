@@ -226,7 +226,7 @@ public partial class StatementTreeViewModel : ObservableObject
         if (node.Key == "z:other") return _loc["Stmt.Unallocated"];
         return kind switch
         {
-            StatementKind.ShiftReport => StatementLabels.Caption(
+            StatementKind.ShiftClosing => StatementLabels.Caption(
                 _loc, (node.Key[0] == 'm' ? "ShMode" : "Sh") + node.Name, node.Name),
             StatementKind.CashFlow => StatementLabels.Caption(_loc, "Cf" + node.Name, node.Name),
             _ => node.Name
@@ -498,7 +498,7 @@ public static class StatementLabels
         StatementKind.TrialBalance => "UI.TrialBalance",
         StatementKind.ProfitAndLoss => "UI.ProfitAndLossStatement",
         StatementKind.DayBook => "Stmt.DayBook",
-        StatementKind.ShiftReport => "Shift.Report",
+        StatementKind.ShiftClosing => "Shift.Report",
         _ => "UI.CashFlowStatementDirectMethod"
     }];
 }

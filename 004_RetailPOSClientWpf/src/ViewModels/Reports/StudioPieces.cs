@@ -76,10 +76,10 @@ public partial class StudioConditionItem : ObservableObject
     [ObservableProperty] private string? value2;
     [ObservableProperty] private string valuesText = string.Empty; // "a; b; c"
 
-    public bool NeedsValue => ((StudioOperator)OperatorCode) is not (StudioOperator.In or StudioOperator.NotIn
-        or StudioOperator.IsNull or StudioOperator.IsNotNull or StudioOperator.IsEmpty or StudioOperator.IsNotEmpty);
-    public bool NeedsValue2 => ((StudioOperator)OperatorCode) is StudioOperator.Between or StudioOperator.Outside;
-    public bool NeedsList => ((StudioOperator)OperatorCode) is StudioOperator.In or StudioOperator.NotIn;
+    public bool NeedsValue => ((StudioOperator)OperatorCode) is not (StudioOperator.InList or StudioOperator.NotInList
+        or StudioOperator.IsEmpty or StudioOperator.IsNotNull or StudioOperator.IsEmpty or StudioOperator.IsNotEmpty);
+    public bool NeedsValue2 => ((StudioOperator)OperatorCode) is StudioOperator.Between or StudioOperator.NotBetween;
+    public bool NeedsList => ((StudioOperator)OperatorCode) is StudioOperator.InList or StudioOperator.NotInList;
 
     // True when every value the chosen operator needs has been filled in.
     public bool IsComplete =>

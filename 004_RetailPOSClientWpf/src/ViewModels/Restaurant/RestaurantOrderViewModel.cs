@@ -103,15 +103,7 @@ public partial class RestaurantOrderViewModel : ObservableObject
         {
             // A guest count below 1 is saved as 1. ApplyOrder refreshes only the lines, so the
             // header keeps what was typed.
-            var updated = await _orderApi.UpdateOrderDetailsAsync(_orderId, new RestaurantOrderDetailsDto(
-                Math.Max(1, GuestCount),
-                CustomerName,
-                CustomerPhone,
-                DeliveryAddress,
-                RiderName,
-                DeliveryCharge,
-                ServiceChargePct,
-                Notes));
+            var updated = await _orderApi.UpdateOrderDetailsAsync(_orderId, DeliveryAddress, CustomerPhone, Notes);
             ApplyOrder(updated);
         }
         catch (Exception ex)
@@ -162,12 +154,12 @@ public partial class RestaurantOrderViewModel : ObservableObject
                 TaxAmount,
                 NetTotal,
                 AmountPaid: 0,
-                ChangeGiven: 0,
+                Change: 0,
                 PaymentMode: "Not paid yet",
-                InvoiceId: null,
-                PaymentBreakdown: null,
-                SubTitle: "BILL - NOT PAID",
-                SubTitleArabic: "فاتورة مبدئية - غير مدفوعة"));
+                SalesInvoiceId: null,
+                PaymentParts: null,
+                TitleEn: "BILL - NOT PAID",
+                TitleAr: "فاتورة مبدئية - غير مدفوعة"));
             StatusMessage = $"Bill printed for {who}. The order stays open until it is settled.";
         }
         catch (Exception ex)
@@ -370,7 +362,7 @@ public partial class RestaurantOrderViewModel : ObservableObject
         }
 
         // Search results are capped at 200.
-        var results = await _productApi.SearchAsync(query, take: 200);
+        var results = await _productApi.SearchAsync(query, maxResults: 200);
         SearchResults.Clear();
         foreach (var p in results)
             SearchResults.Add(p);
@@ -525,7 +517,7 @@ public partial class RestaurantOrderViewModel : ObservableObject
         {
             // From here on, everything printed comes from the server's result, not the local
             // totals.
-            var result = await _orderApi.SettleOrderAsync(new SettleRestaurantOrderDto(_orderId, PaymentMode, AmountPaid, DiscountAmount));
+            var result = await _orderApi.SettleOrderAsync(new SettleRestaurantOrderDto(_orderId, PaymentMode, AmountPaid, DiscountAmount, null));
 
             var receiptLines = result.Lines
                 .Select(l => new ReceiptLine(l.ProductName, l.Qty, l.UnitPrice, l.LineTotal))

@@ -97,7 +97,7 @@ public partial class CartLineViewModel : ObservableObject
         {
             // Format gets the base-unit count, e.g. Qty 2 at rate 12 gives 24.
             if (PackLevels is not null)
-                return PackMath.Format(Qty * ConversionRate, PackLevels, decimalPlaces: 3);
+                return PackMath.Format(Qty * ConversionRate, PackLevels, baseDecimals: 3);
             // Up to four decimals with trailing zeros dropped, e.g. 1.5000 shows "1.5".
             return Qty.ToString("0.####");
         }
@@ -117,7 +117,7 @@ public partial class CartLineViewModel : ObservableObject
             }
             var first = parts[0];
             var u = UnitOptions?.FirstOrDefault(o =>
-                string.Equals(o.Abbreviation, first.Unit.Abbreviation, StringComparison.OrdinalIgnoreCase));
+                string.Equals(o.Abbreviation, first.Level.Abbreviation, StringComparison.OrdinalIgnoreCase));
             // Switch the unit before setting Qty, because switching replaces ConversionRate and
             // UnitPrice, and Qty belongs to the new unit.
             if (u is not null && u.UnitId != UnitId) SelectedUnitOption = u;

@@ -65,7 +65,7 @@ public sealed partial class QuotationViewModel : SalesInvoiceViewModel
                layout ?? new SalesLayoutViewModel(
                    null, session.TerminalId, false,
                    ScreenLayoutProfile.Quotation),
-               feedbackCatalog: null, quotationApi: quotationApi)
+               quotationApi: quotationApi)
     {
         _quotations = quotationApi;
     }

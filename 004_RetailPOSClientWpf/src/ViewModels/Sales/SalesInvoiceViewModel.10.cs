@@ -47,6 +47,28 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 
     private IAccountingApiClient? _accountingApi;
 
+    // Optional services the constructor takes (unit packs and prices, pharmacy counter, approvers).
+    private readonly IUserManagementApiClient? _userApi;
+    private readonly IProductUnitApiClient? _unitApi;
+    private readonly ProductUnitContext? _unitContext;
+    private readonly IPharmacyApiClient? _pharmacyApi;
+    private readonly IDrugLabelPrinter? _drugLabelPrinter;
+
+    /// <summary>The pharmacy counter (patient, doctor, panel, scanned packs); null outside pharmacy shops.</summary>
+    public RetailPOS.Client.Wpf.ViewModels.Pharmacy.PharmacyCounterViewModel? Pharmacy { get; }
+
+    /// <summary>Active products counted once by GetCatalogueSizeAsync; null until then.</summary>
+    private int? _catalogueSize;
+    /// <summary>Above this many active products the item lists search the server instead of loading everything.</summary>
+    private const int BigCatalogueThreshold = 1000;
+    /// <summary>Cards a page of the advanced screen's visual grid.</summary>
+    private const int GridPageSize = 24;
+    /// <summary>Cards a page of the simple screen's grid: its layout's columns × rows.</summary>
+    private int SimpleGridPageSize => Math.Max(1, Layout.Current.Simple.PageSize);
+    /// <summary>Pending debounced searches of the form picker and the grid filter.</summary>
+    private CancellationTokenSource? _formSearchDelay;
+    private CancellationTokenSource? _gridSearchDelay;
+
     /// <summary>
     /// Initial and maximum count of 1, so at most one operation holds the gate at any time.
     /// </summary>

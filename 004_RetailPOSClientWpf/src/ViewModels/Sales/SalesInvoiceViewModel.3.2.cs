@@ -696,10 +696,8 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         }
     }
 
-#if LEGACY_DUPLICATE
     [RelayCommand]
     private Task CompleteSaleAsync() => RunExclusiveAsync(CompleteSaleCoreAsync);
-#endif
 
     [RelayCommand]
     private Task HoldSaleAsync() => RunExclusiveAsync(HoldSaleCoreAsync);

@@ -273,7 +273,7 @@ public partial class SalesInvoiceViewModel : ObservableObject
             // the name search.
             if (byBarcode is not null)
             {
-                await AddProductToCartAsync(byBarcode.Id, byBarcode.Name, byBarcode.Barcode, byBarcode.SalesUnitId, byBarcode.UnitAbbreviation,
+                await AddProductToCartAsync(byBarcode.Id, byBarcode.Name, byBarcode.Barcode, byBarcode.SalesUnitId, byBarcode.AvailableUnits?.FirstOrDefault(u => u.Id == byBarcode.SalesUnitId)?.Abbreviation ?? "Pcs",
                     byBarcode.SalePrice, byBarcode.TaxRatePercent);
                 ScanInput = string.Empty;
                 ShowSearchResults = false;
@@ -286,14 +286,14 @@ public partial class SalesInvoiceViewModel : ObservableObject
             // SearchAsync is paged; this box keeps its whole-match-set UX by walking every page until
             // exhausted, same small page size throughout.
             const int searchPageSize = 50;
-            var searchResults = await _productApi.SearchAsync(new ProductSearchRequestDto(ScanInput.Trim(), false, 1, searchPageSize));
+            var searchResults = (await _productApi.SearchPageAsync(ScanInput.Trim(), null, false, 1, searchPageSize)).Items.ToList();
             // Keeps fetching pages only while the running total is an exact multiple of 50, which
             // means the last page came back full. For 120 matches that is 50, then 100, then 120,
             // and it stops at 120 because 120 % 50 = 20. For exactly 100 matches, page 3 returns
             // nothing and the break ends the loop.
             for (var page = 2; searchResults.Count % searchPageSize == 0 && searchResults.Count > 0; page++)
             {
-                var nextPage = await _productApi.SearchAsync(new ProductSearchRequestDto(ScanInput.Trim(), false, page, searchPageSize));
+                var nextPage = (await _productApi.SearchPageAsync(ScanInput.Trim(), null, false, page, searchPageSize)).Items;
                 if (nextPage.Count == 0) break;
                 searchResults.AddRange(nextPage);
             }
@@ -535,6 +535,7 @@ public partial class SalesInvoiceViewModel : ObservableObject
     private async Task EnrichUnitsAsync(CartLineViewModel line, int? preferUnitId, bool keepPriceOfSameUnit = true)
     {
         if (_unitContext is not { UnitPrices: true }) return;
+#if UNIT_PART_LADDER // written against a part-based unit ladder (ProductUnitContext.PartBased, CartLineViewModel.UnitNav/ChargeCells, Domain.Units.LevelRank/PartSplit/PharmacyContext, Domain.Tax.PackSplitMode) that no file of this model holds and no unit feature turns on
         // A split happens only when no unit was asked for explicitly, the context is part-based
         // and the line holds more than one.
         if (preferUnitId is null && _unitContext.PartBased && line.Qty > decimal.One)
@@ -575,6 +576,7 @@ public partial class SalesInvoiceViewModel : ObservableObject
                 }
             }
         }
+#endif
         await EnrichUnitsCoreAsync(line, preferUnitId, keepPriceOfSameUnit);
     }
     private async Task RefreshBonusCoreAsync(CartLineViewModel line)

@@ -164,8 +164,8 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         }
 
         // The previous parts are passed in so the dialog can start from the last split.
-        var parts = SplitPaymentWindow.Ask(NetTotal, allowCredit: false, _splitParts,
-            banks: BankChoice.Options.ToList());
+        var parts = SplitPaymentWindow.Ask(NetTotal, isPurchase: false, _splitParts,
+            bankAccounts: BankChoice.Options.ToList());
         if (parts is null)
             return false;
 

@@ -106,7 +106,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         {
             // Re-enrich all lines so each shows the correct price for the new level.
             foreach (var line in CartLines.ToList())
-                await EnrichUnitsAsync(line, line.UnitId, remapUnit: false);
+                await EnrichUnitsAsync(line, line.UnitId, keepPriceOfSameUnit: false);
         });
     }
 }

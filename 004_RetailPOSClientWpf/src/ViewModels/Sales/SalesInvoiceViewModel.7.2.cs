@@ -16,8 +16,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// longer exists are left out. The sale is linked to the quotation only while
     /// the quotation is still open.
     /// </summary>
-#if LEGACY_DUPLICATE
-    public async Task LoadQuotationAsync(SalesQuotationDetailDto quotation)
+    public async Task LoadQuotationAsync(QuotationResultDto quotation)
     {
         // Clears the cart first so that no lines from an earlier sale mix in with the quotation.
         StartNewInvoice();
@@ -70,5 +69,4 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
             ? $"Quotation {quotation.QuotationNo} loaded - check the items and take the payment."
             : $"Quotation {quotation.QuotationNo} loaded - {skipped} item(s) no longer exist and were left out.";
     }
-#endif
 }

@@ -18,7 +18,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// order. An exception in any step silently skips the rest, and fields already set keep their
     /// new values.
     /// </summary>
-    private async Task RefreshBonusForLineAsync(CartLineViewModel line, int? preferUnitId, bool keepPriceOfSameUnit = false)
+    private async Task EnrichUnitsCoreAsync(CartLineViewModel line, int? preferUnitId, bool keepPriceOfSameUnit = false)
     {
         if (_unitApi is null || _unitContext is null || !_unitContext.AnyOn) return;
         try
@@ -28,7 +28,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
                 var choices = await _unitApi.GetUnitChoicesAsync(line.ProductId, PriceLevel);
                 if (choices.Count > 0)
                 {
-                    var options = choices.Select(c => new PharmacyUnitOptionDto(c.UnitId, c.Abbreviation, c.Factor, c.Price)).ToList();
+                    var options = choices.Select(c => new PharmacyUnitOptionDto(c.UnitId, c.Abbreviation, c.Factor, c.Price, false, null)).ToList();
                     // The unit is chosen in this order: the caller's preferred unit, then the
                     // product's default sales unit, then the line's current unit.
                     var wanted = preferUnitId
@@ -83,8 +83,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         }
         catch { }
     }
-    [RelayCommand]
-    private async Task HoldOrderAsync()
+    private async Task HoldSaleCoreAsync()
     {
         if (IsQuotationMode)
         {
@@ -129,15 +128,15 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
             var dto = new CreateSalesInvoiceDto(
                 CustomerId: customerId.Value,
                 WarehouseId: SelectedWarehouse?.Id ?? 1,
-                ShiftId: OpenShiftId.Value,
-                SalesmanId: _session.UserId ?? 1,
-                PriceLevel: PriceLevel,
-                OverallDiscountAmount: OverallDiscountAmount,
+                ShiftSessionId: OpenShiftId.Value,
+                SalesPersonUserId: _session.UserId ?? 1,
+                PriceType: PriceLevel,
+                DiscountAmount: OverallDiscountAmount,
                 PaymentMode: PaymentMode,
                 AmountPaid: decimal.Zero,
                 Notes: Notes,
-                Lines: CartLines.Select(l => new SalesInvoiceLineInputDto(l.ProductId, l.ProductBatchId, l.Qty, l.UnitId, l.UnitPrice, l.DiscountPct, l.TaxPct, IsFree: false, l.BonusQty, l.BonusUnitId, l.SalesSchemeId, l.TareQty)).ToList(),
-                IsHeld: true);
+                Lines: CartLines.Select(l => new SalesInvoiceLineInputDto(l.ProductId, l.ProductBatchId, l.Qty, l.UnitId, l.UnitPrice, l.DiscountPct, l.TaxPct, false, l.BonusQty, l.BonusUnitId, l.SalesSchemeId, l.TareQty)).ToList(),
+                HoldInsteadOfComplete: true);
 
             await _salesApi.CreateInvoiceAsync(dto);
             StatusMessage = "Order held. Resume it later from Hold Orders.";
@@ -216,7 +215,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 
             // No exact barcode hit: fall through to the live substring search
             // and surface matches so the cashier can pick one.
-            var results = await _productApi.SearchAsync(code, limit: 200);
+            var results = await _productApi.SearchAsync(code, maxResults: 200);
             // Earlier results are replaced, not appended.
             SearchResults.Clear();
             foreach (var result in results)

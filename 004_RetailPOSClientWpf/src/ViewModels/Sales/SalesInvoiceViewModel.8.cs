@@ -17,8 +17,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// Completes the sale: validates the cart, checks stock, submits the invoice, prints,
     /// sends the receipt message and resets for the next customer.
     /// </summary>
-    [RelayCommand]
-    private async Task CompleteSale()
+    private async Task CompleteSaleCoreAsync()
     {
         // Every early exit before IsBusy is set leaves the command idle. Each refusal sets
         // StatusMessage and bumps ShakeSignal so the cashier sees why nothing happened.
@@ -110,7 +109,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
                 SelectedWarehouse?.Id ?? 1,
                 OpenShiftId.Value,
                 _session.UserId ?? 1,
-                PriceList: "Retail Price",
+                PriceType: "Retail Price",
                 DiscountAmount: OverallDiscountAmount,
                 PaymentMode: PaymentMode,
                 AmountPaid: CashReceived,
@@ -119,7 +118,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
                     l.ProductId, l.ProductBatchId, l.Qty, l.UnitId, l.UnitPrice, l.DiscountPct, l.TaxPct)).ToList(),
                 IsB2B: ShowB2BSwitch ? IsB2B : null,
                 PaymentParts: PaymentMode == "Split" ? _splitParts : null,
-                BankChoice: BankChoice.IdFor(PaymentMode));
+                MoneyAccountId: BankChoice.IdFor(PaymentMode));
 
             // Resuming a held order completes that parked invoice instead of opening a second one.
             var result = _resumingHeldInvoiceId is { } heldId

@@ -22,6 +22,7 @@ public partial class SalesInvoiceViewModel
     /// Parks the cart as a held sales invoice and resets the form; quotations and read-only viewing
     /// never hold, and each failed guard only sets a message and bumps ShakeSignal.
     /// </summary>
+#if LEGACY_DUPLICATE // another version of the hold (DTO members 002 lacks); HoldSaleCoreAsync in SalesInvoiceViewModel.7.cs stands
     private async Task DocHoldAsync()
     {
         if (IsQuotationMode) return;
@@ -101,4 +102,5 @@ public partial class SalesInvoiceViewModel
         }
         finally { IsBusy = false; }
     }
+#endif
 }

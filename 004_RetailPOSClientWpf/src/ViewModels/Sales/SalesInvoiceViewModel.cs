@@ -175,7 +175,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         _amendApi = amendApi;
 
         // Without a shell-supplied layout the screen builds its own for this terminal.
-        Layout = layout ?? new SalesLayoutViewModel(null, session.TerminalId);
+        Layout = layout ?? new SalesLayoutViewModel(null, session.TerminalId, permissions.CanEdit(RetailPOS.Domain.Enums.PermissionModule.ScreenLayout));
         Layout.LayoutChanged += (_, _) =>
         {
             // The Auto height depends on the chosen density, so it has to be
@@ -284,6 +284,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// Recalls a saved quotation into this screen: its lines, pricing level,
     /// discounts and customer. Queued behind the DB gate.
     /// </summary>
+#if LEGACY_DUPLICATE // another version of LoadQuotationAsync (written against quotation fields QuotationResultDto lacks); the one in SalesInvoiceViewModel.7.2.cs stands
     public Task LoadQuotationAsync(QuotationResultDto quotation)
         => RunExclusiveAsync(async () =>
         {
@@ -326,6 +327,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
                 StatusMessage = "Could not load the quotation: " + ex.Message;
             }
         });
+#endif
 
     /// <summary>Caption of the discount-mode toggle, in the current language.</summary>
     public string DiscountModeButtonText => IsDiscountModePercent
@@ -527,7 +529,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         if (_catalogueSize is { } known) return known;
         try
         {
-            _catalogueSize = (await _productApi.SearchPageAsync(pageSize: 1, page: 1))?.TotalCount ?? 0;
+            _catalogueSize = (await _productApi.SearchPageAsync(null, null, true, page: 1, pageSize: 1))?.TotalCount ?? 0;
         }
         catch
         {

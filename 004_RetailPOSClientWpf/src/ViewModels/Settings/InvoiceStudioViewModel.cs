@@ -172,7 +172,7 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
                 new ItemColumn { Key = "QtyNumber", HeaderEn = "Qty", HeaderAr = "الكمية",
                     Width = 46, Align = ColumnAlign.Center },
                 new ItemColumn { Key = "DiscountDisplay", HeaderEn = "Discount", HeaderAr = "الخصم",
-                    Width = 56, Align = ColumnAlign.End },
+                    Width = 56, Align = ColumnAlign.Right },
             ];
         return DocumentDesigns.StatementColumns();
     }

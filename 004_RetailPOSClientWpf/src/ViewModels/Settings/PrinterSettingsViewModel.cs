@@ -150,8 +150,8 @@ public partial class PrinterSettingsViewModel : ObservableObject
             var sample = new ReceiptData(
                 "TEST-0001", System.DateTime.Now, "Test Customer",
                 new[] { new ReceiptLine("Sample Item", 1m, 100m, 100m) },
-                Subtotal: 100m, DiscountTotal: 0m, TaxTotal: 0m, NetTotal: 100m,
-                AmountPaid: 100m, ChangeDue: 0m, PaymentMethod: "Cash");
+                SubTotal: 100m, Discount: 0m, Tax: 0m, NetTotal: 100m,
+                AmountPaid: 100m, Change: 0m, PaymentMode: "Cash");
             await _receiptPrinter.PrintReceiptAsync(sample);
             StatusMessage = $"Test receipt sent to {ReceiptPrinterName}.";
             IsError = false;

@@ -503,7 +503,7 @@ public partial class SyncApiKeysViewModel : ObservableObject
                 Products: products.Where(p => p.IsActive)
                     .Select(p => new ProductRef(p.Id, p.Name, p.SalesUnitId, p.UnitAbbreviation, p.SalePrice))
                     .ToList(),
-                RecentBookedOrderStatuses: recentBookedOrders.Select(o => new BookedOrderStatusRef(o.Id, o.OrderBookerId, o.CustomerName, o.BookedAt, o.Total, o.Status, o.RejectionReason, o.InvoiceNo)).ToList(),
+                RecentBookedOrders: recentBookedOrders.Select(o => new BookedOrderStatusRef(o.Id, o.OrderBookerId, o.CustomerName, o.BookedAt, o.Total, o.Status, o.RejectionReason, o.InvoiceNo)).ToList(),
                 DeliveryAssignments: deliveries.Select(d => new DeliveryAssignmentRef(d.Id, d.SalesInvoiceId, d.DeliveryDriverId, d.InvoiceNo, d.CustomerName, d.CustomerPhone, d.CustomerAddress, d.AmountDue, d.Status)).ToList()
             );
             await _cloudApi.PublishReferenceDataAsync(CloudUrl.Trim(), AdminSecret.Trim(), dto);

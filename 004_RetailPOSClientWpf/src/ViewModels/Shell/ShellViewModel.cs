@@ -54,21 +54,13 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     private void AddCateringNav(List<NavItem> catering)
     {
         // The catering dashboard shows with either calendar or booking rights.
-#if PHARMACY_SCREENS // issue 20 brings CateringDashboardViewModel in
         if (_permissions.CanView(PermissionModule.CateringCalendar) || _permissions.CanView(PermissionModule.CateringBooking))
             catering.Add(new NavItem(_loc["Nav.Cat.Dashboard"], "", () => CreateInNewScope<CateringDashboardViewModel>(), key: "CateringDashboard"));
-#endif
         if (_permissions.CanView(PermissionModule.CateringBooking))
         {
-#if PHARMACY_SCREENS // issue 20 brings CateringBookingWizardViewModel in
             catering.Add(new NavItem(_loc["Nav.Cat.NewBooking"], "", () => CreateInNewScope<CateringBookingWizardViewModel>(), key: "CateringNewBooking"));
-#endif
-#if PHARMACY_SCREENS // issue 20 brings CateringCalendarViewModel in
             catering.Add(new NavItem(_loc["Nav.Cat.Calendar"], "", () => CreateInNewScope<CateringCalendarViewModel>(), key: "CateringCalendar"));
-#endif
-#if PHARMACY_SCREENS // issue 20 brings CateringEventsViewModel in
             catering.Add(new NavItem(_loc["Nav.Cat.Events"], "", () => CreateInNewScope<CateringEventsViewModel>(), key: "CateringEvents"));
-#endif
         }
         if (_permissions.CanView(PermissionModule.CateringBilling))
             catering.Add(new NavItem(_loc["Nav.Cat.Billing"], "", () => CreateInNewScope<CateringBillingViewModel>(), key: "CateringBilling"));
@@ -76,17 +68,13 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             catering.Add(new NavItem(_loc["Nav.Cat.Kitchen"], "", () => CreateInNewScope<CateringKitchenViewModel>(), key: "CateringKitchen"));
         if (_permissions.CanView(PermissionModule.CateringResources))
         {
-#if PHARMACY_SCREENS // issue 20 brings CateringResourcesViewModel in
             catering.Add(new NavItem(_loc["Nav.Cat.EventDay"], "", () => CreateInNewScope<CateringResourcesViewModel>(), key: "CateringEventDay"));
-#endif
             catering.Add(new NavItem(_loc["Nav.Cat.Staff"], "", () => CreateInNewScope<CateringStaffViewModel>(), key: "CateringStaff"));
             catering.Add(new NavItem(_loc["Nav.Cat.HireItems"], "", () => CreateInNewScope<CateringHireItemsViewModel>(), key: "CateringHireItems"));
         }
         if (_permissions.CanView(PermissionModule.CateringMenu))
         {
-#if PHARMACY_SCREENS // issue 20 brings CateringDishesViewModel in
             catering.Add(new NavItem(_loc["Nav.Cat.Dishes"], "", () => CreateInNewScope<CateringDishesViewModel>(), key: "CateringDishes"));
-#endif
             catering.Add(new NavItem(_loc["Nav.Cat.Packages"], "", () => CreateInNewScope<CateringPackagesViewModel>(), key: "CateringPackages"));
         }
         // The client ledger reuses the customer ledger screen and its permission.
@@ -328,9 +316,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         if (_permissions.CanView(PermissionModule.Roles)) items.Add(Nav("RolesPermissions", () => CreateInNewScope<ViewModels.Administration.RolePermissionsViewModel>()));
         if (_permissions.CanView(PermissionModule.AuditTrail)) items.Add(Nav("AuditTrail", () => CreateInNewScope<ViewModels.Administration.AuditTrailViewModel>()));
         if (_permissions.CanView(PermissionModule.BackupRestore)) items.Add(Nav("BackupCenter", () => CreateInNewScope<ViewModels.Administration.BackupCenterViewModel>()));
-#if SETTINGS_SCREENS // issue 21 brings DataMigrationViewModel in
         if (_permissions.CanView(PermissionModule.DataMigration)) items.Add(Nav("DataMigration", () => CreateInNewScope<ViewModels.Administration.DataMigrationViewModel>()));
-#endif
         // Tax authority screens appear only for their own country. Changing the country rebuilds
         // the nav.
         if (_country.CurrentCountry == TaxCountry.Pakistan)
@@ -371,10 +357,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     private List<NavItem> BuildPurchaseChildren()
     {
         var items = new List<NavItem>();
-#if SALES_SCREENS // issue 17 brings the purchase invoice in
         if (_permissions.CanView(PermissionModule.PurchaseInvoice))
             items.Add(new NavItem(PurchaseDocumentNavLabel(), "", () => CreateInNewScope<ViewModels.Purchase.PurchaseInvoiceViewModel>(), key: "PurchaseInvoice"));
-#endif
         if (_permissions.CanView(PermissionModule.PurchaseReturn))
             items.Add(Nav("PurchaseReturn", () => CreateInNewScope<ViewModels.Purchase.PurchaseReturnViewModel>()));
         if (_permissions.CanView(PermissionModule.PurchaseOrders))
@@ -406,10 +390,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         if (_permissions.CanView(PermissionModule.Brands)) items.Add(Nav("Brands", () => CreateInNewScope<ViewModels.Products.BrandListViewModel>()));
         if (_permissions.CanView(PermissionModule.Units)) items.Add(Nav("Units", () => CreateInNewScope<ViewModels.Products.UnitListViewModel>()));
         if (_permissions.CanView(PermissionModule.TaxRates)) items.Add(Nav("TaxRates", () => CreateInNewScope<ViewModels.Products.TaxRateListViewModel>()));
-#if SALES_SCREENS // issue 17 brings these in (view models not written yet)
         if (_permissions.CanView(PermissionModule.BarcodeStickers)) items.Add(Nav("BarcodeStickerPrinting", () => CreateInNewScope<ViewModels.Products.BarcodeStickerViewModel>()));
         if (_permissions.CanView(PermissionModule.Products)) items.Add(Nav("ProductImport", () => CreateInNewScope<ViewModels.Products.ProductImportViewModel>()));
-#endif
         if (_unitContext is { SaleSchemes: true } && _permissions.CanView(PermissionModule.Products))
             items.Add(Nav("SalesSchemes", () => CreateInNewScope<ViewModels.Products.SalesSchemesViewModel>()));
         return items;
@@ -470,24 +452,16 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     private List<NavItem> BuildReportsChildren()
     {
         var items = new List<NavItem>();
-#if ACCOUNTING_SCREENS // issue 18 brings ReportsHubViewModel in
         if (_permissions.CanView(PermissionModule.Reports)) items.Add(Nav("ReportsDashboard", () => CreateInNewScope<ViewModels.Reports.ReportsHubViewModel>()));
-#endif
-#if ACCOUNTING_SCREENS // issue 18 brings ReportStudioViewModel in
         if (_permissions.CanView(PermissionModule.ReportStudio)) items.Add(Nav("ReportStudio", () => CreateInNewScope<ViewModels.Reports.ReportStudioViewModel>()));
-#endif
-#if SALES_SCREENS // issue 17 brings customer billing in
         if (_permissions.CanView(PermissionModule.CustomerBilling)) items.Add(Nav("CustomerBilling", () => CreateInNewScope<ViewModels.Reports.BillingViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.MonthlyReportPackage)) items.Add(Nav("MonthlyReportPackage", () => CreateInNewScope<ViewModels.Reports.MonthlyReportPackageViewModel>()));
         if (_permissions.CanView(PermissionModule.SalesHistory)) items.Add(Nav("SalesHistory", () => CreateInNewScope<ViewModels.Reports.SalesHistoryViewModel>()));
         if (_permissions.CanView(PermissionModule.VoidedSales)) items.Add(Nav("VoidedSales", () => CreateInNewScope<ViewModels.Reports.VoidedSalesReportViewModel>()));
         // The VAT summary needs both Saudi Arabia as the country and the summary permission.
         if (_country.CurrentCountry == TaxCountry.SaudiArabia && _permissions.CanView(PermissionModule.ZatcaSummaryReport)) items.Add(Nav("VatSummary", () => CreateInNewScope<ViewModels.Reports.VatSummaryReportViewModel>()));
         if (_permissions.CanView(PermissionModule.SalesPurchaseSummary)) items.Add(Nav("SalesPurchaseSummary", () => CreateInNewScope<ViewModels.Reports.ReportsViewModel>()));
-#if ACCOUNTING_SCREENS // issue 18 brings the financial statements in
         if (_permissions.CanView(PermissionModule.FinancialReports)) items.Add(Nav("FinancialStatements", () => CreateInNewScope<ViewModels.Reports.FinancialReportsViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.PeriodClosingReport)) items.Add(Nav("PeriodClosingReport", () => CreateInNewScope<ViewModels.Reports.PeriodClosingViewModel>()));
         if (_permissions.CanView(PermissionModule.ReceivablesAging)) items.Add(Nav("ReceivablesAging", () => CreateInNewScope<ViewModels.Reports.ReceivablesAgingViewModel>()));
         if (_permissions.CanView(PermissionModule.PayablesAging)) items.Add(Nav("PayablesAging", () => CreateInNewScope<ViewModels.Reports.PayablesAgingViewModel>()));
@@ -504,20 +478,14 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         if (_permissions.CanView(PermissionModule.Settings)) items.Add(Nav("GeneralSettings", () => CreateInNewScope<ViewModels.Settings.GeneralSettingsViewModel>()));
         // A technician sees product unit settings even without the Settings permission.
         if (_permissions.CanView(PermissionModule.Settings) || _session.IsTechnician) items.Add(Nav("ProductUnits", () => CreateInNewScope<ViewModels.Administration.ProductUnitSettingsViewModel>()));
-#if SETTINGS_SCREENS // issue 21 brings SyncApiKeysViewModel in
         if (_permissions.CanView(PermissionModule.MobileSync)) items.Add(Nav("MobileSync", () => CreateInNewScope<ViewModels.Settings.SyncApiKeysViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.MultiPc)) items.Add(Nav("ClientProfiles", () => CreateInNewScope<ViewModels.Settings.ClientProfilesViewModel>()));
         if (_permissions.CanView(PermissionModule.MultiPc)) items.Add(Nav("NetworkSetup", () => CreateInNewScope<ViewModels.Settings.NetworkSetupViewModel>()));
         if (_permissions.CanView(PermissionModule.MultiPc)) items.Add(Nav("DatabaseUpgrade", () => CreateInNewScope<ViewModels.Settings.DatabaseUpgradeViewModel>()));
         // Technician-only tools.
         if (_session.IsTechnician) items.Add(Nav("TechnicianTools", () => CreateInNewScope<ViewModels.Settings.TechnicianToolsViewModel>()));
-#if SETTINGS_SCREENS // issue 21 brings PrinterSettingsViewModel in
         if (_permissions.CanView(PermissionModule.PrinterSettings)) items.Add(Nav("PrinterSettings", () => CreateInNewScope<ViewModels.Settings.PrinterSettingsViewModel>()));
-#endif
-#if SETTINGS_SCREENS // issue 21 brings InvoiceStudioViewModel in
         if (_permissions.CanView(PermissionModule.InvoiceStudio)) items.Add(Nav("InvoiceStudio", () => CreateInNewScope<ViewModels.Settings.InvoiceStudioViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.AiAssistedEntry)) items.Add(Nav("AiAssistedEntrySettings", () => CreateInNewScope<ViewModels.Settings.AiAssistedEntrySettingsViewModel>()));
         return items;
     }
@@ -659,10 +627,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
 
     private object CreateDashboard()
     {
-#if ACCOUNTING_SCREENS // issue 18 brings ModernDashboardViewModel in
         if (_ribbonStyle.IsModern)
             return CreateInNewScope<ViewModels.Dashboard.ModernDashboardViewModel>();
-#endif
         return CreateInNewScope<ViewModels.Dashboard.DashboardViewModel>();
     }
 
@@ -671,9 +637,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         OnPropertyChanged(nameof(IsModernRibbon));
         // Only pages whose look depends on the ribbon style are replaced. A form the user is
         // working in is left open.
-#if ACCOUNTING_SCREENS // issue 18 brings ModernDashboardViewModel in
         if (CurrentViewModel is ViewModels.Dashboard.DashboardViewModel or ViewModels.Dashboard.ModernDashboardViewModel or ModuleTilesViewModel)
-#else
+#if LEGACY_DUPLICATE // the test from before the modern dashboard was in the build
         if (CurrentViewModel is ViewModels.Dashboard.DashboardViewModel or ModuleTilesViewModel)
 #endif
             GoHome();
@@ -792,9 +757,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
     {
         OnPropertyChanged(nameof(DateLine));
         // Dashboards are recreated so their text reloads. Other forms keep their current content.
-#if ACCOUNTING_SCREENS // issue 18 brings ModernDashboardViewModel in
         if (CurrentViewModel is ViewModels.Dashboard.DashboardViewModel or ViewModels.Dashboard.ModernDashboardViewModel)
-#else
+#if LEGACY_DUPLICATE // the test from before the modern dashboard was in the build
         if (CurrentViewModel is ViewModels.Dashboard.DashboardViewModel)
 #endif
         {
@@ -876,7 +840,6 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         return _currentScope.ServiceProvider.GetRequiredService<T>();
     }
 
-#if FUEL_SCREENS // issue 19 brings the shift workflow in
     private FuelShiftWorkflowViewModel JumpToWizardStep(FuelShiftWizardStep step)
     {
         var vm = CreateInNewScope<FuelShiftWorkflowViewModel>();
@@ -885,7 +848,6 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         vm.JumpToStepAsync(step);
         return vm;
     }
-#endif
 
     public void Dispose()
     {
@@ -898,7 +860,6 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         _currentScope = null;
     }
 
-#if FUEL_SCREENS // issue 19 brings the shift workflow in
     private List<NavItem> BuildFuelWorkflowStepShortcuts()
     {
         // Each shortcut opens a fresh workflow at its own step, in a new scope like any other
@@ -939,7 +900,6 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             Item("    10. " + _loc["Nav.Pump.StepCloseShift"], FuelShiftWizardStep.CloseShift),
         };
     }
-#endif
 
     private List<NavItem> BuildRibbonItems()
     {
@@ -961,10 +921,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         };
 
         // Only the primary vendor session gets this extra ribbon entry.
-#if SETTINGS_SCREENS // issue 21 brings PdfToUblViewModel in
         if (_session.IsPrimaryVendor)
             items.Add(Nav("PdfToUbl", () => CreateInNewScope<ViewModels.Settings.PdfToUblViewModel>(), "PdfToUbl"));
-#endif
 
         return items;
     }
@@ -979,19 +937,11 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         {
             var forecourt = new List<NavItem>
             {
-#if FUEL_SCREENS // issue 19 brings the shift workflow in
                 new NavItem(_loc["Nav.Pump.DailyShiftWorkflow"], "", () => CreateInNewScope<FuelShiftWorkflowViewModel>(), key: "FuelShiftWorkflow"),
-#endif
             };
-#if FUEL_SCREENS // issue 19 brings the shift workflow in
             forecourt.AddRange(BuildFuelWorkflowStepShortcuts());
-#endif
-#if FUEL_SCREENS // issue 19 brings DaySheetViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.DaySheet"], "", () => CreateInNewScope<ViewModels.FuelStation.DaySheetViewModel>(), key: "DaySheet"));
-#endif
-#if FUEL_SCREENS // issue 19 brings SalesmanCashViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.SalesmanCash"], "", () => CreateInNewScope<ViewModels.FuelStation.SalesmanCashViewModel>(), key: "SalesmanCash"));
-#endif
             forecourt.Add(new NavItem(_loc["Nav.Pump.MissingDays"], "", () => CreateInNewScope<ViewModels.FuelStation.MissingDaysViewModel>(), key: "MissingDays"));
             forecourt.Add(new NavItem(_loc["Nav.Pump.Handover"], "", () => CreateInNewScope<ViewModels.FuelStation.ShiftHandoverViewModel>(), key: "ShiftHandover"));
             forecourt.Add(new NavItem(_loc["Nav.Pump.DaySignOff"], "", () => CreateInNewScope<ViewModels.FuelStation.DaySignOffViewModel>(), key: "DaySignOff"));
@@ -1005,59 +955,33 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             forecourt.Add(new NavItem(_loc["Nav.Pump.FleetUsage"], "", () => CreateInNewScope<ViewModels.FuelStation.FleetUsageViewModel>(), key: "FleetUsage"));
             forecourt.Add(new NavItem(_loc["Nav.Pump.StationMoney"], "", () => CreateInNewScope<ViewModels.FuelStation.StationMoneyViewModel>(), key: "StationMoney"));
             forecourt.Add(new NavItem(_loc["Nav.Pump.BankReconciliation"], "", () => CreateInNewScope<ViewModels.FuelStation.BankReconciliationViewModel>(), key: "BankReconciliation"));
-#if FUEL_SCREENS // issue 19 brings PumpStaffViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.PumpStaff"], "", () => CreateInNewScope<ViewModels.FuelStation.PumpStaffViewModel>(), key: "PumpStaff"));
-#endif
             forecourt.Add(new NavItem(_loc["Nav.Pump.EquipmentSafety"], "", () => CreateInNewScope<ViewModels.FuelStation.EquipmentSafetyViewModel>(), key: "EquipmentSafety"));
-#if FUEL_SCREENS // issue 19 brings ShopServicesViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.ShopServices"], "", () => CreateInNewScope<ViewModels.FuelStation.ShopServicesViewModel>(), key: "ShopServices"));
-#endif
-#if FUEL_SCREENS // issue 19 brings PumpAnalyticsViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.PumpAnalytics"], "", () => CreateInNewScope<ViewModels.FuelStation.PumpAnalyticsViewModel>(), key: "PumpAnalytics"));
-#endif
             forecourt.Add(new NavItem(_loc["Nav.Pump.PumpAutomation"], "", () => CreateInNewScope<ViewModels.FuelStation.PumpAutomationViewModel>(), key: "PumpAutomation"));
-#if FUEL_SCREENS // issue 19 brings CardsChequesViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.CardsCheques"], "", () => CreateInNewScope<ViewModels.FuelStation.CardsChequesViewModel>(), key: "CardsCheques"));
-#endif
-#if FUEL_SCREENS // issue 19 brings PumpShiftCorrectionViewModel in
             forecourt.Add(new NavItem(_loc["Nav.Pump.ShiftCorrections"], "", () => CreateInNewScope<ViewModels.FuelStation.PumpShiftCorrectionViewModel>(), key: "ShiftCorrections"));
-#endif
-#if FUEL_SCREENS // issue 19 brings FastFuelSaleViewModel in
             forecourt.Add(new NavItem(_loc["Nav.FastFuelSale"], "", () => CreateInNewScope<ViewModels.FuelStation.FastFuelSaleViewModel>(), key: "FastFuelSale"));
-#endif
-#if FUEL_SCREENS // issue 19 brings CashDropsViewModel in
             forecourt.Add(new NavItem(_loc["Nav.CashDrops"], "", () => CreateInNewScope<ViewModels.FuelStation.CashDropsViewModel>(), key: "CashDrops"));
-#endif
             forecourt.Add(new NavItem(_loc["Nav.Pump.AiAssistedEntry"], "", () => CreateInNewScope<ViewModels.FuelStation.AiAssistedEntryViewModel>(), key: "AI Assisted Entry"));
             forecourt.Add(new NavItem(_loc["Nav.Pump.MobileSyncInbox"], "", () => CreateInNewScope<ViewModels.FuelStation.MobileSyncInboxViewModel>(), key: "Mobile Sync Inbox"));
             // The scan entry and the paper form designer at 857 exist only when bubble sheets are
             // enabled.
-#if FUEL_SCREENS // issue 19 brings PaperFormScanViewModel in
             if (_fuelWorkflowMode.BubbleSheetsEnabled)
                 forecourt.Add(new NavItem(_loc["Nav.Pump.ScanFilledForm"], "", () => CreateInNewScope<ViewModels.FuelStation.PaperFormScanViewModel>(), key: "Scan a Filled Form"));
-#endif
             items.Add(new NavItem(_loc["Nav.FuelForecourt"], "", null, forecourt, key: "Fuel & Forecourt"));
 
             var pumpSetupChildren = new List<NavItem>
             {
-#if FUEL_SCREENS // issue 19 brings TankSetupViewModel in
                 new NavItem(_loc["Nav.Pump.TankSetup"], "", () => CreateInNewScope<ViewModels.FuelStation.TankSetupViewModel>(), key: "Tank Setup"),
-#endif
                 new NavItem(_loc["Nav.Pump.TankDipChart"], "", () => CreateInNewScope<ViewModels.FuelStation.TankDipChartViewModel>(), key: "Tank Dip Chart"),
                 new NavItem(_loc["Nav.Pump.PumpSetup"], "", () => CreateInNewScope<ViewModels.FuelStation.PumpSetupViewModel>(), key: "Pump Setup"),
-#if FUEL_SCREENS // issue 19 brings NozzleSetupViewModel in
                 new NavItem(_loc["Nav.Pump.NozzleSetup"], "", () => CreateInNewScope<ViewModels.FuelStation.NozzleSetupViewModel>(), key: "Nozzle Setup"),
-#endif
-#if FUEL_SCREENS // issue 19 brings FuelPriceViewModel in
                 new NavItem(_loc["Nav.Pump.FuelPrice"], "", () => CreateInNewScope<ViewModels.FuelStation.FuelPriceViewModel>(), key: "Fuel Price"),
-#endif
-#if FUEL_SCREENS // issue 19 brings CreditVehicleViewModel in
                 new NavItem(_loc["Nav.Pump.CreditVehicles"], "", () => CreateInNewScope<ViewModels.FuelStation.CreditVehicleViewModel>(), key: "Credit Vehicles"),
-#endif
                 new NavItem(_loc["Nav.Pump.CreditDrivers"], "", () => CreateInNewScope<ViewModels.FuelStation.CreditDriverViewModel>(), key: "Credit Drivers"),
-#if FUEL_SCREENS // issue 19 brings TankReceivingViewModel in
                 new NavItem(_loc["Nav.Pump.TankReceiving"], "", () => CreateInNewScope<ViewModels.FuelStation.TankReceivingViewModel>(), key: "Tank Receiving"),
-#endif
                 new NavItem(_loc["Nav.Pump.TankDipReading"], "", () => CreateInNewScope<ViewModels.FuelStation.TankDipViewModel>(), key: "Tank Dip Reading"),
                 new NavItem(_loc["Nav.TankDryOutCount"], "", () => CreateInNewScope<ViewModels.FuelStation.TankDryOutCountViewModel>(), key: "TankDryOutCount"),
                 new NavItem(_loc["Nav.Pump.NozzleMeterTest"], "", () => CreateInNewScope<ViewModels.FuelStation.NozzleTestViewModel>(), key: "Nozzle Meter Test"),
@@ -1079,17 +1003,13 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             items.Add(new NavItem(_loc["Nav.FuelReports"], "", null, new List<NavItem>
             {
                 new NavItem(_loc["Nav.PumpDashboard"], "", () => CreateInNewScope<ViewModels.FuelStation.PumpDashboardViewModel>(), key: "PumpDashboard"),
-#if FUEL_SCREENS // issue 19 brings DailySalesReportViewModel in
                 new NavItem(_loc["Nav.DailySalesReport"], "", () => CreateInNewScope<ViewModels.FuelStation.DailySalesReportViewModel>(), key: "DailySalesReport"),
-#endif
                 new NavItem(_loc["Nav.FleetAccounts"], "", () => CreateInNewScope<FleetAccountsViewModel>(), key: "FleetAccounts"),
                 new NavItem(_loc["Nav.Pump.CustomerStatement"], "", () => CreateInNewScope<ViewModels.FuelStation.CustomerStatementViewModel>(), key: "Customer Statement"),
                 new NavItem(_loc["Nav.Pump.MonthEndStatementSummary"], "", () => CreateInNewScope<ViewModels.FuelStation.StatementSummaryViewModel>(), key: "Month-End Statement Summary"),
                 new NavItem(_loc["Nav.Pump.FuelSalesReport"], "", () => CreateInNewScope<ViewModels.FuelStation.FuelSalesReportViewModel>(), key: "Fuel Sales Report"),
                 new NavItem(_loc["Nav.Pump.FuelGainLossMonitor"], "", () => CreateInNewScope<ViewModels.FuelStation.FuelGainLossViewModel>(), key: "Fuel Gain/Loss Monitor"),
-#if FUEL_SCREENS // issue 19 brings AttendantShortagesViewModel in
                 new NavItem(_loc["Nav.AttendantShortages"], "", () => CreateInNewScope<ViewModels.FuelStation.AttendantShortagesViewModel>(), key: "AttendantShortages"),
-#endif
                 new NavItem(_loc["Nav.TankStockControl"], "", () => CreateInNewScope<ViewModels.FuelStation.TankStockControlViewModel>(), key: "TankStockControl"),
             }, key: "Fuel Reports"));
         }
@@ -1098,16 +1018,12 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         {
             var pharmacyChildren = new List<NavItem>
             {
-#if PHARMACY_SCREENS // issue 20 brings PrescriptionViewModel in
                 new(_loc["Nav.Pharmacy.Prescriptions"], "", () => CreateInNewScope<ViewModels.Pharmacy.PrescriptionViewModel>(), key: "PharmacyPrescriptions"),
-#endif
                 new(_loc["Nav.Pharmacy.RefillsDue"], "", () => CreateInNewScope<ViewModels.Pharmacy.RefillsDueViewModel>(), key: "PharmacyRefills"),
                 new(_loc["Nav.Pharmacy.MedicationHistory"], "", () => CreateInNewScope<ViewModels.Pharmacy.MedicationHistoryViewModel>(), key: "PharmacyMedicationHistory"),
                 new(_loc["Nav.Pharmacy.ControlledRegister"], "", () => CreateInNewScope<ViewModels.Pharmacy.ControlledSubstanceRegisterViewModel>(), key: "PharmacyControlledRegister"),
                 new(_loc["Nav.Pharmacy.ExpiryManager"], "", () => CreateInNewScope<ViewModels.Pharmacy.ExpiryManagerViewModel>(), key: "PharmacyExpiry"),
-#if PHARMACY_SCREENS // issue 20 brings PharmacyReorderViewModel in
                 new(_loc["Nav.Pharmacy.Reorder"], "", () => CreateInNewScope<ViewModels.Pharmacy.PharmacyReorderViewModel>(), key: "PharmacyReorder"),
-#endif
                 new(_loc["Nav.Pharmacy.Generics"], "", () => CreateInNewScope<ViewModels.Pharmacy.DrugGenericsViewModel>(), key: "PharmacyGenerics"),
                 new(_loc["Nav.Pharmacy.Interactions"], "", () => CreateInNewScope<ViewModels.Pharmacy.DrugInteractionsViewModel>(), key: "PharmacyInteractions"),
                 new(_loc["Nav.Pharmacy.TrackTrace"], "", () => CreateInNewScope<ViewModels.Pharmacy.TrackTraceViewModel>(), key: "PharmacyTrackTrace"),
@@ -1138,10 +1054,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
         if (_businessMode.CurrentType == BusinessType.FuelDistribution)
         {
             var fuelDistChildren = new List<NavItem>();
-#if FUEL_SCREENS // issue 19 brings FuelDashboardViewModel in
             if (_permissions.CanView(PermissionModule.FuelDashboard))
                 fuelDistChildren.Add(new NavItem("Fuel Dashboard & Reports", "", () => CreateInNewScope<ViewModels.FuelDistribution.FuelDashboardViewModel>()));
-#endif
             if (_permissions.CanView(PermissionModule.FuelTankerLifecycle))
             {
                 fuelDistChildren.Add(new NavItem("Load Tanker", "", () => CreateInNewScope<ViewModels.FuelDistribution.LoadTankerViewModel>()));
@@ -1149,10 +1063,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             }
             if (_permissions.CanView(PermissionModule.FuelDeliveries))
                 fuelDistChildren.Add(new NavItem("Fuel Deliveries", "", () => CreateInNewScope<ViewModels.FuelDistribution.FuelDeliveryViewModel>()));
-#if FUEL_SCREENS // issue 19 brings FuelReconciliationViewModel in
             if (_permissions.CanView(PermissionModule.FuelReconciliation))
                 fuelDistChildren.Add(new NavItem("Fuel Reconciliation", "", () => CreateInNewScope<ViewModels.FuelDistribution.FuelReconciliationViewModel>()));
-#endif
             if (_permissions.CanView(PermissionModule.TankerManagement))
                 fuelDistChildren.Add(new NavItem("Tankers & Drivers", "", () => CreateInNewScope<ViewModels.FuelDistribution.TankerManagementViewModel>()));
             if (_permissions.CanView(PermissionModule.CustomerPayments))
@@ -1173,12 +1085,8 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             if (_permissions.CanView(PermissionModule.ClinicDashboard)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Dashboard"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicDashboardViewModel>(), key: "ClinicDashboard"));
             if (_permissions.CanView(PermissionModule.ClinicVisits)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Visit"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicVisitViewModel>(), key: "ClinicVisit"));
             if (_permissions.CanView(PermissionModule.ClinicQueue)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Queue"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicQueueViewModel>(), key: "ClinicQueue"));
-#if PHARMACY_SCREENS // issue 20 brings ClinicPrescriptionsViewModel in
             if (_permissions.CanView(PermissionModule.ClinicPrescriptions)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Prescriptions"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicPrescriptionsViewModel>(), key: "ClinicPrescriptions"));
-#endif
-#if PHARMACY_SCREENS // issue 20 brings ClinicPatientHistoryViewModel in
             if (_permissions.CanView(PermissionModule.ClinicRecords)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.PatientHistory"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicPatientHistoryViewModel>(), key: "ClinicPatientHistory"));
-#endif
             if (_permissions.CanView(PermissionModule.ClinicPatients)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Patients"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicPatientsViewModel>(), key: "ClinicPatients"));
             if (_permissions.CanView(PermissionModule.ClinicDoctors)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Doctors"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicDoctorsViewModel>(), key: "ClinicDoctors"));
             if (_permissions.CanView(PermissionModule.ClinicServices)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.Services"], "", () => CreateInNewScope<ViewModels.Clinic.ClinicServicesViewModel>(), key: "ClinicServices"));
@@ -1186,9 +1094,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
             if (_permissions.CanView(PermissionModule.ClinicLab)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.LabOrders"], "", () => CreateInNewScope<ViewModels.Clinic.LabOrdersViewModel>(), key: "ClinicLabOrders"));
             if (_permissions.CanView(PermissionModule.ClinicLabSetup))
             {
-#if PHARMACY_SCREENS // issue 20 brings LabTestsViewModel in
                 medicalChildren.Add(new NavItem(_loc["Nav.Clinic.LabTests"], "", () => CreateInNewScope<ViewModels.Clinic.LabTestsViewModel>(), key: "ClinicLabTests"));
-#endif
                 medicalChildren.Add(new NavItem(_loc["Nav.Clinic.LabPanels"], "", () => CreateInNewScope<ViewModels.Clinic.LabPanelsViewModel>(), key: "ClinicLabPanels"));
             }
             if (_permissions.CanView(PermissionModule.CustomerPayments)) medicalChildren.Add(new NavItem(_loc["Nav.Clinic.PanelReceipts"], "", () => CreateInNewScope<ViewModels.Customers.CustomerPaymentViewModel>(), key: "ClinicPanelReceipts"));
@@ -1227,29 +1133,19 @@ public partial class ShellViewModel : ObservableObject, IShellNavigationService,
                 // chosen table). Recipe / BOM editing lives here too — restaurant
                 // owners manage their menu's ingredients without having to dig
                 // through the Production module's nav section.
-#if PHARMACY_SCREENS // issue 20 brings RestaurantFloorViewModel in
                 salesChildren.Add(Nav("RestaurantFloor", () => CreateInNewScope<RestaurantFloorViewModel>()));
-#endif
                 salesChildren.Add(Nav("TableManagement", () => CreateInNewScope<RestaurantTableManagementViewModel>()));
                 salesChildren.Add(Nav("Recipes", () => CreateInNewScope<ViewModels.Production.BillOfMaterialsViewModel>()));
             }
             else
             {
-#if SALES_SCREENS // issue 17 brings the sales invoice in
                 salesChildren.Add(Nav("SalesInvoice", () => CreateInNewScope<ViewModels.Sales.SalesInvoiceViewModel>()));
-#endif
             }
         }
-#if SALES_SCREENS // issue 17 brings these in
         if (_permissions.CanView(PermissionModule.Quotations)) salesChildren.Add(Nav("Quotation", () => CreateInNewScope<ViewModels.Sales.QuotationViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.SalesReturn)) salesChildren.Add(Nav("SalesReturn", () => CreateInNewScope<ViewModels.Sales.SalesReturnViewModel>()));
-#if SALES_SCREENS // issue 17 brings HoldOrdersViewModel in
         if (_permissions.CanView(PermissionModule.HoldOrders)) salesChildren.Add(Nav("HoldOrders", () => CreateInNewScope<ViewModels.Sales.HoldOrdersViewModel>()));
-#endif
-#if SALES_SCREENS // issue 17 brings these in
         if (_permissions.CanView(PermissionModule.CloseShift)) salesChildren.Add(Nav("CloseShift", () => CreateInNewScope<ViewModels.Sales.CloseShiftViewModel>()));
-#endif
         if (_permissions.CanView(PermissionModule.ShiftHistory)) salesChildren.Add(Nav("ShiftHistory", () => CreateInNewScope<ViewModels.Sales.ShiftHistoryViewModel>()));
         return new NavItem(_loc["Nav.Sales"], "", null, salesChildren, key: "Sales");
     }

@@ -71,24 +71,23 @@ public partial class QuickAddCustomerWindow : Window
                 Code:            _suggestedCode,
                 Name:            name,
                 CustomerType:    vat.Length > 0 ? "Business" : "Regular",
-                CreditLimit:     null,
+                CustomerGroupId: null,
                 Phone:           Nz(PhoneBox.Text),
                 Email:           null,
                 Address:         Nz(AddressBox.Text),
                 City:            Nz(CityBox.Text),
-                Notes:           null,
-                LoyaltyPoints:   0,
-                LifetimePoints:  0,
-                CurrentBalance:  0,
-                IsTaxExempt:     false,
+                CnicOrTaxNo:     null,
+                CreditLimit:     0,
+                OpeningBalance:  0,
+                DiscountPct:     0,
+                TaxExempt:       false,
                 IsActive:        true,
-                TaxNumber:       vat.Length > 0 ? vat : null,
-                CommercialRegistrationNumber: Nz(CrnBox.Text),
+                VatNumber:       vat.Length > 0 ? vat : null,
+                Crn:             Nz(CrnBox.Text),
                 BuildingNumber:  Nz(building),
                 District:        Nz(DistrictBox.Text),
                 PostalCode:      Nz(postal),
-                AdditionalNumber:Nz(""),
-                StorefrontCategoryId: null);
+                AdditionalNumber:Nz(""));
 
             var newId = await _customerApi.CreateAsync(dto);
             CreatedCustomerId = newId;

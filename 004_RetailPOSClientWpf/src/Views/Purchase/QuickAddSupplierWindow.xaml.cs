@@ -48,18 +48,18 @@ public partial class QuickAddSupplierWindow : Window
             var dto = new UpsertSupplierDto(
                 Code: _suggestedCode,
                 Name: name,
-                SupplierType: "Local",
-                CountryId: null,
+                Type: "Local",
+                SupplierGroupId: null,
                 Phone: Nz(PhoneBox.Text),
                 Email: null,
                 Address: Nz(AddressBox.Text),
                 City: Nz(CityBox.Text),
-                TaxNumber: Nz(TaxNoBox.Text),
-                OpeningBalance: 0m,
+                NtnNumber: Nz(TaxNoBox.Text),
                 CreditLimit: 0m,
-                PaymentTermDays: null,
-                AssumedValueUsd: 0m,
-                IsPurchaseRefund: false,
+                OpeningBalance: 0m,
+                PaymentTermId: null,
+                DiscountPct: 0m,
+                TaxExempt: false,
                 IsActive: true);
 
             var id = await _supplierApi.CreateAsync(dto);

@@ -75,7 +75,7 @@ public sealed class StudioCellTextConverter : IValueConverter
 
         // A catalogue cell holds a reference string that is shown through the label lookup; a
         // non-string value falls through to the general display.
-        if (_column.Kind == StudioFieldKind.Catalogue && cell is string reference)
+        if (_column.Kind == StudioFieldKind.Category && cell is string reference)
             return _valueLabel(reference);
 
         return ReportStudioFiles.Display(cell, _column);

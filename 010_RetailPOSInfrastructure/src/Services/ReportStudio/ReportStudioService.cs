@@ -55,7 +55,7 @@ public class ReportStudioService : IReportStudioService
                 StudioFieldKind kind = c.Kind switch
                 {
                     ReportColumnKind.Date      => StudioFieldKind.Date,
-                    ReportColumnKind.Number    => StudioFieldKind.Number,
+                    ReportColumnKind.Number    => StudioFieldKind.Integer,
                     ReportColumnKind.Money     => StudioFieldKind.Money,
                     ReportColumnKind.Percent   => StudioFieldKind.Percent,
                     ReportColumnKind.Quantity  => StudioFieldKind.Quantity,
@@ -66,7 +66,7 @@ public class ReportStudioService : IReportStudioService
                 // Columns that carry a total are summed. Other numeric measures default to an
                 // average, and text, dates, percents and booleans get no aggregate.
                 StudioAggregate agg = c.Total ? StudioAggregate.Sum
-                    : kind is StudioFieldKind.Money or StudioFieldKind.Number or StudioFieldKind.Quantity
+                    : kind is StudioFieldKind.Money or StudioFieldKind.Integer or StudioFieldKind.Quantity
                         or StudioFieldKind.Duration ? StudioAggregate.Average
                         : StudioAggregate.None;
 

@@ -63,12 +63,12 @@ internal sealed class Src<T> where T : class
     /// <summary>
     /// Keeps the full timestamp, unlike Date.
     /// </summary>
-    public Src<T> Time(string key, string cat, Func<T, DateTime?> get) => Add(key, cat, StudioFieldKind.Time, StudioAggregate.None, r => get(r));
+    public Src<T> Time(string key, string cat, Func<T, DateTime?> get) => Add(key, cat, StudioFieldKind.DateTime, StudioAggregate.None, r => get(r));
     public Src<T> Bool(string key, string cat, Func<T, bool> get) => Add(key, cat, StudioFieldKind.Bool, StudioAggregate.None, r => get(r));
     /// <summary>
     /// Widens to decimal so every numeric field yields decimal values.
     /// </summary>
-    public Src<T> Int(string key, string cat, Func<T, int?> get, StudioAggregate agg = StudioAggregate.Sum) => Add(key, cat, StudioFieldKind.Number, agg, r => (decimal?)get(r));
+    public Src<T> Int(string key, string cat, Func<T, int?> get, StudioAggregate agg = StudioAggregate.Sum) => Add(key, cat, StudioFieldKind.Integer, agg, r => (decimal?)get(r));
     public Src<T> Qty(string key, string cat, Func<T, decimal?> get, StudioAggregate agg = StudioAggregate.Sum) => Add(key, cat, StudioFieldKind.Quantity, agg, r => get(r));
     public Src<T> Money(string key, string cat, Func<T, decimal?> get, StudioAggregate agg = StudioAggregate.Sum, bool sensitive = false) => Add(key, cat, StudioFieldKind.Money, agg, r => get(r), sensitive);
     /// <summary>

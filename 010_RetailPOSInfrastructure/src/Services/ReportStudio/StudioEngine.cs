@@ -390,7 +390,7 @@ internal sealed class StudioEngine
             }
 
             // Counts are plain numbers, whatever the field they count.
-            if (agg is StudioAggregate.Count or StudioAggregate.CountDistinct) kind = StudioFieldKind.Number;
+            if (agg is StudioAggregate.Count or StudioAggregate.CountDistinct) kind = StudioFieldKind.Integer;
 
             plans.Add(new ColumnPlan { Def = col, Field = col.Field, Kind = kind, Aggregate = agg, SourceField = field, Calc = calc, SummaryExpr = summaryExpr });
         }
@@ -424,7 +424,7 @@ internal sealed class StudioEngine
         _plans = plans;
     }
 
-    private static bool IsNumber(StudioFieldKind k) => k is StudioFieldKind.Number or StudioFieldKind.Currency or StudioFieldKind.Percent or StudioFieldKind.Ratio;
+    private static bool IsNumber(StudioFieldKind k) => k is StudioFieldKind.Integer or StudioFieldKind.Currency or StudioFieldKind.Percent or StudioFieldKind.Ratio;
 
     private static StudioFieldKind BucketKind(StudioDateBucket b) => b switch
     {
@@ -444,7 +444,7 @@ internal sealed class StudioEngine
     private StudioFieldKind OutKind(ColumnPlan p) => p.Def.ShowAs switch
     {
         StudioShowAs.PercentOfTotal or StudioShowAs.PercentOfParent or StudioShowAs.DifferenceFromPreviousPercent => StudioFieldKind.Percent,
-        StudioShowAs.RankDescending => StudioFieldKind.Number,
+        StudioShowAs.RankDescending => StudioFieldKind.Integer,
         _ => p.Kind
     };
 
@@ -458,7 +458,7 @@ internal sealed class StudioEngine
 
         // The row number leads.
         if (_def.Options.ShowRowNumbers)
-            cols.Add(new OutColumn { Plan = null, Key = "RowNo", Kind = StudioFieldKind.Number, Decimals = 0, IsRowNumber = true });
+            cols.Add(new OutColumn { Plan = null, Key = "RowNo", Kind = StudioFieldKind.Integer, Decimals = 0, IsRowNumber = true });
 
         foreach (var p in _plans)
         {
@@ -785,7 +785,7 @@ internal sealed class StudioEngine
 
         switch (op)
         {
-            case StudioOperator.IsBlank: return value is null || text.Length == 0;
+            case StudioOperator.IsEmpty: return value is null || text.Length == 0;
             case StudioOperator.IsNotBlank: return value is not null && text.Length > 0;
             case StudioOperator.IsTrue: return StudioExpression.Truthy(value);
             case StudioOperator.IsFalse: return !StudioExpression.Truthy(value);

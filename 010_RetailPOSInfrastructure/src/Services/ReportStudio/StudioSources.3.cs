@@ -66,7 +66,7 @@ internal static partial class StudioSources
             .Money("Sales", "Amounts", r => r.L.Revenue)
             .Money("Cost", "Profit", r => r.L.Cost, sensitive: true)
             .Money("Profit", "Profit", r => r.L.Profit, sensitive: true)
-            .Ratio("Margin", "Profit", StudioFieldKind.Pct, "Profit", "Sales", 100m, r =>
+            .Ratio("Margin", "Profit", StudioFieldKind.Percent, "Profit", "Sales", 100m, r =>
                 r.L.Revenue == 0 ? null : r.L.Profit * 100m / r.L.Revenue, sensitive: true)
             .Ratio("AvgPrice", "Prices", StudioFieldKind.Money, "Sales", "Qty", 1m, r =>
                 r.L.Qty == 0 ? null : r.L.Revenue / r.L.Qty);
@@ -262,9 +262,9 @@ internal static partial class StudioSources
             .Money("SalesValue", "Values", r => r.SalesValue)
             .Money("CostOfSales", "Values", r => r.CostOfSales, sensitive: true)
             .Money("Profit", "Values", r => r.SalesValue - r.CostOfSales, sensitive: true)
-            .Ratio("Margin", "Values", StudioFieldKind.Pct, "Profit", "SalesValue", 100m, r =>
+            .Ratio("Margin", "Values", StudioFieldKind.Percent, "Profit", "SalesValue", 100m, r =>
                 r.SalesValue == 0 ? null : (r.SalesValue - r.CostOfSales) * 100m / r.SalesValue, sensitive: true)
-            .Ratio("Turnover", "Values", StudioFieldKind.Number, "CostOfSales", "ClosingValue", 1m, r =>
+            .Ratio("Turnover", "Values", StudioFieldKind.Integer, "CostOfSales", "ClosingValue", 1m, r =>
                 r.Closing * r.P.Cost == 0 ? null : r.CostOfSales / (r.Closing * r.P.Cost), sensitive: true);
         yield return stock.Build();
 

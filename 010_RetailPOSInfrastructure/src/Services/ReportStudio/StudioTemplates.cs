@@ -94,7 +94,7 @@ internal static class StudioTemplates
                 Groups = {
                     new StudioConditionGroup{ Logic = StudioLogic.Or, Conditions = {
                         Cond("DaysSinceSale", StudioOperator.GreaterOrEqual, "90"),
-                        Cond("LastSale", StudioOperator.IsBlank) } }
+                        Cond("LastSale", StudioOperator.IsEmpty) } }
                 }
             };
             d.Columns = new() { Col("Product"), Col("Category"), Col("Closing"), Col("ClosingValue"), Col("LastSale"), Col("DaysSinceSale") };

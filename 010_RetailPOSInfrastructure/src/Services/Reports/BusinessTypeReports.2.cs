@@ -100,7 +100,7 @@ internal static partial class BusinessTypeReports
             });
 
         yield return R.Def("dst.outletsNotOrdering", "Distribution", PermissionModule.Distribution)
-            .For("Distribution").F(ReportFilterKind.RecencyDays)
+            .For("Distribution").F(ReportFilterKind.Days)
             .DefaultDays(14)
             .Cols(C.Text("Route"), C.Text("Outlet"), C.Text("Phone"), C.Date("LastOrder"), C.Int("DaysSince", HasTotal: false))
             .Rows(async ctx =>

@@ -176,7 +176,7 @@ namespace RetailPOS.Infrastructure.Services.Reports
 
             // 7 - Past customers - on the books, no sale for the cutoff. Walk-ins excluded:
             // their "last sale" is just the newest anonymous one.
-            yield return R.Def("cus.inactive", G, View).F(ReportFilterKind.DaysThreshold)
+            yield return R.Def("cus.inactive", G, View).F(ReportFilterKind.Days)
                 .DefaultDays(60)
                 .Cols(C.Text("Customer"), C.Text("Phone"), C.Date("LastPurchase"), C.Int("DaysSince", false),
                     C.Int("Invoices"), C.Money("LifetimeSales"), C.Money("Balance"))

@@ -33,7 +33,7 @@ internal static class SupplierReports
             });
 
         yield return Def("sup.activity", G, PermissionModule.Suppliers)
-            .F(ReportFilterKind.DateRange, ReportFilterKind.SingleSupplier)
+            .F(ReportFilterKind.DateRange, ReportFilterKind.Supplier)
             .Cols(Text("Supplier"), Money("Opening"), Money("Purchases"), Money("PaidAtPurchase"),
                   Money("Payments"), Money("Returns"), Money("Closing"))
             .Rows(async ctx =>
@@ -51,7 +51,7 @@ internal static class SupplierReports
             });
 
         yield return Def("sup.payments", G, PermissionModule.Payment)
-            .F(ReportFilterKind.DateRange, ReportFilterKind.SingleSupplier, ReportFilterKind.PaymentMode)
+            .F(ReportFilterKind.DateRange, ReportFilterKind.Supplier, ReportFilterKind.PaymentMode)
             .Cols(Text("ReceiptNo"), Date("Date"), Text("Supplier"), Code("PaymentMode"), Text("Reference"), Money("Amount"))
             .Rows(async ctx =>
             {
@@ -67,7 +67,7 @@ internal static class SupplierReports
             });
 
         yield return Def("sup.overdueBills", G, PermissionModule.Suppliers)
-            .F(ReportFilterKind.SingleSupplier)
+            .F(ReportFilterKind.Supplier)
             .Cols(Text("InvoiceNo"), Date("Date"), Date("DueDate"), Text("Supplier"), Int("DaysOverdue"), Money("Total"), Money("Due"))
             .Rows(async ctx =>
             {
@@ -103,7 +103,7 @@ internal static class SupplierReports
 
         // --- Product-wise supplier purchases ---
         yield return Def("sup.productsBySupplier", G, PermissionModule.Purchases)
-            .F(ReportFilterKind.DateRange, ReportFilterKind.SingleSupplier, ReportFilterKind.SingleProduct)
+            .F(ReportFilterKind.DateRange, ReportFilterKind.Supplier, ReportFilterKind.Product)
             .Cols(Text("Supplier"), Text("Product"), Qty("Qty"), Money("Value"), Money("LastCost", false), Date("LastPurchase"))
             .Rows(async ctx =>
             {

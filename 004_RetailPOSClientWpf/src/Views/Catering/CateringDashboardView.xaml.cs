@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.Catering;
+
+public partial class CateringDashboardView : UserControl
+{
+    /// <summary>
+    /// Markup-only view; the constructor just loads the XAML.
+    /// </summary>
+    public CateringDashboardView()
+    {
+        InitializeComponent();
+    }
+}

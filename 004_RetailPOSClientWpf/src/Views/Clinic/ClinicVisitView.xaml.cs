@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.Clinic;
+
+public partial class ClinicVisitView : UserControl
+{
+    /// <summary>
+    /// Markup-only view; the constructor just loads the XAML.
+    /// </summary>
+    public ClinicVisitView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RetailPOS.Client.Wpf.Views.Pharmacy;
+
+public partial class PharmacyReorderView : UserControl
+{
+    /// <summary>
+    /// Markup-only view; the constructor just loads the XAML.
+    /// </summary>
+    public PharmacyReorderView()
+    {
+        InitializeComponent();
+    }
+}
