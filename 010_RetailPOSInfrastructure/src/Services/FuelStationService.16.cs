@@ -97,6 +97,7 @@ public partial class FuelStationService : IFuelStationService
         tank.IsActive = dto.IsActive;
         // Zero or negative means no water alert, stored as null.
         tank.WaterAlertMm = dto.WaterAlertMm > 0 ? dto.WaterAlertMm : null;
+        tank.OpeningStockDate = dto.OpeningStockDate;
         await _db.SaveChangesAsync(ct);
     }
 }

@@ -226,7 +226,7 @@ public partial class FuelStationService : IFuelStationService
     public async Task<IReadOnlyList<CreditVehicleDto>> GetCreditVehiclesAsync(CancellationToken ct = default)
         => await _db.CreditVehicles.AsNoTracking()
             .OrderBy(v => v.VehicleCode)
-            .Select(v => new CreditVehicleDto(v.Id, v.VehicleCode, v.CustomerId, v.Customer.Name, v.PlateNumber, v.VehicleType, v.IsActive, v.DailyLimitLiters, v.MonthlyLimitLiters, v.MonthlyLimitAmount))
+            .Select(v => new CreditVehicleDto(v.Id, v.VehicleCode, v.CustomerId, v.Customer.Name, v.PlateNumber, v.VehicleType, v.IsActive, v.DailyLimitLiters, v.MonthlyLimitLiters, v.MonthlyLimitAmount, v.WeeklyLimitLiters, v.TagCode))
             .ToListAsync(ct);
 
     public async Task<int> CreateCreditVehicleAsync(CreateCreditVehicleDto dto, CancellationToken ct = default)
@@ -236,7 +236,7 @@ public partial class FuelStationService : IFuelStationService
             throw new InvalidOperationException($"A vehicle with plate number '{dto.PlateNumber}' already exists.");
         // Next code = max existing + 1.
         int code = (await _db.CreditVehicles.Select(v => (int?)v.VehicleCode).MaxAsync(ct) ?? 0) + 1;
-        var vehicle = new CreditVehicle { CustomerId = dto.CustomerId, PlateNumber = dto.PlateNumber, VehicleType = dto.VehicleType, IsActive = dto.IsActive, VehicleCode = code };
+        var vehicle = new CreditVehicle { CustomerId = dto.CustomerId, PlateNumber = dto.PlateNumber, VehicleType = dto.VehicleType, IsActive = dto.IsActive, VehicleCode = code, TagCode = dto.TagCode };
         ApplyVehicleLimits(vehicle, dto); // per-vehicle pump-lock limits (all optional = unlimited)
         _db.CreditVehicles.Add(vehicle);
         await _db.SaveChangesAsync(ct);
@@ -272,6 +272,7 @@ public partial class FuelStationService : IFuelStationService
         vehicle.PlateNumber = dto.PlateNumber;
         vehicle.VehicleType = dto.VehicleType;
         vehicle.IsActive = dto.IsActive;
+        vehicle.TagCode = dto.TagCode;
         ApplyVehicleLimits(vehicle, dto);
         await _db.SaveChangesAsync(ct);
     }
@@ -286,6 +287,7 @@ public partial class FuelStationService : IFuelStationService
         vehicle.DailyLimitLiters = Limit(dto.DailyLimitLiters);
         vehicle.MonthlyLimitLiters = Limit(dto.MonthlyLimitLiters);
         vehicle.MonthlyLimitAmount = Limit(dto.MonthlyLimitAmount);
+        vehicle.WeeklyLimitLiters = Limit(dto.WeeklyLimitLiters);
     }
 
     public async Task DeleteCreditVehicleAsync(int id, CancellationToken ct = default)

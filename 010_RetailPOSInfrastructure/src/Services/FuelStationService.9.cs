@@ -21,7 +21,7 @@ namespace RetailPOS.Infrastructure.Services
                 .OrderBy(v => v.VehicleCode)
                 .Select(v => new CreditVehicleDto(
                     v.Id, v.VehicleCode, v.CustomerId, v.Customer.Name, v.PlateNumber,
-                    v.VehicleType, v.IsActive, v.DailyLimitLiters, v.MonthlyLimitLiters, v.MonthlyLimitAmount))
+                    v.VehicleType, v.IsActive, v.DailyLimitLiters, v.MonthlyLimitLiters, v.MonthlyLimitAmount, v.WeeklyLimitLiters, v.TagCode))
                 .ToListAsync(ct);
         }
 

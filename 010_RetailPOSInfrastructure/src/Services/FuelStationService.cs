@@ -128,7 +128,7 @@ public partial class FuelStationService : IFuelStationService
                 t.WarehouseId, t.Warehouse?.Name ?? string.Empty,
                 t.ProductId, t.Product?.Name ?? string.Empty,
                 t.CapacityLiters, t.DeadStockLiters, t.SafeStockLiters,
-                currentStock, t.IsActive, t.WaterAlertMm));
+                currentStock, t.IsActive, t.WaterAlertMm, t.OpeningStockDate));
         }
         return result;
     }
@@ -153,10 +153,19 @@ public partial class FuelStationService : IFuelStationService
             DeadStockLiters = dto.DeadStockLiters,
             SafeStockLiters = dto.SafeStockLiters,
             IsActive = dto.IsActive,
-            WaterAlertMm = dto.WaterAlertMm > 0 ? dto.WaterAlertMm : null
+            WaterAlertMm = dto.WaterAlertMm > 0 ? dto.WaterAlertMm : null,
+            OpeningStockDate = dto.OpeningStockLiters is > 0 ? dto.OpeningStockDate ?? DateTime.Now : null
         };
         _db.Tanks.Add(tank);
         await _db.SaveChangesAsync(ct);
+        // The opening stock goes into the tank's warehouse in the fuel's base unit, at the given
+        // cost per liter or else the fuel's cost price.
+        if (dto.OpeningStockLiters is > 0 && tank.OpeningStockDate is { } openedAt)
+        {
+            var fuel = await _db.Products.AsNoTracking().FirstAsync(p => p.Id == dto.ProductId, ct);
+            await _stockService.RecordMovementAsync(fuel.Id, null, dto.WarehouseId, dto.OpeningStockLiters.Value,
+                fuel.BaseUnitId, dto.OpeningCostPerLiter ?? fuel.CostPrice, StockReferenceType.OpeningBalance, tank.Id, openedAt, ct);
+        }
         return tank.Id;
     }
 

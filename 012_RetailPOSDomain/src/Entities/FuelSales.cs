@@ -96,4 +96,7 @@ public class CreditVehicle : BaseEntity
     public decimal? DailyLimitLiters { get; set; }
     public decimal? MonthlyLimitLiters { get; set; }
     public decimal? MonthlyLimitAmount { get; set; }
+    public decimal? WeeklyLimitLiters { get; set; }
+    /// <summary>The fuel tag or card code the slip entry looks the vehicle up by.</summary>
+    public string? TagCode { get; set; }
 }

@@ -52,6 +52,8 @@ namespace RetailPOS.Domain.Entities
         public decimal ClearanceMm { get; set; }
         /// <summary>Water at the dip above this many mm raises a warning; null means no check.</summary>
         public decimal? WaterAlertMm { get; set; }
+        /// <summary>When the tank's opening stock was taken; null when none was recorded.</summary>
+        public DateTime? OpeningStockDate { get; set; }
     }
 
     /// <summary>One row of a tank's calibration chart: the volume held at a dip in mm.</summary>

@@ -107,4 +107,22 @@ public class FuelJobTests
             new FuelReportFilterDto(DateTime.Today, DateTime.Today)));
         Assert.Equal(50m, profit.ShortageLiters);
     }
+
+    [Fact]
+    public async Task New_tank_with_opening_stock_starts_with_it()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        var fuel = h.Get<IFuelStationService>();
+        var taken = DateTime.Today.AddDays(-2);
+
+        var tankId = await fuel.CreateTankAsync(new CreateTankDto("TK9", "Tank 9", h.WarehouseId, petrol.Id,
+            20000m, 200m, 1000m, true, OpeningStockLiters: 4000m, OpeningStockDate: taken, OpeningCostPerLiter: 78m));
+
+        var tank = Assert.Single(await fuel.GetTanksAsync(), t => t.Id == tankId);
+        Assert.Equal(4000m, tank.CurrentStockLiters);
+        Assert.Equal(taken, tank.OpeningStockDate);
+        var entry = await h.Db.StockLedgerEntries.SingleAsync(e => e.ProductId == petrol.Id);
+        Assert.Equal(78m, entry.UnitCostAtTransaction);
+    }
 }

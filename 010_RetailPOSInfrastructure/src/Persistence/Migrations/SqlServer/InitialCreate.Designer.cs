@@ -2916,12 +2916,18 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
                         .IsRequired()
                         .HasColumnType("nvarchar(max)");
 
+                    b.Property<string>("TagCode")
+                        .HasColumnType("nvarchar(max)");
+
                     b.Property<int>("VehicleCode")
                         .HasColumnType("int");
 
                     b.Property<string>("VehicleType")
                         .IsRequired()
                         .HasColumnType("nvarchar(max)");
+
+                    b.Property<decimal?>("WeeklyLimitLiters")
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -10115,6 +10121,9 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
                     b.Property<string>("Name")
                         .IsRequired()
                         .HasColumnType("nvarchar(max)");
+
+                    b.Property<DateTime?>("OpeningStockDate")
+                        .HasColumnType("datetime2");
 
                     b.Property<int>("ProductId")
                         .HasColumnType("int");

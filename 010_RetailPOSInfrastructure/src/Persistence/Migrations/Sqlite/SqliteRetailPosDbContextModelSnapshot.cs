@@ -2800,11 +2800,17 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
                         .IsRequired()
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("TagCode")
+                        .HasColumnType("TEXT");
+
                     b.Property<int>("VehicleCode")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("VehicleType")
                         .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal?>("WeeklyLimitLiters")
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");
@@ -9752,6 +9758,9 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
 
                     b.Property<string>("Name")
                         .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("OpeningStockDate")
                         .HasColumnType("TEXT");
 
                     b.Property<int>("ProductId")
