@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
+using RetailPOS.Application.DTOs;
 using PM = RetailPOS.Domain.Enums.PermissionModule;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
@@ -21,17 +22,11 @@ internal static class InventoryReports
     public static IEnumerable<ReportDefinition> All()
     {
         // ── Stock ────────────────────────────────────────────────────────
-        yield return new(
-            Id: "stock.on-hand", Category: "Inventory", NameKey: "Report.StockOnHand", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Summary,
-            Columns:
-            [
-                new("Code", "Column.Code"), new("Product", "Column.Product"), new("Category", "Column.Category"),
-                new("Unit", "Column.Unit"), new("Qty", "Column.Qty", ColumnFormat.Quantity), new("Cost", "Column.Cost", ColumnFormat.Money),
-                new("StockValue", "Column.StockValueCost", ColumnFormat.Money, IsTotal: true), new("SaleValue", "Column.SaleValue", ColumnFormat.Money, IsTotal: true)
-            ],
-            Filters: [ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.on-hand", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Code"), C.Text("Product"), C.Text("Category"),
+                C.Text("Unit"), C.Qty("Qty", false), C.Money("Cost", false),
+                C.Money("StockValue"), C.Money("SaleValue"))
+            .Rows(async ctx =>
             {
                 var stock = await ctx.StockOnHandAsync(ctx.AsOfEnd);
                 // Nonzero includes negative stock, so those rows carry negative quantity and value
@@ -45,16 +40,10 @@ internal static class InventoryReports
                 });
             });
 
-        yield return new(
-            Id: "stock.valuation", Category: "Inventory", NameKey: "Report.StockValuation", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Summary,
-            Columns:
-            [
-                new("Warehouse", "Column.Warehouse"), new("Product", "Column.Product"), new("Unit", "Column.Unit"),
-                new("Qty", "Column.Qty", ColumnFormat.Quantity), new("Value", "Column.Value", ColumnFormat.Money)
-            ],
-            Filters: [ReportFilter.Warehouse, ReportFilter.Category],
-            Source: async ctx =>
+        yield return R.Def("stock.valuation", G, View).F(ReportFilterKind.Warehouse, ReportFilterKind.Category)
+            .Cols(C.Text("Warehouse"), C.Text("Product"), C.Text("Unit"),
+                C.Qty("Qty", false), C.Money("Value", false))
+            .Rows(async ctx =>
             {
                 var products = (await ctx.ProductsAsync()).ToDictionary(p => p.Id);
                 var qLedger  = ctx.Db.StockLedgerEntries.AsNoTracking().AsQueryable();
@@ -73,41 +62,23 @@ internal static class InventoryReports
                     .Select(x => ReportContext.Row(x.Warehouse, x.P.Name, x.P.Unit, x.Qty, x.Qty * x.P.Cost));
             });
 
-        yield return new(
-            Id: "stock.by-category", Category: "Inventory", NameKey: "Report.StockValuationByCategory", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Grouped,
-            Columns:
-            [
-                new("Category", "Column.Category"), new("Items", "Column.Items", ColumnFormat.Number), new("Qty", "Column.Qty", ColumnFormat.Quantity),
-                new("Value", "Column.ValueCost", ColumnFormat.Money, IsTotal: true), new("SaleValue", "Column.SaleValue", ColumnFormat.Money, IsTotal: true),
-                new("Share", "Column.SharePct")
-            ],
-            ChartOptions: [new("Value", "Column.ValueCost")], DefaultChart: "bar", CanPrint: true,
-            Filters: [ReportFilter.Warehouse], Source: async ctx => await ValuationBy(ctx, p => p.Category));
+        yield return R.Def("stock.by-category", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Category"), C.Int("Items", false), C.Qty("Qty", false),
+                C.Money("Value"), C.Money("SaleValue"),
+                C.Text("Share"))
+            .Rows(async ctx => await ValuationBy(ctx, p => p.Category));
 
-        yield return new(
-            Id: "stock.by-brand", Category: "Inventory", NameKey: "Report.StockValuationByBrand", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Grouped,
-            Columns:
-            [
-                new("Brand", "Column.Brand"), new("Items", "Column.Items", ColumnFormat.Number), new("Qty", "Column.Qty", ColumnFormat.Quantity),
-                new("Value", "Column.ValueCost", ColumnFormat.Money, IsTotal: true), new("SaleValue", "Column.SaleValue", ColumnFormat.Money, IsTotal: true),
-                new("Share", "Column.SharePct")
-            ],
-            ChartOptions: [new("Value", "Column.ValueCost")], DefaultChart: "bar", CanPrint: true,
-            Filters: [ReportFilter.Warehouse], Source: async ctx => await ValuationBy(ctx, p => string.IsNullOrEmpty(p.Brand) ? "-" : p.Brand));
+        yield return R.Def("stock.by-brand", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Brand"), C.Int("Items", false), C.Qty("Qty", false),
+                C.Money("Value"), C.Money("SaleValue"),
+                C.Text("Share"))
+            .Rows(async ctx => await ValuationBy(ctx, p => string.IsNullOrEmpty(p.Brand) ? "-" : p.Brand));
 
-        yield return new(
-            Id: "stock.low", Category: "Inventory", NameKey: "Report.StockLow", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Code", "Column.Code"), new("Product", "Column.Product"), new("OnHand", "Column.OnHand", ColumnFormat.Quantity),
-                new("ReorderLevel", "Column.ReorderLevel", ColumnFormat.Quantity), new("MaxLevel", "Column.MaxLevel", ColumnFormat.Quantity),
-                new("ToOrder", "Column.ToOrder", ColumnFormat.Quantity), new("Cost", "Column.Cost", ColumnFormat.Money), new("OrderValue", "Column.OrderValue", ColumnFormat.Money, IsTotal: true)
-            ],
-            Filters: [ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.low", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Code"), C.Text("Product"), C.Qty("OnHand", false),
+                C.Qty("ReorderLevel", false), C.Qty("MaxLevel", false),
+                C.Qty("ToOrder", false), C.Money("Cost", false), C.Money("OrderValue"))
+            .Rows(async ctx =>
             {
                 var stock = await ctx.StockOnHandAsync();
                 // A reorder level of 0 or less means none is set, and such products are excluded.
@@ -128,16 +99,10 @@ internal static class InventoryReports
                 });
             });
 
-        yield return new(
-            Id: "stock.above-max", Category: "Inventory", NameKey: "Report.StockAboveMax", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Product", "Column.Product"), new("OnHand", "Column.OnHand", ColumnFormat.Quantity), new("MaxLevel", "Column.MaxLevel", ColumnFormat.Quantity),
-                new("Excess", "Column.Excess", ColumnFormat.Quantity), new("Cost", "Column.Cost", ColumnFormat.Money), new("ExcessValue", "Column.ExcessValue", ColumnFormat.Money, IsTotal: true)
-            ],
-            Filters: [ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.above-max", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Product"), C.Qty("OnHand", false), C.Qty("MaxLevel", false),
+                C.Qty("Excess", false), C.Money("Cost", false), C.Money("ExcessValue"))
+            .Rows(async ctx =>
             {
                 var stock = await ctx.StockOnHandAsync();
                 return (await ctx.ProductsAsync()).Where(p => p.MaxLevel > 0 && stock.GetValueOrDefault(p.Id) > p.MaxLevel).Select(p =>
@@ -149,16 +114,10 @@ internal static class InventoryReports
                 });
             });
 
-        yield return new(
-            Id: "stock.no-movement", Category: "Inventory", NameKey: "Report.NoMovement", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Code", "Column.Code"), new("Product", "Column.Product"), new("Category", "Column.Category"),
-                new("LastSale", "Column.LastSale", ColumnFormat.Date), new("Price", "Column.Price", ColumnFormat.Money)
-            ],
-            Filters: [ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.no-movement", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Code"), C.Text("Product"), C.Text("Category"),
+                C.Date("LastSale"), C.Money("Price", false))
+            .Rows(async ctx =>
             {
                 var stock = await ctx.StockOnHandAsync();
                 var last  = await ctx.LastSaleDateAsync();
@@ -168,32 +127,19 @@ internal static class InventoryReports
                     ReportContext.Row(p.Code, p.Name, p.Category, last.TryGetValue(p.Id, out var d) ? (object)d : null, p.Price));
             });
 
-        yield return new(
-            Id: "stock.negative", Category: "Inventory", NameKey: "Report.StockNegative", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Code", "Column.Code"), new("Product", "Column.Product"), new("OnHand", "Column.OnHand", ColumnFormat.Quantity), new("Value", "Column.Value", ColumnFormat.Money)
-            ],
-            Filters: [ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.negative", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Code"), C.Text("Product"), C.Qty("OnHand", false), C.Money("Value", false))
+            .Rows(async ctx =>
             {
                 var stock = await ctx.StockOnHandAsync();
                 return (await ctx.ProductsAsync()).Where(p => stock.GetValueOrDefault(p.Id) < 0)
                     .Select(p => ReportContext.Row(p.Code, p.Name, stock[p.Id], stock[p.Id] * p.Cost));
             });
 
-        yield return new(
-            Id: "stock.slow-moving", Category: "Inventory", NameKey: "Report.SlowMoving", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Product", "Column.Product"), new("OnHand", "Column.OnHand", ColumnFormat.Quantity), new("Value", "Column.Value", ColumnFormat.Money, IsTotal: true),
-                new("LastSale", "Column.LastSale", ColumnFormat.Date), new("DaysSinceSale", "Column.DaysSinceSale", ColumnFormat.Number)
-            ],
-            ZeroParameters: [new("Days", "Column.Days", ReportParameterKind.Number, "90")],
-            Filters: [ReportFilter.Warehouse, ReportFilter.Category],
-            Source: async ctx =>
+        yield return R.Def("stock.slow-moving", G, View).F(ReportFilterKind.Warehouse, ReportFilterKind.Category).DefaultDays(90)
+            .Cols(C.Text("Product"), C.Qty("OnHand", false), C.Money("Value"),
+                C.Date("LastSale"), C.Int("DaysSinceSale", false))
+            .Rows(async ctx =>
             {
                 var stock  = await ctx.StockOnHandAsync();
                 var last   = await ctx.LastSaleDateAsync();
@@ -208,18 +154,12 @@ internal static class InventoryReports
             });
 
         // ── Movements ────────────────────────────────────────────────────
-        yield return new(
-            Id: "stock.movements", Category: "Inventory", NameKey: "Report.StockMovements", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Detail,
-            Columns:
-            [
-                new("Date", "Column.Date", ColumnFormat.Date), new("Product", "Column.Product"), new("Warehouse", "Column.Warehouse"),
-                new("Type", "Column.Type"), new("Reference", "Column.Reference", ColumnFormat.Number),
-                new("In", "Column.In", ColumnFormat.Quantity), new("Out", "Column.Out", ColumnFormat.Quantity), new("Balance", "Column.Balance", ColumnFormat.Quantity),
-                new("Cost", "Column.Cost", ColumnFormat.Money)
-            ],
-            Filters: [ReportFilter.Product, ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.movements", G, View).F(ReportFilterKind.Product, ReportFilterKind.Warehouse)
+            .Cols(C.Date("Date"), C.Text("Product"), C.Text("Warehouse"),
+                C.Text("Type"), C.Int("Reference", false),
+                C.Qty("In", false), C.Qty("Out", false), C.Qty("Balance", false),
+                C.Money("Cost", false))
+            .Rows(async ctx =>
             {
                 // Opening stock is taken across all warehouses and products, and the ledger query
                 // below applies the product and warehouse filters.
@@ -252,16 +192,10 @@ internal static class InventoryReports
                 return rows;
             });
 
-        yield return new(
-            Id: "stock.movement-by-type", Category: "Inventory", NameKey: "Report.MovementByType", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Summary,
-            Columns:
-            [
-                new("Type", "Column.Type"), new("Count", "Column.Count", ColumnFormat.Number), new("QtyIn", "Column.QtyIn", ColumnFormat.Quantity),
-                new("QtyOut", "Column.QtyOut", ColumnFormat.Quantity), new("Value", "Column.Value", ColumnFormat.Money, IsTotal: true)
-            ],
-            Filters: [ReportFilter.Product, ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.movement-by-type", G, View).F(ReportFilterKind.Product, ReportFilterKind.Warehouse)
+            .Cols(C.Text("Type"), C.Int("Count", false), C.Qty("QtyIn", false),
+                C.Qty("QtyOut", false), C.Money("Value"))
+            .Rows(async ctx =>
             {
                 var wRef = ctx.P.WarehouseId;
                 var qMove = ctx.Db.StockLedgerEntries.AsNoTracking().Where(e => e.TransactionDate >= ctx.From && e.TransactionDate < ctx.To);
@@ -274,17 +208,12 @@ internal static class InventoryReports
                         -g.Where(e => e.QuantityChangeBaseUnit < 0).Sum(e => e.QuantityChangeBaseUnit), g.Sum(e => e.QuantityChangeBaseUnit * e.UnitCostAtTransaction)));
             });
 
-        yield return new(
-            Id: "stock.adjustments", Category: "Inventory", NameKey: "Report.StockAdjustments", Icon: "Receipt",
-            GroupKey: G, Permission: View, Kind: ReportKind.Detail,
-            Columns:
-            [
-                new("Ref", "Column.Ref"), new("Date", "Column.Date", ColumnFormat.Date), new("Warehouse", "Column.Warehouse"), new("Type", "Column.Type"),
-                new("Reason", "Column.Reason"), new("Product", "Column.Product"),
-                new("Delta", "Column.Delta", ColumnFormat.Quantity), new("Cost", "Column.Cost", ColumnFormat.Money), new("Value", "Column.Value", ColumnFormat.Money, IsTotal: true),
-                new("Status", "Column.Status", ColumnFormat.Badge)
-            ],
-            Filters: [ReportFilter.Product], Source: async ctx =>
+        yield return R.Def("stock.adjustments", G, View).F(ReportFilterKind.Product)
+            .Cols(C.Text("Ref"), C.Date("Date"), C.Text("Warehouse"), C.Text("Type"),
+                C.Text("Reason"), C.Text("Product"),
+                C.Qty("Delta", false), C.Money("Cost", false), C.Money("Value"),
+                C.Code("Status"))
+            .Rows(async ctx =>
             {
                 var p = ctx.P.ProductId;
                 var q = ctx.Db.StockAdjustmentLines.AsNoTracking().Where(l => l.StockAdjustment.AdjustmentDate >= ctx.From && l.StockAdjustment.AdjustmentDate < ctx.To);
@@ -297,16 +226,10 @@ internal static class InventoryReports
                 return lines.OrderBy(l => l.AdjustmentDate).Select(l => { var d = l.Type == StockAdjustmentType.Decrease ? -l.QuantityBaseUnit : l.QuantityBaseUnit; return ReportContext.Row(l.AdjustmentNo, l.AdjustmentDate, l.Warehouse, l.Type.ToString(), l.Reason, l.Product, d, l.UnitCost, d * l.UnitCost, l.ApprovalStatus.ToString()); });
             });
 
-        yield return new(
-            Id: "stock.adjustments-by-reason", Category: "Inventory", NameKey: "Report.AdjustmentsByReason", Icon: "Receipt",
-            GroupKey: G, Permission: View, Kind: ReportKind.Summary,
-            Columns:
-            [
-                new("Reason", "Column.Reason"), new("Count", "Column.Count", ColumnFormat.Number), new("Increase", "Column.Increase", ColumnFormat.Money),
-                new("Decrease", "Column.Decrease", ColumnFormat.Money), new("Net", "Column.Net", ColumnFormat.Money, IsTotal: true)
-            ],
-            Filters: [ReportFilter.Product, ReportFilter.Warehouse],
-            Source: async ctx =>
+        yield return R.Def("stock.adjustments-by-reason", G, View).F(ReportFilterKind.Product, ReportFilterKind.Warehouse)
+            .Cols(C.Text("Reason"), C.Int("Count", false), C.Money("Increase", false),
+                C.Money("Decrease", false), C.Money("Net"))
+            .Rows(async ctx =>
             {
                 // Cancelled adjustments are excluded at the query level, so they never reach the
                 // reason totals.
@@ -325,16 +248,11 @@ internal static class InventoryReports
                         g.Where(l => l.Type == StockAdjustmentType.Increase).Sum(l => l.Value) - g.Where(l => l.Type == StockAdjustmentType.Decrease).Sum(l => l.Value)));
             });
 
-        yield return new(
-            Id: "stock.transfers", Category: "Inventory", NameKey: "Report.StockTransfers", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Detail,
-            Columns:
-            [
-                new("Ref", "Column.Ref"), new("Date", "Column.Date", ColumnFormat.Date), new("From", "Column.From"), new("To", "Column.To"),
-                new("Product", "Column.Product"), new("Qty", "Column.Qty", ColumnFormat.Quantity), new("Value", "Column.Value", ColumnFormat.Money, IsTotal: true),
-                new("Status", "Column.Status", ColumnFormat.Badge)
-            ],
-            Filters: [ReportFilter.Product], Source: async ctx =>
+        yield return R.Def("stock.transfers", G, View).F(ReportFilterKind.Product)
+            .Cols(C.Text("Ref"), C.Date("Date"), C.Text("From"), C.Text("To"),
+                C.Text("Product"), C.Qty("Qty", false), C.Money("Value"),
+                C.Code("Status"))
+            .Rows(async ctx =>
             {
                 var p = ctx.P.ProductId;
                 var q = ctx.Db.StockTransferLines.AsNoTracking().Where(l => l.StockTransfer.TransferDate >= ctx.From && l.StockTransfer.TransferDate < ctx.To);
@@ -345,16 +263,11 @@ internal static class InventoryReports
                 return lines.OrderBy(l => l.TransferDate).Select(l => ReportContext.Row(l.TransferNo, l.TransferDate, l.From, l.To, l.Product, l.QuantityBaseUnit, l.QuantityBaseUnit * l.UnitCost, l.Status.ToString()));
             });
 
-        yield return new(
-            Id: "stock.count-variance", Category: "Inventory", NameKey: "Report.StockCountVariance", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Summary,
-            Columns:
-            [
-                new("Ref", "Column.Ref"), new("Date", "Column.Date", ColumnFormat.Date), new("Warehouse", "Column.Warehouse"), new("Product", "Column.Product"),
-                new("System", "Column.SystemQty", ColumnFormat.Quantity), new("Counted", "Column.CountedQty", ColumnFormat.Quantity), new("Variance", "Column.Variance", ColumnFormat.Quantity),
-                new("Value", "Column.Value", ColumnFormat.Money, IsTotal: true), new("Status", "Column.Status", ColumnFormat.Badge)
-            ],
-            Filters: [ReportFilter.Warehouse], Source: async ctx =>
+        yield return R.Def("stock.count-variance", G, View).F(ReportFilterKind.Warehouse)
+            .Cols(C.Text("Ref"), C.Date("Date"), C.Text("Warehouse"), C.Text("Product"),
+                C.Qty("System", false), C.Qty("Counted", false), C.Qty("Variance", false),
+                C.Money("Value"), C.Code("Status"))
+            .Rows(async ctx =>
             {
                 var wRef = ctx.P.WarehouseId;
                 var q = ctx.Db.StockCountLines.AsNoTracking().Where(l => l.StockCount.CountDate >= ctx.From && l.StockCount.CountDate < ctx.To);
@@ -368,18 +281,11 @@ internal static class InventoryReports
                     .Select(l => ReportContext.Row(l.CountNo, l.CountDate, l.Warehouse, l.Product, l.SystemQty, l.CountedQty, l.CountedQty - l.SystemQty, (l.CountedQty - l.SystemQty) * l.Cost, l.Status.ToString()));
             });
 
-        yield return new(
-            Id: "stock.batches-expiring", Category: "Inventory", NameKey: "Report.BatchesExpiring", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Product", "Column.Product"), new("Batch", "Column.Batch"), new("Expiry", "Column.Expiry", ColumnFormat.Date),
-                new("DaysLeft", "Column.DaysLeft", ColumnFormat.Number), new("OnHand", "Column.OnHand", ColumnFormat.Quantity),
-                new("Value", "Column.Value", ColumnFormat.Money, IsTotal: true)
-            ],
-            ZeroParameters: [new("Days", "Column.Days", ReportParameterKind.Number, "30")],
-            Filters: [ReportFilter.Category],
-            Source: async ctx =>
+        yield return R.Def("stock.batches-expiring", G, View).F(ReportFilterKind.Category).DefaultDays(30)
+            .Cols(C.Text("Product"), C.Text("Batch"), C.Date("Expiry"),
+                C.Int("DaysLeft", false), C.Qty("OnHand", false),
+                C.Money("Value"))
+            .Rows(async ctx =>
             {
                 // The cutoff is exclusive, so it sits one day past the window
                 // to keep batches that expire on its last day.
@@ -394,18 +300,11 @@ internal static class InventoryReports
                 return batches.OrderBy(b => b.ExpiryDate).Select(b => ReportContext.Row(b.Product, b.BatchNo, b.ExpiryDate, (b.ExpiryDate!.Value.Date - DateTime.Today).Days, b.QuantityOnHandBaseUnit, b.QuantityOnHandBaseUnit * b.CostPriceAtReceipt));
             });
 
-        yield return new(
-            Id: "stock.turnover", Category: "Inventory", NameKey: "Report.StockTurnover", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Grouped,
-            Columns:
-            [
-                new("Product", "Column.Product"), new("Sold", "Column.Sold", ColumnFormat.Quantity), new("COGS", "Column.COGS", ColumnFormat.Money),
-                new("OnHandValue", "Column.OnHandValue", ColumnFormat.Money), new("Turns", "Column.Turnover", ColumnFormat.Number),
-                new("DaysOfCover", "Column.DaysOfCover", ColumnFormat.Number)
-            ],
-            ChartOptions: [new("COGS", "Column.COGS"), new("DaysOfCover", "Column.DaysOfCover")], DefaultChart: "bar", CanPrint: true,
-            Filters: [ReportFilter.Warehouse, ReportFilter.Category],
-            Source: async ctx =>
+        yield return R.Def("stock.turnover", G, View).F(ReportFilterKind.Warehouse, ReportFilterKind.Category)
+            .Cols(C.Text("Product"), C.Qty("Sold", false), C.Money("COGS", false),
+                C.Money("OnHandValue", false), C.Int("Turns", false),
+                C.Int("DaysOfCover", false))
+            .Rows(async ctx =>
             {
                 var products = (await ctx.ProductsAsync()).ToDictionary(p => p.Id);
                 var stock    = await ctx.StockOnHandAsync(ctx.To);
@@ -413,8 +312,8 @@ internal static class InventoryReports
                 // there being no dedicated return-line table) — only the matching
                 // products' lines are read.
                 var lines    = await ctx.SaleLineFactsAsync(true);
-                // Only the line cost is summed per product, so the Sold column is cost of goods
-                // sold, not units.
+                // Units sold and their line cost (cost of goods sold), per product.
+                var units    = lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Qty));
                 var cogs     = lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Cost));
                 // The day count is inclusive and at least 1. From the 1st to the 10th gives 10
                 // days, and an inverted range still divides by 1.
@@ -433,24 +332,17 @@ internal static class InventoryReports
                     // Cover is on-hand value divided by the daily cost of goods sold. A value of
                     // 250 at 10 per day gives 25 days. It is empty when nothing sold; Turns
                     // divides sold by value.
-                    return (Name: p.Name, Sold: sold, Value: value, Turns: ReportContext.Div(sold, value), Cover: daily > 0 ? (int?)Math.Round(value / daily) : null);
+                    return (Name: p.Name, Units: units.GetValueOrDefault(p.Id), Sold: sold, Value: value, Turns: ReportContext.Div(sold, value), Cover: daily > 0 ? (int?)Math.Round(value / daily) : null);
                 }).OrderByDescending(x => x.Sold)
-                  .Select(x => ReportContext.Row(x.Name, x.Sold, x.Value, x.Turns, x.Cover));
+                  .Select(x => ReportContext.Row(x.Name, x.Units, x.Sold, x.Value, x.Turns, x.Cover));
             });
 
         // ABC (Pareto) — rank products by sales revenue over the window; the
         // running cumulative share decides each product's class.
-        yield return new(
-            Id: "stock.abc", Category: "Inventory", NameKey: "Report.ABC", Icon: "Package",
-            GroupKey: G, Permission: View, Kind: ReportKind.Grouped,
-            Columns:
-            [
-                new("Product", "Column.Product"), new("Sales", "Column.Sales", ColumnFormat.Money, IsTotal: true),
-                new("Share", "Column.SharePct"), new("Cumulative", "Column.Cumulative"), new("Class", "Column.ABCClass", ColumnFormat.Badge)
-            ],
-            ChartOptions: [new("Sales", "Column.Sales"), new("Cumulative", "Column.Cumulative")], DefaultChart: "bar", CanPrint: true,
-            Filters: [ReportFilter.Warehouse, ReportFilter.Category],
-            Source: async ctx =>
+        yield return R.Def("stock.abc", G, View).F(ReportFilterKind.Warehouse, ReportFilterKind.Category)
+            .Cols(C.Text("Product"), C.Money("Sales"),
+                C.Text("Share"), C.Text("Cumulative"), C.Code("Class"))
+            .Rows(async ctx =>
             {
                 var lines = await ctx.SaleLineFactsAsync(false);
                 var bySold = lines.GroupBy(l => l.ProductId)
@@ -481,35 +373,23 @@ internal static class InventoryReports
             });
 
         // ── Product data hygiene ─────────────────────────────────────────
-        yield return new(
-            Id: "stock.price-check", Category: "Inventory", NameKey: "Report.PriceCheck", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Code", "Column.Code"), new("Barcode", "Column.Barcode"), new("Product", "Column.Product"), new("Category", "Column.Category"),
-                new("Unit", "Column.Unit"), new("Cost", "Column.Cost", ColumnFormat.Money), new("Price", "Column.Price", ColumnFormat.Money),
-                new("MinPrice", "Column.MinPrice", ColumnFormat.Money), new("Margin", "Column.Margin", ColumnFormat.Percent), new("Tax", "Column.Tax", ColumnFormat.Percent)
-            ],
-            Source: async ctx => (await ctx.ProductsAsync(true)).Where(p => p.IsActive).Select(p =>
+        yield return R.Def("stock.price-check", G, View)
+            .Cols(C.Text("Code"), C.Text("Barcode"), C.Text("Product"), C.Text("Category"),
+                C.Text("Unit"), C.Money("Cost", false), C.Money("Price", false),
+                C.Money("MinPrice", false), C.Pct("Margin"), C.Pct("Tax"))
+            .Rows(async ctx => (await ctx.ProductsAsync(true)).Where(p => p.IsActive).Select(p =>
                 ReportContext.Row(p.Code, p.Barcode, p.Name, p.Category, p.Unit, p.Cost, p.Price, p.MinPrice, ReportContext.Pct(p.Price - p.Cost, p.Price), p.TaxRate)));
 
-        yield return new(
-            Id: "stock.below-cost", Category: "Inventory", NameKey: "Report.BelowCost", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns:
-            [
-                new("Product", "Column.Product"), new("Cost", "Column.Cost", ColumnFormat.Money), new("Price", "Column.Price", ColumnFormat.Money),
-                new("MinPrice", "Column.MinPrice", ColumnFormat.Money), new("Margin", "Column.Margin", ColumnFormat.Percent), new("Issue", "Column.Issue")
-            ],
-            Source: async ctx => (await ctx.ProductsAsync()).Where(p => p.IsActive && (p.Price <= p.Cost || (p.MinPrice > 0 && p.MinPrice < p.Cost))).Select(p =>
+        yield return R.Def("stock.below-cost", G, View)
+            .Cols(C.Text("Product"), C.Money("Cost", false), C.Money("Price", false),
+                C.Money("MinPrice", false), C.Pct("Margin"), C.Text("Issue"))
+            .Rows(async ctx => (await ctx.ProductsAsync()).Where(p => p.IsActive && (p.Price <= p.Cost || (p.MinPrice > 0 && p.MinPrice < p.Cost))).Select(p =>
                 ReportContext.Row(p.Name, p.Cost, p.Price, p.MinPrice, ReportContext.Pct(p.Price - p.Cost, p.Price),
                     p.Price <= p.Cost ? "PriceAtOrBelowCost" : "MinPriceBelowCost")));
 
-        yield return new(
-            Id: "stock.data-quality", Category: "Inventory", NameKey: "Report.DataQuality", Icon: "AlertTriangle",
-            GroupKey: G, Permission: View, Kind: ReportKind.Audit,
-            Columns: [new("Code", "Column.Code"), new("Product", "Column.Product"), new("Issue", "Column.Issue")],
-            Source: async ctx =>
+        yield return R.Def("stock.data-quality", G, View)
+            .Cols(C.Text("Code"), C.Text("Product"), C.Text("Issue"))
+            .Rows(async ctx =>
             {
                 var rows = new List<object?[]>();
                 foreach (var p in (await ctx.ProductsAsync(true)).Where(p => p.IsActive))

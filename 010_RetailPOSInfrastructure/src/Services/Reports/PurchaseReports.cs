@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Domain.Enums;
+using RetailPOS.Application.DTOs;
 using static RetailPOS.Infrastructure.Services.Reports.ReportContext;
+using static RetailPOS.Infrastructure.Services.Reports.C;
 
 namespace RetailPOS.Infrastructure.Services.Reports
 {
@@ -12,7 +14,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
 
         public static IEnumerable<ReportDefinition> All()
         {
-            yield return Def("pur-register", "Purchase Register", "SRS EVVALIA: Purchase Register/Details", G, Period | Supplier, View, async ctx =>
+            // Purchase Register (SRS EVVALIA: Purchase Register/Details)
+            yield return R.Def("pur-register", G, View).F(ReportFilterKind.Period, ReportFilterKind.Supplier)
+                .Cols(Text("InvoiceNo"), Date("Date"), Text("Supplier"), Text("Reference"), Money("SubTotal"), Money("Discount"), Money("Tax"), Money("OtherCharges"), Money("Total"), Money("Paid"), Money("Due"), Code("Status"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Purchases().Select(p => new
                     {
@@ -27,7 +32,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     p.PaidAmount, p.TotalAmount - p.PaidAmount, p.Status.ToString()));
             });
 
-            yield return Def("pur-summary", "Daily Purchase Summary", "SRS EVVALIA: PurchaseSummaryRpt & PerformaSummary", G, Period, View, async ctx =>
+            // Daily Purchase Summary (SRS EVVALIA: PurchaseSummaryRpt & PerformaSummary)
+            yield return R.Def("pur-summary", G, View).F(ReportFilterKind.Period)
+                .Cols(Date("Date"), Int("Invoices"), Money("Total"), Money("Tax"), Money("Paid"), Money("Due"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Purchases().Select(p => new { p.InvoiceDate, p.TotalAmount, p.TaxAmount, p.PaidAmount }).ToListAsync(ctx.Ct);
                 // Grouping on the date part drops the time, so all invoices of one calendar day
@@ -37,7 +45,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                         g2.Sum(p => p.PaidAmount), g2.Sum(p => p.TotalAmount - p.PaidAmount)));
             });
 
-            yield return Def("pur-monthly", "Monthly Purchase Summary", "SRS EVVALIA: Monthly purchase graph", G, Period, View, async ctx =>
+            // Monthly Purchase Summary (SRS EVVALIA: Monthly purchase graph)
+            yield return R.Def("pur-monthly", G, View).F(ReportFilterKind.Period)
+                .Cols(Text("Month"), Int("Invoices"), Money("Total"), Money("Tax"), Money("Paid"), Money("Due"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Purchases().Select(p => new { p.InvoiceDate, p.TotalAmount, p.TaxAmount, p.PaidAmount }).ToListAsync(ctx.Ct);
                 return rows.GroupBy(p => MonthKey(p.InvoiceDate)).OrderBy(g2 => g2.Key)
@@ -45,7 +56,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                         g2.Sum(p => p.PaidAmount), g2.Sum(p => p.TotalAmount - p.PaidAmount)));
             });
 
-            yield return Def("pur-by-product", "Product Purchase Summary", "SRS EVVALIA: ProductPurchase.rpt", G, Period | Product, View, async ctx =>
+            // Product Purchase Summary (SRS EVVALIA: ProductPurchase.rpt)
+            yield return R.Def("pur-by-product", G, View).F(ReportFilterKind.Period, ReportFilterKind.Product)
+                .Cols(Code("Code"), Text("Product"), Qty("Qty"), Money("Value"), Money("AvgCost", false), Money("LastCost", false), Date("LastDate"))
+                .Rows(async ctx =>
             {
                 var lines = await ctx.PurchaseLineFactsAsync();
                 return lines.GroupBy(l => l.ProductId)
@@ -54,7 +68,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     .Select(x => Row(x.last.ProductCode, x.last.Product, x.qty, x.value, Div(x.value, x.qty), x.last.UnitCost, x.last.Date));
             });
 
-            yield return Def("pur-by-supplier", "Supplier-wise Purchase Summary", "SRS EVVALIA: SupplierWisePurchase.rpt", G, Period | Supplier, View, async ctx =>
+            // Supplier-wise Purchase Summary (SRS EVVALIA: SupplierWisePurchase.rpt)
+            yield return R.Def("pur-by-supplier", G, View).F(ReportFilterKind.Period, ReportFilterKind.Supplier)
+                .Cols(Text("Supplier"), Int("Invoices"), Money("Total"), Money("Paid"), Money("Due"), Pct("Share"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Purchases().Select(p => new { p.SupplierId, Supplier = p.Supplier.Name, p.TotalAmount, p.PaidAmount }).ToListAsync(ctx.Ct);
                 // This grand total across all suppliers is the base for each supplier's percentage
@@ -68,7 +85,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     .Select(x => Row(x.Supplier, x.Count, x.Total, x.Paid, x.Total - x.Paid, Pct(x.Total, total)));
             });
 
-            yield return Def("pur-by-category", "Category-wise Purchase Summary", "Catalogue: purchases by category", G, Period | Category, View, async ctx =>
+            // Category-wise Purchase Summary (Catalogue: purchases by category)
+            yield return R.Def("pur-by-category", G, View).F(ReportFilterKind.Period, ReportFilterKind.Category)
+                .Cols(Text("Category"), Int("Products"), Qty("Qty"), Money("Value"), Pct("Share"))
+                .Rows(async ctx =>
             {
                 var lines = await ctx.PurchaseLineFactsAsync();
                 // This total over all lines is the base for each category's share.
@@ -79,13 +99,19 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     .Select(x => Row(x.Key, x.Products, x.Qty, x.Value, Pct(x.Value, total)));
             });
 
-            yield return Def("pur-by-payment", "Payment-wise Purchase Summary", "SRS EVVALIA: PurchasePaymentModeWise.rpt", G, Period, View, async ctx =>
+            // Payment-wise Purchase Summary (SRS EVVALIA: PurchasePaymentModeWise.rpt)
+            yield return R.Def("pur-by-payment", G, View).F(ReportFilterKind.Period)
+                .Cols(Code("PaymentMode"), Int("Invoices"), Money("Total"), Money("Paid"), Money("Due"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Purchases().Select(p => new { p.PaymentMode, p.TotalAmount, p.PaidAmount }).ToListAsync(ctx.Ct);
                 return rows.GroupBy(p => p.PaymentMode).Select(g => Row(g.Key.ToString(), g.Count(), g.Sum(p => p.TotalAmount), g.Sum(p => p.PaidAmount), g.Sum(p => p.TotalAmount - p.PaidAmount)));
             });
 
-            yield return Def("pur-returns", "Purchase Returns", "SRS EVVALIA: PurchaseReturn.rpt", G, Period | Supplier, View, async ctx =>
+            // Purchase Returns (SRS EVVALIA: PurchaseReturn.rpt)
+            yield return R.Def("pur-returns", G, View).F(ReportFilterKind.Period, ReportFilterKind.Supplier)
+                .Cols(Text("ReturnNo"), Date("Date"), Text("InvoiceNo"), Text("Supplier"), Text("Reason"), Code("RefundMode"), Code("Status"), Money("Amount"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Db.PurchaseReturns.AsNoTracking()
                     .Where(r => r.ReturnDate >= ctx.From && r.ReturnDate < ctx.To
@@ -101,7 +127,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
 
             // Rate reports need ViewPurchaseRate rather than the general report permission,
             // because they expose unit costs.
-            yield return Def("rate-diff", "Purchase Rate Difference", "SRS EVVALIA: PurchaseRateDiff", G, Period, PermissionModule.ViewPurchaseRate, async ctx =>
+            // Purchase Rate Difference (SRS EVVALIA: PurchaseRateDiff)
+            yield return R.Def("rate-diff", G, PermissionModule.ViewPurchaseRate).F(ReportFilterKind.Period)
+                .Cols(Date("Date"), Text("Product"), Text("Supplier"), Text("InvoiceNo"), Qty("Qty"), Money("UnitCost", false), Money("Difference", false), Pct("DifferencePct"))
+                .Rows(async ctx =>
             {
                 var lines = await ctx.PurchaseLineFactsAsync();
                 var rows = new List<object[]>();
@@ -126,7 +155,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                 return rows.OrderBy(r => (string)r[1]).ThenBy(r => (DateTime)r[0]);
             });
 
-            yield return Def("price-change", "Purchase Rate Change (current vs last)", "SRS EVVALIA: Product Purchase rate change report", G, Category, PermissionModule.ViewPurchaseRate, async ctx =>
+            // Purchase Rate Change (current vs last) (SRS EVVALIA: Product Purchase rate change report)
+            yield return R.Def("price-change", G, PermissionModule.ViewPurchaseRate).F(ReportFilterKind.Category)
+                .Cols(Text("Product"), Money("FirstCost", false), Money("LastCost", false), Money("Change", false), Pct("ChangePct"), Money("Price", false), Pct("MarginPct"))
+                .Rows(async ctx =>
             {
                 var products = await ctx.ProductsAsync(false);
                 var prices = products.ToDictionary(p => p.Id, p => p.Price);
@@ -150,7 +182,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     });
             });
 
-            yield return Def("po-register", "Purchase Order Register", "SRS EVVALIA: Purchase Order Report (PO_Rpt)", G, Period | Supplier, View, async ctx =>
+            // Purchase Order Register (SRS EVVALIA: Purchase Order Report (PO_Rpt))
+            yield return R.Def("po-register", G, View).F(ReportFilterKind.Period, ReportFilterKind.Supplier)
+                .Cols(Text("PoNo"), Date("Date"), Date("ExpectedDate"), Text("Supplier"), Code("Status"), Qty("Ordered"), Qty("Received"), Money("OpenValue"), Int("DaysLate", false))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Db.PurchaseOrders.AsNoTracking()
                     .Where(o => o.Status != PurchaseOrderStatus.Received && o.Status != PurchaseOrderStatus.Cancelled)
@@ -167,7 +202,10 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     o.ExpectedDate == null || o.ExpectedDate.Value.Date >= System.DateTime.Today ? 0 : (System.DateTime.Today - o.ExpectedDate.Value.Date).Days));
             });
 
-            yield return Def("po-open", "Open / Pending Purchase Orders", "SRS EVVALIA: Pending purchase order", G, Period | Supplier, View, async ctx =>
+            // Open / Pending Purchase Orders (SRS EVVALIA: Pending purchase order)
+            yield return R.Def("po-open", G, View).F(ReportFilterKind.Period, ReportFilterKind.Supplier)
+                .Cols(Text("Product"), Int("Orders"), Qty("OpenQty"), Money("OpenValue"))
+                .Rows(async ctx =>
             {
                 var rows = await ctx.Db.PurchaseOrderLines.AsNoTracking()
                     .Where(l => l.PurchaseOrder.Status != PurchaseOrderStatus.Received && l.PurchaseOrder.Status != PurchaseOrderStatus.Cancelled)

@@ -34,11 +34,9 @@ public class ReportLibraryService : IReportLibraryService
 
     private static IReadOnlyList<ReportDefinition> BuildAll() =>
         Enumerable.Empty<ReportDefinition>()
-#if OTHER_VERSION_CATALOGUES // written in other catalogue forms or against another data model (the csproj says why)
             .Concat(SalesReports.All())
             .Concat(PurchaseReports.All())
             .Concat(InventoryReports.All())
-#endif
             .Concat(CustomerReports.All())
             .Concat(SupplierReports.All())
             .Concat(CashReports.All())

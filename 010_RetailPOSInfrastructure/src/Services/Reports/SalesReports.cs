@@ -3,6 +3,7 @@ using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Enums;
 using static RetailPOS.Infrastructure.Services.Reports.ReportContext;
 using static RetailPOS.Infrastructure.Services.Reports.C;
+using static RetailPOS.Infrastructure.Services.Reports.R;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
@@ -15,6 +16,10 @@ internal static partial class SalesReports
     private const string G = "Sales";
     private const PermissionModule View = PermissionModule.SalesReportView;
     private const PermissionModule Profit = PermissionModule.ProfitReportView;
+    // The filters the sale and sale-line loaders (Sales(), SaleLineFactsAsync) apply.
+    private static readonly ReportFilterKind[] Filters =
+        [ReportFilterKind.DateRange, ReportFilterKind.Warehouse, ReportFilterKind.Customer, ReportFilterKind.User,
+         ReportFilterKind.PaymentMode, ReportFilterKind.Product, ReportFilterKind.Category, ReportFilterKind.Brand];
 
     /// <summary>
     /// This order must match the row built by Grouped, one column per value after the label.
@@ -48,25 +53,18 @@ internal static partial class SalesReports
         // Sales by category. Gross is ex-VAT (net of line tax) so it reconciles
         // with the VAT report. Allocates the INVOICE discount across lines
         // pro-rata, since products only carry a line discount.
-        yield return new ReportDefinition
-        {
-            Key = "sales-by-category", Group = G, Feature = F(View), Title = "Sales by Category",
-            Description = "Revenue and profit by item category.",
-            Columns =
-            [
-                Txt("Category"), Int("Products"), Int("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, _) =>
+        // Sales by Category: Revenue and profit by item category.
+        yield return Def("sales-by-category", G, View).F(Filters)
+            .Cols(Text("Category"), Int("Products"), Qty("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
-                var cats = await ctx.Categories().ToDictionaryAsync(c => c.Id, c => c.Name);
-                // The category is resolved from the in-memory dictionary. A line with no product,
-                // no category or an unknown category id falls under "Uncategorized".
-                var lines = ctx.AllocatedLines.Select(l => new
+                // The sale lines carry their category name ("-" for a product without one).
+                var lines = (await ctx.SaleLineFactsAsync()).Select(l => new
                 {
-                    Cat = l.Product?.CategoryId is int id && cats.TryGetValue(id, out var n) ? n : "Uncategorized",
+                    Cat = l.Category,
                     l.Revenue,
                     l.Cost,
-                    l.GrossProfit,
+                    GrossProfit = l.Profit,
                     l.Qty,
                     l.ProductId,
                 }).ToList();
@@ -86,40 +84,29 @@ internal static partial class SalesReports
                         g.Sum(l => l.Cost),
                         g.Sum(l => l.GrossProfit),
                         Pct(g.Sum(l => l.GrossProfit), g.Sum(l => l.Revenue))));
-            },
-        };
+            });
 
         // Profit — take-home per customer, supplier, product, category and brand.
         // Like-for-like: market and commission margins are measured against an
         // account's OWN take-home, not against the categories it happens to buy.
-        yield return new ReportDefinition
-        {
-            Key = "profit-by-customer", Group = G, Feature = F(Profit), Title = "Profit by Customer",
-            Description = "Sales, cost and gross profit by customer.",
-            Columns =
-            [
-                Txt("Customer"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-                Text("Visits", false, act: ActionKind.OpenVisitVisits), // the visits this account paid for
-            ],
-            RowsAsync = async (ctx, p) =>
+        // Profit by Customer: Sales, cost and gross profit by customer.
+        yield return Def("profit-by-customer", G, Profit).F(Filters)
+            .Cols(Text("Customer"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+                Code("Visits")) // the customer whose visits this account paid for
+            .Rows(async ctx =>
             {
-                var invoices = await ctx.Database.Sales
-                    .Where(s => ctx.Completed(s.Status) && s.CustomerId != null && (p.FromDate == null || s.Date >= p.FromDate) && (p.ToDate == null || s.Date <= p.ToDate))
-                    .Select(s => new { s.CustomerId }).ToListAsync();
-                // The null-forgiving operator holds because the query kept only sales with a
-                // CustomerId.
-                var visits = invoices.GroupBy(s => s.CustomerId!.Value)
+                var invoices = await ctx.SaleFactsAsync();
+                var visits = invoices.GroupBy(s => s.CustomerId)
                                      .ToDictionary(g => g.Key, g => g.Count());
-                // The share denominator is all allocated lines, including lines with no customer.
-                // Customer shares can therefore sum to less than 100%.
-                decimal total = ctx.AllocatedLines.Sum(l => l.Revenue);
+                var lines = await ctx.SaleLineFactsAsync();
+                decimal total = lines.Sum(l => l.Revenue);
 
                 // Sales and cost come from allocated lines, but the invoice count comes from the
                 // separate date-filtered query above. A customer whose lines have no counted
                 // invoice shows 0 invoices rather than being dropped.
-                return ctx.AllocatedLines.Where(l => l.Sale?.CustomerId != null)
-                    .GroupBy(l => new { l.Sale!.CustomerId, l.Sale.Customer!.Name })
-                    .Select(g => new { g.Key.Name, Id = g.Key.CustomerId!.Value, Lines = g.ToList() })
+                return lines
+                    .GroupBy(l => new { l.CustomerId, Name = l.Customer })
+                    .Select(g => new { g.Key.Name, Id = g.Key.CustomerId, Lines = g.ToList() })
                     .Select(g => new
                     {
                         g.Name, g.Id,
@@ -129,15 +116,15 @@ internal static partial class SalesReports
                     })
                     .OrderByDescending(x => x.Sales)
                     .Select(x => Row(x.Name, x.Invoices, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales), x.Id));
-            },
-        };
+            });
+#if OTHER_DATA_MODEL // sales and products carry no supplier on this model (Sale.SupplierId, Sale.Supplier)
         yield return new ReportDefinition
         {
             Key = "profit-by-supplier", Group = G, Feature = F(Profit), Title = "Profit by Supplier",
             Description = "Sales, cost and gross profit by supplier.",
             Columns =
             [
-                Txt("Supplier"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
+                Text("Supplier"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
             ],
             RowsAsync = async (ctx, p) =>
             {
@@ -165,159 +152,109 @@ internal static partial class SalesReports
                     .Select(x => Row(x.Name, x.Invoices, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales)));
             },
         };
-        yield return new ReportDefinition
-        {
-            Key = "profit-by-product", Group = G, Feature = F(Profit), Title = "Profit by Product",
-            Description = "Sales, cost and gross profit by product.",
-            Columns =
-            [
-                Txt("Product"), Text("Code", false, true), Text("Category", false, true), Int("Qty"),
-                Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"), Money("AvgSell"),
-            ],
-            RowsAsync = async (ctx, _) =>
+#endif
+        // Profit by Product: Sales, cost and gross profit by product.
+        yield return Def("profit-by-product", G, Profit).F(Filters)
+            .Cols(Text("Product"), Code("Code"), Text("Category"), Qty("Qty"),
+                Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"), Money("AvgSell"))
+            .Rows(async ctx =>
             {
-                return ctx.AllocatedLines.Where(l => l.Product != null)
-                    .GroupBy(l => l.Product!.Id)
+                return (await ctx.SaleLineFactsAsync())
+                    .GroupBy(l => l.ProductId)
                     .Select(g =>
                     {
                         // Every line in the group has the same product id, so the first line's
                         // product stands for the group.
-                        var x = g.First().Product!;
+                        var x = g.First();
                         decimal sales = g.Sum(l => l.Revenue), cost = g.Sum(l => l.Cost), qty = g.Sum(l => l.Qty);
                         return (x, qty, sales, cost);
                     })
                     .OrderByDescending(r => r.sales)
-                    .Select(r => Row(r.x.Name, r.x.Sku, r.x.Category?.Name ?? "", r.qty, r.sales, r.cost, r.sales - r.cost, Pct(r.sales - r.cost, r.sales), r.qty > 0 ? r.sales / r.qty : 0m));
-            },
-        };
-        yield return new ReportDefinition
-        {
-            Key = "profit-by-category", Group = G, Feature = F(Profit), Title = "Profit by Category",
-            Description = "Sales, cost and gross profit by category.",
-            Columns =
-            [
-                Txt("Category"), Int("Products"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+                    .Select(r => Row(r.x.Product, r.x.ProductCode, r.x.Category, r.qty, r.sales, r.cost, r.sales - r.cost, Pct(r.sales - r.cost, r.sales), r.qty > 0 ? r.sales / r.qty : 0m));
+            });
+        // Profit by Category: Sales, cost and gross profit by category.
+        yield return Def("profit-by-category", G, Profit).F(Filters)
+            .Cols(Text("Category"), Int("Products"), Qty("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
-                var categories = await ctx.Categories().ToDictionaryAsync(c => c.Id, c => c.Name);
-                // The same category fallback as sales-by-category is used, so both reports name
+                // The same category name as sales-by-category is used, so both reports name
                 // the groups identically.
-                return ShareBy(ctx.AllocatedLines,
-                    l => l.Product?.CategoryId is int id && categories.TryGetValue(id, out var n) ? n : "Uncategorized");
-            },
-        };
-        yield return new ReportDefinition
-        {
-            Key = "profit-by-brand", Group = G, Feature = F(Profit), Title = "Profit by Brand",
-            Description = "Sales, cost and gross profit by brand.",
-            Columns =
-            [
-                Txt("Brand"), Int("Products"), Int("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+                return ShareBy(await ctx.SaleLineFactsAsync(), l => l.Category);
+            });
+        // Profit by Brand: Sales, cost and gross profit by brand.
+        yield return Def("profit-by-brand", G, Profit).F(Filters)
+            .Cols(Text("Brand"), Int("Products"), Qty("Qty"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
                 // Lines without a product or a brand are collected under "No brand".
-                return ShareBy(ctx.AllocatedLines, l => l.Product?.Brand?.Name ?? "No brand");
-            },
-        };
+                return ShareBy(await ctx.SaleLineFactsAsync(), l => string.IsNullOrEmpty(l.Brand) ? "No brand" : l.Brand);
+            });
 
-        yield return new ReportDefinition
-        {
-            Key = "category-profit-by-customer", Group = G, Feature = F(Profit), Title = "Category Profit by Customer",
-            Description = "What each customer's categories contributed in profit.",
-            Columns =
-            [
-                Txt("Customer"), Txt("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+        // Category Profit by Customer: What each customer's categories contributed in profit.
+        yield return Def("category-profit-by-customer", G, Profit).F(Filters)
+            .Cols(Text("Customer"), Text("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
                 // The key carries the customer id as well as the name, so two customers with the
                 // same name stay apart.
                 return ProfitBy(
-                    ctx.AllocatedLines.Where(l => l.Sale?.CustomerId != null),
-                    l => new { l.Sale!.CustomerId, Customer = l.Sale!.Customer!.Name, Category = l.Product?.Category?.Name ?? "Uncategorized" },
+                    await ctx.SaleLineFactsAsync(),
+                    l => new { l.CustomerId, l.Customer, l.Category },
                     g => [g.Key.Customer, g.Key.Category]);
-            },
-        };
-        yield return new ReportDefinition
-        {
-            Key = "category-profit-by-supplier", Group = G, Feature = F(Profit), Title = "Category Profit by Supplier",
-            Description = "What each supplier's categories contributed in profit.",
-            Columns =
-            [
-                Txt("Supplier"), Txt("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+            });
+#if OTHER_DATA_MODEL // sales and products carry no supplier on this model (Sale.SupplierId, Sale.Supplier)
+        // Category Profit by Supplier: What each supplier's categories contributed in profit.
+        yield return Def("category-profit-by-supplier", G, Profit).F(Filters)
+            .Cols(Text("Supplier"), Text("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
                 // The supplier id keeps same-named suppliers apart, as in the customer cross-tab.
                 return ProfitBy(
                     ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null),
                     l => new { l.Sale!.SupplierId, Supplier = l.Sale!.Supplier!.Name, Category = l.Product?.Category?.Name ?? "Uncategorized" },
                     g => [g.Key.Supplier, g.Key.Category]);
-            },
-        };
-        yield return new ReportDefinition
-        {
-            Key = "brand-profit-by-customer", Group = G, Feature = F(Profit), Title = "Brand Profit by Customer",
-            Description = "What each customer's brands contributed in profit.",
-            Columns =
-            [
-                Txt("Customer"), Txt("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+            });
+#endif
+        // Brand Profit by Customer: What each customer's brands contributed in profit.
+        yield return Def("brand-profit-by-customer", G, Profit).F(Filters)
+            .Cols(Text("Customer"), Text("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
                 return ProfitBy(
-                    ctx.AllocatedLines.Where(l => l.Sale?.CustomerId != null),
-                    l => new { l.Sale!.CustomerId, Customer = l.Sale!.Customer!.Name, Brand = l.Product?.Brand?.Name ?? "No brand" },
+                    await ctx.SaleLineFactsAsync(),
+                    l => new { l.CustomerId, l.Customer, Brand = string.IsNullOrEmpty(l.Brand) ? "No brand" : l.Brand },
                     g => [g.Key.Customer, g.Key.Brand]);
-            },
-        };
-        yield return new ReportDefinition
-        {
-            Key = "brand-profit-by-supplier", Group = G, Feature = F(Profit), Title = "Brand Profit by Supplier",
-            Description = "What each supplier's brands contributed in profit.",
-            Columns =
-            [
-                Txt("Supplier"), Txt("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+            });
+#if OTHER_DATA_MODEL // sales and products carry no supplier on this model (Sale.SupplierId, Sale.Supplier)
+        // Brand Profit by Supplier: What each supplier's brands contributed in profit.
+        yield return Def("brand-profit-by-supplier", G, Profit).F(Filters)
+            .Cols(Text("Supplier"), Text("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
                 return ProfitBy(
                     ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null),
                     l => new { l.Sale!.SupplierId, Supplier = l.Sale!.Supplier!.Name, Brand = l.Product?.Brand?.Name ?? "No brand" },
                     g => [g.Key.Supplier, g.Key.Brand]);
-            },
-        };
+            });
+#endif
 
         // Category — take-home by category: the shelf view, opposite the By-Customer / By-Supplier cross-tab.
-        yield return new ReportDefinition
-        {
-            Key = "brand-profit-by-category", Group = G, Feature = F(Profit), Title = "Brand Profit by Category",
-            Description = "What each category's brands contributed in profit.",
-            Columns =
-            [
-                Txt("Category"), Txt("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"),
-            ],
-            RowsAsync = async (ctx, p) =>
+        // Brand Profit by Category: What each category's brands contributed in profit.
+        yield return Def("brand-profit-by-category", G, Profit).F(Filters)
+            .Cols(Text("Category"), Text("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
             {
                 // There is no customer or supplier filter here, so every allocated line counts,
                 // including walk-in sales.
-                return ProfitBy(ctx.AllocatedLines,
-                    l => new { Category = l.Product?.Category?.Name ?? "Uncategorized", Brand = l.Product?.Brand?.Name ?? "No brand" },
+                return ProfitBy(await ctx.SaleLineFactsAsync(),
+                    l => new { l.Category, Brand = string.IsNullOrEmpty(l.Brand) ? "No brand" : l.Brand },
                     g => [g.Key.Category, g.Key.Brand]);
-            },
-        };
+            });
 
-        yield return new ReportDefinition
-        {
-            Key = "payment-method", Group = G, Feature = F(View), Title = "Payment Method Sales",
-            Description = "Revenue by payment method.",
-            Columns =
-            [
-                Txt("Payment"), Int("Receipts"), Money("Amount", true), Pct("Share"),
-            ],
-            RowsAsync = async (ctx, _) =>
+        // Payment Method Sales: Revenue by payment method.
+        yield return Def("payment-method", G, View).F(Filters)
+            .Cols(Text("Payment"), Int("Receipts"), Money("Amount", true), Pct("Share"))
+            .Rows(async ctx =>
             {
                 // A hybrid receipt is split across its methods. PaymentParts does that
                 // allocation once, so these payment reports reconcile.
@@ -329,42 +266,31 @@ internal static partial class SalesReports
                 // used.
                 return parts.GroupBy(x => x.Method).OrderByDescending(g => g.Sum(x => x.Amount))
                     .Select(g => Row(g.Key, g.Count(), g.Sum(x => x.Amount), Pct(g.Sum(x => x.Amount), grand)));
-            },
-        };
-        yield return new ReportDefinition
-        {
-            Key = "user-performance", Group = G, Feature = F(View), Title = "Sales by User",
-            Description = "Revenue by the cashier or user who recorded the sale.",
-            Columns =
-            [
-                Txt("User"), Int("Invoices"), Money("Sales", true), Money("Avg"),
-            ],
-            RowsAsync = async (ctx, _) =>
+            });
+        // Sales by User: Revenue by the cashier or user who recorded the sale.
+        yield return Def("user-performance", G, View).F(Filters)
+            .Cols(Text("User"), Int("Invoices"), Money("Sales", true), Money("Avg"))
+            .Rows(async ctx =>
             {
-                var users = await ctx.Database.Users.ToDictionaryAsync(u => u.Id, u => u.FullName);
+                var users = await ctx.Db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.FullName, ctx.Ct);
                 // Sales are grouped by user id, not name. A user missing from the Users table is
                 // shown as "User #" followed by the id.
-                return ctx.Sales.GroupBy(s => s.UserId)
-                    .OrderByDescending(g => g.Sum(s => s.GrandTotal))
+                return (await ctx.SaleFactsAsync()).GroupBy(s => s.UserId)
+                    .OrderByDescending(g => g.Sum(s => s.Net))
                     .Select(g =>
                     {
-                        decimal money = g.Sum(s => s.GrandTotal);
-                        // The average is GrandTotal per invoice. It is computed through Div, like
+                        decimal money = g.Sum(s => s.Net);
+                        // The average is the net total per invoice. It is computed through Div, like
                         // the summary average.
                         return Row(users.GetValueOrDefault(g.Key, "User #" + g.Key), g.Count(), money, Div(money, g.Count()));
                     });
-            },
-        };
+            });
 
-        yield return new ReportDefinition
-        {
-            Key = "cash-out", Group = G, Feature = F(View), Title = "Cash Out",
-            Description = "Money paid out of the drawer that was not a sale.",
-            Columns =
-            [
-                Txt("Reason"), Money("Amount", true),
-            ],
-            RowsAsync = async (ctx, _) =>
+#if OTHER_DATA_MODEL // no non-sale drawer movements on this model (NonSales, NonSaleMovement)
+        // Cash Out: Money paid out of the drawer that was not a sale.
+        yield return Def("cash-out", G, View).F(Filters)
+            .Cols(Text("Reason"), Money("Amount", true))
+            .Rows(async ctx =>
             {
                 // Only cash-out movements within the report date range are read. Other non-sale
                 // movements are excluded.
@@ -383,8 +309,8 @@ internal static partial class SalesReports
                     .ToList();
 
                 return cashOut;
-            },
-        };
+            });
+#endif
     }
 
     /// <summary>
@@ -416,10 +342,16 @@ internal static partial class SalesReports
     /// </summary>
     internal static async Task<List<(string Method, decimal Amount, DateTime Date)>> PaymentPartsAsync(ReportContext ctx)
     {
-        var parts = await ctx.PaymentParts();
-        // The part's Net becomes the Amount that the payment reports sum.
-        return parts.Select(p => (p.Method, p.Net, p.Date)).ToList();
+        // A split sale takes its parts from its payment records; any other sale is one part at its net.
+        var sales = await ctx.SaleFactsAsync();
+        var split = sales.Where(s => s.Mode == PaymentMode.Split).ToDictionary(s => s.Id);
+        var splitIds = split.Keys.ToList();
+        var parts = await ctx.Db.SalesInvoicePayments.AsNoTracking().Where(p => splitIds.Contains(p.SalesInvoiceId))
+            .Select(p => new { p.SalesInvoiceId, p.Mode, p.Amount }).ToListAsync(ctx.Ct);
+        return sales.Where(s => s.Mode != PaymentMode.Split).Select(s => (s.Mode.ToString(), s.Net, s.Date))
+            .Concat(parts.Select(p => (p.Mode.ToString(), p.Amount, split[p.SalesInvoiceId].Date))).ToList();
     }
+#if OTHER_DATA_MODEL // SaleReturnItems, BuyingCost, ReportReasons; SalesReports.8 (LoadReturnLinesAsync) loads the return lines on this model
     /// <summary>
     /// Return lines cost what was SOLD, not sell price − discount: the invoice discount
     /// is spread across lines, so a discounted sale would book a loss that never happened.
@@ -470,6 +402,7 @@ internal static partial class SalesReports
             })
             .ToList();
     }
+#endif
 
     private static IEnumerable<object[]> ShareBy(List<SaleLineFact> lines, Func<SaleLineFact, string> key)
     {
@@ -479,9 +412,9 @@ internal static partial class SalesReports
         // Products counts distinct product ids per group. Quantity and sales are summed from the
         // allocated lines.
         return lines.GroupBy(key)
-            .Select(g => new { g.Key, Products = g.Select(l => l.ProductId).Distinct().Count(), Qty = g.Sum(l => l.Qty), Sales = g.Sum(l => l.Revenue) })
+            .Select(g => new { g.Key, Products = g.Select(l => l.ProductId).Distinct().Count(), Qty = g.Sum(l => l.Qty), Sales = g.Sum(l => l.Revenue), Cost = g.Sum(l => l.Cost) })
             .OrderByDescending(x => x.Sales)
-            .Select(x => Row(x.Key, x.Products, x.Qty, x.Sales, Pct(x.Sales, total)));
+            .Select(x => Row(x.Key, x.Products, x.Qty, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales)));
     }
 
 }

@@ -1,0 +1,68 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using RetailPOS.Application.DTOs;
+using RetailPOS.Application.Services;
+using RetailPOS.Infrastructure;
+using RetailPOS.Infrastructure.Persistence;
+
+namespace RetailPOS.Tests.Reports;
+
+/// <summary>The sales catalogue of the report library after a sale, on a SQLite file seeded as the client does.</summary>
+public sealed class SalesCatalogueTests : IAsyncLifetime
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "pos-salescat-" + Guid.NewGuid().ToString("N"));
+    private ServiceProvider _services = null!;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(_folder);
+        _services = new ServiceCollection().AddLogging()
+            .AddRetailPosInfrastructure($"Data Source={Path.Combine(_folder, "pos.db")}", DatabaseProvider.Sqlite)
+            .BuildServiceProvider();
+        using var scope = _services.CreateScope();
+        await DbSeeder.SeedAsync(scope.ServiceProvider.GetRequiredService<RetailPosDbContext>());
+    }
+
+    public Task DisposeAsync()
+    {
+        _services.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+        return Task.CompletedTask;
+    }
+
+    private async Task<T> In<T>(Func<IServiceProvider, Task<T>> job)
+    {
+        using var scope = _services.CreateScope();
+        return await job(scope.ServiceProvider);
+    }
+
+    [Fact]
+    public async Task SaleShowsInSalesByCategoryWithItsRevenueAndCost()
+    {
+        var (userId, warehouseId, terminalId, unitId, taxRateId, taxPct, walkIn) = await In(async s =>
+        {
+            var db = s.GetRequiredService<RetailPosDbContext>();
+            var tax = await db.TaxRates.OrderByDescending(t => t.Rate).FirstAsync();
+            return ((await db.Users.FirstAsync()).Id, (await db.Warehouses.FirstAsync()).Id, (await db.Terminals.FirstAsync()).Id,
+                (await db.Units.FirstAsync()).Id, tax.Id, (int)tax.Rate, await db.Customers.Select(c => c.Id).FirstAsync());
+        });
+        var categoryId = await In(s => s.GetRequiredService<ICategoryService>()
+            .CreateAsync(new UpsertCategoryDto("", "Grocery", null, null, null, null, 1, true)));
+        var productId = await In(s => s.GetRequiredService<IProductService>().CreateAsync(
+            new UpsertProductDto("", null, "Rice 1kg", categoryId, null, unitId, unitId, unitId, 2.5m, 4m, 0m,
+                taxRateId, false, 0, 0, null, true, 10m, warehouseId), userId));
+        var shift = await In(s => s.GetRequiredService<IShiftService>().OpenShiftAsync(new OpenShiftRequest(terminalId, userId, 0m)));
+        var net = 2 * 4m * (1 + taxPct / 100m);
+        await In(s => s.GetRequiredService<ISalesService>().CreateInvoiceAsync(new CreateSalesInvoiceDto(
+            walkIn, warehouseId, shift, userId, "Retail", 0m, "Cash", net, null,
+            [new SalesInvoiceLineInputDto(productId, null, 2, unitId, 4m, 0, taxPct)])));
+
+        var result = await In(s => s.GetRequiredService<IReportLibraryService>().RunAsync("sales-by-category",
+            new ReportParametersDto { FromDate = DateTime.Today, ToDate = DateTime.Today }));
+
+        // Category, products, qty, sales (ex VAT), share, cost, profit, margin.
+        var row = Assert.Single(result.Rows);
+        Assert.Equal(new object?[] { "Grocery", 1, 2m, 8m, 100m, 5m, 3m, 37.5m }, row);
+    }
+}
