@@ -23,7 +23,9 @@ public record SaveFleetRateDto(
     int CustomerId,
     int? ProductId,
     decimal DiscountPerLiter,
-    bool IsActive = true);
+    bool IsActive = true,
+    int? CreditVehicleId = null,
+    decimal? FixedPricePerLiter = null);
 
 /// <summary>
 /// One fleet customer's account position.

@@ -13,7 +13,8 @@ public partial class PumpOperationsService : IPumpOperationsService
     public async Task<IReadOnlyList<FleetRateDto>> GetFleetRatesAsync(CancellationToken ct = default) =>
         await _db.FleetRates.AsNoTracking().OrderBy(r => r.Customer.Name)
             .Select(r => new FleetRateDto(r.Id, r.CustomerId, r.Customer.Name,
-                r.ProductId, _db.Products.Where(p => p.Id == r.ProductId).Select(p => p.Name).FirstOrDefault(), r.DiscountPerLiter, r.IsActive))
+                r.ProductId, _db.Products.Where(p => p.Id == r.ProductId).Select(p => p.Name).FirstOrDefault(), r.DiscountPerLiter, r.IsActive,
+                r.CreditVehicleId, r.FixedPricePerLiter))
             .ToListAsync(ct);
 
     // Selectable fuel products (those that have active tanks) with their current fuel price.

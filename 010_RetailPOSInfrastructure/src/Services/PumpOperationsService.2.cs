@@ -316,6 +316,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             rate = _db.FleetRates.Add(new FleetRate()).Entity;
         rate.CustomerId = dto.CustomerId; rate.ProductId = dto.ProductId;
         rate.DiscountPerLiter = dto.DiscountPerLiter; rate.IsActive = dto.IsActive;
+        rate.CreditVehicleId = dto.CreditVehicleId; rate.FixedPricePerLiter = dto.FixedPricePerLiter;
         await _db.SaveChangesAsync(ct);
         return rate.Id;
     }

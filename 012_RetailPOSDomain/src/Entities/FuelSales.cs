@@ -66,6 +66,8 @@ public class FleetRate : BaseEntity
     public int? ProductId { get; set; }
     public decimal DiscountPerLiter { get; set; }
     public bool IsActive { get; set; } = true;
+    public int? CreditVehicleId { get; set; }
+    public decimal? FixedPricePerLiter { get; set; }
 }
 
 /// <summary>A driver allowed to draw fuel on a fleet customer's account.</summary>

@@ -193,7 +193,7 @@ public partial class FleetAccountsViewModel : ObservableObject
                 && r.CreditVehicleId == vehicleId);
             await _api.SaveFleetRateAsync(new SaveFleetRateDto(
                 existing?.Id, SelectedAccount.CustomerId, SelectedFuel?.ProductId,
-                discount, true));
+                discount, true, vehicleId, fixedPrice));
             StatusMessage = _loc["CashDrops.Saved"];
             await RefreshAsync();
         }

@@ -3761,6 +3761,8 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
                     ProductId = table.Column<int>(type: "int", nullable: true),
                     DiscountPerLiter = table.Column<decimal>(type: "decimal(18,2)", nullable: false),
                     IsActive = table.Column<bool>(type: "bit", nullable: false),
+                    CreditVehicleId = table.Column<int>(type: "int", nullable: true),
+                    FixedPricePerLiter = table.Column<decimal>(type: "decimal(18,2)", nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "datetime2", nullable: false),
                     CreatedByUserId = table.Column<int>(type: "int", nullable: true),
                     ModifiedAt = table.Column<DateTime>(type: "datetime2", nullable: true),

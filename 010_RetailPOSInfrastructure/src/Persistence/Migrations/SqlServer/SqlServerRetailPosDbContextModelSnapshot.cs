@@ -4133,10 +4133,16 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
                     b.Property<int?>("CreatedByUserId")
                         .HasColumnType("int");
 
+                    b.Property<int?>("CreditVehicleId")
+                        .HasColumnType("int");
+
                     b.Property<int>("CustomerId")
                         .HasColumnType("int");
 
                     b.Property<decimal>("DiscountPerLiter")
+                        .HasColumnType("decimal(18,2)");
+
+                    b.Property<decimal?>("FixedPricePerLiter")
                         .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("IsActive")

@@ -3761,6 +3761,8 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
                     ProductId = table.Column<int>(type: "INTEGER", nullable: true),
                     DiscountPerLiter = table.Column<decimal>(type: "TEXT", nullable: false),
                     IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
+                    CreditVehicleId = table.Column<int>(type: "INTEGER", nullable: true),
+                    FixedPricePerLiter = table.Column<decimal>(type: "TEXT", nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
                     CreatedByUserId = table.Column<int>(type: "INTEGER", nullable: true),
                     ModifiedAt = table.Column<DateTime>(type: "TEXT", nullable: true),

@@ -3976,10 +3976,16 @@ namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
                     b.Property<int?>("CreatedByUserId")
                         .HasColumnType("INTEGER");
 
+                    b.Property<int?>("CreditVehicleId")
+                        .HasColumnType("INTEGER");
+
                     b.Property<int>("CustomerId")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("DiscountPerLiter")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal?>("FixedPricePerLiter")
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("IsActive")
