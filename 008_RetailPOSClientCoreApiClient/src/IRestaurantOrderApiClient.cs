@@ -19,6 +19,7 @@ public interface IRestaurantOrderApiClient
     Task<RestaurantOrderDto> UpdateLineAsync(int orderId, UpdateRestaurantOrderLineDto dto, CancellationToken ct = default);
     Task<RestaurantOrderDto> RemoveLineAsync(int orderId, int lineId, CancellationToken ct = default);
     Task<RestaurantOrderDto> UpdateOrderDetailsAsync(int orderId, string? deliveryAddress, string? customerPhone, string? notes, CancellationToken ct = default);
+    Task<RestaurantOrderDto> UpdateOrderDetailsAsync(int orderId, RestaurantOrderDetailsDto details, CancellationToken ct = default);
     /// <summary>
     /// Returns the lines sent to the kitchen on this call.
     /// </summary>

@@ -43,6 +43,9 @@ public interface IRestaurantOrderService
     /// <summary>Saves the delivery address, customer phone, and notes against a still-Open order.</summary>
     Task<RestaurantOrderDto> UpdateOrderDetailsAsync(int orderId, string? deliveryAddress, string? customerPhone, string? notes, CancellationToken ct = default);
 
+    /// <summary>Saves the order screen's details: guests, customer, delivery, rider, charges and notes.</summary>
+    Task<RestaurantOrderDto> UpdateOrderDetailsAsync(int orderId, RestaurantOrderDetailsDto details, CancellationToken ct = default);
+
     /// <summary>
     /// Closes the current run: next KOT number for "today", this run settled at once with
     /// that number, and a new run opened in its place for the next round ordered — all in

@@ -40,6 +40,9 @@ public class DirectRestaurantOrderApiClient : IRestaurantOrderApiClient
         string? customerPhone, string? notes, CancellationToken ct = default)
         => _service.UpdateOrderDetailsAsync(orderId, deliveryAddress, customerPhone, notes, ct);
 
+    public Task<RestaurantOrderDto> UpdateOrderDetailsAsync(int orderId, RestaurantOrderDetailsDto details, CancellationToken ct = default)
+        => _service.UpdateOrderDetailsAsync(orderId, details, ct);
+
     /// <summary>
     /// Only the lines the service returns for this send come back, and they are copied into a list
     /// to match the client interface.

@@ -187,6 +187,22 @@ public class RestaurantOrderService : IRestaurantOrderService
         return await GetOrderDtoByIdAsync(order.Id, ct);
     }
 
+    public async Task<RestaurantOrderDto> UpdateOrderDetailsAsync(int orderId, RestaurantOrderDetailsDto details, CancellationToken ct = default)
+    {
+        var order = await GetOrderEntityOrThrowAsync(orderId, ct);
+        order.GuestCount = details.GuestCount;
+        order.CustomerName = details.CustomerName;
+        order.CustomerPhone = details.CustomerPhone;
+        order.DeliveryAddress = details.DeliveryAddress;
+        order.RiderName = details.RiderName;
+        order.DeliveryCharge = details.DeliveryCharge;
+        order.ServiceChargePct = details.ServiceChargePct;
+        order.Notes = details.Notes;
+
+        await _db.SaveChangesAsync(ct);
+        return await GetOrderDtoByIdAsync(order.Id, ct);
+    }
+
     public async Task<IReadOnlyList<RestaurantOrderLineDto>> SendKotAsync(int orderId, CancellationToken ct = default)
     {
         var order = await GetOrderEntityOrThrowAsync(orderId, ct);

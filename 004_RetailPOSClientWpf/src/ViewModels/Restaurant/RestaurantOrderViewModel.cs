@@ -103,7 +103,15 @@ public partial class RestaurantOrderViewModel : ObservableObject
         {
             // A guest count below 1 is saved as 1. ApplyOrder refreshes only the lines, so the
             // header keeps what was typed.
-            var updated = await _orderApi.UpdateOrderDetailsAsync(_orderId, DeliveryAddress, CustomerPhone, Notes);
+            var updated = await _orderApi.UpdateOrderDetailsAsync(_orderId, new RestaurantOrderDetailsDto(
+                Math.Max(1, GuestCount),
+                CustomerName,
+                CustomerPhone,
+                DeliveryAddress,
+                RiderName,
+                DeliveryCharge,
+                ServiceChargePct,
+                Notes));
             ApplyOrder(updated);
         }
         catch (Exception ex)
