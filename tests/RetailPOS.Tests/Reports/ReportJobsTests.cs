@@ -49,7 +49,7 @@ public sealed class ReportJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SaleReachesTheSalesDashboardAndTheVatSummary()
+    public async Task SaleReachesTheSalesDashboardTheVatSummaryAndSalesByCategory()
     {
         var (userId, warehouseId, terminalId, unitId, taxRateId, taxPct, walkIn) = await In(async s =>
         {
@@ -77,6 +77,12 @@ public sealed class ReportJobsTests : IAsyncLifetime
         var vat = await In(s => s.GetRequiredService<IVatReportService>().GetVatSummaryAsync(DateTime.Today, DateTime.Today));
         Assert.Equal(8m, vat.TotalOutputTaxableAmount);
         Assert.Equal(net - 8m, vat.TotalOutputVat);
+
+        var byCategory = await In(s => s.GetRequiredService<IReportLibraryService>().RunAsync("sales-by-category",
+            new ReportParametersDto { FromDate = DateTime.Today, ToDate = DateTime.Today }));
+        // Category, products, qty, sales (ex VAT), share, cost, profit, margin.
+        var row = Assert.Single(byCategory.Rows);
+        Assert.Equal(new object?[] { "Grocery", 1, 2m, 8m, 100m, 5m, 3m, 37.5m }, row);
     }
 
     [Fact]
