@@ -1,6 +1,7 @@
 // Stand-in for the RetailPOS REST API: the routes the HTTP clients call and the service method behind each.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Infrastructure.Services;
@@ -18,7 +19,7 @@ public static class ApiRoutes
 
     private static IResult FoundOr404<T>(T? value) => value is null ? Results.NotFound() : Results.Ok(value);
 
-    public static void Map(WebApplication app)
+    public static void Map(IEndpointRouteBuilder app)
     {
         app.MapPost("/api/auth/login", async (LoginRequestDto request, IAuthService auth, ApiSession session, CancellationToken ct) =>
         {

@@ -3,8 +3,10 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using FluentValidation;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
+using RetailPOS.Application.Validation;
 using RetailPOS.Infrastructure;
 using RetailPOS.Infrastructure.Interceptors;
 using RetailPOS.Infrastructure.Persistence;
@@ -25,6 +27,8 @@ public static class RetailPosApiServer
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddSingleton<ApiSession>();
         builder.Services.AddScoped<ICurrentUserAccessor, ApiCurrentUserAccessor>();
+        // The Application layer's checks: each DTO that has a validator is checked before its service sees it.
+        builder.Services.AddValidatorsFromAssemblyContaining<UpsertProductDtoValidator>();
 
         var app = builder.Build();
         using (var scope = app.Services.CreateScope())
@@ -40,9 +44,24 @@ public static class RetailPosApiServer
                 await context.Response.WriteAsync(ex.GetBaseException().Message);
             }
         });
-        ApiRoutes.Map(app);
+        ApiRoutes.Map(app.MapGroup("").AddEndpointFilter(ValidateBodiesAsync));
         await app.StartAsync();
         return app;
+    }
+
+    /// <summary>Answers 400 with the validator's messages when a received DTO fails its Application-layer rules.</summary>
+    private static async ValueTask<object?> ValidateBodiesAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
+    {
+        foreach (var argument in context.Arguments)
+        {
+            if (argument is null) continue;
+            var validatorType = typeof(IValidator<>).MakeGenericType(argument.GetType());
+            if (context.HttpContext.RequestServices.GetService(validatorType) is not IValidator validator) continue;
+            var result = await validator.ValidateAsync(new ValidationContext<object>(argument), context.HttpContext.RequestAborted);
+            if (!result.IsValid)
+                return Results.Text(string.Join(Environment.NewLine, result.Errors.Select(e => e.ErrorMessage)), statusCode: StatusCodes.Status400BadRequest);
+        }
+        return await next(context);
     }
 }
 

@@ -68,5 +68,13 @@ public class HttpClientsTests : IAsyncLifetime
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => Api<ISalesApiClient>().CreateInvoiceAsync(
             new CreateSalesInvoiceDto(1, 1, 999_999, 1, "Retail", 0m, "Cash", 1m, null, [new SalesInvoiceLineInputDto(999_999, null, 1m, 1, 1m, 0m, 0m)])));
         Assert.StartsWith("Sale failed:", refused.Message);
+
+        // The Application layer's validator refuses a product with no name and no category before it is stored.
+        await Api<IAuthApiClient>().LoginAsync("owner", "Owner@123", 1);
+        var unitId = (await Api<IUnitApiClient>().GetAllAsync()).First().Id;
+        var invalid = await Assert.ThrowsAsync<HttpRequestException>(() => Api<IProductApiClient>().CreateAsync(new UpsertProductDto("P-0", null, "", 0, null,
+            unitId, unitId, unitId, 1m, 2.5m, 0m, 2, false, 0m, 0m, null, true, 10m, 1)));
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, invalid.StatusCode);
+        Assert.Empty(await Api<IProductApiClient>().SearchAsync("P-0"));
     }
 }
