@@ -56,7 +56,8 @@ public class LicenseEnforcementStore
 
     private const string RegistryValueName = "State";
 
-    private static string RegistrySubKey => @"SOFTWARE\QuadeLia\Licensing";
+    // TrialStore keeps the trial record under the same key, in a value of its own.
+    internal static string RegistrySubKey => @"SOFTWARE\QuadeLia\Licensing";
 
     /// <summary>
     /// Loads the most protective state across all stores. When nothing is
@@ -203,14 +204,14 @@ public class LicenseEnforcementStore
         WriteToRegistry(Registry.CurrentUser, envelope);
     }
 
-    private static void WriteToRegistry(RegistryKey hive, byte[] data)
+    internal static void WriteToRegistry(RegistryKey hive, byte[] data, string valueName = RegistryValueName)
     {
         try
         {
             using var key = hive.CreateSubKey(RegistrySubKey);
             // CreateSubKey can return null, and the null-conditional call turns that into a silent
             // no-op.
-            key?.SetValue(RegistryValueName, Convert.ToBase64String(data), RegistryValueKind.String);
+            key?.SetValue(valueName, Convert.ToBase64String(data), RegistryValueKind.String);
         }
         catch
         {

@@ -11,9 +11,11 @@ namespace RetailPOS.Client.Wpf.Services;
 /// <summary>
 /// Updates offered by the licence check-in: the package named in the reply is downloaded,
 /// checked against its SHA-256 and unpacked into a staging folder, and <see cref="ReadyVersion"/>
-/// tells the shell an update can be installed. On the user's word the updater (RetailPOS.Updater)
-/// is started with <c>--staging --install --wait-pid --relaunch</c> and applies it once this
-/// process has exited. The updated
+/// tells the shell an update can be installed. The staging folder holds the package alone: its
+/// ".staged" marker lies beside it, since the updater installs every file in the folder. On the
+/// user's word the updater (RetailPOS.Updater) is started with
+/// <c>--staging --install --wait-pid --relaunch</c> and applies it once this process has exited.
+/// The updated
 /// version confirms it started by writing <see cref="HealthyMarkerName"/> into the install folder;
 /// without it the updater puts the previous version back.
 /// </summary>
@@ -71,7 +73,7 @@ public partial class UpdateService : ObservableObject
         try
         {
             var staging = Path.Combine(UpdatesRoot, target.ToString());
-            if (!File.Exists(Path.Combine(staging, ".staged")))
+            if (!IsStaged(staging))
             {
                 var package = staging + ".zip";
                 Directory.CreateDirectory(UpdatesRoot);
@@ -88,10 +90,13 @@ public partial class UpdateService : ObservableObject
                     throw new InvalidDataException($"The update package for {target} does not match its published hash.");
                 }
 
+                // A marker left from an earlier staging of this version goes first, so a folder
+                // that is only partly unpacked never reads as staged.
+                File.Delete(StagedMarker(staging));
                 if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true);
                 ZipFile.ExtractToDirectory(package, staging);
                 File.Delete(package);
-                File.WriteAllText(Path.Combine(staging, ".staged"), target.ToString());
+                File.WriteAllText(StagedMarker(staging), target.ToString());
             }
 
             var version = target.ToString();
@@ -109,6 +114,15 @@ public partial class UpdateService : ObservableObject
         }
     }
 
+    /// <summary>The marker that says a staging folder is complete: "updates/2.1.0.staged" for "updates/2.1.0".</summary>
+    private static string StagedMarker(string staging) => staging + ".staged";
+
+    /// <summary>
+    /// A version is staged when its folder was unpacked in full (the marker) and is still there;
+    /// the updater deletes the folder once it has applied it.
+    /// </summary>
+    private static bool IsStaged(string staging) => File.Exists(StagedMarker(staging)) && Directory.Exists(staging);
+
     /// <summary>
     /// Starts the updater for the staged <paramref name="version"/> from a copy outside the
     /// install folder (the update may replace the updater itself), telling it to wait for this
@@ -118,7 +132,7 @@ public partial class UpdateService : ObservableObject
     public bool LaunchUpdaterAndExit(string version)
     {
         var staging = Path.Combine(UpdatesRoot, version);
-        if (!File.Exists(Path.Combine(staging, ".staged"))) return false;
+        if (!IsStaged(staging)) return false;
         try
         {
             var runner = Path.Combine(Path.GetTempPath(), "QuadeLia-updater-" + Guid.NewGuid().ToString("N"));

@@ -33,6 +33,7 @@ public partial class ShellWindow : Window
         _tourService = tourService;
         this.DataContext = viewModel;
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        ShowUserPhoto();
 
         this.Loaded += OnShellLoaded;
     }
@@ -185,6 +186,10 @@ public partial class ShellWindow : Window
                 }
                 break;
 
+            case nameof(ShellViewModel.UserPhoto):
+                Dispatcher.Invoke(ShowUserPhoto);
+                break;
+
             case nameof(ShellViewModel.IsSidebarCollapsed):
                 var target = _viewModel.IsSidebarCollapsed ? CollapsedWidth : ExpandedWidth;
 
@@ -209,6 +214,30 @@ public partial class ShellWindow : Window
                 };
                 SidebarContainer.BeginAnimation(FrameworkElement.WidthProperty, widthAnimation);
                 break;
+        }
+    }
+
+    /// <summary>
+    /// The signed-in user's photo, stored as a "data:image/...;base64," text; with none, or one
+    /// that cannot be read, the initials beneath show instead.
+    /// </summary>
+    private void ShowUserPhoto()
+    {
+        var photo = _viewModel.UserPhoto;
+        UserPhotoImage.Source = null;
+        if (string.IsNullOrWhiteSpace(photo)) return;
+        try
+        {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.StreamSource = new System.IO.MemoryStream(System.Convert.FromBase64String(photo[(photo.IndexOf(',') + 1)..]));
+            image.EndInit();
+            UserPhotoImage.Source = image;
+        }
+        catch
+        {
+            // Not an image: the initials stay.
         }
     }
 
