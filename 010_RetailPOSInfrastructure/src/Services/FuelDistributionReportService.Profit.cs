@@ -81,13 +81,14 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
 
                 decimal lostAmount = 0m;
                 decimal lostLiters = 0m;
-                // Theft adds its value and liters to the loss. Any other kind subtracts its value
+                // A shortage adds its value and liters to the loss. An excess subtracts its value
                 // and leaves lostLiters unchanged, so lostAmount can go negative. For example,
-                // theft of 50 L at 2 gives +100, and another kind of 20 L at 2 gives −40, for a
-                // net of 60.
+                // a shortage of 50 L at 2 gives +100, and an excess of 20 L at 2 gives −40, for a
+                // net of 60. Fuel returned to the depot or moved to storage leaves at its cost:
+                // neither loss nor gain.
                 foreach (var (fuelTripId, _, _, kind, liters, cost) in adjustments)
                 {
-                    if (fuelTripId != t.Id) continue;
+                    if (fuelTripId != t.Id || kind is FuelAdjustmentKind.ReturnToDepot or FuelAdjustmentKind.TransferToStorage) continue;
                     bool isLoss = kind == FuelAdjustmentKind.Shortage;
                     lostAmount += isLoss ? cost : -cost;
                     if (isLoss) lostLiters += liters;

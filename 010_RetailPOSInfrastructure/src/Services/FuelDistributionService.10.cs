@@ -30,9 +30,9 @@ public partial class FuelDistributionService : IFuelDistributionService
             throw new InvalidOperationException($"That product was not loaded on trip {trip.TripNo}.");
 
         var balance = await BalanceOfAsync(trip.Id, dto.ProductId, ct);
-        // A shortage records fuel that was never there, so it may exceed what is left; every other
-        // kind removes real litres and must fit the available balance.
-        if (kind != FuelAdjustmentKind.Shortage && dto.QuantityLiters > balance.Available)
+        // A shortage records fuel that was never there, so it may exceed what is left, and an excess
+        // adds litres; every other kind removes real litres and must fit the available balance.
+        if (kind is not (FuelAdjustmentKind.Shortage or FuelAdjustmentKind.Excess) && dto.QuantityLiters > balance.Available)
             throw new InvalidOperationException(
                 $"Only {Math.Max(0m, balance.Available):N3} L is available on trip {trip.TripNo} - " +
                 $"{dto.QuantityLiters:N3} L cannot be taken out.");
@@ -52,7 +52,8 @@ public partial class FuelDistributionService : IFuelDistributionService
                 : FuelAdjustmentStatus.AwaitingApproval
         };
 
-        if (kind is FuelAdjustmentKind.Shortage or FuelAdjustmentKind.Loss)
+        // A shortage or an excess is a stock adjustment of the tanker (PostQuantityAdjustmentAsync).
+        if (kind is FuelAdjustmentKind.Shortage or FuelAdjustmentKind.Loss or FuelAdjustmentKind.Excess)
         {
             decimal tolerance = await GetTolerancePctAsync(ct);
             // The loss is a percentage of all litres loaded for this product, e.g. 30 L short of

@@ -15,7 +15,7 @@ public partial class FuelStationService : IFuelStationService
     public async Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto>? nonCashParts = null)
     {
         nonCashParts ??= [];
-        // No sale counts as dispensed fuel unless the meter actually moved (closing > opening) -
+        // No sale counts as dispensed fuel unless the meter moved by more than its test litres -
         // a reading the attendant saved but the pump never worked on doesn't have liters behind it.
         var readings = await _db.NozzleShiftReadings
             .Include(r => r.Nozzle).ThenInclude(n => n.Tank)
@@ -23,7 +23,7 @@ public partial class FuelStationService : IFuelStationService
             .Where(r => r.ShiftSessionId == shiftSessionId && r.ClosingReading != null && r.SalesInvoiceId == null)
             .ToListAsync(ct);
         var dispensedReadings = readings
-            .Where(r => r.ClosingReading!.Value - r.OpeningReading > 0)
+            .Where(r => Sold(r) > 0)
             .ToList();
 
         if (dispensedReadings.Count == 0)
@@ -76,7 +76,7 @@ public partial class FuelStationService : IFuelStationService
         // delta of the reading.
         foreach (var r in dispensedReadings.Where(r => r.CreditVehicleId != null))
         {
-            decimal delta = r.ClosingReading!.Value - r.OpeningReading;
+            decimal delta = Sold(r);
             walkInPortions.Add((r.CreditVehicle!.CustomerId, r.Nozzle.Tank.ProductId, delta, r.UnitPriceAtReading, r.Id, null, false));
         }
         foreach (var credit in creditSales)
@@ -88,7 +88,7 @@ public partial class FuelStationService : IFuelStationService
         // This is the ceiling for the checks below.
         var automaticByProduct = dispensedReadings
             .GroupBy(r => r.Nozzle.Tank.ProductId)
-            .ToDictionary(g => g.Key, g => g.Sum(r => r.ClosingReading!.Value - r.OpeningReading));
+            .ToDictionary(g => g.Key, g => g.Sum(Sold));
 
         // Counter sales the attendant recorded during the shift that haven't been settled yet.
         var counterSales = await _db.FuelCounterSales
@@ -325,12 +325,15 @@ public partial class FuelStationService : IFuelStationService
         return new FuelShiftSettleResultDto(groups, groups.Sum(g => g.TotalLitersSold),
             groups.Sum(g => g.TotalSaleAmount), lowStockAlerts);
 
+        // The litres a reading sold, as the readings show them: test litres went back into the tank.
+        static decimal Sold(NozzleShiftReading r) => r.ClosingReading!.Value - r.OpeningReading - r.TestLiters;
+
         static decimal automaticPriceByProduct(List<NozzleShiftReading> dispensedReadings, int productId)
         {
             // Liter-weighted average price of this fuel's walk-in readings (no credit vehicle);
             // the first such reading's price when they add up to no liters.
             var readings = dispensedReadings.Where(r => r.Nozzle.Tank.ProductId == productId && r.CreditVehicleId == null).ToList();
-            decimal totalLiters = readings.Sum(r => r.ClosingReading!.Value - r.OpeningReading);
+            decimal totalLiters = readings.Sum(Sold);
             // When the walk-in readings add up to zero liters, First throws if this fuel has no
             // walk-in reading at all.
             if (totalLiters <= 0)
@@ -338,7 +341,7 @@ public partial class FuelStationService : IFuelStationService
                 return readings.First().UnitPriceAtReading;
             }
 
-            decimal weighted = readings.Sum(r => (r.ClosingReading!.Value - r.OpeningReading) * r.UnitPriceAtReading);
+            decimal weighted = readings.Sum(r => Sold(r) * r.UnitPriceAtReading);
             // Example: 100 L at 2.00 and 300 L at 2.20 give 880 / 400 = 2.15.
             return weighted / totalLiters;
         }

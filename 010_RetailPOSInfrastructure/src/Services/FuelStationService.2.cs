@@ -288,9 +288,17 @@ public partial class FuelStationService : IFuelStationService
     // =======================================================================
     //  FLEET VEHICLES
     // =======================================================================
-    // A vehicle's price for a product: the current pump price less its customer's discount, never below zero.
+    // A vehicle's price for a product: the fixed price of the vehicle's active rate for it, else the
+    // current pump price less its customer's discount, never below zero.
     public async Task<decimal> GetFleetPriceAsync(int creditVehicleId, int productId, CancellationToken ct = default)
     {
+        var fixedPrice = await _db.FleetRates.AsNoTracking()
+            .Where(r => r.CreditVehicleId == creditVehicleId && r.IsActive && r.FixedPricePerLiter != null
+                        && (r.ProductId == productId || r.ProductId == null))
+            .OrderByDescending(r => r.ProductId != null)
+            .Select(r => r.FixedPricePerLiter)
+            .FirstOrDefaultAsync(ct);
+        if (fixedPrice is { } price) return price;
         var current = await GetCurrentFuelPriceAsync(productId, ct);
         // An unknown vehicle yields the default customer id, and that value is still passed to the
         // discount lookup.

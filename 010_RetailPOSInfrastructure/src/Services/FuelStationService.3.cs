@@ -75,6 +75,8 @@ public partial class FuelStationService : IFuelStationService
                 // slip was priced below the (zero-discount) current pump rate too, and that
                 // lower rate is exactly what this card's books get posted at.
                 references.AddRange(references.ToList().Select(p => p - discount));
+            // The vehicle's own price is accepted too: a fixed price agreed for it, when it has one.
+            references.Add(await GetFleetPriceAsync(dto.CreditVehicleId, product.Id, ct));
         }
         // Non-positive references are dropped, which covers an unknown price or a discount larger
         // than the price. Duplicates are removed so the error message lists each price only once.

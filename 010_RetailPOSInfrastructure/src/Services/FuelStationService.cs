@@ -541,6 +541,15 @@ public partial class FuelStationService : IFuelStationService
             throw new InvalidOperationException("A meter reading can't be negative.");
         if (reading.ClosingReading is { } closing && newOpeningReading > closing)
             throw new InvalidOperationException("The opening reading can't be more than the closing reading.");
+        // The reading has no place for who corrected it and why, so the audit trail keeps both.
+        _db.AuditLogEntries.Add(new AuditLogEntry
+        {
+            UserId = userId > 0 ? userId : null, Module = "FuelStation", Action = AuditAction.Edit,
+            RecordType = nameof(NozzleShiftReading), RecordId = reading.Id,
+            OldValuesJson = System.Text.Json.JsonSerializer.Serialize(new { reading.OpeningReading }),
+            NewValuesJson = System.Text.Json.JsonSerializer.Serialize(new { OpeningReading = newOpeningReading, reason = reason.Trim() }),
+            Timestamp = DateTime.UtcNow
+        });
         reading.OpeningReading = newOpeningReading;
         await _db.SaveChangesAsync(ct);
     }

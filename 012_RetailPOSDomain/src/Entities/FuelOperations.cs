@@ -59,16 +59,16 @@ public enum FuelAdjustmentKind
     Excess = 1,
     ReturnToDepot = 2,
     TransferToStorage = 3,
-    // Other names the services use for the same kinds.
+    // Other names the services use for the same kinds: Surplus is the fuel left over that goes
+    // back to the depot, CrossTripTransfer the fuel moved out of the trip into storage.
     Loss = Shortage,
-    Surplus = Excess,
     Overage = Excess,
     Back = ReturnToDepot,
     ReturnToSupplier = ReturnToDepot,
+    Surplus = ReturnToDepot,
     Transfer = TransferToStorage,
     ReturnToStorage = TransferToStorage,
-    /// <summary>Fuel moved from this trip onto another trip.</summary>
-    CrossTripTransfer = 4,
+    CrossTripTransfer = TransferToStorage,
 }
 
 /// <summary>

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure;
 using RetailPOS.Infrastructure.Persistence;
 
@@ -86,6 +87,20 @@ internal sealed class FuelHost : IAsyncDisposable
         var pumpId = await fuelService.CreatePumpAsync(new CreatePumpDto("P1", "Pump 1", WarehouseId, true));
         var nozzleId = await fuelService.CreateNozzleAsync(new CreateNozzleDto(pumpId, tankId, "1", meter));
         return (tankId, nozzleId);
+    }
+
+    /// <summary>Stock in the main warehouse's tank, and the terminal selling at that station as the pump dashboard assigns it.</summary>
+    public async Task StockStationAsync(Product fuel, decimal liters)
+    {
+        await using (var tx = await Db.Database.BeginTransactionAsync())
+        {
+            await Get<IStockService>().RecordMovementAsync(fuel.Id, null, WarehouseId, liters, UnitId,
+                fuel.CostPrice, StockReferenceType.OpeningStock, 0, DateTime.Now.AddDays(-1));
+            await Db.SaveChangesAsync();
+            await tx.CommitAsync();
+        }
+        (await Db.Terminals.FirstAsync(t => t.Id == TerminalId)).StationWarehouseId = WarehouseId;
+        await Db.SaveChangesAsync();
     }
 
     public Task<int> OpenShiftAsync() =>

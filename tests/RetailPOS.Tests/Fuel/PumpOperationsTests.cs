@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
-using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Tests.Fuel;
 
@@ -19,16 +18,7 @@ public class PumpOperationsTests
         var ops = h.Get<IPumpOperationsService>();
         var stock = h.Get<IStockService>();
         await fuel.SetFuelPriceAsync(new SetFuelPriceDto(petrol.Id, 100m, DateTime.Now.AddDays(-1)));
-        await using (var tx = await h.Db.Database.BeginTransactionAsync())
-        {
-            await stock.RecordMovementAsync(petrol.Id, null, h.WarehouseId, 5000m, h.UnitId,
-                80m, StockReferenceType.OpeningStock, 0, DateTime.Now.AddDays(-1));
-            await h.Db.SaveChangesAsync();
-            await tx.CommitAsync();
-        }
-        var terminal = await h.Db.Terminals.FirstAsync(t => t.Id == h.TerminalId);
-        terminal.StationWarehouseId = h.WarehouseId;
-        await h.Db.SaveChangesAsync();
+        await h.StockStationAsync(petrol, 5000m);
         var shift = await h.OpenShiftAsync();
         await fuel.StartFuelShiftAsync(shift);
 
