@@ -29,6 +29,9 @@ public sealed record CloudBackupSettings
     /// <summary>Also upload to Google Drive.</summary>
     public bool UploadToGoogleDrive { get; init; }
 
+    /// <summary>The Google OAuth client and endpoints, and the account signed in (see <see cref="GoogleDriveUploader"/>).</summary>
+    public GoogleDriveSettings GoogleDrive { get; init; } = new();
+
     /// <summary>One line describing the last copy — shown to the operator, and the only trace a failure leaves.</summary>
     public string LastResult { get; init; } = "";
 
@@ -65,4 +68,29 @@ public sealed record CloudBackupSettings
     /// </summary>
     private static string FilePath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuadeLia", "cloud-backup.json");
+}
+
+/// <summary>
+/// Direct upload to Google Drive: the OAuth client of this installation and Google's endpoints
+/// (Google's public ones unless pointed elsewhere), then the account signed in and its tokens.
+/// With no client id the direct upload is not offered.
+/// </summary>
+public sealed record GoogleDriveSettings
+{
+    public string ClientId { get; init; } = "";
+
+    /// <summary>Google issues desktop clients a secret too (not a secret in an installed program); sent when set.</summary>
+    public string ClientSecret { get; init; } = "";
+
+    public string AuthorizationEndpoint { get; init; } = "https://accounts.google.com/o/oauth2/v2/auth";
+    public string TokenEndpoint { get; init; } = "https://oauth2.googleapis.com/token";
+    public string UserInfoEndpoint { get; init; } = "https://openidconnect.googleapis.com/v1/userinfo";
+    public string UploadEndpoint { get; init; } = "https://www.googleapis.com/upload/drive/v3/files";
+    public string FilesEndpoint { get; init; } = "https://www.googleapis.com/drive/v3/files";
+
+    /// <summary>The connected account's e-mail; null while none is connected.</summary>
+    public string? Email { get; init; }
+    public string? AccessToken { get; init; }
+    public string? RefreshToken { get; init; }
+    public DateTime AccessTokenExpiresUtc { get; init; }
 }
