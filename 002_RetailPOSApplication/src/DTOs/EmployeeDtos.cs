@@ -16,7 +16,9 @@ public record EmployeeDto(
     string? WarehouseName,
     int? UserId,
     string? UserFullName,
-    bool IsActive
+    bool IsActive,
+    bool IsDeliveryDriver = false,
+    bool IsOrderBooker = false
 );
 
 /// <summary>

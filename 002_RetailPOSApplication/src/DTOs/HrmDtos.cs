@@ -12,7 +12,8 @@ public record EmployeeDto(int Id, string Code, string FullName, string? Phone, s
        /// </summary>
        public record CreateEmployeeDto(string Code, string FullName, string? Phone, string? CnicNo, string? Address,
     string? Designation, string? Department, DateTime DateOfJoining, DateTime? DateOfLeaving,
-    decimal BasicSalary, int? WarehouseId, int? UserId, bool IsActive);
+    decimal BasicSalary, int? WarehouseId, int? UserId, bool IsActive,
+    bool IsDeliveryDriver = false, bool IsOrderBooker = false);
 
 public record UpdateEmployeeDto(string Code, string FullName, string? Phone, string? CnicNo, string? Address,
     string? Designation, string? Department, DateTime DateOfJoining, DateTime? DateOfLeaving,

@@ -43,6 +43,7 @@ public static class DbContextJournalExtensions
         ["5391"] = "Dip Loss",
         ["5393"] = "Card Charges",
         ["5395"] = "Discounts Allowed",
+        ["5397"] = "Cash Short & Over",
     };
 
     private static string TaxWord => AppBrand.IsArabian ? "VAT" : "Sales Tax";

@@ -20,7 +20,7 @@ public class EmployeeService : IEmployeeService
             .Select(e => new EmployeeDto(e.Id, e.Code, e.FullName, e.Phone, e.CnicNo, e.Address,
                 e.Designation, e.Department, e.DateOfJoining, e.DateOfLeaving, e.BasicSalary,
                 e.WarehouseId, e.Warehouse != null ? e.Warehouse.Name : null,
-                e.UserId, e.User != null ? e.User.FullName : null, e.IsActive))
+                e.UserId, e.User != null ? e.User.FullName : null, e.IsActive, e.IsDeliveryDriver, e.IsOrderBooker))
             .ToListAsync(ct);
 
     // Raises InvalidOperationException when the Employee Code, CNIC or phone is already
@@ -77,6 +77,8 @@ public class EmployeeService : IEmployeeService
             WarehouseId = dto.WarehouseId,
             UserId = dto.UserId,
             IsActive = dto.IsActive,
+            IsDeliveryDriver = dto.IsDeliveryDriver,
+            IsOrderBooker = dto.IsOrderBooker,
         };
 
         _db.Employees.Add(employee);
@@ -137,6 +139,8 @@ public class EmployeeService : IEmployeeService
         employee.WarehouseId = dto.WarehouseId;
         employee.UserId = dto.UserId;
         employee.IsActive = dto.IsActive;
+        employee.IsDeliveryDriver = dto.IsDeliveryDriver;
+        employee.IsOrderBooker = dto.IsOrderBooker;
 
         // employee.UserId has already been replaced by dto.UserId, so the login checked here is
         // the newly linked one.

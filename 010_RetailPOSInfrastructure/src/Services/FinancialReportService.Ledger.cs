@@ -155,15 +155,29 @@ public partial class FinancialReportService
     }
 
     /// <summary>
-    /// Aging of what is still open per party as of the date: by the age of each document, in
-    /// 0–30, 31–60, 61–90 and over 90 days.
+    /// Aging of what is still open per party as of the date: the credits (negative rows) settle the
+    /// oldest debts first, and what is left is aged by its document in 0–30, 31–60, 61–90 and over
+    /// 90 days (an opening balance, dated MinValue, is the oldest).
     /// </summary>
     private async Task<AgingReportDto> LoadAgingAsync(
-        bool isReceivable, Func<RetailPosDbContext, IQueryable<AgingRow>> baseRows, DateTime asOfDate, CancellationToken ct)
+        bool isReceivable, IQueryable<AgingRow>[] sources, DateTime asOfDate, CancellationToken ct)
     {
         var end = asOfDate.Date.AddDays(1);
         // Decimal comparisons are made here rather than in SQL, which SQLite cannot do with them.
-        var rows = (await baseRows(_db).ToListAsync(ct)).Where(r => r.Remaining > 0 && r.Date < end).ToList();
+        var all = new List<AgingRow>();
+        foreach (var source in sources) all.AddRange((await source.ToListAsync(ct)).Where(r => r.Remaining != 0 && r.Date < end));
+        var rows = all.GroupBy(r => r.PartyId).SelectMany(g =>
+        {
+            var credit = -g.Where(r => r.Remaining < 0).Sum(r => r.Remaining);
+            var open = new List<AgingRow>();
+            foreach (var debt in g.Where(r => r.Remaining > 0).OrderBy(r => r.Date))
+            {
+                var applied = Math.Min(credit, debt.Remaining);
+                credit -= applied;
+                if (debt.Remaining > applied) open.Add(debt with { Remaining = debt.Remaining - applied });
+            }
+            return open;
+        }).ToList();
         var names = isReceivable
             ? await _db.Customers.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name, ct)
             : await _db.Suppliers.AsNoTracking().ToDictionaryAsync(s => s.Id, s => s.Name, ct);

@@ -323,26 +323,42 @@ public partial class FinancialReportService : IFinancialReportService
 #endif
 
     /// <summary>
-    /// Only sales still owing money are aged, with Remaining always positive.
+    /// What each customer still owes, as the customer balances count it: the opening balance and
+    /// the unpaid part of each sale, less payments on account and credit returns.
     /// </summary>
     public Task<AgingReportDto> GetReceivablesAgingAsync(DateTime asOfDate, CancellationToken ct = default)
         => LoadAgingAsync(
             isReceivable: true,
-            baseRows: db => from s in db.SalesInvoices.AsNoTracking()
-                            where s.Status == SalesInvoiceStatus.Completed
-                            select new AgingRow(s.CustomerId, s.InvoiceDate, s.NetTotal - (s.AmountPaid - s.ChangeGiven)),
+            [
+                _db.Customers.AsNoTracking().Select(c => new AgingRow(c.Id, DateTime.MinValue, c.OpeningBalance)),
+                from s in _db.SalesInvoices.AsNoTracking()
+                where s.Status == SalesInvoiceStatus.Completed
+                select new AgingRow(s.CustomerId, s.InvoiceDate, s.NetTotal - (s.AmountPaid - s.ChangeGiven)),
+                _db.CustomerPayments.AsNoTracking().Select(p => new AgingRow(p.CustomerId, p.PaymentDate, -p.Amount)),
+                _db.SalesReturns.AsNoTracking()
+                    .Where(r => r.RefundMode == RefundMode.CreditNote && r.ApprovalStatus == ApprovalStatus.Approved)
+                    .Select(r => new AgingRow(r.CustomerId, r.ReturnDate, -r.RefundAmount)),
+            ],
             asOfDate,
             ct);
 
     /// <summary>
-    /// What is still unpaid on each purchase invoice that is not voided.
+    /// What is still owed to each supplier, as the supplier balances count it: the opening balance
+    /// and the unpaid part of each purchase that is not voided, less payments and credit returns.
     /// </summary>
     public Task<AgingReportDto> GetPayablesAgingAsync(DateTime asOfDate, CancellationToken ct = default)
         => LoadAgingAsync(
             isReceivable: false,
-            baseRows: db => from b in db.PurchaseInvoices.AsNoTracking()
-                            where b.Status != PurchaseInvoiceStatus.Voided
-                            select new AgingRow(b.SupplierId, b.InvoiceDate, b.TotalAmount - b.PaidAmount),
+            [
+                _db.Suppliers.AsNoTracking().Select(s => new AgingRow(s.Id, DateTime.MinValue, s.OpeningBalance)),
+                from b in _db.PurchaseInvoices.AsNoTracking()
+                where b.Status != PurchaseInvoiceStatus.Voided
+                select new AgingRow(b.SupplierId, b.InvoiceDate, b.TotalAmount - b.PaidAmount),
+                _db.SupplierPayments.AsNoTracking().Select(p => new AgingRow(p.SupplierId, p.PaymentDate, -p.Amount)),
+                _db.PurchaseReturns.AsNoTracking()
+                    .Where(r => r.RefundMode == PurchaseRefundMode.CreditNote && r.ApprovalStatus == ApprovalStatus.Approved)
+                    .Select(r => new AgingRow(r.SupplierId, r.ReturnDate, -r.RefundAmount)),
+            ],
             asOfDate,
             ct);
 

@@ -108,7 +108,7 @@ public class RestaurantOrderService : IRestaurantOrderService
         var order = await GetOrderEntityOrThrowAsync(orderId, ct);
         EnsureOrderIsActive(order);
 
-        var product = await _db.Products.AsNoTracking().FirstOrDefaultAsync(p => p.Id == dto.ProductId, ct)
+        var product = await _db.Products.Include(p => p.TaxRate).AsNoTracking().FirstOrDefaultAsync(p => p.Id == dto.ProductId, ct)
                       ?? throw new KeyNotFoundException($"Product {dto.ProductId} not found.");
 
         // Only lines not yet sent to the kitchen and with the same special instructions are
@@ -129,7 +129,7 @@ public class RestaurantOrderService : IRestaurantOrderService
                 UnitId = dto.UnitId,
                 Qty = dto.Qty,
                 UnitPrice = product.SalePrice,
-                TaxPct = 0,
+                TaxPct = product.TaxRate?.Rate ?? 0,
                 SpecialInstructions = dto.SpecialInstructions,
                 KotPrinted = false
             });

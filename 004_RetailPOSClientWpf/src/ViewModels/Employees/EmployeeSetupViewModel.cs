@@ -51,6 +51,8 @@ public partial class EmployeeSetupViewModel : ObservableObject
     [ObservableProperty] private decimal basicSalary;
     [ObservableProperty] private WarehouseDto? selectedWarehouse;
     [ObservableProperty] private bool isActive;
+    [ObservableProperty] private bool isDeliveryDriver;
+    [ObservableProperty] private bool isOrderBooker;
 
     [ObservableProperty] private string? statusMessage;
     [ObservableProperty] private bool isBusy;
@@ -158,7 +160,7 @@ public partial class EmployeeSetupViewModel : ObservableObject
         var dto = new CreateEmployeeDto(
             Code, FullName, Phone, CnicNo, Address, Designation, Department,
             DateOfJoining, DateOfLeaving, BasicSalary,
-            SelectedWarehouse?.Id, existingUserId, IsActive);
+            SelectedWarehouse?.Id, existingUserId, IsActive, IsDeliveryDriver, IsOrderBooker);
 
         // IsBusy is set only around the server write and reload; the validation and prompts above
         // run without it.
@@ -246,6 +248,8 @@ public partial class EmployeeSetupViewModel : ObservableObject
         BasicSalary = 0m;
         SelectedWarehouse = null;
         IsActive = true;
+        IsDeliveryDriver = false;
+        IsOrderBooker = false;
         // Setting this to null raises OnSelectedEmployeeChanged, which calls ClearForm again; the
         // second pass stops here because the value is already null and no further change event
         // fires.
@@ -279,5 +283,7 @@ public partial class EmployeeSetupViewModel : ObservableObject
             ? null
             : WarehouseOptions.FirstOrDefault(w => w.Id == value.WarehouseId.Value);
         IsActive = value.IsActive;
+        IsDeliveryDriver = value.IsDeliveryDriver;
+        IsOrderBooker = value.IsOrderBooker;
     }
 }
