@@ -15,7 +15,7 @@ namespace RetailPOS.Infrastructure.Interceptors;
 public class AuditSaveChangesInterceptor : SaveChangesInterceptor
 {
     private readonly ICurrentUserAccessor _currentUser;
-    private readonly List<(EntityEntry Entry, AuditAction Action, string? OldValues)> _pending = new();
+    private readonly List<(EntityEntry Entry, AuditAction Action, string? OldValues, string? NewValues)> _pending = new();
     private bool _writingAudit;
 
     public AuditSaveChangesInterceptor(ICurrentUserAccessor currentUser) => _currentUser = currentUser;
@@ -83,16 +83,18 @@ public class AuditSaveChangesInterceptor : SaveChangesInterceptor
                 case EntityState.Added:
                     if (entry.Entity.CreatedAt == default) entry.Entity.CreatedAt = now;
                     entry.Entity.CreatedByUserId ??= userId;
-                    _pending.Add((entry, AuditAction.Create, null));
+                    _pending.Add((entry, AuditAction.Create, null, null));
                     break;
                 case EntityState.Modified:
+                    // Both sides of the change are read now: once saved, no property is modified any more.
                     var old = Values(entry, original: true, changedOnly: true);
+                    var changed = Values(entry, original: false, changedOnly: true);
                     entry.Entity.ModifiedAt = now;
                     entry.Entity.ModifiedByUserId = userId;
-                    _pending.Add((entry, entry.Entity.IsDeleted ? AuditAction.Delete : AuditAction.Update, old));
+                    _pending.Add((entry, entry.Entity.IsDeleted ? AuditAction.Delete : AuditAction.Update, old, changed));
                     break;
                 case EntityState.Deleted:
-                    _pending.Add((entry, AuditAction.Delete, Values(entry, original: true, changedOnly: false)));
+                    _pending.Add((entry, AuditAction.Delete, Values(entry, original: true, changedOnly: false), null));
                     break;
             }
         }
@@ -111,7 +113,7 @@ public class AuditSaveChangesInterceptor : SaveChangesInterceptor
             Action = p.Action,
             OldValuesJson = p.OldValues,
             NewValuesJson = p.Action == AuditAction.Delete ? null
-                : Values(p.Entry, original: false, changedOnly: p.Action == AuditAction.Update),
+                : p.NewValues ?? Values(p.Entry, original: false, changedOnly: false),
             Timestamp = DateTime.UtcNow,
         }).ToList();
         _pending.Clear();

@@ -41,6 +41,7 @@ public class DataMigrationService : IDataMigrationService
         yield return new CategoryMigration(_services);
         yield return new BrandMigration(_services);
         yield return new ProductMigration(_services);
+        yield return new ProductPackMigration(_services);
         yield return new CustomerMigration(_services);
         yield return new SupplierMigration(_services);
         yield return new OpeningBalanceMigration(_services);

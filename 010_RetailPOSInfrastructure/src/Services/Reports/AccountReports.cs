@@ -115,9 +115,10 @@ internal static class AccountReports
             .Rows(async ctx =>
             {
                 var lines = await ctx.JournalLinesAsync(ctx.From, ctx.To);
-                // Only voucher types keyed in by hand are listed; lines posted by other voucher
-                // types are left out.
-                return lines.Where(l => l.Type is VoucherType.Journal or VoucherType.OpeningBalance)
+                // Only entries keyed in by hand are listed: those the manual journal screen posts
+                // with IsManual, whatever their voucher type.
+                var manual = (await ctx.Db.JournalEntries.AsNoTracking().Where(j => j.IsManual).Select(j => j.Id).ToListAsync(ctx.Ct)).ToHashSet();
+                return lines.Where(l => manual.Contains(l.EntryId))
                     .Select(l => ReportContext.Row(l.VoucherNo, l.Date, l.Type.ToString(), l.Description,
                         $"{l.AccountCode} {l.AccountName}", l.Debit, l.Credit));
             }),
