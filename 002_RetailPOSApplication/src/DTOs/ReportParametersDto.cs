@@ -47,4 +47,7 @@ public class ReportParametersDto
 
     /// <summary>Top-N size for ranking reports.</summary>
     public int TopN { get; set; } = 50;
+
+    /// <summary>Free text the audit and staff lists are narrowed by (the Search filter).</summary>
+    public string? Search { get; set; }
 }

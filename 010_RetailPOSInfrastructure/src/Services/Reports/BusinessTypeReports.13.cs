@@ -7,11 +7,11 @@ internal static partial class BusinessTypeReports
 {
     public static async Task<IEnumerable<object[]>> FuelReportAsync(ReportContext ctx)
     {
-        // Void trips are always excluded; closed trips must have been loaded inside the period
+        // Cancelled trips are always excluded; closed trips must have been loaded inside the period
         // (From inclusive, To exclusive), while trips in any other status are included whatever
         // their load date.
         var trips = await ctx.Db.FuelTrips.AsNoTracking()
-            .Where(t => t.Status != FuelTripStatus.Void
+            .Where(t => t.Status != FuelTripStatus.Cancelled
                         && (t.Status != FuelTripStatus.Closed || (t.LoadedAt >= ctx.From && t.LoadedAt < ctx.To)))
             .Select(t => new
             {
@@ -27,9 +27,9 @@ internal static partial class BusinessTypeReports
             .Select(l => new { l.FuelTripId, l.ProductId, Product = l.Product.Name, l.QuantityLiters, l.PurchaseRate })
             .ToListAsync(ctx.Ct);
 
-        // Delivered and settled deliveries, with the totals of their invoices.
+        // Delivered (confirmed) deliveries, with the totals of their invoices.
         var deliveries = await ctx.Db.FuelDeliveries.AsNoTracking()
-            .Where(d => ids.Contains(d.FuelTripId) && (d.Status == FuelDeliveryStatus.Delivered || d.Status == FuelDeliveryStatus.Settled))
+            .Where(d => ids.Contains(d.FuelTripId) && d.Status == FuelDeliveryStatus.Delivered)
             .Select(d => new
             {
                 d.FuelTripId, d.ProductId, d.QuantityLiters, d.Status, d.SalesInvoiceId,
@@ -40,7 +40,7 @@ internal static partial class BusinessTypeReports
 
         // Posted adjustments.
         var adj = await ctx.Db.FuelTripAdjustments.AsNoTracking()
-            .Where(a => ids.Contains(a.FuelTripId) && a.Status == FuelTripAdjustmentStatus.Posted)
+            .Where(a => ids.Contains(a.FuelTripId) && a.Status == FuelAdjustmentStatus.Posted)
             .Select(a => new { a.FuelTripId, a.ProductId, a.Kind, a.QuantityLiters, a.JournalEntryId })
             .ToListAsync(ctx.Ct);
 
@@ -76,10 +76,11 @@ internal static partial class BusinessTypeReports
                 var delivered = del.Sum(d => d.QuantityLiters);
                 var av = adj.Where(a => a.FuelTripId == trip.Id && a.ProductId == g.Key.ProductId).ToList();
                 decimal Adj(FuelAdjustmentKind kind) => av.Where(a => a.Kind == kind).Sum(a => a.QuantityLiters);
-                var shortage = Adj(FuelAdjustmentKind.TripShortage);
-                var excess = Adj(FuelAdjustmentKind.TripExcess);
-                var storIn = Adj(FuelAdjustmentKind.StorageTransferIn);
-                var storOut = Adj(FuelAdjustmentKind.StorageTransferOut);
+                var shortage = Adj(FuelAdjustmentKind.Shortage);
+                var excess = Adj(FuelAdjustmentKind.Excess);
+                // The Returned and Transferred columns: litres returned to the depot and moved to storage.
+                var storIn = Adj(FuelAdjustmentKind.ReturnToDepot);
+                var storOut = Adj(FuelAdjustmentKind.TransferToStorage);
                 // Example: 10,000 loaded, 9,500 delivered, 200 short, 100 transferred in, 0 out,
                 // 50 excess gives a variance of 250 litres.
                 var variance = loaded - delivered - shortage - storIn - storOut + excess;
@@ -92,8 +93,6 @@ internal static partial class BusinessTypeReports
 
                 // "Purchase" = loads × the per-trip purchase rate.
                 var purchaseValue = Math.Round(g.Sum(l => l.QuantityLiters * l.PurchaseRate), 2);
-                // Settled deliveries count towards delivered litres but add nothing to sale, cost
-                // or profit.
                 var posted = del.Where(d => d.Status == FuelDeliveryStatus.Delivered).ToList();
                 // "Sale" = invoice net less tax of the delivered lines.
                 var saleValue = posted.Sum(d => d.Net - d.Tax);
@@ -102,7 +101,7 @@ internal static partial class BusinessTypeReports
                     .Sum(d => cost.GetValueOrDefault((d.SalesInvoiceId!.Value, g.Key.ProductId))), 2);
                 // Sums the debit side of each linked journal entry, so an excess and a shortage of
                 // the same size both add the same positive amount to the adjustment column.
-                var stockAdjustment = av.Where(a => a.Kind is FuelAdjustmentKind.TripExcess or FuelAdjustmentKind.TripShortage
+                var stockAdjustment = av.Where(a => a.Kind is FuelAdjustmentKind.Excess or FuelAdjustmentKind.Shortage
                                                     && a.JournalEntryId.HasValue)
                     .Sum(a => journalAmounts.GetValueOrDefault(a.JournalEntryId!.Value));
 

@@ -26,7 +26,7 @@ internal static partial class BusinessTypeReports
             d.DipDate, d.Tank, d.Product, d.DipReadingMm, d.DipValueLiters, d.WaterLevelMm, d.Notes));
     }
 
-    internal static async Task<IEnumerable<object[]>> TankDipVariance(ReportContext ctx)
+    internal static async Task<IEnumerable<object[]>> TankReceiptRowsAsync(ReportContext ctx)
     {
         // The range includes From and excludes To, so a reading stamped exactly at To belongs to
         // the next period.
@@ -53,7 +53,7 @@ internal static partial class BusinessTypeReports
         });
     }
 
-    internal static async Task<IEnumerable<object[]>> CreditSalesRegister(ReportContext ctx)
+    internal static async Task<IEnumerable<object[]>> CreditSlipRowsAsync(ReportContext ctx)
     {
         var q = ctx.Db.NozzleCreditSales.AsNoTracking()
             .Where(c => c.SlipDate >= ctx.From && c.SlipDate < ctx.To);

@@ -7,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 internal static partial class BusinessTypeReports
 {
     /// <summary>Liters of commercial (account-customer) fuel sales per customer and vehicle.</summary>
-    public static async Task<IEnumerable<object[]>> CommercialVehicleFuelSales(ReportContext ctx)
+    public static async Task<IEnumerable<object[]>> CreditByVehicleRowsAsync(ReportContext ctx)
     {
         // The period is half-open, including From and excluding To.
         var query = ctx.Db.NozzleCreditSales.AsNoTracking()
@@ -34,7 +34,7 @@ internal static partial class BusinessTypeReports
     }
 
     /// <summary>Pump testing-container checks with their variance and pass/fail result.</summary>
-    public static async Task<IEnumerable<object[]>> PumpTestingLog(ReportContext ctx)
+    public static async Task<IEnumerable<object[]>> NozzleTestRowsAsync(ReportContext ctx)
     {
         var tests = await ctx.Db.NozzleTests.AsNoTracking()
             .Where(t => t.TestDate >= ctx.From && t.TestDate < ctx.To)
@@ -50,7 +50,7 @@ internal static partial class BusinessTypeReports
     }
 
     /// <summary>Fuel price schedule: every price per product with the change vs the previous price.</summary>
-    public static async Task<IEnumerable<object[]>> FuelPriceHistory(ReportContext ctx)
+    public static async Task<IEnumerable<object[]>> PriceHistoryRowsAsync(ReportContext ctx)
     {
         // All prices are loaded with no date filter, so the change from the previous price is
         // always available, even when that earlier price falls outside the report period.

@@ -8,7 +8,7 @@ internal static partial class BusinessTypeReports
 {
     // ---------- 1. Fuel stock ----------
 
-    public static async Task<IEnumerable<object[]>> GetFuelStockAsync(ReportContext ctx)
+    public static async Task<IEnumerable<object[]>> TankStockRowsAsync(ReportContext ctx)
     {
         var tanks = await ctx.Db.Tanks.AsNoTracking().Where(t => t.IsActive)
             .Select(t => new { t.Id, t.Name, t.WarehouseId, t.ProductId, Product = t.Product.Name, t.CapacityLiters })
@@ -28,28 +28,21 @@ internal static partial class BusinessTypeReports
         var book = ledger.GroupBy(e => (e.WarehouseId, e.ProductId)).ToDictionary(g => g.Key, g => g.Sum(e => e.QuantityChangeBaseUnit));
 
         // Tanks are grouped per warehouse and product, so one row sums every active tank holding
-        // that product in that warehouse.
-        return tanks.GroupBy(t => (t.WarehouseId, t.ProductId)).Select(ubl);
-
-        object[] ubl(IGrouping<(int WarehouseId, int ProductId), dynamic> group)
+        // that product in that warehouse: the tank names, capacity, book stock, how full the tanks
+        // are and the room left (ullage), and the latest dips (total litres, latest date).
+        return tanks.GroupBy(t => (t.WarehouseId, t.ProductId)).Select(group =>
         {
             var list = group.ToList();
-            var key = group.Key;
-            var measuredTotal = 0m; var dipDatesKnown = 0;
-            // Tanks with no dip reading add nothing to the measured total and are not counted in
-            // dipDatesKnown.
-            foreach (var t in list)
-                if (latestDip.TryGetValue((int)t.Id, out var d)) { measuredTotal += d.DipValueLiters; dipDatesKnown++; }
-
+            // Tanks with no dip reading add nothing to the measured total.
+            var dipped = list.Where(t => latestDip.ContainsKey(t.Id)).Select(t => latestDip[t.Id]).ToList();
+            var capacity = list.Sum(t => t.CapacityLiters);
             // A warehouse and product with no ledger entries counts as zero book stock.
-            var bookQty = book.TryGetValue((key.WarehouseId, key.ProductId), out var b) ? b : 0m;
-            var first = list[0];
-            // The last column is book minus measured, so positive means less fuel was measured
-            // than the ledger shows, e.g. 750 - 700 = 50.
-            return ReportContext.Row(first.WarehouseId, first.Product, list.Sum(t => (decimal)t.CapacityLiters),
-                measuredTotal, dipDatesKnown == list.Count ? (decimal?)((decimal?)null) : ((decimal?)null), bookQty,
-                bookQty - measuredTotal);
-        }
+            var bookQty = book.GetValueOrDefault(group.Key);
+            return ReportContext.Row(string.Join(", ", list.Select(t => t.Name)), list[0].Product, capacity, bookQty,
+                ReportContext.Pct(bookQty, capacity), capacity - bookQty,
+                dipped.Count == 0 ? null : dipped.Sum(d => d.DipValueLiters),
+                dipped.Count == 0 ? null : dipped.Max(d => d.DipDate));
+        });
     }
 
     // ---------- 2. Controlled substance dispensing ----------
@@ -73,6 +66,7 @@ internal static partial class BusinessTypeReports
     }
 
     // ---------- 3. Prescription register ----------
+#if OTHER_DATA_MODEL // PrescribedAt, QuantityFulfilled, a Status parameter; PrescriptionRegisterAsync (BusinessTypeReports.18) reads this model
 
     public static async Task<IEnumerable<object[]>> GetPrescriptionRegisterAsync(ReportContext ctx)
     {
@@ -88,4 +82,5 @@ internal static partial class BusinessTypeReports
         }).ToListAsync(ctx.Ct);
         return rows.OrderByDescending(r => r.PrescribedAt).Select(r => ReportContext.Row(r.PrescribedAt, r.PatientName, r.DoctorName, r.Lines, r.Status));
     }
+#endif
 }

@@ -40,14 +40,14 @@ internal static partial class BusinessTypeReports
     }
 
     // ---- restaurant ----
-    /// <summary>Accepted restaurant orders by waiter: order count, guests
+    /// <summary>Settled restaurant orders by waiter: order count, guests
     /// covered, revenue and average per guest and per order.</summary>
     public static async Task<IEnumerable<object[]>> ByWaiter(ReportContext ctx)
     {
         // All users are loaded once so that waiter names resolve without a lookup per group.
         var users = await ctx.Db.Users.AsNoTracking().Select(u => new { u.Id, u.FullName })
             .ToDictionaryAsync(u => u.Id, u => u.FullName, ctx.Ct);
-        var grouped = (await OrderFactsAsync(ctx, accepted: true)).GroupBy(o => o.WaiterUserId);
+        var grouped = (await OrderFactsAsync(ctx, settledOnly: true)).GroupBy(o => o.WaiterUserId);
         // Averages go through ReportContext.Div; a waiter with revenue 300 over 12 guests in 4
         // orders gets 25 per guest and 75 per order.
         return grouped.Select(g => ReportContext.Row(
@@ -60,19 +60,19 @@ internal static partial class BusinessTypeReports
             .OrderByDescending(r => (decimal)r[3]);
     }
 
-    /// <summary>Accepted restaurant orders with their note:
+    /// <summary>Cancelled restaurant orders with their note:
     /// order, opened, type, table, waiter, revenue, note. Whole matching set.</summary>
     public static async Task<IEnumerable<object[]>> OrderNotes(ReportContext ctx)
     {
         var users = await ctx.Db.Users.AsNoTracking().Select(u => new { u.Id, u.FullName })
             .ToDictionaryAsync(u => u.Id, u => u.FullName, ctx.Ct);
-        // Ids of accepted orders and their notes; the facts below are read with accepted: false,
+        // Ids of cancelled orders and their notes; the facts below are read with settledOnly: false,
         // so only ids found here reach the report, and notes[o.Id] cannot miss.
-        var notes = await Orders(ctx, accepted: false)
-            .Where(o => o.Status == RestaurantOrderStatus.Accepted)
+        var notes = await Orders(ctx, settledOnly: false)
+            .Where(o => o.Status == RestaurantOrderStatus.Cancelled)
             .Select(o => new { o.Id, o.Notes })
             .ToDictionaryAsync(o => o.Id, o => o.Notes, ctx.Ct);
-        return (await OrderFactsAsync(ctx, accepted: false))
+        return (await OrderFactsAsync(ctx, settledOnly: false))
             .Where(o => notes.ContainsKey(o.Id))
             .OrderBy(o => o.OpenedAt)
             .Select(o => ReportContext.Row(o.OrderNo, o.OpenedAt, o.Type.ToString(), o.Table,

@@ -27,6 +27,7 @@ internal static partial class BusinessTypeReports
         yield return R.Def("dst.bookedOrders", "Distribution", PermissionModule.Distribution)
             .For("Distribution").F(ReportFilterKind.Period, ReportFilterKind.Driver)
             .Cols(C.Time("DateTime"), C.Text("OrderBooker"), C.Text("Outlet"), C.Text("Route"), C.Int("Items"), C.Money("Value"), C.Code("Status"), C.Text("RejectionReason"))
+#if OTHER_DATA_MODEL // another data model (OrderBookings, ctx.Query, NameUsersAsync); Dist_Order_Booking reads this model
             .Rows(async ctx =>
             {
                 var rows = await ctx.Db.OrderBookings.AsNoTracking()
@@ -40,9 +41,13 @@ internal static partial class BusinessTypeReports
                 // ApprovedByUserId.
                 return rows.OrderByDescending(o => o.BookedAt).Select(o => ReportContext.Row(o.BookedAt, ctx.User(o.OrderBookerUserId), o.CustomerName, o.Route, o.Lines.Count, o.Total, o.Status.ToString(), o.RejectionReason));
             });
+#else
+            .Rows(Dist_Order_Booking);
+#endif
 
         yield return R.Def("dst.deliveries", "Distribution", PermissionModule.Distribution).For("Distribution")
             .F(ReportFilterKind.Period, ReportFilterKind.Driver).Cols(C.Text("InvoiceNo"), C.Text("Driver"), C.Text("Customer"), C.Time("AssignedAt"), C.Time("CompletedAt"), C.Code("Status"), C.Money("Due"), C.Money("Collected"), C.Text("Notes"))
+#if OTHER_DATA_MODEL // another data model (DeliveryOrders, ctx.Query, NameUsersAsync); DeliveryOrders reads this model
             .Rows(async ctx =>
             {
                 var rows = await ctx.Db.DeliveryOrders.AsNoTracking()
@@ -56,10 +61,14 @@ internal static partial class BusinessTypeReports
                 // the invoice is not loaded, the sale invoice id is shown as "#id".
                 return rows.OrderByDescending(d => d.CreatedAt).Select(d => ReportContext.Row(d.Invoice?.InvoiceNumber ?? $"#{d.SaleInvoiceId}", ctx.User(d.DriverUserId), d.CustomerName, d.AssignedAt, d.CompletedAt, d.Status, d.CodAmount, d.CollectedAmount, d.Notes));
             });
+#else
+            .Rows(DeliveryOrders);
+#endif
 
         yield return R.Def("dst.driverCollections", "Distribution", PermissionModule.Distribution)
             .For("Distribution").F(ReportFilterKind.Period)
             .Cols(C.Text("Driver"), C.Int("Deliveries"), C.Int("Delivered"), C.Int("Failed"), C.Money("Due"), C.Money("Collected"), C.Money("Uncollected"))
+#if OTHER_DATA_MODEL // another data model (DeliveryOrders, DeliveryOrderStatus, NameUsersAsync); DriverPerformance reads this model
             .Rows(async ctx =>
             {
                 // This report dates deliveries by AssignedAt, then CreatedAt, and ignores
@@ -75,10 +84,14 @@ internal static partial class BusinessTypeReports
                     Due = g.Sum(d => d.CodAmount), Col = g.Sum(d => d.CollectedAmount)
                 }).OrderByDescending(x => x.Col).Select(x => ReportContext.Row(x.D, x.N, x.Del, x.F, x.Due, x.Col, x.Due - x.Col));
             });
+#else
+            .Rows(DriverPerformance);
+#endif
 
         yield return R.Def("dst.channelSales", "Distribution", PermissionModule.Distribution)
             .For("Distribution").F(ReportFilterKind.Period)
             .Cols(C.Text("Channel"), C.Int("Outlets"), C.Int("Invoices"), C.Money("Net"), C.Pct("Share"))
+#if OTHER_DATA_MODEL // another data model (SaleInvoices, SaleInvoiceStatus, LookupAsync); the rows below read this model
             .Rows(async ctx =>
             {
                 // Invoices with no customer are left out, so the channel totals cover only
@@ -98,11 +111,25 @@ internal static partial class BusinessTypeReports
                 return facts.GroupBy(f => f.Channel!).Select(g => new { g.Key, Inv = g.Count(), Net = g.Sum(f => f.NetTotal) })
                     .OrderByDescending(x => x.Net).Select(x => ReportContext.Row(ch.GetValueOrDefault(x.Key, x.Key), outlets.FirstOrDefault(o => o.Key == x.Key)?.N ?? 0, x.Inv, x.Net, ReportContext.Pct(x.Net, total)));
             });
+#else
+            .Rows(async ctx =>
+            {
+                // Completed sales of the period by their customer's outlet channel ("-" for none);
+                // Outlets counts every customer in the channel, Share is of all the period's sales.
+                var facts = await ctx.Sales().Select(i => new { i.NetTotal, Channel = i.Customer!.OutletChannel }).ToListAsync(ctx.Ct);
+                var outlets = (await ctx.Db.Customers.AsNoTracking().Select(c => c.OutletChannel).ToListAsync(ctx.Ct))
+                    .GroupBy(c => string.IsNullOrWhiteSpace(c) ? "-" : c).ToDictionary(g => g.Key, g => g.Count());
+                var total = facts.Sum(f => f.NetTotal);
+                return facts.GroupBy(f => string.IsNullOrWhiteSpace(f.Channel) ? "-" : f.Channel).Select(g => new { g.Key, Inv = g.Count(), Net = g.Sum(f => f.NetTotal) })
+                    .OrderByDescending(x => x.Net).Select(x => ReportContext.Row(x.Key, outlets.GetValueOrDefault(x.Key), x.Inv, x.Net, ReportContext.Pct(x.Net, total)));
+            });
+#endif
 
         yield return R.Def("dst.outletsNotOrdering", "Distribution", PermissionModule.Distribution)
             .For("Distribution").F(ReportFilterKind.Days)
             .DefaultDays(14)
-            .Cols(C.Text("Route"), C.Text("Outlet"), C.Text("Phone"), C.Date("LastOrder"), C.Int("DaysSince", HasTotal: false))
+            .Cols(C.Text("Route"), C.Text("Outlet"), C.Text("Phone"), C.Date("LastOrder"), C.Int("DaysSince", total: false))
+#if OTHER_DATA_MODEL // another data model (OrderBookings by customer name and route, ctx.Query); the rows below read this model
             .Rows(async ctx =>
             {
                 // The cutoff is a UTC date. For example, with Days = 14 on the 20th the cutoff is
@@ -122,6 +149,21 @@ internal static partial class BusinessTypeReports
                 return stale.Select(o => new { o, when = last.Where(a => a.CustomerName == o.Name).MaxBy(a => a.Last) })
                     .OrderBy(x => x.o.Name).Select(x => ReportContext.Row(x.when?.Route, x.o.Name, x.o.Mobile, x.when?.Last, x.when == null ? (int?)null : (int)(DateTime.UtcNow.Date - x.when.Last.Date).TotalDays));
             });
+#else
+            .Rows(async ctx =>
+            {
+                // Customers with no booked order on or after the cutoff (UTC date less Days), with
+                // their route, the date of their last booking over all time and the days since it.
+                var cutoff = DateTime.UtcNow.Date.AddDays(-ctx.P.Days);
+                var last = (await ctx.Db.BookedOrders.AsNoTracking().Select(o => new { o.CustomerId, o.BookedAt }).ToListAsync(ctx.Ct))
+                    .GroupBy(o => o.CustomerId).ToDictionary(g => g.Key, g => g.Max(o => o.BookedAt));
+                var outlets = await ctx.Db.Customers.AsNoTracking()
+                    .Select(c => new { c.Id, c.Name, Mobile = c.Phone, Route = c.Route != null ? c.Route.Name : null }).ToListAsync(ctx.Ct);
+                return outlets.Select(o => new { o, when = last.TryGetValue(o.Id, out var l) ? l : (DateTime?)null })
+                    .Where(x => x.when == null || x.when < cutoff)
+                    .OrderBy(x => x.o.Name).Select(x => ReportContext.Row(x.o.Route, x.o.Name, x.o.Mobile, x.when, x.when == null ? (int?)null : (int)(DateTime.UtcNow.Date - x.when.Value.Date).TotalDays));
+            });
+#endif
     }
 
     // =====================================================================
@@ -131,7 +173,8 @@ internal static partial class BusinessTypeReports
     {
         yield return R.Def("fd.tankerUtilisation", "FuelDistribution", PermissionModule.FuelDistribution)
             .For("FuelDistribution").F(ReportFilterKind.Period)
-            .Cols(C.Text("Tanker"), C.Text("RegistrationNo"), C.Qty("Capacity", HasTotal: false), C.Int("Trips"), C.Qty("LitresLoaded"), C.Pct("AvgFillPct"), C.Int("ActiveDays"))
+            .Cols(C.Text("Tanker"), C.Text("RegistrationNo"), C.Qty("Capacity", total: false), C.Int("Trips"), C.Qty("LitresLoaded"), C.Pct("AvgFillPct"), C.Int("ActiveDays"))
+#if OTHER_DATA_MODEL // another data model (FuelTankers, LoadedLitres, ctx.Query, SaDate); the rows below read this model
             .Rows(async ctx =>
             {
                 var trips = await ctx.Db.FuelTrips.AsNoTracking().Where(t => t.LoadedAt >= ctx.Query.From && t.LoadedAt <= ctx.Query.To && t.Status != FuelTripStatus.Cancelled)
@@ -148,9 +191,25 @@ internal static partial class BusinessTypeReports
                 }).OrderByDescending(x => x.L)
                 .Select(x => ReportContext.Row(x.Name, x.RegistrationNo, x.Cap, x.N, x.L, x.Cap == 0 ? 0 : Math.Round(x.L / x.N / x.Cap * 100m, 1), x.Days));
             });
+#else
+            .Rows(async ctx =>
+            {
+                // The period's trips that are not cancelled, with the litres of their loads, per tanker.
+                var trips = await ctx.Db.FuelTrips.AsNoTracking().Where(t => t.LoadedAt >= ctx.From && t.LoadedAt < ctx.To && t.Status != FuelTripStatus.Cancelled)
+                    .Select(t => new { t.TankerId, t.LoadedAt, Litres = t.Loads.Select(l => l.QuantityLiters).ToList() }).ToListAsync(ctx.Ct);
+                var tankers = await ctx.Db.Tankers.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t, ctx.Ct);
+                return trips.GroupBy(t => t.TankerId).Select(g =>
+                {
+                    var t = tankers.GetValueOrDefault(g.Key);
+                    return new { t?.Name, t?.RegistrationNo, Cap = t?.CapacityLiters ?? 0m, N = g.Count(), L = g.Sum(x => x.Litres.Sum()), Days = g.Select(x => x.LoadedAt.Date).Distinct().Count() };
+                }).OrderByDescending(x => x.L)
+                .Select(x => ReportContext.Row(x.Name, x.RegistrationNo, x.Cap, x.N, x.L, x.Cap == 0 ? 0 : Math.Round(x.L / x.N / x.Cap * 100m, 1), x.Days));
+            });
+#endif
 
         yield return R.Def("fd.deliveryRegister", "FuelDistribution", PermissionModule.FuelDistribution).For("FuelDistribution")
-            .F(ReportFilterKind.Period, ReportFilterKind.Product, ReportFilterKind.Tanker).Cols(C.Text("DeliveryNo"), C.Time("DateTime"), C.Text("TripNo"), C.Text("Station"), C.Text("Product"), C.Qty("Litres"), C.Money("Rate", HasTotal: false), C.Money("Amount"), C.Code("Status"))
+            .F(ReportFilterKind.Period, ReportFilterKind.Product, ReportFilterKind.Tanker).Cols(C.Text("DeliveryNo"), C.Time("DateTime"), C.Text("TripNo"), C.Text("Station"), C.Text("Product"), C.Qty("Litres"), C.Money("Rate", total: false), C.Money("Amount"), C.Code("Status"))
+#if OTHER_DATA_MODEL // another data model (Trip, FuelProductId, ctx.Query, LookupAsync); FuelDeliveryAsync reads this model
             .Rows(async ctx =>
             {
                 // Cancelled deliveries are kept here, unlike the variance and station reports
@@ -166,10 +225,14 @@ internal static partial class BusinessTypeReports
                 // gives an empty cell.
                 return d.Select(x => ReportContext.Row(x.DeliveryNumber, x.DeliveredAt, x.Trip?.TripNumber, c.GetValueOrDefault(x.CustomerId.ToString()), p.GetValueOrDefault(x.FuelProductId.ToString()), x.DeliveredLitres, x.Fuel?.Rate, x.Total, x.Status.ToString()));
             });
+#else
+            .Rows(FuelDeliveryAsync);
+#endif
 
         yield return R.Def("fd.meterVariance", "FuelDistribution", PermissionModule.FuelDistribution)
             .For("FuelDistribution").F(ReportFilterKind.Period, ReportFilterKind.Product)
             .Cols(C.Text("DeliveryNo"), C.Date("Date"), C.Text("Station"), C.Text("Product"), C.Qty("Litres"), C.Qty("MeterLitres"), C.Qty("Variance"), C.Pct("VariancePct"))
+#if OTHER_DATA_MODEL // another data model (FuelProductId, DeliveredLitres, ctx.Query, LookupAsync); FuelDeliveryVarianceAsync reads this model
             .Rows(async ctx =>
             {
                 var d = await ctx.Db.FuelDeliveries.AsNoTracking().Where(x => x.Status != FuelDeliveryStatus.Cancelled && x.DeliveredAt >= ctx.Query.From && x.DeliveredAt <= ctx.Query.To)
@@ -180,10 +243,14 @@ internal static partial class BusinessTypeReports
                 // 15 L on 5,000 L gives 0.3. Zero delivered litres yields 0.
                 return d.Select(x => ReportContext.Row(x.DeliveryNumber, x.DeliveredAt, c.GetValueOrDefault(x.CustomerId.ToString()), p.GetValueOrDefault(x.FuelProductId.ToString()), x.DeliveredLitres, x.MeterLitres, x.Variance, x.DeliveredLitres == 0 ? 0 : Math.Round(x.Variance / x.DeliveredLitres * 100m, 3)));
             });
+#else
+            .Rows(FuelDeliveryVarianceAsync);
+#endif
 
         yield return R.Def("fd.stationProduct", "FuelDistribution", PermissionModule.FuelDistribution)
             .For("FuelDistribution").F(ReportFilterKind.Period)
-            .Cols(C.Text("Station"), C.Text("Product"), C.Int("Deliveries"), C.Qty("Litres"), C.Money("Amount"), C.Money("AvgRate", HasTotal: false))
+            .Cols(C.Text("Station"), C.Text("Product"), C.Int("Deliveries"), C.Qty("Litres"), C.Money("Amount"), C.Money("AvgRate", total: false))
+#if OTHER_DATA_MODEL // another data model (FuelProductId, DeliveredLitres, ctx.Query, LookupAsync); FuelByProductAsync reads this model
             .Rows(async ctx =>
             {
                 var d = await ctx.Db.FuelDeliveries.AsNoTracking().Where(x => x.Status != FuelDeliveryStatus.Cancelled && x.DeliveredAt >= ctx.Query.From && x.DeliveredAt <= ctx.Query.To).ToListAsync(ctx.Ct);
@@ -195,10 +262,14 @@ internal static partial class BusinessTypeReports
                     n = g.Count(), l = g.Sum(x => x.DeliveredLitres), a = g.Sum(x => x.Total)
                 }).OrderByDescending(x => x.l).Select(x => ReportContext.Row(x.s, x.pr, x.n, x.l, x.a, x.l == 0 ? 0 : Math.Round(x.a / x.l, 2)));
             });
+#else
+            .Rows(FuelByProductAsync);
+#endif
 
         yield return R.Def("fd.adjustments", "FuelDistribution", PermissionModule.FuelDistribution)
             .For("FuelDistribution").F(ReportFilterKind.Period)
             .Cols(C.Text("AdjustmentNo"), C.Time("DateTime"), C.Text("TripNo"), C.Text("Product"), C.Code("Kind"), C.Qty("Litres"), C.Code("Status"), C.Code("Tolerance"), C.Text("Reason"))
+#if OTHER_DATA_MODEL // another data model (FuelStockAdjustments, ctx.Query, LookupAsync); LoadingVariations reads this model
             .Rows(async ctx =>
             {
                 var a = await ctx.Db.FuelStockAdjustments.AsNoTracking().Include(x => x.Trip)
@@ -208,6 +279,9 @@ internal static partial class BusinessTypeReports
                 // WithinTolerance.
                 return a.Select(x => ReportContext.Row(x.AdjustmentNumber, x.RecordedAt, x.Trip?.TripNumber, p.GetValueOrDefault(x.FuelProductId.ToString()), x.Kind.ToString(), x.Litres, x.Status.ToString(), x.WithinTolerance ? "Within" : "Exceeds", x.Reason));
             });
+#else
+            .Rows(LoadingVariations);
+#endif
     }
 
     // =====================================================================
@@ -226,7 +300,8 @@ internal static partial class BusinessTypeReports
             .Cols(
                 C.Time("DateTime"), C.Code("TripNo"), C.Code("PurchaseInvoiceNo"), C.Code("DepotInvoiceNo"), C.Code("DepotOrderNo"),
                 C.Text("Depot"), C.Text("Tanker"), C.Text("Driver"), C.Text("Product"),
-                C.Qty("Litres"), C.Money("Rate", HasTotal: false), C.Money("Amount"), C.Code("Status"))
+                C.Qty("Litres"), C.Money("Rate", total: false), C.Money("Amount"), C.Code("Status"))
+#if OTHER_DATA_MODEL // another data model (FuelTankers, FuelProducts, LoadedLitres, TripSupplyBatchesAsync, ctx.Query); FuelLoadRegister reads this model
             .Rows(async ctx =>
             {
                 // Only trips that actually loaded fuel (more than 0 litres) and are not cancelled
@@ -260,6 +335,9 @@ internal static partial class BusinessTypeReports
                         product?.Name, t.LoadedLitres, b?.Rate ?? 0m, b?.Amount ?? 0m, t.Status.ToString());
                 });
             });
+#else
+            .Rows(FuelLoadRegister);
+#endif
 
         // OUTGOING — sales: every non-cancelled delivery with its invoice,
         // customer PO, trip/tanker/driver, received amount and balance.
@@ -269,8 +347,9 @@ internal static partial class BusinessTypeReports
             .Cols(
                 C.Time("DateTime"), C.Code("DeliveryNo"), C.Code("InvoiceNo"), C.Text("Station"), C.Code("CustomerPo"),
                 C.Code("TripNo"), C.Text("Tanker"), C.Text("Driver"), C.Text("Product"),
-                C.Qty("Litres"), C.Qty("MeterLitres"), C.Money("Rate", HasTotal: false), C.Money("Discount"),
+                C.Qty("Litres"), C.Qty("MeterLitres"), C.Money("Rate", total: false), C.Money("Discount"),
                 C.Money("Amount"), C.Code("PaymentMode"), C.Money("Received"), C.Money("Balance"))
+#if OTHER_DATA_MODEL // another data model (CustomerPaymentAllocations, VoucherPayments, FuelProducts, ctx.Query); DeliverySalesRegister reads this model
             .Rows(async ctx =>
             {
                 var deliveries = await ctx.Db.FuelDeliveries.AsNoTracking().Include(d => d.Trip)
@@ -324,6 +403,9 @@ internal static partial class BusinessTypeReports
                         product?.Name, d.DeliveredLitres, d.MeterLitres, d.Fuel?.Rate ?? 0m, d.DiscountFlat, amount, d.SaleInvoice?.PaymentMode.ToString() ?? mode, paid, balance);
                 });
             });
+#else
+            .Rows(DeliverySalesRegister);
+#endif
 
         // VARIANCE — per trip, volume and value-of-variance columns.
         yield return R.Def("fd.tripVariance", "FuelDistribution", PermissionModule.FuelDistribution)
@@ -335,6 +417,7 @@ internal static partial class BusinessTypeReports
                 C.Qty("Transferred"), C.Qty("Remaining"), C.Qty("InTanker"), C.Qty("Unreconciled"),
                 C.Money("PurchaseCost"), C.Money("SalesExTax"), C.Money("CostOfSales"),
                 C.Money("ShortageCost"), C.Money("GrossProfit"), C.Code("Status"))
+#if OTHER_DATA_MODEL // another data model (FuelTankers, trip litre totals, TripSupplyBatchesAsync, ctx.Query); FuelReportAsync reads this model
             .Rows(async ctx =>
             {
                 // A trip is included when at least one of its delivered deliveries falls in the
@@ -365,6 +448,9 @@ internal static partial class BusinessTypeReports
                         t.ShortageLitres * (b?.Rate ?? 0m), t.GrossProfit, t.Status.ToString());
                 });
             });
+#else
+            .Rows(FuelReportAsync);
+#endif
     }
 
     // =====================================================================
@@ -373,7 +459,8 @@ internal static partial class BusinessTypeReports
     private static IEnumerable<ReportDefinition> Production()
     {
         yield return R.Def("prd.orders", "Production", PermissionModule.Production).F(ReportFilterKind.Period)
-            .Cols(C.Text("OrderNo"), C.Date("Date"), C.Text("Product"), C.Qty("Qty"), C.Money("MaterialCost"), C.Money("UnitCost", HasTotal: false), C.Code("Status"))
+            .Cols(C.Text("OrderNo"), C.Date("Date"), C.Text("Product"), C.Qty("Qty"), C.Money("MaterialCost"), C.Money("UnitCost", total: false), C.Code("Status"))
+#if OTHER_DATA_MODEL // another data model (ProducedQuantity, UnitCost, ctx.Query); ManufacturingCostSummaryAsync reads this model
             .Rows(async ctx =>
             {
                 var orders = await ctx.Db.ProductionOrders.AsNoTracking().Where(o => o.Status != ProductionOrderStatus.Cancelled && o.CreatedAt >= ctx.Query.From && o.CreatedAt <= ctx.Query.To)
@@ -382,9 +469,13 @@ internal static partial class BusinessTypeReports
                 // When the product id is not found, the product column shows the raw id.
                 return orders.Select(o => ReportContext.Row(o.OrderNumber, o.CreatedAt, prod.GetValueOrDefault(o.ProductId) ?? o.ProductId.ToString(), o.ProducedQuantity, o.TotalMaterialCost, o.UnitCost, o.Status.ToString()));
             });
+#else
+            .Rows(ManufacturingCostSummaryAsync);
+#endif
 
         yield return R.Def("prd.consumption", "Production", PermissionModule.Production).F(ReportFilterKind.Period)
             .Cols(C.Text("Product"), C.Int("Orders"), C.Qty("Qty"), C.Money("Cost"))
+#if OTHER_DATA_MODEL // another data model (ProducedQuantity, ctx.Query); ComponentUsage reads this model
             .Rows(async ctx =>
             {
                 var orders = await ctx.Db.ProductionOrders.AsNoTracking().Where(o => o.Status != ProductionOrderStatus.Cancelled && o.CreatedAt >= ctx.Query.From && o.CreatedAt <= ctx.Query.To).ToListAsync(ctx.Ct);
@@ -394,6 +485,9 @@ internal static partial class BusinessTypeReports
                 return orders.GroupBy(o => o.ProductId).Select(g => { var name = prod.GetValueOrDefault(g.Key); return new { P = name ?? g.Key.ToString(), n = g.Count(), q = g.Sum(o => o.ProducedQuantity), c = g.Sum(o => o.TotalMaterialCost) }; })
                     .OrderByDescending(x => x.c).Select(x => ReportContext.Row(x.P, x.n, x.q, x.c));
             });
+#else
+            .Rows(ComponentUsage);
+#endif
     }
 
     private sealed record OrderFact(int Id, string OrderNo, DateTime OpenedAt, DateTime? SettledAt, RestaurantOrderType Type, int? TableId, string Table, string Section, int WaiterUserId, int Guests, decimal Value);

@@ -11,7 +11,7 @@ internal static partial class BusinessTypeReports
     /// Builds one summary per order, optionally limited to settled orders; an order with no lines
     /// gets a total of zero, since summing an empty list yields zero.
     /// </summary>
-    private static async Task<List<OrderFact>> OrderFacts(ReportContext ctx, bool settledOnly)
+    private static async Task<List<OrderFact>> OrderFactsAsync(ReportContext ctx, bool settledOnly = true)
     {
         // Only the fields the summary needs, plus each line's quantity and price, are fetched, so
         // the sales total is summed in memory after the query.

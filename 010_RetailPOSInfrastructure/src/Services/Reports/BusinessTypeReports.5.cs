@@ -33,6 +33,8 @@ internal static partial class BusinessTypeReports
             o.Status.ToString(), o.RejectionReason));
     }
 
+#if OTHER_DATA_MODEL // FuelAdjustments, FuelTrip.ProductGrade/DriverName/QuantityLiters, ProductionConsumptions; the fuel and
+                     // production catalogue entries read BusinessTypeReports.10-.13, .18 and .19
     // ----- 7 Fuel & Oil Supply -----
     internal static async Task<IEnumerable<object[]>> Fuel_Adjustment(ReportContext ctx)
     {
@@ -169,4 +171,5 @@ internal static partial class BusinessTypeReports
             g.Sum(l => l.QtyConsumed), g.Sum(l => l.LineCost)))
             .OrderByDescending(r => (decimal)r[3]);
     }
+#endif
 }

@@ -5,6 +5,7 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 
 internal static partial class BusinessTypeReports
 {
+#if OTHER_DATA_MODEL // TripStatus.Voided; another version of fd.tankerUtilisation (no fill % or active days)
     public static async Task<IEnumerable<object[]>> TankerMasterAsync(ReportContext ctx)
     {
         var tankers = await ctx.Db.Tankers.AsNoTracking()
@@ -29,6 +30,7 @@ internal static partial class BusinessTypeReports
                 mine.Count() == 0 ? null : mine.Max(x => x.LoadedAt));
         });
     }
+#endif
 
     public static async Task<IEnumerable<object[]>> FuelDeliveryAsync(ReportContext ctx)
     {

@@ -26,6 +26,7 @@ internal static partial class BusinessTypeReports
         return settledOnly ? q.Where(o => o.Status == RestaurantOrderStatus.Settled) : q;
     }
 
+#if OTHER_DATA_MODEL // Guests, WaiterNameAtOrder, RunningTotal, SaleDiscounts, SaleReturns; BusinessTypeReports.20 builds the facts on this model
     private static async Task<List<OrderFact>> OrderFactsAsync(ReportContext ctx, bool settledOnly = true)
     {
         // ValueNet subtracts the order's discounts from RunningTotal, and Returns sums linked sale
@@ -38,6 +39,7 @@ internal static partial class BusinessTypeReports
                 ctx.Db.SaleReturns.Where(rt => rt.RestaurantOrderId == o.Id).Sum(rt => (decimal?)rt.Grand) ?? 0m, o.Notes))
             .ToListAsync();
     }
+#endif
 
     /// <summary>
     /// This is one flattened row per restaurant order. Table is read through a null-forgiving
@@ -68,6 +70,7 @@ internal static partial class BusinessTypeReports
 
         yield return R.Def("rst.waiters", "Restaurant", PermissionModule.Restaurant).For("Restaurant").F(ReportFilterKind.Date)
             .Cols(C.Text("Waiter"), C.Int("Orders"), C.Int("Guests"), C.Money("Value"), C.Money("PerGuest", false), C.Money("AvgOrder", false))
+#if OTHER_DATA_MODEL // the waiter's name on the order (another version of OrderFact); ByWaiter reads this model
             .Rows(async ctx =>
             {
                 var o = await OrderFactsAsync(ctx);
@@ -75,6 +78,9 @@ internal static partial class BusinessTypeReports
                     .Select(g => ReportContext.Row(g.Key ?? "—", g.Count(), g.Sum(x => x.Guests), g.Sum(x => x.Value),
                         ReportContext.Div(g.Sum(x => x.Value), g.Sum(x => x.Guests)), ReportContext.Div(g.Sum(x => x.Value), g.Count())));
             });
+#else
+            .Rows(ByWaiter);
+#endif
 
         yield return R.Def("rst.tables", "Restaurant", PermissionModule.Restaurant).For("Restaurant").F(ReportFilterKind.Date)
             .Cols(C.Text("Table"), C.Text("Section"), C.Int("Orders"), C.Int("Guests"), C.Money("Value"), C.Int("AvgMinutes", false))
@@ -104,6 +110,7 @@ internal static partial class BusinessTypeReports
 
         yield return R.Def("rst.cancelled", "Restaurant", PermissionModule.Restaurant).For("Restaurant").F(ReportFilterKind.Date)
             .Cols(C.Text("OrderNo"), C.Time("OpenedAt"), C.Code("OrderType"), C.Text("Table"), C.Text("Waiter"), C.Money("Value"), C.Text("Notes"))
+#if OTHER_DATA_MODEL // the order notes on the fact and "cancel" in them (another version of OrderFact); OrderNotes reads this model
             .Rows(async ctx =>
             {
                 var o = await OrderFactsAsync(ctx, settledOnly: false);
@@ -113,6 +120,9 @@ internal static partial class BusinessTypeReports
                 return o.Where(x => x.SettledAt == null && x.Value > 0 && x.Notes != null && x.Notes.Contains("cancel", StringComparison.OrdinalIgnoreCase))
                     .Select(x => ReportContext.Row(x.OrderNo, x.OpenedAt, x.Type, x.Table, x.Waiter, x.Value, x.Notes));
             });
+#else
+            .Rows(OrderNotes);
+#endif
     }
 
     // ---------------------------------------------------------------------------------------------------------------
@@ -124,6 +134,7 @@ internal static partial class BusinessTypeReports
         yield return R.Def("pp.nozzleReadings", "PetrolPump", PermissionModule.PetrolPump).For("PetrolPump").F(ReportFilterKind.Date)
             .Cols(C.Time("OpenedAt"), C.Int("Shift", false), C.Text("Pump"), C.Text("Nozzle"), C.Text("Product"), C.Qty("OpeningReading", false), C.Qty("ClosingReading", false),
                 C.Qty("Litres"), C.Money("Rate", false), C.Money("Amount"))
+#if OTHER_DATA_MODEL // another data model (PetrolPumpReadings); MeterReadingsAsync reads this model
             .Rows(async ctx =>
             {
                 var (from, to) = (ctx.From, ctx.To);
@@ -132,9 +143,13 @@ internal static partial class BusinessTypeReports
                         r.Litres, r.Rate, r.Amount })
                     .OrderBy(r => r[0]).ThenBy(r => r[2]).ThenBy(r => r[3]).ToListAsync();
             });
+#else
+            .Rows(MeterReadingsAsync);
+#endif
 
         yield return R.Def("pp.litresByProduct", "PetrolPump", PermissionModule.PetrolPump).For("PetrolPump").F(ReportFilterKind.Date)
             .Cols(C.Date("Date"), C.Text("Product"), C.Qty("Litres"), C.Money("Amount"))
+#if OTHER_DATA_MODEL // another data model (PetrolPumpReadings); DailyMovementAsync reads this model
             .Rows(async ctx =>
             {
                 var (from, to) = (ctx.From, ctx.To);
@@ -143,9 +158,13 @@ internal static partial class BusinessTypeReports
                 return rows.GroupBy(r => new { r.Date, r.Name }).OrderBy(g => g.Key.Date).ThenBy(g => g.Key.Name)
                     .Select(g => ReportContext.Row(g.Key.Date, g.Key.Name, g.Sum(x => x.Litres), g.Sum(x => x.Amount)));
             });
+#else
+            .Rows(DailyMovementAsync);
+#endif
 
         yield return R.Def("pp.dips", "PetrolPump", PermissionModule.PetrolPump).For("PetrolPump").F(ReportFilterKind.Date)
             .Cols(C.Time("DateTime"), C.Text("Tank"), C.Text("Product"), C.Qty("DipMm", false), C.Qty("DipLitres", false), C.Qty("WaterMm", false), C.Text("Notes"))
+#if OTHER_DATA_MODEL // another data model (PetrolPumpDipReadings); TankDipRegister reads this model
             .Rows(async ctx =>
             {
                 var (from, to) = (ctx.From, ctx.To);
@@ -153,6 +172,9 @@ internal static partial class BusinessTypeReports
                     .Select(d => new object[] { d.RecordedAt, d.Tank!.Name, d.Tank.Product!.Name, d.DipMm, d.DipLitres, d.WaterMm, d.Notes })
                     .OrderBy(r => r[0]).ToListAsync();
             });
+#else
+            .Rows(TankDipRegister);
+#endif
 
         yield return R.Def("pp.tankReceipts", "PetrolPump", PermissionModule.PetrolPump).For("PetrolPump").F(ReportFilterKind.Date, ReportFilterKind.Supplier)
             .Cols(C.Date("Date"), C.Text("Tank"), C.Text("Supplier"), C.Qty("StatedLitres"), C.Qty("DipBefore", false), C.Qty("DipAfter", false),
@@ -192,6 +214,7 @@ internal static partial class BusinessTypeReports
         yield return R.Def("ph.controlled", "Pharmacy", PermissionModule.Pharmacy).For("Pharmacy").F(ReportFilterKind.Date, ReportFilterKind.ControlledSubstance)
             .Cols(C.Time("DateTime"), C.Text("Product"), C.Qty("Qty"), C.Text("InvoiceNo"), C.Text("Patient"), C.Text("PatientCnic"),
                 C.Text("Doctor"), C.Text("DoctorLicense"), C.Text("Pharmacist"))
+#if OTHER_DATA_MODEL // another data model (ProductMovements, ProductType.Drug, ControlledSubstanceProductId); GetControlledSubstanceDispensingAsync reads this model
             .Rows(async ctx =>
             {
                 var (from, to, nullableProductId) = (ctx.From, ctx.To, ctx.ControlledSubstanceProductId);
@@ -204,9 +227,13 @@ internal static partial class BusinessTypeReports
                         m.PrescriberName, m.PrescriberLicense, m.CreatedBy!.FullName })
                     .OrderBy(r => r[0]).ToListAsync();
             });
+#else
+            .Rows(GetControlledSubstanceDispensingAsync);
+#endif
 
         yield return R.Def("ph.prescriptions", "Pharmacy", PermissionModule.Pharmacy).For("Pharmacy").F(ReportFilterKind.Date)
             .Cols(C.Date("Date"), C.Text("Patient"), C.Text("Doctor"), C.Int("Items"), C.Qty("Prescribed"), C.Qty("Dispensed"), C.Code("Status"))
+#if OTHER_DATA_MODEL // another data model (Prescription.Date, Items); PrescriptionRegisterAsync reads this model
             .Rows(async ctx =>
             {
                 var (from, to) = (ctx.From, ctx.To);
@@ -215,6 +242,9 @@ internal static partial class BusinessTypeReports
                         p.Items.Sum(i => i.Qty), p.Items.Sum(i => i.DispensedQty), p.Status })
                     .OrderBy(r => r[0]).ToListAsync();
             });
+#else
+            .Rows(PrescriptionRegisterAsync);
+#endif
 
         yield return R.Def("ph.bySchedule", "Pharmacy", PermissionModule.Pharmacy).For("Pharmacy").F(ReportFilterKind.Date)
             .Cols(C.Code("Schedule"), C.Int("Products"), C.Qty("Qty"), C.Money("Sales"), C.Pct("Share"))
@@ -241,6 +271,7 @@ internal static partial class BusinessTypeReports
 
         yield return R.Def("ph.pharmacistShifts", "Pharmacy", PermissionModule.Pharmacy).For("Pharmacy").F(ReportFilterKind.Date)
             .Cols(C.Text("Pharmacist"), C.Text("License"), C.Time("StartedAt"), C.Time("EndedAt"), C.Qty("Hours"))
+#if OTHER_DATA_MODEL // another data model (CashierShifts, DrugLicenseNumber, LicensePrefix); PharmacistActivationsAsync reads this model
             .Rows(async ctx =>
             {
                 var (from, to) = (ctx.From, ctx.To);
@@ -258,5 +289,8 @@ internal static partial class BusinessTypeReports
                         EndedAt = Min(x.EndedAt ?? Now, to) }).Where(x => x.EndedAt >= x.StartedAt)
                     .Select(x => new object[] { x.Pharm, x.License, x.StartedAt, x.EndedAt, Math.Round((decimal)(x.EndedAt - x.StartedAt).TotalHours, 2) });
             });
+#else
+            .Rows(PharmacistActivationsAsync);
+#endif
     }
 }

@@ -75,7 +75,6 @@ internal static class CashReports
                   C.Money("Payments"), C.Money("NetMovement"), C.Money("Closing", total: false))
             .Rows(ctx => DailyBook(ctx, "1010", includeSubAccounts: true));
 
-#if SALES_CATALOGUE // reads SalesReports.PaymentPartsAsync, whose sales catalogue is another version (out of the build)
         // What customers paid us that day, across all of the invoice- and on-account receipts.
         yield return R.Def("cash.collectionsDaily", G, RetailPOS.Domain.Enums.PermissionModule.CustomerLedger)
             .F(ReportFilterKind.Date, ReportFilterKind.Branch, ReportFilterKind.User)
@@ -120,7 +119,6 @@ internal static class CashReports
                     });
                 return result;
             });
-#endif
 
         yield return R.Def("cash.expenses", G, RetailPOS.Domain.Enums.PermissionModule.Expenses)
             .F(ReportFilterKind.Date, ReportFilterKind.PaymentMode)

@@ -42,10 +42,8 @@ public class ReportLibraryService : IReportLibraryService
             .Concat(CashReports.All())
             .Concat(AccountReports.All())
             .Concat(TaxReports.All())
-#if OTHER_VERSION_CATALOGUES
             .Concat(StaffReports.All())
             .Concat(BusinessTypeReports.All())
-#endif
             .Concat(UnitReports.All())
             .Concat(ClinicReports.All())
             .Concat(CateringReports.All())

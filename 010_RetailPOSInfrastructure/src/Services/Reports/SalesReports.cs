@@ -35,6 +35,9 @@ internal static partial class SalesReports
     /// </summary>
     private sealed record ReturnLineFact(int ReturnId, int ProductId, string Product, decimal Qty, decimal Amount, string Reason);
 
+    /// <summary>A label and the money summed under it (the cash-out reasons).</summary>
+    private sealed record NamedTotalFact(string Name, decimal Amount);
+
     /// <summary>
     /// Each group row follows SummaryCols: label, invoice count, gross (SubTotal + Tax), discount,
     /// tax, net, then net per invoice. For example, 4 invoices with a total net of 1000 give an
@@ -152,6 +155,23 @@ internal static partial class SalesReports
                     .Select(x => Row(x.Name, x.Invoices, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales)));
             },
         };
+#else
+        // Profit by Supplier: Sales, cost and gross profit by the supplier each product was last bought from.
+        yield return Def("profit-by-supplier", G, Profit).F(Filters)
+            .Cols(Text("Supplier"), Int("Invoices"), Money("Sales", true), Pct("Share"), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
+            .Rows(async ctx =>
+            {
+                var lines = await ctx.SaleLineFactsAsync();
+                var suppliers = await ProductSuppliersAsync(ctx);
+                // As with customers, the share is taken against all lines, not only lines whose
+                // product has a supplier; the invoice count is of the distinct sales per supplier.
+                decimal total = lines.Sum(l => l.Revenue);
+                return lines.Where(l => suppliers.ContainsKey(l.ProductId))
+                    .GroupBy(l => suppliers[l.ProductId])
+                    .Select(g => new { g.Key.Name, Invoices = g.Select(l => l.InvoiceId).Distinct().Count(), Sales = g.Sum(l => l.Revenue), Cost = g.Sum(l => l.Cost) })
+                    .OrderByDescending(x => x.Sales)
+                    .Select(x => Row(x.Name, x.Invoices, x.Sales, Pct(x.Sales, total), x.Cost, x.Sales - x.Cost, Pct(x.Sales - x.Cost, x.Sales)));
+            });
 #endif
         // Profit by Product: Sales, cost and gross profit by product.
         yield return Def("profit-by-product", G, Profit).F(Filters)
@@ -202,19 +222,18 @@ internal static partial class SalesReports
                     l => new { l.CustomerId, l.Customer, l.Category },
                     g => [g.Key.Customer, g.Key.Category]);
             });
-#if OTHER_DATA_MODEL // sales and products carry no supplier on this model (Sale.SupplierId, Sale.Supplier)
         // Category Profit by Supplier: What each supplier's categories contributed in profit.
         yield return Def("category-profit-by-supplier", G, Profit).F(Filters)
             .Cols(Text("Supplier"), Text("Category"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
             .Rows(async ctx =>
             {
                 // The supplier id keeps same-named suppliers apart, as in the customer cross-tab.
+                var suppliers = await ProductSuppliersAsync(ctx);
                 return ProfitBy(
-                    ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null),
-                    l => new { l.Sale!.SupplierId, Supplier = l.Sale!.Supplier!.Name, Category = l.Product?.Category?.Name ?? "Uncategorized" },
+                    (await ctx.SaleLineFactsAsync()).Where(l => suppliers.ContainsKey(l.ProductId)),
+                    l => new { SupplierId = suppliers[l.ProductId].Id, Supplier = suppliers[l.ProductId].Name, l.Category },
                     g => [g.Key.Supplier, g.Key.Category]);
             });
-#endif
         // Brand Profit by Customer: What each customer's brands contributed in profit.
         yield return Def("brand-profit-by-customer", G, Profit).F(Filters)
             .Cols(Text("Customer"), Text("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
@@ -225,18 +244,17 @@ internal static partial class SalesReports
                     l => new { l.CustomerId, l.Customer, Brand = string.IsNullOrEmpty(l.Brand) ? "No brand" : l.Brand },
                     g => [g.Key.Customer, g.Key.Brand]);
             });
-#if OTHER_DATA_MODEL // sales and products carry no supplier on this model (Sale.SupplierId, Sale.Supplier)
         // Brand Profit by Supplier: What each supplier's brands contributed in profit.
         yield return Def("brand-profit-by-supplier", G, Profit).F(Filters)
             .Cols(Text("Supplier"), Text("Brand"), Money("Sales", true), Money("Cost"), Money("Profit", true), Pct("MarginPct"))
             .Rows(async ctx =>
             {
+                var suppliers = await ProductSuppliersAsync(ctx);
                 return ProfitBy(
-                    ctx.AllocatedLines.Where(l => l.Sale?.SupplierId != null),
-                    l => new { l.Sale!.SupplierId, Supplier = l.Sale!.Supplier!.Name, Brand = l.Product?.Brand?.Name ?? "No brand" },
+                    (await ctx.SaleLineFactsAsync()).Where(l => suppliers.ContainsKey(l.ProductId)),
+                    l => new { SupplierId = suppliers[l.ProductId].Id, Supplier = suppliers[l.ProductId].Name, Brand = string.IsNullOrEmpty(l.Brand) ? "No brand" : l.Brand },
                     g => [g.Key.Supplier, g.Key.Brand]);
             });
-#endif
 
         // Category — take-home by category: the shelf view, opposite the By-Customer / By-Supplier cross-tab.
         // Brand Profit by Category: What each category's brands contributed in profit.
@@ -286,18 +304,28 @@ internal static partial class SalesReports
                     });
             });
 
-#if OTHER_DATA_MODEL // no non-sale drawer movements on this model (NonSales, NonSaleMovement)
         // Cash Out: Money paid out of the drawer that was not a sale.
         yield return Def("cash-out", G, View).F(Filters)
             .Cols(Text("Reason"), Money("Amount", true))
             .Rows(async ctx =>
             {
-                // Only cash-out movements within the report date range are read. Other non-sale
-                // movements are excluded.
+                // The drawer's non-sale cash out on this model: the cash expenses (by expense type)
+                // and the cash payment vouchers (by account) within the report date range.
+#if OTHER_DATA_MODEL // no non-sale drawer movements on this model (NonSales, NonSaleMovement)
                 var cashOutReasons = await ctx.Database.NonSales
                     .Where(n => n.Movement == NonSaleMovement.CashOut && ctx.DateRange(n.Date))
                     .Select(n => new { n.Reason, n.Amount })
                     .ToListAsync();
+#else
+                var cashOutReasons = (await ctx.Db.Expenses.AsNoTracking()
+                        .Where(e => e.PaymentMode == PaymentMode.Cash && e.ExpenseDate >= ctx.From && e.ExpenseDate < ctx.To)
+                        .Select(e => new { Reason = e.ExpenseType, e.Amount }).ToListAsync(ctx.Ct))
+                    .Concat(await ctx.Db.AccountVouchers.AsNoTracking()
+                        .Where(v => v.Direction == RetailPOS.Domain.Entities.AccountVoucherDirection.Payment && v.PaymentMode == PaymentMode.Cash
+                                 && v.VoucherDate >= ctx.From && v.VoucherDate < ctx.To)
+                        .Select(v => new { Reason = v.Account!.Name, v.Amount }).ToListAsync(ctx.Ct))
+                    .ToList();
+#endif
 
                 // Reasons are grouped as stored, so text that differs in case or spacing forms
                 // separate rows. Rows are ordered largest amount first.
@@ -310,7 +338,6 @@ internal static partial class SalesReports
 
                 return cashOut;
             });
-#endif
     }
 
     /// <summary>
@@ -323,7 +350,7 @@ internal static partial class SalesReports
         CustomerId = p.CustomerId, SupplierId = p.SupplierId, ProductId = p.ProductId,
         CategoryId = p.CategoryId, BrandId = p.BrandId, WarehouseId = p.WarehouseId,
         UserId = p.UserId, EmployeeId = p.EmployeeId, PaymentMode = p.PaymentMode,
-        Days = p.Days, TopN = p.TopN,
+        Days = p.Days, TopN = p.TopN, Search = p.Search,
     };
 
     /// <summary>Sales, cost and profit grouped by a dimension — the Customer × X reports.</summary>
@@ -336,6 +363,20 @@ internal static partial class SalesReports
             decimal sales = g.Sum(l => l.Revenue), cost = g.Sum(l => l.Cost);
             return leading(g).Concat([sales, cost, sales - cost, Pct(sales - cost, sales)]).ToArray();
         });
+
+    /// <summary>
+    /// The supplier of each product on this model: the supplier of its latest purchase (not cancelled)
+    /// dated before the end of the period; a product never bought has none.
+    /// </summary>
+    private static async Task<Dictionary<int, (int Id, string Name)>> ProductSuppliersAsync(ReportContext ctx)
+    {
+        var buys = await ctx.Db.PurchaseInvoiceLines.AsNoTracking()
+            .Where(l => l.PurchaseInvoice!.Status != PurchaseInvoiceStatus.Cancelled && l.PurchaseInvoice.InvoiceDate < ctx.To)
+            .Select(l => new { l.ProductId, l.PurchaseInvoice!.InvoiceDate, l.PurchaseInvoiceId, l.PurchaseInvoice.SupplierId, l.PurchaseInvoice.Supplier!.Name })
+            .ToListAsync(ctx.Ct);
+        return buys.GroupBy(b => b.ProductId).ToDictionary(g => g.Key,
+            g => g.OrderBy(b => b.InvoiceDate).ThenBy(b => b.PurchaseInvoiceId).Select(b => (b.SupplierId, b.Name)).Last());
+    }
 
     /// <summary>
     /// Receipt money by payment part, with the sale time.
@@ -351,7 +392,7 @@ internal static partial class SalesReports
         return sales.Where(s => s.Mode != PaymentMode.Split).Select(s => (s.Mode.ToString(), s.Net, s.Date))
             .Concat(parts.Select(p => (p.Mode.ToString(), p.Amount, split[p.SalesInvoiceId].Date))).ToList();
     }
-#if OTHER_DATA_MODEL // SaleReturnItems, BuyingCost, ReportReasons; SalesReports.8 (LoadReturnLinesAsync) loads the return lines on this model
+#if OTHER_DATA_MODEL // SaleReturnItems, BuyingCost, ReportReasons; SalesReports.8 (ReturnLinesAsync) loads the return lines on this model
     /// <summary>
     /// Return lines cost what was SOLD, not sell price − discount: the invoice discount
     /// is spread across lines, so a discounted sale would book a loss that never happened.

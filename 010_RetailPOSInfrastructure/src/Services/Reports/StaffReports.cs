@@ -44,7 +44,7 @@ internal static partial class StaffReports
         });
         yield return R.Def("aud.priceChanges", G, PermissionModule.Audit).F(ReportFilterKind.FromTo, ReportFilterKind.Search).Cols(C.Time("DateTime"), C.Text("User"), C.Text("Product"), C.Money("OldPrice", false), C.Money("NewPrice", false), C.Money("OldCost", false), C.Money("NewCost", false)).Rows(async ctx =>
         {
-            var entries = await AuditQuery(ctx).Where(a => a.Module == AuditModule.Catalog && a.RecordType == nameof(Product) && a.Action == AuditAction.Update).Select(a => new { a.Timestamp, a.UserId, EntityId = a.RecordId, a.OldValuesJson, a.NewValuesJson }).ToListAsync().ConfigureAwait(false);
+            var entries = await AuditQuery(ctx).Where(a => a.RecordType == nameof(Product) && a.Action == AuditAction.Update).Select(a => new { a.Timestamp, a.UserId, EntityId = a.RecordId, a.OldValuesJson, a.NewValuesJson }).ToListAsync().ConfigureAwait(false);
             var users = await UserNames(ctx).ConfigureAwait(false);
             var products = await Query<Product>(ctx.Db).Select(p => new { p.Id, p.Name }).ToListAsync().ConfigureAwait(false);
             var pName = products.ToDictionary(p => p.Id, p => p.Name);
@@ -56,11 +56,11 @@ internal static partial class StaffReports
         });
         yield return R.Def("aud.voidsReturns", G, PermissionModule.Audit).F(ReportFilterKind.FromTo).Cols(C.Text("User"), C.Int("Sales", true), C.Money("SalesValue", true), C.Int("Voids", true), C.Money("VoidValue", true), C.Int("Returns", true), C.Money("ReturnValue", true), C.Pct("VoidRate")).Rows(async ctx =>
         {
-            var sales = await Query<SalesInvoice>(ctx.Db).Where(s => s.InvoiceDate >= ctx.From && s.InvoiceDate < ctx.To && s.SalesPersonUserId != null).Select(s => new { SalesPersonUserId = s.SalesPersonUserId!.Value, s.Status, s.VoidedByUserId, s.GrandTotal }).ToListAsync().ConfigureAwait(false);
-            // Returns are selected by status and filtered on VoidedAt, then credited to
-            // CreatedByUserId. A return is counted once per invoice, whether it is a full or
-            // partial return.
-            var returns = await Query<SalesInvoice>(ctx.Db).Where(s => (s.Status == SalesInvoiceStatus.Returned || s.Status == SalesInvoiceStatus.PartiallyReturned) && s.VoidedAt >= ctx.From && s.VoidedAt < ctx.To).Select(s => new { s.CreatedByUserId, s.ReturnedTotal }).ToListAsync().ConfigureAwait(false);
+            // The period's sales are its completed and voided (cancelled) invoices; held and draft carts are no sale.
+            var sales = await Query<SalesInvoice>(ctx.Db).Where(s => s.InvoiceDate >= ctx.From && s.InvoiceDate < ctx.To && (s.Status == SalesInvoiceStatus.Completed || s.Status == SalesInvoiceStatus.Cancelled)).Select(s => new { s.SalesPersonUserId, s.Status, s.VoidedByUserId, GrandTotal = s.NetTotal }).ToListAsync().ConfigureAwait(false);
+            // Returns are the sales returns dated in the period, credited to CreatedByUserId (the
+            // user who recorded them) at their refund amount, one per return document.
+            var returns = await Query<SalesReturn>(ctx.Db).Where(r => r.ReturnDate >= ctx.From && r.ReturnDate < ctx.To).Select(r => new { r.CreatedByUserId, ReturnedTotal = r.RefundAmount }).ToListAsync().ConfigureAwait(false);
             var users = await UserNames(ctx).ConfigureAwait(false);
             var soldBy = sales.ToLookup(s => s.SalesPersonUserId);
             // Voids are credited to the user who voided the invoice, not the salesperson, and the
@@ -89,17 +89,17 @@ internal static partial class StaffReports
         });
         // An active user whose lockout end is still in the future is reported as Locked. Inactive
         // takes precedence over lockout.
-        yield return R.Def("aud.users", G, PermissionModule.Users).Cols(C.Text("Username"), C.Text("FullName"), C.Text("Role"), C.Code("Status"), C.Time("LastLogin"), C.Int("FailedLogins", false)).Rows(async ctx => from u in await Query<ApplicationUser>(ctx.Db).Select(u => new { u.Username, u.FullName, Role = u.AssignedRole != null ? u.AssignedRole.Code : "—", u.IsActive, u.LastLoginAt, u.LockoutEndUtc, u.FailedLoginAttempts }).ToListAsync().ConfigureAwait(false) where ctx.P.Matches(u.Username) || ctx.P.Matches(u.FullName) || ctx.P.Matches(u.Role) orderby u.Username select ReportContext.Row(u.Username, u.FullName, u.Role, u.IsActive ? (u.LockoutEndUtc is { } end && end > DateTime.UtcNow ? "Locked" : "Active") : "Inactive", u.LastLoginAt, u.FailedLoginAttempts));
+        yield return R.Def("aud.users", G, PermissionModule.Users).Cols(C.Text("Username"), C.Text("FullName"), C.Text("Role"), C.Code("Status"), C.Time("LastLogin"), C.Int("FailedLogins", false)).Rows(async ctx => from u in await Query<User>(ctx.Db).Select(u => new { u.Username, u.FullName, Role = u.Role != null ? u.Role.Name : "—", u.IsActive, u.LastLoginAt, u.LockoutEndUtc, u.FailedLoginAttempts }).ToListAsync().ConfigureAwait(false) where ctx.P.Matches(u.Username) || ctx.P.Matches(u.FullName) || ctx.P.Matches(u.Role) orderby u.Username select ReportContext.Row(u.Username, u.FullName, u.Role, u.IsActive ? (u.LockoutEndUtc is { } end && end > DateTime.UtcNow ? "Locked" : "Active") : "Inactive", u.LastLoginAt, u.FailedLoginAttempts));
         yield return R.Def("aud.roleAccess", G, PermissionModule.Roles).Cols(C.Text("Role"), C.Text("Module"), C.Code("View"), C.Code("Add"), C.Code("Edit"), C.Code("Delete"), C.Code("Approve"), C.Code("Print"), C.Code("Export")).Rows(async ctx =>
         {
-            var perms = await Query<RolePermission>(ctx.Db).Select(p => new { Role = p.Role != null ? p.Role.Code : "", p.Module, p.CanView, p.CanCreate, p.CanEdit, p.CanDelete, p.CanApprove, p.CanPrint, p.CanExport }).ToListAsync().ConfigureAwait(false);
+            var perms = await Query<Permission>(ctx.Db).Select(p => new { Role = p.Role != null ? p.Role.Name : "", p.Module, p.CanView, CanCreate = p.CanAdd, p.CanEdit, p.CanDelete, p.CanApprove, p.CanPrint, p.CanExport }).ToListAsync().ConfigureAwait(false);
             return perms.OrderBy(p => p.Role).ThenBy(p => p.Module).Select(p => ReportContext.Row(p.Role, p.Module, YesNo(p.CanView), YesNo(p.CanCreate), YesNo(p.CanEdit), YesNo(p.CanDelete), YesNo(p.CanApprove), YesNo(p.CanPrint), YesNo(p.CanExport)));
         });
-        yield return R.Def("stf.employees", G, PermissionModule.Employees).Cols(C.Text("Code"), C.Text("Employee"), C.Text("Designation"), C.Text("Department"), C.Text("Phone"), C.Date("JoiningDate"), C.Money("BasicSalary", true), C.Code("Status")).Rows(async ctx => from e in await Query<Employee>(ctx.Db).Select(e => new { e.Code, e.Name, e.Designation, e.Department, e.Phone, e.JoiningDate, e.Salary, e.IsActive }).ToListAsync().ConfigureAwait(false) where ctx.P.Matches(e.Code) || ctx.P.Matches(e.Name) || ctx.P.Matches(e.Designation) || ctx.P.Matches(e.Department) || ctx.P.Matches(e.Phone) orderby e.Name select ReportContext.Row(e.Code, e.Name, e.Designation, e.Department, e.Phone, e.JoiningDate, e.Salary, e.IsActive ? "Active" : "Left"));
+        yield return R.Def("stf.employees", G, PermissionModule.Employees).Cols(C.Text("Code"), C.Text("Employee"), C.Text("Designation"), C.Text("Department"), C.Text("Phone"), C.Date("JoiningDate"), C.Money("BasicSalary", true), C.Code("Status")).Rows(async ctx => from e in await Query<Employee>(ctx.Db).Select(e => new { e.Code, Name = e.FullName, e.Designation, e.Department, e.Phone, JoiningDate = e.DateOfJoining, Salary = e.BasicSalary, e.IsActive }).ToListAsync().ConfigureAwait(false) where ctx.P.Matches(e.Code) || ctx.P.Matches(e.Name) || ctx.P.Matches(e.Designation) || ctx.P.Matches(e.Department) || ctx.P.Matches(e.Phone) orderby e.Name select ReportContext.Row(e.Code, e.Name, e.Designation, e.Department, e.Phone, e.JoiningDate, e.Salary, e.IsActive ? "Active" : "Left"));
         yield return R.Def("stf.attendance", G, PermissionModule.HR).F(ReportFilterKind.FromTo, ReportFilterKind.Employee).Cols(C.Text("Employee"), C.Int("Present", true), C.Int("HalfDay", true), C.Int("Absent", true), C.Int("Leave", true), C.Int("Holiday", true), C.Pct("AttendancePct")).Rows(async ctx =>
         {
             // A null EmployeeId filter means all employees are included.
-            var rows = await Query<EmployeeAttendance>(ctx.Db).Where(a => a.Date >= ctx.From && a.Date < ctx.To && (ctx.P.EmployeeId == null || a.EmployeeId == ctx.P.EmployeeId)).Select(a => new { a.EmployeeId, a.Employee!.Name, a.Status }).ToListAsync().ConfigureAwait(false);
+            var rows = await Query<EmployeeAttendance>(ctx.Db).Where(a => a.AttendanceDate >= ctx.From && a.AttendanceDate < ctx.To && (ctx.P.EmployeeId == null || a.EmployeeId == ctx.P.EmployeeId)).Select(a => new { a.EmployeeId, Name = a.Employee!.FullName, a.Status }).ToListAsync().ConfigureAwait(false);
             return rows.GroupBy(a => a.EmployeeId).Select(g =>
             {
                 int count(AttendanceStatus s) => g.Count(b => b.Status == s);
@@ -123,27 +123,27 @@ internal static partial class StaffReports
         {
             // The period cannot be expressed as a date column here, so all entries matching the
             // employee filter are loaded and filtered afterwards with InPeriod.
-            var entries = await Query<PayrollEntry>(ctx.Db).Where(p => ctx.P.EmployeeId == null || p.EmployeeId == ctx.P.EmployeeId).Select(p => new { p.Year, p.Month, p.Employee!.Name, p.BasicSalary, p.Allowances, p.Deductions, p.NetSalary, p.Status, p.PaidDate }).ToListAsync().ConfigureAwait(false);
+            var entries = await Query<SalaryPayment>(ctx.Db).Where(p => ctx.P.EmployeeId == null || p.EmployeeId == ctx.P.EmployeeId).Select(p => new { Year = p.PeriodYear, Month = p.PeriodMonth, Name = p.Employee!.FullName, p.BasicSalary, p.Allowances, p.Deductions, p.NetSalary, p.Status, p.PaidDate }).ToListAsync().ConfigureAwait(false);
             // Month is zero-padded so that "2024-03" sorts and reads correctly.
             return entries.Where(p => InPeriod(ctx, p.Year, p.Month)).OrderBy(p => p.Year).ThenBy(p => p.Month).ThenBy(p => p.Name).Select(p => ReportContext.Row(p.Year + "-" + p.Month.ToString("00"), p.Name, p.BasicSalary, p.Allowances, p.Deductions, p.NetSalary, p.Status == SalaryPaymentStatus.Paid ? "Paid" : "Unpaid", p.PaidDate));
         });
         yield return R.Def("stf.payrollMonthly", G, PermissionModule.PayrollView).F(ReportFilterKind.FromTo).Cols(C.Text("Month"), C.Int("Employees", false), C.Money("BasicSalary", true), C.Money("Allowances", true), C.Money("Deductions", true), C.Money("NetSalary", true), C.Money("Paid", true), C.Money("Unpaid", true)).Rows(async ctx =>
         {
-            var entries = await Query<PayrollEntry>(ctx.Db).Select(p => new { p.Year, p.Month, p.EmployeeId, p.BasicSalary, p.Allowances, p.Deductions, p.NetSalary, p.Status }).ToListAsync().ConfigureAwait(false);
+            var entries = await Query<SalaryPayment>(ctx.Db).Select(p => new { Year = p.PeriodYear, Month = p.PeriodMonth, p.EmployeeId, p.BasicSalary, p.Allowances, p.Deductions, p.NetSalary, p.Status }).ToListAsync().ConfigureAwait(false);
             // The employee count is distinct per month, so several entries for one employee in a
             // month count once. Anything not marked Paid counts as Unpaid.
             return (from p in entries where InPeriod(ctx, p.Year, p.Month) group p by p.Year + "-" + p.Month.ToString("00") into g orderby g.Key select ReportContext.Row(g.Key, g.Select(e => e.EmployeeId).Distinct().Count(), g.Sum(p => p.BasicSalary), g.Sum(p => p.Allowances), g.Sum(p => p.Deductions), g.Sum(p => p.NetSalary), g.Where(p => p.Status == SalaryPaymentStatus.Paid).Sum(p => p.NetSalary), g.Where(p => p.Status != SalaryPaymentStatus.Paid).Sum(p => p.NetSalary)));
         });
         yield return R.Def("stf.loans", G, PermissionModule.EmployeeLoans).F(ReportFilterKind.Employee).Cols(C.Text("Employee"), C.Date("LoanDate"), C.Money("LoanAmount", true), C.Money("Installment", false), C.Money("Repaid", true), C.Money("Remaining", true), C.Code("Status")).Rows(async ctx =>
         {
-            var loans = await Query<EmployeeLoan>(ctx.Db).Where(l => ctx.P.EmployeeId == null || l.EmployeeId == ctx.P.EmployeeId).Select(l => new { l.Employee!.Name, l.LoanDate, l.LoanAmount, l.MonthlyInstallment, l.RepaidAmount, l.Status }).ToListAsync().ConfigureAwait(false);
+            var loans = await Query<EmployeeLoan>(ctx.Db).Where(l => ctx.P.EmployeeId == null || l.EmployeeId == ctx.P.EmployeeId).Select(l => new { Name = l.Employee!.FullName, l.LoanDate, l.LoanAmount, l.MonthlyInstallment, RepaidAmount = l.LoanAmount - l.RemainingBalance, l.Status }).ToListAsync().ConfigureAwait(false);
             // Remaining is LoanAmount minus RepaidAmount with no floor, so an overpaid loan shows
             // a negative figure.
             return loans.OrderBy(l => l.Status).ThenBy(l => l.Name).Select(l => ReportContext.Row(l.Name, l.LoanDate, l.LoanAmount, l.MonthlyInstallment, l.RepaidAmount, l.LoanAmount - l.RepaidAmount, l.Status.ToString()));
         });
         yield return R.Def("stf.reviews", G, PermissionModule.EmployeeReviews).F(ReportFilterKind.FromTo, ReportFilterKind.Employee).Cols(C.Date("Date"), C.Text("Employee"), C.Int("Rating", false), C.Text("Reviewer"), C.Text("Comments")).Rows(async ctx =>
         {
-            var reviews = await Query<EmployeeReview>(ctx.Db).Where(r => r.ReviewDate >= ctx.From && r.ReviewDate < ctx.To && (ctx.P.EmployeeId == null || r.EmployeeId == ctx.P.EmployeeId)).Select(r => new { r.ReviewDate, r.Employee!.Name, r.Rating, r.Reviewer, r.Comments }).ToListAsync().ConfigureAwait(false);
+            var reviews = await Query<EmployeePerformanceReview>(ctx.Db).Where(r => r.ReviewDate >= ctx.From && r.ReviewDate < ctx.To && (ctx.P.EmployeeId == null || r.EmployeeId == ctx.P.EmployeeId)).Select(r => new { r.ReviewDate, Name = r.Employee!.FullName, r.Rating, Reviewer = r.ReviewerUserId, r.Comments }).ToListAsync().ConfigureAwait(false);
             var users = await UserNames(ctx).ConfigureAwait(false);
             // Reviewer is looked up as a user id, and unknown ids show "—".
             return reviews.OrderByDescending(r => r.ReviewDate).Select(r => ReportContext.Row(r.ReviewDate, r.Name, r.Rating, users.TryGetValue(r.Reviewer, out var n) ? n : "—", r.Comments));
@@ -151,6 +151,13 @@ internal static partial class StaffReports
     }
 
     private static string YesNo(bool b) => b ? "Yes" : "No";
+
+    /// <summary>An untracked query over one table of the context.</summary>
+    private static IQueryable<T> Query<T>(DbContext db) where T : class => db.Set<T>().AsNoTracking();
+
+    /// <summary>True when no search text is set, or when <paramref name="text"/> holds it (case-insensitive).</summary>
+    private static bool Matches(this ReportParametersDto p, string? text) =>
+        string.IsNullOrWhiteSpace(p.Search) || (text?.Contains(p.Search.Trim(), StringComparison.OrdinalIgnoreCase) ?? false);
 
     /// <summary>
     /// A payroll month counts when any part of it overlaps the From–To range, so a range from 15
@@ -176,7 +183,7 @@ internal static partial class StaffReports
     /// <summary>
     /// Username is what is shown here, not the user's full name.
     /// </summary>
-    private static async Task<Dictionary<int, string>> UserNames(ReportContext ctx) => (await Query<ApplicationUser>(ctx.Db).Select(u => new { u.Id, u.Username }).ToListAsync().ConfigureAwait(false)).ToDictionary(u => u.Id, u => u.Username);
+    private static async Task<Dictionary<int, string>> UserNames(ReportContext ctx) => (await Query<User>(ctx.Db).Select(u => new { u.Id, u.Username }).ToListAsync().ConfigureAwait(false)).ToDictionary(u => u.Id, u => u.Username);
 
     private static decimal? Num(string? json, string property)
     {
