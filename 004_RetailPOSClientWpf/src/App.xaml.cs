@@ -72,6 +72,9 @@ public partial class App : System.Windows.Application
             FrameworkElement.LoadedEvent,
             new RoutedEventHandler(static (sender, _) => SetDateWatermark((System.Windows.Controls.Primitives.DatePickerTextBox)sender)));
 
+        // Grids that generate their columns head them in plain words.
+        Views.Shared.PlainGridHeaders.Register();
+
         // Dialogs shown before the shell must not end the app when they close;
         // shutdown stays explicit until the main window is up.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
