@@ -103,6 +103,23 @@ internal sealed class FuelHost : IAsyncDisposable
         await Db.SaveChangesAsync();
     }
 
+    /// <summary>A tanker loaded at the depot with these lines and dispatched, and the station customer it delivers to.</summary>
+    public async Task<(FuelTripDetailDto Trip, Customer Station)> DispatchTripAsync(params FuelLoadLineInputDto[] lines)
+    {
+        var depotId = await AddSupplierAsync("Depot Oil");
+        var driver = new Employee { Code = "E-1", FullName = "Driver One", DateOfJoining = DateTime.Today, IsActive = true };
+        var station = new Customer { Code = "ST-1", Name = "Highway Station" };
+        Db.AddRange(driver, station);
+        await Db.SaveChangesAsync();
+        var distribution = Get<IFuelDistributionService>();
+        var tankerId = await distribution.CreateTankerAsync(new UpsertTankerDto("TK-1", "Tanker 1", "ABC-123", "Tanker",
+            20000m, lines.Length > 1, "Owned", driver.Id, null, null, true, []));
+        var trip = await distribution.LoadTankerAsync(new LoadTankerDto("load-1", tankerId, driver.Id, null, depotId,
+            "INV-1", null, DateTime.Now, null, null, lines));
+        await distribution.DispatchTripAsync(trip.Id);
+        return (trip, station);
+    }
+
     public Task<int> OpenShiftAsync() =>
         Get<IShiftService>().OpenShiftAsync(new OpenShiftRequest(TerminalId, UserId, 0m));
 

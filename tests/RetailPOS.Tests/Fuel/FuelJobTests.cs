@@ -66,18 +66,8 @@ public class FuelJobTests
     {
         await using var h = await FuelHost.StartAsync();
         var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
-        var depotId = await h.AddSupplierAsync("Depot Oil");
-        var driver = new Employee { Code = "E-1", FullName = "Driver One", DateOfJoining = DateTime.Today, IsActive = true };
-        var station = new Customer { Code = "ST-1", Name = "Highway Station" };
-        h.Db.AddRange(driver, station);
-        await h.Db.SaveChangesAsync();
+        var (trip, station) = await h.DispatchTripAsync(new FuelLoadLineInputDto(diesel.Id, null, 10000m, 90m));
         var distribution = h.Get<IFuelDistributionService>();
-        var tankerId = await distribution.CreateTankerAsync(new UpsertTankerDto("TK-1", "Tanker 1", "ABC-123", "Tanker",
-            20000m, false, "Owned", driver.Id, null, null, true, []));
-
-        var trip = await distribution.LoadTankerAsync(new LoadTankerDto("load-1", tankerId, driver.Id, null, depotId,
-            "INV-1", null, DateTime.Now, null, null, [new FuelLoadLineInputDto(diesel.Id, null, 10000m, 90m)]));
-        await distribution.DispatchTripAsync(trip.Id);
         // Fuel still on board keeps the trip open.
         await Assert.ThrowsAsync<InvalidOperationException>(() => distribution.CompleteTripAsync(trip.Id));
 

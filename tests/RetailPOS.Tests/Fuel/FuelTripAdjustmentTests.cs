@@ -14,18 +14,9 @@ public class FuelTripAdjustmentTests
         await using var h = await FuelHost.StartAsync();
         var petrol = await h.AddFuelAsync("Petrol", 110m, 100m);
         var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
-        var depotId = await h.AddSupplierAsync("Depot Oil");
-        var driver = new Employee { Code = "E-1", FullName = "Driver One", DateOfJoining = DateTime.Today, IsActive = true };
-        var station = new Customer { Code = "ST-1", Name = "Highway Station" };
-        h.Db.AddRange(driver, station);
-        await h.Db.SaveChangesAsync();
+        var (trip, station) = await h.DispatchTripAsync(
+            new FuelLoadLineInputDto(petrol.Id, null, 5000m, 100m), new FuelLoadLineInputDto(diesel.Id, null, 4000m, 90m));
         var distribution = h.Get<IFuelDistributionService>();
-        var tankerId = await distribution.CreateTankerAsync(new UpsertTankerDto("TK-1", "Tanker 1", "ABC-123", "Tanker",
-            20000m, true, "Owned", driver.Id, null, null, true, []));
-        var trip = await distribution.LoadTankerAsync(new LoadTankerDto("load-1", tankerId, driver.Id, null, depotId,
-            "INV-1", null, DateTime.Now, null, null,
-            [new FuelLoadLineInputDto(petrol.Id, null, 5000m, 100m), new FuelLoadLineInputDto(diesel.Id, null, 4000m, 90m)]));
-        await distribution.DispatchTripAsync(trip.Id);
         var shift = await h.OpenShiftAsync();
         foreach (var (product, liters) in new[] { (petrol, 3000m), (diesel, 3960m) })
         {
