@@ -116,17 +116,11 @@ public class TrialStore
         }
     }
 
+    /// <summary>Throws on a damaged envelope; the readers above count that copy as unreadable.</summary>
     private static TrialState? Decode(byte[] envelope)
     {
-        try
-        {
-            var json = Encoding.UTF8.GetString(
-                ProtectedData.Unprotect(envelope, null, DataProtectionScope.LocalMachine));
-            return JsonSerializer.Deserialize<TrialState>(json);
-        }
-        catch
-        {
-            return null;
-        }
+        var json = Encoding.UTF8.GetString(
+            ProtectedData.Unprotect(envelope, null, DataProtectionScope.LocalMachine));
+        return JsonSerializer.Deserialize<TrialState>(json);
     }
 }
