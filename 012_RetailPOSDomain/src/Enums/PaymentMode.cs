@@ -16,8 +16,9 @@ public enum PaymentMode
     SetOff = 8,
     /// <summary>Paid in part; the rest stays on the customer's account.</summary>
     Partial = 9,
+    /// <summary>Refused as a way to receive or pay a voucher; Card is the mode that is taken.</summary>
+    CreditCard = 10,
     // Other names the services use for the modes above.
-    CreditCard = Card,
     Visa = Card,
     BankTransfer = Bank,
     MobileWallet = Wallet,
