@@ -927,9 +927,13 @@ public partial class FormDesignerControl : UserControl
 
         // A rebuilt Border starts with the plain grey border and a hidden handle, so the selected
         // block is re-selected to restore its highlight. Because this calls SelectBlock, it also
-        // resets the property-edit snapshot flag and refreshes the properties panel.
+        // refreshes the properties panel, while the property-edit snapshot flag is kept as it was.
         if (_selectedBlockId == block.Id)
+        {
+            var hadSnapshot = _hasSnapshottedCurrentPropertyEdit;
             SelectBlock(block.Id);
+            _hasSnapshottedCurrentPropertyEdit = hadSnapshot;
+        }
     }
 
     private void SelectBlock(string? blockId)
@@ -943,8 +947,8 @@ public partial class FormDesignerControl : UserControl
         }
 
         _selectedBlockId = blockId;
-        // Any selection change, including the re-select after a rebuild, starts a new
-        // property-edit session, so the next edit pushes a fresh undo snapshot.
+        // Any selection change starts a new property-edit session, so the next edit pushes a
+        // fresh undo snapshot.
         _hasSnapshottedCurrentPropertyEdit = false;
 
         if (blockId != null && _blockVisuals.TryGetValue(blockId, out var visual))
@@ -1338,7 +1342,23 @@ public partial class FormDesignerControl : UserControl
         if (double.TryParse(HeightTextBox.Text, out var h))
             block.Height = System.Math.Max(8, h);
 
+        var widthText = WidthTextBox.Text;
+        var widthCaret = WidthTextBox.CaretIndex;
+        var heightText = HeightTextBox.Text;
+        var heightCaret = HeightTextBox.CaretIndex;
         RebuildBlockVisual(block);
+        _suppressPropertyEvents = true;
+        try
+        {
+            WidthTextBox.Text = widthText;
+            WidthTextBox.CaretIndex = widthCaret;
+            HeightTextBox.Text = heightText;
+            HeightTextBox.CaretIndex = heightCaret;
+        }
+        finally
+        {
+            _suppressPropertyEvents = false;
+        }
         DesignChanged?.Invoke(this, System.EventArgs.Empty);
     }
 }
