@@ -393,7 +393,7 @@ public sealed class ServerPreparer
                 // matching the options. Any mismatch leads to delete and re-add below.
                 if (exists.Success && exists.Output.Contains(name, StringComparison.OrdinalIgnoreCase) &&
                     exists.Output.Contains(port.ToString()) &&
-                    (!o.LocalSubnetOnly || exists.Output.Contains("LocalSubnet", StringComparison.OrdinalIgnoreCase)) &&
+                    o.LocalSubnetOnly == exists.Output.Contains("LocalSubnet", StringComparison.OrdinalIgnoreCase) &&
                     (!o.LocalSubnetOnly || ruleHasVpn == wantScoped))
                 {
                     add(new StepResult(id, title, StepStatus.Ok, "Rule already present."));

@@ -106,6 +106,33 @@ public class NetworkTests
         }
     }
 
+    [Fact]
+    public async Task ServerPrepareReplacesASubnetOnlyFirewallRuleWhenAnyAddressIsAsked()
+    {
+        var preparer = new ServerPreparer(new SubnetRuleSystem(new FakeSystem()), new NoSql());
+
+        var open = await preparer.RunAsync(new ServerPrepareOptions { DryRun = true, LocalSubnetOnly = false });
+        var kept = await preparer.RunAsync(new ServerPrepareOptions { DryRun = true, AllowVpn = false });
+
+        Assert.All(open.Steps.Where(s => s.Id.StartsWith("fw-")), s => Assert.Equal(StepStatus.WouldChange, s.Status));
+        Assert.All(kept.Steps.Where(s => s.Id.StartsWith("fw-")), s => Assert.Equal(StepStatus.Ok, s.Status));
+    }
+
+    /// <summary>Every firewall rule already stands, limited to the local subnet.</summary>
+    private sealed class SubnetRuleSystem(FakeSystem inner) : ISystemAdmin
+    {
+        public bool IsElevated() => true;
+        public object? ReadRegistry(string subKey, string name) => inner.ReadRegistry(subKey, name);
+        public string[] ReadRegistryValueNames(string subKey) => inner.ReadRegistryValueNames(subKey);
+        public void WriteRegistryString(string subKey, string name, string value) => inner.WriteRegistryString(subKey, name, value);
+        public void WriteRegistryDword(string subKey, string name, int value) => inner.WriteRegistryDword(subKey, name, value);
+
+        public Task<ProcessResult> RunAsync(string fileName, string arguments, CancellationToken ct = default)
+            => arguments.StartsWith("advfirewall firewall show rule name=")
+                ? Task.FromResult(new ProcessResult(0, $"Rule Name: {arguments.Split('"')[1]}\r\nRemoteIP: LocalSubnet\r\n"))
+                : inner.RunAsync(fileName, arguments, ct);
+    }
+
     private sealed class NoSql : ISqlAdminFactory
     {
         public Task<ISqlAdmin> ConnectAsync(string instanceName, SqlAdminCredentials credentials, CancellationToken ct = default)
