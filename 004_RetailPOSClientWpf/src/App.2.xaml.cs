@@ -93,11 +93,13 @@ public partial class App : System.Windows.Application
 
         DispatcherUnhandledException += (_, args) =>
         {
-            // Handled=true keeps the app running after a UI-thread exception. Only the dialog
-            // reports it.
+            // Handled=true keeps the app running after a UI-thread exception, unless startup
+            // stopped with no window open. Only the dialog reports it.
             CrashLog.Error("Dispatcher", args.Exception);
             ShowFatalErrorDialog(args.Exception);
             args.Handled = true;
+            if (ShutdownMode == ShutdownMode.OnExplicitShutdown && Windows.Count == 0)
+                Shutdown();
         };
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {

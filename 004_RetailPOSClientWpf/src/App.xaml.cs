@@ -113,12 +113,15 @@ public partial class App : System.Windows.Application
         // Declare the QuestPDF Community licence before any PDF is generated.
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
 
-        // Handled = true keeps the app running after the error dialog instead of ending it.
+        // Handled = true keeps the app running after the error dialog instead of ending it,
+        // unless startup stopped with no window open.
         DispatcherUnhandledException += (_, args) =>
         {
             CrashLog.Error("Dispatcher", args.Exception);
             ShowFatalErrorDialog(args.Exception);
             args.Handled = true;
+            if (ShutdownMode == ShutdownMode.OnExplicitShutdown && Windows.Count == 0)
+                Shutdown();
         };
         // This handler cannot stop termination when IsTerminating is true; it can only log and
         // show the error.
