@@ -111,9 +111,9 @@ public static class SearchableCombo
         if (combo.SelectedItem is not null)
             combo.SetValue(CommittedProperty, combo.SelectedItem);
 
-        box.TextChanged += (_, _) => OnTyped(combo, box);
+        box.TextChanged += (_, _) => { if (GetEnabled(combo)) OnTyped(combo, box); };
         box.SelectionChanged += (_, _) => GuardSelection(combo, box);
-        box.GotKeyboardFocus += (_, _) => box.SelectAll();
+        box.GotKeyboardFocus += (_, _) => { if (GetEnabled(combo)) box.SelectAll(); };
         box.PreviewMouseLeftButtonDown += (_, e) =>
         {
             // While a search is being typed the click only moves the caret; otherwise the
@@ -121,7 +121,7 @@ public static class SearchableCombo
             var chosenTextIsShowing = combo.SelectedItem is not null
                 && box.Text == TextOf(combo, combo.SelectedItem);
 
-            if (box.IsKeyboardFocusWithin && !chosenTextIsShowing)
+            if (!GetEnabled(combo) || (box.IsKeyboardFocusWithin && !chosenTextIsShowing))
                 return;
 
             box.Focus();
@@ -135,7 +135,7 @@ public static class SearchableCombo
             {
                 // The handler sits on the parent, so it also sees keys typed in sibling controls.
                 // This check limits it to keys typed inside this combo.
-                if (combo.IsKeyboardFocusWithin)
+                if (GetEnabled(combo) && combo.IsKeyboardFocusWithin)
                     OnKey(combo, e);
             }));
     }
