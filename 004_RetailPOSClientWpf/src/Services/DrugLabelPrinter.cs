@@ -42,8 +42,7 @@ public class DrugLabelPrinter : IDrugLabelPrinter
             using var queue = new LocalPrintServer().GetPrintQueue(printerName);
             var ticket = queue.DefaultPrintTicket;
             ticket.PageMediaSize = new PageMediaSize(widthDiu, heightDiu);
-            var writer = PrintQueue.CreateXpsDocumentWriter(queue);
-            foreach (var page in pages) writer.Write(page, ticket);
+            foreach (var page in pages) PrintQueue.CreateXpsDocumentWriter(queue).Write(page, ticket);
             return;
         }
 

@@ -34,9 +34,12 @@ public class LabLabelPrinter : ILabLabelPrinter
             using var queue = new LocalPrintServer().GetPrintQueue(printerName);
             var ticket = queue.DefaultPrintTicket;
             ticket.PageMediaSize = new PageMediaSize(widthDiu, heightDiu);
-            var writer = PrintQueue.CreateXpsDocumentWriter(queue);
             // A copies value of zero or less still prints one label.
-            for (var i = 0; i < Math.Max(1, copies); i++) writer.Write(visual, ticket);
+            for (var i = 0; i < Math.Max(1, copies); i++)
+            {
+                var writer = PrintQueue.CreateXpsDocumentWriter(queue);
+                writer.Write(visual, ticket);
+            }
         }
         else
         {
