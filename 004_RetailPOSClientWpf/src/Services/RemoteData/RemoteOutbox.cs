@@ -96,7 +96,13 @@ public sealed class RemoteOutbox
         // Only creating commands move the counter. A number is never handed out again, even if its
         // entry is later rejected or cancelled.
         if (tempId is { } t)
-            Exec(c, "INSERT INTO OutboxMeta (K, V) VALUES ('minTemp', $v) ON CONFLICT(K) DO UPDATE SET V = $v", ("$v", t.ToString()));
+        {
+            using var u = c.CreateCommand();
+            u.Transaction = tx;
+            u.CommandText = "INSERT INTO OutboxMeta (K, V) VALUES ('minTemp', $v) ON CONFLICT(K) DO UPDATE SET V = $v";
+            u.Parameters.AddWithValue("$v", t.ToString());
+            u.ExecuteNonQuery();
+        }
         tx.Commit();
         // Changed is static, so every screen hears about every instance's changes.
         Changed?.Invoke();
