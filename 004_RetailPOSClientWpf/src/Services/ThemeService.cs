@@ -169,12 +169,17 @@ public class ThemeService : IThemeService
         // can restore it.
         await _settingsApi.SetValueAsync("Appearance.ThemePreset", CurrentTheme.Name);
         await _settingsApi.SetValueAsync("Appearance.DarkMode", IsDarkMode.ToString());
-        // Custom accent keys are written but never cleared. Once saved, they keep overriding any
-        // preset chosen later on the next launch.
+        // Custom accent keys are written for custom themes and cleared otherwise, so a preset
+        // chosen later is restored on the next launch.
         if (CurrentTheme.Name == "Custom")
         {
             await _settingsApi.SetValueAsync("Appearance.CustomAccent", CurrentTheme.PrimaryAccentHex);
             await _settingsApi.SetValueAsync("Appearance.CustomAccentDark", CurrentTheme.PrimaryAccentDarkHex);
+        }
+        else
+        {
+            await _settingsApi.SetValueAsync("Appearance.CustomAccent", string.Empty);
+            await _settingsApi.SetValueAsync("Appearance.CustomAccentDark", string.Empty);
         }
     }
 }
