@@ -313,7 +313,7 @@ public class WindowsReceiptPrinter : IReceiptPrinter
             SubTotalDisplay = FormatMoney(receipt.SubTotal, currencySymbol),
             DiscountDisplay = FormatMoney(receipt.Discount, currencySymbol),
             TaxDisplay = FormatMoney(receipt.Tax, currencySymbol),
-            TaxableDisplay = FormatMoney(receipt.SubTotal, currencySymbol),
+            TaxableDisplay = FormatMoney(receipt.NetTotal - receipt.Tax, currencySymbol),
             NetTotalDisplay = FormatMoney(receipt.NetTotal, currencySymbol),
             AmountPaidDisplay = FormatMoney(receipt.AmountPaid, currencySymbol),
             ChangeDisplay = FormatMoney(receipt.Change, currencySymbol),
