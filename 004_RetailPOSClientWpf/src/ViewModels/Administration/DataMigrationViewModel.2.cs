@@ -538,7 +538,14 @@ public partial class DataMigrationViewModel : ObservableObject
 
         try
         {
-            foreach (var line in await _api.GetHistoricalInvoiceLinesAsync(HistoryIsSales, invoice.Id))
+            var lines = await _api.GetHistoricalInvoiceLinesAsync(HistoryIsSales, invoice.Id);
+
+            if (!ReferenceEquals(invoice, SelectedHistoryInvoice))
+            {
+                return;                           // another invoice was chosen while these lines were loading
+            }
+
+            foreach (var line in lines)
             {
                 HistoryLines.Add(line);
             }
