@@ -482,13 +482,17 @@ public partial class DataMigrationViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedHistoryInvoiceChanged(HistoricalInvoiceDto? value) => _ = LoadHistoryLinesAsync(value);
 
+    private int _historyLinesVersion;
+
     private async Task LoadHistoryLinesAsync(HistoricalInvoiceDto? invoice)
     {
+        var version = ++_historyLinesVersion;
         HistoryLines.Clear();
         if (invoice is null) return;
         try
         {
             var lines = await _api.GetHistoricalInvoiceLinesAsync(HistoryIsSales, invoice.Id);
+            if (version != _historyLinesVersion) return;
             foreach (var line in lines) HistoryLines.Add(line);
         }
         catch (Exception ex)
@@ -506,6 +510,7 @@ public partial class DataMigrationViewModel : ObservableObject
             // invoice's lines go too.
             HistoryInvoices.Clear();
             HistoryLedger.Clear();
+            _historyLinesVersion++;
             HistoryLines.Clear();
             if (ShowsHistoryLedger)
             {
