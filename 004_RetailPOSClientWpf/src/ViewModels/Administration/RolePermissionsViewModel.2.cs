@@ -186,6 +186,8 @@ public partial class RolePermissionsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            Groups.Clear();
+            OnPropertyChanged(nameof(MasterFullAccess));
             StatusMessage = "Could not load permissions for this role: " + ex.Message;
         }
         finally
