@@ -126,6 +126,9 @@ public partial class TaxComplianceModulesViewModel : ObservableObject
         catch (Exception ex)
         {
             StatusMessage = $"Could not update: {ex.Message}";
+            _suppressToggle = true;
+            row.IsEnabled = !row.IsEnabled;   // roll the UI back
+            _suppressToggle = false;
         }
     }
 
