@@ -206,6 +206,12 @@ public partial class UserManagementViewModel : ObservableObject
         // Deactivating an account gets its own modal confirmation — see _originalIsActive.
         if (EditId is not null && _originalIsActive && !IsActive)
         {
+            if (!_permissions.CanDelete(PermissionModule.Users))
+            {
+                StatusMessage = "You don't have permission to deactivate users.";
+                return;
+            }
+
             // Checked before the confirmation dialog so it never shows at all
             // for this case — see DeactivateAsync for the other half of this guard.
             if (_session.UserId is not null && _session.UserId == EditId.Value)
