@@ -93,7 +93,10 @@ public partial class CateringCalendarViewModel : ObservableObject
     {
         try
         {
-            var days = await _api.GetCalendarAsync(Month.Year, Month.Month);
+            var requested = Month;
+            var days = await _api.GetCalendarAsync(requested.Year, requested.Month);
+            if (requested != Month)
+                return;
 
             // Captured before Cells.Clear() because the old cell objects are discarded. The day is
             // found again by date among the new cells.
