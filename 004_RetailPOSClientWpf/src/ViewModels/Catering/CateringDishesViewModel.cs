@@ -53,6 +53,10 @@ public partial class CateringDishesViewModel : ObservableObject
     [ObservableProperty] private string? _statusMessage;
     [ObservableProperty] private bool _isBusy;
 
+    // Set while a reload after a search or filter change reselects the dish being edited, so the
+    // editor keeps its values.
+    private bool _reselecting;
+
     /// <summary>
     /// A new dish needs add rights and an existing one needs edit rights. OnEditingIdChanged
     /// re-raises this.
@@ -85,7 +89,9 @@ public partial class CateringDishesViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task LoadAsync()
+    private Task LoadAsync() => ReloadAsync(keepEditor: false);
+
+    private async Task ReloadAsync(bool keepEditor)
     {
         try
         {
@@ -108,10 +114,16 @@ public partial class CateringDishesViewModel : ObservableObject
                 foreach (var p in await _api.GetIngredientProductsAsync())
                     Products.Add(p);
 
-            // Selecting again refills the editor from the freshly loaded copy. If search or the
-            // inactive filter hides the dish, the result is null, which OnSelectedDishChanged
+            // After a search or filter change, selecting again keeps the editor's current values;
+            // after a save or Refresh it refills the editor from the freshly loaded copy. If search
+            // or the inactive filter hides the dish, the result is null, which OnSelectedDishChanged
             // ignores, so the editor keeps its values.
-            if (keep != 0) SelectedDish = Dishes.FirstOrDefault(d => d.Id == keep);
+            if (keep != 0)
+            {
+                _reselecting = keepEditor;
+                try { SelectedDish = Dishes.FirstOrDefault(d => d.Id == keep); }
+                finally { _reselecting = false; }
+            }
         }
         catch (Exception ex)
         {
@@ -119,12 +131,12 @@ public partial class CateringDishesViewModel : ObservableObject
         }
     }
 
-    partial void OnSearchChanged(string value) => _ = LoadAsync();
-    partial void OnShowInactiveChanged(bool value) => _ = LoadAsync();
+    partial void OnSearchChanged(string value) => _ = ReloadAsync(keepEditor: true);
+    partial void OnShowInactiveChanged(bool value) => _ = ReloadAsync(keepEditor: true);
 
     partial void OnSelectedDishChanged(CateringDishDto? value)
     {
-        if (value == null) return;
+        if (value == null || _reselecting) return;
         EditingId = value.Id;
         Code = value.Code;
         Name = value.Name;

@@ -90,7 +90,7 @@ public partial class CateringPackagesViewModel : ObservableObject
         OnPropertyChanged(nameof(Margin));
     }
 
-    partial void OnShowInactiveChanged(bool value) => LoadAsync();
+    partial void OnShowInactiveChanged(bool value) => ReloadAsync(keepEditor: true);
 
     /// <summary>
     /// CanSave depends on EditingId, so it has to be raised again here.
@@ -115,7 +115,9 @@ public partial class CateringPackagesViewModel : ObservableObject
     private CateringSettingsDto? _settings;
 
     [RelayCommand]
-    private async Task LoadAsync()
+    private Task LoadAsync() => ReloadAsync(keepEditor: false);
+
+    private async Task ReloadAsync(bool keepEditor)
     {
         try
         {
@@ -140,7 +142,8 @@ public partial class CateringPackagesViewModel : ObservableObject
             var packages = await _api.GetPackagesAsync(ShowInactive);
             foreach (var package in packages) Packages.Add(package);
 
-            if (keep != 0)
+            // A show-inactive reload leaves the form as it is, unsaved edits included.
+            if (keep != 0 && !keepEditor)
                 SelectedPackage = Packages.FirstOrDefault(p => p.Id == keep);
         }
         catch (Exception ex)
