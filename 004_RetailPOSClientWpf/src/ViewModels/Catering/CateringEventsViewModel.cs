@@ -72,6 +72,7 @@ public partial class CateringEventsViewModel : ObservableObject
     [ObservableProperty] private string? _statusMessage;
     [ObservableProperty] private bool _isBusy;
     private int? _openEventId;
+    private int _loadVersion;
 
     public int? OpenEventId
     {
@@ -126,9 +127,11 @@ public partial class CateringEventsViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         try
         {
             var rows = await _api.GetEventsAsync(FromDate, ToDate, StatusFilter, Search);
+            if (version != _loadVersion) return;
             // Taken before the list is cleared so a booking requested through OpenEventId, or the
             // one already open, is reopened against the fresh rows.
             var openId = OpenEventId ?? Current?.Id;
