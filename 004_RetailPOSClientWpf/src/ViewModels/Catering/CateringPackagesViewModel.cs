@@ -127,12 +127,13 @@ public partial class CateringPackagesViewModel : ObservableObject
             // Captured before the lists are rebuilt so the package being edited, including one
             // just saved, can be selected again afterwards.
             var keep = EditingId;
+            var picked = Dishes.Where(d => d.IsPicked).Select(d => d.Dish.Id).ToHashSet();
             Dishes.Clear();
             var dishes = await _api.GetDishesAsync(includeInactive: false);
             foreach (var dish in dishes)
             {
-                // Every dish starts unpicked; the picks come back only when a package is selected.
-                var pick = new CateringDishPick(dish, false);
+                // Each dish keeps the pick it had before the reload; selecting a package sets them again.
+                var pick = new CateringDishPick(dish, picked.Contains(dish.Id));
                 // Ticking or unticking a dish refreshes CostPerHead and Margin.
                 pick.PropertyChanged += (_, _) => Recalc();
                 Dishes.Add(pick);
