@@ -358,6 +358,7 @@ public partial class CateringResourcesViewModel : ObservableObject
             StatusMessage = "Choose the vehicle.";
             return Task.CompletedTask;
         }
+        if (Current == null) return Task.CompletedTask;
         DateTime? depart = null;
         // An empty time means no departure time.
         if (!string.IsNullOrWhiteSpace(VehicleDepart))
