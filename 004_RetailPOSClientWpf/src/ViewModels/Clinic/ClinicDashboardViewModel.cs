@@ -19,6 +19,7 @@ public partial class ClinicDashboardViewModel : ObservableObject
 {
     private readonly IClinicApiClient _api;
     private readonly PermissionContext _permissions;
+    private int _loadVersion;
 
     [ObservableProperty] private DateTime fromDate;
     [ObservableProperty] private DateTime toDate;
@@ -36,7 +37,7 @@ public partial class ClinicDashboardViewModel : ObservableObject
     {
         _api = api;
         _permissions = permissions;
-        FromDate = ToDate = DateTime.Today;
+        fromDate = toDate = DateTime.Today;
         // Without permission, no load starts and the status explains why.
         if (CanView) _ = LoadAsync();
         else StatusMessage = "You don't have permission to open the clinic reports.";
@@ -76,10 +77,12 @@ public partial class ClinicDashboardViewModel : ObservableObject
     {
         // The command can still be invoked without permission, so the guard is repeated here.
         if (!CanView) return;
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
             var d = await _api.GetDashboardAsync(FromDate, ToDate);
+            if (version != _loadVersion) return;
             Data = d;
 
             // Lists are replaced only after a successful fetch. A failed load leaves the previous
@@ -95,11 +98,11 @@ public partial class ClinicDashboardViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            StatusMessage = "Could not load: " + ex.Message;
+            if (version == _loadVersion) StatusMessage = "Could not load: " + ex.Message;
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 }
