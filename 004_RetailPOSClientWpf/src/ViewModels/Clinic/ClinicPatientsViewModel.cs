@@ -18,6 +18,9 @@ public partial class ClinicPatientsViewModel : ObservableObject
     private readonly IClinicApiClient _api;
     private readonly Services.PermissionContext _permissions;
 
+    // The stored family head's id when its MRN could not be loaded into the form.
+    private int? _unloadedFamilyHeadId;
+
     // The live search box; the patient list refreshes as the typed text changes.
     [ObservableProperty] private string searchText = string.Empty;
 
@@ -118,12 +121,14 @@ public partial class ClinicPatientsViewModel : ObservableObject
         Panel = null;
         PanelMemberNo = null;
         FamilyHeadMrn = null;
+        _unloadedFamilyHeadId = null;
         IsActive = true;
         StatusMessage = null;
     }
 
     /// <summary>
-    /// Saves the new or edited patient. A blank <see cref="FamilyHeadMrn"/> sends a null family head.
+    /// Saves the new or edited patient. A blank <see cref="FamilyHeadMrn"/> sends a null family head,
+    /// or keeps the stored head when its MRN could not be loaded into the form.
     /// A non-blank one resolves to a patient via a search on the MRN and an exact match among the
     /// results; a typed MRN that matches nobody fails the save visibly rather than silently dropping
     /// the link, so the registrar can correct it.
@@ -139,7 +144,7 @@ public partial class ClinicPatientsViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            int? familyHeadId = null;
+            int? familyHeadId = _unloadedFamilyHeadId;
             if (!string.IsNullOrWhiteSpace(FamilyHeadMrn))
             {
                 var wanted = FamilyHeadMrn.Trim();
@@ -207,23 +212,29 @@ public partial class ClinicPatientsViewModel : ObservableObject
         // Cleared first so the previous patient's head MRN never lingers. It stays blank when
         // there is no head or the lookup fails.
         FamilyHeadMrn = null;
+        _unloadedFamilyHeadId = null;
         if (value.FamilyHeadPatientId is { } headId) _ = LoadFamilyHeadAsync(headId);
     }
 
     /// <summary>
     /// Resolves a patient's family-head MRN for the edit form. Best-effort — a failure leaves the
-    /// field blank rather than surfacing an error for a background lookup.
+    /// field blank, notes it in the status message and keeps the stored head for the save.
     /// </summary>
     private async Task LoadFamilyHeadAsync(int id)
     {
+        var forPatient = EditingId;
         try
         {
             var head = await _api.GetPatientAsync(id);
+            if (EditingId != forPatient) return;
             FamilyHeadMrn = head?.Mrn;
         }
         catch
         {
             // leave blank
+            if (EditingId != forPatient) return;
+            _unloadedFamilyHeadId = id;
+            StatusMessage = "Could not load the family head; the stored link is kept unless you enter one.";
         }
     }
 
