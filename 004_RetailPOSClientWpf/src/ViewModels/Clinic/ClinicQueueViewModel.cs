@@ -133,6 +133,7 @@ public partial class ClinicQueueViewModel : ObservableObject
         try
         {
             var p = await _clinic.GetPatientAsync(token.PatientId);
+            if (SelectedToken?.Id != token.Id) return;
             VitalsPatient = p;
             await LoadVitalsHistoryAsync(token.PatientId);
         }
@@ -149,6 +150,7 @@ public partial class ClinicQueueViewModel : ObservableObject
     {
         // Only the 10 most recent readings are requested for the history list.
         var list = await _api.GetVitalsAsync(patientId, 10);
+        if (VitalsPatient?.Id != patientId) return;
         VitalsHistory.Clear();
         foreach (var v in list) VitalsHistory.Add(v);
     }
@@ -227,9 +229,9 @@ public partial class ClinicQueueViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(s)) return null;
         // The operator's culture is tried first and the invariant culture only as a fallback. A
         // blank field gives null, so that reading is sent as not recorded.
-        if (decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number,
+        if (decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.CurrentCulture, out var d)
-            || decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number,
+            || decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture, out d))
             return d;
         // This aborts the whole save before anything is sent. SaveVitalsAsync's catch shows which
