@@ -194,7 +194,10 @@ public partial class ClinicVisitViewModel : ObservableObject
     {
         foreach (ClinicVisitLineRowViewModel line in Lines)
         {
-            line.UnitPrice = PriceFor(line.Service);
+            // A consultation line keeps the chosen doctor's fee unless a credit panel rate applies.
+            bool doctorFee = line.Service.Category == "Consultation" && Doctor != null
+                && !(IsCredit && line.Service.PanelPrices.Any(p => p.PanelCustomerId == Panel?.Id));
+            line.UnitPrice = doctorFee ? Doctor!.ConsultationFee : PriceFor(line.Service);
         }
     }
 
