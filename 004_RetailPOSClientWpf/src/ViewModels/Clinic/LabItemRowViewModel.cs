@@ -64,7 +64,8 @@ public partial class LabItemRowViewModel : ObservableObject
         {
             // Current culture is tried first and invariant only when that fails, so "1.5" is still
             // accepted where the decimal separator is a comma.
-            if (decimal.TryParse(ResultValueText.Trim(), System.Globalization.NumberStyles.Number,
+            if (decimal.TryParse(ResultValueText.Trim(),
+                    System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.CurrentCulture, out var n) ||
                 decimal.TryParse(ResultValueText.Trim(), System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture, out n))

@@ -16,7 +16,7 @@ public partial class LabRangeRowViewModel : ObservableObject
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
         // Invariant culture is tried only when current-culture parsing fails.
-        if (decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var v)
+        if (decimal.TryParse(s.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var v)
             || decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out v))
             return v;
         // ToDto lets this propagate, so its caller must handle it. The message names the field.
