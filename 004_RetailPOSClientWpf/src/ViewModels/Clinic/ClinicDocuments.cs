@@ -20,11 +20,12 @@ public static class ClinicDocuments
         _ => "en",
     };
 
-    /// <summary>Translation map for a set of keys, falling back to the key itself.</summary>
+    /// <summary>Translation map for a set of keys; a key with no translation maps to blank, so the
+    /// server prints its own English word.</summary>
     public static Dictionary<string, string> Words(LocalizationService? loc, string prefix,
         IEnumerable<string> keys) =>
         keys.ToDictionary(k => k,
-            k => loc?["UI." + prefix + k] ?? k);
+            k => loc?["UI." + prefix + k] is { } w && w != "UI." + prefix + k ? w : string.Empty);
 
     /// <summary>Issuing shop details from the print service; empty details when they
     /// cannot be fetched.</summary>

@@ -294,9 +294,10 @@ public partial class LabOrdersViewModel : ObservableObject
     }
 
     /// <summary>Every wording the printouts need, keyed by the words in ReportWordKeys, so the
-    /// server does no translating of its own. A word with no translation is sent as the key itself.</summary>
+    /// server does no translating of its own. A word with no translation is sent blank, so the server
+    /// prints its own English word.</summary>
     private Dictionary<string, string> ReportWords()
-        => ReportWordKeys.ToDictionary(k => k, k => _loc?["UI.LabRpt" + k] ?? k);
+        => ReportWordKeys.ToDictionary(k => k, k => L("UI.LabRpt" + k, string.Empty));
 
     /// <summary>The language codes the server renders a report in.</summary>
     private string Language => _loc?.CurrentLanguage switch
