@@ -187,6 +187,8 @@ public partial class LabTestsViewModel : ObservableObject
         DecimalPlaces = value.DecimalPlaces;
         TurnaroundHours = value.TurnaroundHours;
         Price = value.Price;
+        // The test list carries no tax rate, so none is shown; a save without one keeps the stored rate.
+        TaxRate = null;
         // Becomes null if the stored product is not among the loaded consumables.
         Consumable = Products.FirstOrDefault(p => p.Id == value.ConsumableProductId);
         ConsumableQty = value.ConsumableQty;
