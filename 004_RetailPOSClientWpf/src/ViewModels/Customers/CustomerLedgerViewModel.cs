@@ -101,8 +101,8 @@ public partial class CustomerLedgerViewModel : ObservableObject
         try
         {
             CustomerLedgerDto? ledger = await _customerApi.GetLedgerAsync(SelectedCustomer.Id);
-            // A null ledger leaves the previous customer's entries and balances on screen.
-            if (ledger is null) return;
+            // A null ledger clears the previous customer's entries and balances from the screen.
+            if (ledger is null) { Entries.Clear(); OpeningBalance = 0; CurrentBalance = 0; return; }
             OpeningBalance = ledger.OpeningBalance;
             CurrentBalance = ledger.CurrentBalance;
             Entries.Clear();
