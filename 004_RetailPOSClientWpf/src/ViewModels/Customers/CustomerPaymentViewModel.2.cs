@@ -290,6 +290,11 @@ public partial class CustomerPaymentViewModel : ObservableObject
             if (error is not null) { StatusMessage = error; ShakeSignal++; return; }
             StatusMessage = $"SMS receipt sent to {_lastPaymentCustomer.Name}.";
         }
+        catch (Exception ex)
+        {
+            StatusMessage = "SMS send failed: " + ex.Message;
+            ShakeSignal++;
+        }
         finally
         {
             IsBusy = false;
