@@ -328,6 +328,7 @@ public partial class CustomerPaymentViewModel : ObservableObject
             if (error != null) { StatusMessage = error; ShakeSignal++; return; }
             StatusMessage = $"SMS receipt sent to {_lastPaymentCustomer.Name}.";
         }
+        catch (Exception ex) { StatusMessage = $"Could not send the SMS receipt: {ex.Message}"; ShakeSignal++; }
         finally { IsBusy = false; }
     }
 
