@@ -53,14 +53,18 @@ namespace RetailPOS.Client.Wpf.ViewModels.Distribution
 
         private async Task InitializeAsync()
         {
-            OpenShiftId = await _shiftApi.GetOpenShiftIdForTerminalAsync(_session.TerminalId);
-            var warehouses = await _warehouseApi.GetWarehousesAsync();
-            WarehouseOptions.Clear();
-            foreach (var w in warehouses) WarehouseOptions.Add(w);
-            // Prefers the main warehouse, else the first listed; null when no warehouses come
-            // back.
-            SelectedWarehouse = WarehouseOptions.FirstOrDefault(w => w.IsMainWarehouse) ?? WarehouseOptions.FirstOrDefault();
-            await LoadAsync();
+            try
+            {
+                OpenShiftId = await _shiftApi.GetOpenShiftIdForTerminalAsync(_session.TerminalId);
+                var warehouses = await _warehouseApi.GetWarehousesAsync();
+                WarehouseOptions.Clear();
+                foreach (var w in warehouses) WarehouseOptions.Add(w);
+                // Prefers the main warehouse, else the first listed; null when no warehouses come
+                // back.
+                SelectedWarehouse = WarehouseOptions.FirstOrDefault(w => w.IsMainWarehouse) ?? WarehouseOptions.FirstOrDefault();
+                await LoadAsync();
+            }
+            catch (Exception ex) { StatusMessage = "Could not load shift or warehouses: " + ex.Message; }
         }
 
         [RelayCommand]
@@ -132,13 +136,17 @@ namespace RetailPOS.Client.Wpf.ViewModels.Distribution
                 StatusMessage = "Enter a reason for rejecting this order.";
                 return;
             }
-            // Unlike approve, failures here are not caught or shown in StatusMessage. The reason
+            // As with approve, failures here are caught and shown in StatusMessage. The reason
             // is sent trimmed; whitespace-only was rejected above.
-            await _api.RejectBookedOrderAsync(order!.Id, new RejectBookedOrderDto(RejectionReason.Trim()));
-            StatusMessage = $"Rejected order for {order.CustomerName}.";
-            // Cleared only after success so a failed reject keeps the typed reason.
-            RejectionReason = string.Empty;
-            await LoadAsync();
+            try
+            {
+                await _api.RejectBookedOrderAsync(order!.Id, new RejectBookedOrderDto(RejectionReason.Trim()));
+                StatusMessage = $"Rejected order for {order.CustomerName}.";
+                // Cleared only after success so a failed reject keeps the typed reason.
+                RejectionReason = string.Empty;
+                await LoadAsync();
+            }
+            catch (Exception ex) { StatusMessage = "Could not reject: " + ex.Message; }
         }
     }
 }
