@@ -215,6 +215,12 @@ public partial class RouteManagementViewModel : ObservableObject
 
     private async Task UnassignFromRouteCoreAsync(OutletDto? outlet)
     {
+        if (!_permissions.CanEdit(PermissionModule.Distribution))
+        {
+            StatusMessage = "You don't have permission to unassign outlets from routes.";
+            return;
+        }
+
         // A null route id clears the assignment, so after the reload the outlet shows up in
         // UnassignedOutlets.
         await _api.AssignOutletToRouteAsync(outlet!.Id, null);
