@@ -102,7 +102,7 @@ public partial class AttendanceViewModel : ObservableObject
         try
         {
             await _employeeApi.MarkAttendanceAsync(new Application.DTOs.MarkAttendanceDto(
-                row.EmployeeId, SelectedDate, row.Status, null, null, row.Notes));
+                row.EmployeeId, row.AttendanceDate, row.Status, null, null, row.Notes));
             StatusMessage = $"Attendance saved for {row.EmployeeName}.";
         }
         catch (Exception ex)
@@ -135,7 +135,7 @@ public partial class AttendanceViewModel : ObservableObject
                 // already sent stay saved and later rows are not sent. The failure message does
                 // not include savedCount.
                 await _employeeApi.MarkAttendanceAsync(new Application.DTOs.MarkAttendanceDto(
-                    row.EmployeeId, SelectedDate, row.Status, null, null, row.Notes));
+                    row.EmployeeId, row.AttendanceDate, row.Status, null, null, row.Notes));
                 savedCount++;
             }
             StatusMessage = $"Saved attendance for {savedCount} employee(s).";
