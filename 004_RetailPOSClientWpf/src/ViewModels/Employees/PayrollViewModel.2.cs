@@ -266,7 +266,16 @@ public partial class PayrollViewModel : ObservableObject
             await _employeeApi.PaySalaryAsync(
                 payment.Id, new PaySalaryDto(SelectedPaymentMode, DateTime.Now, null, BankChoice.IdFor(SelectedPaymentMode)), CancellationToken.None);
             StatusMessage = "Paid " + payment.EmployeeName + "'s salary for " + payment.PeriodMonth + "/" + payment.PeriodYear + ".";
-            await LoadCoreAsync();
+            try
+            {
+                await LoadCoreAsync();
+            }
+            catch (Exception reloadEx)
+            {
+                SalaryPayments.Remove(payment);
+                StatusMessage = "Paid " + payment.EmployeeName + "'s salary for " + payment.PeriodMonth + "/" + payment.PeriodYear +
+                    ", but the list could not be refreshed: " + reloadEx.Message;
+            }
         }
         catch (Exception ex)
         {

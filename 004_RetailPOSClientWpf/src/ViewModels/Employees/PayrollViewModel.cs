@@ -239,7 +239,12 @@ namespace RetailPOS.Client.Wpf.ViewModels.Employees
                 await _employeeApi.PaySalaryAsync(payment.Id, new PaySalaryDto(
                     SelectedPaymentMode, DateTime.Now, null, BankChoice.IdFor(SelectedPaymentMode)));
                 StatusMessage = $"Paid {payment.EmployeeName}'s salary for {payment.PeriodMonth}/{payment.PeriodYear}.";
-                await LoadCoreAsync();
+                try { await LoadCoreAsync(); }
+                catch (Exception reloadEx)
+                {
+                    SalaryPayments.Remove(payment);
+                    StatusMessage = $"Paid {payment.EmployeeName}'s salary for {payment.PeriodMonth}/{payment.PeriodYear}, but the list could not be refreshed: {reloadEx.Message}";
+                }
             }
             catch (Exception ex) { StatusMessage = $"Payment failed: {ex.Message}"; }
             finally { IsBusy = false; }
