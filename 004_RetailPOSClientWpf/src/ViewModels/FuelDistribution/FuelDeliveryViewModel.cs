@@ -250,8 +250,10 @@ public partial class FuelDeliveryViewModel : ObservableObject
             foreach (var t in trips) Trips.Add(t);
             // The same trip is kept across reloads when still active, otherwise the first active
             // trip is selected.
+            var prevTrip = Trip;
             Trip = Trips.FirstOrDefault(t => t.Id == keepTrip) ?? Trips.FirstOrDefault();
-            await LoadTripProductsAsync();
+            // A changed trip already reloads its products through OnTripChanged.
+            if (Equals(Trip, prevTrip)) await LoadTripProductsAsync();
 
             var keepStation = Station?.Id;
             var stations = await _api.GetStationsAsync();
