@@ -36,6 +36,7 @@ public partial class FuelLoadLineViewModel : ObservableObject
         // Awaited, so the rate can land after the user has typed one. With no lookup set, the last
         // rate counts as missing.
         var last = LastRateLookup is null ? null : await LastRateLookup(value.Id);
+        if (!ReferenceEquals(Product, value)) return;
         // A found last purchase rate always wins. Otherwise a nonzero rate already on the line is
         // kept, and cost price fills only a zero rate.
         PurchaseRate = last ?? (PurchaseRate == 0 ? value.CostPrice : PurchaseRate);
