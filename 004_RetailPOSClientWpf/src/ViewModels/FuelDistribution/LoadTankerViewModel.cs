@@ -295,6 +295,8 @@ public partial class LoadTankerViewModel : ObservableObject
         Compartments.Clear();
         foreach (TankerCompartmentDto c in value?.Compartments ?? Array.Empty<TankerCompartmentDto>())
             Compartments.Add(c);
+        // Rows drop compartments picked for the previous tanker.
+        foreach (FuelLoadLineViewModel line in Lines) line.Compartment = null;
         // Crew names auto-fill from the tanker's default driver and assistant.
         if (value?.DriverEmployeeId is { } driverId)
             Driver = Drivers.FirstOrDefault(x => x.Id == driverId);
