@@ -214,14 +214,17 @@ public partial class AiAssistedEntryViewModel : ObservableObject
         if (CurrentLogId is null) return;
 
         IsBusy = true;
-        // There is no catch here, so a failed reject leaves the form as it is and the exception
-        // escapes into the command.
+        // A failed reject leaves the form as it is and reports the error in the status message.
         try
         {
             await _extractionApi.RejectAsync(new RejectExtractionDto(CurrentLogId.Value, "Rejected after review - extraction was not usable."));
             StatusMessage = "Rejected. The photo stays on file - enter this one manually instead.";
             ResetForm();
             await LoadPendingReviewAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Could not reject: {ex.Message}";
         }
         finally
         {
