@@ -134,17 +134,21 @@ public partial class AttendantShortagesViewModel : ObservableObject
         // lump is the point; partial payments just lower the number.
         AmountText = value is { Balance: > 0 } ? value.Balance.ToString("0.##") : string.Empty;
         // Not awaited; a quick change of selection can start a second load while the first is
-        // still adding rows.
+        // still waiting, and only the load for the current selection fills the statement.
         _ = LoadStatementAsync();
     }
 
     private async Task LoadStatementAsync()
     {
         Statement.Clear();
-        if (SelectedBalance is null) return;
+        var balance = SelectedBalance;
+        if (balance is null) return;
         try
         {
-            foreach (var item in await _api.GetAttendantStatementAsync(SelectedBalance.UserId))
+            var items = await _api.GetAttendantStatementAsync(balance.UserId);
+            if (!ReferenceEquals(balance, SelectedBalance)) return;
+            Statement.Clear();
+            foreach (var item in items)
                 Statement.Add(item);
         }
         catch (Exception ex) { StatusMessage = ex.Message; }
