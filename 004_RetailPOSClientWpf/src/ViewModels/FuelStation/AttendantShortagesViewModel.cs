@@ -52,6 +52,8 @@ public partial class AttendantShortagesViewModel : ObservableObject
     // doesn't bounce the value straight back to where it came from.
     private bool _loading;
     private readonly Func<string, bool> _confirm;
+    // Bumped by each statement load; a load that returns after a newer one started is dropped.
+    private int _statementLoad;
 
     public ObservableCollection<ShiftVarianceToPostDto> Unposted { get; } = new();
     public ObservableCollection<AttendantBalanceDto> Balances { get; } = new();
@@ -199,11 +201,14 @@ public partial class AttendantShortagesViewModel : ObservableObject
     {
         // Cleared first, so with no selection or a failed load the statement shows empty rather
         // than the previous attendant's entries.
+        int load = ++_statementLoad;
         Statement.Clear();
         if (SelectedBalance == null) return;
         try
         {
-            foreach (AttendantCashEntryDto e in await _api.GetAttendantStatementAsync(SelectedBalance.UserId))
+            IEnumerable<AttendantCashEntryDto> entries = await _api.GetAttendantStatementAsync(SelectedBalance.UserId);
+            if (load != _statementLoad) return;
+            foreach (AttendantCashEntryDto e in entries)
                 Statement.Add(e);
         }
         catch (Exception ex)
