@@ -18,7 +18,7 @@ public partial class CreditDriverViewModel : ObservableObject
         _customerApi = customerApi;
         _permissions = permissions;
         // Fire-and-forget load: the constructor returns before the lists are filled, and any
-        // exception from these calls is not observed here.
+        // exception from these calls is reported through the status message.
         _ = InitializeAsync();
     }
 
@@ -28,15 +28,22 @@ public partial class CreditDriverViewModel : ObservableObject
     /// </summary>
     private async Task InitializeAsync()
     {
-        var customers = await _customerApi.SearchAsync(null);
-        CustomerOptions.Clear();
-        foreach (var c in customers) CustomerOptions.Add(c);
+        try
+        {
+            var customers = await _customerApi.SearchAsync(null);
+            CustomerOptions.Clear();
+            foreach (var c in customers) CustomerOptions.Add(c);
 
-        var vehicles = await _fuelApi.GetCreditVehiclesAsync();
-        VehicleOptions.Clear();
-        foreach (var v in vehicles) VehicleOptions.Add(v);
+            var vehicles = await _fuelApi.GetCreditVehiclesAsync();
+            VehicleOptions.Clear();
+            foreach (var v in vehicles) VehicleOptions.Add(v);
 
-        await LoadAsync();
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Load failed: {ex.Message}";
+        }
     }
 
     public ObservableCollection<CreditDriverDto> Drivers { get; } = new();
