@@ -19,8 +19,12 @@ public partial class CreditSlipEntryRow : ObservableObject
     [ObservableProperty] private int _creditVehicleId;
     [ObservableProperty] private int _productId;
     [ObservableProperty] private string _productName = string.Empty;
-    [ObservableProperty] private decimal _liters;
-    [ObservableProperty] private decimal _unitPrice;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Amount))]
+    private decimal _liters;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Amount))]
+    private decimal _unitPrice;
     [ObservableProperty] private string _source = "Manual";
     [ObservableProperty] private double? _confidence;
     [ObservableProperty] private DateTime _slipDate;
@@ -30,8 +34,8 @@ public partial class CreditSlipEntryRow : ObservableObject
     [ObservableProperty] private string? _couponCode;
 
     /// <summary>
-    /// Computed on read and not raised on change, so bindings do not refresh when litres or price
-    /// change. Example: 12.5 L at 250 gives 3125.
+    /// Computed on read and raised on change whenever litres or price change.
+    /// Example: 12.5 L at 250 gives 3125.
     /// </summary>
     public decimal Amount => Liters * UnitPrice;
 
