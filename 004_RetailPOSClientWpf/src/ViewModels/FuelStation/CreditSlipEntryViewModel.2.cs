@@ -115,6 +115,8 @@ public partial class CreditSlipEntryViewModel : ObservableObject
     /// resolves. It lets code and plate typing for the same customer skip a refetch.
     /// </summary>
     private int? _pricedForCustomerId;
+    /// <summary>Incremented by each price fetch; only the latest fetch may apply its result.</summary>
+    private int _priceRequestVersion;
 
     public CreditSlipEntryViewModel(
         IFuelStationApiClient fuelApi,
@@ -266,6 +268,7 @@ public partial class CreditSlipEntryViewModel : ObservableObject
     /// <summary>Re-fetches the current price for the selected vehicle + product combination.</summary>
     private async Task RefreshCurrentUnitPriceAsync()
     {
+        var requestVersion = ++_priceRequestVersion;
         if (SelectedNewEntryProduct is null)
         {
             CurrentUnitPrice = 0m;
@@ -273,7 +276,10 @@ public partial class CreditSlipEntryViewModel : ObservableObject
         }
         try
         {
-            CurrentUnitPrice = await GetUnitPriceAsync(SelectedNewEntryProduct, NewEntryIsEmergencyTransfer, TryResolveVehicle(NewEntryVehicleCodeText));
+            var price = await GetUnitPriceAsync(SelectedNewEntryProduct, NewEntryIsEmergencyTransfer, TryResolveVehicle(NewEntryVehicleCodeText));
+            if (requestVersion != _priceRequestVersion)
+                return;
+            CurrentUnitPrice = price;
         }
         catch (Exception ex)
         {
@@ -794,7 +800,7 @@ public partial class CreditSlipEntryViewModel : ObservableObject
     }
     /// <summary>
     /// The product, emergency-flag and customer changes can each start an overlapping, un-awaited
-    /// price fetch. Whichever finishes last sets CurrentUnitPrice.
+    /// price fetch. Only the most recently started fetch sets CurrentUnitPrice.
     /// </summary>
     partial void OnSelectedNewEntryProductChanged(CreditSlipProductOption? value) => _ = RefreshCurrentUnitPriceAsync();
     partial void OnNewEntryLitersTextChanged(string value) => RecomputeAmountPreviewIfNotManuallyEdited();
