@@ -75,15 +75,19 @@ namespace RetailPOS.Client.Wpf.ViewModels.FuelStation
 
         [ObservableProperty] private string? slipNo;
 
+        // The rate text last prefilled from a fuel choice.
+        private string? _autoRate;
+
         // Choosing a fuel holds its current sale price.
         partial void OnFuelChanged(ShiftFuelChoice? value)
         {
-            // The rate is prefilled only while the rate box is blank, so a typed rate survives a
-            // fuel change. A rate of zero or less leaves it blank.
-            if (value != null && string.IsNullOrWhiteSpace(RateText))
+            // The rate is prefilled only while the rate box is blank or still holds the prefilled
+            // rate, so a typed rate survives a fuel change. A rate of zero or less leaves it blank.
+            if (value != null && (string.IsNullOrWhiteSpace(RateText) || RateText == _autoRate))
             {
                 var r = _owner.RateFor(value.ProductId);
-                if (r > 0) RateText = r.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
+                _autoRate = r > 0 ? r.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) : string.Empty;
+                RateText = _autoRate;
             }
         }
 
