@@ -32,6 +32,8 @@ public partial class DaySheetViewModel : ObservableObject
     /// own reload.
     /// </summary>
     private bool _loading;
+    /// <summary>Counts load requests so only the latest one fills the grids.</summary>
+    private int _loadVersion;
 
     public DaySheetViewModel(
         IDaySheetApiClient api, IFuelStationApiClient fuel, ICashVoucherApiClient vouchers,
@@ -209,6 +211,7 @@ public partial class DaySheetViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         if (!TryGetWindow(out var from, out var to))
         {
             StatusMessage = _loc["DaySheet.BadTime"];
@@ -219,6 +222,7 @@ public partial class DaySheetViewModel : ObservableObject
         {
             IsBusy = true;
             var template = await _api.GetTemplateAsync(from, to);
+            if (version != _loadVersion) return;
 
             // Every reload clears all grids, so a change of date or kind drops anything typed and
             // not yet saved.
@@ -251,11 +255,11 @@ public partial class DaySheetViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            StatusMessage = UserMessage.From(ex);
+            if (version == _loadVersion) StatusMessage = UserMessage.From(ex);
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 
@@ -522,6 +526,9 @@ public partial class DaySheetViewModel : ObservableObject
 
     /// <summary>Grid text follows the machine's culture, but a number typed with "." still has to read.</summary>
     internal static bool Num(string text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        text?.Contains('.') == true && CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != "."
+            ? decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
+                || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+            : decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+                || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 }
