@@ -75,6 +75,8 @@ public partial class DeliveryQualityViewModel : ObservableObject
         if (row is null) return;
 
         var template = await _settings.GetValueAsync(ChecklistSetting);
+        if (!ReferenceEquals(row, Selected)) return;
+        Checklist.Clear();
         // A blank setting falls back to the eight built-in items. Otherwise each non-blank line of
         // the setting is one item, trimmed.
         var items = string.IsNullOrWhiteSpace(template)
