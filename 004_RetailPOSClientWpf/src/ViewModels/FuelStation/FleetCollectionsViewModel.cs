@@ -203,9 +203,16 @@ public partial class FleetCollectionsViewModel : ObservableObject
             StatusMessage = _loc["Collections.BadDays"];
             return;
         }
-        await _settings.SetValueAsync("FuelStation.ReminderEveryDays", ReminderDaysText.Trim(),
-            CancellationToken.None);
-        StatusMessage = _loc["CashDrops.Saved"];
+        try
+        {
+            await _settings.SetValueAsync("FuelStation.ReminderEveryDays", ReminderDaysText.Trim(),
+                CancellationToken.None);
+            StatusMessage = _loc["CashDrops.Saved"];
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
     }
 
     [RelayCommand]
