@@ -61,6 +61,10 @@ public partial class FuelGainLossViewModel : ObservableObject
             Lines.Clear();
             foreach (var line in lines) Lines.Add(line);
         }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Could not load the report: {ex.Message}";
+        }
         finally
         {
             IsBusy = false;
