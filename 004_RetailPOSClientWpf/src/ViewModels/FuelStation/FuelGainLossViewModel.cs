@@ -63,6 +63,10 @@ public partial class FuelGainLossViewModel : ObservableObject
             foreach (var l in result)
                 Lines.Add(l);
         }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Couldn't load the report: {ex.Message}";
+        }
         finally
         {
             IsBusy = false;
