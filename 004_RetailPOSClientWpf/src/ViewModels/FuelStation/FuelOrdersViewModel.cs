@@ -198,9 +198,13 @@ public partial class FuelOrdersViewModel : ObservableObject
             { StatusMessage = _loc["Orders.BadSettings"]; return; }
         // The settings are written one by one. If a later write fails, the earlier ones stay
         // saved.
-        await _settings.SetValueAsync("FuelStation.OrderLeadDays", NormalizeNumber(LeadDaysText));
-        await _settings.SetValueAsync("FuelStation.OrderCoverDays", NormalizeNumber(CoverDaysText));
-        await _settings.SetValueAsync("FuelStation.TankerSizeLiters", NormalizeNumber(TankerSizeText));
+        try
+        {
+            await _settings.SetValueAsync("FuelStation.OrderLeadDays", NormalizeNumber(LeadDaysText));
+            await _settings.SetValueAsync("FuelStation.OrderCoverDays", NormalizeNumber(CoverDaysText));
+            await _settings.SetValueAsync("FuelStation.TankerSizeLiters", NormalizeNumber(TankerSizeText));
+        }
+        catch (Exception ex) { StatusMessage = ex.Message; return; }
         await LoadAsync();
         StatusMessage = _loc["CashDrops.Saved"];
     }
