@@ -127,10 +127,12 @@ public partial class FuelPriceViewModel : ObservableObject
 
             try
             {
-                // Rows already split stay split if a later row fails; the reload below will not
-                // happen, so they stay listed until the next load.
+                // Rows already split stay split if a later row fails; they are taken off the list
+                // as they go, so a retry only covers the rest.
                 await _fuelApi.SplitReadingForPriceChangeAsync(row.ReadingId, meterNow);
                 split++;
+                OpenReadings.Remove(row);
+                HasOpenReadings = OpenReadings.Count > 0;
             }
             catch (Exception ex)
             {
@@ -142,7 +144,14 @@ public partial class FuelPriceViewModel : ObservableObject
         StatusMessage = split == 0
             ? "Type the meter reading for each nozzle first."
             : $"{split} nozzle reading(s) split - fuel from now on is sold at the new price.";
-        await LoadOpenReadingsAsync();
+        try
+        {
+            await LoadOpenReadingsAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"{StatusMessage} Could not reload open readings: {ex.Message}";
+        }
     }
 
     /// <summary>

@@ -197,7 +197,7 @@ public partial class FuelPriceViewModel : ObservableObject
 
 		var split = 0;
 		// Rows are split in order. The loop stops at the first bad or failed row; the splits done
-		// before it stay done.
+		// before it stay done and leave the list, so a retry only covers the rest.
 		foreach (var row in OpenReadings.ToList())
 		{
 			// An empty row is skipped without an error, so only some nozzles can be split.
@@ -218,6 +218,8 @@ public partial class FuelPriceViewModel : ObservableObject
 			{
 				await _fuelApi.SplitReadingForPriceChangeAsync(row.ReadingId, meterNow);
 				split++;
+				OpenReadings.Remove(row);
+				HasOpenReadings = OpenReadings.Count > 0;
 			}
 			catch (Exception ex)
 			{
@@ -231,7 +233,14 @@ public partial class FuelPriceViewModel : ObservableObject
 			? "Type the meter reading for each nozzle first."
 			: $"{split} nozzle reading(s) split - fuel from now on is sold at the new price.";
 		// Reload so the split rows drop out, since they now carry the current price.
-		await LoadOpenReadingsAsync();
+		try
+		{
+			await LoadOpenReadingsAsync();
+		}
+		catch (Exception ex)
+		{
+			StatusMessage = $"{StatusMessage} Could not reload open readings: {ex.Message}";
+		}
 	}
 
     [RelayCommand]
