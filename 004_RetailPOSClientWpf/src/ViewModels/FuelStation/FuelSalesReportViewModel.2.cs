@@ -39,7 +39,19 @@ public partial class FuelSalesReportViewModel : ObservableObject
         ToDate = DateTime.Today;
         // The load is started without awaiting, so the screen opens at once and fills in with the
         // last seven days up to today.
-        _ = LoadAsync();
+        _ = LoadInitialAsync();
+    }
+
+    private async Task LoadInitialAsync()
+    {
+        try
+        {
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Failed to load report: {ex.Message}";
+        }
     }
 
     public decimal TotalLitersSold => Lines.Sum(l => l.TotalLitersSold);

@@ -40,7 +40,19 @@ public partial class FuelSalesReportViewModel : ObservableObject
         ToDate = System.DateTime.Today;
 
         // Starts the first load over the last seven days without awaiting it.
-        _ = LoadAsync();
+        _ = LoadInitialAsync();
+    }
+
+    private async Task LoadInitialAsync()
+    {
+        try
+        {
+            await LoadAsync();
+        }
+        catch (System.Exception ex)
+        {
+            StatusMessage = $"Failed to load report: {ex.Message}";
+        }
     }
 
     [RelayCommand]
