@@ -93,6 +93,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         OnPropertyChanged(nameof(TotalLitersSold));
         OnPropertyChanged(nameof(TotalSaleAmount));
         OnPropertyChanged(nameof(TotalLitersSoldText));
+        OnPropertyChanged(nameof(UnsavedReadings));
     }
 
     /// <summary>Total liters dispensed across all loaded nozzles this shift.</summary>
@@ -178,6 +179,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             OnPropertyChanged(nameof(TotalLitersSold));
             OnPropertyChanged(nameof(TotalSaleAmount));
             OnPropertyChanged(nameof(TotalLitersSoldText));
+            OnPropertyChanged(nameof(UnsavedReadings));
         }
         catch (Exception ex)
         {
@@ -221,7 +223,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
                 Y = 28 + row * 70,
                 DigitCount = 6,
                 DecimalPlaces = 2,
-                HostFieldKey = "ClosingReading_" + r.NozzleNumber,
+                HostFieldKey = "ClosingReading_" + r.Id,
             });
         }
         return form;
@@ -323,8 +325,8 @@ public partial class FuelShiftReadingViewModel : ObservableObject
                 {
                     continue;
                 }
-                var nozzleNumber = result.HostFieldKey.Replace("ClosingReading_", "");
-                var row = Readings.FirstOrDefault(r => r.NozzleNumber == nozzleNumber);
+                var readingId = result.HostFieldKey.Replace("ClosingReading_", "");
+                var row = Readings.FirstOrDefault(r => r.Id.ToString() == readingId);
                 if (row is null)
                 {
                     continue;
@@ -425,6 +427,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             await _fuelApi.SaveClosingReadingAsync(row.Id,
                 new SaveClosingReadingDto(row.ClosingReading.Value, row.SelectedCreditVehicle?.Id));
             row.MarkSaved();
+            OnPropertyChanged(nameof(UnsavedReadings));
             // Only a rollover save reloads the whole screen. An ordinary save keeps the local row
             // and just clears its unsaved flag.
             if (rolledOver)
