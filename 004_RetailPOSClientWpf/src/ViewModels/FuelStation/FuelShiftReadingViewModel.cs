@@ -687,7 +687,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
                 Label = $"Nozzle {r.NozzleNumber} ({r.PumpName})",
                 X = 15 + col * 95, Y = 28 + row * 70,
                 DigitCount = 6, DecimalPlaces = 2,
-                HostFieldKey = "ClosingReading_" + r.NozzleNumber,
+                HostFieldKey = "ClosingReading_" + r.Id,
             });
         }
         return design;
@@ -753,10 +753,10 @@ public partial class FuelShiftReadingViewModel : ObservableObject
                 {
                     continue;
                 }
-                var nozzleNumber = result.HostFieldKey.Replace("ClosingReading_", "");
-                // Matching is by nozzle number alone. The first row with that number receives the
-                // value.
-                var row = Readings.FirstOrDefault(r => r.NozzleNumber == nozzleNumber);
+                var readingKey = result.HostFieldKey.Replace("ClosingReading_", "");
+                // Matching is by the reading's id, so nozzles sharing a number on different pumps
+                // each receive their own value.
+                var row = Readings.FirstOrDefault(r => r.Id.ToString() == readingKey);
                 if (row is not null)
                 {
                     row.ClosingReading = value;
