@@ -675,7 +675,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
         var flow = Flow;
         var index = Array.IndexOf(flow, Normalize(CurrentStep));
         // Index 0 (StartShift) or -1 (not in the flow) leaves the step unchanged.
-        if (index > 0) CurrentStep = flow[index - 1];
+        if (index > 0) _ = JumpToStepAsync(flow[index - 1]);
     }
 
     private static string DescribeException(Exception ex)

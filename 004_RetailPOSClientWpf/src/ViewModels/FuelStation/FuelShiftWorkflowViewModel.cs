@@ -932,10 +932,10 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
     {
         var flow = Flow;
         var index = Array.IndexOf(flow, Normalize(CurrentStep));
-        // Going back runs no busy or unsaved checks and does not reload the earlier step's screen.
-        // Step 0 stays where it is.
+        // Going back runs no busy or unsaved checks. The earlier step's screen is made ready as on
+        // any jump, so a step never visited is not shown empty. Step 0 stays where it is.
         if (index > 0)
-            CurrentStep = flow[index - 1];
+            _ = JumpToStepAsync(flow[index - 1]);
     }
 
     private static string DescribeException(Exception ex) => UserMessage.From(ex);
