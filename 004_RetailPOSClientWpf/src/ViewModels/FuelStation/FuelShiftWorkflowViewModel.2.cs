@@ -352,12 +352,12 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
         {
             var vm = _serviceProvider.GetRequiredService<TankDipViewModel>();
             vm.Notes = marker;
-            // If the child screen clears Notes to null (for example after saving), the marker is
-            // put back so the next reading is still tagged to this shift.
+            // If the child screen clears Notes to null (for example after saving), the current
+            // shift's marker is put back so the next reading is still tagged to that shift.
             vm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(TankDipViewModel.Notes) && vm.Notes == null)
-                    vm.Notes = marker;
+                    vm.Notes = $"[Shift #{ShiftSessionId} - Opening]";
             };
             OpeningDipVm = vm;
         }
@@ -381,7 +381,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
             vm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(TankDipViewModel.Notes) && vm.Notes == null)
-                    vm.Notes = marker;
+                    vm.Notes = $"[Shift #{ShiftSessionId} - Closing]";
             };
             ClosingDipVm = vm;
         }

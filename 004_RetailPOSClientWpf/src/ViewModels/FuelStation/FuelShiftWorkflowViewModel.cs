@@ -530,7 +530,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
             vm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(TankDipViewModel.Notes) && vm.Notes is null)
-                    vm.Notes = tag;
+                    vm.Notes = $"[Shift #{ShiftSessionId} - Opening]";
             };
             OpeningDipVm = vm;
         }
@@ -550,7 +550,7 @@ public partial class FuelShiftWorkflowViewModel : ObservableObject
             vm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(TankDipViewModel.Notes) && vm.Notes is null)
-                    vm.Notes = tag;
+                    vm.Notes = $"[Shift #{ShiftSessionId} - Closing]";
             };
             ClosingDipVm = vm;
         }
