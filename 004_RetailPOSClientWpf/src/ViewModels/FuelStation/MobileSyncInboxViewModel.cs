@@ -223,19 +223,31 @@ public partial class MobileSyncInboxViewModel : ObservableObject
         // return after this point resets it to false so the row can be tried again.
         row.IsDone = true; // immediate UI lock - row can't be double-applied or double-rejected
 
-        var cloudUrl = await _settingsApi.GetValueAsync("MobileSync.CloudUrl");
-        var adminSecret = await _settingsApi.GetValueAsync("MobileSync.AdminSecret");
-        if (string.IsNullOrWhiteSpace(cloudUrl) || string.IsNullOrWhiteSpace(adminSecret))
+        string? cloudUrl;
+        string? adminSecret;
+        bool claimed;
+        try
         {
-            // No claim has been taken yet, so unlocking the row is all that is needed. Nothing is
-            // released on the relay.
+            cloudUrl = await _settingsApi.GetValueAsync("MobileSync.CloudUrl");
+            adminSecret = await _settingsApi.GetValueAsync("MobileSync.AdminSecret");
+            if (string.IsNullOrWhiteSpace(cloudUrl) || string.IsNullOrWhiteSpace(adminSecret))
+            {
+                // No claim has been taken yet, so unlocking the row is all that is needed. Nothing is
+                // released on the relay.
+                row.IsDone = false;
+                return;
+            }
+
+            // Claim the entry before touching any local data, so two screens
+            // open at once can't both apply the same entry.
+            claimed = await _cloudApi.ClaimEntryAsync(cloudUrl, adminSecret, row.Id);
+        }
+        catch (Exception ex)
+        {
             row.IsDone = false;
+            row.StatusMessage = $"Apply failed: {ex.Message}";
             return;
         }
-
-        // Claim the entry before touching any local data, so two screens
-        // open at once can't both apply the same entry.
-        var claimed = await _cloudApi.ClaimEntryAsync(cloudUrl, adminSecret, row.Id);
         if (!claimed)
         {
             row.StatusMessage = "This entry was just applied or claimed elsewhere - refresh to see its current state.";
