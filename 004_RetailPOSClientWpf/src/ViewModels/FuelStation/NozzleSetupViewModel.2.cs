@@ -91,7 +91,7 @@ public partial class NozzleSetupViewModel : ObservableObject
         _approval = approval;
 
         // Fire-and-forget: the constructor can't await, so any exception from loading pumps, tanks
-        // or nozzles is not observed here.
+        // or the number preview is not observed here; LoadAsync reports its own.
         _ = InitializeAsync();
     }
 
@@ -221,11 +221,18 @@ public partial class NozzleSetupViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
-        var nozzles = await _api.GetNozzlesAsync();
-        Nozzles.Clear();
-        foreach (var nozzle in nozzles)
+        try
         {
-            Nozzles.Add(nozzle);
+            var nozzles = await _api.GetNozzlesAsync();
+            Nozzles.Clear();
+            foreach (var nozzle in nozzles)
+            {
+                Nozzles.Add(nozzle);
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Could not load nozzles: " + ex.Message;
         }
     }
 
@@ -233,7 +240,14 @@ public partial class NozzleSetupViewModel : ObservableObject
     private async Task New()
     {
         ClearForm();
-        await RefreshNozzleNumberPreviewAsync();
+        try
+        {
+            await RefreshNozzleNumberPreviewAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Could not get the next nozzle number: " + ex.Message;
+        }
     }
 
     [RelayCommand]

@@ -198,7 +198,8 @@ public partial class NozzleSetupViewModel : ObservableObject
     private async Task New()
     {
         ClearForm(); // click a row to edit it, or clear the selection for a genuinely new nozzle
-        await RefreshNozzleNumberPreviewAsync();
+        try { await RefreshNozzleNumberPreviewAsync(); }
+        catch (Exception ex) { StatusMessage = "Could not get the next nozzle number: " + UserMessage.From(ex); }
     }
 
     [RelayCommand]
