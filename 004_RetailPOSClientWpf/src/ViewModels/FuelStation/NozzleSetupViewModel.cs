@@ -189,9 +189,21 @@ public partial class NozzleSetupViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
-        var items = await _api.GetNozzlesAsync();
-        Nozzles.Clear();
-        foreach (var n in items) Nozzles.Add(n);
+        try
+        {
+            // Refresh also retries the pump and tank options if their first load failed.
+            if (PumpOptions.Count == 0 || TankOptions.Count == 0)
+            {
+                var pumps = await _api.GetPumpsAsync();
+                PumpOptions.Clear(); foreach (var p in pumps) PumpOptions.Add(p);
+                var tanks = await _api.GetTanksAsync();
+                TankOptions.Clear(); foreach (var t in tanks) TankOptions.Add(t);
+            }
+            var items = await _api.GetNozzlesAsync();
+            Nozzles.Clear();
+            foreach (var n in items) Nozzles.Add(n);
+        }
+        catch (Exception ex) { StatusMessage = UserMessage.From(ex) + " - press Refresh to try again."; }
     }
 
     [RelayCommand]
