@@ -201,7 +201,16 @@ public partial class PaperFormScanViewModel : ObservableObject, IDisposable
         // both is saved with the chart-converted litres and the entered DipValue is ignored.
         if (dipReadingMm is not null)
         {
-            var convertedLiters = await _fuelStationApi.ConvertDipMmToLitersAsync(SelectedTank.Id, dipReadingMm.Value);
+            decimal? convertedLiters;
+            try
+            {
+                convertedLiters = await _fuelStationApi.ConvertDipMmToLitersAsync(SelectedTank.Id, dipReadingMm.Value);
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = "Could not convert the dip reading to litres: " + ex.Message;
+                return;
+            }
             // A null conversion means the reading falls outside the tank's dip chart; the save is
             // refused rather than falling back to DipValue, so a misread millimetre figure never
             // gets stored.

@@ -210,7 +210,17 @@ public partial class PaperFormScanViewModel : ObservableObject, IDisposable
 
         if (dipReadingMm is not null)
         {
-            var litres = await _fuelStationApi.ConvertDipMmToLitersAsync(SelectedTank.Id, dipReadingMm.Value);
+            decimal? litres;
+            try
+            {
+                litres = await _fuelStationApi.ConvertDipMmToLitersAsync(SelectedTank.Id, dipReadingMm.Value);
+            }
+            catch (Exception ex)
+            {
+                // The review stays open, so the same values can be confirmed again after the failure.
+                StatusMessage = "Could not convert the dip reading to litres: " + ex.Message;
+                return;
+            }
             // A null result is reported as a reading outside the tank's dip chart, and nothing is
             // recorded.
             if (litres is null)
