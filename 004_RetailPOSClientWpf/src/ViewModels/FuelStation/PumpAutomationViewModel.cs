@@ -80,15 +80,29 @@ public partial class PumpAutomationViewModel : ObservableObject
     [RelayCommand]
     private void OpenControllerFile()
     {
-        var text = PickFile();
-        if (text is not null) ControllerText = text;
+        try
+        {
+            var text = PickFile();
+            if (text is not null) ControllerText = text;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
     }
 
     [RelayCommand]
     private void OpenGaugeFile()
     {
-        var text = PickFile();
-        if (text is not null) GaugeText = text;
+        try
+        {
+            var text = PickFile();
+            if (text is not null) GaugeText = text;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
     }
 
     private void Show(PumpImportResultDto result)
@@ -144,8 +158,15 @@ public partial class PumpAutomationViewModel : ObservableObject
         // Changing the owner phone needs Approve rights, not just Add.
         if (!_permissions.CanApprove(PermissionModule.CashDrops))
         { StatusMessage = _loc["CashDrops.NoPermission"]; return; }
-        await _settings.SetValueAsync("FuelStation.OwnerPhone", OwnerPhone.Trim());
-        StatusMessage = _loc["CashDrops.Saved"];
+        try
+        {
+            await _settings.SetValueAsync("FuelStation.OwnerPhone", OwnerPhone.Trim());
+            StatusMessage = _loc["CashDrops.Saved"];
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
     }
 
     [RelayCommand]
