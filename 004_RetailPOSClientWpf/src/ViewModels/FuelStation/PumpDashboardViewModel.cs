@@ -297,10 +297,12 @@ public partial class PumpDashboardViewModel : ObservableObject
             StatusMessage = _loc["Dashboard.LoyaltyInvalid"];
             return;
         }
+        StatusMessage = string.Empty;
         await SaveSettingAsync("FuelStation.LoyaltyPointsPerLiter", ppl);
         await SaveSettingAsync("FuelStation.LoyaltyPointValue", pv);
-        // Set unconditionally, this overwrites any error message that SaveSettingAsync wrote.
-        StatusMessage = _loc["CashDrops.Saved"];
+        // Set only when neither save wrote an error message through SaveSettingAsync.
+        if (string.IsNullOrEmpty(StatusMessage))
+            StatusMessage = _loc["CashDrops.Saved"];
     }
 
     partial void OnAutoSendSummaryChanged(bool value)
