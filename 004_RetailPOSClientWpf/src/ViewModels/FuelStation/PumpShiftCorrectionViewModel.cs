@@ -37,6 +37,7 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
     private readonly Func<string> _askReason;
 
     private readonly IPumpOperationsApiClient? _pumpOps;
+    private bool _refreshing;
 
     public PumpShiftCorrectionViewModel(
         IFuelStationApiClient api,
@@ -226,7 +227,8 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
         // Shifts reload first so SelectedShift points at a row built from the fresh DTO. CanReopen
         // and CanSettleAgain then read the new invoice and unsettled counts before state is raised
         // and the panes reload.
-        await LoadAsync();
+        _refreshing = true;
+        try { await LoadAsync(); } finally { _refreshing = false; }
         RaiseShiftState();
         await LoadShiftAsync();
     }
@@ -295,6 +297,11 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
         if (Readings.Any(r => r.IsDirty) || Slips.Any(s => s.IsDirty))
         {
             StatusMessage = _loc["ShiftFix.SaveFirst"];
+            return;
+        }
+        if (!await ManagerAllowsAsync(ShiftHeader))
+        {
+            StatusMessage = _loc["CashDrops.NoPermission"];
             return;
         }
         try
@@ -667,18 +674,21 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
     /// <summary>
     /// The current culture is tried first so local separators win, for example "12,5" reading as
     /// 12.5 where comma is the decimal mark. Invariant is a fallback only for text the current
-    /// culture rejects.
+    /// culture rejects. The current culture's group separators are read only in the last try, so
+    /// "12.5" typed where comma is the decimal mark is not read as 125.
     /// </summary>
     private static bool TryNumber(string? text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
+        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
+        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
 
     partial void OnSelectedShiftChanged(PumpShiftRow? value)
     {
         // State is raised before the panes load, so buttons reflect the new shift while its
         // details are still loading.
         RaiseShiftState();
-        _ = LoadShiftAsync();
+        if (!_refreshing)
+            _ = LoadShiftAsync();
     }
 
     partial void OnNewFuelChanged(ShiftFuelChoice? value)
