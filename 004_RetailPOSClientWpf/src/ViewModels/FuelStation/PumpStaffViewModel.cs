@@ -188,6 +188,11 @@ public partial class PumpStaffViewModel : ObservableObject
     [RelayCommand]
     private async Task SaveRosterAsync()
     {
+        if (!_permissions.CanEdit(PermissionModule.CashDrops))
+        {
+            StatusMessage = _loc["CashDrops.NoPermission"];
+            return;
+        }
         try
         {
             await _routine.SaveRosterAsync(Monday, Roster.Select(r => r.ToDto()).ToList());
