@@ -60,8 +60,8 @@ public partial class QuickTankSaleViewModel : ObservableObject
     public decimal TotalAmount => Liters * UnitPrice;
 
     /// <summary>
-    /// Each tank change starts a separate price fetch and they are not cancelled, so a slow reply
-    /// for an earlier tank can overwrite the price of a later one.
+    /// Each tank change starts a separate price fetch and they are not cancelled; a reply is applied
+    /// only if its tank is still the selected one.
     /// </summary>
     partial void OnSelectedTankChanged(TankDto? value) => _ = RefreshUnitPriceAsync();
 
@@ -79,14 +79,18 @@ public partial class QuickTankSaleViewModel : ObservableObject
             return;
         }
 
+        var tank = SelectedTank;
         try
         {
-            var price = await _fuelApi.GetCurrentFuelPriceAsync(SelectedTank.ProductId);
+            var price = await _fuelApi.GetCurrentFuelPriceAsync(tank.ProductId);
+            if (!ReferenceEquals(tank, SelectedTank)) return;
             UnitPrice = price;
         }
         catch (Exception ex)
         {
-            // On failure UnitPrice keeps its previous value, which may belong to another tank.
+            if (!ReferenceEquals(tank, SelectedTank)) return;
+            // On failure UnitPrice is zeroed, so Save is blocked rather than using another tank's price.
+            UnitPrice = 0m;
             StatusMessage = $"Could not fetch the current price: {ex.Message}";
         }
     }

@@ -106,14 +106,19 @@ public partial class QuickTankSaleViewModel : ObservableObject
     {
         // Without a tank the price drops to 0, and SaveAsync then refuses to save.
         if (SelectedTank is null) { UnitPrice = 0; return; }
+        // A reply is applied only if its tank is still the selected one.
+        var tank = SelectedTank;
         try
         {
-            var current = await _fuelApi.GetCurrentFuelPriceAsync(SelectedTank.ProductId);
+            var current = await _fuelApi.GetCurrentFuelPriceAsync(tank.ProductId);
+            if (!ReferenceEquals(tank, SelectedTank)) return;
             UnitPrice = current;
         }
         catch (Exception ex)
         {
-            // On failure, UnitPrice keeps its previous value.
+            if (!ReferenceEquals(tank, SelectedTank)) return;
+            // On failure UnitPrice is zeroed, so Save is blocked rather than using another tank's price.
+            UnitPrice = 0;
             StatusMessage = "Could not fetch the current price: " + ex.Message;
         }
     }
