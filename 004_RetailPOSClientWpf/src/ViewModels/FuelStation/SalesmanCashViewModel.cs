@@ -30,6 +30,9 @@ public partial class SalesmanCashViewModel : ObservableObject
     /// salesman while loading must not be saved back as a user choice.</summary>
     private bool _loading;
 
+    /// <summary>Bumped on every shift load; a load that is no longer the latest stops filling the screen.</summary>
+    private int _loadVersion;
+
     public ObservableCollection<RetailPOS.Application.DTOs.PumpShiftDto> Shifts { get; } = new();
     public ObservableCollection<SalesmanChoice> Salesmen { get; } = new();
     public ObservableCollection<SalesmanPumpRow> Pumps { get; } = new();
@@ -85,9 +88,10 @@ public partial class SalesmanCashViewModel : ObservableObject
     {
         // Cleared before the null check, so deselecting a shift leaves an empty screen rather than
         // the previous shift's rows.
+        var version = ++_loadVersion;
         Pumps.Clear(); Slips.Clear(); Accounts.Clear();
         var shift = SelectedShift;
-        if (shift is null) return;
+        if (shift is null) { _loading = false; return; }
 
         // Stays true across every await below, so a combo change made while the load is running is
         // not saved either.
@@ -95,13 +99,16 @@ public partial class SalesmanCashViewModel : ObservableObject
         try
         {
             var data = await _ops.GetSalesmanShiftAsync(shift.Id);
+            if (version != _loadVersion) return;
 
             foreach (var p in data.Pumps)
                 Pumps.Add(new SalesmanPumpRow(p,
                     Salesmen.FirstOrDefault(s => s.UserId == p.SalesmanUserId) ?? Salesmen[0], this));
 
-            foreach (var s in await _fuel.SearchNozzleCreditSalesAsync(
-                new RetailPOS.Application.DTOs.CreditSlipSearchDto(null, null, null, shift.Id, null, 2000)))
+            var slips = await _fuel.SearchNozzleCreditSalesAsync(
+                new RetailPOS.Application.DTOs.CreditSlipSearchDto(null, null, null, shift.Id, null, 2000));
+            if (version != _loadVersion) return;
+            foreach (var s in slips)
                 Slips.Add(new SalesmanSlipRow(s, this)
                 {
                     Salesman = Salesmen.FirstOrDefault(m => m.UserId == s.SalesmanUserId) ?? Salesmen[0],
@@ -111,7 +118,7 @@ public partial class SalesmanCashViewModel : ObservableObject
                 Accounts.Add(new SalesmanAccountRow(a, a.UserId == 0 ? _loc["Salesman.Unassigned"] : a.Name));
         }
         catch (Exception ex) { StatusMessage = UserMessage.From(ex); }
-        finally { _loading = false; }
+        finally { if (version == _loadVersion) _loading = false; }
     }
 
     // ═══ assignments — each one saves on its own, the moment the combo changes ═══
