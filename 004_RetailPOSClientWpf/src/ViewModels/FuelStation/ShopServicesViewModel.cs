@@ -221,10 +221,14 @@ public partial class ShopServicesViewModel : ObservableObject
         }
         // Carriage returns are stripped so each entry is stored as a "\n"-separated line, the same
         // separator LoadAsync uses when it builds ServicesText.
-        await _settings.SetValueAsync("FuelStation.Services", ServicesText.Replace("\r", ""));
-        await _settings.SetValueAsync("FuelStation.ComboRules", CombosText.Replace("\r", ""));
-        // Reloading refills Services, Combos and both text boxes from what the server now returns.
-        await LoadAsync();
-        StatusMessage = _loc["CashDrops.Saved"];
+        try
+        {
+            await _settings.SetValueAsync("FuelStation.Services", ServicesText.Replace("\r", ""));
+            await _settings.SetValueAsync("FuelStation.ComboRules", CombosText.Replace("\r", ""));
+            // Reloading refills Services, Combos and both text boxes from what the server now returns.
+            await LoadAsync();
+            StatusMessage = _loc["CashDrops.Saved"];
+        }
+        catch (Exception ex) { StatusMessage = ex.Message; }
     }
 }
