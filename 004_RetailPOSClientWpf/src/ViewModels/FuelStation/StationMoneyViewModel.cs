@@ -180,8 +180,12 @@ public partial class StationMoneyViewModel : ObservableObject
             StatusMessage = _loc["Money.BadTerms"];
             return;
         }
-        await _settings.SetValueAsync("FuelStation.SupplierTermsDays", d.ToString());
-        await LoadAsync();
+        try
+        {
+            await _settings.SetValueAsync("FuelStation.SupplierTermsDays", d.ToString());
+            await LoadAsync();
+        }
+        catch (Exception ex) { StatusMessage = ex.Message; }
     }
 
     [RelayCommand]
