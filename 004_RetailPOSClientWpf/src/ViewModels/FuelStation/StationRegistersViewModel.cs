@@ -25,6 +25,7 @@ public partial class StationRegistersViewModel : ObservableObject
     private List<TankDto> _tanks = [];
     private List<PumpDto> _pumps = [];
     private List<UserListItemDto> _staff = [];
+    private int _loadVersion;
 
     [ObservableProperty]
     private RegisterKindChoice selectedKind;
@@ -226,12 +227,17 @@ public partial class StationRegistersViewModel : ObservableObject
     private async Task LoadAsync()
     {
         IsBusy = true;
+        var version = ++_loadVersion;
         try
         {
             // The list is cleared before fetching, so a failed fetch leaves it empty rather than
             // showing rows from the previous kind or range.
             Entries.Clear();
             var rows = await _routine.GetRegisterAsync(SelectedKind.Key, FromDate, ToDate);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             foreach (var row in rows)
             {
                 Entries.Add(row);
@@ -240,6 +246,10 @@ public partial class StationRegistersViewModel : ObservableObject
             // Due items cover the next 30 days across all kinds, whatever kind or date range is
             // selected.
             var due = await _routine.GetRegisterDueAsync(30);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             foreach (var row in due)
             {
                 DueSoon.Add(row);
@@ -251,7 +261,10 @@ public partial class StationRegistersViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
