@@ -111,9 +111,12 @@ public partial class TankCountRow : ObservableObject
         }
 
         // The current culture is tried first, so text that parses under both cultures is read the
-        // current culture's way.
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var v)
-            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out v)
+        // current culture's way. Group separators are accepted only in the last try, so the other
+        // culture's decimal point is not read as one.
+        var styles = NumberStyles.Number & ~NumberStyles.AllowThousands;
+        return decimal.TryParse(text, styles, CultureInfo.CurrentCulture, out var v)
+            || decimal.TryParse(text, styles, CultureInfo.InvariantCulture, out v)
+            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out v)
                 ? v
                 : null;
     }
