@@ -30,6 +30,7 @@ public partial class TankDipChartViewModel : ObservableObject
     [ObservableProperty] private string? statusMessage;
     [ObservableProperty] private bool isBusy;
     private bool _hasExistingChart;
+    private int _loadVersion;
 
     // Which dimension fields each geometry actually uses, so the UI only shows what's
     // relevant instead of a blanket set of boxes that are nonsense for this shape.
@@ -53,8 +54,8 @@ public partial class TankDipChartViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Each tank change starts a new load without cancelling the previous one, so a slower earlier
-    /// response can overwrite the fields of the tank picked later.
+    /// Each tank change starts a new load; a response arriving after a later tank change is
+    /// discarded, so it never overwrites the fields of the tank picked later.
     /// </summary>
     partial void OnSelectedTankChanged(TankDto? value) => _ = LoadChartAsync();
 
@@ -81,8 +82,29 @@ public partial class TankDipChartViewModel : ObservableObject
 
     private async Task LoadChartAsync()
     {
+        var version = ++_loadVersion;
         if (SelectedTank is null) return;
-        var chart = await _fuelApi.GetDipChartAsync(SelectedTank.Id);
+        var chartTask = _fuelApi.GetDipChartAsync(SelectedTank.Id);
+        try
+        {
+            await chartTask;
+        }
+        catch (Exception ex)
+        {
+            if (version != _loadVersion) return;
+            ChartRows.Clear();
+            DiameterMm = null;
+            LengthMm = null;
+            WidthMm = null;
+            HeightMm = null;
+            ClearanceMm = 0m;
+            // Whether the server holds rows is unknown, so a generate still asks before overwriting.
+            _hasExistingChart = true;
+            StatusMessage = "Could not load dip chart: " + ex.Message;
+            return;
+        }
+        if (version != _loadVersion) return;
+        var chart = await chartTask;
         // Assigning the shape raises OnSelectedShapeChanged, which refreshes the Show* flags so
         // the right dimension boxes appear for the loaded chart.
         SelectedShape = chart.ShapeType ?? "HorizontalCylinder";
