@@ -115,36 +115,60 @@ public partial class TankDipChartViewModel : ObservableObject
 
     private async Task LoadChartAsync()
     {
-        if (SelectedTank is null)
+        var tank = SelectedTank;
+        if (tank is null)
         {
             return;
         }
 
-        var chart = await _fuelApi.GetDipChartAsync(SelectedTank.Id);
-
-        // Setting SelectedShape runs OnSelectedShapeChanged, so the Show* flags match the loaded
-        // shape before the dimensions are filled in.
-        SelectedShape = chart.ShapeType ?? "HorizontalCylinder";
-        SelectedEndCap = chart.EndCapType ?? "Flat";
-        DiameterMm = chart.DiameterMm;
-        LengthMm = chart.LengthMm;
-        WidthMm = chart.WidthMm;
-        HeightMm = chart.HeightMm;
-        ClearanceMm = chart.ClearanceMm;
-
-        ChartRows.Clear();
-        foreach (var entry in chart.Entries)
+        try
         {
-            ChartRows.Add(new DipChartRowViewModel(entry.DipMm, entry.VolumeLiters));
+            var chart = await _fuelApi.GetDipChartAsync(tank.Id);
+            if (!ReferenceEquals(tank, SelectedTank))
+            {
+                return;
+            }
+
+            // Setting SelectedShape runs OnSelectedShapeChanged, so the Show* flags match the loaded
+            // shape before the dimensions are filled in.
+            SelectedShape = chart.ShapeType ?? "HorizontalCylinder";
+            SelectedEndCap = chart.EndCapType ?? "Flat";
+            DiameterMm = chart.DiameterMm;
+            LengthMm = chart.LengthMm;
+            WidthMm = chart.WidthMm;
+            HeightMm = chart.HeightMm;
+            ClearanceMm = chart.ClearanceMm;
+
+            ChartRows.Clear();
+            foreach (var entry in chart.Entries)
+            {
+                ChartRows.Add(new DipChartRowViewModel(entry.DipMm, entry.VolumeLiters));
+            }
+
+            // The chart counts as existing only when it has rows. A tank with saved dimensions but no
+            // rows still needs the add permission.
+            _hasExistingChart = chart.Entries.Count > 0;
+
+            StatusMessage = chart.Entries.Count == 0
+                ? "No dip chart yet for this tank - enter its dimensions below and click Generate Chart."
+                : $"{chart.Entries.Count} rows loaded. You can hand-correct any row to match the tank's real manufacturer chart, then Save Chart.";
         }
-
-        // The chart counts as existing only when it has rows. A tank with saved dimensions but no
-        // rows still needs the add permission.
-        _hasExistingChart = chart.Entries.Count > 0;
-
-        StatusMessage = chart.Entries.Count == 0
-            ? "No dip chart yet for this tank - enter its dimensions below and click Generate Chart."
-            : $"{chart.Entries.Count} rows loaded. You can hand-correct any row to match the tank's real manufacturer chart, then Save Chart.";
+        catch (Exception ex)
+        {
+            if (!ReferenceEquals(tank, SelectedTank))
+            {
+                return;
+            }
+            ChartRows.Clear();
+            DiameterMm = null;
+            LengthMm = null;
+            WidthMm = null;
+            HeightMm = null;
+            ClearanceMm = 0m;
+            // Whether the server holds rows is unknown, so a generate still asks before overwriting.
+            _hasExistingChart = true;
+            StatusMessage = "Could not load chart: " + ex.Message;
+        }
     }
 
     [RelayCommand]
@@ -279,7 +303,16 @@ public partial class TankDipChartViewModel : ObservableObject
     [RelayCommand]
     private async Task ImportFileAsync()
     {
-        var picked = _pickFile();
+        (string FileName, byte[] Content)? picked;
+        try
+        {
+            picked = _pickFile();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = UserMessage.From(ex);
+            return;
+        }
         if (picked is null)
         {
             return;
