@@ -98,10 +98,11 @@ public partial class TankDipViewModel : ObservableObject
         // A null mm also arrives from the resets in Save and in OnSelectedTankChanged. It returns
         // here before touching the gate, so a reset made while Save holds the gate never waits on
         // it.
-        if (!TankHasDipChart || SelectedTank is null || mm is null) return;
-        // Incremented before waiting on the gate, so the order of edits sets which result wins,
-        // not the order in which calls get the gate.
+        // Incremented before the early return and before waiting on the gate, so a reset also
+        // supersedes any earlier lookup, and the order of edits sets which result wins, not the
+        // order in which calls get the gate.
         var version = ++_dipMmLookupVersion;
+        if (!TankHasDipChart || SelectedTank is null || mm is null) return;
         decimal? liters;
         await _dbGate.WaitAsync();
         try
@@ -274,7 +275,11 @@ public partial class TankDipViewModel : ObservableObject
             Notes = null;
             // Runs inside the same gate as the save, so the history is never fetched while
             // RecordTankDipAsync is still in flight.
-            await LoadHistoryAsync();
+            try { await LoadHistoryAsync(); }
+            catch (Exception historyEx)
+            {
+                StatusMessage += " Could not reload dip history: " + historyEx.Message;
+            }
         }
         catch (Exception ex)
         {
@@ -297,7 +302,14 @@ public partial class TankDipViewModel : ObservableObject
         // Both of these are HTTP round-trips too (an ordinary ComboBox selection, not a button's ICommand,
         // so nothing else stops them running concurrently with Save) - they take the same gate
         // InitializeAsync/Save/Upload do.
-        _ = RunExclusiveAsync(async () => { await LoadHistoryAsync(); await LoadDipChartAvailabilityAsync(); });
+        _ = RunExclusiveAsync(async () =>
+        {
+            try { await LoadHistoryAsync(); await LoadDipChartAvailabilityAsync(); }
+            catch (Exception ex)
+            {
+                StatusMessage = "Could not load tank history or dip chart: " + ex.Message;
+            }
+        });
     }
 
     partial void OnDipReadingMmChanged(decimal? value) => LookupLitersFromMmAsync(value);

@@ -328,7 +328,11 @@ public partial class TankDipViewModel : ObservableObject
                 Notes = null;
             }
             // Runs after both update and insert, so the grid shows the saved values.
-            await LoadHistoryAsync();
+            try { await LoadHistoryAsync(); }
+            catch (Exception historyEx)
+            {
+                StatusMessage += " Could not reload dip history: " + historyEx.Message;
+            }
         }
         catch (Exception ex)
         {
@@ -342,11 +346,11 @@ public partial class TankDipViewModel : ObservableObject
 
     private async Task LookupLitersFromMmAsync(decimal? mm)
     {
-        if (!TankHasDipChart || SelectedTank is null || mm is null) return;
-
-        // The version is taken before waiting on the gate. A lookup queued behind a save or
-        // history load still loses to any keystroke made after it.
+        // The version is taken before the early return and before waiting on the gate. A reset
+        // to null also supersedes an earlier lookup, and a lookup queued behind a save or history
+        // load still loses to any keystroke made after it.
         int version = ++_dipMmLookupVersion;
+        if (!TankHasDipChart || SelectedTank is null || mm is null) return;
         await _dbGate.WaitAsync();
         decimal? liters;
         // Any failure leaves DipValueLiters and StatusMessage as they were.
