@@ -124,8 +124,13 @@ public partial class TankDipViewModel : ObservableObject
         // overwrite a newer reading's liters.
         if (version != _dipMmLookupVersion) return;
 
+        // DipValueLiters is reset to zero when the mm value is outside the chart, so a liters value
+        // from an earlier reading is not saved with this one.
         if (liters is null)
+        {
+            DipValueLiters = 0;
             StatusMessage = $"{mm:N0} mm is outside this tank's calibrated dip chart range - check the reading, or extend the chart on the Tank Dip Chart screen.";
+        }
         else
         {
             DipValueLiters = liters.Value;

@@ -163,8 +163,16 @@ public partial class TankDipViewModel : ObservableObject
         TankHasDipChart = false;
         _ = RunExclusiveAsync(async () =>
         {
-            await LoadHistoryAsync();
-            await LoadDipChartAvailabilityAsync();
+            try
+            {
+                await LoadHistoryAsync();
+                await LoadDipChartAvailabilityAsync();
+            }
+            catch (Exception ex)
+            {
+                DipHistory.Clear();
+                StatusMessage = $"Could not load this tank's dips: {ex.Message} - press Refresh to try again.";
+            }
         });
     }
 
@@ -361,10 +369,11 @@ public partial class TankDipViewModel : ObservableObject
         // API - this result is stale, let the newer one own StatusMessage/DipValueLiters.
         if (version != _dipMmLookupVersion) return;
 
-        // A null result means the mm value is outside the chart. DipValueLiters keeps its previous
-        // value, so the save check only catches it while that value is still zero.
+        // A null result means the mm value is outside the chart. DipValueLiters is reset to zero,
+        // so a liters value from an earlier reading is not saved with this one.
         if (liters is null)
         {
+            DipValueLiters = 0m;
             StatusMessage = $"{mm:N0} mm is outside this tank's calibrated dip chart range - check the reading, or extend the chart on the Tank Dip Chart screen.";
             return;
         }
