@@ -90,6 +90,7 @@ public partial class TankDryOutCountViewModel : ObservableObject
     private async Task RefreshAsync()
     {
         // Refresh always resets the count time to now and discards typed readings.
+        _loading = true;
         CountTimeText = DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         TryParseTime(CountTimeText, out var time);
         await LoadSheetAsync(time, keepCounts: false);
@@ -322,10 +323,12 @@ public partial class TankDryOutCountViewModel : ObservableObject
     private async Task PrepareManualAsync()
     {
         if (ManualFuel is null) { StatusMessage = _loc["TankControl.PickFuel"]; return; }
-        // Current culture is tried first, then invariant. Zero is rejected, and a negative value
-        // is a loss. For example, "-12,5" in a comma-decimal culture gives -12.5.
-        if (!decimal.TryParse(ManualLitersText, NumberStyles.Number, CultureInfo.CurrentCulture, out var liters)
-            && !decimal.TryParse(ManualLitersText, NumberStyles.Number, CultureInfo.InvariantCulture, out liters)
+        // Current culture is tried first, then invariant; group separators are read only in the
+        // last try. Zero is rejected, and a negative value is a loss. For example, "-12,5" in a
+        // comma-decimal culture gives -12.5.
+        if (!decimal.TryParse(ManualLitersText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var liters)
+            && !decimal.TryParse(ManualLitersText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out liters)
+            && !decimal.TryParse(ManualLitersText, NumberStyles.Number, CultureInfo.CurrentCulture, out liters)
             || liters == 0m)
         { StatusMessage = _loc["DryOut.ManualLitersInvalid"]; return; }
         if (string.IsNullOrWhiteSpace(ManualReason)) { StatusMessage = _loc["DryOut.ManualReasonNeeded"]; return; }
