@@ -107,8 +107,8 @@ public sealed partial class TankHealthViewModel : ObservableObject
             // field.
             SummerMonthsText = await _settings.GetValueAsync("FuelStation.SummerMonths") ?? "4-9";
 
-            // These run in order inside one try. If the water trend throws, the leak and month-end
-            // loads are skipped.
+            // These run in order inside one try. Each load catches its own errors, so a failed
+            // water trend does not skip the leak and month-end loads.
             await LoadWaterAsync();
             await CheckLeaksAsync();
             await LoadMonthEndAsync();
@@ -119,9 +119,13 @@ public sealed partial class TankHealthViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadWaterAsync()
     {
-        Water.Clear();
-        foreach (var w in await _routine.GetWaterTrendAsync())
-            Water.Add(w);
+        try
+        {
+            Water.Clear();
+            foreach (var w in await _routine.GetWaterTrendAsync())
+                Water.Add(w);
+        }
+        catch (Exception ex) { StatusMessage = ex.Message; }
     }
 
     [RelayCommand]
@@ -168,13 +172,16 @@ public sealed partial class TankHealthViewModel : ObservableObject
     /// <summary>
     /// Tries the UI culture first, then the invariant culture. In a comma-decimal culture both
     /// "12,5" and "12.5" read as 12.5. In en-US, "12,5" reads as 125 because thousands separators
-    /// are allowed.
+    /// are allowed. The UI culture's own thousands separators are read only in the last try.
     /// </summary>
     private static bool Num(string text, out decimal value) =>
-        decimal.TryParse(text, System.Globalization.NumberStyles.Number,
+        decimal.TryParse(text,
+            System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
             System.Globalization.CultureInfo.CurrentCulture, out value)
         || decimal.TryParse(text, System.Globalization.NumberStyles.Number,
-            System.Globalization.CultureInfo.InvariantCulture, out value);
+            System.Globalization.CultureInfo.InvariantCulture, out value)
+        || decimal.TryParse(text, System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.CurrentCulture, out value);
 
     [RelayCommand]
     private async Task GenerateChartAsync()
@@ -291,11 +298,15 @@ public sealed partial class TankHealthViewModel : ObservableObject
             return;
         }
 
-        await _settings.SetValueAsync("FuelStation.SummerLossPct", s);
-        await _settings.SetValueAsync("FuelStation.WinterLossPct", w);
-        // The months are rewritten from the parsed numbers, so "04-09" is stored as "4-9".
-        await _settings.SetValueAsync("FuelStation.SummerMonths", $"{from}-{to}");
-        StatusMessage = _loc["CashDrops.Saved"];
+        try
+        {
+            await _settings.SetValueAsync("FuelStation.SummerLossPct", s);
+            await _settings.SetValueAsync("FuelStation.WinterLossPct", w);
+            // The months are rewritten from the parsed numbers, so "04-09" is stored as "4-9".
+            await _settings.SetValueAsync("FuelStation.SummerMonths", $"{from}-{to}");
+            StatusMessage = _loc["CashDrops.Saved"];
+        }
+        catch (Exception ex) { StatusMessage = ex.Message; }
     }
 
     /// <summary>Blank clears the override; otherwise 0-10 inclusive.</summary>
