@@ -52,7 +52,9 @@ public partial class TankShiftDipViewModel : ObservableObject
                 StatusMessage = "You don't have permission to delete dips.";
                 return;
             }
-            var readings = await _fuelApi.GetTankDipHistoryAsync(row.TankId);
+            IEnumerable<Application.DTOs.TankDipReadingDto> readings;
+            try { readings = await _fuelApi.GetTankDipHistoryAsync(row.TankId); }
+            catch (Exception ex) { StatusMessage = UserMessage.From(ex); return; }
             // Both the opening and closing readings of this shift are deleted, however many carry
             // each tag.
             var mine = readings.Where(h => h.Notes?.Contains(OpeningTag) == true || h.Notes?.Contains(ClosingTag) == true).ToList();
