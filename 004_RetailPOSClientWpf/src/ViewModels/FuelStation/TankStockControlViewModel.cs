@@ -96,9 +96,10 @@ public partial class TankStockControlViewModel : ObservableObject
             StatusMessage = _loc["CashDrops.NoPermission"]; return;
         }
         // The range check is 0 < pct <= 100, so zero is rejected. The text is parsed with the
-        // current culture and not the invariant one, so in a comma-decimal culture "0.5" may parse
-        // to 5 or fail.
-        if (!decimal.TryParse(AlarmPctText, out var pct) || pct <= 0 || pct > 100)
+        // invariant culture first, so a loaded "0.5" stays 0.5, and with the current culture
+        // as a fallback for typed input.
+        if (!(decimal.TryParse(AlarmPctText, NumberStyles.Float, CultureInfo.InvariantCulture, out var pct)
+              || decimal.TryParse(AlarmPctText, out pct)) || pct <= 0 || pct > 100)
         {
             StatusMessage = _loc["TankControl.AlarmInvalid"]; return;
         }
