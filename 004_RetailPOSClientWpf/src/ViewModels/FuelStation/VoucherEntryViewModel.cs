@@ -366,8 +366,6 @@ public abstract partial class VoucherEntryViewModel : ObservableObject
                 Notes,
                 _session.TerminalId));
 
-            // Re-read the day so the voucher appears in the list under its own number.
-            await LoadTodayAsync();
             StatusMessage = string.Format(_loc["Voucher.Recorded"],
                 result.VoucherNo, result.PartyName, amount.ToString("N2"));
             AmountText = string.Empty;
@@ -377,6 +375,13 @@ public abstract partial class VoucherEntryViewModel : ObservableObject
             // clerk picked another party meanwhile, that party's queued balance load runs after
             // this and overwrites it.
             BalanceText = BalanceLine(party.Kind, result.NewBalance);
+
+            // Re-read the day so the voucher appears in the list under its own number.
+            try { await LoadTodayAsync(); }
+            catch (Exception loadEx)
+            {
+                StatusMessage += " " + _loc["Voucher.LoadFailed"] + " " + loadEx.Message;
+            }
         }
         catch (Exception ex)
         {
