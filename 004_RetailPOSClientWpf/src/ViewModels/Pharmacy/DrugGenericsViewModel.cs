@@ -32,6 +32,8 @@ public partial class DrugGenericsViewModel : ObservableObject
 
     [ObservableProperty] private bool updateExistingOnImport = true;
 
+    private int _loadVersion;
+
     public DrugGenericsViewModel(IPharmacyApiClient api, PermissionContext permissions,
         UserSessionService session)
     {
@@ -46,8 +48,11 @@ public partial class DrugGenericsViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
-        try { Generics.Clear();
-            foreach (var r in await _api.GetGenericsAsync(SearchText, true)) Generics.Add(r);
+        var version = ++_loadVersion;
+        try { var rows = await _api.GetGenericsAsync(SearchText, true);
+            if (version != _loadVersion) return;
+            Generics.Clear();
+            foreach (var r in rows) Generics.Add(r);
         }
         catch (Exception ex) { StatusMessage = ex.Message; }
     }
