@@ -16,6 +16,7 @@ public partial class DrugInteractionsViewModel : ObservableObject
 {
     private readonly IPharmacyApiClient _api;
     private readonly PermissionContext _permissions;
+    private int _loadVersion;
 
     public ObservableCollection<DrugInteractionDto> Rows { get; } = new();
     public ObservableCollection<DrugGenericDto> Generics { get; } = new();
@@ -74,13 +75,16 @@ public partial class DrugInteractionsViewModel : ObservableObject
     [RelayCommand]
     private async System.Threading.Tasks.Task LoadAsync()
     {
+        var version = ++_loadVersion;
         try
         {
             // Generics are fetched only while the list is empty. ImportAsync clears the list to
             // force a refetch.
             if (Generics.Count == 0)
             {
-                foreach (var drug in await _api.GetGenericsAsync())
+                var drugs = await _api.GetGenericsAsync();
+                if (version != _loadVersion) return;
+                foreach (var drug in drugs)
                 {
                     Generics.Add(drug);
                 }
@@ -89,7 +93,9 @@ public partial class DrugInteractionsViewModel : ObservableObject
             // Rows are cleared before the awaited fetch, so a failed fetch leaves the list empty
             // with the error shown.
             Rows.Clear();
-            foreach (var interaction in await _api.GetInteractionsAsync(SearchText))
+            var interactions = await _api.GetInteractionsAsync(SearchText);
+            if (version != _loadVersion) return;
+            foreach (var interaction in interactions)
             {
                 Rows.Add(interaction);
             }
