@@ -41,8 +41,11 @@ public sealed partial class MedicationHistoryViewModel : ObservableObject
         if ((PatientSearchText ?? string.Empty).Trim().Length < 2) return;
         try
         {
+            var text = PatientSearchText;
+            var results = await _api.SearchPatientsAsync(text);
+            if (text != PatientSearchText) return;
             PatientMatches.Clear();
-            foreach (var p in await _api.SearchPatientsAsync(PatientSearchText))
+            foreach (var p in results)
                 PatientMatches.Add(p);
         }
         catch (Exception ex) { StatusMessage = ex.Message; }
