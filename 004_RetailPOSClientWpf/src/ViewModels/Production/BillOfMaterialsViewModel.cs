@@ -42,7 +42,7 @@ public partial class BillOfMaterialsViewModel : ObservableObject
         _unitApi = unitApi;
         _permissions = permissions;
         // Starts loading without awaiting, so the constructor returns before the lists fill; an
-        // exception here is not caught or shown in StatusMessage.
+        // exception here is caught and shown in StatusMessage.
         InitializeAsync();
     }
 
@@ -64,6 +64,7 @@ public partial class BillOfMaterialsViewModel : ObservableObject
 
             await LoadBomsAsync();
         }
+        catch (Exception ex) { StatusMessage = $"Could not load: {ex.Message}"; ShakeSignal++; }
         finally { IsBusy = false; }
     }
 
