@@ -13,6 +13,7 @@ public partial class ProductionOrdersViewModel : ObservableObject
     private readonly IProductionApiClient _productionApi;
     private readonly IStockTransferApiClient _warehouseApi;
     private readonly PermissionContext _permissions;
+    private int _availabilityVersion;
 
     public ObservableCollection<ProductionOrderListItemDto> Orders { get; } = new();
     public ObservableCollection<BomListItemDto> BomOptions { get; } = new();
@@ -67,7 +68,7 @@ public partial class ProductionOrdersViewModel : ObservableObject
         _warehouseApi = warehouseApi;
         _permissions = permissions;
         NewOrderScheduledDate = DateTime.Today;
-        // The task is not awaited. A failed load goes unobserved and never reaches StatusMessage,
+        // The task is not awaited. A failed load is caught inside and reported through StatusMessage,
         // while the finally block still turns IsBusy off.
         InitializeAsync();
     }
@@ -89,6 +90,10 @@ public partial class ProductionOrdersViewModel : ObservableObject
             foreach (var w in warehouses) WarehouseOptions.Add(w);
 
             await LoadOrdersAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Could not load production data: {ex.Message}";
         }
         finally
         {
@@ -117,14 +122,16 @@ public partial class ProductionOrdersViewModel : ObservableObject
     /// </summary>
     private async Task RefreshAvailabilityAsync()
     {
+        var version = ++_availabilityVersion;
         AvailabilityCheck.Clear();
         if (NewOrderBom is null || NewOrderWarehouse is null || NewOrderQty <= 0) return;
 
         try
         {
             // Each selection change starts another check without cancelling the previous one. A
-            // slower earlier reply can land after a newer one and add its rows to the same list.
+            // reply from an earlier check is discarded once a newer check has started.
             var results = await _productionApi.CheckMaterialAvailabilityAsync(NewOrderBom.Id, NewOrderQty, NewOrderWarehouse.Id);
+            if (version != _availabilityVersion) return;
             foreach (var r in results) AvailabilityCheck.Add(r);
         }
         catch
@@ -186,10 +193,17 @@ public partial class ProductionOrdersViewModel : ObservableObject
     [RelayCommand]
     private async Task SelectOrderAsync(ProductionOrderListItemDto order)
     {
-        // Unlike the other actions, this has no try/catch, so a failed fetch leaves the previous
-        // selection in place.
-        var detail = await _productionApi.GetProductionOrderByIdAsync(order.Id);
-        SelectedOrder = detail;
+        // A failed fetch leaves the previous selection in place.
+        try
+        {
+            var detail = await _productionApi.GetProductionOrderByIdAsync(order.Id);
+            SelectedOrder = detail;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Could not load order: {ex.Message}";
+            ShakeSignal++;
+        }
     }
 
     [RelayCommand]
