@@ -90,8 +90,15 @@ public partial class CategoryListViewModel : ObservableObject
 
     private async Task InitializeAsync()
     {
-        await LoadCoreAsync();
-        await RefreshCodePreviewAsync();
+        try
+        {
+            await LoadCoreAsync();
+            await RefreshCodePreviewAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Load failed: {ex.Message}";
+        }
     }
 
     public string CategoriesHeaderText => string.Format(_loc["CategoryList.CategoryListCount"], Categories.Count);
