@@ -65,7 +65,17 @@ public partial class ProductListViewModel : ObservableObject
 
         // Initialisation is started without awaiting and takes the gate first. Commands issued
         // while the option lists load wait until loading finishes.
-        _ = RunExclusiveAsync(InitializeAsync);
+        _ = RunExclusiveAsync(async () =>
+        {
+            try
+            {
+                await InitializeAsync();
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = "Load failed: " + ex.Message;
+            }
+        });
     }
 
     /// <summary>True on Pakistan tax deployments.</summary>

@@ -187,7 +187,17 @@ public partial class ProductListViewModel : ObservableObject
         WeakEvents.Language(_loc, this, vm => vm.OnPropertyChanged(nameof(ProductsHeaderText)));
         // Initialization runs under the gate so a pack change or row selection that arrives early
         // waits for the option lists.
-        _ = RunExclusiveAsync(InitializeAsync);
+        _ = RunExclusiveAsync(async () =>
+        {
+            try
+            {
+                await InitializeAsync();
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = "Load failed: " + ex.Message;
+            }
+        });
         // A null id only loads the generics and empties the per-unit rows. This call runs without
         // the gate.
         _ = LoadPharmacyFieldsAsync(null); // new product: just load generics + per-unit price template
