@@ -277,6 +277,10 @@ public partial class ProductListViewModel : ObservableObject
             // product's per-unit prices.
             UnitPriceRows.Clear();
             if (productId is null) return;
+            RackLocation = null;
+            MaxRetailPrice = null;
+            DefaultDosage = null;
+            CounsellingNotes = null;
             var info = await _pharmacyApi.GetProductInfoAsync(productId.Value);
             RackLocation = info?.RackLocation;
             MaxRetailPrice = info?.MaxRetailPrice;
