@@ -25,6 +25,7 @@ public partial class SalesSchemesViewModel : ObservableObject
     /// shared collections or edit fields.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private bool _suppressUnitReload;
 
     public ProductPicker Picker { get; } = new();
     public ObservableCollection<SalesSchemeDto> Schemes { get; } = new();
@@ -55,7 +56,7 @@ public partial class SalesSchemesViewModel : ObservableObject
         // Re-seed the unit lists whenever the picker swaps product.
         Picker.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(ProductPicker.Selected))
+            if (e.PropertyName == nameof(ProductPicker.Selected) && !_suppressUnitReload)
             {
                 // A null selection just clears the unit choices.
                 _ = RunAsync(() => LoadUnitsAsync(Picker.Selected?.Id));
@@ -81,6 +82,11 @@ public partial class SalesSchemesViewModel : ObservableObject
         try
         {
             await work();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+            ShakeSignal++;
         }
         finally
         {
@@ -130,8 +136,16 @@ public partial class SalesSchemesViewModel : ObservableObject
         {
             EditId = value.Id;
             Name = value.Name;
-            Picker.Selected = Picker.Items.FirstOrDefault(p => p.Id == value.ProductId)
-                              ?? Picker.Selected;
+            _suppressUnitReload = true;
+            try
+            {
+                Picker.Selected = Picker.Items.FirstOrDefault(p => p.Id == value.ProductId)
+                                  ?? Picker.Selected;
+            }
+            finally
+            {
+                _suppressUnitReload = false;
+            }
             // Awaited here rather than left to the picker's own reload, so the saved unit ids
             // below can be matched against a filled list.
             await LoadUnitsAsync(value.ProductId);
