@@ -73,9 +73,16 @@ public partial class BrandListViewModel : ObservableObject
     private Task LoadAsync() => RunExclusiveAsync(LoadCoreAsync);
     private async Task LoadCoreAsync()
     {
-        var list = await _api.GetAllAsync();
-        Brands.Clear();
-        foreach (var c in list) Brands.Add(c);
+        try
+        {
+            var list = await _api.GetAllAsync();
+            Brands.Clear();
+            foreach (var c in list) Brands.Add(c);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Load failed: {ex.Message}";
+        }
     }
 
     [RelayCommand]

@@ -93,16 +93,23 @@ public partial class UnitListViewModel : ObservableObject
 
     private async Task LoadCoreAsync()
     {
-        var all = await _api.GetAllAsync();
-        Units.Clear();
-        BaseUnitOptions.Clear();
-        foreach (var u in all)
+        try
         {
-            Units.Add(u);
-            // Only units without a base unit become base choices, so a compound unit can never be
-            // built on another compound unit.
-            if (u.BaseUnitId is null)
-                BaseUnitOptions.Add(u);
+            var all = await _api.GetAllAsync();
+            Units.Clear();
+            BaseUnitOptions.Clear();
+            foreach (var u in all)
+            {
+                Units.Add(u);
+                // Only units without a base unit become base choices, so a compound unit can never be
+                // built on another compound unit.
+                if (u.BaseUnitId is null)
+                    BaseUnitOptions.Add(u);
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Load failed: {ex.Message}";
         }
     }
 
