@@ -628,8 +628,8 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         BillDiscountInput = 0;
         // Both the backing field and the property are written, so the field is correct even when
         // the property value does not change and no change handler runs.
-        _billDiscountIsPercent = false;
         BillDiscountIsPercent = false;
+        _billDiscountIsPercent = false;
         RefNumber = null;
         RefDate = null;
         _splitParts = null;
@@ -957,9 +957,9 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
                 return;
             }
             await PopulateFromInvoiceAsync(invoice);
-            // Recall loads as B2B even though PopulateFromInvoiceAsync forced Pending invoices to
-            // false, so the totals are recomputed afterwards.
-            IsB2B = true;
+            // Recall restores the stored B2B flag, which PopulateFromInvoiceAsync forced to false
+            // for Pending invoices, so the totals are recomputed afterwards.
+            IsB2B = invoice.IsB2B == true;
             RecalculateTotals();   // recompute tax split for the current Reg/Unreg state
         }
         catch (Exception ex) { ErrorMessage = ErrorHandler.GetMessage(ex); }
@@ -1178,8 +1178,8 @@ public partial class PurchaseInvoiceViewModel : ObservableObject, IDisposable
         Remarks = null;
         SelectedSupplier = null;
         BillDiscountInput = 0;
-        _billDiscountIsPercent = false;
         BillDiscountIsPercent = false;
+        _billDiscountIsPercent = false;
         IsB2B = false;
         SelectedPaymentMode = "Cash";
         _splitParts = null;
