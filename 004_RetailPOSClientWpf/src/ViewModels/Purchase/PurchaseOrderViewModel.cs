@@ -94,6 +94,9 @@ public partial class PurchaseOrderViewModel : ObservableObject
 
     [RelayCommand]
     private void AddPickedItem()
+        => _ = RunExclusiveAsync(() => { AddPickedItemCore(); return Task.CompletedTask; });
+
+    private void AddPickedItemCore()
     {
         var product = ItemPicker.Selected;
         if (product is null)
