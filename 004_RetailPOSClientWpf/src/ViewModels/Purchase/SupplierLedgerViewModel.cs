@@ -124,7 +124,7 @@ public partial class SupplierLedgerViewModel : ObservableObject
     partial void OnSelectedSupplierChanged(SupplierListItemDto? value) => _ = RunExclusiveAsync(LoadCoreAsync);
 
     [RelayCommand]
-    private Task LoadAsync() => RunExclusiveAsync(LoadCoreAsync);
+    private Task LoadAsync() => RunExclusiveAsync(() => SupplierOptions.Count == 0 ? InitializeAsync() : LoadCoreAsync());
 
     // Runs only while already holding _dbGate (see LoadAsync above / OnSelectedSupplierChanged,
     // which take it first).
