@@ -214,8 +214,8 @@ public partial class BillingViewModel : ObservableObject
     /// raised around the write so OnPeriodIndexChanged does not run SetPeriod and overwrite the
     /// dates just typed.
     /// </summary>
-    partial void OnFromDateChanged(DateTime value) { if (!_settingPeriod) { _settingPeriod = true; PeriodIndex = 6; _settingPeriod = false; } }
-    partial void OnToDateChanged(DateTime value) { if (!_settingPeriod) { _settingPeriod = true; PeriodIndex = 6; _settingPeriod = false; } }
+    partial void OnFromDateChanged(DateTime value) { if (!_settingPeriod) { _settingPeriod = true; PeriodIndex = 6; _settingPeriod = false; ClearPreview(); } }
+    partial void OnToDateChanged(DateTime value) { if (!_settingPeriod) { _settingPeriod = true; PeriodIndex = 6; _settingPeriod = false; ClearPreview(); } }
 
     /// <summary>The date the bill is issued on.</summary>
     [ObservableProperty] private DateTime billDate = DateTime.Today;
