@@ -48,7 +48,7 @@ public partial class RestaurantFloorViewModel : ObservableObject
         _loc = loc;
 
         // Fire-and-forget start: the constructor returns before the shift check and table load
-        // finish, and any exception from InitializeAsync is never observed here.
+        // finish, and InitializeAsync reports its own failures through StatusMessage.
         _ = InitializeAsync();
     }
 
@@ -56,11 +56,19 @@ public partial class RestaurantFloorViewModel : ObservableObject
     {
         // The shift check runs before the table load so NeedsShiftOpen is settled first; an
         // existing open shift is adopted into the session instead of opening a second one.
-        int? existingShiftId = await _shiftApi.GetOpenShiftIdForTerminalAsync(_session.TerminalId);
-        if (existingShiftId.HasValue) _session.SetOpenShift(existingShiftId.Value);
-        NeedsShiftOpen = !existingShiftId.HasValue;
+        try
+        {
+            int? existingShiftId = await _shiftApi.GetOpenShiftIdForTerminalAsync(_session.TerminalId);
+            if (existingShiftId.HasValue) _session.SetOpenShift(existingShiftId.Value);
+            NeedsShiftOpen = !existingShiftId.HasValue;
 
-        await LoadAsync();
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            if (!_session.OpenShiftSessionId.HasValue) NeedsShiftOpen = true;
+            StatusMessage = "Could not load the floor: " + ex.Message;
+        }
     }
 
     [RelayCommand]

@@ -43,7 +43,7 @@ public partial class RestaurantTableManagementViewModel : ObservableObject
         Tables.CollectionChanged += (_, _) => OnPropertyChanged(nameof(TablesHeaderText));
         WeakEvents.Language(_loc, this, static vm => vm.OnPropertyChanged(nameof(TablesHeaderText)));
         // The load runs without being awaited, so the constructor returns before the list is
-        // filled and any error from it goes unobserved.
+        // filled; LoadAsync reports its own failures through StatusMessage.
         LoadAsync();
     }
 
@@ -58,6 +58,7 @@ public partial class RestaurantTableManagementViewModel : ObservableObject
             Tables.Clear();
             foreach (var t in tables) Tables.Add(t);
         }
+        catch (Exception ex) { StatusMessage = "Could not load the tables: " + ex.Message; }
         finally { IsBusy = false; }
     }
 
