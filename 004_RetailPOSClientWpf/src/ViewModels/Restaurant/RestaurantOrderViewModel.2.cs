@@ -375,21 +375,32 @@ public partial class RestaurantOrderViewModel : ObservableObject
                 new SettleRestaurantOrderDto(_orderId, PaymentMode, AmountPaid, DiscountAmount));
 
             // The receipt uses the figures the server returns, not the screen's own totals, so the
-            // printed amounts match the invoice. A print error falls into the catch below and
-            // leaves the screen open, even though the settle already succeeded.
-            await _receiptPrinter.PrintReceiptAsync(new ReceiptData(
-                result.InvoiceNo,
-                result.InvoiceDate,
-                TableName,
-                result.Lines.Select(l => new ReceiptLine(l.ProductName, l.Qty, l.UnitPrice, l.LineTotal)).ToList(),
-                result.SubTotal,
-                result.DiscountAmount,
-                result.TaxAmount,
-                result.NetTotal,
-                result.AmountPaid,
-                result.ChangeGiven,
-                result.PaymentMode,
-                Id: result.Id));
+            // printed amounts match the invoice. A print error is reported on its own, and the
+            // screen still returns to the floor because the settle already succeeded.
+            try
+            {
+                await _receiptPrinter.PrintReceiptAsync(new ReceiptData(
+                    result.InvoiceNo,
+                    result.InvoiceDate,
+                    TableName,
+                    result.Lines.Select(l => new ReceiptLine(l.ProductName, l.Qty, l.UnitPrice, l.LineTotal)).ToList(),
+                    result.SubTotal,
+                    result.DiscountAmount,
+                    result.TaxAmount,
+                    result.NetTotal,
+                    result.AmountPaid,
+                    result.ChangeGiven,
+                    result.PaymentMode,
+                    Id: result.Id));
+            }
+            catch (Exception printEx)
+            {
+                AppDialog.Show(
+                    "Bill settled (" + result.InvoiceNo + "), but receipt printing failed: " + printEx.Message,
+                    "Receipt",
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Warning);
+            }
 
             // Back to the floor plan - this table is now free for the next order.
             BackToFloor();
