@@ -481,6 +481,8 @@ public partial class RestaurantOrderViewModel : ObservableObject
             StatusMessage = "Nothing new to send - every item on this order has already been sent to the kitchen.";
             return;
         }
+        for (var i = 0; i < Lines.Count; i++)
+            if (!Lines[i].KotPrinted) Lines[i] = Lines[i] with { KotPrinted = true };
         var itemSummary = string.Join(", ", sent.Select(l => $"{l.Qty}x {l.ProductName}"));
         try
         {
@@ -531,21 +533,31 @@ public partial class RestaurantOrderViewModel : ObservableObject
                 .Select(l => new ReceiptLine(l.ProductName, l.Qty, l.UnitPrice, l.LineTotal))
                 .ToList();
             var subTitle = string.IsNullOrWhiteSpace(CustomerName) ? TableName : $"{TableName} - {CustomerName}";
-            await _receiptPrinter.PrintReceiptAsync(new ReceiptData(
-                result.InvoiceNo,
-                result.InvoiceDate,
-                subTitle,
-                receiptLines,
-                result.SubTotal,
-                result.DiscountAmount,
-                result.TaxAmount,
-                result.NetTotal,
-                result.AmountPaid,
-                result.ChangeGiven,
-                result.PaymentMode,
-                result.Id));
+            try
+            {
+                await _receiptPrinter.PrintReceiptAsync(new ReceiptData(
+                    result.InvoiceNo,
+                    result.InvoiceDate,
+                    subTitle,
+                    receiptLines,
+                    result.SubTotal,
+                    result.DiscountAmount,
+                    result.TaxAmount,
+                    result.NetTotal,
+                    result.AmountPaid,
+                    result.ChangeGiven,
+                    result.PaymentMode,
+                    result.Id));
+            }
+            catch (Exception printEx)
+            {
+                AppDialog.Show(
+                    $"The bill was settled, but the receipt could not be printed: {printEx.Message}",
+                    "Receipt not printed",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
 
-            // The screen leaves the order only after the receipt has printed.
+            // The screen leaves the order once the server has settled it.
             BackToFloor();
         }
         catch (Exception ex)
