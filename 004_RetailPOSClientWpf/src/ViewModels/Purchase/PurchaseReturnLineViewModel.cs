@@ -32,7 +32,7 @@ public partial class PurchaseReturnLineViewModel : ObservableObject
         // Writing the clamped value re-enters this hook with an in-range value, and that second
         // call raises Amount; the early return avoids raising it twice.
         if (value < 0) { ReturnQty = 0; return; }
-        if (value > MaxReturnable) { ReturnQty = MaxReturnable; return; }
+        if (value > Math.Max(0, MaxReturnable)) { ReturnQty = Math.Max(0, MaxReturnable); return; }
         OnPropertyChanged(nameof(Amount));
     }
 }

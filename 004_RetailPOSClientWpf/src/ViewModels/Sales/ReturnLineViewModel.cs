@@ -48,9 +48,9 @@ public partial class ReturnLineViewModel : ObservableObject
     partial void OnReturnQtyChanged(decimal value)
     {
         if (value < decimal.Zero) { ReturnQty = decimal.Zero; return; }
-        // If AlreadyReturnedQty exceeds SoldQty the cap is negative, and a value clamped to zero
-        // is then pulled below zero here.
-        if (value > MaxReturnable) { ReturnQty = MaxReturnable; return; }
+        // If AlreadyReturnedQty exceeds SoldQty the cap is negative, so it is floored at zero
+        // here.
+        if (value > Math.Max(decimal.Zero, MaxReturnable)) { ReturnQty = Math.Max(decimal.Zero, MaxReturnable); return; }
         OnPropertyChanged(nameof(Amount));
     }
 
