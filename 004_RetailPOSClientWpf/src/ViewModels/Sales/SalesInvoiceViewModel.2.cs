@@ -541,16 +541,21 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
         var discount = ParseOrZero(FormDiscountText);
         if (discount is < 0 or > 100) { StatusMessage = "Discount must be between 0 and 100 percent."; ShakeSignal++; return; }
 
+        var qtyBefore = CartLines.ToDictionary(l => l, l => l.Qty);
         await AddProductToCartAsync(product.Id, product.Name, product.Barcode,
             product.SalesUnitId, product.UnitAbbreviation, price, product.TaxRatePercent);
 
-        // The form's quantity replaces the quantity on the first cart line for this product. It is
-        // not added to it.
-        if (CartLines.FirstOrDefault(l => l.ProductId == product.Id) is { } line)
+        // A newly added line takes the form's figures. When the item merged into a line already
+        // in the cart, the form's quantity is added to that line's earlier quantity.
+        if (CartLines.LastOrDefault(l => !qtyBefore.ContainsKey(l)) is { } line)
         {
             line.Qty = qty;
             line.UnitPrice = price;       // override the product default
             line.DiscountPct = discount;
+        }
+        else if (CartLines.FirstOrDefault(l => qtyBefore.TryGetValue(l, out var q) && q != l.Qty) is { } merged)
+        {
+            merged.Qty = qtyBefore[merged] + qty;
         }
         RecalculateTotals();
         ResetFormEntry();
@@ -635,17 +640,22 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
                 // Products that no longer exist are dropped without a count, unlike in Modify.
                 if (product is null) continue;
                 // Tax is passed as 0 here because the saved TaxPct overwrites it below.
+                var qtyBefore = CartLines.ToDictionary(l => l, l => l.Qty);
                 await AddProductToCartAsync(product.Id, line.ProductName, product.Barcode,
                     product.SalesUnitId, line.UnitAbbreviation, line.UnitPrice, 0m);
 
                 // Restore the line detail (qty/price/discount/tax) the AddProductToCartAsync
                 // helper doesn't set - so a resumed hold costs out exactly as before.
-                if (CartLines.FirstOrDefault(l => l.ProductId == line.ProductId) is { } cl)
+                if (CartLines.LastOrDefault(l => !qtyBefore.ContainsKey(l)) is { } cl)
                 {
                     cl.Qty         = line.Qty;
                     cl.UnitPrice   = line.UnitPrice;
                     cl.DiscountPct = line.DiscountPct;
                     cl.TaxPct      = line.TaxPct;
+                }
+                else if (CartLines.FirstOrDefault(l => qtyBefore.TryGetValue(l, out var q) && q != l.Qty) is { } merged)
+                {
+                    merged.Qty = qtyBefore[merged] + line.Qty;
                 }
             }
             RecalculateTotals();

@@ -139,16 +139,20 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
 
         // The form price goes in as the unit price, so it overrides the product's stored sale
         // price.
+        var qtyBefore = CartLines.ToDictionary(l => l, l => l.Qty);
         await AddProductToCartAsync(product.Id, product.Name, product.Barcode, product.SalesUnitId, product.UnitAbbreviation, price, product.TaxRatePercent);
-        // Form entry replaces the line's quantity, price and discount with the typed values. If
-        // the product was already in the cart, the typed quantity replaces the existing quantity
-        // instead of adding to it.
-        var line = CartLines.FirstOrDefault(l => l.ProductId == product.Id);
+        // A newly added line takes the typed quantity, price and discount. If the product was
+        // already in the cart, the typed quantity is added to that line's earlier quantity.
+        var line = CartLines.LastOrDefault(l => !qtyBefore.ContainsKey(l));
         if (line is not null)
         {
             line.Qty = qty;
             line.UnitPrice = price;
             line.DiscountPct = discountPct;
+        }
+        else if (CartLines.FirstOrDefault(l => qtyBefore.TryGetValue(l, out var q) && q != l.Qty) is { } merged)
+        {
+            merged.Qty = qtyBefore[merged] + qty;
         }
 
         RecalculateTotals();
@@ -232,16 +236,21 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
                 {
                     // Tax 0 and the held line's own name and unit are passed here; the held tax
                     // rate is applied just below.
+                    var qtyBefore = CartLines.ToDictionary(l => l, l => l.Qty);
                     await AddProductToCartAsync(product.Id, line.ProductName, product.Barcode, product.SalesUnitId, line.UnitAbbreviation, line.UnitPrice, 0);
-                    // Held lines that share a ProductId collapse into one cart line, and the last
-                    // such line's quantity, price, discount and tax win.
-                    var cartLine = CartLines.FirstOrDefault(l => l.ProductId == line.ProductId);
+                    // Held lines that share a ProductId collapse into one cart line: the first
+                    // such line's figures stay, and each later one adds its quantity.
+                    var cartLine = CartLines.LastOrDefault(l => !qtyBefore.ContainsKey(l));
                     if (cartLine is not null)
                     {
                         cartLine.Qty = line.Qty;
                         cartLine.UnitPrice = line.UnitPrice;
                         cartLine.DiscountPct = line.DiscountPct;
                         cartLine.TaxPct = line.TaxPct;
+                    }
+                    else if (CartLines.FirstOrDefault(l => qtyBefore.TryGetValue(l, out var q) && q != l.Qty) is { } merged)
+                    {
+                        merged.Qty = qtyBefore[merged] + line.Qty;
                     }
                 }
             }
