@@ -218,6 +218,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
             // This is set first so that completing the sale finalizes the held invoice rather than
             // starting a new one.
             this._resumingHeldInvoiceId = heldOrder.Id;
+            IsDiscountModePercent = false;
             OverallDiscountAmount = heldOrder.DiscountAmount;
             Notes = null;
             NextInvoiceNo = heldOrder.InvoiceNo;
