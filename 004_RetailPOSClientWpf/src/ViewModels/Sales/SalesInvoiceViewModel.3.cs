@@ -547,7 +547,7 @@ public partial class SalesInvoiceViewModel : ObservableObject
                 // the remainder in smaller units.
                 var splitMode = line.ChargeCells?.SplitMode ?? RetailPOS.Domain.Tax.PackSplitMode.On;
                 var refContext = new RetailPOS.Domain.Units.PharmacyContext(line.UnitNav.PartLevels, splitMode);
-                var split = RetailPOS.Domain.Units.PartSplit.SplitBigFirst(decimal.One, tappedRank,
+                var split = RetailPOS.Domain.Units.PartSplit.SplitBigFirst(line.Qty, tappedRank,
                     line.UnitNav.UnitLevels, refContext, line.UnitNav.RoundingMode);
                 if (split.Segments.Count > 1)
                 {
