@@ -179,11 +179,11 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     {
         var code = (CouponCode ?? string.Empty).Trim();
         // An empty code clears any applied coupon and its discount instead of being validated.
-        if (code.Length == 0) { CouponDiscountAmount = 0m; SelectedCoupon = null; RecalculateTotals(); return; }
+        if (code.Length == 0) { CouponDiscountAmount = 0m; if (SelectedCoupon is not null) OverallDiscountAmount = 0m; SelectedCoupon = null; RecalculateTotals(); return; }
         _coupon_svc ??= Services?.GetRequiredService<CouponService>();
         if (_coupon_svc is null) return;
         var coupon = await _coupon_svc.ValidateCouponAsync(code, CancellationToken.None).ConfigureAwait(true);
-        if (coupon is null) { CouponDiscountAmount = 0m; SelectedCoupon = null; SyncStockStatus = "Invalid or expired coupon code."; RecalculateTotals(); return; }
+        if (coupon is null) { CouponDiscountAmount = 0m; if (SelectedCoupon is not null) OverallDiscountAmount = 0m; SelectedCoupon = null; SyncStockStatus = "Invalid or expired coupon code."; RecalculateTotals(); return; }
         // The coupon's amount is put into OverallDiscountAmount, replacing any manual discount,
         // and is checked by its change handler.
         SelectedCoupon = coupon; OverallDiscountAmount = coupon.DiscountAmount; SyncStockStatus = $"Coupon {coupon.Code} applied: -{coupon.DiscountAmount:N2}"; RecalculateTotals();
