@@ -288,6 +288,7 @@ public partial class SalesReturnViewModel : ObservableObject
         var text = LookupInput.Trim();
         if (string.IsNullOrEmpty(text)) return;
 
+        await _apiGate.WaitAsync();
         IsBusy = true;
         StatusMessage = null;
         try
@@ -310,6 +311,7 @@ public partial class SalesReturnViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            _apiGate.Release();
         }
     }
 
@@ -407,6 +409,8 @@ public partial class SalesReturnViewModel : ObservableObject
             "Process Return", MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (confirm != MessageBoxResult.Yes) return;
 
+        await _apiGate.WaitAsync();
+        var gateHeld = true;
         IsBusy = true;
         try
         {
@@ -419,6 +423,8 @@ public partial class SalesReturnViewModel : ObservableObject
                 MoneyAccountId: BankChoice.IdFor(RefundMode));
 
             var result = await _returnApi.CreateReturnAsync(request);
+            _apiGate.Release();
+            gateHeld = false;
 
             // ClearAll resets StatusMessage but not LastReturnId. That is why the id and the
             // message are set after it, and why "Print Again" still works after clearing.
@@ -436,6 +442,7 @@ public partial class SalesReturnViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            if (gateHeld) _apiGate.Release();
         }
     }
 
