@@ -80,12 +80,13 @@ public partial class AppearanceSettingsViewModel : ObservableObject
         _themeService = themeService;
         _animationSettings = animationSettings;
         _tourService = tourService;
-        SelectedPreset = ThemePresets.All.FirstOrDefault(p => p.Name == _themeService.CurrentTheme.Name)
+        // This writes the backing field, so the preset is not re-applied over the live theme
+        // and a custom accent that is already applied is kept.
+        selectedPreset = ThemePresets.All.FirstOrDefault(p => p.Name == _themeService.CurrentTheme.Name)
                          ?? ThemePresets.Indigo;
         IsDarkMode = _themeService.IsDarkMode;
-        // This must run after SelectedPreset is set, because setting the preset overwrites
-        // CustomAccentHex with the preset's accent and would hide a custom accent that is already
-        // applied.
+        // The picker is seeded from the live theme, so a custom accent that is already applied
+        // shows rather than the preset's accent.
         CustomAccentHex = _themeService.CurrentTheme.PrimaryAccentHex;
         // This writes the backing field, so the current value is not pushed back to the animation
         // settings service during construction.
