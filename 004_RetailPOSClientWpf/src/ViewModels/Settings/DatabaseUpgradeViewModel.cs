@@ -113,6 +113,11 @@ public partial class DatabaseUpgradeViewModel : ObservableObject
             // connection failed.
             IsError = !result.Success;
         }
+        catch (Exception ex)
+        {
+            StatusMessage = "Could not connect: " + ex.Message;
+            IsError = true;
+        }
         finally
         {
             IsBusy = false;
