@@ -277,7 +277,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Settings
                 {
                     // No ZATCA settings yet - create a row with defaults for the ZATCA tab to complete.
                     if (vat.Length == 0 && crn.Length == 0) return;
-                    zatca = new ZatcaSettingsDto(false, "sandbox", vat, crn, BusinessName.Trim(),
+                    zatca = new ZatcaSettingsDto(false, "sandbox", string.Empty, string.Empty, BusinessName.Trim(),
                         BusinessName.Trim(), (BusinessNameArabic ?? string.Empty).Trim(), string.Empty,
                         BusinessName.Trim(), "Main Branch", string.Empty, string.Empty, string.Empty, string.Empty,
                         string.Empty, string.Empty, string.Empty, string.Empty, "1100", false, "Automatic");
@@ -297,7 +297,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Settings
                 {
                     // No FBR row exists and no NTN was entered, so nothing is written.
                     if (ntn.Length == 0) return;
-                    fbr = new FbrSettingsDto(false, true, string.Empty, string.Empty, ntn,
+                    fbr = new FbrSettingsDto(false, true, string.Empty, string.Empty, string.Empty,
                         BusinessName.Trim(), (BusinessAddress ?? string.Empty).Trim());
                 }
                 // The FBR server is written only when the NTN or CNIC actually changed.
