@@ -40,6 +40,7 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
     private bool _rendering;
     private bool _editingThermal;
     private bool _thermalLanguageLoaded;
+    private int _imports;
     private InvoiceDocument? _demoDocument;
     private InvoiceDocument? _latestSaleDocument;
     private InvoiceDocument? _latestQuotationDocument;
@@ -263,6 +264,7 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
 
     private async Task SwitchDocumentAsync(string documentType)
     {
+        int imports = _imports;
         // The flag is set before the await, so a second quick switch does not fetch again. A
         // failed fetch is not retried.
         if (documentType == "ThermalReceipt" && !_thermalLanguageLoaded)
@@ -276,6 +278,8 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
         }
 
         await LoadDesignsAsync();
+        // An import made while this switch was waiting keeps its design.
+        if (imports != _imports) return;
 
         // "Kind" here means thermal versus A4. Unsaved A4 work can be adapted to another A4
         // document type, but an A4 design cannot become a ThermalDesign or the other way round.
@@ -1184,6 +1188,7 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
                 _savedJson = "";
                 IsDirty = false;
                 SelectedDocumentType = matched;
+                _imports++;
             }
             if (contents.IsThermal)
             {
