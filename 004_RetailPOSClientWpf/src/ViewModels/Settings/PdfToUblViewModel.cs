@@ -220,7 +220,15 @@ public partial class PdfToUblViewModel : ObservableObject
         };
         if (dialog.ShowDialog() != true) return;
 
-        Save(Draft, dialog.FileName);
+        try
+        {
+            Save(Draft, dialog.FileName);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusMessage = ex.Message;
+            return;
+        }
         StatusMessage = string.Format(_loc["UI.PdfUbl.Saved"], dialog.FileName);
     }
 
@@ -245,7 +253,16 @@ public partial class PdfToUblViewModel : ObservableObject
             }
             // Two drafts with the same invoice number map to the same file, and the later one
             // overwrites the earlier without asking.
-            Save(doc.Draft, Path.Combine(dialog.FolderName, SafeFileName(doc.Draft.InvoiceNumber) + ".xml"));
+            try
+            {
+                Save(doc.Draft, Path.Combine(dialog.FolderName, SafeFileName(doc.Draft.InvoiceNumber) + ".xml"));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                skipped++;
+                doc.Status = ex.Message;
+                continue;
+            }
             doc.Status = _loc["UI.PdfUbl.Exported"];
             saved++;
         }
