@@ -141,10 +141,11 @@ public partial class PrinterSettingsViewModel : ObservableObject
         try
         {
             // Persists the on-screen selection before printing so the test uses the printer just
-            // picked. The side effect is that a test print saves all four assignments, and unlike
-            // Save it does not check edit permission first.
-            _printerSettings.SaveAssignments(new PrinterAssignments(
-                ReceiptPrinterName, InvoicePrinterName, KitchenPrinterName, StickerPrinterName, 0, 0));
+            // picked. The side effect is that a test print saves all four assignments, and like
+            // Save it checks edit permission first; without it the stored printer is tested.
+            if (_permissions.CanEdit(PermissionModule.Settings))
+                _printerSettings.SaveAssignments(new PrinterAssignments(
+                    ReceiptPrinterName, InvoicePrinterName, KitchenPrinterName, StickerPrinterName, 0, 0));
             // Fixed sample whose totals add up: 1 x 100 = 100 subtotal, with no discount or tax
             // giving 100 net, and 100 paid cash giving 0 change.
             var sample = new ReceiptData(
@@ -182,9 +183,10 @@ public partial class PrinterSettingsViewModel : ObservableObject
         {
             // Saves the current selection first, as the receipt test does, so the ticket goes to
             // the kitchen printer just chosen. All four assignments are written, not only the
-            // kitchen one.
-            _printerSettings.SaveAssignments(new PrinterAssignments(
-                ReceiptPrinterName, InvoicePrinterName, KitchenPrinterName, StickerPrinterName, 0, 0));
+            // kitchen one, and only with edit permission, as in Save.
+            if (_permissions.CanEdit(PermissionModule.Settings))
+                _printerSettings.SaveAssignments(new PrinterAssignments(
+                    ReceiptPrinterName, InvoicePrinterName, KitchenPrinterName, StickerPrinterName, 0, 0));
             await _kitchenPrinter.PrintKotAsync("TEST TABLE",
                 new[] { new KotLine("Sample Dish", 1m, "No onions - test print") });
             StatusMessage = $"Test kitchen ticket sent to {KitchenPrinterName}.";
