@@ -346,9 +346,10 @@ public partial class RemoteDataViewModel : ObservableObject
     private Task ApproveAsync(ShopEntryRow? row) => RunAsync(async () =>
     {
         if (row == null) return;
-        // The status passed in is the one the entry is expected to be in: "Waiting" here and
-        // "Check" in PostNowAsync.
-        var outcome = await _shopAgent.ApproveAsync(row.HubId, Me, "Waiting");
+        // The status passed in is the one the entry is expected to be in: "Waiting" (or the
+        // declined status for a declined entry) here and "Check" in PostNowAsync.
+        var outcome = await _shopAgent.ApproveAsync(row.HubId, Me,
+            row.RawStatus == RemoteState.Declined ? RemoteState.Declined : "Waiting");
         Message = outcome.Status == "Applied"
             ? L("Remote.Approved", outcome.DocNo ?? "")
             : L("Remote.NotPosted", outcome.Message ?? "");
