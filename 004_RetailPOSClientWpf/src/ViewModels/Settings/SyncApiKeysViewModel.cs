@@ -213,6 +213,10 @@ public partial class SyncApiKeysViewModel : ObservableObject
             StatusMessage = "✅ Connected. Now add a phone below.";
             await LoadKeysAsync();
         }
+        catch (Exception ex)
+        {
+            StatusMessage = "Could not connect: " + ex.Message;
+        }
         finally
         {
             IsBusy = false;
