@@ -107,19 +107,23 @@ public partial class TechnicianToolsViewModel : ObservableObject
     }
 
     private bool _updating;
+    private int _recalcVersion;
+    private bool _checking;
 
     /// <summary>Recomputes the required groups, the summary and the block reason.</summary>
     private async System.Threading.Tasks.Task RecalculateAsync()
     {
-        // Guards against re-entry: each IsChecked change calls back into this method, and the loop
-        // below and the Choose helpers change many flags at once. A call that arrives while
-        // another is running is dropped, not queued.
+        // Guards against re-entry: each IsChecked change calls back into this method, and the
+        // Choose helpers change many flags at once. A call that arrives while _updating is set is
+        // dropped; a call that starts while an earlier one awaits the server supersedes it.
         if (_updating)
         {
             return;
         }
 
-        _updating = true;
+        var version = ++_recalcVersion;
+        _checking = true;
+        ResetCommand.NotifyCanExecuteChanged();
         try
         {
             var chosen = All.Where(c => c.IsChecked).Select(c => c.Key).ToList();
@@ -142,17 +146,27 @@ public partial class TechnicianToolsViewModel : ObservableObject
 
             // With an empty selection nothing is asked of the server, and the block reason is
             // cleared so it cannot be left over from an earlier choice.
-            BlockReason = keys.Count == 0
+            var reason = keys.Count == 0
                 ? null
                 : await _reset.GetBlockReasonAsync(keys);
+            if (version == _recalcVersion)
+            {
+                BlockReason = reason;
+            }
         }
         catch (Exception ex)
         {
-            Show(ex.Message, error: true);
+            if (version == _recalcVersion)
+            {
+                Show(ex.Message, error: true);
+            }
         }
         finally
         {
-            _updating = false;
+            if (version == _recalcVersion)
+            {
+                _checking = false;
+            }
             // CanReset reads BlockReason and the ticks, so the command is re-queried on every
             // path, including after an error.
             ResetCommand.NotifyCanExecuteChanged();
@@ -183,7 +197,7 @@ public partial class TechnicianToolsViewModel : ObservableObject
     /// group is ticked, and the typed word is DELETE. The word is trimmed and compared
     /// case-insensitively.
     /// </summary>
-    private bool CanReset() => !IsBusy && BlockReason is null &&
+    private bool CanReset() => !IsBusy && !_checking && BlockReason is null &&
         All.Any(c => c.IsChecked) &&
         string.Equals(ConfirmText.Trim(), "DELETE", StringComparison.OrdinalIgnoreCase);
 
