@@ -110,9 +110,14 @@ public partial class TechnicianToolsViewModel : ObservableObject
     /// </summary>
     private async Task RecalculateAsync()
     {
-        // Returns at once while Choose is setting boxes or another recalculation is still waiting
-        // for the server. A change made during either is not recalculated.
-        if (_updating) return;
+        // Returns at once while Choose is setting boxes; Choose recalculates once afterwards. A
+        // change made while another recalculation waits for the server is recalculated after it.
+        if (_choosing) return;
+        if (_updating)
+        {
+            _again = true;
+            return;
+        }
         _updating = true;
         try
         {
@@ -148,10 +153,17 @@ public partial class TechnicianToolsViewModel : ObservableObject
             // Runs even after an error, so the Reset button reflects the new BlockReason and
             // ticks.
             ResetCommand.NotifyCanExecuteChanged();
+            if (_again)
+            {
+                _again = false;
+                _ = RecalculateAsync();
+            }
         }
     }
 
     private bool _updating;
+    private bool _choosing;
+    private bool _again;
 
     /// <summary>Ticks every group except master data.</summary>
     [RelayCommand]
@@ -168,13 +180,13 @@ public partial class TechnicianToolsViewModel : ObservableObject
     {
         // Holds off the per-box recalculation, so a bulk choice makes one server round instead of
         // one per box.
-        _updating = true;
+        _choosing = true;
         foreach (var c in All)
         {
             c.IsChecked = pick(c);
         }
 
-        _updating = false;
+        _choosing = false;
         await RecalculateAsync();
     }
 
