@@ -92,15 +92,23 @@ public partial class BreakPackViewModel : ObservableObject
 
     private async Task InitializeAsync()
     {
-        foreach (var warehouse in await _warehouseApi.GetWarehousesAsync().ConfigureAwait(true))
-            Warehouses.Add(warehouse);
-        // Prefers the main warehouse, then the first one, and stays null when the list is empty.
-        SelectedWarehouse = Warehouses.FirstOrDefault(w => w.IsMainWarehouse) ?? Warehouses.FirstOrDefault();
+        try
+        {
+            foreach (var warehouse in await _warehouseApi.GetWarehousesAsync().ConfigureAwait(true))
+                Warehouses.Add(warehouse);
+            // Prefers the main warehouse, then the first one, and stays null when the list is empty.
+            SelectedWarehouse = Warehouses.FirstOrDefault(w => w.IsMainWarehouse) ?? Warehouses.FirstOrDefault();
+        }
+        catch (Exception ex) { StatusMessage = $"Could not load the warehouses: {ex.Message}"; }
 
-        var failure = await Picker.LoadAsync(_productApi).ConfigureAwait(true);
-        if (failure is not null) StatusMessage = failure;
-        await ToPicker.LoadAsync(_productApi).ConfigureAwait(true);
-        await LoadRecentAsync().ConfigureAwait(true);
+        try
+        {
+            var failure = await Picker.LoadAsync(_productApi).ConfigureAwait(true);
+            if (failure is not null) StatusMessage = failure;
+            await ToPicker.LoadAsync(_productApi).ConfigureAwait(true);
+            await LoadRecentAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex) { StatusMessage = $"Could not load the screen: {ex.Message}"; }
     }
 
     private async Task LoadRecentAsync()
@@ -114,14 +122,17 @@ public partial class BreakPackViewModel : ObservableObject
     private async Task LoadChoicesAsync(int? productId, ObservableCollection<ProductUnitChoiceDto> target, bool isFrom)
     {
         target.Clear();
-        // Clears the stock text, units and target choices first, so a cleared product or a failed
-        // load leaves nothing from the previous product.
+        // Clears the stock text, units and (for a same-product break) target choices first, so a
+        // cleared product or a failed load leaves nothing from the previous product.
         if (isFrom)
         {
             StockText = null;
             FromUnit = null;
-            ToUnit = null;
-            ToChoices.Clear();
+            if (!IntoOtherProduct)
+            {
+                ToUnit = null;
+                ToChoices.Clear();
+            }
         }
         // A null product ends here with empty lists and no preview.
         if (productId is not { } id) return;
@@ -161,12 +172,33 @@ public partial class BreakPackViewModel : ObservableObject
     partial void OnToUnitChanged(ProductUnitChoiceDto? value) => UpdatePreview();
     partial void OnFromQtyTextChanged(string value) => UpdatePreview();
 
+    /// <summary>
+    /// A new warehouse reloads the stock text of the picked product, through the gate like a
+    /// product change.
+    /// </summary>
+    partial void OnSelectedWarehouseChanged(WarehouseDto? value)
+    {
+        if (Picker.Selected is null) return;
+        _ = RunAsync(async () =>
+        {
+            if (Picker.Selected is not { } product) return;
+            try
+            {
+                var stock = await _unitApi.GetMixedStockAsync(product.Id, SelectedWarehouse?.Id ?? 0).ConfigureAwait(true);
+                StockText = stock.Text;
+            }
+            catch (Exception ex) { StatusMessage = $"Could not load the stock: {ex.Message}"; }
+        });
+    }
+
     partial void OnIntoOtherProductChanged(bool value)
     {
         if (!value)
         {
             ToPicker.Clear();
             ToChoices.Clear();
+            foreach (var choice in FromChoices) ToChoices.Add(choice);
+            ToUnit = ToChoices.OrderBy(c => c.Factor).FirstOrDefault();
         }
         UpdatePreview();
     }
