@@ -50,7 +50,11 @@ public partial class StockAdjustmentViewModel : ObservableObject
         // The constructor cannot await, so loading runs in the background through the same gate as
         // scans and saves. A scan or save issued before loading ends waits for it instead of
         // running alongside.
-        _ = RunExclusiveAsync(InitializeAsync);
+        _ = RunExclusiveAsync(async () =>
+        {
+            try { await InitializeAsync(); }
+            catch (Exception ex) { StatusMessage = $"Load failed: {ex.Message}"; }
+        });
     }
 
     /// <summary>
