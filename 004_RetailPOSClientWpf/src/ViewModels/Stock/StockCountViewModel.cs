@@ -52,8 +52,12 @@ public partial class StockCountViewModel : ObservableObject
         _permissions = permissions;
         // Fire-and-forget: the constructor cannot await, so startup goes through the same gate as
         // the commands. Any command pressed before loading ends waits behind it, and an exception
-        // thrown here is never observed.
-        _ = RunExclusiveAsync(InitializeAsync);
+        // thrown here is shown in the status message.
+        _ = RunExclusiveAsync(async () =>
+        {
+            try { await InitializeAsync(); }
+            catch (Exception ex) { StatusMessage = $"Load failed: {ex.Message}"; }
+        });
     }
 
     /// <summary>runs one operation at a time - serialized access.</summary>
