@@ -132,7 +132,11 @@ public partial class StockAdjustmentViewModel : ObservableObject
     /// <summary>Enter key in the scan/search box — a barcode adds the line directly, any
     /// other text falls back to a search list.</summary>
     [RelayCommand]
-    private Task ScanOrSearchAsync() => RunExclusiveAsync(ScanOrSearchCoreAsync);
+    private Task ScanOrSearchAsync() => RunExclusiveAsync(async () =>
+    {
+        try { await ScanOrSearchCoreAsync(); }
+        catch (Exception ex) { StatusMessage = $"Search failed: {ex.Message}"; }
+    });
 
     private async Task ScanOrSearchCoreAsync()
     {

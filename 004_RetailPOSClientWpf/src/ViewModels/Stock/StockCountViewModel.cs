@@ -132,7 +132,11 @@ public partial class StockCountViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task ScanOrSearchAsync() => RunExclusiveAsync(ScanOrSearchCoreAsync);
+    private Task ScanOrSearchAsync() => RunExclusiveAsync(async () =>
+    {
+        try { await ScanOrSearchCoreAsync(); }
+        catch (Exception ex) { StatusMessage = $"Search failed: {ex.Message}"; }
+    });
 
     private async Task ScanOrSearchCoreAsync()
     {

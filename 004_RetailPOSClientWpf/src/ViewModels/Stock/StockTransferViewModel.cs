@@ -35,7 +35,11 @@ public partial class StockTransferViewModel : ObservableObject
         _permissions = permissions;
         // Init is queued through the gate, so a scan or save pressed while warehouses and products
         // are still loading waits until init finishes.
-        _ = RunExclusiveAsync(InitializeAsync);
+        _ = RunExclusiveAsync(async () =>
+        {
+            try { await InitializeAsync(); }
+            catch (Exception ex) { StatusMessage = $"Load failed: {ex.Message}"; }
+        });
     }
 
     private async Task InitializeAsync()
@@ -107,7 +111,11 @@ public partial class StockTransferViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task ScanOrSearchAsync() => RunExclusiveAsync(ScanOrSearchCoreAsync);
+    private Task ScanOrSearchAsync() => RunExclusiveAsync(async () =>
+    {
+        try { await ScanOrSearchCoreAsync(); }
+        catch (Exception ex) { StatusMessage = $"Search failed: {ex.Message}"; }
+    });
 
     private async Task ScanOrSearchCoreAsync()
     {
