@@ -142,14 +142,17 @@ public partial class SupplierPaymentViewModel : ObservableObject
         try
         {
             IReadOnlyList<SupplierListItemDto> suppliers = await _supplierApi.SearchAsync(null);
+            var previousId = SelectedSupplier?.Id;
             SupplierOptions.Clear();
             // Highest balance first, so suppliers who are owed the most come to the top. Inactive
             // suppliers are hidden.
             foreach (SupplierListItemDto s in suppliers.Where(s => s.IsActive).OrderByDescending(s => s.CurrentBalance))
                 SupplierOptions.Add(s);
-            // Preselects the first supplier still owed money, or the first in the list if none is.
+            // Keeps the previously selected supplier if still listed; otherwise preselects the first
+            // supplier still owed money, or the first in the list if none is.
             // Stays null when the list is empty.
-            SelectedSupplier = SupplierOptions.FirstOrDefault(s => s.CurrentBalance > 0)
+            SelectedSupplier = SupplierOptions.FirstOrDefault(s => s.Id == previousId)
+                               ?? SupplierOptions.FirstOrDefault(s => s.CurrentBalance > 0)
                                ?? SupplierOptions.FirstOrDefault();
             if (SupplierOptions.Count == 0) StatusMessage = "No active suppliers found.";
         }

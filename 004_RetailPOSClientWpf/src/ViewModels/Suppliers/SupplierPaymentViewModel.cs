@@ -140,6 +140,7 @@ public partial class SupplierPaymentViewModel : ObservableObject
         try
         {
             var suppliers = await _supplierApi.SearchAsync(null);
+            var previousId = SelectedSupplier?.Id;
             SupplierOptions.Clear();
 
             // Suppliers we owe money to are the ones you most often record a
@@ -154,10 +155,10 @@ public partial class SupplierPaymentViewModel : ObservableObject
                 SupplierOptions.Add(supplier);
             }
 
-            // Picks the largest owed balance, or the first name if nothing is owed. Every refresh
-            // moves the selection here rather than keeping the previous supplier; null when the
-            // list is empty.
-            SelectedSupplier = SupplierOptions.FirstOrDefault(s => s.CurrentBalance > 0)
+            // Keeps the previously selected supplier if still listed; otherwise picks the largest
+            // owed balance, or the first name if nothing is owed; null when the list is empty.
+            SelectedSupplier = SupplierOptions.FirstOrDefault(s => s.Id == previousId)
+                               ?? SupplierOptions.FirstOrDefault(s => s.CurrentBalance > 0)
                                ?? SupplierOptions.FirstOrDefault();
 
             if (SupplierOptions.Count == 0)
