@@ -30,7 +30,9 @@ public partial class ProductSearchBox : UserControl
                 box.SelectionLength = 0;
             }
         };
-        Combo.KeyDown += Combo_KeyDown;
+        // The combo marks Enter handled when it closes its open drop-down, so the handler also
+        // takes handled keys.
+        Combo.AddHandler(KeyDownEvent, new KeyEventHandler(Combo_KeyDown), true);
     }
 
     public ProductPicker? Picker
