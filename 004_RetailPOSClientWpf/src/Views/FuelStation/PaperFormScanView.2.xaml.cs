@@ -10,6 +10,10 @@ public partial class PaperFormScanView : UserControl
     public PaperFormScanView()
     {
         InitializeComponent();
+        // Confirmed values are passed to the current view model's async handler, and a reject is
+        // routed to the same cancel command it exposes.
+        Review.Confirmed += async (_, values) => { if (DataContext is PaperFormScanViewModel vm) await vm.HandleConfirmedAsync(values); };
+        Review.Rejected += (_, _) => (DataContext as PaperFormScanViewModel)?.CancelReviewCommand.Execute(null);
         DataContextChanged += (_, e) =>
         {
             if (e.NewValue is PaperFormScanViewModel vm)
@@ -17,11 +21,6 @@ public partial class PaperFormScanView : UserControl
                 // The view model drives the review control directly, so it gets a reference each
                 // time the DataContext changes.
                 vm.ReviewControl = Review;
-
-                // Confirmed values are passed to the async handler, and a reject is routed to the
-                // same cancel command the view model exposes.
-                Review.Confirmed += async (_, values) => await vm.HandleConfirmedAsync(values);
-                Review.Rejected += (_, _) => vm.CancelReviewCommand.Execute(null);
             }
         };
     }

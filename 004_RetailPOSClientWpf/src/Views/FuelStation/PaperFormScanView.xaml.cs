@@ -13,13 +13,25 @@ public partial class PaperFormScanView : UserControl
         InitializeComponent();
         // Connects the review control to the view model: confirmed values go to
         // HandleConfirmedAsync, rejection cancels the review.
+        Review.Confirmed += async (_, values) =>
+        {
+            if (DataContext is PaperFormScanViewModel current)
+            {
+                await current.HandleConfirmedAsync(values);
+            }
+        };
+        Review.Rejected += (_, _) =>
+        {
+            if (DataContext is PaperFormScanViewModel current)
+            {
+                current.CancelReviewCommand.Execute(null);
+            }
+        };
         DataContextChanged += (_, e) =>
         {
             if (e.NewValue is PaperFormScanViewModel vm)
             {
                 vm.ReviewControl = Review;
-                Review.Confirmed += async (_, values) => await vm.HandleConfirmedAsync(values);
-                Review.Rejected += (_, _) => vm.CancelReviewCommand.Execute(null);
             }
         };
     }
