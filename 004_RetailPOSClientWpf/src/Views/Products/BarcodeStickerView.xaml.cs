@@ -152,6 +152,8 @@ public partial class BarcodeStickerView : UserControl
         ticket.PageMediaSize = new PageMediaSize(widthDiu, heightDiu);
 
         var writer = PrintQueue.CreateXpsDocumentWriter(queue);
+        var collator = writer.CreateVisualsCollator(ticket, ticket);
+        collator.BeginBatchWrite();
         foreach (var item in vm.Queue)
         {
             // The visual is built once per queue item and reused for every copy. An item with
@@ -160,10 +162,11 @@ public partial class BarcodeStickerView : UserControl
                     vm.PrintOffsetXMm, vm.PrintOffsetYMm);
             for (int copy = 0; copy < item.Copies; copy++)
             {
-                // Each Write call sends a separate print job page with the same ticket.
-                writer.Write(stickerVisual, ticket);
+                // Each Write call adds a page to the same print job with the same ticket.
+                collator.Write(stickerVisual, ticket);
             }
         }
+        collator.EndBatchWrite();
     }
 
     /// <summary>
