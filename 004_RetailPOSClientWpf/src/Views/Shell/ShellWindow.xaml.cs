@@ -197,6 +197,7 @@ public partial class ShellWindow : Window
                 // onboarding tour's highlight re-measures against the right width.
                 if (!_viewModel.AnimationsEnabled)
                 {
+                    SidebarContainer.BeginAnimation(FrameworkElement.WidthProperty, null);
                     SidebarContainer.Width = target;
                     break;
                 }
