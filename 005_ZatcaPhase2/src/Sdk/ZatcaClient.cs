@@ -1,3 +1,4 @@
+using System.Globalization;
 using ZatcaPhase2.Config;
 using ZatcaPhase2.Models;
 using ZatcaPhase2.Services;
@@ -202,9 +203,9 @@ public sealed class ZatcaClient
                 ZatcaDocumentType.DebitNote => "debit",
                 _ => "invoice",
             },
-            IssueDate = request.InvoiceDate.ToString("yyyy-MM-dd"),
-            IssueTime = request.InvoiceDate.ToString("HH:mm:ss"),
-            DueDate = request.DueDate?.ToString("yyyy-MM-dd"),
+            IssueDate = request.InvoiceDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            IssueTime = request.InvoiceDate.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
+            DueDate = request.DueDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             Currency = string.IsNullOrWhiteSpace(request.Currency) ? "SAR" : request.Currency!,
             ReferenceInvoiceNumber = request.OriginalInvoiceNumber,
             ReferenceInvoiceUuid = request.OriginalInvoiceUuid,

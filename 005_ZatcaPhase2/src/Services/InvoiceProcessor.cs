@@ -82,7 +82,7 @@ public sealed class InvoiceProcessor
         var signedProperties =
             $"<xades:SignedProperties xmlns:xades=\"{NsXades}\" xmlns:ds=\"{NsDs}\" Id=\"xadesSignedProperties\">" +
             "<xades:SignedSignatureProperties>" +
-            $"<xades:SigningTime>{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ss}</xades:SigningTime>" +
+            $"<xades:SigningTime>{DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)}</xades:SigningTime>" +
             "<xades:SigningCertificate><xades:Cert><xades:CertDigest>" +
             $"<ds:DigestMethod Algorithm=\"{Sha256Uri}\"/><ds:DigestValue>{cert.CertHash}</ds:DigestValue>" +
             "</xades:CertDigest><xades:IssuerSerial>" +

@@ -107,6 +107,30 @@ public sealed class ZatcaGatewayFlowTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Invoice_dates_stay_gregorian_under_a_saudi_arabic_culture()
+    {
+        var company = Company();
+        await OnboardAsync(company);
+        var client = new ZatcaClient(new ZatcaConfiguration
+        {
+            Company = company, StorageDirectory = _dir, GatewayBaseUri = _gateway.BaseUri,
+        });
+        var year = DateTime.UtcNow.Year.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ar-SA");
+        var sale = await client.SubmitInvoiceAsync(new ZatcaInvoiceRequest
+        {
+            InvoiceNumber = "S-1", InvoiceDate = new DateTime(2025, 3, 3, 14, 5, 9),
+            Lines = { new ZatcaInvoiceLine { Description = "Tea", Quantity = 2, UnitPrice = 10m } },
+        });
+
+        Assert.True(sale.Success, sale.ErrorMessage);
+        Assert.Contains("<cbc:IssueDate>2025-03-03</cbc:IssueDate>", sale.SignedXml);
+        Assert.Contains("<cbc:IssueTime>14:05:09</cbc:IssueTime>", sale.SignedXml);
+        Assert.Contains("<xades:SigningTime>" + year + "-", sale.SignedXml);
+    }
+
+    [Fact]
     public async Task A_tampered_invoice_is_rejected_while_the_signed_one_is_accepted()
     {
         var (_, service) = await OnboardAsync(Company());
