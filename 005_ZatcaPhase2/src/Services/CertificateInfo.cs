@@ -15,8 +15,8 @@ public sealed class CertificateInfo
 
     public CertificateInfo(string rawCertificate, string secret)
     {
-        // Trimming first keeps stray newlines from a file out of CertHash and the auth header,
-        // which hash or encode RawCertificate and Secret verbatim.
+        // Trimming first keeps stray newlines from a file out of the auth header,
+        // which encodes Secret verbatim.
         RawCertificate = rawCertificate.Trim();
         Secret = secret.Trim();
         // CleanBase64 strips PEM header, footer and whitespace, so a bare Base64 body or a full
@@ -52,7 +52,7 @@ public sealed class CertificateInfo
         .Where(c => !char.IsWhiteSpace(c)).ToArray());
 
     /// <summary>Base64(hex-string SHA-256 of cert) — the X509CertificateHash DigestValue.</summary>
-    public string CertHash => Hashing.Base64OfHexSha256(RawCertificate);
+    public string CertHash => Hashing.Base64OfHexSha256(CleanBase64);
 
     /// <summary>DER bytes of the cert's SubjectPublicKeyInfo.</summary>
     public byte[] PublicKeyDer => _certParsed.CertificateStructure.SubjectPublicKeyInfo.GetDerEncoded();
