@@ -77,7 +77,7 @@ public sealed class FileStore
                        ?? DateTime.UtcNow.AddDays(365);
 
         // Written in invariant-style UTC text; readers must parse it with the same format.
-        Write(_paths.ProductionExpiryTxt, notAfter.ToString("yyyy-MM-dd HH:mm:ss"));
+        Write(_paths.ProductionExpiryTxt, notAfter.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
 
     }
 
