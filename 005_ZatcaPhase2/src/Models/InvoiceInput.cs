@@ -33,10 +33,10 @@ public sealed class InvoiceInput
     public long Icv { get; set; } = 1;
 
     /// <summary>
-    /// Default previous hash for a chain start, base64 of the text "0".
+    /// Default previous hash for a chain start, the hash of the text "0".
     /// </summary>
     [JsonPropertyName("previousInvoiceHash")]
-    public string PreviousInvoiceHash { get; set; } = "MA=="; // base64 of "0"
+    public string PreviousInvoiceHash { get; set; } = ZatcaPhase2.Services.Hashing.Base64OfHexSha256("0");
 
     [JsonPropertyName("currency")]
     public string Currency { get; set; } = "SAR";

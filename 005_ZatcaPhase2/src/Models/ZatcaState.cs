@@ -14,7 +14,7 @@ namespace ZatcaPhase2.Models
         /// <summary>Next ICV for this account/VAT+env.</summary>
         public int CurrentIcv { get; set; } = 1;
         /// <summary>PIH = base64 hash of the previous invoice.</summary>
-        public string PreviousInvoiceHash { get; set; } = "MA==";
+        public string PreviousInvoiceHash { get; set; } = ZatcaPhase2.Services.Hashing.Base64OfHexSha256("0");
         /// <summary>
         /// Last UUID and number let a retry be matched to the invoice already sent.
         /// </summary>

@@ -55,7 +55,7 @@ public sealed class FileZatcaStateStore : IZatcaStateStore
 
             CurrentIcv = 1,
 
-            PreviousInvoiceHash = "MA==" // base64 of "0": ZATCA Start value for the first invoice
+            PreviousInvoiceHash = Hashing.Base64OfHexSha256("0") // hash of "0": ZATCA Start value for the first invoice
 
         });
 

@@ -42,8 +42,8 @@ public sealed class InvoiceXmlBuilder
 
         // Missing date and time default to the current UTC clock. The date is also reused as
         // ActualDeliveryDate.
-        string date = inv.IssueDate ?? DateTime.UtcNow.ToString("yyyy-MM-dd");
-        string time = inv.IssueTime ?? DateTime.UtcNow.ToString("HH:mm:ss") + "Z";
+        string date = inv.IssueDate ?? DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        string time = inv.IssueTime ?? DateTime.UtcNow.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + "Z";
         string cur = inv.Currency;
 
         root.AppendChild(Cbc(doc, "ProfileID", "reporting:1.0"));
@@ -84,7 +84,7 @@ public sealed class InvoiceXmlBuilder
         pih.AppendChild(Cbc(doc, "ID", "PIH"));
         var pihAttach = Cac(doc, "Attachment");
         var pihObj = Cbc(doc, "EmbeddedDocumentBinaryObject",
-            string.IsNullOrWhiteSpace(inv.PreviousInvoiceHash) ? "MA==" : inv.PreviousInvoiceHash);
+            string.IsNullOrWhiteSpace(inv.PreviousInvoiceHash) ? Hashing.Base64OfHexSha256("0") : inv.PreviousInvoiceHash);
         pihObj.SetAttribute("mimeCode", "text/plain");
         pihObj.SetAttribute("filename", "base64");
         pihAttach.AppendChild(pihObj);

@@ -131,6 +131,18 @@ public sealed class ZatcaGatewayFlowTests : IAsyncLifetime
     }
 
     [Fact]
+    public void The_first_invoice_of_a_chain_carries_the_hash_of_zero_as_its_previous_hash()
+    {
+        var xml = new InvoiceXmlBuilder(Company()).Build(Invoice("S-1", "simplified", "invoice"), Guid.NewGuid().ToString());
+        var ns = new XmlNamespaceManager(xml.NameTable);
+        ns.AddNamespace("cac", InvoiceXmlBuilder.NsCac);
+        ns.AddNamespace("cbc", InvoiceXmlBuilder.NsCbc);
+
+        Assert.Equal("NWZlY2ViNjZmZmM4NmYzOGQ5NTI3ODZjNmQ2OTZjNzljMmRiYzIzOWRkNGU5MWI0NjcyOWQ3M2EyN2ZiNTdlOQ==", xml.SelectSingleNode(
+            "//cac:AdditionalDocumentReference[cbc:ID='PIH']//cbc:EmbeddedDocumentBinaryObject", ns)!.InnerText);
+    }
+
+    [Fact]
     public async Task A_tampered_invoice_is_rejected_while_the_signed_one_is_accepted()
     {
         var (_, service) = await OnboardAsync(Company());
