@@ -374,7 +374,7 @@ public static class InvoiceReportGenerator
             // A design banner image comes first; otherwise the logo is stretched across the width.
             byte[]? banner = Image(h.BannerImageBase64) ?? doc.Logo;
             float bannerH = (float)h.BannerHeightPx;
-            if (banner is not null)
+            if (banner is not null && banner.Length > 0)
                 band.Objects.Add(Picture("picBanner", 0, HeaderTop, width, bannerH, banner));
             // Banner height is kept even if there is no image, so the title position does not
             // depend on it.

@@ -585,7 +585,7 @@ public static class InvoiceReportGenerator
             // One wide image replaces the logo and the header lines.
             var banner = DataUri(logo.BannerImageBase64) ?? doc.Logo;
             var bannerHeight = (float)logo.BannerHeightPx;
-            if (banner != null)
+            if (banner is { Length: > 0 })
             {
                 band.Objects.Add(Picture("picBanner", 0, HeaderTopPx, width, bannerHeight, banner));
             }
