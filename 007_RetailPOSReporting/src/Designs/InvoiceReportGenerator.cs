@@ -74,6 +74,7 @@ public static class InvoiceReportGenerator
         var ordered = categorised
             ? doc.Lines.OrderBy(l => Category(l) == FallbackCategoryName ? 1 : 0)
                 .ThenBy(Category, StringComparer.CurrentCultureIgnoreCase)
+                .ThenBy(Category, StringComparer.Ordinal)
                 .ToList()
             : doc.Lines;
         // Keyed by the same Category function used for the lookup below, so every row finds its
