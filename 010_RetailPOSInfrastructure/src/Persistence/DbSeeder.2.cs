@@ -613,28 +613,28 @@ END");
         // existing Tank code / Customer code / product code / etc.
         await db.Database.ExecuteSqlRawAsync(@"
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Tanks WHERE Code LIKE 'TNK-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Tanks WHERE Code LIKE 'TNK-%') c
 WHERE ns.EntityType = 'Tank';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Pumps WHERE Code LIKE 'PMP-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Pumps WHERE Code LIKE 'PMP-%') c
 WHERE ns.EntityType = 'Pump';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Nozzles WHERE NozzleNumber LIKE 'NOZ-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(NozzleNumber, 5, 50) AS int)), 0) AS Cnt FROM Nozzles WHERE NozzleNumber LIKE 'NOZ-%') c
 WHERE ns.EntityType = 'Nozzle';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Products WHERE Code LIKE 'PRD-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Products WHERE Code LIKE 'PRD-%') c
 WHERE ns.EntityType = 'Product';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Customers WHERE Code LIKE 'CUS-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Customers WHERE Code LIKE 'CUS-%') c
 WHERE ns.EntityType = 'Customer';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Suppliers WHERE Code LIKE 'SUP-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Suppliers WHERE Code LIKE 'SUP-%') c
 WHERE ns.EntityType = 'Supplier';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Categories WHERE Code LIKE 'CAT-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Categories WHERE Code LIKE 'CAT-%') c
 WHERE ns.EntityType = 'Category';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Units WHERE Code LIKE 'UOM-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Units WHERE Code LIKE 'UOM-%') c
 WHERE ns.EntityType = 'Unit';");
 
         // CustomerPayments.ReceiptNo / SupplierPayments.ReceiptNo: a
@@ -1090,6 +1090,20 @@ IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_ZatcaChainStates_Vat_Env' 
         await db.SaveChangesAsync();
     }
 
+    private static int MaxCodeNumber(IEnumerable<string?> codes, string prefix)
+    {
+        var max = 0;
+        foreach (var code in codes)
+        {
+            if (code is not null && code.StartsWith(prefix, StringComparison.Ordinal)
+                && int.TryParse(code.Substring(prefix.Length), out var n) && n > max)
+            {
+                max = n;
+            }
+        }
+        return max;
+    }
+
     private static async Task SeedNumberingDefaultsAsync(RetailPosDbContext db)
     {
         // Every transaction document number (sales/purchase invoices,
@@ -1146,23 +1160,23 @@ IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_ZatcaChainStates_Vat_Env' 
         }
 
         await SeedOneAsync("Tank", true, "TNK-", NumberingResetPeriod.None, 4,
-            countAlreadyIssuedAsync: () => db.Tanks.CountAsync(t => t.Code.StartsWith("TNK-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Tanks.IgnoreQueryFilters().Where(t => t.Code.StartsWith("TNK-")).Select(t => t.Code).ToListAsync(), "TNK-"));
         await SeedOneAsync("Pump", true, "PMP-", NumberingResetPeriod.None, 4,
-            countAlreadyIssuedAsync: () => db.Pumps.CountAsync(p => p.Code.StartsWith("PMP-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Pumps.IgnoreQueryFilters().Where(p => p.Code.StartsWith("PMP-")).Select(p => p.Code).ToListAsync(), "PMP-"));
         await SeedOneAsync("Nozzle", true, "NOZ-", NumberingResetPeriod.None, 4,
-            countAlreadyIssuedAsync: () => db.Nozzles.CountAsync(n => n.NozzleNumber.StartsWith("NOZ-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Nozzles.IgnoreQueryFilters().Where(n => n.NozzleNumber.StartsWith("NOZ-")).Select(n => n.NozzleNumber).ToListAsync(), "NOZ-"));
         await SeedOneAsync("Product", true, "PRD-", NumberingResetPeriod.None, 4,
-            countAlreadyIssuedAsync: () => db.Products.CountAsync(p => p.Code.StartsWith("PRD-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Products.IgnoreQueryFilters().Where(p => p.Code.StartsWith("PRD-")).Select(p => p.Code).ToListAsync(), "PRD-"));
         // The walk-in customer seeded earlier in SeedAsync is coded CUS-0001. On a fresh database
-        // this count is therefore 1, and the first issued customer code continues at 2.
+        // the highest number is therefore 1, and the first issued customer code continues at 2.
         await SeedOneAsync("Customer", true, "CUS-", NumberingResetPeriod.None, 4,
-            countAlreadyIssuedAsync: () => db.Customers.CountAsync(c => c.Code.StartsWith("CUS-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Customers.IgnoreQueryFilters().Where(c => c.Code.StartsWith("CUS-")).Select(c => c.Code).ToListAsync(), "CUS-"));
         await SeedOneAsync("Supplier", true, "SUP-", NumberingResetPeriod.None, 4,
-            countAlreadyIssuedAsync: () => db.Suppliers.CountAsync(s => s.Code.StartsWith("SUP-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Suppliers.IgnoreQueryFilters().Where(s => s.Code.StartsWith("SUP-")).Select(s => s.Code).ToListAsync(), "SUP-"));
         await SeedOneAsync("Category", true, "CAT-", NumberingResetPeriod.None, 3,
-            countAlreadyIssuedAsync: () => db.Categories.CountAsync(c => c.Code.StartsWith("CAT-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Categories.IgnoreQueryFilters().Where(c => c.Code.StartsWith("CAT-")).Select(c => c.Code).ToListAsync(), "CAT-"));
         await SeedOneAsync("Unit", true, "UOM-", NumberingResetPeriod.None, 3,
-            countAlreadyIssuedAsync: () => db.Units.CountAsync(u => u.Code.StartsWith("UOM-")));
+            countAlreadyIssuedAsync: async () => MaxCodeNumber(await db.Units.IgnoreQueryFilters().Where(u => u.Code.StartsWith("UOM-")).Select(u => u.Code).ToListAsync(), "UOM-"));
 
         // Monthly sequences count only the current month's numbers. Invoices from earlier months
         // do not raise the counter, because the sequence resets each month.

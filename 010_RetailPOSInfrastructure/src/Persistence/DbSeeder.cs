@@ -534,28 +534,28 @@ END");
         // already ahead is never pulled back.
         await db.Database.ExecuteSqlRawAsync(@"
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Tanks WHERE Code LIKE 'TNK-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Tanks WHERE Code LIKE 'TNK-%') c
 WHERE ns.EntityType = 'Tank';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Pumps WHERE Code LIKE 'PMP-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Pumps WHERE Code LIKE 'PMP-%') c
 WHERE ns.EntityType = 'Pump';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Nozzles WHERE NozzleNumber LIKE 'NOZ-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(NozzleNumber, 5, 50) AS int)), 0) AS Cnt FROM Nozzles WHERE NozzleNumber LIKE 'NOZ-%') c
 WHERE ns.EntityType = 'Nozzle';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Products WHERE Code LIKE 'PRD-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Products WHERE Code LIKE 'PRD-%') c
 WHERE ns.EntityType = 'Product';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Customers WHERE Code LIKE 'CUS-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Customers WHERE Code LIKE 'CUS-%') c
 WHERE ns.EntityType = 'Customer';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Suppliers WHERE Code LIKE 'SUP-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Suppliers WHERE Code LIKE 'SUP-%') c
 WHERE ns.EntityType = 'Supplier';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Categories WHERE Code LIKE 'CAT-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Categories WHERE Code LIKE 'CAT-%') c
 WHERE ns.EntityType = 'Category';
 UPDATE ns SET NextSequence = CASE WHEN c.Cnt + 1 > ns.NextSequence THEN c.Cnt + 1 ELSE ns.NextSequence END
-FROM NumberingSequences ns CROSS APPLY (SELECT COUNT(*) AS Cnt FROM Units WHERE Code LIKE 'UOM-%') c
+FROM NumberingSequences ns CROSS APPLY (SELECT ISNULL(MAX(TRY_CAST(SUBSTRING(Code, 5, 50) AS int)), 0) AS Cnt FROM Units WHERE Code LIKE 'UOM-%') c
 WHERE ns.EntityType = 'Unit';");
 
         // Unique receipt-number indexes; creation errors (e.g. existing duplicates) are swallowed.
@@ -820,6 +820,20 @@ IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_ZatcaChainStates_Vat_Env' 
 ");
     }
 
+    private static int MaxCodeNumber(IEnumerable<string?> codes, string prefix)
+    {
+        var max = 0;
+        foreach (var code in codes)
+        {
+            if (code is not null && code.StartsWith(prefix, StringComparison.Ordinal)
+                && int.TryParse(code.Substring(prefix.Length), out var n) && n > max)
+            {
+                max = n;
+            }
+        }
+        return max;
+    }
+
     /// <summary>
     /// Seeds the default numbering sequence of every module that has none yet. Each
     /// counter starts past the codes already issued with its prefix (for example by the
@@ -843,8 +857,8 @@ IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_ZatcaChainStates_Vat_Env' 
             if (await db.NumberingSequences.AnyAsync(x => x.EntityType == entityType))
                 return;
 
-            // The counter follows how many matching codes exist. With three products coded PRD-…,
-            // the Product sequence starts at 4.
+            // The counter follows the highest number among the matching codes. With products coded
+            // PRD-0002 and PRD-0005, the Product sequence starts at 6.
             var issued = countAlreadyIssuedAsync == null ? 0 : await countAlreadyIssuedAsync();
 
             db.NumberingSequences.Add(new NumberingSequence
@@ -867,24 +881,24 @@ IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_ZatcaChainStates_Vat_Env' 
         }
 
         await Add("Tank", true, "TNK-", NumberingResetPeriod.None, 4,
-            () => db.Tanks.CountAsync(t => t.Code.StartsWith("TNK-")));
+            async () => MaxCodeNumber(await db.Tanks.IgnoreQueryFilters().Where(t => t.Code.StartsWith("TNK-")).Select(t => t.Code).ToListAsync(), "TNK-"));
         await Add("Pump", true, "PMP-", NumberingResetPeriod.None, 4,
-            () => db.Pumps.CountAsync(p => p.Code.StartsWith("PMP-")));
+            async () => MaxCodeNumber(await db.Pumps.IgnoreQueryFilters().Where(p => p.Code.StartsWith("PMP-")).Select(p => p.Code).ToListAsync(), "PMP-"));
         await Add("Nozzle", true, "NOZ-", NumberingResetPeriod.None, 4,
-            () => db.Nozzles.CountAsync(n => n.NozzleNumber.StartsWith("NOZ-")));
+            async () => MaxCodeNumber(await db.Nozzles.IgnoreQueryFilters().Where(n => n.NozzleNumber.StartsWith("NOZ-")).Select(n => n.NozzleNumber).ToListAsync(), "NOZ-"));
         await Add("Product", true, "PRD-", NumberingResetPeriod.None, 4,
-            () => db.Products.CountAsync(p => p.Code.StartsWith("PRD-")));
+            async () => MaxCodeNumber(await db.Products.IgnoreQueryFilters().Where(p => p.Code.StartsWith("PRD-")).Select(p => p.Code).ToListAsync(), "PRD-"));
         await Add("Customer", true, "CUS-", NumberingResetPeriod.None, 4,
-            () => db.Customers.CountAsync(c => c.Code.StartsWith("CUS-")));
+            async () => MaxCodeNumber(await db.Customers.IgnoreQueryFilters().Where(c => c.Code.StartsWith("CUS-")).Select(c => c.Code).ToListAsync(), "CUS-"));
         await Add("Supplier", true, "SUP-", NumberingResetPeriod.None, 4,
-            () => db.Suppliers.CountAsync(s => s.Code.StartsWith("SUP-")));
+            async () => MaxCodeNumber(await db.Suppliers.IgnoreQueryFilters().Where(s => s.Code.StartsWith("SUP-")).Select(s => s.Code).ToListAsync(), "SUP-"));
         await Add("Category", true, "CAT-", NumberingResetPeriod.None, 3,
-            () => db.Categories.CountAsync(c => c.Code.StartsWith("CAT-")));
+            async () => MaxCodeNumber(await db.Categories.IgnoreQueryFilters().Where(c => c.Code.StartsWith("CAT-")).Select(c => c.Code).ToListAsync(), "CAT-"));
         await Add("Unit", true, "UOM-", NumberingResetPeriod.None, 3,
-            () => db.Units.CountAsync(u => u.Code.StartsWith("UOM-")));
+            async () => MaxCodeNumber(await db.Units.IgnoreQueryFilters().Where(u => u.Code.StartsWith("UOM-")).Select(u => u.Code).ToListAsync(), "UOM-"));
         // IgnoreQueryFilters, so brands hidden by a query filter are counted as well.
         await Add("Brand", true, "BR-", NumberingResetPeriod.None, 3,
-            () => db.Brands.IgnoreQueryFilters().CountAsync(b => b.Code.StartsWith("BR-")));
+            async () => MaxCodeNumber(await db.Brands.IgnoreQueryFilters().Where(b => b.Code.StartsWith("BR-")).Select(b => b.Code).ToListAsync(), "BR-"));
 
         // Monthly counters count only codes from the current period, such as INV-<key>-….
         // Documents from earlier months do not move the counter.
