@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqlServerRetailPosDbContext))]
-    [Migration("20261008150627_ZatcaSignAtIssue")]
     public partial class ZatcaSignAtIssue : Migration
     {
         /// <inheritdoc />
