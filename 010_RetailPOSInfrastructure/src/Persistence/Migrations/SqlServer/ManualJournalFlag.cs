@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
 {
     /// <summary>SQL Server: flag manual journal vouchers.</summary>
-    [DbContext(typeof(SqlServerRetailPosDbContext))]
-    [Migration("20261112122409_ManualJournalFlag")]
     public partial class ManualJournalFlag : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteRetailPosDbContext))]
-    [Migration("20261112122412_ManualJournalFlag")]
     public partial class ManualJournalFlag : Migration
     {
         /// <inheritdoc />
