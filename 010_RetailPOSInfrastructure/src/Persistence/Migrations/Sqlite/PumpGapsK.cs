@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteRetailPosDbContext))]
-    [Migration("20261129162837_PumpGapsK")]
     public partial class PumpGapsK : Migration
     {
         /// <summary>
