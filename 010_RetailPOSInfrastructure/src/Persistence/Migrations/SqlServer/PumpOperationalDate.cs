@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
 {
-    [DbContext(typeof(SqlServerRetailPosDbContext))]
-    [Migration("20261201100104_PumpOperationalDate")]
     public partial class PumpOperationalDate : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite;
 
-[DbContext(typeof(SqliteRetailPosDbContext))]
-[Migration("20261201100016_PumpOperationalDate")]
 public partial class PumpOperationalDate : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
