@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.SqlServer
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqlServerRetailPosDbContext))]
-    [Migration("20261118185817_PumpReceiptCostPending")]
     public partial class PumpReceiptCostPending : Migration
     {
         /// <inheritdoc />

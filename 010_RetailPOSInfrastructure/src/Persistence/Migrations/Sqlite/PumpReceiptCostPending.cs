@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteRetailPosDbContext))]
-    [Migration("20261118185812_PumpReceiptCostPending")]
     public partial class PumpReceiptCostPending : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
