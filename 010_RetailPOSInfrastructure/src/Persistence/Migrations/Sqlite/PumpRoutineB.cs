@@ -8,8 +8,6 @@ using RetailPOS.Infrastructure.Persistence;
 namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteRetailPosDbContext))]
-    [Migration("20261119093500_PumpRoutineB")]
     public partial class PumpRoutineB : Migration
     {
         /// <summary>
