@@ -6,8 +6,6 @@ using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Persistence.Migrations.Sqlite
 {
-    [DbContext(typeof(SqliteRetailPosDbContext))]
-    [Migration("20261129112623_RestaurantOrderExtras")]
     /// <inheritdoc />
     public partial class RestaurantOrderExtras : Migration
     {
