@@ -32,14 +32,14 @@ public static class PumpDemoData
         var warehouse = await db.Warehouses.Where(w => w.IsActive)
             .OrderByDescending(w => w.IsMainWarehouse).FirstAsync();
 
-        var fuelCategory = new Category
+        var fuelCategory = await db.Categories.FirstOrDefaultAsync(c => c.Code == "DEMO-FUEL") ?? new Category
         {
             Code = "DEMO-FUEL",
             Name = "Fuel",
             Description = "Fuel sold through the nozzles",
             IsActive = true,
         };
-        db.Categories.Add(fuelCategory);
+        if (fuelCategory.Id == 0) db.Categories.Add(fuelCategory);
         // Saves the category so its Id is generated before the products point at it.
         await db.SaveChangesAsync();
 
@@ -59,7 +59,7 @@ public static class PumpDemoData
         var products = new List<(Product P, decimal Capacity, decimal Opening)>();
         foreach (var (code, name, cost, sale, capacity, opening) in fuels)
         {
-            var p = new Product
+            var p = await db.Products.FirstOrDefaultAsync(x => x.Code == "DEMO-" + code && x.CategoryId == fuelCategory.Id) ?? new Product
             {
                 Code = "DEMO-" + code,
                 Barcode = "DEMO-" + code,
@@ -74,7 +74,7 @@ public static class PumpDemoData
                 TaxRateId = tax.Id,
                 IsActive = true,
             };
-            db.Products.Add(p);
+            if (p.Id == 0) db.Products.Add(p);
             products.Add((p, capacity, opening));
         }
         // Product Ids are needed by the prices, ledger rows and tanks below.
@@ -92,6 +92,7 @@ public static class PumpDemoData
                 EffectiveFrom = DateTime.Today.AddDays(-7),
             });
             // Stock at the start of the 7-day demo window.
+            if (!await db.StockLedgerEntries.AnyAsync(e => e.ProductId == p.Id && e.ReferenceType == StockReferenceType.OpeningBalance))
             db.StockLedgerEntries.Add(new StockLedgerEntry
             {
                 ProductId = p.Id,
@@ -142,7 +143,7 @@ public static class PumpDemoData
         }
 
         // Fleet customer.
-        var fleet = new Customer
+        var fleet = await db.Customers.FirstOrDefaultAsync(c => c.Code == "DEMO-F001") ?? new Customer
         {
             Code = "DEMO-F001",
             Name = arabian ? "Al Noor Transport - النور للنقل" : "Al-Noor Goods Transport",
@@ -152,7 +153,7 @@ public static class PumpDemoData
             OpeningBalance = 0,
             IsActive = true,
         };
-        db.Customers.Add(fleet);
+        if (fleet.Id == 0) db.Customers.Add(fleet);
 
         // A supplier so the demo product can be received like any other stock.
         if (!await db.Suppliers.AnyAsync(s => s.Code == "DEMO-FS01"))
@@ -161,6 +162,7 @@ public static class PumpDemoData
         // added.
         await db.SaveChangesAsync();
 
+        if (!await db.CreditVehicles.AnyAsync(v => v.CustomerId == fleet.Id))
         db.CreditVehicles.AddRange(
             new CreditVehicle { CustomerId = fleet.Id, PlateNumber = arabian ? "ABC 1234" : "LES-1234", VehicleType = "Truck", VehicleCode = 1, IsActive = true },
             new CreditVehicle { CustomerId = fleet.Id, PlateNumber = arabian ? "XYZ 5678" : "LHR-5678", VehicleType = "Bus", VehicleCode = 2, IsActive = true });
