@@ -153,8 +153,7 @@ public class AccountingService : IAccountingService
     }
 
     /// <summary>
-    /// Unlike creation, this does not check that the new Code is unused and posts no opening
-    /// balance.
+    /// Unlike creation, this posts no opening balance.
     /// </summary>
     public async Task UpdateAccountAsync(int id, CreateAccountDto dto, CancellationToken ct = default)
     {
@@ -166,6 +165,9 @@ public class AccountingService : IAccountingService
 
         if (!Enum.TryParse<AccountType>(dto.AccountType, out var accountType))
             throw new InvalidOperationException($"\"{dto.AccountType}\" is not a valid account type.");
+
+        if (await _db.Accounts.AnyAsync(a => a.Code == dto.Code && a.Id != id, ct))
+            throw new InvalidOperationException($"Account code \"{dto.Code}\" is already in use.");
 
         account.Code = dto.Code;
         account.Name = dto.Name;
