@@ -219,6 +219,8 @@ public class AccountingService : IAccountingService
             throw new InvalidOperationException("System accounts cannot be edited — every module's journal postings depend on their Code staying exactly what it is.");
         if (!Enum.TryParse<AccountType>(dto.AccountType, out var accountType))
             throw new InvalidOperationException($"\"{dto.AccountType}\" is not a valid account type.");
+        if (await _db.Accounts.AnyAsync(a => a.Code == dto.Code && a.Id != id, ct))
+            throw new InvalidOperationException($"Account code \"{dto.Code}\" is already in use.");
 
         account.Code = dto.Code;
         account.Name = dto.Name;
@@ -314,9 +316,11 @@ public class AccountingService : IAccountingService
         else
         {
             var manualCount = await _db.JournalEntries.CountAsync(j => j.VoucherType == VoucherType.Journal, ct);
-            // The serial is the count of all Journal vouchers plus one, padded to five digits.
-            // With 41 existing, the number is JV-MAN-00042.
+            // The serial is the count of all Journal vouchers plus one, padded to five digits,
+            // moved on past any number already in use. With 41 existing, it starts at JV-MAN-00042.
             voucherNo = $"JV-MAN-{manualCount + 1:D5}";
+            while (await _db.JournalEntries.AnyAsync(j => j.VoucherNo == voucherNo, ct))
+                voucherNo = $"JV-MAN-{++manualCount + 1:D5}";
         }
 
         var entry = new JournalEntry

@@ -171,4 +171,41 @@ public sealed class CoreJobsTests : IAsyncLifetime
             return await db.SaveChangesAsync();
         }));
     }
+
+    [Fact]
+    public async Task ManualJournalAfterAnEarlierOneIsDeletedGetsANewVoucherNumber()
+    {
+        var (cash, expense) = await In(async s =>
+        {
+            var db = s.GetRequiredService<RetailPosDbContext>();
+            return ((await db.GetSystemAccountAsync("1000")).Id, (await db.GetSystemAccountAsync("5100")).Id);
+        });
+        await In(async s => { await s.GetRequiredService<INumberingService>().UpdateFormatAsync("JournalVoucher",
+            new UpdateNumberingFormatDto(false, "JV-MAN-", "", 5, "None")); return 0; });
+        Task<int> PostAsync() => In(s => s.GetRequiredService<IAccountingService>().PostManualJournalEntryAsync(new CreateManualJournalEntryDto(
+            DateTime.Today, "Tea", null, [new JournalEntryLineInputDto(expense, 12m, 0m), new JournalEntryLineInputDto(cash, 0m, 12m)])));
+
+        var first = await PostAsync();
+        await PostAsync();
+        await In(async s => { await s.GetRequiredService<IAccountingService>().DeleteManualJournalEntryAsync(first); return 0; });
+        await PostAsync();
+
+        var numbers = await In(s => s.GetRequiredService<RetailPosDbContext>().JournalEntries
+            .Where(j => j.IsManual).Select(j => j.VoucherNo).ToListAsync());
+        Assert.Equal(numbers.Count, numbers.Distinct().Count());
+    }
+
+    [Fact]
+    public async Task AnAccountCannotBeEditedToACodeAnotherAccountHas()
+    {
+        var accounting = (IServiceProvider s) => s.GetRequiredService<IAccountingService>();
+        var id = await In(s => accounting(s).CreateAccountAsync(new CreateAccountDto("6900", "Tea and snacks", "Expense", null, true)));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => In(async s =>
+        {
+            await accounting(s).UpdateAccountAsync(id, new CreateAccountDto("1000", "Tea and snacks", "Expense", null, true));
+            return 0;
+        }));
+        Assert.Equal(1, await In(s => s.GetRequiredService<RetailPosDbContext>().Accounts.CountAsync(a => a.Code == "1000")));
+    }
 }
