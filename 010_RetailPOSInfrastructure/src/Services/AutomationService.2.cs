@@ -559,17 +559,18 @@ public class AutomationService : IAutomationService
     /// <summary>
     /// A template is due once its day of month has been reached this month and it has not yet been
     /// booked for this month. A template whose DayOfMonth is above the month's length (for example
-    /// 31 in April) is not due that month.
+    /// 31 in April) becomes due on the month's last day.
     /// </summary>
     public async Task<List<DueRecurringExpenseDto>> GetDueRecurringExpensesAsync(CancellationToken ct = default)
     {
         var today = DateTime.Today;
         var thisMonthKey = $"{today.Year:D4}-{today.Month:D2}";
+        var isLastDayOfMonth = today.Day == DateTime.DaysInMonth(today.Year, today.Month);
 
         var templates = await _db.RecurringExpenseTemplates
             .AsNoTracking()
             .Include(t => t.Category)
-            .Where(t => t.IsActive && t.DayOfMonth <= today.Day && t.LastGeneratedYearMonth != thisMonthKey)
+            .Where(t => t.IsActive && (t.DayOfMonth <= today.Day || isLastDayOfMonth) && t.LastGeneratedYearMonth != thisMonthKey)
             .ToListAsync(ct);
 
         return templates.Select(t => new DueRecurringExpenseDto(

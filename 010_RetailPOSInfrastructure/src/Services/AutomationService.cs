@@ -367,10 +367,11 @@ public class AutomationService : IAutomationService
     {
         var today = DateTime.Today;
         var thisMonthKey = $"{today.Year:D4}-{today.Month:D2}";
+        var isLastDayOfMonth = today.Day == DateTime.DaysInMonth(today.Year, today.Month);
 
         var templates = await _db.RecurringExpenseTemplates.AsNoTracking()
             .Include(t => t.Category)
-            .Where(t => t.IsActive && t.DayOfMonth <= today.Day && t.LastGeneratedYearMonth != thisMonthKey)
+            .Where(t => t.IsActive && (t.DayOfMonth <= today.Day || isLastDayOfMonth) && t.LastGeneratedYearMonth != thisMonthKey)
             .ToListAsync(ct);
 
         return templates.Select(t => new DueRecurringExpenseDto(
