@@ -181,7 +181,7 @@ public class AutomationService : IAutomationService
             return new AutomationRunResultDto("Already ran for this month.", details);
         }
 
-        if (!force && today.Day < settings.MonthlyReportRunDay)
+        if (!force && today.Day < Math.Min(settings.MonthlyReportRunDay, DateTime.DaysInMonth(today.Year, today.Month)))
         {
             return new AutomationRunResultDto(
                 $"Not due yet - configured to run on day {settings.MonthlyReportRunDay}.", details);

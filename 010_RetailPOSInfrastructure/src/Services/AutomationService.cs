@@ -163,9 +163,9 @@ public class AutomationService : IAutomationService
         if (!force && lastRunKey == thisMonthKey)
             return new AutomationRunResultDto("Already ran for this month.", details);
 
-        // A run day past the current month's last day, such as 31 in a 30-day month, is never
-        // reached, so that month runs only when forced.
-        if (!force && today.Day < settings.MonthlyReportRunDay)
+        // A run day past the current month's last day, such as 31 in a 30-day month, falls on
+        // that month's last day.
+        if (!force && today.Day < Math.Min(settings.MonthlyReportRunDay, DateTime.DaysInMonth(today.Year, today.Month)))
             return new AutomationRunResultDto(
                 $"Not due yet - configured to run on day {settings.MonthlyReportRunDay}.", details);
 
