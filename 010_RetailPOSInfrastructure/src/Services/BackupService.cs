@@ -123,7 +123,7 @@ public class BackupService : IBackupService
 
     private async Task<BackupResultDto> BackupCoreAsync(string backupFolder, string? filePrefix, CancellationToken ct)
     {
-        Directory.CreateDirectory(backupFolder);
+        if (IsSqlite) Directory.CreateDirectory(backupFolder);
 
         if (IsSqlite)
             return await BackupSqliteAsync(backupFolder, filePrefix, ct);
@@ -723,7 +723,7 @@ public class BackupService : IBackupService
         {
             // Rollback restores the safety copy through the same engine path, and the original
             // error is kept as the inner exception.
-            var rolledBack = await TryRollbackAsync(safety.FilePath, ct);
+            var rolledBack = await TryRollbackAsync(safety.FilePath, CancellationToken.None);
             throw new InvalidOperationException(
                 "Restore failed: " + ex.Message + " " + RollbackNote(rolledBack, safety.FilePath), ex);
         }
@@ -734,7 +734,7 @@ public class BackupService : IBackupService
         var verifyProblem = await VerifyRestoredAsync(ct);
         if (verifyProblem is not null)
         {
-            var rolledBack = await TryRollbackAsync(safety.FilePath, ct);
+            var rolledBack = await TryRollbackAsync(safety.FilePath, CancellationToken.None);
             throw new InvalidOperationException(
                 "The restored database could not be used (" + verifyProblem + "). " + RollbackNote(rolledBack, safety.FilePath));
         }
