@@ -74,7 +74,7 @@ internal static class BillingCatalog
         C("Rate2", BillColumnKind.Allowance, "Credit Card", LDY, Fuel, true, "Credit Rate", "سعر شبكة", "کریڈٹ ریٹ"),
         C("Rate3", BillColumnKind.Allowance, "Credit", LDY, Fuel, true, "Debit Rate", "سعر آجل", "ادھار ریٹ"),
         C("FuelCashRate", BillColumnKind.Allowance, "Tank Cash", LDY, Fuel, true, "Volume Rate", "سعر كميات", "جم ریٹ"),
-        C("FuelCreditRate", BillColumnKind.Allowance, "Tank Cash", LDY, Fuel, true, "Fuelstn. Rate", "سعر المحطة", "فول اسٹیشن ریٹ"),
+        C("FuelCreditRate", BillColumnKind.Allowance, "Tank Credit", LDY, Fuel, true, "Fuelstn. Rate", "سعر المحطة", "فول اسٹیشن ریٹ"),
         C("HabraCashRate", BillColumnKind.Allowance, "Tank Cash", LDY, Fuel, true, "Interests Rate", "سعر الحبراء", "حبراء ریٹ"),
         C("HabraCreditRate", BillColumnKind.Allowance, "Tank Credit", LDY, Fuel, true, "Intverst Rate", "سعر حبراء آجل", "ادھار حبراء ریٹ"),
         C("TankCashRate", BillColumnKind.Allowance, "Tank Cash", LDY, Fuel, true, "Cash Rate", "سعر صهريج نقدي", "ٹینکر نقد ریٹ"),
