@@ -70,6 +70,33 @@ public sealed class BillingTests : IAsyncLifetime
         Assert.Equal(total, next.Summary.OpeningBalance);
     }
 
+    [Fact]
+    public async Task AFleetThatFilledTwiceWithOneFuelInAShiftGetsItsBill()
+    {
+        await using var h = await RetailPOS.Tests.Fuel.FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 280m, 250m);
+        await h.AddForecourtAsync(petrol, 1000m);
+        var fuel = h.Get<IFuelStationService>();
+        await fuel.SetFuelPriceAsync(new SetFuelPriceDto(petrol.Id, 280m, DateTime.Now.AddDays(-1)));
+        await h.StockStationAsync(petrol, 5000m);
+        var fleet = new Customer { Code = "C-FL", Name = "Fleet Co", CreditLimit = 1000000m };
+        h.Db.Customers.Add(fleet);
+        await h.Db.SaveChangesAsync();
+        var vehicleId = await fuel.CreateCreditVehicleAsync(new CreateCreditVehicleDto(fleet.Id, "LEA-101", "Truck", true));
+        var shift = await h.OpenShiftAsync();
+        await fuel.StartFuelShiftAsync(shift);
+        // Two slips of petrol in one shift: the settlement bills them as two lines of one product.
+        await fuel.RecordNozzleCreditSaleAsync(new CreateNozzleCreditSaleDto(shift, petrol.Id, vehicleId, 40m, 280m, h.UserId, DateTime.Today));
+        await fuel.RecordNozzleCreditSaleAsync(new CreateNozzleCreditSaleDto(shift, petrol.Id, vehicleId, 30m, 280m, h.UserId, DateTime.Today));
+        var reading = Assert.Single(await fuel.GetFuelShiftReadingsAsync(shift));
+        await fuel.SaveClosingReadingAsync(reading.Id, new SaveClosingReadingDto(1100m, null));
+        await fuel.SettleFuelShiftAsync(shift, h.UserId, "Cash");
+
+        var bill = await h.Get<IBillingService>().BuildAsync(Request(fleet.Id, DateTime.Today.AddDays(-1), DateTime.Today));
+
+        Assert.Equal(70m * 280m, bill.Summary.AmountDue);
+    }
+
     private static BillRequestDto Request(int customerId, DateTime from, DateTime to) => new(
         new BillPartyDto(BillScope.Customer, customerId, null), from, to,
         new BillingDefinition(), new BillShopDto("Corner Shop", null, null, null, null, null, null, null, "", "SAR", null),

@@ -369,8 +369,8 @@ internal sealed partial class BillingEngine
                 f.Plate, f.ProductId, f.Litres,
                 UnitPrice: f.UnitPriceAtReading, Amount: f.Litres * f.UnitPriceAtReading))).ToLookup(s => s.Id))
         {
-            // ToDictionary throws if a document has two lines for the same product.
-            var doc = byId[f.Key]; var by = doc.Lines.ToDictionary(l => l.ProductId, l => l);
+            // When a document has two lines for the same product, the first of them is used.
+            var doc = byId[f.Key]; var by = doc.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.First());
             var added = new List<LineFact>();
             foreach (var s in f.OrderBy(s => s.Date))
             {
