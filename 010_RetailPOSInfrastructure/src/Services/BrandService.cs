@@ -23,7 +23,7 @@ public class BrandService : IBrandService
     {
         // A null excludeId compares against 0, which assumes no brand has Id 0; on update it skips
         // the brand being edited.
-        var codeTaken = await _db.Brands.AnyAsync(b => b.Code == dto.Code && b.Id != (excludeId ?? 0), ct);
+        var codeTaken = await _db.Brands.IgnoreQueryFilters().AnyAsync(b => b.Code == dto.Code && b.Id != (excludeId ?? 0), ct);
         if (codeTaken) throw new InvalidOperationException("Brand code \"" + dto.Code + "\" is already in use.");
 
         // Code is checked before name, so when both clash only the code error is reported.
