@@ -672,15 +672,10 @@ public partial class PumpShiftCorrectionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The current culture is tried first so local separators win, for example "12,5" reading as
-    /// 12.5 where comma is the decimal mark. Invariant is a fallback only for text the current
-    /// culture rejects. The current culture's group separators are read only in the last try, so
-    /// "12.5" typed where comma is the decimal mark is not read as 125.
+    /// The day sheet's rule: local separators win, for example "12,5" reading as 12.5 where comma
+    /// is the decimal mark, and "12.5" typed there is read as 12.5, not as 125.
     /// </summary>
-    private static bool TryNumber(string? text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
-        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
-        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+    private static bool TryNumber(string? text, out decimal value) => DaySheetViewModel.Num(text!, out value);
 
     partial void OnSelectedShiftChanged(PumpShiftRow? value)
     {

@@ -170,18 +170,10 @@ public sealed partial class TankHealthViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Tries the UI culture first, then the invariant culture. In a comma-decimal culture both
-    /// "12,5" and "12.5" read as 12.5. In en-US, "12,5" reads as 125 because thousands separators
-    /// are allowed. The UI culture's own thousands separators are read only in the last try.
+    /// The day sheet's rule. In a comma-decimal culture both "12,5" and "12.5" read as 12.5. In
+    /// en-US, "12,5" reads as 125 because thousands separators are allowed.
     /// </summary>
-    private static bool Num(string text, out decimal value) =>
-        decimal.TryParse(text,
-            System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
-            System.Globalization.CultureInfo.CurrentCulture, out value)
-        || decimal.TryParse(text, System.Globalization.NumberStyles.Number,
-            System.Globalization.CultureInfo.InvariantCulture, out value)
-        || decimal.TryParse(text, System.Globalization.NumberStyles.Number,
-            System.Globalization.CultureInfo.CurrentCulture, out value);
+    private static bool Num(string text, out decimal value) => DaySheetViewModel.Num(text, out value);
 
     [RelayCommand]
     private async Task GenerateChartAsync()
