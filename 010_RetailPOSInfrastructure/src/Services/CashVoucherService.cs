@@ -178,14 +178,11 @@ public class CashVoucherService : ICashVoucherService
         await _db.EnsurePeriodOpenAsync(dto.Date, ct);
 
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
-        // The refund number is "CRF-", the voucher month as yyMM, and one more than the count of
-        // that month's refunds, padded to four digits. Only negative amounts are counted, so
-        // receipts in this table don't use up refund numbers. For example, a refund dated March
-        // 2025 after three earlier March refunds gets CRF-2503-0004.
-        var number = "CRF-" + dto.Date.ToString("yyMM") + "-" +
-            ((await _db.CustomerPayments.CountAsync(p => p.Amount < 0
-                && p.PaymentDate.Year == dto.Date.Year
-                && p.PaymentDate.Month == dto.Date.Month, ct)) + 1).ToString("D4");
+        // The refund number is "CRF-", the voucher month as yyMM, and one more than the highest
+        // CRF number of that month, padded to four digits. For example, a refund dated March 2025
+        // after CRF-2503-0003 gets CRF-2503-0004.
+        var number = await NextNumberAsync(_db.CustomerPayments.Select(p => p.ReceiptNo),
+            "CRF-" + dto.Date.ToString("yyMM") + "-", ct);
 
         _db.CustomerPayments.Add(new CustomerPayment
         {
@@ -222,10 +219,8 @@ public class CashVoucherService : ICashVoucherService
         await _db.EnsurePeriodOpenAsync(dto.Date, ct);
 
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
-        var number = "SRF-" + dto.Date.ToString("yyMM") + "-" +
-            ((await _db.SupplierPayments.CountAsync(p => p.Amount < 0
-                && p.PaymentDate.Year == dto.Date.Year
-                && p.PaymentDate.Month == dto.Date.Month, ct)) + 1).ToString("D4");
+        var number = await NextNumberAsync(_db.SupplierPayments.Select(p => p.ReceiptNo),
+            "SRF-" + dto.Date.ToString("yyMM") + "-", ct);
 
         _db.SupplierPayments.Add(new SupplierPayment
         {
@@ -284,10 +279,8 @@ public class CashVoucherService : ICashVoucherService
         var prefix = receipt ? "RV-" : "PV-";
         // Receipts (RV-) and payments (PV-) each count from 1 every month. For example, the third
         // payment dated January 2026 becomes PV-2601-0003.
-        var number = prefix + dto.Date.ToString("yyMM") + "-" +
-            ((await _db.AccountVouchers.CountAsync(v => v.Direction == direction
-                && v.VoucherDate.Year == dto.Date.Year
-                && v.VoucherDate.Month == dto.Date.Month, ct)) + 1).ToString("D4");
+        var number = await NextNumberAsync(_db.AccountVouchers.Select(v => v.VoucherNo),
+            prefix + dto.Date.ToString("yyMM") + "-", ct);
 
         _db.AccountVouchers.Add(new AccountVoucher
         {
@@ -319,6 +312,16 @@ public class CashVoucherService : ICashVoucherService
 
         return (number, account.Name);
     }
+
+    /// <summary>
+    /// One more than the highest number already used under the stem, so a deleted voucher does
+    /// not hand its number on. D4 pads to four digits and widens past 9999.
+    /// </summary>
+    private static async Task<string> NextNumberAsync(IQueryable<string> used, string stem,
+        CancellationToken ct) =>
+        stem + ((await used.Where(n => n.StartsWith(stem)).ToListAsync(ct))
+            .Select(n => int.TryParse(n[stem.Length..], out var k) ? k : 0)
+            .DefaultIfEmpty(0).Max() + 1).ToString("D4");
 
     /// <summary>
     /// The journal's number is always "JV-" plus the voucher number. UpdateAsync and DeleteAsync
@@ -406,8 +409,7 @@ public class CashVoucherService : ICashVoucherService
                             .FirstOrDefaultAsync(v => v.Id == id, ct)
                         ?? throw new KeyNotFoundException("Voucher not found.");
                 if (!Enum.TryParse<PaymentMode>(dto.PaymentMode, out var mode)
-                    || mode is PaymentMode.CreditCard or PaymentMode.Deferred
-                        or PaymentMode.Card)
+                    || mode is PaymentMode.CreditCard or PaymentMode.Deferred)
                     throw new InvalidOperationException(
                         $"'{dto.PaymentMode}' is not a way to receive or pay money here.");
                 // An edit accepts either sign. The amount is made positive and rounded to two
