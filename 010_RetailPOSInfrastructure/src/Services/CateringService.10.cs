@@ -266,7 +266,7 @@ public partial class CateringService : ICateringService
 			var perUnit = trip.Sum(a => a.AmountPerDish.GetValueOrDefault() * a.MenuDishes.GetValueOrDefault()) / covers;
 			target = perUnit * (multi ? trip.Where(a => a.InvoiceId != null).Sum(a => (decimal?)a.Units) ?? 0m : covers);
 		}
-		else target = allocs.Where(a => a.DeductionKind == CateringDeductionKind.Deduction).Sum(a => (decimal?)a.AmountUsed) ?? 0m * percent / 100m;
+		else target = (allocs.Where(a => a.DeductionKind == CateringDeductionKind.Deduction).Sum(a => (decimal?)a.AmountUsed) ?? 0m) * percent / 100m;
 		var materialHoney = materials.Where(m => m.Name == "Honey").Sum(m => (decimal?)m.CostPrice) ?? 0m;
 		var materialGhee = materials.Where(m => m.Name == "Ghee").Sum(m => (decimal?)m.CostPrice) ?? 0m;
 		// Honey takes 40% of the target, rounded to 2 places, and ghee takes the exact remainder,
