@@ -19,6 +19,7 @@ public partial class CateringService
         var others = await _db.CateringItemIssues.AsNoTracking()
             .Where(i => i.EventId != e.Id
                         && i.Event!.Status != CateringEventStatus.Completed
+                        && i.Event!.Status != CateringEventStatus.Cancelled
                         && i.Event!.EventDate >= from && i.Event!.EventDate <= to)
             .Select(i => new { i.ItemId, i.Planned, i.Issued, i.Returned, i.Broken, i.Missing })
             .ToListAsync(ct);
