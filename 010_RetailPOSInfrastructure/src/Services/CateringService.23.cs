@@ -33,10 +33,10 @@ public partial class CateringService : ICateringService
                                      .Select(i => i.Issued - i.Returned - i.Broken - i.Missing)
                                      .ToListAsync(ct);
 
-        // Example: 100 owned, 30 still out on other events, and 2 broken plus 1 missing on this
-        // row leaves 67 to issue here.
-        var available = row.Item.OwnedQty - out_elsewhere.Sum() - (row.Broken + row.Missing);
-        if (take > available)
+        // Broken and missing pieces already came off OwnedQty when they were counted back.
+        // Example: 100 owned and 30 still out on other events leave 70 that this row may hold out.
+        var available = row.Item.OwnedQty - out_elsewhere.Sum();
+        if (take - (row.Returned + row.Broken + row.Missing) > available)
             throw new InvalidOperationException(
                 $"Only {available:0.##} {row.Item.Name} are in the store - other events have the rest out.");
 
