@@ -299,7 +299,18 @@ public partial class CateringService : ICateringService
             _db.ChangeTracker.Clear();
             // CancellationToken.None lets the payment still be backed out when the original
             // failure was a cancellation.
-            try { await _customers.DeletePaymentAsync(paymentId, CancellationToken.None); }
+            try
+            {
+                // A catering row already saved for this receipt is removed before the receipt itself.
+                var saved = await _db.CateringPayments
+                    .Where(p => p.CustomerPaymentId == paymentId).ToListAsync(CancellationToken.None);
+                if (saved.Count > 0)
+                {
+                    _db.CateringPayments.RemoveRange(saved);
+                    await _db.SaveChangesAsync(CancellationToken.None);
+                }
+                await _customers.DeletePaymentAsync(paymentId, CancellationToken.None);
+            }
             catch { /* the caller sees the original error; the receipt is left for manual handling */ }
             throw;
         }
