@@ -52,7 +52,7 @@ public partial class CateringService : ICateringService
         // every issue of every item on every other booking that still counts and overlaps this one
         var committed = await _db.CateringItemIssues.AsNoTracking()
             .Where(i => i.Event.Status != CateringEventStatus.Cancelled && i.Event.Id != e.Id
-                && i.Event.EventDate < (e.ToDate ?? e.EventDate) && (i.Event.ToDate ?? i.Event.EventDate) > e.EventDate)
+                && i.Event.EventDate <= (e.ToDate ?? e.EventDate) && (i.Event.ToDate ?? i.Event.EventDate) >= e.EventDate)
             .GroupBy(i => i.ItemId)
             .Select(g => new { ItemId = g.Key, Sent = g.Sum(i => i.Issued > 0 ? i.Issued : i.Planned) })
             .ToDictionaryAsync(x => x.ItemId, x => x.Sent, ct);
