@@ -161,9 +161,6 @@ public partial class CateringService : ICateringService
             entity.CompletedAt ??= DateTime.Now;
 
             await _db.SaveChangesAsync(ct);
-
-            // Settle the event now if it is already paid in full.
-            await SettleIfPaidAsync(eventId, ct);
         }
         catch
         {
@@ -176,6 +173,8 @@ public partial class CateringService : ICateringService
             throw;
         }
 
+        // Settle the event now if it is already paid in full; the bill is saved, so a failure here keeps it.
+        await SettleIfPaidAsync(eventId, ct);
         return await GetEventAsync(eventId, ct);
     }
 }

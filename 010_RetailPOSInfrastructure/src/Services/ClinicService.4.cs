@@ -111,6 +111,7 @@ public partial class ClinicService : IClinicService
                 TaxPct: l.TaxPct)).ToList(),
             MoneyAccountId: creditMode ? null : dto.MoneyAccountId), ct);
 
+        var savedVisitId = 0;
         try
         {
             // Doctor's cut is calculated on the billed price less the bill discount,
@@ -167,7 +168,7 @@ public partial class ClinicService : IClinicService
 
             await _db.SaveChangesAsync(ct);
 
-            return await GetVisitDtoAsync(visit.Id, ct);
+            savedVisitId = visit.Id;
         }
         catch (Exception)
         {
@@ -182,5 +183,7 @@ public partial class ClinicService : IClinicService
             catch { }
             throw;
         }
+
+        return await GetVisitDtoAsync(savedVisitId, ct);
     }
 }
