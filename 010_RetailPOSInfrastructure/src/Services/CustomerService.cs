@@ -408,13 +408,19 @@ public class CustomerService : ICustomerService
             else
             {
                 var ym = paymentDate.ToString("yyMM");
-                var countThisMonth = await _db.CustomerPayments
-                    .Where(p => p.PaymentDate.Year == paymentDate.Year && p.PaymentDate.Month == paymentDate.Month)
-                    .CountAsync(ct);
-                // This number is used when no numbering format is enabled. It counts receipts for
-                // all customers in the payment's month. With three already recorded, the next gets
-                // suffix 0004. D4 pads to four digits and widens past 9999.
-                receiptNo = "CRV-" + ym + "-" + (countThisMonth + 1).ToString("D4");
+                var prefix = "CRV-" + ym + "-";
+                var takenThisMonth = await _db.CustomerPayments
+                    .Where(p => p.ReceiptNo.StartsWith(prefix))
+                    .Select(p => p.ReceiptNo)
+                    .ToListAsync(ct);
+                var highest = takenThisMonth
+                    .Select(n => int.TryParse(n.Substring(prefix.Length), out var k) ? k : 0)
+                    .DefaultIfEmpty(0)
+                    .Max();
+                // This number is used when no numbering format is enabled. It follows the highest
+                // suffix already used by any customer's receipt in the payment's month. With 0003 the
+                // highest, the next gets suffix 0004. D4 pads to four digits and widens past 9999.
+                receiptNo = prefix + (highest + 1).ToString("D4");
             }
 
             var payment = new CustomerPayment
