@@ -164,6 +164,7 @@ internal sealed class CateringRecipeMigration : CateringMigrationBase
             resolved.Add((row.Number, dish, prod, qty, p, (row.Opt("DishCode") ?? row.Opt("DishName") ?? "") + " / " + (row.Opt("ProductCode") ?? row.Opt("ProductName") ?? "")));
         }
 
+        var failed = resolved.Where(x => x.Problems.Errors.Count > 0).Select(x => x.Row).ToHashSet();
         var plan = new List<MigrationPlanItem>();
         foreach (var r in resolved)
         {
@@ -176,7 +177,7 @@ internal sealed class CateringRecipeMigration : CateringMigrationBase
             }
             // Rows with errors are left out, so a dish's saved recipe holds only the rows that
             // passed.
-            var same = resolved.Where(x => x.Dish?.Id == r.Dish.Id && x.Prod is not null && x.Problems.Errors.Count == 0).ToList();
+            var same = resolved.Where(x => x.Dish?.Id == r.Dish.Id && x.Prod is not null && !failed.Contains(x.Row)).ToList();
             // The same product twice for one dish is an error, not a sum of the quantities.
             if (same.GroupBy(x => x.Prod!.Id).Any(g => g.Count() > 1))
                 r.Problems.Error($"\"{r.Prod!.Name}\" is listed twice for \"{r.Dish.Name}\".");
