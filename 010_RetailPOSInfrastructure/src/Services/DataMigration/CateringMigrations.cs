@@ -69,9 +69,11 @@ internal sealed class CateringPackageMigration : CateringMigrationBase
             var code = row.Opt("Code");
             if (name.Length == 0) problems.Error("Name is required.");
 
-            // The check is case-sensitive, so "perhead" is an error. A blank cell gives PerHead
-            // even when updating a package with another unit.
-            var unit = row.Opt("PricingUnit") ?? "PerHead";
+            // The check is case-sensitive, so "perhead" is an error. A blank cell keeps the matched
+            // package's unit, or gives PerHead for a new one.
+            var unit = row.Opt("PricingUnit")
+                       ?? (index.ByCode(code) ?? (index.ByName(name).Count > 0 ? index.ByName(name)[0] : null))?.PricingUnit
+                       ?? "PerHead";
             if (unit is not ("PerHead" or "PerThaal" or "PerDeg" or "Fixed"))
                 problems.Error("PricingUnit must be PerHead, PerThaal, PerDeg or Fixed.");
             var persons = row.Dec("PersonsPerUnit", problems);
