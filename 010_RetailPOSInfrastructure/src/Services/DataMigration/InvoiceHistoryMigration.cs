@@ -302,10 +302,10 @@ internal sealed class InvoiceHistoryMigration : MigrationModule
             // code, then Walk-in.
             var showParty = match?.Name ?? partyName ?? partyCode ?? WalkIn;
             CheckLength<HistoricalSalesInvoice>(Party + "Name", "CustomerName", showParty, problems);
-            var discount = first.Dec("InvoiceDiscount", problems) ?? 0m;
-            var other = _sales ? 0m : first.Dec("OtherCharges", problems) ?? 0m;
-            var paidIn = first.Dec("AmountPaid", problems);
-            var statedTotal = first.Dec("InvoiceTotal", problems, allowBlank: true);
+            var discount = (g.FirstOrDefault(r => r.Has("InvoiceDiscount")) ?? first).Dec("InvoiceDiscount", problems) ?? 0m;
+            var other = _sales ? 0m : (g.FirstOrDefault(r => r.Has("OtherCharges")) ?? first).Dec("OtherCharges", problems) ?? 0m;
+            var paidIn = (g.FirstOrDefault(r => r.Has("AmountPaid")) ?? first).Dec("AmountPaid", problems);
+            var statedTotal = (g.FirstOrDefault(r => r.Has("InvoiceTotal")) ?? first).Dec("InvoiceTotal", problems, allowBlank: true);
 
             // Lines: validate each, keeping the parsed values.
             var lines = new List<ParsedLine>();
@@ -372,7 +372,7 @@ internal sealed class InvoiceHistoryMigration : MigrationModule
             if (statedTotal is decimal said && problems.Errors.Count == 0 && Math.Abs(said - sum) > 1m)
                 problems.Warn($"InvoiceTotal says {said:N2} but the lines add up to {sum:N2}. The stated total is kept.");
             var finalTotal = statedTotal ?? sum;
-            var mode = first.Opt("PaymentMode");
+            var mode = g.Select(r => r.Opt("PaymentMode")).FirstOrDefault(v => v != null);
             CheckLength<HistoricalSalesInvoice>("PaymentMode", "PaymentMode", mode, problems);
             // When AmountPaid is blank, a Credit invoice counts as unpaid and any other mode as
             // fully paid.
