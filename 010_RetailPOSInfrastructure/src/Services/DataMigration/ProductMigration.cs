@@ -335,8 +335,8 @@ internal sealed class ProductMigration : MigrationModule
                         LockedExpiryDate: null, LockedExpiryAlertDays: null,
 #endif
                         IsService: isService ?? match.IsService,
-                        NameArabic: row.Opt("NameArabic"),
-                        NameUrdu: row.Opt("NameUrdu"),
+                        NameArabic: row.Opt("NameArabic") ?? match.NameArabic,
+                        NameUrdu: row.Opt("NameUrdu") ?? match.NameUrdu,
                         OpeningStock: null,              // opening stock for a NEW product only
                         OpeningStockWarehouseId: null), c);
                     // Updates return here. KeepCodeAsync and the opening-stock value apply to
