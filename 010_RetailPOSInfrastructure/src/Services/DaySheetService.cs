@@ -115,8 +115,13 @@ public class DaySheetService : IDaySheetService
         // Only one open shift may sit on the back-office terminal. One still open means an earlier
         // save never reached its close.
         if (await _db.ShiftSessions.AsNoTracking().FirstOrDefaultAsync(s => s.TerminalId == terminal.Id && s.Status == ShiftStatus.Open, ct) is { } stuck)
+        {
+            await _db.ShiftSessions.Where(s => s.Id == stuck.Id && s.Status == ShiftStatus.Open)
+                .ExecuteUpdateAsync(s => s.SetProperty(x => x.Status, ShiftStatus.Closed)
+                    .SetProperty(x => x.ClosedAt, stuck.ClosedAt ?? DateTime.Now), ct);
             throw new InvalidOperationException(
                 $"Day sheet shift #{stuck.Id} was not finished. Correct it on Shift Corrections (it is now closed so it can be).");
+        }
 
         var shift = new ShiftSession
         {
