@@ -230,11 +230,16 @@ public class DistributionService : IDistributionService
 
     public async Task<BookedOrderResultDto> ApproveBookedOrderAsync(int bookedOrderId, int warehouseId, int shiftSessionId, CancellationToken ct = default)
     {
-        // Only a Pending order is loaded, so approving an order that was already approved or
-        // rejected throws rather than raising a second invoice for it.
+        // The order is moved out of Pending in one atomic update before anything else, so
+        // approving an order that was already approved or rejected throws rather than raising a
+        // second invoice for it.
+        var claimed = await _db.BookedOrders
+            .Where(o => o.Id == bookedOrderId && o.Status == BookedOrderStatus.Pending)
+            .ExecuteUpdateAsync(s => s.SetProperty(o => o.Status, BookedOrderStatus.Approved), ct);
+        if (claimed == 0)
+            throw new InvalidOperationException($"Booked order {bookedOrderId} not found or already actioned.");
         var order = await _db.BookedOrders.Include(o => o.Lines)
-                .FirstOrDefaultAsync(o => o.Id == bookedOrderId && o.Status == BookedOrderStatus.Pending, ct)
-            ?? throw new InvalidOperationException($"Booked order {bookedOrderId} not found or already actioned.");
+                .FirstAsync(o => o.Id == bookedOrderId, ct);
 
         // The booked order becomes a credit sale with nothing paid, no discount and the booked
         // unit prices. It is created already approved, so it counts in the route and outlet sales
@@ -252,9 +257,20 @@ public class DistributionService : IDistributionService
             Notes: $"Converted from booked order #{order.Id}",
             Lines: order.Lines.Select(l => new SalesInvoiceLineInputDto(l.ProductId, null, l.Qty, l.UnitId, l.UnitPrice, 0m, 0m, false)).ToList());
 
-        // The invoice is created before the order's status is saved. If that save fails, the
-        // invoice still exists while the order stays Pending.
-        var invoiceResult = await _salesService.CreateInvoiceAsync(invoiceDto, ct);
+        // The order is already out of Pending when the invoice is created. If creating the
+        // invoice fails, the order is put back to Pending so it can be approved again.
+        SalesInvoiceResultDto invoiceResult;
+        try
+        {
+            invoiceResult = await _salesService.CreateInvoiceAsync(invoiceDto, ct);
+        }
+        catch
+        {
+            await _db.BookedOrders
+                .Where(o => o.Id == bookedOrderId && o.Status == BookedOrderStatus.Approved && o.SalesInvoiceId == null)
+                .ExecuteUpdateAsync(s => s.SetProperty(o => o.Status, BookedOrderStatus.Pending), CancellationToken.None);
+            throw;
+        }
 
         // Recording the invoice id on the order is what later lets searches and the booker
         // performance report show the invoice number and net total.
