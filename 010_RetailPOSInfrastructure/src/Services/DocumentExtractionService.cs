@@ -106,6 +106,8 @@ public class DocumentExtractionService : IDocumentExtractionService
         // The log is loaded with tracking so the status change below is saved by SaveChangesAsync.
         var log = await _db.DocumentExtractionLogs.FirstOrDefaultAsync(l => l.Id == dto.LogId, ct)
             ?? throw new KeyNotFoundException($"Extraction log {dto.LogId} not found.");
+        if (log.Status != DocumentExtractionStatus.PendingReview)
+            throw new InvalidOperationException($"Extraction log {dto.LogId} is not pending review.");
 
         // Create the expense
         var expenseId = await _expenseService.CreateAsync(new UpsertExpenseDto(
