@@ -51,6 +51,7 @@ public class ExpenseService : IExpenseService
     /// <summary>The create work itself, with no trial allowance involved.</summary>
     private async Task<int> CreateCoreAsync(UpsertExpenseDto dto, CancellationToken ct = default)
     {
+        if (dto.Amount <= 0) throw new InvalidOperationException("The amount must be greater than zero.");
         // The form's date is stamped with the current time of day.
         dto = dto with { ExpenseDate = EntryTime.Stamp(dto.ExpenseDate, DateTime.Now) };
 
