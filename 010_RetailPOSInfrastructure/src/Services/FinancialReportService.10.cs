@@ -129,18 +129,20 @@ public class FinancialReportService : IFinancialReportService
         var capital   = await AccountBalance(AccountCodes.Capital);
         var drawings  = await AccountBalance(AccountCodes.Drawings);
 
-        // Retained earnings = cumulative net profit since inception.
+        // Retained earnings = cumulative net profit since inception, through asOfDate.
         var lifetimeRevenue = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => (int)i.Status != (int)Enums.InvoiceStatus.Suspended)
+            .Where(i => (int)i.Status != (int)Enums.InvoiceStatus.Suspended
+                     && i.InvoiceDate <= asOfDate)
             .SumAsync(i => (decimal?)i.TotalAmount, ct) ?? 0m;
         var lifetimeExpense = await _db.Expenses.AsNoTracking()
-            .Where(e => (int)e.ApprovalStatus == (int)Enums.ExpenseApprovalStatus.Approved)
+            .Where(e => (int)e.ApprovalStatus == (int)Enums.ExpenseApprovalStatus.Approved
+                     && e.ExpenseDate <= asOfDate)
             .SumAsync(e => (decimal?)e.Amount, ct) ?? 0m;
 
         // Lifetime COGS from the COGS account balance.
         var lifetimeCogsAcc = await _db.Accounts.AsNoTracking().FirstOrDefaultAsync(a => a.Code == AccountCodes.COGS, ct);
-        // Lifetime COGS passes a null cut-off, so every ledger entry is included.
-        var lifetimeCogs = lifetimeCogsAcc == null ? 0 : lifetimeCogsAcc.StartingBalance + await CountLedgerNetAsync(lifetimeCogsAcc.Id, null, ct);
+        // Lifetime COGS is cut off at asOfDate, like the other balances.
+        var lifetimeCogs = lifetimeCogsAcc == null ? 0 : lifetimeCogsAcc.StartingBalance + await CountLedgerNetAsync(lifetimeCogsAcc.Id, asOfDate, ct);
 
         // For example, 50,000 revenue - 30,000 COGS - 8,000 expenses gives 12,000 retained.
         var retained = lifetimeRevenue - lifetimeCogs - lifetimeExpense;
@@ -148,7 +150,7 @@ public class FinancialReportService : IFinancialReportService
         // Total assets is the sum of these five balances, each taken as starting balance plus
         // ledger net through asOfDate.
         var totalAssets = cash + bank + inventory + nonInv + ar;
-        var totalLiab   = ap;
+        var totalLiab   = ap + vat;
         // Drawings are added as stored, so their ledger sign determines whether they reduce
         // equity.
         var totalEquity = capital + drawings + retained;
@@ -205,10 +207,23 @@ public class FinancialReportService : IFinancialReportService
                          && (int)r.ApprovalStatus == (int)Enums.ReturnApprovalStatus.Approved)
                 .SumAsync(r => (decimal?)r.RefundAmount, ct) ?? 0;
 
-            // The pool of credits to apply is payments, plus approved credit-mode returns, plus
-            // the customer's opening balance.
-            var totalCredit = paid + refunds + c.OpeningBalance;
+            // The pool of credits to apply is payments plus approved credit-mode returns.
+            var totalCredit = paid + refunds;
             decimal a0 = 0, a30 = 0, a60 = 0, a90 = 0;
+
+            // The customer's opening balance is the oldest debt: settle it first, age what is left as 90+.
+            var opening = c.OpeningBalance;
+            if (opening > 0)
+            {
+                if (totalCredit > 0)
+                {
+                    var applied = Math.Min(totalCredit, opening);
+                    opening -= applied;
+                    totalCredit -= applied;
+                }
+
+                if (opening > 0.01m) a90 += opening;
+            }
 
             // Apply credits to the OLDEST sales first.
             foreach (var s in sales)
