@@ -145,8 +145,11 @@ public partial class FinancialReportService : IFinancialReportService
         var (plNet, equityClosed) = await _db.Database.SqlQuery<RetainedSplit>(
             $"""
             SELECT
-                SUM(CASE WHEN [Mapped].[Type] = 3 THEN [Amount] ELSE 0 END) AS [PlNet],
-                SUM(CASE WHEN [Mapped].[Type] = 3 AND [Posted].[LadgerId] = 3 THEN [Amount]
+                SUM(CASE WHEN [Mapped].[Type] = 3 THEN
+                    CASE WHEN [EntrySide] = 2 THEN [Amount] ELSE -[Amount] END
+                ELSE 0 END) AS [PlNet],
+                SUM(CASE WHEN [Mapped].[Type] = 3 AND [Posted].[LadgerId] = 3 THEN
+                    CASE WHEN [EntrySide] = 2 THEN [Amount] ELSE -[Amount] END
                          ELSE 0 END) AS [EquityClosed]
             FROM (
                 SELECT [AcLadger] AS [LadgerId], [AcMode] AS [EntrySide],
@@ -205,6 +208,7 @@ public partial class FinancialReportService : IFinancialReportService
             SELECT SUM(CASE WHEN [AcLadger] = 27 THEN [AcAmount] ELSE -[AcAmount] END) AS [Value]
             FROM [Ac_Data]
             WHERE [AcMode] > 0 AND [AcDate] IS NOT NULL AND [AcYMD] <= {asOfDate}
+              AND [AcBook] = 'OPENING'
             """)
             .FirstAsync(ct);
         var openingOffset = openingClose ?? 0m;
@@ -310,7 +314,7 @@ public partial class FinancialReportService : IFinancialReportService
                 ON cf.AcBook = p.AcBook AND cf.AcVrno = p.AcVrno AND cf.AcYMD = p.AcYMD
                 AND cf.AcMode <> p.AcMode AND p.AcLadger <> cf.AcLadger
             WHERE cf.AcLadger IN ({{(cashLedgerIds.Length == 0 ? "NULL" : cashLedgerIds)}}) AND cf.AcYMD >= {0} AND cf.AcYMD <= {1}
-              AND p.AcMode > 0
+              AND p.AcMode > 0 AND cf.AcMode > 0
             GROUP BY p.NarrationOrLedgerName
             ORDER BY NetFlow DESC
             """, fromDate, toDate)).ToListAsync(ct);
@@ -582,14 +586,14 @@ public partial class FinancialReportService : IFinancialReportService
                 FormattableStringFactory.Create("SELECT COUNT(*) AS Value " + baseSql, asOf, controlLedger, partyId)).FirstAsync(ct);
             if (customer)
             {
-                // Customer money shows on the debit side with a rising running sum, while supplier
-                // money below shows as credit with a falling one. Opening and year-close books are
+                // Customer money shows on the credit side with a falling running sum, as does supplier
+                // money below. Opening and year-close books are
                 // excluded.
                 children.AddRange(await _db.Database.SqlQuery<StatementEntryDto>(
                     $"""
                     SELECT p.AcYMD HappenedOn, p.AcVrno Voucher, p.NarrationOrLedgerName Narration,
-                           p.AcAmount Debit, 0 Credit,
-                           SUM(p.AcAmount) OVER (ORDER BY p.AcYMD, p.AcBook, p.AcVrno) Running
+                           0 Debit, p.AcAmount Credit,
+                           SUM(-p.AcAmount) OVER (ORDER BY p.AcYMD, p.AcBook, p.AcVrno) Running
                     FROM Ac_Data p WHERE p.AcLadger = 12 AND p.AcInvID = {partyId} AND p.AcYMD <= {asOf}
                       AND p.AcBook NOT IN ('OPENING', 'YEARCLOSE')
                     ORDER BY p.AcYMD, p.AcBook, p.AcVrno OFFSET {skip} ROWS FETCH NEXT {take} ROWS ONLY
