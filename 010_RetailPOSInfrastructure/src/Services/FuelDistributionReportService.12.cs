@@ -14,7 +14,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// Close and would miss anything logged after the trip is finalised, and it
 /// also carries no per-compartment grain (which the tanker report needs).
 /// </summary>
-public class FuelDistributionReportService : IFuelDistributionReportService
+public partial class FuelDistributionReportService : IFuelDistributionReportService
 {
     private readonly AppDbContext _db;
 
