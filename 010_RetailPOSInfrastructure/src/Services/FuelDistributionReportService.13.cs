@@ -64,7 +64,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             {
                 TripId = g.Key,
                 Liters = g.Where(d => (int)d.Status == (int)FuelDeliveryStatus.Confirmed).Sum(d => (decimal?)d.QuantityLiters) ?? 0m,
-                Cost = g.Sum(d => (decimal?)(d.QuantityLiters * d.CostPerLiterToCompany)) ?? 0m,
+                Cost = g.Where(d => (int)d.Status == (int)FuelDeliveryStatus.Confirmed).Sum(d => (decimal?)(d.QuantityLiters * d.CostPerLiterToCompany)) ?? 0m,
             })
             .ToDictionaryAsync(x => x.TripId, ct);
 
@@ -95,6 +95,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         // Both date bounds are inclusive.
         if (filter.From.HasValue) q = q.Where(a => a.OccurredAt >= filter.From.Value);
         if (filter.To.HasValue) q = q.Where(a => a.OccurredAt <= filter.To.Value);
+        if (filter.TankerId.HasValue) q = q.Where(a => a.TankerId == filter.TankerId.Value);
 
         var rows = await q
             .Select(a => new
