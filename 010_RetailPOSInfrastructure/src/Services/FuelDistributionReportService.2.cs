@@ -35,13 +35,12 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
             .Where(m => (filter.ProductId == null || m.ProductId == filter.ProductId)
                      && Fuel.LocationTypes.Contains(m.LocationType)
                      && Fuel.ValuedMovementTypes.Contains(m.MovementType)
-                     && m.CreatedAt < toExclusive)
+                     && m.CreatedAt >= from && m.CreatedAt < toExclusive)
             .Select(m => new { m.QuantityChangeBaseUnit, m.UnitCostAtTransaction })
             .ToListAsync();
         // Cost takes the negated quantity change times the unit cost at that movement, so outflows
         // (negative changes) add cost. For example, -500 L at 1.20 gives 600. It sums every valued
-        // movement before toExclusive with no lower bound, so it runs from the start of the data,
-        // not just the period.
+        // movement within the period.
         var cogsCost = stockMove.Sum(s => -s.QuantityChangeBaseUnit * s.UnitCostAtTransaction);
 
         // ---- adjustments ----
@@ -74,10 +73,11 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
         // Receivable is the current balance of every customer returned, whatever the filter.
         var receivable = customers.Sum(c => c.CurrentBalance);
 
-        // Deliveries that share an invoice each carry that invoice's full amounts, so such an
-        // invoice is added once per delivery.
-        var net = delivered.Sum(d => d.Net);
-        var tax = delivered.Sum(d => d.Tax);
+        // Deliveries that share an invoice each carry that invoice's full amounts, so each
+        // invoice is taken once before its amounts are added.
+        var invoiced = delivered.Where(d => d.SalesInvoiceId.HasValue).DistinctBy(d => d.SalesInvoiceId).ToList();
+        var net = invoiced.Sum(d => d.Net);
+        var tax = invoiced.Sum(d => d.Tax);
 
         // ---- tanker fleet status ----
         var tankerStatuses = await db.FuelTankers.AsNoTracking().Select(t => t.Status).ToListAsync();
@@ -97,7 +97,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
         var loadedLiters = loaded.Sum(l => l.QuantityLiters);
         var deliveredLiters = delivered.Sum(d => d.QuantityLiters);
         var onBoardLiters = onBoardByProduct.Sum(r => r.Liters);
-        var paid = delivered.Sum(d => d.Paid);
+        var paid = invoiced.Sum(d => d.Paid);
 
         return new FuelReportSummaryDto(
             loadedLiters,
@@ -218,6 +218,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
                 CustomerName = d.FuelTrip.Customer!.FullName,
                 ProductName = d.Product!.Name,
                 d.QuantityLiters,
+                d.SalesInvoiceId,
                 Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m
             })
             .ToListAsync();
@@ -226,7 +227,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
             .GroupBy(r => new { r.CustomerId, r.CustomerName, r.ProductName })
             .Select(g => new FuelPartySummaryLineDto(g.Key.CustomerId, g.Key.CustomerName, g.Key.ProductName,
                 g.Sum(r => r.QuantityLiters),
-                g.Sum(r => r.Net),
+                g.DistinctBy(r => r.SalesInvoiceId).Sum(r => r.Net),
                 g.Count()))
             .OrderBy(r => r.Name).ThenBy(r => r.ProductName)
             .ToList();
@@ -352,12 +353,13 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
             .Select(t =>
             {
                 var delivered = deliveryRows.Where(d => d.FuelTripId == t.Id).ToList();
+                var invoiced = delivered.Where(d => d.SalesInvoiceId.HasValue).DistinctBy(d => d.SalesInvoiceId).ToList();
                 var loaded = lineRows.Where(l => l.FuelTripId == t.Id).ToList();
                 var tripAdjustments = adjustments.Where(a => a.FuelTripId == t.Id).ToList();
                 return new FuelTripUtilizationLineDto(
                     t.Id, t.TripNo, t.LoadedAt, t.TankerName, t.DriverName, t.Status,
-                    delivered.Sum(d => d.Net - d.Tax),
-                    delivered.Count(d => d.SalesInvoiceId.HasValue),
+                    invoiced.Sum(d => d.Net - d.Tax),
+                    invoiced.Count,
                     tripAdjustments.Sum(a => a.Posted),
                     delivered.Sum(d => d.QuantityLiters),
                     loaded.Sum(l => l.QuantityLiters),
@@ -386,7 +388,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
             .ToListAsync();
         var deliveries = await db.FuelDeliveries.AsNoTracking()
             .Where(d => tripIds.Contains(d.FuelTripId))
-            .Select(d => new { d.FuelTripId, d.QuantityLiters, Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m })
+            .Select(d => new { d.FuelTripId, d.QuantityLiters, d.SalesInvoiceId, Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m })
             .ToListAsync();
         var adjustments = await LoadTripAdjustmentsAsync(tripIds);
 
@@ -402,7 +404,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
                     g.Key.DriverEmployeeId, g.Key.DriverName,
                     tripIds2.Count, loaded,
                     delivered.Sum(d => d.QuantityLiters),
-                    delivered.Sum(d => d.Net),
+                    delivered.DistinctBy(d => d.SalesInvoiceId).Sum(d => d.Net),
                     adjusted);
             })
             .OrderByDescending(r => r.LitersDelivered)
@@ -426,7 +428,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
 
         var deliveredRows = await db.FuelDeliveries.AsNoTracking()
             .Where(d => d.DeliveredAt >= from && d.DeliveredAt < toExclusive)
-            .Select(d => new { d.ProductId, d.QuantityLiters, Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m })
+            .Select(d => new { d.ProductId, d.QuantityLiters, d.SalesInvoiceId, Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m })
             .ToListAsync();
         var deliveredByProduct = deliveredRows.ToLookup(d => d.ProductId);
 
@@ -445,7 +447,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
                     loaded.Sum(l => l.QuantityLiters),
                     Math.Round(loaded.Sum(l => l.QuantityLiters * l.PurchaseRate), 2),
                     delivered.Sum(d => d.QuantityLiters),
-                    delivered.Sum(d => d.Net));
+                    delivered.DistinctBy(d => d.SalesInvoiceId).Sum(d => d.Net));
             })
             .OrderBy(x => x.ProductName)
             .ToList();
@@ -477,7 +479,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
 
         var sales = await db.FuelDeliveries.AsNoTracking()
             .Where(d => customerIds.Contains(d.FuelTrip!.CustomerId) && d.DeliveredAt >= from && d.DeliveredAt < toExclusive)
-            .Select(d => new { d.FuelTrip!.CustomerId, d.QuantityLiters, Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m })
+            .Select(d => new { d.FuelTrip!.CustomerId, d.QuantityLiters, d.SalesInvoiceId, Net = d.SalesInvoice != null ? d.SalesInvoice.NetAmount : 0m })
             .ToListAsync();
 
         return customers.Select(c =>
@@ -487,7 +489,7 @@ public partial class FuelDistributionReportService : Application.Services.IFuelD
                 c.Id, c.FullName, c.CurrentBalance,
                 lastDelivery.TryGetValue(c.Id, out var last) ? last.LastDeliveredAt : (DateTime?)null,
                 rows.Sum(x => x.QuantityLiters),
-                rows.Sum(x => x.Net));
+                rows.DistinctBy(x => x.SalesInvoiceId).Sum(x => x.Net));
         }).ToList();
     }
 
