@@ -112,7 +112,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             var tripDeliveries = deliveries.Where(x => x.FuelTripId == t.Id).ToList();
             // Sale is taken net of tax (Net − Tax), so profit excludes tax.
             var sale = tripDeliveries.Sum(x => x.Net - x.Tax);
-            var cost = tripDeliveries.Where(x => x.SalesInvoiceId != null).Sum(x => cogs.GetValueOrDefault(x.SalesInvoiceId!.Value));
+            var cost = tripDeliveries.Where(x => x.SalesInvoiceId != null).Select(x => x.SalesInvoiceId!.Value).Distinct().Sum(id => cogs.GetValueOrDefault(id));
             var tripAdjustments = adjustments.Where(a => a.TripId == t.Id).ToList();
             var adjustmentValue = tripAdjustments.Sum(a => a.Value);
             var delivered = tripDeliveries.Sum(x => x.QuantityLiters);
@@ -218,16 +218,16 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             adjustments.Where(a => a.Kind == kind && Local(a.CreatedAt).Date == day).Sum(a => a.QuantityLiters);
 
         // An empty range can occur when `to` is earlier than `from`; in that case Range gets a
-        // count of 0 or less.
-        return Enumerable.Range(0, (to - from).Days + 1).Select(x => from.AddDays(x)).Select(day => new FuelDailyMovementLineDto(
+        // count of 0.
+        return Enumerable.Range(0, Math.Max(0, (to - from).Days + 1)).Select(x => from.AddDays(x)).Select(day => new FuelDailyMovementLineDto(
             day,
-            load.Where(l => l.LoadedAt.Date == day).Sum(l => l.QuantityLiters),
-            del.Where(d => d.DeliveredAt.Date == day).Sum(d => d.QuantityLiters),
+            load.Where(l => Local(l.LoadedAt).Date == day).Sum(l => l.QuantityLiters),
+            del.Where(d => Local(d.DeliveredAt).Date == day).Sum(d => d.QuantityLiters),
             Adjusted(day, FuelAdjustmentKind.LoadGain),
             Adjusted(day, FuelAdjustmentKind.LoadShrink),
             Adjusted(day, FuelAdjustmentKind.DischargeGain),
             Adjusted(day, FuelAdjustmentKind.DischargeShrink),
-            del.Where(d => d.DeliveredAt.Date == day).Sum(d => d.Net))).ToList();
+            del.Where(d => Local(d.DeliveredAt).Date == day).Sum(d => d.Net))).ToList();
     }
 
     public async Task<IReadOnlyList<FuelCustomerPerformanceLineDto>> GetCustomerPerformanceAsync(FuelReportFilterDto filter, CancellationToken ct = default)
@@ -242,14 +242,13 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
 
         return deliveries.GroupBy(d => d.CustomerStationId).Select(g =>
         {
-            // Despite its name, this value is the litres on invoiced deliveries. It drives both
-            // the pricing and the per-litre margin below.
+            // Despite its name, this value is the litres on invoiced deliveries. It drives the
+            // per-litre margin below.
             var value = g.Where(d => d.SalesInvoiceId != null).Sum(d => d.QuantityLiters);
-            // The whole group is priced at the first delivery's retail rate. When none of the
-            // deliveries is invoiced, the price is 0.
-            var price = value > 0 ? g.First().RetailRate : 0;
-            var revenue = g.ToList().Sum(d => d.QuantityLiters * price);
-            var cost = g.Where(d => d.SalesInvoiceId != null).Sum(d => invoiceCost.GetValueOrDefault(d.SalesInvoiceId!.Value));
+            // Each invoiced delivery is priced at its own retail rate; uninvoiced deliveries add
+            // no revenue.
+            var revenue = g.Where(d => d.SalesInvoiceId != null).Sum(d => d.QuantityLiters * d.RetailRate);
+            var cost = g.Where(d => d.SalesInvoiceId != null).Select(d => d.SalesInvoiceId!.Value).Distinct().Sum(id => invoiceCost.GetValueOrDefault(id));
             return new FuelCustomerPerformanceLineDto(g.Key, names.GetValueOrDefault(g.Key, "?"), g.Count(), g.Sum(d => d.QuantityLiters), Math.Round(revenue, 2), Math.Round(cost, 2), Math.Round(revenue - cost, 2), value > 0 ? Math.Round((revenue - cost) / value, 4) : 0m, null);
         }).ToList();
     }
@@ -297,9 +296,9 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         return rows.Select(r =>
         {
             var amount = r.JournalEntryId.HasValue ? amounts.GetValueOrDefault(r.JournalEntryId.Value) : 0m;
-            // Only LoadGain gets a positive sign here. Every other kind, DischargeGain included,
-            // is negated, which differs from the rule used in Net.
-            var sign = r.Kind == FuelAdjustmentKind.LoadGain ? 1m : -1m;
+            // Gains of either kind get a positive sign and shrinks are negated, matching the
+            // rule used in Net.
+            var sign = r.Kind is FuelAdjustmentKind.LoadGain or FuelAdjustmentKind.DischargeGain ? 1m : -1m;
             return (r.FuelTripId, r.ProductId, r.CreatedAt, r.Kind, sign * r.QuantityLiters, sign * amount);
         }).ToList();
     }
@@ -338,7 +337,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             var ds = deliveries.Where(d => d.CustomerStationId == id).ToList();
             var value = ds.Sum(d => d.QuantityLiters);
             var revenue = ds.Sum(d => d.QuantityLiters * d.RetailRate);
-            var cost = ds.Where(d => d.SalesInvoiceId != null).Sum(d => invoiceCost.GetValueOrDefault(d.SalesInvoiceId!.Value));
+            var cost = ds.Where(d => d.SalesInvoiceId != null).Select(d => d.SalesInvoiceId!.Value).Distinct().Sum(id => invoiceCost.GetValueOrDefault(id));
             var paid = settled.Where(s => s.CustomerId == id).Sum(s => s.Amount);
             // Balance = revenue − cost − settled amounts. Only rows with a positive balance are
             // kept, sorted with the largest first.
