@@ -34,10 +34,10 @@ public partial class FuelDistributionService : IFuelDistributionService
         foreach (var d in deliveries)
         {
             var b = Get(result, d.FuelTripId, d.ProductId);
-            // Pending and Accepted count as delivered. Any other status left after the filter
+            // Delivered and Accepted count as delivered. Any other status left after the filter
             // reserves the larger of declared and metered litres, with a null meter read as zero:
             // 500 declared and 520 metered reserves 520.
-            if (d.Status is FuelDeliveryStatus.Pending or FuelDeliveryStatus.Accepted)
+            if (d.Status is FuelDeliveryStatus.Delivered or FuelDeliveryStatus.Accepted)
                 b.Delivered += d.QuantityLiters;
             else
                 b.Reserved += Math.Max(d.QuantityLiters, d.MeterQuantityLiters ?? 0);
