@@ -44,12 +44,12 @@ public partial class FuelDistributionService : IFuelDistributionService
                 t.TankerId, t.TankerName, t.RegistrationNo, t.CapacityLiters,
                 t.DriverName, t.SupplierName, null, t.PurchaseInvoiceNo,
                 t.CompletedAt,
-                balances.Sum(b => b.Value.TankersInitial),
-                balances.Sum(b => b.Value.TankersFill),
-                balances.Sum(b => b.Value.Storage),
-                balances.Sum(b => b.Value.Arranged),
-                balances.Sum(b => b.Value.Stations),
-                balances.Sum(b => b.Value.Balance)))
+                balances.Where(b => b.Key == t.Id).Sum(b => b.Value.TankersInitial),
+                balances.Where(b => b.Key == t.Id).Sum(b => b.Value.TankersFill),
+                balances.Where(b => b.Key == t.Id).Sum(b => b.Value.Storage),
+                balances.Where(b => b.Key == t.Id).Sum(b => b.Value.Arranged),
+                balances.Where(b => b.Key == t.Id).Sum(b => b.Value.Stations),
+                balances.Where(b => b.Key == t.Id).Sum(b => b.Value.Balance)))
             .ToList();
     }
 }
