@@ -99,12 +99,10 @@ public partial class FuelDistributionService : IFuelDistributionService
     }
 #endif
 
-#if LEGACY_DUPLICATE // forwards to a locked body that no file holds; FuelDistributionService.9.cs is built
     public Task<FuelDeliveryDto> ConfirmDeliveryAsync(int deliveryId, int shiftSessionId, int userId, CancellationToken ct = default)
     {
         return LockedAsync(() => ConfirmDeliveryLockedAsync(deliveryId, shiftSessionId, userId, ct), ct);
     }
-#endif
 
     /// <summary>
     /// Finish the confirmation: the delivery's link to its invoice, and — when the

@@ -11,7 +11,7 @@ public partial class FuelDistributionService : IFuelDistributionService
     /// Confirms a draft delivery by billing it as one sales invoice on the given shift. An already
     /// invoiced delivery is returned unchanged, so a repeated call does not bill twice.
     /// </summary>
-    public async Task<FuelDeliveryDto> ConfirmDeliveryAsync(int deliveryId, int shiftSessionId, int userId, CancellationToken ct = default)
+    private async Task<FuelDeliveryDto> ConfirmDeliveryLockedAsync(int deliveryId, int shiftSessionId, int userId, CancellationToken ct)
     {
         var delivery = await _db.FuelDeliveries.FirstOrDefaultAsync(d => d.Id == deliveryId, ct)
                        ?? throw new KeyNotFoundException("Delivery not found.");
