@@ -88,7 +88,7 @@ public partial class FuelStationService : IFuelStationService
                 UnitPrice: dto.UnitPrice,
                 Amount: amount,
                 PartyKey: partyKey,
-                SaleNumber: $"NZ-{DateTime.UtcNow:yyyyMMddHHmmssfff}",
+                SaleNumber: dto.SaleNumber,
                 Id: 0,
                 SoldAt: dto.SoldAt,
                 CreatedAt: DateTime.UtcNow,
