@@ -146,6 +146,12 @@ public partial class FuelStationService : IFuelStationService
         var byCustomer = walkInPortions
             .GroupBy(p => p.customerId);
 
+        if (nonCashParts.Count > 0 && !walkInPortions.Any(p => p.customerId == 1))
+        {
+            throw new InvalidOperationException(
+                "Card, bank and wallet takings were entered, but credit and counter sales account for all fuel dispensed this shift, so there are no walk-in sales to record them on. Check the amounts.");
+        }
+
         var groups = new List<FuelShiftSettleGroupResultDto>();
         var nozzleReadingToInvoice = new Dictionary<int, int>();
         bool skipCreditLimit = await AutomationFlagAsync("Automation.SkipFuelCreditLimitChecks", ct);
