@@ -175,7 +175,7 @@ public partial class FuelStationService : IFuelStationService
                 x.Credit.SalesInvoiceId,
                 x.Credit.IsVoided,
                 CustomerId = x.Customer != null ? (int?)x.Customer.Id : null,
-                CustomerName = x.Customer != null ? "General Customer" : null,
+                CustomerName = x.Customer != null ? x.Customer.Name : null,
             })
             .ToListAsync(ct);
 
@@ -221,15 +221,21 @@ public partial class FuelStationService : IFuelStationService
         // Batched DB round trip CAN be null if the transfer row itself got deleted - the
         // slip's FleetRepairTransferSlipId is ON DELETE SET NULL, so the slip survives with the
         // link stripped and simply won't re-pair later; NOT an error worth surfacing as one.
-        var strongLinkedSlipNos = customerSlipNosByNo.Count == 0 ? new List<string?>() :
-            await (
+        var strongLinks = customerSlipNosByNo.Count == 0 ? new List<(string? SlipNo, string? LinkedSlipNo)>() :
+            (await (
                 from c in _db.NozzleCreditSales.AsNoTracking()
                 where customerSlipNosByNo.Contains(c.CreditCardNo)
                 join t in _db.FleetRepairTransfers.AsNoTracking() on c.FleetRepairTransferSlipId equals t.Id
-                select t.PumpNozzleCreditSaleId != null
-                    ? _db.NozzleCreditSales.Where(n => n.Id == t.PumpNozzleCreditSaleId).Select(n => (string?)n.CreditCardNo).FirstOrDefault()
-                    : _db.FleetRepairTransfers.Where(n => n.SupplierNozzleCreditSaleId == t.SupplierNozzleCreditSaleId).Select(n => (string?)n.CreditCardNo).FirstOrDefault()
-            ).ToListAsync(ct);
+                select new
+                {
+                    c.CreditCardNo,
+                    LinkedSlipNo = t.PumpNozzleCreditSaleId != null
+                        ? _db.NozzleCreditSales.Where(n => n.Id == t.PumpNozzleCreditSaleId).Select(n => (string?)n.CreditCardNo).FirstOrDefault()
+                        : _db.FleetRepairTransfers.Where(n => n.SupplierNozzleCreditSaleId == t.SupplierNozzleCreditSaleId).Select(n => (string?)n.CreditCardNo).FirstOrDefault()
+                }
+            ).ToListAsync(ct))
+            .Select(x => (SlipNo: (string?)x.CreditCardNo, x.LinkedSlipNo)).ToList();
+        var strongLinkedSlipNos = strongLinks.Select(l => l.LinkedSlipNo).ToList();
 
         // Every fleet pump slip in this shift that's NOT already strong-linked by someone else's
         // FleetRepairTransferSlipId - the "probable/unlinked" pool a plain fallback-match
@@ -248,12 +254,11 @@ public partial class FuelStationService : IFuelStationService
 
         const int SlipMatchWindowMinutes = 45;
 
-        // The emergency slips and the strong-link results are paired by position through the index
-        // i. This holds only while both lists come out in the same order and with the same length.
-        // ElementAtOrDefault returns null once i runs past the end of the link list.
+        // Each emergency slip is paired with the strong-link result recorded for its own slip
+        // number. A slip with no such result gets null and falls through to the fallback below.
         var exchangePairs = emergencySlipNos.Select((slipNo, i) =>
         {
-            var linkedSlipNo = strongLinkedSlipNos.ElementAtOrDefault(i);
+            var linkedSlipNo = strongLinks.FirstOrDefault(l => l.SlipNo == slipNo).LinkedSlipNo;
             if (linkedSlipNo != null)
                 return new FleetRepairTransferCounterpartDto(slipNo, linkedSlipNo, MatchConfidence: "Verified");
 
@@ -413,8 +418,8 @@ public partial class FuelStationService : IFuelStationService
         // residual - always exactly one mode, never a split (a real pump's cash still
         // arrives as one lump, whether it's banded into "Cash" or a deposit bank), so it
         // can't also be one of the separately-entered non-cash parts.
-        var parts = cashPaymentMode is "Cash" or "Credit"
-            ? throw new InvalidOperationException("The cash residual's payment mode must be a real cash mode, not Cash/Credit.")
+        var parts = cashPaymentMode is "Credit"
+            ? throw new InvalidOperationException("The cash residual's payment mode must be a real cash mode, not Credit.")
             : nonCashParts.ToList();
         // A credit slip lands inside the live sales total above but never touches the
         // cashier's till, so it has to come off here - the cash residual is only ever
