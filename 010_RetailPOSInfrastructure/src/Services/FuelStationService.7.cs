@@ -108,6 +108,8 @@ public partial class FuelStationService : IFuelStationService
             var productId = await _db.Tanks.AsNoTracking()
                 .Where(t => t.Id == nozzle.TankId).Select(t => t.ProductId).FirstAsync(ct);
             var product = await _db.Products.AsNoTracking().FirstAsync(p => p.Id == productId, ct);
+            // Saved first so the stock movement can reference the generated test Id.
+            await _db.SaveChangesAsync(ct);
             // Dispensed test fuel that was not poured back leaves stock, so the quantity is
             // negative.
             await _stockService.RecordMovementAsync(
@@ -115,7 +117,7 @@ public partial class FuelStationService : IFuelStationService
                 StockReferenceType.NozzleTestLoss, test.Id, dto.TestDate, ct);
         }
 
-        // Saves the test, the nozzle update and the stock movement together in one call.
+        // Saves the remaining changes; for non-retanked tests the test and nozzle update were saved above.
         await _db.SaveChangesAsync(ct);
         return new NozzleTestResultDto(
             test.Id, test.NozzleId, null, test.TestDate,
