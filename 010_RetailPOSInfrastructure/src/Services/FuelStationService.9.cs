@@ -11,13 +11,14 @@ namespace RetailPOS.Infrastructure.Services
     public partial class FuelStationService : IFuelStationService
     {
         /// <summary>
-        /// Lists credit vehicles sorted by vehicle code, each with its customer's name and its
+        /// Lists the active credit vehicles sorted by vehicle code, each with its customer's name and its
         /// daily and monthly litre and amount limits.
         /// </summary>
         public async Task<IReadOnlyList<CreditVehicleDto>> GetActiveCreditVehiclesAsync(CancellationToken ct = default)
         {
             return await _db.CreditVehicles.AsNoTracking()
                 .Include(v => v.Customer)
+                .Where(v => v.IsActive)
                 .OrderBy(v => v.VehicleCode)
                 .Select(v => new CreditVehicleDto(
                     v.Id, v.VehicleCode, v.CustomerId, v.Customer.Name, v.PlateNumber,
