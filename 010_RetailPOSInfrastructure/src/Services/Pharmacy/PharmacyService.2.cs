@@ -58,8 +58,8 @@ public partial class PharmacyService : IPharmacyService
             // An existing pair is overwritten in full, and IsActive is set back to true, so an
             // import re-enables a pair that was switched off.
             existing.Severity = severity; existing.Description = desc.Length > 500 ? desc[..500] : desc; existing.Source = Pick(cells, "source", "reference"); existing.IsActive = true;
-            // Saving after every row gives generics created on the spot their ids, and lets a
-            // later row naming the same pair find this interaction through the database query
+            // Saving after every row lets a later row naming the same pair find this
+            // interaction through the database query
             // above instead of adding a second row.
             await _db.SaveChangesAsync(ct); continue;
 
@@ -76,7 +76,7 @@ public partial class PharmacyService : IPharmacyService
                 }
                 if (generics.TryGetValue(cell.Trim().ToLowerInvariant(), out var found)) return found;
                 var g = await _db.DrugGenerics.FirstOrDefaultAsync(x => x.Name == cell.Trim(), ct) ?? new DrugGeneric { Name = cell.Trim() };
-                if (g.Id == 0) _db.DrugGenerics.Add(g);
+                if (g.Id == 0) { _db.DrugGenerics.Add(g); await _db.SaveChangesAsync(ct); }
                 // Reusing this entity means a later row naming the same new generic does not add
                 // it a second time.
                 generics[cell.Trim().ToLowerInvariant()] = g;   // for the next row
@@ -106,7 +106,7 @@ public partial class PharmacyService : IPharmacyService
     public async Task<IReadOnlyList<PharmacyBatchOptionDto>> GetBatchOptionsAsync(int productId, CancellationToken ct = default)
     {
         var batches = await _db.ProductBatches.Include(b => b.Location).Where(b => b.ProductId == productId && b.Quantity > 0)
-                        .Select(b => new { b.LocationId, Location = b.Location!.Name, b.Quantity, b.ExpiryDate }).ToListAsync(ct);
+                        .Select(b => new { b.Id, b.BatchNumber, b.LocationId, Location = b.Location!.Name, b.Quantity, b.ExpiryDate }).ToListAsync(ct);
         // Shelf stock is only used when no batch has quantity left. Its options are flagged
         // IsFefo, while batch options are not.
         if (batches.Count == 0)
@@ -120,7 +120,7 @@ public partial class PharmacyService : IPharmacyService
         }
         // Stock with no expiry sorts last, because null is treated as the latest possible date.
         return batches.OrderBy(b => b.ExpiryDate ?? DateTime.MaxValue)
-                      .Select(b => new PharmacyBatchOptionDto(null, null, b.ExpiryDate, null, b.Location, b.Quantity, IsFefo: false)).ToList();
+                      .Select(b => new PharmacyBatchOptionDto(b.Id, b.BatchNumber, b.ExpiryDate, b.LocationId, b.Location, b.Quantity, IsFefo: false)).ToList();
     }
 #endif
 
