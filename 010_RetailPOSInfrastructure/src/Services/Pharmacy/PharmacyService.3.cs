@@ -157,7 +157,8 @@ public partial class PharmacyService : IPharmacyService
 
 #if LEGACY_DUPLICATE // another data model (batch receipt date, StrengthDisplay); PharmacyService.Stock.cs holds GetExpiryListAsync
     /// <summary>
-    /// Every batch with stock left, oldest expiry first.
+    /// Every batch with stock left that expires within the window or has no expiry on file,
+    /// oldest expiry first.
     /// </summary>
     public async Task<IReadOnlyList<ExpiryBatchDto>> GetExpiryListAsync(
         int daysAhead, bool includeExpired = true, CancellationToken ct = default)
@@ -171,7 +172,7 @@ public partial class PharmacyService : IPharmacyService
             .Where(b => b.QuantityOnHandBaseUnit > 0)
             .Where(b => b.Product.IsActive && b.Product.CostPrice >= PharmacyRules.MinimumOnFile)
             .Where(b => b.ExpiryDate != null
-                ? includeExpired || b.ExpiryDate >= DateTime.Today
+                ? b.ExpiryDate <= cutOff && (includeExpired || b.ExpiryDate >= DateTime.Today)
                 // No expiry date on file for a received batch is a recording
                 // gap, not a marker the drug will never age out.
                 : b.ReceivedAt != null)
