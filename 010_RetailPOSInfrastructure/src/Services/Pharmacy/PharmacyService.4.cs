@@ -150,7 +150,7 @@ public partial class PharmacyService : IPharmacyService
                     .ToList()), ct);
             made.Add(po.PoNo);
 
-            var ids = order.Lines.Select(l => l.ProductId).ToList();
+            var ids = order.Lines.Where(l => l.Qty > 0).Select(l => l.ProductId).ToList();
             // Open shortage entries for any product on this order's lines move to OnOrder.
             var open = await _db.ShortageBookEntries
                 .Where(x => x.Status == ShortageStatus.Open && x.ProductId != null
