@@ -56,7 +56,7 @@ public partial class PharmacyService : IPharmacyService
                 GenericName = l.Product.DrugGeneric?.Name,
                 BatchNumber = l.ProductBatch?.BatchNumber ?? l.BatchNumber,
                 ExpiryDate = l.ExpiryDate ?? l.ProductBatch?.ExpiryDate,
-                Dosage = l.Dosage,
+                Dosage = rxDosage.FirstOrDefault(r => r.ProductId == l.Product.Id)?.Dosage ?? l.Dosage,
                 Frequency = l.Dosage,
                 Quantity = l.Qty,
                 Instructions = detail?.Notes,
