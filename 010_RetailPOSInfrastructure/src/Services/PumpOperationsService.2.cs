@@ -79,8 +79,9 @@ public partial class PumpOperationsService : IPumpOperationsService
             throw new InvalidOperationException($"Only {loyalty?.LoyaltyPoints ?? 0} points are available to redeem.");
         // The discount is capped at the gross, so the net never goes below zero. With a point
         // value of 0.05 and whole-unit rounding, 300 points make 15. Against a gross of 12, only
-        // 12 is taken, yet all 300 points are still deducted.
+        // 12 is taken, and only the 240 points that cover it are deducted.
         var discount = Math.Min(Math.Round(redeem * pointValue, decimals, MidpointRounding.AwayFromZero), gross);
+        if (redeem * pointValue > gross) redeem = (int)Math.Ceiling(gross / pointValue);
         var net = gross - discount;
 
         // Cash: what was handed over, less the redeemed points, when that is more
