@@ -45,6 +45,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         var stations = await stationsQuery.OrderBy(p => p.Name).ToListAsync(ct);
 
         var sections = new List<DsrSectionDto>();
+        var sectionIndexByMeterId = new Dictionary<int, int>();
         foreach (var station in stations)
         {
             // Islands (PumpStation → DispensingUnit → Nozzle)
@@ -66,6 +67,7 @@ public partial class PumpOperationsService : IPumpOperationsService
                     // Meters without a nozzle produce no section, so they never appear in the fuel
                     // part of the report.
                     if (meter.Nozzle == null) continue;
+                    sectionIndexByMeterId[meter.Id] = sections.Count;
                     // Liters and amounts start at zero here. Step 2 adds the shift nozzle readings
                     // on top of these zeros.
                     sections.Add(new DsrSectionDto(
@@ -92,6 +94,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         //    nozzle readings and fold them into the dedicated fuel columns.
         var shifts = await _db.ShiftSessions.AsNoTracking()
             .Where(s => s.Date >= utcDate && s.Date < utcTomorrow)
+            .OrderBy(s => s.Date).ThenBy(s => s.Id)
             .ToListAsync(ct);
 
         var readingsByShift = new Dictionary<int, List<NozzleShiftReading>>();
@@ -138,15 +141,14 @@ public partial class PumpOperationsService : IPumpOperationsService
                 if (!nozzleToMeterId.TryGetValue(r.NozzleId, out var meterId) || meterId == null)
                     continue;
                 if (!meters.TryGetValue(meterId.Value, out var meterEnt)) continue;
-                // When several sections share a MeterNo, for example the same meter number on two
-                // islands, only the first one in station-name and unit order receives the
-                // readings.
-                if (!sectionsByMeter.TryGetValue(meterEnt.MeterNo, out var mSecs) || mSecs.Count == 0)
+                // Readings go only to the section built for the same meter, so meters sharing a
+                // MeterNo on other islands or stations, or outside the filtered stations, are kept apart.
+                if (!sectionIndexByMeterId.TryGetValue(meterEnt.Id, out var secIdx))
                     continue;
-                // Records are immutable, so `with` makes a new copy. Writing it back into mSecs[0]
+                // Records are immutable, so `with` makes a new copy. Writing it back into sections
                 // lets the next reading for the same meter add onto the running totals instead of
                 // starting again from zero.
-                var sec = mSecs[0];
+                var sec = sections[secIdx];
                 // Fuel-only accumulation (one shift per date typically).
                 sec = sec with
                 {
@@ -154,7 +156,7 @@ public partial class PumpOperationsService : IPumpOperationsService
                     ClosingLiters = sec.ClosingLiters + r.ClosingLiters,
                     ActualAmount  = sec.ActualAmount  + r.Sales,
                 };
-                mSecs[0] = sec;
+                sections[secIdx] = sec;
             }
         }
 
@@ -195,9 +197,9 @@ public partial class PumpOperationsService : IPumpOperationsService
             .Join(_db.Customers.AsNoTracking(),
                   i => i.CustomerId,
                   c => c.Id,
-                  (_, c) => new { c.Code, c.Name })
+                  (i, c) => new { c.Code, c.Name, i.BalanceAmount })
             .GroupBy(j => new { j.Code, j.Name })
-            .Select(g => new DailyCustomerCreditDto(g.Key.Code, g.Key.Name, 0m))
+            .Select(g => new DailyCustomerCreditDto(g.Key.Code, g.Key.Name, g.Sum(j => j.BalanceAmount)))
             .ToListAsync(ct);
 
         // 5. Cash totals — opening and closing come from the day's shifts.
