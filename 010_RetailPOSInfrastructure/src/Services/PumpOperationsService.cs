@@ -187,7 +187,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         // shifts that balance exactly are filtered out in the database.
         var shifts = await _db.ShiftSessions.AsNoTracking()
             .Where(s => s.Status == ShiftStatus.Closed && s.ClosingCash.HasValue && s.UserId != null)
-            .Where(s => ((s.ClosingCash!.Value - s.OpeningCash) + s.TotalCashSales) - 0m != 0m)
+            .Where(s => ((s.ClosingCash!.Value - s.OpeningCash) - s.TotalCashSales) - 0m != 0m)
             .OrderBy(s => s.ClosedAt)
             .ToListAsync(ct);
         if (shifts.Count == 0) return Array.Empty<ShiftVarianceToPostDto>();
@@ -223,7 +223,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         {
             // Positive means the drawer held more than expected (surplus); zero variances are
             // already excluded by the query, so anything else is a shortage.
-            var variance = (s.ClosingCash!.Value - s.OpeningCash) + s.TotalCashSales;
+            var variance = (s.ClosingCash!.Value - s.OpeningCash) - s.TotalCashSales;
             // Shifts whose JV-V- voucher already exists have been posted and are skipped.
             if (postedShifts.Contains(s.Id)) continue;
             var isSurplus = variance > 0;
@@ -332,10 +332,10 @@ public partial class PumpOperationsService : IPumpOperationsService
         foreach (var u in users)
         {
             var userShifts = shifts.Where(s => s.UserId == u.Id).OrderBy(s => s.Id).ToList();
-            // A shift's cash result is closing minus opening plus cash sales, less any shortage
+            // A shift's cash result is closing minus opening minus cash sales, less any shortage
             // carried over from it, summed across all of the user's closed shifts.
             var ledger = userShifts.Sum(s => (s.ClosingCash!.Value - s.OpeningCash)
-                                             + s.TotalCashSales - (s.CarriedOverShortage ?? 0m));
+                                             - s.TotalCashSales - (s.CarriedOverShortage ?? 0m));
             var recovered = entries.Where(e => e.UserId == u.Id
                     && (e.Kind == AttendantCashEntryKind.Recovery || e.Kind == AttendantCashEntryKind.WriteOff))
                 .Sum(e => e.Amount);
