@@ -68,8 +68,9 @@ public partial class PumpRoutineService : IPumpRoutineService
             .Distinct()
             .ToListAsync(ct);
 
+        var historyPumpIds = history.Select(h => h.PumpId).Distinct().ToList();
         var pumpsInRange = await _db.Pumps.AsNoTracking()
-            .Where(p => shiftPumpIds.Contains(p.Id) || history.Any(h => h.PumpId == p.Id))
+            .Where(p => shiftPumpIds.Contains(p.Id) || historyPumpIds.Contains(p.Id))
             .Select(p => new { p.Id, p.DefaultPrice })
             .ToListAsync(ct);
         var knownPumpIds = pumpsInRange.Select(p => p.Id).ToHashSet();
@@ -158,7 +159,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             // "-" marks a settlement with no linked sales invoice.
             var company = companyBySettlement.GetValueOrDefault(line.SettlementId, "-");
 
-            result.Add(new FuelMarginDto(shiftId, pumpsInRange.First(p => p.Id == pumpId).Id.ToString(), Math.Round(liters, 3), costPerLitre, sellPerLitre, revenue, totalCost, Math.Round(revenue - totalCost, 2), company));
+            result.Add(new FuelMarginDto(shiftId, pumpId.ToString(), Math.Round(liters, 3), costPerLitre, sellPerLitre, revenue, totalCost, Math.Round(revenue - totalCost, 2), company));
         }
 
         return result;
