@@ -273,7 +273,14 @@ public partial class PumpRoutineService : IPumpRoutineService
         // Input is trimmed and upper-cased to match the stored "FC" codes. A null code becomes
         // empty and matches nothing.
         code = (code ?? "").Trim().ToUpperInvariant();
-        return (await GetCouponsAsync(null, ct)).FirstOrDefault(c => c.Code == code);
+        var c = await _db.FuelCoupons.AsNoTracking().FirstOrDefaultAsync(x => x.Code == code, ct);
+        if (c is null) return null;
+        var name = c.CustomerId is int cid
+            ? await _db.Customers.AsNoTracking().Where(x => x.Id == cid).Select(x => x.Name).FirstOrDefaultAsync(ct)
+            : null;
+        return new FuelCouponDto(
+            c.Id, c.Code, c.CustomerId, name,
+            c.Value, c.Balance, c.IssuedOn, c.ExpiresOn, c.IsBlocked, c.Notes);
     }
 
     /// <summary>
