@@ -111,7 +111,7 @@ public class PumpRoutineService : IPumpRoutineService
 
                 // History is ordered by EffectiveFrom, so this is the following change; with none,
                 // the after-window stays open-ended.
-                var nextChange = changes.FirstOrDefault(h => h.EffectiveFrom > c.EffectiveFrom.Date);
+                var nextChange = changes.FirstOrDefault(h => h.EffectiveFrom.Date > c.EffectiveFrom.Date);
                 var windowEnd  = nextChange?.EffectiveFrom.Date ?? DateTime.MaxValue;
 
                 // The before-window always starts at the report's start date, not at the previous
