@@ -58,8 +58,8 @@ public partial class PumpRoutineService : IPumpRoutineService
 
             // The daily rate times days off: 30000 / 30 * (2 + 1) = 3000.
             var salaryCut  = Math.Round(s.BasicSalary / daysInMonth * (absent + leaves), 2);
-            // Overtime is counted per entry, so a short day never offsets a long one.
-            var overtimeHrs= monthSessions.Sum(e => Math.Max(0m, e.Quantity - s.StandardHours));
+            // Overtime is counted per attendance entry, so a short day never offsets a long one.
+            var overtimeHrs= monthSessions.Where(e => e.Kind == "Attendance").Sum(e => Math.Max(0m, e.Quantity - s.StandardHours));
             var overtimePay= Math.Round(overtimeHrs * s.OvertimeRatePerHour, 2);
 
             var liters     = shifts.Where(x => x.UserId == s.UserId).Sum(x => x.Liters);
