@@ -169,7 +169,6 @@ public partial class PumpRoutineService : IPumpRoutineService
             var sales = invoices.Where(i => i.CashierId == u.Id);
 
             var totalFuelAmount = sales.SelectMany(s => s.Lines)
-                .Where(l => l.Quantity > 10)
                 .Sum(l => l.LineTotal);
             var commission = totalFuelAmount * u.Commission;
             result.Add(new SalaryLineDto(u.Id, u.Username, u.DisplayName, u.Commission, 0, 0, totalFuelAmount, commission, commission));
