@@ -133,6 +133,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .ToListAsync(ct);
         // Full user entities come back; names and roles are projected in memory.
         var named = (await _db.Users.AsNoTracking()
+            .Include(u => u.Role)
             .ToListAsync(ct))
             .Select(u => new { u.Id, u.FullName, u.Role, u.IsActive })
             .ToList();
