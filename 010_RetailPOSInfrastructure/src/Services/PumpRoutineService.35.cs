@@ -60,7 +60,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .OrderBy(u => u.FullName)
             .ToListAsync(ct);
 
-        // A row is kept only when it has shifts, attendance, or a shortage above zero.
+        // A row is kept only when it has shifts, litres, attendance, or a shortage above zero.
         return users.Select(u =>
         {
             var us  = shifts.Where(s => s.UserId == u.Id).ToList();
@@ -80,7 +80,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                 DaysAbsent:  ua.Count(e => e.Status == "Absent"));
         })
         .Where(p => p.Shifts > 0 || p.DaysPresent > 0 || p.DaysAbsent > 0
-                 || p.Short > 0)
+                 || p.Short > 0 || p.Liters > 0)
         .OrderByDescending(p => p.Liters)
         .ToList();
     }
