@@ -37,11 +37,12 @@ public partial class PumpRoutineService : IPumpRoutineService
                     if (header[i].Replace(" ", "").ToLowerInvariant().Contains(k.Replace(" ", "").ToLowerInvariant())) return i.ToString();
             return null;
         }
-        // The first row counts as a header if any cell contains any key, ignoring spaces and case.
+        // The first row counts as a header if it holds no punch date and any cell contains any key,
+        // ignoring spaces and case.
         // Without a header, column 0 is the date, 1 the code and 2 the device, and the direction
         // is unknown.
-        bool hasHeader = Match("punch", "date", "time", "datetime", "employee", "empname", "code", "emp", "userid", "type", "direction", "io", "device", "hostname", "hostname") != null;
-        var dtCol = hasHeader ? int.Parse(Match("punch", "date", "time", "datetime")!) : 0;
+        bool hasHeader = ParsePunch(header) == null && TryParsePunch(header) == null && Match("punch", "date", "time", "datetime", "employee", "empname", "code", "emp", "userid", "type", "direction", "io", "device", "hostname", "hostname") != null;
+        var dtCol = hasHeader && Match("punch", "date", "time", "datetime") != null ? int.Parse(Match("punch", "date", "time", "datetime")!) : 0;
         var codeCol = hasHeader && Match("empcode", "code", "emp", "userid") != null ? int.Parse(Match("empcode", "code", "emp", "userid")!) : (hasHeader ? -1 : 1);
         var dirCol = hasHeader && Match("type", "direction", "io", "in/out") != null ? int.Parse(Match("type", "direction", "io", "in/out")!) : -1;
         var devCol = hasHeader && Match("device", "hostname", "devicename") != null ? int.Parse(Match("device", "hostname", "devicename")!) : (hasHeader ? -1 : 2);
@@ -61,9 +62,9 @@ public partial class PumpRoutineService : IPumpRoutineService
             DateTime? when = ParsePunch(f) ?? TryParsePunch(f);
             if (when == null) { skipped++; continue; }
             string? code = codeCol >= 0 && codeCol < f.Length ? f[codeCol] : null;
-            // Only a value that starts with lowercase "out" after trimming gives "out". Any other
+            // Only a value that starts with "out" in any case after trimming gives "out". Any other
             // value, or no direction column, gives "in".
-            string? punch = dirCol >= 0 && dirCol < f.Length && f[dirCol].Trim().StartsWith("out") ? "out" : "in";
+            string? punch = dirCol >= 0 && dirCol < f.Length && f[dirCol].Trim().StartsWith("out", StringComparison.OrdinalIgnoreCase) ? "out" : "in";
             string? dev = devCol >= 0 && devCol < f.Length ? f[devCol] : null;
             // An unknown code leaves the user unset, and the punch is stored with UserId 0.
             var user = code != null && byCode.TryGetValue(code, out var u) ? u : null;
