@@ -299,7 +299,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
             // An all-digit field is read as an Id, and anything else as a Code compared without
             // case. The tank in the third field follows the same rule.
-            int? pumpId = parts[0].All(char.IsDigit)
+            int? pumpId = parts[0].Length > 0 && parts[0].All(char.IsDigit)
                 ? pumps.FirstOrDefault(p => p.Id == int.Parse(parts[0]))?.Id
                 : pumps.FirstOrDefault(p => p.Code.Equals(parts[0], StringComparison.OrdinalIgnoreCase))?.Id;
             if (pumpId is null) continue;
@@ -309,7 +309,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                 n.NozzleNumber.Equals(parts[1], StringComparison.OrdinalIgnoreCase));
             if (nozzle is null) continue;
 
-            var tank = parts[2].All(char.IsDigit)
+            var tank = parts[2].Length > 0 && parts[2].All(char.IsDigit)
                 ? tanks.FirstOrDefault(t => t.Id == int.Parse(parts[2]))
                 : tanks.FirstOrDefault(t =>
                     t.Code.Equals(parts[2], StringComparison.OrdinalIgnoreCase));
