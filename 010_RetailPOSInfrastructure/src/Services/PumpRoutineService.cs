@@ -75,11 +75,11 @@ public partial class PumpRoutineService : IPumpRoutineService
             .Where(c => c.Length >= 2);
 
     /// <summary>
-    /// The invariant culture is tried first so "1234.5" reads the same on any machine. Current
-    /// culture is the fallback.
+    /// The invariant culture, without thousands separators, is tried first so "1234.5" reads the
+    /// same on any machine. Current culture is the fallback, which reads a decimal comma as one.
     /// </summary>
     private static bool Num(string s, out decimal v) =>
-        decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out v)
+        decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v)
         || decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out v);
 
 #if LEGACY_DUPLICATE // other version (nozzle names, RecordReadingsAsync); PumpRoutineService.42.cs reads the controller file on this model
