@@ -124,9 +124,10 @@ public class PrintDesignService : IPrintDesignService
         design.DocumentType = dto.DocumentType;
         // A new design starts at CurrentVersion 0, so its first save becomes version 1. The
         // version number only grows, even when older snapshots are trimmed.
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         design.CurrentVersion += 1;
         // This first save gives a new design its Id, which the snapshot below needs. The design
-        // row and the snapshot are written in two separate SaveChangesAsync calls.
+        // row and the snapshot are written in two SaveChangesAsync calls of one transaction.
         await _db.SaveChangesAsync(ct);
 
         // The snapshot is written after the design row so a brand-new design has a real Id.
@@ -139,6 +140,7 @@ public class PrintDesignService : IPrintDesignService
             SavedByUserId = _currentUser.UserId,
         });
         await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
 
         await TrimHistoryAsync(design.Id, design.CurrentVersion, ct);
         return design.Id;

@@ -635,6 +635,7 @@ public class BillingService : IBillingService
         // The description is cut to 500 characters rather than rejected. A null description stays
         // null.
         design.Description = definition.Description is { Length: > 500 } d ? d[..500] : definition.Description;
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         // The version number is bumped on every save, including restores, so each saved definition
         // gets its own version row.
         design.CurrentVersion += 1;
@@ -651,6 +652,7 @@ public class BillingService : IBillingService
             SavedByUserId = _currentUser.UserId
         });
         await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
 
         // Keep the latest KeepVersions versions per design.
         var cutoff = design.CurrentVersion - KeepVersions;

@@ -306,6 +306,7 @@ public class ReportStudioService : IReportStudioService
         design.SourceId = definition.SourceId;
         // The design is saved first so a new one has its generated Id before the version row
         // refers to it.
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         design.CurrentVersion++;
         await _db.SaveChangesAsync(ct);
 
@@ -318,6 +319,7 @@ public class ReportStudioService : IReportStudioService
             SavedByUserId = _currentUser.UserId,
         });
         await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
 
         // History past the cap goes; the current version always stays.
         List<ReportStudioDesignVersion> stale = await _db.ReportStudioDesignVersions
