@@ -25,6 +25,7 @@ internal sealed class StudioEngine
     private List<OutColumn> _out = [];
     private List<GroupValue> _pivotValues = [];
     private bool _summary;
+    private List<RowView> _grandRows = [];
 
     private StudioEngine(StudioSource source, StudioReportDefinition def)
     {
@@ -154,7 +155,7 @@ internal sealed class StudioEngine
         foreach (var c in _def.Columns) used.Add(c.Field);
         Cond(_def.Filter);
         Cond(_def.Having);
-        foreach (var g in _def.Groups) used.Add(g.Field);
+        foreach (var g in _def.Groups) { used.Add(g.Field); if (!string.IsNullOrWhiteSpace(g.OrderByColumn)) used.Add(g.OrderByColumn!); }
         foreach (var s in _def.Sort) used.Add(s.Field);
         if (_def.Pivot is { } p) used.Add(p.Field);
 
@@ -291,6 +292,7 @@ internal sealed class StudioEngine
         // The grand total is taken over the rows of the leaves left after Top N and the row cap,
         // so it matches what is shown rather than everything the filter passed.
         var totalRowsView = sorted.SelectMany(l => l.Rows).ToList();
+        _grandRows = totalRowsView;
 
         // --- emit rows ---
         var output = new List<StudioRowOutDto>();
@@ -543,7 +545,7 @@ internal sealed class StudioEngine
     private static string KeyOf(object? v) => v switch
     {
         DateTime d => "d" + d.Ticks,
-        decimal m => "n" + m.ToString(CultureInfo.InvariantCulture),
+        decimal m => "n" + m.ToString("G29", CultureInfo.InvariantCulture),
         string s => "s" + s.ToUpperInvariant(),
         null => "\0",
         _ => "o" + StudioExpression.Str(v)
@@ -642,6 +644,16 @@ internal sealed class StudioEngine
     }
 
     private static object? Round(object? v) => v is decimal d ? Math.Round(d, 6) : v;
+
+    /// <summary>One output column measured over the given rows, pivot split included.</summary>
+    private object? MeasureAt(int i, List<RowView> rows)
+    {
+        var oc = _out[i];
+        var subset = oc.PivotIndex >= 0
+            ? rows.Where(r => Equals(Bucket(r.Get(_def.Pivot!.Field), _def.Pivot.Bucket).Sort, _pivotValues[oc.PivotIndex].Sort)).ToList()
+            : rows;
+        return Measure(oc.Plan!, subset);
+    }
 
     /// <summary>
     /// The value a summary-stage calculation sees for a field. Measures inside a calculation
@@ -1007,10 +1019,10 @@ internal sealed class StudioEngine
             var p = _out[i].Plan;
             if (p is null || p.IsDimension || p.Def.ShowAs == StudioShowAs.Normal) continue;
 
-            // With no group total, as at the grand level without groups, the block's rows are
-            // measured directly.
-            var own = groupTotals[i] ?? Aggregate(p.Aggregate, p.Field, block.SelectMany(l => l.Rows).ToList());
-            var whole = grand[i] ?? own;
+            // With no group or grand total, as for a column whose total is off, the block's rows and
+            // the report's rows are measured directly.
+            var own = groupTotals[i] ?? MeasureAt(i, block.SelectMany(l => l.Rows).ToList());
+            var whole = grand[i] ?? MeasureAt(i, _grandRows);
             var values = block.Select(l => StudioExpression.Num(l.Cells[i])).ToList();
 
             switch (p.Def.ShowAs)
