@@ -71,7 +71,7 @@ internal static partial class StudioSources
             i.BranchId
         }).ToListAsync(ctx.Ct);
 
-        return rows.Select(r => new InvoiceRow(r.Title, r.Date, r.Customer,
+        return rows.Where(r => userF is null || r.CreatedByUserId == userF).Select(r => new InvoiceRow(r.Title, r.Date, r.Customer,
                 users.GetValueOrDefault(r.CreatedByUserId, "-"),
                 r.Net,
                 r.Discount,
@@ -92,7 +92,6 @@ internal static partial class StudioSources
             .OfType<InvoiceRow>()
             .Where(r => StudioMath.DecimalFilter(r, amtF))
             .Where(r => string.IsNullOrWhiteSpace(ctx.Criteria.DocumentTitle) || StudioMath.Eq(r.DocumentTitle, ctx.Criteria.DocumentTitle))
-            .Where(r => userF is null || StudioMath.Eq(r.Cashier, userF))
             .Where(r => payF is null || StudioMath.Eq(r.PaymentMethod, payF))
             .Where(r => branchF is null || r.BranchId == branchF)
             .Where(r => wantsCustomer || StudioMath.Decimal(disF.op, disF.v))
