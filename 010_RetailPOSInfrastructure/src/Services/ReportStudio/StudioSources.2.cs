@@ -59,33 +59,34 @@ internal static partial class StudioSources {
     /// </summary>
     internal static async Task<Dictionary<int, CustomerX>> CustomersAsync(StudioLoadContext ctx)
     {
-        // Unlike the product lookup this holds at most one customer: the first by id among those
-        // matching the CustomerId filter, read again through a repository that ignores query
-        // filters.
+        // Holds every customer matching the CustomerId filter, each read again through a
+        // repository that ignores query filters.
         if (ctx.Customers is not null) return ctx.Customers;
-        var query = new StudioCustomersQuery
+        var map = new Dictionary<int, CustomerX>();
+        for (var page = 1; ; page++)
         {
-            Page = 1,
-            PageSize = 1,
-            SortCol = StudioCustomerSortCol.Id,
-            SortAsc = true,
-            CustomerId = ctx.Filter<int?>("CustomerId"),
-        };
-        var result = await ctx.Customers2().Page(query);
-        // Only the first row's id is used, since the page size is one.
-        var customer = result.Rows.Count > 0
-            ? await ctx.Repository<Customer>(q => q.IgnoreQueryFilters()).GetByIdAsync(result.Rows[0].Id)
-            : null;
-        // An empty map is still cached, so a load that found no customer is not queried again;
-        // lookups for any id then miss.
-        var map = customer is null
-            ? [] : new Dictionary<int, CustomerX>
+            var query = new StudioCustomersQuery
             {
-                [customer.Id] = new(customer.Id, customer.Code, customer.Name, customer.Email, customer.Phone, customer.Mobile,
+                Page = page,
+                PageSize = 500,
+                SortCol = StudioCustomerSortCol.Id,
+                SortAsc = true,
+                CustomerId = ctx.Filter<int?>("CustomerId"),
+            };
+            var result = await ctx.Customers2().Page(query);
+            foreach (var row in result.Rows)
+            {
+                var customer = await ctx.Repository<Customer>(q => q.IgnoreQueryFilters()).GetByIdAsync(row.Id);
+                if (customer is null) continue;
+                map[customer.Id] = new(customer.Id, customer.Code, customer.Name, customer.Email, customer.Phone, customer.Mobile,
                     customer.Address, customer.NationalId, customer.CustomerType, customer.CreditLimit, customer.CreditCheckBehaviour,
                     customer.Notes, ctx.Local(customer.Name, customer.NameArabic, customer.NameUrdu),
-                    customer.NameArabic, customer.NameUrdu),
-            };
+                    customer.NameArabic, customer.NameUrdu);
+            }
+            if (result.Page >= result.TotalPages) break;
+        }
+        // An empty map is still cached, so a load that found no customer is not queried again;
+        // lookups for any id then miss.
         // The first value set wins, so two loads that raced here agree on one map.
         Interlocked.CompareExchange(ref ctx.Customers, map, null);
         // Reads the field back so a racing load's stored map is returned in place of this one.
