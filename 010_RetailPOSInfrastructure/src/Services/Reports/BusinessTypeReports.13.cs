@@ -99,11 +99,11 @@ internal static partial class BusinessTypeReports
                 // Cost is looked up by (invoice, product); a pair with no entry adds 0.
                 var costValue = Math.Round(posted.Where(d => d.SalesInvoiceId.HasValue)
                     .Sum(d => cost.GetValueOrDefault((d.SalesInvoiceId!.Value, g.Key.ProductId))), 2);
-                // Sums the debit side of each linked journal entry, so an excess and a shortage of
-                // the same size both add the same positive amount to the adjustment column.
+                // Sums the debit side of each linked journal entry; a shortage adds that amount to
+                // the adjustment column and an excess subtracts it.
                 var stockAdjustment = av.Where(a => a.Kind is FuelAdjustmentKind.Excess or FuelAdjustmentKind.Shortage
                                                     && a.JournalEntryId.HasValue)
-                    .Sum(a => journalAmounts.GetValueOrDefault(a.JournalEntryId!.Value));
+                    .Sum(a => (a.Kind == FuelAdjustmentKind.Excess ? -1m : 1m) * journalAmounts.GetValueOrDefault(a.JournalEntryId!.Value));
 
                 // Row layout must match the report's column order; the second on-hand figure is
                 // on-hand less variance, and stays null for closed trips.
