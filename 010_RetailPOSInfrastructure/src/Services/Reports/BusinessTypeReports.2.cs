@@ -218,6 +218,7 @@ internal static partial class BusinessTypeReports
                     .Where(x => x.DeliveredAt >= ctx.Query.From && x.DeliveredAt <= ctx.Query.To)
                     .Where(x => ctx.Query.ProductId == null || x.FuelProductId == ctx.Query.ProductId)
                     .Where(x => ctx.Query.CustomerId == null || x.CustomerId == ctx.Query.CustomerId)
+                    .Where(x => ctx.Query.TankerId == null || (x.Trip != null && x.Trip.FuelTankerId == ctx.Query.TankerId))
                     .OrderByDescending(x => x.DeliveredAt).ToListAsync(ctx.Ct);
                 var p = await ctx.LookupAsync("product");
                 var c = await ctx.LookupAsync("customer");
@@ -305,14 +306,16 @@ internal static partial class BusinessTypeReports
             .Rows(async ctx =>
             {
                 // Only trips that actually loaded fuel (more than 0 litres) and are not cancelled
-                // are taken. The supplier and driver filters are applied in memory afterwards.
+                // are taken. The supplier, tanker and driver filters are applied in memory afterwards.
                 var trips = await ctx.Db.FuelTrips.AsNoTracking()
                     .Where(t => t.LoadedAt >= ctx.Query.From && t.LoadedAt <= ctx.Query.To
                         && t.Status != FuelTripStatus.Cancelled && t.LoadedLitres > 0)
                     .OrderByDescending(t => t.LoadedAt).ToListAsync(ctx.Ct);
                 var supplierId = ctx.Query.SupplierId;
                 var driverId = ctx.Query.DriverId;
+                var tankerId = ctx.Query.TankerId;
                 trips = trips.Where(t => supplierId == null || t.SupplierId == supplierId)
+                             .Where(t => tankerId == null || t.FuelTankerId == tankerId)
                              .Where(t => driverId == null || t.DriverUserId == driverId).ToList();
 
                 var tankers = await ctx.Db.FuelTankers.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t, ctx.Ct);
@@ -352,7 +355,7 @@ internal static partial class BusinessTypeReports
 #if OTHER_DATA_MODEL // another data model (CustomerPaymentAllocations, VoucherPayments, FuelProducts, ctx.Query); DeliverySalesRegister reads this model
             .Rows(async ctx =>
             {
-                var deliveries = await ctx.Db.FuelDeliveries.AsNoTracking().Include(d => d.Trip)
+                var deliveries = await ctx.Db.FuelDeliveries.AsNoTracking().Include(d => d.Trip).Include(d => d.SaleInvoice)
                     .Where(d => d.Status != FuelDeliveryStatus.Cancelled
                         && d.DeliveredAt >= ctx.Query.From && d.DeliveredAt <= ctx.Query.To)
                     .Where(d => ctx.Query.ProductId == null || d.FuelProductId == ctx.Query.ProductId)
@@ -397,7 +400,7 @@ internal static partial class BusinessTypeReports
                     // no PaymentMode.
                     var mode = paid <= 0 ? "Credit" : balance <= 0 ? (ctx.Query.ProductId == null || vouchers.Any(v => v.SaleInvoiceId == d.SaleInvoiceId) ? "Cash" : "Credit") : "Cash";
                     products.TryGetValue(d.FuelProductId, out var product);
-                    poDeliveries.TryGetValue(d.CustomerId ?? 0, out var po);
+                    poDeliveries.TryGetValue(d.Id, out var po);
                     return ReportContext.Row(d.DeliveredAt, d.DeliveryNumber, d.SaleInvoice?.InvoiceNumber ?? "—", customers.GetValueOrDefault(d.CustomerId ?? 0) ?? "—",
                         po ?? "—", d.Trip?.TripNumber ?? "—", tankers.GetValueOrDefault(d.Trip?.FuelTankerId ?? 0)?.Name, ctx.User(d.Trip?.DriverUserId ?? 0),
                         product?.Name, d.DeliveredLitres, d.MeterLitres, d.Fuel?.Rate ?? 0m, d.DiscountFlat, amount, d.SaleInvoice?.PaymentMode.ToString() ?? mode, paid, balance);
