@@ -56,7 +56,8 @@ internal static partial class BusinessTypeReports
             .GroupBy(o => o.WaiterUserId)
             .Select(g => ReportContext.Row(
                 userNames.GetValueOrDefault(g.Key, "—"), g.Count(), g.Sum(o => o.GuestCount), g.Sum(o => o.Subtotal)))
-            .OrderByDescending(r => (decimal)r[3]);
+            .OrderByDescending(r => (decimal)r[3])
+            .AsEnumerable();
     });
 
     public static Task<IEnumerable<object[]>> NozzleReadingsAsync(ReportContext ctx) => Task.Run(async () =>
