@@ -131,9 +131,9 @@ internal static partial class BusinessTypeReports
             // figures. The delivered quantity above counts every invoiced delivery, so the two can
             // cover different sets of deliveries.
             var billed = deliveriesLite.Where(d => d.FuelTripId == t.Id && d.SalesInvoiceId != null && d.Status == FuelDeliveryStatus.Invoiced).ToList();
-            // Net here has Tax subtracted from it, so the net output column is Net minus Tax and
-            // the gross column adds Tax back to that.
-            var netOut = billed.Sum(d => d.Net - d.Tax);
+            // Net here already excludes Tax, so the net output column is Net and
+            // the gross column adds Tax to that.
+            var netOut = billed.Sum(d => d.Net);
             var vatOut = billed.Sum(d => d.Tax);
             return ReportContext.Row(t.LoadedAt, t.TripNo, t.Product, "Depot",
                 t.InvoiceNo, t.DepotOrderNo, t.SupplierInvoiceNo,
