@@ -110,7 +110,7 @@ internal sealed partial class ReportContext
         // zero, simply receive no apportionment.
         var lineSum = lines
             .GroupBy(x => x.SaleInvoiceId)
-            .ToDictionary(g => g.Key, g => g.Sum(x => x.LineTotal));
+            .ToDictionary(g => g.Key, g => g.First().LinesTotal);
 
         // Query filters are ignored so that a cashier who no longer passes the default filter
         // still resolves to a name on older invoices.
