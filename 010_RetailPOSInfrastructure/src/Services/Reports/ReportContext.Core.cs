@@ -30,7 +30,7 @@ internal sealed partial class ReportContext
         // + 500 purchases − 300 paid − 50 refunded gives 250.
         return suppliers.ToDictionary(s => s.Id, s =>
         {
-            decimal purBefore = purByS[s.Id].Where(p => p.InvoiceDate < from).Sum(p => p.TotalAmount);
+            decimal purBefore = purByS[s.Id].Where(p => p.InvoiceDate < from).Sum(p => p.TotalAmount - p.PaidAmount);
             decimal pur = purByS[s.Id].Where(p => p.InvoiceDate >= from).Sum(p => p.TotalAmount);
             // This is cash paid on the invoice itself and is kept apart from the separate supplier
             // payments in pay.
