@@ -68,7 +68,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
     /// The sale fact table – one row per issued sale with the money that will be needed two or three
     /// different ways (sold / collected / booked) so no report has to re-derive it.
     ///
-    /// Paid and change are clamped so that neither exceeds the bill. The rounding adjustment is already
+    /// Paid and change are clamped so that what is kept never exceeds the bill. The rounding adjustment is already
     /// inside <c>Net</c> (<c>NetAmount = Total + Rounding</c>).
     /// </summary>
     public async Task<List<SaleFact>> SaleFactsAsync()
@@ -85,9 +85,9 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         return raw.Select(r =>
         {
             var net = r.NetAmount;
-            // Both are clamped below at zero and above by the bill. For example, net 100, paid 120
-            // and change 20 give paid 100 and change 20.
-            var paid = Math.Min(Math.Max(r.PaidAmount, 0m), net);          // can't have "paid" more than was billed
+            // Both are clamped below at zero; paid is capped at the bill plus the change handed back.
+            // For example, net 100, paid 120 and change 20 give paid 120 and change 20.
+            var paid = Math.Min(Math.Max(r.PaidAmount, 0m), net + Math.Max(r.ChangeAmount, 0m)); // can't have kept more than was billed
             // Change is capped by the already-clamped paid amount, not by the raw one.
             var change = Math.Min(Math.Max(r.ChangeAmount, 0m), paid);     // or returned more than was paid
             return new SaleFact(r.Id, r.DocumentNo, r.InvoiceDate, r.CustomerId, r.Cust ?? "(Walk-in)",
@@ -256,7 +256,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
             var net = s.NetAmount;
             // The per-sale amount left owing; the outer Math.Max keeps it at zero or above. The
             // opening balance below counts only net minus this amount.
-            var onAccount = Math.Max(0m, net - Math.Min(s.PaidAmount, net) + Math.Min(s.ChangeAmount, Math.Min(s.PaidAmount, net)));
+            var onAccount = Math.Max(0m, net - Math.Min(s.PaidAmount - s.ChangeAmount, net));
             var before = s.InvoiceDate < from;
             // CustomerId is non-null here because the query kept only sales with a customer. Sales
             // before `from` go into the opening balance; later ones go into Sold.
