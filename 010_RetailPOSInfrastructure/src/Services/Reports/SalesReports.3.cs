@@ -88,7 +88,7 @@ internal static partial class SalesReports
         var lines = await ctx.SaleLineFactsAsync(false);
         var rows = lines.GroupBy(l => l.ProductId)
             .Select(g => new { Product = g.First().Product, Qty = g.Sum(l => l.Qty), Sales = g.Sum(l => l.Revenue), Last = g.Max(l => l.Date) })
-            .OrderBy(x => x.Sales).Take(ctx.P.TopN);
+            .OrderByDescending(x => x.Sales).Take(ctx.P.TopN);
         return rows.Select(x => ReportContext.Row(x.Product, x.Qty, x.Sales, x.Last));
     }
 
