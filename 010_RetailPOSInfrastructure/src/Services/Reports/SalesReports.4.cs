@@ -65,8 +65,9 @@ internal static partial class SalesReports
     /// <summary>Returns and exchanges booked in the period, by date.</summary>
     public static async Task<IEnumerable<object[]>> SaleReturnsAsync(ReportContext ctx)
     {
+        var toExclusive = ctx.P.ToDate.Date.AddDays(1);
         var rows = await ctx.Db.SaleReturns.AsNoTracking()
-            .Where(r => !r.IsDeleted && r.ReturnDate >= ctx.P.FromDate && r.ReturnDate <= ctx.P.ToDate)
+            .Where(r => !r.IsDeleted && r.ReturnDate >= ctx.P.FromDate && r.ReturnDate < toExclusive)
             .Select(r => new
             {
                 r.ReturnNo, r.ReturnDate, InvoiceNo = r.Invoice.InvoiceNo,
