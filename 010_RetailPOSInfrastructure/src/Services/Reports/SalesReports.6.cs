@@ -9,9 +9,9 @@ internal static partial class SalesReports
 {
     internal static async Task<IEnumerable<object[]>> SalesByDay(ReportContext ctx)
     {
-        // Only confirmed invoices count, and there is no date-range filter here, so every
-        // confirmed invoice is returned, narrowed only by warehouse when one is given.
-        var q = ctx.Db.SalesInvoices.AsNoTracking().Where(s => s.Status == InvoiceStatus.Confirmed);
+        // Only confirmed invoices within the requested period count, narrowed further by
+        // warehouse when one is given.
+        var q = ctx.Db.SalesInvoices.AsNoTracking().Where(s => s.Status == InvoiceStatus.Confirmed && s.InvoiceDate >= ctx.From && s.InvoiceDate < ctx.To);
         if (ctx.P.WarehouseId is { } w) q = q.Where(s => s.WarehouseId == w);
 
         // Ages are measured against local wall-clock time read once, so every row in one run
