@@ -85,15 +85,15 @@ internal static partial class SalesReports
                     var opIn = facts.Where(s => s.Mode == PaymentMode.CreditCard).Select(s => (s.Mode.ToString(), s.Net, s.Date))
                         .Concat(facts.Where(s => s.Mode == PaymentMode.BankTransfer).Select(s => (s.Mode.ToString(), s.Net, s.Date)))
                         .Concat(splitOnAccount);
-                    // An on-account invoice counts its full net, and any invoice with a positive
-                    // OnAccount adds that amount again, so an on-account invoice that also carries
-                    // OnAccount is counted twice.
+                    // An on-account invoice counts its full net, and any other invoice with a positive
+                    // OnAccount adds that amount, so an on-account invoice is counted once.
                     var onAccount = facts.Where(s => s.Mode == PaymentMode.AccountOnly).Select(s => (s.Mode.ToString(), s.Net, s.Date))
-                        .Concat(facts.Where(s => s.OnAccount > 0).Select(s => (PaymentMode.AccountOnly.ToString(), s.OnAccount, s.Date)));
+                        .Concat(facts.Where(s => s.Mode != PaymentMode.AccountOnly && s.OnAccount > 0).Select(s => (PaymentMode.AccountOnly.ToString(), s.OnAccount, s.Date)));
 
-                    // Days are taken only from cash entries, so a day with card, transfer or
-                    // on-account sales but no cash at all produces no row.
-                    return cashIn.GroupBy(t => t.Item3.Date).OrderBy(g => g.Key)
+                    // Days are taken from cash, card, transfer and on-account entries, so a day
+                    // with no cash at all still produces a row.
+                    return cashIn.Concat(opIn.Select(t => ("Cash", 0m, t.Item3))).Concat(onAccount.Select(t => ("Cash", 0m, t.Item3)))
+                        .GroupBy(t => t.Item3.Date).OrderBy(g => g.Key)
                         .Select(g => { var op = opIn.Where(t => t.Item3.Date == g.Key).Sum(t => t.Item2); return ReportContext.Row(new object[] { g.Key, g.Sum(t => t.Item2), op, g.Sum(t => t.Item2) + op, onAccount.Where(t => t.Item3.Date == g.Key).Sum(t => t.Item2) }); });
                 })
             { TitleJoins = new() { ("sales_invoice_payments", SplitPaymentMode.TitleJoinUsing) } };
