@@ -99,6 +99,7 @@ internal static partial class StaffReports
         var rows = await q.Select(s => new {
             Employee = s.Employee!.FullName, PeriodYear = s.PeriodYear, PeriodMonth = s.PeriodMonth,
             s.BasicSalary, s.Allowances, s.Deductions, s.NetSalary, s.Status, s.PaidDate })
+            .OrderByDescending(s => s.PeriodYear).ThenByDescending(s => s.PeriodMonth)
             .Take(ctx.Take)
             .ToListAsync(ctx.Ct);
         return rows.OrderByDescending(s => s.PeriodYear).ThenByDescending(s => s.PeriodMonth)
@@ -162,6 +163,7 @@ internal static partial class StaffReports
         var rows = await q.Select(p => new {
             p.ReviewDate, p.TargetAchievedPct, p.Rating, p.UserId,
             Employee = p.Employee!.FullName })
+            .OrderByDescending(p => p.ReviewDate)
             .Take(ctx.Take).ToListAsync(ctx.Ct);
         return rows.OrderByDescending(p => p.ReviewDate).Select(p => ReportContext.Row(p.ReviewDate,
             p.UserId != null && users.TryGetValue(p.UserId.Value, out var u) ? u : "",
