@@ -10,7 +10,8 @@ internal static partial class StaffReports
         var users = await UserNames(ctx);
         var sales = await ctx.Db.SalesInvoices.AsNoTracking()
             .Where(s => s.InvoiceDate >= ctx.From && s.InvoiceDate < ctx.To
-                        && (s.Status == SalesInvoiceStatus.Paid || s.Status == SalesInvoiceStatus.PartiallyPaid))
+                        && (s.Status == SalesInvoiceStatus.Paid || s.Status == SalesInvoiceStatus.PartiallyPaid
+                            || s.VoidedByUserId != null))
             .Select(s => new { s.SalesPersonUserId, s.Status, s.VoidedByUserId, s.NetTotal })
             .ToListAsync(ctx.Ct);
         var returns = await ctx.Db.SalesReturns.AsNoTracking()
@@ -20,7 +21,8 @@ internal static partial class StaffReports
 
         // Ids come from sellers, voiders and return creators, so a cashier with only voids or only
         // returns still gets a row; Distinct keeps one row per id.
-        var cashierIds = sales.Select(s => s.SalesPersonUserId)
+        var cashierIds = sales.Where(s => s.Status == SalesInvoiceStatus.Paid || s.Status == SalesInvoiceStatus.PartiallyPaid)
+            .Select(s => s.SalesPersonUserId)
             .Concat(sales.Where(s => s.VoidedByUserId.HasValue).Select(s => s.VoidedByUserId.Value))
             .Concat(returns.Where(r => r.CreatedByUserId.HasValue).Select(r => r.CreatedByUserId.Value))
             .Distinct();
@@ -31,7 +33,8 @@ internal static partial class StaffReports
             {
                 uint invoices = 0, returnDocs = 0, voids = 0;
                 decimal net = 0, refunds = 0;
-                foreach (var s in sales.Where(s => s.SalesPersonUserId == id))
+                foreach (var s in sales.Where(s => s.SalesPersonUserId == id
+                    && (s.Status == SalesInvoiceStatus.Paid || s.Status == SalesInvoiceStatus.PartiallyPaid)))
                 {
                     invoices++;
                     net += s.NetTotal;
