@@ -148,7 +148,7 @@ internal static partial class StaffReports
         // the stored JSON holds those keys as numbers.
         var rows = await ctx.Db.AuditLogs.AsNoTracking()
             .Where(a => a.Action == AuditAction.Update)
-            .Select(a => new { a.Timestamp, a.UserId, a.RecordId, a.OldValues, a.NewValues })
+            .Select(a => new { a.Timestamp, a.UserId, a.RecordType, a.RecordId, a.OldValues, a.NewValues })
             .ToListAsync(ctx.Ct);
 
         var users = await ctx.UserNames();
@@ -176,7 +176,7 @@ internal static partial class StaffReports
         return list.Select(x => ReportContext.Row(
             x.a.Timestamp.ToLocalTime(),
             x.a.UserId is { } u ? users.GetValueOrDefault(u) : null,
-            names.GetValueOrDefault(x.a.RecordId) is { } n ? n : "#" + x.a.RecordId,
+            x.a.RecordType == nameof(Product) && names.GetValueOrDefault(x.a.RecordId) is { } n ? n : "#" + x.a.RecordId,
             x.op,
             x.np,
             x.oc,
