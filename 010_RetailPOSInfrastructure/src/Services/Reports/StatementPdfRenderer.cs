@@ -402,8 +402,8 @@ internal static class StatementPdfRenderer
                     // stay row-aligned.
                     void Value(SideRow? row)
                     {
-                        var cell = table.Cell();
-                        var amount = table.Cell();
+                        IContainer cell = table.Cell();
+                        IContainer amount = table.Cell();
                         if (row is null) { cell.Text(string.Empty); amount.Text(string.Empty); return; }
                         if (row.Shade) { cell = cell.Background(Colors.Grey.Lighten3); amount = amount.Background(Colors.Grey.Lighten3); }
                         var size = row.Small ? 7.5f : 9f;
