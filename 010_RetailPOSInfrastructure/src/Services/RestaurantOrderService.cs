@@ -115,7 +115,7 @@ public class RestaurantOrderService : IRestaurantOrderService
         // merged, so items already sent stay as their own line and a reorder gets a new line of
         // its own.
         var existingLine = order.Lines.FirstOrDefault(l =>
-            l.ProductId == dto.ProductId && !l.KotPrinted && l.SpecialInstructions == dto.SpecialInstructions);
+            l.ProductId == dto.ProductId && l.UnitId == dto.UnitId && !l.KotPrinted && l.SpecialInstructions == dto.SpecialInstructions);
 
         if (existingLine != null)
         {
