@@ -367,16 +367,14 @@ public class RoleStudioService : IRoleStudioService
             IsActive = true,
             IsSystemRole = false,   // system roles are seeded, never created here
         };
+        if (dto.CopyFromRoleId is { } copyFrom && !VisibleIds(c).Contains(copyFrom)) throw new InvalidOperationException("You can only copy roles you can see.");
         _db.Roles.Add(role);
         // Saved first so role.Id exists before grants are written for it.
         await _db.SaveChangesAsync(ct);
 
         // Grants copied from another role are trimmed to what the parent holds.
         if (dto.CopyFromRoleId is { } src)
-        {
-            if (!VisibleIds(c).Contains(src)) throw new InvalidOperationException("You can only copy roles you can see.");
             await CopyPermissionsAsync(src, role.Id, dto.ParentRoleId, ct);
-        }
 
         return role.Id;
     }
