@@ -365,7 +365,7 @@ public class SalesReturnService : ISalesReturnService
                     quantityInTransactionUnit: lineInput.ReturnQty,
                     transactionUnitId: originalLine.UnitId,
                     unitCostAtTransaction: unitCost,
-                    referenceType: StockReferenceType.SalesInvoice,
+                    referenceType: StockReferenceType.SaleReturn,
                     referenceId: salesReturn.Id,
                     transactionDate: salesReturn.ReturnDate,
                     ct);
