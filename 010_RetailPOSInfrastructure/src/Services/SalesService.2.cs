@@ -328,7 +328,7 @@ public class SalesService : ISalesService
         // A held invoice keeps its number when it is later completed — completion edits the same row.
         var invoiceNoFormat = await _numberingService.GetFormatAsync("SalesInvoice", ct);
         // With the numbering service enabled the number is consumed here, inside the transaction.
-        // Otherwise it comes from the per-month count in GenerateNextInvoiceNoAsync, which is the
+        // Otherwise it comes from the per-month sequence in GenerateNextInvoiceNoAsync, which is the
         // source of the collisions that CreateInvoiceAsync retries.
         var invoiceNo = invoiceNoFormat?.IsEnabled == true
             ? await _numberingService.GenerateAndConsumeNextNumberAsync("SalesInvoice", ct)
@@ -789,11 +789,16 @@ public class SalesService : ISalesService
     {
         var now = DateTime.Now;
         var prefix = $"INV-{now:yyMM}-";
-        // A per-month count seed ("next = count + 1"), not a running next-free-value counter.
-        var count = await _db.SalesInvoices
-            .CountAsync(s => s.InvoiceNo.StartsWith(prefix), ct);
-        // Example: 41 invoices already start with this month's "INV-yyMM-" prefix, so the next
-        // number is suffix 0042. Two terminals counting at the same time both get the same suffix.
+        // A per-month seed from the highest existing suffix ("next = highest + 1"), not a running next-free-value counter.
+        var count = (await _db.SalesInvoices
+            .Where(s => s.InvoiceNo.StartsWith(prefix))
+            .Select(s => s.InvoiceNo)
+            .ToListAsync(ct))
+            .Select(n => int.TryParse(n.Substring(prefix.Length), out var v) ? v : 0)
+            .DefaultIfEmpty(0)
+            .Max();
+        // Example: the highest suffix with this month's "INV-yyMM-" prefix is 0041, so the next
+        // number is suffix 0042. Two terminals reading at the same time both get the same suffix.
         return $"{prefix}{count + 1:D4}";
     }
 
@@ -865,7 +870,7 @@ public class SalesService : ISalesService
                 // original movement is left in place.
                 await _stockService.RecordMovementAsync(line.ProductId, line.ProductBatchId, invoice.WarehouseId,
                     line.Qty, line.UnitId, product?.CostPrice ?? 0m,
-                    StockReferenceType.SalesInvoiceVoid, invoice.Id, invoice.InvoiceDate, ct);
+                    StockReferenceType.SalesInvoiceVoid, invoice.Id, voidedAt, ct);
             }
         }
 

@@ -1248,21 +1248,21 @@ public class SalesService : ISalesService
             {
                 foreach (var part in await RecipePartsAsync(line, ct))
                 {
-                    // Positive quantities put stock back. The movements carry the original invoice
-                    // date, while the reversing entry is dated at the void.
+                    // Positive quantities put stock back. The movements are dated at the void, like
+                    // the reversing entry.
                     await _stockService.RecordMovementAsync(part.ComponentProductId, null, invoice.WarehouseId, part.Qty, part.UnitId,
-                        part.ComponentCostPrice, StockReferenceType.SalesInvoiceVoid, invoice.Id, invoice.InvoiceDate, ct);
+                        part.ComponentCostPrice, StockReferenceType.SalesInvoiceVoid, invoice.Id, voidedAt, ct);
                 }
                 continue;
             }
 
             await _stockService.RecordMovementAsync(line.ProductId, line.ProductBatchId, invoice.WarehouseId, line.Qty, line.UnitId,
-                product?.CostPrice ?? 0m, StockReferenceType.SalesInvoiceVoid, invoice.Id, invoice.InvoiceDate, ct);
+                product?.CostPrice ?? 0m, StockReferenceType.SalesInvoiceVoid, invoice.Id, voidedAt, ct);
 
             if (line.BonusQty > 0)
             {
                 await _stockService.RecordMovementAsync(line.ProductId, line.ProductBatchId, invoice.WarehouseId, line.BonusQty, line.BonusUnitId ?? line.UnitId,
-                    product?.CostPrice ?? 0m, StockReferenceType.SalesInvoiceVoid, invoice.Id, invoice.InvoiceDate, ct);
+                    product?.CostPrice ?? 0m, StockReferenceType.SalesInvoiceVoid, invoice.Id, voidedAt, ct);
             }
         }
 
