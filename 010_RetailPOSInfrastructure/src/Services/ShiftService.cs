@@ -72,14 +72,17 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
     /// Builds the cash summary for one shift. Any row with a null TerminalId counts toward every
     /// terminal's shift that covers its date. Throws KeyNotFoundException for an unknown id.
     /// </summary>
-    public async Task<ShiftSummaryDto> GetShiftSummaryAsync(int shiftSessionId, CancellationToken ct = default)
+    public Task<ShiftSummaryDto> GetShiftSummaryAsync(int shiftSessionId, CancellationToken ct = default)
+        => GetShiftSummaryAsync(shiftSessionId, null, ct);
+
+    private async Task<ShiftSummaryDto> GetShiftSummaryAsync(int shiftSessionId, DateTime? windowEndOverride, CancellationToken ct)
     {
         var shift = await db.ShiftSessions.AsNoTracking().FirstOrDefaultAsync(s => s.Id == shiftSessionId, ct)
             ?? throw new KeyNotFoundException($"Shift {shiftSessionId} not found.");
 
         // For a closed shift the figures freeze at the moment it was closed (its ClosedAt);
         // an open shift still rolls forward until it closes.
-        var windowEnd = shift.ClosedAt ?? DateTime.Now;
+        var windowEnd = windowEndOverride ?? shift.ClosedAt ?? DateTime.Now;
 
         // Cash actually taken over the counter on this shift's posted invoices: cash and partial
         // invoices, plus split invoices recorded without payment rows.
@@ -232,12 +235,12 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
         }
 
         // Persist the expected closing cash and the actual counted cash
-        var shiftSummary = await GetShiftSummaryAsync(shift.Id, ct);
+        var closedAt = request.ClosedAt ?? DateTime.Now;
+        var shiftSummary = await GetShiftSummaryAsync(shift.Id, closedAt, ct);
         shift.ClosingCashExpected = shiftSummary.ExpectedClosingCash;
         shift.ClosingCashCounted = request.ClosingCashCounted;
-        // The summary above was read while ClosedAt was still null, so its window ran up to the
-        // current time.
-        shift.ClosedAt = request.ClosedAt ?? DateTime.Now;
+        // The summary above was read with its window ending at the close time.
+        shift.ClosedAt = closedAt;
         shift.Status = ShiftStatus.Closed;
         await db.SaveChangesAsync(ct);
 
