@@ -37,6 +37,7 @@ public class SmsService : ISmsService
     /// </summary>
     private string ReadSecret(string stored)
     {
+        _passwordUnreadable = false;
         try { return ZatcaPhase2.Security.SecretProtector.Unprotect(stored, "SMS password")!; }
         catch (ZatcaPhase2.Security.SecretUnreadableException)
         { _passwordUnreadable = true; return string.Empty; }
