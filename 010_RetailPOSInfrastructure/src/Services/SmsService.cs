@@ -34,6 +34,7 @@ public class SmsService : ISmsService
 
     private string ReadSecret(string stored)
     {
+        _passwordUnreadable = false;
         try { return ZatcaPhase2.Security.SecretProtector.Unprotect(stored, "SMS password"); }
         catch (ZatcaPhase2.Security.SecretUnreadableException)
         {
