@@ -37,11 +37,16 @@ public static class StartFromBackup
         return anyRow;
     }
 
-    // A read that fails (missing table, engine error, permissions) counts as NO.
+    // A read that fails because the table is missing counts as NO; any other
+    // failure (engine error, lock, timeout, permissions) counts as YES.
     internal static async Task<bool> ReadSafelyAsync(Func<Task<bool>> read)
     {
         try { return await read(); }
-        catch { return false; }
+        catch (Microsoft.Data.Sqlite.SqliteException ex)
+            when (ex.SqliteErrorCode == 1 && ex.Message.Contains("no such table", StringComparison.OrdinalIgnoreCase))
+        { return false; }
+        catch (Microsoft.Data.SqlClient.SqlException ex) when (ex.Number == 208) { return false; }
+        catch { return true; }
     }
 
     // SQLite backups are inspected through an in-memory database; SQL Server
@@ -109,7 +114,7 @@ public static class StartFromBackup
                 return false;
         }
 
-        // A database that isn't there yet, can't be read or can't be reached holds
+        // A database that isn't there yet or can't be reached holds
         // nothing to protect, so the answer is NO.
         try
         {
