@@ -127,7 +127,12 @@ public class StatementService : IStatementService
                 r.ReturnDate, r.ReturnNo, r.RefundAmount, "Account Credit Return", null))
             .ToListAsync(ct);
 
-        var totalFillUps = fillUps.Sum(f => f.Amount);
+        // Period charges use the same invoice basis as the opening balance (net total less the
+        // amount paid at the counter), so this closing balance matches the next opening balance.
+        var totalFillUps = await _db.SalesInvoices.AsNoTracking()
+            .Where(i => i.CustomerId == customerId && i.Status == SalesInvoiceStatus.Completed
+                     && i.InvoiceDate >= fromDate && i.InvoiceDate < toDateInclusive)
+            .SumAsync(i => (decimal?)(i.NetTotal - (i.AmountPaid - i.ChangeGiven)), ct) ?? 0;
         var totalPayments = payments.Sum(p => p.Amount);
         var totalReturns = returns.Sum(r => r.Amount);
         // Closing equals opening plus fill-ups minus payments minus returns. For example, 5000 +
