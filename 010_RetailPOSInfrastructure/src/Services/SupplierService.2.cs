@@ -279,14 +279,18 @@ public class SupplierService : ISupplierService
         }
         else
         {
-            // The fallback number is the count of payments already dated in the same calendar
-            // month plus one, four digits; a payment dated 2024-03 as the 13th of that month gets
-            // SPV-2403-0013. The count covers all suppliers, and deleting a payment from the month
-            // lets a later number repeat.
-            var ym = paymentDate.ToString("yyMM");
-            var countForMonth = await _db.SupplierPayments
-                .CountAsync(p => p.PaymentDate.Year == paymentDate.Year && p.PaymentDate.Month == paymentDate.Month, ct);
-            receiptNo = $"SPV-{ym}-{(countForMonth + 1):D4}";
+            // The fallback number follows the highest one already used in the payment's calendar
+            // month, four digits; after SPV-2403-0012 a payment dated 2024-03 gets SPV-2403-0013.
+            // It covers all suppliers, so deleting a payment from the month repeats no number.
+            var prefix = $"SPV-{paymentDate:yyMM}-";
+            var countForMonth = (await _db.SupplierPayments.IgnoreQueryFilters()
+                .Where(p => p.ReceiptNo.StartsWith(prefix))
+                .Select(p => p.ReceiptNo)
+                .ToListAsync(ct))
+                .Select(r => int.TryParse(r.Substring(prefix.Length), out var n) ? n : 0)
+                .DefaultIfEmpty(0)
+                .Max();
+            receiptNo = $"{prefix}{(countForMonth + 1):D4}";
         }
 
         var payment = new SupplierPayment

@@ -287,11 +287,18 @@ public class SupplierService : ISupplierService
         else
         {
             var paymentMonth = paymentDate.ToString("yyMM");
-            // The count spans all suppliers for the payment's calendar month. A month that already
-            // holds 7 payments gives the next one SPV-yyMM-0008.
-            var paymentsThisMonth = await _db.SupplierPayments.CountAsync(
-                p => p.PaymentDate.Year == paymentDate.Year && p.PaymentDate.Month == paymentDate.Month, ct);
-            receiptNo = $"SPV-{paymentMonth}-{(paymentsThisMonth + 1):D4}";
+            // The highest number already used across all suppliers for the payment's month is
+            // taken, so a month whose last receipt is SPV-yyMM-0007 gives the next one SPV-yyMM-0008.
+            var receiptPrefix = $"SPV-{paymentMonth}-";
+            var receiptsThisMonth = await _db.SupplierPayments.IgnoreQueryFilters()
+                .Where(p => p.ReceiptNo.StartsWith(receiptPrefix))
+                .Select(p => p.ReceiptNo)
+                .ToListAsync(ct);
+            var paymentsThisMonth = receiptsThisMonth
+                .Select(r => int.TryParse(r.Substring(receiptPrefix.Length), out var n) ? n : 0)
+                .DefaultIfEmpty(0)
+                .Max();
+            receiptNo = $"{receiptPrefix}{(paymentsThisMonth + 1):D4}";
         }
 
         var payment = new SupplierPayment
