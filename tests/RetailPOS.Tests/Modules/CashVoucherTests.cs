@@ -26,4 +26,21 @@ public class CashVoucherTests
         var entry = await h.Db.JournalEntries.Include(j => j.Lines).SingleAsync(j => j.VoucherNo == "JV-" + result.VoucherNo);
         Assert.Equal(5.00m, entry.Lines.Single(l => l.AccountId == bankId).DebitAmount);
     }
+
+    [Fact]
+    public async Task Account_payment_after_a_deleted_one_does_not_reuse_a_number()
+    {
+        await using var h = await ModuleHost.StartAsync();
+        var vouchers = h.Get<ICashVoucherService>();
+        var expenses = await h.Db.Accounts.SingleAsync(a => a.Code == "5100");
+        VoucherInputDto Pay(decimal amount) =>
+            new("Payment", "Account", expenses.Id, amount, "Cash", null, DateTime.Today, null, null, h.TerminalId);
+        var first = await vouchers.RecordAsync(Pay(10m));
+        var second = await vouchers.RecordAsync(Pay(20m));
+        await vouchers.DeleteAsync("Account", (await h.Db.AccountVouchers.SingleAsync(v => v.VoucherNo == first.VoucherNo)).Id);
+
+        var third = await vouchers.RecordAsync(Pay(30m));
+
+        Assert.NotEqual(second.VoucherNo, third.VoucherNo);
+    }
 }

@@ -145,6 +145,27 @@ public class ModuleJobTests
     }
 
     [Fact]
+    public async Task Catering_item_out_at_another_event_that_day_is_not_issued_again()
+    {
+        await using var h = await ModuleHost.StartAsync();
+        var catering = h.Get<ICateringService>();
+        var client = await catering.AddClientAsync("Hassan Family", "03001234567", null);
+        var day = DateTime.Today.AddDays(10);
+        async Task<int> EventAsync(string key, string slot) => (await catering.SaveEventAsync(new SaveCateringEventDto(0, key,
+            client.Id, "Walima", "Wedding", day, slot, day.AddHours(12), day.AddHours(15), null, "Garden", null, null, 100,
+            null, null, null, "PerHead", 1, 10m, 0m, 0m, null, null, []), h.UserId)).Id;
+        var item = await catering.SaveHireItemAsync(new UpsertCateringHireItemDto(0, "", "Chair", null, null, 10m, 0m));
+        var lunch = await EventAsync("evt-l", "Lunch");
+        var dinner = await EventAsync("evt-d", "Dinner");
+        await catering.IssueItemAsync(await catering.PlanItemAsync(new PlanCateringItemDto(lunch, item, 8m)), null);
+
+        var row = await catering.PlanItemAsync(new PlanCateringItemDto(dinner, item, 5m));
+
+        // 8 of the 10 chairs are out at lunch the same day.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => catering.IssueItemAsync(row, null));
+    }
+
+    [Fact]
     public async Task Restaurant_table_order_goes_to_the_kitchen_and_is_billed()
     {
         await using var h = await ModuleHost.StartAsync();
