@@ -68,4 +68,17 @@ public sealed class DocumentExtractionTests : IAsyncLifetime
         Assert.Contains("401", result.ErrorMessage);
         Assert.Empty(result.ExtractedFields!);
     }
+
+    [Fact]
+    public async Task An_applied_reading_is_not_applied_a_second_time()
+    {
+        var result = await ReadReceiptAsync("sk-test");
+        var service = _host.Get<IDocumentExtractionService>();
+        var category = await _host.Get<IExpenseService>().AddCategoryAsync("Repairs");
+        var apply = new ApplyExtractionAsExpenseDto(result.LogId, DateTime.Today, "Generator repair", category.Id, "GREEN VALLEY HARDWARE", 1250m, "Cash");
+
+        await service.ApplyAsExpenseAsync(apply);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApplyAsExpenseAsync(apply));
+    }
 }

@@ -2,6 +2,8 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
+using RetailPOS.Infrastructure.Services;
 
 namespace RetailPOS.Tests.Fuel;
 
@@ -103,5 +105,24 @@ public class FuelJobTests
         Assert.Equal(taken, tank.OpeningStockDate);
         var entry = await h.Db.StockLedgerEntries.SingleAsync(e => e.ProductId == petrol.Id);
         Assert.Equal(78m, entry.UnitCostAtTransaction);
+    }
+
+    [Fact]
+    public async Task Day_sheet_left_open_by_an_earlier_save_does_not_block_the_next_one()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        var (_, nozzleId) = await h.AddForecourtAsync(petrol, 1000m);
+        await h.StockStationAsync(petrol, 5000m);
+        // An earlier day sheet stopped before its close and left its shift open.
+        h.Db.ShiftSessions.Add(new ShiftSession { UserId = h.UserId, OpenedAt = DateTime.Today.AddDays(-3), Status = ShiftStatus.Open,
+            Terminal = new Terminal { Name = "Day sheet (back office)", MachineId = DaySheetService.TerminalMachineId } });
+        await h.Db.SaveChangesAsync();
+        var sheet = new DaySheetDto(DateTime.Today.AddDays(-1).AddHours(6), DateTime.Today.AddDays(-1).AddHours(14), h.UserId, 0m, null,
+            [new DaySheetReadingDto(nozzleId, 1000m, 1050m)], [], [], [], [], []);
+        var daySheets = h.Get<IDaySheetService>();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => daySheets.SaveAsync(sheet));
+        Assert.Equal(50m, (await daySheets.SaveAsync(sheet)).LitersSold);
     }
 }

@@ -106,4 +106,34 @@ public sealed class ReportJobsTests : IAsyncLifetime
         Assert.Contains("Noor Traders", text);
         Assert.Contains("Rs. 35.00", text);
     }
+
+    [Fact]
+    public async Task CustomerStatementClosesOnTheBalanceTheNextStatementOpensWith()
+    {
+        var (userId, warehouseId, terminalId, unitId, taxRateId) = await In(async s =>
+        {
+            var db = s.GetRequiredService<RetailPosDbContext>();
+            return ((await db.Users.FirstAsync()).Id, (await db.Warehouses.FirstAsync()).Id, (await db.Terminals.FirstAsync()).Id,
+                (await db.Units.FirstAsync()).Id, (await db.TaxRates.FirstAsync(t => t.Rate == 0)).Id);
+        });
+        var id = await In(s => s.GetRequiredService<ICustomerService>().CreateAsync(new UpsertCustomerDto(
+            "", "Noor Traders", "Regular", null, null, null, null, null, null, 0m, 0m, 0m, false, true)));
+        var categoryId = await In(s => s.GetRequiredService<ICategoryService>()
+            .CreateAsync(new UpsertCategoryDto("", "Grocery", null, null, null, null, 1, true)));
+        var productId = await In(s => s.GetRequiredService<IProductService>().CreateAsync(
+            new UpsertProductDto("", null, "Rice 1kg", categoryId, null, unitId, unitId, unitId, 2.5m, 4m, 0m,
+                taxRateId, false, 0, 0, null, true, 10m, warehouseId), userId));
+        var shift = await In(s => s.GetRequiredService<IShiftService>().OpenShiftAsync(new OpenShiftRequest(terminalId, userId, 0m)));
+        // A credit sale of 8.00 with 3.00 paid at the counter.
+        await In(s => s.GetRequiredService<ISalesService>().CreateInvoiceAsync(new CreateSalesInvoiceDto(
+            id, warehouseId, shift, userId, "Retail", 0m, "Credit", 3m, null,
+            [new SalesInvoiceLineInputDto(productId, null, 2, unitId, 4m, 0, 0)])));
+
+        var today = await In(s => s.GetRequiredService<IStatementService>().GetCustomerStatementAsync(id, DateTime.Today, DateTime.Today));
+        var next = await In(s => s.GetRequiredService<IStatementService>()
+            .GetCustomerStatementAsync(id, DateTime.Today.AddDays(1), DateTime.Today.AddDays(1)));
+
+        Assert.Equal(5m, today.ClosingBalance);
+        Assert.Equal(today.ClosingBalance, next.OpeningBalance);
+    }
 }
