@@ -90,6 +90,34 @@ public class FuelJobTests
     }
 
     [Fact]
+    public async Task Draft_delivery_holds_its_litres_as_reserved_until_confirmed()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
+        var (trip, station) = await h.DispatchTripAsync(new FuelLoadLineInputDto(diesel.Id, null, 10000m, 90m));
+        var distribution = h.Get<IFuelDistributionService>();
+
+        await distribution.CreateDeliveryAsync(new CreateFuelDeliveryDto("del-1", trip.Id, diesel.Id, station.Id, 4000m, 100m));
+
+        var balance = Assert.Single((await distribution.GetTripAsync(trip.Id)).Balances);
+        Assert.Equal((0m, 4000m, 10000m), (balance.DeliveredLiters, balance.ReservedLiters, balance.RemainingLiters));
+    }
+
+    [Fact]
+    public async Task Nozzle_test_stock_loss_points_at_its_test()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        var (_, nozzleId) = await h.AddForecourtAsync(petrol, 1000m);
+
+        var test = await h.Get<IFuelStationService>().RecordNozzleTestAsync(
+            new RecordNozzleTestDto(nozzleId, DateTime.Now, "Tester", 1000m, 1020m, 20m, false, null));
+
+        var loss = await h.Db.StockLedgerEntries.SingleAsync(e => e.ReferenceType == StockReferenceType.NozzleTestLoss);
+        Assert.Equal((test.Id, -20m), (loss.ReferenceId, loss.QuantityChangeBaseUnit));
+    }
+
+    [Fact]
     public async Task New_tank_with_opening_stock_starts_with_it()
     {
         await using var h = await FuelHost.StartAsync();
