@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Infrastructure.Services;
 
 namespace RetailPOS.Tests.Fuel;
 
@@ -51,5 +52,28 @@ public class PumpOperationsTests
         await ops.UnpostSalesmanVarianceAsync(shift, h.UserId);
         Assert.Empty(await ops.GetAttendantStatementAsync(h.UserId));
         Assert.Null(await h.Db.JournalEntries.AsNoTracking().FirstOrDefaultAsync(j => j.VoucherNo == entry.VoucherNo));
+    }
+
+    [Fact]
+    public async Task Redeeming_more_points_than_the_bill_takes_only_the_points_it_needs()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        await h.AddForecourtAsync(petrol, 1000m);
+        await h.Get<IFuelStationService>().SetFuelPriceAsync(new SetFuelPriceDto(petrol.Id, 100m, DateTime.Now.AddDays(-1)));
+        await h.StockStationAsync(petrol, 5000m);
+        var settings = h.Get<ISystemSettingsService>();
+        await settings.SetValueAsync(PumpOperationsService.LoyaltyPointsPerLiterSetting, "1");
+        await settings.SetValueAsync(PumpOperationsService.LoyaltyPointValueSetting, "10");
+        var member = new Customer { Code = "LOY-1", Name = "Member", Phone = "0501234567", LoyaltyPoints = 150 };
+        h.Db.Customers.Add(member);
+        await h.Db.SaveChangesAsync();
+        var shift = await h.OpenShiftAsync();
+
+        // 10 L make a bill of 1,000 and earn 10 points; 100 of the 150 points (worth 1,500) cover the bill.
+        await h.Get<IPumpOperationsService>().RecordCounterSaleAsync(
+            new CreateCounterSaleDto(shift, petrol.Id, 10m, null, "Cash", h.UserId, null, "0501234567", 150));
+
+        Assert.Equal(60, await h.Db.Customers.AsNoTracking().Where(c => c.Id == member.Id).Select(c => c.LoyaltyPoints).SingleAsync());
     }
 }

@@ -82,4 +82,20 @@ public class PumpRoutineTests
             new CreateHandoverDto(shift, h.UserId, nextUserId, 0m, new Dictionary<int, decimal>())));
         Assert.Single(await routine.GetHandoverSegmentsAsync(shift));
     }
+
+    [Fact]
+    public async Task Salary_overtime_counts_only_attendance_hours()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var routine = h.Get<IPumpRoutineService>();
+        var today = DateTime.Today;
+        await routine.SaveStaffSetupAsync(new StaffSetupDto(h.UserId, "", "", 30000m, 100m, 0m, 8m));
+        await routine.SaveAttendanceAsync(today, [new AttendanceRowDto(h.UserId, "", "Present", "", "", 10m, "")]);
+        // A loan's Quantity is its instalment, not hours worked.
+        await routine.SaveRegisterEntryAsync(new SaveStationRegisterDto(null, "StaffLoan", today, "Loan",
+            UserId: h.UserId, Amount: 5000m, Quantity: 1000m));
+
+        var line = (await routine.GetSalarySheetAsync(today.Year, today.Month)).Single(l => l.UserId == h.UserId);
+        Assert.Equal((2m, 200m), (line.OvertimeHours, line.Overtime));
+    }
 }

@@ -236,4 +236,18 @@ public class ModuleJobTests
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             distribution.ApproveBookedOrderAsync(bookedId, h.WarehouseId, 1));
     }
+
+    [Fact]
+    public async Task Interaction_import_adds_the_new_generics_it_names()
+    {
+        await using var h = await ModuleHost.StartAsync();
+        var pharmacy = h.Get<IPharmacyService>();
+        var csv = "GenericA,GenericB,Severity,Description\nWarfarin,Aspirin,Major,Bleeding risk\n"u8.ToArray();
+
+        var result = await pharmacy.ImportInteractionsAsync(csv, "interactions.csv");
+
+        Assert.Equal((1, 0), (result.Created, result.Skipped));
+        var row = Assert.Single(await pharmacy.GetInteractionsAsync());
+        Assert.Equal(("Warfarin", "Aspirin", "Major"), (row.GenericA, row.GenericB, row.Severity));
+    }
 }
