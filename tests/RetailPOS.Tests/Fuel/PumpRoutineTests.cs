@@ -98,4 +98,30 @@ public class PumpRoutineTests
         var line = (await routine.GetSalarySheetAsync(today.Year, today.Month)).Single(l => l.UserId == h.UserId);
         Assert.Equal((2m, 200m), (line.OvertimeHours, line.Overtime));
     }
+
+    [Fact]
+    public async Task Controller_readings_with_a_decimal_comma_are_read_as_written()
+    {
+        var (h, shift, nozzleId, _) = await OpenDayAsync();
+        await using var _ = h;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { await h.Get<IPumpRoutineService>().ImportControllerReadingsAsync(shift, $"{nozzleId};1030,5"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
+        Assert.Equal(1030.5m, (await h.Db.NozzleShiftReadings.AsNoTracking().SingleAsync(r => r.ShiftSessionId == shift)).ClosingReading);
+    }
+
+    [Fact]
+    public async Task Salesman_of_a_pump_is_on_the_staff_performance_by_his_litres()
+    {
+        var (h, shift, _, nextUserId) = await OpenDayAsync();
+        await using var _ = h;
+        var fuel = h.Get<IFuelStationService>();
+        await h.Get<IPumpOperationsService>().AssignPumpSalesmanAsync(shift, await h.Db.Pumps.Select(p => p.Id).SingleAsync(), nextUserId);
+        await fuel.SaveClosingReadingAsync(Assert.Single(await fuel.GetFuelShiftReadingsAsync(shift)).Id, new SaveClosingReadingDto(1050m, null));
+
+        var staff = await h.Get<IPumpRoutineService>().GetStaffPerformanceAsync(DateTime.Today, DateTime.Today);
+        Assert.Equal(50m, Assert.Single(staff, p => p.UserId == nextUserId).Liters);
+    }
 }

@@ -79,6 +79,25 @@ public sealed class ReportStudioTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SummaryCalculationAsPercentOfTotalWithoutItsTotalRowIsMeasured()
+    {
+        using var scope = _services.CreateScope();
+        var studio = scope.ServiceProvider.GetRequiredService<IReportStudioService>();
+        var definition = new StudioReportDefinition
+        {
+            SourceId = "sales.lines",
+            Period = new StudioPeriod { Preset = StudioPeriodPreset.Today },
+            Calculations = [new StudioCalculation { Key = "Net", Expression = "[Sales]", Stage = StudioCalcStage.Summary }],
+            Columns = [new StudioColumn { Field = "Product" }, new StudioColumn { Field = "Net", ShowAs = StudioShowAs.PercentOfTotal, Total = false }],
+        };
+
+        var result = await studio.RunAsync(definition, new StudioRunContextDto("en", true, null, null));
+
+        var share = result.Columns.ToList().FindIndex(c => c.Key == "Net");
+        Assert.Equal(100m, Assert.Single(result.Rows, r => r.Kind == StudioRowKind.Detail).Cells[share]);
+    }
+
+    [Fact]
     public async Task OutputTaxByRateSplitsTheSaleIntoTaxableAndTax()
     {
         using var scope = _services.CreateScope();
