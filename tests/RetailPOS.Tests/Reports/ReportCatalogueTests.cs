@@ -47,6 +47,19 @@ public class ReportCatalogueTests
     }
 
     [Fact]
+    public async Task Trip_variance_report_takes_an_excess_off_the_stock_adjustment()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
+        var (trip, _) = await h.DispatchTripAsync(new FuelLoadLineInputDto(diesel.Id, null, 10000m, 90m));
+        await h.Get<IFuelDistributionService>().RecordAdjustmentAsync(new RecordFuelAdjustmentDto(
+            "x-1", trip.Id, diesel.Id, "Excess", 5m, "Dip check", RequestedByUserId: h.UserId));
+
+        // 5 L found at the cost of 90 is a gain of 450: stock adjustment -450, gross profit 450.
+        Assert.Equal(new object?[] { -450m, 450m }, Assert.Single((await RunAsync(h, "fd.tripVariance")).Rows)[17..19]);
+    }
+
+    [Fact]
     public async Task Daily_collections_supplier_profit_and_cash_out_follow_a_purchase_a_sale_a_receipt_and_an_expense()
     {
         await using var h = await FuelHost.StartAsync();
