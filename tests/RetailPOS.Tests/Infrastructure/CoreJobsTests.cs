@@ -196,6 +196,49 @@ public sealed class CoreJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SupplierPaymentAfterAnEarlierOneIsDeletedGetsANewReceiptNumber()
+    {
+        var supplierId = await In(async s =>
+        {
+            var db = s.GetRequiredService<RetailPosDbContext>();
+            var supplier = new Supplier { Code = "S-2", Name = "Dairy Co" };
+            db.Suppliers.Add(supplier);
+            await db.SaveChangesAsync();
+            return supplier.Id;
+        });
+        await In(async s => { await s.GetRequiredService<INumberingService>().UpdateFormatAsync("SupplierPaymentVoucher",
+            new UpdateNumberingFormatDto(false, "SPV-", "", 4, "Monthly")); return 0; });
+        Task<int> PayAsync() => In(s => s.GetRequiredService<ISupplierService>().RecordPaymentAsync(supplierId, 10m, "Cash", null, DateTime.Today));
+
+        var first = await PayAsync();
+        await PayAsync();
+        await In(async s => { await s.GetRequiredService<ISupplierService>().DeletePaymentAsync(first); return 0; });
+        await PayAsync();
+
+        var numbers = await In(s => s.GetRequiredService<RetailPosDbContext>().SupplierPayments.Select(p => p.ReceiptNo).ToListAsync());
+        Assert.Equal(numbers.Count, numbers.Distinct().Count());
+    }
+
+    [Fact]
+    public async Task ReturnedGoodsGoBackIntoStockUnderTheReturnItself()
+    {
+        var walkIn = await In(s => s.GetRequiredService<RetailPosDbContext>().Customers.Select(c => c.Id).FirstAsync());
+        var shift = await In(s => s.GetRequiredService<IShiftService>().OpenShiftAsync(new OpenShiftRequest(_terminalId, _userId, 0m)));
+        var net = 2 * 4m * (1 + _taxPct / 100m);
+        var sale = await In(s => s.GetRequiredService<ISalesService>().CreateInvoiceAsync(new CreateSalesInvoiceDto(
+            walkIn, _warehouseId, shift, _userId, "Retail", 0m, "Cash", net, null,
+            [new SalesInvoiceLineInputDto(_productId, null, 2, _unitId, 4m, 0, _taxPct)])));
+        var line = (await In(s => s.GetRequiredService<ISalesReturnService>().LookupByInvoiceNoAsync(sale.InvoiceNo))).Lines.Single();
+
+        var returned = await In(s => s.GetRequiredService<ISalesReturnService>().CreateReturnAsync(new CreateSalesReturnDto(
+            sale.Id, "Cash", null, [new SalesReturnLineInputDto(line.SalesInvoiceLineId, 1, "Damaged")]), _userId));
+
+        Assert.Equal(9m, await StockAsync());
+        Assert.Equal(returned.Id, await In(s => s.GetRequiredService<RetailPosDbContext>().StockLedgerEntries
+            .Where(e => e.ReferenceType == RetailPOS.Domain.Enums.StockReferenceType.SaleReturn).Select(e => e.ReferenceId).SingleAsync()));
+    }
+
+    [Fact]
     public async Task AnAccountCannotBeEditedToACodeAnotherAccountHas()
     {
         var accounting = (IServiceProvider s) => s.GetRequiredService<IAccountingService>();

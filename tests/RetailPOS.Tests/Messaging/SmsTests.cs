@@ -44,6 +44,18 @@ public sealed class SmsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_password_entered_again_after_an_unreadable_one_is_used()
+    {
+        var sms = await SmsAsync("s3cret");
+        await _host.Get<ISystemSettingsService>().SetValueAsync("Sms.Password", "dpapi:AAAA");
+        Assert.Contains("cannot be read", await sms.TestConnectionAsync());
+
+        await sms.SaveSettingsAsync((await sms.GetSettingsAsync())! with { Password = "s3cret" });
+
+        Assert.Null(await sms.TestConnectionAsync());
+    }
+
+    [Fact]
     public async Task A_wrong_password_is_refused_and_nothing_is_sent()
     {
         var sms = await SmsAsync("wrong");

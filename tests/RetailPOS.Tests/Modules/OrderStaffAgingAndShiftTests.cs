@@ -94,4 +94,21 @@ public class OrderStaffAgingAndShiftTests
         Assert.Equal(10m, line.DebitAmount);
         Assert.Equal("Cash Short & Over", line.Account!.Name);
     }
+
+    [Fact]
+    public async Task Shift_closed_at_an_earlier_time_expects_only_the_cash_moved_until_then()
+    {
+        await using var h = await ModuleHost.StartAsync();
+        var shifts = h.Get<IShiftService>();
+        var shift = await shifts.OpenShiftAsync(new OpenShiftRequest(h.TerminalId, h.UserId, 100m));
+        (await h.Db.ShiftSessions.SingleAsync(s => s.Id == shift)).OpenedAt = DateTime.Now.AddHours(-2);
+        var supplier = new Supplier { Code = "S-SH", Name = "Milk Supplier" };
+        h.Db.Suppliers.Add(supplier);
+        await h.Db.SaveChangesAsync();
+        await h.Get<ISupplierService>().RecordPaymentAsync(supplier.Id, 30m, "Cash", "p-1", DateTime.Now, terminalId: h.TerminalId);
+
+        await shifts.CloseShiftAsync(new CloseShiftRequest(shift, 100m, DateTime.Now.AddHours(-1)));
+
+        Assert.Equal(100m, (await h.Db.ShiftSessions.AsNoTracking().SingleAsync(s => s.Id == shift)).ClosingCashExpected);
+    }
 }
