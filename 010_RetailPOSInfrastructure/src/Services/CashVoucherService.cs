@@ -181,7 +181,7 @@ public class CashVoucherService : ICashVoucherService
         // The refund number is "CRF-", the voucher month as yyMM, and one more than the highest
         // CRF number of that month, padded to four digits. For example, a refund dated March 2025
         // after CRF-2503-0003 gets CRF-2503-0004.
-        var number = await NextNumberAsync(_db.CustomerPayments.Select(p => p.ReceiptNo),
+        var number = await PartyPaymentEdits.NextNumberAsync(_db.CustomerPayments.Select(p => p.ReceiptNo),
             "CRF-" + dto.Date.ToString("yyMM") + "-", ct);
 
         _db.CustomerPayments.Add(new CustomerPayment
@@ -219,7 +219,7 @@ public class CashVoucherService : ICashVoucherService
         await _db.EnsurePeriodOpenAsync(dto.Date, ct);
 
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
-        var number = await NextNumberAsync(_db.SupplierPayments.Select(p => p.ReceiptNo),
+        var number = await PartyPaymentEdits.NextNumberAsync(_db.SupplierPayments.Select(p => p.ReceiptNo),
             "SRF-" + dto.Date.ToString("yyMM") + "-", ct);
 
         _db.SupplierPayments.Add(new SupplierPayment
@@ -279,7 +279,7 @@ public class CashVoucherService : ICashVoucherService
         var prefix = receipt ? "RV-" : "PV-";
         // Receipts (RV-) and payments (PV-) each count from 1 every month. For example, the third
         // payment dated January 2026 becomes PV-2601-0003.
-        var number = await NextNumberAsync(_db.AccountVouchers.Select(v => v.VoucherNo),
+        var number = await PartyPaymentEdits.NextNumberAsync(_db.AccountVouchers.Select(v => v.VoucherNo),
             prefix + dto.Date.ToString("yyMM") + "-", ct);
 
         _db.AccountVouchers.Add(new AccountVoucher
@@ -312,16 +312,6 @@ public class CashVoucherService : ICashVoucherService
 
         return (number, account.Name);
     }
-
-    /// <summary>
-    /// One more than the highest number already used under the stem, so a deleted voucher does
-    /// not hand its number on. D4 pads to four digits and widens past 9999.
-    /// </summary>
-    private static async Task<string> NextNumberAsync(IQueryable<string> used, string stem,
-        CancellationToken ct) =>
-        stem + ((await used.Where(n => n.StartsWith(stem)).ToListAsync(ct))
-            .Select(n => int.TryParse(n[stem.Length..], out var k) ? k : 0)
-            .DefaultIfEmpty(0).Max() + 1).ToString("D4");
 
     /// <summary>
     /// The journal's number is always "JV-" plus the voucher number. UpdateAsync and DeleteAsync

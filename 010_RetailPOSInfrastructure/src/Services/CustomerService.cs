@@ -408,19 +408,11 @@ public class CustomerService : ICustomerService
             else
             {
                 var ym = paymentDate.ToString("yyMM");
-                var prefix = "CRV-" + ym + "-";
-                var takenThisMonth = await _db.CustomerPayments
-                    .Where(p => p.ReceiptNo.StartsWith(prefix))
-                    .Select(p => p.ReceiptNo)
-                    .ToListAsync(ct);
-                var highest = takenThisMonth
-                    .Select(n => int.TryParse(n.Substring(prefix.Length), out var k) ? k : 0)
-                    .DefaultIfEmpty(0)
-                    .Max();
                 // This number is used when no numbering format is enabled. It follows the highest
                 // suffix already used by any customer's receipt in the payment's month. With 0003 the
-                // highest, the next gets suffix 0004. D4 pads to four digits and widens past 9999.
-                receiptNo = prefix + (highest + 1).ToString("D4");
+                // highest, the next gets suffix 0004.
+                receiptNo = await PartyPaymentEdits.NextNumberAsync(
+                    _db.CustomerPayments.Select(p => p.ReceiptNo), "CRV-" + ym + "-", ct);
             }
 
             var payment = new CustomerPayment

@@ -20,6 +20,16 @@ internal static class PartyPaymentEdits
     public const string PayableCode = "2000";
 
     /// <summary>
+    /// One more than the highest number already used under the stem, so a deleted payment or
+    /// voucher does not hand its number on. D4 pads to four digits and widens past 9999.
+    /// </summary>
+    public static async Task<string> NextNumberAsync(IQueryable<string> used, string stem,
+        CancellationToken ct) =>
+        stem + ((await used.Where(n => n.StartsWith(stem)).ToListAsync(ct))
+            .Select(n => int.TryParse(n[stem.Length..], out var k) ? k : 0)
+            .DefaultIfEmpty(0).Max() + 1).ToString("D4");
+
+    /// <summary>
     /// The balanced two-line entry for <paramref name="amount"/> (signed;
     /// together with the side it decides which account is debited).
     /// </summary>

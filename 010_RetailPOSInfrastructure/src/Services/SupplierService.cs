@@ -289,16 +289,8 @@ public class SupplierService : ISupplierService
             var paymentMonth = paymentDate.ToString("yyMM");
             // The highest number already used across all suppliers for the payment's month is
             // taken, so a month whose last receipt is SPV-yyMM-0007 gives the next one SPV-yyMM-0008.
-            var receiptPrefix = $"SPV-{paymentMonth}-";
-            var receiptsThisMonth = await _db.SupplierPayments.IgnoreQueryFilters()
-                .Where(p => p.ReceiptNo.StartsWith(receiptPrefix))
-                .Select(p => p.ReceiptNo)
-                .ToListAsync(ct);
-            var paymentsThisMonth = receiptsThisMonth
-                .Select(r => int.TryParse(r.Substring(receiptPrefix.Length), out var n) ? n : 0)
-                .DefaultIfEmpty(0)
-                .Max();
-            receiptNo = $"{receiptPrefix}{(paymentsThisMonth + 1):D4}";
+            receiptNo = await PartyPaymentEdits.NextNumberAsync(
+                _db.SupplierPayments.IgnoreQueryFilters().Select(p => p.ReceiptNo), $"SPV-{paymentMonth}-", ct);
         }
 
         var payment = new SupplierPayment
