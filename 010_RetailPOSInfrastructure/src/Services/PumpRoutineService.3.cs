@@ -180,8 +180,12 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         // Bounded - a coupon ledger with thousands of rows must not be loaded whole on
         // every open of the coupons page.
-        var rows = await q.OrderByDescending(c => c.IssuedOn).ThenByDescending(c => c.Id)
-            .Take(1000).ToListAsync(ct);
+        return await CouponDtosAsync(await q.OrderByDescending(c => c.IssuedOn).ThenByDescending(c => c.Id)
+            .Take(1000).ToListAsync(ct), ct);
+    }
+
+    private async Task<List<FuelCouponDto>> CouponDtosAsync(List<FuelCoupon> rows, CancellationToken ct)
+    {
         // Customer names come from one query for the customers on these rows only. Coupons with no
         // customer get a null name.
         var ids = rows.Where(r => r.CustomerId != null).Select(r => r.CustomerId!.Value).Distinct().ToList();
@@ -273,14 +277,8 @@ public partial class PumpRoutineService : IPumpRoutineService
         // Input is trimmed and upper-cased to match the stored "FC" codes. A null code becomes
         // empty and matches nothing.
         code = (code ?? "").Trim().ToUpperInvariant();
-        var c = await _db.FuelCoupons.AsNoTracking().FirstOrDefaultAsync(x => x.Code == code, ct);
-        if (c is null) return null;
-        var name = c.CustomerId is int cid
-            ? await _db.Customers.AsNoTracking().Where(x => x.Id == cid).Select(x => x.Name).FirstOrDefaultAsync(ct)
-            : null;
-        return new FuelCouponDto(
-            c.Id, c.Code, c.CustomerId, name,
-            c.Value, c.Balance, c.IssuedOn, c.ExpiresOn, c.IsBlocked, c.Notes);
+        return (await CouponDtosAsync(
+            await _db.FuelCoupons.AsNoTracking().Where(x => x.Code == code).Take(1).ToListAsync(ct), ct)).FirstOrDefault();
     }
 
     /// <summary>
