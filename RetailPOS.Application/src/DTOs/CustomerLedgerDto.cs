@@ -1,18 +1,15 @@
-namespace RetailPOS.Application.DTOs;
+using System.Collections.Generic;
 
-/// <summary>One row of a customer's credit (Khata) ledger.</summary>
-public record CustomerLedgerEntryDto(
-    DateTime Date,
-    string   InvoiceNo,
-    decimal  NetTotal,
-    decimal  AmountPaid,
-    decimal  DueAmount,
-    decimal  RunningBalance);
-
-/// <summary>Full credit ledger for one customer.</summary>
-public record CustomerLedgerDto(
-    int    CustomerId,
+namespace RetailPOS.Application.DTOs
+{
+    /// <summary>
+    /// Records compare by value, but Entries is compared by list reference, so two ledgers with
+    /// equal entries in different lists are unequal.
+    /// </summary>
+    public record CustomerLedgerDto(
+    int CustomerId,
     string CustomerName,
     decimal OpeningBalance,
     decimal CurrentBalance,
     IReadOnlyList<CustomerLedgerEntryDto> Entries);
+}
