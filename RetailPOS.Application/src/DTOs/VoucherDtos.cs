@@ -12,7 +12,7 @@ public record VoucherInputDto(
     int PartyId,                                // CustomerId / SupplierId per Kind
     decimal Amount,
     string PaymentMode,
-    int? MoneyAccountId,                        // target account for the cash leg (Issue #13)
+    int? MoneyAccountId,                        // target account for the cash leg
     DateTime Date,
     string? Reference,                          // free-text cheque no / card slip / notes
     string? Notes,
@@ -47,4 +47,4 @@ public record SavedVoucherDto(
     DateTime       Date,
     string?        Reference,
     string?        Notes,
-    string?        SlipNo = null);  // Amendment R Issue #10 — the printed number only
+    string?        SlipNo = null);  // the printed number only
