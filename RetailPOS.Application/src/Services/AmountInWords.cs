@@ -59,13 +59,13 @@ public static class AmountInWords
             {
                 1 => one,
                 2 => two,
-                _ => UnderHundredArWords(n) + " " + several,
+                _ => Under1000ArWords(n) + " " + several,
             };
         }
 
-        // Counts up to 999 come here and are read by UnderHundredArWords, which handles hundreds
+        // Counts up to 999 come here and are read by Under1000ArWords, which handles hundreds
         // too.
-        return UnderHundredArWords(n) + " " + one;
+        return Under1000ArWords(n) + " " + one;
     }
 
     private static string ArabicWordsOf(long n)
@@ -79,13 +79,13 @@ public static class AmountInWords
 
         if (big > 0) parts.Add(Pluralize(big, "مليون", "مليونان", "ملايين"));
         if (thousand > 0) parts.Add(Pluralize(thousand, "ألف", "ألفان", "آلاف"));
-        if (hundred > 0) parts.Add(UnderHundredArWords(hundred)); // < 1000: standard hundreds/tens/ones reading.
+        if (hundred > 0) parts.Add(Under1000ArWords(hundred)); // < 1000: standard hundreds/tens/ones reading.
 
         // Groups are joined with the Arabic "and", e.g. 2005 becomes the dual thousand and five.
         return string.Join(" و", parts);
     }
 
-    private static string UnderHundredArWords(long n)
+    private static string Under1000ArWords(long n)
     {
         var parts = new List<string>();
         int hundreds = (int)(n / 100);
