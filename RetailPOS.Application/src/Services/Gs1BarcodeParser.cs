@@ -106,8 +106,7 @@ public static class Gs1BarcodeParser
         // Day 00 means the last day of the month: 240200 gives 29 February 2024.
         if (day == 0)
         {
-            DateTime lastDayOfMonth = new DateTime(fullYear, month, 1).AddMonths(1).AddDays(-1);
-            return lastDayOfMonth;
+            return new DateTime(fullYear, month, 1).AddMonths(1).AddDays(-1);
         }
 
         // An impossible day such as 310431 gives null rather than an exception.
