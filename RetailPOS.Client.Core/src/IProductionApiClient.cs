@@ -2,8 +2,8 @@ using RetailPOS.Application.DTOs;
 
 namespace RetailPOS.Client.Core.ApiClient;
 
-/// <summary>Client surface of the manufacturing API — Bills of Material (Phase 1) and
-/// production orders (Phase 2). All endpoints sit behind the <c>ManufacturingModule</c>
+/// <summary>Client surface of the manufacturing API — Bills of Material and
+/// production orders. All endpoints sit behind the <c>ManufacturingModule</c>
 /// optional-module gate; in addition:
 ///  <list type="bullet">
 ///   <item>All BOM and production-order calls require the <c>manufacturing.settings</c>
@@ -16,7 +16,7 @@ namespace RetailPOS.Client.Core.ApiClient;
 public interface IProductionApiClient
 {
     /// <summary>
-    /// Creating a BOM is Phase 1; production orders reference a BOM by id.
+    /// Production orders reference a BOM by id.
     /// </summary>
     Task<BomResultDto> CreateBomAsync(CreateBomDto dto, CancellationToken ct = default);
     Task<List<BomListItemDto>> GetBomsAsync(CancellationToken ct = default);

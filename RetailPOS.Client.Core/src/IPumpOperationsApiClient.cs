@@ -124,14 +124,14 @@ public interface IPumpOperationsApiClient
     // ── Owner's pump-station dashboard ──
     Task<PumpDashboardDto> GetDashboardAsync(int? stationWarehouseId = null, CancellationToken ct = default);
 
-    // ── Per-till pump station (FuelDispensingModule — Phase 3) ──
+    // ── Per-till pump station (FuelDispensingModule) ──
     Task<List<TerminalStationDto>> GetTerminalStationsAsync(CancellationToken ct = default);
     /// <summary>
     /// Null station unassigns the till from any pump station.
     /// </summary>
     Task SetTerminalStationAsync(int terminalId, int? stationWarehouseId, CancellationToken ct = default);
 
-    // ── Phase 4 — loyalty lookup at the counter ──
+    // ── Loyalty lookup at the counter ──
     Task<LoyaltyLookupDto> FindLoyaltyCustomerAsync(string? phone, CancellationToken ct = default);
     Task AssignPumpSalesmanAsync(int shiftSessionId, int pumpId, int? userId, CancellationToken ct = default);
     Task AssignSlipSalesmanAsync(int creditSaleId, int? userId, CancellationToken ct = default);

@@ -9,7 +9,7 @@ namespace RetailPOS.Client.Core.ApiClient;
 /// </summary>
 public interface IReportLibraryApiClient
 {
-    /// <summary>Built-in report definitions. Phase 1: one sample; Phase 2: the full 46-report library.</summary>
+    /// <summary>Built-in report definitions.</summary>
     IReadOnlyList<ReportDefinitionDto> GetDefinitions();
 
     /// <summary>Runs <paramref name="reportId"/> with the given parameters — server stamps the branch scope and dispatches to the matching report service.</summary>

@@ -2,8 +2,8 @@ namespace RetailPOS.Domain.Entities;
 
 /// <summary>
 /// Implemented by both the Simplified and the Standard ZATCA submission logs. The whole point of
-/// this interface is to say "builds a ZATCA submission" ONCE, instead of once per document type — see
-/// BUILD_PLAN_3_2026-05-27.md step 4. Do not rename it without checking the downstream
+/// this interface is to say "builds a ZATCA submission" ONCE, instead of once per document type.
+/// Do not rename it without checking the downstream
 /// verification service, which reads this grove of fields without caring which type it is.
 /// </summary>
 public interface IZatcaSubmissionRow

@@ -22,11 +22,10 @@ public enum TrackTraceEventStatus
 
 /// <summary>
 /// What kind of Track &amp; Trace transaction a queued event carries. Sale/SaleCancel are
-/// deliberately OUT OF SCOPE for 1.2-a (no caller yet — see TrackTraceEventService's doc comment);
-/// Return and Decommission are built and populated in 1.2-a, Accept is reserved for the later
-/// GS1-credential batch-generation work (Operator's Manual, not yet the canonical spec — ADDENDUM_
-/// 2026-06-02_FINAL §3.7 and Milestone 3 currently describe different operation vocabularies; do
-/// not build against either until that's resolved).
+/// deliberately OUT OF SCOPE (no caller yet — see TrackTraceEventService's doc comment);
+/// Return and Decommission are built and populated, Accept is reserved for the later
+/// GS1-credential batch-generation work (Operator's Manual, not yet the canonical spec — the
+/// written operation vocabularies still differ; do not build against either until that's resolved).
 /// </summary>
 public enum TrackTraceEventType
 {

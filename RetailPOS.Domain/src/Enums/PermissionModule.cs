@@ -168,7 +168,7 @@ public enum PermissionModule
     ClinicPatients = 93,
     ClinicDoctors = 94,
 
-    // ── Clinic vertical: front desk / consultation / lab / queue / reports tier (role 27 §7) ──
+    // ── Clinic vertical: front desk / consultation / lab / queue / reports tier ──
     ClinicVisits = 95,
     ClinicServices = 96,
     ClinicLab = 97,
@@ -178,7 +178,7 @@ public enum PermissionModule
     ClinicPatientHistory = 101,
     ClinicReports = 102,
 
-    // ── Catering vertical (ADDENDUM_2026-06-06_CATERING §G) ──
+    // ── Catering vertical ──
     CateringEvents = 103,
     CateringMenus = 104,
     CateringPayments = 105,

@@ -58,15 +58,13 @@ public enum StockReferenceType
     /// <summary>Fuel consumed on-site by pumps (pump test / own diesel pump) — a TankIssuance
     /// sale priced at zero, posted straight Inventory → Cost of Fuel Own Use with no
     /// receivable and no cash receipt (taxable-but-unbilled fuel, so VAT output still applies;
-    /// own diesel pump is reconciled separately and never enters the EOD fuel/cash deposit).
-    /// IS1 §3-D / IM4 §5.3, T039.</summary>
+    /// own diesel pump is reconciled separately and never enters the EOD fuel/cash deposit).</summary>
     FuelOwnUse = 16,
     /// <summary>Per-unit outflow from a quantity-tracked <c>PackSerial</c> — one row per
     /// PackSerial.BreakPack event, paired with ReferenceId pointing at PackSerial.Id. Unlike every
     /// other ReferenceType this one is NOT an invoice/adjustment — it exists so
     /// ProductPricingService.GetAvailableStockByUnitIdAsync can subtract unit-converted pack breaks
-    /// off the ORIGINAL opening-stock inflow instead of double-counting (see extension_design_v6.md
-    /// Section 3, Scenario 1).</summary>
+    /// off the ORIGINAL opening-stock inflow instead of double-counting.</summary>
     PackBreak = 17,
     ProductionOrder = ProductionConsumption,
     ProductionOrderOutput = ProductionOutput,
