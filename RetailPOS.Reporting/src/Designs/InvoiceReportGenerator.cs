@@ -118,8 +118,8 @@ public static class InvoiceReportGenerator
         // A registered source is used by the report only once it is enabled.
         report.RegisterData(lines, "Lines");
         report.RegisterData(once, "Once");
-        ((DataSourceBase)report.GetDataSource("Lines")).Enabled = true;
-        ((DataSourceBase)report.GetDataSource("Once")).Enabled = true;
+        report.GetDataSource("Lines").Enabled = true;
+        report.GetDataSource("Once").Enabled = true;
 
         // ---- Page ---------------------------------------------------------------------------
         var layout = design.Page;
