@@ -24,10 +24,8 @@ namespace RetailPOS.Client.Core.ApiClient
             // A failure status throws here, before the body is read as the new shift id.
             response.EnsureSuccessStatusCode();
 
-            var result = await response.Content
+            return await response.Content
                 .ReadFromJsonAsync<int>(ct);
-
-            return result;
         }
         public async Task<ShiftSummaryDto> GetShiftSummaryAsync(
             int shiftSessionId,

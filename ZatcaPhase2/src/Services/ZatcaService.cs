@@ -65,8 +65,7 @@ public sealed class ZatcaService
             throw new InvalidOperationException("No IZatcaStateStore configured — use the overload that takes a ZatcaState (Mode B).");
 
         ZatcaState state = await _stateStore.GetStateAsync(vat, environment);
-        SubmissionResult result = await SubmitInvoiceAsync(invoice, state);
-        return result;
+        return await SubmitInvoiceAsync(invoice, state);
     }
 
     // ════════════════════════════════════════════════════════════
