@@ -49,7 +49,7 @@ public sealed class SubnetScanner
     public SubnetScanner(IPortProbe? probe = null, BeaconClient? beacon = null)
     {
         _probe = probe ?? new TcpPortProbe();
-        _beacon = beacon ?? new BeaconClient(47831);
+        _beacon = beacon ?? new BeaconClient(DiscoveryProtocol.UdpPort);
     }
 
     public async Task<List<FoundDevice>> ScanAsync(

@@ -1,4 +1,5 @@
 using System;
+using RetailPOS.Network.Discovery;
 
 namespace RetailPOS.Network.Pairing;
 
@@ -18,7 +19,7 @@ public sealed class PairingPackage
     public string DatabaseName { get; set; } = "RetailPOS";
     public string SqlLogin { get; set; } = "";
     public string SqlPassword { get; set; } = "";
-    public int DiscoveryPort { get; set; } = 47831;
+    public int DiscoveryPort { get; set; } = DiscoveryProtocol.UdpPort;
 
     public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
     /// <summary>
