@@ -3,9 +3,9 @@ using RetailPOS.Domain.Entities;
 namespace RetailPOS.Application.DTOs;
 
 /// <summary>
-/// The bill document contract (§9.2 of the billing design) — the one typed shape every
-/// editor-composed document produces, so an HTML bill (this commit) and later the PDF
-/// converter (commit 4) read the same object and tally nothing themselves. The W1
+/// The bill document contract — the one typed shape every
+/// editor-composed document produces, so an HTML bill and later the PDF
+/// converter read the same object and tally nothing themselves. The
 /// document methods on <c>IBillingService</c> return a filled one of these rather than an
 /// HTML string: storing that HTML is what conflates the document with its paper, and a
 /// second print format would then have to fight markup that already decided its page.
@@ -25,7 +25,7 @@ public record BillColumnOutDto(
 public class BillRowDto
 {
     /// <summary>One value per section column, already formatted for print — strings, not
-    /// raw numbers, so the converter never re-applies a format the editor chose (§9.2.2).</summary>
+    /// raw numbers, so the converter never re-applies a format the editor chose.</summary>
     public List<string> Text { get; set; } = new();
 
     /// <summary>The same cells raw, for whoever totals them; null where the cell carries no number.</summary>
@@ -54,7 +54,7 @@ public class BillRowDto
 public class BillSectionDto
 {
     /// <summary>A <see cref="BillSectionKind"/> name; the converter's switch must be
-    /// exhaustive over it ("every section kind gets one" — shared safety standards §11),
+    /// exhaustive over it ("every section kind gets one"),
     /// so an editor naming a kind the converter does not know fails loudly.</summary>
     public string Kind { get; set; } = string.Empty;
 
@@ -117,7 +117,7 @@ public class BillDocumentDto
     public BillScope Scope { get; set; }
 
     /// <summary>When the bill is for one statement the header names it like a sale bill
-    /// (one party); the full statement keeps "Billed to:" (§9.6).</summary>
+    /// (one party); the full statement keeps "Billed to:".</summary>
     public int? CustomerId { get; set; }
 
     /// <summary>Null for one supplier's bill; set for the supplier-group statement so the
@@ -125,15 +125,15 @@ public class BillDocumentDto
     public int? GroupId { get; set; }
 
     /// <summary>"Billed to:" for the full statements, "Party:" for a one-purchaser bill
-    /// (§9.6) — stated rather than guessed (rule 22), never overloaded.</summary>
+    /// — stated rather than guessed, never overloaded.</summary>
     public string BilledTo { get; set; } = string.Empty;
 
     /// <summary>Every purchaser/supplier in a statement; the markup renders them as the
-    /// "Billed to" block (W1.1a). Empty in the sale-bill header — one party there, none here.</summary>
+    /// "Billed to" block. Empty in the sale-bill header — one party there, none here.</summary>
     public List<int> CustomerIds { get; set; } = new();
 
     /// <summary>The running shop, block by block — the one header renderer consumes this
-    /// instead of re-reading settings rows (§9.1.1).</summary>
+    /// instead of re-reading settings rows.</summary>
     public BillShopDto Shop { get; set; } = new("", "", "", "", "", "", "", "", "", "", null);
 
     /// <summary>
@@ -148,13 +148,13 @@ public class BillDocumentDto
     public bool RightToLeft { get; set; }
 
     /// <summary>Which representative shop columns this print carries, in the user's chosen
-    /// order (W1.2a) — a list of <see cref="BillShopOptions"/> keys. Empty where the caller
+    /// order — a list of <see cref="BillShopOptions"/> keys. Empty where the caller
     /// did not name any: the typed bill carries none today.</summary>
     public List<string> ShopFields { get; set; } = new();
 
     public string Title { get; set; } = string.Empty;
     /// <summary>The translation — today only the default Urdu pair; with layouts
-    /// (commit 7) it carries the saved second-language text.</summary>
+    /// it carries the saved second-language text.</summary>
     public string? Title2 { get; set; }
 
     /// <summary>The "Customer:" / "Supplier:" header; the translation under it.</summary>
@@ -165,7 +165,7 @@ public class BillDocumentDto
     public string? PartyHeading2 { get; set; }
 
     /// <summary>Name, code, phone, address, and — present only where there is an amount
-    /// against the party — balance; always Urdu where the name printed in Urdu (§9.6).</summary>
+    /// against the party — balance; always Urdu where the name printed in Urdu.</summary>
     public List<BillFactDto> PartyFacts { get; set; } = new();
 
     /// <summary>Printed under the party block in a bordered panel — header mode 1's client
@@ -173,7 +173,7 @@ public class BillDocumentDto
     public List<BillFactDto> BillFacts { get; set; } = new();
 
     /// <summary>Shown between the blocks, after them — header mode 2's spares; the
-    /// period/terms/printed line lands here too (§9.3.2): one rule, not invented per mode.</summary>
+    /// period/terms/printed line lands here too: one rule, not invented per mode.</summary>
     public List<BillFactDto> HeaderFacts { get; set; } = new();
 
     /// <summary>
@@ -196,14 +196,14 @@ public class BillDocumentDto
     /// </summary>
     public BillSummaryDto Summary { get; set; } = new();
 
-    /// <summary>Urdu money amount, server-rendered (documented rule 20); null when unsigned.</summary>
+    /// <summary>Urdu money amount, server-rendered; null when unsigned.</summary>
     public string? AmountInWords { get; set; }
     /// <summary>
     /// The second-language form of the amount in words; null when there is none to print.
     /// </summary>
     public string? AmountInWords2 { get; set; }
 
-    /// <summary>Settlement- and balance-bound: what one goods bill cannot say on its own (§9.2.3).</summary>
+    /// <summary>Settlement- and balance-bound: what one goods bill cannot say on its own.</summary>
     public List<BillFactDto> FooterFacts { get; set; } = new();
 
     /// <summary>
@@ -219,15 +219,15 @@ public class BillDocumentDto
     public List<string> Signatures { get; set; } = new();
 
     /// <summary>Every fixed word the bill uses, from the tenant's customized label map —
-    /// the markup and the converter both read a bill's words from here (§9.11).</summary>
+    /// the markup and the converter both read a bill's words from here.</summary>
     public Dictionary<string, string> Words { get; set; } = new();
 
     /// <summary>The filed/read stamp as text; the converter draws it graphically where the
-    /// state calls for that, but the bill knows its state the moment it is rendered (§9.9).</summary>
+    /// state calls for that, but the bill knows its state the moment it is rendered.</summary>
     public string? Stamp { get; set; }
 
     /// <summary>Machine-readable reasons the bill printed without something it normally
-    /// carries — a missing stamp image, an absent QR graphic — for the converter's log
-    /// (documented rule 22); user-facing copy lives with the markup.</summary>
+    /// carries — a missing stamp image, an absent QR graphic — for the converter's log;
+    /// user-facing copy lives with the markup.</summary>
     public List<string> Warnings { get; set; } = new();
 }

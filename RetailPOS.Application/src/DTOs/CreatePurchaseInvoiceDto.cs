@@ -45,7 +45,7 @@ public record CreatePurchaseInvoiceDto(
     /// <summary>
     /// Optional MoneyAccount override. When set, the payment journal hits
     /// this account (Cash, Bank, or Card — all are BasicAccountType.Asset
-    /// per validator BR-GL-09). Falls back to Terminal.DefaultAccountId,
+    /// per the validator). Falls back to Terminal.DefaultAccountId,
     /// then to the system Cash MoneyAccount.
     /// </summary>
     int?                             MoneyAccountId    = null

@@ -43,7 +43,7 @@ public record TankReceiptDto(
 }
 
 /// <summary>
-/// TANK-03 step 1 of 2 — the lorry's decanting-time check, captured while the tanker is
+/// Step 1 of 2 — the lorry's decanting-time check, captured while the tanker is
 /// still on site (per the documented PETROL_FORM workflow, this is what protects the seal
 /// evidence before the lorry drives away). Every field optional: a supervisor may record
 /// it later in the day via the "complete form" flow.

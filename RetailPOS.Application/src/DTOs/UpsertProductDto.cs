@@ -26,7 +26,7 @@ public record UpsertProductDto(
     // Only applied on Create — on Update, stock changes go through a Purchase/Adjustment
     decimal? OpeningStock,
     int?    OpeningStockWarehouseId,
-    // ── FBR Integration (Phase 6) ─────────────────────────────────────
+    // ── FBR Integration ─────────────────────────────────────
     // Sent as-is in the FBR payload.
     string? FbrHsCode = null,
     // FBR POS API field name — values: 3 = Wastage, 18 = Non-Applicable,

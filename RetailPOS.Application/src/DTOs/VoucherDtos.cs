@@ -1,7 +1,7 @@
 namespace RetailPOS.Application.DTOs;
 
 /// <summary>
-/// Payment-In (Receipt)/Payment-Out voucher — Feature #27. A voucher moves cash
+/// Payment-In (Receipt)/Payment-Out voucher. A voucher moves cash
 /// in or out for a customer or supplier. The mode (Cash / CreditCard /
 /// BankTransfer) decides which money-account leg is hit, and
 /// <see cref="MoneyAccountId"/> names the account that receives or pays the cash.
@@ -29,7 +29,7 @@ public record VoucherResultDto(
     decimal NewBalance);                        // customer/supplier balance after it
 
 /// <summary>
-/// A voucher read back for REVIEW / reprint (Amendment P, Feature 1).
+/// A voucher read back for REVIEW / reprint.
 /// Deliberately self-contained — it carries the party NAME and the saved
 /// date/time as one value, so the UI can re-render the printed receipt from this
 /// record without issuing a second lookup.

@@ -2,7 +2,7 @@ using RetailPOS.Application.DTOs;
 
 namespace RetailPOS.Application.Services;
 
-/// <summary>Who-changed-what feed (T9) — composed from the per-business event tables.</summary>
+/// <summary>Who-changed-what feed — composed from the per-business event tables.</summary>
 public interface IAuditTrailService
 {
     /// <summary>

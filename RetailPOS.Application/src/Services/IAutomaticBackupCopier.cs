@@ -4,7 +4,7 @@ namespace RetailPOS.Application.Services;
 
 /// <summary>
 /// Copies an automatic backup to the configured destination (a folder or a network
-/// share) and keeps only the newest N copies there (T15 rely-on slice). Implemented
+/// share) and keeps only the newest N copies there. Implemented
 /// in Infrastructure with plain System.IO — no OS plumbing, so it's unit-testable
 /// and obeys "no shell". The caller treats failures as non-fatal: a copy problem
 /// must never make an otherwise-good local backup "fail".

@@ -2,7 +2,7 @@ using RetailPOS.Application.DTOs;
 
 namespace RetailPOS.Application.Services;
 
-/// <summary>T1: daily automation + recurring-expense templates.</summary>
+/// <summary>Daily automation + recurring-expense templates.</summary>
 public interface IAutomationService
 {
     Task<AutomationSettingsDto> GetSettingsAsync(CancellationToken ct = default);

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Database backup & restore (T10). Owns the magic/zip container format; Infrastructure
+/// Database backup & restore. Owns the magic/zip container format; Infrastructure
 /// moves bytes. Implementations call RetailPosContext.Database.SetDbConnection(null) and
 /// ClearAllPools() when file handles must be released (Infrastructure-only APIs).
 /// </summary>

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Cash-in / cash-out vouchers (T16.2–T16.4). A voucher intent is normalized into a
+/// Cash-in / cash-out vouchers. A voucher intent is normalized into a
 /// type + sacred-taxonomy explanation line + target sign, then POSTED through the
 /// existing payment paths — customer vouchers through ICustomerAccountService.ReceiveAsync /
 /// RefundAsync, supplier vouchers through ISupplierAccountService.PayAsync /

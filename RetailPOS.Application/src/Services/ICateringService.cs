@@ -2,7 +2,7 @@ using RetailPOS.Application.DTOs;
 
 namespace RetailPOS.Application.Services;
 
-/// <summary>Catering — weddings / birthdays / functions (T16.6–T16.16).
+/// <summary>Catering — weddings / birthdays / functions.
 /// Quote → confirm → schedule → pay (advance/balance/final) → staff needs →
 /// ingredient purchase list → item issue → event bill (advance adjusted) →
 /// profit & loss. All business-day stamping goes through IClock.ShopNow.</summary>
@@ -123,7 +123,7 @@ public interface ICateringService
     /// event back to Confirmed — the booking is KEPT, only this bill is removed.</summary>
     Task<CateringEventDto> VoidFinalBillAsync(int eventId, string? reason, int userId, CancellationToken ct = default);
 
-    // ---- operations (T16.9–T16.10, T16.14) ----
+    // ---- operations ----
     Task<CateringKitchenSheetDto> GetKitchenSheetAsync(int eventId, int? guests = null, CancellationToken ct = default);
     /// <summary>Aggregated shopping needs over a date window grouped by ingredient.</summary>
     Task<IReadOnlyList<CateringPurchaseLineDto>> GetPurchaseListAsync(DateTime fromDate, DateTime toDate,
@@ -132,12 +132,12 @@ public interface ICateringService
     Task<string> IssueIngredientsAsync(int eventId, IReadOnlyList<CateringIssueLineDto> lines, int userId,
                                        CancellationToken ct = default);
 
-    // ---- profit (T16.12) ----
+    // ---- profit ----
     /// <summary>P&L for one event: income against labour wages, consumed ingredients,
     /// hired items and other event costs.</summary>
     Task<CateringProfitDto> GetProfitAsync(int eventId, CancellationToken ct = default);
 
-    // ---- staff (T16.13 / T16.15) ----
+    // ---- staff ----
     Task<IReadOnlyList<CateringStaffDto>> GetStaffAsync(bool includeInactive = false, CancellationToken ct = default);
     /// <summary>
     /// Returns the staff id used by AssignStaffAsync, GetUnpaidWagesAsync and PayWagesAsync.

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Clinic / OPD / doctor appointments (T16.17–T16.21). A visit is ONE transaction:
+/// Clinic / OPD / doctor appointments. A visit is ONE transaction:
 /// it debits the patient account (service/consultation charge), credits the doctor
 /// account (commission), raises a managed STOCK-EXEMPT product invoice settled at
 /// the normal currency/till path, then updates queue/history/settlement. The spend

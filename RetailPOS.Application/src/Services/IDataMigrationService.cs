@@ -37,7 +37,7 @@ public interface IDataMigrationService
     /// <summary>Report sheet (Excel download) from a preview.</summary>
     byte[] BuildReport(MigrationPreviewDto preview);
 
-    // ----- Historical invoice ledger (Phase 15) -----
+    // ----- Historical invoice ledger -----
 
     /// <summary>Search over historical sales or purchases with date-range and free-text filters.</summary>
     Task<IReadOnlyList<HistoricalInvoiceDto>> SearchHistoricalInvoicesAsync(bool sales, DateTime? from, DateTime? to, string text, int maxRows = 500, CancellationToken ct = default);

@@ -20,7 +20,7 @@ public interface IDistributionService
     /// <summary>Assigns an outlet (customer) to a route; a null route id clears the assignment.</summary>
     Task AssignOutletToRouteAsync(int customerId, int? routeId, CancellationToken ct = default);
 
-    // ----- Phase I4: Visiting Plan -----
+    // ----- Visiting Plan -----
 
     /// <summary>Every Order Booker the visiting plan page can pick.</summary>
     Task<IReadOnlyList<OrderBookerDto>> GetOrderBookersAsync(CancellationToken ct = default);
@@ -30,7 +30,7 @@ public interface IDistributionService
     /// </summary>
     Task<IReadOnlyList<OrderBookerOutletDto>> GetTodaysOutletsForBookerAsync(int orderBookerId, CancellationToken ct = default);
 
-    // ----- Phase I4: Booked Order intake (the booker visit itself — no stock impact) -----
+    // ----- Booked Order intake (the booker visit itself — no stock impact) -----
 
     /// <summary>
     /// Records an Order Booker's visit to an outlet as a booked order.

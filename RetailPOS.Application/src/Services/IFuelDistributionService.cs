@@ -3,8 +3,8 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Fuel Distribution — live trips, loading, delivery, adjust availability
-/// (Phase 5.0G.0–5.0G.3). Reads sirf tanker/driver permission se filter hote
+/// Fuel Distribution — live trips, loading, delivery, adjust availability.
+/// Reads sirf tanker/driver permission se filter hote
 /// hain (domain: header overview, loading, delivery, adjust).
 /// </summary>
 public interface IFuelDistributionService
@@ -76,7 +76,7 @@ public interface IFuelDistributionService
     /// Cancels the trip and releases its still-reserved material.
     Task<FuelTripDetailDto> CancelTripAsync(int id, int userId, string reason, CancellationToken ct = default);
 
-    /// Phase 5.0G.3a — saves a Draft-only delivery (one destination). Driver can
+    /// Saves a Draft-only delivery (one destination). Driver can
     /// later add more Drafts before confirmation.
     Task<FuelDeliveryDto> CreateDeliveryAsync(CreateFuelDeliveryDto dto, CancellationToken ct = default);
 
@@ -119,7 +119,7 @@ public interface IFuelDistributionService
     /// </summary>
     Task SetTolerancePctAsync(decimal pct, CancellationToken ct = default);
 
-    /// Phase 5.0G.3b — Station popup context for the driver app (last 3 trips for
+    /// Station popup context for the driver app (last 3 trips for
     /// this station+product, remaining capacity, customer balance).
     Task<FuelStationContextDto> GetStationContextAsync(int customerId, int productId, CancellationToken ct = default);
 

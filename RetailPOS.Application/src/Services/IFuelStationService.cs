@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Fuel station configuration and fuel pricing (design doc 16.1, 16.4).
+/// Fuel station configuration and fuel pricing.
 /// </summary>
 public interface IFuelStationService
 {
@@ -35,7 +35,7 @@ public interface IFuelStationService
     Task DeleteNozzleAsync(int id, CancellationToken ct = default);
 
     /// <summary>
-    /// Sets a new fuel price (design doc 16.4). Returns the voucher numbers of any variance
+    /// Sets a new fuel price. Returns the voucher numbers of any variance
     /// journal entries posted (empty if none was posted, e.g. first price entry).
     /// </summary>
     Task<IReadOnlyList<string>> SetFuelPriceAsync(SetFuelPriceDto dto, CancellationToken ct = default);
@@ -64,10 +64,10 @@ public interface IFuelStationService
     /// </summary>
     Task<decimal> GetFleetPriceAsync(int creditVehicleId, int productId, CancellationToken ct = default);
 
-    // ─── Pump-operator sales (design doc 16.5) ───
+    // ─── Pump-operator sales ───
     /// <summary>
     /// Snapshots open nozzle shift readings for the pump nozzles when a fuel sales shift is
-    /// started (design doc 16.5 step 1). Returns human-readable status lines.
+    /// started. Returns human-readable status lines.
     /// </summary>
     Task<IReadOnlyList<string>> StartFuelShiftAsync(int shiftSessionId, CancellationToken ct = default);
 
@@ -80,12 +80,12 @@ public interface IFuelStationService
     Task SaveClosingReadingAsync(int nozzleShiftReadingId, SaveClosingReadingDto dto, CancellationToken ct = default);
 
     /// <summary>
-    /// Records a counter/credit fuel sale against an open nozzle reading (design doc 16.5).
+    /// Records a counter/credit fuel sale against an open nozzle reading.
     /// </summary>
     Task<NozzleCreditSaleDto> RecordNozzleCreditSaleAsync(CreateNozzleCreditSaleDto dto, CancellationToken ct = default);
 
     /// <summary>
-    /// Summary of all nozzle-level credit/counter fuel sales in a station shift (design doc 16.5).
+    /// Summary of all nozzle-level credit/counter fuel sales in a station shift.
     /// </summary>
     Task<NozzleCreditSaleShiftSummaryDto> GetNozzleCreditSalesForShiftAsync(int shiftSessionId, CancellationToken ct = default);
 
@@ -101,18 +101,18 @@ public interface IFuelStationService
     Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto> nonCashParts = null);
 
     /// <summary>
-    /// Manual fuel delivery into a tank (design doc §7.3).
+    /// Manual fuel delivery into a tank.
     /// </summary>
     Task<TankReceiptDto> RecordTankReceiptAsync(CreateTankReceiptDto dto, CancellationToken ct = default);
 
     /// <summary>Recent tank receipts, for the management UI.</summary>
     Task<IReadOnlyList<TankReceiptDto>> GetTankReceiptsAsync(CancellationToken ct = default);
 
-    /// <summary>Quick tank sale (design doc §7.5 step 3): a fuel invoice straight from the station
+    /// <summary>Quick tank sale: a fuel invoice straight from the station
     /// tank (no open nozzle reading).</summary>
     Task<QuickTankSaleResultDto> RecordQuickTankSaleAsync(CreateQuickTankSaleDto dto, int salesPersonUserId, int shiftSessionId, CancellationToken ct = default);
 
-    /// <summary>Dip reading (design doc §6.7): records a manual dip entry for a tank.</summary>
+    /// <summary>Dip reading: records a manual dip entry for a tank.</summary>
     Task<TankDipReadingDto> RecordTankDipAsync(CreateTankDipReadingDto dto, CancellationToken ct = default);
 
     /// <summary>Dip history for a tank.</summary>
@@ -137,7 +137,7 @@ public interface IFuelStationService
     /// Null if no conversion is available.</summary>
     Task<decimal?> ConvertDipMmToLitersAsync(int tankId, decimal dipMm, CancellationToken ct = default);
 
-    // ─── Credit vehicles / drivers (design doc 18.2) ───
+    // ─── Credit vehicles / drivers ───
     Task<IReadOnlyList<CreditVehicleDto>> GetCreditVehiclesAsync(CancellationToken ct = default);
     /// <summary>
     /// Credit vehicle CRUD. The id returned here is the creditVehicleId that GetFleetPriceAsync
@@ -170,20 +170,20 @@ public interface IFuelStationService
     /// </summary>
     Task DeleteCreditDriverAsync(int id, CancellationToken ct = default);
 
-    // ─── Reports (design doc 26) ───
+    // ─── Reports ───
 
     /// <summary>
-    /// Fuel sales report for a date range (design doc 26.8-26.10).
+    /// Fuel sales report for a date range.
     /// </summary>
     Task<IReadOnlyList<FuelSalesReportLineDto>> GetFuelSalesReportAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 
     /// <summary>
-    /// Fuel gain/loss report for a date range (design doc 26.8-26.10).
+    /// Fuel gain/loss report for a date range.
     /// </summary>
     Task<IReadOnlyList<FuelGainLossReportLineDto>> GetFuelGainLossReportAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 
     /// <summary>
-    /// Records a nozzle test/calibration run (design doc §8.2).
+    /// Records a nozzle test/calibration run.
     /// </summary>
     Task<NozzleTestResultDto> RecordNozzleTestAsync(RecordNozzleTestDto dto, CancellationToken ct = default);
 

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Pull-back/amend service for closed shift invoices (design doc 23).
+/// Pull-back/amend service for closed shift invoices.
 /// </summary>
 public interface IInvoiceAmendService
 {

@@ -9,7 +9,7 @@ namespace RetailPOS.Application.Services;
 /// </summary>
 public interface IInvoiceAmendService
 {
-    /// Finalize-mode bills of the open register shift, newest first. (Domain #14)
+    /// Finalize-mode bills of the open register shift, newest first.
     Task<IReadOnlyList<ShiftInvoiceDto>> GetShiftInvoicesAsync(int terminalId, CancellationToken ct = default);
 
     /// Holds the bill under its original number, on its original station and terminal.

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Customer messaging gateway (design doc 28.1). Routes a message to the requested channel.
+/// Customer messaging gateway. Routes a message to the requested channel.
 /// </summary>
 public interface IMessagingService
 {

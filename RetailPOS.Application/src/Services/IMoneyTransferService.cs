@@ -4,11 +4,11 @@ namespace RetailPOS.Application.Services;
 
 /// <summary>
 /// Money Transfer between CashBank accounts — earlier one-sided like a normal
-/// payment (only a credit). Now both accounts move (#14).
+/// payment (only a credit). Now both accounts move.
 /// </summary>
 public interface IMoneyTransferService
 {
-    /// Bank-type CashBank accounts only. (List 1)
+    /// Bank-type CashBank accounts only.
     Task<IReadOnlyList<MoneyAccountOptionDto>> GetMoneyAccountsAsync(CancellationToken ct = default);
 
     /// Debits `Amount` from the source, credits `CreditAmount` (defaulting to

@@ -1,7 +1,7 @@
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Monthly report package (design doc 33.2).
+/// Monthly report package.
 /// </summary>
 public interface IMonthlyReportPackageService
 {

@@ -1,7 +1,7 @@
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// One-tap monthly report package (UI.16 Phase 2) — Sales Register, Party
+/// One-tap monthly report package — Sales Register, Party
 /// Ledger printout, Payment Receipt and Campaign report PDFs for a year-month,
 /// bundled into one downloadable ZIP.
 /// </summary>

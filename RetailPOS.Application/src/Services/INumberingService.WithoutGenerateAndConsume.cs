@@ -3,13 +3,13 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Document numbering (design doc 31.8). Formats are configured by administrators rather than
+/// Document numbering. Formats are configured by administrators rather than
 /// hardcoded.
 /// </summary>
 public interface INumberingService
 {
     /// <summary>
-    /// Returns the configured format for every numbered-document kind — the design doc 31.9
+    /// Returns the configured format for every numbered-document kind — the
     /// configuration screen reads this.
     /// </summary>
     Task<List<NumberingFormatDto>> GetAllFormatsAsync(CancellationToken ct = default);

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Configurable invoice numbering (List 38) — format-string driven
+/// Configurable invoice numbering — format-string driven
 /// (<c>{PREFIX}{YYYY}{YY}{MM}{DD}{NNNN}{STATION}</c>) with Reset Rule
 /// (None/Daily/Monthly/FYE/Yearly). Absorbs and replaces the older per-prefix
 /// <c>INumberSeriesService</c> once adopted by each document flow.
@@ -34,7 +34,7 @@ public interface INumberingService
     Task<string> PreviewNextNumberAsync(string entityType, CancellationToken ct = default);
 
     /// Generates and permanently consumes the next number at the time of save
-    /// (List 38 "generate at save time"): resolves today's reset-rule period,
+    /// ("generate at save time"): resolves today's reset-rule period,
     /// allocates/advances the NumberSeries high-water mark atomically
     /// (serializable), renders the format template, and returns the final
     /// string.

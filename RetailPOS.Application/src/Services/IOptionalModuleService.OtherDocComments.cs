@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Administrator-controlled enable/disable per optional module (design doc 4.2).
+/// Administrator-controlled enable/disable per optional module.
 /// </summary>
 public interface IOptionalModuleService
 {

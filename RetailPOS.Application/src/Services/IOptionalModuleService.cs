@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Optional-module enable/disable flags (Phase 16 item 4) — keyed by a
+/// Optional-module enable/disable flags — keyed by a
 /// <c>RetailPOS.Domain.Constants.OptionalModules</c> constant.
 /// </summary>
 public interface IOptionalModuleService

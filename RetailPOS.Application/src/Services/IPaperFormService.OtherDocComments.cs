@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Administrator-editable paper-form design templates (design doc 20).
+/// Administrator-editable paper-form design templates.
 /// </summary>
 public interface IPaperFormService
 {

@@ -2,7 +2,7 @@ using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Application.Services;
 
-// The role→permission map (design doc 2.2).
+// The role→permission map.
 public interface IPermissionService
 {
     /// <summary>

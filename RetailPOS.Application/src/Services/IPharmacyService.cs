@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Optional Pharmacy module (Phase 10) — all four features (medical-rep
+/// Optional Pharmacy module — all four features (medical-rep
 /// visit, doctor commission, drug safety checks, campaign tracking) are off
 /// by default and independently toggled from within the module screen.
 /// </summary>
@@ -21,10 +21,10 @@ public interface IPharmacyService
     Task SaveSettingsAsync(PharmacySettingsDto dto, CancellationToken ct = default);
 
     /// <summary>
-    /// Plan §11.1 Drug Safety Check — returns advisory alerts only, never
+    /// Drug Safety Check — returns advisory alerts only, never
     /// blocks the caller. Each alert type is skipped when its feature flag
     /// is off. <c>MaxPriceExceeded</c> resolves its boundary from one of
-    /// three sources (Phase 10.0): the OTC/Branded/Scheduled-H "Policy"
+    /// three sources: the OTC/Branded/Scheduled-H "Policy"
     /// ceiling (<see cref="PharmacySettingsDto.MaxOtcPrice"/> /
     /// <see cref="PharmacySettingsDto.MaxBrandedPrice"/> /
     /// <see cref="PharmacySettingsDto.MaxScheduledHPrice"/>) when the sold
@@ -38,16 +38,16 @@ public interface IPharmacyService
     /// </summary>
     Task<IReadOnlyList<PharmacyAlertDto>> CheckSaleAsync(PharmacyCheckRequestDto request, CancellationToken ct = default);
 
-    /// Phase 10.4: stock batches for the product picker's batch dropdown.
+    /// Stock batches for the product picker's batch dropdown.
     Task<IReadOnlyList<PharmacyBatchOptionDto>> GetBatchOptionsAsync(int productId, CancellationToken ct = default);
 
-    /// Phase 10.4: rack location / MRP / dosage / counselling / generic for a
+    /// Rack location / MRP / dosage / counselling / generic for a
     /// selected product — the feature-flag gating happens in the UI against
     /// <see cref="GetSettingsAsync"/>'s result.
     Task<PharmacyProductInfoDto> GetProductInfoAsync(int productId, CancellationToken ct = default);
 
-    /// Tablet/Capsule/Strip/Box multi-unit price grid (Phase 10.4 task 4,
-    /// plan 2.17) — reuses the existing <c>UnitId</c>, no new unit table.
+    /// Tablet/Capsule/Strip/Box multi-unit price grid
+    /// — reuses the existing <c>UnitId</c>, no new unit table.
     Task<IReadOnlyList<ProductUnitPriceDto>> GetUnitPricesAsync(int productId, CancellationToken ct = default);
     /// <summary>
     /// Write counterpart of GetUnitPricesAsync. It takes the whole price list for one product in a
@@ -55,14 +55,14 @@ public interface IPharmacyService
     /// </summary>
     Task SaveUnitPricesAsync(int productId, IReadOnlyList<UnitPriceInputDto> prices, CancellationToken ct = default);
 
-    /// Phase 15 Slice 2: rack location / MaxRetailPrice / DefaultDosage /
+    /// Rack location / MaxRetailPrice / DefaultDosage /
     /// CounsellingNotes / DrugGeneric are stored directly on <c>Product</c>
-    /// now (plan 15A.3 "keep additive fields directly on Product") —
+    /// now ("keep additive fields directly on Product") —
     /// <paramref name="drugGenericId"/> 0/null clears the association.
     Task SaveProductPharmacyFieldsAsync(int productId, string rackLocation, decimal? maxRetailPrice, string defaultDosage, string counsellingNotes, int? drugGenericId, CancellationToken ct = default);
 
     /// Drug generic master — reuses the existing <c>DrugGenerics</c> table
-    /// (DbSeeder comment, Plan 4.4: "absorbed/renamed rather than duplicated").
+    /// (DbSeeder comment: "absorbed/renamed rather than duplicated").
     Task<IReadOnlyList<DrugGenericDto>> GetGenericsAsync(string search = null, bool includeInactive = false, CancellationToken ct = default);
     /// <summary>
     /// The id is passed beside the dto and the saved row's int id comes back; GetGenericsAsync
@@ -71,11 +71,10 @@ public interface IPharmacyService
     Task<int> SaveGenericAsync(int id, UpsertDrugGenericDto dto, CancellationToken ct = default);
 
     /// One-by-one lookup-name -> master-row resolution reuses
-    /// <see cref="ILookupResolver"/> (the shared backend resolver extracted in
-    /// Phase 10.3a-fix-6). Bulk import of the product catalog (with generic
+    /// <see cref="ILookupResolver"/> (the shared backend resolver).
+    /// Bulk import of the product catalog (with generic
     /// names) goes through <see cref="ImportGenericsFromProductsAsync"/>; a
-    /// generic importer from an external source file remains deferred (plan
-    /// section 11).
+    /// generic importer from an external source file remains deferred.
     /// </summary>
     Task<int> ImportGenericsFromProductsAsync(CancellationToken ct = default);
 
@@ -105,15 +104,15 @@ public interface IPharmacyService
     /// </summary>
     Task<ExpiryActionResultDto> ReturnToSupplierAsync(ExpiryReturnDto dto, int userId, CancellationToken ct = default);
 
-    /// Slice 3: patient autocomplete (autostatus Patient/Both + General search).
+    /// Patient autocomplete (autostatus Patient/Both + General search).
     Task<IReadOnlyList<PharmacyPatientOptionDto>> SearchPatientsAsync(string text, CancellationToken ct = default);
 
-    /// Slice 3 "quick add" — creates a Patient (LookupEntries) from the sales
+    /// "quick add" — creates a Patient (LookupEntries) from the sales
     /// invoice/prescription screens without leaving the form.
     Task<PharmacyPatientOptionDto> QuickAddPatientAsync(QuickPatientDto dto, CancellationToken ct = default);
 
     /// Doctor catalogue search/quick-add reuses the same LookupEntries master
-    /// (plan 3.3, SupplierAccount.cs:82 — no separate Doctor table).
+    /// (SupplierAccount.cs:82 — no separate Doctor table).
     Task<IReadOnlyList<PharmacyDoctorOptionDto>> SearchDoctorsAsync(string text, CancellationToken ct = default);
     /// <summary>
     /// Quick-add counterpart of SearchDoctorsAsync, stored in the same LookupEntries master as
@@ -121,33 +120,33 @@ public interface IPharmacyService
     /// </summary>
     Task<PharmacyDoctorOptionDto> QuickAddDoctorAsync(QuickDoctorDto dto, CancellationToken ct = default);
 
-    /// Medication history (Slice 3) — by patient id when known, otherwise a
+    /// Medication history — by patient id when known, otherwise a
     /// case-insensitive free-text name match (walk-in name typed on the invoice).
     Task<IReadOnlyList<MedicationHistoryRowDto>> GetMedicationHistoryAsync(int? patientId, string patientName, DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 
-    /// Refill / reminder list (list 45.2): lines whose supply ends within
+    /// Refill / reminder list: lines whose supply ends within
     /// <paramref name="daysAhead"/> days of today.
     Task<IReadOnlyList<RefillDueDto>> GetRefillsDueAsync(int daysAhead, CancellationToken ct = default);
 
-    /// List 45.1 — Next Refill Date + Auto Reminder flag on an existing line.
+    /// Next Refill Date + Auto Reminder flag on an existing line.
     Task SetRefillsAsync(SetRefillsDto dto, CancellationToken ct = default);
 
-    /// List 45.2 — stamps the line READY (sets ReminderSentAt; idempotent).
+    /// Stamps the line READY (sets ReminderSentAt; idempotent).
     Task MarkReminderSentAsync(int prescriptionId, CancellationToken ct = default);
 
-    /// <summary>Reorder level list (list 46.2): products below MinStockLevel.</summary>
+    /// <summary>Reorder level list: products below MinStockLevel.</summary>
     Task<IReadOnlyList<ReorderSuggestionDto>> GetReorderSuggestionsAsync(int warehouseId, int salesDays, int coverDays, bool onlyNeeded = true, CancellationToken ct = default);
 
-    /// <summary>List 46.3 — Create PO from suggestions (grouped by product supplier role, Plan 4.3).</summary>
+    /// <summary>Create PO from suggestions (grouped by product supplier role).</summary>
     Task<IReadOnlyList<string>> CreateReorderOrdersAsync(CreateReorderOrdersDto dto, CancellationToken ct = default);
 
-    /// <summary>Supplier shortage book list (list 47.2).</summary>
+    /// <summary>Supplier shortage book list.</summary>
     Task<IReadOnlyList<ShortageBookEntryDto>> GetShortagesAsync(bool openOnly = true, CancellationToken ct = default);
 
-    /// <summary>List 47.1 — +Shortage saves into the same ClaimEntries table.</summary>
+    /// <summary>+Shortage saves into the same ClaimEntries table.</summary>
     Task<int> AddShortageAsync(AddShortageDto dto, CancellationToken ct = default);
 
-    /// <summary>List 47.2 — shortage status workflow (Pending/Claimed/Collected/Closed).</summary>
+    /// <summary>Shortage status workflow (Pending/Claimed/Collected/Closed).</summary>
     Task SetShortageStatusAsync(int id, string status, CancellationToken ct = default);
 
     /// <summary>Fridge temperature log.</summary>
@@ -160,7 +159,7 @@ public interface IPharmacyService
     /// <summary>Drug label reprint from a pharmacy invoice's DispensingMovements.</summary>
     Task<IReadOnlyList<DrugLabelDto>> GetLabelsAsync(int salesInvoiceId, CancellationToken ct = default);
 
-    /// Test panel catalog (Slice 4, plan 11.1) — not a lab integration.
+    /// Test panel catalog — not a lab integration.
     Task<IReadOnlyList<PharmacyPanelDto>> GetPanelsAsync(bool includeInactive = false, CancellationToken ct = default);
     /// <summary>
     /// This panel catalog belongs to the pharmacy module and is separate from ILabService's panels,
@@ -168,26 +167,26 @@ public interface IPharmacyService
     /// </summary>
     Task<int> SavePanelAsync(int id, UpsertPharmacyPanelDto dto, CancellationToken ct = default);
 
-    /// Insurance claim list (Slice 6, list 29.2) — reads the shared `Claims`
-    /// table (plan 14.3 — one table, do not add a second).
+    /// Insurance claim list — reads the shared `Claims`
+    /// table (one table, do not add a second).
     Task<IReadOnlyList<InsuranceClaimDto>> GetClaimsAsync(int? insurerCustomerId, string status, DateTime fromDate, DateTime toDate, CancellationToken ct = default);
     /// <summary>
     /// Changes the status of a claim listed by GetClaimsAsync from the shared Claims table.
     /// </summary>
     Task UpdateClaimStatusAsync(UpdateClaimStatusDto dto, CancellationToken ct = default);
 
-    /// GS1 modernization (list 44.2, plan section 12): parses a scanned
+    /// GS1 modernization: parses a scanned
     /// value — GS1 Data Matrix (`01`/`21`/`17`/`10` AIs) when present, plain
-    /// GTIN-13 passthrough otherwise (list 44.1 backward compatibility).
+    /// GTIN-13 passthrough otherwise (backward compatibility).
     Task<Gs1PackDto> ParsePackAsync(string rawScan, CancellationToken ct = default);
 
-    /// Pack code lookup for the sales screen (list 44.1) — resolves a product by
-    /// GTIN first, falling back to the ProductCodes-migrated integer barcode
-    /// (Phase 10.1c item #5). GTIN is informational only, never a stock key.
+    /// Pack code lookup for the sales screen — resolves a product by
+    /// GTIN first, falling back to the ProductCodes-migrated integer barcode.
+    /// GTIN is informational only, never a stock key.
     Task<PackSerialDto> FindPackAsync(string gtin, string serialNo, CancellationToken ct = default);
 
-    /// DRAP track & trace event log (list 44.3) — returns empty when
-    /// `Pharmacy.DrapDispatchMode` is `File` (plan: no DRAP web-service adapter).
+    /// DRAP track & trace event log — returns empty when
+    /// `Pharmacy.DrapDispatchMode` is `File` (no DRAP web-service adapter).
     Task<IReadOnlyList<TrackTraceEventDto>> GetTrackTraceEventsAsync(string status, DateTime fromDate, DateTime toDate, CancellationToken ct = default);
     /// <summary>
     /// Takes ids of events listed by GetTrackTraceEventsAsync and returns the export as a string.
@@ -199,12 +198,12 @@ public interface IPharmacyService
     /// </summary>
     Task MarkTrackTraceSentAsync(MarkTrackTraceSentDto dto, CancellationToken ct = default);
 
-    /// Drug Master Excel import (list 44.4, plan section 13.2) — one workbook,
-    /// no per-category columns (6.3): the drug row, its generic link and its
+    /// Drug Master Excel import — one workbook,
+    /// no per-category columns: the drug row, its generic link and its
     /// class all come off this single sheet's Category cell.
     Task<ImportResultDto> ImportDrugMasterAsync(byte[] content, string fileName, bool updateExisting, int userId, CancellationToken ct = default);
 
-    /// Claim list CSV export (list 44.5) — same filter semantics as
+    /// Claim list CSV export — same filter semantics as
     /// <see cref="GetClaimsAsync"/>, one row per dispensed line.
     Task<string> ExportClaimsCsvAsync(int? insurerCustomerId, string status, DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Prescription record service (designdoc35 §3.2).
+/// Prescription record service.
 /// </summary>
 public interface IPrescriptionService
 {

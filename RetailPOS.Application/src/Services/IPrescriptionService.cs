@@ -3,9 +3,9 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Phase 10.2 — prescription register (plan §11.2). Never reduces stock or
+/// Prescription register. Never reduces stock or
 /// blocks dispensing on its own: the dispensing step inside Sales Invoice is
-/// deferred with `SalesInvoicesPage.xaml.cs`'s Refactor plan / Phase 10.1b.
+/// deferred with `SalesInvoicesPage.xaml.cs`'s Refactor plan.
 /// </summary>
 public interface IPrescriptionService
 {
@@ -23,9 +23,9 @@ public interface IPrescriptionService
     Task<IReadOnlyList<PrescriptionResultDto>> SearchAsync(string patientName, DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 
     /// Marks one prescription line Dispensed and links the sales invoice it was
-    /// dispensed on (list 43.4 — Dispensing Log -> sales invoice link). When
+    /// dispensed on (Dispensing Log -> sales invoice link). When
     /// <paramref name="salesInvoiceId"/> is null, the line's existing link is
-    /// left unchanged (plan: "null invoiceId leaves existing link").
+    /// left unchanged.
     /// </summary>
     Task MarkLineDispensedAsync(DispensePrescriptionLineDto dto, int? salesInvoiceId, CancellationToken ct = default);
 }

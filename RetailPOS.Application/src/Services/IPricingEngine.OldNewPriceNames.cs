@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Pricing engine (design-doc-19.md §1). Computes an item's final unit price through the
+/// Pricing engine. Computes an item's final unit price through the
 /// configured price rules; rules can be previewed and applied by administration.
 /// </summary>
 public interface IPricingEngine

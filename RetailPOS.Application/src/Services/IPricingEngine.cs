@@ -4,23 +4,23 @@ using RetailPOS.Domain.Entities;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Phase 8.1 — the single point through which any module resolves a
-/// resolved unit price for a customer/product/unit/qty (plan 6.1, section
-/// 4.3). Never inspects a specific business-type string: keyed off
+/// The single point through which any module resolves a
+/// resolved unit price for a customer/product/unit/qty.
+/// Never inspects a specific business-type string: keyed off
 /// <see cref="Domain.Constants.PriceSources"/> config only.
 /// </summary>
 public interface IPricingEngine
 {
     /// <summary>Recomputes SaleRate for every item in <paramref name="request"/>
-    /// against the current DB state — always runs (plan 6.1 priority: #1
+    /// against the current DB state — always runs (priority: #1
     /// rule, #2 catalog product.SaleRate). <c>QtyDiscountChartEnabled</c>
-    /// business type only (Phase 9.0): not consumed by POS at all (plan 6.6
-    /// resolved by deletion) — chart-driven orders override their own
+    /// business type only: not consumed by POS at all
+    /// — chart-driven orders override their own
     /// per-line QtyDiscountPct directly in <c>SaleOrderService</c> without
     /// reading <paramref name="request.IgnoreQtyDiscount"/> here.</summary>
     Task<PriceQuoteResult> GetPriceAsync(PriceQuoteRequest request, CancellationToken ct = default);
 
-    /// <summary>Plan §6.3 — per-invoice preview for a "Preview" button: the
+    /// <summary>Per-invoice preview for a "Preview" button: the
     /// qualifying lines of each invoice
     /// this rule targets, under current (not yet applied) rule config.
     /// Returns (ProductId, FromPrice, ToPrice). Honors <see cref="PriceRule.MinQty"/>
@@ -29,11 +29,11 @@ public interface IPricingEngine
     /// lines the same way.</summary>
     Task<IReadOnlyList<(int ProductId, decimal FromPrice, decimal ToPrice)>> PreviewRuleAsync(int priceRuleId, CancellationToken ct = default);
 
-    /// <summary>Plan §6.3 — live impact per qualifying invoice line (plan
-    /// section 19, never a saved snapshot): writes the rule's recomputed rate
-    /// into every alive invoice line the rule targets today (plan 6.2 same
+    /// <summary>Live impact per qualifying invoice line
+    /// (never a saved snapshot): writes the rule's recomputed rate
+    /// into every alive invoice line the rule targets today (same
     /// qualifying set BackLoadInCardEntryService/PriceRulesController
-    /// originally used, plus the Phase 9.0 date window clamp), last matching
+    /// originally used, plus the date window clamp), last matching
     /// rule (highest Id) wins on overlap.</summary>
     Task ApplyRuleAsync(int priceRuleId, int appliedByUserId, CancellationToken ct = default);
 }

@@ -44,7 +44,7 @@ public interface IPrintDesignService
     Task DeleteAsync(int id, CancellationToken ct = default);
 
     /// <summary>
-    /// Version history for one design (design doc §9).
+    /// Version history for one design.
     /// </summary>
     Task<List<PrintDesignVersionDto>> GetHistoryAsync(int id, CancellationToken ct = default);
 

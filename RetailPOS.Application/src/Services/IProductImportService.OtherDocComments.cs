@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Bulk product import (design doc §4.1.3, v1). CSV, two-phase: preview/validate without
+/// Bulk product import. CSV, two-phase: preview/validate without
 /// saving, then commit.
 /// </summary>
 public interface IProductImportService

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Product catalogue service (design doc 12.6, 18.3).
+/// Product catalogue service.
 /// </summary>
 public interface IProductService
 {
@@ -16,7 +16,7 @@ public interface IProductService
     /// Loads a product's full detail by id.
     /// </summary>
     Task<ProductDetailDto> GetByIdAsync(int id, CancellationToken ct = default);
-    /// <summary>Barcode lookup. Design doc 18.3, v1.</summary>
+    /// <summary>Barcode lookup.</summary>
     Task<ProductDetailDto> GetByBarcodeAsync(string barcode, CancellationToken ct = default);
     /// <summary>Returns the new ProductId.</summary>
     Task<int> CreateAsync(UpsertProductDto dto, int createdByUserId, CancellationToken ct = default);
@@ -31,7 +31,7 @@ public interface IProductService
     Task DeleteAsync(int id, CancellationToken ct = default);
 
     /// <summary>
-    /// Batches with remaining stock for one product (design doc 18.1 / 18.4).
+    /// Batches with remaining stock for one product.
     /// </summary>
     Task<IReadOnlyList<ProductBatchAvailabilityDto>> GetAvailableBatchesAsync(int productId, CancellationToken ct = default);
 }

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Production/manufacturing module service (design doc 34.2): bills of material and production
+/// Production/manufacturing module service: bills of material and production
 /// orders.
 /// </summary>
 public interface IProductionService

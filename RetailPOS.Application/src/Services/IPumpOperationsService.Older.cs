@@ -16,12 +16,12 @@ public interface IPumpOperationsService
     Task<IReadOnlyList<ShiftCashMovementDto>> GetCashMovementsAsync(int shiftSessionId, CancellationToken ct = default);
 
     /// <summary>
-    /// Deletes a cash movement voucher (design doc 6.9's "Delete Voucher" button).
+    /// Deletes a cash movement voucher (the "Delete Voucher" button).
     /// </summary>
     Task DeleteCashMovementAsync(int id, CancellationToken ct = default);
 
     /// <summary>
-    /// Shift variances not yet posted to the discrepancy account (design doc §7.5 step 8).
+    /// Shift variances not yet posted to the discrepancy account.
     /// </summary>
     Task<IReadOnlyList<ShiftVarianceToPostDto>> GetUnpostedShiftVariancesAsync(CancellationToken ct = default);
 
@@ -31,7 +31,7 @@ public interface IPumpOperationsService
     Task PostShiftVarianceAsync(int shiftSessionId, CancellationToken ct = default);
 
     /// <summary>
-    /// Records a cash settlement of an attendant's fuel-shift takings (design doc 12.7.10).
+    /// Records a cash settlement of an attendant's fuel-shift takings.
     /// </summary>
     Task RecordAttendantSettlementAsync(AttendantSettlementDto dto, CancellationToken ct = default);
 
@@ -46,7 +46,7 @@ public interface IPumpOperationsService
     Task<IReadOnlyList<AttendantCashEntryDto>> GetAttendantStatementAsync(int userId, CancellationToken ct = default);
 
     /// <summary>
-    /// Replaces a pump meter (design doc 16.6).
+    /// Replaces a pump meter.
     /// </summary>
     Task ReplaceMeterAsync(ReplaceMeterDto dto, CancellationToken ct = default);
 
@@ -62,7 +62,7 @@ public interface IPumpOperationsService
     Task<IReadOnlyList<CounterSaleResultDto>> GetCounterSalesAsync(int shiftSessionId, CancellationToken ct = default);
 
     /// <summary>
-    /// All not-yet-posted dip variances (design doc §7.5 step 7).
+    /// All not-yet-posted dip variances.
     /// </summary>
     Task<IReadOnlyList<DipVariancePoolDto>> GetDipVariancesAsync(CancellationToken ct = default);
 
@@ -75,18 +75,17 @@ public interface IPumpOperationsService
     Task<IReadOnlyList<TankVariancePostingDto>> GetDipVariancePostingsAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Claims a short tank receipt's adjustment (design doc §7.5 step 10). Returns the posted
+    /// Claims a short tank receipt's adjustment. Returns the posted
     /// voucher number.
     /// </summary>
     Task<string> ClaimShortDeliveryAsync(int tankReceiptId, int userId, CancellationToken ct = default);
 
     /// <summary>
-    /// Advisory forecast of when each tank will run dry at current average daily sales (design doc
-    /// §5.1's Tank Forecasting).
+    /// Advisory forecast of when each tank will run dry at current average daily sales.
     /// </summary>
     Task<IReadOnlyList<TankForecastDto>> GetTankForecastAsync(CancellationToken ct = default);
 
-    // ─── Fleet management (design doc 16 Phase 5.5 / 6.3) ───
+    // ─── Fleet management ───
     Task<IReadOnlyList<FleetRateDto>> GetFleetRatesAsync(CancellationToken ct = default);
     /// <summary>
     /// A single save method covers both create and update of a fleet rate, and it returns the
@@ -102,26 +101,25 @@ public interface IPumpOperationsService
     Task<IReadOnlyList<FleetAccountDto>> GetFleetAccountsAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Bulk payment reminders to the given customers (design doc §6.3).
+    /// Bulk payment reminders to the given customers.
     /// </summary>
     Task<FleetReminderResultDto> SendFleetRemindersAsync(IReadOnlyList<int> customerIds, CancellationToken ct = default);
 
-    // ─── Reports/analytics (design doc 16 Phase 7) ───
+    // ─── Reports/analytics ───
     /// <summary>Fuel sales for one date, optionally for one station warehouse.</summary>
     Task<DailySalesReportDto> GetDailySalesReportAsync(DateTime date, CancellationToken ct = default, int? stationWarehouseId = null);
 
     /// <summary>
-    /// Sends the daily summary to the owner on demand. Returns a human-readable status
-    /// (design doc 16 OQ#3).
+    /// Sends the daily summary to the owner on demand. Returns a human-readable status.
     /// </summary>
     Task<string> SendDailySummaryToOwnerAsync(DateTime date, CancellationToken ct = default);
 
     /// <summary>
-    /// Sends the daily summary when it is due (design doc 16 OQ#3). Returns a status string.
+    /// Sends the daily summary when it is due. Returns a status string.
     /// </summary>
     Task<string> SendDailySummaryIfDueAsync(CancellationToken ct = default);
 
-    // ─── Manager PIN (design doc §6.9) ───
+    // ─── Manager PIN ───
     Task<bool> HasManagerPinAsync(CancellationToken ct = default);
     /// <summary>
     /// Takes the current PIN alongside the new one. Pair it with HasManagerPinAsync to tell
@@ -135,7 +133,7 @@ public interface IPumpOperationsService
     /// </summary>
     Task<bool> VerifyManagerPinAsync(string pin, string action, int? userId, CancellationToken ct = default);
 
-    // ─── Station dashboard (design doc 16 Phase 8) ───
+    // ─── Station dashboard ───
     Task<PumpDashboardDto> GetDashboardAsync(int? stationWarehouseId = null, CancellationToken ct = default);
 
     /// <summary>
@@ -150,7 +148,7 @@ public interface IPumpOperationsService
     Task SetTerminalStationAsync(int terminalId, int? stationWarehouseId, CancellationToken ct = default);
 
     /// <summary>
-    /// Customer loyalty lookup by phone (design doc §4.5.4).
+    /// Customer loyalty lookup by phone.
     /// </summary>
     Task<LoyaltyLookupDto> FindLoyaltyCustomerAsync(string phone, CancellationToken ct = default);
 }

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Purchase invoice posting (design doc 8.2, 18.4).
+/// Purchase invoice posting.
 /// </summary>
 public interface IPurchaseInvoiceService
 {
@@ -27,11 +27,11 @@ public interface IPurchaseInvoiceService
     Task<string> GenerateNextInvoiceNoAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Voids a saved invoice (design doc 30.8) — the inverse of CreateInvoiceAsync.
+    /// Voids a saved invoice — the inverse of CreateInvoiceAsync.
     /// </summary>
     Task<PurchaseInvoiceResultDto> VoidInvoiceAsync(int invoiceId, int voidedByUserId, string reason, CancellationToken ct = default);
 
-    /// <summary>Next invoice number without consuming it (design doc 18.4.1).</summary>
+    /// <summary>Next invoice number without consuming it.</summary>
     Task<string> PreviewNextInvoiceNoAsync(CancellationToken ct = default);
 
     /// <summary>

@@ -26,7 +26,7 @@ public interface IPurchaseInvoiceService
     /// compensating supplier debit-note journal. Explicit user action only.</summary>
     Task<PurchaseInvoiceResultDto> VoidInvoiceAsync(int invoiceId, int voidedByUserId, string reason, CancellationToken ct = default);
 
-    // ── UC-P05: Editing Purchase Invoice — Secured Replacement Workflow ────────
+    // ── Editing Purchase Invoice — Secured Replacement Workflow ────────
     /// <summary>
     /// Previews the next auto invoice number using the same PUR-{yy}-{nnnn} logic as
     /// <see cref="CreateInvoiceAsync"/> (year = the invoice's InvoiceDate, which today's
@@ -37,8 +37,8 @@ public interface IPurchaseInvoiceService
     Task<string> PreviewNextInvoiceNoAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Invoice history (Posted + Voided only — same inclusion rule as UC-P07/P08, no new
-    /// status concept) for UC-P05, newest first. Returns ALL matching invoices (no row
+    /// Invoice history (Posted + Voided only, no new
+    /// status concept), newest first. Returns ALL matching invoices (no row
     /// cap). Read-only — modifies nothing.
     /// <paramref name="searchText"/> filters invoice number (contains) / supplier mobile /
     /// supplier name (both prefix) with AND across tokens, client-side via
@@ -47,13 +47,13 @@ public interface IPurchaseInvoiceService
     Task<IReadOnlyList<PurchaseHistoryItemDto>> SearchHistoryAsync(DateTime fromDate, DateTime toDate, string? searchText, CancellationToken ct = default);
 
     /// <summary>
-    /// Atomically replaces an existing Posted <see cref="PurchaseInvoice"/> (UC-P05 /
-    /// BR-P13/P14): supplier-guarded + active-edit-session-guarded check → lock stock to
+    /// Atomically replaces an existing Posted <see cref="PurchaseInvoice"/>:
+    /// supplier-guarded + active-edit-session-guarded check → lock stock to
     /// an exact clean reversal of the original → re-create the replacement as a brand-new
     /// Posted invoice with its own new (never-reused) number → link original↔replacement
     /// → replace settlement cheques → restore stock → rebalance the supplier ledger by the
-    /// NET difference (BR-P15). One SQLite transaction; all or nothing. Insufficient-stock
-    /// replacements ARE allowed (BR-P16). Void-then-retype is not provided and not allowed.
+    /// NET difference. One SQLite transaction; all or nothing. Insufficient-stock
+    /// replacements ARE allowed. Void-then-retype is not provided and not allowed.
     /// </summary>
     Task<PurchaseInvoiceResultDto> ReplaceInvoiceAsync(int originalInvoiceId, CreatePurchaseInvoiceDto replacement, int modifiedByUserId, string reason, CancellationToken ct = default);
 }

@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Purchase order (design doc 18.4.2, v1).
+/// Purchase order.
 /// </summary>
 public interface IPurchaseOrderService
 {

@@ -23,14 +23,14 @@ public interface IPurchaseOrderService
 
     /// <summary>
     /// Open (held/ordered) orders for one supplier, for the Converted to Bill button's
-    /// unbilled-PO source-binding picker (UC-P02 Rule S2/S4).
+    /// unbilled-PO source-binding picker.
     /// </summary>
     Task<IReadOnlyList<PurchaseOrderListItemDto>> GetOpenOrdersForSupplierAsync(int supplierId, CancellationToken ct = default);
 
     /// <summary>
-    /// Cancels a held/ordered purchase order — the BR-P01 cancellation path. Unlike
+    /// Cancels a held/ordered purchase order — the cancellation path. Unlike
     /// QuotationService.CancelAsync, this actively cleans up Single From PO's
-    /// prefilled table rows (distribution rule F11).
+    /// prefilled table rows.
     /// </summary>
     Task CancelAsync(int id, CancellationToken ct = default);
 

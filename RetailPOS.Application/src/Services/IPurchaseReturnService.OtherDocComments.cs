@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Purchase return posting (design doc 18.4.1).
+/// Purchase return posting.
 /// </summary>
 public interface IPurchaseReturnService
 {
@@ -13,7 +13,7 @@ public interface IPurchaseReturnService
     Task<OriginalPurchaseInvoiceLookupDto> LookupByInvoiceNoAsync(string invoiceNo, CancellationToken ct = default);
 
     /// <summary>
-    /// Looks up the original purchase invoice by a scanned/typed invoice barcode (design doc 18.4.2).
+    /// Looks up the original purchase invoice by a scanned/typed invoice barcode.
     /// </summary>
     Task<OriginalPurchaseInvoiceLookupDto> LookupByBarcodeAsync(string barcode, CancellationToken ct = default);
 
@@ -27,7 +27,7 @@ public interface IPurchaseReturnService
     Task<IReadOnlyList<PurchaseReturnSummaryDto>> GetReturnsForInvoiceAsync(int purchaseInvoiceId, CancellationToken ct = default);
 
     /// <summary>
-    /// Full view of one return voucher for display only (view-only dialog, design doc 18.4.1 —
+    /// Full view of one return voucher for display only (view-only dialog —
     /// distinct from <see cref="GetReturnsForInvoiceAsync"/>'s lighter summary list).
     /// </summary>
     Task<PurchaseReturnDocumentDto> GetReturnDocumentAsync(int purchaseReturnId, CancellationToken ct = default);

@@ -40,7 +40,7 @@ public interface IPurchaseReturnService
     /// <summary>
     /// Posts a Purchase Return atomically. Every line is re-computed and
     /// re-validated server-side against the original invoice's own lines
-    /// before anything is written (BR-RET05/BR-RET06) — the posted request
+    /// before anything is written — the posted request
     /// is never trusted. returnedUnitCost is ALWAYS read from
     /// PurchaseInvoiceLine; netAmount/taxAmount/lineTotal are always
     /// computed here, never taken from the request.

@@ -8,7 +8,7 @@ namespace RetailPOS.Application.Services;
 /// the audit trail.
 ///
 /// One service, four callers — two desktops, one phone page and one restaurant waiter —
-/// sharing a single implementation with no duplicated logic (Prompt 128 §14). The two
+/// sharing a single implementation with no duplicated logic. The two
 /// non-billing surfaces (the phone page and the waiter) are catalogue-read-only callers;
 /// this service asserts nothing about where a quotation was created from.
 /// </summary>

@@ -23,7 +23,7 @@ public interface IQuotationService
     Task<QuotationResultDto> GetByIdAsync(int id, CancellationToken ct = default);
 
     /// <summary>
-    /// Order History (UC-002 §2.4.2): Quote No./ref, customer, mobile, valid dates
+    /// Order History: Quote No./ref, customer, mobile, valid dates
     /// (ValidFrom/ValidTo) instead of invoice date. Normal Mode only — no Barcode
     /// Mode here. <paramref name="text"/> filters quote number / reference /
     /// customer name / mobile with OR across fields, AND across tokens.
@@ -39,7 +39,7 @@ public interface IQuotationService
     Task CancelAsync(int id, CancellationToken ct = default);
 
     /// <summary>
-    /// BR-021/BR-022 (step 2d.3): called by InvoiceService's own SelectedOrigin-branch
+    /// BR-021/BR-022: called by InvoiceService's own SelectedOrigin-branch
     /// transaction after it saves the Sales Invoice for a quote turned into a bill —
     /// runs INSIDE that transaction via <see cref="AppDbContext.ConnectionOverride"/>
     /// (the same pattern IOpeningBalanceService/IBackupService use, documented on

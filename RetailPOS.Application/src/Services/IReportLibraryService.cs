@@ -3,8 +3,8 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Generic, registry-driven Report Library (modules-spec-v2 §08 "Report Library with
-/// printable Pdf, Excel, Word exports"). One dynamic query per report id — replaces the
+/// Generic, registry-driven Report Library with
+/// printable Pdf, Excel, Word exports. One dynamic query per report id — replaces the
 /// fixed-shape dashboard/registry services as the Reports UI's data source. Read-only:
 /// every query here is a plain SELECT, no write, no audit-interceptor activity.
 /// </summary>
@@ -36,7 +36,7 @@ public interface IReportLibraryService
     byte[] RenderPdf(ReportResultDto result, ReportPrintRequestDto request);
 
     /// <summary>
-    /// Renders an Auto Report (2h.8) section list — the same reports run on their
+    /// Renders an Auto Report section list — the same reports run on their
     /// saved filters — to one multi-section PDF in the given profile.
     /// </summary>
     byte[] RenderSectionsPdf(IReadOnlyList<ReportSectionDto> sections, ReportPrintRequestDto request);

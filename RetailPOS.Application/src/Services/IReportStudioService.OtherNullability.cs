@@ -7,8 +7,8 @@ namespace RetailPOS.Application.Services;
 /// one of a fixed set of source adapters, builds the result grid / summary rows / chart,
 /// and stores presentable designs.
 ///
-/// One implementation, called from the WPF app and the Android API alike (Prompt 130
-/// §18). There is no client-side design logic — a design saved from the phone draws on
+/// One implementation, called from the WPF app and the Android API alike.
+/// There is no client-side design logic — a design saved from the phone draws on
 /// the desktop, and vice versa, because both surfaces run this same service.
 /// </summary>
 public interface IReportStudioService
@@ -37,7 +37,7 @@ public interface IReportStudioService
 
     /// <summary>The distinct, non-null values a field actually holds across the result the
     /// definition produces — feeds the filter pane's value dropdown. Reuses RunAsync's own
-    /// projection, so the list is of real data, not a guessed lookup table (Prompt 134 §7).</summary>
+    /// projection, so the list is of real data, not a guessed lookup table.</summary>
     Task<IReadOnlyList<string>> GetDistinctValuesAsync(StudioReportDefinition definition, string field, StudioRunContextDto context, CancellationToken ct = default);
 
     /// <summary>
@@ -78,7 +78,7 @@ public interface IReportStudioService
     byte[] RenderPdf(StudioResultDto result, StudioPage page, StudioPrintRequestDto request);
     byte[] RenderXlsx(StudioResultDto result, StudioPrintRequestDto request);
     /// <summary>One multi-section document, stacked with a page break between sections — the
-    /// printable form of a studio history pack (Prompt 131 §11).</summary>
+    /// printable form of a studio history pack.</summary>
     byte[] RenderPackPdf(IReadOnlyList<StudioPackSectionResultDto> sections, StudioPage page, StudioPrintRequestDto request, bool newPagePerSection);
     /// <summary>
     /// The spreadsheet form of a history pack, holding the same sections as RenderPackPdf.

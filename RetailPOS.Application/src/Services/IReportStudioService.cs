@@ -79,7 +79,7 @@ public interface IReportStudioService
     Task RestoreVersionAsync(int id, int version, CancellationToken ct = default);
 
     /// <summary>
-    /// One paginated PDF (Studio page profile): a user title bar (2h.6), the grouped
+    /// One paginated PDF (Studio page profile): a user title bar, the grouped
     /// result (summary rows at every level), bordered tables + header repeat + totals.
     /// Second chart or manual grouping → the browser-print document instead.
     /// </summary>
@@ -89,7 +89,7 @@ public interface IReportStudioService
     byte[] RenderXlsx(StudioResultDto result, StudioPrintRequestDto request);
 
     /// <summary>
-    /// One paginated PDF for a whole Auto Report (2h.8): section title, the section's
+    /// One paginated PDF for a whole Auto Report: section title, the section's
     /// KPI/AG tiles + chart, its grouped grid; each section starts on a fresh page when
     /// <paramref name="newPagePerSection"/>. Same Studio page profile / fonts / titles
     /// as the single-report PDF.
@@ -97,7 +97,7 @@ public interface IReportStudioService
     byte[] RenderPackPdf(IReadOnlyList<StudioPackSectionResultDto> sections, StudioPage page, StudioPrintRequestDto request, bool newPagePerSection);
 
     /// <summary>
-    /// One multi-sheet XLSX for an Auto Report (2h.8): one worksheet per section
+    /// One multi-sheet XLSX for an Auto Report: one worksheet per section
     /// (caption title above the grid), each section's own grouping/grand-totals.
     /// </summary>
     byte[] RenderPackXlsx(IReadOnlyList<StudioPackSectionResultDto> sections, StudioPrintRequestDto request);

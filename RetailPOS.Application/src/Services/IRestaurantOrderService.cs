@@ -8,7 +8,7 @@ namespace RetailPOS.Application.Services;
 ///
 /// <b>Nothing here touches stock, the customer balance, or the audit trail except
 /// <see cref="SettleOrderAsync"/>.</b> Opening, adding, and sending KOTs all leave the
-/// ledger clean — "no invoice, no account, no stock" (§6.2) is a behaviour the order layer
+/// ledger clean — "no invoice, no account, no stock" is a behaviour the order layer
 /// itself guarantees, not a flag for the caller to remember. Only <see cref="SettleOrderAsync"/>
 /// reaches the committing method (<c>SalesService.CreateInvoiceAsync</c>), through
 /// <see cref="SalesTariffHooks.PostBillingHook"/>.
@@ -30,7 +30,7 @@ public interface IRestaurantOrderService
     /// <summary>
     /// Adds a line and keeps the order total and the run's KOT backlog in step — the
     /// denormalised count de-dups a new unsent line into the same open run instead of writing
-    /// a duplicate backlog row (§14.2).
+    /// a duplicate backlog row.
     /// </summary>
     Task<RestaurantOrderDto> AddLineAsync(int orderId, AddRestaurantOrderLineDto dto, CancellationToken ct = default);
 
@@ -49,8 +49,8 @@ public interface IRestaurantOrderService
     /// <summary>
     /// Closes the current run: next KOT number for "today", this run settled at once with
     /// that number, and a new run opened in its place for the next round ordered — all in
-    /// one transaction, so an error leaves the order still Pending with nothing half-applied
-    /// (§14.1). Allowed on an Open or still-Pending order; warns but never blocks on a bag-on-
+    /// one transaction, so an error leaves the order still Pending with nothing half-applied.
+    /// Allowed on an Open or still-Pending order; warns but never blocks on a bag-on-
     /// counter order still awaiting walk-away. Returns the lines this request affected — empty
     /// when there were no unsent lines to send.
     /// </summary>
@@ -61,11 +61,11 @@ public interface IRestaurantOrderService
     /// <see cref="CreateSalesInvoiceDto"/>, carrying a dine-in table as its
     /// <see cref="PostBillingHookTariff"/> via <see cref="SalesTariffHooks.ConfigureHooks"/>
     /// — the same seam <c>SalesService.CompleteHeldOrderAsync</c> uses. Settles the order
-    /// atomically (§14.1): if any unsent lines remain, also sends one final KOT under the
+    /// atomically: if any unsent lines remain, also sends one final KOT under the
     /// next number for "today" (reusing the run-rollover logic in <see cref="SendKotAsync"/>)
     /// before the close — a settle with unsent lines always pairs a KOT at the same instant,
     /// with no warning prompt, so the kitchen never sees an invoice whose lines were never
-    /// sent. The invoice line is a single summary row per <c>KotPrintingDesign.md §14.7</c>
+    /// sent. The invoice line is a single summary row
     /// ("SPECIAL ORDER") — the real per-product detail lives only on KOT slips, which is
     /// deliberate, since an invoice's purpose is to close the sale rather than itemise what
     /// the kitchen is making.

@@ -18,8 +18,8 @@ public interface ISalesReturnService
     /// <summary>
     /// Looks up an invoice to return against by scanning any barcode printed on the
     /// receipt — the printed receipt barcode (resolved through <c>ReceiptNumber</c>) or
-    /// a row's own <c>InvoiceNo</c>, since either may be what the operator scans (§10.11,
-    /// Prompt 88). Matching is case-insensitive and trims whitespace, so a USB scanner's
+    /// a row's own <c>InvoiceNo</c>, since either may be what the operator scans.
+    /// Matching is case-insensitive and trims whitespace, so a USB scanner's
     /// trailing newline still hits. Throws <c>DomainException</c> if nothing matches.
     /// </summary>
     Task<OriginalInvoiceLookupDto> LookupByBarcodeAsync(string barcode, CancellationToken ct = default);

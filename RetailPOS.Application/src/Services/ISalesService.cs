@@ -33,9 +33,9 @@ public interface ISalesService
     /// <summary>
     /// Persists an already-finalised Hold order as a real, committed invoice — returning what
     /// <see cref="CreateInvoiceAsync"/> returns — and only then clears the Hold row. The single
-    /// composite used by POS (§13.14, §0.5 item 13): the cashier's pay is one transaction whose
+    /// composite used by POS: the cashier's pay is one transaction whose
     /// invoice lands through <see cref="CreateInvoiceAsync"/> exactly like a direct sale (real
-    /// security token, WhatsApp eligibility — Prompt 108), and the hold disappears only once that
+    /// security token, WhatsApp eligibility), and the hold disappears only once that
     /// has committed. Never captures a receipt bitmap, never logs audit, never prints or taps the
     /// drawer — those stay the client's job, exactly as for any other invoice.
     /// </summary>
@@ -62,8 +62,8 @@ public interface ISalesService
     /// <summary>
     /// Voids an entire sales invoice atomically: reverses every real-stock, batch-stock, and
     /// customer-balance movement it created, stamps it voided, and writes one audit row — all
-    /// inside a single serializable transaction, so an error anywhere stamps nothing (§10.11,
-    /// Prompt 88). Locks its own window to <see cref="Domain.Enums.InvoiceType.Sales"/> at the
+    /// inside a single serializable transaction, so an error anywhere stamps nothing.
+    /// Locks its own window to <see cref="Domain.Enums.InvoiceType.Sales"/> at the
     /// query level; a <c>SalesReturn</c> is the only thing that ever voids a row of another
     /// type. Returns <see cref="SalesInvoiceResultDto.Blocked"/> when an unsent return or a
     /// kitchen/order run would make voiding unsafe — identical to Hold/cancel.
@@ -72,8 +72,8 @@ public interface ISalesService
 
     /// <summary>
     /// Voided sales invoices in a date range (inclusive, both bounds optional) with each one's
-    /// reason, original total, and who voided it — the dedicated Voided Sales Report (§10.10,
-    /// Prompt 88). Read-only; no transaction, no window, no audit.
+    /// reason, original total, and who voided it — the dedicated Voided Sales Report.
+    /// Read-only; no transaction, no window, no audit.
     /// </summary>
     Task<IReadOnlyList<VoidedSaleReportItemDto>> GetVoidedSalesAsync(DateTime? fromDate, DateTime? toDate, CancellationToken ct = default);
 }

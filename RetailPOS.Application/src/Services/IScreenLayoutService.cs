@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// Per-screen layout customisation (Prompt 127): a shop-wide layout plus optional
+/// Per-screen layout customisation: a shop-wide layout plus optional
 /// per-<see cref="DTOs.TerminalDto"/> overrides, identified by a free-form screen key the
 /// caller owns (e.g. "POS").
 ///

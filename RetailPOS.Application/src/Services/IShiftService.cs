@@ -35,13 +35,13 @@ public interface IShiftService
 
     /// <summary>
     /// Closed shifts, newest first, optionally filtered by OpenedAt date range — Cash
-    /// Management's shift-history list (Operational Excellence Phase 1 §10).
+    /// Management's shift-history list.
     /// </summary>
     Task<IReadOnlyList<ShiftHistoryItemDto>> GetShiftHistoryAsync(DateTime? fromDate = null, DateTime? toDate = null, CancellationToken ct = default);
 
     /// <summary>
     /// Per-attendant accountability rows driven by every invoice's own AttendantId in the
-    /// range (Operational Excellence Phase 1 §10, §7) — totals sales/returns/net regardless
+    /// range — totals sales/returns/net regardless
     /// of who the currently-open shift belongs to.
     /// </summary>
     Task<IReadOnlyList<AttendantAccountabilityRowDto>> GetAttendantAccountabilityAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default);

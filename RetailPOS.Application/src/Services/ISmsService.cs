@@ -3,7 +3,7 @@ namespace RetailPOS.Application.Services;
 /// <summary>
 /// Sends a customer's invoice / statement / quotation PDF over SMS — the second
 /// <see cref="MessageChannel"/> alongside WhatsApp. There's no bulk/marketing send (out of
-/// scope per Prompt 107 §8.11); every call here is one staff member sending one document to
+/// scope); every call here is one staff member sending one document to
 /// one chosen customer's phone number, always with explicit confirmation in the UI first.
 /// </summary>
 public interface ISmsService

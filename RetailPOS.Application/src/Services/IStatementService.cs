@@ -8,9 +8,9 @@ namespace RetailPOS.Application.Services;
 public interface IStatementService
 {
     /// <summary>
-    /// The real ledger report (o3) — sales, receipts, and returns over
+    /// The real ledger report — sales, receipts, and returns over
     /// [fromDate, toDate], plus the true opening balance before fromDate. Supersedes
-    /// Phase 17's invoice-only HTML statement.
+    /// the earlier invoice-only HTML statement.
     /// </summary>
     Task<CustomerStatementDto> GetCustomerStatementAsync(int customerId, DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 
@@ -23,7 +23,7 @@ public interface IStatementService
     Task<IReadOnlyList<StatementSummaryRowDto>> GetStatementSummaryAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default);
 
     /// <summary>PDF version of <see cref="GetCustomerStatementAsync"/> — the real
-    /// opening-balance ledger (o3), so the printed/WhatsApp'd statement matches what's on
+    /// opening-balance ledger, so the printed/WhatsApp'd statement matches what's on
     /// screen. How the statement reaches the customer is decided by the caller, as with
     /// the other PDF generators.</summary>
     Task<byte[]> GenerateStatementPdfAsync(int customerId, DateTime fromDate, DateTime toDate, CancellationToken ct = default);

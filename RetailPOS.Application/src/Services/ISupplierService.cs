@@ -36,7 +36,7 @@ public interface ISupplierService
 
     /// <summary>
     /// Net payable balance for one supplier: purchases minus every vendor payment —
-    /// or, once a supplier return exists (Prompt 116 item o), minus supplier returns too
+    /// or, once a supplier return exists, minus supplier returns too
     /// (<c>PurchaseInvoice.Total - SupplierPayment.Amount - SupplierReturn.Total</c>). A
     /// positive value means the supplier is owed money.
     /// </summary>
@@ -54,8 +54,8 @@ public interface ISupplierService
 
     /// <summary>Records a payment against a supplier; returns the new SupplierPayment row's id.
     /// Always inserted with SyncStatus 0 + a fresh UUID so it's immediately picked up by the
-    /// background sync engine (tally-sync-model.md §8). Posts a linked Bank/Cash <c>MoneyTransaction</c>
-    /// (Prompt 102) inside the same transaction.</summary>
+    /// background sync engine. Posts a linked Bank/Cash <c>MoneyTransaction</c>
+    /// inside the same transaction.</summary>
     Task<int> RecordPaymentAsync(int supplierId, decimal amount, string paymentMode, string? reference,
         DateTime paymentDate, string? slipNo = null, string? notes = null, int? terminalId = null,
         int? moneyAccountId = null, CancellationToken ct = default);
@@ -72,7 +72,7 @@ public interface ISupplierService
     /// (latest updated)" history panel.</summary>
     Task<IReadOnlyList<SupplierPaymentDto>> GetPaymentHistoryAsync(int supplierId, CancellationToken ct = default);
 
-    /// <summary>Per-supplier ledger/account-statement report (Prompt 116 item o): the raw
+    /// <summary>Per-supplier ledger/account-statement report: the raw
     /// opening balance, RETURNS totals, net balance, period, and one row per PurchaseInvoice /
     /// SupplierPayment / SupplierReturn-credit-note in range, oldest first, with a true
     /// running balance. <see cref="SupplierLedgerDto.OpeningBalance"/> is the raw

@@ -1,8 +1,8 @@
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// One e-invoicing authority's integration — ZATCA Phase 2 (Prompt 109) today, KSA e-invoice
-/// XML (Prompt 110) next. Returns the provider's <b>own</b> per-invoice submission-queue id
+/// One e-invoicing authority's integration — ZATCA Phase 2 today, KSA e-invoice
+/// XML next. Returns the provider's <b>own</b> per-invoice submission-queue id
 /// (<c>ZatcaSubmission.Id</c>/<c>KsaEinvoiceSubmission.Id</c>); <c>TaxComplianceProviderRegistry</c>
 /// namespaces it with the provider code before handing it to <c>BillingHookRegistry</c>, so
 /// <see cref="Infrastructure.Services.ZatcaRetryEngine"/> can route a drain row back to the
@@ -17,7 +17,7 @@ public interface ITaxComplianceProvider
 
     /// <param name="salesInvoiceId">The committed sales invoice — shaped as the hook's "tariff"
     /// because that's all <c>BillingHookRegistry</c>'s own signature carries (shared with
-    /// restaurant Table Billing, Prompt 105) — terminal code/serial are derived from this
+    /// restaurant Table Billing) — terminal code/serial are derived from this
     /// same id, never from a separate argument.</param>
     /// <param name="ct">Cancellation token.</param>
     /// <returns>This provider's own queue-row id for the newly inserted submission row.</returns>

@@ -32,7 +32,7 @@ public interface IUserManagementService
     /// </summary>
     Task ResetPasswordAsync(int id, string newPassword, CancellationToken ct = default);
 
-    /// <summary>Staff photo stored as a Base64 JPEG data URI (Prompt 103 §13), or null if
+    /// <summary>Staff photo stored as a Base64 JPEG data URI, or null if
     /// this user has never had one set. Kept off <see cref="UserListItemDto"/> so the many
     /// other callers of <see cref="GetUsersAsync"/> never pay to load every photo.</summary>
     Task<string?> GetUserPhotoAsync(int id, CancellationToken ct = default);

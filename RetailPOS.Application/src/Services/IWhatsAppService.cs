@@ -23,7 +23,7 @@ public interface IWhatsAppService
 
     /// <summary>
     /// Sends a plain text message (no document attachment) to a customer's WhatsApp —
-    /// e.g. a friendly version of an sales invoice. Policy control (Prompt 120): the
+    /// e.g. a friendly version of an sales invoice. Policy control: the
     /// recipient's own country dialling code must be among the app-wide allowed set; a
     /// blocked code is rejected with an inline friendly message rather than attempted.
     /// </summary>

@@ -2,7 +2,7 @@ using RetailPOS.Application.Interfaces;
 
 namespace RetailPOS.Application.Services;
 
-/// <summary>Phase 0 placeholder only.</summary>
+/// <summary>Placeholder only.</summary>
 public class NotImplementedPricingEngine : IPricingEngine
 {
     /// <summary>

@@ -3,7 +3,7 @@ using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Application.Services;
 
-/// <summary>Phase 0 placeholder only.</summary>
+/// <summary>Placeholder only.</summary>
 public class NotImplementedStockService : IStockService
 {
     /// <summary>

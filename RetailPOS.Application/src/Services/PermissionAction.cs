@@ -1,8 +1,8 @@
 namespace RetailPOS.Application.Services;
 
 /// <summary>
-/// The seven actions a <c>UserRole</c>'s flag for a given <c>PermissionModule</c> gates
-/// (Operational Excellence Phase 1 §4). Declared here, in Application, so
+/// The seven actions a <c>UserRole</c>'s flag for a given <c>PermissionModule</c> gates.
+/// Declared here, in Application, so
 /// <c>IAuthService.CurrentSession.CanDo(module, action)</c> stays service-interface-only —
 /// WPF/Android never reference <c>RetailPOS.Domain.Enums.UserRole</c>'s property names
 /// directly as strings.

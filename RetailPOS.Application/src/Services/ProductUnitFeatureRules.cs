@@ -39,7 +39,7 @@ public static class ProductUnitFeatureRules
     /// <exception cref="InvalidOperationException">Thrown for a name that is not a defined preset.</exception>
     public static ProductUnitFeaturesDto Preset(string name) => name switch
     {
-        // Pack, unit prices and mixed-pack stock: the whole OLD-17 unit engine.
+        // Pack, unit prices and mixed-pack stock: the whole unit engine.
         PresetWholesale => new(Packs: true, UnitPrices: true, MixedQty: true,
             BreakPack: true, PurchaseSchemes: true, SaleSchemes: true,
             Weighed: false, Variants: false, Preset: name),
