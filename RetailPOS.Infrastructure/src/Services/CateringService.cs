@@ -95,7 +95,7 @@ public partial class CateringService : ICateringService
 
     // ----- Venues 
 
-#if LEGACY_DUPLICATE // repeats GetVenuesAsync of CateringService.22.cs
+#if LEGACY_DUPLICATE // repeats GetVenuesAsync of CateringService.Lists.cs
     public async Task<IReadOnlyList<CateringVenueDto>> GetVenuesAsync(
         bool includeInactive = false, CancellationToken ct = default)
     {
@@ -211,7 +211,7 @@ public partial class CateringService : ICateringService
         return rows.Select(t => new CateringOptionDto(t.Id, $"{t.Name} ({t.Rate:0.##}%)")).ToList();
     }
 
-#if LEGACY_DUPLICATE // another data model (conversion units, stock quantity); CateringService.17.cs holds GetIngredientProductsAsync
+#if LEGACY_DUPLICATE // another data model (conversion units, stock quantity); CateringService.IngredientProducts.cs holds GetIngredientProductsAsync
     public async Task<IReadOnlyList<CateringProductOptionDto>> GetIngredientProductsAsync(
         string? search = null, CancellationToken ct = default)
     {

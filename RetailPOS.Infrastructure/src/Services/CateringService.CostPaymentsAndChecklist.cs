@@ -206,7 +206,7 @@ public partial class CateringService : ICateringService
 	/// </summary>
 	private static string Money(decimal v) => v.ToString("0.##");
 
-#if LEGACY_DUPLICATE // another data model (closing allocations, material usages); GetResourcesAsync of CateringService.20.cs stands
+#if LEGACY_DUPLICATE // another data model (closing allocations, material usages); GetResourcesAsync of CateringService.Resources.cs stands
 	public async Task<CateringResourcesDto> GetResourcesAsync(int eventId, CancellationToken ct = default)
 	{
 		var ev = await _db.CateringEvents.AsNoTracking().Include(e => e.Menu)

@@ -11,7 +11,7 @@ public partial class CateringService : ICateringService
     /// <summary>
     /// The wages still owed, derived from the assignments on events that were held.
     /// </summary>
-#if LEGACY_DUPLICATE // another version; GetUnpaidWagesAsync of CateringService.21.cs fills CateringUnpaidWageDto
+#if LEGACY_DUPLICATE // another version; GetUnpaidWagesAsync of CateringService.UnpaidWages.cs fills CateringUnpaidWageDto
     public async Task<IReadOnlyList<CateringUnpaidWageDto>> GetUnpaidWagesAsync(
         int? staffId = null, CancellationToken ct = default)
     {
@@ -33,7 +33,7 @@ public partial class CateringService : ICateringService
     }
 #endif
 
-#if LEGACY_DUPLICATE // another data model (money accounts, expense postings); PayWagesAsync of CateringService.25.cs stands
+#if LEGACY_DUPLICATE // another data model (money accounts, expense postings); PayWagesAsync of CateringService.WagePayments.cs stands
     /// <summary>
     /// Pay a person for some of their unpaid events, as ONE expense posting.
     /// 'Cash' draws the till, otherwise a bank wallet is credited. Payment is
@@ -139,7 +139,7 @@ public partial class CateringService : ICateringService
     }
 #endif
 
-#if LEGACY_DUPLICATE // another version; GetWagePaymentsAsync of CateringService.22.cs fills CateringWagePaymentDto
+#if LEGACY_DUPLICATE // another version; GetWagePaymentsAsync of CateringService.Lists.cs fills CateringWagePaymentDto
     public async Task<IReadOnlyList<CateringWagePaymentDto>> GetWagePaymentsAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -380,7 +380,7 @@ public partial class CateringService : ICateringService
         await _db.SaveChangesAsync(ct);
     }
 
-#if LEGACY_DUPLICATE // another data model (item suppliers and staff); OpenItemsAsync of CateringService.23.cs does the job
+#if LEGACY_DUPLICATE // another data model (item suppliers and staff); OpenItemsAsync of CateringService.ItemIssues.cs does the job
     /// <summary>
     /// Every issued item of an event that is not yet fully accounted for, and
     /// who still has it - the venue inventory, a supplier, or a staff member.
@@ -423,7 +423,7 @@ public partial class CateringService : ICateringService
     // The running costs of an event - the people, and the equipment that goes
     // out with it.
 
-#if LEGACY_DUPLICATE // another data model (equipment returns, daily costs); GetEventCostTotalsAsync of CateringService.26.cs does the job
+#if LEGACY_DUPLICATE // another data model (equipment returns, daily costs); GetEventCostTotalsAsync of CateringService.EventCostTotals.cs does the job
     /// <summary>
     /// What an event's people, hired equipment and bought items cost, computed
     /// on the fly. Equipment with no daily cost is the venue's own and adds

@@ -16,7 +16,7 @@ public partial class CateringService : ICateringService
         await _db.Suppliers.AsNoTracking().Where(s => s.IsActive).OrderBy(s => s.Name)
             .Select(s => new CateringOptionDto(s.Id, s.Name)).ToListAsync(ct);
 
-#if LEGACY_DUPLICATE // another data model (staff mobile, payee, national id); GetStaffAsync of CateringService.8.cs stands
+#if LEGACY_DUPLICATE // another data model (staff mobile, payee, national id); GetStaffAsync of CateringService.StaffAndSheets.cs stands
     public async Task<IReadOnlyList<CateringStaffDto>> GetStaffFullAsync(
         bool includeInactive = false, CancellationToken ct = default)
     {

@@ -42,7 +42,7 @@ public partial class CateringService : ICateringService
         return rows.ToDictionary(r => r.Id, r => r.Amt);
     }
 
-#if LEGACY_DUPLICATE // another data model (gross amounts, sale items); MoneyByEventAsync of CateringService.24.cs does the job
+#if LEGACY_DUPLICATE // another data model (gross amounts, sale items); MoneyByEventAsync of CateringService.MoneyByEvent.cs does the job
     /// <summary>
     /// Per event, the billed amount without tax is invoice SubTotal less credit-note SubTotal plus
     /// other charges. Example: invoice 1000, credit note 400 (gross 460, one tax line), charges 150
@@ -182,7 +182,7 @@ public partial class CateringService : ICateringService
 
     // ---------------------------------------------------------------- account
 
-#if LEGACY_DUPLICATE // another version; GetAccountAsync of CateringService.14.cs fills CateringAccountDto
+#if LEGACY_DUPLICATE // another version; GetAccountAsync of CateringService.EventAccount.cs fills CateringAccountDto
     public async Task<CateringAccountDto> GetAccountAsync(int eventId, CancellationToken ct = default)
     {
         // The customer is loaded with the event because its name goes into the result.

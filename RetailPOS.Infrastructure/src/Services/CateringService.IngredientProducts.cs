@@ -10,7 +10,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class CateringService : ICateringService
 {
-#if LEGACY_DUPLICATE // another data model (hire item units and rates); GetHireItemsAsync of CateringService.8.cs stands
+#if LEGACY_DUPLICATE // another data model (hire item units and rates); GetHireItemsAsync of CateringService.StaffAndSheets.cs stands
     public async Task<IReadOnlyList<CateringHireItemDto>> GetItemsAsync(bool includeInactive, CancellationToken ct = default)
     {
         var items = await _db.CateringHireItems.AsNoTracking()

@@ -58,7 +58,7 @@ public partial class CateringService : ICateringService
         return lines;
     }
 
-#if LEGACY_DUPLICATE // another data model; GetResourcesAsync of CateringService.20.cs stands
+#if LEGACY_DUPLICATE // another data model; GetResourcesAsync of CateringService.Resources.cs stands
     public async Task<CateringResourcesDto> GetResourcesAsync(int eventId, CancellationToken ct = default)
     {
         // FirstAsync throws when no event has this id.
