@@ -296,7 +296,7 @@ public partial class ClinicService : IClinicService
         return TaxRatePolicy.ChooseDefaultRateId(rates);
     }
 
-#if LEGACY_DUPLICATE // another data model (ProductDto, IProductService.SaveAsync); SaveServiceAsync of ClinicService.9.cs stands
+#if LEGACY_DUPLICATE // another data model (ProductDto, IProductService.SaveAsync); SaveServiceAsync of ClinicService.SaveService.cs stands
     public async Task<int> SaveServiceAsync(UpsertClinicServiceDto dto, int userId, CancellationToken ct = default)
     {
         // Only the main price is checked here. Panel prices of zero or less are dropped further

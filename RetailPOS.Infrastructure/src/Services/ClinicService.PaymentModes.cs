@@ -14,7 +14,7 @@ public partial class ClinicService : IClinicService
     /// </summary>
     private static readonly string[] PatientPaymentModes = { "Cash", "Card", "Bank", "Wallet", "UpiQr", "Cheque" };
 
-#if LEGACY_DUPLICATE // another version (a services host the program lacks); GetSettlementsAsync of ClinicService.7.cs stands
+#if LEGACY_DUPLICATE // another version (a services host the program lacks); GetSettlementsAsync of ClinicService.Settlements.cs stands
     /// <summary>
     /// Leaving doctorId null returns settlements for all doctors in the range.
     /// </summary>

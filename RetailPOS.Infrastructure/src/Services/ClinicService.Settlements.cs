@@ -64,7 +64,7 @@ public partial class ClinicService : IClinicService
             .ToListAsync(ct);
     }
 
-#if LEGACY_DUPLICATE // another version; GetDashboardAsync of ClinicService.6.cs fills the interface
+#if LEGACY_DUPLICATE // another version; GetDashboardAsync of ClinicService.Dashboard.cs fills the interface
     public async Task<ClinicDashboardDto> GetDashboardAsync(CancellationToken ct = default)
     {
         var now = Time.Now();
