@@ -28,7 +28,7 @@ public partial class CateringService : ICateringService
 
         // Only events tied to a venue are read here, because the own-hall flag comes from the
         // venue.
-        var events2 = await _db.CateringEvents.AsNoTracking()
+        var venueEvents = await _db.CateringEvents.AsNoTracking()
             .Include(e => e.Venue)
             .Where(e => e.EventDate >= first && e.EventDate <= last
                         && e.Status != CateringEventStatus.Cancelled
@@ -45,7 +45,7 @@ public partial class CateringService : ICateringService
                 .Where(e => e.EventDate == d)
                 .ToList();
 
-            var busyOwnHall = events2.Where(x => x.EventDate == d).ToList();
+            var busyOwnHall = venueEvents.Where(x => x.EventDate == d).ToList();
             // Whether the own hall already has a booking on this date.
             var dateHasOwnHall = busyOwnHall.Any(x => x.Own);
             var dayGuests = dayEvents.Sum(e => e.Guests);

@@ -77,7 +77,7 @@ public partial class CateringService : ICateringService
 
         // Credit notes carrying exactly one Tax line: only for these is the
         // GrossAmount-SubTotal difference counted as tax given back.
-        var cnPure = cnIds.Count == 0 ? new HashSet<int>()
+        var singleTaxCreditNotes = cnIds.Count == 0 ? new HashSet<int>()
             : (await _db.SaleItems.AsNoTracking()
                     .Where(t => t.SalesInvoiceId != null && cnIds.Contains(t.SalesInvoiceId.Value)
                              && t.ItemCode != null && t.ItemCode.StartsWith(SaleItemCharge.TaxCodePrefix))
@@ -99,7 +99,7 @@ public partial class CateringService : ICateringService
             if (e.CancellationInvoiceId is not null && credited.TryGetValue(e.CancellationInvoiceId.Value, out var cn))
             {
                 billed -= cn.sub;
-                if (cnPure.Contains(e.CancellationInvoiceId!.Value))
+                if (singleTaxCreditNotes.Contains(e.CancellationInvoiceId!.Value))
                     refunded = cn.g - cn.sub;
             }
 

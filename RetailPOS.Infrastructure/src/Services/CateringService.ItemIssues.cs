@@ -28,14 +28,14 @@ public partial class CateringService : ICateringService
             throw new InvalidOperationException("Fewer pieces than have already come back.");
 
         // The store holds the gross on hand - less whatever is already out on OTHER events.
-        var out_elsewhere = await _db.CateringItemIssues.AsNoTracking()
+        var outElsewhere = await _db.CateringItemIssues.AsNoTracking()
                                      .Where(i => i.ItemId == row.ItemId && i.Id != row.Id)
                                      .Select(i => i.Issued - i.Returned - i.Broken - i.Missing)
                                      .ToListAsync(ct);
 
         // Broken and missing pieces already came off OwnedQty when they were counted back.
         // Example: 100 owned and 30 still out on other events leave 70 that this row may hold out.
-        var available = row.Item.OwnedQty - out_elsewhere.Sum();
+        var available = row.Item.OwnedQty - outElsewhere.Sum();
         if (take - (row.Returned + row.Broken + row.Missing) > available)
             throw new InvalidOperationException(
                 $"Only {available:0.##} {row.Item.Name} are in the store - other events have the rest out.");

@@ -390,7 +390,7 @@ public partial class CateringService : ICateringService
         var rows = await _db.CateringItemIssues.AsNoTracking()
             .Where(i => i.EventId == eventId && !i.CancelledAt.HasValue)
             .ToListAsync(ct);
-        var out_ = new List<string>();
+        var stillOut = new List<string>();
         foreach (var i in rows)
         {
             // Lines that are fully accounted for, or over-returned, are skipped.
@@ -412,10 +412,10 @@ public partial class CateringService : ICateringService
                 who = "" + (s ?? "a staff member");
             }
             else who = "the venue inventory";
-            out_.Add(CateringCost.Fmt(open) + " of #" + i.ItemId + (i.ItemName == null ? "" : " " + i.ItemName)
+            stillOut.Add(CateringCost.Fmt(open) + " of #" + i.ItemId + (i.ItemName == null ? "" : " " + i.ItemName)
                      + " is still with " + who);
         }
-        return out_;
+        return stillOut;
     }
 #endif
 

@@ -119,8 +119,8 @@ public partial class ClinicService : IClinicService
             var doctorBase = 0m;
             foreach (var (line, service, taxPct) in prepared)
             {
-                var la = VatLineCalculator.Compute(line.Quantity, line.UnitPrice, line.DiscountPct, taxPct, vatEnabled);
-                if (service.DoctorShareApplies) doctorBase += la.TaxableAmount;
+                var lineAmounts = VatLineCalculator.Compute(line.Quantity, line.UnitPrice, line.DiscountPct, taxPct, vatEnabled);
+                if (service.DoctorShareApplies) doctorBase += lineAmounts.TaxableAmount;
             }
             if (amount > 0) doctorBase *= 1 - dto.DiscountAmount / amount;
             doctorBase = Math.Round(doctorBase, 2, MidpointRounding.AwayFromZero);
@@ -142,7 +142,7 @@ public partial class ClinicService : IClinicService
                 RequestKey = dto.RequestKey,
                 Lines = prepared.Select(l =>
                 {
-                    var la = VatLineCalculator.Compute(l.Line.Quantity, l.Line.UnitPrice,
+                    var lineAmounts = VatLineCalculator.Compute(l.Line.Quantity, l.Line.UnitPrice,
                         l.Line.DiscountPct, l.TaxPct, vatEnabled);
                     return new ClinicVisitLine
                     {
@@ -151,7 +151,7 @@ public partial class ClinicService : IClinicService
                         UnitPrice = l.Line.UnitPrice,
                         DiscountPct = l.Line.DiscountPct,
                         TaxPct = l.TaxPct,
-                        NetAmount = la.TaxableAmount
+                        NetAmount = lineAmounts.TaxableAmount
                     };
                 }).ToList()
             };

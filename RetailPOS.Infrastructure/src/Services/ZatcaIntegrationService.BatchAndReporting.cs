@@ -232,11 +232,11 @@ public partial class ZatcaIntegrationService : IZatcaIntegrationService, ITaxCom
         // Signed items sort by ICV ascending and unsigned ones go last. Ties fall to invoices
         // before credit notes, then to the document date. For example, an unsigned invoice dated
         // the 1st follows a signed credit note with ICV 7.
-        var ordered2 = ordered.OrderBy(o => o.Icv != null ? 0 : 1).ThenBy(o => o.Icv ?? 0).ThenBy(o => o.Key.Kind == "Credit Note" ? 1 : 0).ThenBy(o => o.Date).Select(o => o.Key).ToList();
+        var sortedKeys = ordered.OrderBy(o => o.Icv != null ? 0 : 1).ThenBy(o => o.Icv ?? 0).ThenBy(o => o.Key.Kind == "Credit Note" ? 1 : 0).ThenBy(o => o.Date).Select(o => o.Key).ToList();
 
         var results = new List<ZatcaBatchItemResultDto>();
         var offline = false;
-        foreach (var key in ordered2)
+        foreach (var key in sortedKeys)
         {
             ct.ThrowIfCancellationRequested();
             var docNo = key.Kind == "Credit Note"
