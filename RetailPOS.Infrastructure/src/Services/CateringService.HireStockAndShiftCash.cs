@@ -10,7 +10,7 @@ public partial class CateringService
     /// Owned quantity per hire item, less what other still-open events whose
     /// date window ([-1,+1] days) overlaps this one still hold.
     /// </summary>
-    private async Task<Dictionary<int, decimal>> NetIssuedExcludingAsync(
+    private async Task<Dictionary<int, decimal>> OwnedLessHeldElsewhereAsync(
         CateringEvent e, CancellationToken ct)
     {
         var from = e.EventDate.AddDays(-1);
@@ -37,7 +37,7 @@ public partial class CateringService
     /// The end is exclusive, so back-to-back shifts never both count a payment stamped on the
     /// shared boundary.
     /// </summary>
-    public async Task<decimal> CatCashForShiftAsync(DateTime from, DateTime toExclusive, CancellationToken ct = default)
+    public async Task<decimal> CateringCashForShiftAsync(DateTime from, DateTime toExclusive, CancellationToken ct = default)
     {
         var rows = await _db.CateringPayments.AsNoTracking()
             .Where(p => p.PaidAt >= from && p.PaidAt < toExclusive)

@@ -43,7 +43,7 @@ public partial class CateringService : ICateringService
     }
 
     /// <summary>Issues every item line of the event that still has a planned quantity left to issue.</summary>
-    public async Task PlanFromStaffRolesAsync(int eventId, CancellationToken ct = default)
+    public async Task IssueRemainingPlannedAsync(int eventId, CancellationToken ct = default)
     {
         // Ids are read in full before any line is issued. Fully issued lines are skipped, and an
         // event with none left does nothing.
