@@ -17,7 +17,7 @@ public partial class FinancialReportService : IFinancialReportService
         _db = db;
     }
 
-#if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of .13/.11, which read the journal of this model
+#if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of FinancialReportService.TrialBalance.cs/FinancialReportService.ProfitAndLoss.cs, which read the journal of this model
     public async Task<ProfitAndLossDto> GetProfitAndLossAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
         // AcMode 1 is a debit and 2 is a credit; rows with AcMode 0 or below are never counted.
@@ -84,7 +84,7 @@ public partial class FinancialReportService : IFinancialReportService
             core.IsBalanced);
     }
 
-#if LEGACY_DUPLICATE // another version of GetBalanceSheetCoreAsync (.13): reads the Ac_Data/Setup_Ledgers ledger, which this model lacks
+#if LEGACY_DUPLICATE // another version of GetBalanceSheetCoreAsync (FinancialReportService.TrialBalance.cs): reads the Ac_Data/Setup_Ledgers ledger, which this model lacks
     private async Task<BalanceSheetCore> LoadBalanceSheetCoreAsync(DateTime asOfDate, CancellationToken ct)
     {
         // The period starts at the beginning of the data, so every posted row up to and including
@@ -232,7 +232,7 @@ public partial class FinancialReportService : IFinancialReportService
     }
 #endif
 
-#if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of .13/.11, which read the journal of this model
+#if LEGACY_DUPLICATE // repeats GetTrialBalanceAsync/GetProfitAndLossAsync of FinancialReportService.TrialBalance.cs/FinancialReportService.ProfitAndLoss.cs, which read the journal of this model
     public async Task<TrialBalanceDto> GetTrialBalanceAsync(DateTime asOfDate, CancellationToken ct = default)
     {
 
@@ -414,7 +414,7 @@ public partial class FinancialReportService : IFinancialReportService
         return children;
     }
 
-#if LEGACY_DUPLICATE // another version of GetBuyersBalanceAsync (.6) and GetPartyBalanceAsync (.17): reads the Ac_Data ledger
+#if LEGACY_DUPLICATE // another version of GetBuyersBalanceAsync (FinancialReportService.CustomerBalances.cs) and GetPartyBalanceAsync (FinancialReportService.SupplierBalances.cs): reads the Ac_Data ledger
     // A customer's net balance: committed, non-void documents minus the money
     // actually received.
     private Task<List<PartyBalance>> CustomerBalancesAsync(DateTime asOf, CancellationToken ct)
@@ -456,7 +456,7 @@ public partial class FinancialReportService : IFinancialReportService
             """).ToListAsync(ct);
 #endif
 
-#if LEGACY_DUPLICATE // another version of GetStatementEntriesPageAsync (.15): reads the Ac_Data ledger
+#if LEGACY_DUPLICATE // another version of GetStatementEntriesPageAsync (FinancialReportService.PartyEntries.cs): reads the Ac_Data ledger
     // Entry rows behind one party: its source documents and the money posted
     // against it, or the control-ledger rows no document accounts for.
     private async Task<StatementEntriesPageDto> PartyEntriesAsync(
@@ -619,7 +619,7 @@ public partial class FinancialReportService : IFinancialReportService
 
     // ---- Shift Closing (period = the shift session's open → close) ------------
 
-#if LEGACY_DUPLICATE // another version of GetShiftDocsAsync (.14): reads the Ac_Data ledger
+#if LEGACY_DUPLICATE // another version of GetShiftDocsAsync (FinancialReportService.ShiftDocs.cs): reads the Ac_Data ledger
     // Every Ac_Data row stamped with the shift, each classified by the document
     // type it originates from plus its signed effect.
     private async Task<ShiftDocs> LoadShiftDocsAsync(int shiftId, CancellationToken ct)

@@ -236,7 +236,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     }
 #endif
 
-#if LEGACY_DUPLICATE // other version (trip checkpoints); FuelDistributionReportService.7.cs is built
+#if LEGACY_DUPLICATE // other version (trip checkpoints); FuelDistributionReportService.DriverPerformance.cs is built
     /// <summary>Trips and fuel each driver moved, plus the anomalies the module already
     /// records - shortage, gap, dipstick checks that disagree with what was pumped.</summary>
     public async Task<IReadOnlyList<FuelDriverPerformanceLineDto>> GetDriverPerformanceAsync(
@@ -517,7 +517,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     }
 #endif
 
-#if LEGACY_DUPLICATE // other version; FuelDistributionReportService.10.cs fills FuelReconciliationLineDto
+#if LEGACY_DUPLICATE // other version; FuelDistributionReportService.Reconciliation.cs fills FuelReconciliationLineDto
     /// <summary>Per tanker: what was lifted vs. what was sold vs. what its current stock
     /// shows, and the period's posted gap and shortage adjustments.</summary>
     public async Task<IReadOnlyList<FuelReconciliationLineDto>> GetReconciliationAsync(

@@ -86,7 +86,7 @@ public partial class FuelStationService : IFuelStationService
 
     // ---------- Fuel sales analysis report ----------
 
-#if LEGACY_DUPLICATE // other version; the one in FuelStationService.12.cs fills FuelSalesReportLineDto
+#if LEGACY_DUPLICATE // other version; the one in FuelStationService.SalesReport.cs fills FuelSalesReportLineDto
     public async Task<IReadOnlyList<FuelSalesReportLineDto>> GetFuelSalesReportAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -117,7 +117,7 @@ public partial class FuelStationService : IFuelStationService
 
     // ---------- Tanker gain/loss report ----------
 
-#if LEGACY_DUPLICATE // other data model (tank book entries); FuelStationService.10.cs builds the report from the stock ledger and dips
+#if LEGACY_DUPLICATE // other data model (tank book entries); FuelStationService.GainLossReport.cs builds the report from the stock ledger and dips
     public async Task<IReadOnlyList<FuelGainLossReportLineDto>> GetFuelGainLossReportAsync(
         DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
@@ -280,7 +280,7 @@ public partial class FuelStationService : IFuelStationService
 
     // ---------- Nozzle calibration test ----------
 
-#if LEGACY_DUPLICATE // shorter version; FuelStationService.7.cs (tolerance, stock movement) is built
+#if LEGACY_DUPLICATE // shorter version; FuelStationService.CreditSlipsAndNozzleTests.cs (tolerance, stock movement) is built
     public async Task<NozzleTestResultDto> RecordNozzleTestAsync(RecordNozzleTestDto dto, CancellationToken ct = default)
     {
         // Equal readings are allowed and give zero dispensed volume.

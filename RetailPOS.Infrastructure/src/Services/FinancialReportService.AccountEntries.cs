@@ -75,7 +75,7 @@ public partial class FinancialReportService : IFinancialReportService
         return new StatementEntriesPageDto(key, total, skip, entries);
     }
 
-#if LEGACY_DUPLICATE // another version of GetCashStatementEntriesAsync (.5): pages an Operating/Investing/Financing cash flow that this model's CashFlowCore lacks
+#if LEGACY_DUPLICATE // another version of GetCashStatementEntriesAsync (FinancialReportService.CashEntries.cs): pages an Operating/Investing/Financing cash flow that this model's CashFlowCore lacks
     // ── صفحة قيود الليدجر (Lazy Loading — RSC-P5) ──────────
     public async Task<StatementEntriesPageDto> GetCashFlowEntriesPageAsync(
         string category, DateTime fromDate, DateTime toDate,

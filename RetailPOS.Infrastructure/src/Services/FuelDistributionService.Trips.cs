@@ -78,7 +78,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         return await MapTripListAsync(ids, ct);
     }
 
-#if LEGACY_DUPLICATE // other filter model (From/To/StationId); the trip list of FuelDistributionService.15.cs reads FuelReportFilterDto
+#if LEGACY_DUPLICATE // other filter model (From/To/StationId); the trip list of FuelDistributionService.TankerAndTripLists.cs reads FuelReportFilterDto
     public async Task<IReadOnlyList<FuelTripListItemDto>> GetTripsAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var query = _db.FuelTrips.AsNoTracking().AsQueryable();

@@ -63,7 +63,7 @@ public partial class FuelStationService : IFuelStationService
         return carwashReport.Concat(creditReport).OrderBy(l => l.PumpName).ThenBy(l => l.NozzleNumber).ToList();
     }
 
-#if LEGACY_DUPLICATE // other version; FuelStationService.13.cs builds the DTO in its order
+#if LEGACY_DUPLICATE // other version; FuelStationService.ShiftLookups.cs builds the DTO in its order
     /// <summary>
     /// Totals are summed from the same rows returned, so an empty shift yields zero litres and zero
     /// amount.

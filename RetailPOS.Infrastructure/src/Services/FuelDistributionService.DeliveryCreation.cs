@@ -9,7 +9,7 @@ public partial class FuelDistributionService : IFuelDistributionService
 {
     // ---- Load a tanker ---------------------------------------------------
 
-#if LEGACY_DUPLICATE // other version of the load (driver user, Loads list); FuelDistributionService.7.cs takes LoadTankerDto
+#if LEGACY_DUPLICATE // other version of the load (driver user, Loads list); FuelDistributionService.TankerLoading.cs takes LoadTankerDto
     public async Task<FuelTripDetailDto> LoadTankerAsync(LoadTankerDto dto, CancellationToken ct = default)
     {
         var tanker = await _db.Tankers.Include(t => t.Compartments)

@@ -105,7 +105,7 @@ public partial class FuelStationService : IFuelStationService
     // customer's entire fleet of cards. Only enforced on the way INTO a new credit slip -
     // a payment received, a receipt voided, or an edited slip's new figure are all allowed
     // to land even over someone's cap.
-#if LEGACY_DUPLICATE // other data model (customer accounts, fuel credit transactions); FuelStationService.17.cs checks the customer's credit limit
+#if LEGACY_DUPLICATE // other data model (customer accounts, fuel credit transactions); FuelStationService.FleetCreditLimit.cs checks the customer's credit limit
     private async Task ValidateFleetCreditLimitAsync(
         int creditVehicleId, decimal newAmount, CancellationToken ct)
     {
@@ -138,7 +138,7 @@ public partial class FuelStationService : IFuelStationService
     }
 #endif
 
-#if LEGACY_DUPLICATE // other data model (POS devices, island groups); FuelStationService.13.cs lists the shift's slips
+#if LEGACY_DUPLICATE // other data model (POS devices, island groups); FuelStationService.ShiftLookups.cs lists the shift's slips
     public async Task<NozzleCreditSaleShiftSummaryDto> GetNozzleCreditSalesForShiftAsync(
         int shiftSessionId,
         CancellationToken ct = default)
@@ -312,7 +312,7 @@ public partial class FuelStationService : IFuelStationService
     }
 #endif
 
-#if LEGACY_DUPLICATE // other reading model (EndReading); FuelStationService.13.cs finds the open reading
+#if LEGACY_DUPLICATE // other reading model (EndReading); FuelStationService.ShiftLookups.cs finds the open reading
     public async Task<NozzleShiftReadingDto?> GetOpenReadingForNozzleAsync(
         int nozzleId, CancellationToken ct = default)
     {
@@ -323,7 +323,7 @@ public partial class FuelStationService : IFuelStationService
 #endif
 
     // ── C6: Fuel shift settlement ────────────────────────────────────────
-#if LEGACY_DUPLICATE // other version; FuelStationService.15.cs settles against this data model
+#if LEGACY_DUPLICATE // other version; FuelStationService.ShiftSettlement.cs settles against this data model
     public async Task<FuelShiftSettleResultDto> SettleFuelShiftAsync(int shiftSessionId, int salesPersonUserId, string cashPaymentMode, CancellationToken ct = default, IReadOnlyList<PaymentPartDto>? nonCashParts = null)
     {
         // Zero and negative parts are dropped before validation, so a zero-amount Cash entry does
@@ -374,7 +374,7 @@ public partial class FuelStationService : IFuelStationService
     }
 #endif
 
-#if LEGACY_DUPLICATE // other data model (POS devices, fleet repair transfers); FuelStationService.15.cs settles the shift
+#if LEGACY_DUPLICATE // other data model (POS devices, fleet repair transfers); FuelStationService.ShiftSettlement.cs settles the shift
     private async Task<FuelShiftSettleResultDto> SettleFuelShiftCoreAsync(
         int shiftSessionId, int salesPersonUserId, string cashPaymentMode, IReadOnlyList<PaymentPartDto> nonCashParts, CancellationToken ct)
     {

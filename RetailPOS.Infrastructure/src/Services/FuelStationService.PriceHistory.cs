@@ -18,7 +18,7 @@ public partial class FuelStationService : IFuelStationService
             .OrderByDescending(p => p.EffectiveFrom).ThenByDescending(p => p.Id)
             .Select(p => new FuelPriceDto(p.Id, p.ProductId, p.Product.Name, p.PricePerLiter, p.EffectiveFrom)).ToListAsync(ct);
 
-#if LEGACY_DUPLICATE // other version; the one in FuelStationService.12.cs fills FuelSalesReportLineDto
+#if LEGACY_DUPLICATE // other version; the one in FuelStationService.SalesReport.cs fills FuelSalesReportLineDto
     /// <summary>
     /// The range is half-open: fromDate is included, toDate is excluded, for both readings and
     /// sales.

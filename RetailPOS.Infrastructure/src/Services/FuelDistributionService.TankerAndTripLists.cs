@@ -117,7 +117,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         var ids = await q.OrderByDescending(t => t.LoadedAt).Take(1000).Select(t => t.Id).ToListAsync(ct);
         return await MapTripListAsync(ids, ct);
     }
-#if LEGACY_DUPLICATE // other data model (account mappings, POS invoices); FuelDistributionService.8.cs is built
+#if LEGACY_DUPLICATE // other data model (account mappings, POS invoices); FuelDistributionService.DeliveryCreation.cs is built
     /// <summary>
     /// Records one tanker load: the trip with its loads, a received purchase order under the
     /// supplier's reference, and one posted purchase invoice, all saved together at the end. Every

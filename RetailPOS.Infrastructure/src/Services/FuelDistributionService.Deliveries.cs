@@ -67,7 +67,7 @@ public partial class FuelDistributionService : IFuelDistributionService
         }, ct);
     }
 
-#if LEGACY_DUPLICATE // forwards to a locked body that no file holds; FuelDistributionService.8.cs is built
+#if LEGACY_DUPLICATE // forwards to a locked body that no file holds; FuelDistributionService.DeliveryCreation.cs is built
     /// <summary>
     /// Checks that need no database run before taking the lock, so bad input fails fast. A
     /// non-blank request key is required, and the locked step gets it unchanged.
@@ -279,7 +279,7 @@ public partial class FuelDistributionService : IFuelDistributionService
     private async Task<FuelDeliveryDto> GetDeliveryAsync(int id, CancellationToken ct) =>
         (await ProjectDeliveriesAsync(_db.FuelDeliveries.Where(d => d.Id == id), ct)).Single();
 
-#if LEGACY_DUPLICATE // other data model (customer vehicles, payment methods); ProjectDeliveriesAsync in FuelDistributionService.18.cs fills FuelDeliveryDto
+#if LEGACY_DUPLICATE // other data model (customer vehicles, payment methods); ProjectDeliveriesAsync in FuelDistributionService.DeliveryProjection.cs fills FuelDeliveryDto
     private static async Task<IReadOnlyList<FuelDeliveryDto>> QueryDeliveries(IQueryable<FuelDelivery> query, CancellationToken ct) =>
         await query.Select(d => new FuelDeliveryDto(
             d.Id, d.DeliveryNo, d.FuelTripId, d.FuelTrip.TripNo, d.FuelTrip.Status, d.ProductId, d.Product.Name,

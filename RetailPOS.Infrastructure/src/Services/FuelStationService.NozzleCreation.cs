@@ -98,7 +98,7 @@ public partial class FuelStationService : IFuelStationService
 
     // ------------------------------------------------------------ Credit accounts
 
-#if LEGACY_DUPLICATE // repeat of FuelStationService.5.cs
+#if LEGACY_DUPLICATE // repeat of FuelStationService.CreditDrivers.cs
     public async Task<IReadOnlyList<CreditDriverDto>> GetCreditDriversAsync(CancellationToken ct)
     {
         // A driver without a vehicle gets a null plate number instead of being dropped.
@@ -122,7 +122,7 @@ public partial class FuelStationService : IFuelStationService
     }
 #endif
 
-#if LEGACY_DUPLICATE // other version; FuelStationService.4.cs carries the code and limits
+#if LEGACY_DUPLICATE // other version; FuelStationService.DipChartsAndVehicles.cs carries the code and limits
     public async Task<IReadOnlyList<CreditVehicleDto>> GetCreditVehiclesAsync(CancellationToken ct)
     {
         // Sorted by customer name first, so each customer's vehicles stay grouped and ordered by
