@@ -7,7 +7,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FinancialReportService : IFinancialReportService
 {
-    // ── صفحة قيود كشف حساب (Lazy Loading — RSC-P5) ───────
+    // ── صفحة قيود كشف حساب (Lazy Loading) ───────
     public async Task<StatementEntriesPageDto> GetStatementEntriesPageAsync(
         int accountId, DateTime? fromDate, DateTime toDate,
         int skip, int take, string key, CancellationToken ct = default)
@@ -16,7 +16,7 @@ public partial class FinancialReportService : IFinancialReportService
         // included.
         var toInclusive = toDate.Date.AddDays(1);
 
-        // نوع الرصيد لمعرفة الاتجاه (تكلفة ثابتة — QP-201).
+        // نوع الرصيد لمعرفة الاتجاه (تكلفة ثابتة).
         var accountType = await _db.Accounts.AsNoTracking()
             .Where(a => a.Id == accountId)
             .Select(a => (AccountType?)a.AccountType)
@@ -34,7 +34,7 @@ public partial class FinancialReportService : IFinancialReportService
         if (fromDate.HasValue)
             linesQ = linesQ.Where(l => l.JournalEntry.EntryDate >= fromDate.Value);
 
-        // TotalCount من الخادم لكل مفتاح عام (RSC-D5) — لا من العميل.
+        // TotalCount من الخادم لكل مفتاح عام — لا من العميل.
         var total = await linesQ.CountAsync(ct);
 
         var q = linesQ.OrderBy(l => l.JournalEntry.EntryDate).ThenBy(l => l.Id);
@@ -76,7 +76,7 @@ public partial class FinancialReportService : IFinancialReportService
     }
 
 #if LEGACY_DUPLICATE // another version of GetCashStatementEntriesAsync (FinancialReportService.CashEntries.cs): pages an Operating/Investing/Financing cash flow that this model's CashFlowCore lacks
-    // ── صفحة قيود الليدجر (Lazy Loading — RSC-P5) ──────────
+    // ── صفحة قيود الليدجر (Lazy Loading) ──────────
     public async Task<StatementEntriesPageDto> GetCashFlowEntriesPageAsync(
         string category, DateTime fromDate, DateTime toDate,
         int skip, int take, string key, CancellationToken ct = default)

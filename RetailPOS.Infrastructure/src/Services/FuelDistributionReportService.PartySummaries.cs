@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace RetailPOS.Infrastructure.Services;
 
 /// <summary>
-/// Fuel-side half of the report hub (requirement #26).
+/// Fuel-side half of the report hub.
 /// </summary>
 public partial class FuelDistributionReportService : IFuelDistributionReportService
 {
@@ -33,7 +33,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             .ToDictionary(g => g.Key, g => g.Sum(r => -r.QuantityChangeBaseUnit * r.UnitCostAtTransaction));
     }
 
-    /// <summary>Liters (#26) delivered and invoiced net total per party × product.</summary>
+    /// <summary>Liters delivered and invoiced net total per party × product.</summary>
     public async Task<IReadOnlyList<FuelPartySummaryLineDto>> GetCustomerSummaryAsync(FuelReportFilterDto filter, CancellationToken ct = default)
     {
         var rows = await ConfirmedDeliveriesIn(filter)
