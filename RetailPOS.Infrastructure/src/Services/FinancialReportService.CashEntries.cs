@@ -48,7 +48,7 @@ public partial class FinancialReportService : IFinancialReportService
         return new StatementEntriesPageDto(key, signed.Count, skip, page);
     }
 
-#if LEGACY_DUPLICATE // another data model (journal lines carrying CustomerId/SupplierId); GetBuyersBalanceAsync (FinancialReportService.CustomerBalances.cs) and GetPartyBalanceAsync (FinancialReportService.SupplierBalances.cs) give the party balances
+#if LEGACY_DUPLICATE // another data model (journal lines carrying CustomerId/SupplierId); GetCustomerBalancesAsync (FinancialReportService.CustomerBalances.cs) and GetSupplierBalancesAsync (FinancialReportService.SupplierBalances.cs) give the party balances
     private async Task<List<PartyBalance>> GetPartyBalancesAsync(DateTime asOf, CancellationToken ct = default)
     {
         var custRows = await _db.JournalEntryLines.AsNoTracking()

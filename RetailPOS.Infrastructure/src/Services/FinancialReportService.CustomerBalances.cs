@@ -6,7 +6,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class FinancialReportService : IFinancialReportService
 {
-    private async Task<List<PartyBalance>> GetBuyersBalanceAsync(DateTime asOf, CancellationToken ct = default)
+    private async Task<List<PartyBalance>> GetCustomerBalancesAsync(DateTime asOf, CancellationToken ct = default)
     {
         // Customer outstanding = OpeningBalance + sales − (invoice receipts + advances) − returns.
         var end = asOf.Date.AddDays(1);

@@ -21,7 +21,7 @@ public partial class FinancialReportService : IFinancialReportService
         // Upper bound is exclusive midnight after toDate, so every time on toDate is included;
         // e.g. toDate 2024-03-31 15:00 becomes 2024-04-01 00:00. fromDate keeps its time of day
         // and is not truncated.
-        var toDateInclusive = toDate.Date.AddDays(1);
+        var toExclusive = toDate.Date.AddDays(1);
 
         // FirstAsync throws if no account with code 4000 or 5000 exists, so the report fails
         // rather than showing zero revenue or cost.
@@ -36,7 +36,7 @@ public partial class FinancialReportService : IFinancialReportService
             .Where(l =>
                 l.AccountId == revenueAccount.Id
                 && l.JournalEntry.EntryDate >= fromDate1
-                && l.JournalEntry.EntryDate < toDateInclusive)
+                && l.JournalEntry.EntryDate < toExclusive)
             .Select(l => new { l.DebitAmount, l.CreditAmount })
             .ToListAsync(ct))
             .Sum(l => l.CreditAmount - l.DebitAmount);
@@ -45,7 +45,7 @@ public partial class FinancialReportService : IFinancialReportService
             .Where(l =>
                 l.AccountId == cogsAccount.Id
                 && l.JournalEntry.EntryDate >= fromDate1
-                && l.JournalEntry.EntryDate < toDateInclusive)
+                && l.JournalEntry.EntryDate < toExclusive)
             .Select(l => new { l.DebitAmount, l.CreditAmount })
             .ToListAsync(ct))
             .Sum(l => l.DebitAmount - l.CreditAmount);
@@ -58,7 +58,7 @@ public partial class FinancialReportService : IFinancialReportService
         // Expenses in range, grouped by category; their total is subtracted from gross profit
         var expenses = await _db.Expenses.AsNoTracking()
             .Include(e => e.Category)
-            .Where(e => e.ExpenseDate >= fromDate1 && e.ExpenseDate < toDateInclusive)
+            .Where(e => e.ExpenseDate >= fromDate1 && e.ExpenseDate < toExclusive)
             .ToListAsync(ct);
 
         var byCategory = expenses

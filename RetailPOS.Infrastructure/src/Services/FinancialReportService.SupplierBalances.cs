@@ -16,7 +16,7 @@ public partial class FinancialReportService : IFinancialReportService
     /// Balance per supplier is opening balance plus unpaid invoice amounts, minus payments and
     /// approved refund returns, all dated before the end of the asOf day.
     /// </summary>
-    private async Task<List<PartyBalance>> GetPartyBalanceAsync(DateTime asOf, CancellationToken ct)
+    private async Task<List<PartyBalance>> GetSupplierBalancesAsync(DateTime asOf, CancellationToken ct)
     {
         // Exclusive upper bound at next midnight, so every entry on the asOf date counts whatever
         // its time of day.

@@ -384,7 +384,7 @@ public partial class FinancialReportService : IFinancialReportService
         bool receivable = accountCode == ReceivableCode;
         if (!receivable && accountCode != PayableCode) return null;
 
-        var parties = receivable ? await GetBuyersBalanceAsync(asOf, ct) : await GetPartyBalanceAsync(asOf, ct);
+        var parties = receivable ? await GetCustomerBalancesAsync(asOf, ct) : await GetSupplierBalancesAsync(asOf, ct);
         if (parties.Count == 0) return null;
 
         // The key is the drill-down key for the party's entry rows, such as "u:5" for a customer. Debit
@@ -414,7 +414,7 @@ public partial class FinancialReportService : IFinancialReportService
         return children;
     }
 
-#if LEGACY_DUPLICATE // another version of GetBuyersBalanceAsync (FinancialReportService.CustomerBalances.cs) and GetPartyBalanceAsync (FinancialReportService.SupplierBalances.cs): reads the Ac_Data ledger
+#if LEGACY_DUPLICATE // another version of GetCustomerBalancesAsync (FinancialReportService.CustomerBalances.cs) and GetSupplierBalancesAsync (FinancialReportService.SupplierBalances.cs): reads the Ac_Data ledger
     // A customer's net balance: committed, non-void documents minus the money
     // actually received.
     private Task<List<PartyBalance>> CustomerBalancesAsync(DateTime asOf, CancellationToken ct)

@@ -11,7 +11,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     public async Task<IReadOnlyList<FuelDailyMovementLineDto>> GetDailyMovementAsync(
         FuelReportFilterDto filter, CancellationToken ct = default)
     {
-        var (fromUtc0, toUtc0) = Range(filter);
+        var (fromLocal, toLocal) = Range(filter);
 
         // Loads are dated by their trip's LoadedAt, not by the load row itself.
         var loads = await _db.FuelTripLoads.AsNoTracking()
@@ -29,7 +29,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
         // Adjustment CreatedAt is compared in UTC, so the range bounds are converted first. Later
         // those timestamps go back through Local before grouping, so they land on the same
         // calendar day as loads and deliveries.
-        var (fromUtc, toUtc) = (fromUtc0.ToUniversalTime(), toUtc0.ToUniversalTime());
+        var (fromUtc, toUtc) = (fromLocal.ToUniversalTime(), toLocal.ToUniversalTime());
         var adjustments = await _db.FuelTripAdjustments.AsNoTracking()
             .Where(a => a.Status == FuelAdjustmentStatus.Approved
                         && a.CreatedAt >= fromUtc && a.CreatedAt < toUtc

@@ -10,7 +10,7 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
     /// Returns one row per posted overage or shortage adjustment, pairing its litres with the money
     /// booked in its journal entry; other statuses and kinds are excluded.
     /// </summary>
-    public async Task<List<(int FuelTripId, int ProductId, DateTime CreatedAt, FuelAdjustmentKind Kind, decimal QuantityLiters, decimal Amount)>> GetPosedAdjustmentsAsync(IQueryable<FuelTripAdjustment> source, CancellationToken ct)
+    public async Task<List<(int FuelTripId, int ProductId, DateTime CreatedAt, FuelAdjustmentKind Kind, decimal QuantityLiters, decimal Amount)>> GetPostedAdjustmentsAsync(IQueryable<FuelTripAdjustment> source, CancellationToken ct)
     {
         var raw = await source.AsNoTracking()
             .Where(a => a.Status == FuelAdjustmentStatus.Posted

@@ -120,10 +120,10 @@ public partial class FuelDistributionService : IFuelDistributionService
     {
         // Every delivery stuck in Saving or Reversing is repaired before any new work, so new work
         // always starts from settled statuses.
-        var mid = await _db.FuelDeliveries
+        var interrupted = await _db.FuelDeliveries
             .Where(d => d.Status == FuelDeliveryStatus.Saving || d.Status == FuelDeliveryStatus.Reversing)
             .ToListAsync(ct);
-        foreach (var d in mid)
+        foreach (var d in interrupted)
         {
             var linkedId = d.SalesInvoiceId;
             var tag = SaleNoteTag(d.DeliveryNo);
@@ -270,13 +270,13 @@ public partial class FuelDistributionService : IFuelDistributionService
         // rows hidden by query filters still count.
         var full = $"{prefix}-{DateTime.Now:yyMM}-";
         // StartsWith(<string constant>) is a SQL LIKE.
-        var prefix4 = System.Linq.Expressions.Expression.Constant(full);
+        var prefixConstant = System.Linq.Expressions.Expression.Constant(full);
         // The predicate is built over the caller's own lambda parameter, so number.Body stays
         // bound and the call translates to SQL.
         var param   = number.Parameters[0];
         var predicate = System.Linq.Expressions.Expression.Lambda<Func<T, bool>>(
             System.Linq.Expressions.Expression.Call(number.Body,
-                typeof(string).GetMethod("StartsWith", new[] { typeof(string) })!, prefix4), param);
+                typeof(string).GetMethod("StartsWith", new[] { typeof(string) })!, prefixConstant), param);
 
         var count = await source.IgnoreQueryFilters().CountAsync(predicate, ct);
         return $"{full}{count + 1:D4}";

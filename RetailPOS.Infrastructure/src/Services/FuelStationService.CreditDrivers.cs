@@ -323,11 +323,11 @@ public partial class FuelStationService : IFuelStationService
     {
         // The end bound reaches through the whole of toDate's day, the same way the sales report
         // does.
-        var toDateInclusive = toDate.Date.AddDays(1);
+        var toExclusive = toDate.Date.AddDays(1);
         var query = _db.NozzleTests
             .AsNoTracking()
             .Include(t => t.Nozzle).ThenInclude(n => n!.Pump)
-            .Where(t => t.TestDate >= fromDate && t.TestDate < toDateInclusive);
+            .Where(t => t.TestDate >= fromDate && t.TestDate < toExclusive);
 
         if (nozzleId.HasValue) query = query.Where(t => t.NozzleId == nozzleId.Value);
 

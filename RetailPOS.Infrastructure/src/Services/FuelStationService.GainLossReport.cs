@@ -16,7 +16,7 @@ public partial class FuelStationService : IFuelStationService
     {
         // Exclusive upper bound at midnight after toDate, so entries at any time on toDate are
         // included.
-        DateTime toDateInclusive = toDate.Date.AddDays(1);
+        DateTime toExclusive = toDate.Date.AddDays(1);
         List<Tank> tanks = await _db.Tanks
             .AsNoTracking()
             .Include(t => t.Product)
@@ -40,7 +40,7 @@ public partial class FuelStationService : IFuelStationService
             // Opening stock is every movement before the start day; the time part of fromDate is
             // ignored.
             decimal openingLiters = tankEntries.Where(e => e.TransactionDate < fromDate.Date).Sum(e => e.QuantityChangeBaseUnit);
-            var inPeriod = tankEntries.Where(e => e.TransactionDate >= fromDate.Date && e.TransactionDate < toDateInclusive).ToList();
+            var inPeriod = tankEntries.Where(e => e.TransactionDate >= fromDate.Date && e.TransactionDate < toExclusive).ToList();
             // Sale entries reduce stock, so the sum is negated to report sold litres as a positive
             // figure.
             decimal soldLiters = -inPeriod.Where(e => e.ReferenceType == StockReferenceType.SaleInvoice || e.ReferenceType == StockReferenceType.SaleVoid).Sum(e => e.QuantityChangeBaseUnit);
@@ -57,7 +57,7 @@ public partial class FuelStationService : IFuelStationService
             {
                 TankDipReading? dip = await _db.TankDipReadings
                     .AsNoTracking()
-                    .Where(d => d.TankId == t.Id && d.DipDate < toDateInclusive)
+                    .Where(d => d.TankId == t.Id && d.DipDate < toExclusive)
                     .OrderByDescending(d => d.DipDate)
                     .FirstOrDefaultAsync(ct);
                 if (dip == null)

@@ -18,12 +18,12 @@ public partial class FuelStationService : IFuelStationService
     {
         // Exclusive upper bound at midnight after toDate, so invoices stamped late on toDate are
         // kept; e.g. toDate 5 Mar 14:00 gives < 6 Mar 00:00.
-        var toDateInclusive = toDate.Date.AddDays(1);
+        var toExclusive = toDate.Date.AddDays(1);
 
         var readingsFromInvoices = await _db.NozzleShiftReadings
             .AsNoTracking()
             .Join(_db.SalesInvoices.AsNoTracking(), r => r.SalesInvoiceId, i => (int?)i.Id, (r, i) => new { r, i })
-            .Where(x => x.i.Status == SalesInvoiceStatus.Completed && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toDateInclusive)
+            .Where(x => x.i.Status == SalesInvoiceStatus.Completed && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toExclusive)
             .Select(x => x.r)
             .Include(r => r.Nozzle).ThenInclude(n => n.Pump)
             .Include(r => r.Nozzle).ThenInclude(n => n.Tank).ThenInclude(t => t.Product)
@@ -46,7 +46,7 @@ public partial class FuelStationService : IFuelStationService
         var creditReport = await _db.NozzleCreditSales
             .AsNoTracking()
             .Join(_db.SalesInvoices.AsNoTracking(), s => s.SalesInvoiceId, i => (int?)i.Id, (s, i) => new { s, i })
-            .Where(x => x.i.Status == SalesInvoiceStatus.Completed && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toDateInclusive)
+            .Where(x => x.i.Status == SalesInvoiceStatus.Completed && x.i.InvoiceDate >= fromDate && x.i.InvoiceDate < toExclusive)
             .Select(x => x.s)
             .Include(s => s.Product)
             .GroupBy(s => s.Product.Name)

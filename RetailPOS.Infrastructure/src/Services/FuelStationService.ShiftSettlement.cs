@@ -101,40 +101,40 @@ public partial class FuelStationService : IFuelStationService
         // Per fuel: the credit volume (credit-vehicle readings plus credit sales) may not exceed what
         // the meters show, nor may credit plus counter sales; whatever metered volume is left over
         // becomes the walk-in cash portion.
-        var knownsVolumeByProduct = walkInPortions
+        var creditVolumeByProduct = walkInPortions
             .GroupBy(p => p.productId)
             .ToDictionary(
                 g => g.Key,
                 g => g.Sum(p => p.liters));
 
-        foreach (int productId in automaticByProduct.Keys.Union(knownsVolumeByProduct.Keys))
+        foreach (int productId in automaticByProduct.Keys.Union(creditVolumeByProduct.Keys))
         {
             decimal automatic = automaticByProduct.GetValueOrDefault(productId);
             decimal anonymous = counterByProduct.GetValueOrDefault(productId);
-            decimal knownsTotal = knownsVolumeByProduct.GetValueOrDefault(productId);
+            decimal creditTotal = creditVolumeByProduct.GetValueOrDefault(productId);
 
             // Credit volume above the metered total is refused unless the automation flag allows
             // it. In that case the remainder below goes negative and no walk-in line is added.
-            if (knownsTotal > automatic && !await AutomationFlagAsync("Automation.AllowCreditExceedsDispensed", ct))
+            if (creditTotal > automatic && !await AutomationFlagAsync("Automation.AllowCreditExceedsDispensed", ct))
             {
                 string product = await _db.Products.AsNoTracking().Where(p => p.Id == productId).Select(p => p.Name).FirstAsync(ct);
                 throw new InvalidOperationException(
-                    $"{product}: {knownsTotal:N2} L was logged as credit (combining both the per-reading credit vehicle and separately-logged credit sales), but only {automatic:N2} L was actually dispensed this shift.");
+                    $"{product}: {creditTotal:N2} L was logged as credit (combining both the per-reading credit vehicle and separately-logged credit sales), but only {automatic:N2} L was actually dispensed this shift.");
             }
 
             // Unlike the credit check above, no automation flag lifts this one, but it only fires
             // when some counter volume exists for the fuel.
-            if (knownsTotal + anonymous > automatic && anonymous > 0)
+            if (creditTotal + anonymous > automatic && anonymous > 0)
             {
                 string product = await _db.Products.AsNoTracking().Where(p => p.Id == productId).Select(p => p.Name).FirstAsync(ct);
                 throw new InvalidOperationException(
-                    $"{product}: {anonymous:N2} L was sold at the counter and {knownsTotal:N2} L on credit, but the meters show only {automatic:N2} L dispensed this shift. Check the closing readings.");
+                    $"{product}: {anonymous:N2} L was sold at the counter and {creditTotal:N2} L on credit, but the meters show only {automatic:N2} L dispensed this shift. Check the closing readings.");
             }
 
             // Whatever metered volume credit and counter sales don't claim becomes walk-in cash.
             // Example: meters 1,000 L, credit 300 L, counter 200 L gives a 500 L walk-in portion.
             // A remainder of zero or less adds no walk-in line.
-            decimal remainder = automatic - knownsTotal - anonymous;
+            decimal remainder = automatic - creditTotal - anonymous;
             if (remainder > 0)
             {
                 // Customer id 1 is the walk-in customer here; all the remainder of a fuel joins
