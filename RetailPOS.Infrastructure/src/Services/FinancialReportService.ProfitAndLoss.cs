@@ -17,7 +17,6 @@ public partial class FinancialReportService : IFinancialReportService
         DateTime toDate,
         CancellationToken ct = default)
     {
-        var fromDate1 = fromDate;
         // Upper bound is exclusive midnight after toDate, so every time on toDate is included;
         // e.g. toDate 2024-03-31 15:00 becomes 2024-04-01 00:00. fromDate keeps its time of day
         // and is not truncated.
@@ -35,7 +34,7 @@ public partial class FinancialReportService : IFinancialReportService
         var revenue = (await _db.JournalEntryLines.AsNoTracking()
             .Where(l =>
                 l.AccountId == revenueAccount.Id
-                && l.JournalEntry.EntryDate >= fromDate1
+                && l.JournalEntry.EntryDate >= fromDate
                 && l.JournalEntry.EntryDate < toExclusive)
             .Select(l => new { l.DebitAmount, l.CreditAmount })
             .ToListAsync(ct))
@@ -44,7 +43,7 @@ public partial class FinancialReportService : IFinancialReportService
         var cogs = (await _db.JournalEntryLines.AsNoTracking()
             .Where(l =>
                 l.AccountId == cogsAccount.Id
-                && l.JournalEntry.EntryDate >= fromDate1
+                && l.JournalEntry.EntryDate >= fromDate
                 && l.JournalEntry.EntryDate < toExclusive)
             .Select(l => new { l.DebitAmount, l.CreditAmount })
             .ToListAsync(ct))
@@ -58,7 +57,7 @@ public partial class FinancialReportService : IFinancialReportService
         // Expenses in range, grouped by category; their total is subtracted from gross profit
         var expenses = await _db.Expenses.AsNoTracking()
             .Include(e => e.Category)
-            .Where(e => e.ExpenseDate >= fromDate1 && e.ExpenseDate < toExclusive)
+            .Where(e => e.ExpenseDate >= fromDate && e.ExpenseDate < toExclusive)
             .ToListAsync(ct);
 
         var byCategory = expenses
@@ -75,7 +74,7 @@ public partial class FinancialReportService : IFinancialReportService
         var netMarginPct = revenue != 0 ? netProfit / revenue * 100 : 0m;
 
         return new ProfitAndLossDto(
-            fromDate1,
+            fromDate,
             toDate,
             revenue,
             cogs,

@@ -29,7 +29,7 @@ public partial class FinancialReportService : IFinancialReportService
         var payments = await _db.SupplierPayments.AsNoTracking().Where(p => p.PaymentDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.Amount) }).ToListAsync(ct);
         foreach (var d in payments) if (balances.ContainsKey(d.Id)) balances[d.Id] -= d.Total;
         // Only returns with refund mode 0 and approval status 1 reduce the balance.
-        var returns = await _db.PurchaseReturns.AsNoTracking().Where(r => (int)r.RefundMode == 0 && (int)r.ApprovalStatus == 1 && r.ReturnDate < end).GroupBy(r => r.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.RefundAmount) }).ToListAsync(ct);
+        var returns = await _db.PurchaseReturns.AsNoTracking().Where(r => (int)r.RefundMode == (int)PurchaseRefundMode.CreditNote && (int)r.ApprovalStatus == (int)ApprovalStatus.Approved && r.ReturnDate < end).GroupBy(r => r.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.RefundAmount) }).ToListAsync(ct);
         foreach (var d in returns) if (balances.ContainsKey(d.Id)) balances[d.Id] -= d.Total;
         // Suppliers whose balance nets to exactly zero are left out.
         return suppliers.Where(s => balances[s.Id] != 0).OrderBy(s => s.Code).Select(s => new PartyBalance(s.Id, s.Code, s.Name, balances[s.Id])).ToList();

@@ -77,11 +77,10 @@ public partial class FuelStationService : IFuelStationService
 
     async Task<decimal> GetFuelPriceAtAsync(int productId, DateTime at, CancellationToken ct)
     {
-        var now = at;
-        // EffectiveFrom <= now excludes prices scheduled for the future. When two rows share the
+        // EffectiveFrom <= at excludes prices scheduled for the future. When two rows share the
         // same EffectiveFrom, the one with the higher Id wins.
         var current = await _db.FuelPrices.AsNoTracking()
-            .Where(p => p.ProductId == productId && p.EffectiveFrom <= now)
+            .Where(p => p.ProductId == productId && p.EffectiveFrom <= at)
             .OrderByDescending(p => p.EffectiveFrom)
             .ThenByDescending(p => p.Id)
             .FirstOrDefaultAsync(ct);
