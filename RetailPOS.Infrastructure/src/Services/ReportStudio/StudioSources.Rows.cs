@@ -1,4 +1,4 @@
-// Row types the studio sources read (StudioSources.3) and their loaders build (StudioSources.20, .22) that no piece declares.
+// Row types the studio sources read (StudioSources.SourceList) and their loaders build (StudioSources.Loaders, StudioSources.StockRows) that no piece declares.
 namespace RetailPOS.Infrastructure.Services.ReportStudio;
 
 using RetailPOS.Infrastructure.Services.Reports;

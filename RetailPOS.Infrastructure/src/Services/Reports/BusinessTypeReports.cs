@@ -26,7 +26,7 @@ internal static partial class BusinessTypeReports
         return settledOnly ? q.Where(o => o.Status == RestaurantOrderStatus.Settled) : q;
     }
 
-#if OTHER_DATA_MODEL // Guests, WaiterNameAtOrder, RunningTotal, SaleDiscounts, SaleReturns; BusinessTypeReports.20 builds the facts on this model
+#if OTHER_DATA_MODEL // Guests, WaiterNameAtOrder, RunningTotal, SaleDiscounts, SaleReturns; BusinessTypeReports.OrderFacts builds the facts on this model
     private static async Task<List<OrderFact>> OrderFactsAsync(ReportContext ctx, bool settledOnly = true)
     {
         // ValueNet subtracts the order's discounts from RunningTotal, and Returns sums linked sale
@@ -46,7 +46,7 @@ internal static partial class BusinessTypeReports
     /// navigation, so orders without a table carry a null TableId, and the table report filters
     /// those out.
     /// </summary>
-#if LEGACY_DUPLICATE // another version of OrderFact; BusinessTypeReports.2.cs holds the one its builder fills
+#if LEGACY_DUPLICATE // another version of OrderFact; BusinessTypeReports.DistributionFuelProduction.cs holds the one its builder fills
     private sealed record OrderFact(int Id, string OrderNo, DateTime OpenedAt, DateTime? SettledAt, RestaurantOrderType Type, int Guests,
         string? Waiter, int? TableId, string Table, string? Section, decimal Value, decimal ValueNet, decimal Returns, string? Notes);
 #endif

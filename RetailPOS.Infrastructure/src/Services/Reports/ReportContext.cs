@@ -157,7 +157,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
         return q;
     }
 
-#if LEGACY_DUPLICATE // another data model (PurchaseLines, LandedCost, a PurchaseLineFact of other fields); ReportContext.9 loads the purchase lines
+#if LEGACY_DUPLICATE // another data model (PurchaseLines, LandedCost, a PurchaseLineFact of other fields); ReportContext.PurchaseLines loads the purchase lines
     /// <summary>Purchase lines of the period, flattened to what the procurement reports need.</summary>
     public async Task<List<PurchaseLineFact>> PurchaseLineFactsAsync()
     {
@@ -191,7 +191,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
     /// </summary>
     public Task<Dictionary<int, decimal>> StockOnHandAsync(DateTime? before = null, int? warehouseId = null) =>
         LoadStockBalancesAsync(warehouseId, before);
-#if LEGACY_DUPLICATE // another data model (StockMovements); ReportContext.11 reads the stock ledger
+#if LEGACY_DUPLICATE // another data model (StockMovements); ReportContext.StockBalances reads the stock ledger
     {
         var q = Db.StockMovements.AsNoTracking();
         // `before` is exclusive. Pass AsOfEnd to include the whole as-of day. With no bound, the
@@ -207,7 +207,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
 
     /// <summary>The most recent <i>sale</i> date (in business time) for every product – drives slow/fast movement.</summary>
     public Task<Dictionary<int, DateTime>> LastSaleDateAsync() => BuildLastSaleDateMap();
-#if LEGACY_DUPLICATE // another data model (StockMovements); ReportContext.7 reads the sale lines
+#if LEGACY_DUPLICATE // another data model (StockMovements); ReportContext.JournalAndLastSale reads the sale lines
     {
         var moves = await Db.StockMovements.AsNoTracking()
             .Where(m => m.ReferenceType == StockReferenceType.Sale && m.QuantityChange < 0)
@@ -331,7 +331,7 @@ internal sealed partial class ReportContext(RetailPosDbContext db, ReportParamet
     // `Task`, not `ValueTask`, for the same reason as `CustomerMovementsAsync`.
     public Task<List<JournalLineFact>> JournalLinesAsync(DateTime? from, DateTime to, string? accountCode = null,
         bool includeSubAccounts = false) => BuildJournalFacts(from, to, accountCode, includeSubAccounts);
-#if LEGACY_DUPLICATE // another data model (DocumentNo, ModuleType, Narration, ChequeNo); ReportContext.7 builds the facts from the journal
+#if LEGACY_DUPLICATE // another data model (DocumentNo, ModuleType, Narration, ChequeNo); ReportContext.JournalAndLastSale builds the facts from the journal
     {
         var q = Db.JournalEntryLines.AsNoTracking()
             .Where(l => l.JournalEntry!.EntryDate < to)

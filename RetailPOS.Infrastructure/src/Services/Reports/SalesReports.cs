@@ -392,7 +392,7 @@ internal static partial class SalesReports
         return sales.Where(s => s.Mode != PaymentMode.Split).Select(s => (s.Mode.ToString(), s.Net, s.Date))
             .Concat(parts.Select(p => (p.Mode.ToString(), p.Amount, split[p.SalesInvoiceId].Date))).ToList();
     }
-#if OTHER_DATA_MODEL // SaleReturnItems, BuyingCost, ReportReasons; SalesReports.8 (ReturnLinesAsync) loads the return lines on this model
+#if OTHER_DATA_MODEL // SaleReturnItems, BuyingCost, ReportReasons; SalesReports.ReturnLines (ReturnLinesAsync) loads the return lines on this model
     /// <summary>
     /// Return lines cost what was SOLD, not sell price − discount: the invoice discount
     /// is spread across lines, so a discounted sale would book a loss that never happened.

@@ -11,7 +11,7 @@ internal static partial class StudioSources
     // ---------------- 1.1 الموردون ----------------
 
     /// <summary>بيانات الموردين مع حركتهم ورصيدهم (من الحقائق مباشرة).</summary>
-#if LEGACY_DUPLICATE // another data model (a SupplierRow of other fields, movement Balance/FirstBuyAt); StudioSources.20 loads the supplier rows
+#if LEGACY_DUPLICATE // another data model (a SupplierRow of other fields, movement Balance/FirstBuyAt); StudioSources.Loaders loads the supplier rows
     internal static async Task<List<SupplierRow>> SuppliersAsync(StudioLoadContext ctx)
     {
         // Movement totals come keyed by supplier id; suppliers with no entry fall back to a
@@ -109,7 +109,7 @@ internal static partial class StudioSources
     // ---------------- 1.3 الجلسات والصندوق ----------------
 
     /// <summary>جلسات العمل (الصندوق) ضمن الفترة.</summary>
-#if LEGACY_DUPLICATE // another data model (CashierShifts, CashMovements); StudioSources.14 ShiftsAsync reads the shift sessions
+#if LEGACY_DUPLICATE // another data model (CashierShifts, CashMovements); ShiftsAsync of StudioSources.ShiftsAndPayroll.cs reads the shift sessions
     internal static async Task<List<ShiftRow>> ShiftsAsync(StudioLoadContext ctx)
     {
         // From and To are copied to locals so the filter captures plain values rather than the

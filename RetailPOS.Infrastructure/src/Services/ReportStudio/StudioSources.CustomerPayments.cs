@@ -15,7 +15,7 @@ internal static partial class StudioSources
     /// <summary>Per-customer: current balance + opening/credit/debit/closing for the period +
     /// sales count/amount + the last purchase date and days since it.
     /// Movements reuse the quick-report/ledger logic.</summary>
-#if LEGACY_DUPLICATE // another data model (InvoiceStatus, SupplierX, Vouchers, a CustomerRow/SupplierRow of other fields); StudioSources.20 loads the customer and supplier rows
+#if LEGACY_DUPLICATE // another data model (InvoiceStatus, SupplierX, Vouchers, a CustomerRow/SupplierRow of other fields); StudioSources.Loaders loads the customer and supplier rows
     internal static async Task<List<CustomerRow>> CustomerRowsAsync(StudioLoadContext ctx)
     {
         var customers = await CustomersAsync(ctx);
@@ -68,7 +68,7 @@ internal static partial class StudioSources
 
     /// <summary>Per-supplier: amount outstanding + opening/purchase/debit/closing for the period +
     /// purchase count/amount. Movements reuse the quick-report logic.</summary>
-#if LEGACY_DUPLICATE // another data model (InvoiceStatus, SupplierX, Vouchers, a CustomerRow/SupplierRow of other fields); StudioSources.20 loads the customer and supplier rows
+#if LEGACY_DUPLICATE // another data model (InvoiceStatus, SupplierX, Vouchers, a CustomerRow/SupplierRow of other fields); StudioSources.Loaders loads the customer and supplier rows
     internal static async Task<List<SupplierRow>> SuppliersAsync(StudioLoadContext ctx)
     {
         // Only active suppliers get rows; movements for inactive ones are loaded but never read.

@@ -66,7 +66,7 @@ internal static partial class BusinessTypeReports
     }
 
     // ---------- 3. Prescription register ----------
-#if OTHER_DATA_MODEL // PrescribedAt, QuantityFulfilled, a Status parameter; PrescriptionRegisterAsync (BusinessTypeReports.18) reads this model
+#if OTHER_DATA_MODEL // PrescribedAt, QuantityFulfilled, a Status parameter; PrescriptionRegisterAsync (BusinessTypeReports.PrescriptionsAndManufacturing) reads this model
 
     public static async Task<IEnumerable<object[]>> GetPrescriptionRegisterAsync(ReportContext ctx)
     {

@@ -102,7 +102,7 @@ public partial class PharmacyService : IPharmacyService
         return await PharmacyRules.EvaluateAsync(_db, settings, request.Lines, request.Info, ct);
     }
 
-#if LEGACY_DUPLICATE // another data model (batch locations, LocationStocks); GetBatchOptionsAsync of PharmacyService.7.cs stands
+#if LEGACY_DUPLICATE // another data model (batch locations, LocationStocks); GetBatchOptionsAsync of PharmacyService.BatchOptionsAndClaims.cs stands
     public async Task<IReadOnlyList<PharmacyBatchOptionDto>> GetBatchOptionsAsync(int productId, CancellationToken ct = default)
     {
         var batches = await _db.ProductBatches.Include(b => b.Location).Where(b => b.ProductId == productId && b.Quantity > 0)
@@ -128,7 +128,7 @@ public partial class PharmacyService : IPharmacyService
     private static IEnumerable<Unit> UnitsOf(Product p) => new[] { p.SalesUnit, p.BaseUnit, p.PurchaseUnit }
         .Where(u => u != null).Select(u => u!).GroupBy(u => u.Id).Select(g => g.First());
 
-#if LEGACY_DUPLICATE // another data model (BrandName, ControlClass ...); GetProductInfoAsync of PharmacyService.11.cs stands
+#if LEGACY_DUPLICATE // another data model (BrandName, ControlClass ...); GetProductInfoAsync of PharmacyService.PanelsAndProductInfo.cs stands
     public async Task<PharmacyProductInfoDto?> GetProductInfoAsync(int productId, CancellationToken ct = default)
     {
         var p = await _db.Products.AsNoTracking()

@@ -77,7 +77,7 @@ public partial class PharmacyService : IPharmacyService
             .ToList();
     }
 
-#if LEGACY_DUPLICATE // another data model (insurance companies); GetPanelsAsync of PharmacyService.11.cs stands
+#if LEGACY_DUPLICATE // another data model (insurance companies); GetPanelsAsync of PharmacyService.PanelsAndProductInfo.cs stands
     public async Task<IReadOnlyList<PharmacyPanelDto>> GetPanelsAsync(bool includeInactive, CancellationToken ct = default)
     {
         var panels = await _db.PharmacyPanels.AsNoTracking()

@@ -44,7 +44,7 @@ public partial class PharmacyService : IPharmacyService
         return sb.ToString();
     }
 
-#if LEGACY_DUPLICATE // another data model (ActiveIngredient, Stocks); GetAlternativesAsync of PharmacyService.6.cs does the job
+#if LEGACY_DUPLICATE // another data model (ActiveIngredient, Stocks); GetAlternativesAsync of PharmacyService.Alternatives.cs does the job
     public async Task<IReadOnlyList<DrugAlternativeDto>> FindAlternativesAsync(int productId, int warehouseId, CancellationToken ct = default)
     {
         // Throws if the product does not exist.

@@ -6,7 +6,7 @@ internal static partial class StudioSources
 {
     // ==================== HR / payroll ====================
 
-#if LEGACY_DUPLICATE // another version of PayrollRow (init-only); StudioSources.7's positional record is what the payroll loader builds
+#if LEGACY_DUPLICATE // another version of PayrollRow (init-only); the positional record in StudioSources.MoneyAndStaffRows.cs is what the payroll loader builds
     internal sealed record PayrollRow
     {
         /// <summary>

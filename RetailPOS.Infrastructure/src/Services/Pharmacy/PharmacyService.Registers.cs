@@ -312,7 +312,7 @@ public partial class PharmacyService : IPharmacyService
 
     // ---- insurance / panels ------------------------------------------
 
-#if LEGACY_DUPLICATE // another version; GetPanelsAsync of PharmacyService.11.cs fills PharmacyPanelDto
+#if LEGACY_DUPLICATE // another version; GetPanelsAsync of PharmacyService.PanelsAndProductInfo.cs fills PharmacyPanelDto
     public async Task<IReadOnlyList<PharmacyPanelDto>> GetPanelsAsync(
         bool includeInactive = false, CancellationToken ct = default)
     {
@@ -379,7 +379,7 @@ public partial class PharmacyService : IPharmacyService
         return row.Id;
     }
 
-#if LEGACY_DUPLICATE // another data model (InsuranceClaimDto of other fields); GetClaimsAsync of PharmacyService.7.cs stands
+#if LEGACY_DUPLICATE // another data model (InsuranceClaimDto of other fields); GetClaimsAsync of PharmacyService.BatchOptionsAndClaims.cs stands
     public async Task<IReadOnlyList<InsuranceClaimDto>> GetClaimsAsync(
         int? insurerCustomerId, string? status, DateTime fromDate, DateTime toDate,
         CancellationToken ct = default)

@@ -21,7 +21,7 @@ internal static partial class StaffReports
     }
 
     // Attendance Summary (per employee for period).
-#if LEGACY_DUPLICATE // repeats AttendanceSummary of StaffReports.2.cs
+#if LEGACY_DUPLICATE // repeats AttendanceSummary of StaffReports.HrAndAudit.cs
     internal static async Task<IEnumerable<object[]>> AttendanceSummary(ReportContext ctx)
     {
         // The range is half-open, so a record dated exactly at To is excluded.
@@ -53,7 +53,7 @@ internal static partial class StaffReports
     }
 
     // Role & Permission Matrix.
-#if LEGACY_DUPLICATE // repeats RolePermissions of StaffReports.2.cs
+#if LEGACY_DUPLICATE // repeats RolePermissions of StaffReports.HrAndAudit.cs
     internal static async Task<IEnumerable<object[]>> RolePermissions(ReportContext ctx)
     {
         // Only rows that grant viewing, directly or through FullAccess, reach the matrix.

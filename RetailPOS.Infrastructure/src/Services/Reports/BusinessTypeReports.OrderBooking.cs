@@ -34,7 +34,7 @@ internal static partial class BusinessTypeReports
     }
 
 #if OTHER_DATA_MODEL // FuelAdjustments, FuelTrip.ProductGrade/DriverName/QuantityLiters, ProductionConsumptions; the fuel and
-                     // production catalogue entries read BusinessTypeReports.10-.13, .18 and .19
+                     // production catalogue entries read the BusinessTypeReports pieces LoadingVariations, FuelLoadRegister, DeliverySalesRegister, FuelTripLoads, PrescriptionsAndManufacturing and ComponentsAndWaiters
     // ----- 7 Fuel & Oil Supply -----
     internal static async Task<IEnumerable<object[]>> Fuel_Adjustment(ReportContext ctx)
     {

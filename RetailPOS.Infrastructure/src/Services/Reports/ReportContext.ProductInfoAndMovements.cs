@@ -19,7 +19,7 @@ internal sealed partial class ReportContext
 	//  - CustomerMovement — customer account balance movement
 	//  - SupplierMovement — supplier account balance movement
 
-#if LEGACY_DUPLICATE // repeats PurchaseLineFact of ReportContext.2.cs, which adds Value and Tax
+#if LEGACY_DUPLICATE // repeats PurchaseLineFact of ReportContext.LineFacts.cs, which adds Value and Tax
 	public sealed partial record PurchaseLineFact(
 		int    InvoiceId,  string InvoiceNo,   DateTime Date,
 		int    SupplierId, string Supplier,

@@ -43,7 +43,7 @@ internal static partial class StudioSources
 
     // -- Compliance ----------------------------------------------------------
 
-#if LEGACY_DUPLICATE // another data model (AuditLogs, Occurred, FraudFlag); StudioSources.3 reads AuditLogEntries
+#if LEGACY_DUPLICATE // another data model (AuditLogs, Occurred, FraudFlag); StudioSources.SourceList reads AuditLogEntries
     public static readonly Func<StudioLoadContext, Task<List<AuditRow>>> AuditAsync = async ctx =>
     {
         // Usernames are loaded up front into a map keyed by user id, so the audit query needs no

@@ -4,7 +4,7 @@ namespace RetailPOS.Infrastructure.Services.ReportStudio;
 
 internal static partial class StudioSources
 {
-#if LEGACY_DUPLICATE // another version of SaleRow (customer never null); StudioSources.4's record is what the sources read (r.C?.)
+#if LEGACY_DUPLICATE // another version of SaleRow (customer never null); the record in StudioSources.Dimensions.cs is what the sources read (r.C?.)
     internal sealed record SaleRow(
         ReportContext.SaleLineFact L, ProductX P, CustomerX C,
         string Warehouse, string Terminal, string PaymentMode, string Local);

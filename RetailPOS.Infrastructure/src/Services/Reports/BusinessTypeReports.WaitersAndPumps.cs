@@ -10,7 +10,7 @@ namespace RetailPOS.Infrastructure.Services.Reports;
 /// </summary>
 internal static partial class BusinessTypeReports
 {
-#if LEGACY_DUPLICATE // another version of OrderFact; BusinessTypeReports.2.cs holds the one its builder fills
+#if LEGACY_DUPLICATE // another version of OrderFact; BusinessTypeReports.DistributionFuelProduction.cs holds the one its builder fills
     private sealed record OrderFact(
         int Id,
         string OrderNo,

@@ -72,7 +72,7 @@ public partial class PharmacyService : IPharmacyService
     private static string Norm(string s) =>
         new string((s ?? "").ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
 
-#if LEGACY_DUPLICATE // another data model (StrengthDisplay, SalesPrice); GetAlternativesAsync of PharmacyService.6.cs stands
+#if LEGACY_DUPLICATE // another data model (StrengthDisplay, SalesPrice); GetAlternativesAsync of PharmacyService.Alternatives.cs stands
     public async Task<IReadOnlyList<DrugAlternativeDto>> GetAlternativesAsync(
         int productId, int warehouseId = 0, CancellationToken ct = default)
     {
@@ -402,7 +402,7 @@ public partial class PharmacyService : IPharmacyService
         return new ExpiryActionResultDto(docs, skipped);
     }
 
-#if LEGACY_DUPLICATE // another data model (Patients, Doctors sets); PharmacyService.12.cs holds the look-ups
+#if LEGACY_DUPLICATE // another data model (Patients, Doctors sets); PharmacyService.PatientsAndDoctors.cs holds the look-ups
     public async Task<IReadOnlyList<PharmacyPatientOptionDto>> SearchPatientsAsync(
         string? text, CancellationToken ct = default)
     {
@@ -447,7 +447,7 @@ public partial class PharmacyService : IPharmacyService
     }
 #endif
 
-#if LEGACY_DUPLICATE // another data model; PharmacyService.12.cs holds QuickAddPatientAsync
+#if LEGACY_DUPLICATE // another data model; PharmacyService.PatientsAndDoctors.cs holds QuickAddPatientAsync
     public async Task<PharmacyPatientOptionDto> QuickAddPatientAsync(
         QuickPatientDto dto, CancellationToken ct = default)
     {
@@ -476,7 +476,7 @@ public partial class PharmacyService : IPharmacyService
     }
 #endif
 
-#if LEGACY_DUPLICATE // another data model; PharmacyService.12.cs holds SearchDoctorsAsync
+#if LEGACY_DUPLICATE // another data model; PharmacyService.PatientsAndDoctors.cs holds SearchDoctorsAsync
     public async Task<IReadOnlyList<PharmacyDoctorOptionDto>> SearchDoctorsAsync(
         string? text, CancellationToken ct = default)
     {
@@ -504,7 +504,7 @@ public partial class PharmacyService : IPharmacyService
     }
 #endif
 
-#if LEGACY_DUPLICATE // another data model; PharmacyService.12.cs holds QuickAddDoctorAsync
+#if LEGACY_DUPLICATE // another data model; PharmacyService.PatientsAndDoctors.cs holds QuickAddDoctorAsync
     public async Task<PharmacyDoctorOptionDto> QuickAddDoctorAsync(
         QuickDoctorDto dto, CancellationToken ct = default)
     {
@@ -523,7 +523,7 @@ public partial class PharmacyService : IPharmacyService
     }
 #endif
 
-#if LEGACY_DUPLICATE // another data model (invoice patient and doctor); GetMedicationHistoryAsync of PharmacyService.10.cs stands
+#if LEGACY_DUPLICATE // another data model (invoice patient and doctor); GetMedicationHistoryAsync of PharmacyService.MedicationHistory.cs stands
     public async Task<IReadOnlyList<MedicationHistoryRowDto>> GetMedicationHistoryAsync(
         int? patientId, string patientName, DateTime fromDate, DateTime toDate,
         CancellationToken ct = default)

@@ -3,7 +3,7 @@ namespace RetailPOS.Infrastructure.Services.ReportStudio;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
-#if LEGACY_DUPLICATE // another data model (paged studio product/customer queries); StudioSources.23 and .21 load the lookups
+#if LEGACY_DUPLICATE // another data model (paged studio product/customer queries); StudioSources.ProductMap.cs and StudioSources.CustomerMap.cs load the lookups
 using StudioProduct = RetailPOS.Application.DTOs.StudioProducts.StudioProduct;
 using StudioCustomer = RetailPOS.Application.DTOs.StudioCustomers.StudioCustomer;
 #endif
@@ -13,7 +13,7 @@ using StudioCustomer = RetailPOS.Application.DTOs.StudioCustomers.StudioCustomer
 /// <see cref="CustomersAsync"/>) are loaded once per engine and then shared by every section that needs them.
 /// </summary>
 internal static partial class StudioSources {
-#if LEGACY_DUPLICATE // another data model (paged studio queries, repositories); StudioSources.23 LoadProductsAsync and .21 CustomerMapAsync load the lookups
+#if LEGACY_DUPLICATE // another data model (paged studio queries, repositories); LoadProductsAsync of StudioSources.ProductMap.cs and CustomerMapAsync of StudioSources.CustomerMap.cs load the lookups
     /// <summary>The aggregate the product lookup asks for.</summary>
     private const StudioAggregate StudioAggregateMax = StudioAggregate.Avg;
 

@@ -155,7 +155,7 @@ internal static partial class StudioSources
         }).ToList();
     }
 
-#if LEGACY_DUPLICATE // another version (on-hand/reserved balances of another model); StudioSources.22 LoadStockRowsAsync builds the stock rows
+#if LEGACY_DUPLICATE // another version (on-hand/reserved balances of another model); LoadStockRowsAsync of StudioSources.StockRows.cs builds the stock rows
     /// <summary>«أرصدة الأصناف» — صف لكل (صنف × مخزن) فيه رصيد.</summary>
     public static async Task<List<StockRow>> StockAsync(StudioLoadContext ctx)
     {

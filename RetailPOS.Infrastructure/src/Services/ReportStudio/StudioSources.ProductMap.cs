@@ -8,7 +8,7 @@ internal static partial class StudioSources
     /// Internal product projection carrying both the column data and the
     /// EF‑translatable extras the computed columns need.
     /// </summary>
-#if LEGACY_DUPLICATE // another version of ProductX (CostPrice/SalePrice names); StudioSources.4's record is what the sources read (P.Cost, P.Price)
+#if LEGACY_DUPLICATE // another version of ProductX (CostPrice/SalePrice names); the record in StudioSources.Dimensions.cs is what the sources read (P.Cost, P.Price)
     internal sealed record ProductX(
         int Id, string? Code, string? Barcode,
         string? Name, string? NameArabic, string? NameUrdu,

@@ -15,7 +15,7 @@ internal static partial class StudioSources
 {
     /// <summary>Customer receipt row: receipt number, date, party, payment
     /// mode with its reference and slip number, and the amount.</summary>
-#if LEGACY_DUPLICATE // repeats PaymentRow of StudioSources.6.cs
+#if LEGACY_DUPLICATE // repeats PaymentRow of StudioSources.StockAndPartyRows.cs
     internal sealed record PaymentRow(
         string ReceiptNo, DateTime Date, string? Party, string? Phone,
         string Mode, string? Reference, string? SlipNo, decimal Amount);
