@@ -251,7 +251,7 @@ public partial class PharmacyService : IPharmacyService
 
     /// <summary>Exact numeric text, or <c>null</c> when the cell is blank/unusable.</summary>
     private static decimal? Number(string? text)
-#if MIGRATION_ROW_NUMBERS // MigrationRow.TryParseNumber is still missing from data migration (issue 5)
+#if MIGRATION_ROW_NUMBERS // MigrationRow.TryParseNumber is still missing from data migration
         => string.IsNullOrWhiteSpace(text) || !MigrationRow.TryParseNumber(text, out var v) ? null : v;
 #else // meanwhile plain invariant numbers are read
         => string.IsNullOrWhiteSpace(text) || !decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? null : v;
