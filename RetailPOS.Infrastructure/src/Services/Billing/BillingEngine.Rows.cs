@@ -173,7 +173,7 @@ internal sealed partial class BillingEngine
             BillGroupBy.Tanker => (Text("Tanker"), Text("Tanker")),
             BillGroupBy.Trip => (Text("TripNo"), Text("TripNo")),
             BillGroupBy.Warehouse => (Text("Warehouse"), Text("Warehouse")),
-            BillGroupBy.VatRate => ((decimal)(it["VatPct"] is decimal d ? d : 0m), fmt.Percent((decimal)(it["VatPct"] as decimal? ?? 0m))),
+            BillGroupBy.VatRate => (it["VatPct"] is decimal d ? d : 0m, fmt.Percent(it["VatPct"] as decimal? ?? 0m)),
             BillGroupBy.Category => (Text("Category"), Text("Category")),
             _ => ((IComparable)"", ""),
         };

@@ -204,7 +204,7 @@ public class DataMigrationService : IDataMigrationService
         {
             // Newest first, with Id as tie-break so that Take(maxRows) cuts at a stable point
             // among rows sharing a date.
-            var list = await _db.Set<HistoricalSalesInvoice>().AsNoTracking()
+            return await _db.Set<HistoricalSalesInvoice>().AsNoTracking()
                 .Where(i => from == null || i.InvoiceDate >= from)
                 .Where(i => end == null || i.InvoiceDate < end)
                 .Where(i => pattern == null || EF.Functions.Like(i.InvoiceNo, pattern)
@@ -215,7 +215,6 @@ public class DataMigrationService : IDataMigrationService
                     i.InvoiceDate, i.CustomerCode, i.CustomerName, i.PaymentMode, i.SubTotal,
                     i.DiscountAmount, i.TaxAmount, i.NetTotal, i.AmountPaid, i.Notes))
                 .ToListAsync(ct);
-            return list;
         }
         // Purchases map supplier fields and TotalAmount/PaidAmount into the same DTO slots the
         // sales branch fills with customer fields and NetTotal/AmountPaid.

@@ -36,7 +36,7 @@ internal static partial class StudioSources
 
         // Lookups run in memory after the query, so a line missing from either dictionary still
         // yields a row.
-        var result = rows.Select(r => {
+        return rows.Select(r => {
             products.TryGetValue(r.ProductId, out var p);
             customers.TryGetValue(r.CustomerId, out var c);
             // Return quantity is cast to int, so any fractional part is truncated, e.g. 2.7
@@ -50,8 +50,6 @@ internal static partial class StudioSources
                 (int)r.ReturnQty, r.Amount, r.Reason ?? "",
                 r.RefundMode, r.ApprovalStatus);
         }).OrderBy(r => r.Date).ToList();
-
-        return result;
     }
 
     public static async Task<List<PurchaseRow>> LoadPurchasesAsync(StudioLoadContext ctx)

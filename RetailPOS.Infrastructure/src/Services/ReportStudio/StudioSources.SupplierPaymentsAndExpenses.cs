@@ -118,7 +118,7 @@ internal static partial class StudioSources
         // Each aggregate is a correlated subquery per shift, translated into one SQL statement;
         // the nullable casts make a shift with no matching rows yield 0 rather than fail on an
         // empty SUM.
-        var rows = await ctx.Db.CashierShifts.AsNoTracking()
+        return await ctx.Db.CashierShifts.AsNoTracking()
             .Where(s => s.OpenedAt >= sf && s.OpenedAt < st)
             .OrderByDescending(s => s.OpenedAt)
             .Select(s => new ShiftRow(
@@ -137,7 +137,6 @@ internal static partial class StudioSources
                 ctx.Db.CashMovements.Where(m => m.ShiftId == s.Id && m.CashFlow == "IN").Sum(m => (decimal?)m.Amount) ?? 0m,
                 ctx.Db.CashMovements.Where(m => m.ShiftId == s.Id && m.CashFlow == "OUT").Sum(m => (decimal?)m.Amount) ?? 0m))
             .ToListAsync(ctx.Ct);
-        return rows;
     }
 #endif
 }

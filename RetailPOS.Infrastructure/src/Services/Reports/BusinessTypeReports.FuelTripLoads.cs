@@ -86,7 +86,7 @@ internal static partial class BusinessTypeReports
                 var variance = loaded - delivered - shortage - storIn - storOut + excess;
 
                 // On-hand from the stock ledger of the tanker's warehouse.
-                decimal? onHand = closed ? null :(decimal?)(await ctx.Db.StockLedgerEntries.AsNoTracking()
+                decimal? onHand = closed ? null :(await ctx.Db.StockLedgerEntries.AsNoTracking()
                         .Where(e => e.WarehouseId == trip.WarehouseId && e.ProductId == g.Key.ProductId)
                         .SumAsync(e => (decimal?)e.QuantityChangeBaseUnit))
                     ?? 0m;

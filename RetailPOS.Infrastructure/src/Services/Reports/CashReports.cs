@@ -97,7 +97,7 @@ internal static class CashReports
                 // The day list is the union of days that had sale payment parts and days that had
                 // customer receipts, so a day with receipts alone still appears with zero sale
                 // columns.
-                var result = parts.Select(p => p.Date.Date)
+                return parts.Select(p => p.Date.Date)
                     .Union(receiptByDay.Keys).Distinct().OrderBy(d => d)
                     .Select(d =>
                     {
@@ -117,7 +117,6 @@ internal static class CashReports
                         return ReportContext.Row(d, cash, card, bank, wallet, other, receipt,
                             cash + card + bank + wallet + other + receipt, By("Credit"));
                     });
-                return result;
             });
 
         yield return R.Def("cash.expenses", G, RetailPOS.Domain.Enums.PermissionModule.Expenses)

@@ -47,7 +47,7 @@ internal static partial class StaffReports
         // Rows are grouped in memory by UserId, so all audit entries with a null user fall into
         // one group, labelled "System". Column 4 is the total, which can exceed
         // create+update+delete when other actions exist.
-        var grouped = rows.GroupBy(a => a.UserId).Select(g => new object[]
+        return rows.GroupBy(a => a.UserId).Select(g => new object[]
         {
             g.Key is int uid && users.TryGetValue(uid, out var u) ? u : (object)"System",
             g.Count(x => x.Action == AuditAction.Create),
@@ -55,8 +55,6 @@ internal static partial class StaffReports
             g.Count(x => x.Action == AuditAction.Delete),
             g.Count()
         }).OrderByDescending(r => (int)r[4]);
-
-        return grouped;
     }
 
     public static async Task<IEnumerable<object[]>> StaffSensitive(ReportContext ctx)

@@ -329,14 +329,12 @@ internal static partial class SalesReports
 
                 // Reasons are grouped as stored, so text that differs in case or spacing forms
                 // separate rows. Rows are ordered largest amount first.
-                var cashOut = cashOutReasons
+                return cashOutReasons
                     .GroupBy(n => n.Reason)
                     .Select(g => new NamedTotalFact(g.Key, g.Sum(x => x.Amount)))
                     .OrderByDescending(f => f.Amount)
                     .Select(f => Row(f.Name, f.Amount))
                     .ToList();
-
-                return cashOut;
             });
     }
 
