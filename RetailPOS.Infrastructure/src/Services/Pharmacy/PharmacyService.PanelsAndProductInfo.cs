@@ -44,7 +44,7 @@ public partial class PharmacyService : IPharmacyService
         // price.
         decimal salesRate = PharmacyRules.Rate(p.SalesUnit, p);
         // A unit with no row in ProductUnitPrices is priced with a null fixed price.
-        var units = UnitsOf(p).Select(u => PriceWithTax(p, u, PharmacyRules.Rate(u, p), salesRate,
+        var units = UnitsOf(p).Select(u => PricedUnitOption(p, u, PharmacyRules.Rate(u, p), salesRate,
                 fixedPrices.FirstOrDefault(fp => fp.UnitId == u.Id))).ToList();
         // The linked generic's name wins over the free-text GenericName.
         return new PharmacyProductInfoDto(p.Id, p.RackLocation,

@@ -141,7 +141,7 @@ public partial class PharmacyService : IPharmacyService
     /// One unit of a drug with its sale price: the unit's fixed price when one is set, else the
     /// sales-unit price scaled by the unit's size; the MRP is scaled the same way.
     /// </summary>
-    private static PharmacyUnitOptionDto PriceWithTax(Product p, Unit u, decimal rate, decimal salesRate, ProductUnitPrice? fixedPrice)
+    private static PharmacyUnitOptionDto PricedUnitOption(Product p, Unit u, decimal rate, decimal salesRate, ProductUnitPrice? fixedPrice)
     {
         var perBase = salesRate > 0 ? 1m / salesRate : 1m;
         return new PharmacyUnitOptionDto(u.Id, u.Abbreviation, rate,

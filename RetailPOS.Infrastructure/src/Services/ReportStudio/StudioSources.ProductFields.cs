@@ -15,7 +15,7 @@ using StudioCustomer = RetailPOS.Application.DTOs.StudioCustomers.StudioCustomer
 internal static partial class StudioSources {
 #if LEGACY_DUPLICATE // another data model (paged studio queries, repositories); LoadProductsAsync of StudioSources.ProductMap.cs and CustomerMapAsync of StudioSources.CustomerMap.cs load the lookups
     /// <summary>The aggregate the product lookup asks for.</summary>
-    private const StudioAggregate StudioAggregateMax = StudioAggregate.Avg;
+    private const StudioAggregate ProductLookupAggregate = StudioAggregate.Avg;
 
     /// <summary>The load's product lookup, keyed by id — loaded once per engine, then shared by the line sources.</summary>
     internal static async Task<Dictionary<int, ProductX>> ProductsAsync(StudioLoadContext ctx)
@@ -32,7 +32,7 @@ internal static partial class StudioSources {
                 PageSize = 500,
                 SortCol = StudioProductSortCol.Id,
                 SortAsc = true,
-                Aggregate = StudioAggregateMax,
+                Aggregate = ProductLookupAggregate,
             };
             // Pages are walked 500 rows at a time in ascending id order; a later row with the same
             // id overwrites the earlier one.
