@@ -82,7 +82,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v)
         || decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out v);
 
-#if LEGACY_DUPLICATE // other version (nozzle names, RecordReadingsAsync); PumpRoutineService.42.cs reads the controller file on this model
+#if LEGACY_DUPLICATE // other version (nozzle names, RecordReadingsAsync); PumpRoutineService.ImportsAndDueExpenses.cs reads the controller file on this model
     public async Task<PumpImportResultDto> ImportControllerReadingsAsync(int shiftSessionId, string csv,
         CancellationToken ct = default)
     {
@@ -120,7 +120,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     }
 #endif
 
-#if LEGACY_DUPLICATE // other version (tank CurrentLitres, stock AdjustAsync); PumpRoutineService.42.cs records the gauge levels as dips
+#if LEGACY_DUPLICATE // other version (tank CurrentLitres, stock AdjustAsync); PumpRoutineService.ImportsAndDueExpenses.cs records the gauge levels as dips
     public async Task<PumpImportResultDto> ImportTankGaugeAsync(string csv, int userId,
         CancellationToken ct = default)
     {
@@ -202,7 +202,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             !on || ok == null || ok < DateTime.Now.AddDays(-1) || (bad != null && bad > ok));
     }
 
-#if LEGACY_DUPLICATE // other version (keyed items, no counts); PumpRoutineService.40.cs counts what is outstanding
+#if LEGACY_DUPLICATE // other version (keyed items, no counts); PumpRoutineService.YearEndChecklist.cs counts what is outstanding
     /// <summary>
     /// Every item starts as not done, and the year appears only in the wage-file label.
     /// </summary>
@@ -501,7 +501,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         _db.NozzleShiftReadings.AsNoTracking().Where(r => r.Id == readingId)
             .Select(r => r.PhotoPath).FirstOrDefaultAsync(ct);
 
-#if LEGACY_DUPLICATE // other version (SalesPinHash/PinHash, UserRole); PumpRoutineService.37.cs reads QuickPinHash
+#if LEGACY_DUPLICATE // other version (SalesPinHash/PinHash, UserRole); PumpRoutineService.PinsPricesAndSupplierDues.cs reads QuickPinHash
     public async Task<IReadOnlyList<UserPinStatusDto>> GetUserPinsAsync(CancellationToken ct = default)
     {
         // Inactive users and admins are left out of the list.

@@ -14,7 +14,7 @@ namespace RetailPOS.Infrastructure.Services;
 /// </summary>
 public partial class PumpRoutineService : IPumpRoutineService
 {
-#if LEGACY_DUPLICATE // other version (CctvSetting, no date range); PumpRoutineService.GetCctvChecksAsync.cs is built
+#if LEGACY_DUPLICATE // other version (CctvSetting, no date range); PumpRoutineService.CctvChecks.cs is built
     public async Task<IReadOnlyList<CctvCheckDto>> GetCctvChecksAsync(CancellationToken ct = default)
     {
         var raw = await _settings.GetValueAsync(CctvSetting, ct) ?? "";
@@ -124,7 +124,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                      .ToList();
     }
 
-#if LEGACY_DUPLICATE // other version (AccountTransactions); PumpRoutineService.16.cs fills DailyProfitDto
+#if LEGACY_DUPLICATE // other version (AccountTransactions); PumpRoutineService.DailyProfit.cs fills DailyProfitDto
     public async Task<IReadOnlyList<DailyProfitDto>> GetDailyProfitAsync(
         DateTime from, DateTime to, CancellationToken ct = default)
     {

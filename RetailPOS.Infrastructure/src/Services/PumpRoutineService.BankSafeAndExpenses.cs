@@ -10,7 +10,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-#if LEGACY_DUPLICATE // other version (AttendanceUsers/AttendancePunches tables); PumpRoutineService.41.cs imports the device file
+#if LEGACY_DUPLICATE // other version (AttendanceUsers/AttendancePunches tables); PumpRoutineService.AttendanceImport.cs imports the device file
     public async Task<PumpImportResultDto> ImportAttendanceDeviceAsync(string text, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(text))
@@ -97,7 +97,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         return null;
     }
-#if LEGACY_DUPLICATE // other version (JournalEntryLine.EntryDate, object-initialiser BankLineDto); PumpRoutineService.13.cs is built
+#if LEGACY_DUPLICATE // other version (JournalEntryLine.EntryDate, object-initialiser BankLineDto); PumpRoutineService.BankLines.cs is built
     public async Task<IReadOnlyList<BankLineDto>> GetBankLinesAsync(int accountId, DateTime from, DateTime to, CancellationToken ct = default)
     {
         var cleared = _db.BankClearings.Select(c => c.JournalEntryLineId).Distinct();
@@ -124,7 +124,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         }
         await _db.SaveChangesAsync(ct);
     }
-#if LEGACY_DUPLICATE // other version; PumpRoutineService.13.cs is built
+#if LEGACY_DUPLICATE // other version; PumpRoutineService.BankLines.cs is built
     /// <summary>
     /// The end date is inclusive here, unlike the half-open range of GetBankLinesAsync. Balance is
     /// debits minus credits.
@@ -181,7 +181,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         await _db.SaveChangesAsync(ct);
         return entry.Id;
     }
-#if LEGACY_DUPLICATE // other version; PumpRoutineService.16.cs fills DailyProfitDto
+#if LEGACY_DUPLICATE // other version; PumpRoutineService.DailyProfit.cs fills DailyProfitDto
     public async Task<IReadOnlyList<DailyProfitDto>> GetDailyProfitAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
         var days = (await _db.JournalEntryLines
@@ -202,7 +202,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return days;
     }
 #endif
-#if LEGACY_DUPLICATE // other version (ExpenseBudgetDto of other fields); PumpRoutineService.19.cs is built
+#if LEGACY_DUPLICATE // other version (ExpenseBudgetDto of other fields); PumpRoutineService.ExpenseBudget.cs is built
     public async Task<IReadOnlyList<ExpenseBudgetDto>> GetExpenseBudgetAsync(int year, int month, CancellationToken ct = default)
     {
         var start = new DateTime(year, month, 1);
@@ -230,7 +230,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // passes the negative check.
         await _settings.SetValueAsync(BudgetPrefix + categoryId, monthlyBudget is > 0 ? monthlyBudget.Value.ToString(CultureInfo.InvariantCulture) : "", ct);
     }
-#if LEGACY_DUPLICATE // other version (Expense.Title/UserId); PumpRoutineService.31.cs matches RecurringExpenseDto
+#if LEGACY_DUPLICATE // other version (Expense.Title/UserId); PumpRoutineService.PriceChangeAndRecurringExpenses.cs matches RecurringExpenseDto
     public async Task<IReadOnlyList<RecurringExpenseDto>> GetRecurringExpensesAsync(CancellationToken ct = default)
     {
         var rows = await _db.Expenses.Where(e => e.IsRecurring).AsNoTracking().OrderBy(e => e.NextDueDate).ToListAsync(ct);
@@ -257,7 +257,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     /// end of a shorter month, and later steps keep that earlier day.
     /// </summary>
     private static DateTime Next(DateTime d, string rule) => rule switch { "Weekly" => d.AddDays(7), "Yearly" => d.AddYears(1), _ => d.AddMonths(1) };
-#if LEGACY_DUPLICATE // other version (Expense.Title/UserId); PumpRoutineService.42.cs posts through IExpenseService
+#if LEGACY_DUPLICATE // other version (Expense.Title/UserId); PumpRoutineService.ImportsAndDueExpenses.cs posts through IExpenseService
     /// <summary>
     /// Each due template posts one copy per call and advances one period, so a template several
     /// periods behind needs repeated calls to catch up. Copies are dated at the due date, not
@@ -276,7 +276,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return due.Count;
     }
 #endif
-#if LEGACY_DUPLICATE // other version (FuelPrice.Rate); PumpRoutineService.37.cs is built
+#if LEGACY_DUPLICATE // other version (FuelPrice.Rate); PumpRoutineService.PinsPricesAndSupplierDues.cs is built
     public async Task<IReadOnlyList<FuelPriceDto>> GetUpcomingPricesAsync(CancellationToken ct = default)
     {
         var rows = await _db.FuelPrices.Where(p => p.EffectiveFrom != null && p.EffectiveFrom > DateTime.Now && !p.IsDeleted)
@@ -284,7 +284,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return rows;
     }
 #endif
-#if LEGACY_DUPLICATE // other version (DaySaleLiters); PumpRoutineService.25.cs is built
+#if LEGACY_DUPLICATE // other version (DaySaleLiters); PumpRoutineService.HourlySalesAndFuelCost.cs is built
     public async Task<decimal?> GetLastFuelCostAsync(int productId, CancellationToken ct = default)
         => await _db.DaySaleLiters.Where(d => d.ProductId == productId && d.AvgCost > 0).OrderByDescending(d=>d.Id).Select(d=>(decimal?)d.AvgCost).FirstOrDefaultAsync(ct);
 #endif

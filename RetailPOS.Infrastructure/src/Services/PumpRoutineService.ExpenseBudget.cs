@@ -54,7 +54,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // First observed pump price / employee deduction / settlement company per
     // (pump, shift) for the date range, read in bulk.
-#if LEGACY_DUPLICATE // other version (FuelPriceHistories, ShiftPumpReadings, settlements); PumpRoutineService.20.cs builds the margins
+#if LEGACY_DUPLICATE // other version (FuelPriceHistories, ShiftPumpReadings, settlements); PumpRoutineService.FuelMargin.cs builds the margins
     public async Task<IReadOnlyList<FuelMarginDto>> GetFuelMarginAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
         var history = await _db.FuelPriceHistories.AsNoTracking()

@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-#if LEGACY_DUPLICATE // other version (UnitOfSales, per-product rows); PumpRoutineService.17.cs builds the day summaries
+#if LEGACY_DUPLICATE // other version (UnitOfSales, per-product rows); PumpRoutineService.DaySummaries.cs builds the day summaries
     public async Task<IReadOnlyList<PumpDaySummaryDto>> GetDailySummaryAsync(DateTime from, DateTime to, CancellationToken ct)
     {
         // Grouping by date and product happens after loading.
@@ -129,7 +129,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return due.OrderBy(i => i.DueDate).ToList();
     }
 
-#if LEGACY_DUPLICATE // other version (ExpenseBudgets table); PumpRoutineService.19.cs builds the budget sheet
+#if LEGACY_DUPLICATE // other version (ExpenseBudgets table); PumpRoutineService.ExpenseBudget.cs builds the budget sheet
     public async Task<IReadOnlyList<ExpenseBudgetDto>> GetBudgetsAsync(int year, int month, CancellationToken ct)
     {
         var cats = await _db.ExpenseCategories.AsNoTracking().Where(c => c.IsActive).OrderBy(c => c.SortOrder).ToListAsync(ct);

@@ -237,7 +237,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .ToList();
     }
 
-#if LEGACY_DUPLICATE // other version (MonthEndCheckDto of other fields); PumpRoutineService.28.cs is built
+#if LEGACY_DUPLICATE // other version (MonthEndCheckDto of other fields); PumpRoutineService.MonthEndCheck.cs is built
     public async Task<IReadOnlyList<MonthEndCheckDto>> GetMonthEndChecksAsync(
         int year, int month, CancellationToken ct = default)
     {

@@ -82,7 +82,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     }
 
     // ── RPT-06: Shop-Product Analysis ────────────────────────────────────
-#if LEGACY_DUPLICATE // other version (StockBalances, 8-field ShopProductDto); PumpRoutineService.34.cs is built
+#if LEGACY_DUPLICATE // other version (StockBalances, 8-field ShopProductDto); PumpRoutineService.ShopProductsAndStaff.cs is built
     public async Task<IReadOnlyList<ShopProductDto>> GetShopProductsAsync(
         DateTime from, DateTime to, CancellationToken ct)
     {
@@ -131,7 +131,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     // ── RPT-07: Salary Report ───────────────────────────────────────────
     // Commission is earned from the fuel sold through pumps (Product.PumpId)
     // within the payroll period. Shop / inventory sales are NOT counted.
-#if LEGACY_DUPLICATE // other version (date range, User.CommissionRate); PumpRoutineService.32.cs builds the salary sheet
+#if LEGACY_DUPLICATE // other version (date range, User.CommissionRate); PumpRoutineService.SalarySheet.cs builds the salary sheet
     public async Task<IReadOnlyList<SalaryLineDto>> GetSalaryReportAsync(
         DateTime from, DateTime to, CancellationToken ct)
     {

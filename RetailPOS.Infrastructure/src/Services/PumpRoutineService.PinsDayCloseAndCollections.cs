@@ -57,7 +57,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     public async Task<PumpDaySummaryDto> GetDaySummaryAsync(DateTime day, CancellationToken ct = default)
         => (await GetDaySummariesAsync(day, day, ct)).Single();
 
-#if LEGACY_DUPLICATE // other version (Shifts, FuelCreditSales, FuelSlips); PumpRoutineService.17.cs builds the day summaries
+#if LEGACY_DUPLICATE // other version (Shifts, FuelCreditSales, FuelSlips); PumpRoutineService.DaySummaries.cs builds the day summaries
     /// <summary>Day summaries for a range of days, oldest first - one batch of queries, for the month compliance pack.</summary>
     public async Task<IReadOnlyList<PumpDaySummaryDto>> GetDaySummariesAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
@@ -177,7 +177,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- due items -------------------------------------------------------
 
-#if LEGACY_DUPLICATE // other version (register Item/Machine/Vendor fields); PumpRoutineService.18.cs is built
+#if LEGACY_DUPLICATE // other version (register Item/Machine/Vendor fields); PumpRoutineService.DeliveryQualityAndDueItems.cs is built
     /// <summary>Licences, inspections and service that are due - or already overdue - on the dashboard.</summary>
     public async Task<IReadOnlyList<DueItemDto>> GetDueItemsAsync(int withinDays, CancellationToken ct = default)
     {
@@ -280,7 +280,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- generator fuel (diesel drawn out, not fuel bought) --------------
 
-#if LEGACY_DUPLICATE // other version (InventoryTransactions, FuelMachines); PumpRoutineService.23.cs is built
+#if LEGACY_DUPLICATE // other version (InventoryTransactions, FuelMachines); PumpRoutineService.GainLossAndGenerator.cs is built
     /// <summary>The diesel used by the generator each month of a year - issued from the tank.</summary>
     public async Task<IReadOnlyList<GeneratorMonthDto>> GetGeneratorSummaryAsync(int year, CancellationToken ct = default)
     {
@@ -318,7 +318,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- nozzle down-days (history) --------------------------------------
 
-#if LEGACY_DUPLICATE // other version (Machine); PumpRoutineService.29.cs is built
+#if LEGACY_DUPLICATE // other version (Machine); PumpRoutineService.MonthlyReturnAndNozzles.cs is built
     /// <summary>The nozzles &amp; machines out of service - from their logged servicing.</summary>
     public async Task<IReadOnlyList<NozzleDowntimeDto>> GetNozzleDowntimeAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
@@ -343,7 +343,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- fixed assets (schedule + month-end entry) -----------------------
 
-#if LEGACY_DUPLICATE // other version (Assets table); PumpRoutineService.11.cs reads the asset register entries
+#if LEGACY_DUPLICATE // other version (Assets table); PumpRoutineService.DipChartCheckAndAssets.cs reads the asset register entries
     /// <summary>The fixed-asset register - cost, life and the depreciation divided over it.</summary>
     public async Task<IReadOnlyList<AssetDepreciationDto>> GetAssetDepreciationAsync(DateTime asOf, CancellationToken ct = default)
     {
@@ -402,7 +402,7 @@ public partial class PumpRoutineService : IPumpRoutineService
 
     // ---- CCTV overnight check (history) ----------------------------------
 
-#if LEGACY_DUPLICATE // shorter version; PumpRoutineService.GetCctvChecksAsync.cs is built
+#if LEGACY_DUPLICATE // shorter version; PumpRoutineService.CctvChecks.cs is built
     /// <summary>The overnight CCTV checks - chip in, battery charging, clock set - for a date range.</summary>
     public async Task<IReadOnlyList<CctvCheckDto>> GetCctvChecksAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {

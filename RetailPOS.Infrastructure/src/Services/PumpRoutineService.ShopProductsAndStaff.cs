@@ -74,7 +74,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return staff;
     }
 
-#if LEGACY_DUPLICATE // other version (field attendance colours, attendant sales tables); PumpRoutineService.35.cs builds it on this model
+#if LEGACY_DUPLICATE // other version (field attendance colours, attendant sales tables); PumpRoutineService.StaffPerformance.cs builds it on this model
     /// <summary>Staff performance for the field-based payroll report: hours worked and
     /// on-duty colors per staff, attendant sales and the per-staff taxable earnings
     /// split, over the business days from..to.</summary>
