@@ -180,7 +180,7 @@ public partial class PumpOperationsService : IPumpOperationsService
     /// <summary>Voucher journal of a closed shift's variance.</summary>
     private static string ShiftVarianceVoucher(int shiftSessionId) => $"JV-V-{shiftSessionId:D6}";
 
-#if LEGACY_DUPLICATE // other shift model (ClosingCash, TotalCashSales); PumpOperationsService.10.cs lists the variances
+#if LEGACY_DUPLICATE // other shift model (ClosingCash, TotalCashSales); PumpOperationsService.RatesPricesAndShiftVariances.cs lists the variances
     public async Task<IReadOnlyList<ShiftVarianceToPostDto>> GetUnpostedShiftVariancesAsync(CancellationToken ct = default)
     {
         // Only closed shifts with a closing count and an assigned user can carry a variance;
@@ -311,7 +311,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         await tx.CommitAsync(ct);
     }
 
-#if LEGACY_DUPLICATE // other shift model (ClosingCash, carried-over shortage) and DTO; PumpOperationsService.5.cs sums the attendant entries
+#if LEGACY_DUPLICATE // other shift model (ClosingCash, carried-over shortage) and DTO; PumpOperationsService.AttendantBalances.cs sums the attendant entries
     public async Task<IReadOnlyList<AttendantBalanceDto>> GetAttendantBalancesAsync(CancellationToken ct = default)
     {
         var shifts = await _db.ShiftSessions.AsNoTracking()
@@ -380,7 +380,7 @@ public partial class PumpOperationsService : IPumpOperationsService
 
     // ---------- meter replacement ----------
 
-#if LEGACY_DUPLICATE // shorter version; PumpOperationsService.11.cs is built
+#if LEGACY_DUPLICATE // shorter version; PumpOperationsService.MeterReplacement.cs is built
     public async Task ReplaceMeterAsync(ReplaceMeterDto dto, CancellationToken ct = default)
     {
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
@@ -421,7 +421,7 @@ public partial class PumpOperationsService : IPumpOperationsService
 
     // ---------- fuel product pricing ----------
 
-#if LEGACY_DUPLICATE // other version (ShiftOperationsQueries); PumpOperationsService.10.cs is built
+#if LEGACY_DUPLICATE // other version (ShiftOperationsQueries); PumpOperationsService.RatesPricesAndShiftVariances.cs is built
     public Task<IReadOnlyList<FuelProductPriceDto>> GetFuelProductPricesAsync(CancellationToken ct = default)
         => ShiftOperationsQueries.GetFuelProductPricesAsync(_db, ct);
 #endif

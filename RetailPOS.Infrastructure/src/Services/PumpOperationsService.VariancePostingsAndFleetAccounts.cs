@@ -57,7 +57,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         return result.OrderByDescending(a => a.OverdueAmount).ThenByDescending(a => a.Balance).ToList();
     }
 
-#if LEGACY_DUPLICATE // other version (CustomerFuelRates); PumpOperationsService.10.cs reads FleetRates
+#if LEGACY_DUPLICATE // other version (CustomerFuelRates); PumpOperationsService.RatesPricesAndShiftVariances.cs reads FleetRates
     /// <summary>
     /// Rates with no customer are excluded; the null-forgiving access relies on that filter.
     /// </summary>

@@ -27,7 +27,7 @@ public partial class PumpOperationsService : IPumpOperationsService
         return rows;
     }
 
-#if LEGACY_DUPLICATE // other version (PumpStations); PumpOperationsService.7.cs is built
+#if LEGACY_DUPLICATE // other version (PumpStations); PumpOperationsService.DailySalesReport.cs is built
     public async Task<DailySalesReportDto> GetDailySalesReportAsync(
         DateTime date, int? stationWarehouseId = null, CancellationToken ct = default)
     {
