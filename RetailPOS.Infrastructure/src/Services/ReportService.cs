@@ -1,123 +1,114 @@
 using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
+using RetailPOS.Domain.Entities;
 using RetailPOS.Domain.Enums;
 using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Infrastructure.Services;
 
-/// <summary>
-/// Every section reads the same half-open range [from, to), so an invoice or return on the boundary
-/// falls in exactly one report.
-/// </summary>
 public class ReportService : IReportService
 {
     private readonly RetailPosDbContext _db;
-    public ReportService(RetailPosDbContext db) { _db = db; }
+
+    public ReportService(RetailPosDbContext db)
+    {
+        _db = db;
+    }
 
     public async Task<ReportsDashboardDto> GetDashboardAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
-        // Turns the inclusive end day into an exclusive bound, so a toDate of the 5th at 14:00
-        // becomes midnight starting the 6th and covers the whole of the 5th. fromDate is used as
-        // given, time of day included.
-        var toInclusive = toDate.Date.AddDays(1);
+        // Normalise: start of from-date → start of (to-date + 1 day) so the whole day is included
+        var toDateInclusive = toDate.Date.AddDays(1);
 
-        var salesSummary = await GetSalesSummaryAsync(fromDate, toInclusive, ct);
-        var purchaseSummary = await GetPurchaseSummaryAsync(fromDate, toInclusive, ct);
-        var topProducts = await GetTopProductsAsync(fromDate, toInclusive, ct);
-        var dailyTrend = await GetDailySalesTrendAsync(fromDate, toInclusive, ct);
+        // Run these one after another, because a DbContext cannot run two queries at the same
+        // time.
+        var salesSummary = await GetSalesSummaryAsync(fromDate, toDateInclusive, ct);
+        var purchaseSummary = await GetPurchaseSummaryAsync(fromDate, toDateInclusive, ct);
+        var topProducts = await GetTopProductsAsync(fromDate, toDateInclusive, ct);
+        var salesTrend = await GetDailySalesTrendAsync(fromDate, toDateInclusive, ct);
 
-        return new ReportsDashboardDto(salesSummary, purchaseSummary, topProducts, dailyTrend);
+        return new ReportsDashboardDto(salesSummary, purchaseSummary, topProducts, salesTrend);
     }
 
     private async Task<SalesSummaryDto> GetSalesSummaryAsync(DateTime from, DateTime to, CancellationToken ct)
     {
-        // 1. Fetch gross paid invoices
-        var invoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Status == InvoiceStatus.Paid &&
-                        i.InvoiceDate >= from && i.InvoiceDate < to)
+        // The range is half-open: it includes from and excludes to, which is already the day after
+        // toDate.
+        var invoices = await _db.SalesInvoices
+            .AsNoTracking()
+            .Where(i => i.Status == SalesInvoiceStatus.Posted && i.InvoiceDate >= from && i.InvoiceDate < to)
             .ToListAsync(ct);
 
-        // 2. Fetch returns that were not rejected in the same date range
-        var returnsAmounts = await _db.SalesReturns.AsNoTracking()
-            .Where(r => r.ApprovalStatus != ReturnApprovalStatus.Rejected &&
-                        r.ReturnDate >= from && r.ReturnDate < to)
-            .Select(r => r.RefundAmount)
-            .ToListAsync(ct);
-
-        // Returns are totalled before the empty check, so they are still reported when no paid
-        // invoices fall in the range.
-        var totalReturns = returnsAmounts.Sum();
-
-        // Without this guard the average below would divide by zero.
+        // Returning early when nothing matched keeps the average below from dividing by a zero
+        // count.
         if (invoices.Count == 0)
-        {
-            return new SalesSummaryDto(0m, 0m, 0m, 0, 0m, totalReturns);
-        }
+            return new SalesSummaryDto(0, 0, 0, 0, 0);
 
-        // The average is revenue over invoice count, so three invoices totalling 300 give 100.
-        var totalRevenue = invoices.Sum(i => i.NetTotal);
+        var netTotal = invoices.Sum(i => i.NetTotal);
+        var taxTotal = invoices.Sum(i => i.TaxAmount);
+        var discountTotal = invoices.Sum(i => i.DiscountAmount);
+        var count = invoices.Count;
+        // For example, a net total of 300 over 4 invoices gives an average bill of 75.
+        var averageBill = netTotal / count;
 
-        return new SalesSummaryDto(
-            totalRevenue,
-            invoices.Sum(i => i.TaxAmount),
-            invoices.Sum(i => i.DiscountAmount),
-            invoices.Count,
-            totalRevenue / invoices.Count,
-            totalReturns);
+        return new SalesSummaryDto(netTotal, taxTotal, discountTotal, count, averageBill);
     }
 
     private async Task<PurchaseSummaryDto> GetPurchaseSummaryAsync(DateTime from, DateTime to, CancellationToken ct)
     {
-        var invoices = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.InvoiceDate >= from && i.InvoiceDate < to &&
-                        i.Status != PurchaseInvoiceStatus.Cancelled)
+        var invoices = await _db.PurchaseInvoices
+            .AsNoTracking()
+            .Where(i => i.InvoiceDate >= from && i.InvoiceDate < to && i.Status != PurchaseInvoiceStatus.Cancelled)
             .ToListAsync(ct);
 
-        // Same zero-count guard as the sales summary, for the purchase average.
+        // Same early return as for sales, so the average never divides by zero.
         if (invoices.Count == 0)
-        {
-            return new PurchaseSummaryDto(0m, 0, 0m);
-        }
+            return new PurchaseSummaryDto(0, 0, 0);
 
-        var total = invoices.Sum(i => i.TotalAmount);
-        return new PurchaseSummaryDto(total, invoices.Count, total / invoices.Count);
+        var totalAmount = invoices.Sum(i => i.TotalAmount);
+        var count = invoices.Count;
+        var averageBill = totalAmount / count;
+
+        return new PurchaseSummaryDto(totalAmount, count, averageBill);
     }
 
     private async Task<IReadOnlyList<TopProductDto>> GetTopProductsAsync(DateTime from, DateTime to, CancellationToken ct)
     {
-        var lines = await _db.SalesInvoiceLines.AsNoTracking()
+        var lines = await _db.SalesInvoiceLines
+            .AsNoTracking()
             .Include(l => l.Product)
-            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Paid &&
-                        l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate < to)
+            .Where(l => l.SalesInvoice.Status == SalesInvoiceStatus.Posted
+                && l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate < to)
             .ToListAsync(ct);
 
-        // Grouping is by product name, so products sharing a name merge. Lines without a product
-        // pool under "Unknown". Revenue here is Qty × UnitPrice per line, not the invoices'
-        // NetTotal.
-        var grouped = lines.GroupBy(l => l.Product != null ? l.Product.Name : "Unknown")
-            .Select(g => new TopProductDto(g.Key, g.Sum(l => l.Qty), g.Sum(l => l.Qty * l.UnitPrice)))
+        // Grouping happens in memory by product name, so products sharing a name are merged. Lines
+        // with no product are pooled under "Unknown". Revenue is Qty × UnitPrice, without invoice
+        // discounts or tax, so it can differ from the net totals.
+        return lines
+            .GroupBy(l => l.Product != null ? l.Product.Name : "Unknown")
+            .Select(g => new TopProductDto(
+                g.Key,
+                g.Sum(l => l.Qty),
+                g.Sum(l => l.Qty * l.UnitPrice)))
             .OrderByDescending(p => p.Revenue)
             .Take(10)
             .ToList();
-
-        return grouped;
     }
 
     private async Task<IReadOnlyList<DailyTotalDto>> GetDailySalesTrendAsync(DateTime from, DateTime to, CancellationToken ct)
     {
-        var invoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Status == InvoiceStatus.Paid &&
-                        i.InvoiceDate >= from && i.InvoiceDate < to)
+        var invoices = await _db.SalesInvoices
+            .AsNoTracking()
+            .Where(i => i.Status == SalesInvoiceStatus.Posted && i.InvoiceDate >= from && i.InvoiceDate < to)
             .ToListAsync(ct);
 
-        // Only days with at least one paid invoice appear. Empty days are missing from the list,
-        // not zero.
-        var grouped = invoices.GroupBy(i => i.InvoiceDate.Date)
+        // Only days that have posted sales appear; days with no sales are left out rather than
+        // shown as zero.
+        return invoices
+            .GroupBy(i => i.InvoiceDate.Date)
             .Select(g => new DailyTotalDto(g.Key, g.Sum(i => i.NetTotal)))
             .OrderBy(d => d.Date)
             .ToList();
-
-        return grouped;
     }
 }
