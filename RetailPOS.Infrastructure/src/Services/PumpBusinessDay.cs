@@ -3,12 +3,12 @@ using RetailPOS.Application.Services;
 namespace RetailPOS.Infrastructure.Services;
 
 /// <summary>
-/// FTC-26.10-059 — the station day starts at a configurable hour, not
+/// The station day starts at a configurable hour, not
 /// midnight: a shift that opens 20:00 and closes 02:00 is ONE trading day
 /// under fr_pump_day_start_will_allow, its sales split nowhere.
 ///
 /// <para>Hour 0 = calendar midnight, the behaviour every figure had before
-/// FTC-026 — so an unset setting changes nothing. Non-zero, a forecourt that
+/// this setting — so an unset setting changes nothing. Non-zero, a forecourt that
 /// never closes at 00:00 finally gets a day that matches it.</para>
 ///
 /// <para>Stored against the SHIFT key (Shift.ClosedAt / ShiftExpense.At),

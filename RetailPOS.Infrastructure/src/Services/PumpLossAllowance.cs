@@ -7,7 +7,7 @@ using RetailPOS.Infrastructure.Persistence;
 namespace RetailPOS.Infrastructure.Services;
 
 /// <summary>
-/// FTC-26.10-060 — the station reported a 0.15% loss allowance while the
+/// The station reported a 0.15% loss allowance while the
 /// regulator's summer ACCEPT is 0.27%. The like-for-like check
 /// (fr_stock_losses_more_than_allowed) bands on the measured loss against the
 /// allowance, so a short summer month could look over the line it actually

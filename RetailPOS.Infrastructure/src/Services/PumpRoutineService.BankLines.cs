@@ -9,7 +9,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    /// <summary>Cash MC32 §22.11 — running balance at <paramref name="asOf"/>.</summary>
+    /// <summary>Running balance at <paramref name="asOf"/>.</summary>
     public async Task<decimal> GetBookBalanceAsync(
         int accountId, DateTime asOf, bool clearedOnly = false, CancellationToken ct = default)
     {
@@ -25,7 +25,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         return (await q.SumAsync(l => (decimal?)(l.DebitAmount - l.CreditAmount), ct)) ?? 0;
     }
 
-    /// <summary>Cash MC32 §22.11 — bank statement lines for the period, each with its cleared date.</summary>
+    /// <summary>Bank statement lines for the period, each with its cleared date.</summary>
     public async Task<IReadOnlyList<BankLineDto>> GetBankLinesAsync(
         int accountId, DateTime from, DateTime to, CancellationToken ct = default)
     {

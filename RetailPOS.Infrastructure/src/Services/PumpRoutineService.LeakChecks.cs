@@ -8,7 +8,7 @@ namespace RetailPOS.Infrastructure.Services;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    // ── #41 multi-tank leak check ───────────────────────────────────────────
+    // ── multi-tank leak check ───────────────────────────────────────────
 
     public async Task<IReadOnlyList<LeakCheckDto>> GetLeakChecksAsync(
         DateTime from, DateTime to, CancellationToken ct = default)

@@ -8,11 +8,11 @@ using RetailPOS.Infrastructure.Persistence;
 namespace RetailPOS.Infrastructure.Services;
 
 /// <summary>
-/// Smart Pump Routine Service — SRS QS-13, QS-33, SRS-27.104.
+/// Smart Pump Routine Service.
 /// </summary>
 public partial class PumpRoutineService : IPumpRoutineService
 {
-    // ── RPT-05: Sales Mix ──────────────────────────────────────────────
+    // ── Sales Mix ──────────────────────────────────────────────
     public async Task<IReadOnlyList<SalesMixDto>> GetSalesMixAsync(DateTime from, DateTime to, CancellationToken ct)
     {
         // Exclusive upper bound at the next midnight, so the whole of the last day is counted.
@@ -81,7 +81,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .ToList();
     }
 
-    // ── RPT-06: Shop-Product Analysis ────────────────────────────────────
+    // ── Shop-Product Analysis ────────────────────────────────────
 #if LEGACY_DUPLICATE // other version (StockBalances, 8-field ShopProductDto); PumpRoutineService.ShopProductsAndStaff.cs is built
     public async Task<IReadOnlyList<ShopProductDto>> GetShopProductsAsync(
         DateTime from, DateTime to, CancellationToken ct)
@@ -128,7 +128,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     }
 #endif
 
-    // ── RPT-07: Salary Report ───────────────────────────────────────────
+    // ── Salary Report ───────────────────────────────────────────
     // Commission is earned from the fuel sold through pumps (Product.PumpId)
     // within the payroll period. Shop / inventory sales are NOT counted.
 #if LEGACY_DUPLICATE // other version (date range, User.CommissionRate); PumpRoutineService.SalarySheet.cs builds the salary sheet
