@@ -97,20 +97,20 @@ public partial class PumpRoutineService : IPumpRoutineService
             // claim on the person (1150) clears; advances and loans reduce 1160; the rest
             // is paid from the money account.
             var cashSalary = line.Gross - line.Commission;
-            var lnesSal = new List<JournalEntryLine>();
+            var salaryLines = new List<JournalEntryLine>();
             if (cashSalary > 0)
-                lnesSal.Add(new JournalEntryLine { AccountId = salaries.Id, DebitAmount = cashSalary });
+                salaryLines.Add(new JournalEntryLine { AccountId = salaries.Id, DebitAmount = cashSalary });
             if (line.Commission > 0)
-                lnesSal.Add(new JournalEntryLine { AccountId = commissionAcc.Id, DebitAmount = line.Commission });
+                salaryLines.Add(new JournalEntryLine { AccountId = commissionAcc.Id, DebitAmount = line.Commission });
             if (deductShortage > 0)
-                lnesSal.Add(new JournalEntryLine { AccountId = shortageAcc.Id, CreditAmount = deductShortage });
+                salaryLines.Add(new JournalEntryLine { AccountId = shortageAcc.Id, CreditAmount = deductShortage });
             if (deductAdvance + deductLoan > 0)
-                lnesSal.Add(new JournalEntryLine { AccountId = advanceAcc.Id, CreditAmount = deductAdvance + deductLoan });
+                salaryLines.Add(new JournalEntryLine { AccountId = advanceAcc.Id, CreditAmount = deductAdvance + deductLoan });
             if (payable > 0)
-                lnesSal.Add(new JournalEntryLine { AccountId = money.Id, CreditAmount = payable });
+                salaryLines.Add(new JournalEntryLine { AccountId = money.Id, CreditAmount = payable });
             // Only a zero gross with no deductions leaves no lines, and that person is not
             // counted.
-            if (lnesSal.Count == 0) continue;
+            if (salaryLines.Count == 0) continue;
 
             _db.JournalEntries.Add(new JournalEntry
             {
@@ -119,7 +119,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                 EntryDate = payDate,
                 ReferenceNo = voucher,
                 Description = $"Salary {start:MMM yyyy} - {line.FullName}",
-                Lines = lnesSal,
+                Lines = salaryLines,
             });
 
             // Settle the cashier's records - and the register: deductions fall from the

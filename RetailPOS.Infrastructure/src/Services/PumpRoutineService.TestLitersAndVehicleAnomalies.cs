@@ -23,7 +23,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     {
         // Exclusive upper bound at midnight after to, so slips dated on to are included.
         var end = to.Date.AddDays(1);
-        var out_ = new List<VehicleAnomalyDto>();
+        var anomalies = new List<VehicleAnomalyDto>();
         foreach (var vid in await _db.NozzleCreditSales.AsNoTracking()
                      .Where(s => s.SlipDate >= from.Date && s.SlipDate < end).Select(s => s.CreditVehicleId).Distinct().ToListAsync(ct))
         {
@@ -42,13 +42,13 @@ public partial class PumpRoutineService : IPumpRoutineService
                 // An average of 0 means fewer than 3 prior slips, so no fill check; with an
                 // average of 40 L, only fills above 80 L are flagged.
                 if (avg > 0 && s.LitersSold > avg * 2m)
-                    out_.Add(new VehicleAnomalyDto(s.Id, s.SlipDate, s.Plate, s.Customer, s.LitersSold, avg, $"More than twice the usual fill ({avg:N1} L)"));
+                    anomalies.Add(new VehicleAnomalyDto(s.Id, s.SlipDate, s.Plate, s.Customer, s.LitersSold, avg, $"More than twice the usual fill ({avg:N1} L)"));
                 // Only odometer readings within those 10 prior slips are compared.
                 var lastOdo = prior.LastOrDefault(p => p.OdometerKm.HasValue)?.OdometerKm;
                 if (s.OdometerKm.HasValue && lastOdo.HasValue && s.OdometerKm < lastOdo)
-                    out_.Add(new VehicleAnomalyDto(s.Id, s.SlipDate, s.Plate, s.Customer, s.LitersSold, avg, $"Odometer went back ({lastOdo:N0} -> {s.OdometerKm:N0} km)"));
+                    anomalies.Add(new VehicleAnomalyDto(s.Id, s.SlipDate, s.Plate, s.Customer, s.LitersSold, avg, $"Odometer went back ({lastOdo:N0} -> {s.OdometerKm:N0} km)"));
             }
         }
-        return out_.OrderByDescending(r => r.SlipDate).ToList();
+        return anomalies.OrderByDescending(r => r.SlipDate).ToList();
     }
 }
