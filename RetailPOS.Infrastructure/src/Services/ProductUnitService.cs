@@ -519,8 +519,7 @@ public class ProductUnitService : IProductUnitService
         // Reads the saved document back through the listing query so the caller gets unit, product
         // and warehouse names. The range starts at the document's day, and the listing itself
         // extends the end by a further whole day.
-        var dto = (await GetBreaksAsync(day, day.AddDays(1), null, ct)).First(b => b.Id == doc.Id);
-        return dto;
+        return (await GetBreaksAsync(day, day.AddDays(1), null, ct)).First(b => b.Id == doc.Id);
     }
 
     public async Task<IReadOnlyList<StockPackBreakDto>> GetBreaksAsync(

@@ -23,12 +23,12 @@ public partial class PumpRoutineService : IPumpRoutineService
         var to   = new DateTime(year + 1, 1, 1);
 
         // Month-grouped quantity changes per fuel for this year and the
-        // previous one, limited to reference types 0 and 11.
+        // previous one, limited to the SaleInvoice and SaleVoid reference types.
         var raw = await _db.StockLedgerEntries.AsNoTracking()
             .Where(e => fuel.Contains(e.ProductId)
                      && e.TransactionDate >= from
                      && e.TransactionDate <  to
-                     && ((int)e.ReferenceType == 0 || (int)e.ReferenceType == 11))
+                     && (e.ReferenceType == StockReferenceType.SaleInvoice || e.ReferenceType == StockReferenceType.SaleVoid))
             .Select(e => new
             {
                 e.ProductId,

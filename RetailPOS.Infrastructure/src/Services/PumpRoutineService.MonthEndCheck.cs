@@ -5,6 +5,7 @@ namespace RetailPOS.Infrastructure.Services;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Domain.Enums;
 
 public partial class PumpRoutineService : IPumpRoutineService
 {
@@ -85,7 +86,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                          && e.WarehouseId == grp.WarehouseId
                          && e.TransactionDate >= start
                          && e.TransactionDate < end
-                         && ((int)e.ReferenceType == 0 || (int)e.ReferenceType == 11))
+                         && (e.ReferenceType == StockReferenceType.SaleInvoice || e.ReferenceType == StockReferenceType.SaleVoid))
                 .SumAsync(e => (decimal?)e.QuantityChangeBaseUnit, ct) ?? 0m);
 
             // Variance between dip stock and ledger stock; NULL when there is no dip total

@@ -103,14 +103,14 @@ public class ShiftService(RetailPosDbContext db, ISystemSettingsService settings
 
         // Cash settlements collected from customers at this terminal during the shift.
         var cashFromCustomers = await db.CustomerPayments
-            .Where(p => (PaymentMode)p.PaymentMode == PaymentMode.Cash && p.PaymentDate >= shift.OpenedAt
+            .Where(p => p.PaymentMode == PaymentMode.Cash && p.PaymentDate >= shift.OpenedAt
                         && p.PaymentDate <= windowEnd
                         && (p.TerminalId == shift.TerminalId || p.TerminalId == null))
             .SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
 
         // Cash paid to suppliers from this terminal during the shift.
         var cashToSuppliers = await db.SupplierPayments
-            .Where(p => (PaymentMode)p.PaymentMode == PaymentMode.Cash && p.PaymentDate >= shift.OpenedAt
+            .Where(p => p.PaymentMode == PaymentMode.Cash && p.PaymentDate >= shift.OpenedAt
                         && p.PaymentDate <= windowEnd
                         && (p.TerminalId == shift.TerminalId || p.TerminalId == null))
             .SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
