@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Client.Core.ApiClient;
 
 /// <summary>
-/// Report Studio — the custom report builder (Phase R1). <c>DesignerApiClient</c> implements
+/// Report Studio — the custom report builder. <c>DesignerApiClient</c> implements
 /// both this and the two poco shop-report print clients.
 /// </summary>
 public interface IReportStudioApiClient

@@ -48,7 +48,7 @@ public enum StockReferenceType
     PurchaseVoid = 12,
     ProductionConsumption = 13,
     ProductionOutput = 14,
-    /// <summary>Physical-stock delta from a tank dip reading (Movement tier Slice 4) —
+    /// <summary>Physical-stock delta from a tank dip reading —
     /// distinct from TankShortage, which is computed fuel-vs-shop-margin loss and already has its
     /// own ledger method. Not a TankShortageHistory.SkipReason value (that enum is about TREE-2
     /// purchase-fill eligibility, a different concern) — matches the existing plain string

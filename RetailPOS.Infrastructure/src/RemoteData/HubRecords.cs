@@ -11,8 +11,8 @@ public sealed record HubEnrolResult(string Token, int DeviceId, string Kind, Hub
 public sealed record HubShopRef(string Id, string Name);
 
 /// <summary>
-/// رد الـheartbeat بالإطار الموحّد (hub_spec §2.3): الساعة + حالة الجهاز/المحل
-/// للتشغيل المتوازن (hub_spec §3.6) + التوليد/التسلسل لتشغيل صدّيق (hub_spec §4).
+/// رد الـheartbeat بالإطار الموحّد: الساعة + حالة الجهاز/المحل
+/// للتشغيل المتوازن + التوليد/التسلسل لتشغيل صدّيق.
 /// Generation/Seq ظاهران في الإطار دائمًا؛ العميل يقارن قبل طلب الفهرس.
 /// </summary>
 public sealed record HubHeartbeatResult(
@@ -28,8 +28,8 @@ public sealed record HubHeartbeatResult(
 /// <summary>رمز الربط — يحلّ «الرقم العشوائي + تسمية في الهاب» دون طباعة متزايدة.</summary>
 public sealed record HubCode(string Code, string ExpiresAt);
 
-/// <summary>صفحة واحدة في فهرس التشغيل الصدّيق (hub_spec §4).</summary>
+/// <summary>صفحة واحدة في فهرس التشغيل الصدّيق.</summary>
 public sealed record HubPageRef(string T, int P, long S, bool X, int N);
 
-/// <summary>فهرس التشغيل الصدّيق. Model/Pages فارغان تحت Truth (hub_spec §4.3).</summary>
+/// <summary>فهرس التشغيل الصدّيق. Model/Pages فارغان تحت Truth.</summary>
 public sealed record HubPageIndex(int Generation, long Seq, string? Model, List<HubPageRef>? Pages);

@@ -197,7 +197,7 @@ public partial class FuelStationService : IFuelStationService
             .OrderBy(s => s.PosDeviceName).ThenBy(s => s.ProductName).ThenBy(s => s.CustomerName)
             .ToList();
 
-        // Repair Transfer exchange pairs (Feature #5): a supplier's repair-transfer slip (Customer =
+        // Repair Transfer exchange pairs: a supplier's repair-transfer slip (Customer =
         // null, no CreditVehicleId) and the station's own customer-facing slip that got issued with
         // its price pinned to that exact repair event - the later of the two carries its partner's
         // paper-slip id in FleetRepairTransferSlipNo ("" when no pump-side price source was set).

@@ -4,14 +4,14 @@ using RetailPOS.Domain.Enums;
 
 namespace RetailPOS.Infrastructure.Services.Reports;
 
-/// <summary>Accounts reports (Reports guide §4). Journal-driven — no invoice dependency.</summary>
+/// <summary>Accounts reports. Journal-driven — no invoice dependency.</summary>
 internal static class AccountReports
 {
     private const string G = "Accounts";
 
     /// <summary>
     /// Natural-sign balance: Asset/Expense (debit minus credit), Liability/Income/CapitalEquity
-    /// (credit minus debit) — so every account reads "how big is this bucket" (§5.15).
+    /// (credit minus debit) — so every account reads "how big is this bucket".
     /// </summary>
     internal static decimal NaturalBalance(AccountType type, decimal debit, decimal credit)
         => type is AccountType.Asset or AccountType.Expense ? debit - credit : credit - debit;
