@@ -31,7 +31,7 @@ public class VatReportService : IVatReportService
         var invoices = await _db.SalesInvoices.AsNoTracking()
             .Include(i => i.Lines).ThenInclude(l => l.Product).ThenInclude(p => p.TaxRate)
             .Where(i => i.InvoiceDate >= from && i.InvoiceDate < toExclusive
-                        && (int)i.Status == 2) // PostedToTrueErp — VAT recognized only on ERP booking
+                        && i.Status == SalesInvoiceStatus.Completed) // VAT is recognized only on completed invoices
             .ToListAsync(ct);
 
         var rows = new List<(VatCategory Cat, decimal Taxable, decimal Vat)>();
