@@ -41,20 +41,20 @@ public partial class ClinicService : IClinicService
         var panelVisitCount = panelVisits.Sum(v => v.Net);
 
         var labOrdersInWindow = await _db.LabOrders.AsNoTracking()
-            .Where(o => o.OrderDate >= from && o.OrderDate < to && (int)o.Status != (int)LabOrderStatus.Cancelled)
+            .Where(o => o.OrderDate >= from && o.OrderDate < to && o.Status != LabOrderStatus.Cancelled)
             .Select(o => new { o.Status, o.OrderDate, o.VerifiedAt })
             .ToListAsync(ct);
         var completedLabOrders = labOrdersInWindow.Where(o => o.Status == LabOrderStatus.Completed && o.VerifiedAt != null).ToList();
 
         var prescriptionsInWindow = await _db.ClinicPrescriptions.AsNoTracking()
-            .Where(r => r.RxDate >= from && r.RxDate < to && (int)r.State == (int)PrescriptionState.Active)
+            .Where(r => r.RxDate >= from && r.RxDate < to && r.State == PrescriptionState.Active)
             .Select(r => new { Dispensed = r.Lines.Any(l => l.QuantityDispensed > 0) })
             .ToListAsync(ct);
 
         var now = DateTime.Now;
         var today = DateTime.Today;
         var waitingTokens = await _db.ClinicTokens.AsNoTracking()
-            .Where(t => t.TokenDate == today && (int)t.Status == (int)ClinicTokenStatus.Waiting)
+            .Where(t => t.TokenDate == today && t.Status == ClinicTokenStatus.Waiting)
             .Select(t => t.IssuedAt)
             .ToListAsync(ct);
 
@@ -69,7 +69,7 @@ public partial class ClinicService : IClinicService
         // The queue of waiting lab orders ignores the date range. Age is measured later from
         // OrderDate against now.
         var readyLabOrders = await _db.LabOrders.AsNoTracking()
-            .Where(o => (int)o.Status == (int)LabOrderStatus.Ordered || (int)o.Status == (int)LabOrderStatus.SampleCollected || (int)o.Status == (int)LabOrderStatus.ResultsEntered)
+            .Where(o => o.Status == LabOrderStatus.Ordered || o.Status == LabOrderStatus.SampleCollected || o.Status == LabOrderStatus.ResultsEntered)
             .Select(o => o.OrderDate)
             .ToListAsync(ct);
 

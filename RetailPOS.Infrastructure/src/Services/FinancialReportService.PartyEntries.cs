@@ -33,7 +33,7 @@ namespace RetailPOS.Infrastructure.Services
                             party.OpeningBalance < 0 ? -party.OpeningBalance : 0));
 
                     var docs = await _db.SalesInvoices.AsNoTracking()
-                        .Where(s => s.CustomerId == partyId && (int)s.Status == (int)SalesInvoiceStatus.Completed && s.InvoiceDate < end)
+                        .Where(s => s.CustomerId == partyId && s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate < end)
                         .Select(s => new { s.InvoiceDate, s.InvoiceNo, s.NetTotal, s.AmountPaid, s.ChangeGiven })
                         .ToListAsync(ct);
                     foreach (var d in docs)
@@ -58,8 +58,8 @@ namespace RetailPOS.Infrastructure.Services
                     // Only approved returns refunded to the account are listed; returns refunded
                     // in other modes never touched the balance.
                     var returns = await _db.SalesReturns.AsNoTracking()
-                        .Where(r => r.CustomerId == partyId && (int)r.RefundMode == (int)RefundMode.CustomerAccountCredit
-                            && (int)r.ApprovalStatus == (int)ApprovalStatus.Approved && r.ReturnDate < end)
+                        .Where(r => r.CustomerId == partyId && r.RefundMode == RefundMode.CustomerAccountCredit
+                            && r.ApprovalStatus == ApprovalStatus.Approved && r.ReturnDate < end)
                         .Select(r => new { r.ReturnDate, r.ReturnNo, r.RefundAmount })
                         .ToListAsync(ct);
                     foreach (var r in returns)
@@ -79,7 +79,7 @@ namespace RetailPOS.Infrastructure.Services
                             party.OpeningBalance > 0 ? party.OpeningBalance : 0));
 
                     var docs = await _db.PurchaseInvoices.AsNoTracking()
-                        .Where(p => p.SupplierId == partyId && (int)p.Status != (int)PurchaseInvoiceStatus.Voided && p.InvoiceDate < end)
+                        .Where(p => p.SupplierId == partyId && p.Status != PurchaseInvoiceStatus.Voided && p.InvoiceDate < end)
                         .Select(p => new { p.InvoiceDate, p.InvoiceNo, p.TotalAmount, p.PaidAmount })
                         .ToListAsync(ct);
                     foreach (var d in docs)
@@ -98,8 +98,8 @@ namespace RetailPOS.Infrastructure.Services
                             p.Amount, 0m));
 
                     var returns = await _db.PurchaseReturns.AsNoTracking()
-                        .Where(r => r.SupplierId == partyId && (int)r.RefundMode == (int)PurchaseRefundMode.CreditNote
-                            && (int)r.ApprovalStatus == (int)ApprovalStatus.Approved && r.ReturnDate < end)
+                        .Where(r => r.SupplierId == partyId && r.RefundMode == PurchaseRefundMode.CreditNote
+                            && r.ApprovalStatus == ApprovalStatus.Approved && r.ReturnDate < end)
                         .Select(r => new { r.ReturnDate, r.ReturnNo, r.RefundAmount })
                         .ToListAsync(ct);
                     foreach (var r in returns)

@@ -23,13 +23,13 @@ public partial class FinancialReportService : IFinancialReportService
         var end = asOf.Date.AddDays(1);
         var suppliers = await _db.Suppliers.AsNoTracking().Select(s => new { s.Id, s.Code, s.Name, s.OpeningBalance }).ToListAsync(ct);
         var balances = suppliers.ToDictionary(s => s.Id, s => s.OpeningBalance);
-        var purchased = await _db.PurchaseInvoices.AsNoTracking().Where(p => (int)p.Status != (int)PurchaseInvoiceStatus.Voided && p.InvoiceDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.TotalAmount), Paid = g.Sum(x => x.PaidAmount) }).ToListAsync(ct);
+        var purchased = await _db.PurchaseInvoices.AsNoTracking().Where(p => p.Status != PurchaseInvoiceStatus.Voided && p.InvoiceDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.TotalAmount), Paid = g.Sum(x => x.PaidAmount) }).ToListAsync(ct);
         // Rows for supplier ids not loaded into the dictionary are skipped rather than added.
         foreach (var d in purchased) if (balances.ContainsKey(d.Id)) balances[d.Id] += d.Total - d.Paid;
         var payments = await _db.SupplierPayments.AsNoTracking().Where(p => p.PaymentDate < end).GroupBy(p => p.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.Amount) }).ToListAsync(ct);
         foreach (var d in payments) if (balances.ContainsKey(d.Id)) balances[d.Id] -= d.Total;
         // Only returns with refund mode 0 and approval status 1 reduce the balance.
-        var returns = await _db.PurchaseReturns.AsNoTracking().Where(r => (int)r.RefundMode == (int)PurchaseRefundMode.CreditNote && (int)r.ApprovalStatus == (int)ApprovalStatus.Approved && r.ReturnDate < end).GroupBy(r => r.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.RefundAmount) }).ToListAsync(ct);
+        var returns = await _db.PurchaseReturns.AsNoTracking().Where(r => r.RefundMode == PurchaseRefundMode.CreditNote && r.ApprovalStatus == ApprovalStatus.Approved && r.ReturnDate < end).GroupBy(r => r.SupplierId).Select(g => new { Id = g.Key, Total = g.Sum(x => x.RefundAmount) }).ToListAsync(ct);
         foreach (var d in returns) if (balances.ContainsKey(d.Id)) balances[d.Id] -= d.Total;
         // Suppliers whose balance nets to exactly zero are left out.
         return suppliers.Where(s => balances[s.Id] != 0).OrderBy(s => s.Code).Select(s => new PartyBalance(s.Id, s.Code, s.Name, balances[s.Id])).ToList();
