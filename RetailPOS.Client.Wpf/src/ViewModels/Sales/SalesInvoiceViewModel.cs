@@ -284,7 +284,7 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
     /// Recalls a saved quotation into this screen: its lines, pricing level,
     /// discounts and customer. Queued behind the DB gate.
     /// </summary>
-#if LEGACY_DUPLICATE // another version of LoadQuotationAsync (written against quotation fields QuotationResultDto lacks); the one in SalesInvoiceViewModel.7.2.cs stands
+#if LEGACY_DUPLICATE // another version of LoadQuotationAsync (written against quotation fields QuotationResultDto lacks); the one in SalesInvoiceViewModel.LoadQuotation.cs stands
     public Task LoadQuotationAsync(QuotationResultDto quotation)
         => RunExclusiveAsync(async () =>
         {

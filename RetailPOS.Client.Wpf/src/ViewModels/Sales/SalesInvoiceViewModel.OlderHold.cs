@@ -22,7 +22,7 @@ public partial class SalesInvoiceViewModel
     /// Parks the cart as a held sales invoice and resets the form; quotations and read-only viewing
     /// never hold, and each failed guard only sets a message and bumps ShakeSignal.
     /// </summary>
-#if LEGACY_DUPLICATE // another version of the hold (DTO members 002 lacks); HoldSaleCoreAsync in SalesInvoiceViewModel.7.cs stands
+#if LEGACY_DUPLICATE // another version of the hold (DTO members RetailPOS.Application lacks); HoldSaleCoreAsync in SalesInvoiceViewModel.HoldAndScan.cs stands
     private async Task DocHoldAsync()
     {
         if (IsQuotationMode) return;
