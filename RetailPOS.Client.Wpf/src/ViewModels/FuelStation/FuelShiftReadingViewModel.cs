@@ -61,11 +61,11 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         _askOpenings = askOpenings ?? (rows => RetailPOS.Client.Wpf.Services.OpeningsPrompt.Ask(
             rows.Select(r => new RetailPOS.Client.Wpf.Services.OpeningsPromptRow(r.Id, $"{r.PumpName} / {r.NozzleNumber} ({r.ProductName})", r.OpeningReading)).ToList(),
             new RetailPOS.Client.Wpf.Services.OpeningsPrompt.Texts(
-            (string)_loc["NozzleStep.OpeningsTitle"], (string)_loc["NozzleStep.OpeningsIntro"], (string)_loc["NozzleStep.OpeningsColNozzle"], (string)_loc["NozzleStep.OpeningsColCurrent"], (string)_loc["NozzleStep.OpeningsColSheet"], (string)_loc["NozzleStep.FixOpeningReason"], (string)_loc["Common.Save"], (string)_loc["Common.Cancel"], (string)_loc["NozzleStep.OpeningsNotANumber"]), _loc.IsRightToLeft));
+            _loc["NozzleStep.OpeningsTitle"], _loc["NozzleStep.OpeningsIntro"], _loc["NozzleStep.OpeningsColNozzle"], _loc["NozzleStep.OpeningsColCurrent"], _loc["NozzleStep.OpeningsColSheet"], _loc["NozzleStep.FixOpeningReason"], _loc["Common.Save"], _loc["Common.Cancel"], _loc["NozzleStep.OpeningsNotANumber"]), _loc.IsRightToLeft));
         // Without an injected prompt, a single-value dialog asks for the new opening, prefilled
         // with the current one.
         _askOpening = askOpening ?? (row => RetailPOS.Client.Wpf.Services.ValuePrompt.Ask(_loc["NozzleStep.FixOpeningTitle"],
-            string.Format((string)_loc["NozzleStep.FixOpeningQuestion"], row.PumpName, row.NozzleNumber, row.OpeningReading.ToString("N2")),
+            string.Format(_loc["NozzleStep.FixOpeningQuestion"], row.PumpName, row.NozzleNumber, row.OpeningReading.ToString("N2")),
             row.OpeningReading, _loc["NozzleStep.FixOpeningReason"], _loc["Common.Save"], _loc["Common.Cancel"], _loc.IsRightToLeft));
         _mode = mode;
         WeakEvents.FuelMode(mode, this, vm => vm.OnPropertyChanged(nameof(BubbleSheetsEnabled)));
@@ -121,7 +121,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             var count = ShowSettled || Readings.All(r => r.IsSettled)
                 ? 0
                 : Readings.Count(r => r.IsSettled);
-            return count == 0 ? string.Empty : string.Format((string)_loc["NozzleStep.SettledHidden"], count);
+            return count == 0 ? string.Empty : string.Format(_loc["NozzleStep.SettledHidden"], count);
         }
     }
 
@@ -141,7 +141,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         {
             await _fuelApi.MarkReadingNotUsedAsync(row.Id);
             await LoadAsync();
-            StatusMessage = string.Format((string)_loc["NozzleStep.MarkedNotUsed"],
+            StatusMessage = string.Format(_loc["NozzleStep.MarkedNotUsed"],
                 row.PumpName, row.NozzleNumber);
         }
         catch (Exception ex) { StatusMessage = UserMessage.From(ex); }
@@ -181,7 +181,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
     public decimal TotalLitersSold => Readings.Sum(r => r.LitersSold);
     public decimal TotalSaleAmount => Readings.Sum(r => r.SaleAmount);
 
-    public string TotalLitersSoldText => string.Format((string)_loc["FuelShiftReading.TotalLitersText"], TotalLitersSold);
+    public string TotalLitersSoldText => string.Format(_loc["FuelShiftReading.TotalLitersText"], TotalLitersSold);
 
     [ObservableProperty]
     private string? statusMessage;
@@ -311,7 +311,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         // Users with approve permission skip the prompt. Everyone else needs a manager's approval,
         // and with no approval prompt available the change is refused.
         if (!allowed && _approval is not null)
-            allowed = await _approval.ApproveAsync(string.Format((string)_loc["NozzleStep.FixOpeningQuestion"], row.PumpName, row.NozzleNumber, row.OpeningReading.ToString("N2")));
+            allowed = await _approval.ApproveAsync(string.Format(_loc["NozzleStep.FixOpeningQuestion"], row.PumpName, row.NozzleNumber, row.OpeningReading.ToString("N2")));
         if (!allowed)
         {
             StatusMessage = _loc["CashDrops.NoPermission"];
@@ -322,7 +322,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             await _fuelApi.CorrectOpeningReadingAsync(row.Id, answer.Value,
                 _session.UserId.GetValueOrDefault(), answer.Reason);
             await LoadAsync();
-            StatusMessage = string.Format((string)_loc["NozzleStep.FixOpeningDone"], row.PumpName, row.NozzleNumber, answer.Value.ToString("N2"));
+            StatusMessage = string.Format(_loc["NozzleStep.FixOpeningDone"], row.PumpName, row.NozzleNumber, answer.Value.ToString("N2"));
         }
         catch (Exception ex) { StatusMessage = ex.Message; }
     }
@@ -348,7 +348,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         // The approval covers the whole batch at once, not each row.
         var allowed = _permissions.CanApprove(PermissionModule.FuelStation);
         if (!allowed && _approval is not null)
-            allowed = await _approval.ApproveAsync(string.Format((string)_loc["NozzleStep.OpeningsApprove"], result.Openings.Count));
+            allowed = await _approval.ApproveAsync(string.Format(_loc["NozzleStep.OpeningsApprove"], result.Openings.Count));
         if (!allowed)
         {
             StatusMessage = _loc["CashDrops.NoPermission"];
@@ -373,7 +373,7 @@ public partial class FuelShiftReadingViewModel : ObservableObject
             }
         }
         await LoadAsync();
-        StatusMessage = string.Format((string)_loc["NozzleStep.OpeningsDone"], done) +
+        StatusMessage = string.Format(_loc["NozzleStep.OpeningsDone"], done) +
             (failed.Count == 0 ? string.Empty : " " + string.Join(" ", failed));
     }
 
@@ -803,6 +803,6 @@ public partial class FuelShiftReadingViewModel : ObservableObject
         // The summary only replaces the status when every pending row saved. After a stop, the
         // failing row's message stays instead.
         if (saved == pending.Count)
-            StatusMessage = string.Format((string)_loc["NozzleStep.SavedAll"], saved);
+            StatusMessage = string.Format(_loc["NozzleStep.SavedAll"], saved);
     }
 }
