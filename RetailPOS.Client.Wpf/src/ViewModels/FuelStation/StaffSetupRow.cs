@@ -38,7 +38,7 @@ public partial class StaffSetupRow : ObservableObject
     {
         dto = Dto;
         // On any failure this returns false with dto left as the unchanged Dto.
-        if (!dnb(BasicText, out var b) || !dnb(OvertimeText, out var o) || !dnb(CommissionText, out var c) || !dnb(HoursText, out var h)) return false;
+        if (!TryParseNonNegativeOrBlank(BasicText, out var b) || !TryParseNonNegativeOrBlank(OvertimeText, out var o) || !TryParseNonNegativeOrBlank(CommissionText, out var c) || !TryParseNonNegativeOrBlank(HoursText, out var h)) return false;
         // Zero or blank hours save as 8.
         dto = Dto with { BasicSalary = b, OvertimeRatePerHour = o, CommissionPerLiter = c, StandardHours = h == 0 ? 8 : h, Phone = Phone, DeviceNo = DeviceNo };
         return true;
@@ -48,6 +48,6 @@ public partial class StaffSetupRow : ObservableObject
     /// Blank gives true with v = 0; negative or unparsable text gives false. Parsing follows the
     /// current culture.
     /// </summary>
-    internal static bool dnb(string t, out decimal v)
+    internal static bool TryParseNonNegativeOrBlank(string t, out decimal v)
     { v = 0; return string.IsNullOrWhiteSpace(t) || (decimal.TryParse(t, out v) && v >= 0); }
 }
