@@ -468,7 +468,7 @@ public class BillingService : IBillingService
 
     public async Task<IReadOnlyList<BillRunCandidateDto>> GetRunCandidatesAsync(DateTime from, DateTime to, bool byHeadAccount, int? groupId, CancellationToken ct = default)
     {
-        var from0 = from.Date;
+        var fromDay = from.Date;
         var end = to.Date.AddDays(1);
 
         var prototypes = await _db.Customers.AsNoTracking()
@@ -481,7 +481,7 @@ public class BillingService : IBillingService
 
         // Aggregates are grouped in the database and keyed by customer id.
         var inPeriod = await _db.SalesInvoices.AsNoTracking()
-            .Where(s => s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate >= from0 && s.InvoiceDate < end)
+            .Where(s => s.Status == SalesInvoiceStatus.Completed && s.InvoiceDate >= fromDay && s.InvoiceDate < end)
             .GroupBy(s => s.CustomerId)
             .Select(g => new { g.Key, Count = g.Count(), Net = g.Sum(s => s.NetTotal) })
             .ToDictionaryAsync(g => g.Key, ct);

@@ -83,7 +83,7 @@ public partial class PharmacyService : IPharmacyService
             .Select(p => new { p.ProductId, p.Factor, p.IsDefault })
             .ToListAsync(ct);
 
-        var out2 = new List<ReorderSuggestionDto>();
+        var suggestions = new List<ReorderSuggestionDto>();
         foreach (var p in products)
         {
             // A drug with no balance row in this warehouse counts as 0 on hand.
@@ -115,7 +115,7 @@ public partial class PharmacyService : IPharmacyService
             {
                 // Suggested quantity is ceil(velocity × coverDays × 1.05). Example: 60 net units
                 // over 30 days is 2/day; 14 cover days gives 29.4, rounded up to 30.
-                out2.Add(new ReorderSuggestionDto(p.Id, p.Name, onHand, threshold, periodQty,
+                suggestions.Add(new ReorderSuggestionDto(p.Id, p.Name, onHand, threshold, periodQty,
                     velocity, reason, options, p.PrimarySupplierId,
                     Math.Ceiling(velocity * coverDays * shrinkageFactor)));
             }
@@ -130,7 +130,7 @@ public partial class PharmacyService : IPharmacyService
         }
 
         // Lines with a positive ReorderQty come first, then the fastest sellers.
-        return out2.OrderByDescending(x => x.ReorderQty > 0)
+        return suggestions.OrderByDescending(x => x.ReorderQty > 0)
             .ThenByDescending(x => x.Velocity).ToList();
     }
 #endif

@@ -192,12 +192,12 @@ namespace RetailPOS.Infrastructure.Services.Reports
                     var moves = await ctx.CustomerMovementsAsync(DateTime.Today.AddDays(1), DateTime.Today.AddDays(1));
                     // A lookup gives an empty sequence for a customer with no invoices. The Any()
                     // check below must come before Max(), which throws on an empty sequence.
-                    var sales2 = sales.ToLookup(s => s.CustomerId);
+                    var salesByCustomer = sales.ToLookup(s => s.CustomerId);
                     return (await Customers(ctx))
-                        .Where(c => c.IsActive && !IsWalkIn(c.Name) && sales2[c.Id].Any()
-                            && sales2[c.Id].Max(s => s.InvoiceDate) < cutoff)
-                        .Select(c => new { c, last = sales2[c.Id].Max(s => s.InvoiceDate),
-                            count = sales2[c.Id].Count(), total = sales2[c.Id].Sum(s => s.NetTotal) })
+                        .Where(c => c.IsActive && !IsWalkIn(c.Name) && salesByCustomer[c.Id].Any()
+                            && salesByCustomer[c.Id].Max(s => s.InvoiceDate) < cutoff)
+                        .Select(c => new { c, last = salesByCustomer[c.Id].Max(s => s.InvoiceDate),
+                            count = salesByCustomer[c.Id].Count(), total = salesByCustomer[c.Id].Sum(s => s.NetTotal) })
                         .OrderByDescending(x => x.total)
                         .Select(x => ReportContext.Row(x.c.Name, x.c.Phone, x.last,
                             (DateTime.Today - x.last.Date).Days, x.count, x.total, moves[x.c.Id].Opening));
@@ -219,12 +219,12 @@ namespace RetailPOS.Infrastructure.Services.Reports
                         .ToDictionary(g => g.Key, g => g.Min(s => s.InvoiceDate));
                     // Invoice count and net come from the period's sale facts, so they cover only
                     // this period and not the customer's whole history.
-                    var sales2 = (await ctx.SaleFactsAsync()).ToLookup(s => s.CustomerId);
+                    var salesByCustomer = (await ctx.SaleFactsAsync()).ToLookup(s => s.CustomerId);
                     return (await Customers(ctx))
                         .Where(c => !IsWalkIn(c.Name) && first.TryGetValue(c.Id, out var f)
                             && f >= ctx.From && f < ctx.To)
                         .Select(c => ReportContext.Row(c.Name, c.Phone, first[c.Id],
-                            sales2[c.Id].Count(), sales2[c.Id].Sum(s => s.Net)));
+                            salesByCustomer[c.Id].Count(), salesByCustomer[c.Id].Sum(s => s.Net)));
                 });
 
             // 9 - Loyalty and entitlement, from the Customer row.
