@@ -3,7 +3,7 @@ using RetailPOS.Application.DTOs;
 namespace RetailPOS.Application.Services
 {
     /// <summary>
-    /// Fuel-station (pump) operations — phase 1: attendant shift cash handling and meter
+    /// Fuel-station (pump) operations: attendant shift cash handling and meter
     /// replacement. Shift open/close and per-nozzle meter readings live in the server's
     /// SessionController; the phase-2 dashboard/day-check hub is added here as it lands.
     /// </summary>
@@ -207,7 +207,7 @@ namespace RetailPOS.Application.Services
         /// "pump.approve-unusual:{name}"); <paramref name="userId"/> is the approver.</summary>
         Task<bool> VerifyManagerPinAsync(string pin, string action, int? userId, CancellationToken ct = default);
 
-        // ── Dashboard / day check (phase 2) ─────────────────────────────
+        // ── Dashboard / day check ─────────────────────────────
 
         /// <summary>Aggregated, read-only pump dashboard: shift status, per-nozzle readings
         /// + days since last reading, per-tank stock & sold, cash-needs-attention. When

@@ -2,7 +2,7 @@ namespace RetailPOS.Application.Services;
 
 /// <summary>
 /// How an invoice/statement/quotation is sent to a customer. Drives which provider
-/// interface, settings screen, and PostBillingHookTariff tag are in play (prompt 65).
+/// interface, settings screen, and PostBillingHookTariff tag are in play.
 /// </summary>
 public enum MessageChannel
 {

@@ -5,7 +5,7 @@ using RetailPOS.Client.Core.ApiClient;
 namespace RetailPOS.Client.Wpf.DirectClients;
 
 /// <summary>
-/// Phase 5 — serverless (Direct) implementation of IClinicalApiClient.
+/// Serverless (Direct) implementation of IClinicalApiClient.
 /// </summary>
 public class DirectClinicalApiClient : IClinicalApiClient
 {

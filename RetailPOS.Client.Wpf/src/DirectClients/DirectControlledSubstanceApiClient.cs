@@ -5,7 +5,7 @@ using RetailPOS.Client.Core.ApiClient;
 namespace RetailPOS.Client.Wpf.DirectClients;
 
 /// <summary>
-/// Phase 5 — serverless implementation of IControlledSubstanceApiClient.
+/// Serverless implementation of IControlledSubstanceApiClient.
 /// </summary>
 public class DirectControlledSubstanceApiClient : IControlledSubstanceApiClient
 {

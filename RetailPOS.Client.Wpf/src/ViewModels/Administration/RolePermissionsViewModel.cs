@@ -15,7 +15,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Administration;
 /// <summary>
 /// One editable <see cref="PermissionRowDto"/>. Toggling any flag issues a
 /// PUT to <c>/api/permissions/…</c> and, on failure, reverts the
-/// flag and surfaces the API's message to the owning VM (§18.2: API error
+/// flag and surfaces the API's message to the owning VM (API error
 /// responses must never be swallowed silently).
 /// </summary>
 public partial class PermissionRowViewModel : ObservableObject
@@ -25,7 +25,7 @@ public partial class PermissionRowViewModel : ObservableObject
     private readonly Action<string> _reportStatus;
     private bool _suppressChangeHandling;
 
-    // §3.16 role-permission ceiling: the most permissive per-module flags the
+    // Role-permission ceiling: the most permissive per-module flags the
     // SELECTED user may hold in this module (PermissionCeiling.All = no
     // restriction).
     private readonly PermissionFlagsDto _ceiling;

@@ -13,14 +13,14 @@ namespace RetailPOS.Client.Wpf.ViewModels.Distribution;
 /// Manager-facing view: assign a pending distribution order to a free driver
 /// from a dropdown, see active deliveries, and mark a delivery Failed.
 ///
-/// Slice 3C: also exposes the A4 delivery note for distribution invoices
+/// Also exposes the A4 delivery note for distribution invoices
 /// through <see cref="IA4InvoicePrintService"/>.
 /// </summary>
 public partial class DeliveryDispatchViewModel : ObservableObject
 {
     private readonly IDeliveryApiClient _deliveryApi;
     private readonly PermissionContext _permissions;
-    // Slice 3C: optional so existing code/tests that construct this view
+    // Optional so existing code/tests that construct this view
     // model without an A4 print service still work - the delivery note
     // button is simply inert in that case.
     private readonly IA4InvoicePrintService? _a4Print;
@@ -51,7 +51,7 @@ public partial class DeliveryDispatchViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Slice 3C hardening: shows the delivery note for the row's invoice.
+    /// Shows the delivery note for the row's invoice.
     /// Accepts either a <see cref="PendingDeliveryRowViewModel"/> or a
     /// <see cref="DeliveryResultDto"/>, so it can be bound from both the
     /// pending and active grids with one shared command. No-op for a

@@ -10,7 +10,7 @@ namespace RetailPOS.Client.Wpf.ViewModels.Distribution;
 
 /// <summary>
 /// Backs the Distribution Reports screen - a single view with three stacked
-/// sections covering Slice 2F's read-only reporting: route-wise sales,
+/// sections covering the read-only distribution reporting: route-wise sales,
 /// order-booker performance, and outlet-wise sales, for a date range.
 /// </summary>
 public partial class DistributionReportsViewModel : ObservableObject
