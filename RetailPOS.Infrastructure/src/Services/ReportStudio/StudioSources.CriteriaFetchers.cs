@@ -94,7 +94,7 @@ internal static partial class StudioSources
             .Where(r => string.IsNullOrWhiteSpace(ctx.Criteria.DocumentTitle) || StudioMath.Eq(r.DocumentTitle, ctx.Criteria.DocumentTitle))
             .Where(r => payF is null || StudioMath.Eq(r.PaymentMethod, payF))
             .Where(r => branchF is null || r.BranchId == branchF)
-            .Where(r => wantsCustomer || StudioMath.Decimal(disF.op, disF.v))
+            .Where(r => StudioMath.DecimalFilter(r.Discount, disF))
             .ToList();
     }
 
