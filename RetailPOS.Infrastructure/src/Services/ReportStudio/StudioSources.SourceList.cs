@@ -682,7 +682,7 @@ internal static partial class StudioSources
                 .Where(d => d.DeliveryDate >= ctx.From && d.DeliveryDate <= ctx.To)
                 .Select(d => new FuelDeliveryRow(d.DeliveryDate, d.DeliveryNumber, d.Trip.TripNumber,
                     d.Trip.TankerNumber, d.Trip.DriverName, d.Trip.Station.Name,
-                    d.Lines.Count, d.Lines.Sum(l => l.UnitPrice), d.Lines.Sum(l => l.MeterLitres), d.Status.ToString())).ToList())
+                    d.Lines.Count, d.Lines.Sum(l => l.DeliveredLitres), d.Lines.Sum(l => l.MeterLitres), d.Status.ToString())).ToList())
 #else
             .Load(LoadFuelDelivery)
 #endif
