@@ -21,7 +21,7 @@ internal sealed partial class ReportContext
             .Select(i => new { i.CustomerId, i.InvoiceDate, i.Subtotal, i.TotalAmount }).ToListAsync();
         // Only credit-tender payments reduce the balance; other tender types never reach this
         // lookup.
-        var payRows = await Db.SaleHeldInvoices.AsNoTracking()
+        var payRows = await Db.SaleCreditPayments.AsNoTracking()
             .Where(p => p.TenderType == TenderType.Credit && p.PaymentDate < to)
             .Select(p => new { p.CustomerId, p.PaymentDate, p.Amount }).ToListAsync();
         var retRows = await Db.SaleReturns.AsNoTracking()
