@@ -124,6 +124,7 @@ internal static partial class SalesReports
     public static async Task<IEnumerable<object[]>> PaymentModesAsync(ReportContext ctx)
     {
         var rows = await ctx.Db.InvoicePayments.AsNoTracking()
+            .Where(p => p.Invoice.InvoiceDate >= ctx.From && p.Invoice.InvoiceDate < ctx.To)
             .Where(p => !p.IsDeleted && (!p.PaymentModeId.HasValue || (p.PaymentModeId.Value >= 0 && p.PaymentMode != null && p.PaymentMode.IsActive && !p.PaymentMode.IsDeleted)))
             .Select(p => new { p.Invoice.InvoiceNo, p.Invoice.InvoiceDate, Customer = p.Invoice.Customer.Name, p.Mode, Reference = p.BankReference, p.Amount })
             .ToListAsync(ctx.Ct);
