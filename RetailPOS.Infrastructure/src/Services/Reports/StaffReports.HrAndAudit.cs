@@ -53,10 +53,10 @@ internal static partial class StaffReports
             .Select(g =>
             {
                 var absent = g.Count(x => x.Status == AttendanceStatus.Absent);
-                // Absent days are left out of the divisor, so the percentage is measured against
-                // days the employee was recorded as anything other than absent. Example: 10
-                // Present, 4 Late and 6 Absent gives total 14 and a score of (10 + 2) / 14.
-                var total = g.Count() - absent;
+                // Absent days stay in the divisor, so the percentage is measured against every
+                // day the employee was recorded. Example: 10 Present, 4 Late and 6 Absent gives
+                // total 20 and a score of (10 + 2) / 20.
+                var total = g.Count();
                 // The name comes from the first record of the group. Grouping is by EmployeeId, so
                 // two employees with the same name still get separate rows.
                 return ReportContext.Row(g.First().Employee,
