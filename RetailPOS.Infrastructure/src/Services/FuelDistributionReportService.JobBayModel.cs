@@ -339,9 +339,9 @@ public partial class FuelDistributionReportService : IFuelDistributionReportServ
             var revenue = ds.Sum(d => d.QuantityLiters * d.RetailRate);
             var cost = ds.Where(d => d.SalesInvoiceId != null).Select(d => d.SalesInvoiceId!.Value).Distinct().Sum(id => invoiceCost.GetValueOrDefault(id));
             var paid = settled.Where(s => s.CustomerId == id).Sum(s => s.Amount);
-            // Balance = revenue − cost − settled amounts. Only rows with a positive balance are
-            // kept, sorted with the largest first.
-            var balance = revenue - cost - paid;
+            // Balance = revenue − settled amounts; the cost of goods is the seller's and is only
+            // shown. Only rows with a positive balance are kept, sorted with the largest first.
+            var balance = revenue - paid;
             // The last delivery date is the local date of the most recent invoiced delivery, or
             // null when there is none.
             return new FuelCustomerBalanceLineDto(id, customers[id], balance, value > 0 ? Math.Round(balance / value, 3) : 0m, ds.Count, value, revenue, cost, paid, Math.Round(balance, 2), ds.Where(d => d.SalesInvoiceId != null).OrderByDescending(d => d.DeliveredAt).Take(1).Select(d => (DateTime?)Local(d.DeliveredAt.Date)).FirstOrDefault());
