@@ -70,12 +70,13 @@ public partial class FbrSubmissionQueueViewModel : ObservableObject
             // A null invoice number means the retry ran but was not accepted, as distinct from an
             // exception.
             var invoiceNo = await _fbrApi.RetrySubmissionAsync(item.Id);
+            // The reload sets IsBusy false in its own finally, so the screen is briefly not busy
+            // before this method's finally runs. It runs before the outcome is shown, because it
+            // writes its own status message.
+            await LoadAsync();
             StatusMessage = invoiceNo is not null
                 ? $"Invoice {item.InvoiceNo} reported successfully - FBR invoice number {invoiceNo}."
                 : "Invoice " + item.InvoiceNo + " still failed. Check the error message and try again.";
-            // The reload sets IsBusy false in its own finally, so the screen is briefly not busy
-            // before this method's finally runs.
-            await LoadAsync();
         }
         catch (System.Exception ex)
         {
