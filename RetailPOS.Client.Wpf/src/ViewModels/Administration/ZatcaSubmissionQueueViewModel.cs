@@ -262,9 +262,10 @@ public partial class ZatcaSubmissionQueueViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            StatusMessage = "Submission failed: " + ex.Message;
-            // Reloading after a failure shows which documents went through before the error.
+            // Reloading after a failure shows which documents went through before the error. It
+            // runs before the failure is shown, because it clears the status message.
             await LoadCoreAsync();
+            StatusMessage = "Submission failed: " + ex.Message;
         }
         finally
         {
