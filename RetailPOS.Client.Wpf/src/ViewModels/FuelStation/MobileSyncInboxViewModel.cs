@@ -201,6 +201,7 @@ public partial class MobileSyncInboxViewModel : ObservableObject
         "CustomerPayment" => _permissions.CanAdd(PermissionModule.CustomerLedger),
         "SupplierPayment" => _permissions.CanAdd(PermissionModule.SupplierLedger),
         "Expense" => _permissions.CanAdd(PermissionModule.ExpenseManagement),
+        "BookedOrder" => _permissions.CanAdd(PermissionModule.BookedOrders),
         _ => false
     };
 
