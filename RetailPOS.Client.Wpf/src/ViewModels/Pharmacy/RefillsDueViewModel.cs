@@ -64,13 +64,13 @@ public partial class RefillsDueViewModel : ObservableObject
             return;
         }
 
-        // Falls back to "QuadeLia" when the setting returns null.
-        var business = await _settings.GetValueAsync("General.BusinessName") ?? "QuadeLia";
-        var text = $"Dear {row.PatientName}, your medicines ({row.Medicines}) are due for refill on " +
-                   $"{row.NextRefillDue:dd-MMM}. - {business}";
-
         try
         {
+            // Falls back to "QuadeLia" when the setting returns null.
+            var business = await _settings.GetValueAsync("General.BusinessName") ?? "QuadeLia";
+            var text = $"Dear {row.PatientName}, your medicines ({row.Medicines}) are due for refill on " +
+                       $"{row.NextRefillDue:dd-MMM}. - {business}";
+
             // Only the exact value "Sms" sends an SMS; null or any other value goes to WhatsApp.
             string? sendError = channel == "Sms"
                 ? await _sms.SendTextMessageAsync(row.Phone, text)
