@@ -207,34 +207,44 @@ public partial class SalesInvoiceViewModel : ObservableObject, IDisposable
             // fetched.
             if ((SendWhatsAppReceipt || SendSmsReceipt) && !string.IsNullOrWhiteSpace(CustomerPhoneForReceipt))
             {
-                var receiptTemplate = await _settingsApi.GetValueAsync("Sms.ReceiptTemplate");
-                var businessName = await _settingsApi.GetValueAsync("General.BusinessName");
-                var smsSettings = await _smsApi.GetSettingsAsync();
-                // A blank or whitespace-only template or business name falls back to a built-in
-                // default.
-                if (string.IsNullOrWhiteSpace(receiptTemplate))
-                    receiptTemplate = "{BusinessName}\nInvoice: {InvoiceNo}\nDate: {Date}\nAmount: {Amount}\nThank you for your purchase!";
-                if (string.IsNullOrWhiteSpace(businessName))
-                    businessName = "QuadeLia Store";
-                var senderLabel = smsSettings?.SenderLabel ?? string.Empty;
+                try
+                {
+                    var receiptTemplate = await _settingsApi.GetValueAsync("Sms.ReceiptTemplate");
+                    var businessName = await _settingsApi.GetValueAsync("General.BusinessName");
+                    var smsSettings = await _smsApi.GetSettingsAsync();
+                    // A blank or whitespace-only template or business name falls back to a built-in
+                    // default.
+                    if (string.IsNullOrWhiteSpace(receiptTemplate))
+                        receiptTemplate = "{BusinessName}\nInvoice: {InvoiceNo}\nDate: {Date}\nAmount: {Amount}\nThank you for your purchase!";
+                    if (string.IsNullOrWhiteSpace(businessName))
+                        businessName = "QuadeLia Store";
+                    var senderLabel = smsSettings?.SenderLabel ?? string.Empty;
 
-                var message = ReceiptMessageTemplate.Apply(receiptTemplate, new ReceiptMessageValues(
-                    businessName, senderLabel, result.InvoiceNo,
-                    result.InvoiceDate.ToString("dd MMM yyyy"),
-                    $"{CurrencyDisplay.Symbol} {result.NetTotal:N2}", SelectedCustomer.Name));
-                if (SendWhatsAppReceipt)
-                {
-                    // A non-null return is the error text. Success returns null.
-                    var waError = await _whatsAppApi.SendTextMessageAsync(CustomerPhoneForReceipt, message);
-                    if (waError is not null) sendWarnings = "WhatsApp receipt not sent: " + waError;
+                    var message = ReceiptMessageTemplate.Apply(receiptTemplate, new ReceiptMessageValues(
+                        businessName, senderLabel, result.InvoiceNo,
+                        result.InvoiceDate.ToString("dd MMM yyyy"),
+                        $"{CurrencyDisplay.Symbol} {result.NetTotal:N2}", SelectedCustomer.Name));
+                    if (SendWhatsAppReceipt)
+                    {
+                        // A non-null return is the error text. Success returns null.
+                        var waError = await _whatsAppApi.SendTextMessageAsync(CustomerPhoneForReceipt, message);
+                        if (waError is not null) sendWarnings = "WhatsApp receipt not sent: " + waError;
+                    }
+                    if (SendSmsReceipt)
+                    {
+                        var smsError = await _smsApi.SendTextMessageAsync(CustomerPhoneForReceipt, message);
+                        // When WhatsApp also failed, the SMS error is appended after the WhatsApp one
+                        // rather than replacing it.
+                        if (smsError is not null)
+                            sendWarnings = sendWarnings is null ? "SMS receipt not sent: " + smsError : sendWarnings + " Also, SMS receipt not sent: " + smsError;
+                    }
                 }
-                if (SendSmsReceipt)
+                catch (Exception ex)
                 {
-                    var smsError = await _smsApi.SendTextMessageAsync(CustomerPhoneForReceipt, message);
-                    // When WhatsApp also failed, the SMS error is appended after the WhatsApp one
-                    // rather than replacing it.
-                    if (smsError is not null)
-                        sendWarnings = sendWarnings is null ? "SMS receipt not sent: " + smsError : sendWarnings + " Also, SMS receipt not sent: " + smsError;
+                    // The invoice is already saved, so a failure here is a warning like the print
+                    // ones, never a failed sale.
+                    sendWarnings = (sendWarnings is null ? "" : sendWarnings + " ")
+                        + $"Receipt message not sent: {ex.Message}";
                 }
             }
 
