@@ -48,6 +48,8 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
     private ThermalLanguage? _thermalSampleLanguage;
     private string _savedJson = "";
     private string _renderedJson = "";
+    private StudioDocumentType? _leftDocumentType;
+    private bool _puttingBack;
 
     [ObservableProperty]
     private PrintDesignSummaryDto? selectedDesign;
@@ -284,8 +286,17 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
         // "Kind" here means thermal versus A4. Unsaved A4 work can be adapted to another A4
         // document type, but an A4 design cannot become a ThermalDesign or the other way round.
         bool kindChanged = (documentType == "ThermalReceipt") != _editingThermal;
-        if (IsDirty && kindChanged)
-            Status("Your unsaved changes stay with the document you left - they don't apply to this one.");
+        if (IsDirty && kindChanged && !ConfirmDiscard())
+        {
+            // Declined: the document type goes back to the one being edited and its work stays
+            // open. The way back runs no switch of its own.
+            _puttingBack = true;
+            SelectedDocumentType = _leftDocumentType ?? SelectedDocumentType;
+            _puttingBack = false;
+            await LoadDesignsAsync();
+            SelectedDesign = Designs.FirstOrDefault(d => d.Id == EditingId);
+            return;
+        }
         if (IsDirty && !kindChanged)
         {
             // Unsaved work carries over to the new document type.
@@ -297,7 +308,8 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // The document type has no unsaved work, so it opens its saved default if it has one.
+        // No unsaved work comes along (none, or the user let it go), so the document type opens
+        // its saved default if it has one.
         // Otherwise it falls back to the print service's design and then to the built-in page.
         var current = Designs.FirstOrDefault(d => d.IsDefault);
         if (current != null)
@@ -1265,6 +1277,10 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
     /// </summary>
     partial void OnThermalPreviewLanguageChanged(ThermalLanguage value) => _renderedJson = "";
 
+    /// <summary>Remembers the document type being left, so a declined switch can go back to it.</summary>
+    partial void OnSelectedDocumentTypeChanging(StudioDocumentType? oldValue, StudioDocumentType newValue) =>
+        _leftDocumentType = oldValue;
+
     partial void OnSelectedDocumentTypeChanged(StudioDocumentType value)
     {
         OnPropertyChanged(nameof(IsThermal));
@@ -1275,7 +1291,7 @@ public partial class InvoiceStudioViewModel : ObservableObject, IDisposable
         _latestSaleDocument = null;
         _latestQuotationDocument = null;
         _renderedJson = "";
-        _ = SwitchDocumentAsync(value.Key);
+        if (!_puttingBack) _ = SwitchDocumentAsync(value.Key);
     }
 
     partial void OnSelectedPreviewSourceChanged(StudioPreviewSource value) => _renderedJson = "";
