@@ -391,17 +391,17 @@ public partial class MobileSyncInboxViewModel : ObservableObject
     [RelayCommand]
     private async Task RejectAsync(SyncInboxRowViewModel row)
     {
-        // Settings are read again on every action, so changes made in Settings take effect without
-        // reopening the screen.
-        var cloudUrl = await _settingsApi.GetValueAsync("MobileSync.CloudUrl");
-        var adminSecret = await _settingsApi.GetValueAsync("MobileSync.AdminSecret");
-        if (string.IsNullOrWhiteSpace(cloudUrl) || string.IsNullOrWhiteSpace(adminSecret))
-        {
-            return;
-        }
-
         try
         {
+            // Settings are read again on every action, so changes made in Settings take effect
+            // without reopening the screen.
+            var cloudUrl = await _settingsApi.GetValueAsync("MobileSync.CloudUrl");
+            var adminSecret = await _settingsApi.GetValueAsync("MobileSync.AdminSecret");
+            if (string.IsNullOrWhiteSpace(cloudUrl) || string.IsNullOrWhiteSpace(adminSecret))
+            {
+                return;
+            }
+
             await _cloudApi.RejectEntryAsync(cloudUrl, adminSecret, row.Id, "Rejected by desktop operator");
             // IsDone is set only after the relay accepts the rejection. Unlike ApplyAsync, no
             // claim is taken first.
