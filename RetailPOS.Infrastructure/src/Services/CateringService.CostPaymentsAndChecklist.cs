@@ -243,7 +243,7 @@ public partial class CateringService : ICateringService
 				allocs.Where(a => a.CostCategory == c && a.DeductionKind == CateringDeductionKind.Deduction && a.AmountUsed > 0).Sum(a => a.AmountUsed),
 				allocs.Where(a => a.CostCategory == c && a.DeductionKind == CateringDeductionKind.Deduction && a.AmountUsed > 0).Sum(a => (decimal?)a.Units) ?? 0m))
 			.ToList();
-		var (hTarget, gTarget, total) = MaterialIssueTargets(allocs, materials, covers, multi, Dec("Stock.MaterialsPercent", 0m, new()));
+		var (hTarget, gTarget, total) = MaterialIssueTargets(allocs, materials, covers, multi, Dec("Stock.MaterialsPercent", 0m, await SettingsMapAsync(ct)));
 		var issue = new CateringResourceIssueDto(total, hTarget, gTarget,
 			hTarget - materials.Where(m => m.Name == "Honey").Sum(m => (decimal?)m.CostPrice) ?? 0m,
 			gTarget - materials.Where(m => m.Name == "Ghee").Sum(m => (decimal?)m.CostPrice) ?? 0m);
