@@ -81,7 +81,7 @@ public partial class FuelDistributionService : IFuelDistributionService
                     DiscountPct: l.DiscountPct,
                     TaxPct: l.TaxPct)).ToList()), ct);
 
-            return new FuelTrip
+            var newTrip = new FuelTrip
             {
                 TripNo = await NextNumberAsync(_db.FuelTrips, t => t.TripNo, "TRP", ct),
                 TankerId = dto.TankerId,
@@ -92,6 +92,17 @@ public partial class FuelDistributionService : IFuelDistributionService
                 PurchaseInvoiceId = invoice.PurchaseInvoiceId,
                 Status = FuelTripStatus.Loaded
             };
+            // Each load line goes on the trip, so deliveries find what it carries.
+            foreach (var l in dto.Loads)
+                newTrip.Loads.Add(new FuelTripLoad
+                {
+                    ProductId = l.ProductId,
+                    TankerCompartmentId = l.CompartmentId,
+                    QuantityLiters = l.QuantityLiters,
+                    PurchaseRate = l.PurchaseRate
+                });
+            _db.FuelTrips.Add(newTrip);
+            return newTrip;
         }, business: () =>
         {
             tanker.Status = TankerStatus.OnTrip;
