@@ -24,8 +24,9 @@ public partial class FuelDistributionService : IFuelDistributionService
         if (!IsActive(trip.Status)) throw new InvalidOperationException($"Trip {trip.TripNo} is {trip.Status}.");
         var customer = await _db.Customers.AsNoTracking().FirstAsync(c => c.Id == delivery.CustomerId, ct);
         var product = await _db.Products.AsNoTracking().Include(p => p.TaxRate).FirstAsync(p => p.Id == delivery.ProductId, ct);
-        // Flip to Confirmed first so the invoice can allocate the cash payment this delivery carries.
-        delivery.Status = FuelDeliveryStatus.Confirmed;
+        // Marked Saving before the invoice, so a confirmation cut off before its invoice is put back
+        // to draft (or finished against the invoice it made) by the recovery, never left Confirmed.
+        delivery.Status = FuelDeliveryStatus.Saving;
         delivery.ConfirmedByUserId = userId;
         await _db.SaveChangesAsync(ct);
 
@@ -72,8 +73,8 @@ public partial class FuelDistributionService : IFuelDistributionService
         }
         catch
         {
-            // The delivery was marked Confirmed above so the invoice could allocate its cash - undo that
-            // if the invoice fails so the delivery is never stranded Confirmed without an invoice.
+            // The delivery was marked Saving above - undo that if the invoice fails so the delivery
+            // goes straight back to draft.
             _db.ChangeTracker.Clear();
             // The tracker was cleared, so the delivery is read again before it is reset to draft.
             var back = await _db.FuelDeliveries.FirstAsync(d => d.Id == deliveryId, ct);

@@ -104,6 +104,26 @@ public class FuelJobTests
     }
 
     [Fact]
+    public async Task Delivery_confirmation_cut_off_before_its_invoice_can_be_confirmed_again()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
+        var (trip, station) = await h.DispatchTripAsync(new FuelLoadLineInputDto(diesel.Id, null, 10000m, 90m));
+        var distribution = h.Get<IFuelDistributionService>();
+        var delivery = await distribution.CreateDeliveryAsync(new CreateFuelDeliveryDto("del-1", trip.Id, diesel.Id, station.Id, 4000m, 100m));
+        var shift = await h.OpenShiftAsync();
+
+        // The request is cancelled right after the confirmation saves its first status.
+        using var cut = new CancellationTokenSource();
+        h.Db.SavedChanges += (_, _) => cut.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            distribution.ConfirmDeliveryAsync(delivery.Id, shift, h.UserId, cut.Token));
+
+        var confirmed = await distribution.ConfirmDeliveryAsync(delivery.Id, shift, h.UserId);
+        Assert.NotNull(confirmed.SalesInvoiceId);
+    }
+
+    [Fact]
     public async Task Nozzle_test_stock_loss_points_at_its_test()
     {
         await using var h = await FuelHost.StartAsync();
