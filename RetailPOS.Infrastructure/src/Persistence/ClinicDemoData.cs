@@ -304,6 +304,9 @@ public static class ClinicDemoData
                 .Where(p => p.ClinicServiceItemId == item.Id).ToListAsync();
             db.ClinicServicePanelPrices.RemoveRange(panelPrices);
             db.ClinicServiceItems.Remove(item);
+            // The item's DEMO- product goes with it, unless a sale has used it.
+            if (!await db.SalesInvoiceLines.AnyAsync(l => l.ProductId == item.ProductId))
+                db.Products.Remove(item.Product);
         }
         await db.SaveChangesAsync();
 
@@ -335,6 +338,24 @@ public static class ClinicDemoData
             if (await db.ClinicVisits.AnyAsync(v => v.PatientId == patient.Id)) patient.Notes = null;
             else db.ClinicPatients.Remove(patient);
         }
+
+        // The demo category goes once no product is left in it, and the demo customers and
+        // supplier once nothing has been recorded against them.
+        foreach (var category in await db.Categories.Where(c => c.Code == Prefix + "CLNSVC").ToListAsync())
+            if (!await db.Products.AnyAsync(p => p.CategoryId == category.Id))
+                db.Categories.Remove(category);
+        foreach (var customer in await db.Customers.Where(c => c.Code == Prefix + "C001" || c.Code == Prefix + "C002").ToListAsync())
+            if (!await db.SalesInvoices.AnyAsync(i => i.CustomerId == customer.Id)
+                && !await db.CustomerPayments.AnyAsync(p => p.CustomerId == customer.Id)
+                && !await db.SalesReturns.AnyAsync(r => r.CustomerId == customer.Id)
+                && !await db.ClinicPatients.AnyAsync(p => p.PanelCustomerId == customer.Id)
+                && !await db.ClinicServicePanelPrices.AnyAsync(p => p.PanelCustomerId == customer.Id))
+                db.Customers.Remove(customer);
+        foreach (var supplier in await db.Suppliers.Where(s => s.Code == Prefix + "S001").ToListAsync())
+            if (!await db.PurchaseInvoices.AnyAsync(i => i.SupplierId == supplier.Id)
+                && !await db.SupplierPayments.AnyAsync(p => p.SupplierId == supplier.Id)
+                && !await db.PurchaseReturns.AnyAsync(r => r.SupplierId == supplier.Id))
+                db.Suppliers.Remove(supplier);
 
         await db.SaveChangesAsync();
         db.ChangeTracker.Clear();

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RetailPOS.Application.DTOs;
 using RetailPOS.Application.Services;
 using RetailPOS.Domain.Entities;
+using RetailPOS.Infrastructure.Persistence;
 
 namespace RetailPOS.Tests.Modules;
 
@@ -88,6 +89,20 @@ public class ModuleJobTests
         var again = await clinic.CreateVisitAsync(new CreateClinicVisitDto("visit-1", patient, doctor,
             shift, h.UserId, "Fever", "", [new ClinicVisitLineInputDto(service, 1m, 500m)], 0m, "Cash"));
         Assert.Equal(visit.Id, again.Id);
+    }
+
+    [Fact]
+    public async Task Clinic_sample_data_is_removed_with_its_products_customers_and_supplier()
+    {
+        await using var h = await ModuleHost.StartAsync();
+        await ClinicDemoData.SeedAsync(h.Db, arabian: false);
+
+        await ClinicDemoData.RemoveAsync(h.Db);
+
+        Assert.False(await h.Db.Products.AnyAsync(p => p.Code.StartsWith("DEMO-")));
+        Assert.False(await h.Db.Categories.AnyAsync(c => c.Code.StartsWith("DEMO-")));
+        Assert.False(await h.Db.Customers.AnyAsync(c => c.Code.StartsWith("DEMO-")));
+        Assert.False(await h.Db.Suppliers.AnyAsync(s => s.Code.StartsWith("DEMO-")));
     }
 
     [Fact]
