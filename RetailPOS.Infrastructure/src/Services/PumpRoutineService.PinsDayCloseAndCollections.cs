@@ -502,9 +502,9 @@ public partial class PumpRoutineService : IPumpRoutineService
             else if (i == 1) d60 += part;
             else if (i == 2) d90 += part;
             else over += part;
-            // Before this month's sales the customer owed `today` ... so the part still older than
-            // that is what the month itself opened at.
-            today = Math.Max(today - remaining, 0);
+            // What is left once this month's sales are taken off is what the month opened at, and
+            // it is aged against the older months.
+            today = Math.Max(remaining, 0);
             cursor = cursor.AddMonths(-1);
         }
         over += today;   // any residue older than a year
