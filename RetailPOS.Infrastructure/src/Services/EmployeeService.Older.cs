@@ -453,10 +453,14 @@ public class EmployeeService : IEmployeeService
             // no repayment is recorded.
             if (loan is not null)
             {
-                // The recovered amount is recomputed here from the loan's current balance, not
-                // read back from the payslip's Deductions. It is capped at RemainingBalance, so
-                // the balance never goes below zero.
-                var appliedAmount = Math.Min(loan.MonthlyInstallment, loan.RemainingBalance);
+                // The recovered amount is worked out as the payslip withheld it: against the
+                // balance it was generated on, which is today's balance plus the repayments
+                // recorded since. A repayment in between can take the loan below zero, which
+                // records what the employee overpaid.
+                var since = await _db.EmployeeLoanRepayments
+                    .Where(r => r.EmployeeLoanId == loan.Id && r.CreatedAt > salary.CreatedAt)
+                    .SumAsync(r => (decimal?)r.Amount, ct) ?? 0m;
+                var appliedAmount = Math.Min(loan.MonthlyInstallment, loan.RemainingBalance + since);
 
                 loan.RemainingBalance -= appliedAmount;
 

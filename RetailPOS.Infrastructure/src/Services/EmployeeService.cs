@@ -390,10 +390,14 @@ public class EmployeeService : IEmployeeService
             var loan = await _db.EmployeeLoans.FirstOrDefaultAsync(l => l.Id == salary.LinkedLoanId.Value, ct);
             if (loan is not null)
             {
-                // The instalment is recomputed from the loan as it stands at payment time, not
-                // read back from the Deductions stored when the draft was generated. Example:
-                // instalment 5,000 and balance 3,000 gives 3,000.
-                var deducted = Math.Min(loan.MonthlyInstallment, loan.RemainingBalance);
+                // The instalment is worked out as the draft withheld it: against the balance it was
+                // generated on, which is today's balance plus the repayments recorded since. A
+                // repayment in between can take the loan below zero, which records what the
+                // employee overpaid. Example: instalment 5,000 and balance 3,000 gives 3,000.
+                var since = await _db.EmployeeLoanRepayments
+                    .Where(r => r.EmployeeLoanId == loan.Id && r.CreatedAt > salary.CreatedAt)
+                    .SumAsync(r => (decimal?)r.Amount, ct) ?? 0m;
+                var deducted = Math.Min(loan.MonthlyInstallment, loan.RemainingBalance + since);
                 loan.RemainingBalance -= deducted;
                 if (loan.RemainingBalance <= 0) loan.Status = LoanStatus.Repaid;
                 _db.EmployeeLoanRepayments.Add(new EmployeeLoanRepayment

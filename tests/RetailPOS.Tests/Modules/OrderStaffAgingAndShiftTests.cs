@@ -6,8 +6,9 @@ using RetailPOS.Domain.Entities;
 namespace RetailPOS.Tests.Modules;
 
 /// <summary>
-/// A taxed restaurant order, the delivery-driver and order-booker flags, the aging against the
-/// party balances and the shift shortage account, through the services as their screens call them.
+/// A taxed restaurant order, the delivery-driver and order-booker flags, a payroll loan instalment,
+/// the aging against the party balances and the shift shortage account, through the services as
+/// their screens call them.
 /// </summary>
 public class OrderStaffAgingAndShiftTests
 {
@@ -47,6 +48,24 @@ public class OrderStaffAgingAndShiftTests
         Assert.True(saved.IsOrderBooker);
         Assert.Empty(await h.Get<IDeliveryService>().GetDriversAsync());
         Assert.Equal(id, Assert.Single(await h.Get<IDistributionService>().GetOrderBookersAsync()).Id);
+    }
+
+    [Fact]
+    public async Task Paid_payslip_credits_the_loan_with_the_instalment_it_withheld()
+    {
+        await using var h = await ModuleHost.StartAsync();
+        var employees = h.Get<IEmployeeService>();
+        var id = await employees.CreateEmployeeAsync(new("", "Kamran", null, null, null, null, null,
+            DateTime.Today, null, 30000m, null, null, true));
+        var loanId = await employees.CreateLoanAsync(new CreateEmployeeLoanDto(id, 10000m, DateTime.Today, 5000m, null));
+        var slip = await employees.GenerateSalaryAsync(new GenerateSalaryDto(id, DateTime.Today.Year, DateTime.Today.Month, 0m, 0m, "", loanId));
+        // Paid down by hand to 2,000 after the payslip withheld 5,000.
+        await employees.RecordLoanRepaymentAsync(loanId, new RecordLoanRepaymentDto(DateTime.Today, 8000m));
+
+        await employees.PaySalaryAsync(slip, new PaySalaryDto("Cash", DateTime.Today));
+
+        Assert.Equal(5000m, Assert.Single(await employees.GetLoanRepaymentsAsync(loanId), r => r.ViaPayroll).Amount);
+        Assert.Equal(-3000m, Assert.Single(await employees.GetLoansAsync(id)).RemainingBalance);
     }
 
     [Fact]
