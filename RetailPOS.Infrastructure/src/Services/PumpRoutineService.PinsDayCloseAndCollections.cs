@@ -482,7 +482,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         {
             Month = g.Key, Sales = g.Where(x => x.Delta > 0).Sum(x => x.Delta), Payments = -g.Where(x => x.Delta < 0).Sum(x => x.Delta),
         })
-        .Where(x => x.Month >= new DateTime(cursor.Year, cursor.Month, 1).AddMonths(-13) && x.Month < cursor)
+        .Where(x => x.Month >= new DateTime(cursor.Year, cursor.Month, 1).AddMonths(-13) && x.Month <= cursor)
         .OrderByDescending(x => x.Month).ToList();
         var pay = monthly.Select(x => (x.Month, x.Payments)).ToList();
         var sales = monthly.Select(x => (x.Month, x.Sales)).ToList();

@@ -104,19 +104,19 @@ public class PumpRoutineTests
     {
         await using var h = await FuelHost.StartAsync();
         var diesel = await h.AddFuelAsync("Diesel", 100m, 90m);
-        var fleet = new Customer { Code = "FL-1", Name = "Fleet Co", OpeningBalance = 800m };
+        var fleet = new Customer { Code = "FL-1", Name = "Fleet Co", OpeningBalance = 1000m };
         var truck = new CreditVehicle { Customer = fleet, VehicleCode = 1, PlateNumber = "LES-1" };
         h.Db.AddRange(fleet, truck);
         await h.Db.SaveChangesAsync();
         var shift = await h.OpenShiftAsync();
         var month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-        foreach (var (back, amount) in new[] { (1, 300m), (2, 500m) })
+        foreach (var (back, amount) in new[] { (0, 200m), (1, 300m), (2, 500m) })
             h.Db.NozzleCreditSales.Add(new NozzleCreditSale { ShiftSessionId = shift, CreditVehicleId = truck.Id,
                 ProductId = diesel.Id, Amount = amount, SlipDate = month.AddMonths(-back), EntryUserId = h.UserId });
         await h.Db.SaveChangesAsync();
 
         var row = Assert.Single(await h.Get<IPumpRoutineService>().GetFleetCollectionsAsync());
-        Assert.Equal((0m, 300m, 500m, 0m), (row.Current, row.Days31To60, row.Days61To90, row.Over90));
+        Assert.Equal((200m, 300m, 500m, 0m), (row.Current, row.Days31To60, row.Days61To90, row.Over90));
     }
 
     [Fact]
