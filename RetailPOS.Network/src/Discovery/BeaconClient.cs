@@ -33,8 +33,9 @@ public sealed class BeaconClient : IBeaconQuery
         await udp.SendAsync(req, req.Length, new IPEndPoint(address, _port));
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // One deadline for the whole wait, not per datagram. Timeout and caller cancellation both
-        // end in null, never an exception.
+        // One deadline for the whole wait, not per datagram. Timeout, caller cancellation and a
+        // "port unreachable" answer (Windows reports it as a connection reset) all end in null,
+        // never an exception.
         cts.CancelAfter(timeoutMs);
         try
         {
@@ -50,6 +51,7 @@ public sealed class BeaconClient : IBeaconQuery
             }
         }
         catch (OperationCanceledException) { return null; }
+        catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { return null; }
     }
 
     /// <summary>
