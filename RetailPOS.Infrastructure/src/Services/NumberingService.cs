@@ -31,6 +31,9 @@ namespace RetailPOS.Infrastructure.Services;
 public class NumberingService : INumberingService
 {
     private readonly RetailPosDbContext _db;
+    // Numbers this service handed out for an earlier period, so a second request before the first
+    // invoice is saved moves past them.
+    private readonly HashSet<string> _earlierPeriodNumbers = new();
 
     public NumberingService(RetailPosDbContext db) => _db = db;
 
@@ -85,7 +88,7 @@ public class NumberingService : INumberingService
     /// <item><c>EntityType</c> is <c>"SalesInvoice"</c>, numbering is enabled with a reset period, and the requested
     /// <paramref name="asOf"/> period is <i>older</i> than the stored one. The number is computed from the DATABASE
     /// (count of existing invoices with that period prefix, plus 1, moved forward past any number that already
-    /// exists) instead of the counter; the stored counter is left untouched.</item>
+    /// exists or that this service already handed out) instead of the counter; the stored counter is left untouched.</item>
     /// <item>Every other case: exactly
     /// <see cref="GenerateAndConsumeNextNumberAsync(string,CancellationToken)"/>.</item>
     /// </list>
@@ -107,14 +110,21 @@ public class NumberingService : INumberingService
                 // "INV2403-": next is 6, giving "INV2403-0006". If that number is already taken,
                 // the loop moves on to 7 and so on.
                 var head = (row.Prefix ?? string.Empty) + period + "-";
+                // On SQL Server the counter row is locked as the counter path locks it, until the
+                // caller's transaction ends, so a second terminal counts this invoice once it is
+                // saved. On SQLite the caller's transaction already holds the database's write lock.
+                if (!_db.Database.IsSqlite())
+                    await _db.NumberingSequences.FromSqlRaw("SELECT * FROM NumberingSequences WITH (UPDLOCK, ROWLOCK) WHERE EntityType = {0} AND IsDeleted = 0", entityType)
+                        .AsNoTracking().FirstOrDefaultAsync(ct);
                 var existingCount = await _db.SalesInvoices.CountAsync(i => i.InvoiceNo.StartsWith(head), ct);
                 var next = existingCount + 1;
                 var number = FormatNumber(row.Prefix, period, next, row.PaddingWidth, row.Suffix);
-                while (await _db.SalesInvoices.AnyAsync(i => i.InvoiceNo == number, ct))
+                while (_earlierPeriodNumbers.Contains(number) || await _db.SalesInvoices.AnyAsync(i => i.InvoiceNo == number, ct))
                 {
                     next++;
                     number = FormatNumber(row.Prefix, period, next, row.PaddingWidth, row.Suffix);
                 }
+                _earlierPeriodNumbers.Add(number);
                 return number;
             }
         }

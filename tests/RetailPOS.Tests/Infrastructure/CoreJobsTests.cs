@@ -251,4 +251,18 @@ public sealed class CoreJobsTests : IAsyncLifetime
         }));
         Assert.Equal(1, await In(s => s.GetRequiredService<RetailPosDbContext>().Accounts.CountAsync(a => a.Code == "1000")));
     }
+
+    [Fact]
+    public async Task TwoSalesInvoiceNumbersForAnEarlierMonthDiffer()
+    {
+        var (first, second) = await In(async s =>
+        {
+            var numbering = s.GetRequiredService<INumberingService>();
+            await numbering.GenerateAndConsumeNextNumberAsync("SalesInvoice");
+            var lastMonth = DateTime.Today.AddMonths(-1);
+            return (await numbering.GenerateAndConsumeNextNumberAsync("SalesInvoice", lastMonth),
+                await numbering.GenerateAndConsumeNextNumberAsync("SalesInvoice", lastMonth));
+        });
+        Assert.NotEqual(first, second);
+    }
 }
