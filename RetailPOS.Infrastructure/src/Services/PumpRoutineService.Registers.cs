@@ -155,6 +155,7 @@ public partial class PumpRoutineService : IPumpRoutineService
     {
         var entry = await _db.StationRegisterEntries.FirstOrDefaultAsync(e => e.Id == id, ct)
                     ?? throw new KeyNotFoundException($"Register entry {id} not found.");
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         // a surplus or deficit's stock move voids with it
         if (entry.Kind == "TankTransfer"
             && await _db.StockLedgerEntries.AnyAsync(e => e.ReferenceId == id
@@ -162,7 +163,7 @@ public partial class PumpRoutineService : IPumpRoutineService
                     || e.ReferenceType == StockReferenceType.StockTransferIn), ct))
         {
             // This delete runs straight against the database rather than waiting for SaveChanges
-            // below.
+            // below; if the period check below refuses, the transaction puts the rows back.
             await _db.StockLedgerEntries
                 .Where(e => e.ReferenceId == id
                     && (e.ReferenceType == StockReferenceType.StockTransferOut
@@ -183,6 +184,7 @@ public partial class PumpRoutineService : IPumpRoutineService
         // This is a soft delete, so the row stays in the table.
         entry.IsDeleted = true;
         await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
     }
 
     private static readonly string[] PunchFormats =
