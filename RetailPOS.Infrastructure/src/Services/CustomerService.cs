@@ -396,7 +396,8 @@ public class CustomerService : ICustomerService
         var customer = await _db.Customers.FirstOrDefaultAsync(c => c.Id == customerId, ct)
                        ?? throw new KeyNotFoundException($"Customer {customerId} not found.");
 
-        var transaction = await _db.Database.BeginTransactionAsync(ct);
+        // With a caller's transaction, the receipt commits or rolls back with the caller.
+        var transaction = _db.Database.CurrentTransaction == null ? await _db.Database.BeginTransactionAsync(ct) : null;
         try
         {
             string receiptNo;
@@ -460,7 +461,7 @@ public class CustomerService : ICustomerService
             _db.JournalEntries.Add(journal);
 
             await _db.SaveChangesAsync(ct);
-            await transaction.CommitAsync(ct);
+            if (transaction != null) await transaction.CommitAsync(ct);
             return payment.Id;
         }
         finally

@@ -123,7 +123,8 @@ public partial class PumpRoutineService : IPumpRoutineService
 
         int paymentId = 0;
         // The cash part is recorded and saved by the customer payment path before the discount row
-        // is added here.
+        // is added here, both in this transaction, so a discount that fails takes the cash back too.
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         if (dto.Amount > 0)
             paymentId = await Customers.RecordPaymentAsync(
                 dto.CustomerId, dto.Amount, dto.PaymentMode, dto.Reference, DateTime.Now,
@@ -166,6 +167,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             // discount row is returned.
             paymentId = paymentId == 0 ? payment.Id : paymentId;
         }
+        await tx.CommitAsync(ct);
         return paymentId;
     }
 
