@@ -82,10 +82,14 @@ public partial class PumpRoutineService : IPumpRoutineService
         // Blank text is stored as null. The photo path is not trimmed, unlike the other text
         // fields.
         entry.PhotoPath = string.IsNullOrWhiteSpace(dto.PhotoPath) ? null : dto.PhotoPath;
+        // The entry and its voucher commit together: a period check that refuses the posting
+        // keeps the entry as it was.
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         // Saving first gives a new entry its Id, which the voucher number below is built from.
         await _db.SaveChangesAsync(ct);
 
         await PostRegisterAsync(entry, dto.PostToAccounts, dto.PaymentMode, dto.MoneyAccountId, ct);
+        await tx.CommitAsync(ct);
 
         return entry.Id;
     }

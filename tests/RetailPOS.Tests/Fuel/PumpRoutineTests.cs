@@ -144,4 +144,20 @@ public class PumpRoutineTests
         var staff = await h.Get<IPumpRoutineService>().GetStaffPerformanceAsync(DateTime.Today, DateTime.Today);
         Assert.Equal(50m, Assert.Single(staff, p => p.UserId == nextUserId).Liters);
     }
+
+    [Fact]
+    public async Task Edit_of_a_posted_entry_from_a_closed_month_is_refused_whole()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var routine = h.Get<IPumpRoutineService>();
+        var lastMonth = DateTime.Today.AddMonths(-1);
+        var id = await routine.SaveRegisterEntryAsync(new SaveStationRegisterDto(null, "Repair", lastMonth, "Pump seal",
+            Amount: 500m, PostToAccounts: true));
+        await h.Get<IAccountingService>().ClosePeriodAsync(lastMonth.Year, lastMonth.Month, h.UserId, null);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routine.SaveRegisterEntryAsync(new SaveStationRegisterDto(
+            id, "Repair", DateTime.Today, "Pump seal", Amount: 700m, PostToAccounts: true)));
+        var entry = await h.Db.StationRegisterEntries.AsNoTracking().SingleAsync(e => e.Id == id);
+        Assert.Equal((500m, lastMonth), (entry.Amount, entry.EntryDate));
+    }
 }
