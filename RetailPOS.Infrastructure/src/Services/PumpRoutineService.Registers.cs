@@ -160,16 +160,18 @@ public partial class PumpRoutineService : IPumpRoutineService
         var entry = await _db.StationRegisterEntries.FirstOrDefaultAsync(e => e.Id == id, ct)
                     ?? throw new KeyNotFoundException($"Register entry {id} not found.");
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
+        // Stock transfer documents share these reference types, so only the tank's fuel is matched.
+        var tankProductId = await _db.Tanks.Where(t => t.Id == entry.TankId).Select(t => (int?)t.ProductId).FirstOrDefaultAsync(ct);
         // a surplus or deficit's stock move voids with it
         if (entry.Kind == "TankTransfer"
-            && await _db.StockLedgerEntries.AnyAsync(e => e.ReferenceId == id
+            && await _db.StockLedgerEntries.AnyAsync(e => e.ReferenceId == id && e.ProductId == tankProductId
                 && (e.ReferenceType == StockReferenceType.StockTransferOut
                     || e.ReferenceType == StockReferenceType.StockTransferIn), ct))
         {
             // This delete runs straight against the database rather than waiting for SaveChanges
             // below; if the period check below refuses, the transaction puts the rows back.
             await _db.StockLedgerEntries
-                .Where(e => e.ReferenceId == id
+                .Where(e => e.ReferenceId == id && e.ProductId == tankProductId
                     && (e.ReferenceType == StockReferenceType.StockTransferOut
                         || e.ReferenceType == StockReferenceType.StockTransferIn))
                 .ExecuteDeleteAsync(ct);

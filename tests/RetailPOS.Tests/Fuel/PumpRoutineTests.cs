@@ -160,4 +160,28 @@ public class PumpRoutineTests
         var entry = await h.Db.StationRegisterEntries.AsNoTracking().SingleAsync(e => e.Id == id);
         Assert.Equal((500m, lastMonth), (entry.Amount, entry.EntryDate));
     }
+
+    [Fact]
+    public async Task Deleting_a_tank_transfer_keeps_the_stock_rows_of_a_stock_transfer_of_the_same_number()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var petrol = await h.AddFuelAsync("Petrol", 100m, 80m);
+        var diesel = await h.AddFuelAsync("Diesel", 90m, 70m);
+        var (tankA, _) = await h.AddForecourtAsync(petrol, 1000m);
+        var (tankB, _) = await h.AddForecourtAsync(petrol, 2000m);
+        var routine = h.Get<IPumpRoutineService>();
+        var id = await routine.TransferBetweenTanksAsync(new TankTransferDto(tankA, tankB, 50m), h.UserId);
+        // A stock transfer document of the same number moves diesel out of the warehouse.
+        await using (var tx = await h.Db.Database.BeginTransactionAsync())
+        {
+            await h.Get<IStockService>().RecordMovementAsync(diesel.Id, null, h.WarehouseId, -10m, h.UnitId,
+                70m, StockReferenceType.StockTransferOut, id, DateTime.Now);
+            await h.Db.SaveChangesAsync();
+            await tx.CommitAsync();
+        }
+
+        await routine.DeleteRegisterEntryAsync(id);
+
+        Assert.True(await h.Db.StockLedgerEntries.AnyAsync(e => e.ReferenceId == id && e.ProductId == diesel.Id));
+    }
 }
