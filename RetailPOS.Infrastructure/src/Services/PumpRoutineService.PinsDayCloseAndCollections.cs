@@ -383,10 +383,11 @@ public partial class PumpRoutineService : IPumpRoutineService
             throw new InvalidOperationException("Depreciation for that month is already posted.");
 
         decimal total = 0;
-        // Assets bought after the month end are left out. Each charge is capped at the remaining
-        // book value, so a book value of 30 against a monthly 50 adds only 30.
+        // Assets bought in or after the month are left out, as the schedule charges from the month
+        // after purchase. Each charge is capped at the remaining book value, so a book value of 30
+        // against a monthly 50 adds only 30.
         foreach (var a in await GetAssetDepreciationAsync(monthEnd.AddMonths(-1), ct))
-            if (a.Bought <= monthEnd && a.BookValue > 0)
+            if (a.Bought < new DateTime(year, month, 1) && a.BookValue > 0)
                 total += Math.Min(a.MonthlyDepreciation, a.BookValue);   // never through zero
         // No voucher is written on a zero total, so the month can still be posted later.
         if (total <= 0) return 0;

@@ -120,6 +120,22 @@ public class PumpRoutineTests
     }
 
     [Fact]
+    public async Task Depreciation_posted_month_by_month_stops_at_the_asset_cost()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var routine = h.Get<IPumpRoutineService>();
+        var month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        // 1,200 over one year at 100 a month; every month from the purchase to last month is posted.
+        await routine.SaveRegisterEntryAsync(new SaveStationRegisterDto(null, "Asset", month.AddMonths(-14).AddDays(9), "Compressor",
+            Amount: 1200m, Quantity: 1m));
+        for (var m = month.AddMonths(-14); m < month; m = m.AddMonths(1))
+            await routine.PostDepreciationAsync(m.Year, m.Month);
+
+        Assert.Equal(1200m, await h.Db.JournalEntries.Where(j => j.VoucherNo.StartsWith("DEP-"))
+            .SelectMany(j => j.Lines).SumAsync(l => l.DebitAmount));
+    }
+
+    [Fact]
     public async Task Controller_readings_with_a_decimal_comma_are_read_as_written()
     {
         var (h, shift, nozzleId, _) = await OpenDayAsync();
