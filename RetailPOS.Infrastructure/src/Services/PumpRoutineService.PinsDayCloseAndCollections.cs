@@ -95,7 +95,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             .Concat(_db.CreditVehicles.AsNoTracking().Select(v => (int?)v.CustomerId))
             .Distinct()
             .SelectMany(cid => _db.FuelSlips.AsNoTracking().Where(s => s.Sale != null && s.Sale.ShiftId == null && s.Sale.CustomerId == cid))
-            .Select(s => new { s.Sale!.SaleDate, s.Product.Name, s.Sale!.TotalAmount })
+            .Select(s => new { s.Sale!.SaleDate, s.Product.Name, s.Volume, s.Sale!.TotalAmount })
             .ToListAsync(ct);
 
         // Every calendar day in the range gets an entry, with zeros when nothing happened.
@@ -109,7 +109,7 @@ public partial class PumpRoutineService : IPumpRoutineService
             var dayCash = creditCash.Where(s => s.SaleDate >= day && s.SaleDate < next).ToList();
             var dayVoid = voidQty.Where(v => v.UpdatedAt >= day && v.UpdatedAt < next).ToList();
 
-            decimal liters = dayLines.Sum(l => l.Volume) + dayCash.Sum(c => c.TotalAmount) + dayVoid.Sum(v => v.Quantity);
+            decimal liters = dayLines.Sum(l => l.Volume) + dayCash.Sum(c => c.Volume) + dayVoid.Sum(v => v.Quantity);
             decimal money = dayLines.Sum(l => l.Amount) + dayCash.Sum(c => c.TotalAmount) + dayVoid.Sum(v => v.Quantity * v.UnitPrice);
             decimal cash = dayLines.Where(l => l.ShiftId == null).Sum(l => l.Amount) + dayCash.Sum(c => c.TotalAmount);
 
