@@ -149,9 +149,9 @@ public partial class PumpRoutineService : IPumpRoutineService
             var sellPerLitre = pumpPriceByShift.TryGetValue((pumpId, shiftId), out var price)
                 ? price
                 : (decimal?)null;
-            // The pump-and-shift employee deduction is added to every landing line for that pump
-            // and shift, e.g. 500 L plus a 20 L deduction gives 520 L.
-            var liters = line.QuantityLiters!.Value + (employeeDeductionByPumpShift.TryGetValue((pumpId, shiftId), out var deduction) ? deduction : 0m);
+            // The pump-and-shift employee deduction is added once, to the first landing line for that
+            // pump and shift, e.g. 500 L plus a 20 L deduction gives 520 L.
+            var liters = line.QuantityLiters!.Value + (employeeDeductionByPumpShift.Remove((pumpId, shiftId), out var deduction) ? deduction : 0m);
             // Multiplication binds tighter than ??, so a shift with no known pump price gives
             // revenue 0 rather than an error; 520 L at 2.18 gives 1133.60.
             var revenue = Math.Round(liters * sellPerLitre ?? 0m, 2);
