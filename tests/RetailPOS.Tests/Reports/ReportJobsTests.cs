@@ -136,4 +136,30 @@ public sealed class ReportJobsTests : IAsyncLifetime
         Assert.Equal(5m, today.ClosingBalance);
         Assert.Equal(today.ClosingBalance, next.OpeningBalance);
     }
+
+    [Fact]
+    public async Task StockReportsByTypeAndByReasonKeepToTheChosenProduct()
+    {
+        var (userId, warehouseId, unitId, taxRateId) = await In(async s =>
+        {
+            var db = s.GetRequiredService<RetailPosDbContext>();
+            return ((await db.Users.FirstAsync()).Id, (await db.Warehouses.FirstAsync()).Id,
+                (await db.Units.FirstAsync()).Id, (await db.TaxRates.FirstAsync()).Id);
+        });
+        var categoryId = await In(s => s.GetRequiredService<ICategoryService>()
+            .CreateAsync(new UpsertCategoryDto("", "Grocery", null, null, null, null, 1, true)));
+        // Rice and sugar, ten of each on hand, then two of each found.
+        var ids = new List<int>();
+        foreach (var name in new[] { "Rice 1kg", "Sugar 1kg" })
+            ids.Add(await In(s => s.GetRequiredService<IProductService>().CreateAsync(
+                new UpsertProductDto("", null, name, categoryId, null, unitId, unitId, unitId, 2.5m, 4m, 0m,
+                    taxRateId, false, 0, 0, null, true, 10m, warehouseId), userId)));
+        await In(s => s.GetRequiredService<IStockAdjustmentService>().CreateAsync(new CreateStockAdjustmentDto(
+            warehouseId, "Increase", "Found", null, ids.Select(id => new StockAdjustmentLineInputDto(id, 2, 2.5m, "Found")).ToList())));
+        var rice = new ReportParametersDto { FromDate = DateTime.Today, ToDate = DateTime.Today, ProductId = ids[0] };
+
+        // Type, count, qty in, qty out, value.
+        var byType = await In(s => s.GetRequiredService<IReportLibraryService>().RunAsync("stock.movement-by-type", rice));
+        Assert.Equal(new object?[] { "StockAdjustment", 1, 2m, 0m, 5m }, byType.Rows.Single(r => "StockAdjustment".Equals(r[0])));
+    }
 }

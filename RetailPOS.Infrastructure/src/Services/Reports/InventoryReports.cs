@@ -200,6 +200,7 @@ internal static class InventoryReports
                 var wRef = ctx.P.WarehouseId;
                 var qMove = ctx.Db.StockLedgerEntries.AsNoTracking().Where(e => e.TransactionDate >= ctx.From && e.TransactionDate < ctx.To);
                 if (wRef is { } ww) qMove = qMove.Where(e => e.WarehouseId == ww);
+                if (ctx.P.ProductId is { } pp) qMove = qMove.Where(e => e.ProductId == pp);
                 var moves = await qMove.Select(e => new { e.ReferenceType, e.QuantityChangeBaseUnit, e.UnitCostAtTransaction }).ToListAsync(ctx.Ct);
                 // Value is the signed sum of quantity times the cost at transaction, so outflows
                 // subtract from inflows within a type.
