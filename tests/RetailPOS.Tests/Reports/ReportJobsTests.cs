@@ -161,5 +161,8 @@ public sealed class ReportJobsTests : IAsyncLifetime
         // Type, count, qty in, qty out, value.
         var byType = await In(s => s.GetRequiredService<IReportLibraryService>().RunAsync("stock.movement-by-type", rice));
         Assert.Equal(new object?[] { "StockAdjustment", 1, 2m, 0m, 5m }, byType.Rows.Single(r => "StockAdjustment".Equals(r[0])));
+        // Reason, count, increase, decrease, net.
+        var byReason = await In(s => s.GetRequiredService<IReportLibraryService>().RunAsync("stock.adjustments-by-reason", rice));
+        Assert.Equal(new object?[] { "Found", 1, 5m, 0m, 5m }, Assert.Single(byReason.Rows));
     }
 }

@@ -237,6 +237,7 @@ internal static class InventoryReports
                 var q = ctx.Db.StockAdjustmentLines.AsNoTracking().Where(l => l.StockAdjustment.AdjustmentDate >= ctx.From && l.StockAdjustment.AdjustmentDate < ctx.To && l.StockAdjustment.ApprovalStatus != RetailPOS.Domain.Enums.ApprovalStatus.Cancelled);
                 var wRef = ctx.P.WarehouseId;
                 if (wRef is { } w) q = q.Where(l => l.StockAdjustment.WarehouseId == w);
+                if (ctx.P.ProductId is { } pp) q = q.Where(l => l.ProductId == pp);
                 // Aggregated client-side: the header reason is the bucket, blank
                 // ones pooled under "-".
                 var lines = await q.Select(l => new { l.StockAdjustment.Reason, l.StockAdjustment.Type, Value = l.QuantityBaseUnit * l.UnitCost}).ToListAsync(ctx.Ct);
