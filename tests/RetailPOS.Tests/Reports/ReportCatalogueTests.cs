@@ -141,4 +141,15 @@ public class ReportCatalogueTests
         await h.Db.SaveChangesAsync();
         return category.Id;
     }
+
+    [Fact]
+    public async Task Voids_and_returns_report_counts_a_voided_sale_as_a_void_and_not_as_a_sale()
+    {
+        await using var h = await FuelHost.StartAsync();
+        var net = await BuyAndSellAsync(h);
+        await h.Get<ISalesService>().VoidInvoiceAsync(await h.Db.SalesInvoices.Select(i => i.Id).SingleAsync(), h.UserId, "Wrong item");
+
+        // Sales, sales value, voids, void value, returns, return value, void rate.
+        Assert.Equal(new object?[] { 0, 0m, 1, net, 0, 0m, 100.0 }, Assert.Single((await RunAsync(h, "aud.voidsReturns")).Rows)[1..]);
+    }
 }

@@ -217,7 +217,7 @@ internal static partial class StaffReports
         var rows = new List<object[]>();
         foreach (var id in ids)
         {
-            var mySales = salesList.Where(s => s.SalesPersonUserId == id).ToList();
+            var mySales = salesList.Where(s => s.SalesPersonUserId == id && s.Status != SalesInvoiceStatus.Voided).ToList();
             // A void is credited to the user who voided it, or to the salesperson when no voider
             // is recorded. It can count for someone who made no sales in the range.
             var myVoids = salesList.Where(s => s.Status == SalesInvoiceStatus.Voided && (s.VoidedByUserId ?? s.SalesPersonUserId) == id).ToList();

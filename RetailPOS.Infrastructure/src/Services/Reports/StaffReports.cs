@@ -56,13 +56,13 @@ internal static partial class StaffReports
         });
         yield return R.Def("aud.voidsReturns", G, PermissionModule.Audit).F(ReportFilterKind.FromTo).Cols(C.Text("User"), C.Int("Sales", true), C.Money("SalesValue", true), C.Int("Voids", true), C.Money("VoidValue", true), C.Int("Returns", true), C.Money("ReturnValue", true), C.Pct("VoidRate")).Rows(async ctx =>
         {
-            // The period's sales are its completed and voided (cancelled) invoices; held and draft carts are no sale.
+            // The period's completed and voided (cancelled) invoices; held and draft carts are no sale, and a voided one counts only as a void.
             var sales = await Query<SalesInvoice>(ctx.Db).Where(s => s.InvoiceDate >= ctx.From && s.InvoiceDate < ctx.To && (s.Status == SalesInvoiceStatus.Completed || s.Status == SalesInvoiceStatus.Cancelled)).Select(s => new { s.SalesPersonUserId, s.Status, s.VoidedByUserId, GrandTotal = s.NetTotal }).ToListAsync().ConfigureAwait(false);
             // Returns are the sales returns dated in the period, credited to CreatedByUserId (the
             // user who recorded them) at their refund amount, one per return document.
             var returns = await Query<SalesReturn>(ctx.Db).Where(r => r.ReturnDate >= ctx.From && r.ReturnDate < ctx.To).Select(r => new { r.CreatedByUserId, ReturnedTotal = r.RefundAmount }).ToListAsync().ConfigureAwait(false);
             var users = await UserNames(ctx).ConfigureAwait(false);
-            var soldBy = sales.ToLookup(s => s.SalesPersonUserId);
+            var soldBy = sales.Where(s => s.Status != SalesInvoiceStatus.Cancelled).ToLookup(s => s.SalesPersonUserId);
             // Voids are credited to the user who voided the invoice, not the salesperson, and the
             // void value is the invoice GrandTotal.
             var voidedBy = sales.Where(s => s.VoidedByUserId.HasValue).ToLookup(s => s.VoidedByUserId!.Value);
