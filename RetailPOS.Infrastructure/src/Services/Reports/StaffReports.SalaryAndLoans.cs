@@ -45,7 +45,7 @@ internal static partial class StaffReports
 
     private static async Task<IEnumerable<object[]>> EmployeeLoansAsync(ReportContext ctx)
     {
-        var query = ctx.Db.EmployeeLoans.AsNoTracking().AsQueryable();
+        var query = ctx.Db.EmployeeLoans.AsNoTracking().Where(l => !l.IsDeleted);
         if (ctx.P.EmployeeId is int employeeId)
             query = query.Where(l => l.EmployeeId == employeeId);
 
