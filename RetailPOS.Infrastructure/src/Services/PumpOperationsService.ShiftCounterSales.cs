@@ -178,12 +178,14 @@ public partial class PumpOperationsService : IPumpOperationsService
         decimal cash = 0m, credit = 0m, bankcard = 0m, other = 0m;
         foreach (var inv in invoices)
         {
-            // Whatever is not still outstanding counts as paid. For example, a total of 1000 with
+            // Whatever is not still outstanding counts as paid, under the invoice's payment mode (the
+            // part paid on a credit invoice is cash at the till). For example, a total of 1000 with
             // a balance of 250 adds 750 to cash and 250 to credit.
             var paid = inv.TotalAmount - inv.BalanceAmount;
-            cash     += paid;
+            if (inv.PaymentMode is PaymentMode.Cash or PaymentMode.Credit) cash += paid;
+            else if (inv.PaymentMode == PaymentMode.Card) bankcard += paid;
+            else other += paid;
             credit   += inv.BalanceAmount;
-            bankcard += 0m;
         }
 
         var payments = new DailyPaymentModesDto(cash, credit, bankcard, other);
