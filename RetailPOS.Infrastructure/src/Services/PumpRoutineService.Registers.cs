@@ -161,7 +161,9 @@ public partial class PumpRoutineService : IPumpRoutineService
                     ?? throw new KeyNotFoundException($"Register entry {id} not found.");
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
         // Stock transfer documents share these reference types, so only the tank's fuel is matched.
-        var tankProductId = await _db.Tanks.Where(t => t.Id == entry.TankId).Select(t => (int?)t.ProductId).FirstOrDefaultAsync(ct);
+        var tankProductId = entry.Kind == "TankTransfer"
+            ? await _db.Tanks.Where(t => t.Id == entry.TankId).Select(t => (int?)t.ProductId).FirstOrDefaultAsync(ct)
+            : null;
         // a surplus or deficit's stock move voids with it
         if (entry.Kind == "TankTransfer"
             && await _db.StockLedgerEntries.AnyAsync(e => e.ReferenceId == id && e.ProductId == tankProductId
