@@ -11,7 +11,8 @@ public record CreateShiftCashMovementDto(
     int UserId,
     int? MoneyAccountId = null,
     string? SlipNo = null,
-    string? Notes = null);
+    string? Notes = null,
+    DateTime? MovedAt = null);
 
 /// <summary>
 /// Unlike the create record, this holds a bank account name instead of an account id, and the user

@@ -72,9 +72,9 @@ public partial class PumpOperationsService : IPumpOperationsService
         if (shift.Status != ShiftStatus.Open)
             throw new InvalidOperationException("This shift is already closed - cash can only be dropped or deposited from an open shift.");
 
-        var now = DateTime.Now;
-        // Only deposits post a journal, so only deposits need the current period to be open; safe
-        // drops are recorded without that check.
+        var now = dto.MovedAt ?? DateTime.Now;
+        // Only deposits post a journal, so only deposits need the period of the movement's time to be
+        // open; safe drops are recorded without that check.
         if (kind == ShiftCashMovementKind.Deposited)
             await _db.EnsurePeriodOpenAsync(now, ct);
         await using var tx = await _db.Database.BeginTransactionAsync(ct);

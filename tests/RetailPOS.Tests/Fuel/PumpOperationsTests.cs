@@ -52,6 +52,11 @@ public class PumpOperationsTests
         await ops.UnpostSalesmanVarianceAsync(shift, h.UserId);
         Assert.Empty(await ops.GetAttendantStatementAsync(h.UserId));
         Assert.Null(await h.Db.JournalEntries.AsNoTracking().FirstOrDefaultAsync(j => j.VoucherNo == entry.VoucherNo));
+
+        // A safe drop keeps the time typed for it.
+        var droppedAt = DateTime.Today.AddMinutes(30);
+        await ops.RecordCashMovementAsync(new CreateShiftCashMovementDto(shift, "SafeDrop", 50m, h.UserId, MovedAt: droppedAt));
+        Assert.Equal(droppedAt, Assert.Single(await ops.GetCashMovementsAsync(shift)).MovedAt);
     }
 
     [Fact]

@@ -161,7 +161,7 @@ public partial class CashDropsViewModel : ObservableObject
             // A session without a user id records user 0.
             var dto = new CreateShiftCashMovementDto(shiftId, SelectedKind!.Kind, amount, _session.UserId.GetValueOrDefault(),
                 BankChoice.IdFor(SelectedKind.Kind == "BankDeposit" ? "Bank" : "Cash"),
-                SlipNo, Notes);
+                SlipNo, Notes, at);
             // The edited movement is captured once, so the update targets the entry that was being
             // edited when saving began.
             var editing = EditingMovement;
