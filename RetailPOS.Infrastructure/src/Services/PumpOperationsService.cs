@@ -72,11 +72,11 @@ public partial class PumpOperationsService : IPumpOperationsService
         if (shift.Status != ShiftStatus.Open)
             throw new InvalidOperationException("This shift is already closed - cash can only be dropped or deposited from an open shift.");
 
-        var now = dto.MovedAt ?? DateTime.Now;
+        var movedAt = dto.MovedAt ?? DateTime.Now;
         // Only deposits post a journal, so only deposits need the period of the movement's time to be
         // open; safe drops are recorded without that check.
         if (kind == ShiftCashMovementKind.Deposited)
-            await _db.EnsurePeriodOpenAsync(now, ct);
+            await _db.EnsurePeriodOpenAsync(movedAt, ct);
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
 
         var movement = new ShiftCashMovement
@@ -87,7 +87,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             MoneyAccountId = kind == ShiftCashMovementKind.Deposited ? dto.MoneyAccountId : null,
             SlipNo = string.IsNullOrWhiteSpace(dto.SlipNo) ? null : dto.SlipNo.Trim(),
             Notes = string.IsNullOrWhiteSpace(dto.Notes) ? null : dto.Notes.Trim(),
-            MovedAt = now,
+            MovedAt = movedAt,
             UserId = dto.UserId
         };
         _db.ShiftCashMovements.Add(movement);
@@ -106,7 +106,7 @@ public partial class PumpOperationsService : IPumpOperationsService
             {
                 VoucherNo = DepositVoucher(movement.Id),
                 VoucherType = VoucherType.Contra,
-                EntryDate = now,
+                EntryDate = movedAt,
                 Description = $"Cash deposited to bank from shift #{dto.ShiftSessionId}"
                               + (movement.SlipNo == null ? "" : $" (slip {movement.SlipNo})"),
                 Lines = new List<JournalEntryLine>
